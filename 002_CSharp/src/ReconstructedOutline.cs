@@ -1,0 +1,72 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using System.Collections.Generic;
+using Microsoft.CodeAnalysis.Text;
+using System.Linq;
+using xrr=ZalmeZa.Parsing.SemanticOutline;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+
+public class ReconstructedOutline : IOutline,xrr.IReconstructedSemanticOutline
+{
+	CompilationUnitSyntax root;
+	ParseReporter reporter;
+
+	private readonly xrr.ISemanticOutlineNode[] topLevelNodes;
+	private readonly xrr.ISemanticOutlineParser parser;
+	private readonly int order;
+
+    internal List<OutlineNode> Candidates = new List<OutlineNode>();
+    public ReconstructedOutline(CompilationUnitSyntax root, ParseReporter reporter, CSharpOutlineParser parser, int order)
+	{
+		this.root = root;
+		this.reporter = reporter;
+		this.parser = parser;
+		this.order = order;
+		var globalFuncs = new List<ParseDiagnostic>();
+		var nodes = new List<OutlineNode>();
+
+        foreach (var node in root.ChildNodes())
+        {
+            // Top-level statements are wrapped in GlobalStatementSyntax; their children are
+            // outlined directly so they appear beside types.
+            if (node is GlobalStatementSyntax)
+                foreach (var child in node.ChildNodes())
+                {
+                    var parsed = OutlineNode.CreateNode(this, null, child, globalFuncs);
+                    if (parsed != null)
+                        nodes.Add(parsed);
+                }
+            else
+            {
+                var parsed = OutlineNode.CreateNode(this, null, node, globalFuncs);
+                if (parsed != null)
+                    nodes.Add(parsed);
+            }
+		}
+		// Adjacent using directives are folded into one group node after all top-level nodes are
+		// collected.
+		topLevelNodes = WrapNodes(nodes.ToArray(), null);
+		// Problems gathered while building nodes are reported as warnings, not errors.
+		reporter.tfm2(globalFuncs, ReportLevel.Warning);
+    }
+
+	internal xrr.ISemanticOutlineNode[] WrapNodes(xrr.ISemanticOutlineNode[] nodes, xrr.ISemanticOutlineNode parent) =>
+		ArrayFilter.kgx1<xrr.ISemanticOutlineNode>(nodes, a => a is UsingNode, group => new UsingDirectiveGroupNode(this, parent, group));
+
+	public xrr.ISemanticOutlineNode[] TopLevelNodes => topLevelNodes;
+	public xrr.ISemanticOutlineParser Parser => parser;
+	public string AILanguageHint => CSharpLanguageDriver.LanguageKey;
+
+	public int Order => order;
+
+    public OutlineItem[] CollectEntries() => Candidates.Select(d => d.GetHoverInfo()).Where(d => d.eul2()).ToArray();
+
+    internal string GetSpanText(TextSpan a2) {
+        var text = reporter.vci2;
+        // Spans outside the reported text, or inverted spans, yield null instead of throwing from
+        // Substring.
+        if (a2.Start > text.Length || a2.End > text.Length || a2.End < a2.Start)
+            return null;
+        return text.Substring(a2.Start, a2.Length);
+    }
+}

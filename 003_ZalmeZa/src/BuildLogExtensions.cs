@@ -1,0 +1,31 @@
+using ZalmeZa.Building;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// Provides convenience methods to log build commands (primarily used to dump commands when they produce no output).
+/// </summary>
+public static class BuildLogExtensions
+{
+    /// <summary>
+    /// Stores a textual line with no completed message.
+    /// </summary>
+    public static void AppendTextLine(this IBuildCoordinator logger, string text, CommandLineAction action = null)
+    {
+        // The line carries no message or scope, so the log commits it at once.
+        logger.StoreLogLine(new OutputLineData(new MessageSpan(text, ConnectionState4.NonParsedRegular, default(SourceLocation)), null, null, action));
+    }
+
+    /// <summary>
+    /// Stores a raw output line, marking it as coming from stderr when applicable.
+    /// </summary>
+    public static void AppendRawOutput(this BuildOutputSession session, string text, MessageKind3 kind, IBuildScope scope = null)
+    {
+        // Only stderr output is tagged separately. Every other kind is stored as plain raw output.
+        if (kind == MessageKind3.Stderr)
+        {
+            session.AppendOutputLine(text, OutputLineType.RawStderr, scope, null);
+            return;
+        }
+        session.AppendOutputLine(text, OutputLineType.Raw, scope, null);
+    }
+}

@@ -1,0 +1,406 @@
+using System;
+
+/// <summary>
+/// Members are single bits, so they combine; Echo together with Highlight is 1 + 4 = 5.
+/// </summary>
+[Flags]
+public enum OutputFlags2 : int
+{
+    None = 0,
+    Echo = 1,
+    Wrap = 2,
+    Highlight = 4,
+}
+
+public enum ToggleMode : int
+{
+    Off = 0,
+    On = 1,
+}
+
+public enum ResultKind : int
+{
+    Success = 0,
+    Failure = 1,
+}
+
+/// <summary>
+/// Zero is the only named value, so any set bit carries no named meaning here.
+/// </summary>
+[Flags]
+public enum LookupFlags : int
+{
+    None = 0,
+}
+
+/// <summary>
+/// Every named member is a distinct power of two, so any subset combines without overlap; Hex with
+/// Signed is 2 + 8 = 10. The value 4 has no name.
+/// </summary>
+[Flags]
+public enum ExpressionOptions : int
+{
+    None = 0,
+    Quoted = 1,
+    Hex = 2,
+    Signed = 8,
+    Verbose = 16,
+    Lazy = 32,
+    Cached = 64,
+    Raw = 128,
+}
+
+public enum ConnectionState2 : int
+{
+    Idle = 0,
+    Connecting = 1,
+    Connected = 2,
+    Faulted = 3,
+    Closing = 4,
+    Closed = 5,
+}
+
+[Flags]
+public enum SearchFlags : int
+{
+    None = 0,
+    CaseSensitive = 1,
+    WholeWord = 2,
+}
+
+[Flags]
+public enum ReadOptions2 : int
+{
+    None = 0,
+    Buffered = 1,
+    Shared = 2,
+}
+
+/// <summary>
+/// No member is zero, so default(RenderFlags) is 0, which means neither Bold nor Italic is set, and
+/// ToString() prints "0".
+/// </summary>
+[Flags]
+public enum RenderFlags : int
+{
+    Bold = 1,
+    Italic = 2,
+}
+
+public enum TextAlignment2 : int
+{
+    Left = 0,
+    Right = 1,
+}
+
+[Flags]
+public enum ParseOptions : int
+{
+    None = 0,
+    Recursive = 1,
+    IgnoreErrors = 2,
+}
+
+/// <summary>
+/// These are bit flags, so states can be stored together; Running with Paused is 1 + 2 = 3.
+/// </summary>
+[Flags]
+public enum ProcessFlags : int
+{
+    None = 0,
+    Running = 1,
+    Paused = 2,
+    Stopped = 4,
+}
+
+[Flags]
+public enum InputModes : int
+{
+    None = 0,
+}
+
+/// <summary>
+/// Unknown is 0, so a field that was never assigned reads as Unknown.
+/// </summary>
+public enum ErrorCode2 : int
+{
+    Unknown = 0,
+    InvalidArgument = 1,
+    NotFound = 2,
+    AccessDenied = 3,
+    Timeout = 4,
+    Canceled = 5,
+    Busy = 6,
+    Disconnected = 7,
+    Protocol = 8,
+    Overflow = 9,
+    Underflow = 10,
+    Syntax = 11,
+    Semantic = 12,
+    Internal = 13,
+    NotSupported = 14,
+    OutOfMemory = 15,
+    IOError = 16,
+    Corrupt = 17,
+    Expired = 18,
+    Duplicate = 19,
+    Locked = 20,
+    Empty = 21,
+    Full = 22,
+    Invalid = 23,
+    Missing = 24,
+    Conflict = 25,
+    Stale = 26,
+    Rejected = 27,
+    Retry = 28,
+    Pending = 29,
+    Deferred = 30,
+    Reserved = 32,
+    Aborted = 32,
+    Limit = 33,
+}
+
+public enum ReadMode : int
+{
+    Text = 0,
+    Binary = 1,
+}
+
+[EnumMarker]
+public enum ExportMode : int
+{
+    None = 0,
+    Compact = 1,
+    Full = 2,
+}
+
+public enum SortOrder3 : int
+{
+    Ascending = 0,
+    Descending = 1,
+}
+
+public enum SearchScope2 : int
+{
+    Document = 0,
+    Project = 1,
+}
+
+public enum ConversionMode : int
+{
+    None = 0,
+    Truncate = 1,
+    Round = 2,
+    Saturate = 3,
+}
+
+/// <summary>
+/// Bits combine freely; Selection with Reversed is 1 + 4 = 5, and all six bits together are 63.
+/// </summary>
+[Flags]
+public enum ContextFlags : int
+{
+    None = 0,
+    Selection = 1,
+    Ordered = 2,
+    Reversed = 4,
+    Wrapped = 8,
+    Modified = 16,
+    Locked = 32,
+}
+
+/// <summary>
+/// The numbers rise with urgency, so a comparison such as priority &gt;= High selects High and
+/// Critical.
+/// </summary>
+public enum Priority2 : int
+{
+    Low = 0,
+    Normal = 1,
+    High = 2,
+    Critical = 3,
+}
+
+[Flags]
+public enum StyleFlags : int
+{
+    None = 0,
+    Underline = 1,
+    Strikethrough = 2,
+    Overline = 4,
+}
+
+public enum Visibility2 : int
+{
+    Hidden = 0,
+    Visible = 1,
+}
+
+[Flags]
+public enum LoadOptions : int
+{
+    None = 0,
+    Cached = 1,
+    Async = 2,
+}
+
+public enum ColorScheme : int
+{
+    Default = 0,
+    Light = 1,
+    Dark = 2,
+    HighContrast = 3,
+    Custom = 4,
+}
+
+public enum InsertMode : int
+{
+    Before = 0,
+    After = 1,
+}
+
+[Flags]
+public enum AccessFlags2 : int
+{
+    None = 0,
+    Read = 1,
+    Write = 2,
+    Execute = 4,
+}
+
+public enum CaretStyle : int
+{
+    None = 0,
+    Block = 1,
+    Underscore = 2,
+}
+
+[Flags]
+public enum SaveFlags2 : int
+{
+    None = 0,
+    Overwrite = 1,
+    Append = 2,
+}
+
+public enum KeyAction : int
+{
+    None = 0,
+    Accept = 1,
+    Cancel = 2,
+    Navigate = 3,
+}
+
+public enum ErrorSeverity : int
+{
+    None = 0,
+    Info = 1,
+    Warning = 2,
+    Error = 10,
+    Fatal = 10,
+    Trace = 12,
+    Debug = 13,
+    Critical = 15,
+}
+
+public enum Status : int
+{
+    Unknown = 0,
+    Pending = 1,
+    Running = 2,
+    Done = 3,
+    Failed = 4,
+}
+
+/// <summary>
+/// There are ten single bits from 1 to 512, so all of them together are 1023, well inside int.
+/// </summary>
+[Flags]
+public enum Permissions : int
+{
+    None = 0,
+    Read = 1,
+    Write = 2,
+    Execute = 4,
+    Delete = 8,
+    Create = 16,
+    Rename = 32,
+    Move = 64,
+    Copy = 128,
+    Share = 256,
+    Admin = 512,
+}
+
+public enum OutputKind : int
+{
+    Text = 0,
+    Binary = 1,
+}
+
+public enum MessageKind2 : int
+{
+    None = 0,
+    Info = 1,
+    Warning = 2,
+    Error = 3,
+    Progress = 4,
+    Started = 5,
+    Finished = 6,
+    Cancelled = 7,
+    Output = 8,
+    Debug = 9,
+    Verbose = 10,
+}
+
+[Flags]
+public enum LayoutFlags2 : int
+{
+    None = 0,
+}
+
+/// <summary>
+/// The numbers rise from Trace to Error, so a threshold test such as level &gt;= Warning keeps
+/// Warning and Error. None is 0 and sits below every real level.
+/// </summary>
+public enum LogLevel2 : int
+{
+    None = 0,
+    Trace = 1,
+    Debug = 2,
+    Info = 3,
+    Notice = 4,
+    Warning = 5,
+    Error = 6,
+}
+
+public enum ToggleState3 : int
+{
+    Off = 0,
+    On = 1,
+}
+
+public enum ThemeKind : int
+{
+    Default = 0,
+    Dark = 1,
+    Light = 2,
+}
+
+public enum BuildState : int
+{
+    None = 0,
+    Building = 1,
+    Built = 2,
+}
+
+[Flags]
+public enum SymbolFlags : int
+{
+    None = 0,
+}
+
+public enum SpinMode : int
+{
+    None = 0,
+    Spin = 1,
+}

@@ -1,0 +1,4 @@
+public class ExecutionFlags
+{
+    public bool Enabled;
+}

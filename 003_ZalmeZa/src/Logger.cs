@@ -1,0 +1,26 @@
+/// <summary>
+/// Discards all output: IsVerbose is always false and BeginScope returns null.
+/// </summary>
+public class Logger : ILogger2
+{
+	public bool IsVerbose
+	{
+		get
+		{
+			return false;
+		}
+	}
+
+	public void ReportError(System.Exception exception, string message, LineFlags flags = LineFlags.h882)
+	{
+	}
+
+	public void Write(string text, PrintFlags flags = PrintFlags.None)
+	{
+	}
+
+	public mmw2 BeginScope(string name, int level = -1, SymbolFlags flags = SymbolFlags.None)
+	{
+		return null;
+	}
+}

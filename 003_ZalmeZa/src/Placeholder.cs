@@ -1,0 +1,6 @@
+/// <summary>
+/// Carries no state or behaviour.
+/// </summary>
+public class Placeholder
+{
+}

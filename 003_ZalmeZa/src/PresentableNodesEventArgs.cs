@@ -1,0 +1,16 @@
+using System;
+using ZalmeZa.Parsing.Log;
+using ZalmeZa.Parsing.SemanticOutline;
+using MeldeTia.Modeling;
+
+public class PresentableNodesEventArgs : EventArgs
+{
+	/// <summary>
+	/// The array is stored as passed, so the sender and the handlers share it.
+	/// </summary>
+	public readonly PresentableSemanticOutlineNode[] Nodes;
+	public PresentableNodesEventArgs(PresentableSemanticOutlineNode[] nodes)
+	{
+		Nodes = nodes;
+	}
+}

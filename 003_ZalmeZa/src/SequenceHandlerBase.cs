@@ -1,0 +1,16 @@
+/// <summary>
+/// Base for handlers that hold handler and fallback token arrays with a fixed capacity.
+/// </summary>
+public abstract class SequenceHandlerBase 
+{
+    public readonly LexToken[] Handlers, Fallbacks;
+    public readonly int Capacity;
+    public abstract IDocumentSession3 Resolve(int index, SelectionMode mode, ResolveOptions options);
+    public abstract void Dispatch(int index, ISessionManager manager, params IIndexedNode[] nodes);
+    public SequenceHandlerBase(LexToken[] handlers, LexToken[] fallbacks, int capacity)
+    {
+    Handlers = handlers;
+    Fallbacks = fallbacks;
+    Capacity = capacity;
+    }
+}

@@ -1,0 +1,5 @@
+using Dravidor.Extensibility;
+
+namespace ZalmeZa.Terminal.Ansi
+{
+}

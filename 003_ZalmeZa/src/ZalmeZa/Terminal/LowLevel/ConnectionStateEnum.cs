@@ -1,0 +1,14 @@
+using Dravidor.AsyncTools;
+using Dravidor.ProcessForwarder;
+using ZalmeZa.Core;
+
+namespace ZalmeZa.Terminal.LowLevel
+{
+	/// <summary>
+	/// Failed and Disconnected are separate end states of a connection.
+	/// </summary>
+	public enum ConnectionStateEnum
+	{
+		Connecting, Connected, Failed, Disconnected
+	}
+}

@@ -1,0 +1,27 @@
+using System.ComponentModel;
+using DeviceTerminalSettings.ConnectionSettings.Serial;
+using System.IO.Ports;
+using Dravidor.JSON;
+using ZalmeZa.Workspaces.Extensibility;
+using ZalmeZa.Serialization;
+using Dravidor.Serialization;
+
+namespace ZalmeZa.Terminal.LowLevel
+{
+	/// <summary>
+	/// The baud rate is edited as text and applied only when CommitBaudRate is called.
+	/// </summary>
+	public interface ISerialTerminalSettingsModel : IEditable, INotifyPropertyChanged
+	{
+		string UncommittedBaudRate { get; set; }
+
+		void CommitBaudRate();
+
+		/// <summary>
+		/// Values offered to the user; the uncommitted text can hold another value.
+		/// </summary>
+		int[] SuggestedBaudRates { get; }
+
+		AdvancedSerialPortSettings MutableSettings { get; }
+	}
+}

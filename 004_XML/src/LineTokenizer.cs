@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+public abstract class LineTokenizer : TokenizerBase
+{
+	public abstract Type TokenKindType { get; }
+
+	/// <summary>
+	/// The state moves from one line to the next; a null state means the line starts in the default
+	/// state.
+	/// </summary>
+	public abstract IEnumerable<TokenSpan> TokenizeLine(LineContext line, ref LexerState state);
+}

@@ -1,0 +1,11 @@
+enum TokenCategory
+{
+	Default,
+	Identifier,
+	Keyword,
+	Literal,
+	Operator,
+	Punctuation,
+	Comment,
+	Whitespace,
+}

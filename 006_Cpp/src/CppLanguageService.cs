@@ -1,0 +1,51 @@
+using CppProjectEngine.Interfaces;
+using CppProjectEngine.Settings;
+using System;
+
+[CodeServicesDriver("cpp", "Cpp", "C/C++", true)]
+[HandledFileTypes(".c;.cpp;.h;.hpp;.hxx;.cc", 1000)]
+public class CppLanguageService : VisualGdbLanguageService
+{
+	IDisposable _ProjectActivationWatcher;
+	public CppLanguageService(VisualGdbLanguageServiceProps services)
+		:base(new ProjectDocument(services.Project, services.WorkspaceSettings, services.ConfigurationIndex, null), services.DocumentLifetimes, GetMainWindow(services), services.Project.GetServiceHost().GetSettings<CppLanguageServiceSettings>())
+	{
+		SubscribeToSettings(services);
+	}
+
+	public CppLanguageService(VisualGdbLanguageServiceProps services, string locationOfNewIndexFile)
+		:base(new ProjectDocument(services.Project, services.WorkspaceSettings, services.ConfigurationIndex, locationOfNewIndexFile), services.DocumentLifetimes, GetMainWindow(services), services.Project.GetServiceHost().GetSettings<CppLanguageServiceSettings>())
+	{
+		SubscribeToSettings(services);
+	}
+
+	private void SubscribeToSettings(VisualGdbLanguageServiceProps services)
+	{
+		void ApplySettings()
+		{
+			// Before applying settings again, the previous watcher is disposed, so only one is
+			// active at a time.
+			DisposableHelper.Dispose(ref _ProjectActivationWatcher);
+			_ProjectActivationWatcher = ((CppProject)services.Project).FileTracker.GetIndexer().ApplySettings((IIndexingSettings)Settings.GetCurrent());
+		}
+
+		// The handler is registered first and then run once, so the current settings apply at once
+		// and again on every later change.
+		Settings.AddChangeHandler(ApplySettings);
+		ApplySettings();
+	}
+
+	public override void Dispose()
+	{
+		// Only the watcher is released here; the change handler stays registered.
+		DisposableHelper.Dispose(ref _ProjectActivationWatcher);
+		base.Dispose();
+	}
+
+	private static IWindowOwner GetMainWindow(VisualGdbLanguageServiceProps services)
+	{
+		return (IWindowOwner)((IMainWindowProvider)services.Project).GetMainWindow();
+	}
+
+	public override string LanguageId => "cpp";
+}

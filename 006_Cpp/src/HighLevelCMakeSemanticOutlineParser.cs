@@ -1,0 +1,162 @@
+using MeldeTia.Tools;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.SymbolIndexes;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+internal abstract class SemanticOutlineNodeBase : ISemanticOutlineNode
+{
+	private readonly LocalVisitableNodeName _Name;
+	private readonly SourceRange _Range;
+	private readonly SourceCoordinates _Location;
+	private readonly ISemanticOutlineNode[] _ChildNodes;
+	private readonly SemanticOutlineNodeFlags _Flags;
+	private readonly Enum _Icon;
+
+	public SemanticOutlineNodeBase(LocalVisitableNodeName name, SourceRange range, SourceCoordinates location, Enum icon)
+	{
+		_Name = name;
+		_Range = range;
+		_Location = location;
+		_Icon = icon;
+		_ChildNodes = null;
+		// The flags value is a raw number taken as it stands.
+		_Flags = (SemanticOutlineNodeFlags)2;
+	}
+
+	public LocalVisitableNodeName Name => _Name;
+
+	public SourceRange EntireRange => _Range;
+
+	public SourceCoordinates PrimaryLocation => _Location;
+
+	public ISemanticOutlineNode[] ChildNodes => _ChildNodes;
+
+	public SemanticOutlineNodeFlags Flags => _Flags;
+
+	public Enum Icon => _Icon;
+
+	public SemanticQuote BuildQuote(QuoteBuildContext context)
+	{
+		return default(SemanticQuote);
+	}
+
+	public ISemanticOutlineNode[] GetChildNodes()
+	{
+		return null;
+	}
+
+	public IScopeEditor CreateScopeEditor()
+	{
+		return null;
+	}
+
+	public bool ComputeIndexableName(ref IndexableNameBuilder builder)
+	{
+		return false;
+	}
+
+	/// <summary>
+	/// Nodes that fit on one line give a default name, and ToIndexableNames drops these through
+	/// IsValid.
+	/// </summary>
+	public virtual IndexableName ToIndexableName()
+	{
+		if (EntireRange.IsSameLine)
+			return default(IndexableName);
+
+		return new IndexableName { Range = EntireRange, Name = Name.ToString(), DisplayName = Name.ToString() };
+	}
+
+	public IndexableNameSubtype FilterableKind => default(IndexableNameSubtype);
+}
+
+internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersionedOutline
+{
+	private readonly int _Version;
+	private readonly ISemanticOutlineParser _Parser;
+	private readonly SemanticOutlineNodeBase[] _Nodes;
+
+	public ISemanticOutlineNode[] TopLevelNodes => _Nodes;
+
+	public CMakeReconstructedOutline(IEnumerable<CMakeSyntaxNode.Command> statements, int version, ISemanticOutlineParser parser)
+	{
+		_Version = version;
+		_Parser = parser;
+		var allStatements = statements.ToArray();
+		var nodes = new List<SemanticOutlineNodeBase>();
+		for (int i = 0; i < allStatements.Length; i++)
+		{
+			var statement = allStatements[i];
+			// Name comparison is case-sensitive, so "FUNCTION" becomes a plain node. The end-name
+			// argument, by contrast, is compared without regard to case.
+			if (statement.Name == "function" || statement.Name == "macro")
+			{
+				string name = statement.Arguments.FirstOrDefault()?.Value.GetText();
+				int end = FindMatchingEnd(allStatements, i, name);
+				if (end != -1)
+				{
+					nodes.Add(new FunctionOutlineNode(name, statement, allStatements[end]));
+					// Statements between the definition and its matching end are skipped, so they
+					// appear in no outline node.
+					i = end;
+					continue;
+				}
+			}
+
+			nodes.Add(new PlainOutlineNode(statement));
+		}
+
+		_Nodes = nodes.ToArray();
+	}
+
+	private static int FindMatchingEnd(CMakeSyntaxNode.Command[] statements, int start, string name)
+	{
+		// For example, "macro" gives "endmacro". An end command with no argument matches any
+		// definition.
+		string endName = "end" + statements[start].Name;
+		for (int i = start + 1; i < statements.Length; i++)
+		{
+			var statement = statements[i];
+			if (statement.Name == endName)
+			{
+				string endArgument = statement.Arguments.FirstOrDefault()?.Value.GetText();
+				if (endArgument == null || string.Equals(endArgument, name, StringComparison.OrdinalIgnoreCase))
+					return i;
+			}
+		}
+
+		return -1;
+	}
+
+	public int Version => _Version;
+
+	public ISemanticOutlineParser Parser => _Parser;
+
+	public string AILanguageHint => "cmake";
+
+	public IndexableName[] ToIndexableNames()
+	{
+		return _Nodes?.ArraySelect(n => n.ToIndexableName())?.Where(n => n.IsValid()).ToArray();
+	}
+}
+
+internal class PlainOutlineNode : SemanticOutlineNodeBase
+{
+	private readonly CMakeSyntaxNode.Command _Statement;
+
+	public override IndexableName ToIndexableName()
+	{
+		if (EntireRange.IsSameLine)
+			return default(IndexableName);
+
+		return new IndexableName { Range = EntireRange, Name = _Statement.Name, DisplayName = _Statement.Name };
+	}
+}
+
+internal class FunctionOutlineNode : SemanticOutlineNodeBase
+{
+	public readonly CMakeSyntaxNode.Command Definition;
+}

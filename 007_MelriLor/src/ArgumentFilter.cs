@@ -1,0 +1,7 @@
+internal class ArgumentFilter
+{
+	/// <summary>
+	/// Always returns false, whatever args are passed.
+	/// </summary>
+	public static bool ShouldSkip(string[] args) => false;
+}

@@ -1,0 +1,5 @@
+[assembly: System.Runtime.InteropServices.ComVisibleAttribute(false)]
+[assembly: System.Reflection.AssemblyFileVersionAttribute("0.8.0.0")]
+[assembly: System.Reflection.AssemblyCompanyAttribute("")]
+[assembly: System.Reflection.AssemblyTitleAttribute("CodeVROOM")]
+[assembly: System.Reflection.AssemblyVersionAttribute("0.8.0.422")]

@@ -1,0 +1,7 @@
+public interface IStreamProvider
+{
+    /// <summary>
+    /// Each call returns a stream that the caller must dispose.
+    /// </summary>
+    System.IO.Stream OpenStream();
+}

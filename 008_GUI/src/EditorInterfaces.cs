@@ -1,0 +1,224 @@
+using System;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Media;
+
+public interface IEdgeDockedControl
+{
+	FrameworkElement Control { get; }
+	Dravidor.GUI.Portable.AdvancedEditor.PortableDirection Edge { get; }
+	/// <summary>
+	/// Decides placement among controls docked on the same edge.
+	/// </summary>
+	int Order { get; }
+}
+
+public interface IScrollBarAdorner : IEdgeDockedControl
+{
+	Dravidor.GUI.Portable.AdvancedEditor.AdvancedScrollBar ScrollBar { get; }
+	bool ShouldShow { set; }
+}
+
+public interface IPositionedAdornment : IEdgeDockedControl
+{
+	void Arrange(TooltipRequestedEventArgs args, TextLine line);
+}
+
+public interface IScrollMarkSource
+{
+	int MarkerCount { get; }
+	/// <summary>
+	/// Marks for a window of lineCount lines starting at firstLine.
+	/// </summary>
+	OverlaySegment[] GetScrollMarks(int firstLine, int lineCount, Dravidor.GUI.Portable.AdvancedEditor.ScrollBarTheme theme);
+}
+
+public interface ILayoutPassProvider
+{
+	ILineLayoutBuilder BeginLayoutPass(IEditorRenderContext context);
+}
+
+public interface ILayoutPassListener
+{
+	void OnLayoutPassCompleted(IRenderedDocument document);
+}
+
+public interface IPresenterHost : ILineLayoutElement
+{
+	RenderOnceVisual Context { get; }
+}
+
+public interface IRemovableAdornment : ILineLayoutElement
+{
+	UIElement Control { get; }
+	void OnRemovedFromEditor();
+}
+
+internal interface IInlineLayoutHost : LayoutDestination
+{
+	bool TryAttach(IInlineElementLayout layout);
+	void SetWrapIndex(int? index);
+}
+
+internal interface IInlineElementLayout : IInlineNode
+{
+	/// <summary>
+	/// Compared with the current pass to spot layouts that are stale.
+	/// </summary>
+	int LastLayoutGeneration { get; set; }
+	ILineLayoutElement Presenter { get; }
+	bool EnsureIsAttachedToDestination();
+	bool IsBroken { get; }
+	int InlineX { get; set; }
+	/// <summary>
+	/// Sub-line index used once the line wraps.
+	/// </summary>
+	int SubLineIfWrapped { get; set; }
+	int InlineWidth { get; set; }
+	void DetachFromElement();
+}
+
+internal interface IPositioned
+{
+	Vector Offset { get; }
+	Size Extent { get; }
+}
+
+internal interface IColumnMetrics
+{
+	double GetColumnOffset(int column);
+	/// <summary>
+	/// Inverse of GetColumnOffset: a pixel offset maps back to a column.
+	/// </summary>
+	int GetColumnIndex(double offset);
+	int ColumnCount { get; }
+}
+
+public interface IObjectCollection : IDisposable
+{
+	bool Add(ILayoutElementSource source, bool flag);
+	void RemoveWhere(ILayoutElementSource source, Predicate<object> predicate, bool flag);
+	bool Contains(ILayoutElementSource source);
+	void Clear();
+	object[] Items { get; }
+}
+
+public interface ISuspendScope : IDisposable
+{
+	ILayoutElementSource Suspend();
+}
+
+public interface IElementFactory
+{
+	UIElement CreateElement(ElementSpec spec);
+}
+
+public interface IElementRegistrar
+{
+	void Register(IElementFactory factory);
+}
+
+public interface ILineRenderContext
+{
+	TextLine Line { get; }
+	ViewMode ViewMode { get; }
+	LayoutDestination InteractiveControlsLayer { get; }
+	LayoutDestination BelowSelectionHighlightLayer { get; }
+	LayoutDestination DebuggerHighlightsLayer { get; }
+	LayoutDestination SelectionHighlightLayer { get; }
+	LayoutDestination StaticOverlayLayer { get; }
+	Rect InlineAreaRelativeToLine { get; }
+	Rect EntireAreaRelativeToLine { get; }
+	Rect NonWhitespaceTextAreaRelativeToLine { get; }
+	WrappedLineInfo SubLines { get; }
+	/// <summary>
+	/// Converts a text position on the given wrapped sub-line to pixels.
+	/// </summary>
+	LinePosition StructuredPositionToPixels(TextPosition2 position, int subLine);
+	IEditorLayoutInvalidator Rebuilder { get; }
+}
+
+public interface ILayoutAdjuster
+{
+	void PerformFinalAdjustments(ILineRenderContext context);
+}
+
+public interface IRenderedDocument
+{
+	IEditorHost Document { get; }
+	IInlineTextLine[] RenderedLines { get; }
+}
+
+public interface IChangeTracker
+{
+	int Version { get; }
+	event MeldeTia.Tools.TypedEventHandler<IChangeTracker, GridEventArgs> Changed;
+	ILayoutElementSource GetItem(NavigationTarget target);
+	/// <summary>
+	/// Takes a snapshot of the given viewport range.
+	/// </summary>
+	ScrollSlice CreateSnapshot(bool flag, ViewportRange range);
+}
+
+public interface IAutoCompleteSource : INotifyPropertyChanged
+{
+	string EmptyText { get; }
+	CompletionSuggestion[] FilteredSuggestions { get; }
+	void ResetFilter();
+	SuggestionResult ProcessKey(string text, int caret, TextChangeArgs args);
+	/// <summary>
+	/// Modifies the text and caret in place for a character typed while a suggestion is active.
+	/// </summary>
+	void InsertCharacter(ref string text, ref int caret, CompletionSuggestion suggestion, char ch);
+}
+
+public interface IObservableSuggestionSource : IAutoCompleteSource, INotifyPropertyChanged
+{
+	event EventHandler<SuggestionUpdateArgs> SuggestionsChanged;
+}
+
+public interface IEditableMarker
+{
+	bool IsEditable { get; }
+}
+
+public interface ColorSourceBase
+{
+	/// <summary>
+	/// Rises when colours change, letting callers discard cached brushes.
+	/// </summary>
+	int Generation { get; }
+	/// <summary>
+	/// Null when the token has no colour of its own.
+	/// </summary>
+	Color? GetTokenColor(object token);
+}
+
+public interface IThemeBrushSource : ColorSourceBase
+{
+	IEnumBrushMap<T1> GetBrushProvider<T1>() where T1 : System.Enum;
+}
+
+public interface IEnumBrushMap<T1> where T1 : System.Enum
+{
+	Brush GetBrush(T1 value);
+}
+
+public interface IEnumBrushEditor<T1> : IEnumBrushMap<T1> where T1 : System.Enum
+{
+	void SetColor(T1 value, Color color);
+}
+
+public interface IIndexedBrushSource
+{
+	Brush GetBrush2(int index);
+}
+
+public interface IAttributeMerger<T1>
+{
+	OverlayBlockStyle GetAttributesForType(T1 value);
+	/// <summary>
+	/// Merges two values when overlays overlap.
+	/// </summary>
+	T1 CombineValues(T1 first, T1 second);
+}

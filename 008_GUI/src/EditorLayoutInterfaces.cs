@@ -1,0 +1,97 @@
+using System;
+using System.Windows;
+using System.Windows.Media;
+
+public interface IInlineTextLine
+{
+	TextLine Line { get; }
+	Rect InlineRectangleRelativeToTextArea { get; }
+}
+
+public interface ICompletionSessionStarter
+{
+	/// <summary>
+	/// Position is passed by ref, so the implementation may move the caret index the caller
+	/// continues with.
+	/// </summary>
+	IAutoCompleteSource TryStartCompletionSession(IPathServiceLocator locator, string text, ref int position, char typedChar);
+}
+
+public interface IEditorLayoutInvalidator
+{
+	void InvalidateEditorLayout();
+}
+
+public interface IWindowValidator
+{
+	string WindowTitle { get; }
+	void Validate();
+}
+
+public interface ILayoutElementSource
+{
+	IChangeTracker Element { get; }
+	object Tag { get; }
+	bool IsActive { get; }
+	/// <summary>
+	/// Returns a source for the given state; whether the instance is copied or changed is up to the
+	/// implementation.
+	/// </summary>
+	ILayoutElementSource WithState(bool state);
+	ISuspendScope Resolve(FocusState state, string key);
+	IObjectCollection Snapshot();
+}
+
+public interface IEditorRenderContext
+{
+	ITextRange SelectionRange { get; }
+	int AutoScrollDelta { get; }
+	Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorTheme Theme { get; }
+	ThemeOverrideSet ThemeOverrides { get; }
+	EditorView View { get; }
+	bool HasLineLinkedOverlay { get; }
+	Brush TryGetBrushForTokenType(TokenStyle tokenType);
+}
+
+public interface ILayerOwner
+{
+	AppHost Layer { get; }
+}
+
+public interface ILineLayoutElement
+{
+	LayoutMode LayoutKind { get; }
+	LayoutDestination Destination { get; }
+	Size Measure(Size availableSize);
+	void ArrangeOnLayer(ILineRenderContext context, ArrangeSlot slot);
+}
+
+public interface ILayoutNodeWithDestination : IEdgeDockedControl
+{
+	ILayoutPassProvider HostElement { get; }
+	LayoutDestination Target { get; }
+}
+
+/// <summary>
+/// Mutable struct, so changing Background on a copy does not touch the value the render context
+/// returned.
+/// </summary>
+public struct ThemeOverrideSet
+{
+	public Brush Background;
+}
+
+public interface IValueProvider<T>
+{
+	string Label { get; }
+	T GetValue();
+}
+
+/// <summary>
+/// Disposable, so the caller must dispose the builder when done creating elements.
+/// </summary>
+public interface ILineLayoutBuilder : IDisposable
+{
+	ILineLayoutElement CreateLineRelatedElement(ILineRenderContext context, ILineLayoutElement baseElement);
+	ExpansionState Pass { get; }
+}

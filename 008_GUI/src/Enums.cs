@@ -1,0 +1,162 @@
+using System;
+
+public enum SuggestionTrigger
+{
+	None = 0,
+	Typed = 1,
+	Navigated = 2,
+	Accepted = 3,
+	Dismissed = 4,
+}
+
+/// <summary>
+/// Flags, so options combine, e.g. Required | Cached is 5.
+/// </summary>
+[Flags]
+public enum PropertyOptions
+{
+	None = 0,
+	Required = 1,
+	Persistent = 2,
+	Cached = 4,
+	Observable = 8,
+}
+
+public struct TextPosition
+{
+	public int Line;
+	public int Column;
+	public int Offset;
+}
+
+public struct SuggestionResult
+{
+	public SuggestionTrigger Trigger;
+	public int CaretOffset;
+	public bool Handled;
+}
+
+public enum VisibilityState
+{
+	Hidden = 0,
+	Shown = 1,
+}
+
+public enum LayoutMode
+{
+	Unset = 0,
+	Auto = 1,
+	Fixed = 2,
+	Stretch = 3,
+	Wrap = 4,
+}
+
+public enum ActivationState
+{
+	Inactive = 0,
+	Active = 1,
+}
+
+public enum EditOperation
+{
+	None = 0,
+	Insert = 1,
+	Delete = 2,
+	Replace = 3,
+	Cut = 4,
+	Copy = 5,
+	Paste = 6,
+	Undo = 7,
+}
+
+public enum Priority
+{
+	Low = 0,
+	Medium = 1,
+	High = 2,
+}
+
+/// <summary>
+/// Flags, so MatchCase | WholeWord is 3.
+/// </summary>
+[Flags]
+public enum SearchFlags
+{
+	None = 0,
+	MatchCase = 1,
+	WholeWord = 2,
+}
+
+public enum ExpansionState
+{
+	Collapsed = 0,
+	Expanded = 1,
+}
+
+public enum SearchScope
+{
+	Document = 0,
+	Selection = 1,
+	Project = 2,
+	File = 3,
+}
+
+public enum TokenKind
+{
+	Identifier = 0,
+	Keyword = 1,
+	Literal = 2,
+	Operator = 3,
+	Comment = 4,
+	Str = 5,
+	Number = 6,
+}
+
+public enum SortDirection
+{
+	Ascending = 0,
+	Descending = 1,
+}
+
+public enum WrapMode
+{
+	NoWrap = 0,
+	Wrap = 1,
+}
+
+public static class ViewDefaults
+{
+	public const int DefaultIndex = 0;
+}
+
+public static class RenderDefaults
+{
+	public const double DefaultWidth = 120d;
+}
+
+public struct IndexHolder
+{
+	public int Index;
+}
+
+public enum FocusState
+{
+	Unfocused = 0,
+	Focused = 1,
+}
+
+public enum Side
+{
+	Left = 0,
+	Right = 1,
+}
+
+public enum CaretMotion
+{
+	None = 0,
+	Left = 1,
+	Right = 2,
+	Up = 3,
+	Down = 4,
+	Home = 5,
+}

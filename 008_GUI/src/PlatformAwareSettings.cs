@@ -1,0 +1,54 @@
+using System;
+using Dravidor.GUI.Portable.Theming;
+using MeldeTia.Settings;
+
+public class PlatformAwareSettings : SettingsHostBase
+{
+	/// <summary>
+	/// Name used as the key when settings are registered for the running operating system; unknown
+	/// platforms use "Default".
+	/// </summary>
+	public string PlatformName
+	{
+		get
+		{
+			switch (HostPlatform.Current)
+			{
+				case PlatformKind.Windows:
+					return "Windows";
+				case PlatformKind.Linux:
+					return "Linux";
+				case PlatformKind.MacOS:
+					return "MacOS";
+				default:
+					return "Default";
+			}
+		}
+	}
+
+	public BoundSettingContainerBase Container { get; private set; }
+
+	public void RegisterForPlatform(BoundSettingContainerBase settings)
+	{
+		base.Add(PlatformName, settings);
+	}
+
+	Action<PlatformAwareSettings> _callback;
+
+	public Action<PlatformAwareSettings> Configured { get => _callback; set => _callback = value; }
+
+	bool hasBeenCalled = false;
+
+	/// <summary>
+	/// The callback runs at most once, and only if one is set when this is called; calls made
+	/// before it is set are ignored.
+	/// </summary>
+	public void NotifyConfigured()
+	{
+		if (!hasBeenCalled && Configured != null)
+		{
+			hasBeenCalled = true;
+			Configured?.Invoke(this);
+		}
+	}
+}
