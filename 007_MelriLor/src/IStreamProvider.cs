@@ -1,4 +1,4 @@
-public interface IStreamProvider
+public interface IPipeStreamProvider
 {
     /// <summary>
     /// Each call returns a stream that the caller must dispose.

@@ -280,4 +280,17 @@ static partial class ProductInstaller
         [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(0x7d2)]
         void RegDelete([In, MarshalAs(UnmanagedType.BStr)] string Key);
     }
+
+    /// <summary>
+    /// The WSH shell coclass (WScript.Shell), created through its CoClass interface.
+    /// </summary>
+    [ComImport, Guid("F935DC21-1CF0-11D0-ADB9-00C04FD58A0B"), CoClass(typeof(ScriptShellClass))]
+    public interface IScriptShellInstance : IScriptShell
+    {
+    }
+
+    [ComImport, Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"), ClassInterface(ClassInterfaceType.None)]
+    public class ScriptShellClass
+    {
+    }
 }

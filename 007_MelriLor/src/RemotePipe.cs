@@ -385,8 +385,8 @@ public class PipeEnumerator
 
 	public class PipeInfo
 	{
-		IStreamProvider provider;
-		public PipeInfo(IStreamProvider pipe) { provider = pipe; }
+		IPipeStreamProvider provider;
+		public PipeInfo(IPipeStreamProvider pipe) { provider = pipe; }
 		public PipeSession Connect() => new PipeSession(provider.OpenStream());
 
 		public override string ToString() => provider.ToString();
@@ -412,15 +412,15 @@ public static class PipeUtilities
 			f);
 	}
 
-	public static IStreamProvider[] FindPipes(string filter)
+	public static IPipeStreamProvider[] FindPipes(string filter)
 	{
 		// Lists the pipe namespace. The underscore keeps prefix "Foo" from matching "FooBar_1".
 		// This process's own pipe is included if it listens.
 		var pipes = System.IO.Directory.GetFiles(@"\\.\pipe").Where(s => s.StartsWith(@"\\.\pipe\" + filter + "_", StringComparison.OrdinalIgnoreCase));
-		return pipes.Select(p => new DirectoryPipe(p)).ToArray<IStreamProvider>();
+		return pipes.Select(p => new DirectoryPipe(p)).ToArray<IPipeStreamProvider>();
 	}
 
-	class DirectoryPipe : IStreamProvider
+	class DirectoryPipe : IPipeStreamProvider
 	{
 		string path;
 		public DirectoryPipe(string p) => path = p;
