@@ -1,9 +1,7 @@
 using MeldeTia.Tools;
-using MeldeTia.Tools.Tokenizing;
 using ZalmeZa.Debugging.Tracing.Annotations;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
-using ZalmeZa.Editor.Tokenizing;
 using ZalmeZa.FileFormats;
 using System;
 using System.Collections.Generic;

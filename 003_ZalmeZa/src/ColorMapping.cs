@@ -1,5 +1,4 @@
 using System;
-using Dravidor.ObjectSystem.CollectionValues;
 
 /// <summary>
 /// Wraps any value so color mapping can compare tokens by their value.

@@ -1,4 +1,3 @@
-using ZalmeZa.ELFParser;
 
 partial class CompilationUnit
 {

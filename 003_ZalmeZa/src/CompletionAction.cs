@@ -1,9 +1,7 @@
 using System.Windows.Controls;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Interfaces.TextEditor;
 using ZalmeZa.Tools;
-using ZalmeZa.Tools.Logging;
 
 public class CompletionAction : IInfoPanel
 {

@@ -4,8 +4,6 @@ using System.Linq;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
-using ZalmeZa.Interfaces.TextEditor;
-using ZalmeZa.Tools.Logging;
 
 /// <summary>
 /// Wraps a row collection with search and ranking; indices in every result refer to positions in

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
-using Dravidor.ObjectSystem.CollectionValues;
 
 /// <summary>
 /// Read-only, capacity and First stay at defaults here; only IsComplete can be set after

@@ -3,7 +3,6 @@ using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.SemanticOutline;
-using ZalmeZa.ProjectModel;
 using ZalmeZa.Tools;
 
 /// <summary>

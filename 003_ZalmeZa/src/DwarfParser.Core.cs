@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZalmeZa.ELFParser;
 
 /// <summary>
 /// Represents a single compilation unit header, missing only the length field.

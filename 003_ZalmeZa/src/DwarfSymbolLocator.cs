@@ -1,7 +1,6 @@
 #region Using Directives
 
 using MeldeTia.Tools;
-using ZalmeZa.ELFParser;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using MeldeTia.BinaryFiles;
 using ZalmeZa.Debugging;
 
 public class EngineContext

@@ -1,5 +1,4 @@
 using System;
-using ZalmeZa.ImageViz.CodeDom;
 using ZalmeZa.Tools;
 
 /// <summary>

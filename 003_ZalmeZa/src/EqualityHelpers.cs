@@ -1,7 +1,5 @@
 using System;
 using Dravidor.ObjectSystem;
-using Dravidor.Serialization;
-using ZalmeZa.Win32.Properties;
 
 /// <summary>
 /// Two nulls are equal; one null against a non-null is unequal.

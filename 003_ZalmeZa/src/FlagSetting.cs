@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Dravidor.ObjectSystem.CollectionValues;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Tools;
 

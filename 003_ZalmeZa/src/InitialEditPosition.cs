@@ -4,10 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using MeldeTia.Tools;
-using Dravidor.ObjectSystem.CollectionValues;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.ProjectModel;
 
 /// <summary>
 /// Value type equal when both the file and the caret position are equal.

@@ -1,5 +1,4 @@
 using System.Windows;
-using ZalmeZa.CodeEditorStandard.CodeEditors;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Tools;
 

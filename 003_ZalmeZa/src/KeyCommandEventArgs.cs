@@ -1,7 +1,6 @@
 using System;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Tools;
-using ZalmeZa.Tools.Logging;
 
 /// <summary>
 /// Handled is the only writable field, so handlers can mark the event consumed.

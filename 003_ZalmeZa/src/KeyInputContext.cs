@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Interfaces.TextEditor;
 using ZalmeZa.Tools;
 
 /// <summary>

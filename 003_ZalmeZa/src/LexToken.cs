@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Interop;
 using Microsoft.Win32;
-using Dravidor.BinaryDataSources;
-using MeldeTia.Algorithms.Metadata;
 using MeldeTia.Tools;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using ZalmeZa.AddIns;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.Tools;
 

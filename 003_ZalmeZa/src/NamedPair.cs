@@ -1,5 +1,3 @@
-using Dravidor.ObjectSystem.CollectionValues;
-using ZalmeZa.Interfaces.TextEditor;
 
 /// <summary>
 /// Plain pair of untyped objects.
