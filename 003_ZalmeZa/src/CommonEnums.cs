@@ -336,7 +336,7 @@ public enum Direction
     Descending = 1,
 }
 
-public enum LayoutKind
+public enum PanelLayoutKind
 {
     Stack = 0,
     Grid = 1,

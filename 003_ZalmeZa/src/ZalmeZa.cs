@@ -30,7 +30,7 @@ public class ParserBinding : ISourceProvider
 }
 public class ActionStore
 {
-	public void Record(string languageId, DriverSpecificSymbolID symbolId, LayoutKind action)
+	public void Record(string languageId, DriverSpecificSymbolID symbolId, PanelLayoutKind action)
 	{
 		// Duplicates are kept; each call appends one entry in call order.
 		Actions.Add(new StoredAction(languageId, symbolId, action));
@@ -39,7 +39,7 @@ public class ActionStore
 	public ActionStore()	{ }
 	public struct StoredAction : IEquatable<StoredAction>
 	{
-		public StoredAction(string languageId, DriverSpecificSymbolID symbolId, LayoutKind action)
+		public StoredAction(string languageId, DriverSpecificSymbolID symbolId, PanelLayoutKind action)
 		{
 			this.LanguageId = languageId;
 			SymbolId = symbolId;
@@ -47,7 +47,7 @@ public class ActionStore
 		}
 		public string LanguageId { get; set; }
 		public DriverSpecificSymbolID SymbolId { get; set; }
-		public LayoutKind Action { get; set; }
+		public PanelLayoutKind Action { get; set; }
 		public override string ToString()
 		{
 			var sb = new StringBuilder();
@@ -77,10 +77,10 @@ public class ActionStore
 		/// equal actions hash alike. A null LanguageId hashes without throwing through the default
 		/// comparer.
 		/// </summary>
-		public override int GetHashCode()		{ return (EqualityComparer<string>.Default.GetHashCode(LanguageId) * -1521134295 + EqualityComparer<DriverSpecificSymbolID>.Default.GetHashCode(SymbolId)) * -1521134295 + EqualityComparer<LayoutKind>.Default.GetHashCode(Action); }
+		public override int GetHashCode()		{ return (EqualityComparer<string>.Default.GetHashCode(LanguageId) * -1521134295 + EqualityComparer<DriverSpecificSymbolID>.Default.GetHashCode(SymbolId)) * -1521134295 + EqualityComparer<PanelLayoutKind>.Default.GetHashCode(Action); }
 		public override bool Equals(object obj)		{ return obj is StoredAction && Equals((StoredAction)obj); }
-		public bool Equals(StoredAction other)		{ return EqualityComparer<string>.Default.Equals(LanguageId, other.LanguageId) && EqualityComparer<DriverSpecificSymbolID>.Default.Equals(SymbolId, other.SymbolId) && EqualityComparer<LayoutKind>.Default.Equals(Action, other.Action); }
-		public void Deconstruct(out string languageId, out DriverSpecificSymbolID symbolId, out LayoutKind action)
+		public bool Equals(StoredAction other)		{ return EqualityComparer<string>.Default.Equals(LanguageId, other.LanguageId) && EqualityComparer<DriverSpecificSymbolID>.Default.Equals(SymbolId, other.SymbolId) && EqualityComparer<PanelLayoutKind>.Default.Equals(Action, other.Action); }
+		public void Deconstruct(out string languageId, out DriverSpecificSymbolID symbolId, out PanelLayoutKind action)
 		{
 			languageId = this.LanguageId;
 			symbolId = this.SymbolId;
