@@ -15,7 +15,7 @@ public interface IEntityVisitor
 
 public interface IModelHolder
 {
-    ModelContent Model { get; set; }
+    ModelData Model { get; set; }
 }
 
 public interface IErrorReport : IViewSession, INotifyPropertyChanged

@@ -791,7 +791,7 @@ public interface ITraceProcessor
     /// count gives how many entries of segments to process, which may be fewer than the array
     /// length.
     /// </summary>
-    byte[] PostprocessTraceData(ByteSegment2[] segments, int count);
+    byte[] PostprocessTraceData(ByteSegment[] segments, int count);
 }
 
 public interface IClosableTab : IDocumentTab, ISystematicHolder, IDisposable

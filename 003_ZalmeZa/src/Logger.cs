@@ -11,7 +11,7 @@ public class Logger : ILogger2
 		}
 	}
 
-	public void ReportError(System.Exception exception, string message, LineFlags flags = LineFlags.h882)
+	public void ReportError(System.Exception exception, string message, LineFlags flags = LineFlags.Default)
 	{
 	}
 
@@ -19,7 +19,7 @@ public class Logger : ILogger2
 	{
 	}
 
-	public mmw2 BeginScope(string name, int level = -1, SymbolFlags flags = SymbolFlags.None)
+	public ProgressLogger BeginScope(string name, int level = -1, SymbolFlags flags = SymbolFlags.None)
 	{
 		return null;
 	}

@@ -461,7 +461,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 
 	void AppendLayerLines(LineList list, SourceLine line)
 	{
-		IEnumerable<fdx2> tokens = line.GetTokens(false);
+		IEnumerable<LineToken> tokens = line.GetTokens(false);
 		if (tokens != null)
 		{
 			foreach (ILayerSet layer in tokens.OfType<ILayerSet>())
@@ -754,10 +754,10 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 	public abstract class SourceLine : IEditorLine, ICounter
 	{
 		int _LineNumber;
-		osp1 _Attributes;
+		LineAttributes _Attributes;
 		IEditorLine _Next;
 		SourceLine _VisibleOwner;
-		CompactArray<fdx2> _Fragments;
+		CompactArray<LineToken> _Fragments;
 		Severity2 _Owner;
 		int _VisualIndex = -1;
 
@@ -775,7 +775,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			}
 		}
 
-		public osp1 Attributes
+		public LineAttributes Attributes
 		{
 			get
 			{
@@ -874,12 +874,12 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			}
 		}
 
-		public virtual IEnumerable<fdx2> GetTokens(bool nested)
+		public virtual IEnumerable<LineToken> GetTokens(bool nested)
 		{
-			CompactArray<fdx2> fragments = _Fragments;
+			CompactArray<LineToken> fragments = _Fragments;
 			if (fragments == null)
 				return null;
-			return DataExtensions.WhereNotNull<fdx2>(fragments);
+			return DataExtensions.WhereNotNull<LineToken>(fragments);
 		}
 
 		public virtual TextLineStatusKind Status => TextLineStatusKind.None;
@@ -901,9 +901,9 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			Owner |= flag;
 		}
 
-		internal void SetFragment(int slot, fdx2 fragment)
+		internal void SetFragment(int slot, LineToken fragment)
 		{
-			(_Fragments ?? (_Fragments = new CompactArray<fdx2>(1024, 4, 3))).ProvideSlot(slot) = fragment;
+			(_Fragments ?? (_Fragments = new CompactArray<LineToken>(1024, 4, 3))).ProvideSlot(slot) = fragment;
 		}
 
 		internal void ClearFragment(int slot)
@@ -1118,10 +1118,10 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			_ChildLines.Add(line);
 		}
 
-		public override IEnumerable<fdx2> GetTokens(bool nested)
+		public override IEnumerable<LineToken> GetTokens(bool nested)
 		{
 			if (!nested)
-				return _ChildLines?.FirstOrDefault()?.GetTokens(nested) ?? new fdx2[0];
+				return _ChildLines?.FirstOrDefault()?.GetTokens(nested) ?? new LineToken[0];
 			return _ChildLines.SelectMany(l => DataExtensions.EnsureNotNull(l.GetTokens(nested)));
 		}
 
@@ -1188,7 +1188,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 	{
 		protected readonly ISessionBase _Session;
 		readonly string _Name;
-		cym _Model;
+		ModelData _Model;
 		ElementSite _Site = new ElementSite { Offset = -1, Column = -1 };
 
 		public abstract int Index { get; }
@@ -1199,7 +1199,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 
 		public Severity2 Owner => _Site.Line?.Owner ?? Severity2.Info;
 
-		public cym Model
+		public ModelData Model
 		{
 			get
 			{
@@ -1321,7 +1321,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			_Document = document;
 		}
 
-		public void Open(int line, fdx2 fragment)
+		public void Open(int line, LineToken fragment)
 		{
 			if (fragment is ILayerSet)
 				MarkLayoutAffected();
@@ -1336,7 +1336,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			}
 		}
 
-		public void Open(IPositionMapper mapper, fdx2 fragment)
+		public void Open(IPositionMapper mapper, LineToken fragment)
 		{
 			var line = mapper as SourceLine;
 			if (line != null)
@@ -1733,7 +1733,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 				_Entries = new List<LineStatusEntry>();
 				foreach (SourceLine line in _Owner._Lines)
 				{
-					IEnumerable<fdx2> tokens = line.GetTokens(false);
+					IEnumerable<LineToken> tokens = line.GetTokens(false);
 					if (tokens != null)
 					{
 						foreach (ILayerSet layer in tokens.OfType<ILayerSet>())

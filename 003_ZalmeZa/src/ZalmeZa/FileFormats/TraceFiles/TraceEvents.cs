@@ -447,7 +447,7 @@ public struct TraceEventData
 
 }
 
-public struct ByteSegment2
+public struct ByteSegment
 {
     public readonly byte[] Buffer;
     public int Offset;
@@ -458,14 +458,14 @@ public struct ByteSegment2
     /// </summary>
     public bool HasData => Buffer != null && Count > 0;
 
-    public ByteSegment2(byte[] buffer, int offset, int count)
+    public ByteSegment(byte[] buffer, int offset, int count)
     {
         Buffer = buffer;
         Offset = offset;
         Count = count;
     }
 
-    public static byte[] Concatenate(IEnumerable<ByteSegment2> ranges)
+    public static byte[] Concatenate(IEnumerable<ByteSegment> ranges)
     {
         int totalLength = 0;
 
@@ -490,10 +490,10 @@ public struct ByteSegment2
         return outArr;
     }
 
-    public static ByteSegment2[] FromArray(byte[] arr)
+    public static ByteSegment[] FromArray(byte[] arr)
     {
         // Wraps the whole array as a single segment; a null array throws on the Length access.
-        return new[] { new ByteSegment2(arr, 0, arr.Length) };
+        return new[] { new ByteSegment(arr, 0, arr.Length) };
     }
 
     public override string ToString()

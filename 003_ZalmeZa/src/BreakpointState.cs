@@ -1,0 +1,6 @@
+/// <summary>
+/// The state of a breakpoint.
+/// </summary>
+public class BreakpointState
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The call stack of a stopped thread.
+/// </summary>
+public class CallStack
+{
+}

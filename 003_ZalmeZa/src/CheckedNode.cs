@@ -1,0 +1,6 @@
+/// <summary>
+/// A node that can be checked in a tree.
+/// </summary>
+public interface CheckedNode
+{
+}

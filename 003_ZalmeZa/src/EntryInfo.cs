@@ -1,0 +1,6 @@
+/// <summary>
+/// The description of one entry.
+/// </summary>
+public class EntryInfo
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks an object that the editor shows as a tag.
+/// </summary>
+public interface IEditorTag
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks the memory detail of a watched expression.
+/// </summary>
+public interface IMemoryExpressionDetail
+{
+}

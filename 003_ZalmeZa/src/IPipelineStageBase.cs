@@ -1,0 +1,6 @@
+/// <summary>
+/// The base of the pipeline stages; it adds no members of its own.
+/// </summary>
+public interface IPipelineStageBase
+{
+}

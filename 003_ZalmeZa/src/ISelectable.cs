@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks a node that a tree can select.
+/// </summary>
+public interface ISelectable
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks the string detail of a watched expression.
+/// </summary>
+public interface IStringExpressionDetail
+{
+}

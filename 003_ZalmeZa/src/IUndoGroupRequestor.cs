@@ -1,0 +1,6 @@
+/// <summary>
+/// The one that opens an undo group.
+/// </summary>
+public interface IUndoGroupRequestor
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The attributes of an editor line.
+/// </summary>
+public class LineAttributes
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The summary of a debug location.
+/// </summary>
+public class LocationSummary
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// What a group is locked or unlocked for.
+/// </summary>
+public class LockContext
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A parsed document, handed from Parse to Build.
+/// </summary>
+public class ParsedDocument
+{
+}

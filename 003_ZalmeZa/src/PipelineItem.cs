@@ -1,0 +1,6 @@
+/// <summary>
+/// One item pushed through a pipeline.
+/// </summary>
+public class PipelineItem
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The mode of a project.
+/// </summary>
+public class ProjectMode
+{
+}

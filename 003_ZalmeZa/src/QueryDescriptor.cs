@@ -1,0 +1,6 @@
+/// <summary>
+/// Describes a query.
+/// </summary>
+public class QueryDescriptor
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// One entry of a record.
+/// </summary>
+public class RecordEntry
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A value that a debugger resolved from an expression.
+/// </summary>
+public class ResolvedValue
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A match that is suggested to the user.
+/// </summary>
+public class SuggestedMatch
+{
+}

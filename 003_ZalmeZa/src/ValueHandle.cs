@@ -1,0 +1,6 @@
+/// <summary>
+/// The handle of a value that a debugger resolved.
+/// </summary>
+public class ValueHandle
+{
+}

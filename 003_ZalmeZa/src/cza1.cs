@@ -1,0 +1,6 @@
+/// <summary>
+/// The provider that a document target names instead of a resolver.
+/// </summary>
+public interface cza1
+{
+}
