@@ -212,7 +212,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 			ITreeNode2 lasNonHiddenNode = null;
 			for (int i = arrayInput.Length - 1; i >= 0; i--)
 			{
-				if (!arrayInput[i].IsPlaceholder2 && !arrayInput[i].IsHiddenNode)
+				if (!arrayInput[i].IsPlaceholder2 && !arrayInput[i].IsHidden)
 				{
 					lasNonHiddenNode = arrayInput[i];
 					break;
@@ -222,11 +222,11 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 			foreach (var inode in arrayInput)
 			{
 				var node = (T1) inode;
-				if (node.IsPlaceholder2 || node.IsHiddenNode)
+				if (node.IsPlaceholder2 || node.IsHidden)
 					continue;
 
 				int index = unlinearNodes.Count;
-				node.LinearIndex = index;
+				node.FlatIndex = index;
 				slots.ProvideSlot(index) = new NodeSlot
 				{
 					Node = (ITreeRow)node,
@@ -264,7 +264,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 				if (node.IsExpanded)
 				{
 					ExpandedParentIndices.Push(index);
-					ProcessingRecursionDown(node.GetChildArray(true));
+					ProcessingRecursionDown(node.GetChildNodes(true));
 					ExpandedParentIndices.Pop();
 				}
 			}

@@ -1,7 +1,5 @@
 using System;
-using ZalmeZa.Parsing.Log;
 using ZalmeZa.Parsing.SemanticOutline;
-using MeldeTia.Modeling;
 
 public class PresentableNodesEventArgs : EventArgs
 {

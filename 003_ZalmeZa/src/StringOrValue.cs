@@ -1,4 +1,3 @@
-using ZalmeZa.Interfaces.TextEditor;
 using ZalmeZa.Tools;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using MeldeTia.BinaryFiles;
 
 public class StringValue : IValueFormatter
 {

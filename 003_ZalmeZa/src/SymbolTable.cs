@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
-using ZalmeZa.ELFParser.DwarfConstants;
 using DebugAttribute = CompilationUnit.DebugEntry.DebugAttribute;
 using AddressAttribute = CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase;
 using StringAttribute = CompilationUnit.DebugEntry.DebugAttribute.StringAttributeBase;

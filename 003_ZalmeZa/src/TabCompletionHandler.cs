@@ -1,9 +1,6 @@
 using System.Windows;
-using ZalmeZa.CodeEditorStandard.CodeEditors;
-using ZalmeZa.CodeEditorStandard.Parsing.Completion;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Tools;
-using ZalmeZa.Tools.Logging;
 
 public class TabCompletionHandler : DefaultKeyHandler
 {

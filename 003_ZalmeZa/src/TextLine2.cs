@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalmeZa.Editor.TextDocumentCommands;
+using static ZalmeZa.Editor.TextDocumentCommands;
 using ZalmeZa.Editor.Coordinates;
 public struct TextLine2
 {

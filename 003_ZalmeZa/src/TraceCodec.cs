@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using MeldeTia.BinaryFiles;
 using MeldeTia.Tools;
 using ZalmeZa.Debugging;
 using ZalmeZa.Documents;

@@ -1,5 +1,4 @@
 using ZalmeZa.FileFormats.TraceFiles;
-using MeldeTia.Icons;
 
 public static class TracepointExtensions
 {

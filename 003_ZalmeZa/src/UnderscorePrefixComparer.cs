@@ -6,7 +6,6 @@ using System.Windows.Annotations;
 using System.Collections;
 using System.Windows.Annotations.Storage;
 using System.Windows.Threading;
-using System.Windows.Xps.Serialization;
 using System.Windows.Controls.Primitives;
 
 public class UnderscorePrefixComparer : IComparer<string>

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MeldeTia.PreciseMath;
 using MeldeTia.Tools;
 using ZalmeZa.Debugging;
-using ZalmeZa.Debugging.ComplexTypes;
 using ZalmeZa.FileFormats.TraceFiles;
 
 /// <summary>

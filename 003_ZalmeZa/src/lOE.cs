@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using ZalmeZa.Debugging.Tracing;
 using ZalmeZa.FileFormats.TraceFiles;
-using MeldeTia.OperationStatusReporting;
 using MeldeTia;
 
 /// <summary>

@@ -147,15 +147,6 @@ namespace MeldeTia.Tools
 
 namespace MeldeTia.Trees.Presentable
 {
-	/// <summary>
-	/// A default instance has a null ID and IsExpanded set to false.
-	/// </summary>
-	public struct ExpandableNodeState
-	{
-		public string ID;
-		public bool IsExpanded;
-	}
-
 	public interface IEditableTreeNode : ITreeNode2, ITreeRow
 	{
 		string RenameLabel { get; set; }
@@ -182,6 +173,13 @@ namespace MeldeTia.Trees.Presentable
 
 namespace Dravidor.ObjectSystem
 {
+	/// <summary>
+	/// An object whose commands are found by reflection and run through the command executor.
+	/// </summary>
+	public interface ISystematicCommandTarget
+	{
+	}
+
 	public interface ISystematicCommandTargetWithStatus : ISystematicCommandTarget
 	{
 		event TextWriterAction<ISystematicCommandTargetWithStatus> CommandStatusChanged;

@@ -16,7 +16,6 @@ using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.FileFormats.TraceFiles;
 using ZalmeZa.Documents;
 using ZalmeZa.Debugging.Tracing.Annotations;
-using MeldeTia.BinaryFiles;
 using ManagedLibSSH2.Connections;
 
 namespace ManagedLibSSH2.Connections

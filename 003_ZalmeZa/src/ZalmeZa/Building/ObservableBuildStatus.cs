@@ -4,7 +4,6 @@ using System.Linq;
 using MeldeTia;
 using Dravidor;
 using MeldeTia.Tools;
-using MeldeTia.BuildToolsWrapper;
 
 namespace ZalmeZa.Building
 {

@@ -1,7 +1,6 @@
 using System;
 using MeldeTia;
 using Dravidor;
-using MeldeTia.BuildToolsWrapper;
 using MeldeTia.Tools;
 using System.ComponentModel;
 

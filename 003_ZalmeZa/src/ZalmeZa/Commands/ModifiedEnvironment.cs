@@ -4,7 +4,6 @@ using System.Linq;
 using MeldeTia.Tools;
 using System.Diagnostics;
 using Microsoft.Win32;
-using Dravidor.Native;
 
 namespace ZalmeZa.Commands
 {

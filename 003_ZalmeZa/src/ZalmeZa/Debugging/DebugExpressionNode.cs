@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Text;
 using MeldeTia;
-using MeldeTia.BinaryFiles;
 using MeldeTia.Text;
 using ZalmeZa.Tools;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.TextDocumentCommands;
+using static ZalmeZa.Editor.TextDocumentCommands;
 public partial class CaretNavigator
 {
 	protected readonly IOutlineCursor Layout;

@@ -4,7 +4,7 @@ using ZalmeZa.Editor.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TextDocumentCommands;
+using static ZalmeZa.Editor.TextDocumentCommands;
 
 namespace ZalmeZa.Editor
 {

@@ -3,7 +3,7 @@ using ZalmeZa.Parsing.SemanticOutline;
 using Dravidor.ObjectSystem;
 using Dravidor.ObjectSystem.Keyboard;
 using MeldeTia.Settings;
-using EditCoords = ZalmeZa.Editor.Coordinates.SourcePoint;
+using EditCoords = ZalmeZa.Editor.Coordinates.SourceCoordinates;
 using System.Windows;
 using System.CodeDom.Compiler;
 

@@ -1,5 +1,4 @@
 using MeldeTia.Settings;
-using Dravidor.Serialization;
 using MeldeTia;
 
 namespace ZalmeZa.Tools

@@ -2,7 +2,6 @@ using MeldeTia.Tools;
 using System;
 using System.Linq;
 using ZalmeZa.FileFormats.TraceFiles;
-using ZalmeZa.Debugging.DataSources;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using ZalmeZa.Debugging.Tracing.Annotations;

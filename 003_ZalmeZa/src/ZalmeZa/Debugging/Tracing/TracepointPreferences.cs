@@ -1,4 +1,3 @@
-using MeldeTia.Persistence;
 using ZalmeZa.Debugging.Tracing;
 
 namespace ZalmeZa.Debugging.Tracing

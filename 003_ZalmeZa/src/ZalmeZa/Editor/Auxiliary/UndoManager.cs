@@ -4,8 +4,6 @@ using System.Linq;
 using MeldeTia.Tools;
 using Dravidor.ObjectSystem;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.Document;
-using ZalmeZa.Editor.Document.MergingProcessor;
 using static ZalmeZa.Editor.Auxiliary.UndoManager;
 
 namespace ZalmeZa.Editor.Auxiliary

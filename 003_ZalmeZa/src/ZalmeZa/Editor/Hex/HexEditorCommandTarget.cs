@@ -1,6 +1,3 @@
-using ZalmeZa.Editor.UI.Contracts.Edit;
-using ZalmeZa.Editor.UI.Contracts.Navigation.Models;
-using ZalmeZa.Editor.UI.TextDocument.Commands;
 using Dravidor.ObjectSystem;
 using System;
 using System.Linq;

@@ -1,5 +1,3 @@
-using ZalmeZa.ContainerFormats.ArchiveFile;
-using ZalmeZa.Core;
 using ZalmeZa.Editor.Coordinates;
 using System;
 using System.Xml.Serialization;

@@ -1,7 +1,5 @@
 using MeldeTia.Settings;
 using MeldeTia;
-using MeldeTia.Extensions;
-using ZalmeZa.Terminal.Awareness;
 using ZalmeZa.Tools;
 using System.CodeDom.Compiler;
 

@@ -1,7 +1,5 @@
-using ZalmeZa.Editor.AST;
 using Dravidor.ObjectSystem;
 using System.ComponentModel;
-using Dravidor.Settings;
 using ZalmeZa.SymbolIndexes;
 
 namespace ZalmeZa.Parsing.SemanticOutline

@@ -1,5 +1,4 @@
 using System.Windows;
-using ZalmeZa.Parsing.Log;
 using System.Xml.Serialization;
 
 namespace ZalmeZa.Parsing.SemanticOutline

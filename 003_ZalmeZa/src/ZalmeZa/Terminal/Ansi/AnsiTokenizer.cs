@@ -1,4 +1,3 @@
-using Dravidor.Extensibility;
 
 namespace ZalmeZa.Terminal.Ansi
 {

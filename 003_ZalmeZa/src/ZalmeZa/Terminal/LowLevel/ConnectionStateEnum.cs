@@ -1,6 +1,3 @@
-using Dravidor.AsyncTools;
-using Dravidor.ProcessForwarder;
-using ZalmeZa.Core;
 
 namespace ZalmeZa.Terminal.LowLevel
 {

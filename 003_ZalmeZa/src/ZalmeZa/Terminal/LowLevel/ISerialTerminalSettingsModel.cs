@@ -1,10 +1,6 @@
 using System.ComponentModel;
 using DeviceTerminalSettings.ConnectionSettings.Serial;
 using System.IO.Ports;
-using Dravidor.JSON;
-using ZalmeZa.Workspaces.Extensibility;
-using ZalmeZa.Serialization;
-using Dravidor.Serialization;
 
 namespace ZalmeZa.Terminal.LowLevel
 {

@@ -1,0 +1,13 @@
+/// <summary>
+/// A node of a flattened tree (FlatTreeModel): its row index, the hidden flag that filters set,
+/// and its children.
+/// </summary>
+public interface ITreeNode2 : ITreeRow
+{
+	int FlatIndex { get; set; }
+	bool IsHidden { get; set; }
+	bool IsPlaceholder2 { get; }
+	bool HasChildren { get; }
+	void SetTree(IContextHolder newTree);
+	ITreeNode2[] GetChildNodes(bool forceCreation);
+}
