@@ -328,8 +328,8 @@ public class SourceText
 		Tokenizer2.Token[] tokens = tokenizer.Tokenize(text, ref state, 0);
 		for (int i = 0; i < tokens.Length; i++)
 		{
-			if (tokens[i].Start > caretChar)
-				return text.Substring(0, tokens[i].Start).Trim();
+			if (tokens[i].StartPosition > caretChar)
+				return text.Substring(0, tokens[i].StartPosition).Trim();
 		}
 		return text.Trim();
 	}

@@ -47,9 +47,9 @@ public static class TokenizerExtensions
 			Tokenizer2.Token[] tokens;
 			// The line break is trimmed before tokenizing, but line.Text keeps it.
 			if (0 == startIndex)
-				tokens = Tokenizer.lk4(line.Text.TrimEnd('\r', '\n'), ref lastToken, 0);
+				tokens = Tokenizer.Tokenize(line.Text.TrimEnd('\r', '\n'), ref lastToken, 0);
 			else
-				tokens = Tokenizer.lk4(line.Text.Substring(startIndex).TrimEnd('\r', '\n'), ref lastToken, 0);
+				tokens = Tokenizer.Tokenize(line.Text.Substring(startIndex).TrimEnd('\r', '\n'), ref lastToken, 0);
 
 			if (null == tokens)
 				tokens = new Tokenizer2.Token[0];
@@ -57,8 +57,8 @@ public static class TokenizerExtensions
 			if (0 != startIndex)
 				for (int i = 0; i < tokens.Length; i++)
 				{
-					tokens[i].y1v2 += startIndex;
-					tokens[i].tas2 += startIndex;
+					tokens[i].StartPosition += startIndex;
+					tokens[i].EndPosition += startIndex;
 				}
 
 			line.EndsInContinuation = EndsInContinuation(line.Text, tokens);
@@ -84,11 +84,11 @@ public static class TokenizerExtensions
 			return false;
 		Tokenizer2.Token token_of_last_char = tokens[tokens.Length - 1];
 		// The last token is a single backslash.
-		if (token_of_last_char.prg2 == 1 && token_of_last_char.y1v2 < in_line.Length && in_line[token_of_last_char.y1v2] == '\\') // line ends with a continuation backslash
+		if (token_of_last_char.Length == 1 && token_of_last_char.StartPosition < in_line.Length && in_line[token_of_last_char.StartPosition] == '\\') // line ends with a continuation backslash
 			return true;
-		if (token_of_last_char.ecr2 == Tokenizer2.TokenType.Comment && token_of_last_char.prg2 >= 2 && token_of_last_char.tas2 <= in_line.Length && in_line[token_of_last_char.y1v2 + 1] != '/') // also multi-line comment handling
+		if (token_of_last_char.Type == Tokenizer2.TokenType.Comment && token_of_last_char.Length >= 2 && token_of_last_char.EndPosition <= in_line.Length && in_line[token_of_last_char.StartPosition + 1] != '/') // also multi-line comment handling
 		{
-			if (in_line[token_of_last_char.tas2 - 2] != '*' || in_line[token_of_last_char.tas2 - 1] != '/') // not ending by multi-line
+			if (in_line[token_of_last_char.EndPosition - 2] != '*' || in_line[token_of_last_char.EndPosition - 1] != '/') // not ending by multi-line
 				return true;
 		}
 		return false; // normal end of line
@@ -142,8 +142,8 @@ public static class TokenizerExtensions
 		public bool IsFirst; // true if this is first token in the line
 		public int Position, TokenIndex;
 
-		public SourceCoordinates Start { get { return new SourceCoordinates(Line?.LineNumber ?? 0, Token.y1v2); } }
-		public SourceCoordinates End { get { return new SourceCoordinates(Line?.LineNumber ?? 0, Token.tas2); } }
+		public SourceCoordinates Start { get { return new SourceCoordinates(Line?.LineNumber ?? 0, Token.StartPosition); } }
+		public SourceCoordinates End { get { return new SourceCoordinates(Line?.LineNumber ?? 0, Token.EndPosition); } }
 		public override string ToString()
 		{
 			return Leading + Text;
@@ -160,7 +160,7 @@ public static class TokenizerExtensions
 			// Set only at the start of a logical line, so the continuation lines of a directive
 			// are skipped with it.
 			if (!previousLineContinues)
-				is_continued_preproc = l.Tokens.Length != 0 && l.Tokens[0].ecr2 == Tokenizer2.TokenType.PreprocessorDirective;
+				is_continued_preproc = l.Tokens.Length != 0 && l.Tokens[0].Type == Tokenizer2.TokenType.PreprocessorDirective;
 
 			if (!SkipDirectives || !is_continued_preproc)
 				for (int i = 0; i < l.Tokens.Length; i++)
@@ -168,7 +168,7 @@ public static class TokenizerExtensions
 					// Drops the backslash or open-comment tail that joins this line to the next.
 					if (SkipTrivia && l.Line.EndsInContinuation && i == l.Tokens.Length - 1)
 						continue;
-					if (SkipTrivia && (l.Tokens[i].ecr2 == Tokenizer2.TokenType.Comment || l.Tokens[i].ecr2 == Tokenizer2.TokenType.Whitespace))
+					if (SkipTrivia && (l.Tokens[i].Type == Tokenizer2.TokenType.Comment || l.Tokens[i].Type == Tokenizer2.TokenType.Whitespace))
 						continue;
 
 					int beginningOfLastTokenChange = 0;
@@ -176,16 +176,16 @@ public static class TokenizerExtensions
 					// Measured from the previous token even if it was skipped, so skipped trivia
 					// never shows up in Leading.
 					if (i > 0)
-						beginningOfLastTokenChange = l.Tokens[i - 1].tas2;
+						beginningOfLastTokenChange = l.Tokens[i - 1].EndPosition;
 
-					if (l.Tokens[i].tas2 > l.Line.Text.Length)
+					if (l.Tokens[i].EndPosition > l.Line.Text.Length)
 						throw new Exception("Unexpected token location");
 
 					yield return new LineToken
 					{
 						Line = l.Line,
-						Leading = l.Line.Text.Substring(beginningOfLastTokenChange, l.Tokens[i].y1v2 - beginningOfLastTokenChange),
-						Text = l.Line.Text.Substring(l.Tokens[i].y1v2, l.Tokens[i].prg2),
+						Leading = l.Line.Text.Substring(beginningOfLastTokenChange, l.Tokens[i].StartPosition - beginningOfLastTokenChange),
+						Text = l.Line.Text.Substring(l.Tokens[i].StartPosition, l.Tokens[i].Length),
 						IsFirst = i == 0,
 						Token = l.Tokens[i],
 						TokenIndex = i,

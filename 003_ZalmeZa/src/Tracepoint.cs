@@ -282,7 +282,7 @@ public class Tracepoint : ISourceIndex
 
                 if (firstLine == 0 && logger != null && logger.IsVerbose)
                     logger.Write("First Line: " + lineOfText, PrintFlags.None);
-                array = fTokenizer.TokenizeLine(lineOfText, ref fPreviousType, 0);
+                array = fTokenizer.Tokenize(lineOfText, ref fPreviousType, 0);
                 for (var j = 0; j < array.Length; j++)
                 {
                     var token = array[j];
@@ -326,8 +326,8 @@ public class Tracepoint : ISourceIndex
             if (t.Type == Tokenizer2.TokenType.Whitespace || t.Type == Tokenizer2.TokenType.Comment)
                 continue;
 
-            var srcBegin = new SourceCoordinates(t.LineNumber, t.Token.StartOffset);
-            var srcEnd = new SourceCoordinates(t.LineNumber, t.Token.StartOffset + t.Text.Length);
+            var srcBegin = new SourceCoordinates(t.LineNumber, t.Token.StartPosition);
+            var srcEnd = new SourceCoordinates(t.LineNumber, t.Token.StartPosition + t.Text.Length);
             var range = new SourceRange(srcBegin, srcEnd);
             // The first code token must be a recognised keyword identifier; otherwise parsing
             // stops and the result has no keyword.

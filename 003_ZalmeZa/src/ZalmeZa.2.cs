@@ -34,17 +34,17 @@ public static class JsonReader
 	internal static ZalmeZa.FileFormats.JSONObject ParseValue(IEnumerator<Tokenizer2.Token> tokens, string json)
 	{
 		// Brackets are told apart by reading the character in json at the token's start.
-		if (tokens.Current.TokenType == Tokenizer2.TokenType.Bracket && json[tokens.Current.StartPosition] == '{')
+		if (tokens.Current.Type == Tokenizer2.TokenType.Bracket && json[tokens.Current.StartPosition] == '{')
 			return ZalmeZa.FileFormats.JSONObject.Dictionary.Parse(tokens, json);
-		else if (tokens.Current.TokenType == Tokenizer2.TokenType.Bracket && json[tokens.Current.StartPosition] == '[')
+		else if (tokens.Current.Type == Tokenizer2.TokenType.Bracket && json[tokens.Current.StartPosition] == '[')
 			return ZalmeZa.FileFormats.JSONObject.List.Parse(tokens, json);
-		else if (tokens.Current.TokenType == Tokenizer2.TokenType.StringLiteral)
+		else if (tokens.Current.Type == Tokenizer2.TokenType.StringLiteral)
 		{
 			var ret = new ZalmeZa.FileFormats.JSONObject.String() {Value = Unescape(json.Substring(tokens.Current.StartPosition, tokens.Current.Length))};
 			tokens.MoveNext();				
 			return ret;
 		}
-		else if (tokens.Current.TokenType == Tokenizer2.TokenType.Identifier)
+		else if (tokens.Current.Type == Tokenizer2.TokenType.Identifier)
 		{
 			var token = json.Substring(tokens.Current.StartPosition, tokens.Current.Length);
 
@@ -73,7 +73,7 @@ public static class JsonReader
 			tokens.MoveNext();
 			return result;
 		}
-		else if (tokens.Current.TokenType == Tokenizer2.TokenType.Operator && json[tokens.Current.StartPosition] == '-')
+		else if (tokens.Current.Type == Tokenizer2.TokenType.Operator && json[tokens.Current.StartPosition] == '-')
 		{
 			tokens.MoveNext();
 			var val = ParseValue(tokens, json);
@@ -194,7 +194,7 @@ public static class JsonReader
             {
                 // The line is cut at the first token that begins with "//". A "//" inside a string
                 // literal is one token that does not start with "//", so it survives.
-                if (token.Value(lines[i]).StartsWith("//"))
+                if (token.GetText(lines[i]).StartsWith("//"))
                 {
                     lines[i] = lines[i].Substring(0, token.StartPosition);
                     break;

@@ -120,8 +120,8 @@ namespace ZalmeZa.FileFormats
 			#region	Serialization
 			internal static JSONObject.Dictionary Parse(System.Collections.Generic.IEnumerator<Tokenizer2.Token> elements, string json)
 			{
-				if (elements.Current.TokenType != Tokenizer2.TokenType.Bracket || json[elements.Current.Offset] != '{')
-					throw new WriterException("JSON object does not start with '{' at offset " + elements.Current.Offset);
+				if (elements.Current.Type != Tokenizer2.TokenType.Bracket || json[elements.Current.StartPosition] != '{')
+					throw new WriterException("JSON object does not start with '{' at offset " + elements.Current.StartPosition);
 				var contents = new System.Collections.Generic.Dictionary<string, JSONObject>();
 				// A '{' with no following token is accepted as an empty object rather than
 				// rejected as truncated input.
@@ -130,17 +130,17 @@ namespace ZalmeZa.FileFormats
 
 				while (true)
 				{
-					if (elements.Current.TokenType == Tokenizer2.TokenType.Bracket && json[elements.Current.Offset] == '}')
+					if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == '}')
 						break;
-					else if (elements.Current.TokenType != Tokenizer2.TokenType.StringLiteral)
-						throw new WriterException("Expected a string within a JSON list at offset " + elements.Current.Offset);
+					else if (elements.Current.Type != Tokenizer2.TokenType.StringLiteral)
+						throw new WriterException("Expected a string within a JSON list at offset " + elements.Current.StartPosition);
 
-					var key = JsonReader.Unescape(json.Substring(elements.Current.Offset, elements.Current.Length));
-					if (!elements.MoveNext() || elements.Current.TokenType != Tokenizer2.TokenType.Operator || json[elements.Current.Offset] != ':')
-						throw new WriterException("Expected a ':' within a JSON list at offset " + elements.Current.Offset);
+					var key = JsonReader.Unescape(json.Substring(elements.Current.StartPosition, elements.Current.Length));
+					if (!elements.MoveNext() || elements.Current.Type != Tokenizer2.TokenType.Operator || json[elements.Current.StartPosition] != ':')
+						throw new WriterException("Expected a ':' within a JSON list at offset " + elements.Current.StartPosition);
 					
 					if (!elements.MoveNext())
-						throw new WriterException("Unexpected end of JSON stream at offset " + elements.Current.Offset);
+						throw new WriterException("Unexpected end of JSON stream at offset " + elements.Current.StartPosition);
 					
 					var value = JsonReader.ParseValue(elements, json);
 					// A repeated key overwrites the earlier value, so the last occurrence wins.
@@ -148,9 +148,9 @@ namespace ZalmeZa.FileFormats
 					// A value that is not followed by an operator ends the loop, and the check
 					// below then requires '}'. A ',' at the end of input returns what has been
 					// read so far.
-					if (elements.Current.TokenType != Tokenizer2.TokenType.Operator)
+					if (elements.Current.Type != Tokenizer2.TokenType.Operator)
 						break;
-					else if (json[elements.Current.Offset] == ',')
+					else if (json[elements.Current.StartPosition] == ',')
 					{
 						if (!elements.MoveNext())
 							return new Dictionary(contents);
@@ -160,8 +160,8 @@ namespace ZalmeZa.FileFormats
 
 				// After the closing brace the enumerator is advanced so the caller sees the token
 				// after this object, the same as ParseValue leaves it after any value.
-				if (elements.Current.TokenType != Tokenizer2.TokenType.Bracket || json[elements.Current.Offset] != '}')
-					throw new WriterException("Expected ',' or '}' within a JSON list at offset " + elements.Current.Offset);
+				if (elements.Current.Type != Tokenizer2.TokenType.Bracket || json[elements.Current.StartPosition] != '}')
+					throw new WriterException("Expected ',' or '}' within a JSON list at offset " + elements.Current.StartPosition);
 				else
 					elements.MoveNext();
 
@@ -439,15 +439,15 @@ namespace ZalmeZa.FileFormats
 			#region	Serialization
 			internal static JSONObject.List Parse(System.Collections.Generic.IEnumerator<Tokenizer2.Token> elements, string json)
 			{
-				if (elements.Current.TokenType != Tokenizer2.TokenType.Bracket || json[elements.Current.Offset] != '[')
-					throw new WriterException("JSON list does not start with '[' at offset " + elements.Current.Offset);
+				if (elements.Current.Type != Tokenizer2.TokenType.Bracket || json[elements.Current.StartPosition] != '[')
+					throw new WriterException("JSON list does not start with '[' at offset " + elements.Current.StartPosition);
 				var contents = new System.Collections.Generic.List<JSONObject>();
 				if (!elements.MoveNext())
 					return new JSONObject.List(contents);
 
 				// An empty list "[]" must be handled before the loop, because ParseValue would
 				// otherwise be handed the ']'.
-				if (elements.Current.TokenType == Tokenizer2.TokenType.Bracket && json[elements.Current.Offset] == ']')
+				if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
 				{
 					elements.MoveNext();
 					return new JSONObject.List(contents);
@@ -456,26 +456,26 @@ namespace ZalmeZa.FileFormats
 				do
 				{
 					contents.Add(JsonReader.ParseValue(elements, json));
-					if (elements.Current.TokenType == Tokenizer2.TokenType.Operator && json[elements.Current.Offset] == ',')
+					if (elements.Current.Type == Tokenizer2.TokenType.Operator && json[elements.Current.StartPosition] == ',')
 					{
 						if (!elements.MoveNext())
 							break;
 						// A ']' straight after a ',' closes the list, so a trailing comma as in
 						// "[1,2,]" is accepted.
-						if (elements.Current.TokenType == Tokenizer2.TokenType.Bracket && json[elements.Current.Offset] == ']')
+						if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
 						{
 							elements.MoveNext();
 							break;
 						}
 						continue;
 					}
-					else if (elements.Current.TokenType == Tokenizer2.TokenType.Bracket && json[elements.Current.Offset] == ']')
+					else if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
 					{
 						elements.MoveNext();
 						break;
 					}
 					else
-						throw new WriterException("Expected ',' or ']' within a JSON list at offset " + elements.Current.Offset);
+						throw new WriterException("Expected ',' or ']' within a JSON list at offset " + elements.Current.StartPosition);
 				} while (true);
 
 				return new JSONObject.List(contents);
