@@ -264,7 +264,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 				if (node.IsExpanded)
 				{
 					ExpandedParentIndices.Push(index);
-					ProcessingRecursionDown(node.GetChildArray(true));
+					ProcessingRecursionDown(node.GetChildNodes(true));
 					ExpandedParentIndices.Pop();
 				}
 			}

@@ -1,5 +1,5 @@
 /// <summary>
-/// The one that asks for an edit of a document; edits and undo groups name it.
+/// Marks the object on whose behalf an edit is made; listeners tell edits apart by its type.
 /// </summary>
 public interface IEditRequestor
 {

@@ -1,13 +1,13 @@
 /// <summary>
-/// A node of a tree that a FlatTreeModel lays out in rows: its place in the flat list, whether a filter hides it, and its children.
+/// A node of a flattened tree (FlatTreeModel): its row index, the hidden flag that filters set,
+/// and its children.
 /// </summary>
-public interface ITreeNode2
+public interface ITreeNode2 : ITreeRow
 {
-	bool IsPlaceholder2 { get; }
-	bool HasChildren { get; }
-	bool IsExpanded { get; }
 	int FlatIndex { get; set; }
 	bool IsHidden { get; set; }
+	bool IsPlaceholder2 { get; }
+	bool HasChildren { get; }
 	void SetTree(IContextHolder newTree);
 	ITreeNode2[] GetChildNodes(bool forceCreation);
 }
