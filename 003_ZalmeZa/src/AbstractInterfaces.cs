@@ -753,7 +753,7 @@ public interface ISystematicHolder : IDisposable
     ICommandSource SystematicNode { get; }
 }
 
-public interface IStreamSource : IStreamInfo, IStreamSource3
+public interface IStreamSource : ArchiveReader.IStreamInfo, IStreamSource3
 {
     /// <summary>
     /// A length of -1 means no length was given by the caller.

@@ -40,6 +40,7 @@ public enum ItemOptions
 public enum LineFlags
 {
     None = 0,
+    Default = 0,
     Modified = 1,
 }
 
@@ -88,6 +89,8 @@ public enum AccessFlags3
     Write = 2,
     Execute = 4,
     Delete = 8,
+    DefaultValueForMissingFile = 16,
+    Default = 0,
 }
 
 /// <summary>
@@ -318,6 +321,7 @@ public enum PermissionSet
 public enum ExpandMode
 {
     None = 0,
+    Default = 0,
     Expand = 1,
 }
 

@@ -1,0 +1,6 @@
+/// <summary>
+/// The base of the nodes of a settings tree.
+/// </summary>
+public class NodeBase
+{
+}
