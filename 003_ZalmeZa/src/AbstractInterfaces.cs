@@ -591,7 +591,7 @@ public interface IActivatable : IIconSummary
     bool IsActive { get; }
 }
 
-public interface IEntryProvider
+public interface IEntryInfoProvider
 {
     IEnumerable<EntryInfo> Entries { get; }
 }

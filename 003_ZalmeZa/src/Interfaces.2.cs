@@ -905,7 +905,7 @@ public interface IScopeContext : IDisposable
 /// </summary>
 public interface IOffsetHolder
 {
-    ulong? Offset { get; }
+    ulong? Address { get; }
 }
 
 public interface IPathTagged
@@ -913,7 +913,7 @@ public interface IPathTagged
     ZalmeZa.Documents.DocumentPath Path { get; }
     string Tag { get; }
     string[] GetTags();
-    PathKind Kind { get; }
+    PathApi.PathKind Kind { get; }
 }
 
 public interface ITagSource
@@ -923,10 +923,10 @@ public interface ITagSource
     /// Try pattern: returns false when the line has no matches and the out array should not be
     /// used.
     /// </summary>
-    bool TryGetMatches(int line, out SearchIndex.MatchEntry[] matches);
+    bool TryGetMatches(int line, out SearchResults.Match[] matches);
     /// <summary>
     /// Searches forward by default; pass false to search backwards.
     /// </summary>
     bool FindMatch(string text, bool matchCase, bool forward = true);
-    ITagCollection<ZalmeZa.Editor.Interfaces.ScrollBarTagType> Tags { get; }
+    ITaggerSource<ZalmeZa.Editor.Interfaces.ScrollBarTagType> Tagger { get; }
 }

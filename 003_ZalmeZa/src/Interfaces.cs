@@ -778,7 +778,7 @@ public interface IPipelineStage : IPipelineStageBase, IStreamSource3
 /// </summary>
 public interface IReflectableFactory<T> where T : class
 {
-    ReflectableChunk<T> CreateReflectableChunk(SettingsChunkSerializationContext context);
+    IEditableValue<T> CreateReflectableChunk(SettingsChunkSerializationContext context);
 }
 
 public interface IFrameInfo : INotifyPropertyChanged

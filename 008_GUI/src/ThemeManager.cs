@@ -205,7 +205,7 @@ public class ThemeManager : SettingsHostBase
 	}
 
 	[ChunkBoundSetting]
-	public ReflectableChunk<T> ProvideReflectableChunk<T>(string sectionName, T defaultValue) where T : class, new()
+	public IEditableValue<T> ProvideReflectableChunk<T>(string sectionName, T defaultValue) where T : class, new()
 	{
 		return this.DoProvideReflectableChunk<T>(sectionName, defaultValue);
 	}

@@ -48,7 +48,7 @@ namespace MeldeTia.Settings
 			sink.SaveToFile(filePath, CaptureFlags.None, null);
 		}
 
-		private class ValueChunk : IExternalSettingsChunk<T>, IEditableValue<T>, IObservableValue<T>, IObservableChunkHolder
+		private class ValueChunk : IEditableValue<T>, IObservableValue<T>, IObservableChunkHolder
 		{
 			readonly TreeBasedChunkLoader<T> _Owner;
 			readonly SettingsChunkSerializationContext _Ctx;
@@ -156,7 +156,7 @@ namespace MeldeTia.Settings
 			}
 		}
 
-		public IExternalSettingsChunk<T> CreateReflectableChunk(SettingsChunkSerializationContext ctx)
+		public IEditableValue<T> CreateReflectableChunk(SettingsChunkSerializationContext ctx)
 		{
 			return new ValueChunk(this, ctx);
 		}

@@ -1,0 +1,16 @@
+/// <summary>
+/// A range of instructions to fetch: where to start, how many, and in which direction from the start.
+/// </summary>
+public struct FetchRange
+{
+	public readonly DocumentRequest2 Request;
+	public readonly int Count;
+	public readonly SortOrder2 Order;
+
+	public FetchRange(DocumentRequest2 request, int count, SortOrder2 order)
+	{
+		Request = request;
+		Count = count;
+		Order = order;
+	}
+}
