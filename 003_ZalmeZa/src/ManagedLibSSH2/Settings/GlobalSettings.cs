@@ -21,7 +21,7 @@ namespace ManagedLibSSH2.Settings
 
     public string FontName;
     public float FontSize;
-    public TerminalColors PaletteOverride;
+    public DeviceTerminalSettings.TerminalColors PaletteOverride;
     public string DefaultUploadDirectory { get; set; } = "/tmp";
     public bool AutoCloseTabs = true;
     public bool ShowCtrlInsertWarnings { get; set; } = true;

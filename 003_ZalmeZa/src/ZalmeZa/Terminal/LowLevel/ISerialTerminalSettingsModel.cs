@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DeviceTerminalSettings.ConnectionSettings.Serial;
+using static ZalmeZa.Terminal.LowLevel.DeviceTerminalSettings.ConnectionSettings.Serial;
 using System.IO.Ports;
 
 namespace ZalmeZa.Terminal.LowLevel
