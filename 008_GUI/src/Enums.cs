@@ -22,7 +22,7 @@ public enum PropertyOptions
 	Observable = 8,
 }
 
-public struct TextPosition
+public struct TextChangeTriple
 {
 	public int Line;
 	public int Column;
@@ -69,7 +69,7 @@ public enum EditOperation
 	Undo = 7,
 }
 
-public enum Priority
+public enum LetterPositioningMode
 {
 	Low = 0,
 	Medium = 1,
@@ -80,7 +80,7 @@ public enum Priority
 /// Flags, so MatchCase | WholeWord is 3.
 /// </summary>
 [Flags]
-public enum SearchFlags
+public enum BindingWriteFlags
 {
 	None = 0,
 	MatchCase = 1,
@@ -93,7 +93,7 @@ public enum ExpansionState
 	Expanded = 1,
 }
 
-public enum SearchScope
+public enum PagePreparationMode
 {
 	Document = 0,
 	Selection = 1,
@@ -101,7 +101,7 @@ public enum SearchScope
 	File = 3,
 }
 
-public enum TokenKind
+public enum ClickedButtonAction
 {
 	Identifier = 0,
 	Keyword = 1,

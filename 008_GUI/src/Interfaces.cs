@@ -8,8 +8,8 @@ using Dravidor.GUI.Portable.Controls.HyperGrid;
 public class HyperGridItemEventArgs : EventArgs
 {
     public readonly HyperGridBoxItem Item;
-    public readonly TokenKind Context;
-    public HyperGridItemEventArgs(HyperGridBoxItem item, TokenKind context)
+    public readonly ClickedButtonAction Context;
+    public HyperGridItemEventArgs(HyperGridBoxItem item, ClickedButtonAction context)
     {
         Item = item;
         Context = context;

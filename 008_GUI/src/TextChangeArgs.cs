@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Controls;
 
 /// <summary>
-/// Changes are stored as TextPosition with Line = offset, Column = added length, Offset = removed
+/// Changes are stored as TextChangeTriple with Line = offset, Column = added length, Offset = removed
 /// length.
 /// </summary>
 public class TextChangeArgs : EventArgs
@@ -15,7 +15,7 @@ public class TextChangeArgs : EventArgs
 	/// </summary>
 	private readonly string OriginalString;
 
-	private readonly TextPosition[] _changes;
+	private readonly TextChangeTriple[] _changes;
 
 	public readonly TextBox Editor;
 
@@ -40,7 +40,7 @@ public class TextChangeArgs : EventArgs
 		}
 	}
 
-	public TextChangeArgs(TextBox textBox, IEnumerable<TextPosition> changes)
+	public TextChangeArgs(TextBox textBox, IEnumerable<TextChangeTriple> changes)
 	{
 		this.Editor = textBox;
 		var s = textBox.Text;

@@ -126,7 +126,7 @@ public class WizardViewModel : NotifyPropertyChangedImpl
 			pages[i].index = i;
 
 			var p = pages[i];
-			p.PreparePage(SearchScope.Document);
+			p.PreparePage(PagePreparationMode.Document);
 			p.ValidationRefreshed += _InputsChecked;
 			p.PageEnabledChanged += _PageEnabledChanged;
 			p.PageCompleted += _RequestShowNextPageOrScheduleFinish;
@@ -165,13 +165,13 @@ public class WizardViewModel : NotifyPropertyChangedImpl
 		// back or staying prepares it with Project.
 		if (this._SelectedPageIndex == -1)
 		{
-			_Pages[index].PreparePage(SearchScope.Selection);
+			_Pages[index].PreparePage(PagePreparationMode.Selection);
 		}
 		else if (index <= this._SelectedPageIndex)
 		{
 			try
 			{
-				_Pages[index].PreparePage(SearchScope.Project);
+				_Pages[index].PreparePage(PagePreparationMode.Project);
 			}
 			catch (Exception ex)
 			{
@@ -209,7 +209,7 @@ public class WizardViewModel : NotifyPropertyChangedImpl
 					// If we entered the loop in 'for' statement across more than one page, we haven't prepared
 					// even the first page. Let's do that here
 					if (i != this._SelectedPageIndex)
-						Pages[i].PreparePage(SearchScope.Selection);
+						Pages[i].PreparePage(PagePreparationMode.Selection);
 					if (i != index)
 					{
 						if (!Pages[i].IsValid)
@@ -423,11 +423,11 @@ public class WizardPage : INotifyPropertyChanged
 		return result;
 	}
 
-	public virtual void PreparePage(SearchScope mode)
+	public virtual void PreparePage(PagePreparationMode mode)
 	{
-		if (mode == SearchScope.Selection)
+		if (mode == PagePreparationMode.Selection)
 			Entering?.Invoke(this);
-		else if (mode == SearchScope.Project)
+		else if (mode == PagePreparationMode.Project)
 			Preparing?.Invoke(this);
 	}
 	/// <summary>

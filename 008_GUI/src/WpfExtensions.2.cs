@@ -13,27 +13,27 @@ public static class WpfExtensions
 	/// Maps a mouse button and its state to a token kind: one kind for press and another for
 	/// release, for each of left, right and middle. Other buttons give Identifier.
 	/// </summary>
-	public static TokenKind GetClickedButtonAction(this MouseButtonEventArgs target)
+	public static ClickedButtonAction GetClickedButtonAction(this MouseButtonEventArgs target)
 	{
 		switch(target.ChangedButton)
 		{
 			case MouseButton.Left:
 				if(target.LeftButton != MouseButtonState.Pressed)
-					return TokenKind.Literal;
+					return ClickedButtonAction.Literal;
 				else
-					return TokenKind.Keyword;
+					return ClickedButtonAction.Keyword;
 			case MouseButton.Right:
 				if(target.RightButton != MouseButtonState.Pressed)
-					return TokenKind.Comment;
+					return ClickedButtonAction.Comment;
 				else
-					return TokenKind.Operator;
+					return ClickedButtonAction.Operator;
 			case MouseButton.Middle:
 				if(target.MiddleButton != MouseButtonState.Pressed)
-					return TokenKind.Number;
+					return ClickedButtonAction.Number;
 				else
-					return TokenKind.Str;
+					return ClickedButtonAction.Str;
 			default:
-				return TokenKind.Identifier;
+				return ClickedButtonAction.Identifier;
 		}
 	}
 

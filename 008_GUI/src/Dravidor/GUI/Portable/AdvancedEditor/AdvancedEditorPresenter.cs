@@ -425,22 +425,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // raises nothing and returns false.
         switch (a2.GetClickedButtonAction())
         {
-            case TokenKind.Keyword:
+            case ClickedButtonAction.Keyword:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, false);
                 break;
-            case TokenKind.Literal:
+            case ClickedButtonAction.Literal:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
                 break;
-            case TokenKind.Operator:
+            case ClickedButtonAction.Operator:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
                 break;
-            case TokenKind.Comment:
+            case ClickedButtonAction.Comment:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
                 break;
-            case TokenKind.Str:
+            case ClickedButtonAction.Str:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
                 break;
-            case TokenKind.Number:
+            case ClickedButtonAction.Number:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
                 break;
             default:
@@ -2123,7 +2123,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.OnMouseDown(a2);
             try
             {
-                bool isLeftPress = a2.GetClickedButtonAction() == TokenKind.Keyword;
+                bool isLeftPress = a2.GetClickedButtonAction() == ClickedButtonAction.Keyword;
                 if (isLeftPress)
                     Focus();
                 if (_Editor.RaisePreviewTerminalMouseEvent(a2))
@@ -2270,7 +2270,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if (_Editor.RaisePreviewTerminalMouseEvent(a2))
                 return;
             // Only the Literal action ends a drag here.
-            if (Document == null || a2.GetClickedButtonAction() != TokenKind.Literal)
+            if (Document == null || a2.GetClickedButtonAction() != ClickedButtonAction.Literal)
                 return;
             ProcessMouseUp(a2);
         }
@@ -2293,7 +2293,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 AutoScrollDelta = 0;
                 // A release detected in OnMouseMove is not a button event, so it raises no
                 // modified click.
-                bool isLeftRelease = a2 is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == TokenKind.Literal;
+                bool isLeftRelease = a2 is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.Literal;
                 if (isLeftRelease && LastKnownKeyModifiers != PortableKeyModifiers.None)
                     _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, a2, true);
             }

@@ -240,7 +240,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		protected override void OnMouseDown(MouseButtonEventArgs e)
 		{
-			if (WpfExtensions.GetClickedButtonAction(e) == TokenKind.Keyword)
+			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Keyword)
 			{
 				if (!_ViewportFitsAll)
 				{
@@ -359,7 +359,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override void OnMouseUp(MouseButtonEventArgs e)
 		{
 			base.OnMouseUp(e);
-			if (WpfExtensions.GetClickedButtonAction(e) == TokenKind.Literal)
+			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Literal)
 			{
 				if (!double.IsNaN(_MouseDownThumbOffset))
 					WpfExtensions.SetMouseCapture(e, this, false);

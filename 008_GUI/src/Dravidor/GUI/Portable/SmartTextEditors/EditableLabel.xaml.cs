@@ -99,7 +99,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
                 return;
             if (e.ClickCount == 2 && EditOnDoubleClicks)
             {
-                BeginEdit(null, Priority.High);
+                BeginEdit(null, LetterPositioningMode.High);
                 e.Handled = true;
             }
             else if (e.ClickCount == 1 && IsSingleClickEditable)
@@ -112,7 +112,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
         private void BeginDelayedEdit()
         {
-            BeginEdit(null, Priority.High);
+            BeginEdit(null, LetterPositioningMode.High);
         }
 
         object _Label, _Edit;
@@ -128,7 +128,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             }
             else if (IsLoaded && EditOnLoadProperty.IsProperty(e.Property) && e.NewValue is bool && (bool)e.NewValue == true)
             {
-                BeginEdit(null, Priority.High, true);
+                BeginEdit(null, LetterPositioningMode.High, true);
                 // EditOnLoad is a one-shot request: it is cleared after use so a later reload does
                 // not start editing again.
                 EditOnLoadProperty.SetValueWhenLoaded(this, false);
@@ -163,7 +163,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             ProcessAttachedToVisualTree();
             if (EditOnLoad)
             {
-                BeginEdit(null, Priority.High, true);
+                BeginEdit(null, LetterPositioningMode.High, true);
                 EditOnLoadProperty.SetValueWhenLoaded(this, false);
             }
         }
@@ -228,7 +228,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             {
                 if (StartEditingOnKeyboardEvents)
                 {
-                    BeginEdit(ClipboardText.FromElement(this)?.Text, Priority.Medium);
+                    BeginEdit(ClipboardText.FromElement(this)?.Text, LetterPositioningMode.Medium);
                     e.Handled = true;
                 }
             }
@@ -236,7 +236,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             // or Ctrl+Insert key.
             if (EditOnF2 && e.Key == Key.F2)
             {
-                BeginEdit(null, Priority.High);
+                BeginEdit(null, LetterPositioningMode.High);
                 e.Handled = true;
             }
 
@@ -266,7 +266,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             }
         }
 
-        private void BeginEdit(string editReplacement = null, Priority whereToPlaceCursor = Priority.Medium, bool forceEdit = false)
+        private void BeginEdit(string editReplacement = null, LetterPositioningMode whereToPlaceCursor = LetterPositioningMode.Medium, bool forceEdit = false)
         {
             // Only the selected row may start editing from typing or clicks; forceEdit lets
             // EditOnLoad start editing even when the row is not selected.
@@ -297,7 +297,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             return false;
         }
 
-        Priority? _PendingFocusAction;
+        LetterPositioningMode? _PendingFocusAction;
 
         private void EndEdit(EditEndTrigger trigger, bool commit)
         {
@@ -507,7 +507,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             if (_EnableCompletionPopups != null)
                 _EditBox.EnableCompletionPopups = _EnableCompletionPopups.Value;
 
-            if (_PendingFocusAction is Priority fa)
+            if (_PendingFocusAction is LetterPositioningMode fa)
             {
                 _EditBox.FocusOnEditBox(fa);
                 _PendingFocusAction = null;

@@ -203,7 +203,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			}
 		}
 
-		public void FocusOnEditBox(Priority letterPositioningMode = Priority.Low)
+		public void FocusOnEditBox(LetterPositioningMode letterPositioningMode = LetterPositioningMode.Low)
 		{
 			this.Focus();
 			Keyboard.Focus(this);
@@ -213,11 +213,11 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			{
 			// Medium puts the caret at the end and High selects all; other values leave the
 			// selection unchanged.
-			case Priority.Medium:
+			case LetterPositioningMode.Medium:
 				this.SelectionStart = l;
 				SelectionLength = 0;
 				break;
-			case Priority.High:
+			case LetterPositioningMode.High:
 				SelectionStart = 0;
 				SelectionLength = l;
 				break;
@@ -228,7 +228,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
 		private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			var args = new TextChangeArgs(this, e.Changes?.Select(c => new TextPosition { Line = c.Offset, Column = c.AddedLength, Offset = c.RemovedLength }));
+			var args = new TextChangeArgs(this, e.Changes?.Select(c => new TextChangeTriple { Line = c.Offset, Column = c.AddedLength, Offset = c.RemovedLength }));
 			// A pending trigger is replaced by each change, so only the latest typed character
 			// starts a session on focus.
 			_PendingCompletionChar = '\0';

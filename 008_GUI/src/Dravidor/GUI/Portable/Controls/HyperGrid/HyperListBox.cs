@@ -73,7 +73,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 		{
 			// Only one mouse-button kind is handled here, before child elements see it, using the
 			// nearest HyperGridBoxItem ancestor of the hit element.
-			if (e.GetMouseButton() == TokenKind.Operator)
+			if (e.GetMouseButton() == ClickedButtonAction.Operator)
 				foreach (var elt in WpfTreeHelper.GetVisualAncestors(e.OriginalSource as DependencyObject))
 					if (elt is HyperGridBoxItem item)
 					{
@@ -514,12 +514,12 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 		}
 
 		public event EventHandler<HyperGridItemEventArgs> ItemClicked;
-		internal void OnItemClicked(HyperGridBoxItem item, TokenKind button)
+		internal void OnItemClicked(HyperGridBoxItem item, ClickedButtonAction button)
 		{
 			bool updateFocus = false;
 			// Clicking an item that is already part of a multi-selection with these buttons keeps
 			// the selection intact. The other button kind refocuses only in that case.
-			if (button == TokenKind.Keyword || button == TokenKind.Operator)
+			if (button == ClickedButtonAction.Keyword || button == ClickedButtonAction.Operator)
 			{
 				updateFocus = true;
 				var currentSelection = _ItemsArea.AllSelectedItems;
@@ -527,7 +527,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				if (currentSelection != null && currentSelection.Length > 1 && currentSelection.Contains(item?.DataContext))
 					updateFocus = false;
 			}
-			if (button == TokenKind.Literal)
+			if (button == ClickedButtonAction.Literal)
 			{
 				var currentSelection = _ItemsArea.AllSelectedItems;
 				if (currentSelection != null && currentSelection.Length > 1 && currentSelection.Contains(item?.DataContext))
