@@ -160,6 +160,8 @@ namespace Dravidor.GUI.Portable.Abstractions
 		public bool HasProperty(DependencyProperty property) => Property == property;
 
 		public bool IsPropertyChanged(DependencyProperty property) => Property == property;
+
+		public bool IsEventForProperty(DependencyProperty property) => Property == property;
 	}
 
 	/// <summary>
