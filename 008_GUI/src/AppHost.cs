@@ -27,7 +27,7 @@ public class AppHost : AppBase
     public readonly ThemeManager ThemeStyler;
     public readonly MessageService Messages;
     public readonly FileDialogService Resources;
-    private readonly ActionDispatcher _dispatcher;
+    private readonly TaskDispatcher _dispatcher;
     private string _title;
     public bool IsDpiScaled;
     public readonly MenuBuilder Menus;
@@ -36,7 +36,7 @@ public class AppHost : AppBase
     private Version _version;
     private Window _mainWindow;
 
-    public ActionDispatcher Dispatcher => _dispatcher;
+    public TaskDispatcher Dispatcher => _dispatcher;
 
     public string Title
     {
@@ -309,7 +309,7 @@ public class AppHost : AppBase
         ThemeStyler.ApplyDefaultStyles(w);
     }
 
-    public void InvokeOnDispatcher(Action a) => Dispatcher.Invoke(a, DelayPriority.Normal);
+    public void InvokeOnDispatcher(Action a) => Dispatcher.InvokeOrDispatch(a, ViewMode.Default);
 
     /// <summary>
     /// Looks first in the resources of the containing window, then in the element's own resource
@@ -613,7 +613,7 @@ public class DialogAdapter : DialogBase
     private AppHost _app;
     private FrameworkElement _element;
 
-    public ActionDispatcher Dispatcher
+    public TaskDispatcher Dispatcher
     {
         get
         {

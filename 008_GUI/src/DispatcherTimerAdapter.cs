@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Threading;
 
-public class DispatcherTimerAdapter : DispatcherTimer, ITimer
+public class DispatcherTimerAdapter : DispatcherTimer, IService
 {
 	/// <summary>
 	/// Defaults to Normal priority and the calling thread's dispatcher, so it must be created on
@@ -14,12 +14,12 @@ public class DispatcherTimerAdapter : DispatcherTimer, ITimer
 
 	public static System.Windows.Threading.Dispatcher DefaultDispatcher { get { return System.Windows.Threading.Dispatcher.CurrentDispatcher; } }
 
-	void ITimer.Start()
+	void IService.Start()
 	{
 		Start();
 	}
 
-	void ITimer.Stop()
+	void IService.Stop()
 	{
 		Stop();
 	}

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Windows.Threading;
 
-public class UiDispatcherScheduler : ActionDispatcher
+public class UiDispatcherScheduler : TaskDispatcher
 {
 	public readonly Dispatcher UiDispatcher;
 
@@ -13,31 +13,31 @@ public class UiDispatcherScheduler : ActionDispatcher
 		UiDispatcher = Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher not present");
 	}
 
-	public override bool IsOnUiThread => UiDispatcher.CheckAccess();
+	public override bool RunsSynchronously => UiDispatcher.CheckAccess();
 
-	protected override void PostAction(Action action, DelayPriority options)
+	protected override void DispatchAction(Action action, ViewMode options)
 	{
-		// OnIdle maps to ContextIdle so the action runs after layout and render work; otherwise
+		// Detailed (a delayed update) maps to ContextIdle so the action runs after layout and render work; otherwise
 		// the default Normal priority is used.
-		if ((options & DelayPriority.OnIdle) != 0)
+		if ((options & ViewMode.Detailed) != 0)
 			UiDispatcher.BeginInvoke(action, DispatcherPriority.ContextIdle);
 		else
 			UiDispatcher.BeginInvoke(action);
 	}
 
-	protected override object InvokeFunc(Func<object> function)
+	protected override object DispatchForResult(Func<object> function)
 	{
 		return UiDispatcher.Invoke(function);
 	}
 
-	public override ITimer CreateTimer(double intervalMs, EventHandler handler, bool start)
+	public override IService CreateTimer(double intervalMs, EventHandler handler, bool start)
 	{
 		return new DispatcherTimerAdapter(intervalMs, handler, start, null, UiDispatcher);
 	}
 
 	/// <summary>
 	/// Compares against managed thread id 1 and not the captured dispatcher, so this can differ
-	/// from IsOnUiThread.
+	/// from RunsSynchronously.
 	/// </summary>
 	public static bool IsMainThread() => Thread.CurrentThread.ManagedThreadId == 1;
 }

@@ -106,7 +106,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             {
                 // A single click defers editing to background priority, so the click can first
                 // select the row; BeginEdit requires the row to be selected.
-                new UiDispatcherScheduler().Schedule(BeginDelayedEdit, DelayPriority.Background);
+                new UiDispatcherScheduler().InvokeOrDispatch(BeginDelayedEdit, ViewMode.Detailed);
             }
         }
 
