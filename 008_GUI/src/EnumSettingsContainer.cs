@@ -32,7 +32,7 @@ internal class EnumSettingsContainer<T> : BoundSettingContainerBase where T : st
 
 	public override IEnumerable<IBoundSettingNode> EnumerateItems() => Items;
 
-	class EnumValueNode : INestedSettings, IBoundSettingNode
+	class EnumValueNode : IEnumerableSetting, IBoundSettingNode
 	{
 		EnumSettingsContainer<T> _Parent;
 		int _Slot;
@@ -51,7 +51,7 @@ internal class EnumSettingsContainer<T> : BoundSettingContainerBase where T : st
 
 		public IEnumerable<IBoundSettingNode> EnumerateItems() => _Items;
 
-		class ColorSettingNode : IListSettingValue<Color>, IColorEntry, IBoundSettingNode
+		class ColorSettingNode : ISettingValueNode<Color>, ISettingBase, IBoundSettingNode
 		{
 			EnumValueNode _Parent;
 			bool _ForForeground;

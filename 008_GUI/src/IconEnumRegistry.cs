@@ -13,7 +13,7 @@ public class IconEnumRegistry
 {
 	public const string UndefinedValue = "UNDEFINED";
 
-	VirtualTree _AttachedTree;
+	PersistentSettingTree _AttachedTree;
 
 	EnumIconContainer GetContainerForEnum(Type t)
 	{
@@ -48,20 +48,20 @@ public class IconEnumRegistry
 
 		if (_AttachedTree != null)
 		{
-			var subfolder = _AttachedTree.GetRoot().LookupOutermostElementForPath<VirtualFolder>(path, out var length);
+			var subfolder = _AttachedTree.Root.LookupOutermostElementForPath<VirtualFolder>(path, out var length);
 			// Overrides apply only when the attached tree holds a folder for the whole path.
 			if (subfolder != null && length == path.Length)
-				SettingFormatterBase.Helper.PopulateFolder(_AttachedTree, (INestedSettings)result, subfolder,
-					new VirtualTree.UpdateHelper(_AttachedTree), SettingFormatterBase.GetLowerCaseComparison());
+				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(_AttachedTree, (IEnumerableSetting)result, subfolder,
+					new PersistentSettingTree.ValueDecoder(_AttachedTree), SettingsStoreBase.CreateDefaultFormatter());
 		}
 
 		return result;
 	}
 
-	public VirtualTree BuildTree()
+	public PersistentSettingTree BuildTree()
 	{
-		VirtualTree tree = new VirtualTree(false);
-		SettingFormatterBase.Helper.ExportItems(tree.GetRoot(), _IconFolder, null, SettingFormatterBase.GetLowerCaseComparison());
+		PersistentSettingTree tree = new PersistentSettingTree(false);
+		SettingsStoreBase.SettingTreeUtil.BuildFolderTree(tree.Root, _IconFolder, null, SettingsStoreBase.CreateDefaultFormatter());
 		return tree;
 	}
 
@@ -73,12 +73,12 @@ public class IconEnumRegistry
 	VirtualFolder _IconFolder = new VirtualFolder((string)null);
 	Dictionary<Type, EnumIconContainer> _ContainersByEnumerationType = new Dictionary<Type, EnumIconContainer>();
 
-	public void AttachTree(VirtualTree tree)
+	public void AttachTree(PersistentSettingTree tree)
 	{
 		// Only the most recent tree is kept; containers registered later read their overrides from
 		// this one.
 		_AttachedTree = tree;
-		SettingFormatterBase.Helper.ImportItems(tree, _IconFolder, tree.GetRoot(), new VirtualTree.UpdateHelper(tree), SettingFormatterBase.GetLowerCaseComparison());
+		SettingsStoreBase.SettingTreeUtil.ApplyTreeValues(tree, _IconFolder, tree.Root, new PersistentSettingTree.ValueDecoder(tree), SettingsStoreBase.CreateDefaultFormatter());
 	}
 
 	public IconGeometry GetSettingResult(object value, IndexHolder size)
@@ -125,7 +125,7 @@ public class IconEnumRegistry
 			return _Items?.TryGet(value)?.BuildSetting(_ForcedSize, size) ?? default;
 		}
 
-		class GeometryNode : IListSettingValue<string>, IColorEntry, IBoundSettingNode
+		class GeometryNode : ISettingValueNode<string>, ISettingBase, IBoundSettingNode
 		{
 			readonly FieldInfo _ItemField;
 			double _BaseHeight;

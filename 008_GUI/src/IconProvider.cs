@@ -16,7 +16,7 @@ public class IconProvider : IRuleLookup
 {
 	public const string UndefinedValue = "UNDEFINED";
 
-	VirtualTree _OverridesTree;
+	PersistentSettingTree _OverridesTree;
 	IKeyedStore _AttachedResolver;
 
 	/// <summary>
@@ -70,12 +70,12 @@ public class IconProvider : IRuleLookup
 
 		if (_OverridesTree != null)
 		{
-			var subfolder = _OverridesTree.GetRoot().LookupOutermostElementForPath<VirtualFolder>(path, out var length);
+			var subfolder = _OverridesTree.Root.LookupOutermostElementForPath<VirtualFolder>(path, out var length);
 			// Overrides apply only when the tree holds a folder for the whole path; a folder
 			// matching just a prefix is skipped.
 			if (subfolder != null && length == path.Length)
-				SettingFormatterBase.Helper.PopulateFolder(_OverridesTree, result, subfolder,
-					new VirtualTree.UpdateHelper(_OverridesTree), SettingFormatterBase.GetLowerCaseComparison());
+				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(_OverridesTree, result, subfolder,
+					new PersistentSettingTree.ValueDecoder(_OverridesTree), SettingsStoreBase.CreateDefaultFormatter());
 		}
 
 		// A registered loader may bring its own overrides file, loaded after the path-based
@@ -86,10 +86,10 @@ public class IconProvider : IRuleLookup
 		return result;
 	}
 
-	public VirtualTree BuildTree()
+	public PersistentSettingTree BuildTree()
 	{
-		VirtualTree tree = new VirtualTree(false);
-		SettingFormatterBase.Helper.ExportItems(tree.GetRoot(), _IconFolder, null, SettingFormatterBase.GetLowerCaseComparison());
+		PersistentSettingTree tree = new PersistentSettingTree(false);
+		SettingsStoreBase.SettingTreeUtil.BuildFolderTree(tree.Root, _IconFolder, null, SettingsStoreBase.CreateDefaultFormatter());
 		tree.SealRecursively();
 		return tree;
 	}
@@ -114,19 +114,19 @@ public class IconProvider : IRuleLookup
 		if (!File.Exists(fileName))
 			return;
 
-		var res = VirtualTree.DeserializeFromPlainText(fileName, false);
+		var res = PersistentSettingTree.DeserializeFromPlainText(fileName, false);
 		AttachTree(res);
 	}
 
-	public void AttachTree(VirtualTree tree)
+	public void AttachTree(PersistentSettingTree tree)
 	{
 		if (_OverridesTree == null)
-			_OverridesTree = new VirtualTree(false);
+			_OverridesTree = new PersistentSettingTree(false);
 
 		// Each loaded tree is merged into one accumulated overrides tree, so containers registered
 		// later can still pick up its folders.
 		tree.MoveTo(_OverridesTree);
-		SettingFormatterBase.Helper.ImportItems(_OverridesTree, _IconFolder, _OverridesTree.GetRoot(), new VirtualTree.UpdateHelper(_OverridesTree), SettingFormatterBase.GetLowerCaseComparison());
+		SettingsStoreBase.SettingTreeUtil.ApplyTreeValues(_OverridesTree, _IconFolder, _OverridesTree.Root, new PersistentSettingTree.ValueDecoder(_OverridesTree), SettingsStoreBase.CreateDefaultFormatter());
 	}
 
 	public PresentationRule LookupRule(object icon)
@@ -175,7 +175,7 @@ public class IconProvider : IRuleLookup
 	Dictionary<Type, EnumRuleContainer> _CachesByEnumerationType = new Dictionary<Type, EnumRuleContainer>();
 	Dictionary<Type, ImageCache> _CachesByValueType = new Dictionary<Type, ImageCache>();
 
-	public class EnumRuleContainer : BoundSettingContainerBase, ICustomizableItem, INestedSettings, IBoundSettingNode
+	public class EnumRuleContainer : BoundSettingContainerBase, ICustomizableItem, IEnumerableSetting, IBoundSettingNode
 	{
 		readonly Type _EnumType;
 		readonly int _ForcedSize;
@@ -215,7 +215,7 @@ public class IconProvider : IRuleLookup
 
 		public bool IsLocal() => !source.IsRegistered();
 
-		class EnumRuleNode : IListSettingValue<string>, IColorEntry, IBoundSettingNode
+		class EnumRuleNode : ISettingValueNode<string>, ISettingBase, IBoundSettingNode
 		{
 			readonly FieldInfo _ItemField;
 			readonly EnumRuleContainer _Parent;

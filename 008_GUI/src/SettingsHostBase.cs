@@ -3,14 +3,14 @@ using Dravidor.GUI.Portable.Theming;
 using System.Windows.Media;
 using Dravidor.GUI.Portable.CommonThemeKeys;
 
-public class SettingsHostBase : SettingFormatterBase
+public class SettingsHostBase : SettingsStoreBase
 {
 	public SettingsHostBase()
 	{
-		AddTextValueFormatter(new ValueFormatter());
+		base.ValueFormatter = new ValueFormatter();
 	}
 
-	protected class ValueFormatter : SettingFormatterBase.ValueFormatter
+	protected class ValueFormatter : SettingsStoreBase.SettingTreeValueFormatter
 	{
 		static class EmptyMarkers
 		{
@@ -69,10 +69,10 @@ public class SettingsHostBase : SettingFormatterBase
 
 		public override string NodeValueToString(IBoundSettingNode node)
 		{
-			if (node is IListSettingValue<Color> colorProperty)
+			if (node is ISettingValueNode<Color> colorProperty)
 				return GetColorStringRepresentation(colorProperty.Value);
 
-			if (node is IListSettingValue<PortableFontSpecifier> fontProperty)
+			if (node is ISettingValueNode<PortableFontSpecifier> fontProperty)
 				return fontProperty.Value.ToString();
 
 			return base.NodeValueToString(node);
@@ -84,7 +84,7 @@ public class SettingsHostBase : SettingFormatterBase
 		/// </summary>
 		public override void TrySetNodeValue(IBoundSettingNode node, string value)
 		{
-			if (node is IListSettingValue<Color> colorProperty)
+			if (node is ISettingValueNode<Color> colorProperty)
 			{
 				var c = ParseColor(value);
 				if (c != null)
@@ -94,7 +94,7 @@ public class SettingsHostBase : SettingFormatterBase
 				}
 			}
 
-			if (node is IListSettingValue<PortableFontSpecifier> fontProperty)
+			if (node is ISettingValueNode<PortableFontSpecifier> fontProperty)
 			{
 				var f = PortableFontSpecifier.TryParse(value);
 				if (f != null)

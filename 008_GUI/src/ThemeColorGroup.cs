@@ -49,7 +49,7 @@ public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource
 			_Manager.RegisterColorCollection(type, set);
 	}
 
-	[ChunkBoundSetting]
+	[ExposedMethod]
 	public IEnumBrushMap<TColorCode> GetBrushProvider<TColorCode>() where TColorCode : Enum
 	{
 		var result = _ColorSets.GetOrDefault(typeof(TColorCode)) as IEnumBrushMap<TColorCode>;
@@ -58,7 +58,7 @@ public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource
 		return result;
 	}
 
-	[ChunkBoundSetting]
+	[ExposedMethod]
 	public IEnumBrushEditor<TColorCode> AddColorSet<TColorCode>(string name, RegistrationFlags flags = RegistrationFlags.SkipZeroValue) where TColorCode : Enum
 	{
 		// Registering the same enum type twice throws unless AllowExisting is passed, in which
@@ -126,7 +126,7 @@ public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource
 			return null;
 		}
 
-		protected class ColorEntry : IListSettingValue<Color>, IColorEntry, IBoundSettingNode
+		protected class ColorEntry : ISettingValueNode<Color>, ISettingBase, IBoundSettingNode
 		{
 			Color _Value;
 			Brush _Brush;

@@ -83,11 +83,11 @@ public class ThemeManager : SettingsHostBase
 		}
 	}
 
-	[ChunkBoundSetting]
+	[ExposedMethod]
 	public EnumBrushTable<TColorEnum> RegisterSettings<TColorEnum>(string sectionName, bool registerForTheming) where TColorEnum : struct, Enum
 	{
 		var chunk = new EnumSettingsContainer<TColorEnum>();
-		Register(sectionName, chunk);
+		RegisterSubtree(sectionName, chunk);
 
 		if (registerForTheming)
 			_CommonColorTypes[typeof(TColorEnum)] = chunk.ValueStore;
@@ -147,7 +147,7 @@ public class ThemeManager : SettingsHostBase
 		return new ColorLookup(delayedProviderInstance, value);
 	}
 
-	[ChunkBoundSetting]
+	[ExposedMethod]
 	public IEnumBrushMap<TColorCode> GetColorProvider<TColorCode>(LookupOptions mode) where TColorCode : Enum
 	{
 		var col = GetColorLookup(typeof(TColorCode));
@@ -197,15 +197,15 @@ public class ThemeManager : SettingsHostBase
 		_GenericObjectFactories[typeof(TObject)] = () => factory.Invoke();
 	}
 
-	protected override T CreateValue<T>()
+	protected override T CreateDefaultChunk<T>()
 	{
 		// A registered factory whose result is not a T, or that returns null, falls through to the
 		// parameterless constructor.
 		return _GenericObjectFactories.GetOrDefault(typeof(T))?.Invoke() as T ?? Activator.CreateInstance<T>();
 	}
 
-	[ChunkBoundSetting]
-	public ReflectableChunk<T> ProvideReflectableChunk<T>(string sectionName, T defaultValue) where T : class, new()
+	[ExposedMethod]
+	public IEditableValue<T> ProvideReflectableChunk<T>(string sectionName, T defaultValue) where T : class, new()
 	{
 		return this.DoProvideReflectableChunk<T>(sectionName, defaultValue);
 	}

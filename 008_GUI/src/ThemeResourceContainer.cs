@@ -12,7 +12,7 @@ using Dravidor.GUI.Portable;
 /// Exposes the static theme key classes as color and font settings whose values live in the
 /// application's resource dictionary.
 /// </summary>
-public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker, INestedSettings, IBoundSettingNode
+public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker, IEnumerableSetting, IBoundSettingNode
 {
 	protected class ResourceHolder
 	{
@@ -115,7 +115,7 @@ public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker,
 	{
 		void Refresh();
 	}
-	class ColorSettingNode : IListSettingValue<Color>, IColorEntry, IBoundSettingNode, IRefreshable
+	class ColorSettingNode : ISettingValueNode<Color>, ISettingBase, IBoundSettingNode, IRefreshable
 	{
 		readonly ThemeResourceContainer _owner;
 		PropertyInfo _brushKeyProperty;
@@ -163,7 +163,7 @@ public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker,
 	/// Pairs a FontFamilyKey property with its matching FontSizeKey property; both resources must
 	/// be set for the font to read as anything but the default.
 	/// </summary>
-	class FontSettingNode : IListSettingValue<PortableFontSpecifier>, IColorEntry, IBoundSettingNode, IRefreshable
+	class FontSettingNode : ISettingValueNode<PortableFontSpecifier>, ISettingBase, IBoundSettingNode, IRefreshable
 	{
 		readonly ThemeResourceContainer _owner;
 		PropertyInfo _fontKeyProperty, _sizeKeyProperty;
@@ -231,7 +231,7 @@ public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker,
 		}
 	}
 
-	class ThemeKeysContainer : INestedSettings, IBoundSettingNode
+	class ThemeKeysContainer : IEnumerableSetting, IBoundSettingNode
 	{
 		readonly ThemeResourceContainer _owner;
 		Type _type;
@@ -280,7 +280,7 @@ public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker,
 		Dravidor.GUI.Portable.CommonThemeKeys.Fonts.ProvideDefaultFonts();
 		foreach (var node in EnumerateItems())
 		{
-			var cls = node as INestedSettings;
+			var cls = node as IEnumerableSetting;
 			if (cls == null)
 				continue;
 			foreach (var item in cls.EnumerateItems())

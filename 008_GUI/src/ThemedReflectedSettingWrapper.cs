@@ -10,7 +10,7 @@ using System.Reflection;
 /// Settings wrapper that exposes Brush fields and properties as editable colors and
 /// PortableFontSpecifier members as font values, leaving every other member type to the base class.
 /// </summary>
-public class ThemedReflectedSettingWrapper : ReflectedSettingChunkWrapper, ISettingMarker, INestedSettings, IBoundSettingNode
+public class ThemedReflectedSettingWrapper : ReflectedSettingChunkWrapper, ISettingMarker, IEnumerableSetting, IBoundSettingNode
 {
 	public ThemedReflectedSettingWrapper(object realSettings, string name = null, ReflectedSettingChunkWrapper.StructFieldContext context = default(ReflectedSettingChunkWrapper.StructFieldContext), ObservableSettingsPageAttribute attribute = null)
 		: base(realSettings, name, context, attribute)
@@ -21,7 +21,7 @@ public class ThemedReflectedSettingWrapper : ReflectedSettingChunkWrapper, ISett
 	/// Overridden so nested objects are wrapped with this type too, keeping brush and font handling
 	/// at every depth of the tree.
 	/// </summary>
-	protected override INestedSettings CreateNestedWrapper(string name, object valueToWrap, ReflectedSettingChunkWrapper.StructFieldContext context = default(ReflectedSettingChunkWrapper.StructFieldContext), ObservableSettingsPageAttribute attribute = null)
+	protected override IEnumerableSetting CreateNestedWrapper(string name, object valueToWrap, ReflectedSettingChunkWrapper.StructFieldContext context = default(ReflectedSettingChunkWrapper.StructFieldContext), ObservableSettingsPageAttribute attribute = null)
 	{
 		return new ThemedReflectedSettingWrapper(valueToWrap, name, context, attribute);
 	}
@@ -67,7 +67,7 @@ public class ThemedReflectedSettingWrapper : ReflectedSettingChunkWrapper, ISett
 	/// Shows a brush member as a color. Writing always stores a new SolidColorBrush, so a gradient
 	/// or other brush is replaced once edited.
 	/// </summary>
-	class BrushSettingNode : IListSettingValue<Color>, IColorEntry, IBoundSettingNode
+	class BrushSettingNode : ISettingValueNode<Color>, ISettingBase, IBoundSettingNode
 	{
 
 		ReflectedSettingChunkWrapper _parent;

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marks the setting containers that the theme registers.
+/// </summary>
+public interface ISettingMarker
+{
+}
