@@ -56,11 +56,11 @@ public class IconProvider : IRuleLookup
 		if (_CachesByEnumerationType.TryGetValue(t, out var result))
 			return result;
 
-		IconLoadingContext loadingContext = default;
+		RuleBasedIconPackDefinition loadingContext = default;
 		if (loader != null)
 		{
-			if (Activator.CreateInstance(loader) is IIconDescriptionLoader loaderInstance)
-				loadingContext = loaderInstance.GetContext();
+			if (Activator.CreateInstance(loader) is IIconPackSource loaderInstance)
+				loadingContext = loaderInstance.GetSmallIconsLayout();
 		}
 
 		result = new EnumRuleContainer(t, forcedSize, loadingContext);
@@ -175,11 +175,11 @@ public class IconProvider : IRuleLookup
 	Dictionary<Type, EnumRuleContainer> _CachesByEnumerationType = new Dictionary<Type, EnumRuleContainer>();
 	Dictionary<Type, ImageCache> _CachesByValueType = new Dictionary<Type, ImageCache>();
 
-	public class EnumRuleContainer : BoundSettingContainerBase, ICustomizableItem, IEnumerableSetting, IBoundSettingNode
+	public class EnumRuleContainer : BoundSettingContainerBase, ISettingMarker, IEnumerableSetting, IBoundSettingNode
 	{
 		readonly Type _EnumType;
 		readonly int _ForcedSize;
-		public readonly IconLoadingContext source;
+		public readonly RuleBasedIconPackDefinition source;
 
 		/// <summary>
 		/// Reports true when at least one member is still undefined.
@@ -188,7 +188,7 @@ public class IconProvider : IRuleLookup
 
 		CompactArray<EnumRuleNode> _Items = new CompactArray<EnumRuleNode>(1024, 4, 3);
 
-		public EnumRuleContainer(Type enumerationType, int forcedSize, IconLoadingContext loadingContext)
+		public EnumRuleContainer(Type enumerationType, int forcedSize, RuleBasedIconPackDefinition loadingContext)
 		{
 			_EnumType = enumerationType;
 			_ForcedSize = forcedSize;

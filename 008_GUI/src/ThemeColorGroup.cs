@@ -10,7 +10,7 @@ using System.Windows.Media;
 /// A named group of enum-keyed color sets. Each set is stored as settings under "group name\set
 /// name", e.g. "Common Colors\Editor".
 /// </summary>
-public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource
+public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource, IColorRegistry
 {
 	ThemeManager _Manager;
 	readonly string _Name;
