@@ -1,3 +1,4 @@
+using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Dravidor.LanguageDriver.CSharp.ProjectIntegration;
@@ -12,6 +13,30 @@ internal class AccessorListOutlineNode : ScopedOutlineNode
 {
 	string _TypeString;
 	AccessorListSyntax AccessorList;
+
+	AccessorListOutlineNode(ReconstructedOutline sc, BasePropertyDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList, LocalVisitableNodeName name, GeneralizedSymbolType symbolType, int navigationCriteria, ArrowExpressionClauseSyntax arrow)
+		: base(sc, n, parent, scatList, name, symbolType, n.AccessorList?.OpenBraceToken ?? default(SyntaxToken), n.AccessorList?.CloseBraceToken ?? default(SyntaxToken), navigationCriteria, false)
+	{
+		_TypeString = n.Type.ToString();
+		AccessorList = n.AccessorList;
+		ChildNodes = MakeChildNodes(scatList);
+		Flags |= GetPropertyFlags(parent, AccessorList, ChildNodes, arrow);
+	}
+
+	public AccessorListOutlineNode(ReconstructedOutline sc, PropertyDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList)
+		: this(sc, n, parent, scatList, new LocalVisitableNodeName("property", n.Identifier.ToString()), GeneralizedSymbolType.Field, n.Identifier.SpanStart, n.ExpressionBody)
+	{
+	}
+
+	public AccessorListOutlineNode(ReconstructedOutline sc, IndexerDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList)
+		: this(sc, n, parent, scatList, new LocalVisitableNodeName("indexer", "this", VisitableNameFlags.None, FormatParameters(sc, n.ParameterList.Parameters)), GeneralizedSymbolType.Field, n.ThisKeyword.SpanStart, n.ExpressionBody)
+	{
+	}
+
+	public AccessorListOutlineNode(ReconstructedOutline sc, EventDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList)
+		: this(sc, n, parent, scatList, new LocalVisitableNodeName("event", n.Identifier.ToString()), GeneralizedSymbolType.Event, n.Identifier.SpanStart, null)
+	{
+	}
 
 	static SemanticOutlineNodeFlags GetPropertyFlags(OutlineNode p, AccessorListSyntax acl, ISemanticOutlineNode[] childNodes, ArrowExpressionClauseSyntax arrow)
 	{
@@ -32,14 +57,14 @@ internal class AccessorListOutlineNode : ScopedOutlineNode
 			ret |= SemanticOutlineNodeFlags.Override;
 		return ret;
 	}
-	public override bool ComputeIndexableName(ref IndexableName qsr)
+	public override bool ComputeIndexableName(ref SymbolPath qsr)
 	{
 		return ComputeIndexableNameWithParent(ref qsr, IndexableNameSubtype.CSharpProperty, false);
 	}
 
 	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.CSharpProperty;
 
-	ISemanticOutlineNode[] MakeChildNodes(List<ParseDiagnostic> statementQueue)
+	ISemanticOutlineNode[] MakeChildNodes(List<ICounted> statementQueue)
 	{
 		List<MemberNode> children = null;
 		if (AccessorList != null)
@@ -59,15 +84,15 @@ internal class AccessorListOutlineNode : ScopedOutlineNode
 	}
 
 
-	public override GenericQuote BuildQuote(QuoteFlags flags)
+	public override ExportSnippet BuildQuote(ColorScheme flags)
 	{
-		if (flags == QuoteFlags.Tooltip)
+		if (flags == ColorScheme.Dark)
 		{
 			// Without an accessor list or a valid header end, the tooltip falls back to the
 			// status-bar quote.
 			if (AccessorList == null || !headerEnd.Valid)
-				return base.BuildQuote(QuoteFlags.StatusBar);
-			return new GenericQuote(new SourceRange(EntireRange.InclusiveStart, headerEnd), " { " + string.Join(" ", AccessorList.Accessors.Select(FormatAccessor)) + " }");
+				return base.BuildQuote(ColorScheme.HighContrast);
+			return new ExportSnippet(new SourceRange(EntireRange.InclusiveStart, headerEnd), " { " + string.Join(" ", AccessorList.Accessors.Select(FormatAccessor)) + " }");
 		}
 
 		return base.BuildQuote(flags);

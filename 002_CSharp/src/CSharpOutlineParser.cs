@@ -54,13 +54,13 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		return new DefinitionLocator(this, request);
 	}
 
-	public IReconstructedSemanticOutline ComputeSemanticOutline(IDocumentSource contents, IOutlineOptions options)
+	public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference contents, IHasFlag2 options)
 	{
-		var renderer = new ParseReporter(contents.GetContents());
+		var renderer = new SourceText(contents.Key);
 		// The tree is parsed from the reporter's text rather than the raw contents, so offsets in
 		// the tree line up with the reporter's coordinate mapping.
-		var root = CSharpSyntaxTree.ParseText(SourceText.From(renderer.FileContents)).GetCompilationUnitRoot();
-		return new ReconstructedOutline(root, renderer, this, contents.GetDocumentPath());
+		var root = CSharpSyntaxTree.ParseText(renderer.Text).GetCompilationUnitRoot();
+		return new ReconstructedOutline(root, renderer, this, contents.Index);
 	}
 
 	/// <summary>
@@ -68,7 +68,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 	/// </summary>
 	public static void ValidateSyntax(string contents)
 	{
-		if (CSharpSyntaxTree.ParseText(SourceText.From(contents))
+		if (CSharpSyntaxTree.ParseText(contents)
 		                    .GetDiagnostics()
 		                    .Where(k => k.Severity == DiagnosticSeverity.Error)
 		                    .ToArray().Length > 0)

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-public class CSharpTokenizer : IEditorServices
+public class CSharpTokenizer : ITokenizer
 {
 	private TokenFormat[] Styles;
 
@@ -17,14 +17,14 @@ public class CSharpTokenizer : IEditorServices
 		Styles = Enumerable.Range(0, 8).Select(i => new TokenFormat((CSharpTokenType)i)).ToArray();
 	}
 
-	public IEnumerable<LineTokenDisplayStyle> TokenizeLine(TokenizableTextLine lineToTokenize, ref StructuralXmlDescription beginStructuralDescription)
+	public IEnumerable<LexToken> TokenizeLine(DocumentReference lineToTokenize, ref IMatchableNode beginStructuralDescription)
 	{
-		List<LineTokenDisplayStyle> elements = new List<LineTokenDisplayStyle>();
+		List<LexToken> elements = new List<LexToken>();
 		int start = 0, firstRelevantCharacter = 0;
-		var classifications = (lineToTokenize.LineCache as SemanticEditorSession.TokenCache)?.TokenTypes;
+		var classifications = (lineToTokenize.Kind as SemanticEditorSession.TokenCache)?.TokenTypes;
 
-		string text = lineToTokenize.LineText;
-		StructuralXmlDescription newStructuralDescription = null;
+		string text = lineToTokenize.Name;
+		IMatchableNode newStructuralDescription = null;
 		if (beginStructuralDescription is CarryOverState carryOver)
 		{
 			firstRelevantCharacter = start = carryOver.Text.Length + 1;
@@ -88,14 +88,14 @@ public class CSharpTokenizer : IEditorServices
 			{
 				// Semantic classifications are keyed by this line's index and the column relative
 				// to the real line start, not the offset in the combined text.
-				if (classifications != null && classifications.TryGetValue(new SourceCoordinates(lineToTokenize.LineIndex, st - firstRelevantCharacter), out var mappedTokenType))
+				if (classifications != null && classifications.TryGetValue(new SourceCoordinates(lineToTokenize.Position, st - firstRelevantCharacter), out var mappedTokenType))
 					tokenTypeEx = mappedTokenType;
 			}
 			// Offsets are shifted back by firstRelevantCharacter so they index into LineText, not
 			// into the carried-over text.
-			var tokenDisplay = new LineTokenDisplayStyle(Styles[(int)tokenTypeEx], st - firstRelevantCharacter, end - firstRelevantCharacter, lineToTokenize.LineText);
+			var tokenDisplay = new LexToken(Styles[(int)tokenTypeEx], st - firstRelevantCharacter, end - firstRelevantCharacter, lineToTokenize.Name);
 			if (tokenType == CSharpTokenType.Operator && str == ".")
-				tokenDisplay.Flags |= LineElementFlags.ParsingHintBit;
+				tokenDisplay.State |= Permission.ParsingHintBit;
 			elements.Add(tokenDisplay);
 			start = end;
 		}
@@ -182,21 +182,21 @@ public class CSharpTokenizer : IEditorServices
 		}
 	}
 
-	public class TokenFormat : StyleBasedTokenDescription, ICachbableTokenDescription
+	public class TokenFormat : IPresentable
 	{
 		public readonly CSharpTokenType TokenType;
-		private readonly TokenFlags _flags;
+		private readonly ViewOptions _flags;
 		private object? _presenterCache;
 
-		public TokenFlags Flags => _flags;
+		public ViewOptions Flags => _flags;
 
 		public TokenFormat(CSharpTokenType type)
 		{
 			TokenType = type;
 			if (type == CSharpTokenType.Identifier)
-				_flags = _flags | TokenFlags.CanPopTypeName;
+				_flags = _flags | ViewOptions.CanPopTypeName;
 			if (type == CSharpTokenType.Comment || type == CSharpTokenType.Literal)
-				_flags = _flags | TokenFlags.StringOrCommentBit;
+				_flags = _flags | ViewOptions.StringOrCommentBit;
 		}
 
 		public object RawValueForColorMapping => TokenType;
@@ -220,7 +220,7 @@ public class CSharpTokenizer : IEditorServices
 		public override string ToString()=>TokenType.ToString();
 	}
 
-	private class CarryOverState : StructuralXmlDescription
+	private class CarryOverState : IMatchableNode
 	{
 		public readonly string Text;
 
@@ -233,7 +233,7 @@ public class CSharpTokenizer : IEditorServices
 		/// Two carry-over states are equal when their carried text matches, so an unchanged spill
 		/// does not force the next line to be re-tokenized.
 		/// </summary>
-		public bool IsSameState(StructuralXmlDescription other)
+		public bool Matches(IMatchableNode other)
 		{
 			return other is CarryOverState && ((CarryOverState)other).Text == Text;
 		}

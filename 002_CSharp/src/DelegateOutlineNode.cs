@@ -12,24 +12,24 @@ using ZalmeZa.Tools;
 
 internal class DelegateOutlineNode : OutlineNode
 {
-	public DelegateOutlineNode(ReconstructedOutline wf, DelegateDeclarationSyntax statement, OutlineNode anchorStatement, List<ParseDiagnostic> statementQueue)
-		: base(wf, statement, anchorStatement, statementQueue, new LocalVisitableNodeName(null, statement.Identifier.ToString()), GeneralizedSymbolType.Delegate)
+	public DelegateOutlineNode(ReconstructedOutline wf, DelegateDeclarationSyntax statement, OutlineNode anchorStatement, List<ICounted> statementQueue)
+		: base(wf, statement, anchorStatement, statementQueue, new LocalVisitableNodeName(null, statement.Identifier.ToString()), GeneralizedSymbolType.Type)
 	{
 		// Flagged so the delegate is still indexed even though it is not reached by the
 		// visitable-tree walk.
 		Flags |= SemanticOutlineNodeFlags.IndexOutsideOfVisitableTree;
 	}
 
-	public override GenericQuote BuildQuote(QuoteFlags flags)
+	public override ExportSnippet BuildQuote(ColorScheme flags)
 	{
 		// Tooltips for a delegate fall back to the status-bar quote, so both show the same header
 		// text.
-		if (flags == QuoteFlags.Tooltip)
-			flags = QuoteFlags.StatusBar;
+		if (flags == ColorScheme.Dark)
+			flags = ColorScheme.HighContrast;
 		return base.BuildQuote(flags);
 	}
 
-	public override bool ComputeIndexableName(ref IndexableName qsr)
+	public override bool ComputeIndexableName(ref SymbolPath qsr)
 	{
 		return ComputeIndexableNameWithParent(ref qsr, IndexableNameSubtype.CSharpDelegate, false);
 	}

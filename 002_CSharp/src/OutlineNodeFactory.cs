@@ -32,7 +32,7 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 		return "(" + string.Join(",", ps.Select(p => sc.GetSpanText(p.Type.Span)).ToArray()) + ")";
 	}
 
-	protected bool ComputeIndexableNameWithParent(ref FuzzySearchableNameBuilder nameBuilder, IndexableNameSubtype nameSubtype, bool useParentType = false)
+	protected bool ComputeIndexableNameWithParent(ref SymbolPath nameBuilder, IndexableNameSubtype nameSubtype, bool useParentType = false)
 	{
 		// With useParentType the walk skips one level. A VariableNode's parent is a FieldNode,
 		// which keeps the base ComputeIndexableName that returns false, so the owning type
@@ -46,11 +46,11 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 		if (parent?.ComputeIndexableName(ref nameBuilder) != true)
 			return false;
 
-		nameBuilder.Append(Name.PrimaryName, nameSubtype, Name.Disambiguation);
+		nameBuilder.Push(Name.PrimaryName, nameSubtype, Name.Disambiguation);
 		return true;
 	}
 
-	public static OutlineNode CreateNode(ReconstructedOutline sc, OutlineNode parent, SyntaxNode n, List<ParseDiagnostic> scatList)
+	public static OutlineNode CreateNode(ReconstructedOutline sc, OutlineNode parent, SyntaxNode n, List<ICounted> scatList)
 	{
 		if (n is UsingDirectiveSyntax)
 			return new UsingNode(sc, (UsingDirectiveSyntax)n, parent, scatList);
@@ -111,7 +111,7 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 		else if (n is QualifiedNameSyntax || n is BaseListSyntax || n is AttributeListSyntax || n is IdentifierNameSyntax || n is TypeParameterListSyntax || n is TypeParameterConstraintClauseSyntax || n is ParameterListSyntax)
 			return null;
 		else
-			return new OutlineNode(sc, n, parent, scatList, new LocalVisitableNodeName(n.Kind().ToString()), GeneralizedSymbolType.DebugOnlyNode, -1, true)
+			return new OutlineNode(sc, n, parent, scatList, new LocalVisitableNodeName(n.Kind().ToString()), GeneralizedSymbolType.Unknown, -1, true)
 			{ Flags = SemanticOutlineNodeFlags.GreyedOutInTooltip };
 	}
 
@@ -153,12 +153,12 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 		return default(OutlineItem);
 	}
 
-	public virtual QuoteCategory BuildQuote(QuoteKind kind)
+	public virtual ExportSnippet BuildQuote(ColorScheme kind)
 	{
-		return QuoteCategory.Create(this, kind);
+		return ExportSnippet.CreateWholeNode(this, kind);
 	}
 
-	public virtual bool ComputeIndexableName(ref FuzzySearchableNameBuilder nameBuilder)
+	public virtual bool ComputeIndexableName(ref SymbolPath nameBuilder)
 	{
 		return false;
 	}
@@ -168,24 +168,24 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 
 sealed class EnumMemberNode : OutlineNode
 {
-	public EnumMemberNode(ReconstructedOutline sc, EnumMemberDeclarationSyntax n, OutlineNode parent, List<ParseDiagnostic> scatList) :
-		base(sc, n, parent, scatList, new LocalVisitableNodeName("enumconst", n.Identifier.ToString()), GeneralizedSymbolType.EnumConstant, -1, false)
+	public EnumMemberNode(ReconstructedOutline sc, EnumMemberDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList) :
+		base(sc, n, parent, scatList, new LocalVisitableNodeName("enumconst", n.Identifier.ToString()), GeneralizedSymbolType.Constant, -1, false)
 	{
 	}
 
-	public override bool ComputeIndexableName(ref FuzzySearchableNameBuilder nameBuilder)
+	public override bool ComputeIndexableName(ref SymbolPath nameBuilder)
 	{
-		return ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.EnumConst);
+		return ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.Constant);
 	}
 
-	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.EnumConst;
+	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.Constant;
 
-	public override QuoteCategory BuildQuote(QuoteKind kind)
+	public override ExportSnippet BuildQuote(ColorScheme kind)
 	{
 		// An enum constant has nothing to quote hierarchically, so a hierarchical request is
 		// answered with a plain quote.
-		if (kind == QuoteKind.QuoteHierarchically)
-			kind = QuoteKind.Quote;
+		if (kind == ColorScheme.Dark)
+			kind = ColorScheme.HighContrast;
 		return base.BuildQuote(kind);
 	}
 }
@@ -195,7 +195,7 @@ abstract class ScopedOutlineNode : OutlineNode, IBracedNode
 	protected SyntaxToken openBraceToken, closeBraceToken;
 	protected SourceCoordinates openBraceStart = SourceCoordinates.Invalid, closeBraceStart = SourceCoordinates.Invalid, headerEnd = SourceCoordinates.Invalid;
 
-	public ScopedOutlineNode(ReconstructedOutline sc, SyntaxNode n, OutlineNode parent, List<ParseDiagnostic> scatList, LocalVisitableNodeName name, GeneralizedSymbolType symbolType, SyntaxToken openBraceToken, SyntaxToken closeBraceToken, int navigationCriteria = -1, bool useParentNamespace = true)
+	public ScopedOutlineNode(ReconstructedOutline sc, SyntaxNode n, OutlineNode parent, List<ICounted> scatList, LocalVisitableNodeName name, GeneralizedSymbolType symbolType, SyntaxToken openBraceToken, SyntaxToken closeBraceToken, int navigationCriteria = -1, bool useParentNamespace = true)
 		: base(sc, n, parent, scatList, name, symbolType, navigationCriteria, useParentNamespace)
 	{
 		this.openBraceToken = openBraceToken;
@@ -225,11 +225,11 @@ abstract class ScopedOutlineNode : OutlineNode, IBracedNode
 			Flags |= SemanticOutlineNodeFlags.NoChildren;
 	}
 
-	public override QuoteCategory BuildQuote(QuoteKind kind)
+	public override ExportSnippet BuildQuote(ColorScheme kind)
 	{
 		// This falls back to the plain quote when TryCreate cannot build one from the brace
 		// coordinates, for example when they are still Invalid.
-		var r = QuoteCategory.TryCreate(this, kind, openBraceStart, closeBraceStart, headerEnd);
+		var r = ExportSnippet.TryCreateFromCoordinates(this, kind, openBraceStart, closeBraceStart, headerEnd);
 		return r != null ? r.Value : base.BuildQuote(kind);
 	}
 
@@ -262,24 +262,24 @@ abstract class ScopedOutlineNode : OutlineNode, IBracedNode
 
 sealed class NamespaceNode : ScopedOutlineNode
 {
-	public NamespaceNode(ReconstructedOutline sc, NamespaceDeclarationSyntax n, OutlineNode parent, List<ParseDiagnostic> scatList) :
+	public NamespaceNode(ReconstructedOutline sc, NamespaceDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList) :
 		base(sc, n, parent, scatList, new LocalVisitableNodeName("namespace", n.Name.ToString(), VisitableNameFlags.DisambiguationGreyedOutInSquirrel),
 			GeneralizedSymbolType.Namespace, n.OpenBraceToken, n.CloseBraceToken)
 	{
-		Flags |= SemanticOutlineNodeFlags.NavigationCandidateBit0 | SemanticOutlineNodeFlags.NavigationCandidateBit1 | SemanticOutlineNodeFlags.NavigationCandidateBit16;
+		Flags |= SemanticOutlineNodeFlags.DefaultExpanded | SemanticOutlineNodeFlags.CanAutoSelectFromRange | SemanticOutlineNodeFlags.ChildrenMayHaveAnnotations;
 	}
 
-	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.NamespacePrefix;
+	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.Namespace;
 
-	public override bool ComputeIndexableName(ref FuzzySearchableNameBuilder nameBuilder)
+	public override bool ComputeIndexableName(ref SymbolPath nameBuilder)
 	{
 		var parts = Name.PrimaryName.Split('.');
 
 		// Levels are reset, so a namespace is indexed by its declared name only and never by an
 		// enclosing namespace. "A.B" gives the two levels A and B.
-		nameBuilder.ResetLevels();
+		nameBuilder.Clear();
 		foreach (var x in parts)
-			nameBuilder.Append(x, IndexableNameSubtype.NamespacePrefix, null);
+			nameBuilder.Push(x, IndexableNameSubtype.Namespace, null);
 		return true;
 	}
 }
@@ -291,44 +291,44 @@ sealed class TypeNode : ScopedOutlineNode
 	/// passes "interface" as the type string only there.
 	/// </summary>
 	public bool IsInterface => Name.NodeType == "interface";
-	public TypeNode(ReconstructedOutline sc, SyntaxNode n, OutlineNode parent, string type, string name, List<ParseDiagnostic> scatList, SyntaxToken openBrace, SyntaxToken closeBrace, int navigationCriteria)
-		: base(sc, n, parent, scatList, new LocalVisitableNodeName(type, name, VisitableNameFlags.DisambiguationGreyedOutInSquirrel), GeneralizedSymbolType.Class, openBrace, closeBrace, navigationCriteria)
+	public TypeNode(ReconstructedOutline sc, SyntaxNode n, OutlineNode parent, string type, string name, List<ICounted> scatList, SyntaxToken openBrace, SyntaxToken closeBrace, int navigationCriteria)
+		: base(sc, n, parent, scatList, new LocalVisitableNodeName(type, name, VisitableNameFlags.DisambiguationGreyedOutInSquirrel), GeneralizedSymbolType.Type, openBrace, closeBrace, navigationCriteria)
 	{
-		Flags |= SemanticOutlineNodeFlags.NavigationCandidateBit1 | SemanticOutlineNodeFlags.NavigationCandidateBit4 |
-			SemanticOutlineNodeFlags.NavigationCandidateBit14 | SemanticOutlineNodeFlags.NavigationCandidateBit15 |
-			SemanticOutlineNodeFlags.NavigationCandidateBit16;
+		Flags |= SemanticOutlineNodeFlags.CanAutoSelectFromRange | SemanticOutlineNodeFlags.SuggestEditingScope |
+			SemanticOutlineNodeFlags.CreateNavigationAnnotation | SemanticOutlineNodeFlags.CreateAuxiliaryScopeAnnotation |
+			SemanticOutlineNodeFlags.ChildrenMayHaveAnnotations;
 	}
 
-	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.Type;
+	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.Class;
 
-	public override bool ComputeIndexableName(ref FuzzySearchableNameBuilder nameBuilder)
+	public override bool ComputeIndexableName(ref SymbolPath nameBuilder)
 	{
 		// A type with no indexable parent (for example one declared at top level) is indexed from
 		// its own name alone. Its dotted parts are added as namespace-prefix levels, so "Foo"
 		// gives one level and "A.B" gives two.
-		if (ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.Type))
+		if (ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.Class))
 			return true;
 
 		var parts = Name.PrimaryName.Split('.');
-		nameBuilder.ResetLevels();
+		nameBuilder.Clear();
 		foreach (var x in parts)
-			nameBuilder.Append(x, IndexableNameSubtype.NamespacePrefix, null);
+			nameBuilder.Push(x, IndexableNameSubtype.Namespace, null);
 		return true;
 	}
 }
 
 sealed class UsingNode : OutlineNode
 {
-	public UsingNode(ReconstructedOutline sc, UsingDirectiveSyntax n, OutlineNode parent, List<ParseDiagnostic> scatList) :
-		base(sc, n, parent, scatList, new LocalVisitableNodeName("using", n.Name.ToString(), VisitableNameFlags.DisambiguationGreyedOutInSquirrel), GeneralizedSymbolType.UsingNamespaceDirective, -1, true)
+	public UsingNode(ReconstructedOutline sc, UsingDirectiveSyntax n, OutlineNode parent, List<ICounted> scatList) :
+		base(sc, n, parent, scatList, new LocalVisitableNodeName("using", n.Name.ToString(), VisitableNameFlags.DisambiguationGreyedOutInSquirrel), GeneralizedSymbolType.Include, -1, true)
 	{
-		Flags |= SemanticOutlineNodeFlags.NavigationCandidateBit1;
+		Flags |= SemanticOutlineNodeFlags.CanAutoSelectFromRange;
 	}
 }
 
 partial class MemberNode : ScopedOutlineNode
 {
-	public override bool ComputeIndexableName(ref FuzzySearchableNameBuilder nameBuilder)
+	public override bool ComputeIndexableName(ref SymbolPath nameBuilder)
 	{
 		return ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.Function);
 	}
@@ -346,27 +346,27 @@ sealed class FieldNode : OutlineNode
 		return new LocalVisitableNodeName(null, "<" + string.Join(",", l.Select(z => z.Identifier.ToString())) + ">");
 	}
 
-	public FieldNode(ReconstructedOutline sc, FieldDeclarationSyntax n, OutlineNode parent, List<ParseDiagnostic> scatList) :
-		base(sc, n, parent, scatList, GetFieldNames(n.Declaration.Variables), GeneralizedSymbolType.FieldList, -1, true)
+	public FieldNode(ReconstructedOutline sc, FieldDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList) :
+		base(sc, n, parent, scatList, GetFieldNames(n.Declaration.Variables), GeneralizedSymbolType.Field, -1, true)
 	{
 		// The child is built with this list as its parent, so VariableNode's parent-type lookup
 		// can skip past it.
 		ChildNodes = n.Declaration.Variables.Select(v => new VariableNode(sc, v, this, scatList, false)).Where(x => x != null).ToArray();
-		Flags |= SemanticOutlineNodeFlags.NavigationCandidateBit1;
+		Flags |= SemanticOutlineNodeFlags.CanAutoSelectFromRange;
 	}
 
-	public FieldNode(ReconstructedOutline sc, EventFieldDeclarationSyntax n, OutlineNode parent, List<ParseDiagnostic> scatList) : base(sc, n, parent, scatList, GetFieldNames(n.Declaration.Variables), GeneralizedSymbolType.FieldList, -1, true)
+	public FieldNode(ReconstructedOutline sc, EventFieldDeclarationSyntax n, OutlineNode parent, List<ICounted> scatList) : base(sc, n, parent, scatList, GetFieldNames(n.Declaration.Variables), GeneralizedSymbolType.Field, -1, true)
 	{
 		// Event fields use the same layout. Only the symbol type of each child differs.
 		ChildNodes = n.Declaration.Variables.Select(v => new VariableNode(sc, v, this, scatList, true)).Where(x => x != null).ToArray();
-		Flags |= SemanticOutlineNodeFlags.NavigationCandidateBit1;
+		Flags |= SemanticOutlineNodeFlags.CanAutoSelectFromRange;
 	}
 
-	public override QuoteCategory BuildQuote(QuoteKind kind)
+	public override ExportSnippet BuildQuote(ColorScheme kind)
 	{
 		// A hierarchical request is answered with a plain quote of the whole declaration.
-		if (kind == QuoteKind.QuoteHierarchically)
-			kind = QuoteKind.Quote;
+		if (kind == ColorScheme.Dark)
+			kind = ColorScheme.HighContrast;
 		return base.BuildQuote(kind);
 	}
 }
@@ -374,16 +374,16 @@ sealed class FieldNode : OutlineNode
 //field (one item from generic field declaration)
 sealed class VariableNode : OutlineNode
 {
-	public VariableNode(ReconstructedOutline sc, VariableDeclaratorSyntax n, OutlineNode parent, List<ParseDiagnostic> scatList, bool isEvent) :
-		base(sc, n, parent, scatList, new LocalVisitableNodeName(null, n.Identifier.ToString()), isEvent ? GeneralizedSymbolType.EventField : GeneralizedSymbolType.Field, -1, true)
+	public VariableNode(ReconstructedOutline sc, VariableDeclaratorSyntax n, OutlineNode parent, List<ICounted> scatList, bool isEvent) :
+		base(sc, n, parent, scatList, new LocalVisitableNodeName(null, n.Identifier.ToString()), isEvent ? GeneralizedSymbolType.Event : GeneralizedSymbolType.Field, -1, true)
 	{
-		Flags |= SemanticOutlineNodeFlags.NavigationCandidateBit1;
+		Flags |= SemanticOutlineNodeFlags.CanAutoSelectFromRange;
 	}
 
-	public override bool ComputeIndexableName(ref FuzzySearchableNameBuilder nameBuilder)
+	public override bool ComputeIndexableName(ref SymbolPath nameBuilder)
 	{
-		return ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.Field, true);
+		return ComputeIndexableNameWithParent(ref nameBuilder, IndexableNameSubtype.Variable, true);
 	}
 
-	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.Field;
+	public override IndexableNameSubtype FilterableKind => IndexableNameSubtype.Variable;
 }

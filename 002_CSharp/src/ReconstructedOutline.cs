@@ -9,20 +9,20 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 public class ReconstructedOutline : IOutline,xrr.IReconstructedSemanticOutline
 {
 	CompilationUnitSyntax root;
-	ParseReporter reporter;
+	SourceText reporter;
 
 	private readonly xrr.ISemanticOutlineNode[] topLevelNodes;
 	private readonly xrr.ISemanticOutlineParser parser;
 	private readonly int order;
 
     internal List<OutlineNode> Candidates = new List<OutlineNode>();
-    public ReconstructedOutline(CompilationUnitSyntax root, ParseReporter reporter, CSharpOutlineParser parser, int order)
+    public ReconstructedOutline(CompilationUnitSyntax root, SourceText reporter, CSharpOutlineParser parser, int order)
 	{
 		this.root = root;
 		this.reporter = reporter;
 		this.parser = parser;
 		this.order = order;
-		var globalFuncs = new List<ParseDiagnostic>();
+		var globalFuncs = new List<ICounted>();
 		var nodes = new List<OutlineNode>();
 
         foreach (var node in root.ChildNodes())
@@ -47,7 +47,7 @@ public class ReconstructedOutline : IOutline,xrr.IReconstructedSemanticOutline
 		// collected.
 		topLevelNodes = WrapNodes(nodes.ToArray(), null);
 		// Problems gathered while building nodes are reported as warnings, not errors.
-		reporter.tfm2(globalFuncs, ReportLevel.Warning);
+		reporter.ApplyPositions(globalFuncs, Encoding2.Ascii);
     }
 
 	internal xrr.ISemanticOutlineNode[] WrapNodes(xrr.ISemanticOutlineNode[] nodes, xrr.ISemanticOutlineNode parent) =>
@@ -62,7 +62,7 @@ public class ReconstructedOutline : IOutline,xrr.IReconstructedSemanticOutline
     public OutlineItem[] CollectEntries() => Candidates.Select(d => d.GetHoverInfo()).Where(d => d.eul2()).ToArray();
 
     internal string GetSpanText(TextSpan a2) {
-        var text = reporter.vci2;
+        var text = reporter.Text;
         // Spans outside the reported text, or inverted spans, yield null instead of throwing from
         // Substring.
         if (a2.Start > text.Length || a2.End > text.Length || a2.End < a2.Start)

@@ -37,9 +37,9 @@ internal class UsingDirectiveGroupNode : UsingScopeNode, ISemanticOutlineNode
 
 	public LocalVisitableNodeName Name => new LocalVisitableNodeName(null, GroupName);
 
-	public GenericQuote BuildQuote(QuoteFlags flags)
+	public ExportSnippet BuildQuote(ColorScheme flags)
 	{
-		return new GenericQuote(EntireRange, null);
+		return new ExportSnippet(EntireRange, null);
 	}
 
 	public override string ToString()
@@ -47,7 +47,7 @@ internal class UsingDirectiveGroupNode : UsingScopeNode, ISemanticOutlineNode
 		return GroupName;
 	}
 
-	public bool ComputeIndexableName(ref IndexableName qsr)
+	public bool ComputeIndexableName(ref SymbolPath qsr)
 	{
 		// The synthetic group is never indexed by name.
 		return false;

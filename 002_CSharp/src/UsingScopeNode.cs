@@ -24,13 +24,13 @@ internal class UsingScopeNode
 		node = outlineNode;
 	}
 
-	public ScopeEditor CreateScopeEditor()
+	public IQuoteFormatter CreateScopeEditor()
 	{
 		ZalmeZa.Parsing.SemanticOutline.ISemanticOutlineNode outlineNode = null;
 		// Namespace nodes and nodes without their own scope are passed on as null to the editor.
 		if ((node is ScopedOutlineNode) && (!(node is NamespaceNode)))
 			outlineNode = node;
 		// The editor works on 'using' statements and is tagged with the preprocessor symbol type.
-		return new UsingScopeEditor("'using' statements", GeneralizedSymbolType.Preprocessor, outlineNode);
+		return new ReferencedNodeQuotingOptions("'using' statements", GeneralizedSymbolType.PreprocessorMacro, outlineNode);
 	}
 }

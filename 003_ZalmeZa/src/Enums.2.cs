@@ -263,6 +263,8 @@ public enum ViewOptions
     HighlightCurrentLine = 16,
     ShowFolding = 32,
     ReadOnly = 64,
+    CanPopTypeName = 128,
+    StringOrCommentBit = 256,
 }
 
 public enum PowerState

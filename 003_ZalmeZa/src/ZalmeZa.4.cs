@@ -813,6 +813,7 @@ public enum Permission
     Admin = 64,
     Delete = 32,
     Modify = 16,
+    ParsingHintBit = 128,
 }
 
 public interface IStreamReader2 : System.IDisposable

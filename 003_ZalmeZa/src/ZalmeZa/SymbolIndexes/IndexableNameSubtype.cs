@@ -19,6 +19,8 @@ namespace ZalmeZa.SymbolIndexes
 		Variable,
 		[DisplayInfo("Constants", null)]
 		Constant,
+		CSharpProperty,
+		CSharpDelegate,
 
 		/// <summary>
 		/// Limit sits after the last real kind and gives their count; new kinds must go before it.

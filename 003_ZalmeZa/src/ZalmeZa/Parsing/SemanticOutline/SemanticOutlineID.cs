@@ -6,7 +6,7 @@ using ZalmeZa.Editor.Coordinates;
 namespace ZalmeZa.Parsing.SemanticOutline
 {
 	/// <summary>
-	/// Bit flags, one bit each; the next free value is 0x20000.
+	/// Bit flags, one bit each; the next free value is 0x8000000.
 	/// </summary>
 	[Flags]
 	public enum SemanticOutlineNodeFlags
@@ -64,6 +64,16 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		/// Flag indicates that children may have annotations. Setting this flag may resolve some inconsistencies, but cause perfomance issues, because it will recompute descendants coordinates. 
 		/// </summary>
 		ChildrenMayHaveAnnotations = 0x10000,
+		GreyedOutInTooltip = 0x20000,
+		NoChildren = 0x40000,
+		Visitable = 0x80000,
+		IsGetterSetter = 0x100000,
+		HasBody = 0x200000,
+		Prototype = 0x400000,
+		Override = 0x800000,
+		IndexOutsideOfVisitableTree = 0x1000000,
+		Collapsible = 0x2000000,
+		Synthetic = 0x4000000,
 	}
 
 	/// <summary>

@@ -1,0 +1,6 @@
+/// <summary>
+/// An outline node whose body stands between braces.
+/// </summary>
+interface IBracedNode
+{
+}
