@@ -13,11 +13,11 @@ using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Parsing;
 using ZalmeZa.Parsing.SemanticOutline;
 
-public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISemanticOutlineParser, IParserDriver
+public class CSharpOutlineParser : ParseProviderBase, ISemanticOutlineProvider, ISemanticOutlineParser, IPartitionSource
 {
 	private CSharpTokenizer m_tokenizer;
 	private readonly string m_driverID;
-	private readonly ILanguageSettings m_language = new CSharpLanguageSettings("csharp", ".");
+	private readonly ILabelFormatter m_language = new NamedQuery("csharp", ".");
 
 	public CSharpOutlineParser(CSharpTokenizer tokenizer, DriverDescriptor descriptor)
 	{
@@ -25,13 +25,13 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		m_driverID  = descriptor?.GetID();
 	}
 
-	public IEditorOptions FormattingOptions => default(IEditorOptions);
+	public ByteSegment Buffer => default(ByteSegment);
 
-	public ILanguageSettings Language => m_language;
+	public ILabelFormatter LabelFormatter => m_language;
 
 	public string DriverID => m_driverID;
 
-	public override IJob<IHighlightingResult> CreateHighlightingJob(IHighlightingRequest request)
+	public override IConverter3<EditorContracts.INodeHost> CreateMatcher(EditorContracts.IAnnotatedNode request)
 	{
 		return new HighlightingJob(this, request);
 	}
@@ -49,7 +49,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		}
 	}
 
-	public override IDefinitionLocator CreateDefinitionLocator(DefinitionRequest request)
+	public override DocumentPositions.IResultWithFlag CreateSource(DocumentPositions.IGoToRequest request)
 	{
 		return new DefinitionLocator(this, request);
 	}
@@ -75,19 +75,19 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 			throw new Exception("Found errors while parsing file");
 	}
 
-	public IReferenceFinder CreateReferenceFinder(IReferenceContext context, ReferenceTarget[] targets)
+	public IEntityVisitor CreatePartition(MultipleSymbolLookupContext context, NodeBatch[] targets)
 	{
 		return new ReferenceFinder(context, targets);
 	}
 
-	private class HighlightingJob : IJob<IHighlightingResult>
+	private class HighlightingJob : IConverter3<EditorContracts.INodeHost>
 	{
-		private EditorDocument _document;
+		private ParseLocation _document;
 		private CSharpOutlineParser _parser;
 
-		public HighlightingJob(CSharpOutlineParser parser, IHighlightingRequest request)
+		public HighlightingJob(CSharpOutlineParser parser, EditorContracts.IAnnotatedNode request)
 		{
-			_document = request.GetDocument();
+			_document = request.Details;
 			_parser   = parser;
 		}
 
@@ -123,16 +123,16 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		/// <summary>
 		/// The outline is always built, even when there is no symbol service or the lookup fails.
 		/// </summary>
-		public IHighlightingResult Execute(IJobContext context)
+		public EditorContracts.INodeHost Convert(IPersistableNode context)
 		{
-			var renderer           = new ParseReporter(_document.Text);
-			var root               = CSharpSyntaxTree.ParseText(SourceText.From(renderer.FileContents)).GetCompilationUnitRoot();
-			var reconstructedModel = new ReconstructedOutline(root, renderer, _parser, _document.DocumentPath);
+			var renderer           = new SourceText(_document.Text);
+			var root               = CSharpSyntaxTree.ParseText(renderer.Text).GetCompilationUnitRoot();
+			var reconstructedModel = new ReconstructedOutline(root, renderer, _parser, _document.LineIndex);
 
 			bool updated = false;
 			// Semantic colouring only happens when the document's tokens are the C# session cache,
 			// since that cache is what holds the symbol service.
-			if (_document.Tokens is SemanticEditorSession.TokenCache tokenCache)
+			if (_document.Source is SemanticEditorSession.TokenCache tokenCache)
 			{
 				var symbolService = tokenCache.RemoteService;
 				if (symbolService != null)
@@ -144,7 +144,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 						var symbolTypes = new Dictionary<int, CSharpTokenType>();
 						CollectStuff(root, pendingSymbols, symbolTypes);
 						var groupedRequest = symbolService.ResolveSymbols(
-							_document.Project.FullPath,
+							_document.Document.FullPath,
 							new[]
 							{
 								new RemoteProjectRequest.SymbolRequestGroup(
@@ -155,7 +155,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 						// FirstOrDefault on a null or empty reply yields a default group whose
 						// Symbols is null, which the loop below replaces with an empty array.
 						var symbols = groupedRequest?.FirstOrDefault().Symbols;
-						List<ParseReporter.TokenPair<int, CSharpTokenType>> relevantSymbols = new List<ParseReporter.TokenPair<int, CSharpTokenType>>();
+						List<SourceText.KeyedItem<int, CSharpTokenType>> relevantSymbols = new List<SourceText.KeyedItem<int, CSharpTokenType>>();
 						foreach (var symbol in symbols ?? new RemoteProjectReply.ResolvedSymbol[0])
 						{
 							// Answers from the symbol service overwrite the kinds taken from
@@ -165,18 +165,18 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 						}
 
 						foreach (var sym in symbolTypes)
-							relevantSymbols.Add(new ParseReporter.TokenPair<int, CSharpTokenType>(sym.Key, sym.Value));
+							relevantSymbols.Add(new SourceText.KeyedItem<int, CSharpTokenType>(sym.Key, sym.Value));
 
 						Dictionary<SourceCoordinates, CSharpTokenType> classifications = new Dictionary<SourceCoordinates, CSharpTokenType>();
 						// Passing symbolTypes in key order assumes the offsets come out ascending,
 						// which holds when entries were only ever added and never removed, since
 						// CollectStuff visits nodes depth-first in source order.
-						foreach (var pair in renderer.MapSortedOffsetsToCoordinates(relevantSymbols, ReportLevel.Warning, null))
+						foreach (var pair in renderer.MapOffsets(relevantSymbols, Encoding2.Ascii, null))
 						{
 							// Offsets whose kind is None are dropped here so they get no entry in
 							// the classification map.
-							if (pair.Second != CSharpTokenType.None)
-								classifications[pair.First.Start] = pair.Second;
+							if (pair.Value != CSharpTokenType.None)
+								classifications[pair.Key.Coordinates] = pair.Value;
 						}
 
 						tokenCache.SetTokenTypes(classifications);
@@ -192,12 +192,12 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		}
 	}
 
-	private class DefinitionLocator : IDefinitionLocator, IJob<DefinitionResult>
+	private class DefinitionLocator : DocumentPositions.IResultWithFlag
 	{
 		private readonly CSharpOutlineParser _parser;
-		private readonly DefinitionRequest _request;
+		private readonly DocumentPositions.IGoToRequest _request;
 
-		public DefinitionLocator(CSharpOutlineParser parser, DefinitionRequest request)
+		public DefinitionLocator(CSharpOutlineParser parser, DocumentPositions.IGoToRequest request)
 		{
 			_parser  = parser;
 			_request = request;
@@ -206,18 +206,18 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		/// <summary>
 		/// Without a token cache the locator has no way to reach the symbol service.
 		/// </summary>
-		public bool IsUnavailable => _request.GetDocument().Tokens == null;
+		public bool IsFinal => _request.Details.Source == null;
 
-		public DefinitionResult Execute(IJobContext context)
+		public DocumentPositions.IResult Convert(IPersistableNode context)
 		{
-			var document      = _request.GetDocument();
-			var symbolService = (document.Tokens as SemanticEditorSession.TokenCache)?.RemoteService;
+			var document      = _request.Details;
+			var symbolService = (document.Source as SemanticEditorSession.TokenCache)?.RemoteService;
 			if (symbolService == null)
 				return null;
-			var renderer = new ParseReporter(document.Text);
-			var index    = renderer.ComputeOffsetForCoordinates(document.CursorPosition);
+			var renderer = new SourceText(document.Text);
+			var index    = renderer.CoordinatesToCharOffset(document.Position);
 			var defs = symbolService.ResolveSymbols(
-				document.Project.FullPath,
+				document.Document.FullPath,
 				new[]
 				{
 					new RemoteProjectRequest.SymbolRequestGroup(
@@ -234,7 +234,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 				var reference = symbol.References?.FirstOrDefault(
 					r => r.ReferenceKind == RemoteProjectReply.ReferenceKind.Definition);
 				if (reference != null && reference.Value.ReferenceKind == RemoteProjectReply.ReferenceKind.Definition)
-					return new DefinitionLocation(
+					return new DocumentPositions.DocumentPosition(
 						new DocumentPath(reference.Value.Path),
 						new SourceCoordinates(reference.Value.Line, reference.Value.CharOffset));
 			}
@@ -250,28 +250,28 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 	private class SymbolLookupRequest
 	{
 		private RemoteProjectRequest.ResolveSymbolRequestKind _requestKind;
-		public readonly Dictionary<int, SymbolReferences> resultsByOffset = new Dictionary<int, SymbolReferences>();
+		public readonly Dictionary<int, DocumentRequest> resultsByOffset = new Dictionary<int, DocumentRequest>();
 
-		public SymbolLookupRequest(ReferenceKind2 kind)
+		public SymbolLookupRequest(TokenKind kind)
 		{
 			switch (kind)
 			{
-				case ReferenceKind2.Definition:
+				case TokenKind.Definition:
 					_requestKind = RemoteProjectRequest.ResolveSymbolRequestKind.LocateSymbolDefinitions;
 					break;
-				case ReferenceKind2.DefinitionWithBody:
+				case TokenKind.DefinitionWithBody:
 					_requestKind = RemoteProjectRequest.ResolveSymbolRequestKind.LocateSymbolDefinitionsResolvingToFunctionBodies;
 					break;
-				case ReferenceKind2.References:
+				case TokenKind.References:
 					_requestKind = RemoteProjectRequest.ResolveSymbolRequestKind.LocateSymbolReferences;
 					break;
-				case ReferenceKind2.Overrides:
+				case TokenKind.Overrides:
 					_requestKind = RemoteProjectRequest.ResolveSymbolRequestKind.LocateSymbolOverrides;
 					break;
-				case ReferenceKind2.ChildClasses:
+				case TokenKind.ChildClasses:
 					_requestKind = RemoteProjectRequest.ResolveSymbolRequestKind.LocateChildClasses;
 					break;
-				case ReferenceKind2.TypeDeclaration:
+				case TokenKind.TypeDeclaration:
 					_requestKind = RemoteProjectRequest.ResolveSymbolRequestKind.LocateSymbolTypeDeclaration;
 					break;
 				// Kinds with no case above fall back to a plain name and kind lookup.
@@ -287,32 +287,32 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		}
 	}
 
-	private class ReferenceFinder : IReferenceFinder
+	private class ReferenceFinder : IEntityVisitor
 	{
-		private readonly IReferenceContext _context;
-		private readonly ReferenceTarget[] _targets;
+		private readonly MultipleSymbolLookupContext _context;
+		private readonly NodeBatch[] _targets;
 
-		public ReferenceFinder(IReferenceContext context, ReferenceTarget[] targets)
+		public ReferenceFinder(MultipleSymbolLookupContext context, NodeBatch[] targets)
 		{
 			_context = context;
 			_targets = targets;
 		}
 
-		public void Resolve(IJobContext context)
+		public void Visit(IPersistableNode context)
 		{
 			foreach (var target in _targets)
 			{
-				var tokenCache = target.Document?.GetSession().Tokens as SemanticEditorSession.TokenCache;
+				var tokenCache = target.Session?.Outline.GetSession().Document as SemanticEditorSession.TokenCache;
 				if (tokenCache == null)
 					continue;
 				var symbolService = tokenCache.RemoteService;
 				if (symbolService == null)
 					continue;
 
-				var reporter = new ParseReporter(target.Document.GetText());
+				var reporter = new SourceText(target.Session.Outline.GetText());
 				var lines    = reporter.GetLines().ToArray();
 				var requests = new List<SymbolLookupRequest>();
-				foreach (var group in target.Queries.GroupBy(q => q.Kind))
+				foreach (var group in target.Nodes.GroupBy(q => q.Kind))
 				{
 					var request = new SymbolLookupRequest(group.Key);
 					requests.Add(request);
@@ -322,13 +322,13 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 						{
 							// Lines are zero-based here, but the message reports them one-based,
 							// so line 0 is shown as "1".
-							if (query.Line < 0 || query.Line >= lines.Length)
-								throw new Exception(string.Format("Invalid line number: {0}", query.Line + 1));
+							if (query.LineIndex < 0 || query.LineIndex >= lines.Length)
+								throw new Exception(string.Format("Invalid line number: {0}", query.LineIndex + 1));
 
-							int column = query.FindColumn(lines[query.Line].Text);
-							int offset = reporter.ComputeOffsetForCoordinates(new SourceCoordinates(query.Line, column));
-							var references = new SymbolReferences(query.Kind, query.SymbolName, new SourceCoordinates(query.Line, column), query.Tag);
-							query.SetResult(references);
+							int column = query.FindTokenColumn(lines[query.LineIndex].Text);
+							int offset = reporter.CoordinatesToCharOffset(new SourceCoordinates(query.LineIndex, column));
+							var references = new DocumentRequest(query.Kind, query.Document, new SourceCoordinates(query.LineIndex, column), query.Hint);
+							query.AddDocument(references);
 							// Two queries of the same kind that resolve to the same offset share
 							// one slot, and the later one's references replace the earlier one's.
 							request.resultsByOffset[offset] = references;
@@ -337,7 +337,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 						{
 							// A failing query reports its own error and is left out of the
 							// request, while the other queries in the target still run.
-							query.ReportError(ex.Message);
+							query.SetError(ex.Message);
 						}
 					}
 				}
@@ -345,7 +345,7 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 				if (requests.Count == 0)
 					continue;
 
-				foreach (var resolvedGroup in symbolService.ResolveSymbols(target.GetProject().FullPath, requests.ArraySelect(r => r.BuildRequestGroup())))
+				foreach (var resolvedGroup in symbolService.ResolveSymbols(target.ContextPath.FullPath, requests.ArraySelect(r => r.BuildRequestGroup())))
 				{
 					// OriginalIndex points back into requests, whose order matches the groups
 					// passed to ResolveSymbols.
@@ -360,16 +360,16 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 						// that share a name merge their locations into a single entry.
 						foreach (var byName in byOffset.GroupBy(s => s.FullName))
 						{
-							var builder = new SymbolReferenceBuilder(references.GetKind(), "csharp", new CanonicalSymbolID { Value = byName.Key }, byName.Key);
+							var builder = new SymbolRequest(references.Kind, "csharp", new CanonicalSymbolID { Value = byName.Key }, byName.Key);
 							foreach (var symbol in byName)
 							{
 								foreach (var reference in symbol.References ?? new RemoteProjectReply.SymbolReference[0])
-									builder.AddLocation(new ReferenceLocation(new DocumentPath(reference.Path), new SourceCoordinates(reference.Line, reference.CharOffset), symbol.FullName));
+									builder.AddLocation(new ResolvedLocation(new DocumentPath(reference.Path), new SourceCoordinates(reference.Line, reference.CharOffset), symbol.FullName));
 							}
 
 							// Symbols the service returned with no references are not added to the
 							// result.
-							if (builder.HasLocations())
+							if (builder.HasLocations)
 								references.AddSymbol(builder);
 						}
 					}
@@ -378,16 +378,16 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 		}
 	}
 
-	private class HighlightingResult : IHighlightingResult
+	private class HighlightingResult : EditorContracts.INodeHost
 	{
 		private CompilationUnitSyntax _root;
 		private readonly ReconstructedOutline _reconstructedOutline;
 		private readonly bool _updated;
-		private readonly ITokenDetails _details;
+		private readonly IOutlineSnapshot _details;
 
-		public ITokenDetails Details => _details;
+		public IOutlineSnapshot Snapshot => _details;
 
-		public IOutline Outline => _reconstructedOutline;
+		public IOutlineRoot Root => _reconstructedOutline;
 
 		public HighlightingResult(CompilationUnitSyntax root, ReconstructedOutline outline, bool updated)
 		{
@@ -396,9 +396,9 @@ public class CSharpOutlineParser : SemanticParserBase, IHighlightingSource, ISem
 			_updated              = updated;
 		}
 
-		public OutlineResponse BuildResult(IOutlineContext context)
+		public SerializedState SaveState(IDocumentReference context)
 		{
-			return new OutlineResponse { Entries = _reconstructedOutline.CollectEntries(), SemanticColoringApplied = _updated };
+			return new SerializedState { Conditions = _reconstructedOutline.CollectEntries(), IsDirty = _updated };
 		}
 	}
 }

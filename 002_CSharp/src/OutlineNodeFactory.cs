@@ -148,9 +148,9 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 		protected set { m_ChildNodes = value; }
 	}
 
-	public virtual OutlineItem GetHoverInfo()
+	public virtual ConditionEntry GetHoverInfo()
 	{
-		return default(OutlineItem);
+		return default(ConditionEntry);
 	}
 
 	public virtual ExportSnippet BuildQuote(ColorScheme kind)
@@ -233,15 +233,15 @@ abstract class ScopedOutlineNode : OutlineNode, IBracedNode
 		return r != null ? r.Value : base.BuildQuote(kind);
 	}
 
-	public override OutlineItem GetHoverInfo()
+	public override ConditionEntry GetHoverInfo()
 	{
 		// Both coordinates come only from the queued offsets. For a node without braces, or before
 		// they are resolved, no hover is offered.
 		if (!headerEnd.Valid || !closeBraceStart.Valid)
-			return default(OutlineItem);
+			return default(ConditionEntry);
 		// The range runs from the end of the header through the close brace. The extra character
 		// makes it include the '}' itself.
-		return new OutlineItem { Title = Name.NameWithType, Placeholder = "{...}", Range = new SourceRange(headerEnd, closeBraceStart.WithCharDelta(1)), Node = this };
+		return new ConditionEntry { Caption = Name.NameWithType, Expression = "{...}", Range = new SourceRange(headerEnd, closeBraceStart.WithCharDelta(1)), Origin = this };
 	}
 
 	private void SetStartCoords(SourceCoordinates coords)

@@ -6,7 +6,7 @@ using System.Linq;
 using xrr=ZalmeZa.Parsing.SemanticOutline;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
-public class ReconstructedOutline : IOutline,xrr.IReconstructedSemanticOutline
+public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutline
 {
 	CompilationUnitSyntax root;
 	SourceText reporter;
@@ -59,7 +59,7 @@ public class ReconstructedOutline : IOutline,xrr.IReconstructedSemanticOutline
 
 	public int Order => order;
 
-    public OutlineItem[] CollectEntries() => Candidates.Select(d => d.GetHoverInfo()).Where(d => d.eul2()).ToArray();
+    public ConditionEntry[] CollectEntries() => Candidates.Select(d => d.GetHoverInfo()).Where(d => d.IsUsable).ToArray();
 
     internal string GetSpanText(TextSpan a2) {
         var text = reporter.Text;

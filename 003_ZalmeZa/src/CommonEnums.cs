@@ -149,6 +149,12 @@ public enum TokenKind
     String = 4,
     Operator = 5,
     Comment = 6,
+    Definition = 7,
+    DefinitionWithBody = 8,
+    References = 9,
+    Overrides = 10,
+    ChildClasses = 11,
+    TypeDeclaration = 12,
 }
 
 public enum ToggleState2
