@@ -8,8 +8,8 @@ using ZalmeZa.Tools;
 /// Registers the driver under the "xml" id and claims the .xml extension through the filter
 /// attribute below.
 /// </summary>
-[LanguageDriver("xml", "XML", "XML", false)]
-[FileFilter(".xml", 1000)]
+[LanguageIDMapping("xml", "XML", "XML", false)]
+[ExtensionProbing(".xml", 1000)]
 public class XmlLanguage : LanguageDriverBase
 {
 	XmlTokenizer MySharedParser;
@@ -23,8 +23,8 @@ public class XmlLanguage : LanguageDriverBase
 	/// <summary>
 	/// One tokenizer per driver instance; every session created below shares it.
 	/// </summary>
-	public XmlLanguage(DriverInitArgs ctx) : base(ctx) { MySharedParser = new XmlTokenizer(ctx.Sysroot); }
-	public override IEditorSession CreateSession(SessionContext ctx, ScopeInfo scope) => new DriverEditorSession(ctx, MySharedParser);
+	public XmlLanguage(DriverInitArgs ctx) : base(ctx) { MySharedParser = new XmlTokenizer(ctx.ParserFactory); }
+	public override ILanguageService2 CreateSession(SessionContext ctx, ScopeInfo scope) => new DriverEditorSession(ctx, MySharedParser);
 }
 
 class ParsedOutline : OutlineResultBase
@@ -87,7 +87,7 @@ partial class SymbolOutlineNode : OutlineNodeBase2
 {
 	int firstQuoteLine;
 	int lastQuoteLine;
-	public override QuoteResult BuildQuote(QuoteOptions result) => QuoteResult.TryConstructQuote(this, result, firstQuoteLine, lastQuoteLine) ?? base.BuildQuote(result);
+	public override ExportSnippet BuildQuote(ColorScheme result) => ExportSnippet.TryCreateFromLineCount(this, result, firstQuoteLine, lastQuoteLine) ?? base.BuildQuote(result);
 }
 
 class EmbeddedObjectNode : OutlineNodeBase2
@@ -112,5 +112,5 @@ class EmbeddedObjectNode : OutlineNodeBase2
 		{
 		}
 	}
-	public override QuoteResult BuildQuote(QuoteOptions result) => QuoteResult.TryConstructQuote(this, result, firstQuoteLine, lastQuoteLine) ?? base.BuildQuote(result);
+	public override ExportSnippet BuildQuote(ColorScheme result) => ExportSnippet.TryCreateFromLineCount(this, result, firstQuoteLine, lastQuoteLine) ?? base.BuildQuote(result);
 }

@@ -1,11 +1,12 @@
 using System;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
+using ZalmeZa.Parsing.SemanticOutline;
 
 /// <summary>
 /// Session with no symbol lookup or edit handling; only tokenizing comes from the parser.
 /// </summary>
-class DriverEditorSession : IEditorSession, IDisposable
+class DriverEditorSession : ILanguageService2, IDisposable
 {
 	private SessionContext _Context;
 	private OutlineParserBase _Parser;
@@ -16,31 +17,50 @@ class DriverEditorSession : IEditorSession, IDisposable
 		_Parser = parser;
 	}
 
-	public TokenizerBase Tokenizer => _Parser.Tokenizer;
+	public ITokenizer Tokenizer => _Parser.Tokenizer;
 
-	public ScopeRef Scope => null;
+	public ScopeInfo Scope => null;
 
-	public IParserHost OwningDriver => _Parser;
+	public ISemanticOutlineParser OwningDriver => _Parser;
 
 	public void Dispose()
 	{
 	}
 
-	public virtual LookupResult<SymbolDefinition> ResolveSymbol(EditorView view, SourceCoordinates position, string text, EditingParameters parameters)
+	public virtual LookupResult<SymbolDefinition> ResolveSymbol(IEditorView view, SourceCoordinates position, string text, EditingParameters parameters)
 	{
 		// Returns an empty result, so no symbol is ever resolved.
 		return default(LookupResult<SymbolDefinition>);
 	}
 
-	public virtual void OnCharacterTyped(EditorView view, char ch)
+	public virtual void OnCharacterTyped(IEditorView view, char ch)
 	{
 	}
 
-	public virtual void OnPaste(EditorView view, ClipboardData data, PasteContext context)
+	public virtual void OnPaste(IEditorView view, ClipboardData data, PasteContext context)
 	{
 	}
 
-	public virtual void OnEditApplied(EditorView view, TextEdit edit)
+	public virtual void OnEditApplied(IEditorView view, TextEdit edit)
+	{
+	}
+
+	public SourceRange GetWordExtents(SourceCoordinates position, CustomKind filter)
+	{
+		return SourceRange.Invalid;
+	}
+
+	public StringOrValue<EditingHandler> HandleSmartIndentation(SourceCoordinates position, string text, EditingParameters parameters)
+	{
+		return default(StringOrValue<EditingHandler>);
+	}
+
+	public DocumentReference CreateTokenizationRequestTemplate()
+	{
+		return null;
+	}
+
+	public void HandleClickWithModifiers(KeyCommandEventArgs args)
 	{
 	}
 }

@@ -147,14 +147,14 @@ class JsonDriver : OutlineParserBase
 	{
 	}
 
-	internal override LineTokenizer Tokenizer => _Formatter;
+	internal override LineTokenizerBase Tokenizer => _Formatter;
 
-	internal override OutlineResultBase BuildOutline(DocumentSnapshot doc, int versionID, ParseOptions options, bool onOutlining = false)
+	internal override OutlineResultBase BuildOutline(LocatedReference doc, int versionID, IHasFlag2 options, bool onOutlining = false)
 	{
 		// Splitting on '\n' leaves any '\r' at the end of each line for the lexer.
-		var lines = doc.GetText().Split('\n');
+		var lines = doc.Key.Split('\n');
 		using (var enumerator = new PeekableEnumerator<JsonToken>(TokenizeLines(lines)))
-			return new JsonOutlineBuilder(this, doc.GetVersionID(), enumerator);
+			return new JsonOutlineBuilder(this, doc.Index, enumerator);
 	}
 
 	/// <summary>
@@ -182,23 +182,23 @@ class JsonDriver : OutlineParserBase
 		}
 	}
 
-	private class JsonTokenizer : LineTokenizer
+	private class JsonTokenizer : LineTokenizerBase
 	{
 		public override Type TokenKindType => typeof(Lexer.TokenType);
 
-		public override IEnumerable<TokenSpan> TokenizeLine(LineContext asset, ref LexerState vstate)
+		public override IEnumerable<LexToken> TokenizeLine(DocumentReference asset, ref IMatchableNode vstate)
 		{
 			// A null state stands for the default token type, matching CreateFor.
 			var currentState = (vstate as JsonLexerState)?.TokenType ?? default(Lexer.TokenType);
-			var tokens = lexer.Tokenize(asset.WholeLine, ref currentState, 0);
+			var tokens = lexer.Tokenize(asset.Name, ref currentState, 0);
 
 			vstate = JsonLexerState.CreateFor(currentState);
 
-			List<TokenSpan> ret = new List<TokenSpan>();
+			List<LexToken> ret = new List<LexToken>();
 
 			foreach (var t in tokens)
 			{
-				ret.Add(new TokenSpan(_Styles.TryGet((int)t.Type), t.Start, t.End, asset.WholeLine));
+				ret.Add(new LexToken(_Styles.TryGet((int)t.Type), t.Start, t.End, asset.Name));
 			}
 
 			return ret.ToArray();
@@ -212,11 +212,11 @@ class JsonDriver : OutlineParserBase
 		/// </summary>
 		private JsonTokenStyle[] _Styles = Enumerable.Range(0, 12).Select(i => new JsonTokenStyle((Lexer.TokenType)i)).ToArray();
 
-		public class JsonTokenStyle : TokenStyle
+		public class JsonTokenStyle : IPresentable
 		{
 			public readonly Lexer.TokenType TokenType;
 
-			public StyleFlags Flags { get; }
+			public ViewOptions Flags { get; }
 
 			public JsonTokenStyle(Lexer.TokenType tokenType)
 			{
@@ -228,7 +228,7 @@ class JsonDriver : OutlineParserBase
 			public object PresenterCache { get; set; }
 		}
 
-		public class JsonLexerState : LexerState
+		public class JsonLexerState : IMatchableNode
 		{
 			public readonly Lexer.TokenType TokenType;
 
@@ -237,7 +237,7 @@ class JsonDriver : OutlineParserBase
 				TokenType = tokenType;
 			}
 
-			public bool IsSameState(LexerState other)
+			public bool Matches(IMatchableNode other)
 			{
 				var state = other as JsonLexerState;
 				return state != null && state.TokenType == TokenType;

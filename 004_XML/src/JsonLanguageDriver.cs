@@ -2,7 +2,7 @@
 /// The attribute reuses JsonKey, so the language id and DisplayName stay the same string.
 /// </summary>
 [LanguageIDMapping(JsonLanguageDriver.JsonKey, "JSON", "JSON", false)]
-[FilesWithExtension(".json", 1000)]
+[ExtensionProbing(".json", 1000)]
 public class JsonLanguageDriver : LanguageDriverBase
 {
 	public const string JsonKey = "json";
@@ -14,7 +14,7 @@ public class JsonLanguageDriver : LanguageDriverBase
 	{
 	}
 
-	public override IEditorSession CreateSession(SessionContext context, ScopeInfo scope)
+	public override ILanguageService2 CreateSession(SessionContext context, ScopeInfo scope)
 	{
 		return new DriverEditorSession(context, myParserFactory);
 	}

@@ -1,4 +1,6 @@
 using System;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.SemanticOutline;
 
 public abstract class LanguageDriverBase : DriverHostBase, IDriverInfo, IScopeProvider, IDisposable
@@ -7,7 +9,7 @@ public abstract class LanguageDriverBase : DriverHostBase, IDriverInfo, IScopePr
 
 	public abstract string DisplayName { get; }
 
-	public abstract IEditorSession CreateSession(SessionContext context, ScopeInfo scope);
+	public abstract ILanguageService2 CreateSession(SessionContext context, ScopeInfo scope);
 
 	internal LanguageDriverBase(DriverInitArgs args)
 		: base(args.Host)
@@ -16,7 +18,7 @@ public abstract class LanguageDriverBase : DriverHostBase, IDriverInfo, IScopePr
 
 	public ISemanticOutlineParser OutlineParser => Parser;
 
-	public ScopeHandle EditorScope => null;
+	public ScopeInfo EditorScope => null;
 
 	public Type TokenType => Parser.Tokenizer.TokenKindType;
 
@@ -25,5 +27,5 @@ public abstract class LanguageDriverBase : DriverHostBase, IDriverInfo, IScopePr
 	/// </summary>
 	public string LanguageName => Parser.displayName;
 
-	public virtual ScopeInfo FindScope(DocumentPosition position, EditOptions options) => null;
+	public virtual ScopeInfo FindScope(SourceCoordinates position, EditingParameters options) => null;
 }

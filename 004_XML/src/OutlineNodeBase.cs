@@ -4,7 +4,7 @@ using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.SymbolIndexes;
 using ZalmeZa.Tools;
 
-class OutlineNodeBase : ISemanticOutlineNode, IOutlineNodeExtras
+class OutlineNodeBase : ISemanticOutlineNode
 {
 	protected readonly OutlineResultBase outline;
 	private readonly IndexableNameSubtype _SubType;
@@ -38,13 +38,13 @@ class OutlineNodeBase : ISemanticOutlineNode, IOutlineNodeExtras
 	/// <summary>
 	/// Quotes whole lines: from column 0 of the first line to the end of the last line.
 	/// </summary>
-	public virtual QuoteResult BuildQuote(QuoteOptions options)
+	public virtual ExportSnippet BuildQuote(ColorScheme options)
 	{
 		var range = EntireRange;
-		return new QuoteResult(new SourceRange(new SourceCoordinates(range.InclusiveStart.Line, 0), new SourceCoordinates(range.ExclusiveEnd.Line, int.MaxValue)), null);
+		return new ExportSnippet(new SourceRange(new SourceCoordinates(range.InclusiveStart.Line, 0), new SourceCoordinates(range.ExclusiveEnd.Line, int.MaxValue)), null);
 	}
 
-	public bool ComputeIndexableName(ref IndexableName name)
+	public bool ComputeIndexableName(ref SymbolPath name)
 	{
 		// These nodes never give an indexable name.
 		return false;
@@ -52,7 +52,7 @@ class OutlineNodeBase : ISemanticOutlineNode, IOutlineNodeExtras
 
 	public IndexableNameSubtype FilterableKind => default(IndexableNameSubtype);
 
-	public ScopeEditor CreateScopeEditor()
+	public IQuoteFormatter CreateScopeEditor()
 	{
 		return null;
 	}

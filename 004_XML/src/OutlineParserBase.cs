@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using ZalmeZa.Parsing.SemanticOutline;
 
-public abstract class OutlineParserBase : LanguageServiceBase, ISemanticOutlineParser
+public abstract class OutlineParserBase : CodeServicesDriverBase, ISemanticOutlineParser
 {
 	public readonly string languageHint;
 	public readonly string displayName;
 	private readonly string _DriverID;
 
-	internal abstract LineTokenizer Tokenizer { get; }
+	internal abstract LineTokenizerBase Tokenizer { get; }
 
-	internal abstract OutlineResultBase BuildOutline(DocumentSnapshot doc, int versionID, ParseOptions options, bool onOutlining = false);
+	internal abstract OutlineResultBase BuildOutline(LocatedReference doc, int versionID, IHasFlag2 options, bool onOutlining = false);
 
 	public string DriverID => _DriverID;
 
@@ -21,13 +21,13 @@ public abstract class OutlineParserBase : LanguageServiceBase, ISemanticOutlineP
 		_DriverID = driverID;
 	}
 
-	public IReconstructedSemanticOutline ComputeSemanticOutline(DocumentSnapshot doc, ParseOptions options)
+	public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference doc, IHasFlag2 options)
 	{
 		// Version 0 is passed every time; the result does not track the snapshot version.
 		return BuildOutline(doc, 0, options, false);
 	}
 
-	public override ParseJob<ParseEngine.ParseResult> CreateParseJob(ParseEngine.JobRequest request)
+	public override IOutlineComputation<SemanticOutlineRequest.Result> CreateSession(SemanticOutlineRequest.Arguments request)
 	{
 		return new OutlineParseJob(this, request);
 	}
@@ -44,7 +44,7 @@ public abstract class OutlineParserBase : LanguageServiceBase, ISemanticOutlineP
 		}
 	}
 
-	private class OutlineParseResult : ParseEngine.ParseResult
+	private class OutlineParseResult : SemanticOutlineRequest.Result
 	{
 		private OutlineResultBase _Result;
 
@@ -53,34 +53,34 @@ public abstract class OutlineParserBase : LanguageServiceBase, ISemanticOutlineP
 			_Result = result;
 		}
 
-		public ParentScope ParentScope => null;
+		public IOutlineScope Scope => null;
 
-		public OutlineResultBaseParent Root => _Result;
+		public IVersionedOutline Outline => _Result;
 
-		public OutlineResultDetail CreateResult(ResultRequest request)
+		public IndexableNameSet BuildNodes(IndexingContext request)
 		{
-			return new OutlineResultDetail { Elisions = _Result.GetElisions() };
+			return new IndexableNameSet { Elisions = _Result.GetElisions() };
 		}
 	}
 
-	private class OutlineParseJob : ParseJob<ParseEngine.ParseResult>
+	private class OutlineParseJob : IOutlineComputation<SemanticOutlineRequest.Result>
 	{
-		private DocumentHandle _Document;
+		private QuoteSnapshotData _Document;
 		private OutlineParserBase _Parser;
-		private readonly ParseEngine.JobFlags _Flags;
+		private readonly SemanticOutlineRequest.OpenMode _Flags;
 
-		public OutlineParseJob(OutlineParserBase parser, ParseEngine.JobRequest request)
+		public OutlineParseJob(OutlineParserBase parser, SemanticOutlineRequest.Arguments request)
 		{
-			_Document = ((DocumentSource)request).GetDocument();
+			_Document = ((ISourceQuoteSnapshotArgs)request).ReleaseQuoteSnapshot();
 			_Parser = parser;
-			_Flags = request.GetFlags();
+			_Flags = request.GetOpenMode();
 		}
 
-		public ParseEngine.ParseResult Execute(JobContext context)
+		public SemanticOutlineRequest.Result Compute(TaskControl context)
 		{
-			var doc = new DocumentSnapshot(_Document.Text, _Document.Version);
+			var doc = new LocatedReference(_Document.Text, _Document.Version);
 			// The job also passes version 0 and hands in its context as the parse options.
-			return new OutlineParseResult(_Parser.BuildOutline(doc, 0, context, (_Flags & ParseEngine.JobFlags.OnOutlining) != 0));
+			return new OutlineParseResult(_Parser.BuildOutline(doc, 0, context, (_Flags & SemanticOutlineRequest.OpenMode.SynchronousParse) != 0));
 		}
 	}
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Parsing.SemanticOutline;
 
-class OutlineResultBase : OutlineResultBaseParent, IReconstructedSemanticOutline
+class OutlineResultBase : IVersionedOutline, IReconstructedSemanticOutline
 {
 	protected readonly OutlineParserBase parser;
 	private readonly int _StartLine;

@@ -7,19 +7,19 @@ using ZalmeZa.Parsing.SemanticOutline;
 /// HTML outline and highlighting, with script and style bodies outlined by the css and javascript
 /// parsers.
 /// </summary>
-internal class HtmlEmbeddedHighlighter : XmlTokenizer, ISingleFileUnderstandingManager
+internal class HtmlEmbeddedHighlighter : XmlTokenizer, IOutlineProvider3
 {
-	private TokenizerBase myHighlighter;
-	private readonly IParserFactory myHTMLFactory;
-	private ISingleFileUnderstandingManager myCssParser;
-	private ISingleFileUnderstandingManager myJSParser;
-	public HtmlEmbeddedHighlighter(IParserFactory myHTMLFactory) : base(myHTMLFactory)
+	private ITokenizer myHighlighter;
+	private readonly IConnector myHTMLFactory;
+	private IOutlineProvider3 myCssParser;
+	private IOutlineProvider3 myJSParser;
+	public HtmlEmbeddedHighlighter(IConnector myHTMLFactory) : base(myHTMLFactory)
 	{
 		this.myHTMLFactory = myHTMLFactory;
 		IsActive = false;
 	}
 
-	public TokenizerBase Highlighter
+	public ITokenizer Highlighter
 	{
 		get
 		{
@@ -27,12 +27,14 @@ internal class HtmlEmbeddedHighlighter : XmlTokenizer, ISingleFileUnderstandingM
 		}
 	}
 
-	public IReconstructedSemanticOutline BuildOutline(SourceFileExtent extent, ParseOptions options)
+	ITokenizer IOutlineProvider3.Tokenizer => Highlighter;
+
+	public IReconstructedSemanticOutline BuildOutline(SourceAnchor extent, IHasFlag2 options)
 	{
-		return BuildOutline(extent.SourceFile, extent.FirstLine, options, false);
+		return BuildOutline(extent.Anchor, extent.Offset, options, false);
 	}
 
-	protected override XmlLineTokenizer CreateLexer(IParserFactory factory)
+	protected override XmlLineTokenizer CreateLexer(IConnector factory)
 	{
 		return new EmbeddedHtmlTokenizer(factory);
 	}
@@ -71,19 +73,19 @@ internal class HtmlEmbeddedHighlighter : XmlTokenizer, ISingleFileUnderstandingM
 	/// </summary>
 	internal override IReconstructedSemanticOutline ParseEmbedded(EmbeddedObjectNode si, string[] lines, int firstLine)
 	{
-		ISingleFileUnderstandingManager man = null;
+		IOutlineProvider3 man = null;
 		if (si.ObjectValue == "style")
-			man = myCssParser ?? (myCssParser = myHTMLFactory?.GetParserForLanguage("css", new TokenizerRequestContext(myHTMLFactory)));
+			man = myCssParser ?? (myCssParser = myHTMLFactory?.Connect("css", new LookupRequestWrapper(myHTMLFactory)));
 		else
-			man = myJSParser ?? (myJSParser = myHTMLFactory?.GetParserForLanguage("javascript", new TokenizerRequestContext(myHTMLFactory)));
+			man = myJSParser ?? (myJSParser = myHTMLFactory?.Connect("javascript", new LookupRequestWrapper(myHTMLFactory)));
 		if (man == null)
 			return null;
-		return man.BuildOutline(new SourceFileExtent(string.Join("\n", lines), firstLine), null);
+		return man.BuildOutline(new SourceAnchor(string.Join("\n", lines), firstLine), null);
 	}
 }
 
 [LanguageIDMapping("xaml", "XAML", "XAML", false)]
-[FilesWithExtension(".xaml;.axaml", 1000)]
+[ExtensionProbing(".xaml;.axaml", 1000)]
 public class XamlLanguageDriver : LanguageDriverBase
 {
 	protected override OutlineParserBase Parser => myParser;
@@ -92,7 +94,7 @@ public class XamlLanguageDriver : LanguageDriverBase
 	{
 	}
 
-	public override IEditorSession CreateSession(SessionContext context, ScopeInfo scope)
+	public override ILanguageService2 CreateSession(SessionContext context, ScopeInfo scope)
 	{
 		return new DriverEditorSession(context, myParser);
 	}
@@ -114,11 +116,11 @@ internal class XmlPassthroughTokenizer : XmlLineTokenizer
 
 internal class XamlHighlighter : XmlTokenizer
 {
-	public XamlHighlighter(IParserFactory factory) : base(factory)
+	public XamlHighlighter(IConnector factory) : base(factory)
 	{
 	}
 
-	protected override XmlLineTokenizer CreateLexer(IParserFactory factory)
+	protected override XmlLineTokenizer CreateLexer(IConnector factory)
 	{
 		// ScanEmbeddedBlocks keeps its default of true here, so XAML recognises CDATA blocks.
 		return new XmlPassthroughTokenizer();

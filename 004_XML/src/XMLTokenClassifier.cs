@@ -4,7 +4,7 @@ using System.Linq;
 using MeldeTia.Tools;
 
 [LanguageIDMapping("html", "HTML", "HTML", false)]
-[FilesWithExtension(".html;.htm", 1000)]
+[ExtensionProbing(".html;.htm", 1000)]
 public class HtmlLanguageDriver : LanguageDriverBase, IParserAwareTokenizationDriver, IDriverInfo, IScopeProvider, IDisposable
 {
 	private HtmlEmbeddedHighlighter myParser;
@@ -16,14 +16,14 @@ public class HtmlLanguageDriver : LanguageDriverBase, IParserAwareTokenizationDr
 		myParser = new HtmlEmbeddedHighlighter(exports.ParserFactory);
 	}
 
-	public override IEditorSession CreateSession(SessionContext context, ScopeInfo scope)
+	public override ILanguageService2 CreateSession(SessionContext context, ScopeInfo scope)
 	{
 		return new DriverEditorSession(context, myParser);
 	}
 
-	public ISingleFileUnderstandingManager CreateEmbeddedHighlighter(TokenizerRequestContext context)
+	public IOutlineProvider3 CreateEmbeddedHighlighter(LookupRequestWrapper context)
 	{
-		return new HtmlEmbeddedHighlighter(context.Factory);
+		return new HtmlEmbeddedHighlighter(context.Request);
 	}
 
 	private static class HtmlConstants
@@ -40,19 +40,19 @@ public class HtmlLanguageDriver : LanguageDriverBase, IParserAwareTokenizationDr
 /// </summary>
 internal class EmbeddedHtmlTokenizer : XmlLineTokenizer
 {
-	private IParserFactory myFactory;
-	private TokenizerBase myjsParser;
-	private TokenizerBase mycsParser;
-	public EmbeddedHtmlTokenizer(IParserFactory factory)
+	private IConnector myFactory;
+	private ITokenizer myjsParser;
+	private ITokenizer mycsParser;
+	public EmbeddedHtmlTokenizer(IConnector factory)
 	{
 		ScanEmbeddedBlocks = false;
 		myFactory = factory;
 	}
-	public override IEnumerable<TokenSpan> TokenizeLine(LineContext wholeFile, ref LexerState stateInfo)
+	public override IEnumerable<global::LexToken> TokenizeLine(DocumentReference wholeFile, ref IMatchableNode stateInfo)
 	{
 		var inputState = (stateInfo as EmbeddedStateMarker)?.State ?? default(EmbeddedLineState);
-		var tokens = ScanSegments(wholeFile.Text, ref inputState);
-		List<TokenSpan> result = new List<TokenSpan>();
+		var tokens = ScanSegments(wholeFile.Name, ref inputState);
+		List<global::LexToken> result = new List<global::LexToken>();
 		foreach (var r in tokens)
 		{
 			if (r.Tokens != null)
@@ -66,27 +66,27 @@ internal class EmbeddedHtmlTokenizer : XmlLineTokenizer
 			{
 				// Sub-tokenizers are created once and cached. With no factory or no parser for the
 				// language, the body is emitted as one span with a null style.
-				TokenizerBase subParser = null;
+				ITokenizer subParser = null;
 				// Language holds the closing-tag name: "style" goes to css, anything else to
 				// javascript.
 				if (r.Language == "style")
 					subParser = mycsParser ??
-						(mycsParser = myFactory?.GetParserForLanguage("css", new TokenizerRequestContext(myFactory))?.CreateTokenizer());
+						(mycsParser = myFactory?.Connect("css", new LookupRequestWrapper(myFactory))?.Tokenizer);
 				else
 					subParser = myjsParser ??
-						(myjsParser = myFactory?.GetParserForLanguage("javascript", new TokenizerRequestContext(myFactory))?.CreateTokenizer());
+						(myjsParser = myFactory?.Connect("javascript", new LookupRequestWrapper(myFactory))?.Tokenizer);
 				if (subParser != null)
 				{
 					// Padding with r.Start spaces keeps the body at its original columns, so
 					// returned spans need no shifting. A body at column 8 gets 8 leading spaces.
-					var source = new string(' ', r.Start) + wholeFile.Text.Substring(r.Start, r.End - r.Start);
+					var source = new string(' ', r.Start) + wholeFile.Name.Substring(r.Start, r.End - r.Start);
 					// The sub-tokenizer's state is kept in EmbeddedState, so a script or style
 					// body spanning lines continues where it stopped.
-					var tokenized = subParser.TokenizeLine(new LineContext(source, wholeFile.Position, null, null, LineKind.Embedded, wholeFile.GetOptions()), ref inputState.EmbeddedState);
-					result.AddRange(tokenized ?? new TokenSpan[0]);
+					var tokenized = subParser.TokenizeLine(new DocumentReference(source, wholeFile.Position, null, null, LoadOptions2.None, wholeFile.Document), ref inputState.EmbeddedState);
+					result.AddRange(tokenized ?? new global::LexToken[0]);
 				}
 				else
-					result.Add(new TokenSpan(null, r.Start, r.End, wholeFile.Text));
+					result.Add(new global::LexToken(null, r.Start, r.End, wholeFile.Name));
 			}
 		}
 		stateInfo = EmbeddedStateMarker.Wrap(inputState);
@@ -103,7 +103,7 @@ internal class EmbeddedHtmlTokenizer : XmlLineTokenizer
 		public XmlLineTokenizer.LineState LineState;
 		public EmbeddedMode Mode;
 		public string EndTag;
-		public LexerState EmbeddedState;
+		public IMatchableNode EmbeddedState;
 		public const string StyleTag = "style";
 		/// <summary>
 		/// Embedded lexer state is part of equality, so a line whose script state differs is not
@@ -111,11 +111,11 @@ internal class EmbeddedHtmlTokenizer : XmlLineTokenizer
 		/// </summary>
 		public bool SameAs(EmbeddedLineState other) => LineState.SameStateAs(other.LineState) && Mode == other.Mode && EndTag == other.EndTag && LexerStates.AreEquivalent(EmbeddedState, other.EmbeddedState);
 	}
-	private class EmbeddedStateMarker : LexerState
+	private class EmbeddedStateMarker : IMatchableNode
 	{
 		public readonly EmbeddedLineState State;
 		public EmbeddedStateMarker(EmbeddedLineState state) { State = state; }
-		public bool IsEquivalent(LexerState other) => other is EmbeddedStateMarker w && w.State.SameAs(State);
+		public bool Matches(IMatchableNode other) => other is EmbeddedStateMarker w && w.State.SameAs(State);
 		public static EmbeddedStateMarker Wrap(EmbeddedLineState state) { return state.SameAs(default(EmbeddedLineState)) ? null : new EmbeddedStateMarker(state); }
 	}
 	/// <summary>

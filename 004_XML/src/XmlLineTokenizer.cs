@@ -7,7 +7,7 @@ using Dravidor.LanguageDrivers.Declarative.XML;
 /// Lexes one line at a time. The LexState carried between lines lets comments, CDATA and tags that
 /// run past the end of a line continue on the next line.
 /// </summary>
-internal class XmlLineTokenizer : LineTokenizer
+internal class XmlLineTokenizer : LineTokenizerBase
 {
 	public override System.Type TokenKindType => typeof(XMLTokenType);
 	internal enum LexState
@@ -22,21 +22,21 @@ internal class XmlLineTokenizer : LineTokenizer
 		public LexState State;
 		public bool SameStateAs(LineState other) => State == other.State;
 	}
-	public class XmlTokenWrapper : TokenStyle
+	public class XmlTokenWrapper : IPresentable
 	{
 		public readonly XMLTokenType TokenType;
 		public object RawValueForColorMapping => TokenType;
 		public XmlTokenWrapper(XMLTokenType tokenType) { this.TokenType = tokenType; }
-		private readonly StyleFlags myFlags;
-		public StyleFlags Flags => myFlags;
+		private readonly ViewOptions myFlags;
+		public ViewOptions Flags => myFlags;
 		private object myPresenterCache;
 		public object PresenterCache { get => myPresenterCache; set => myPresenterCache = value; }
 	}
-	private class LineStateMarker : LexerState
+	private class LineStateMarker : IMatchableNode
 	{
 		public readonly LineState State;
 		public LineStateMarker(LineState state) { State = state; }
-		public bool IsEquivalent(LexerState other) => other is LineStateMarker m && m.State.SameStateAs(State);
+		public bool Matches(IMatchableNode other) => other is LineStateMarker m && m.State.SameStateAs(State);
 		/// <summary>
 		/// The default state (Content) is returned as null. The caller at 207 reads null back as
 		/// Content, so the two forms are interchangeable.
@@ -236,18 +236,18 @@ internal class XmlLineTokenizer : LineTokenizer
 		return result;
 	}
 	protected bool ScanEmbeddedBlocks = true;
-	public override IEnumerable<TokenSpan> TokenizeLine(LineContext wholeFile, ref LexerState stateInfo)
+	public override IEnumerable<global::LexToken> TokenizeLine(DocumentReference wholeFile, ref IMatchableNode stateInfo)
 	{
 		// Any marker not made by this class is treated as Content.
 		LineState inputState = (stateInfo as LineStateMarker)?.State ?? default(LineState);
-		var ranges = TokenizeLine(wholeFile.Text, ref inputState);
+		var ranges = TokenizeLine(wholeFile.Name, ref inputState);
 		stateInfo = LineStateMarker.Wrap(inputState);
-		List<TokenSpan> result = new List<TokenSpan>();
+		List<global::LexToken> result = new List<global::LexToken>();
 		EmitTokens(wholeFile, ranges, result);
 		return result.ToArray();
 	}
 
-	protected void EmitTokens(LineContext wholeFile, IEnumerable<LexToken> byteRanges, List<TokenSpan> tokenRanges)
+	protected void EmitTokens(DocumentReference wholeFile, IEnumerable<LexToken> byteRanges, List<global::LexToken> tokenRanges)
 	{
 		foreach (var r in byteRanges)
 		{
@@ -279,7 +279,7 @@ internal class XmlLineTokenizer : LineTokenizer
 			// an attribute value.
 			if (r.Kind == TokenCategory.Punctuation)
 			{
-				var str = r.TextOf(wholeFile.Text);
+				var str = r.TextOf(wholeFile.Name);
 				if (str == "/")
 					resultType = XMLTokenType.Tag;
 				else if (str == "=")
@@ -290,7 +290,7 @@ internal class XmlLineTokenizer : LineTokenizer
 					resultType = XMLTokenType.AttributeName;
 			}
 			// Token offsets are positions in wholeFile.Text.
-			tokenRanges.Add(new TokenSpan(myTokens[(int)resultType], r.Start, r.End, wholeFile.Text));
+			tokenRanges.Add(new global::LexToken(myTokens[(int)resultType], r.Start, r.End, wholeFile.Name));
 		}
 	}
 }

@@ -5,11 +5,11 @@ using ZalmeZa.Parsing.SemanticOutline;
 internal class XmlTokenizer : OutlineParserBase
 {
 	private XmlLineTokenizer MyTokenizer;
-	internal override LineTokenizer Tokenizer => MyTokenizer;
+	internal override LineTokenizerBase Tokenizer => MyTokenizer;
 	public bool IsActive { get; protected set; } = true;
 
-	public XmlTokenizer(FormattingRuleSet ruleSet = null) : base("xml", "XML", "xml") { MyTokenizer = CreateLexer(ruleSet); }
-	protected virtual XmlLineTokenizer CreateLexer(FormattingRuleSet ruleSet) => new XmlLineTokenizer();
+	public XmlTokenizer(IConnector factory = null) : base("xml", "XML", "xml") { MyTokenizer = CreateLexer(factory); }
+	protected virtual XmlLineTokenizer CreateLexer(IConnector factory) => new XmlLineTokenizer();
 
 	static TokenClass ClassifyToken(string token)
 	{
@@ -56,11 +56,11 @@ internal class XmlTokenizer : OutlineParserBase
 		return default(TagInfo);
 	}
 
-	internal override OutlineResultBase BuildOutline(DocumentSnapshot snapshot, int linesToAdd, ParseOptions options, bool returnOutlineEvenIfEmpty = false)
+	internal override OutlineResultBase BuildOutline(LocatedReference snapshot, int linesToAdd, IHasFlag2 options, bool returnOutlineEvenIfEmpty = false)
 	{
 		OutlineBuilder builder = new OutlineBuilder();
 		// Splits on newlines only, so a trailing carriage return stays in each line's text.
-		string[] lines = snapshot.GetText().Split(new char[] { '\n' });
+		string[] lines = snapshot.Key.Split(new char[] { '\n' });
 		Token firstText = default(Token);
 		Token lastText = default(Token);
 
@@ -107,7 +107,7 @@ internal class XmlTokenizer : OutlineParserBase
 			firstText = lastText;
 		}
 		var fileEnd = new SourceCoordinates(lines.Length + linesToAdd, 0);
-		return new ParsedOutline(this, snapshot.GetVersion(), builder.BuildNodes(), fileEnd, new ParsedOutline.OutlineSource(lines, linesToAdd));
+		return new ParsedOutline(this, snapshot.Index, builder.BuildNodes(), fileEnd, new ParsedOutline.OutlineSource(lines, linesToAdd));
 	}
 
 	public virtual IEnumerable<Token> TokenizeLines(string[] rc, int line)

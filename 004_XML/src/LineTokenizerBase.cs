@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-public abstract class LineTokenizer : TokenizerBase
+public abstract class LineTokenizerBase : ITokenizer
 {
 	public abstract Type TokenKindType { get; }
 
@@ -9,5 +9,5 @@ public abstract class LineTokenizer : TokenizerBase
 	/// The state moves from one line to the next; a null state means the line starts in the default
 	/// state.
 	/// </summary>
-	public abstract IEnumerable<TokenSpan> TokenizeLine(LineContext line, ref LexerState state);
+	public abstract IEnumerable<LexToken> TokenizeLine(DocumentReference line, ref IMatchableNode state);
 }

@@ -1,0 +1,7 @@
+/// <summary>
+/// A driver that can colour and outline its language when it stands embedded in another one.
+/// </summary>
+public interface IParserAwareTokenizationDriver
+{
+	IOutlineProvider3 CreateEmbeddedHighlighter(LookupRequestWrapper context);
+}
