@@ -1,20 +1,21 @@
 using System;
 using Dravidor.LanguageDriver.CSharp;
+using ZalmeZa.Parsing.SemanticOutline;
 
 /// <summary>
 /// Registers the driver under the key "csharp" with the display names shown; the key must match
 /// LanguageKey so both lookups agree.
 /// </summary>
-[Language("csharp", "CSharp", "C#", true)]
-[FileExtension(".cs", 1000)]
-public class CSharpLanguageDriver : LanguageDriverBase, DriverDescriptor, ISemanticLanguage, IDisposable
+[LanguageIDMapping("csharp", "CSharp", "C#", true)]
+[ExtensionProbing(".cs", 1000)]
+public class CSharpLanguageDriver : LanguageDriverBase, IDriverInfo, IScopeProvider, IDisposable
 {
     public readonly CSharpOutlineParser OutlineParser;
 
-	public CSharpLanguageDriver(DriverContext context) :
-		base(context.jwb2)
+	public CSharpLanguageDriver(DriverInitArgs context) :
+		base(context)
 	{
-		context.kqs1("System.Runtime.CompilerServices.Unsafe");
+		new AssemblyLocator().RegisterAssemblyDirectory("System.Runtime.CompilerServices.Unsafe", GetType().Assembly);
 		// Services is a field initializer, so it already exists here and the parser receives a
 		// constructed tokenizer.
 		OutlineParser = new CSharpOutlineParser(Services, this);
@@ -22,11 +23,11 @@ public class CSharpLanguageDriver : LanguageDriverBase, DriverDescriptor, ISeman
 
     public ZalmeZa.Parsing.SemanticOutline.ISemanticOutlineParser SemanticParser => OutlineParser;
 
-    public IOutlineTemplate Formatter => null;
+    public IQuoteFormatter Formatter => null;
 
 	public Type TokenType => typeof(CSharpTokenType);
 
-	public string DisplayName { get { return "C#"; } }
+	public override string DisplayName { get { return "C#"; } }
 
 	public const string LanguageKey = "csharp";
 
@@ -36,20 +37,29 @@ public class CSharpLanguageDriver : LanguageDriverBase, DriverDescriptor, ISeman
 	/// <summary>
 	/// Each call builds a new session; nothing is shared between outline builders.
 	/// </summary>
-	public EditorSessionBase CreateOutlineBuilder(IDriverHost host, IOutlineSubscription subscription) => new SemanticEditorSession(this, host, subscription);
+	public override ILanguageService2 CreateSession(SessionContext host, ScopeInfo subscription) => new SemanticEditorSession(this, host as IParseRequest, subscription);
 
-    class OutlineSubscription : IOutlineSubscription, IDisposable, IOutlineObserver<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>, IResolverHost
+	/// <summary>
+	/// The C# parser is not a line-outline parser, so the driver answers IDriverInfo itself.
+	/// </summary>
+	protected override OutlineParserBase Parser => null;
+
+	public new string LanguageName => LanguageKey;
+
+	ISemanticOutlineParser IDriverInfo.OutlineParser => OutlineParser;
+
+    class OutlineSubscription : ScopeInfo, IDisposable, IPairHandler2<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>, IResolverHost
     {
         CSharpLanguageDriver driver;
-        IEditorContext2 context;
-        IOutlineSource<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> source;
-        public OutlineSubscription(CSharpLanguageDriver driver, IEditorContext2 context, IOutlineSource<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> source)
+        IPathTagged context;
+        ISubscriber<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> source;
+        public OutlineSubscription(CSharpLanguageDriver driver, IPathTagged context, ISubscriber<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> source)
         {
             this.driver = driver;
             this.context = context;
             this.source = source;
             // Registers this object with the source so later resolver updates reach Publish.
-            source.lq6(this);
+            source.Subscribe(this);
         }
         IRemoteSymbolResolver _outline;
         public IRemoteSymbolResolver Resolver
@@ -62,11 +72,11 @@ public class CSharpLanguageDriver : LanguageDriverBase, DriverDescriptor, ISeman
         /// The resolver is stored before the event fires, so handlers reading Resolver see the new
         /// value.
         /// </summary>
-        public void Publish(IRemoteSymbolResolver outline) { Resolver = outline; ResolverRefreshed?.Invoke(); }
+        public void HandleFirst(IRemoteSymbolResolver outline) { Resolver = outline; ResolverRefreshed?.Invoke(); }
         /// <summary>
         /// Errors from the source are ignored; Resolver keeps its last published value.
         /// </summary>
-        public void HandleError(ProjectIntegrationPlaceholder ex) { }
+        public void HandleSecond(ProjectIntegrationPlaceholder ex) { }
         public void Dispose()
         {
         }
@@ -76,6 +86,6 @@ public class CSharpLanguageDriver : LanguageDriverBase, DriverDescriptor, ISeman
 	/// Returns null when the document is null or supplies no matching outline source, so callers
 	/// must handle a missing subscription.
 	/// </summary>
-	public IOutlineSubscription Subscribe(IEditorContext2 context, ISourceDocument document) =>
-		document?.fc4<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>() is IOutlineSource<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> o ? new OutlineSubscription(this, context, o) : null;
+	public ScopeInfo Subscribe(IPathTagged context, IFactory document) =>
+		document?.Create<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>() is ISubscriber<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> o ? new OutlineSubscription(this, context, o) : null;
 }

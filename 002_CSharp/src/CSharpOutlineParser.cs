@@ -19,10 +19,10 @@ public class CSharpOutlineParser : ParseProviderBase, ISemanticOutlineProvider, 
 	private readonly string m_driverID;
 	private readonly ILabelFormatter m_language = new NamedQuery("csharp", ".");
 
-	public CSharpOutlineParser(CSharpTokenizer tokenizer, DriverDescriptor descriptor)
+	public CSharpOutlineParser(CSharpTokenizer tokenizer, IDriverInfo descriptor)
 	{
 		m_tokenizer = tokenizer;
-		m_driverID  = descriptor?.GetID();
+		m_driverID  = descriptor?.LanguageName;
 	}
 
 	public ByteSegment Buffer => default(ByteSegment);
@@ -302,14 +302,14 @@ public class CSharpOutlineParser : ParseProviderBase, ISemanticOutlineProvider, 
 		{
 			foreach (var target in _targets)
 			{
-				var tokenCache = target.Session?.Outline.GetSession().Document as SemanticEditorSession.TokenCache;
+				var tokenCache = target.Session?.Outline.Resolver as SemanticEditorSession.TokenCache;
 				if (tokenCache == null)
 					continue;
 				var symbolService = tokenCache.RemoteService;
 				if (symbolService == null)
 					continue;
 
-				var reporter = new SourceText(target.Session.Outline.GetText());
+				var reporter = new SourceText(tokenCache.Request.GetText());
 				var lines    = reporter.GetLines().ToArray();
 				var requests = new List<SymbolLookupRequest>();
 				foreach (var group in target.Nodes.GroupBy(q => q.Kind))

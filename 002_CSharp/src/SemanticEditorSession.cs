@@ -2,16 +2,17 @@ using System;
 using System.Collections.Generic;
 using Dravidor.LanguageDriver.CSharp;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Documents;
 using ZalmeZa.Editor.Interfaces;
 
-public class SemanticEditorSession : EditorSessionBase, IDisposable
+public class SemanticEditorSession : ILanguageService2, IDisposable
 {
 	private readonly CSharpLanguageDriver _driver;
-	private IDriverHost _host;
-	private IOutlineSubscription _subscription;
+	private IParseRequest _host;
+	private ScopeInfo _subscription;
 	private readonly TokenCache _tokens;
 
-	public SemanticEditorSession(CSharpLanguageDriver driver, IDriverHost host, IOutlineSubscription subscription)
+	public SemanticEditorSession(CSharpLanguageDriver driver, IParseRequest host, ScopeInfo subscription)
 	{
 		_driver       = driver;
 		_host         = host;
@@ -29,14 +30,14 @@ public class SemanticEditorSession : EditorSessionBase, IDisposable
 	{
 		// Asks the host to re-run highlighting when the symbol service changes, so colours pick up
 		// the new semantic data.
-		_host.Refresh(RefreshReason.SemanticDataChanged);
+		_host?.Prepare();
 	}
 
-	public IEditorServices Services => _driver.Services;
+	public ITokenizer Tokenizer => _driver.Services;
 
-	public ITokenData Tokens => _tokens;
+	public IHasPosition Tokens => _tokens;
 
-	public IEditorConfiguration Configuration => _driver.OutlineParser;
+	public IServiceFactory Configuration => _driver.OutlineParser;
 
 	/// <summary>
 	/// Unhooks the handler so the resolver host no longer keeps this session alive or calls into it
@@ -48,26 +49,49 @@ public class SemanticEditorSession : EditorSessionBase, IDisposable
 			resolverHost.ResolverRefreshed -= OnResolverRefreshed;
 	}
 
-	public ICompletionResult<CompletionItem> Complete(IEditorDocument document, SourceCoordinates position, string hint, EditingParameters parameters)
+	public LookupResult<SymbolDefinition> Complete(IEditorDocument document, SourceCoordinates position, string hint, EditingParameters parameters)
 	{
-		return default(ICompletionResult<CompletionItem>);
+		return default(LookupResult<SymbolDefinition>);
 	}
 
 	public void OnCharTyped(IEditorDocument document, char ch)
 	{
 	}
 
-	public void OnTextEdited(IEditorDocument document, TextEdit edit, ITextChange change)
+	public void OnTextEdited(IEditorDocument document, TextEdit edit, ExtendedEditEventArgs change)
 	{
 	}
 
-	public void OnCommandInvoked(IEditorDocument document, IEditorCommand command)
+	public void OnCommandInvoked(IEditorDocument document, ClipboardData command)
 	{
 	}
 
-	public class TokenCache : ITokenData
+	public SourceRange GetWordExtents(SourceCoordinates position, CustomKind filter)
 	{
-		private readonly IDriverHost _host;
+		return SourceRange.Invalid;
+	}
+
+	public StringOrValue<EditingHandler> HandleSmartIndentation(SourceCoordinates position, string text, EditingParameters parameters)
+	{
+		return default(StringOrValue<EditingHandler>);
+	}
+
+	/// <summary>
+	/// The editor tokenizes each line with a copy of this request, so the tokenizer finds the
+	/// session's semantic classifications in it.
+	/// </summary>
+	public DocumentReference CreateTokenizationRequestTemplate()
+	{
+		return new DocumentReference(null, -1, _tokens, null, LoadOptions2.None, default(DocumentPath));
+	}
+
+	public void HandleClickWithModifiers(KeyCommandEventArgs args)
+	{
+	}
+
+	public class TokenCache : IHasPosition
+	{
+		private readonly IParseRequest _host;
 		private readonly IResolverHost _resolverHost;
 
 		/// <summary>
@@ -78,13 +102,13 @@ public class SemanticEditorSession : EditorSessionBase, IDisposable
 
 		public Dictionary<SourceCoordinates, CSharpTokenType> TokenTypes { get; private set; }
 
-		internal TokenCache(IDriverHost host, IResolverHost resolverHost)
+		internal TokenCache(IParseRequest host, IResolverHost resolverHost)
 		{
 			_host         = host;
 			_resolverHost = resolverHost;
 		}
 
-		public IDriverHost HostContext => _host;
+		public IParseRequest Request => _host;
 
 		/// <summary>
 		/// Replaces the whole map rather than merging, so offsets missing from the latest pass lose
