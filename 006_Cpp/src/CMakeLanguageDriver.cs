@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 [CodeServicesDriver("cmake", "CMake", "CMake", true)]
-[HandledFileTypes(".cmake;CMakeLists.txt", 1000)]
+[ExtensionProbing(".cmake;CMakeLists.txt", 1000)]
 public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationService, IDisposable
 {
 	private readonly CMakeOutlineParser _Parser = new CMakeOutlineParser();
@@ -34,7 +34,7 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 		return null;
 	}
 
-	public IDocumentDriver CreateDocumentDriver(ISourceContext context, ICodeScanner scanner)
+	public ILanguageService2 CreateDocumentDriver(SessionContext context, ICodeScanner scanner)
 	{
 		return new CMakeEditorSession(context, _Parser);
 	}
@@ -52,12 +52,12 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 		/// taskControl and syncParse are accepted but never read, so parsing is always a full
 		/// synchronous pass. Splitting on '\n' leaves any '\r' at the end of each line.
 		/// </summary>
-		private CMakeReconstructedOutline ComputeSemanticOutline(QuoteSnapshot quote, ITaskControl taskControl, bool syncParse = false)
+		private CMakeReconstructedOutline ComputeSemanticOutline(LocatedReference quote, IHasFlag2 taskControl, bool syncParse = false)
 		{
-			return new CMakeReconstructedOutline(new CMakeScriptParser(null, 0).ParseStatements(null, quote.GetAllText().Split('\n')), quote.GetVersion(), this);
+			return new CMakeReconstructedOutline(new CMakeParser(null, 0).EnumerateFileCommands(null, quote.Key.Split('\n')), quote.Index, this);
 		}
 
-		public IReconstructedSemanticOutline ComputeSemanticOutline(QuoteSnapshot quote, ITaskControl taskControl)
+		public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference quote, IHasFlag2 taskControl)
 		{
 			return ComputeSemanticOutline(quote, taskControl, false);
 		}
@@ -84,7 +84,7 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 
 			public SemanticOutlineRequest.Result Compute(TaskControl taskControl)
 			{
-				var quote = new QuoteSnapshot(_Snapshot.Text, _Snapshot.Version);
+				var quote = new LocatedReference(_Snapshot.Text, _Snapshot.Version);
 				return new OutlineResult(_Parser.ComputeSemanticOutline(quote, taskControl, (_Mode & SemanticOutlineRequest.OpenMode.SynchronousParse) != 0));
 			}
 		}
@@ -146,22 +146,22 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 		}
 	}
 
-	private class CMakeEditorSession : IDocumentDriver, IDisposable
+	private class CMakeEditorSession : ILanguageService2, IDisposable
 	{
-		private ISourceContext _Context;
+		private SessionContext _Context;
 		private CMakeOutlineParser _Parser;
 
-		public CMakeEditorSession(ISourceContext context, CMakeOutlineParser parser)
+		public CMakeEditorSession(SessionContext context, CMakeOutlineParser parser)
 		{
 			_Context = context;
 			_Parser = parser;
 		}
 
-		public ILineTokenizer Tokenizer => _Parser.Tokenizer;
+		public ITokenizer Tokenizer => _Parser.Tokenizer;
 
 		public ICodeAnalyzer Analyzer => null;
 
-		public ICodeParser Parser => _Parser;
+		public ISemanticOutlineParser Parser => _Parser;
 
 		public void Dispose()
 		{
@@ -176,19 +176,38 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 		{
 		}
 
-		public virtual void ApplyEdit(IEditorView view, TextChange change, EditContext context)
+		public virtual void ApplyEdit(IEditorView view, TextEdit change, EditContext context)
 		{
 		}
 
-		public virtual void OnCaretMoved(IEditorView view, CaretPosition position)
+		public virtual void OnCaretMoved(IEditorView view, SourceCoordinates position)
+		{
+		}
+
+		public SourceRange GetWordExtents(SourceCoordinates position, CustomKind filter)
+		{
+			return SourceRange.Invalid;
+		}
+
+		public StringOrValue<EditingHandler> HandleSmartIndentation(SourceCoordinates position, string text, EditingParameters parameters)
+		{
+			return default(StringOrValue<EditingHandler>);
+		}
+
+		public DocumentReference CreateTokenizationRequestTemplate()
+		{
+			return null;
+		}
+
+		public void HandleClickWithModifiers(KeyCommandEventArgs args)
 		{
 		}
 	}
 
-	public class CMakeLineTokenizer : ILineTokenizer
+	public class CMakeLineTokenizer : ITokenizer
 	{
-		private readonly TokenClassification[] _TokenClasses;
-		private readonly CMakeTokenizer _LowLevelTokenizer = new CMakeTokenizer();
+		private readonly IPresentable[] _TokenClasses;
+		private readonly ArgumentTokenizer _LowLevelTokenizer = new ArgumentTokenizer();
 
 		/// <summary>
 		/// The table is indexed by the enum's numeric value, so its size is the largest value plus
@@ -204,24 +223,24 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 					maxValue = (int)value;
 			}
 
-			_TokenClasses = new TokenClassification[maxValue + 1];
+			_TokenClasses = new IPresentable[maxValue + 1];
 			foreach (HighLevelCMakeTokenType value in values)
-				_TokenClasses[(int)value] = TokenClassifications.FromEnum<HighLevelCMakeTokenType>(value);
+				_TokenClasses[(int)value] = ColorMapping.Wrap(value);
 		}
 
-		private HighLevelCMakeTokenType ClassifyToken(CMakeTokenizer.TokenType type)
+		private HighLevelCMakeTokenType ClassifyToken(ArgumentTokenizer.TokenKind type)
 		{
 			switch (type)
 			{
-				case CMakeTokenizer.TokenType.LineComment:
-				case CMakeTokenizer.TokenType.BracketComment:
-				case CMakeTokenizer.TokenType.OuterComment:
+				case ArgumentTokenizer.TokenKind.Comment:
+				case ArgumentTokenizer.TokenKind.BracketArgument:
+				case ArgumentTokenizer.TokenKind.BracketArgumentEnd:
 					return HighLevelCMakeTokenType.Comment;
-				case CMakeTokenizer.TokenType.StringLiteral:
-				case CMakeTokenizer.TokenType.BracketArgument:
+				case ArgumentTokenizer.TokenKind.DoubleQuoted:
+				case ArgumentTokenizer.TokenKind.SingleQuoted:
 					return HighLevelCMakeTokenType.Literal;
-				case CMakeTokenizer.TokenType.VariableReference:
-				case CMakeTokenizer.TokenType.EnvironmentVariableReference:
+				case ArgumentTokenizer.TokenKind.VariableStart:
+				case ArgumentTokenizer.TokenKind.QuotedVariableStart:
 					return HighLevelCMakeTokenType.Variable;
 				default:
 					return HighLevelCMakeTokenType.Text;
@@ -232,28 +251,28 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 		/// Parenthesis depth is carried across lines in the state object, so a command whose
 		/// arguments span several lines is not mistaken for a new statement.
 		/// </summary>
-		public IEnumerable<TokenInfo> TokenizeLine(TokenizerInput input, ref ObsoleteTokenParserState rawState)
+		public IEnumerable<LexToken> TokenizeLine(DocumentReference input, ref IMatchableNode rawState)
 		{
-			string fullText = input.Text;
-			var rawCMakeState = (rawState as TokenizerState)?.Mode ?? default(CMakeTokenizer.TokenType);
+			string fullText = input.Name;
+			var rawCMakeState = (rawState as TokenizerState)?.Mode ?? default(ArgumentTokenizer.TokenKind);
 			var parenLevel = (rawState as TokenizerState)?.Depth ?? 0;
 
 			var st = rawCMakeState;
-			var cmakeTokens =_LowLevelTokenizer.TokenizeLine(fullText, ref st);
-			CMakeTokenizer.UnexpandedToken[] unexpected;
+			var cmakeTokens =_LowLevelTokenizer.Tokenize(fullText, ref st);
+			ArgumentTokenizer.TokenSpan[] unexpected;
 			// Variable expansion splits argument tokens into sub-tokens; lines with no '$' skip
 			// that work.
 			if (fullText.Contains('$'))
 			{
-				var filtered = new List<CMakeTokenizer.UnexpandedToken>();
+				var filtered = new List<ArgumentTokenizer.TokenSpan>();
 				foreach (var t in cmakeTokens)
 				{
-					switch (t.Type)
+					switch (t.Kind)
 					{
-						case CMakeTokenizer.TokenType.UnquotedArgument:
-						case CMakeTokenizer.TokenType.StringLiteral:
-						case CMakeTokenizer.TokenType.BracketArgument:
-							_LowLevelTokenizer.ExpandVariablesForToken(fullText, t, filtered);
+						case ArgumentTokenizer.TokenKind.Unquoted:
+						case ArgumentTokenizer.TokenKind.DoubleQuoted:
+						case ArgumentTokenizer.TokenKind.SingleQuoted:
+							_LowLevelTokenizer.SplitByVariables(fullText, t, filtered);
 							break;
 						default:
 							filtered.Add(t);
@@ -265,37 +284,37 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 			else
 				unexpected = cmakeTokens;
 
-			var filteredTokens = unexpected.ArrayWhere(token => token.Type != CMakeTokenizer.TokenType.WhiteSpace);
+			var filteredTokens = unexpected.ArrayWhere(token => token.Kind != ArgumentTokenizer.TokenKind.None);
 
-			List<TokenInfo> results = new List<TokenInfo>();
+			List<LexToken> results = new List<LexToken>();
 			bool seenNonCommentToken = false;
 
 			for (int iToken = 0; iToken < filteredTokens.Length; iToken++)
 			{
 				var t = filteredTokens[iToken];
 
-				HighLevelCMakeTokenType tokenType = ClassifyToken(t.Type);
+				HighLevelCMakeTokenType tokenType = ClassifyToken(t.Kind);
 				// A token counts as a command name only at depth zero, before any non-comment
 				// token on the line, and only when it is directly followed by "(".
-				if (t.Type == CMakeTokenizer.TokenType.UnquotedArgument && parenLevel == 0 && !seenNonCommentToken && iToken + 1 < filteredTokens.Length)
+				if (t.Kind == ArgumentTokenizer.TokenKind.Unquoted && parenLevel == 0 && !seenNonCommentToken && iToken + 1 < filteredTokens.Length)
 				{
-					if (filteredTokens[iToken + 1].Type == CMakeTokenizer.TokenType.Parenthesis && filteredTokens[iToken + 1].Content(fullText) == "(")
+					if (filteredTokens[iToken + 1].Kind == ArgumentTokenizer.TokenKind.Bracket && filteredTokens[iToken + 1].Extract(fullText) == "(")
 						tokenType = HighLevelCMakeTokenType.Statement;
 				}
 
-				if (t.Type != CMakeTokenizer.TokenType.LineComment && t.Type != CMakeTokenizer.TokenType.BracketComment && t.Type != CMakeTokenizer.TokenType.OuterComment)
+				if (t.Kind != ArgumentTokenizer.TokenKind.Comment && t.Kind != ArgumentTokenizer.TokenKind.BracketArgument && t.Kind != ArgumentTokenizer.TokenKind.BracketArgumentEnd)
 					seenNonCommentToken = true;
 
-				if (t.Type == CMakeTokenizer.TokenType.Parenthesis)
+				if (t.Kind == ArgumentTokenizer.TokenKind.Bracket)
 				{
-					string delim = t.Content(fullText);
+					string delim = t.Extract(fullText);
 					if (delim == "(")
 						parenLevel++;
 					else if (delim == ")" && parenLevel > 0)
 						parenLevel--;
 				}
 
-				results.Add(new TokenInfo(_TokenClasses.TryGet((int)tokenType), t.Range, t.Location, fullText));
+				results.Add(new LexToken(_TokenClasses.TryGet((int)tokenType), t.Start, t.End, fullText));
 			}
 
 			// The low-level tokenizer mode is saved as it stood after this line, for example
@@ -304,12 +323,12 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 			return results;
 		}
 
-		private class TokenizerState : ObsoleteTokenParserState
+		private class TokenizerState : IMatchableNode
 		{
-			public readonly CMakeTokenizer.TokenType Mode;
+			public readonly ArgumentTokenizer.TokenKind Mode;
 			public readonly int Depth;
 
-			public TokenizerState(CMakeTokenizer.TokenType state, int parenLevel)
+			public TokenizerState(ArgumentTokenizer.TokenKind state, int parenLevel)
 			{
 				Mode = state;
 				Depth = parenLevel;
@@ -319,7 +338,7 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 			/// The editor can stop retokenizing once a line's end state matches the one stored for
 			/// it, so both mode and depth must be compared.
 			/// </summary>
-			public bool IsSameState(ObsoleteTokenParserState other)
+			public bool Matches(IMatchableNode other)
 			{
 				return other is TokenizerState s && s.Mode == Mode && s.Depth == Depth;
 			}

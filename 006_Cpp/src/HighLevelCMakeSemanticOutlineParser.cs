@@ -2,6 +2,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Parsing.SemanticOutline;
 using ZalmeZa.SymbolIndexes;
+using ZalmeZa.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,9 +39,9 @@ internal abstract class SemanticOutlineNodeBase : ISemanticOutlineNode
 
 	public Enum Icon => _Icon;
 
-	public SemanticQuote BuildQuote(QuoteBuildContext context)
+	public ExportSnippet BuildQuote(ColorScheme context)
 	{
-		return default(SemanticQuote);
+		return default(ExportSnippet);
 	}
 
 	public ISemanticOutlineNode[] GetChildNodes()
@@ -48,12 +49,12 @@ internal abstract class SemanticOutlineNodeBase : ISemanticOutlineNode
 		return null;
 	}
 
-	public IScopeEditor CreateScopeEditor()
+	public IQuoteFormatter CreateScopeEditor()
 	{
 		return null;
 	}
 
-	public bool ComputeIndexableName(ref IndexableNameBuilder builder)
+	public bool ComputeIndexableName(ref SymbolPath builder)
 	{
 		return false;
 	}
@@ -81,7 +82,7 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 
 	public ISemanticOutlineNode[] TopLevelNodes => _Nodes;
 
-	public CMakeReconstructedOutline(IEnumerable<CMakeSyntaxNode.Command> statements, int version, ISemanticOutlineParser parser)
+	public CMakeReconstructedOutline(IEnumerable<CMakeNode.CommandNode> statements, int version, ISemanticOutlineParser parser)
 	{
 		_Version = version;
 		_Parser = parser;
@@ -94,7 +95,7 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 			// argument, by contrast, is compared without regard to case.
 			if (statement.Name == "function" || statement.Name == "macro")
 			{
-				string name = statement.Arguments.FirstOrDefault()?.Value.GetText();
+				string name = statement.Children.FirstOrDefault()?.ValueText;
 				int end = FindMatchingEnd(allStatements, i, name);
 				if (end != -1)
 				{
@@ -112,7 +113,7 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 		_Nodes = nodes.ToArray();
 	}
 
-	private static int FindMatchingEnd(CMakeSyntaxNode.Command[] statements, int start, string name)
+	private static int FindMatchingEnd(CMakeNode.CommandNode[] statements, int start, string name)
 	{
 		// For example, "macro" gives "endmacro". An end command with no argument matches any
 		// definition.
@@ -122,7 +123,7 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 			var statement = statements[i];
 			if (statement.Name == endName)
 			{
-				string endArgument = statement.Arguments.FirstOrDefault()?.Value.GetText();
+				string endArgument = statement.Children.FirstOrDefault()?.ValueText;
 				if (endArgument == null || string.Equals(endArgument, name, StringComparison.OrdinalIgnoreCase))
 					return i;
 			}
@@ -145,7 +146,13 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 
 internal class PlainOutlineNode : SemanticOutlineNodeBase
 {
-	private readonly CMakeSyntaxNode.Command _Statement;
+	private readonly CMakeNode.CommandNode _Statement;
+
+	public PlainOutlineNode(CMakeNode.CommandNode statement)
+		: base(new LocalVisitableNodeName("command", statement.Name), statement.Span, statement.Span.InclusiveStart, GeneralizedSymbolType.CodeBlock)
+	{
+		_Statement = statement;
+	}
 
 	public override IndexableName ToIndexableName()
 	{
@@ -158,5 +165,14 @@ internal class PlainOutlineNode : SemanticOutlineNodeBase
 
 internal class FunctionOutlineNode : SemanticOutlineNodeBase
 {
-	public readonly CMakeSyntaxNode.Command Definition;
+	public readonly CMakeNode.CommandNode Definition;
+
+	/// <summary>
+	/// Spans from the definition to the end of its matching end command.
+	/// </summary>
+	public FunctionOutlineNode(string name, CMakeNode.CommandNode definition, CMakeNode.CommandNode end)
+		: base(new LocalVisitableNodeName(definition.Name, name, VisitableNameFlags.IsFunction), new SourceRange(definition.Span.InclusiveStart, end.Span.ExclusiveEnd), definition.Span.InclusiveStart, GeneralizedSymbolType.Method)
+	{
+		Definition = definition;
+	}
 }

@@ -1,6 +1,6 @@
 namespace Dravidor.LanguageDrivers.Cpp
 {
-	[LexerName("CMake")]
+	[LanguageName("CMake")]
 	public enum HighLevelCMakeTokenType : int
 	{
 		Text = 0,         //normal text
