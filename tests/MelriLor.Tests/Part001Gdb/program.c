@@ -1,0 +1,31 @@
+#include <stdio.h>
+#include <stdlib.h>
+
+struct point
+{
+	int x;
+	int y;
+	const char *name;
+};
+
+volatile int counter;
+struct point origin = { 3, 4, "origin" };
+char message[16] = "hello";
+
+int square(int v)
+{
+	return v * v; /* SQUARE */
+}
+
+int main(int argc, char **argv)
+{
+	int total = 0;
+	int i;
+	for (i = 0; i < 5; i++)
+	{
+		counter = counter + 1; /* LOOP */
+		total += square(i); /* CALL */
+	}
+	printf("total %d\n", total); /* DONE */
+	return argc > 1 ? atoi(argv[1]) : 0;
+}
