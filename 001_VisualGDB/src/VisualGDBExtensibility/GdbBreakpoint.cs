@@ -83,10 +83,10 @@ namespace VisualGDBExtensibility
 
 	public enum PassCountMode
 	{
-		Disabled,
-		Equal,
+		None,
+		EqualTo,
 		GreaterOrEqual,
-		Multiple,
+		Mod,
 	}
 
 	/// <summary>
@@ -186,16 +186,16 @@ namespace VisualGDBExtensibility
 		}
 
 		/// <summary>
-		/// Equal and GreaterOrEqual let gdb ignore the first count - 1 hits (Equal then stops only
-		/// once); Multiple stops at every count-th hit through a counter in the condition.
+		/// EqualTo and GreaterOrEqual let gdb ignore the first count - 1 hits (EqualTo then stops
+		/// only once); Mod stops at every count-th hit through a counter in the condition.
 		/// </summary>
 		public void SetPassCount(PassCountMode mode, int count)
 		{
-			int ignore = mode == PassCountMode.Equal || mode == PassCountMode.GreaterOrEqual ? Math.Max(0, count - 1) : 0;
+			int ignore = mode == PassCountMode.EqualTo || mode == PassCountMode.GreaterOrEqual ? Math.Max(0, count - 1) : 0;
 			process.RunCommand("-break-after " + Id + " " + ignore.ToString(CultureInfo.InvariantCulture));
-			if (mode == PassCountMode.Equal)
+			if (mode == PassCountMode.EqualTo)
 				process.RunCommand("-interpreter-exec console " + GdbCommandRunner.Quote("enable count 1 " + Id));
-			if (mode == PassCountMode.Multiple && count > 0)
+			if (mode == PassCountMode.Mod && count > 0)
 			{
 				string counter = "$_bp" + Id + "_passes";
 				process.RunCommand("-data-evaluate-expression " + GdbCommandRunner.Quote(counter + " = 0"));
