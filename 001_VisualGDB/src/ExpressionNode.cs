@@ -2,6 +2,7 @@ using MeldeTia.BinaryFiles;
 using System;
 using System.Collections.Generic;
 using VisualGDBExpressions;
+using ZalmeZa.Debugging;
 
 class ExpressionNode : IExpressionObject
 {
@@ -68,7 +69,7 @@ class ExpressionNode : IExpressionObject
 		else if (val is ExpressionValue.Integral integral && integral.IsPointer)
 			info.Add(new BytesViewDetail(this, val));
 
-		return new IExpressionValue(this, Expression.ShortName, ValueDescriptor.Create(val, flags, icon, info.ToArray()), FullName);
+		return new ExpressionValueNode(this, Expression.ShortName, ValueDescriptor.Create(val, flags, icon, info.ToArray()), FullName);
 	}
 
 	internal static IExpressionValue Build(IExpression exp, ExpressionEvaluatorStateProvider evaluator, ExpressionNode parent)

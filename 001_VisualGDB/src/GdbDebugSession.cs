@@ -61,7 +61,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 	void OnBreakpointsBound(object sender, BreakpointBindingEventArgs e)
 	{
-		List<IBreakpoint> updated = new List<IBreakpoint>();
+		List<IDebuggerBreakpoint> updated = new List<IDebuggerBreakpoint>();
 		var entries = e.Breakpoints ?? Array.Empty<BreakpointBindingEventArgs.Entry>();
 		for (int i = 0; i < entries.Length; i++)
 		{
@@ -181,13 +181,13 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		if (request is LocationRequest.ByLocation byLocation)
 		{
-			ulong? address = byLocation.Location?.TryGetAddress();
+			ulong? address = byLocation.Location?.Offset;
 			if (address.HasValue)
 				return address.Value;
 
 			if (byLocation.Location is ISourceCodeLocation sourceCodeLocation)
 			{
-				DebuggerSourceLocation sourceLocation = sourceCodeLocation.GetSourceLocation();
+				DebuggerSourceLocation sourceLocation = sourceCodeLocation.Location;
 				if (sourceLocation.IsValid && ((GdbSymbolReader)_Process).TryGetAddressRange(sourceLocation.File.FullPath, sourceLocation.OneBasedLine, out ulong start, out _))
 					return start;
 			}
@@ -312,7 +312,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			_UpdateScope = updateScope;
 		}
 
-		public IBreakpoint CreateBreakpoint(PortableBreakpointRequest request, BasicBreakpointConfiguration configuration, BreakpointContext context)
+		public IDebuggerBreakpoint CreateBreakpoint(PortableBreakpointRequest request, BasicBreakpointConfiguration configuration, BreakpointContext context)
 		{
 			BreakpointSpec spec = null;
 			if (request is PortableBreakpointRequest.BySourceLocation bySource)
@@ -351,21 +351,21 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			return null;
 		}
 
-		public void RemoveBreakpoint(IBreakpoint breakpoint)
+		public void RemoveBreakpoint(IDebuggerBreakpoint breakpoint)
 		{
 			if (!(breakpoint is BreakpointImpl impl))
 				throw new ArgumentException("Invalid breakpoint type: " + breakpoint?.GetType()?.Name);
 			impl.Handle.Delete();
 		}
 
-		public void UpdateBreakpoint(IBreakpoint breakpoint, BasicBreakpointConfiguration configuration)
+		public void UpdateBreakpoint(IDebuggerBreakpoint breakpoint, BasicBreakpointConfiguration configuration)
 		{
 			if (!(breakpoint is BreakpointImpl impl))
 				throw new ArgumentException("Invalid breakpoint type: " + breakpoint?.GetType()?.Name);
 			impl.ApplyConfiguration(configuration);
 		}
 
-		public void SetBoundBreakpointState(IBreakpoint breakpoint, IBoundBreakpoint boundBreakpoint, bool enabled)
+		public void SetBoundBreakpointState(IDebuggerBreakpoint breakpoint, IBoundBreakpoint boundBreakpoint, bool enabled)
 		{
 			if (!(boundBreakpoint is BoundBreakpoint bound))
 				throw new ArgumentException("Invalid bound breakpoint type: " + boundBreakpoint?.GetType()?.Name);
@@ -381,7 +381,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		{
 			BreakpointImpl _Breakpoint;
 			readonly BreakpointLocation _Binding;
-			readonly ICodeLocation _Location;
+			readonly IOffsetHolder _Location;
 			readonly string _Description;
 			readonly string _Detail;
 			readonly ulong _Address;
@@ -399,7 +399,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 				_Address = binding.GetAddress();
 			}
 
-			public ICodeLocation Location => _Location;
+			public IOffsetHolder Location => _Location;
 			public string Description => _Description;
 			public string Detail => _Detail;
 			public bool IsEnabled { get; set; }
@@ -412,7 +412,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			}
 		}
 
-		internal class BreakpointImpl : IBreakpoint
+		internal class BreakpointImpl : IDebuggerBreakpoint
 		{
 			GdbDebugSession _Owner;
 			BasicBreakpointConfiguration _Configuration;
@@ -488,7 +488,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		}
 	}
 
-	class FileLocation : AddressLocation, IFileLocation, ISourceCodeLocation, ICodeLocation
+	class FileLocation : AddressLocation, IFileLocation, ISourceCodeLocation
 	{
 		readonly GdbDebugSession _Owner;
 		readonly DebuggerSourceLocation _Location;
@@ -637,7 +637,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public IExpressionValue CreateExpression(IRequestTag tag, IStackFrameHandle frame, string text, ExpressionOptions options)
 		{
 			IStackFrame stackFrame = (frame as StopState.StackFrameHandle ?? throw new Exception("Missing stack frame")).GetFrame(_Owner._Session);
-			ExpressionContext context = _Owner._Session.CreateExpressionContext(stackFrame);
+			ExpressionEvaluatorStateProvider context = _Owner._Session.CreateExpressionContext(stackFrame);
 			IExpression expression = context.CreateExpression(text, 10, null, null);
 			if (expression == null)
 				throw new Exception("Failed to create a GDB expression");
@@ -709,7 +709,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public IExpressionValue[] EvaluateWatches(IStackFrameHandle frame, VariableRequest request, IRequestTag tag)
 		{
 			IStackFrame stackFrame = (frame as StopState.StackFrameHandle ?? throw new Exception("Missing stack frame")).GetFrame(_Owner._Session);
-			ExpressionContext context = _Owner._Session.CreateExpressionContext(stackFrame);
+			ExpressionEvaluatorStateProvider context = _Owner._Session.CreateExpressionContext(stackFrame);
 			if (request is VariableRequest.Locals)
 				return DataExtensions.ArraySelect<IExpression, IExpressionValue>(DataExtensions.EnsureNotNull(stackFrame.GetLocals()).OfType<IExpression>(), expression => ExpressionNode.Build(expression, context, null));
 
@@ -768,7 +768,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public ConvenienceVariableList ListVariables(IStackFrameHandle frame, string[] names, IRequestTag tag)
 		{
 			IStackFrame stackFrame = (frame as StopState.StackFrameHandle ?? throw new Exception("Missing stack frame")).GetFrame(_Owner._Session);
-			ExpressionContext context = _Owner._Session.CreateExpressionContext(stackFrame);
+			ExpressionEvaluatorStateProvider context = _Owner._Session.CreateExpressionContext(stackFrame);
 			List<ConvenienceVariableList.Entry> variables = ConvenienceVariableParser.Parse(context.ListConvenienceVariables(16), name => new ConvenienceVariable(context, name)) ?? new List<ConvenienceVariableList.Entry>();
 			if (_Owner._Session.SessionWrapper.EssentialInformation?.Target is EmbeddedTargetInformation target)
 				target.AddTargetVariables(variables, names);
@@ -788,7 +788,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			ExpressionEvaluator _Evaluator;
 			readonly ExpressionNode _Parent;
 			IExpressionChildProvider _Children;
-			readonly ExpressionContext _Context;
+			readonly ExpressionEvaluatorStateProvider _Context;
 			int _NextIndex;
 			const int PageSize = 100;
 			ExpressionChildRange _FirstRange;
@@ -852,11 +852,11 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 				readonly ChildEnumerator _Enumerator;
 				readonly int _ChildCount;
 				readonly ExpressionChildRange _FirstRange;
-				readonly ExpressionContext _Context;
+				readonly ExpressionEvaluatorStateProvider _Context;
 
 				public int StartIndex => _ChildCount;
 
-				public ChildPage(ChildEnumerator enumerator, int childCount, ExpressionChildRange firstRange, ExpressionContext context)
+				public ChildPage(ChildEnumerator enumerator, int childCount, ExpressionChildRange firstRange, ExpressionEvaluatorStateProvider context)
 				{
 					_Enumerator = enumerator;
 					_ChildCount = Math.Max(0, childCount);
@@ -886,12 +886,12 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		class ConvenienceVariable : IConvenienceVariable
 		{
-			ExpressionContext _Context;
+			ExpressionEvaluatorStateProvider _Context;
 			string _Name;
 
 			public string Expression => "$" + _Name;
 
-			public ConvenienceVariable(ExpressionContext context, string name)
+			public ConvenienceVariable(ExpressionEvaluatorStateProvider context, string name)
 			{
 				_Context = context;
 				_Name = name;
@@ -1166,31 +1166,31 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public IExpressionEvaluator ExpressionEvaluator => _Evaluator;
 		public ulong? StopAddress => _StopAddress;
 
-		public void ExecuteCommand(ExecutionCommand command, IDebuggedThread thread)
+		public void ExecuteCommand(VisualGDBExtensibility.ExecutionCommand command, IDebuggedThread thread)
 		{
 			// -1 is passed when the thread is not a ThreadHandle.
 			int threadNumber = (thread as ThreadHandle)?.GetThreadNumber() ?? -1;
 			switch (command)
 			{
-				case ExecutionCommand.Continue:
+				case VisualGDBExtensibility.ExecutionCommand.Continue:
 					_Owner._Session.Continue();
 					return;
-				case ExecutionCommand.StepInto:
+				case VisualGDBExtensibility.ExecutionCommand.StepInto:
 					_Owner._Session.Step(StepKind.Into, threadNumber);
 					return;
-				case ExecutionCommand.StepOver:
+				case VisualGDBExtensibility.ExecutionCommand.StepOver:
 					_Owner._Session.Step(StepKind.Over, threadNumber);
 					return;
-				case ExecutionCommand.StepOut:
+				case VisualGDBExtensibility.ExecutionCommand.StepOut:
 					_Owner._Session.Step(StepKind.Out, threadNumber);
 					return;
-				case ExecutionCommand.StepIntoInstruction:
+				case VisualGDBExtensibility.ExecutionCommand.StepIntoInstruction:
 					_Owner._Session.Step(StepKind.IntoInstruction, threadNumber);
 					return;
-				case ExecutionCommand.StepOverInstruction:
+				case VisualGDBExtensibility.ExecutionCommand.StepOverInstruction:
 					_Owner._Session.Step(StepKind.OverInstruction, threadNumber);
 					return;
-				case ExecutionCommand.Restart:
+				case VisualGDBExtensibility.ExecutionCommand.Restart:
 					// A resettable target is reset and then resumed. Only targets without that
 					// support fall back to GDB's own restart.
 					if (_Owner._Session.SessionWrapper.EssentialInformation?.Target is IResettableTarget target)
@@ -1223,7 +1223,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			return new ThreadName(name);
 		}
 
-		public ICodeLocation GetLocation(LocationRequest request, bool resolveSource)
+		public IOffsetHolder GetLocation(LocationRequest request, bool resolveSource)
 		{
 			ulong address = _Owner.ResolveAddress(request);
 			if (resolveSource)
@@ -1246,7 +1246,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			return new MemoryBlock(location, data);
 		}
 
-		public int WriteMemory(LocationRequest request, byte[] data, MemoryAccessOptions options, out ICodeLocation location, IRequestTag tag)
+		public int WriteMemory(LocationRequest request, byte[] data, MemoryAccessOptions options, out IOffsetHolder location, IRequestTag tag)
 		{
 			ulong address = _Owner.ResolveAddress(request);
 			location = new AddressLocation(address);

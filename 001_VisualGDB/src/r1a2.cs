@@ -3,16 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
-using Dravidor.Communication;
-using MeldeTia.Licensing.Crypto;
-using System.Windows.Documents;
-using Dravidor.BSPEngine;
-using MeldeTia.Settings;
-using Dravidor;
-using MeldeTia;
-using Dravidor.BSP.Configuration;
-using Dravidor.DeviceDescriptions;
-using MeldeTia.Abstraction;
 using ZalmeZa.Debugging;
 using ZalmeZa.Documents;
 using VisualGDBExtensibility;
@@ -20,14 +10,14 @@ using VisualGDBExpressions;
 
 class DebugSessionException : DebugSessionFailedException
 {
-    public readonly GDBProcess Session;
+    public readonly SessionReport Session;
 	public readonly bool ExitedUnexpectedly;
 
 	/// <summary>
 	/// A non-null base exception gives a failure summary shown as an explanation; null means the
 	/// session ended early and the summary is a warning.
 	/// </summary>
-	public DebugSessionException(Exception baseException, GDBProcess gdb, bool wasUnexpectedExit) : base(baseException, baseException != null ? "Debug Session Failed" : "Debug Session Exited Prematurely", baseException != null ? SummaryKind.SummaryIsExplanation : SummaryKind.SummaryIsWarning)
+	public DebugSessionException(Exception baseException, SessionReport gdb, bool wasUnexpectedExit) : base(baseException, baseException != null ? "Debug Session Failed" : "Debug Session Exited Prematurely", baseException != null ? SummaryKind.SummaryIsExplanation : SummaryKind.SummaryIsWarning)
     {
         this.Session = gdb;
 		this.ExitedUnexpectedly = wasUnexpectedExit;
@@ -48,16 +38,16 @@ class DebugSessionException : DebugSessionFailedException
 static class DisassemblyReader
 {
     private const int MaxSingleFrameSize = 4096;
-    public static StackFrame[] AnnotateSourceLocations(GdbProcess session, TargetMemoryAndLines[] values, OffsetInterpretation resultTypes, Func<RawSourceFilePath, DocumentPath> pathMapping)
+    public static AnnotatedLine[] AnnotateSourceLocations(GdbProcess session, DisassemblyLine[] values, SourceMappingOptions resultTypes, Func<RawSourceFilePath, DocumentPath> pathMapping)
 	{
         if (values == null)
             return null;
 
-        StackFrame[] result = new StackFrame[values.Length];
+        AnnotatedLine[] result = new AnnotatedLine[values.Length];
 
         // Walks frames from last to first, reusing the previous symbol while addresses stay at or
         // above its start, so lookups are skipped for frames in the same function.
-        if (0 != (resultTypes & OffsetInterpretation.ClosestSymbol))
+        if (0 != (resultTypes & SourceMappingOptions.ClosestSymbol))
         {
             ulong? lastMemoryOffset = null;
             string lastMemoryFunction = null;
@@ -84,7 +74,7 @@ static class DisassemblyReader
                 }
             }
         }
-		if (0 != (resultTypes & OffsetInterpretation.DebugSymbols))
+		if (0 != (resultTypes & SourceMappingOptions.DebugSymbols))
 		{
 			FileAndOneBasedLine last = new FileAndOneBasedLine();
 			ulong lastLineAddress = 0, lastBestAddress = 0;
@@ -149,7 +139,7 @@ static class DisassemblyReader
 		return result;
 	}
 
-    public static ParsedStackFrames GetInstructionWindow(GdbProcess session, ulong address, StackTraceExtractionMode extractionMode, int frameCount)
+    public static InstructionWindow GetInstructionWindow(GdbProcess session, ulong address, StackTraceExtractionMode extractionMode, int frameCount)
     {
         if (extractionMode == StackTraceExtractionMode.Unwind)
         {
@@ -223,17 +213,17 @@ static class DisassemblyReader
 
     }
 
-    private static ParsedStackFrames ToParsedFrameSet(IEnumerable<GdbProcess.ReconstructedFrame> frames)
+    private static InstructionWindow ToParsedFrameSet(IEnumerable<GdbProcess.ReconstructedFrame> frames)
     {
         if (frames == null)
             return null;
 
-        var list = new List<TargetMemoryAndLines>();
+        var list = new List<DisassemblyLine>();
         foreach(var f in frames)
         {
-            list.Add(new TargetMemoryAndLines(f.ReturnAddress, f.CodeLocation, ValueConversions.ToStackPointer(f.StackPointer)));
+            list.Add(new DisassemblyLine(f.ReturnAddress, f.CodeLocation));
         }
 
-        return new ParsedStackFrames(list.ToArray());
+        return new InstructionWindow(list.ToArray());
 	}
 }

@@ -334,7 +334,7 @@ namespace VisualGDBExtensibility
 	/// <summary>
 	/// Identifies one request of the front end; commands run for it go through AdaptTag.
 	/// </summary>
-	public interface IRequestTag
+	public interface IRequestTag : VisualGDBExpressions.IRunToCursorHost
 	{
 	}
 }

@@ -402,9 +402,9 @@ namespace VisualGDBExtensibility
 			}
 		}
 
-		public ExpressionContext CreateExpressionContext(IStackFrame frame)
+		public ExpressionEvaluatorStateProvider CreateExpressionContext(IStackFrame frame)
 		{
-			return new ExpressionContext(Process, frame);
+			return new ExpressionEvaluatorStateProvider(Process, frame);
 		}
 
 		public void Dispose()

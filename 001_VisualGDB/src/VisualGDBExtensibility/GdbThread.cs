@@ -195,7 +195,7 @@ namespace VisualGDBExtensibility
 		{
 			if (!_Process.TryRunCommand("-stack-list-variables" + GdbCommandRunner.FormatContext(ThreadNumber, _Level) + " --no-values", out MIRecord result))
 				return null;
-			ExpressionContext context = new ExpressionContext(_Process, this);
+			ExpressionEvaluatorStateProvider context = new ExpressionEvaluatorStateProvider(_Process, this);
 			List<IExpression> locals = new List<IExpression>();
 			foreach (MIValue.Tuple variable in result.Results.GetList("variables")?.Items ?? new List<MIValue>())
 			{

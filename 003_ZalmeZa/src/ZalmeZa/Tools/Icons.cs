@@ -46,6 +46,8 @@ namespace ZalmeZa.Tools
 		Reference,
 		Event,
 		Unknown,
+		VGDBFunctionOrVariable,
+		VGDBMethod,
 	}
 
 	public enum CodeReferenceHighlightKind

@@ -57,14 +57,14 @@ namespace VisualGDBExpressions
 	/// Evaluates expressions in one stack frame. Expressions are gdb variable objects, so their
 	/// children are listed and their values assigned by gdb.
 	/// </summary>
-	public class ExpressionContext
+	public class ExpressionEvaluatorStateProvider
 	{
 		internal readonly GdbProcess Process;
 		readonly int _Thread;
 		readonly int _Frame;
 		readonly Dictionary<string, int> _TypeSizes = new Dictionary<string, int>();
 
-		public ExpressionContext(GdbProcess process, IStackFrame frame)
+		public ExpressionEvaluatorStateProvider(GdbProcess process, IStackFrame frame)
 		{
 			Process = process;
 			_Thread = (frame as GdbStackFrame)?.ThreadNumber ?? -1;
@@ -127,7 +127,7 @@ namespace VisualGDBExpressions
 
 	class GdbExpression : IExpression, IExpressionChildProvider
 	{
-		readonly ExpressionContext _Context;
+		readonly ExpressionEvaluatorStateProvider _Context;
 		readonly string _VarName;
 		readonly string _ShortName;
 		readonly string _Type;
@@ -136,7 +136,7 @@ namespace VisualGDBExpressions
 		string _Value;
 		ExpressionValue _Parsed;
 
-		internal GdbExpression(ExpressionContext context, string shortName, MIValue.Tuple info, bool isRoot)
+		internal GdbExpression(ExpressionEvaluatorStateProvider context, string shortName, MIValue.Tuple info, bool isRoot)
 		{
 			_Context = context;
 			_VarName = info.GetString("name");
