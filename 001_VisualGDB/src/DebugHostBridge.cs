@@ -351,13 +351,13 @@ internal class DebugHostBridge : IPortableProjectCore
         /// Fetched again on every access, so each edit uses whatever buffer the editor holds at
         /// that moment.
         /// </summary>
-        private ITextBuffer Buffer => _Document.GetEditor().GetBuffer();
+        private IEditorTextBuffer Buffer => _Document.GetEditor().GetBuffer();
 
         public void SetLineText(int line, string text)
         {
             // Inserts the text at the end of the line rather than replacing it.
             var lineEnd = new SourceCoordinates(line, Buffer.GetLine(line).GetLength());
-            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(lineEnd, lineEnd), text, TextEditFlags.None) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(lineEnd, lineEnd), text, ToggleState3.Off) });
         }
 
         public string[] GetLines()
@@ -386,12 +386,12 @@ internal class DebugHostBridge : IPortableProjectCore
                 // Clamped to 0 so an empty buffer still gets a valid position.
                 int lastLine = Math.Max(0, Buffer.GetLineCount() - 1);
                 var position = new SourceCoordinates(lastLine, Buffer.GetLine(lastLine).GetLength());
-                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), Environment.NewLine + text, TextEditFlags.None) });
+                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), Environment.NewLine + text, ToggleState3.Off) });
             }
             else
             {
                 var position = new SourceCoordinates(line, 0);
-                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), text + Environment.NewLine, TextEditFlags.None) });
+                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), text + Environment.NewLine, ToggleState3.Off) });
             }
         }
 
@@ -405,13 +405,13 @@ internal class DebugHostBridge : IPortableProjectCore
             var start = new SourceCoordinates(firstLine, 0);
             int lastLine = firstLine + count - 1;
             var end = new SourceCoordinates(lastLine, Buffer.GetLine(lastLine).GetLength());
-            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(start, end), string.Join(Environment.NewLine, lines), TextEditFlags.None) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(start, end), string.Join(Environment.NewLine, lines), ToggleState3.Off) });
         }
 
         public void ReplaceLine(int line, string text)
         {
             var range = new SourceRange(new SourceCoordinates(line, 0), new SourceCoordinates(line, Buffer.GetLine(line).GetLength()));
-            Buffer.ApplyEdits(null, new[] { new TextEdit(range, text, TextEditFlags.None) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(range, text, ToggleState3.Off) });
         }
 
         public void Save()

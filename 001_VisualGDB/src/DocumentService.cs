@@ -3,9 +3,9 @@ using System;
 internal class DocumentService : IProjectDocumentService, IConfigDirectoryProvider
 {
     VisualGDBProject _Project;
-    readonly IdeServices _Services;
+    readonly HostServices _Services;
 
-    public DocumentService(VisualGDBProject project, IdeServices services)
+    public DocumentService(VisualGDBProject project, HostServices services)
     {
         _Project = project;
         _Services = services;
@@ -54,7 +54,7 @@ internal class DocumentService : IProjectDocumentService, IConfigDirectoryProvid
     /// A null filter saves every unsaved document; with a filter, documents outside this project's
     /// index are skipped.
     /// </summary>
-    public void SaveUnsavedDocuments(Func<IModelNode, bool> filter)
+    public void SaveUnsavedDocuments(Func<IProjectModelNode, bool> filter)
     {
         foreach (DocumentBase document in _Services.Core.Documents.AllDocuments)
         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockableEditor, IDisposable, ICommandContext, IContextMenuProvider
+internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockableEditor, IDisposable, IItemCommandContext, IContextMenuProvider
 {
     readonly ProjectNode _Node;
     readonly IVisualGDBObject _Object;
@@ -15,7 +15,7 @@ internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockabl
     /// The root node always gets the project root command tree; other nodes get one only when a
     /// model object exists, so they may end with no context menu.
     /// </summary>
-    public ProjectItemAdapter(EditorContext context, ProjectNode node, IModelNode modelNode) : base(context)
+    public ProjectItemAdapter(EditorContext context, ProjectNode node, IProjectModelNode modelNode) : base(context)
     {
         _Node = node;
         _Object = modelNode.GetObject();
@@ -44,7 +44,7 @@ internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockabl
     /// Leaves the menu untouched when no command tree was chosen; otherwise merges this item's
     /// commands under the "Project Item" subfolder.
     /// </summary>
-    public void ProvideChildren(ref IMenuItem[] items)
+    public void ProvideChildren(ref IContextMenuItem[] items)
     {
         if (_CommandTree == null)
             return;
@@ -156,14 +156,14 @@ internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockabl
         }
     }
 
-    class ChildItemNode : IMenuItem
+    class ChildItemNode : IContextMenuItem
     {
         IVisualGDBObject _Object;
         CommandTreeItem _Command;
-        readonly ICommandContext _Context;
+        readonly IItemCommandContext _Context;
         readonly ProjectNode _Node;
 
-        public ChildItemNode(IVisualGDBObject obj, CommandTreeItem command, ICommandContext context, ProjectNode node)
+        public ChildItemNode(IVisualGDBObject obj, CommandTreeItem command, IItemCommandContext context, ProjectNode node)
         {
             _Object = obj;
             _Command = command;
@@ -229,13 +229,13 @@ internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockabl
         /// <summary>
         /// Groups with nothing enabled are dropped so empty submenus never appear.
         /// </summary>
-        public IEnumerable<IMenuItem> Children
+        public IEnumerable<IContextMenuItem> Children
         {
             get
             {
                 CommandTreeItem[] children = _Command.Children;
-                IEnumerable<IMenuItem> items = children?.Select(x => new ChildItemNode(_Object, x, _Context, _Node)).Where(x => x.HasEnabledItems);
-                return items ?? Enumerable.Empty<IMenuItem>();
+                IEnumerable<IContextMenuItem> items = children?.Select(x => new ChildItemNode(_Object, x, _Context, _Node)).Where(x => x.HasEnabledItems);
+                return items ?? Enumerable.Empty<IContextMenuItem>();
             }
         }
 

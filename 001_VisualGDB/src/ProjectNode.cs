@@ -13,7 +13,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
 {
     internal readonly VisualGDBProject workspace;
     readonly ProjectNodeIndex _Index;
-    IModelNode _ModelNode;
+    IProjectModelNode _ModelNode;
     readonly ProjectNode _Parent;
     string _LastName;
     NodeDescriptor _Descriptor;
@@ -24,7 +24,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
 
     internal PortableHost ProjectContext => workspace.PortableHost;
 
-    public IModelNode Node => _ModelNode;
+    public IProjectModelNode Node => _ModelNode;
 
     public event MeldeTia.Tools.TypedEventHandler<IObservableTreeNode, NodeChangedEventArgs> Changed;
 
@@ -37,7 +37,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
         }
     }
 
-    public ProjectNode(VisualGDBProject workspace, ProjectNodeIndex index, IModelNode modelNode, ProjectNode parent)
+    public ProjectNode(VisualGDBProject workspace, ProjectNodeIndex index, IProjectModelNode modelNode, ProjectNode parent)
     {
         this.workspace = workspace;
         _Index = index;
@@ -49,18 +49,18 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
     /// Detaches handlers from the previous model node before attaching to the new one, so events
     /// from a replaced node never reach this wrapper.
     /// </summary>
-    internal void SetNode(IModelNode modelNode)
+    internal void SetNode(IProjectModelNode modelNode)
     {
         if (_ModelNode is IObservableModelNode oldObservable)
             oldObservable.RemovePropertyChangedHandler(OnModelPropertyChanged);
 
-        ObservableCollection<IModelNode> oldChildren = _ModelNode?.GetChildCollection();
+        ObservableCollection<IProjectModelNode> oldChildren = _ModelNode?.GetChildCollection();
         if (oldChildren != null)
             oldChildren.CollectionChanged -= OnChildCollectionChanged;
 
         _ModelNode = modelNode;
         _ChildSource = null;
-        DisposableHelpers.DisposeAndClear(ref _ItemAdapter);
+        DisposeHelper.Dispose(ref _ItemAdapter);
 
         if (_ModelNode != null)
         {
@@ -72,7 +72,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
             if (_ModelNode is IObservableModelNode observable)
                 observable.AddPropertyChangedHandler(OnModelPropertyChanged);
 
-            ObservableCollection<IModelNode> children = _ModelNode.GetChildCollection();
+            ObservableCollection<IProjectModelNode> children = _ModelNode.GetChildCollection();
             if (children != null)
                 children.CollectionChanged += OnChildCollectionChanged;
         }
@@ -122,8 +122,8 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
 
     void OnChildCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
-        IModelNode[] removed = e.OldItems?.OfType<IModelNode>().ToArray() ?? Array.Empty<IModelNode>();
-        IModelNode[] added = e.NewItems?.OfType<IModelNode>().ToArray() ?? Array.Empty<IModelNode>();
+        IProjectModelNode[] removed = e.OldItems?.OfType<IProjectModelNode>().ToArray() ?? Array.Empty<IProjectModelNode>();
+        IProjectModelNode[] added = e.NewItems?.OfType<IProjectModelNode>().ToArray() ?? Array.Empty<IProjectModelNode>();
 
         // A plain Reset carries no items, so everything is rebuilt; AddedItemsEventArgs also
         // passes here, bypassing that path to add the full list.
@@ -135,7 +135,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
 
         lock (_Children)
         {
-            foreach (IModelNode removedNode in removed)
+            foreach (IProjectModelNode removedNode in removed)
             {
                 if (removedNode.GetTag() is ProjectNode child)
                 {
@@ -170,22 +170,22 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
 
     public string Name => _Descriptor?.label ?? _ModelNode?.GetShortName();
 
-    public NodeFlags Flags
+    public ProjectNodeFlags Flags
     {
         get
         {
-            NodeFlags flags = NodeFlags.None;
+            ProjectNodeFlags flags = ProjectNodeFlags.None;
             // The root is always expandable even without a child collection.
             if (_ModelNode?.GetChildCollection() != null || _Parent == null)
-                flags |= NodeFlags.Expandable;
+                flags |= ProjectNodeFlags.Expandable;
 
             if (_Descriptor?.defaultAction != null)
-                flags |= NodeFlags.Activatable;
+                flags |= ProjectNodeFlags.Activatable;
             else if (_ModelNode is IObservableModelNode observable)
             {
-                flags |= NodeFlags.Activatable;
+                flags |= ProjectNodeFlags.Activatable;
                 if (observable.IsBold())
-                    flags |= NodeFlags.Bold;
+                    flags |= ProjectNodeFlags.Bold;
             }
 
             // Only real local or remote files open documents, and generated files stay read-only.
@@ -194,9 +194,9 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
             {
                 if (_ModelNode?.GetKind() == ModelNodeKind.File)
                 {
-                    flags |= NodeFlags.OpensDocument;
+                    flags |= ProjectNodeFlags.OpensDocument;
                     if (!(_ModelNode is IGeneratedModelNode))
-                        flags |= NodeFlags.Editable;
+                        flags |= ProjectNodeFlags.Editable;
                 }
             }
             return flags;
@@ -298,20 +298,20 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
         {
             foreach (ProjectNode child in _Children)
                 _Index.UpdateIndex(child, ProjectNodeIndex.IndexChange.Remove);
-            DisposableHelpers.DisposeAll(_Children);
+            DisposeHelper.DisposeAll(_Children);
             _Children.Clear();
             _ChildrenByName.Clear();
         }
 
-        ObservableCollection<IModelNode> children = _ModelNode?.GetChildCollection();
+        ObservableCollection<IProjectModelNode> children = _ModelNode?.GetChildCollection();
         if (children != null)
             OnChildCollectionChanged(children, new AddedItemsEventArgs(children));
     }
 
     public void Dispose()
     {
-        DisposableHelpers.DisposeAndClear(ref _ItemAdapter);
-        DisposableHelpers.DisposeAll(_Children);
+        DisposeHelper.Dispose(ref _ItemAdapter);
+        DisposeHelper.DisposeAll(_Children);
     }
 
     public string Localize(string key) => workspace.GetMenuPath(key);
@@ -340,7 +340,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
         for (ProjectNode node = this; node != null; node = node._Parent)
         {
             if (node._ModelNode is IProjectOwnerNode owner)
-                return new OwnerInfo(((IModelNode)owner).GetImage().Icon, ((IModelNode)owner).GetShortName());
+                return new OwnerInfo(((IProjectModelNode)owner).GetImage().Icon, ((IProjectModelNode)owner).GetShortName());
         }
         return null;
     }
@@ -352,7 +352,7 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
         workspace.OnNodeChanged(this);
     }
 
-    ProjectNode CreateChild(IModelNode modelNode) => new ProjectNode(workspace, _Index, modelNode, this);
+    ProjectNode CreateChild(IProjectModelNode modelNode) => new ProjectNode(workspace, _Index, modelNode, this);
 
     public class AddedItemsEventArgs : NotifyCollectionChangedEventArgs
     {

@@ -8,7 +8,7 @@ class ProjectPropertiesPresenter : DockedEditorBase, IEmbeddedEditor, IDockableE
     private ProjectConfiguration _projectManager;
     private readonly VisualGDBProject _projectInfo;
     private DockedProjectPropertiesWrapper _innerModel;
-    public ProjectPropertiesPresenter(PaneHost parent, VisualGDBProject projectInfo) : base(parent)
+    public ProjectPropertiesPresenter(EditorContext parent, VisualGDBProject projectInfo) : base(parent)
     {
         _projectInfo = projectInfo;
 
@@ -17,10 +17,10 @@ class ProjectPropertiesPresenter : DockedEditorBase, IEmbeddedEditor, IDockableE
 
         // With no build service yet, or a project not yet resolved, wait for ReferencesChanged and
         // show loading progress meanwhile.
-        if(_projectManager == null || _projectManager.GetProjectState().LoadingState == ProjectLoadState.NotResolved)
+        if(_projectManager == null || _projectManager.GetState().Status == ConfigurationLoadStatus.Loading)
         {
             _projectInfo.ReferencesChanged += OnProjectStateChanged;
-            _innerModel.Model.LoadStatus = _projectManager?.GetProjectState().job
+            _innerModel.Model.LoadStatus = _projectManager?.GetState().job
                 ?? new GlobalStatus("Loading " + projectInfo.ProjectPath.NameWithoutExtension, -1);
         }
         else
@@ -38,7 +38,7 @@ class ProjectPropertiesPresenter : DockedEditorBase, IEmbeddedEditor, IDockableE
 
         // The null check on InnerModel stops the model from being built twice. The handler is
         // detached before loading because the wait is over.
-        if (_projectManager.GetProjectState().LoadingState != ProjectLoadState.NotResolved && _innerModel.Model.InnerModel == null)
+        if (_projectManager.GetState().Status != ConfigurationLoadStatus.Loading && _innerModel.Model.InnerModel == null)
         {
             _projectInfo.ReferencesChanged -= OnProjectStateChanged;
             LoadProjectManager();
@@ -46,7 +46,7 @@ class ProjectPropertiesPresenter : DockedEditorBase, IEmbeddedEditor, IDockableE
         }
         else
         {
-            GlobalStatus info = _projectManager.GetProjectState().job;
+            GlobalStatus info = _projectManager.GetState().job;
             // A null job leaves the last shown status in place.
             if (info != null)
                 _innerModel.Model.LoadStatus = info;
@@ -110,7 +110,7 @@ class ProjectPropertiesPresenter : DockedEditorBase, IEmbeddedEditor, IDockableE
     {
         _innerModel.Model?.InnerModel?.Save(false, null, null, null);
         IsUnsavedChanged?.Invoke(this, EventArgs.Empty);
-        _projectInfo.BuildService?.SaveConfiguration(ProjectConfiguration.ConfigurationSaveMode.Normal);
+        _projectInfo.BuildService?.Save(ProjectConfiguration.SaveMode.Normal);
     }
     
     private class PropertiesModelHost : IEditModelHost

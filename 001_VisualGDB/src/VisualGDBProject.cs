@@ -42,6 +42,39 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	ProjectEventSink _EventSink;
 	IToolbarCommand[] _ToolbarCommands;
 
+	/// <summary>
+	/// The shell creates the project for its settings file; loading failures show on the root node.
+	/// </summary>
+	public VisualGDBProject(EditorContext context, IProjectHost host, DocumentPath file) : base(context)
+	{
+		_Host = host;
+		_ProjectPath = file;
+		HostEnvironment = HostHelpers.CurrentHost;
+		_Dispatcher = HostEnvironment.Options;
+		_Engine = new VisualGDBEngine();
+		_StatusHostElementID = file.FileName;
+		_NodeIndex = new ProjectNodeIndex();
+		_Node = new ProjectNode(this, _NodeIndex, null, null);
+		_EventSink = new ProjectEventSink(this);
+		_DocumentProvider = new PropertiesNodeFactory(this);
+		Commands = new ProviderAdapter(this);
+		var request = new VisualGDBProjectEditRequest(file);
+		var codeSenseUpdater = new CodeSenseUpdater(this);
+		_Dispatcher.Post(false, () =>
+		{
+			try
+			{
+				LoadFromProjectSettingsComplete(LoadProjectSettings(request), request, null, codeSenseUpdater);
+			}
+			catch (Exception ex)
+			{
+				LoadFromProjectSettingsComplete(null, request, ex, codeSenseUpdater);
+			}
+		});
+	}
+
+	internal PortableHost PortableHost => HostEnvironment;
+
 	public bool HasProvider => _ProjectSettings != null;
 
 	public event EventHandler ConfigurationChanged;
@@ -52,7 +85,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		if (request.Document is VisualGDBProjectDocument doc)
 			settings = VisualGDBServices.Current?.GetProjectManager()?.GetSettingsForDocument(doc);
 		else if (File.Exists(request.File.FullPath))
-			settings = ProjectSettingsResolver.ResolveSettingsFile(new ProjectSettingsFileInfo(request.File.FullPath));
+			settings = ProjectSettingsLoader.Load(new ProjectSettingsFileInfo(request.File.FullPath));
 		else
 			throw new FileNotFoundException(request.File.FullPath + " is not a valid project file");
 
@@ -112,7 +145,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 
 		_Node.SetNode(_ProjectSettings.GetProjectTree());
 		HostEnvironment.Workspace.GetProjectManager().RegisterListener(_EventSink, true);
-		HostEnvironment.hostBridge.RegisterProject(this, true);
+		HostEnvironment.hostBridge.SetDocumentRegistered(this, true);
 
 		// The flash toolbar command exists only for implementations with peripheral access.
 		// Otherwise ToolbarCommands stays null.
@@ -134,7 +167,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 
 	public event Action ReferencesChanged;
 
-	public IProjectNode Node => _Node;
+	public IProjectTreeNode Node => _Node;
 
 	public IProjectHost Host => _Host;
 
@@ -197,7 +230,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 
 	public bool IsReady => _ProjectSettings is IReloadableProjectImplementation impl && impl.IsLoaded();
 
-	public ProjectItemPath FindDocument(DocumentPath file)
+	public NodePath FindDocument(DocumentPath file)
 	{
 		return _NodeIndex.GetItemPath(file);
 	}
@@ -219,7 +252,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 
 	public void OnFileChanged(FileChangeNotification notification)
 	{
-		FindNode(((IDocumentInfo)notification.Document).FullPath)?.HandleNotification(notification);
+		FindNode(((IOpenDocument)notification.Document).FullPath)?.HandleNotification(notification);
 	}
 
 	/// <summary>
@@ -228,14 +261,14 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	/// </summary>
 	public override void Dispose()
 	{
-		HostEnvironment.hostBridge.RegisterProject(this, false);
+		HostEnvironment.hostBridge.SetDocumentRegistered(this, false);
 		HostEnvironment.Workspace.GetProjectManager().RegisterListener(_EventSink, false);
-		Disposable.Dispose(ref _BackgroundTaskController);
+		DisposeHelper.Dispose(ref _BackgroundTaskController);
 		(_ProjectSettings as IDisposable)?.Dispose();
 		base.Dispose();
 	}
 
-	internal DocumentPath CreateRootPath(ItemLocation location)
+	internal DocumentPath CreateRootPath(ModelItemLocation location)
 	{
 		return new DocumentPath(location.FullPath, null);
 	}
@@ -243,7 +276,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	internal void OnNodeChanged(ProjectNode node)
 	{
 		var document = node.GetPath();
-		_Dispatcher.Post(false, () => Host.NotifyChanged(document, default(ProjectItemPath)));
+		_Dispatcher.Post(false, () => Host.NotifyChanged(document, default(NodePath)));
 	}
 
 	public string GetMenuPath(string origUrl)
@@ -253,7 +286,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		return VisualGDBServices.GetIntegratedResourcesPath() + "/MenuTree/" + origUrl.Replace('\\', '/');
 	}
 
-	internal DocumentPath CreateItemPath(ItemLocation location)
+	internal DocumentPath CreateItemPath(ModelItemLocation location)
 	{
 		return new DocumentPath(location.FullPath, null);
 	}
@@ -263,13 +296,13 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	/// </summary>
 	internal void SetBuildSession(BuildWindowController controller)
 	{
-		Disposable.Dispose(ref _BackgroundTaskController);
+		DisposeHelper.Dispose(ref _BackgroundTaskController);
 		_BackgroundTaskController = controller;
 	}
 
 	public LanguageInfo GetLanguageInfo(IDocument document)
 	{
-		string fn = ((IDocumentInfo)document).FullPath.FileName;
+		string fn = ((IOpenDocument)document).FullPath.FileName;
 		// Makefiles, .txt and .cmake files get the default language info. Everything else is
 		// treated as C++.
 		if (fn == "Makefile" || fn.EndsWith(".txt", StringComparison.OrdinalIgnoreCase) || fn.EndsWith(".cmake", StringComparison.OrdinalIgnoreCase))
@@ -277,7 +310,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		return new LanguageInfo("cpp", 0);
 	}
 
-	public ProjectItemSettings GetDocumentSettings(DocumentPath file)
+	public OwnerInfo GetDocumentSettings(DocumentPath file)
 	{
 		return _NodeIndex.FindOwnerInfo(file);
 	}
@@ -285,11 +318,11 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	public QuickActionDescriptor CreateReconfigureCommand()
 	{
 		if (_ProjectSettings is VisualGDBProjectSettingsImpl set)
-			return new QuickActionDescriptor("reload", "Clean and Reconfigure project", PostBuildLinkIcon.Rebuild, () => set.ReconfigureProject(true), ShortcutID.PrimaryQuickAction);
+			return new QuickActionDescriptor("reload", "Clean and Reconfigure project", PostBuildLinkIcon.Reload, () => set.ReconfigureProject(true), ShortcutID.PrimaryQuickAction);
 		return null;
 	}
 
-	public void RequestVirtualDocument(ProjectItemPath item)
+	public void RequestVirtualDocument(NodePath item)
 	{
 		// Virtual property documents can only be opened through a connected host.
 		if (!(Host is ProjectHosts.ConnectedHost))
@@ -317,7 +350,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		string extension = SourceFileUtils.GetSourceFileExtension(path);
 		// Returns only files in the same directory with the same source extension as the
 		// recognized path. A null or empty path yields null.
-		return HostEnvironment.Options.Invoke(() => BuildService?.GetFilesInDirectory(directory)).Where(x => SourceFileUtils.GetSourceFileExtension(x) == extension).ArraySelect(x => CreateItemPath(new ItemLocation(x)));
+		return HostEnvironment.Options.Invoke(() => BuildService?.GetFilesInDirectory(directory)).Where(x => SourceFileUtils.GetSourceFileExtension(x) == extension).ArraySelect(x => CreateItemPath(new ModelItemLocation(x)));
 	}
 
 	public ProjectItemDescriptor[] Items
@@ -412,7 +445,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 			// project-wide settings open. Any other kind returns null.
 			if (a2.Kind == VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties)
 			{
-				if (!string.IsNullOrEmpty(a2.SpecificProjectItem))
+				if (!a2.SpecificProjectItem.IsNullOrEmpty())
 					return new ItemPropertiesEditor(ProjectHelpers.CreateVirtualChildNode(_Owner.SystematicNode, "Properties"), _Owner, a2.SpecificProjectItem, _Owner._Node);
 				else
 					return new ProjectPropertiesPresenter(ProjectHelpers.CreateVirtualChildNode(_Owner.SystematicNode, "VisualGDBSettings"), _Owner);
@@ -447,7 +480,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		public void OnReload()
 		{
 			_Owner._Node.SetNode(_Owner._ProjectSettings?.GetProjectTree());
-			_Owner.Host.NotifyChanged(default(ProjectItemPath), default(ProjectItemPath));
+			_Owner.Host.NotifyChanged(default(NodePath), default(NodePath));
 		}
 
 		/// <summary>
@@ -560,7 +593,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		void RefreshColorsLabelingValue()
 		{
 			foreach (IDocument document in _Owner.HostEnvironment.Workspace.Documents.AllDocuments)
-				((IDocumentInfo)document).AttachedSourceContext?.Refresh(ReconstructSourceFileWrapping.RefreshColoredPreview);
+				((IOpenDocument)document).AttachedSourceContext?.Refresh(ReconstructSourceFileWrapping.RefreshColoredPreview);
 		}
 	}
 

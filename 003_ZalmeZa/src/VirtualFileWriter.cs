@@ -11,7 +11,7 @@ using System.Linq;
 /// Saved as tab-indented text: a section is "name:" followed by its children one level deeper, and
 /// a setting is "name", "name = value" or "name =&gt; link".
 /// </summary>
-public class SettingsTree
+public partial class SettingsTree
 {
 	private readonly SettingsRoot _root;
 
