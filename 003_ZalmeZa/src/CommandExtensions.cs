@@ -27,7 +27,7 @@ public static class CommandExtensions
             {
                 // Any channel other than Stdout uses the stderr buffer.
                 var decoder = data.Channel == MessageKind3.Stdout ? stdoutDecoder : stderrDecoder;
-                foreach (var line in decoder.Feed(data.Data.Buffer, data.Data.Start, data.Data.Length))
+                foreach (var line in decoder.Append(data.Data.Array, data.Data.Offset, data.Data.Count))
                     lineHandler(data.Channel, line);
             }
 

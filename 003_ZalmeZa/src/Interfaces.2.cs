@@ -671,7 +671,7 @@ public interface IFactoryRunner
 
 public interface IEvaluationRegistry : ITracepointGroup, INotifyPropertyChanged
 {
-    IPhysicalTracepoint CreatePhysicalTracepoint(SourceLocation3 location, IQueueWriter writer, IStyleApplier styleApplier, Postprocessor[] postprocessors);
+    ZalmeZa.FileFormats.TraceFiles.IStoredPhysicalTracepoint CreatePhysicalTracepoint(SourceLocation3 location, IQueueWriter writer, IStyleApplier styleApplier, Postprocessor[] postprocessors);
     void BindLiveTracepoint(ZalmeZa.FileFormats.TraceFiles.ILiveTracepoint tracepoint);
 }
 
@@ -791,7 +791,7 @@ public interface ITraceProcessor
     /// count gives how many entries of segments to process, which may be fewer than the array
     /// length.
     /// </summary>
-    byte[] PostprocessTraceData(ByteSegment2[] segments, int count);
+    byte[] PostprocessTraceData(ByteSegment[] segments, int count);
 }
 
 public interface IClosableTab : IDocumentTab, ISystematicHolder, IDisposable

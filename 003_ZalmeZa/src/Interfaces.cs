@@ -293,7 +293,7 @@ public interface IStackFrameView
 
 public interface IErrorListener
 {
-    void OnItems(ByteSegment2[] items);
+    void OnItems(ByteSegment[] items);
     void OnError(Exception error);
 }
 

@@ -278,7 +278,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 			try {
 				if (stream == 1)
 				{
-					foreach (var s in m_vy.jc71(buff, offset, count))
+					foreach (var s in m_vy.Append(buff, offset, count))
 					{
 						StderrLine?.Invoke(s);
 					}

@@ -106,7 +106,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                     // is reported as a warning rather than mixed into the reply.
                     if (streamType == 1)
                     {
-                        foreach (var line in stderrConverter.CollectProcessedStrings(buf, offset, length))
+                        foreach (var line in stderrConverter.Append(buf, offset, length))
                             events.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
                     }
                 };

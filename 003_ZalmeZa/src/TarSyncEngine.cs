@@ -232,7 +232,7 @@ class TarSyncEngine : SyncEngineBase
 			{
 				if (fd==1)
 				{
-					foreach (var l in assembler.jc71(buf,ofs,cnt))
+					foreach (var l in assembler.Append(buf,ofs,cnt))
 					{
 						ReceivedOutput=true;
 						OutputLine?.Invoke(l);

@@ -11,7 +11,7 @@ public class TargetWrapper : NotifyPropertyChangedImpl, IViewBinding, INotifyPro
 {
 	private IViewBinding _Target;
 	private readonly string _Key;
-	private ProcessContext _Context;
+	private ProcessSignals.IProcessContext _Context;
 
 	public TargetWrapper(string key)
 	{
@@ -59,7 +59,7 @@ public class TargetWrapper : NotifyPropertyChangedImpl, IViewBinding, INotifyPro
 		}
 	}
 
-	public ProcessContext Target
+	public ProcessSignals.IProcessContext Target
 	{
 		set
 		{

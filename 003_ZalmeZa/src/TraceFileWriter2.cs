@@ -413,7 +413,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
         }
     }
 
-    private IPhysicalTracepoint createPhysicalTracepoint(TracepointGroup group, SourceLocation3 location, IQueueWriter details, IStyleApplier schema, Postprocessor[] postprocessors)
+    private IStoredPhysicalTracepoint createPhysicalTracepoint(TracepointGroup group, SourceLocation3 location, IQueueWriter details, IStyleApplier schema, Postprocessor[] postprocessors)
     {
         var source = GetOrAddDocument(new DocumentPath(location.FileName, null, default(bool?)), null);
         lock (SyncLock)
@@ -680,14 +680,14 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
         }
         #endregion
 
-        public IPhysicalTracepoint CreatePhysicalTracepoint(SourceLocation3 location, IQueueWriter details, IStyleApplier schema, Postprocessor[] postprocessors)
+        public IStoredPhysicalTracepoint CreatePhysicalTracepoint(SourceLocation3 location, IQueueWriter details, IStyleApplier schema, Postprocessor[] postprocessors)
         {
             Details = details;
             return owningTraceFile.createPhysicalTracepoint(this, location, details, schema, postprocessors);
         }
     }
 
-    public class PhysicalTracepoint : TraceEventSource, IStoredPhysicalTracepoint, IPhysicalTracepoint, IBufferWriter
+    public class PhysicalTracepoint : TraceEventSource, IStoredPhysicalTracepoint, IBufferWriter
     {
         private readonly TraceFileWriter2 mtraceFile;
         private readonly TracepointGroup xTracepointInfo;

@@ -835,7 +835,7 @@ internal interface IReadyState : IEditRequestor
 
 public interface IViewBinding : System.ComponentModel.INotifyPropertyChanged
 {
-    ProcessContext Target { set; }
+    ProcessSignals.IProcessContext Target { set; }
     MeldeTia.Tasks.IRunningTask Task { get; }
     IDebugNode[] Items { get; }
     string Key { get; }
@@ -1276,7 +1276,7 @@ public interface ILabelFormatter
 public interface IRecordQuery : System.IDisposable
 {
     IBatchProvider Open(IRequestContext context);
-    TracePoint[] Enumerate(IRequestContext context);
+    Tracepoint[] Enumerate(IRequestContext context);
 }
 
 public enum ConnectionState3

@@ -447,25 +447,25 @@ public struct TraceEventData
 
 }
 
-public struct ByteSegment2
+public struct ByteSegment
 {
-    public readonly byte[] Buffer;
+    public readonly byte[] Array;
     public int Offset;
     public int Count;
 
     /// <summary>
     /// Offset is not checked here; HasData only means there is a buffer and a positive Count.
     /// </summary>
-    public bool HasData => Buffer != null && Count > 0;
+    public bool HasData => Array != null && Count > 0;
 
-    public ByteSegment2(byte[] buffer, int offset, int count)
+    public ByteSegment(byte[] buffer, int offset, int count)
     {
-        Buffer = buffer;
+        Array = buffer;
         Offset = offset;
         Count = count;
     }
 
-    public static byte[] Concatenate(IEnumerable<ByteSegment2> ranges)
+    public static byte[] Concatenate(IEnumerable<ByteSegment> ranges)
     {
         int totalLength = 0;
 
@@ -480,21 +480,23 @@ public struct ByteSegment2
 
         foreach (var range in arr)
         {
-            // Array.Copy throws on a null Buffer or a range outside it, and a negative Count also
-            // throws. A segment with null Buffer and Count 0 still reaches Array.Copy and throws
+            // Array.Copy throws on a null Array or a range outside it, and a negative Count also
+            // throws. A segment with null Array and Count 0 still reaches Array.Copy and throws
             // on the null.
-            Array.Copy(range.Buffer, range.Offset, outArr, outIndex, range.Count);
+            System.Array.Copy(range.Array, range.Offset, outArr, outIndex, range.Count);
             outIndex += range.Count;
         }
 
         return outArr;
     }
 
-    public static ByteSegment2[] FromArray(byte[] arr)
+    public static ByteSegment[] FromArray(byte[] arr)
     {
         // Wraps the whole array as a single segment; a null array throws on the Length access.
-        return new[] { new ByteSegment2(arr, 0, arr.Length) };
+        return new[] { new ByteSegment(arr, 0, arr.Length) };
     }
+
+    public int End => Offset + Count;
 
     public override string ToString()
     {
