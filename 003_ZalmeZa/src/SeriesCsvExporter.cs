@@ -1,3 +1,4 @@
+using ZalmeZa.Debugging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

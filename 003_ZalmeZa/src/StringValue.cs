@@ -1,3 +1,4 @@
+using ZalmeZa.Debugging;
 using System;
 
 public class StringValue : IValueFormatter

@@ -1,3 +1,4 @@
+using ZalmeZa.Debugging;
 using ManagedLibSSH2.Settings;
 using System;
 using System.Collections.Generic;

@@ -8,6 +8,8 @@ namespace ZalmeZa.Terminal.LowLevel
 	/// </summary>
 	public class DeviceTerminalSettings
 	{
+		public ConnectionSettings Connection;
+
 		public enum LineEndingType
 		{
 			CRLF,
@@ -45,10 +47,17 @@ namespace ZalmeZa.Terminal.LowLevel
 		[XmlInclude(typeof(Serial))]
 		public abstract class ConnectionSettings
 		{
+			/// <summary>
+			/// The saved connection's file is named after this.
+			/// </summary>
+			public abstract string FileNameBase { get; }
+
 			public class Serial : ConnectionSettings
 			{
 				public string ComPortName;
 				public AdvancedSerialPortSettings AdvancedSettings = new AdvancedSerialPortSettings();
+
+				public override string FileNameBase => ComPortName;
 
 				public class AdvancedSerialPortSettings
 				{
