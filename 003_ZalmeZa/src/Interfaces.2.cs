@@ -671,7 +671,7 @@ public interface IFactoryRunner
 
 public interface IEvaluationRegistry : ITracepointGroup, INotifyPropertyChanged
 {
-    IPhysicalTracepoint CreatePhysicalTracepoint(SourceLocation3 location, IQueueWriter writer, IStyleApplier styleApplier, Postprocessor[] postprocessors);
+    ZalmeZa.FileFormats.TraceFiles.IStoredPhysicalTracepoint CreatePhysicalTracepoint(SourceLocation3 location, IQueueWriter writer, IStyleApplier styleApplier, Postprocessor[] postprocessors);
     void BindLiveTracepoint(ZalmeZa.FileFormats.TraceFiles.ILiveTracepoint tracepoint);
 }
 

@@ -449,18 +449,18 @@ public struct TraceEventData
 
 public struct ByteSegment
 {
-    public readonly byte[] Buffer;
+    public readonly byte[] Array;
     public int Offset;
     public int Count;
 
     /// <summary>
     /// Offset is not checked here; HasData only means there is a buffer and a positive Count.
     /// </summary>
-    public bool HasData => Buffer != null && Count > 0;
+    public bool HasData => Array != null && Count > 0;
 
     public ByteSegment(byte[] buffer, int offset, int count)
     {
-        Buffer = buffer;
+        Array = buffer;
         Offset = offset;
         Count = count;
     }
@@ -480,10 +480,10 @@ public struct ByteSegment
 
         foreach (var range in arr)
         {
-            // Array.Copy throws on a null Buffer or a range outside it, and a negative Count also
-            // throws. A segment with null Buffer and Count 0 still reaches Array.Copy and throws
+            // Array.Copy throws on a null Array or a range outside it, and a negative Count also
+            // throws. A segment with null Array and Count 0 still reaches Array.Copy and throws
             // on the null.
-            Array.Copy(range.Buffer, range.Offset, outArr, outIndex, range.Count);
+            System.Array.Copy(range.Array, range.Offset, outArr, outIndex, range.Count);
             outIndex += range.Count;
         }
 
@@ -495,6 +495,8 @@ public struct ByteSegment
         // Wraps the whole array as a single segment; a null array throws on the Length access.
         return new[] { new ByteSegment(arr, 0, arr.Length) };
     }
+
+    public int End => Offset + Count;
 
     public override string ToString()
     {
