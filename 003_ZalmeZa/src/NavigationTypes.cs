@@ -1,0 +1,9 @@
+/// <summary>
+/// The requests of the navigation providers.
+/// </summary>
+public static class NavigationTypes
+{
+	public class NavigationRequest
+	{
+	}
+}

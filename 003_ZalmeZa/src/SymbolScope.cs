@@ -1,0 +1,6 @@
+/// <summary>
+/// The scope of a symbol that a document reference names.
+/// </summary>
+public class SymbolScope
+{
+}
