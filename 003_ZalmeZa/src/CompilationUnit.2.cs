@@ -8,6 +8,14 @@ partial class CompilationUnit
 		IDieNode Enter(long offset, long topLevelOffset, DebugEntry item, IDieNode parent);
 	}
 
+	/// <summary>
+	/// The node that a visitor made for an entry; it is handed back as the parent of the entry's
+	/// children.
+	/// </summary>
+	public interface IDieNode
+	{
+	}
+
 	public enum VisitFlags
 	{
 		None = 0,

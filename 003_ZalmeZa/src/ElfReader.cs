@@ -759,7 +759,7 @@ public class ElfReader
 
 	public ElfSymbol[] GetSymbols()
 	{
-		return GetSymbols(SymbolFilter.sge2);
+		return GetSymbols(SymbolFilter.Default);
 	}
 
 	public ElfSymbol[] GetSymbols(SymbolFilter filter, bool adjustAddresses = false)
@@ -780,7 +780,7 @@ public class ElfReader
 			//Adjust symbol addresses based on actual load base addresses
 			for (int i = 0; i < symbols.Length; i++)
 			{
-				var section = Sections.TryGet(symbols[i].y6d2);
+				var section = Sections.TryGet(symbols[i].SectionIndex);
 				if (section != null)
 				{
 					// The delta is the difference between where the section was loaded and its
@@ -788,7 +788,7 @@ public class ElfReader
 					// every symbol in it gains 0x20000000. Symbols whose section index does not
 					// resolve are left as they are.
 					var delta = loadAddresses[section.Index] - section.Address;
-					symbols[i].zkk2 += delta;
+					symbols[i].ValueAddress += delta;
 				}
 			}
 		}
