@@ -1107,7 +1107,7 @@ public interface IDebugSession : IRangeResolver
     TextLine2 GetFrame(int index);
     int ThreadId { get; }
     event EventHandler<DocumentEventArgs> StateChanged;
-    EventCollection<IDebugSession, EditEventArgs, ErrorCode> Breakpoints { get; }
+    IEventDispatcher<IDebugSession, EditEventArgs, ErrorCode> Breakpoints { get; }
     bool IsRunning { get; set; }
     event ItemHandler<IDebugSession, bool> Stopped;
     object State { get; }

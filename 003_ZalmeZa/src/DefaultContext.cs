@@ -1,0 +1,6 @@
+/// <summary>
+/// The report that a trace viewing session creates on request.
+/// </summary>
+public class DefaultContext
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Why the selected outline node changed.
+/// </summary>
+public class NodeChangeArgsBase
+{
+}
