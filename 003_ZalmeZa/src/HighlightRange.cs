@@ -1,5 +1,5 @@
 /// <summary>
-/// A highlighted run of one line: its line, start column, length and text.
+/// A span of one line that is highlighted: the line, where the span starts, its length and the line's text.
 /// </summary>
 public struct HighlightRange
 {
