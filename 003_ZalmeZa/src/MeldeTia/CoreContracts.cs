@@ -32,17 +32,6 @@ namespace MeldeTia
 		Hint = 5,
 		Checkmark = 6,
 	}
-
-	/// <summary>
-	/// One group of a regex match, as the native regex engine returns it: start and length in
-	/// characters.
-	/// </summary>
-	[StructLayout(LayoutKind.Sequential)]
-	public struct BasicRegexGroup
-	{
-		public int Index;
-		public int Length;
-	}
 }
 
 namespace MeldeTia.Settings
