@@ -325,6 +325,8 @@ public enum ExpandMode
     None = 0,
     Default = 0,
     Expand = 1,
+    PreferNext = 2,
+    PreferPrevious = 3,
 }
 
 /// <summary>

@@ -284,7 +284,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 	{
 		GetVisibleLines();
 		if (coords.Line >= 0 && coords.Line < _Lines.Count)
-			return _Lines[coords.Line]?.Split(coords.CharOffset, ExpandMode.dqt2) ?? default(TextPosition);
+			return _Lines[coords.Line]?.Split(coords.CharOffset, ExpandMode.Default) ?? default(TextPosition);
 		return default(TextPosition);
 	}
 
@@ -483,7 +483,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			return;
 
 		foreach (ILockedGroup group in DataExtensions.EnsureNotNull<ILockedGroup>(CollectOpenGroups(coords)))
-			group.ku4(false, new EmptyContext());
+			group.SetLocked(false, new EmptyContext());
 	}
 
 	bool IsOutsideRegion(SourceCoordinates coords)
@@ -563,7 +563,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 		(manager as AugmentationSet ?? throw new Exception("Unsupported augmentation set")).ForceRefresh();
 	}
 
-	public ScrollBarTags<T> ConvertEnum<T>(mtg1<T> source) where T : struct, Enum
+	public ScrollBarTags<T> ConvertEnum<T>(IHighlightSource<T> source) where T : struct, Enum
 	{
 		if (source == null)
 			return null;
@@ -801,7 +801,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			}
 		}
 
-		public TextPosition Split(int column, ExpandMode mode = ExpandMode.dqt2)
+		public TextPosition Split(int column, ExpandMode mode = ExpandMode.Default)
 		{
 			// A folded line is split using its visible owner's combined elements, so the returned
 			// position refers to the owner.
@@ -814,7 +814,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			for (int i = 0; i < elements.Count; i++)
 			{
 				IIndexedNode element = elements[i];
-				if (mode == ExpandMode.fzg2 && offset >= column)
+				if (mode == ExpandMode.PreferNext && offset >= column)
 					return new TextPosition(target, element, column - offset);
 
 				if (offset == column)
@@ -1021,7 +1021,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 				{
 					if (span.Element != null)
 					{
-						if (span.Flag != group?.Flag)
+						if (span.Flag != group?.Flags)
 						{
 							group = null;
 							if (span.Flag != null)
@@ -1035,9 +1035,9 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 							}
 						}
 						else if (group != null)
-							group.Last = span.Element;
+							group.Target = span.Element;
 
-						if (group?.Flag.IsSet != true)
+						if (group?.Flags.IsSet != true)
 							_Elements.Add(span.Element);
 					}
 					else if (span.Line != null)
@@ -1131,11 +1131,11 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			readonly IIndexedNode _First;
 			IIndexedNode _Last;
 
-			public IHasFlag Flag => _Flag;
+			public IHasFlag Flags => _Flag;
 
-			public IIndexedNode First => _First;
+			public IIndexedNode Source => _First;
 
-			public IIndexedNode Last
+			public IIndexedNode Target
 			{
 				get
 				{
@@ -1150,7 +1150,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			public LineGroup(IHasFlag flag, IIndexedNode element)
 			{
 				_Flag = flag;
-				_First = Last = element;
+				_First = Target = element;
 			}
 		}
 
@@ -1295,7 +1295,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 		}
 	}
 
-	public class EmptyContext : lyw2, tvj1
+	public class EmptyContext : LockContext
 	{
 	}
 
@@ -1353,7 +1353,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			RequestRefresh();
 		}
 
-		public void Navigate(ISelectionManager selection, SourceCoordinates coords, exu target)
+		public void Navigate(ISelectionManager selection, SourceCoordinates coords, IOptionNode target)
 		{
 			if (target is ILockable)
 				MarkLayoutAffected();
@@ -1600,10 +1600,10 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 	class EnumHighlighter<T> : ScrollBarTags<T>, IHighlightSource<T> where T : struct, Enum
 	{
 		PageCache _Owner;
-		mtg1<T> _Source;
+		IHighlightSource<T> _Source;
 		IEqualityComparer<T> _Comparer = EqualityComparer<T>.Default;
 
-		public EnumHighlighter(PageCache owner, mtg1<T> source)
+		public EnumHighlighter(PageCache owner, IHighlightSource<T> source)
 		{
 			_Owner = owner;
 			_Source = source;

@@ -1145,7 +1145,7 @@ public interface IEnumCoordinateConverter : IOutlineCursor, ICoordinateConverter
     /// T1 is limited to enum value types, so boxing-free conversions over enum members are
     /// possible.
     /// </summary>
-    ScrollBarTags<T1> ConvertEnum<T1>(IEnumSource<T1> source) where T1 : struct, System.Enum;
+    ScrollBarTags<T1> ConvertEnum<T1>(IHighlightSource<T1> source) where T1 : struct, System.Enum;
 }
 
 public interface ISourceLookup
