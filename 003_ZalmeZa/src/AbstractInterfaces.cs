@@ -483,7 +483,7 @@ public interface IOutputSink
     void SetIndent(int? indent);
 }
 
-internal interface IContextHolder : IObjectHolder
+public interface IContextHolder : IObjectHolder
 {
     void Bind(TreeChangedEventArgs args);
     IDisposable BeginScope(bool exclusive = false);
