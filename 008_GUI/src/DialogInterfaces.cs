@@ -16,7 +16,7 @@ public interface IDialogContentProvider<T1>
 	/// <summary>
 	/// Throws to refuse the press, leaving the dialog open.
 	/// </summary>
-	T1 CompleteOrThrow(ButtonEventArgs args);
+	T1 CompleteOrThrow(ButtonClickedEventArgs args);
 }
 
 public interface IWindowCloseNotifier
@@ -26,7 +26,7 @@ public interface IWindowCloseNotifier
 
 public interface ICloseRequestSource
 {
-	event EventHandler<ButtonEventArgs> RequestClose;
+	event EventHandler<ButtonClickedEventArgs> RequestClose;
 }
 
 public interface IClickHandler
@@ -83,7 +83,7 @@ public interface IItemFilter
 	event EventHandler RefilteringRequested;
 }
 
-public interface IValueSource
+public interface IObjectValueSource
 {
 	object GetValue();
 }

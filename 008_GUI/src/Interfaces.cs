@@ -100,7 +100,7 @@ public struct ScrollSlice
     }
 }
 
-[SecondaryMarker]
+[Flag]
 public struct ViewportRange
 {
     public readonly ILayoutElementSource StartItem;

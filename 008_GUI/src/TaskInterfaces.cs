@@ -7,7 +7,7 @@ public interface IGuiDispatcher
 	/// <summary>
 	/// Runs the action on the GUI thread and returns its result to the caller.
 	/// </summary>
-	T1 InvokeGUIAction<T1>(GuiAction<T1> action);
+	T1 InvokeGUIAction<T1>(Func<T1> action);
 }
 
 public interface ITaskProgressReporter : IGuiDispatcher

@@ -101,7 +101,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			/// A vertical dotted connector segment in item-relative coordinates, shifted into
 			/// overlay coordinates at render time.
 			/// </summary>
-			[SecondaryMarker]
+			[Flag]
 			private struct ComputedGridLine
 			{
 				public readonly double X;

@@ -41,9 +41,9 @@ namespace Dravidor.GUI.Portable.Dialogs.Common
 			/// Any button other than OK yields null. On OK the validation callback runs first; if
 			/// it throws, no value is returned and the exception goes to the caller.
 			/// </summary>
-			public string CompleteOrThrow(ButtonEventArgs args)
+			public string CompleteOrThrow(ButtonClickedEventArgs args)
 			{
-				if (args.ClickedButton != CommonBarButton.OK)
+				if (args.ButtonType != CommonBarButton.OK)
 					return null;
 				_ValidationCallback?.Invoke(_Text);
 				return Text;
