@@ -20,7 +20,7 @@ public class MessageService
 
     public static Exception UnwrapException(Exception ex)
     {
-        return IStatus.RemoveOuterWrappingExceptions(ex);
+        return StatusMessage.UnwrapTargetException(ex);
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ public class MessageService
     /// </summary>
     public EditOperation Show(MessageBoxRequest context, CheckedOption options = null)
     {
-        if (!_owner.Dispatcher.IsForegroundThread())
+        if (!_owner.Dispatcher.RunsSynchronously)
             throw new NotSupportedException("Cannot show errors from background threads");
 
 
@@ -133,7 +133,7 @@ public class MessageService
 
     public string GetExceptionText(Exception ex, bool showExceptionTypes = false)
     {
-        return IStatus.FormatExceptionMessage(ex, showExceptionTypes ? null : AppHost.VersionText);
+        return StatusMessage.BuildDetails(ex, showExceptionTypes ? null : AppHost.VersionText);
     }
 
     public bool Confirm(string message, CommonMessageBoxImageType img = CommonMessageBoxImageType.Question)
@@ -148,7 +148,7 @@ public class MessageService
     }
 
     /// <summary>
-    /// A Force value that was already stored skips the prompt and returns false. Cancel throws
+    /// A Yes or No that was already stored skips the prompt and returns false. Cancel throws
     /// OperationCanceledException. Otherwise ask is updated to the chosen answer, and the return
     /// value reports whether "do not show again" was ticked.
     /// </summary>
@@ -156,8 +156,8 @@ public class MessageService
     {
         switch (ask)
         {
-            case YesNoAsk.ForceNo:
-            case YesNoAsk.ForceYes:
+            case YesNoAsk.No:
+            case YesNoAsk.Yes:
                 return false;
         }
 
@@ -167,7 +167,7 @@ public class MessageService
         if (res == EditOperation.Delete)
             throw new OperationCanceledException();
 
-        ask = (res == EditOperation.Paste) ? YesNoAsk.ForceYes : YesNoAsk.ForceNo;
+        ask = (res == EditOperation.Paste) ? YesNoAsk.Yes : YesNoAsk.No;
         return isChecked;
     }
 
