@@ -1,5 +1,4 @@
 using System;
-using MeldeTia.Enums;
 using MeldeTia.Settings;
 
 public static class ProgressReporterExtensions

@@ -4,9 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Portable.Severities;
-using Dravidor.GUI.Portable.Windows;
-using Dravidor.GUI.Portable.Prompts;
 
 using System.Windows.Media;
 using System.Windows;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media.TextFormatting;
 using Dravidor.GUI.Portable.Controls.RuleBased;
 using Dravidor.GUI.Portable.Abstractions;
-using Dravidor.GUI.Portable.Expressions;
 using Dravidor.ObjectSystem.Keyboard;
 using System.IO;
 using System.Windows.Data;

@@ -1,4 +1,3 @@
-using Dravidor.GUI.Portable.CompletionProviders;
 using System.Collections.Generic;
 
 namespace Dravidor.GUI.Portable.SmartTextEditors

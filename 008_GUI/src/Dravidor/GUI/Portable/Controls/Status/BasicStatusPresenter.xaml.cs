@@ -5,10 +5,6 @@ using System.Windows.Controls;
 using MeldeTia;
 using MeldeTia.Tools;
 using Dravidor.GUI.Portable.Dialogs;
-using Dravidor.GUI.Portable.Infrastructure;
-using Dravidor.GUI.Portable.ModalWindows;
-using Dravidor.GUI.Portable.PropertyBinding;
-using ZalmeZa.Core.Tools;
 
 namespace Dravidor.GUI.Portable.Controls.Status
 {
