@@ -10,7 +10,7 @@ public static class ProgressReporterExtensions
         return new TaskProgressReporter(tasks);
     }
 
-    class TaskProgressReporter : IProgressReporter, IAbortMonitor, IDisposable
+    class TaskProgressReporter : IProgressReporter, IDebugLogger, IDisposable
     {
         private readonly ITaskProgressReporter _Tasks;
 
@@ -31,7 +31,7 @@ public static class ProgressReporterExtensions
                 _Tasks.ReportTaskProgress(text);
         }
 
-        public void ReportDebugLine(string text, LineKind priority = LineKind.Normal)
+        public void ReportDebugLine(string text, RetryMode priority = RetryMode.Never)
         {
             _Tasks.AppendLogLine(text);
         }
