@@ -1,5 +1,6 @@
 using MeldeTia.Tools;
 using Dravidor.GUI;
+using Dravidor.GUI.Portable.Controls.RuleBased;
 using Dravidor.ObjectSystem.Keyboard;
 using System;
 using System.Collections;
@@ -49,8 +50,8 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 		public class ModelImpl : NotifyPropertyChangedImpl
 		{
 			readonly ExpandableListEditor _Owner;
-			private ItemListModel _ListEditingModel;
-			public ItemListModel ListEditingModel
+			private ListEditorModel _ListEditingModel;
+			public ListEditorModel ListEditingModel
 			{
 				get
 				{
@@ -71,18 +72,18 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 			public void OnExpanded()
 			{
 				// A null Array is passed through to the list model unchanged.
-				ListEditingModel = new ItemListModel(Unwrap(_Owner.Array), _Owner.Type, _Owner.Separator, _Owner.UpdateText, _Owner.TransformPath, _Owner.DoCreateCustomItem);
+				ListEditingModel = new ListEditorModel(Unwrap(_Owner.Array), _Owner.Type, _Owner.Separator, _Owner.UpdateText, _Owner.TransformPath, _Owner.DoCreateCustomItem);
 			}
 
 			public void RebuildFromText(string txt)
 			{
 				// Empty or null text gives an empty list, never one blank entry.
-				ListEditingModel = new ItemListModel(string.IsNullOrEmpty(txt) ? new string[0] : txt.Split(_Owner.Separator), _Owner.Type, _Owner.Separator, _Owner.UpdateText, _Owner.TransformPath, _Owner.DoCreateCustomItem);
+				ListEditingModel = new ListEditorModel(string.IsNullOrEmpty(txt) ? new string[0] : txt.Split(_Owner.Separator), _Owner.Type, _Owner.Separator, _Owner.UpdateText, _Owner.TransformPath, _Owner.DoCreateCustomItem);
 			}
 
 			public void RebuildFromArray(string[] value)
 			{
-				ListEditingModel = new ItemListModel(value, _Owner.Type, _Owner.Separator, _Owner.UpdateText, _Owner.TransformPath, _Owner.DoCreateCustomItem);
+				ListEditingModel = new ListEditorModel(value, _Owner.Type, _Owner.Separator, _Owner.UpdateText, _Owner.TransformPath, _Owner.DoCreateCustomItem);
 			}
 		}
 
@@ -253,7 +254,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 		/// Lets the host supply a custom item for a string; returns null when no handler sets
 		/// CreatedItem.
 		/// </summary>
-		ItemListModel.Item.CustomListItem DoCreateCustomItem(string path, ItemListModel theList)
+		ListEditorModel.Item.CustomItemBase DoCreateCustomItem(string path, ListEditorModel theList)
 		{
 			var e = new CreateCustomItemEventArgs { String = path, ListContext = theList};
 			CreateCustomItem?.Invoke(this, e);
@@ -339,7 +340,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 		public ListType Type { get; set; }
 		public char Separator { get { return SeparatorProperty.GetValue(this); } set { SeparatorProperty.SetValue(this, value); } }
 
-		ItemListModel List => Model.ListEditingModel;
+		ListEditorModel List => Model.ListEditingModel;
 
 		private void Add_Click(object sender, RoutedEventArgs e)
 		{
@@ -373,14 +374,14 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 
 		private void list_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			(((e.OriginalSource as FrameworkElement)?.DataContext) as ItemListModel.Item)?.BeginEdit();
+			(((e.OriginalSource as FrameworkElement)?.DataContext) as ListEditorModel.Item)?.BeginEdit();
 		}
 
 		private void TextBox_KeyDown(object sender, KeyEventArgs e)
 		{
 			if (e.Key == Key.Return)
 			{
-				var item = ((sender as TextBox)?.DataContext) as ItemListModel.Item;
+				var item = ((sender as TextBox)?.DataContext) as ListEditorModel.Item;
 				if (item != null)
 					item.IsEditing = false;
 			}
@@ -466,7 +467,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 				// Marked handled so Enter ends the edit without reaching the ListBox or other
 				// handlers.
 				e.Handled = true;
-				var item = ((sender as FrameworkElement)?.DataContext) as ItemListModel.Item;
+				var item = ((sender as FrameworkElement)?.DataContext) as ListEditorModel.Item;
 				if (item != null)
 					item.IsEditing = false;
 			}
@@ -477,7 +478,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 			if (key.KeyCode == PortableKeyCode.Enter)
 			{
 				key.Handled = true;
-				var item = (sender as FrameworkElement)?.DataContext as ItemListModel.Item;
+				var item = (sender as FrameworkElement)?.DataContext as ListEditorModel.Item;
 				if (item != null)
 					item.IsEditing = false;
 			}
@@ -510,7 +511,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 
 		private void RuleBasedContentPresenter_SelectManualTemplate(object sender, SelectManualTemplateEventArgs e)
 		{
-			if (e.SubjectObject is ICustomItem)
+			if (e.Item2 is ICustomItem)
 				if (CustomItemTemplate != null)
 					e.SelectedTemplate = CustomItemTemplate;
 		}
@@ -518,8 +519,8 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 		public class CreateCustomItemEventArgs : EventArgs
 		{
 			public string String;
-			public ItemListModel.Item.CustomListItem CreatedItem;
-			public ItemListModel ListContext;
+			public ListEditorModel.Item.CustomItemBase CreatedItem;
+			public ListEditorModel ListContext;
 		}
 	}
 }

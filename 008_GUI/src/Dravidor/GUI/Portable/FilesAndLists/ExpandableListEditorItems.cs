@@ -1,4 +1,3 @@
-using MeldeTia.Settings;
 using System;
 
 namespace Dravidor.GUI.Portable.FilesAndLists
@@ -12,6 +11,33 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 	{
 		string Key { get; set; }
 		string Value { get; set; }
+	}
+
+	public interface IExpandableListEditorPlainStringItem : IEditableText, IEditingState
+	{
+	}
+
+	public interface IExpandableListEditorFileItem : IEditableText, IEditingState
+	{
+	}
+
+	public interface IExpandableListEditorFolderItem : IEditableText, IEditingState
+	{
+	}
+
+	public interface IExpandableListEditorStringWithFlagItem : IFlaggedEditable, IEditableText, IEditingState
+	{
+	}
+
+	public interface IExpandableListEditorStringWithOptionalMinusItem : IFlaggedEditable, IEditableText, IEditingState
+	{
+	}
+
+	/// <summary>
+	/// An item of a Custom list; the editor leaves its editing to the list's own handler.
+	/// </summary>
+	public interface ICustomItem : IEditingState
+	{
 	}
 
 
