@@ -12,13 +12,13 @@ namespace Dravidor.GUI.Portable.Controls.Trees
         /// Bindable tree this presenter edits; the key handlers read the selected node from it, so
         /// it must be set before keys reach the list.
         /// </summary>
-        public static readonly TypedProperty<TreeModel> TreeProperty = DependencyPropertyFactory<TreeModel>.RegisterFrameworkProperty<EditableTreePresenter>("Tree", null, PropertyOptions.None);
+        public static readonly TypedProperty<ITreeNode3> TreeProperty = DependencyPropertyFactory<ITreeNode3>.RegisterFrameworkProperty<EditableTreePresenter>("Tree", null, PropertyOptions.None);
         public EditableTreePresenter()
         {
             InitializeComponent();
         }
 
-        public TreeModel Tree { get => TreeProperty.GetValue(this); set => TreeProperty.SetValue(this, value); }
+        public ITreeNode3 Tree { get => TreeProperty.GetValue(this); set => TreeProperty.SetValue(this, value); }
         /// <summary>
         /// Escape cancels and Return commits an in-place rename; other keys pass through unhandled
         /// so the text box keeps normal typing.
@@ -61,7 +61,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
         {
             try
             {
-                if (!(Tree.GetSelectedNode() is IEditableTreeNode nd))
+                if (!(Tree.GetParent() is IEditableTreeNode nd))
                     return;
 
                 switch (e.Key)

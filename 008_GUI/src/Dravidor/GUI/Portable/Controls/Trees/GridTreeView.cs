@@ -43,7 +43,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
     public class GridTreeView : ListView
     {
         public bool AutoScrollSelectionIntoView { get; set; } = true;
-        public static readonly TypedProperty<TreeModel> TreeProperty = DependencyPropertyFactory<TreeModel>.RegisterFrameworkProperty<GridTreeView>("Tree", null, PropertyOptions.None);
+        public static readonly TypedProperty<ITreeNode3> TreeProperty = DependencyPropertyFactory<ITreeNode3>.RegisterFrameworkProperty<GridTreeView>("Tree", null, PropertyOptions.None);
         public static readonly TypedProperty<Style> ColumnHeaderContainerStyleProperty = DependencyPropertyFactory<Style>.RegisterFrameworkProperty<GridTreeView>("ColumnHeaderContainerStyle", null, PropertyOptions.None);
 
         readonly GridView _GridView;
@@ -69,7 +69,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
         public event EventHandler<ColumnHeaderClickedEventArgs> HeaderClicked;
 
-        public TreeModel Tree { get => TreeProperty.GetValue(this); set => TreeProperty.SetValue(this, value); }
+        public ITreeNode3 Tree { get => TreeProperty.GetValue(this); set => TreeProperty.SetValue(this, value); }
 
         public GridViewColumnCollection Columns => _GridView.Columns;
 

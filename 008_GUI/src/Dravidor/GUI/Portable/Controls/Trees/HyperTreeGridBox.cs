@@ -35,7 +35,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			// full visual rect.
 			Children.Add(_TreeGridLinesOverlay = new TreeGridLinesOverlay());
 			// Selection flows back to the tree model, and a null Tree ignores it.
-			SelectionChanged += (sender, e) => Tree?.SetSelections(SelectedItems);
+			SelectionChanged += (sender, e) => Tree?.SetChildren(SelectedItems);
 		}
 
 		private BindingExpressionBase SetBinding<T>(TypedProperty<T> property, Binding binding)
@@ -43,9 +43,9 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			return base.SetBinding(property.Property, binding);
 		}
 
-		public static readonly TypedProperty<TreeModel> TreeProperty = DependencyPropertyFactory<TreeModel>.RegisterFrameworkProperty<HyperTreeGridBox>("Tree", null, PropertyOptions.None);
+		public static readonly TypedProperty<ITreeNode3> TreeProperty = DependencyPropertyFactory<ITreeNode3>.RegisterFrameworkProperty<HyperTreeGridBox>("Tree", null, PropertyOptions.None);
 
-		public TreeModel Tree
+		public ITreeNode3 Tree
 		{
 			get { return TreeProperty.GetValue(this); }
 			set { TreeProperty.SetValue(this, value); }

@@ -20,9 +20,9 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 	{
 		private readonly TreeGridLinesOverlay _TreeGridLinesOverlay;
 
-		public static readonly TypedProperty<TreeModel> TreeProperty = DependencyPropertyFactory<TreeModel>.RegisterFrameworkProperty<HyperTreeListBox>("Tree", null, PropertyOptions.None);
+		public static readonly TypedProperty<ITreeNode3> TreeProperty = DependencyPropertyFactory<ITreeNode3>.RegisterFrameworkProperty<HyperTreeListBox>("Tree", null, PropertyOptions.None);
 
-		public TreeModel Tree
+		public ITreeNode3 Tree
 		{
 			get { return TreeProperty.GetValue(this); }
 			set { TreeProperty.SetValue(this, value); }
@@ -38,7 +38,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			SetBinding(ItemsSourceProperty, new Binding("Tree.LinearNodeCollection") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
 			SetBinding(SelectedItemProperty, new Binding("Tree.SelectedNode") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
 			Children.Add(_TreeGridLinesOverlay = new TreeGridLinesOverlay());
-			SelectionChanged += (sender, e) => Tree?.SetSelections(SelectedItems);
+			SelectionChanged += (sender, e) => Tree?.SetChildren(SelectedItems);
 		}
 
 		internal override IItemContentPresenter CreateItemContentPresenter(DataTemplate template, object item)
@@ -77,10 +77,10 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			}
 		}
 
-		protected override void OnPortableKeyboardEvent(KeyboardEventArgs evt)
+		protected override void OnPortableKeyboardEvent(global::KeyboardEventArgs evt)
 		{
 			base.OnPortableKeyboardEvent(evt);
-			var pressEvt = evt as KeyboardEventArgs.KeyChord;
+			var pressEvt = evt as global::KeyboardEventArgs.KeyChord;
 			if (pressEvt != null)
 			{
 				var node = SelectedItem as CheckableItem;

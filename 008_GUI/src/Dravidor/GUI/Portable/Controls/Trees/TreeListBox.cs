@@ -57,7 +57,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
     [ContentProperty(nameof(NodeTemplate))]
     public class TreeListBox : ListBox
     {
-        public static readonly TypedProperty<TreeModel> TreeProperty = DependencyPropertyFactory<TreeModel>.RegisterFrameworkProperty<TreeListBox>("Tree", null, PropertyOptions.None);
+        public static readonly TypedProperty<ITreeNode3> TreeProperty = DependencyPropertyFactory<ITreeNode3>.RegisterFrameworkProperty<TreeListBox>("Tree", null, PropertyOptions.None);
         DragStarter _DragController;
 
         DataTemplate _NodeTemplate;
@@ -126,7 +126,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
         }
 
 
-        public TreeModel Tree { get => TreeProperty.GetValue(this); set => TreeProperty.SetValue(this, value); }
+        public ITreeNode3 Tree { get => TreeProperty.GetValue(this); set => TreeProperty.SetValue(this, value); }
 
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
