@@ -64,12 +64,6 @@ public interface IKeyedStore
 	Dictionary<string, string> Entries { get; }
 }
 
-public interface ICheckableValue
-{
-	object Value { get; }
-	bool IsChecked { get; set; }
-}
-
 public interface IItemFactory : INotifyPropertyChanged
 {
 	object CreateItem();

@@ -1,0 +1,5 @@
+public interface ICheckableValue
+{
+	object Value { get; }
+	bool IsChecked { get; set; }
+}
