@@ -16,8 +16,8 @@ namespace Dravidor.GUI.Portable.Controls.Status
 			get => ShowCancelButtonForStatusProperty.GetValue(this);
 			set => ShowCancelButtonForStatusProperty.SetValue(this, value);
 		}
-		public static readonly TypedProperty<IStatus> StatusProperty = DependencyPropertyFactory<IStatus>.RegisterFrameworkProperty<BasicStatusPresenter>(nameof(Status), null, PropertyOptions.None);
-		public IStatus Status
+		public static readonly TypedProperty<IStatusHost> StatusProperty = DependencyPropertyFactory<IStatusHost>.RegisterFrameworkProperty<BasicStatusPresenter>(nameof(Status), null, PropertyOptions.None);
+		public IStatusHost Status
 		{
 			get => StatusProperty.GetValue(this);
 			set => StatusProperty.SetValue(this, value);
@@ -98,7 +98,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 			{
 				// The status comes from the clicked element's DataContext, not from Status, so
 				// this also works for statuses shown in item templates.
-				var pres = (sender as FrameworkElement)?.DataContext as IStatus;
+				var pres = (sender as FrameworkElement)?.DataContext as IStatusHost;
 				var details = pres?.GetDetails();
 				// Nothing is shown when the status has no details or the control has no host.
 				if (details == null)
@@ -161,7 +161,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 		public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			bool ok = false;
-			if (values.Count() == 2 && values[0] is IStatus status)
+			if (values.Count() == 2 && values[0] is IStatusHost status)
 			{
 				if (values[1] is bool v)
 				{

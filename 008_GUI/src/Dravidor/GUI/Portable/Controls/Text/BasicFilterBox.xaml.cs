@@ -4,7 +4,6 @@ namespace Dravidor.GUI.Portable.Controls.Text
 	using System.Windows;
 	using System.Windows.Controls;
 	using System.Windows.Input;
-	using Core.Tools;
 	using ObjectSystem.Keyboard;
 	using Dravidor;
 	using Dravidor.GUI.Portable.AttachedProperties;

@@ -4,7 +4,6 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 	using System.Windows.Controls;
 	using System.Windows.Data;
 	using System.Windows.Markup;
-	using Core.Tools;
 	using GUI.Portable.Controls.HyperGrid;
 	using ObjectSystem.Keyboard;
 	using Dravidor;
