@@ -13,13 +13,13 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
         /// Collects bursts of log changes into delayed UI updates, checking every 300 ms with a
         /// limit of 10.
         /// </summary>
-        private readonly UpdateThrottle _Updater;
+        private readonly Throttle _Updater;
         private MessageLog2 _Log;
         private MessageLog2.NewEntriesReader _Reader;
         public FastLogTextBox()
         {
             InitializeComponent();
-            _Updater = new UiDispatcherScheduler().StartWatchingChanges(new TimeSpan(0,0,0,0,300), 10, new Action(AppendPendingLines));
+            _Updater = new Throttle(new UiDispatcherScheduler(), 300, 10, new Action(AppendPendingLines));
         }
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
@@ -49,7 +49,7 @@ namespace Dravidor.GUI.WPF.Controls.Specialized
 
         private void _Log_ContentsChanged(object sender, EventArgs e)
         {
-            _Updater.StartOrPostpone(false);
+            _Updater.Toggle(false);
         }
 
         /// <summary>
