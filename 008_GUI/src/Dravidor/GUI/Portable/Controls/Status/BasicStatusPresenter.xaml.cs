@@ -16,8 +16,8 @@ namespace Dravidor.GUI.Portable.Controls.Status
 			get => ShowCancelButtonForStatusProperty.GetValue(this);
 			set => ShowCancelButtonForStatusProperty.SetValue(this, value);
 		}
-		public static readonly TypedProperty<IStatusHost> StatusProperty = DependencyPropertyFactory<IStatusHost>.RegisterFrameworkProperty<BasicStatusPresenter>(nameof(Status), null, PropertyOptions.None);
-		public IStatusHost Status
+		public static readonly TypedProperty<StatusMessage> StatusProperty = DependencyPropertyFactory<StatusMessage>.RegisterFrameworkProperty<BasicStatusPresenter>(nameof(Status), null, PropertyOptions.None);
+		public StatusMessage Status
 		{
 			get => StatusProperty.GetValue(this);
 			set => StatusProperty.SetValue(this, value);
@@ -98,8 +98,8 @@ namespace Dravidor.GUI.Portable.Controls.Status
 			{
 				// The status comes from the clicked element's DataContext, not from Status, so
 				// this also works for statuses shown in item templates.
-				var pres = (sender as FrameworkElement)?.DataContext as IStatusHost;
-				var details = pres?.GetDetails();
+				var pres = (sender as FrameworkElement)?.DataContext as StatusMessage;
+				var details = pres?.Details;
 				// Nothing is shown when the status has no details or the control has no host.
 				if (details == null)
 					return;
@@ -108,7 +108,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 				if (owner == null)
 					return;
 
-				MessageBoxRequest dlg = new MessageBoxRequest(pres.GetDescription(), CaretMotion.None, CommonMessageBoxImageType.Error, null)
+				MessageBoxRequest dlg = new MessageBoxRequest(pres.Text, CaretMotion.None, CommonMessageBoxImageType.Error, null)
 				{
 					ShowDetails = true
 				};
@@ -161,14 +161,14 @@ namespace Dravidor.GUI.Portable.Controls.Status
 		public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			bool ok = false;
-			if (values.Count() == 2 && values[0] is IStatusHost status)
+			if (values.Count() == 2 && values[0] is StatusMessage status)
 			{
 				if (values[1] is bool v)
 				{
 					// Only a Success status has an icon. The icon part shows unless the status is
 					// a success and the flag is false; the data part shows only for a success
 					// while the flag is false.
-					bool iconVisible = status.GetReportType() == StatusReportType.Success;
+					bool iconVisible = status.MessageType == StatusReportType.Success;
 					if (IsIconPart)
 						ok = !iconVisible || v;     //Either no icon or always show
 					else
