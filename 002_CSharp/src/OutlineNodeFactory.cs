@@ -111,7 +111,7 @@ partial class OutlineNode : UsingScopeNode, ISemanticOutlineNode
 		else if (n is QualifiedNameSyntax || n is BaseListSyntax || n is AttributeListSyntax || n is IdentifierNameSyntax || n is TypeParameterListSyntax || n is TypeParameterConstraintClauseSyntax || n is ParameterListSyntax)
 			return null;
 		else
-			return new OutlineNode(sc, n, parent, scatList, new LocalVisitableNodeName(n.Kind().ToString()), GeneralizedSymbolType.Unknown, -1, true)
+			return new OutlineNode(sc, n, parent, scatList, new LocalVisitableNodeName(n.Kind().ToString(), null), GeneralizedSymbolType.Unknown, -1, true)
 			{ Flags = SemanticOutlineNodeFlags.GreyedOutInTooltip };
 	}
 

@@ -9,9 +9,9 @@ using Dravidor.ObjectSystem;
 using Dravidor.LanguageDriver.CSharp.ProjectIntegration;
 using ZalmeZa.Documents;
 
-[ProjectId("com.dravidor.wrappers.csproj")]
-[ProjectExtension(".csproj", 1000)]
-public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposable
+[ProjectProviderID("com.dravidor.wrappers.csproj")]
+[PublicProjectExtension(".csproj", 1000)]
+public class CSharpProject : DockedEditorBase, IProject, IDocument, IDisposable
 {
 	private const PathSemanticsFlags PathSemantics = (PathSemanticsFlags)6;
 
@@ -19,27 +19,27 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 	private readonly SymbolResolver mSemanticStore;
 	private CSharpProjectLoader mLoader;
 	private DocumentPath[] mReferencedProjects;
-	private readonly IProjectSystem mProjectSystem;
+	private readonly IProjectHost mProjectSystem;
 	private readonly DocumentPath mProjectFile;
-	private readonly IProjectHost mHost;
-	private readonly IErrorLog mErrorLog;
+	private readonly PluginHost mHost;
+	private readonly PluginHost mErrorLog;
 	private readonly Dictionary<DocumentPath, FileNode> mFileMap = new Dictionary<DocumentPath, FileNode>();
 
 	public CSharpProject(ProjectCreationContext context)
-		: base(context.s4u.ax6(context.ybi.FullPath, null))
+		: base(context.Context.CreateChildContext(context.ProjectFile.FullPath, null))
 	{
-		this.mProjectSystem = context.s3s2;
-		this.mProjectFile = context.ybi;
-		this.mHost = context.ay81;
-		this.mErrorLog = (IErrorLog)context.ay81.mf5();
+		this.mProjectSystem = context.ProjectHost;
+		this.mProjectFile = context.ProjectFile;
+		this.mHost = context.Host;
+		this.mErrorLog = context.Host;
 		this.mProjectRootNode = new ProjectNode(this);
 		this.mSemanticStore = new SymbolResolver(this);
-		this.mSemanticStore.ResolveHandler = context.so51.qu4<ISymbolGroupResolver, SymbolGroupResult>(this.mSemanticStore);
-		this.mLoader = context.ay81.xp6().h9u<CSharpProjectLoader>();
+		this.mSemanticStore.ResolveHandler = context.Host.Resolvers.Register<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>(this.mSemanticStore);
+		this.mLoader = context.Host.GetService<CSharpProjectLoader>();
 		this.mLoader.QueueLoad(this);
 	}
 
-	public IProjectTreeItem RootItem
+	public IProjectTreeNode Node
 	{
 		get
 		{
@@ -47,7 +47,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		}
 	}
 
-	public IProjectSystem ProjectSystem
+	public IProjectHost Host
 	{
 		get
 		{
@@ -55,7 +55,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		}
 	}
 
-	public IProjectMetadata ParentItem
+	public IProjectCommands Commands
 	{
 		get
 		{
@@ -63,7 +63,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		}
 	}
 
-	public IProjectProperties ProjectProperties
+	public IDocumentProvider DocumentProvider
 	{
 		get
 		{
@@ -71,7 +71,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		}
 	}
 
-	public DocumentPath FilePath
+	public DocumentPath ProjectPath
 	{
 		get
 		{
@@ -79,31 +79,45 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		}
 	}
 
-	public PathSegments GetItemPath(DocumentPath path)
+	/// <summary>
+	/// The C# project builds through MSBuild in the host, so it offers the shell no configurations.
+	/// </summary>
+	public IProjectConfiguration[] Configurations => null;
+
+	public IProjectConfiguration ActiveConfiguration { get; set; }
+
+	/// <summary>
+	/// True once the host has loaded the project; Loaded is raised then.
+	/// </summary>
+	public bool IsReady => this.mReferencedProjects != null;
+
+	public event EventHandler Loaded;
+
+	public NodePath FindDocument(DocumentPath path)
 	{
 		FileNode ret;
 		lock (this.mFileMap)
 		{
 			// A path that is not in the map gives an empty PathSegments.
 			if (!this.mFileMap.TryGetValue(path, out ret))
-				return default(PathSegments);
+				return default(NodePath);
 		}
 		var chain = new List<string>();
-		IProjectTreeItem node = ret;
+		IProjectTreeNode node = ret;
 		// Walks parent links up to, but not including, the project node, then reverses the list. A
 		// file at "Src/A/B.cs" gives the segments ["Src","A","B.cs"].
 		while (node != null && node != this.mProjectRootNode)
 		{
-			chain.Add(node.dh());
+			chain.Add(node.Name);
 			node = (node as ProjectTreeNode)?.parent;
 		}
 
 		chain.Reverse();
 
-		return new PathSegments(chain.ToArray());
+		return new NodePath(chain.ToArray());
 	}
 
-	public void Refresh(ProjectChangedArgs args)
+	public void Refresh(NodeNotification args)
 	{
 	}
 
@@ -111,7 +125,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 	/// Only files listed by the loaded project are polled, every 2000 ms; 0 means the path is not
 	/// polled.
 	/// </summary>
-	public int GetPollInterval(DocumentPath path)
+	public int GetOrderHint(DocumentPath path)
 	{
 		if (this.mFileMap.ContainsKey(path))
 			return 2000;
@@ -125,35 +139,36 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 
 	internal void ApplyLoadResult(CSharpProjectLoader.ProjectLoadResult fixup)
 	{
-		DocumentPath projectDirectory = this.FilePath.Parent();
+		DocumentPath projectDirectory = this.ProjectPath.Parent();
 		// Referenced project paths from the helper are resolved against the project file's
 		// directory.
-		this.mReferencedProjects = fixup.ReferencedProjects.ArraySelect((path) => new DocumentPath(PathHelper.plo1(projectDirectory.FullPath, path, PathSemantics), null, null));
+		this.mReferencedProjects = fixup.ReferencedProjects.ArraySelect((path) => new DocumentPath(PathApi.Combine(projectDirectory.FullPath, path, PathSemantics), null, null));
 		mProjectRootNode.LoadFiles(projectDirectory, fixup);
 		this.mSemanticStore.SetLoadResult(fixup);
 		// The tree is filled before the symbol store is given the new result, and the project
 		// system is notified last, after both are in place.
-		this.ProjectSystem.go4();
+		this.Host.NotifyRefreshed();
+		this.Loaded?.Invoke(this, EventArgs.Empty);
 	}
 
-	private class SymbolResolver : IResolver<ISymbolGroupResolver, SymbolGroupResult>
+	private class SymbolResolver : IResolver<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>
 	{
 		private CSharpProject mProject;
 		private CSharpProjectLoader.ProjectLoadResult mCurrentFixup;
-		private ResolveEventHandler<ISymbolGroupResolver, SymbolGroupResult> backingService;
+		private ResolveEventHandler<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> backingService;
 
 		public SymbolResolver(CSharpProject project)
 		{
 			mProject = project;
 		}
 
-		public ResolveEventHandler<ISymbolGroupResolver, SymbolGroupResult> ResolveHandler
+		public ResolveEventHandler<IRemoteSymbolResolver, ProjectIntegrationPlaceholder> ResolveHandler
 		{
 			get => backingService;
 			set => backingService = value;
 		}
 
-		public ISymbolGroupResolver Resolve(ResolveRequest request)
+		public IRemoteSymbolResolver Resolve(ResolveRequest request)
 		{
 			// Until the first load completes there is no result, so no resolver is returned.
 			if (mCurrentFixup == null)
@@ -165,10 +180,10 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		{
 			mCurrentFixup = fixup;
 			// Signals waiting resolvers that a new load result is available.
-			ResolveHandler?.kd6(null);
+			ResolveHandler?.Refresh(null);
 		}
 
-		private class SymbolGroupResolver : ISymbolGroupResolver
+		private class SymbolGroupResolver : IRemoteSymbolResolver
 		{
 			private CSharpProjectLoader.ProjectLoadResult mFixup;
 
@@ -177,56 +192,67 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 				mFixup = fixup;
 			}
 
-			public RemoteProjectReply.ResolvedSymbolGroup[] ResolveGroups(string apiKey, params RemoteProjectRequest.SymbolRequestGroup[] references)
+			public RemoteProjectReply.ResolvedSymbolGroup[] ResolveSymbols(string apiKey, params RemoteProjectRequest.SymbolRequestGroup[] references)
 			{
-				return mFixup.gfl1(apiKey, references);
+				return mFixup.ResolveSymbols(apiKey, references);
 			}
 		}
 	}
 
-	private abstract class ProjectTreeNode : IProjectTreeItem
+	private abstract class ProjectTreeNode : IProjectTreeNode
 	{
 		protected readonly CSharpProject project;
-		public readonly IProjectTreeItem parent;
+		public readonly IProjectTreeNode parent;
 		private IconKind mDefaultIcon;
-		private StatusIconSet mStatusOverlay;
+		private NodeImage mStatusOverlay;
 
-		public abstract string DisplayName { get; }
+		public abstract string Name { get; }
 
-		public abstract DocumentPath ItemPath { get; }
+		public abstract DocumentPath Path { get; }
 
-		public abstract IProjectTreeItem[] GetChildren(ProjectQuery query);
+		public abstract IProjectTreeNode[] GetChildren(ChildQueryOptions query);
 
-		protected ProjectTreeNode(CSharpProject project, IProjectTreeItem parent)
+		protected ProjectTreeNode(CSharpProject project, IProjectTreeNode parent)
 		{
 			this.project = project;
 			this.parent = parent;
 		}
 
 		public virtual IconKind Icon { get => mDefaultIcon; protected set => mDefaultIcon = value; }
-		public virtual StatusIconSet StatusIcons { get => mStatusOverlay; protected set => mStatusOverlay = value; }
-		public virtual ContextCommands Commands => null;
+		public virtual NodeImage Image { get => mStatusOverlay; protected set => mStatusOverlay = value; }
+		public virtual IDockableEditor ItemAdapter => null;
+		public virtual ProjectNodeFlags Flags => ProjectNodeFlags.None;
+		public bool IsRoot => parent == null;
+		public INodeViewProvider ViewProvider => null;
+		public INodeChildSource ChildSource => null;
+		public NodeExpansionState ExpansionState => NodeExpansionState.Collapsed;
+		public NodePath GetPath() => project.FindDocument(Path);
+		public string Localize(string key) => key;
+		public void HandleNotification(NodeNotification notification) { }
+		public bool ActivateDefault() => false;
+		public OwnerInfo GetOwnerInfo() => new OwnerInfo(Icon, Name);
 	}
 
 	private class FolderNode : ProjectTreeNode
 	{
 		private readonly string mText;
-		private IProjectTreeItem[] children;
+		private IProjectTreeNode[] children;
 		private IconKind mDefaultIcon;
 		private readonly Dictionary<string, FolderNode> _ChildNodes = new Dictionary<string, FolderNode>();
 		private readonly List<FileNode> mFiles = new List<FileNode>();
 
-		public FolderNode(CSharpProject project, IProjectTreeItem parent, string text)
+		public FolderNode(CSharpProject project, IProjectTreeNode parent, string text)
 			: base(project, parent)
 		{
 			mText = text;
-			StatusIcons = new StatusIconSet(FileTreeIcons.CollapsedFolder, FileTreeIcons.ExpandedFolder);
+			Image = new NodeImage(FileTreeIcons.CollapsedFolder, FileTreeIcons.ExpandedFolder);
 			Icon = IconKind.Folder;
 		}
 
-		public override string DisplayName => mText;
+		public override string Name => mText;
 		public override IconKind Icon { get => mDefaultIcon; protected set => mDefaultIcon = value; }
-		public override DocumentPath ItemPath => default(DocumentPath);
+		public override DocumentPath Path => default(DocumentPath);
+		public override ProjectNodeFlags Flags => ProjectNodeFlags.Expandable;
 
 		public FolderNode GetOrAddFolder(string subpart)
 		{
@@ -264,13 +290,13 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 				mFiles.Add(node);
 				lock (project.mFileMap)
 				{
-					project.mFileMap[node.ItemPath] = node;
+					project.mFileMap[node.Path] = node;
 				}
 				children = null;
 			}
 		}
 
-		public override IProjectTreeItem[] GetChildren(ProjectQuery query)
+		public override IProjectTreeNode[] GetChildren(ChildQueryOptions query)
 		{
 			lock (_ChildNodes)
 			{
@@ -278,8 +304,8 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 				{
 					// Folders come before files, and each group is sorted by name ignoring case.
 					// The result is cached until the next child is added.
-					var childNodes = _ChildNodes.Values.OrderBy((a) => a.DisplayName, StringComparer.OrdinalIgnoreCase).Cast<IProjectTreeItem>();
-					var orderedFiles = mFiles.OrderBy((a) => a.DisplayName, StringComparer.OrdinalIgnoreCase);
+					var childNodes = _ChildNodes.Values.OrderBy((a) => a.Name, StringComparer.OrdinalIgnoreCase).Cast<IProjectTreeNode>();
+					var orderedFiles = mFiles.OrderBy((a) => a.Name, StringComparer.OrdinalIgnoreCase);
 					children = childNodes.Concat(orderedFiles).ToArray();
 				}
 				return children;
@@ -293,41 +319,42 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		private readonly DocumentPath mPath;
 		private IconKind mDefaultIcon;
 
-		public FileNode(CSharpProject project, IProjectTreeItem parent, string text, DocumentPath path)
+		public FileNode(CSharpProject project, IProjectTreeNode parent, string text, DocumentPath path)
 			: base(project, parent)
 		{
 			mText = text;
 			mPath = path;
-			StatusIcons = new StatusIconSet(FileTreeIcons.CSFile, null);
+			Image = new NodeImage(FileTreeIcons.CSFile, null);
 			Icon = IconKind.CSharpFile;
 		}
 
-		public override string DisplayName => mText;
+		public override string Name => mText;
 		public override IconKind Icon { get => mDefaultIcon; protected set => mDefaultIcon = value; }
-		public override DocumentPath ItemPath => mPath;
+		public override DocumentPath Path => mPath;
+		public override ProjectNodeFlags Flags => ProjectNodeFlags.OpensDocument;
 
-		public override IProjectTreeItem[] GetChildren(ProjectQuery query)
+		public override IProjectTreeNode[] GetChildren(ChildQueryOptions query)
 		{
-			return Array.Empty<IProjectTreeItem>();
+			return Array.Empty<IProjectTreeNode>();
 		}
 	}
 
-	private class ProjectNode : FolderNode, INodeEvents
+	private class ProjectNode : FolderNode, IObservableTreeNode
 	{
 		private Exception mLoadingException;
 		private readonly RootFolderNode mRootFolder;
 
-		public event TypedEventHandler<INodeEvents, NodeEventArgs> StatusChanged;
+		public event TypedEventHandler<IObservableTreeNode, NodeChangedEventArgs> Changed;
 
-		public ProjectNode(CSharpProject project) : base(project, null, project.FilePath.NameWithoutExtension)
+		public ProjectNode(CSharpProject project) : base(project, null, project.ProjectPath.NameWithoutExtension)
 		{
-			StatusIcons = new StatusIconSet(StatusReportType.Loading, null);
+			Image = new NodeImage(StatusReportType.Progress, null);
 			this.mRootFolder = new RootFolderNode(project);
 		}
 
-		public override string DisplayName => project.FilePath.NameWithoutExtension;
-		public override DocumentPath ItemPath => project.FilePath;
-		public override ContextCommands Commands => mRootFolder;
+		public override string Name => project.ProjectPath.NameWithoutExtension;
+		public override DocumentPath Path => project.ProjectPath;
+		public override IDockableEditor ItemAdapter => mRootFolder;
 
 		public ErrorInfoType ErrorInfo => null;
 		public NodeBadge Badge => null;
@@ -336,10 +363,10 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		public void SetError(Exception ex)
 		{
 			mLoadingException = ex;
-			StatusIcons = new StatusIconSet(StatusReportType.Error, null);
+			Image = new NodeImage(StatusReportType.Error, null);
 			Icon = IconKind.Project;
-			StatusChanged?.Invoke(this, new NodeEventArgs("Icons"));
-			project.ProjectSystem.eh5(default(PathSegments), default(PathSegments));
+			Changed?.Invoke(this, new NodeChangedEventArgs("Icons"));
+			project.Host.NotifyChanged(default(NodePath), default(NodePath));
 		}
 
 		/// <summary>
@@ -347,7 +374,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 		/// </summary>
 		public bool TryReportError()
 		{
-			project.mErrorLog.a7(mLoadingException);
+			project.mErrorLog.ReportError(mLoadingException);
 			return true;
 		}
 
@@ -357,7 +384,7 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 			{
 				// Each file path is made relative to the project directory and split on both slash
 				// kinds. A path that yields no segments is skipped.
-				var parts = PathHelper.dcx2(fileLocation.FullPath, file, PathHelper.PathOperation.MakeRelative, PathSemantics).Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+				var parts = PathApi.GetRelativePath2(fileLocation.FullPath, file, PathApi.PathMode.ReturnTargetIfUnrelated, PathSemantics).Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
 				if (parts.Length == 0)
 					continue;
 				// A file with no folder part goes directly under the project node.
@@ -368,20 +395,20 @@ public class CSharpProject : SystematicObject, IProject, IProjectItem, IDisposab
 
 			// Once loading finishes, the Loading status icon is replaced by the project icon and a
 			// tree refresh is requested.
-			StatusIcons = new StatusIconSet(FileTreeIcons.CSProject, null);
-			StatusChanged?.Invoke(this, new NodeEventArgs("Icons"));
-			project.ProjectSystem.eh5(default(PathSegments), default(PathSegments));
+			Image = new NodeImage(FileTreeIcons.CSProject, null);
+			Changed?.Invoke(this, new NodeChangedEventArgs("Icons"));
+			project.Host.NotifyChanged(default(NodePath), default(NodePath));
 		}
 	}
 
-	class RootFolderNode : SystematicObject
+	class RootFolderNode : DockedEditorBase
 	{
 		private readonly CSharpProject _Project;
 
-		public RootFolderNode(CSharpProject project) : base(project.SystematicNode.sg5("RootFolder", null))
+		public RootFolderNode(CSharpProject project) : base(ProjectHelpers.CreateVirtualChildNode(project.SystematicNode, "RootFolder"))
 		{
 			this._Project = project;
-			awu2.pd23(SystematicNode, new RootCommandTarget(project), default(sv81));
+			ObjectSystemHelpers.AddCommandTarget(SystematicNode, new RootCommandTarget(project), CommandTargetPriority.Normal);
 		}
 
 		class RootCommandTarget : IRootProjectItem, ISystematicCommandTarget

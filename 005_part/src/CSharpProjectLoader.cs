@@ -9,31 +9,32 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using MeldeTia.Tools;
 using Dravidor.IDE.Interfaces.DocumentSystem;
+using ZalmeZa.Building;
 using Dravidor.LanguageDriver.CSharp.ProjectIntegration;
 
 [ServiceRegistration(typeof(CSharpProjectLoader))]
-internal partial class CSharpProjectLoader : SystematicObject
+internal partial class CSharpProjectLoader : DockedEditorBase
 {
 	private const string PipeNamePrefix = "dravidor.remotedprojects.csharp.";
-	private readonly IProjectHost mServices;
+	private readonly PluginHost mServices;
 	private CSharpProjectLoader.ProjectHostConnection mHostedIndexer;
-	private IDocumentManager mDocumentManager;
+	private DocumentTracker mDocumentManager;
 	private CSharpProjectLoader.MSBuildLogger mHostedBuildLoader;
 	private readonly WorkerThread mProjectLoadingThread = new WorkerThread("C# Project Loading Thread");
 	private static readonly XmlSerializer mRequestSerializer = new XmlSerializer(typeof(RemoteProjectRequest));
 	private static readonly XmlSerializer mReplySerializer = new XmlSerializer(typeof(RemoteProjectReply));
 
 	public CSharpProjectLoader(ServiceContainer services)
-		: base(services.mfm().sg5("CSharpProjectServiceClient", null))
+		: base(services.Context.CreateChildContext("CSharpProjectServiceClient", null))
 	{
-		this.mServices = services.mxx;
-		((IHostProvider)this.mServices).nn1().yb3(new TypedEventHandler<IEventSource, HostEventArgs>(this.OnWorkbenchDisposed));
-		this.mDocumentManager = (IDocumentManager)((IHostProvider)this.mServices).pg4();
+		this.mServices = services.Host;
+		this.mServices.Shell.Workspace.SubscribeStateChanged(this.OnWorkbenchDisposed);
+		this.mDocumentManager = this.mServices.Shell.Workspace.Documents;
 	}
 
-	private void OnWorkbenchDisposed(IEventSource sender, HostEventArgs args)
+	private void OnWorkbenchDisposed(ProjectWorkspace sender, WorkspaceStateEventArgs args)
 	{
-		if (args is HostEventArgs.HostClosingArgs)
+		if (args is WorkspaceStateEventArgs.Closing)
 		{
 			mHostedIndexer?.Dispose();
 			mHostedIndexer = null;
@@ -51,8 +52,8 @@ internal partial class CSharpProjectLoader : SystematicObject
 	{
 		try
 		{
-			CSharpProjectLoader.ProjectHostConnection connection = mHostedIndexer ?? (mHostedIndexer = new CSharpProjectLoader.ProjectHostConnection(this, ((IHostProvider)mServices).vp1()));
-			mProjectLoadingThread.yx7(new ThreadStart(delegate
+			CSharpProjectLoader.ProjectHostConnection connection = mHostedIndexer ?? (mHostedIndexer = new CSharpProjectLoader.ProjectHostConnection(this, mServices.Shell.Workspace.GetDispatcher()));
+			mProjectLoadingThread.Post(new ThreadStart(delegate
 			{
 				try
 				{
@@ -126,19 +127,19 @@ internal partial class CSharpProjectLoader : SystematicObject
 
 	internal class MSBuildLogger : IDisposable
 	{
-		private readonly BuildSession mProcessHandle;
-		private readonly ILogSink mLogWindow;
+		private readonly OutputPane mProcessHandle;
+		private readonly IBuildCoordinator mLogWindow;
 
-		public MSBuildLogger(IProjectHost services)
+		public MSBuildLogger(PluginHost services)
 		{
-			this.mProcessHandle = services.y221("MSBuild");
-			this.mLogWindow = this.mProcessHandle?.qz3("MSBuild");
+			this.mProcessHandle = services.GetOutputPane("MSBuild");
+			this.mLogWindow = this.mProcessHandle;
 		}
 
 		public void LogLine(string message)
 		{
-			ILogSink logWindow = this.mLogWindow;
-			logWindow?.StoreLogLine(new LogMessage(new TextMessage(message, default(MessageLevel), default(MessageSource)), null, null, null, default(LogScope), default(LogFlags)));
+			IBuildCoordinator logWindow = this.mLogWindow;
+			logWindow?.StoreLogLine(new OutputLineData(new MessageSpan(message, default(ConnectionState4), default(SourceLocation)), null, null, null, default(BuildMessageSlot), default(BuildMessage2)));
 		}
 
 		public void Dispose()
@@ -164,29 +165,44 @@ internal partial class CSharpProjectLoader : SystematicObject
 			this.Files = files.Concat(files.Where((string a) => a.EndsWith(".xaml.cs", StringComparison.OrdinalIgnoreCase)).Select((string a) => a.Substring(0, a.Length - 3))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray<string>();
 			this.ReferencedProjects = projects;
 		}
+
+		/// <summary>
+		/// Asks the host about symbols of one file of this project, sending the unsaved text of
+		/// the open files with the request.
+		/// </summary>
+		public RemoteProjectReply.ResolvedSymbolGroup[] ResolveSymbols(string path, RemoteProjectRequest.SymbolRequestGroup[] groups)
+		{
+			return this.mParent.SendRequest<RemoteProjectReply.SymbolsResolved>(new RemoteProjectRequest.ResolveSymbols
+			{
+				ProjectIndex = this.ProjectIndex,
+				Path = path,
+				UpdatedFiles = this.mParent.GetRequestedFileUpdates(),
+				Requests = groups
+			}).Symbols;
+		}
 	}
 
 	internal partial class ProjectHostConnection : IDisposable
 	{
 		private NamedPipeClientStream mPipe;
-		private IFileChangeMonitor mFileChangeMonitor;
+		private FileChangeMonitor mFileChangeMonitor;
 		private bool mDisposed;
-		private readonly IDispatcher mDispatcher;
+		private readonly Dispatcher mDispatcher;
 		private readonly CSharpProjectLoader mParent;
 		private Process mActualProcess;
 		private IDisposable mJobObject;
 		private readonly string mPipeName;
-		private readonly Dictionary<string, ValueTuple<IFileSnapshot, int>> mLastTrackedTimestamps = new Dictionary<string, ValueTuple<IFileSnapshot, int>>();
+		private readonly Dictionary<string, ValueTuple<ShellTextDocument, int>> mLastTrackedTimestamps = new Dictionary<string, ValueTuple<ShellTextDocument, int>>();
 
-		public ProjectHostConnection(CSharpProjectLoader parent, IDispatcher dispatcher)
+		public ProjectHostConnection(CSharpProjectLoader parent, Dispatcher dispatcher)
 		{
 			this.mParent = parent;
 			this.mDispatcher = dispatcher;
-			dispatcher.qod1();
+			dispatcher.CheckLicense();
 			// A fresh GUID per connection gives each helper process its own pipe name, so separate
 			// connections never share a pipe.
 			this.mPipeName = PipeNamePrefix + Guid.NewGuid().ToString();
-			this.mFileChangeMonitor = parent.mDocumentManager.CreateFileChangeMonitor();
+			this.mFileChangeMonitor = new FileChangeMonitor(parent.mDocumentManager);
 		}
 
 		public void Dispose()
@@ -194,7 +210,7 @@ internal partial class CSharpProjectLoader : SystematicObject
 			// The flag is set first so that a LoadProject arriving after disposal throws instead
 			// of starting a new helper process.
 			this.mDisposed = true;
-			mDispatcher.qod1();
+			mDispatcher.CheckLicense();
 			DisposeHelper.Dispose(ref mPipe);
 			DisposeHelper.Dispose(ref mFileChangeMonitor);
 			if (mActualProcess != null)
@@ -220,7 +236,7 @@ internal partial class CSharpProjectLoader : SystematicObject
 			try
 			{
 				string uniqueString = Guid.NewGuid().ToString();
-				this.c5d2<RemoteProjectReply.TestReply>(new RemoteProjectRequest.TestConnection
+				this.SendRequest<RemoteProjectReply.TestReply>(new RemoteProjectRequest.TestConnection
 				{
 					UniqueString = uniqueString
 				});
@@ -254,7 +270,7 @@ internal partial class CSharpProjectLoader : SystematicObject
 
 					// The helper process is passed to a job object together with its start, so its
 					// lifetime can follow this connection.
-					mJobObject = ProcessMonitorFactory.p1a1(true, new Process[] { mActualProcess });
+					mJobObject = JobObject.Create(true, new Process[] { mActualProcess });
 				}
 
 				mPipe = new NamedPipeClientStream(".", mPipeName, PipeDirection.InOut);
@@ -280,13 +296,13 @@ internal partial class CSharpProjectLoader : SystematicObject
 				this.CheckConnection();
 
 				CSharpProjectLoader.MSBuildLogger hostedBuildTarget = mParent.GetMSBuildLogger();
-				RemoteProjectReply.ProjectLoaded projectLoaded = this.c5d2<RemoteProjectReply.ProjectLoaded>(new RemoteProjectRequest.LoadProject
+				RemoteProjectReply.ProjectLoaded projectLoaded = this.SendRequest<RemoteProjectReply.ProjectLoaded>(new RemoteProjectRequest.LoadProject
 				{
-					FilePath = project.FilePath.FullPath
+					FilePath = project.ProjectPath.FullPath
 				});
 				// Build messages are fetched after the load so that those produced while loading
 				// are included; a null list or no logger skips logging.
-				RemoteProjectReply.MessagesLoaded messagesLoaded = this.c5d2<RemoteProjectReply.MessagesLoaded>(new RemoteProjectRequest.LoadNewMessages());
+				RemoteProjectReply.MessagesLoaded messagesLoaded = this.SendRequest<RemoteProjectReply.MessagesLoaded>(new RemoteProjectRequest.LoadNewMessages());
 				if ((messagesLoaded.Messages != null) && (hostedBuildTarget != null))
 				{
 					foreach (RemoteProjectRequest.MSBuildMessage mSBuildMessage in messagesLoaded.Messages)
@@ -299,14 +315,14 @@ internal partial class CSharpProjectLoader : SystematicObject
 
 				// ApplyLoadResult and ReportError touch tree state, so both run through the
 				// dispatcher instead of on the loading thread.
-				mDispatcher.nek(delegate
+				mDispatcher.BeginInvoke(delegate
 				{
 					project.ApplyLoadResult(fixup);
 				}, default(DispatchPriority));
 			}
 			catch (Exception ex)
 			{
-				mDispatcher.nek(delegate
+				mDispatcher.BeginInvoke(delegate
 				{
 					project.ReportError(ex);
 				}, default(DispatchPriority));
@@ -315,23 +331,23 @@ internal partial class CSharpProjectLoader : SystematicObject
 
 		public RemoteProjectRequest.RequestedFileUpdate[] GetRequestedFileUpdates()
 		{
-			return mDispatcher.pv12<RemoteProjectRequest.RequestedFileUpdate[]>(() => {
+			return mDispatcher.Invoke<RemoteProjectRequest.RequestedFileUpdate[]>(() => {
 				List<RemoteProjectRequest.RequestedFileUpdate> results = new List<RemoteProjectRequest.RequestedFileUpdate>();
 				foreach (PendingSnapshot update in mFileChangeMonitor.DetachPendingSnapshots() ?? Array.Empty<PendingSnapshot>())
 				{
-					IFileSnapshot ims = (update.gq91 as ITextProvider)?.r56();
-					string path = update.dd8.FullPath;
+					ShellTextDocument ims = (update.Document as ITextDocumentObject)?.DocumentObject;
+					string path = update.Path.FullPath;
 					var lastTracked = mLastTrackedTimestamps.GetOrDefault(path);
 					// A file is resent only if its snapshot object or its version changed since
 					// the last report. A null snapshot is always sent, with null contents and a
 					// stored version of -1.
-					if (ims == null || ims != lastTracked.Item1 || ims.ayp1() != lastTracked.Item2)
+					if (ims == null || ims != lastTracked.Item1 || ims.Version != lastTracked.Item2)
 					{
-						mLastTrackedTimestamps[path] = (ims, (ims?.ayp1()) ?? -1);
+						mLastTrackedTimestamps[path] = (ims, (ims?.Version) ?? -1);
 						results.Add(new RemoteProjectRequest.RequestedFileUpdate
 						{
 							FullPath = path,
-							UnsavedContents = ims == null ? null : System.Text.Encoding.UTF8.GetBytes(ims.ap72())
+							UnsavedContents = ims == null ? null : System.Text.Encoding.UTF8.GetBytes(ims.Text)
 						});
 					}
 				}

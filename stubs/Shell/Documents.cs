@@ -119,6 +119,11 @@ public class ShellTextDocument : DocumentBase, ITextDocumentObject
 
 	public string Text => _Buffer.GetText(SourceRange.EntireDocument);
 
+	/// <summary>
+	/// Counts the edits made to the text since the document was opened.
+	/// </summary>
+	public int Version { get; private set; }
+
 	public override void Save(DocumentPath path)
 	{
 		if (!path.IsValid)
@@ -209,6 +214,7 @@ public class ShellTextDocument : DocumentBase, ITextDocumentObject
 				_Lines.InsertRange(startLine, merged.Split('\n'));
 			}
 			_Document.IsUnsaved = true;
+			_Document.Version++;
 		}
 
 		class Line : IBufferLine

@@ -33,6 +33,10 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		/// This flag determines if items with a given name should be always visible as is, even if the GUI feature suggests otherwise.
 		/// </summary>
 		NodeTypeAlwaysVisible = 2,
+		/// <summary>
+		/// The disambiguation is shown greyed out beside the name.
+		/// </summary>
+		DisambiguationGreyedOutInSquirrel = 4,
 	}
 
 	public enum ActionableReferenceKind : int
