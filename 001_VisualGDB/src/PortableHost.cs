@@ -296,7 +296,7 @@ public class PortableHost : DockedEditorBase, IPortableProjectHost
             if (notification.Exception != null)
                 _Reporter.ReportException(notification.Exception, notification.Message, ExceptionReportFlags.None);
             else
-                _Reporter.ReportMessage(notification.Message, MessageKind.Default);
+                _Reporter.ReportMessage(notification.Message, MessageKind.Info);
         }
     }
 

@@ -51,12 +51,6 @@ public enum DocumentOpenFlags
 	None = 0,
 }
 
-public interface IDocumentState
-{
-	string DisplayName { get; }
-	bool IsOpen { get; }
-}
-
 public abstract class DocumentBase : IDocument, IOpenDocument
 {
 	public DocumentPath FullPath { get; protected set; }

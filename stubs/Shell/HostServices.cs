@@ -202,7 +202,38 @@ public class ShellSettings
 {
 	public string ConfigurationDirectory = Path.Combine(Path.GetTempPath(), "MelriLor");
 
+	readonly Dictionary<Type, object> _Settings = new Dictionary<Type, object>();
+
 	public Folder GetConfigurationDirectory() => new Folder(ConfigurationDirectory);
+
+	public T GetSettings<T>() where T : new()
+	{
+		lock (_Settings)
+		{
+			if (!_Settings.TryGetValue(typeof(T), out var value))
+				_Settings[typeof(T)] = value = new T();
+			return (T)value;
+		}
+	}
+
+	public ProjectTreeNavigator GetProjectTreeNavigator() => Navigator;
+
+	public readonly ProjectTreeNavigator Navigator = new ProjectTreeNavigator();
+
+	/// <summary>
+	/// Selects nodes in the project tree window.
+	/// </summary>
+	public class ProjectTreeNavigator
+	{
+		public object SelectedProject;
+		public NodePath SelectedNode;
+
+		public void SelectNode(object project, NodePath node)
+		{
+			SelectedProject = project;
+			SelectedNode = node;
+		}
+	}
 
 	public class Folder
 	{
@@ -233,7 +264,10 @@ public class EditorManager
 
 	public IDocumentState CreateDocumentState(DocumentPath path, Func<string> getDisplayName, Func<bool> isOpen) => new DocumentState(getDisplayName, isOpen);
 
-	class DocumentState : IDocumentState
+	/// <summary>
+	/// A file's title and whether it is open, read when asked.
+	/// </summary>
+	public class DocumentState : IDocumentState
 	{
 		readonly Func<string> _DisplayName;
 		readonly Func<bool> _IsOpen;
@@ -285,5 +319,16 @@ public class HostServices : IHostServices
 		if (editor == null)
 			throw new Exception("Cannot open " + request.ToCanonicalString());
 		OpenEditors.Add(editor);
+	}
+}
+
+namespace DravidorDevGUI.Settings
+{
+	/// <summary>
+	/// The settings pages last selected in each settings editor.
+	/// </summary>
+	public class SelectedPreferencesPageCollection
+	{
+		public readonly Dictionary<string, string> SelectedPages = new Dictionary<string, string>();
 	}
 }

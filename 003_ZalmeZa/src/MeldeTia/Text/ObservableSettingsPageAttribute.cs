@@ -15,10 +15,18 @@ namespace MeldeTia.Text
 		public int RemainingSubpageLevel;
 		public bool PathIsRelative;
 
+		public ObservableSettingsPageKind Kind;
+
 		public ObservableSettingsPageAttribute(string path, int remainingSubpages = 0)
 		{
 			PagePath = path;
 			RemainingSubpageLevel = remainingSubpages;
+		}
+
+		public ObservableSettingsPageAttribute(string path, ObservableSettingsPageKind kind)
+		{
+			PagePath = path;
+			Kind = kind;
 		}
 	}
 }

@@ -5,7 +5,7 @@ namespace Dravidor.ObjectSystem
 	/// <summary>
 	/// Marks a method of an ISystematicCommandTarget as a command shown in menus and bound to keys.
 	/// </summary>
-	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = true)]
+	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = true)]
 	public class VisibleCommandAttribute : Attribute
 	{
 		public readonly string Name;
@@ -20,6 +20,7 @@ namespace Dravidor.ObjectSystem
 		public string CommandStatusPropertyName { get; set; }
 		public bool ConsumesShift { get; set; }
 		public bool HideFromMenu { get; set; }
+		public GlobalConditions GlobalConditionMask { get; set; }
 	}
 
 	/// <summary>

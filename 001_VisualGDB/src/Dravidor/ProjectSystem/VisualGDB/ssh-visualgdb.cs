@@ -8,7 +8,7 @@ namespace Dravidor.ProjectSystem.VisualGDB
     [MeldeTia.Text.ObservableSettingsPage("VisualGDB", MeldeTia.Text.ObservableSettingsPageKind.AutoHide)]
     public class ManagedVisualGDBSettings : global::VisualGDB.VisualGDBSettings
     {
-        public ISettingWithDependencies<ManagedVisualGDBSettings> Chunk { get; internal set; }
+        public IEditableValue<ManagedVisualGDBSettings> Chunk { get; internal set; }
 
         public ManagedVisualGDBSettings() : base(false) { }
 
@@ -28,7 +28,7 @@ namespace Dravidor.ProjectSystem.VisualGDB
         {
             public Loader() : base("VisualGDBSettings.tree", "VisualGDB") { }
 
-            protected override ManagedVisualGDBSettings CreateEmptyChunk(ISettingWithDependencies<ManagedVisualGDBSettings> dependencies)
+            protected override ManagedVisualGDBSettings CreateEmptyChunk(IEditableValue<ManagedVisualGDBSettings> dependencies)
                 => new ManagedVisualGDBSettings { Chunk = dependencies };
 
             protected override void DoLoadChunk(string settingName, ManagedVisualGDBSettings target, MeldeTia.Settings.ReflectedSettingChunkWrapper frontEnd)
