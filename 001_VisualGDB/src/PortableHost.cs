@@ -6,6 +6,7 @@ using Dravidor.DockingFramework;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.ObjectSystem;
 using Dravidor.ProjectSystem.VisualGDB;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Host for the portable VisualGDB integration. It wires the services, tool windows, commands and

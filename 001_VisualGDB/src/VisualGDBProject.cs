@@ -20,7 +20,7 @@ using VisualGDB;
 [ProjectProviderID("com.visualgdb")]
 [PublicProjectExtension("VisualGDBProjectSettings2", 1000)]
 [ProjectExtensionBuildSystem("cmake", 1000)]
-public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, IDisposable,
+public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildableProject, IDisposable,
 	IProjectWithFileLinks, IProjectWithContextSensitiveActions, IProjectWithMenuCommands,
 	IButtonBarSupplier, IProjectWithDebugSessions
 {
@@ -28,10 +28,10 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	readonly IBackgroundDispatcher _Dispatcher;
 	readonly IDocumentProvider _DocumentProvider;
 	readonly ProjectNode _Node;
-	readonly IProjectHost _Host;
+	readonly IPortableProjectSite _Host;
 	IProjectCommands _Commands;
 	readonly DocumentPath _ProjectPath;
-	IProjectConfiguration _ActiveConfiguration;
+	IPortableProjectConfiguration _ActiveConfiguration;
 	ProjectProfile _Profile;
 	public readonly ProjectOptions Options;
 	internal PortableHost HostEnvironment;
@@ -45,12 +45,12 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 	/// <summary>
 	/// The shell creates the project for its settings file; loading failures show on the root node.
 	/// </summary>
-	public VisualGDBProject(EditorContext context, IProjectHost host, DocumentPath file) : base(context)
+	public VisualGDBProject(EditorContext context, IPortableProjectSite host, DocumentPath file) : base(context)
 	{
 		_Host = host;
 		_ProjectPath = file;
 		HostEnvironment = HostHelpers.CurrentHost;
-		_Dispatcher = HostEnvironment.Options;
+		_Dispatcher = HostEnvironment.Workspace.GetBackgroundDispatcher();
 		_Engine = new VisualGDBEngine();
 		_StatusHostElementID = file.FileName;
 		_NodeIndex = new ProjectNodeIndex();
@@ -169,7 +169,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 
 	public IProjectTreeNode Node => _Node;
 
-	public IProjectHost Host => _Host;
+	public IPortableProjectSite Host => _Host;
 
 	public IProjectCommands Commands
 	{
@@ -179,7 +179,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 
 	public DocumentPath ProjectPath => _ProjectPath;
 
-	public IProjectConfiguration[] Configurations
+	public IPortableProjectConfiguration[] Configurations
 	{
 		get { return _ProjectSettings?.GetConfigurationSet().GetAll()?.ArraySelect(CreateConfigurationItem); }
 	}
@@ -201,7 +201,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		get { return (_ProjectSettings as ProjectConfiguration)?.GetReferencedProjects(); }
 	}
 
-	public IProjectConfiguration ActiveConfiguration
+	public IPortableProjectConfiguration ActiveConfiguration
 	{
 		get { return _ActiveConfiguration; }
 		// The value is stored even when it is not one of this project's items. In that case the
@@ -597,7 +597,7 @@ public class VisualGDBProject : DockedEditorBase, IProject, IBuildableProject, I
 		}
 	}
 
-	private class ProjectConfigurationItem : IProjectConfiguration
+	private class ProjectConfigurationItem : IPortableProjectConfiguration
 	{
 		VisualGDBProject _Owner;
 		public readonly IBuildConfiguration Item;

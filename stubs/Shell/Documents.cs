@@ -13,7 +13,7 @@ public interface IOpenDocument
 	DocumentPath FullPath { get; }
 	bool IsUnsaved { get; }
 	ITextEditor GetTextEditor();
-	ISourceContext AttachedSourceContext { get; }
+	IAttachedSourceContext AttachedSourceContext { get; }
 }
 
 /// <summary>
@@ -23,7 +23,7 @@ public interface IDocument
 {
 }
 
-public interface ISourceContext
+public interface IAttachedSourceContext
 {
 	void Refresh(ReconstructSourceFileWrapping mode);
 }
@@ -49,21 +49,6 @@ public enum DocumentOpenMode
 public enum DocumentOpenFlags
 {
 	None = 0,
-}
-
-public abstract class DocumentBase : IDocument, IOpenDocument
-{
-	public DocumentPath FullPath { get; protected set; }
-	public IDocumentOwner Owner { get; internal set; }
-	public bool IsUnsaved { get; protected set; }
-	public ISourceContext AttachedSourceContext => null;
-
-	public virtual ITextEditor GetTextEditor() => null;
-
-	/// <summary>
-	/// A default path saves to the document's current location.
-	/// </summary>
-	public abstract void Save(DocumentPath path);
 }
 
 public interface IBufferLine

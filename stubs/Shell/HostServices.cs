@@ -6,17 +6,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using MeldeTia.Tools;
 using ZalmeZa.Abstractions;
 using ZalmeZa.Documents;
 
 public interface IHostServices
 {
-}
-
-public enum DispatchPriority
-{
-	Normal,
-	Background,
 }
 
 public interface IBackgroundDispatcher
@@ -25,23 +22,63 @@ public interface IBackgroundDispatcher
 }
 
 /// <summary>
-/// The shell's GUI thread. The stand-in has no window and no message loop, so work runs at once
-/// on the calling thread.
+/// How the shell's code uses a dispatcher: waiting for work it hands over, and asking it for the
+/// licence.
 /// </summary>
-public class Dispatcher : IBackgroundDispatcher
+public static class DispatcherExtensions
 {
-	public T Invoke<T>(Func<T> func) => func();
-
-	public void Invoke(Action action) => action();
-
-	public void BeginInvoke(Action action, DispatchPriority priority = DispatchPriority.Normal) => action();
-
-	public void Post(bool highPriority, Action action) => action();
+	/// <summary>
+	/// Runs the function on the dispatcher's thread and returns its result; an exception is thrown
+	/// again to the caller.
+	/// </summary>
+	public static T Invoke<T>(this Dispatcher dispatcher, Func<T> func)
+	{
+		if (dispatcher.CheckAccess())
+			return func();
+		T result = default(T);
+		Exception error = null;
+		using (var done = new ManualResetEvent(false))
+		{
+			dispatcher.BeginInvoke(() =>
+			{
+				try
+				{
+					result = func();
+				}
+				catch (Exception ex)
+				{
+					error = ex;
+				}
+				done.Set();
+			}, DispatchPriority.Normal);
+			done.WaitOne();
+		}
+		if (error != null)
+			throw new TargetInvocationException(error);
+		return result;
+	}
 
 	/// <summary>
 	/// The stand-in holds no licence, so the check never passes.
 	/// </summary>
-	public bool CheckLicense() => false;
+	public static bool CheckLicense(this Dispatcher dispatcher) => false;
+
+	/// <summary>
+	/// A background queue: high-priority work goes before the rest.
+	/// </summary>
+	public static IBackgroundDispatcher AsBackgroundDispatcher(this Dispatcher dispatcher) => new BackgroundDispatcher(dispatcher);
+
+	class BackgroundDispatcher : IBackgroundDispatcher
+	{
+		readonly Dispatcher _Dispatcher;
+
+		public BackgroundDispatcher(Dispatcher dispatcher)
+		{
+			_Dispatcher = dispatcher;
+		}
+
+		public void Post(bool highPriority, Action action) => _Dispatcher.BeginInvoke(action, highPriority ? DispatchPriority.Normal : DispatchPriority.Background);
+	}
 }
 
 public class UIContext : EditorContext
@@ -157,11 +194,15 @@ public class ProjectWorkspace
 	readonly string _InstallationFolder;
 	Action<ProjectWorkspace, WorkspaceStateEventArgs> _StateChanged;
 
+	readonly Dispatcher _Background = new Dispatcher("Background");
+
 	public ProjectWorkspace(UIContext uiContext, string installationFolder)
 	{
 		_UIContext = uiContext;
 		_InstallationFolder = installationFolder;
 	}
+
+	public IBackgroundDispatcher GetBackgroundDispatcher() => _Background.AsBackgroundDispatcher();
 
 	public DocumentTracker Documents { get; } = new DocumentTracker();
 
@@ -314,7 +355,7 @@ public class HostServices : IHostServices
 	/// </summary>
 	public void OpenVirtualDocument(VirtualDocumentRequest.ProjectBased request)
 	{
-		var project = Workspace.Documents.GetAllDocuments().OfType<IProject>().FirstOrDefault(p => p.ProjectPath.Equals(request.Project));
+		var project = Workspace.Documents.GetAllDocuments().OfType<IPortableProject>().FirstOrDefault(p => p.ProjectPath.Equals(request.Project));
 		var editor = (project?.DocumentProvider as IGenericProjectItemService<VirtualDocumentRequest.ProjectBased>)?.CreateNode(request);
 		if (editor == null)
 			throw new Exception("Cannot open " + request.ToCanonicalString());

@@ -79,11 +79,6 @@ public class DockedEditorBase : IDockableEditor
 	}
 }
 
-public enum CommandTargetPriority
-{
-	Normal,
-}
-
 public static class ObjectSystemHelpers
 {
 	public static void AddCommandTarget(CommandNode node, object target, CommandTargetPriority priority) => node.AddTarget(target);

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.ObjectSystem;
+using MeldeTia.Tools;
 
 /// <summary>
 /// The shell creates the class when it starts, as the contract named here.
@@ -111,7 +112,7 @@ public class PortableHostObject
 
 	public object[] References => _References.ToArray();
 
-	public void BeginInvoke(Action action) => _Dispatcher.BeginInvoke(action);
+	public void BeginInvoke(Action action) => _Dispatcher.BeginInvoke(action, DispatchPriority.Normal);
 
 	internal void AddReference(object reference) => _References.Add(reference);
 }
@@ -295,7 +296,7 @@ public static class HostHelpers
 
 	public static string GetVersionString() => typeof(HostHelpers).Assembly.GetName().Version.ToString();
 
-	public static void BeginInvokeOnGUI(Action action) => action();
+	public static void BeginInvokeOnGUI(Action action) => CurrentHost.Options.BeginInvoke(action, DispatchPriority.Normal);
 
 	public static IDisposable AsDisposable(this object obj) => obj as IDisposable ?? new DisposeHelper(null);
 

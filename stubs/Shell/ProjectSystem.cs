@@ -52,7 +52,7 @@ public class ProjectExtensionBuildSystemAttribute : Attribute
 /// <summary>
 /// The shell's side of an open project: the project tells it what changed.
 /// </summary>
-public interface IProjectHost
+public interface IPortableProjectSite
 {
 	void NotifyChanged(NodePath item, NodePath newItem);
 	void NotifyConfigurationChanged();
@@ -65,10 +65,10 @@ public static class ProjectHosts
 	/// <summary>
 	/// The host of a project that the shell's workspace holds.
 	/// </summary>
-	public class ConnectedHost : IProjectHost
+	public class ConnectedHost : IPortableProjectSite
 	{
 		readonly ProjectWorkspace _Workspace;
-		public IProject Project;
+		public IPortableProject Project;
 		public int ChangeCount, ConfigurationChangeCount, RefreshCount;
 
 		public ConnectedHost(ProjectWorkspace workspace)
@@ -95,7 +95,7 @@ public interface IReloadableProject
 	void Reset();
 }
 
-public interface IProjectConfiguration
+public interface IPortableProjectConfiguration
 {
 	string Name { get; }
 	IBuildOperation CreateOperation(BuildActivityExecutionOptions options, IBuildLogger logger);
@@ -116,14 +116,14 @@ public interface IEmbeddedEditor : IDockableEditor
 	void Save();
 }
 
-public interface IProject
+public interface IPortableProject
 {
 	IProjectTreeNode Node { get; }
-	IProjectHost Host { get; }
+	IPortableProjectSite Host { get; }
 	IProjectCommands Commands { get; }
 	DocumentPath ProjectPath { get; }
-	IProjectConfiguration[] Configurations { get; }
-	IProjectConfiguration ActiveConfiguration { get; set; }
+	IPortableProjectConfiguration[] Configurations { get; }
+	IPortableProjectConfiguration ActiveConfiguration { get; set; }
 	IDocumentProvider DocumentProvider { get; }
 	bool IsReady { get; }
 	event EventHandler Loaded;

@@ -22,21 +22,6 @@ public struct NodePath
 	public override string ToString() => Names == null ? null : string.Join("/", Names);
 }
 
-/// <summary>
-/// The icon and name of the node that owns an item.
-/// </summary>
-public class OwnerInfo
-{
-	public readonly Enum Icon;
-	public readonly string Name;
-
-	public OwnerInfo(Enum icon, string name)
-	{
-		Icon = icon;
-		Name = name;
-	}
-}
-
 [Flags]
 public enum ProjectNodeFlags
 {

@@ -1,0 +1,22 @@
+using ZalmeZa.Documents;
+
+/// <summary>
+/// A document open in the IDE: its path, the project it was opened for, and whether it has
+/// unsaved changes.
+/// </summary>
+public abstract class DocumentBase : IDocument, IOpenDocument
+{
+	public DocumentPath FullPath { get; protected set; }
+	public IDocumentOwner Owner { get; internal set; }
+	public bool IsUnsaved { get; protected set; }
+	public IAttachedSourceContext AttachedSourceContext => null;
+
+	public virtual ITextEditor GetTextEditor() => null;
+
+	/// <summary>
+	/// Writes the document; a default path saves to its current location.
+	/// </summary>
+	public virtual void Save(DocumentPath path)
+	{
+	}
+}
