@@ -213,7 +213,7 @@ public static class EnumerableExtensions
         }
     }
 
-    public static bool IsNullOrEmpty<T1>(T1[] aa) { return aa == null || aa.Length == 0; }
+    public static bool IsNullOrEmpty<T1>(this T1[] aa) { return aa == null || aa.Length == 0; }
     #endregion
 
     #region String format

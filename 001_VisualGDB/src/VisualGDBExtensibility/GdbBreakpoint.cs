@@ -81,14 +81,6 @@ namespace VisualGDBExtensibility
 		}
 	}
 
-	public enum PassCountMode
-	{
-		None,
-		EqualTo,
-		GreaterOrEqual,
-		Mod,
-	}
-
 	/// <summary>
 	/// A gdb breakpoint or watchpoint, by its number.
 	/// </summary>
@@ -128,17 +120,17 @@ namespace VisualGDBExtensibility
 	/// <summary>
 	/// A breakpoint on code, with its bound locations, condition and counts.
 	/// </summary>
-	public class GdbCodeBreakpoint : GdbBreakpoint
+	public partial class GdbCodeBreakpoint : GdbBreakpoint
 	{
 		int _HitCountOffset;
-		string _Condition;
+		internal string Condition;
 
 		internal GdbCodeBreakpoint(GdbProcess process, int number)
 			: base(process, number)
 		{
 		}
 
-		string Id => Number.ToString(CultureInfo.InvariantCulture);
+		internal string Id => Number.ToString(CultureInfo.InvariantCulture);
 
 		MIValue.Tuple ReadInfo()
 		{
@@ -169,7 +161,7 @@ namespace VisualGDBExtensibility
 		/// </summary>
 		public void SetCondition(string condition, bool onlyWhenChanged)
 		{
-			_Condition = condition;
+			Condition = condition;
 			if (string.IsNullOrEmpty(condition))
 			{
 				process.RunCommand("-break-condition " + Id);
@@ -183,27 +175,6 @@ namespace VisualGDBExtensibility
 				condition = string.Format("({0} != ({1})) + ({0} = ({1})) * 0", variable, condition);
 			}
 			process.RunCommand("-break-condition " + Id + " " + condition);
-		}
-
-		/// <summary>
-		/// EqualTo and GreaterOrEqual let gdb ignore the first count - 1 hits (EqualTo then stops
-		/// only once); Mod stops at every count-th hit through a counter in the condition.
-		/// </summary>
-		public void SetPassCount(PassCountMode mode, int count)
-		{
-			int ignore = mode == PassCountMode.EqualTo || mode == PassCountMode.GreaterOrEqual ? Math.Max(0, count - 1) : 0;
-			process.RunCommand("-break-after " + Id + " " + ignore.ToString(CultureInfo.InvariantCulture));
-			if (mode == PassCountMode.EqualTo)
-				process.RunCommand("-interpreter-exec console " + GdbCommandRunner.Quote("enable count 1 " + Id));
-			if (mode == PassCountMode.Mod && count > 0)
-			{
-				string counter = "$_bp" + Id + "_passes";
-				process.RunCommand("-data-evaluate-expression " + GdbCommandRunner.Quote(counter + " = 0"));
-				string condition = string.Format("(({0} = {0} + 1) % {1}) == 0", counter, count);
-				if (!string.IsNullOrEmpty(_Condition))
-					condition = "(" + _Condition + ") && " + condition;
-				process.RunCommand("-break-condition " + Id + " " + condition);
-			}
 		}
 
 		/// <summary>
