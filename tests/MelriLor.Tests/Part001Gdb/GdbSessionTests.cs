@@ -35,6 +35,97 @@ namespace MelriLor.Tests.Part001Gdb
 			Assert.Equal(target.Line("SQUARE"), ((GdbCodeBreakpoint)breakpoint).GetLocations().Single().GetSourceLocation().OneBasedLine);
 		}
 
+		GdbSession StartAt(string marker)
+		{
+			GdbSession session = target.Start();
+			target.NextStop();
+			GdbBreakpoint breakpoint = session.CreateBreakpoint(new BreakpointSpec.Source(new RawSourceLocation(new RawSourceFilePath(target.Source), target.Line(marker)), target.Source));
+			session.Continue();
+			target.NextStop();
+			breakpoint.Delete();
+			return session;
+		}
+
+		string Evaluate(GdbSession session, string expression)
+		{
+			return session.CreateExpressionContext(session.GetThread(1).GetStackFrames(StackFrameOptions.None, 0, 1, null)[0]).CreateExpression(expression, 10, null, null).Value.ToString();
+		}
+
+		[Fact]
+		public void SteppingConditionsHitCountsAndDataBreakpoints()
+		{
+			GdbSession session = StartAt("CALL");
+			session.Step(StepKind.Into, 1);
+			target.NextStop();
+			Assert.Equal("square", session.GetThread(1).GetStackFrames(StackFrameOptions.None, 0, 1, null)[0].FunctionName);
+			session.Step(StepKind.Out, 1);
+			target.NextStop();
+			session.Step(StepKind.Over, 1);
+			target.NextStop();
+			Assert.Equal(target.Line("FOR"), session.GetThread(1).GetStackFrames(StackFrameOptions.None, 0, 1, null)[0].FileAndLine.OneBasedLine);
+
+			var loop = (GdbCodeBreakpoint)session.CreateBreakpoint(new BreakpointSpec.Source(new RawSourceLocation(new RawSourceFilePath(target.Source), target.Line("LOOP")), target.Source));
+			loop.SetCondition("i == 3", false);
+			session.Continue();
+			Assert.IsType<GdbStopReason.Breakpoint>(target.NextStop().Reason);
+			Assert.Equal("3", Evaluate(session, "i"));
+			Assert.Equal(1, loop.GetHitCount());
+			loop.SetHitCount(10);
+			Assert.Equal(10, loop.GetHitCount());
+
+			loop.SetEnabled(false);
+			GdbBreakpoint watch = session.CreateBreakpoint(new BreakpointSpec.Watch("counter"));
+			watch.SetTag("counter");
+			session.Continue();
+			Assert.Equal("counter", Assert.IsType<GdbStopReason.Breakpoint>(target.NextStop().Reason).Tag);
+			Assert.Equal("4", Evaluate(session, "counter"));
+		}
+
+		[Fact]
+		public void ExpressionsLocalsChildrenAndConvenienceVariables()
+		{
+			GdbSession session = StartAt("DONE");
+			IStackFrame frame = session.GetThread(1).GetStackFrames(StackFrameOptions.None, 0, 1, null)[0];
+			Assert.Contains(frame.GetLocals(), l => l.ShortName == "total" && l.Value.ToString() == "30");
+
+			ExpressionEvaluatorStateProvider context = session.CreateExpressionContext(frame);
+			IExpression origin = context.CreateExpression("origin", 10, null, null);
+			Assert.IsType<ExpressionValue.Composite>(origin.Value);
+			Assert.Equal(3, origin.Children.QueryChildrenCount(out _));
+			ExpressionChildRange children = origin.Children.QueryChildren(0, 3);
+			Assert.Equal(new[] { "x", "y", "name" }, children.Children.Select(c => c.ShortName).ToArray());
+			Assert.Equal("(origin).y", children.Children[1].TryGetFullName());
+			Assert.Equal(4UL, ((ExpressionValue.Integral)children.Children[1].Value).Value);
+			Assert.Equal("origin", children.Children[2].GetRawStringValue(children.Children[2].Value));
+			Assert.True(children.Children[0].TrySetValue("42", out _));
+			Assert.Equal("42", Evaluate(session, "origin.x"));
+			Assert.Null(context.CreateExpression("no_such_variable", 10, null, null));
+
+			context.SetConvenienceVariable("$limit", "17");
+			Assert.Contains("$limit = 17", context.ListConvenienceVariables(16));
+		}
+
+		[Fact]
+		public void MemoryIsReadAndWrittenAndInstructionsCarryTheirSymbol()
+		{
+			GdbSession session = StartAt("SQUARE");
+			GdbProcess process = session.SessionWrapper.GetProcess();
+			Assert.True(process.TryEvaluateULong("&message", out ulong address, -1, -1));
+			Assert.Equal("hello", System.Text.Encoding.ASCII.GetString(process.ReadMemory(address, 5, out uint error)));
+			Assert.Equal(0U, error);
+			Assert.True(process.WriteMemory(address, System.Text.Encoding.ASCII.GetBytes("J"), 1));
+			Assert.Equal("74 'J'", Evaluate(session, "message[0]"));
+
+			Assert.True(process.TryEvaluateULong("$pc", out ulong pc, 1, 0));
+			Assert.Equal("square", process.GetSymbolAtAddress(pc, out ulong offset));
+			Assert.True(offset > 0);
+			Assert.Equal(target.Line("SQUARE"), process.GetFileAndLine(pc).Line);
+			GdbProcess.ReconstructedFrame[] instructions = process.ReconstructStackFrames(pc, 3);
+			Assert.Equal(3, instructions.Length);
+			Assert.Equal(pc, instructions[0].StackPointer);
+			Assert.True(instructions[1].StackPointer > pc);
+		}
+
 		[Fact]
 		public void ProgramExitCodeIsReported()
 		{

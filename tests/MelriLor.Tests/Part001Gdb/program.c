@@ -21,7 +21,7 @@ int main(int argc, char **argv)
 {
 	int total = 0;
 	int i;
-	for (i = 0; i < 5; i++)
+	for (i = 0; i < 5; i++) /* FOR */
 	{
 		counter = counter + 1; /* LOOP */
 		total += square(i); /* CALL */
