@@ -1,14 +1,12 @@
-using System;
-
 /// <summary>
-/// The icon and name of the node that owns an item.
+/// The project item that owns a document: its icon and its name.
 /// </summary>
 public class OwnerInfo
 {
-	public readonly Enum Icon;
+	public readonly object Icon;
 	public readonly string Name;
 
-	public OwnerInfo(Enum icon, string name)
+	public OwnerInfo(object icon, string name)
 	{
 		Icon = icon;
 		Name = name;
