@@ -218,7 +218,143 @@ public class ProjectWorkspace
 
 	public void SubscribeStateChanged(Action<ProjectWorkspace, WorkspaceStateEventArgs> handler) => _StateChanged += handler;
 
+	public DebugEnvironment DebugEnvironment { get; } = new DebugEnvironment();
+
+	public SessionManager GetSessionManager() => _SessionManager;
+
+	readonly SessionManager _SessionManager = new SessionManager();
+
+	public NavigationHost Navigation { get; } = new NavigationHost();
+
+	public ConfigFileTracker GetConfigFileTracker() => _ConfigFileTracker;
+
+	readonly ConfigFileTracker _ConfigFileTracker = new ConfigFileTracker();
+
+	/// <summary>
+	/// The shell's output pane and the debugger process that it runs debug sessions in.
+	/// </summary>
+	public object GetOutputWindow() => DebugEnvironment;
+
+	public object GetDebuggerProcess() => _SessionManager;
+
 	public void Close() => _StateChanged?.Invoke(this, new WorkspaceStateEventArgs.Closing());
+}
+
+/// <summary>
+/// The debug sessions that run in the workspace.
+/// </summary>
+public class SessionManager
+{
+	int _ActiveSessions;
+
+	public bool HasActiveSessions() => _ActiveSessions > 0;
+
+	public IDisposable BeginSession()
+	{
+		Interlocked.Increment(ref _ActiveSessions);
+		return new DisposeHelper(() => Interlocked.Decrement(ref _ActiveSessions));
+	}
+}
+
+public interface IStatusSource
+{
+	string Status { get; }
+}
+
+/// <summary>
+/// The debugger's side of the workspace: its watches, its status and its macros.
+/// </summary>
+public class DebugEnvironment : IStatusSource
+{
+	public WatchManager GetWatchManager() => _Watches;
+
+	readonly WatchManager _Watches = new WatchManager();
+
+	public IStatusSource StatusSource => this;
+
+	public string Status { get; set; } = "";
+
+	/// <summary>
+	/// $(NAME) stands for the environment variable NAME; an unknown name stays as it is.
+	/// </summary>
+	public string ExpandMacros(string text) => System.Text.RegularExpressions.Regex.Replace(text ?? "", @"\$\(([^)]+)\)", m => Environment.GetEnvironmentVariable(m.Groups[1].Value) ?? m.Value);
+
+	public class WatchManager
+	{
+		readonly List<ZalmeZa.Debugging.WatchExpressionRequest> _Watches = new List<ZalmeZa.Debugging.WatchExpressionRequest>();
+
+		public ZalmeZa.Debugging.WatchExpressionRequest[] Watches
+		{
+			get
+			{
+				lock (_Watches)
+					return _Watches.ToArray();
+			}
+		}
+
+		public void AddWatch(ZalmeZa.Debugging.WatchExpressionRequest watch, object group, object options)
+		{
+			lock (_Watches)
+				_Watches.Add(watch);
+		}
+	}
+}
+
+/// <summary>
+/// Goes to places in the workspace's documents.
+/// </summary>
+public class NavigationHost
+{
+	public NavigationService Service { get; } = new NavigationService();
+
+	public class NavigationService
+	{
+		public object LastTarget;
+
+		public void NavigateTo(object target, object source, EventArgs args, object options) => LastTarget = target;
+	}
+}
+
+public static class NavigationTargets
+{
+	public static object FromLocation(ZalmeZa.Debugging.DebuggerSourceLocation location) => location;
+}
+
+/// <summary>
+/// Told when a configuration file changes; the files are read again when next used.
+/// </summary>
+public class ConfigFileTracker
+{
+	readonly List<string> _Changed = new List<string>();
+
+	public string[] ChangedFiles
+	{
+		get
+		{
+			lock (_Changed)
+				return _Changed.ToArray();
+		}
+	}
+
+	public void OnFileChanged(string path, object reason)
+	{
+		lock (_Changed)
+			_Changed.Add(path);
+	}
+}
+
+/// <summary>
+/// Runs the shell's commands by name.
+/// </summary>
+public class CommandProcessor
+{
+	public readonly List<KeyValuePair<string, object>> Executed = new List<KeyValuePair<string, object>>();
+
+	public void ExecuteCommand(string command, object argument)
+	{
+		lock (Executed)
+			Executed.Add(new KeyValuePair<string, object>(command, argument));
+	}
 }
 
 public class ShellCore
@@ -333,6 +469,56 @@ public class HostServices : IHostServices
 	{
 		Workspace = workspace;
 		Core = new ShellCore(this);
+		ToolWindowManager = new ToolWindowManager(new CommandNode("ToolWindows", null));
+	}
+
+	public ToolWindowManager ToolWindowManager { get; }
+
+	public ToolWindowManager ToolWindows => ToolWindowManager;
+
+	/// <summary>
+	/// Hands out the debug sessions that the GDB session window shows.
+	/// </summary>
+	public SessionManager DebugSessionProvider => Workspace.GetSessionManager();
+
+	readonly CommandProcessor _CommandProcessor = new CommandProcessor();
+
+	public CommandProcessor GetCommandProcessor() => _CommandProcessor;
+
+	public void ForwardCommand(string command, string argument) => _CommandProcessor.ExecuteCommand(command, argument);
+
+	/// <summary>
+	/// The directory that the shell's log writes to, until the returned scope ends.
+	/// </summary>
+	public string LoggingContext { get; private set; }
+
+	public IDisposable SetLoggingContext(string directory)
+	{
+		string previous = LoggingContext;
+		LoggingContext = directory;
+		return new DisposeHelper(() => LoggingContext = previous);
+	}
+
+	/// <summary>
+	/// The stand-in keeps no file timestamps and no NuGet projects, so there is nothing to do.
+	/// </summary>
+	public void RefreshTimestampsOnLoadTimeChanges(object reason)
+	{
+	}
+
+	public void ReconfigurePendingNuGetProjects()
+	{
+	}
+
+	/// <summary>
+	/// The live watch items that the shell shows, by kind.
+	/// </summary>
+	public readonly List<KeyValuePair<string, object>> LiveWatchItems = new List<KeyValuePair<string, object>>();
+
+	public void TryUpdateLiveWatchItem(object request, string kind)
+	{
+		lock (LiveWatchItems)
+			LiveWatchItems.Add(new KeyValuePair<string, object>(kind, request));
 	}
 
 	public ProjectWorkspace Workspace { get; }

@@ -538,3 +538,59 @@ public static class HostEnvironment
 {
 	public static HostKind Kind = HostKind.Standalone;
 }
+
+/// <summary>
+/// A symbol of a built project.
+/// </summary>
+public interface ISymbolReference
+{
+}
+
+public class SymbolQuery
+{
+	public string Name;
+}
+
+/// <summary>
+/// The debug engine's view of the open projects.
+/// </summary>
+public interface IEmbeddedEngineWrapper
+{
+	ISymbolSource FindSymbolSource(SymbolQuery query);
+	IEnumerable<GDBEngineCoverageSet> EnumerateDocuments(bool includeAll = false);
+}
+
+public interface IProgressSource
+{
+}
+
+/// <summary>
+/// A board support package session of the GUI.
+/// </summary>
+public interface IBSPGuiSession
+{
+}
+
+public enum PortableDebugMenu
+{
+	MainMenu,
+	PeripheralRegisterMenu,
+	LiveWatchMenu,
+}
+
+public interface IOutputView
+{
+}
+
+public enum OutputViewKind
+{
+	Build,
+	Debug,
+}
+
+[Flags]
+public enum GUIFrameRenderedActions
+{
+	None = 0,
+	ReconfigureNuGetDependencies = 1,
+}
