@@ -11,7 +11,7 @@ using ZalmeZa.Documents;
 
 [ProjectProviderID("com.dravidor.wrappers.csproj")]
 [PublicProjectExtension(".csproj", 1000)]
-public class CSharpProject : DockedEditorBase, IProject, IDocument, IDisposable
+public class CSharpProject : DockedEditorBase, IPortableProject, IDocument, IDisposable
 {
 	private const PathSemanticsFlags PathSemantics = (PathSemanticsFlags)6;
 
@@ -19,7 +19,7 @@ public class CSharpProject : DockedEditorBase, IProject, IDocument, IDisposable
 	private readonly SymbolResolver mSemanticStore;
 	private CSharpProjectLoader mLoader;
 	private DocumentPath[] mReferencedProjects;
-	private readonly IProjectHost mProjectSystem;
+	private readonly IPortableProjectSite mProjectSystem;
 	private readonly DocumentPath mProjectFile;
 	private readonly PluginHost mHost;
 	private readonly PluginHost mErrorLog;
@@ -47,7 +47,7 @@ public class CSharpProject : DockedEditorBase, IProject, IDocument, IDisposable
 		}
 	}
 
-	public IProjectHost Host
+	public IPortableProjectSite Host
 	{
 		get
 		{
@@ -82,9 +82,9 @@ public class CSharpProject : DockedEditorBase, IProject, IDocument, IDisposable
 	/// <summary>
 	/// The C# project builds through MSBuild in the host, so it offers the shell no configurations.
 	/// </summary>
-	public IProjectConfiguration[] Configurations => null;
+	public IPortableProjectConfiguration[] Configurations => null;
 
-	public IProjectConfiguration ActiveConfiguration { get; set; }
+	public IPortableProjectConfiguration ActiveConfiguration { get; set; }
 
 	/// <summary>
 	/// True once the host has loaded the project; Loaded is raised then.
@@ -420,7 +420,7 @@ public class CSharpProject : DockedEditorBase, IProject, IDocument, IDisposable
 				_Project = project;
 			}
 
-			public IProject ContainingProject => _Project;
+			public IPortableProject ContainingProject => _Project;
 
 			public ProjectReference[] LoadProjectReferences()
 			{

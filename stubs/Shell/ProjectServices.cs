@@ -43,10 +43,10 @@ public class ProjectCreationContext
 {
 	public readonly EditorContext Context;
 	public readonly DocumentPath ProjectFile;
-	public readonly IProjectHost ProjectHost;
+	public readonly IPortableProjectSite ProjectHost;
 	public readonly PluginHost Host;
 
-	public ProjectCreationContext(EditorContext context, DocumentPath projectFile, IProjectHost projectHost, PluginHost host)
+	public ProjectCreationContext(EditorContext context, DocumentPath projectFile, IPortableProjectSite projectHost, PluginHost host)
 	{
 		Context = context;
 		ProjectFile = projectFile;
@@ -262,7 +262,7 @@ namespace Dravidor.IDE.Interfaces.ProjectSystem
 	/// </summary>
 	public interface IRootProjectItem
 	{
-		IProject ContainingProject { get; }
+		IPortableProject ContainingProject { get; }
 		ProjectReference[] LoadProjectReferences();
 	}
 
