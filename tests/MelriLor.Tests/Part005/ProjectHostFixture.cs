@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using ZalmeZa.Documents;
+
+namespace MelriLor.Tests.Part005
+{
+	/// <summary>
+	/// A small .csproj on disk, opened by the shell stand-in through the C# plug-in, whose loader
+	/// starts the C# project host stand-in found where the loader looks (the registry value).
+	/// </summary>
+	public class ProjectHostFixture : IDisposable
+	{
+		public const string Shapes = "namespace Shapes\n{\n\tpublic class Base\n\t{\n\t\tpublic virtual int Run() { return 1; }\n\t}\n\tpublic class Derived : Base\n\t{\n\t\tpublic override int Run() { return 2; }\n\t}\n\tclass User\n\t{\n\t\tint Use(Base b)\n\t\t{\n\t\t\treturn b.Run();\n\t\t}\n\t}\n}\n";
+
+		public readonly string Root = Path.Combine(Path.GetTempPath(), "melrilor-cs-" + Guid.NewGuid().ToString("N"));
+		public readonly ProjectWorkspace Workspace;
+		public readonly PluginHost Host;
+		public readonly CSharpProject Project;
+
+		public string ProjectDirectory => Path.Combine(Root, "App");
+		public string ShapesPath => Path.Combine(ProjectDirectory, "Code", "Shapes.cs");
+
+		public ProjectHostFixture()
+		{
+			Directory.CreateDirectory(Path.Combine(ProjectDirectory, "Code"));
+			Directory.CreateDirectory(Path.Combine(ProjectDirectory, "Views"));
+			File.WriteAllText(Path.Combine(ProjectDirectory, "App.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\">\n<ItemGroup><ProjectReference Include=\"../Lib/Lib.csproj\" /></ItemGroup>\n</Project>\n");
+			File.WriteAllText(ShapesPath, Shapes);
+			File.WriteAllText(Path.Combine(ProjectDirectory, "Views", "Main.xaml.cs"), "partial class Main { }\n");
+			File.WriteAllText(Path.Combine(ProjectDirectory, "Broken.cs"), "class Broken { int x = ; }\n");
+
+			Registry.SetValue(@"HKEY_CURRENT_USER\Software\Dravidor\CSProjectHost", "Location", HostProgram);
+			Workspace = new ProjectWorkspace(new UIContext(new CommandNode("Shell", null), new Dispatcher("UI")), Root);
+			Host = new PluginHost(new HostServices(Workspace));
+			var opened = new ManualResetEvent(false);
+			Project = new CSharpProject(new ProjectCreationContext(ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"),
+				new DocumentPath(Path.Combine(ProjectDirectory, "App.csproj")), new ProjectHosts.ConnectedHost(Workspace), Host));
+			((IObservableTreeNode)Project.Node).Changed += (s, e) => opened.Set();
+			opened.WaitOne(TimeSpan.FromSeconds(60));
+		}
+
+		/// <summary>
+		/// The host stand-in as the test project builds it, in the configuration of the tests.
+		/// </summary>
+		static string HostProgram
+		{
+			get
+			{
+				var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+				var repository = output;
+				while (!Directory.Exists(Path.Combine(repository.FullName, "stubs", "CSharpProjectHost")))
+					repository = repository.Parent;
+				return Path.Combine(repository.FullName, "stubs", "CSharpProjectHost", "bin", output.Parent.Name, output.Name, "CSharpProjectHost.exe");
+			}
+		}
+
+		public void Dispose()
+		{
+			// Closing the workspace makes the loader stop the host program.
+			Workspace.Close();
+			Directory.Delete(Root, true);
+		}
+	}
+}
