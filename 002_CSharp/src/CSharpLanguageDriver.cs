@@ -58,7 +58,7 @@ public class CSharpLanguageDriver : LanguageDriverBase, IDriverInfo, IScopeProvi
             this.driver = driver;
             this.context = context;
             this.source = source;
-            // Registers this object with the source so later resolver updates reach Publish.
+            // Registers this object with the source so later resolver updates reach HandleFirst.
             source.Subscribe(this);
         }
         IRemoteSymbolResolver _outline;
