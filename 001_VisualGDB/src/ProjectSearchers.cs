@@ -293,7 +293,7 @@ public class BuildWindowController : IDisposable
 		_Parameters = parameters;
 		// The engine is named "Configuration" and is tied to the project's toolchain. A project
 		// without a node gets a null toolchain ID.
-		_Engine = _Context.IDE.GetBuildManager().CreateEngine(new OperationEngineParameters("Configuration", project.Node?.GetToolchainID()));
+		_Engine = _Context.IDE.GetBuildManager().CreateEngine(new OperationEngineParameters("Configuration", project.BuildService?.GetToolchainID()));
 
 		((ICMakeOperationController)_Engine).AddConfigurationChangedHandler((o, e) => project.BuildService?.InvalidateERCaches());
 
@@ -352,7 +352,7 @@ public class BuildWindowController : IDisposable
 		private readonly IBuildOperationTracker _Operation;
 		private readonly BuildLogWriter _Writer;
 		private readonly BuildSubsystemOutput _Output;
-		private bool _Result;
+		private bool _Result = true;
 
 		public BuildLogScope(BuildWindowController owner)
 		{
@@ -388,7 +388,7 @@ public class BuildWindowController : IDisposable
 				((IBuildLogWriter)_Writer).PublishPhysicalCommand(Title, action);
 				return;
 			}
-			((IBuildLogWriter)_Writer).PublishLine(Title, Final ? OutputLineType.Modification : OutputLineType.ProgramOutput, null);
+			((IBuildLogWriter)_Writer).PublishLine(Title, Final ? OutputLineType.Info : OutputLineType.Raw, null);
 		}
 
 		public void ReportError(Exception ex, string description, bool createPendingMessage, BuildScope marker = null)
@@ -407,7 +407,7 @@ public class BuildWindowController : IDisposable
 
 		public void MarkFailed()
 		{
-			_Result = true;
+			_Result = false;
 		}
 
 		public void SetHeader(string header)
@@ -442,7 +442,7 @@ public class BuildWindowController : IDisposable
 
 			public void WriteScopedLine(string line, bool modification = false)
 			{
-				((IBuildLogWriter)_Writer).PublishLine(line, modification ? OutputLineType.Modification : OutputLineType.ProgramOutput, _Scope, null);
+				((IBuildLogWriter)_Writer).PublishLine(line, modification ? OutputLineType.Info : OutputLineType.Raw, _Scope, null);
 			}
 		}
 	}

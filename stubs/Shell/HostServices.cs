@@ -153,7 +153,7 @@ public class DocumentTracker
 	{
 		var document = PeekDocumentIfOpen(path) as DocumentBase;
 		if (document == null)
-			Add(document = new TextDocument(path) { Owner = owner });
+			Add(document = new ShellTextDocument(path) { Owner = owner });
 		return document;
 	}
 }
@@ -439,6 +439,53 @@ public class EditorManager
 		return view;
 	}
 
+	/// <summary>
+	/// The view of a text editor. The stand-in shows no window, so the view keeps only the
+	/// editor's caret and the first visible line.
+	/// </summary>
+	public class EditorView : IEditorView
+	{
+		public readonly ITextEditor Editor;
+
+		public EditorView(ITextEditor editor)
+		{
+			Editor = editor;
+		}
+
+		public int VisibleLines => 0;
+		public int VisibleColumns => 0;
+		public int LineOffset { get; set; }
+		public bool HScrollVisible { set { } }
+		public bool NeedsLineAttributes => false;
+		public bool HideCursor { set { } }
+
+		public void Update(VisibilityFlags flags)
+		{
+		}
+
+		public ITextBuffer CreateEmptyDocument(IViewFactory factory) => null;
+
+		public void RequestForcibleCursorUpdating()
+		{
+		}
+
+		public void ClearSelection(bool keepCaret)
+		{
+		}
+
+		public void OnLineLengthIncreased(int length)
+		{
+		}
+
+		public void MoveCaret(ZalmeZa.Editor.Coordinates.SourceCoordinates position) => Editor.CaretPosition = position;
+
+		public void Beep()
+		{
+		}
+
+		public IDisposable BeginTrackingMouse() => new DisposeHelper(null);
+	}
+
 	public IDocumentState CreateDocumentState(DocumentPath path, Func<string> getDisplayName, Func<bool> isOpen) => new DocumentState(getDisplayName, isOpen);
 
 	/// <summary>
@@ -463,12 +510,41 @@ public class EditorManager
 /// <summary>
 /// The shell's services as the plug-in sees them.
 /// </summary>
-public class HostServices : IHostServices
+/// <summary>
+/// What a plug-in's project code reaches of the shell: its build manager, panes and GUI services.
+/// </summary>
+public class FrameworkSpecificProjectContext
+{
+	public BuildManagerHost IDE { get; } = new BuildManagerHost();
+
+	public MainWindowPaneSet MainWindowPanes { get; } = new MainWindowPaneSet();
+
+	public UIServices GetUIServices() => _UIServices;
+
+	UIServices _UIServices;
+
+	protected void SetDispatcher(Dispatcher dispatcher) => _UIServices = new UIServices(dispatcher);
+
+	public class UIServices
+	{
+		readonly Dispatcher _Dispatcher;
+
+		public UIServices(Dispatcher dispatcher)
+		{
+			_Dispatcher = dispatcher;
+		}
+
+		public Dispatcher GetDispatcher() => _Dispatcher;
+	}
+}
+
+public class HostServices : FrameworkSpecificProjectContext, IHostServices
 {
 	public HostServices(ProjectWorkspace workspace)
 	{
 		Workspace = workspace;
 		Core = new ShellCore(this);
+		SetDispatcher(workspace.GetDispatcher());
 		ToolWindowManager = new ToolWindowManager(new CommandNode("ToolWindows", null));
 	}
 

@@ -116,7 +116,7 @@ public interface IEmbeddedEditor : IDockableEditor
 	void Save();
 }
 
-public interface IPortableProject
+public interface IPortableProject : IDocumentOwner
 {
 	IProjectTreeNode Node { get; }
 	IPortableProjectSite Host { get; }

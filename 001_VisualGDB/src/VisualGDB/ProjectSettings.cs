@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using ZalmeZa.Commands;
 
@@ -92,7 +93,7 @@ namespace VisualGDB
 	}
 }
 
-namespace VisualGDB.Backend.Subsystems
+namespace VisualGDB.Backend.Subsystems.Project
 {
 	/// <summary>
 	/// A plain embedded project.
@@ -100,7 +101,10 @@ namespace VisualGDB.Backend.Subsystems
 	public class EmbeddedProjectSubsystemSettings : ProjectSubsystemSettings
 	{
 	}
+}
 
+namespace VisualGDB.Backend.Subsystems.Debugging
+{
 	public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettings
 	{
 		public DebugMethodReference DebugMethod = new DebugMethodReference();

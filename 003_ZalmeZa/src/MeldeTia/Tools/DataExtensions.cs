@@ -21,7 +21,7 @@ namespace MeldeTia.Tools
 		/// <summary>
 		/// Null for a null sequence.
 		/// </summary>
-		public static TOut[] ArraySelect<TIn, TOut>(IEnumerable<TIn> items, Func<TIn, TOut> selector)
+		public static TOut[] ArraySelect<TIn, TOut>(this IEnumerable<TIn> items, Func<TIn, TOut> selector)
 		{
 			if (items == null)
 				return null;

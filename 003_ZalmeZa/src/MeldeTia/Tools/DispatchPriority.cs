@@ -1,0 +1,8 @@
+namespace MeldeTia.Tools
+{
+	public enum DispatchPriority
+	{
+		Normal,
+		Background,
+	}
+}
