@@ -1,8 +1,0 @@
-namespace MeldeTia.Tools
-{
-	public enum DispatchPriority
-	{
-		Normal,
-		Background,
-	}
-}
