@@ -42,7 +42,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 	{
 		_Project = project;
 		_Dispatcher = _Project.Context.Dispatcher;
-		_LiveWatchSession = new LiveWatchSession(_Dispatcher, project.Context.Host.GetSymbolIndexCache(), project.Context.Host.GetToolchainManager(), project.Context.Host.ProjectControl.Configuration.LoadedBSP.BSP);
+		_LiveWatchSession = new LiveWatchSession(_Dispatcher, new VisualGDBExtensibility.LiveWatch.TaskScheduler(_Dispatcher), new VisualGDBExtensibility.LiveWatch.SettingsProvider(), null);
 		_Session = _Project.CreateDebugLauncher(startMode, _LiveWatchSession);
 		_Session.Stopped += OnSessionStopped;
 		_Session.SessionEnding += OnSessionEnding;

@@ -12,13 +12,13 @@ using VisualGDBExtensibility.LiveWatch;
 /// and only a change between null and non-null fires the activation callbacks and re-checks
 /// polling.
 /// </summary>
-abstract class LiveWatchSource : NotifyPropertyChangedImpl, IWatchSource
+abstract class LiveWatchSource : NotifyPropertyChangedImpl, ILiveWatchSource
 {
     private readonly string m_Title;
     protected DebugSession session;
     protected readonly LiveWatchSession owner;
     WatchNode[] m_Nodes;
-    ActivationState m_Activation;
+    LiveWatchActivation m_Activation;
     bool m_IsActive;
 
     protected abstract void OnActivated();
@@ -51,7 +51,7 @@ abstract class LiveWatchSource : NotifyPropertyChangedImpl, IWatchSource
 
     public event EventHandler NodesChanged;
 
-    public ActivationState Activation
+    public LiveWatchActivation Activation
     {
         get
         {
@@ -101,7 +101,7 @@ abstract class LiveWatchSource : NotifyPropertyChangedImpl, IWatchSource
     {
     }
 
-    protected class SourceCommands : NotifyPropertyChangedImpl, ICommandHost, ICommandSet
+    protected class SourceCommands : NotifyPropertyChangedImpl, ISourceCommandHost, ICommandSet
     {
         GlobalStatus m_GlobalStatus;
         SourceCommand[] m_GlobalCommands;
@@ -164,7 +164,7 @@ class GlobalsSource : LiveWatchSource
             }
             else
             {
-                commands.GlobalStatus = new GlobalStatus(StatusReportType.Information, "The global variables have not been enumerated yet", null);
+                commands.GlobalStatus = new GlobalStatus(StatusReportType.Info, "The global variables have not been enumerated yet", null);
                 commands.GlobalCommands = new SourceCommand[] { new UserFriendlyCommand(null, "Load Global Symbols", UnloadGlobals) };
             }
         }
@@ -219,11 +219,11 @@ class GlobalsSource : LiveWatchSource
 
             Nodes = newNodes.ToArray();
 
-            Logger.Default.Debug(string.Format("Updated Live Watch annotation sources: {0} files found", annotations.Count));
+            DiagnosticLog.Instance.Log(string.Format("Updated Live Watch annotation sources: {0} files found", annotations.Count));
         }
         catch (Exception ex)
         {
-            Logger.Default.Error(ex, "failed to parse globals in the ELF file");
+            DiagnosticLog.Instance.LogException(ex, "failed to parse globals in the ELF file");
         }
     }
 
@@ -421,7 +421,7 @@ class PluginSource : LiveWatchSource, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    ExceptionLog.Report(ex);
+                    DiagnosticLog.Instance.LogException(ex, "failed to activate the Live Watch plug-in " + m_Plugin.Name);
                 }
             }
 
@@ -437,7 +437,7 @@ class PluginSource : LiveWatchSource, IDisposable
 
         public void Dispose()
         {
-            SafeDispose.Dispose(ref m_Updater);
+            DisposeHelper.Dispose(ref m_Updater);
         }
 
         public void PollBackground()

@@ -21,7 +21,7 @@ public class LiveWatchSession : ILiveWatchManager, IDisposable, ILiveExpressionE
 	readonly TaskScheduler m_Scheduler;
 	readonly SettingsProvider m_Settings;
 	public readonly SessionHost host;
-	PollingTimer m_PollTimer;
+	IService m_PollTimer;
 	LiveWatchViewModel[] m_LastNotifiedVariables;
 	bool m_bDisposed;
 	bool m_bActive;
@@ -34,12 +34,12 @@ public class LiveWatchSession : ILiveWatchManager, IDisposable, ILiveExpressionE
 	/// </summary>
 	int m_RunsSinceLastPriorityRefresh;
 
-	public IWatchSource Globals
+	public ILiveWatchSource Globals
 	{
 		get { return m_Globals; }
 	}
 
-	public IWatchSource Plugins
+	public ILiveWatchSource Plugins
 	{
 		get { return m_Plugins; }
 	}
@@ -239,12 +239,12 @@ public class LiveWatchSession : ILiveWatchManager, IDisposable, ILiveExpressionE
 		var st = m_EngineState?.State;
 
 		if (st == EngineState.StateKind.NotStarted)
-			return new StatusMessage(CommonVectorGlyph.Loading16x16, "Starting live memory engine...");
+			return new StatusMessage(MeldeTia.StatusReportType.Progress, "Starting live memory engine...");
 
 		if (m_WatchedVariables.Count == 0)
-			return new StatusMessage(CommonVectorGlyph.Loading16x16, "No active live variables");
+			return new StatusMessage(MeldeTia.StatusReportType.Progress, "No active live variables");
 
-		return new StatusMessage(CommonVectorGlyph.Loading16x16, m_Updater?.GetStatusText());
+		return new StatusMessage(MeldeTia.StatusReportType.Progress, m_Updater?.GetStatusText());
 	}
 
 	public void Dispose()
@@ -253,9 +253,9 @@ public class LiveWatchSession : ILiveWatchManager, IDisposable, ILiveExpressionE
 		UpdatePollingState();
 
 		m_Plugins?.Dispose();
-		SafeDispose.Dispose(ref m_Refresher);
-		SafeDispose.Dispose(ref m_Updater);
-		SafeDispose.Dispose(ref m_Session);
+		DisposeHelper.Dispose(ref m_Refresher);
+		DisposeHelper.Dispose(ref m_Updater);
+		DisposeHelper.Dispose(ref m_Session);
 	}
 
 	/// <summary>

@@ -16,7 +16,7 @@ using VisualGDBExtensibility.LiveWatch;
 /// Interlocked.Exchange, so each produced state is applied at most once and only the latest
 /// unconsumed one survives.
 /// </summary>
-class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, IDefinitionSource, IFormattedValue, SourceAnnotation, IDisposable, IFilterableNode, IHighlightableNode, ISuspendableNode, IWatchedValueProvider
+class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, IDefinitionSource, IFormattedWatchValue, SourceAnnotation, IDisposable, IFilterableWatchNode, IHighlightableNode, ISuspendableNode, IWatchedValueProvider
 {
     private readonly ILiveWatchNode _Node;
     private readonly int _Level;
@@ -150,7 +150,7 @@ class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, 
     {
         // The value is set on a background task; failures go to the error reporter and onError is
         // never called.
-        _Session.dispatcher.RunBackgroundTaskWithInvokedCompleter(arg => { _Node.SetValueAsString(str); return true; }, _ => { }, ErrorReporter.ReportException);
+        _Session.dispatcher.RunBackgroundTaskWithInvokedCompleter(arg => { _Node.SetValueAsString(str); return true; }, _ => { }, ex => DiagnosticLog.Instance.LogException(ex, "failed to set the value of " + Name));
     }
 
     public void Shutdown()
@@ -286,7 +286,7 @@ class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, 
 
     private bool IsRecentValueChange()
     {
-        var timeout = EditorSettingsManager.Instance.GetActiveSettings().Embedded.LiveVariables.RecentlyChangedTimeout;
+        var timeout = SettingsManager.Instance.GetSettings().Embedded.LiveVariables.RecentlyChangedTimeout;
         // Requires _TimesUpdated > 1 so the first value ever shown is not flashed as a change. A
         // timeout of 0 or less disables highlighting. Example: timeout 1000 and a change 400 ms
         // ago gives true.
@@ -417,7 +417,7 @@ class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, 
         }
         // The change event is raised even when children were unchanged, so listeners refresh on
         // every request.
-        _Children.RaiseChildrenChanged(new ArrayChangeDescriptor(Children.GetChildren(), 0, GenericChangeType.PartiallyChanged, null));
+        _Children.RaiseChildrenChanged(new ArrayChangeDescriptor(Children.Items, 0, GenericChangeType.PartiallyChanged, null));
         return res;
     }
 

@@ -8,6 +8,12 @@ public struct CompletionResult<T>
 
 public class CompletionItem
 {
+	public string Text { get; private set; }
+	public string DisplayText { get; private set; }
+
+	public void SetText(string text) => Text = text;
+
+	public void SetDisplayText(string text) => DisplayText = text;
 }
 
 public interface ICodeAnalyzer

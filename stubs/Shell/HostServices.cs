@@ -28,8 +28,16 @@ public interface IBackgroundDispatcher
 /// The shell's GUI thread. The stand-in has no window and no message loop, so work runs at once
 /// on the calling thread.
 /// </summary>
-public class Dispatcher : IBackgroundDispatcher
+public class Dispatcher : TaskDispatcher, IBackgroundDispatcher
 {
+	public override bool RunsSynchronously => true;
+
+	protected override object DispatchForResult(Func<object> action) => action();
+
+	protected override void DispatchAction(Action action, ViewMode flags) => action();
+
+	public override IService CreateTimer(double delayMilliseconds, EventHandler action, bool restartTimerIfAlreadyStarted) => new PollingTimer(delayMilliseconds, action);
+
 	public T Invoke<T>(Func<T> func) => func();
 
 	public void Invoke(Action action) => action();
@@ -42,6 +50,25 @@ public class Dispatcher : IBackgroundDispatcher
 	/// The stand-in holds no licence, so the check never passes.
 	/// </summary>
 	public bool CheckLicense() => false;
+}
+
+/// <summary>
+/// A timer of the dispatcher; it ticks on a thread-pool thread.
+/// </summary>
+public class PollingTimer : IService
+{
+	readonly System.Threading.Timer _Timer;
+	readonly int _Interval;
+
+	public PollingTimer(double interval, EventHandler handler)
+	{
+		_Interval = (int)interval;
+		_Timer = new System.Threading.Timer(state => handler(this, EventArgs.Empty));
+	}
+
+	public void Start() => _Timer.Change(_Interval, _Interval);
+
+	public void Stop() => _Timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 }
 
 public class UIContext : EditorContext

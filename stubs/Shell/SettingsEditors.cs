@@ -22,6 +22,15 @@ public class GlobalStatus
 		Text = text;
 		Progress = progress;
 	}
+
+	public GlobalStatus(MeldeTia.StatusReportType kind, string text, object details)
+	{
+		Kind = kind;
+		Text = text;
+		Progress = -1;
+	}
+
+	public readonly MeldeTia.StatusReportType Kind;
 }
 
 public partial class SettingsTree

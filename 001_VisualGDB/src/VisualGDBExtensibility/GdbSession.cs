@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using VisualGDBExpressions;
+using VisualGDBExtensibility.LiveWatch;
 
 namespace VisualGDBExtensibility
 {
@@ -120,13 +121,25 @@ namespace VisualGDBExtensibility
 		}
 	}
 
-	public class GdbSessionWrapper
+	/// <summary>
+	/// The session as the tool windows and the live watch see it.
+	/// </summary>
+	public class GdbSessionWrapper : DebugTarget
 	{
 		readonly GdbSession _Session;
+		TargetSource _TargetSource;
 
 		internal GdbSessionWrapper(GdbSession session)
 		{
 			_Session = session;
+		}
+
+		public override TargetSource GetTargetSource()
+		{
+			GdbProcess process = _Session.Process;
+			if (_TargetSource?.Process != process)
+				_TargetSource = process == null ? null : new TargetSource(process, _Session.Executable);
+			return _TargetSource;
 		}
 
 		public GdbProcess GetProcess() => _Session.Process;
@@ -190,6 +203,8 @@ namespace VisualGDBExtensibility
 			if (!_Events.IsAddingCompleted)
 				_Events.Add(action);
 		}
+
+		internal string Executable => _Engine.Executable;
 
 		public GdbSessionState GetState() => _State;
 

@@ -8,7 +8,7 @@ namespace MeldeTia.Tools
 	/// </summary>
 	public static partial class DataExtensions
 	{
-		public static T[] EnsureNotNull<T>(T[] array)
+		public static T[] EnsureNotNull<T>(this T[] array)
 		{
 			return array ?? new T[0];
 		}
@@ -18,10 +18,15 @@ namespace MeldeTia.Tools
 			return array == null || array.Length == 0;
 		}
 
+		public static T[] NullIfEmpty<T>(this T[] array)
+		{
+			return array == null || array.Length == 0 ? null : array;
+		}
+
 		/// <summary>
 		/// Null for a null sequence.
 		/// </summary>
-		public static TOut[] ArraySelect<TIn, TOut>(IEnumerable<TIn> items, Func<TIn, TOut> selector)
+		public static TOut[] ArraySelect<TIn, TOut>(this IEnumerable<TIn> items, Func<TIn, TOut> selector)
 		{
 			if (items == null)
 				return null;

@@ -16,7 +16,8 @@ namespace ZalmeZa.Tools
 	[IconEnum("Debug/Artifacts", 16)]
 	public enum DebugArtifactIcon
 	{
-		None, Thread, Timer, Edit, Graph, Queue, Flag, Heap, Block, EmptyBlock, Stack
+		None, Thread, Timer, Edit, Graph, Queue, Flag, Heap, Block, EmptyBlock, Stack,
+		Treeview, Class, Structure, Struct, Enumeration, Union, Concept, Delegate, EnumItem, Register
 	}
 
 	/// <summary>
@@ -48,6 +49,8 @@ namespace ZalmeZa.Tools
 		Unknown,
 		VGDBFunctionOrVariable,
 		VGDBMethod,
+		Function,
+		Variable,
 	}
 
 	public enum CodeReferenceHighlightKind

@@ -20,6 +20,7 @@ namespace ZalmeZa.Editor.Suggestions
 		UpOrange,
 		GreenLED,
 		Filter,
-		Lock
+		Lock,
+		HardwareBreakpoint,
 	}
 }
