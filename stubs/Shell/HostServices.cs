@@ -8,12 +8,17 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using MeldeTia.Tools;
 using ZalmeZa.Abstractions;
 using ZalmeZa.Documents;
 
 public interface IHostServices
 {
+}
+
+public enum DispatchPriority
+{
+	Normal,
+	Background,
 }
 
 public interface IBackgroundDispatcher
@@ -22,63 +27,50 @@ public interface IBackgroundDispatcher
 }
 
 /// <summary>
-/// How the shell's code uses a dispatcher: waiting for work it hands over, and asking it for the
-/// licence.
+/// The shell's GUI thread. The stand-in has no window and no message loop, so work runs at once
+/// on the calling thread.
 /// </summary>
-public static class DispatcherExtensions
+public class Dispatcher : TaskDispatcher, IBackgroundDispatcher
 {
-	/// <summary>
-	/// Runs the function on the dispatcher's thread and returns its result; an exception is thrown
-	/// again to the caller.
-	/// </summary>
-	public static T Invoke<T>(this Dispatcher dispatcher, Func<T> func)
-	{
-		if (dispatcher.CheckAccess())
-			return func();
-		T result = default(T);
-		Exception error = null;
-		using (var done = new ManualResetEvent(false))
-		{
-			dispatcher.BeginInvoke(() =>
-			{
-				try
-				{
-					result = func();
-				}
-				catch (Exception ex)
-				{
-					error = ex;
-				}
-				done.Set();
-			}, DispatchPriority.Normal);
-			done.WaitOne();
-		}
-		if (error != null)
-			throw new TargetInvocationException(error);
-		return result;
-	}
+	public override bool RunsSynchronously => true;
+
+	protected override object DispatchForResult(Func<object> action) => action();
+
+	protected override void DispatchAction(Action action, ViewMode flags) => action();
+
+	public override IService CreateTimer(double delayMilliseconds, EventHandler action, bool restartTimerIfAlreadyStarted) => new PollingTimer(delayMilliseconds, action);
+
+	public T Invoke<T>(Func<T> func) => func();
+
+	public void Invoke(Action action) => action();
+
+	public void BeginInvoke(Action action, DispatchPriority priority = DispatchPriority.Normal) => action();
+
+	public void Post(bool highPriority, Action action) => action();
 
 	/// <summary>
 	/// The stand-in holds no licence, so the check never passes.
 	/// </summary>
-	public static bool CheckLicense(this Dispatcher dispatcher) => false;
+	public bool CheckLicense() => false;
+}
 
-	/// <summary>
-	/// A background queue: high-priority work goes before the rest.
-	/// </summary>
-	public static IBackgroundDispatcher AsBackgroundDispatcher(this Dispatcher dispatcher) => new BackgroundDispatcher(dispatcher);
+/// <summary>
+/// A timer of the dispatcher; it ticks on a thread-pool thread.
+/// </summary>
+public class PollingTimer : IService
+{
+	readonly System.Threading.Timer _Timer;
+	readonly int _Interval;
 
-	class BackgroundDispatcher : IBackgroundDispatcher
+	public PollingTimer(double interval, EventHandler handler)
 	{
-		readonly Dispatcher _Dispatcher;
-
-		public BackgroundDispatcher(Dispatcher dispatcher)
-		{
-			_Dispatcher = dispatcher;
-		}
-
-		public void Post(bool highPriority, Action action) => _Dispatcher.BeginInvoke(action, highPriority ? DispatchPriority.Normal : DispatchPriority.Background);
+		_Interval = (int)interval;
+		_Timer = new System.Threading.Timer(state => handler(this, EventArgs.Empty));
 	}
+
+	public void Start() => _Timer.Change(_Interval, _Interval);
+
+	public void Stop() => _Timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
 }
 
 public class UIContext : EditorContext
@@ -194,7 +186,7 @@ public class ProjectWorkspace
 	readonly string _InstallationFolder;
 	Action<ProjectWorkspace, WorkspaceStateEventArgs> _StateChanged;
 
-	readonly Dispatcher _Background = new Dispatcher("Background");
+	readonly Dispatcher _Background = new Dispatcher();
 
 	public ProjectWorkspace(UIContext uiContext, string installationFolder)
 	{
@@ -202,7 +194,7 @@ public class ProjectWorkspace
 		_InstallationFolder = installationFolder;
 	}
 
-	public IBackgroundDispatcher GetBackgroundDispatcher() => _Background.AsBackgroundDispatcher();
+	public IBackgroundDispatcher GetBackgroundDispatcher() => _Background;
 
 	public DocumentTracker Documents { get; } = new DocumentTracker();
 
