@@ -8,7 +8,7 @@ namespace MeldeTia.Tools
 	/// </summary>
 	public static partial class DataExtensions
 	{
-		public static T[] EnsureNotNull<T>(T[] array)
+		public static T[] EnsureNotNull<T>(this T[] array)
 		{
 			return array ?? new T[0];
 		}
@@ -16,6 +16,11 @@ namespace MeldeTia.Tools
 		public static bool IsNullOrEmpty<T>(T[] array)
 		{
 			return array == null || array.Length == 0;
+		}
+
+		public static T[] NullIfEmpty<T>(this T[] array)
+		{
+			return array == null || array.Length == 0 ? null : array;
 		}
 
 		/// <summary>
