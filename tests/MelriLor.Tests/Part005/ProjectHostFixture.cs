@@ -33,7 +33,7 @@ namespace MelriLor.Tests.Part005
 			File.WriteAllText(Path.Combine(ProjectDirectory, "Broken.cs"), "class Broken { int x = ; }\n");
 
 			Registry.SetValue(@"HKEY_CURRENT_USER\Software\Dravidor\CSProjectHost", "Location", HostProgram);
-			Workspace = new ProjectWorkspace(new UIContext(new CommandNode("Shell", null), new Dispatcher("UI")), Root);
+			Workspace = new ProjectWorkspace(new UIContext(new CommandNode("Shell", null), new Dispatcher()), Root);
 			Host = new PluginHost(new HostServices(Workspace));
 			var opened = new ManualResetEvent(false);
 			Project = new CSharpProject(new ProjectCreationContext(ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"),
