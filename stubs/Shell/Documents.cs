@@ -13,7 +13,7 @@ public interface IOpenDocument
 	DocumentPath FullPath { get; }
 	bool IsUnsaved { get; }
 	ITextEditor GetTextEditor();
-	ISourceContext AttachedSourceContext { get; }
+	IAttachedSourceContext AttachedSourceContext { get; }
 }
 
 /// <summary>
@@ -23,7 +23,7 @@ public interface IDocument
 {
 }
 
-public interface ISourceContext
+public interface IAttachedSourceContext
 {
 	void Refresh(ReconstructSourceFileWrapping mode);
 }
@@ -49,27 +49,6 @@ public enum DocumentOpenMode
 public enum DocumentOpenFlags
 {
 	None = 0,
-}
-
-public interface IDocumentState
-{
-	string DisplayName { get; }
-	bool IsOpen { get; }
-}
-
-public abstract class DocumentBase : IDocument, IOpenDocument
-{
-	public DocumentPath FullPath { get; protected set; }
-	public IDocumentOwner Owner { get; internal set; }
-	public bool IsUnsaved { get; protected set; }
-	public ISourceContext AttachedSourceContext => null;
-
-	public virtual ITextEditor GetTextEditor() => null;
-
-	/// <summary>
-	/// A default path saves to the document's current location.
-	/// </summary>
-	public abstract void Save(DocumentPath path);
 }
 
 public interface IBufferLine
@@ -118,6 +97,11 @@ public class ShellTextDocument : DocumentBase, ITextDocumentObject
 	public override ITextEditor GetTextEditor() => _Editor;
 
 	public string Text => _Buffer.GetText(SourceRange.EntireDocument);
+
+	/// <summary>
+	/// Counts the edits made to the text since the document was opened.
+	/// </summary>
+	public int Version { get; private set; }
 
 	public override void Save(DocumentPath path)
 	{
@@ -209,6 +193,7 @@ public class ShellTextDocument : DocumentBase, ITextDocumentObject
 				_Lines.InsertRange(startLine, merged.Split('\n'));
 			}
 			_Document.IsUnsaved = true;
+			_Document.Version++;
 		}
 
 		class Line : IBufferLine
