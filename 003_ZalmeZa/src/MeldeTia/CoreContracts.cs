@@ -32,6 +32,17 @@ namespace MeldeTia
 		Hint = 5,
 		Checkmark = 6,
 	}
+
+	/// <summary>
+	/// One group of a regex match, as the native regex engine returns it: start and length in
+	/// characters.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct BasicRegexGroup
+	{
+		public int Index;
+		public int Length;
+	}
 }
 
 namespace MeldeTia.Settings
@@ -147,15 +158,6 @@ namespace MeldeTia.Tools
 
 namespace MeldeTia.Trees.Presentable
 {
-	/// <summary>
-	/// A default instance has a null ID and IsExpanded set to false.
-	/// </summary>
-	public struct ExpandableNodeState
-	{
-		public string ID;
-		public bool IsExpanded;
-	}
-
 	public interface IEditableTreeNode : ITreeNode2, ITreeRow
 	{
 		string RenameLabel { get; set; }
@@ -182,6 +184,13 @@ namespace MeldeTia.Trees.Presentable
 
 namespace Dravidor.ObjectSystem
 {
+	/// <summary>
+	/// An object whose commands are found by reflection and run through the command executor.
+	/// </summary>
+	public interface ISystematicCommandTarget
+	{
+	}
+
 	public interface ISystematicCommandTargetWithStatus : ISystematicCommandTarget
 	{
 		event TextWriterAction<ISystematicCommandTargetWithStatus> CommandStatusChanged;
