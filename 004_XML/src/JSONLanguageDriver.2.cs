@@ -16,9 +16,8 @@ class JsonOutlineBuilder : OutlineResultBase
 	public JsonOutlineBuilder(OutlineParserBase parser, int versionID, OutlineParserBase.PeekableEnumerator<JsonDriver.JsonToken> enumerator) : base(parser, versionID)
 	{
 		List<JsonOutlineNode> childNodes = new List<JsonOutlineNode>();
-		// Each pass drops one token before parsing, so a value must start after a skipped token to
-		// be seen.
-		while (enumerator.TryNext(out var ignored))
+		// Each pass reads one value; scalars between the top-level values are passed over.
+		while (!enumerator.IsExhausted)
 		{
 			var root = ParseObject(enumerator);
 			if (root != null)

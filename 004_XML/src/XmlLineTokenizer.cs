@@ -275,8 +275,8 @@ internal class XmlLineTokenizer : LineTokenizerBase
 					resultType = XMLTokenType.Text;
 					break;
 			}
-			// Only the text's prefix is tested, so an unclosed double-quoted value still counts as
-			// an attribute value.
+			// Only the text's prefix is tested, so an unclosed quoted value still counts as an
+			// attribute value.
 			if (r.Kind == TokenCategory.Punctuation)
 			{
 				var str = r.TextOf(wholeFile.Name);
@@ -284,7 +284,7 @@ internal class XmlLineTokenizer : LineTokenizerBase
 					resultType = XMLTokenType.Tag;
 				else if (str == "=")
 					resultType = XMLTokenType.AttributeAssignment;
-				else if ((str.StartsWith("\"") || str.StartsWith("''")))
+				else if ((str.StartsWith("\"") || str.StartsWith("'")))
 					resultType = XMLTokenType.AttributeValue;
 				else
 					resultType = XMLTokenType.AttributeName;

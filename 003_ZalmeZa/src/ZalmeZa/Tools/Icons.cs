@@ -48,6 +48,7 @@ namespace ZalmeZa.Tools
 		Unknown,
 		VGDBFunctionOrVariable,
 		VGDBMethod,
+		Property,
 	}
 
 	public enum CodeReferenceHighlightKind

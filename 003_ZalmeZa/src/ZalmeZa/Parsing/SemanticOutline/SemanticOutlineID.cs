@@ -6,7 +6,7 @@ using ZalmeZa.Editor.Coordinates;
 namespace ZalmeZa.Parsing.SemanticOutline
 {
 	/// <summary>
-	/// Bit flags, one bit each; the next free value is 0x8000000.
+	/// Bit flags, one bit each; the next free value is 0x10000000.
 	/// </summary>
 	[Flags]
 	public enum SemanticOutlineNodeFlags
@@ -74,6 +74,7 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		IndexOutsideOfVisitableTree = 0x1000000,
 		Collapsible = 0x2000000,
 		Synthetic = 0x4000000,
+		HasKey = 0x8000000,
 	}
 
 	/// <summary>
