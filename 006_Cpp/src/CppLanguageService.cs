@@ -3,7 +3,7 @@ using CppProjectEngine.Settings;
 using System;
 
 [CodeServicesDriver("cpp", "Cpp", "C/C++", true)]
-[HandledFileTypes(".c;.cpp;.h;.hpp;.hxx;.cc", 1000)]
+[ExtensionProbing(".c;.cpp;.h;.hpp;.hxx;.cc", 1000)]
 public class CppLanguageService : VisualGdbLanguageService
 {
 	IDisposable _ProjectActivationWatcher;
@@ -25,7 +25,7 @@ public class CppLanguageService : VisualGdbLanguageService
 		{
 			// Before applying settings again, the previous watcher is disposed, so only one is
 			// active at a time.
-			DisposableHelper.Dispose(ref _ProjectActivationWatcher);
+			DisposeHelper.Dispose(ref _ProjectActivationWatcher);
 			_ProjectActivationWatcher = ((CppProject)services.Project).FileTracker.GetIndexer().ApplySettings((IIndexingSettings)Settings.GetCurrent());
 		}
 
@@ -38,7 +38,7 @@ public class CppLanguageService : VisualGdbLanguageService
 	public override void Dispose()
 	{
 		// Only the watcher is released here; the change handler stays registered.
-		DisposableHelper.Dispose(ref _ProjectActivationWatcher);
+		DisposeHelper.Dispose(ref _ProjectActivationWatcher);
 		base.Dispose();
 	}
 

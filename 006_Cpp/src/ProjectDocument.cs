@@ -3,14 +3,13 @@ using CppProjectEngine.Interfaces;
 using MeldeTia.Tools;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Interfaces;
-using ZalmeZa.Editor.Navigation;
 
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-public class ProjectDocument : IProject, ICommandHandler, IWorkspaceServices
+public class ProjectDocument : IProjectServices
 {
 	private readonly CppProject _Project;
 	private readonly CLionLikeWorkspaceSettings _SettingsManager;
@@ -23,7 +22,7 @@ public class ProjectDocument : IProject, ICommandHandler, IWorkspaceServices
 	/// The project must be a CppProject, or the cast throws InvalidCastException here rather than
 	/// on first use.
 	/// </summary>
-	public ProjectDocument(IProject project, CLionLikeWorkspaceSettings settingsManager, int projectConfigurationIndex, string locationOfNewIndexFile = null)
+	public ProjectDocument(IProjectServices project, CLionLikeWorkspaceSettings settingsManager, int projectConfigurationIndex, string locationOfNewIndexFile = null)
 	{
 		_Project = (CppProject)project;
 		_SettingsManager = settingsManager;
@@ -47,7 +46,7 @@ public class ProjectDocument : IProject, ICommandHandler, IWorkspaceServices
 	/// Every document in the project model must be a ProjectDocumentLink; documents with no
 	/// attached source context are dropped from the array.
 	/// </summary>
-	public ISourceContext[] SourceContexts => _Project.ProjectModel.AllDocuments.Select(d => ((ProjectDocumentLink)d).AttachedSourceContext).WhereNotNullArray();
+	public SessionContext[] SourceContexts => _Project.ProjectModel.AllDocuments.Select(d => ((ProjectDocumentLink)d).AttachedSourceContext).WhereNotNullArray();
 
 	public bool IsIndexed => _Project.Index.IsUpToDate();
 
@@ -105,7 +104,7 @@ public class ProjectDocument : IProject, ICommandHandler, IWorkspaceServices
 	/// Closing the dialog without a choice throws OperationCanceledException instead of returning
 	/// null, so callers must handle the cancellation.
 	/// </summary>
-	public NavigationTarget SelectTarget(NavigationRequest request, NavigationTarget[] targets)
+	public CodeNavigationTarget SelectTarget(NavigationRequest request, CodeNavigationTarget[] targets)
 	{
 		var items = targets.ArraySelect(t => new NavigationItem(t)).ToArray();
 		var selected = ItemSelectionDialog.SelectItem((IWindowOwner)_Project.GetMainWindow(), "Select target entity", "Please select an entity to navigate to:", items)?.Target;
@@ -133,19 +132,19 @@ public class ProjectDocument : IProject, ICommandHandler, IWorkspaceServices
 		return Path.Combine(directory, ".visualgdb");
 	}
 
-	private class NavigationItem : ISelectableItem
+	private class NavigationItem : ISelectionDialogItem
 	{
 		private readonly Enum _Icon;
 		private readonly string _Text;
-		private readonly NavigationTarget _Target;
+		private readonly CodeNavigationTarget _Target;
 
 		public Enum Icon => _Icon;
 
 		public string Text => _Text;
 
-		public NavigationTarget Target => _Target;
+		public CodeNavigationTarget Target => _Target;
 
-		public NavigationItem(NavigationTarget target)
+		public NavigationItem(CodeNavigationTarget target)
 		{
 			_Target = target;
 			_Text = target.GetDisplayText();
