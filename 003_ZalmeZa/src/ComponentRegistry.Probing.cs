@@ -27,4 +27,20 @@ public partial class ComponentRegistry
 			}
 		return best;
 	}
+
+	/// <summary>
+	/// The types of the assembly that load; one that needs an assembly missing on this machine
+	/// leaves out only itself, not the other components of the file.
+	/// </summary>
+	static Type[] GetLoadableTypes(System.Reflection.Assembly assembly)
+	{
+		try
+		{
+			return assembly.GetTypes();
+		}
+		catch (System.Reflection.ReflectionTypeLoadException ex)
+		{
+			return Array.FindAll(ex.Types, type => type != null);
+		}
+	}
 }

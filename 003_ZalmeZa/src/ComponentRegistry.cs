@@ -42,7 +42,7 @@ public partial class ComponentRegistry
 	/// </summary>
 	public static MeldeTia.Components.ComponentRegistrySnapshot ScanSnapshot(string basePath, string[] assemblyFiles)
 	{
-		var domain = System.AppDomain.CreateDomain("AssemblyScanningDomain", null, new System.AppDomainSetup { PrivateBinPath = System.Reflection.Assembly.GetExecutingAssembly().Location });
+		var domain = System.AppDomain.CreateDomain("AssemblyScanningDomain", null, new System.AppDomainSetup { ApplicationBase = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) });
 		try
 		{
 			return ((AssemblyScanner)domain.CreateInstanceAndUnwrap(System.Reflection.Assembly.GetExecutingAssembly().FullName, typeof(AssemblyScanner).FullName)).Scan(basePath, assemblyFiles);
@@ -153,7 +153,7 @@ public partial class ComponentRegistry
 				{
 					System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(file);
 					string relativePath = PathApi.TranslatePath(basePath, file, PathApi.PathMode.Relative, MeldeTia.Tools.PathSemanticsFlags.Default);
-					foreach (System.Type type in assembly.GetTypes())
+					foreach (System.Type type in GetLoadableTypes(assembly))
 					{
 						foreach (object attribute in type.GetCustomAttributes(false))
 						{

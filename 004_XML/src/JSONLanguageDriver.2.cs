@@ -36,7 +36,7 @@ class JsonOutlineBuilder : OutlineResultBase
 		// the third element is named "[2]".
 		var name = element.Key.Text?.Trim('"') ?? $"[{index}]";
 		// The range ends at the start of the closing bracket; an unclosed value keeps a default
-		// close token.
+		// close token, which gives an invalid end.
 		var range = new SourceRange(element.Value.OpenToken.StartCoordinates, element.Value.CloseToken.StartCoordinates);
 		return new JsonOutlineNode(this, range, new LocalVisitableNodeName("json", name), GeneralizedSymbolType.Property, parentNode, element);
 	}
@@ -258,9 +258,9 @@ class JsonDriver : OutlineParserBase
 		public readonly Lexer.LexToken Lex;
 		public readonly LineInfo Position;
 
-		public SourceCoordinates StartCoordinates => new SourceCoordinates(Position.LineNumber, Lex.Start);
+		public SourceCoordinates StartCoordinates => Position == null ? SourceCoordinates.Invalid : new SourceCoordinates(Position.LineNumber, Lex.Start);
 
-		public SourceCoordinates EndCoordinates => new SourceCoordinates(Position.LineNumber, Lex.End);
+		public SourceCoordinates EndCoordinates => Position == null ? SourceCoordinates.Invalid : new SourceCoordinates(Position.LineNumber, Lex.End);
 
 		public JsonToken(Lexer.LexToken lex, LineInfo position)
 		{

@@ -19,7 +19,7 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 	{
 	}
 
-	public ISemanticOutlineParser OutlineParser => null;
+	public ISemanticOutlineParser OutlineParser => _Parser;
 
 	public ICodeFormatter Formatter => null;
 
