@@ -16,9 +16,8 @@ class JsonOutlineBuilder : OutlineResultBase
 	public JsonOutlineBuilder(OutlineParserBase parser, int versionID, OutlineParserBase.PeekableEnumerator<JsonDriver.JsonToken> enumerator) : base(parser, versionID)
 	{
 		List<JsonOutlineNode> childNodes = new List<JsonOutlineNode>();
-		// Each pass drops one token before parsing, so a value must start after a skipped token to
-		// be seen.
-		while (enumerator.TryNext(out var ignored))
+		// Each pass reads one value; scalars between the top-level values are passed over.
+		while (!enumerator.IsExhausted)
 		{
 			var root = ParseObject(enumerator);
 			if (root != null)
@@ -37,7 +36,7 @@ class JsonOutlineBuilder : OutlineResultBase
 		// the third element is named "[2]".
 		var name = element.Key.Text?.Trim('"') ?? $"[{index}]";
 		// The range ends at the start of the closing bracket; an unclosed value keeps a default
-		// close token.
+		// close token, which gives an invalid end.
 		var range = new SourceRange(element.Value.OpenToken.StartCoordinates, element.Value.CloseToken.StartCoordinates);
 		return new JsonOutlineNode(this, range, new LocalVisitableNodeName("json", name), GeneralizedSymbolType.Property, parentNode, element);
 	}
@@ -259,9 +258,9 @@ class JsonDriver : OutlineParserBase
 		public readonly Lexer.LexToken Lex;
 		public readonly LineInfo Position;
 
-		public SourceCoordinates StartCoordinates => new SourceCoordinates(Position.LineNumber, Lex.Start);
+		public SourceCoordinates StartCoordinates => Position == null ? SourceCoordinates.Invalid : new SourceCoordinates(Position.LineNumber, Lex.Start);
 
-		public SourceCoordinates EndCoordinates => new SourceCoordinates(Position.LineNumber, Lex.End);
+		public SourceCoordinates EndCoordinates => Position == null ? SourceCoordinates.Invalid : new SourceCoordinates(Position.LineNumber, Lex.End);
 
 		public JsonToken(Lexer.LexToken lex, LineInfo position)
 		{
