@@ -428,7 +428,13 @@ namespace VisualGDBExtensibility
 			Process = null;
 			if (process != null)
 			{
-				process.TryRunCommand("-exec-abort", out _);
+				// The program is stopped before it is killed, so that it does not outlive gdb.
+				if (!process.HasExited())
+				{
+					if (!process.IsStopped() && process.TryRunCommand("-exec-interrupt", out _))
+						process.WaitForStop(3000);
+					process.TryRunCommand("-interpreter-exec console kill", out _);
+				}
 				process.Dispose();
 			}
 		}

@@ -1,5 +1,6 @@
 #include <stdio.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 struct point
 {
@@ -27,5 +28,8 @@ int main(int argc, char **argv)
 		total += square(i); /* CALL */
 	}
 	printf("total %d\n", total); /* DONE */
+	if (argc > 2)
+		for (i = 0; i < 300; i++)
+			counter = counter + usleep(10000) + 1; /* RUN */
 	return argc > 1 ? atoi(argv[1]) : 0;
 }
