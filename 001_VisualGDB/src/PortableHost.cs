@@ -6,6 +6,7 @@ using Dravidor.DockingFramework;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.ObjectSystem;
 using Dravidor.ProjectSystem.VisualGDB;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Host for the portable VisualGDB integration. It wires the services, tool windows, commands and
@@ -296,7 +297,7 @@ public class PortableHost : DockedEditorBase, IPortableProjectHost
             if (notification.Exception != null)
                 _Reporter.ReportException(notification.Exception, notification.Message, ExceptionReportFlags.None);
             else
-                _Reporter.ReportMessage(notification.Message, MessageKind.Default);
+                _Reporter.ReportMessage(notification.Message, MessageKind.Info);
         }
     }
 
