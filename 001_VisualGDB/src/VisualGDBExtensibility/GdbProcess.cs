@@ -209,8 +209,20 @@ namespace VisualGDBExtensibility
 			return TryEvaluate(expression, thread, frame, out value);
 		}
 
+		/// <summary>
+		/// The size of a variable or type, or of a function's code: gdb's sizeof gives 1 for a
+		/// function, so its instructions are measured instead.
+		/// </summary>
 		public int GetSymbolSize(string symbol, bool isType)
 		{
+			if (!isType && TryRunCommand("-data-disassemble -a " + Quote(symbol) + " -- 2", out MIRecord result))
+			{
+				List<MIValue> instructions = result.Results.GetList("asm_insns")?.Items;
+				MIValue.Tuple first = instructions?.Count > 0 ? instructions[0] as MIValue.Tuple : null;
+				MIValue.Tuple last = instructions?.Count > 0 ? instructions[instructions.Count - 1] as MIValue.Tuple : null;
+				if (first?.GetString("func-name") == symbol && first.GetULong("address").HasValue && last.GetULong("address").HasValue)
+					return (int)(last.GetULong("address").Value - first.GetULong("address").Value) + (last.GetString("opcodes") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length;
+			}
 			if (TryEvaluate("sizeof(" + symbol + ")", -1, -1, out ulong size))
 				return (int)size;
 			return -1;

@@ -119,6 +119,8 @@ namespace MelriLor.Tests.Part001Gdb
 			Assert.True(process.TryEvaluateULong("$pc", out ulong pc, 1, 0));
 			Assert.Equal("square", process.GetSymbolAtAddress(pc, out ulong offset));
 			Assert.True(offset > 0);
+			Assert.True(process.GetSymbolSize("square", false) > (int)offset);
+			Assert.Equal(16, process.GetSymbolSize("message", false));
 			Assert.Equal(target.Line("SQUARE"), process.GetFileAndLine(pc).Line);
 			GdbProcess.ReconstructedFrame[] instructions = process.ReconstructStackFrames(pc, 3);
 			Assert.Equal(3, instructions.Length);
