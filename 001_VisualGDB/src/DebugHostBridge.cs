@@ -9,6 +9,7 @@ using DravidorDevGUI.Debugging.ToolWindows;
 using ZalmeZa.Debugging;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using VisualGDBExtensibility.LiveWatch;
 
 /// <summary>
 /// Adapter that exposes the portable host's services through IPortableProjectCore. Several members
@@ -196,7 +197,7 @@ internal class DebugHostBridge : IPortableProjectCore
         return _Host.Workspace.DocumentPool.AllDocuments.ArraySelect(v => v.FullPath.FullPath);
     }
 
-    public ICodeModelDriver GetCppDriver()
+    public CppLanguageService GetCppDriver()
     {
         return _Host.cppDriver;
     }

@@ -20,7 +20,7 @@ public class PortableHost : DockedEditorBase, IPortableProjectHost
     readonly VisualGDB.VisualGDBSettings _Settings;
     public readonly MergedMenuTemplate MergedMenus;
     private readonly CreateEmptyCommandList _DiscreteCommands;
-    internal readonly CLanguageDriver cppDriver;
+    internal readonly CppLanguageService cppDriver;
     private PortableHostObject _HostObject;
     private SettingsStore _SettingsStore;
     private CacheStore _CacheStore;
@@ -62,7 +62,7 @@ public class PortableHost : DockedEditorBase, IPortableProjectHost
         Workspace.SubscribeStateChanged(HandleWorkspaceStateChanged);
         var dv = host.Host.GetLanguageDriver("cpp");
         // The host cannot work without the C/C++ driver, so construction fails here.
-        if (!(dv is CLanguageDriver driver))
+        if (!(dv is CppLanguageService driver))
             throw new Exception("Failed to obtain the CppLanguageDriver");
         cppDriver = driver;
         // Disposes the previous current host before taking its place, so only one host is

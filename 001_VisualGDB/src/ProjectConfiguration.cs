@@ -68,4 +68,6 @@ public abstract class ProjectConfiguration
 	public abstract void InvalidateERCaches();
 	public abstract object GetBuildItem();
 	public abstract string GetToolchainID();
+	public abstract GDBEngineCoverageSet GetProjectInfo();
+	public abstract VisualGDBExtensibility.GdbDebugEngine CreateDebugEngine();
 }

@@ -11,6 +11,7 @@ using ZalmeZa.Building;
 using ZalmeZa.Debugging;
 using ZalmeZa.Documents;
 using VisualGDB;
+using VisualGDBExtensibility;
 
 /// <summary>
 /// Exposes one settings-file project to the host. The loaded implementation in _ProjectSettings

@@ -174,6 +174,28 @@ public class VisualGDBProjectSettingsImpl : ProjectConfiguration, IProjectConver
 
 	public override string GetToolchainID() => _Settings.Build?.ToolchainID;
 
+	public override GDBEngineCoverageSet GetProjectInfo() => CreateProfile();
+
+	/// <summary>
+	/// Debugs the program that the active configuration built: the first ELF file in its build
+	/// directory, started in the project directory.
+	/// </summary>
+	public override VisualGDBExtensibility.GdbDebugEngine CreateDebugEngine()
+	{
+		string buildDirectory = GetBuildDirectory(_ActiveConfiguration);
+		string program = Directory.Exists(buildDirectory) ? Directory.GetFiles(buildDirectory).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault(IsElfFile) : null;
+		if (program == null)
+			throw new FileNotFoundException("The " + _ActiveConfiguration.GetName() + " configuration has not built a program in " + buildDirectory);
+		return new VisualGDBExtensibility.GdbDebugEngine { Executable = program, WorkingDirectory = _ProjectDirectory };
+	}
+
+	static bool IsElfFile(string path)
+	{
+		var header = new byte[4];
+		using (var stream = File.OpenRead(path))
+			return stream.Read(header, 0, 4) == 4 && header[0] == 0x7F && header[1] == (byte)'E' && header[2] == (byte)'L' && header[3] == (byte)'F';
+	}
+
 	public void AddNavigationRequestHandler(EventHandler<NavigationRequestEventArgs> handler) => NavigationRequested += handler;
 
 	public Mutex GetMultiInstanceLock() => _BuildLock;
