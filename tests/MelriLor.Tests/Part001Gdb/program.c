@@ -1,5 +1,6 @@
 #include <stdio.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 struct point
 {
@@ -21,11 +22,14 @@ int main(int argc, char **argv)
 {
 	int total = 0;
 	int i;
-	for (i = 0; i < 5; i++)
+	for (i = 0; i < 5; i++) /* FOR */
 	{
 		counter = counter + 1; /* LOOP */
 		total += square(i); /* CALL */
 	}
 	printf("total %d\n", total); /* DONE */
+	if (argc > 2)
+		for (i = 0; i < 300; i++)
+			counter = counter + usleep(10000) + 1; /* RUN */
 	return argc > 1 ? atoi(argv[1]) : 0;
 }
