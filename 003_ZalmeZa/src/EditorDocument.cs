@@ -771,7 +771,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
 
     public ISelectionModel Editor2 => _Selection;
 
-    public ScrollBarTags<T> GetOptions<T>(IEnumOption<T> option) where T : struct, Enum
+    public ScrollBarTags<T> GetOptions<T>(IHighlightSource<T> option) where T : struct, Enum
     {
         return _PageCache.ConvertEnum<T>(option);
     }

@@ -122,7 +122,7 @@ public interface IDocumentSession3 : IDisposable
     IItemProvider Line { get; }
     ZalmeZa.Editor.Coordinates.SourceCoordinates Position { get; }
     TextPosition GetSelection();
-    IAnnotationGroup Annotation { get; }
+    IAnchorAnnotation Annotation { get; }
     int ChangeCount { get; }
 }
 

@@ -1,0 +1,11 @@
+/// <summary>
+/// The base of the text views (the editor document, the output and log views, the hex editor): the command node that their host attaches, and disposal.
+/// </summary>
+public abstract class TextViewBase : ISystematicHolder
+{
+	public ICommandSource SystematicNode { get; set; }
+
+	public virtual void Dispose()
+	{
+	}
+}
