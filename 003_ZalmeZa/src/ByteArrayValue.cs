@@ -1,4 +1,5 @@
 using System;
+using ZalmeZa.Debugging;
 using System.Linq;
 using System.Text;
 

@@ -1,8 +1,8 @@
 using Dravidor.ObjectSystem.Keyboard;
-using ZalmeZa.Editor.TextDocumentCommands;
+using static ZalmeZa.Editor.TextDocumentCommands;
 public static class KeyboardHandler
 {
-	public static bool TryHandleKey(KeyInput.KeyPress c,IEditableDocument d)
+	public static bool TryHandleKey(KeyPress c,IEditableDocument d)
 	{
 		var selection=d.Selection;
 

@@ -14,6 +14,8 @@ public struct KeyPress
 		Modifiers = modifiers;
 		KeyCode = keyCode;
 	}
+
+	public bool HasModifier(PortableKeyModifiers modifier) => (Modifiers & modifier) == modifier;
 }
 
 /// <summary>
