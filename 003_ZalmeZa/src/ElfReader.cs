@@ -507,9 +507,9 @@ public class ElfReader
 				var header32 = ReadStruct<ElfHeader32>(0);
 				// Byte 4 of the identification is the class: 1 gives 32-bit and 2 gives 64-bit.
 				// Any other value leaves header null.
-				if (header32.iov1[4] == 1)
+				if (header32.Ident[4] == 1)
 					header = header32;
-				else if (header32.iov1[4] == 2)
+				else if (header32.Ident[4] == 2)
 				{
 					var header64 = ReadStruct<Elf64Header>(0);
 					header = header64;

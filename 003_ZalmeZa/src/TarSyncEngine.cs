@@ -31,7 +31,7 @@ class TarSyncEngine : SyncEngineBase
 			var errorReader=new ProcessOutputReader(this,tar);
 			tar.IsListening=true;
 			errorReader.OutputLine+=LogLine;
-			upload=PatchProlog(new jm42(),tar.OutputStream,actions,paths,ref stats,sizes,commands);
+			upload=PatchProlog(new TarHeaderBuilder(),tar.OutputStream,actions,paths,ref stats,sizes,commands);
 			tar.OutputStream.Write(new byte[1024],0,1024);
 			tar.SendEof();
 			tar.TryWaitReadable(-1);
@@ -64,7 +64,7 @@ class TarSyncEngine : SyncEngineBase
 			}
 		}
 	}
-	ScriptPayload PatchProlog(jm42 headers,Stream output,List<SyncPlan.SyncAction> update,List<ExtendedPath> filters,ref SyncStatistics stats,FileStamp[] sizes,IEditorCommands commands)
+	ScriptPayload PatchProlog(TarHeaderBuilder headers,Stream output,List<SyncPlan.SyncAction> update,List<ExtendedPath> filters,ref SyncStatistics stats,FileStamp[] sizes,IEditorCommands commands)
 	{
 		var marker=Guid.NewGuid().ToString();
 		var tarFileBuffer=new byte[settings.BufferSize];
@@ -100,7 +100,7 @@ class TarSyncEngine : SyncEngineBase
 								baseTime=SshSession.UnixEpoch;
 								dirTime=baseTime.AddSeconds(u.Argument);
 							}
-							output.Write(headers.ajp1(rtd.Combine(u.Path).Path,true,0,dirTime.AddSeconds(options.Position.tqi1),out padding,null),0,512);
+							output.Write(headers.CreateHeader(rtd.Combine(u.Path).Path,true,0,dirTime.AddSeconds(options.Position.tqi1),out padding,null),0,512);
 						}
 						remotePath=PathHelper.haa1(remotePath,u.Path);
 						rtd=rtd.Combine(u.Path);
@@ -136,7 +136,7 @@ class TarSyncEngine : SyncEngineBase
 								int permissions=permissionLookup!=null?permissionLookup.IndexOf(filters[srcIndex]):mask;
 								sizes[srcIndex]=new FileStamp(fileSize,srcFileTime);
 
-								var hdr=headers.ajp1(rtd.Combine(u.Path).Path,false,fileSize,DateTime.FromFileTimeUtc(srcFileTime),out padding,permissions);
+								var hdr=headers.CreateHeader(rtd.Combine(u.Path).Path,false,fileSize,DateTime.FromFileTimeUtc(srcFileTime),out padding,permissions);
 								output.Write(hdr,0,hdr.Length);
 								startedUpload=true;
 								bool failureEncountered=false;

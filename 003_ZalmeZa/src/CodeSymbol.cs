@@ -1,0 +1,6 @@
+/// <summary>
+/// A code symbol that a command is created for.
+/// </summary>
+public class CodeSymbol
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The input of a converter.
+/// </summary>
+public class ConversionSource
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A build's log.
+/// </summary>
+public interface IBuildLog
+{
+}

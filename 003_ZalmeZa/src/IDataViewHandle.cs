@@ -1,0 +1,6 @@
+/// <summary>
+/// A data view that the development tools display.
+/// </summary>
+public interface IDataViewHandle
+{
+}

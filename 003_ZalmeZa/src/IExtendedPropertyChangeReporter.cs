@@ -1,0 +1,6 @@
+/// <summary>
+/// Reports the property changes of a move.
+/// </summary>
+public interface IExtendedPropertyChangeReporter
+{
+}

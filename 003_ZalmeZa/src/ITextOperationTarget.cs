@@ -1,0 +1,6 @@
+/// <summary>
+/// A breakpoint that a text operation targets.
+/// </summary>
+public interface ITextOperationTarget
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Creates the tracepoint of a selection.
+/// </summary>
+public interface ITracePointFactory
+{
+}

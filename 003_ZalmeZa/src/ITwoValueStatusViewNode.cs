@@ -1,0 +1,6 @@
+/// <summary>
+/// A status view row that shows two values.
+/// </summary>
+public interface ITwoValueStatusViewNode
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// One entry of an ItemHolder.
+/// </summary>
+public class ItemEntry
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// What a request resolver decided for an observer.
+/// </summary>
+public class RequestResolution
+{
+}

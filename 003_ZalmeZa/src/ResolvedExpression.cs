@@ -1,0 +1,6 @@
+/// <summary>
+/// An expression resolved against its parse request.
+/// </summary>
+public class ResolvedExpression
+{
+}

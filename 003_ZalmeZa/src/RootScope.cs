@@ -1,0 +1,6 @@
+/// <summary>
+/// The outermost scope of a scope tree.
+/// </summary>
+public class RootScope
+{
+}

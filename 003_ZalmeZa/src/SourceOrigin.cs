@@ -1,0 +1,6 @@
+/// <summary>
+/// Where a symbol lookup result came from.
+/// </summary>
+public class SourceOrigin
+{
+}

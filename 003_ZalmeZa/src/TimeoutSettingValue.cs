@@ -1,0 +1,6 @@
+/// <summary>
+/// How long a status message stays shown.
+/// </summary>
+public class TimeoutSettingValue
+{
+}
