@@ -20,6 +20,7 @@ public enum ConnectionState4
     Disconnecting = 3,
     Failed = 4,
     Lost = 5,
+    Info = 6,
 }
 
 public enum ExportFormat3

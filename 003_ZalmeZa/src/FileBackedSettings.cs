@@ -12,7 +12,7 @@ public class FileBackedSettings : SettingsStoreBase, IFileSystemSupportStateObje
 	/// The tree last read from disk; saving merges into it so entries that no chunk registered
 	/// survive a rewrite.
 	/// </summary>
-	PersistentSettingTree _NextRoot;
+	SettingsTree _NextRoot;
 	readonly public string FilePath;
 
 	public FileBackedSettings(string filePath, bool load)
@@ -62,7 +62,7 @@ public class FileBackedSettings : SettingsStoreBase, IFileSystemSupportStateObje
 		// A missing file is not an error; defaults remain and no merge base is kept.
 		if (FilePath != null && System.IO.File.Exists(FilePath))
 		{
-			var root = PersistentSettingTree.LoadFromFile(FilePath, false);
+			var root = SettingsTree.Load(FilePath, false);
 			_NextRoot = root;
 			LoadTree(root);
 		}

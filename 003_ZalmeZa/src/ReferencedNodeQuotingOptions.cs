@@ -43,7 +43,7 @@ public class ReferencedNodeQuotingOptions : IQuoteFormatter
 			if (full != null)
 			{
 				_IncludeImportStatements = full.Parameters.IncludeImportStatements;
-				// IncludeParent is stored as IncludeCondensedSiblings, here and in ToQuotingMode.
+				// IncludeParent is stored as IncludeCondensedSiblings, here and in GetQuotingMode.
 				_IncludeParent           = full.Parameters.IncludeCondensedSiblings;
 			}
 		}
@@ -81,7 +81,7 @@ public class ReferencedNodeQuotingOptions : IQuoteFormatter
 		/// <summary>
 		/// Always returns Full mode, whatever mode the configurator started from.
 		/// </summary>
-		public ReferencedNodeQuotingMode ToQuotingMode()
+		public ReferencedNodeQuotingMode GetQuotingMode()
 		{
 			return new ReferencedNodeQuotingMode.Full
 			{

@@ -38,7 +38,7 @@ public abstract class SettingsStoreBase : IFactory2
 			// Defaults apply only when the whole path was matched; a partial match means the saved
 			// tree has no folder for this exact subtree.
 			if (subfolder != null && consumedLength == path.Length)
-				SettingTreeUtil.ApplyFolderValues(_DefaultValuesSource, container, subfolder, new PersistentSettingTree.ValueDecoder(_DefaultValuesSource), ValueFormatter);
+				SettingTreeUtil.ApplyFolderValues(_DefaultValuesSource, container, subfolder, new SettingsTree.SettingLinkResolver(_DefaultValuesSource), ValueFormatter);
 		}
 	}
 
@@ -112,21 +112,21 @@ public abstract class SettingsStoreBase : IFactory2
 
 	protected HashSet<string> RegisteredPaths = new HashSet<string>();
 
-	PersistentSettingTree _DefaultValuesSource;
+	SettingsTree _DefaultValuesSource;
 
-	public PersistentSettingTree CreateFolderTree()
+	public SettingsTree CreateFolderTree()
 	{
-		var newRoot = new PersistentSettingTree(false);
+		var newRoot = new SettingsTree(false);
 		SettingTreeUtil.BuildFolderTree(newRoot.Root, _Root, _DefaultValuesSource?.Root, _Formatter);
 		return newRoot;
 	}
 
-	public void LoadTree(PersistentSettingTree root)
+	public void LoadTree(SettingsTree root)
 	{
 		// Kept so that subtrees registered after loading still receive their saved values.
 		_DefaultValuesSource = root;
 
-		SettingTreeUtil.ApplyTreeValues(root, _Root, root.Root, new PersistentSettingTree.ValueDecoder(root), _Formatter);
+		SettingTreeUtil.ApplyTreeValues(root, _Root, root.Root, new SettingsTree.SettingLinkResolver(root), _Formatter);
 		// Revision is bumped before the chunk notifications, so observers already see the new
 		// value.
 		Revision++;
@@ -227,7 +227,7 @@ public abstract class SettingsStoreBase : IFactory2
 		/// Walks registered nodes, not saved ones: saved folders that match no registered node are
 		/// ignored.
 		/// </summary>
-		public static void ApplyTreeValues(PersistentSettingTree tree, IVirtualItemWithChildren node, VirtualFolder savedFolder, PersistentSettingTree.ValueDecoder decoder, ISettingTreeValueFormatter formatter)
+		public static void ApplyTreeValues(SettingsTree tree, IVirtualItemWithChildren node, VirtualFolder savedFolder, SettingsTree.SettingLinkResolver decoder, ISettingTreeValueFormatter formatter)
 		{
 			foreach (var child in node.DirectChildren)
 			{
@@ -242,7 +242,7 @@ public abstract class SettingsStoreBase : IFactory2
 			}
 		}
 
-		public static void ApplyFolderValues(PersistentSettingTree tree, IEnumerableSetting source, VirtualFolder savedSubtree, PersistentSettingTree.ValueDecoder decoder, ISettingTreeValueFormatter formatter)
+		public static void ApplyFolderValues(SettingsTree tree, IEnumerableSetting source, VirtualFolder savedSubtree, SettingsTree.SettingLinkResolver decoder, ISettingTreeValueFormatter formatter)
 		{
 			// A provider builds nodes on demand, so the saved children drive the walk here instead
 			// of the provider's own items.
@@ -273,12 +273,12 @@ public abstract class SettingsStoreBase : IFactory2
 						continue;
 					}
 
-					if (savedItem is PersistentSettingTree.ValueElement rawValue && (item is ISettingBase))
+					if (savedItem is SettingsTree.ISettingElement rawValue && (item is ISettingBase))
 					{
-						// Base64 values go through the decoder; with a null decoder the setter
+						// Link values go through the resolver; with a null resolver the setter
 						// receives null.
-						if (rawValue.IsBase64)
-							formatter.TrySetNodeValue(item, decoder?.Decode(rawValue.Value));
+						if (rawValue.IsLink)
+							formatter.TrySetNodeValue(item, decoder?.Resolve(rawValue.Value));
 						else
 							formatter.TrySetNodeValue(item, rawValue.Value);
 					}
@@ -313,10 +313,10 @@ public abstract class SettingsStoreBase : IFactory2
 				else if (item is ISettingBase setting)
 				{
 					VirtualPathElement element;
-					// Base64 values from the loaded tree are copied back unchanged, since the
+					// Link values from the loaded tree are copied back unchanged, since the
 					// formatter cannot produce them from the live value.
-					if (defaultValueSource?.TryGetElement(setting.Name) is PersistentSettingTree.ValueElement rawValue && rawValue.IsBase64)
-						element = PersistentSettingTree.CreateValueElement(rawValue.Value, true);
+					if (defaultValueSource?.TryGetElement(setting.Name) is SettingsTree.ISettingElement rawValue && rawValue.IsLink)
+						element = SettingsTree.CreateElement(rawValue.Value, true);
 					else
 					{
 						var currentValue = formatter.NodeValueToString(item);
@@ -324,7 +324,7 @@ public abstract class SettingsStoreBase : IFactory2
 						// from the saved tree.
 						if (currentValue == null)
 							continue;
-						element = PersistentSettingTree.CreateValueElement(currentValue, false);
+						element = SettingsTree.CreateElement(currentValue, false);
 					}
 
 					target.RegisterElementRecursively(setting.Name, element, VirtualFolder.ElementReplacementPolicy.Throw);

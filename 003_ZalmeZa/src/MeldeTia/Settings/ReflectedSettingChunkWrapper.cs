@@ -124,7 +124,11 @@ namespace MeldeTia.Settings
 			/// Throws InvalidCastException if T does not match the boxed field type, so T must be
 			/// the exact field type.
 			/// </summary>
-			public T Value => (T)_Field.GetValue(_Chunk.Object);
+			public T Value
+			{
+				get { return (T)_Field.GetValue(_Chunk.Object); }
+				set { _Field.SetValue(_Chunk.Object, value); }
+			}
 
 			public string Name => _Field.Name;
 

@@ -30,8 +30,8 @@ namespace MeldeTia.Settings
 
 			if (System.IO.File.Exists(filePath))
 			{
-				var root = PersistentSettingTree.LoadFromFile(filePath, false);
-				// Loads with no decoder, so Base64 entries in this file are set to null.
+				var root = SettingsTree.Load(filePath, false);
+				// Loads with no resolver, so link entries in this file are set to null.
 				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(root, tree, root.Root, null, _Formatter);
 			}
 		}
@@ -41,9 +41,9 @@ namespace MeldeTia.Settings
 			if (_Formatter == null)
 				_Formatter = SettingsStoreBase.CreateDefaultFormatter();
 
-			var sink = new PersistentSettingTree(false);
+			var sink = new SettingsTree(false);
 			// No default source is given, so values are always written in formatted form, never as
-			// raw Base64.
+			// links.
 			SettingsStoreBase.SettingTreeUtil.RegisterNodeValues(sink.Root, tree, null, _Formatter);
 			sink.SaveToFile(filePath, CaptureFlags.None, null);
 		}
