@@ -1,6 +1,6 @@
 /// <summary>
-/// The style that a graph record is drawn with.
+/// The style that a graph record is drawn with; an XML source of style settings is one.
 /// </summary>
-public class GraphStyle
+public interface GraphStyle
 {
 }
