@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
+using static DwarfConstants;
 using DebugAttribute = CompilationUnit.DebugEntry.DebugAttribute;
 using AddressAttribute = CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase;
 using StringAttribute = CompilationUnit.DebugEntry.DebugAttribute.StringAttributeBase;

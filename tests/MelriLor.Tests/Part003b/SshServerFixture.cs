@@ -1,0 +1,105 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace MelriLor.Tests.Part003b
+{
+	/// <summary>
+	/// Starts Debian's OpenSSH server on 127.0.0.1 on a free port, with a host key and a client RSA
+	/// key (PEM) made for the run; the current user logs in with the client key.
+	/// </summary>
+	public sealed class SshServerFixture : IDisposable
+	{
+		public readonly string Folder = Path.Combine(Path.GetTempPath(), "melrilor-sshd-" + Guid.NewGuid().ToString("N"));
+		public readonly int Port;
+		public readonly string UserName = Environment.UserName;
+		public string ClientKey => Path.Combine(Folder, "client_rsa");
+		public string HostKey => Path.Combine(Folder, "host_ed25519");
+		readonly Process _Server;
+
+		public SshServerFixture()
+		{
+			Directory.CreateDirectory(Folder);
+			Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f \"{HostKey}\"");
+			Run("ssh-keygen", $"-q -t rsa -b 2048 -m PEM -N \"\" -f \"{ClientKey}\"");
+			File.Copy(ClientKey + ".pub", Path.Combine(Folder, "authorized_keys"));
+			Port = FindFreePort();
+			string config = Path.Combine(Folder, "sshd_config");
+			File.WriteAllLines(config, new[]
+			{
+				"Port " + Port,
+				"ListenAddress 127.0.0.1",
+				"HostKey " + HostKey,
+				"AuthorizedKeysFile " + Path.Combine(Folder, "authorized_keys"),
+				"PidFile " + Path.Combine(Folder, "sshd.pid"),
+				"UsePAM no",
+				"StrictModes no",
+				"PermitRootLogin yes",
+				"PasswordAuthentication no",
+				// Debian's libssh2 1.10 signs with RSA keys as ssh-rsa (SHA-1), which OpenSSH 9 no longer takes
+				// by default.
+				"PubkeyAcceptedAlgorithms +ssh-rsa",
+				"Subsystem sftp /usr/lib/openssh/sftp-server",
+			});
+			if (UserName == "root")
+				Directory.CreateDirectory("/run/sshd");
+			_Server = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f \"{config}\"") { UseShellExecute = false, RedirectStandardError = true });
+			_Server.ErrorDataReceived += (s, e) => { };
+			_Server.BeginErrorReadLine();
+			for (int i = 0; i < 100; i++)
+			{
+				try
+				{
+					using (new TcpClient("127.0.0.1", Port))
+						return;
+				}
+				catch (SocketException)
+				{
+					Thread.Sleep(100);
+				}
+			}
+			throw new Exception("sshd did not start");
+		}
+
+		static int FindFreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		static void Run(string file, string args)
+		{
+			using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+			{
+				p.WaitForExit();
+				if (p.ExitCode != 0)
+					throw new Exception(file + " failed");
+			}
+		}
+
+		public void Dispose()
+		{
+			try
+			{
+				_Server.Kill();
+				_Server.WaitForExit();
+			}
+			catch
+			{
+			}
+			try
+			{
+				Directory.Delete(Folder, true);
+			}
+			catch
+			{
+			}
+		}
+	}
+}
