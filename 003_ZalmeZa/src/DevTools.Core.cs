@@ -1042,7 +1042,7 @@ public class PipeSubscription : IDisposable
 	public PipeSubscription(PipeName pipe, Action<Stream> onRequest)
 	{
 		Pipe = pipe;
-		_Strm = new PipeListener(pipe.Name, s => onRequest(new PipeStream(s)), false);
+		_Strm = new PipeListener(pipe, onRequest);
 	}
 	public void Dispose()
 	{
@@ -1050,29 +1050,3 @@ public class PipeSubscription : IDisposable
 	}
 }
 
-[Serializable]
-public struct PipeName
-{
-	public readonly string Name;
-	public const string TempDirectory = "/tmp";
-
-	PipeName(string name)
-	{
-		Name = name;
-	}
-
-	public static PipeName Create(string name)
-	{
-		return new PipeName(name);
-	}
-
-	public string GetWindowsPipePath()
-	{
-		return @"\\.\pipe\" + Name;
-	}
-
-	public override string ToString()
-	{
-		return Name;
-	}
-}

@@ -1,6 +1,0 @@
-/// <summary>
-/// Creates the tracepoint of a selection.
-/// </summary>
-public interface ITracePointFactory
-{
-}
