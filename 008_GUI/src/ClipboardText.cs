@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 
-public class ClipboardText : je32
+public class ClipboardText : INamedItem2
 {
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool OpenClipboard(IntPtr hWndNewOwner);
@@ -159,4 +159,6 @@ public class ClipboardText : je32
         get => TryGetText(new WindowInteropHelper(Window.GetWindow(_Control)).Handle);
         set => SetText(new WindowInteropHelper(Window.GetWindow(_Control)).Handle, value ?? "");
     }
+
+    string INamedItem2.Title { get => Text; set => Text = value; }
 }

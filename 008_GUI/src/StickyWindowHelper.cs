@@ -113,7 +113,7 @@ public class StickyWindowHelper : AppHost
 
 	public static void LoadStickyStyles(AppHost host)
 	{
-		host.ThemeStyler.dg03(typeof(StickyWindowHelper).Assembly, "Styles/StickyStyles.xaml");
+		host.ThemeStyler.AddPackResource(typeof(StickyWindowHelper).Assembly, "Styles/StickyStyles.xaml");
 	}
 
 	/// <summary>

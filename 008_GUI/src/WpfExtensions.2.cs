@@ -72,15 +72,15 @@ public static class WpfExtensions
 		return new ActionDisposable(self.Pop);
 	}
 
-	public static Color ToColor(this PackedArgb b)
+	public static Color ToColor(this HexColor b)
 	{
-		uint val = b.rko();
+		uint val = b.GetRawValue();
 		// The packed value is read as A in the top byte, then R, G and B. Example: 0x80FF0000 is
 		// half-transparent red.
 		return Color.FromArgb((byte)(val >> 24 & 0xff), (byte)(val >> 16 & 0xff), (byte)(val >> 8 & 0xff), (byte)(val & 0xff));
 	}
 
-	public static PackedArgb ToPackedArgb(this Color c) => new PackedArgb(c.A, c.R, c.G, c.B);
+	public static HexColor ToPackedArgb(this Color c) => new HexColor(c.A, c.R, c.G, c.B);
 
 	public static Rect OffsetBy(this Rect r, Vector d) => new Rect(r.X + d.X, r.Y + d.Y, r.Width, r.Height);
 

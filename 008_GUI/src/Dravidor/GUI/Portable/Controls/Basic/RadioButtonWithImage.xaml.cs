@@ -95,7 +95,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 			}
 
 			// Suffix follows IsRecommended: true sets the note text, false clears it to null.
-			if (IsRecommendedProperty.p5m2(e.Property))
+			if (IsRecommendedProperty.IsProperty(e.Property))
 			{
 				if (IsRecommended)
 					Suffix = " (recommended)";

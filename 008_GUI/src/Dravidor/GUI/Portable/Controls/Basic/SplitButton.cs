@@ -94,7 +94,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 			base.OnPropertyChanged(e);
 			// External changes to IsDropDownOpen open or close the drop-down; changes made inside
 			// ShowDropDown and OnDropDownClosed are skipped by the counter.
-			if (IsDropDownOpenProperty.p5m2(e.Property) && _ProcessingDropDownEvent == 0)
+			if (IsDropDownOpenProperty.IsProperty(e.Property) && _ProcessingDropDownEvent == 0)
 			{
 				if (e.NewValue is bool isOpen)
 				{
