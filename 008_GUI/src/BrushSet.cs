@@ -26,7 +26,7 @@ public class EnumBrushTable<T1> : BrushTable where T1 : struct, Enum
 	}
 }
 
-public class TextStyle
+public class TextStyleSet
 {
 	public readonly Type targetType;
 
@@ -52,7 +52,7 @@ public class TextStyle
 	/// </summary>
 	public readonly StyleRun[] runs;
 
-	public TextStyle(Type enumType, params StyleRun[] styles)
+	public TextStyleSet(Type enumType, params StyleRun[] styles)
 	{
 		targetType = enumType;
 		runs = styles;

@@ -14,7 +14,7 @@ public class ThemeManager : SettingsHostBase
 {
 	string _AppIconUri;
 	public readonly ThemeColorGroup CommonColors;
-	TextStyle _FontSettings;
+	TextStyleSet _FontSettings;
 	readonly List<string> _DefaultStyleSources = new List<string>();
 	Dictionary<Type, IIndexedBrushSource> _CachedColorContainers = new Dictionary<Type, IIndexedBrushSource>();
 	readonly Dictionary<Type, BrushTable> _CommonColorTypes = new Dictionary<Type, BrushTable>();
@@ -170,7 +170,7 @@ public class ThemeManager : SettingsHostBase
 
 	public BrushTable GetColorSource<TColorCode>() => GetColorLookup(typeof(TColorCode)).BrushSource;
 
-	internal TextStyle GetFontSettings(Type type)
+	internal TextStyleSet GetFontSettings(Type type)
 	{
 		if (type == typeof(FontSettingsTarget))
 		{
@@ -178,12 +178,12 @@ public class ThemeManager : SettingsHostBase
 			{
 				// Four runs indexed by style bits: 0 plain, 1 bold, 2 underline, 3 bold with
 				// underline. Slot 0 stays null.
-				var runs = new TextStyle.StyleRun[4];
-				runs[1] = new TextStyle.StyleRun { fontWeight = FontWeights.Bold };
-				runs[2] = new TextStyle.StyleRun { underline = true };
-				runs[3] = new TextStyle.StyleRun { fontWeight = FontWeights.Bold, underline = true };
+				var runs = new TextStyleSet.StyleRun[4];
+				runs[1] = new TextStyleSet.StyleRun { fontWeight = FontWeights.Bold };
+				runs[2] = new TextStyleSet.StyleRun { underline = true };
+				runs[3] = new TextStyleSet.StyleRun { fontWeight = FontWeights.Bold, underline = true };
 				// Built once and then reused; later calls return the same instance.
-				_FontSettings = new TextStyle(type, runs);
+				_FontSettings = new TextStyleSet(type, runs);
 			}
 
 			return _FontSettings;

@@ -20,9 +20,9 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 		private ThemeManager.ColorLookup _FixedBrushes;
 		private ThemeManager.ColorLookup _LastKnownImplicitBrushes;
 		private Type _LastKnownType;
-		private TextStyle _LastKnownImplicitStyles;
+		private TextStyleSet _LastKnownImplicitStyles;
 		private Type _LastKnownStyleType;
-		private TextStyle _ExplicitStyles;
+		private TextStyleSet _ExplicitStyles;
 		private bool _IsSelected;
 		private AppHost _Service;
 		private bool _RebuildPending;
@@ -45,9 +45,9 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 			PropertyOptions.Persistent | PropertyOptions.Cached);
 		public IIndexedBrushSource SimpleBrushes { get => SimpleBrushesProperty.GetValue(this); set => SimpleBrushesProperty.SetValue(this, value); }
 
-		public static readonly TypedProperty<TextStyle> StylesProperty = DependencyPropertyFactory<TextStyle>.RegisterFrameworkProperty<ColoredTextBlockPresenter>("Styles", null,
+		public static readonly TypedProperty<TextStyleSet> StylesProperty = DependencyPropertyFactory<TextStyleSet>.RegisterFrameworkProperty<ColoredTextBlockPresenter>("Styles", null,
 			PropertyOptions.Persistent | PropertyOptions.Cached);
-		public TextStyle Styles { get => StylesProperty.GetValue(this); set => StylesProperty.SetValue(this, value); }
+		public TextStyleSet Styles { get => StylesProperty.GetValue(this); set => StylesProperty.SetValue(this, value); }
 
 		public static readonly TypedProperty<TextDecorationCollection> TextDecorationsProperty = DependencyPropertyFactory<TextDecorationCollection>.RegisterFrameworkProperty<ColoredTextBlockPresenter>("TextDecorations", null,
 			PropertyOptions.None);
@@ -189,7 +189,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 			}
 			else if (StylesProperty.IsProperty(e.Property))
 			{
-				_ExplicitStyles = e.NewValue as TextStyle;
+				_ExplicitStyles = e.NewValue as TextStyleSet;
 				_RebuildPending = true;
 				InvalidateVisual();
 				InvalidateMeasure();
@@ -202,7 +202,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 				_RebuildPending = true;
 		}
 
-		private FormattedText CreateFormattedText(string text, Brush brush, TextStyle.StyleRun format)
+		private FormattedText CreateFormattedText(string text, Brush brush, TextStyleSet.StyleRun format)
 		{
 			Typeface face = format.typeface;
 			// An explicit typeface in the run wins outright; otherwise the control's font is used,
@@ -248,7 +248,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 				}
 			}
 
-			TextStyle styleSet = _ExplicitStyles;
+			TextStyleSet styleSet = _ExplicitStyles;
 
 			if (styleSet == null && styleType != null)
 			{
@@ -278,7 +278,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 
 			// Index lookups go through TryGet, and a missing style set falls back to a default run
 			// that uses the control's font.
-			return new PlacedText(CreateFormattedText(text, colorInfo.foreground ?? Foreground, styleSet?.runs?.TryGet(styleIndex) ?? default(TextStyle.StyleRun)), colorInfo.background ?? Background, pos, colorInfo.transparency, text);
+			return new PlacedText(CreateFormattedText(text, colorInfo.foreground ?? Foreground, styleSet?.runs?.TryGet(styleIndex) ?? default(TextStyleSet.StyleRun)), colorInfo.background ?? Background, pos, colorInfo.transparency, text);
 		}
 
 		private class PlacedText
