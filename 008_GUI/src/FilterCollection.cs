@@ -37,7 +37,7 @@ public class FilterCollection<T1, T2> : NotifyPropertyChangedImpl, ICategoryBase
 
 	public string Summary { get => _Summary; private set { _Summary = value; OnPropertyChanged(nameof(Summary)); } }
 
-	public virtual ICategoryBasedFilterCommand[] GlobalCommands => null;
+	public virtual ZalmeZa.Editor.Suggestions.ICategoryFilterButton[] GlobalCommands => null;
 
 	public void Clear()
 	{

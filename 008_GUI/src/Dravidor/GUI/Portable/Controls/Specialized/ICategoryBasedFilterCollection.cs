@@ -7,6 +7,6 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 		/// One-line text summing up the state of Filters.
 		/// </summary>
 		string Summary { get; }
-		ICategoryBasedFilterCommand[] GlobalCommands { get; }
+		ZalmeZa.Editor.Suggestions.ICategoryFilterButton[] GlobalCommands { get; }
 	}
 }
