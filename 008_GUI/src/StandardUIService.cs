@@ -131,21 +131,21 @@ public class FileDialogService
     /// returns without any window appearing. A timeout of 0 or less always shows the progress
     /// window.
     /// </summary>
-    public IBackgroundOperationContext<T1> RunWithProgress<T1>(IProgress progressTracker, Func<IRunningOperation, T1> operation, int timeout = 100)
+    public TaskOutcome<T1> RunWithProgress<T1>(TaskProgressModel progressTracker, Func<IPersistableEntry, T1> operation, int timeout = 100)
     {
-        var ctx = _owner.Dispatcher.QueueUserWorkItem(operation, progressTracker);
+        var ctx = _owner.Dispatcher.CreateResultTask(operation, progressTracker);
 
         if (timeout > 0)
             ctx.TryWait(timeout);
 
-        var res = ctx.PollResult();
+        var res = ctx.Result2();
         // A result that exists but is not completed still falls through to the progress window.
-        if (res != null && res.Value.IsCompleted())
+        if (res != null && !res.Value.WasCancelled)
             return res.Value;
         var win = new Dravidor.GUI.Portable.Dialogs.ItemizedProgressWindow(_owner, ctx);
         _owner.ShowWindow(win);
         ctx.TryWait(WaitAfterProgressWindowTimeout);
-        res = ctx.PollResult();
+        res = ctx.Result2();
         // No result after the window closes is treated as cancellation, so callers never receive a
         // null result.
         if (res == null)
