@@ -1,10 +1,15 @@
+using ZalmeZa.Editor.Coordinates;
+
 /// <summary>
-/// Is told when a range of text moves.
+/// Told when a piece of text moves, so that it can move the positions it keeps.
 /// </summary>
 public interface IChangeListener2
 {
 	void OnTextMoved(SourceCoordinates start, SourceCoordinates end, SourceCoordinates target);
 
+	/// <summary>
+	/// How a position is carried through a text change.
+	/// </summary>
 	public enum ChangeMode
 	{
 		Default,
