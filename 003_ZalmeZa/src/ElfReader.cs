@@ -507,9 +507,9 @@ public class ElfReader
 				var header32 = ReadStruct<ElfHeader32>(0);
 				// Byte 4 of the identification is the class: 1 gives 32-bit and 2 gives 64-bit.
 				// Any other value leaves header null.
-				if (header32.iov1[4] == 1)
+				if (header32.Ident[4] == 1)
 					header = header32;
-				else if (header32.iov1[4] == 2)
+				else if (header32.Ident[4] == 2)
 				{
 					var header64 = ReadStruct<Elf64Header>(0);
 					header = header64;
@@ -759,7 +759,7 @@ public class ElfReader
 
 	public ElfSymbol[] GetSymbols()
 	{
-		return GetSymbols(SymbolFilter.sge2);
+		return GetSymbols(SymbolFilter.Default);
 	}
 
 	public ElfSymbol[] GetSymbols(SymbolFilter filter, bool adjustAddresses = false)
@@ -780,7 +780,7 @@ public class ElfReader
 			//Adjust symbol addresses based on actual load base addresses
 			for (int i = 0; i < symbols.Length; i++)
 			{
-				var section = Sections.TryGet(symbols[i].y6d2);
+				var section = Sections.TryGet(symbols[i].SectionIndex);
 				if (section != null)
 				{
 					// The delta is the difference between where the section was loaded and its
@@ -788,7 +788,7 @@ public class ElfReader
 					// every symbol in it gains 0x20000000. Symbols whose section index does not
 					// resolve are left as they are.
 					var delta = loadAddresses[section.Index] - section.Address;
-					symbols[i].zkk2 += delta;
+					symbols[i].ValueAddress += delta;
 				}
 			}
 		}

@@ -20,6 +20,7 @@ public enum ConnectionState4
     Disconnecting = 3,
     Failed = 4,
     Lost = 5,
+    Info = 6,
 }
 
 public enum ExportFormat3
@@ -325,6 +326,8 @@ public enum ExpandMode
     None = 0,
     Default = 0,
     Expand = 1,
+    PreferNext = 2,
+    PreferPrevious = 3,
 }
 
 /// <summary>

@@ -399,7 +399,7 @@ public interface IItemList<T1> : System.Collections.Generic.IEnumerable<T1>, Sys
 public interface ISelectionManager : ISession4, ISessionBase, ISystematicHolder, System.IDisposable, IEditorSource
 {
     void Clear();
-    IDocumentSession3 Select(ZalmeZa.Editor.Coordinates.SourceCoordinates position, SelectionMode mode, ITracePointFactory factory = null);
+    IDocumentSession3 Select(ZalmeZa.Editor.Coordinates.SourceCoordinates position, SelectionMode mode, IAnchorAnnotation annotation = null);
     void Collapse();
     ISessionManager Snapshot();
     ZalmeZa.Editor.Coordinates.SourceCoordinates ConvertPosition(TextPosition position);
@@ -1145,7 +1145,7 @@ public interface IEnumCoordinateConverter : IOutlineCursor, ICoordinateConverter
     /// T1 is limited to enum value types, so boxing-free conversions over enum members are
     /// possible.
     /// </summary>
-    ScrollBarTags<T1> ConvertEnum<T1>(IEnumSource<T1> source) where T1 : struct, System.Enum;
+    ScrollBarTags<T1> ConvertEnum<T1>(IHighlightSource<T1> source) where T1 : struct, System.Enum;
 }
 
 public interface ISourceLookup
