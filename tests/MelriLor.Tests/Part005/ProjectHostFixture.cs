@@ -35,11 +35,12 @@ namespace MelriLor.Tests.Part005
 			Registry.SetValue(@"HKEY_CURRENT_USER\Software\Dravidor\CSProjectHost", "Location", HostProgram);
 			Workspace = new ProjectWorkspace(new UIContext(new CommandNode("Shell", null), new Dispatcher()), Root);
 			Host = new PluginHost(new HostServices(Workspace));
-			var opened = new ManualResetEvent(false);
+			var loaded = new ManualResetEvent(false);
 			Project = new CSharpProject(new ProjectCreationContext(ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"),
 				new DocumentPath(Path.Combine(ProjectDirectory, "App.csproj")), new ProjectHosts.ConnectedHost(Workspace), Host));
-			((IObservableTreeNode)Project.Node).Changed += (s, e) => opened.Set();
-			opened.WaitOne(TimeSpan.FromSeconds(60));
+			// The host program starts and loads the project on the loader's thread.
+			Project.Loaded += (s, e) => loaded.Set();
+			loaded.WaitOne(TimeSpan.FromSeconds(60));
 		}
 
 		/// <summary>
