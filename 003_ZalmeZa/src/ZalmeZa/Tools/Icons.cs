@@ -51,6 +51,7 @@ namespace ZalmeZa.Tools
 		VGDBMethod,
 		Function,
 		Variable,
+		Property,
 	}
 
 	public enum CodeReferenceHighlightKind
