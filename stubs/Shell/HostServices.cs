@@ -605,6 +605,28 @@ public class HostServices : FrameworkSpecificProjectContext, IHostServices
 	public DocumentBase OpenDocument(DocumentPath path, IDocumentOwner owner, DocumentOpenFlags flags) => Workspace.Documents.Open(path, owner);
 
 	/// <summary>
+	/// Opens a project's settings file with the provider class that registers the file's root
+	/// element as its extension (the highest priority wins), and keeps the project in the
+	/// workspace.
+	/// </summary>
+	public IPortableProject OpenProject(string file)
+	{
+		string rootElement = System.Xml.Linq.XDocument.Load(file).Root.Name.LocalName;
+		var provider = typeof(HostServices).Assembly.GetTypes()
+			.Where(t => t.GetCustomAttribute<ProjectProviderIDAttribute>() != null)
+			.Select(t => new { Type = t, Extension = t.GetCustomAttributes<PublicProjectExtensionAttribute>().FirstOrDefault(a => a.Extension == rootElement) })
+			.Where(t => t.Extension != null)
+			.OrderByDescending(t => t.Extension.Priority)
+			.FirstOrDefault() ?? throw new NotSupportedException("No project provider opens " + file);
+		var site = new ProjectHosts.ConnectedHost(Workspace);
+		var context = new EditorContext(new CommandNode(Path.GetFileName(file), null));
+		var project = (IPortableProject)Activator.CreateInstance(provider.Type, context, site, new DocumentPath(Path.GetFullPath(file)));
+		site.Project = project;
+		Workspace.Documents.Add(project);
+		return project;
+	}
+
+	/// <summary>
 	/// The project named by the request creates the editor.
 	/// </summary>
 	public void OpenVirtualDocument(VirtualDocumentRequest.ProjectBased request)
