@@ -57,41 +57,6 @@ namespace VisualGDBExpressions
 		bool IsSameValue(IGeneralFormattableData other);
 	}
 
-	public interface IScalarValueProvider
-	{
-		ScalarValue GetScalarValue(out string suffix);
-	}
-
-	public class ScalarValue
-	{
-		public readonly ulong IntegralValue;
-		public readonly double FloatingPointValue;
-		public readonly bool IsFloatingPoint;
-		public readonly int SizeInBits;
-		public readonly bool IsSigned;
-		public readonly bool IsPointer;
-
-		ScalarValue(ulong integral, double floatingPoint, bool isFloatingPoint, int sizeInBits, bool isSigned, bool isPointer)
-		{
-			IntegralValue = integral;
-			FloatingPointValue = floatingPoint;
-			IsFloatingPoint = isFloatingPoint;
-			SizeInBits = sizeInBits;
-			IsSigned = isSigned;
-			IsPointer = isPointer;
-		}
-
-		public static ScalarValue CreateFloatingPoint(double value)
-		{
-			return new ScalarValue(0, value, true, 64, true, false);
-		}
-
-		public static ScalarValue CreateIntegral(ulong value, int sizeInBits, bool isSigned, bool isPointer)
-		{
-			return new ScalarValue(value, value, false, sizeInBits, isSigned, isPointer);
-		}
-	}
-
 	/// <summary>
 	/// An extra view of an expression's value that the front end offers.
 	/// </summary>

@@ -1,0 +1,7 @@
+namespace VisualGDBExpressions
+{
+	public interface IScalarValueProvider
+	{
+		ScalarValue GetScalarValue(out string suffix);
+	}
+}
