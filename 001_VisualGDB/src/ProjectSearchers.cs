@@ -17,6 +17,10 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Xilinx;
 using VisualGDB.Integration.RaspberryPi.Subsystems;
 using VisualGDB.Interfaces;
+using VisualGDBExtensibility;
+using LiveMemoryDataProvider = VisualGDBExtensibility.LiveWatch.LiveMemoryDataProvider;
+using ILiveMemoryEvaluator = VisualGDBExtensibility.LiveWatch.ILiveMemoryEvaluator;
+using LiveMemoryManager = VisualGDBExtensibility.LiveWatch.LiveMemoryManager;
 
 internal static class PicoSdkProjectFactory
 {

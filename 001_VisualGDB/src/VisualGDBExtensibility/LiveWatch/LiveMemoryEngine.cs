@@ -80,7 +80,7 @@ namespace VisualGDBExtensibility.LiveWatch
 	/// Reads the memory of the debugged program while it runs. On Linux a running process is read
 	/// through /proc/PID/mem; a stopped one through gdb.
 	/// </summary>
-	public class LiveMemoryManager
+	public partial class LiveMemoryManager
 	{
 		readonly MemoryCache _Memory;
 		EventHandler<EngineState> _StateChanged;

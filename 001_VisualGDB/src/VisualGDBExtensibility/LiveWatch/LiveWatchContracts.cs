@@ -149,7 +149,7 @@ namespace VisualGDBExtensibility.LiveWatch
 	/// A watched memory range written as 0xADDRESS or 0xADDRESS:BITS (8, 16, 32 or 64 bits,
 	/// little-endian).
 	/// </summary>
-	public struct ExpressionValue2
+	public partial struct ExpressionValue2
 	{
 		public string Expression;
 		public ulong BaseAddress;
