@@ -76,6 +76,8 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 
 	internal PortableHost PortableHost => HostEnvironment;
 
+	internal ProjectContext Context => new ProjectContext(HostEnvironment);
+
 	public bool HasProvider => _ProjectSettings != null;
 
 	public event EventHandler ConfigurationChanged;

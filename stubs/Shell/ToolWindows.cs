@@ -38,6 +38,14 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		BuildLog,
 	}
 
+	/// <summary>
+	/// The debugger's own tool windows.
+	/// </summary>
+	public enum DebugToolWindowType
+	{
+		Breakpoints,
+	}
+
 	public static class FilesToolWindow
 	{
 		/// <summary>
@@ -132,12 +140,13 @@ public class ToolWindowManager
 	public TContent CreateToolWindow<TType, TContent>(TType type, ToolWindowShowMode mode, object argument) where TType : Enum where TContent : class => RunOpeningHandler<TType, TContent>(type, OpeningReason.UserActivation, argument);
 
 	/// <summary>
-	/// The shell's own windows; the stand-in makes them on first use.
+	/// The shell's own windows; the stand-in makes the project tree window on first use and keeps
+	/// the others as opened.
 	/// </summary>
-	public object ShowToolWindow(Dravidor.IDE.GUI.ToolWindows.CommonToolWindowType type, object activation)
+	public object ShowToolWindow(Enum type, object activation)
 	{
 		if (!_Opened.TryGetValue(type, out var content))
-			_Opened[type] = content = type == Dravidor.IDE.GUI.ToolWindows.CommonToolWindowType.Files ? new Dravidor.IDE.GUI.ToolWindows.FilesToolWindow.ViewModel() : null;
+			_Opened[type] = content = Equals(type, Dravidor.IDE.GUI.ToolWindows.CommonToolWindowType.Files) ? new Dravidor.IDE.GUI.ToolWindows.FilesToolWindow.ViewModel() : null;
 		return content;
 	}
 

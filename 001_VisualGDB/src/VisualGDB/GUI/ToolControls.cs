@@ -10,6 +10,26 @@ namespace VisualGDB.GUI.Portable.Debugging
 		UserRequest,
 	}
 
+	/// <summary>
+	/// The GDB session window that is open, if any.
+	/// </summary>
+	public class GdbSessionWindowTracker
+	{
+		public static readonly GdbSessionWindowTracker Instance = new GdbSessionWindowTracker();
+
+		GDBSessionToolControl.ModelImpl _Window;
+
+		public GDBSessionToolControl.ModelImpl TryGetWindow() => _Window;
+
+		internal void Track(GDBSessionToolControl.ModelImpl window) => _Window = window;
+
+		internal void Untrack(GDBSessionToolControl.ModelImpl window)
+		{
+			if (_Window == window)
+				_Window = null;
+		}
+	}
+
 	public static class GDBSessionToolControl
 	{
 		/// <summary>
@@ -22,7 +42,12 @@ namespace VisualGDB.GUI.Portable.Debugging
 			public ModelImpl(ISystematicNode node, HostServices services, SessionManager sessions)
 			{
 				_Node = node;
+				GdbSessionWindowTracker.Instance.Track(this);
 			}
+
+			public GDBSessionActivationReason? LastActivation { get; private set; }
+
+			public void Activate(GDBSessionActivationReason? reason) => LastActivation = reason;
 
 			public IProgressSource Progress { get; } = new SessionProgress();
 
@@ -36,7 +61,11 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 			public void OnSessionStarting(GdbSession session) => Session = session;
 
-			public void Dispose() => Disposed?.Invoke(this, EventArgs.Empty);
+			public void Dispose()
+			{
+				GdbSessionWindowTracker.Instance.Untrack(this);
+				Disposed?.Invoke(this, EventArgs.Empty);
+			}
 
 			class SessionProgress : IProgressSource
 			{
