@@ -53,6 +53,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		HostEnvironment = HostHelpers.CurrentHost;
 		_Dispatcher = HostEnvironment.Workspace.GetBackgroundDispatcher();
 		_Engine = new VisualGDBEngine();
+		Options = new ProjectOptions();
 		_StatusHostElementID = file.FileName;
 		_NodeIndex = new ProjectNodeIndex();
 		_Node = new ProjectNode(this, _NodeIndex, null, null);
