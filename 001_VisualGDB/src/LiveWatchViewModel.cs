@@ -207,9 +207,8 @@ class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, 
                 _PendingState = newState;
 
             // Only the first pass after a GUI tick schedules an update; later passes just
-            // overwrite _PendingState. The counter is never reset here, so scheduling depends on
-            // it being cleared elsewhere, otherwise only the very first pass ever schedules.
-            if (_NumberOfRecentChildren++ == 0)
+            // overwrite _PendingState. The GUI tick clears the counter.
+            if (Interlocked.Increment(ref _NumberOfRecentChildren) == 1)
                 _Session.ScheduleVariableUpdate(this);
         }
         catch (Exception ex)
@@ -241,6 +240,7 @@ class LiveWatchViewModel : WatchNode, IPeriodicallyUpdatedItem, IEditableValue, 
 
     public void PerformPeriodicUpdatesFromGUIThread()
     {
+        Interlocked.Exchange(ref _NumberOfRecentChildren, 0);
         // Swap to null so children produced by the background pass are applied once; a second GUI
         // tick without a new background pass finds null and does nothing.
         var nodesAwaitingChildren = System.Threading.Interlocked.Exchange(ref _NodesAwaitingNewChildren, null);
