@@ -181,7 +181,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		if (request is LocationRequest.ByLocation byLocation)
 		{
-			ulong? address = byLocation.Location?.Offset;
+			ulong? address = byLocation.Location?.Address;
 			if (address.HasValue)
 				return address.Value;
 
