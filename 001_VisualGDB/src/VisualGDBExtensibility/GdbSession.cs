@@ -195,7 +195,17 @@ namespace VisualGDBExtensibility
 		void DispatchEvents()
 		{
 			foreach (Action action in _Events.GetConsumingEnumerable())
-				action();
+			{
+				// A failing handler is logged; the events after it are still delivered.
+				try
+				{
+					action();
+				}
+				catch (Exception ex)
+				{
+					Log.Add("Event handler failed: " + ex);
+				}
+			}
 		}
 
 		void Raise(Action action)
