@@ -264,7 +264,8 @@ namespace VisualGDBExtensibility
 	}
 
 	/// <summary>
-	/// Everything that passed between the front end and gdb, kept in memory and in a log file.
+	/// Everything that passed between the front end and gdb; written to a log file when a report
+	/// asks for it.
 	/// </summary>
 	public class SessionLog
 	{
@@ -279,16 +280,7 @@ namespace VisualGDBExtensibility
 		public void Add(string line)
 		{
 			lock (_Lines)
-			{
 				_Lines.Add(line);
-				try
-				{
-					File.AppendAllText(_FileName, line + Environment.NewLine);
-				}
-				catch (IOException)
-				{
-				}
-			}
 		}
 
 		public string[] Lines
@@ -302,8 +294,15 @@ namespace VisualGDBExtensibility
 
 		public IEnumerable<string> GetLogFiles()
 		{
-			if (File.Exists(_FileName))
-				yield return _FileName;
+			try
+			{
+				File.WriteAllLines(_FileName, Lines);
+			}
+			catch (IOException)
+			{
+				return new string[0];
+			}
+			return new[] { _FileName };
 		}
 
 		public SessionReport CreateReport(string title)
