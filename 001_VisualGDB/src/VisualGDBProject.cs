@@ -77,7 +77,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 
 	internal PortableHost PortableHost => HostEnvironment;
 
-	internal ProjectContext Context => new ProjectContext(HostEnvironment);
+	internal ProjectContext Context => new ProjectContext(HostEnvironment, (_ProjectSettings as VisualGDBProjectSettingsImpl)?.Settings);
 
 	public bool HasProvider => _ProjectSettings != null;
 

@@ -38,6 +38,8 @@ public class VisualGDBProjectSettingsImpl : ProjectConfiguration, IProjectConver
 		_Tree = CreateTree();
 	}
 
+	public VisualGDBProjectSettings2 Settings => _Settings;
+
 	public static VisualGDBProjectSettingsImpl Load(IProjectSource source, VisualGDBProjectSettings2 settings, IProjectConverterContext context) => new VisualGDBProjectSettingsImpl(settings);
 
 	CMakeBuildSubsystemSettings CMake => _Settings.Build as CMakeBuildSubsystemSettings;

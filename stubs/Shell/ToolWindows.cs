@@ -38,14 +38,6 @@ namespace Dravidor.IDE.GUI.ToolWindows
 		BuildLog,
 	}
 
-	/// <summary>
-	/// The debugger's own tool windows.
-	/// </summary>
-	public enum DebugToolWindowType
-	{
-		Breakpoints,
-	}
-
 	public static class FilesToolWindow
 	{
 		/// <summary>

@@ -72,6 +72,10 @@ namespace VisualGDB
 	[XmlInclude(typeof(EmbeddedDebugSubsystemSettings))]
 	public abstract class DebugSubsystemSettings
 	{
+		/// <summary>
+		/// The threads of an RTOS are listed only when the debugger asks for them.
+		/// </summary>
+		public bool EnableDelayedVirtualThreadLoading;
 	}
 
 	/// <summary>

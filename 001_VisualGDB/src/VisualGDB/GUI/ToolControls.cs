@@ -10,26 +10,6 @@ namespace VisualGDB.GUI.Portable.Debugging
 		UserRequest,
 	}
 
-	/// <summary>
-	/// The GDB session window that is open, if any.
-	/// </summary>
-	public class GdbSessionWindowTracker
-	{
-		public static readonly GdbSessionWindowTracker Instance = new GdbSessionWindowTracker();
-
-		GDBSessionToolControl.ModelImpl _Window;
-
-		public GDBSessionToolControl.ModelImpl TryGetWindow() => _Window;
-
-		internal void Track(GDBSessionToolControl.ModelImpl window) => _Window = window;
-
-		internal void Untrack(GDBSessionToolControl.ModelImpl window)
-		{
-			if (_Window == window)
-				_Window = null;
-		}
-	}
-
 	public static class GDBSessionToolControl
 	{
 		/// <summary>
@@ -61,11 +41,7 @@ namespace VisualGDB.GUI.Portable.Debugging
 
 			public void OnSessionStarting(GdbSession session) => Session = session;
 
-			public void Dispose()
-			{
-				GdbSessionWindowTracker.Instance.Untrack(this);
-				Disposed?.Invoke(this, EventArgs.Empty);
-			}
+			public void Dispose() => Disposed?.Invoke(this, EventArgs.Empty);
 
 			class SessionProgress : IProgressSource
 			{
