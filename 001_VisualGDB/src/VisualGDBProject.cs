@@ -32,7 +32,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 	readonly IPortableProjectSite _Host;
 	IProjectCommands _Commands;
 	readonly DocumentPath _ProjectPath;
-	IPortableProjectConfiguration _ActiveConfiguration;
+	IProjectConfiguration _ActiveConfiguration;
 	ProjectProfile _Profile;
 	public readonly ProjectOptions Options;
 	internal PortableHost HostEnvironment;
@@ -183,7 +183,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 
 	public DocumentPath ProjectPath => _ProjectPath;
 
-	public IPortableProjectConfiguration[] Configurations
+	public IProjectConfiguration[] Configurations
 	{
 		get { return _ProjectSettings?.GetConfigurationSet().GetAll()?.ArraySelect(CreateConfigurationItem); }
 	}
@@ -205,7 +205,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		get { return (_ProjectSettings as ProjectConfiguration)?.GetReferencedProjects(); }
 	}
 
-	public IPortableProjectConfiguration ActiveConfiguration
+	public IProjectConfiguration ActiveConfiguration
 	{
 		get { return _ActiveConfiguration; }
 		// The value is stored even when it is not one of this project's items. In that case the
@@ -601,7 +601,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		}
 	}
 
-	private class ProjectConfigurationItem : IPortableProjectConfiguration
+	private class ProjectConfigurationItem : IProjectConfiguration
 	{
 		VisualGDBProject _Owner;
 		public readonly IBuildConfiguration Item;

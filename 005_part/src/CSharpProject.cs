@@ -82,9 +82,9 @@ public class CSharpProject : DockedEditorBase, IPortableProject, IDocument, IDis
 	/// <summary>
 	/// The C# project builds through MSBuild in the host, so it offers the shell no configurations.
 	/// </summary>
-	public IPortableProjectConfiguration[] Configurations => null;
+	public IProjectConfiguration[] Configurations => null;
 
-	public IPortableProjectConfiguration ActiveConfiguration { get; set; }
+	public IProjectConfiguration ActiveConfiguration { get; set; }
 
 	/// <summary>
 	/// True once the host has loaded the project; Loaded is raised then.

@@ -95,7 +95,7 @@ public interface IReloadableProject
 	void Reset();
 }
 
-public interface IPortableProjectConfiguration
+public interface IProjectConfiguration
 {
 	string Name { get; }
 	IBuildOperation CreateOperation(BuildActivityExecutionOptions options, IBuildLogger logger);
@@ -122,8 +122,8 @@ public interface IPortableProject : IDocumentOwner
 	IPortableProjectSite Host { get; }
 	IProjectCommands Commands { get; }
 	DocumentPath ProjectPath { get; }
-	IPortableProjectConfiguration[] Configurations { get; }
-	IPortableProjectConfiguration ActiveConfiguration { get; set; }
+	IProjectConfiguration[] Configurations { get; }
+	IProjectConfiguration ActiveConfiguration { get; set; }
 	IDocumentProvider DocumentProvider { get; }
 	bool IsReady { get; }
 	event EventHandler Loaded;
