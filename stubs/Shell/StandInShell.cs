@@ -3,6 +3,7 @@
 // attached as a portable project host, and opens projects and language drivers for them.
 using System;
 using System.IO;
+using CppProjectEngine.Interfaces;
 using Dravidor.GUI.Portable.Dialogs;
 
 public class StandInShell
@@ -15,19 +16,22 @@ public class StandInShell
 	public readonly MessageBoxLog MessageBoxes = new MessageBoxLog();
 	public IPortableProjectHost[] PortableHosts { get; private set; }
 
+	readonly string _ConfigurationDirectory;
+
 	/// <summary>
-	/// The shell keeps its settings under configurationDirectory; languageDrivers gives the
-	/// driver of a language id.
+	/// The shell keeps its settings under configurationDirectory. A language's driver is the code
+	/// services driver that the component registry lists under its id.
 	/// </summary>
-	public StandInShell(string configurationDirectory, Func<string, object> languageDrivers)
+	public StandInShell(string configurationDirectory)
 	{
+		_ConfigurationDirectory = configurationDirectory;
 		var dispatcher = new Dispatcher();
 		UIContext = new UIContext(new CommandNode("Shell", null), dispatcher);
 		Workspace = new ProjectWorkspace(UIContext, AppDomain.CurrentDomain.BaseDirectory);
 		Services = new HostServices(Workspace);
 		Services.Core.Shell.ConfigurationDirectory = configurationDirectory;
 		Directory.CreateDirectory(configurationDirectory);
-		Host = new IDEHost(Services, new PortableHostObject(dispatcher, MessageBoxes), languageDrivers);
+		Host = new IDEHost(Services, new PortableHostObject(dispatcher, MessageBoxes), FindLanguageDriver);
 		Core = new VisualGDBProjectCore(UIContext, Host);
 	}
 
@@ -37,6 +41,26 @@ public class StandInShell
 	public IPortableProjectHost[] Start() => PortableHosts = Core.AttachPlugins<IPortableProjectHost>();
 
 	public IPortableProject OpenProject(string settingsFile) => Services.OpenProject(settingsFile);
+
+	/// <summary>
+	/// The registry is made by scanning the program once; the driver is built for the shell's C/C++
+	/// workspace.
+	/// </summary>
+	object FindLanguageDriver(string languageID)
+	{
+		string program = typeof(StandInShell).Assembly.Location;
+		string basePath = Path.GetDirectoryName(program);
+		string registryFile = Path.Combine(_ConfigurationDirectory, ComponentRegistry.RegistryFileName);
+		if (!File.Exists(registryFile))
+			XmlSerializationHelper.SaveFile(ComponentRegistry.ScanSnapshot(basePath, new[] { program }), registryFile);
+		var props = new VisualGdbLanguageServiceProps
+		{
+			Project = new CppProject(_ConfigurationDirectory, null),
+			WorkspaceSettings = new CppProjectEngine.CLion.CLionLikeWorkspaceSettings(),
+			DocumentLifetimes = new DocumentLifetimes(),
+		};
+		return new ComponentRegistry(basePath, registryFile).GetComponent<VisualGdbLanguageServiceProps, ICodeOrganizationService>(languageID)?.Convert(props);
+	}
 
 	/// <summary>
 	/// The message boxes that the shell has shown.
