@@ -1,0 +1,108 @@
+// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
+#if PART001_IN_BUILD
+using System.IO;
+using System.Linq;
+using Dravidor.ProjectSystem.VisualGDB;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Interfaces;
+using Xunit;
+
+namespace MelriLor.Tests.Part001
+{
+	[Collection("Part001 shell")]
+	public class PortableHostTests
+	{
+		[Fact]
+		public void TheShellCreatesTheHostWhichRegistersItsToolWindowsCommandTargetAndCppDriver()
+		{
+			using (var fixture = new ShellFixture())
+			{
+				var manager = fixture.Shell.Services.ToolWindowManager;
+				Assert.Equal(new object[] { PortableVisualGDBDebugToolWindowType.GDBSession, PortableVisualGDBDebugToolWindowType.PeripheralRegisters, PortableVisualGDBToolWindowType.CombinedOutput, PortableVisualGDBToolWindowType.XSCTSession }, manager.RegisteredTypes.Cast<object>().ToArray());
+				var target = Assert.IsType<PortableHost.DebugCommandTargetImpl>(Assert.Single(manager.SystematicNode.Targets));
+				Assert.Equal(VisualCommandStatus.HiddenUnconditionally, target.CanShowToolWindow(PortableVisualGDBToolWindowType.XSCTSession));
+				var bridge = (DebugHostBridge)fixture.Host.GetHost();
+				bridge.ShowGdbSessionWindow(null);
+				Assert.True(manager.IsOpen(PortableVisualGDBDebugToolWindowType.GDBSession));
+				Assert.NotNull(bridge.Progress);
+				var launch = new XSCTLaunchOptions();
+				bridge.AttachSessionAsync(launch);
+				Assert.Equal(VisualCommandStatus.Enabled, target.CanShowToolWindow(PortableVisualGDBToolWindowType.XSCTSession));
+				Assert.Same(launch, manager.RunOpeningHandler<PortableVisualGDBToolWindowType, VisualGDB.GUI.Portable.ToolWindows.XSCTSessionToolControl.ControllerImpl>(PortableVisualGDBToolWindowType.XSCTSession, OpeningReason.UserActivation, null).AttachedSession);
+				Assert.IsType<CppLanguageService>(fixture.Host.cppDriver);
+				Assert.Same(fixture.Host, HostHelpers.CurrentHost);
+				Assert.False(fixture.Host.HasLicense);
+			}
+		}
+
+		[Fact]
+		public void TheConfigureLogWritesToTheBuildLogAndReportsTheResult()
+		{
+			using (var fixture = new ShellFixture())
+			{
+				var project = fixture.OpenProject();
+				var log = (IConfigurationLog)fixture.Host.GetHost().GetTextEditorFor(new RerunRequest(fixture.SettingsFile));
+				log.WriteLine("configuring");
+				using (var scope = log.BeginScope(new ZalmeZa.Commands.CommandLineAction { Command = "cmake" }, "cmake"))
+					scope.WriteScopedLine("-- Configuring done");
+				log.MarkFailed();
+				log.Dispose();
+
+				var session = fixture.Shell.Services.IDE.GetBuildManager().Sessions.GetAll().Single();
+				var engine = (SimpleVGDBCMakeOperationController)session.GetSource();
+				var lines = engine.Outputs.Single().Lines.Select(l => l.Text.Text).ToArray();
+				Assert.Equal(3, lines.Length);
+				Assert.Equal("configuring", lines[0]);
+				Assert.StartsWith("cmake: cmake", lines[1]);
+				Assert.Equal("-- Configuring done", lines[2]);
+				Assert.Equal(false, session.Operations.Single().Succeeded);
+				Assert.Equal(ToolWindowTypes.Errors, engine.VisibleOutputType);
+				Assert.Same(session, fixture.Shell.Services.IDE.GetBuildManager().Sessions.Selected);
+				Assert.Equal("reload", session.PostBuildLinks.Single().ID);
+			}
+		}
+
+		[Fact]
+		public void SettingsAndTheProviderOfNewCMakeProjects()
+		{
+			using (var fixture = new ShellFixture())
+			{
+				var settings = (ManagedVisualGDBSettings)fixture.Host.Settings;
+				settings.Save();
+				Assert.True(File.Exists(Path.Combine(fixture.Root, "config", "VisualGDBSettings.tree")));
+
+				var provider = new XilinxVitisProjectProvider();
+				string esp = Path.Combine(fixture.Root, "blink");
+				Directory.CreateDirectory(esp);
+				File.WriteAllText(Path.Combine(esp, "CMakeLists.txt"), "include($ENV{IDF_PATH}/tools/cmake/project.cmake)\nproject(blink)\n");
+				var espSettings = provider.CreateProjectSettings(new CMakeProjectOpenContext { ProjectDirectory = esp });
+				Assert.Equal(Path.Combine(esp, "blink.vgdbcmake"), espSettings.FileName);
+				Assert.Equal("com.dravidor.arm.portable.openocd.esp32", ((EmbeddedDebugSubsystemSettings)espSettings.Debug).DebugMethod.ID);
+
+				string plain = Path.Combine(fixture.Root, "plain");
+				Directory.CreateDirectory(plain);
+				var plainSettings = provider.CreateProjectSettings(new CMakeProjectOpenContext { ProjectDirectory = plain });
+				Assert.Equal("arm-none-eabi", plainSettings.Build.ToolchainID);
+				Assert.Equal("com.dravidor.arm.portable.openocd", ((EmbeddedDebugSubsystemSettings)plainSettings.Debug).DebugMethod.ID);
+
+				var methods = new System.Collections.Generic.List<BSPEngine.LoadedBSP.LoadedDebugMethod>();
+				provider.LoadDebugMethods(null, methods);
+				Assert.Equal(new[] { "com.dravidor.arm.portable.openocd", "com.dravidor.arm.portable.openocd.esp32", "com.dravidor.arm.portable.segger" }, methods.Select(m => m.ID).ToArray());
+				Assert.IsType<ESP8266DebugPackage.ESP32DebugController>(methods[1].Controller);
+			}
+		}
+
+		class RerunRequest : IRerunActionDescriptor
+		{
+			public RerunRequest(string projectFile)
+			{
+				ProjectToBuild = projectFile;
+			}
+
+			public string ProjectToBuild { get; }
+			public string ProjectFile => ProjectToBuild;
+			public string SourceDirectory => Path.GetDirectoryName(ProjectToBuild);
+		}
+	}
+}
+#endif

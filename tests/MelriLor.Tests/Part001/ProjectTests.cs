@@ -1,0 +1,52 @@
+// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
+#if PART001_IN_BUILD
+using System.IO;
+using System.Linq;
+using Xunit;
+using ZalmeZa.Documents;
+
+namespace MelriLor.Tests.Part001
+{
+	[Collection("Part001 shell")]
+	public class ProjectTests
+	{
+		[Fact]
+		public void TheProjectLoadsItsSettingsShowsItsTreeAndConfigurationsAndBuilds()
+		{
+			using (var fixture = new ShellFixture())
+			{
+				var project = fixture.OpenProject();
+				Assert.True(project.HasProvider);
+				Assert.IsType<VisualGDBProjectSettingsImpl>(project.BuildService);
+
+				Assert.Equal(new[] { "CMakeLists.txt", "main.c" }, project.Node.GetChildren(ChildQueryOptions.Default).Select(n => n.Name).ToArray());
+				var main = new DocumentPath(Path.Combine(fixture.ProjectDirectory, "main.c"));
+				Assert.Equal(new[] { "main.c" }, project.FindDocument(main).Names);
+				Assert.Equal(2000, project.GetOrderHint(main));
+				Assert.False(project.FindDocument(new DocumentPath(fixture.SettingsFile)).IsValid());
+
+				Assert.Equal(new[] { "Debug", "Release" }, project.Configurations.Select(c => c.Name).ToArray());
+				Assert.Equal(true, project.Build(false));
+				Assert.True(File.Exists(Path.Combine(fixture.ProjectDirectory, "build", "Debug", "demo")));
+				Assert.Equal(new[] { "CMakeLists.txt", "main.c" }, project.Node.GetChildren(ChildQueryOptions.Default).Select(n => n.Name).ToArray());
+			}
+		}
+
+		[Fact]
+		public void ABrokenSettingsFileLeavesAnErrorOnTheRootNode()
+		{
+			using (var fixture = new ShellFixture())
+			{
+				fixture.OpenProject().Dispose();
+				File.WriteAllText(fixture.SettingsFile, "<VisualGDBProjectSettings2><Build>");
+				var project = (VisualGDBProject)fixture.Shell.OpenProject(fixture.SettingsFile);
+				Assert.False(project.HasProvider);
+				Assert.Equal("demo.vgdbproj", project.Node.Name);
+				Assert.Equal(MeldeTia.StatusReportType.Error, project.Node.Image.Icon);
+				Assert.True(project.Node.ActivateDefault());
+				Assert.Single(fixture.Shell.MessageBoxes.Messages);
+			}
+		}
+	}
+}
+#endif
