@@ -129,6 +129,20 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 
 		[Fact]
+		public void InterruptStopsTheRunningProgram()
+		{
+			GdbSession session = target.Start("0 run");
+			target.NextStop();
+			session.Continue();
+			System.Threading.Thread.Sleep(300);
+			session.Interrupt();
+			var signal = Assert.IsType<GdbStopReason.Signal>(target.NextStop().Reason);
+			Assert.Equal("SIGINT", signal.Name);
+			Assert.False(signal.IsFatal);
+			Assert.True(session.SessionWrapper.GetProcess().IsStopped());
+		}
+
+		[Fact]
 		public void ProgramExitCodeIsReported()
 		{
 			GdbSession session = target.Start("7");
