@@ -22,7 +22,12 @@ namespace VisualGDB.GUI.Portable.Debugging
 			public ModelImpl(ISystematicNode node, HostServices services, SessionManager sessions)
 			{
 				_Node = node;
+				GdbSessionWindowTracker.Instance.Track(this);
 			}
+
+			public GDBSessionActivationReason? LastActivation { get; private set; }
+
+			public void Activate(GDBSessionActivationReason? reason) => LastActivation = reason;
 
 			public IProgressSource Progress { get; } = new SessionProgress();
 
