@@ -33,6 +33,34 @@ namespace MelriLor.Tests.Part001
 		}
 
 		[Fact]
+		public void AConfigurationsBuildOperationReportsACompileErrorAsAFailedBuild()
+		{
+			using (var fixture = new ShellFixture())
+			{
+				var project = fixture.OpenProject();
+				File.WriteAllText(Path.Combine(fixture.ProjectDirectory, "main.c"), "int main(void) { return missing; }\n");
+				var log = new BuildLog();
+				var release = project.Configurations.Single(c => c.Name == "Release");
+				using (var operation = release.CreateOperation(new BuildActivityExecutionOptions { BuildType = ZalmeZa.Building.VirtualProjectBuildType.Build }, log))
+					Assert.False(operation.TryExecute(null));
+				Assert.Contains(log.Lines, l => l.Contains("missing"));
+				Assert.Equal("Build failed", log.Lines.Last());
+				Assert.False(File.Exists(Path.Combine(fixture.ProjectDirectory, "build", "Release", "demo")));
+			}
+		}
+
+		class BuildLog : IBuildLogger
+		{
+			public readonly System.Collections.Generic.List<string> Lines = new System.Collections.Generic.List<string>();
+
+			public void WriteLine(string line)
+			{
+				lock (Lines)
+					Lines.Add(line);
+			}
+		}
+
+		[Fact]
 		public void ABrokenSettingsFileLeavesAnErrorOnTheRootNode()
 		{
 			using (var fixture = new ShellFixture())
