@@ -32,7 +32,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 	readonly IPortableProjectSite _Host;
 	IProjectCommands _Commands;
 	readonly DocumentPath _ProjectPath;
-	IPortableProjectConfiguration _ActiveConfiguration;
+	IProjectConfiguration _ActiveConfiguration;
 	ProjectProfile _Profile;
 	public readonly ProjectOptions Options;
 	internal PortableHost HostEnvironment;
@@ -53,6 +53,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		HostEnvironment = HostHelpers.CurrentHost;
 		_Dispatcher = HostEnvironment.Workspace.GetBackgroundDispatcher();
 		_Engine = new VisualGDBEngine();
+		Options = new ProjectOptions();
 		_StatusHostElementID = file.FileName;
 		_NodeIndex = new ProjectNodeIndex();
 		_Node = new ProjectNode(this, _NodeIndex, null, null);
@@ -75,6 +76,8 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 	}
 
 	internal PortableHost PortableHost => HostEnvironment;
+
+	internal ProjectContext Context => new ProjectContext(HostEnvironment, (_ProjectSettings as VisualGDBProjectSettingsImpl)?.Settings);
 
 	public bool HasProvider => _ProjectSettings != null;
 
@@ -180,7 +183,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 
 	public DocumentPath ProjectPath => _ProjectPath;
 
-	public IPortableProjectConfiguration[] Configurations
+	public IProjectConfiguration[] Configurations
 	{
 		get { return _ProjectSettings?.GetConfigurationSet().GetAll()?.ArraySelect(CreateConfigurationItem); }
 	}
@@ -202,7 +205,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		get { return (_ProjectSettings as ProjectConfiguration)?.GetReferencedProjects(); }
 	}
 
-	public IPortableProjectConfiguration ActiveConfiguration
+	public IProjectConfiguration ActiveConfiguration
 	{
 		get { return _ActiveConfiguration; }
 		// The value is stored even when it is not one of this project's items. In that case the
@@ -598,7 +601,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		}
 	}
 
-	private class ProjectConfigurationItem : IPortableProjectConfiguration
+	private class ProjectConfigurationItem : IProjectConfiguration
 	{
 		VisualGDBProject _Owner;
 		public readonly IBuildConfiguration Item;
