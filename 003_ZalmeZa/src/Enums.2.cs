@@ -304,6 +304,8 @@ public enum AccessMask
     None = 0,
     Read = 1,
     Write = 2,
+    IncludeCarriageReturn = 4,
+    IncludeTerminator = 8,
 }
 
 public enum ToggleKind

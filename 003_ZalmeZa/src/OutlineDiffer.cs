@@ -95,7 +95,7 @@ internal class OutlineDiffer
 		var newArray = newNodes.ToArray();
 		// Old and new names share one index so equal names compare equally on both sides.
 		var mln = FindNameShift(newArray.Concat(oldNodes));
-		var hunks = LineMap.ComputeHunks(oldNodes.ArraySelect(n => NodeNameExtensions.WithDisambiguation(n.Name, mln) ?? ""),
+		var hunks = LineMap.Diff(oldNodes.ArraySelect(n => NodeNameExtensions.WithDisambiguation(n.Name, mln) ?? ""),
 			newArray.ArraySelect(n => NodeNameExtensions.WithDisambiguation(n.Name, mln) ?? ""), StringComparer.OrdinalIgnoreCase);
 		var result = new List<PresentableSemanticOutlineNode>();
 		foreach (var block in DiffSegmenter.MapCorrespondence(hunks, oldNodes.Length, newArray.Length))

@@ -58,8 +58,8 @@ internal static class SemanticOutlinePatcher
 			if (change != null)
 			{
 				var hunk = change.Hunk;
-				int startLine = useCurrentVersion ? hunk.ModifiedStart : hunk.OriginalStart;
-				int endLine = useCurrentVersion ? hunk.ModifiedEnd : hunk.OriginalEnd;
+				int startLine = useCurrentVersion ? hunk.StartB : hunk.StartA;
+				int endLine = useCurrentVersion ? hunk.EndB : hunk.EndA;
 				yield return new SemanticPatch(new SourceRange(new SourceCoordinates(startLine, 0), new SourceCoordinates(endLine, 0)), change);
 				continue;
 			}
@@ -76,9 +76,9 @@ internal static class SemanticOutlinePatcher
 
 				var editHunk = edit.Hunk;
 				if (useCurrentVersion)
-					yield return new SemanticPatch(SourceRange.MakeSingleLine(lineChange.ModifiedLine, editHunk.ModifiedStart, editHunk.ModifiedEnd), edit);
+					yield return new SemanticPatch(SourceRange.MakeSingleLine(lineChange.ModifiedLine, editHunk.StartB, editHunk.EndB), edit);
 				else
-					yield return new SemanticPatch(SourceRange.MakeSingleLine(lineChange.OriginalLine, editHunk.OriginalStart, editHunk.OriginalEnd), edit);
+					yield return new SemanticPatch(SourceRange.MakeSingleLine(lineChange.OriginalLine, editHunk.StartA, editHunk.EndA), edit);
 			}
 		}
 	}

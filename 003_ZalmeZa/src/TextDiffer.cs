@@ -48,7 +48,7 @@ public partial class TextDiffer {
         var modifiedNewline = StringHelpers.TakeTrailingNewlines(ref modifiedText);
         var originalTokens = DiffEngine.Tokenize(originalText, 0, false).ToArray();
         var modifiedTokens = DiffEngine.Tokenize(modifiedText, 0, false).ToArray();
-        IEnumerable<LineMap.DiffHunk> hunks = LineMap.Compute(originalTokens.Select(a => a.Text).ToArray(), modifiedTokens.Select(b => b.Text).ToArray(), StringComparer.Ordinal);
+        IEnumerable<LineMap.DiffHunk> hunks = LineMap.Diff(originalTokens.Select(a => a.Text).ToArray(), modifiedTokens.Select(b => b.Text).ToArray(), StringComparer.Ordinal);
         var edits = new List<LineMap.DiffHunk>();
         foreach (var hunk in DiffEngine.FilterHunks(hunks, originalTokens.Length, i => !DataExtensions.IsNonTrivial(originalTokens[i].Text)))
             edits.Add(DiffEngine.ToCharacterHunk(hunk, originalTokens, modifiedTokens, originalText.Length, modifiedText.Length));
@@ -73,7 +73,7 @@ public partial class TextDiffer {
         public DiffInput(string originalText, string modifiedText) {
             OriginalText = FromText(originalText);
             ModifiedText = FromText(modifiedText);
-            Hunks = LineMap.Compute(OriginalText.GetLineTexts(AccessMask.WithoutLineEndings).Select(StripWhitespace).ToArray(), ModifiedText.GetLineTexts(AccessMask.WithoutLineEndings).Select(StripWhitespace).ToArray(), StringComparer.Ordinal);
+            Hunks = LineMap.Diff(OriginalText.GetLineTexts(AccessMask.None).Select(StripWhitespace).ToArray(), ModifiedText.GetLineTexts(AccessMask.None).Select(StripWhitespace).ToArray(), StringComparer.Ordinal);
         }
     }
 
@@ -83,8 +83,8 @@ public partial class TextDiffer {
         Original = original; Modified = modified;
         var refineLines = !HasFlag(ReadFlags.Exclusive);
         var items = new List<DiffItem>();
-        var originalLines = Original.GetLineTexts(AccessMask.WithLineEndings).ToArray();
-        var modifiedLines = Modified.GetLineTexts(AccessMask.WithLineEndings).ToArray();
+        var originalLines = Original.GetLineTexts(AccessMask.IncludeCarriageReturn | AccessMask.IncludeTerminator).ToArray();
+        var modifiedLines = Modified.GetLineTexts(AccessMask.IncludeCarriageReturn | AccessMask.IncludeTerminator).ToArray();
         if (HasFlag(ReadFlags.Shared)) { NormalizeLineEndings(originalLines); NormalizeLineEndings(modifiedLines); }
         var originalIndex = 0;
         var modifiedIndex = 0;
@@ -92,7 +92,7 @@ public partial class TextDiffer {
         // equal-length gap on both sides is assumed. Hunks whose original lines are all trivial
         // are dropped by FilterHunks and fall through to the per-line comparison below.
         foreach (var hunk in DiffEngine.FilterHunks(hunks, Original.LineCount, i => !DataExtensions.IsNonTrivial(originalLines[i]))) {
-            while (originalIndex < hunk.OriginalStart) {
+            while (originalIndex < hunk.StartA) {
                 // Lines paired here matched after whitespace was stripped, so a plain string
                 // inequality means only spacing or line endings differ, and the line is refined to
                 // characters.
@@ -101,32 +101,32 @@ public partial class TextDiffer {
             }
             // After consuming the gap, both cursors must reach the hunk start together; a mismatch
             // means the hunks do not describe these two texts.
-            if (modifiedIndex != hunk.ModifiedStart) throw new Exception("Found corrupt diff records");
+            if (modifiedIndex != hunk.StartB) throw new Exception("Found corrupt diff records");
             // A one-for-one replaced line goes straight to character refinement without the token
             // voting below.
-            if (refineLines && hunk.ModifiedLength == 1 && hunk.OriginalLength == 1)
-                items.Add(CreateLineChange(hunk.OriginalStart, hunk.ModifiedStart, originalLines[hunk.OriginalStart], modifiedLines[hunk.ModifiedStart]));
-            else if (refineLines && hunk.ModifiedLength > 0 && hunk.OriginalLength > 0) {
+            if (refineLines && hunk.LengthB == 1 && hunk.LengthA == 1)
+                items.Add(CreateLineChange(hunk.StartA, hunk.StartB, originalLines[hunk.StartA], modifiedLines[hunk.StartB]));
+            else if (refineLines && hunk.LengthB > 0 && hunk.LengthA > 0) {
                 // Tokens carry the index of their line within the hunk, which MatchLines uses to
                 // vote on which original line each modified line resembles.
-                var originalTokens = Enumerable.Range(0, hunk.OriginalLength).SelectMany(a => DiffEngine.Tokenize(originalLines[hunk.OriginalStart + a], a, false)).ToArray();
-                var modifiedTokens = Enumerable.Range(0, hunk.ModifiedLength).SelectMany(a => DiffEngine.Tokenize(modifiedLines[hunk.ModifiedStart + a], a, false)).ToArray();
-                var tokenHunks = LineMap.Compute(originalTokens.Select(a => a.Text).ToArray(), modifiedTokens.Select(a => a.Text).ToArray(), StringComparer.Ordinal);
-                var lineMapping = MatchLines(tokenHunks, hunk.OriginalLength, hunk.ModifiedLength, originalTokens, modifiedTokens);
+                var originalTokens = Enumerable.Range(0, hunk.LengthA).SelectMany(a => DiffEngine.Tokenize(originalLines[hunk.StartA + a], a, false)).ToArray();
+                var modifiedTokens = Enumerable.Range(0, hunk.LengthB).SelectMany(a => DiffEngine.Tokenize(modifiedLines[hunk.StartB + a], a, false)).ToArray();
+                var tokenHunks = LineMap.Diff(originalTokens.Select(a => a.Text).ToArray(), modifiedTokens.Select(a => a.Text).ToArray(), StringComparer.Ordinal);
+                var lineMapping = MatchLines(tokenHunks, hunk.LengthA, hunk.LengthB, originalTokens, modifiedTokens);
                 // Split returns matched single-line pairs, refined to characters, and unmatched
                 // runs, which become block changes.
                 foreach (var segment in DiffSegmenter.Split(hunk, lineMapping))
                     if (segment.IsMatched) {
                         if (segment.Count != 1) throw new Exception("Matched items should be reported one-by-one");
-                        items.Add(CreateLineChange(segment.OriginalStart, segment.ModifiedStart, originalLines[segment.OriginalStart], modifiedLines[segment.ModifiedStart]));
+                        items.Add(CreateLineChange(segment.StartA, segment.StartB, originalLines[segment.StartA], modifiedLines[segment.StartB]));
                     }
                     else AddOrMergeHunk(items, segment.ToHunk());
             }
             else
                 items.Add(new DiffChange(this, hunk));
             // Jump both cursors past the hunk so the next gap starts after it.
-            originalIndex = hunk.OriginalEnd;
-            modifiedIndex = hunk.ModifiedEnd;
+            originalIndex = hunk.EndA;
+            modifiedIndex = hunk.EndB;
         }
         // Trailing lines after the last hunk are aligned one to one, like the gaps between hunks.
         while (originalIndex < originalLines.Length) {
@@ -144,8 +144,8 @@ public partial class TextDiffer {
         // modified end touches the new hunk's modified start. For example insertion (orig 4, len
         // 0; mod 7..9) followed by (orig 4, len 2; mod 9..) becomes one hunk replacing original
         // lines 4..5.
-        if (last != null && last.Hunk.OriginalLength == 0 && last.Hunk.OriginalStart == hunk.OriginalStart && last.Hunk.ModifiedEnd == hunk.ModifiedStart)
-            last.Hunk.OriginalLength = hunk.OriginalLength;
+        if (last != null && last.Hunk.LengthA == 0 && last.Hunk.StartA == hunk.StartA && last.Hunk.EndB == hunk.StartB)
+            last.Hunk.LengthA = hunk.LengthA;
         else
             items.Add(new DiffChange(this, hunk));
     }
@@ -252,11 +252,11 @@ public partial class TextDiffer {
 
         public ZalmeZa.Editor.Coordinates.SourceRange SelectionEnd {
             get {
-                var start = new SourceCoordinates(Hunk.ModifiedStart, 0);
-                var end = new SourceCoordinates(Hunk.ModifiedEnd, 0);
+                var start = new SourceCoordinates(Hunk.StartB, 0);
+                var end = new SourceCoordinates(Hunk.EndB, 0);
                 // A hunk reaching the end of the text has no line after it, so the range ends at
                 // the end of the last line instead of column 0 of a missing line.
-                if (Hunk.ModifiedEnd >= owner.Modified.LineCount)
+                if (Hunk.EndB >= owner.Modified.LineCount)
                     end = new SourceCoordinates(owner.Modified.LineCount - 1, owner.Modified.Lines.Last().Length);
                 return new SourceRange(start, end);
             }
@@ -264,9 +264,9 @@ public partial class TextDiffer {
 
         public ZalmeZa.Editor.Coordinates.SourceRange SelectionStart {
             get {
-                var start = new SourceCoordinates(Hunk.OriginalStart, 0);
-                var end = new SourceCoordinates(Hunk.OriginalEnd, 0);
-                if (Hunk.OriginalEnd >= owner.Original.LineCount)
+                var start = new SourceCoordinates(Hunk.StartA, 0);
+                var end = new SourceCoordinates(Hunk.EndA, 0);
+                if (Hunk.EndA >= owner.Original.LineCount)
                     end = new SourceCoordinates(owner.Original.LineCount - 1, owner.Original.Lines.Last().Length);
                 return new SourceRange(start, end);
             }
@@ -275,7 +275,7 @@ public partial class TextDiffer {
         public TextEdit Snapshot() {
             // Swaps original and modified sides to build the edit that turns the modified text
             // back into the original.
-            return DiffEngine.CreateTextEdit(new LineMap.DiffHunk { OriginalStart = Hunk.ModifiedStart, ModifiedStart = Hunk.OriginalStart, OriginalLength = Hunk.ModifiedLength, ModifiedLength = Hunk.OriginalLength }, owner.Modified, owner.Original, false);
+            return DiffEngine.CreateTextEdit(new LineMap.DiffHunk { StartA = Hunk.StartB, StartB = Hunk.StartA, LengthA = Hunk.LengthB, LengthB = Hunk.LengthA }, owner.Modified, owner.Original, false);
         }
 
         public TextAlignment3 Focus { get { return focus; } set { focus = value; } }
@@ -332,8 +332,8 @@ public partial class TextDiffer {
             var kind = original ? DiffTextKind.Removed : DiffTextKind.Added;
             var position = startOffset;
             foreach (var edit in Edits) {
-                var start = original ? edit.Hunk.OriginalStart : edit.Hunk.ModifiedStart;
-                var length = original ? edit.Hunk.OriginalLength : edit.Hunk.ModifiedLength;
+                var start = original ? edit.Hunk.StartA : edit.Hunk.StartB;
+                var length = original ? edit.Hunk.LengthA : edit.Hunk.LengthB;
                 // Clips an edit that starts before the current position so no character is
                 // coloured twice.
                 if (start < position) {
@@ -354,8 +354,8 @@ public partial class TextDiffer {
 
         public string GetLineText(TextDiffer differ, bool original) {
             return original ?
-            differ.Original.Lines[OriginalLine].GetText(differ.Original.Text, AccessMask.WithoutLineEndings) :
-            differ.Modified.Lines[ModifiedLine].GetText(differ.Modified.Text, AccessMask.WithoutLineEndings);
+            differ.Original.Lines[OriginalLine].GetText(differ.Original.Text, AccessMask.None) :
+            differ.Modified.Lines[ModifiedLine].GetText(differ.Modified.Text, AccessMask.None);
         }
 
         CharacterEdit CreateEdit(LineMap.DiffHunk hunk) { return new CharacterEdit(this, hunk); }
@@ -378,16 +378,16 @@ public partial class TextDiffer {
             /// Replaces the original range on the original line with the modified text; a
             /// zero-length modified side deletes.
             /// </summary>
-            public TextEdit ToChange(bool ignoreLineEndings) { return new TextEdit(SelectionStart, Hunk.ModifiedLength == 0 ? "" : Line.modifiedText.Substring(Hunk.ModifiedStart, Hunk.ModifiedLength), ignoreLineEndings ? ToggleState3.Off : ToggleState3.On); }
+            public TextEdit ToChange(bool ignoreLineEndings) { return new TextEdit(SelectionStart, Hunk.LengthB == 0 ? "" : Line.modifiedText.Substring(Hunk.StartB, Hunk.LengthB), ignoreLineEndings ? ToggleState3.Off : ToggleState3.On); }
 
             public SourceRange SelectionStart {
                 get {
-                    return new SourceRange(new SourceCoordinates(Line.OriginalLine, Hunk.OriginalStart), new SourceCoordinates(Line.OriginalLine, Hunk.OriginalStart + Hunk.OriginalLength));
+                    return new SourceRange(new SourceCoordinates(Line.OriginalLine, Hunk.StartA), new SourceCoordinates(Line.OriginalLine, Hunk.StartA + Hunk.LengthA));
                 }
             }
             public SourceRange SelectionEnd {
                 get {
-                    return new SourceRange(new SourceCoordinates(Line.ModifiedLine, Hunk.ModifiedStart), new SourceCoordinates(Line.ModifiedLine, Hunk.ModifiedStart + Hunk.ModifiedLength));
+                    return new SourceRange(new SourceCoordinates(Line.ModifiedLine, Hunk.StartB), new SourceCoordinates(Line.ModifiedLine, Hunk.StartB + Hunk.LengthB));
                 }
             }
 
@@ -397,14 +397,14 @@ public partial class TextDiffer {
             /// <summary>
             /// Reverse of ToChange: puts the original text back over the modified range.
             /// </summary>
-            public TextEdit Snapshot() { return new TextEdit(SelectionEnd, Hunk.OriginalLength == 0 ? "" : Line.originalText.Substring(Hunk.OriginalStart, Hunk.OriginalLength), ToggleState3.On); }
+            public TextEdit Snapshot() { return new TextEdit(SelectionEnd, Hunk.LengthA == 0 ? "" : Line.originalText.Substring(Hunk.StartA, Hunk.LengthA), ToggleState3.On); }
 
             public bool TryGetWhitespacePair(out LinePrefixPair pair) {
                 // The pair holds only when everything up to the end of the edit is whitespace on
                 // both sides, that is, the edit changes leading indentation. A null from
                 // SafeSubstring fails the test.
-                var left = StringHelpers.SafeSubstring(Line.originalText, 0, Hunk.OriginalEnd);
-                var right = StringHelpers.SafeSubstring(Line.modifiedText, 0, Hunk.ModifiedEnd);
+                var left = StringHelpers.SafeSubstring(Line.originalText, 0, Hunk.EndA);
+                var right = StringHelpers.SafeSubstring(Line.modifiedText, 0, Hunk.EndB);
                 pair = new LinePrefixPair();
                 if ((left == null ? null : left.Trim()) != "") return false;
                 if ((right == null ? null : right.Trim()) != "") return false;
