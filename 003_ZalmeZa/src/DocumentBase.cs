@@ -6,6 +6,26 @@ using ZalmeZa.Documents;
 /// </summary>
 public abstract class DocumentBase : IDocument, IOpenDocument
 {
+	readonly IAttachable _CommandOwner;
+
+	protected DocumentBase()
+	{
+	}
+
+	/// <summary>
+	/// A document shown in a view of its own (such as disassembly) takes its commands from owner.
+	/// </summary>
+	protected DocumentBase(IAttachable owner)
+	{
+		_CommandOwner = owner;
+	}
+
+	public ICommandSource SystematicNode => _CommandOwner;
+
+	public virtual void Dispose()
+	{
+	}
+
 	public DocumentPath FullPath { get; protected set; }
 	public IDocumentOwner Owner { get; internal set; }
 	public bool IsUnsaved { get; protected set; }
