@@ -84,7 +84,7 @@ public interface IProjectSources
 
 public interface IRestoredOutline : ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline
 {
-    IValueConverter Outline { get; }
+    IOutlineValueConverter Outline { get; }
 }
 
 public enum ToggleState4
