@@ -314,7 +314,7 @@ public interface IChildCollection<T> where T : class, ITreeNode2
 
 public interface IRequestHandler
 {
-    TypeDescriptor Handle(TypeReference reference);
+    ZalmeZa.ELFParser.TypeDescriptor Handle(TypeReference reference);
 }
 
 public interface IEnableable

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
 using static DwarfConstants;
+using ZalmeZa.ELFParser;
 using DebugAttribute = CompilationUnit.DebugEntry.DebugAttribute;
 using AddressAttribute = CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase;
 using StringAttribute = CompilationUnit.DebugEntry.DebugAttribute.StringAttributeBase;
