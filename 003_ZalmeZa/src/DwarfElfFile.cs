@@ -215,7 +215,7 @@ public class DwarfElfFile : ElfReader
 
 	public override void Dispose()
 	{
-		DisposeHelper.SafeDisposeAll(_MappedSections);
+		DisposeHelper.DisposeEach(_MappedSections);
 		base.Dispose();
 	}
 
