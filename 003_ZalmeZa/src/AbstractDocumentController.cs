@@ -81,7 +81,7 @@ public interface IEditorView
     IDisposable BeginTrackingMouse();
 }
 
-public interface IValueConverter
+public interface IValueConverter2
 {
     object Value { get; }
     string ToText(object value);

@@ -364,7 +364,7 @@ public class SemanticOutlinePresenter : IDisposable
 
 	public bool SkipRefresh { get; set; }
 
-	public IValueConverter SourceKind { get; private set; }
+	public IValueConverter2 SourceKind { get; private set; }
 
 	PresentableSemanticOutlineNode WrapNode(RootedSemanticOutlineNode a_node)
 	{

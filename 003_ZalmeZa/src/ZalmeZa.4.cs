@@ -84,7 +84,7 @@ public interface IProjectSources
 
 public interface IRestoredOutline : ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline
 {
-    IValueConverter Outline { get; }
+    IValueConverter2 Outline { get; }
 }
 
 public enum ToggleState4
