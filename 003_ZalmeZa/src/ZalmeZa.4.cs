@@ -84,7 +84,7 @@ public interface IProjectSources
 
 public interface IRestoredOutline : ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline
 {
-    IOutlineValueConverter Outline { get; }
+    IValueConverter2 Outline { get; }
 }
 
 public enum ToggleState4
