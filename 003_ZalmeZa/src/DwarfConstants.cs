@@ -258,4 +258,30 @@ public static class DwarfConstants
 		DW_FORM_addrx3 = 0x2b,
 		DW_FORM_addrx4 = 0x2c,
 	}
+
+	/// <summary>
+	/// The encoding of a base type (DW_AT_encoding); Invalid when an entry has none.
+	/// </summary>
+	public enum dwarf_encoding
+	{
+		Invalid = 0,
+		DW_ATE_address = 0x01,
+		DW_ATE_boolean = 0x02,
+		DW_ATE_complex_float = 0x03,
+		DW_ATE_float = 0x04,
+		DW_ATE_signed = 0x05,
+		DW_ATE_signed_char = 0x06,
+		DW_ATE_unsigned = 0x07,
+		DW_ATE_unsigned_char = 0x08,
+		DW_ATE_imaginary_float = 0x09,
+		DW_ATE_packed_decimal = 0x0a,
+		DW_ATE_numeric_string = 0x0b,
+		DW_ATE_edited = 0x0c,
+		DW_ATE_signed_fixed = 0x0d,
+		DW_ATE_unsigned_fixed = 0x0e,
+		DW_ATE_decimal_float = 0x0f,
+		DW_ATE_UTF = 0x10,
+		DW_ATE_UCS = 0x11,
+		DW_ATE_ASCII = 0x12,
+	}
 }
