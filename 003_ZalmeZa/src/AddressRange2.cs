@@ -1,6 +1,6 @@
 /// <summary>
-/// An inlined call site of a function: the unit's symbol table, the offset of the scope that was
-/// inlined and the offset of the inlined subroutine entry, both in the unit's debug info.
+/// An inlined call site of a SymbolTable's function: the offsets of the inlining scope and of the
+/// call site's entry.
 /// </summary>
 public struct AddressRange2
 {
@@ -14,6 +14,4 @@ public struct AddressRange2
 		ScopeOffset = scopeOffset;
 		LineOffset = lineOffset;
 	}
-
-	public override string ToString() => string.Format("{0}: 0x{1:x} in 0x{2:x}", Table?.Name, LineOffset, ScopeOffset);
 }

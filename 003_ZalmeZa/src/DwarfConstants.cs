@@ -258,13 +258,13 @@ public static class DwarfConstants
 		DW_FORM_addrx3 = 0x2b,
 		DW_FORM_addrx4 = 0x2c,
 	}
-
 	/// <summary>
-	/// The encoding of a base type (DW_AT_encoding); Invalid when an entry has none.
+	/// How a base type's value is encoded (DW_AT_encoding); Invalid stands for an entry that has
+	/// none.
 	/// </summary>
-	public enum dwarf_encoding
+	public enum dwarf_encoding : byte
 	{
-		Invalid = 0,
+		Invalid = 0x00,
 		DW_ATE_address = 0x01,
 		DW_ATE_boolean = 0x02,
 		DW_ATE_complex_float = 0x03,
@@ -281,7 +281,5 @@ public static class DwarfConstants
 		DW_ATE_unsigned_fixed = 0x0e,
 		DW_ATE_decimal_float = 0x0f,
 		DW_ATE_UTF = 0x10,
-		DW_ATE_UCS = 0x11,
-		DW_ATE_ASCII = 0x12,
 	}
 }

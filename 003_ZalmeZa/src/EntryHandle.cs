@@ -1,6 +1,5 @@
 /// <summary>
-/// One entry of a symbol table: the table and the entry's index in it. The default handle names
-/// no entry.
+/// One entry of a SymbolTable, by its index.
 /// </summary>
 public struct EntryHandle
 {
@@ -16,8 +15,4 @@ public struct EntryHandle
 	public bool IsValid => Table != null;
 
 	public SymbolTable.SymbolEntry Entry => Table.GetEntry(Index);
-
-	public ulong Address => Table.GetEntryAddress(Index);
-
-	public override string ToString() => IsValid ? Table.Name + "#" + Index : "(none)";
 }

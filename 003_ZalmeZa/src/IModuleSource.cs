@@ -1,5 +1,5 @@
 /// <summary>
-/// The module that a symbol table belongs to; it resolves the table's type references.
+/// The module that a deserialized SymbolTable is attached to; it resolves the table's types.
 /// </summary>
 public interface IModuleSource : IRequestHandler
 {

@@ -1,21 +1,22 @@
 /// <summary>
-/// A source file of a symbol: its index in the file table of the unit's line program (DW_AT_decl_file),
-/// zero when the symbol names none. After a table is built, the index is remapped to the shared
-/// file numbering.
+/// A source file of a compilation unit, by its index in the unit's line-program file table (the
+/// value of DW_AT_decl_file); Remap turns it into the index of a shared file list.
 /// </summary>
 public struct SourceFile
 {
 	public uint Index;
 
-	public static readonly SourceFile None = default(SourceFile);
+	public static readonly SourceFile None = new SourceFile { Index = uint.MaxValue };
 
-	public bool IsValid => Index != 0;
+	public bool IsValid => Index != uint.MaxValue;
 
-	public static SourceFile FromAttribute(CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase attribute) => new SourceFile { Index = (uint)attribute.GetAddress() };
+	public static SourceFile FromAttribute(CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase attribute)
+	{
+		return new SourceFile { Index = (uint)attribute.GetAddress() };
+	}
 
 	/// <summary>
-	/// Moves the index to the one that map gives for it; a null map, or an index outside it, leaves
-	/// the index as it is.
+	/// A null map, or an index that it does not cover, leaves the index as it is.
 	/// </summary>
 	public void Remap(int[] map)
 	{
@@ -23,5 +24,5 @@ public struct SourceFile
 			Index = (uint)map[Index];
 	}
 
-	public override string ToString() => IsValid ? "file #" + Index : "(no file)";
+	public override string ToString() => IsValid ? "#" + Index : "(none)";
 }
