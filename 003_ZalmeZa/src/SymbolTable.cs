@@ -9,7 +9,6 @@ using DebugAttribute = CompilationUnit.DebugEntry.DebugAttribute;
 using AddressAttribute = CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase;
 using StringAttribute = CompilationUnit.DebugEntry.DebugAttribute.StringAttributeBase;
 using BlockAttribute = CompilationUnit.DebugEntry.DebugAttribute.BlockAttribute;
-using static DwarfConstants;
 
 public partial class SymbolTable
 {
