@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 /// <summary>
@@ -11,8 +12,16 @@ public class SourcePathResolver
 	public void Register(int index, string path)
 	{
 		lock (_Paths)
+		{
 			_Paths[(uint)index] = path;
+			NextIndex = Math.Max(NextIndex, index + 1);
+		}
 	}
+
+	/// <summary>
+	/// One past the highest index registered, where the next unit's files start.
+	/// </summary>
+	public int NextIndex { get; private set; }
 
 	public string GetPath(SourceFile file)
 	{
