@@ -190,7 +190,7 @@ public interface ICounted : ICaretSetter
 public interface IResponseBuilder
 {
     void Transition(ItemSet items);
-    void Complete();
+    void Close();
 }
 
 public interface ILengthed : IIndexedNode, IModelHolder

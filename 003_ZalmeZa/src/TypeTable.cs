@@ -21,7 +21,10 @@ public class TypeTable
 	public TypeDescriptor TryGet(TypeReference reference)
 	{
 		TypeDescriptor type;
-		_Types.TryGetValue(reference.RawValue, out type);
+		if (reference.IsValid)
+			_Types.TryGetValue((long)reference.Offset, out type);
+		else
+			type = null;
 		return type;
 	}
 
