@@ -14,6 +14,33 @@ public class SourcePathResolver
 			_Paths[(uint)index] = path;
 	}
 
+	/// <summary>
+	/// The first index after all the registered ones: where the files of the next unit start.
+	/// </summary>
+	public int NextIndex
+	{
+		get
+		{
+			lock (_Paths)
+			{
+				int next = 0;
+				foreach (uint index in _Paths.Keys)
+					if (index != uint.MaxValue && index + 1 > next)
+						next = (int)index + 1;
+				return next;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Every registered file, by its index.
+	/// </summary>
+	public KeyValuePair<uint, string>[] GetAll()
+	{
+		lock (_Paths)
+			return new List<KeyValuePair<uint, string>>(_Paths).ToArray();
+	}
+
 	public string GetPath(SourceFile file)
 	{
 		string path;
