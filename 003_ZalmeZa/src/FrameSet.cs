@@ -2,26 +2,27 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// The symbol tables of all compilation units of an ELF file's debug info, with the types and
-/// source files that they share.
+/// The symbol tables of all compilation units of an ELF file's debug info, in the order of the
+/// units, with the source files and types that they share.
 /// </summary>
 public class FrameSet
 {
 	public readonly SymbolTable[] Tables;
-	public readonly TypeTable Types;
 	public readonly SourcePathResolver SourceResolver;
+	public readonly TypeTable Types;
 
-	public FrameSet(SymbolTable[] tables, TypeTable types, SourcePathResolver sourceResolver)
+	public FrameSet(SymbolTable[] tables, SourcePathResolver sourceResolver, TypeTable types)
 	{
 		Tables = tables;
-		Types = types;
 		SourceResolver = sourceResolver;
+		Types = types;
 	}
 
 	/// <summary>
-	/// Reads the units one by one (SymbolTable.FromCompileUnit); the view flags choose what each
-	/// table keeps. The error handler hands out each unit's session and decides whether a unit
-	/// that failed is read again; a unit it handles itself is skipped.
+	/// What the symbol tables of the units are built with: the file, the view flags that choose
+	/// what each table holds, the file list and type table shared by the units, and the handler
+	/// that hears of each unit and of its errors. The debug sections stay held until it is
+	/// disposed.
 	/// </summary>
 	public class DwarfContext : IDisposable
 	{
@@ -29,6 +30,14 @@ public class FrameSet
 		readonly ViewFlags _Flags;
 		readonly IErrorHandler _Log;
 		readonly IDisposable _SectionLock;
+
+		public readonly SourcePathResolver SourceResolver = new SourcePathResolver();
+		public readonly TypeTable GlobalTypes = new TypeTable();
+		/// <summary>
+		/// A table that every unit adds its types to directly; when null, each unit builds its own
+		/// and merges it into GlobalTypes.
+		/// </summary>
+		public TypeTable Types;
 
 		public DwarfContext(DwarfElfFile elfFile, ViewFlags flags, IErrorHandler log)
 		{
@@ -38,46 +47,43 @@ public class FrameSet
 			_SectionLock = elfFile.LockSections();
 		}
 
+		/// <summary>
+		/// True when any of the given flags is on.
+		/// </summary>
 		public bool IsEnabled(ViewFlags flags) => (_Flags & flags) != 0;
 
 		/// <summary>
-		/// A table that all units' builders share; null, so that each unit builds its own and
-		/// merges it into GlobalTypes.
+		/// Builds the table of each unit. The handler may stop the walk before a unit; a unit that
+		/// fails is left out when the handler lets the walk go on, and stops it otherwise.
 		/// </summary>
-		public TypeTable Types => null;
-
-		public readonly TypeTable GlobalTypes = new TypeTable();
-
-		public readonly SourcePathResolver SourceResolver = new SourcePathResolver();
-
 		public FrameSet Parse()
 		{
-			var units = ElfFile.ReadCompilationUnits();
+			CompilationUnit[] units = ElfFile.ReadCompilationUnits();
 			var tables = new List<SymbolTable>();
-			int fileIndexBase = 0;
 			for (int i = 0; i < units.Length; i++)
 			{
-				while (true)
+				bool abort = false;
+				IScopedSession session = _Log?.Handle(units[i], i, units.Length, ref abort);
+				if (abort)
 				{
-					bool handled = false;
-					IScopedSession session = _Log?.Handle(units[i], i, units.Length, ref handled);
-					if (handled)
-						break;
-					try
-					{
-						using (session)
-							tables.Add(SymbolTable.FromCompileUnit(this, units[i], session, fileIndexBase));
-						fileIndexBase = SourceResolver.NextIndex;
-						break;
-					}
-					catch (Exception ex)
-					{
-						if (_Log?.ShouldRetry(units[i], ex) != true)
-							break;
-					}
+					session?.Dispose();
+					break;
+				}
+				try
+				{
+					tables.Add(SymbolTable.FromCompileUnit(this, units[i], session, SourceResolver.NextIndex));
+				}
+				catch (Exception ex)
+				{
+					if (_Log == null || !_Log.ShouldRetry(units[i], ex))
+						throw;
+				}
+				finally
+				{
+					session?.Dispose();
 				}
 			}
-			return new FrameSet(tables.ToArray(), GlobalTypes, SourceResolver);
+			return new FrameSet(tables.ToArray(), SourceResolver, Types ?? GlobalTypes);
 		}
 
 		public void Dispose()

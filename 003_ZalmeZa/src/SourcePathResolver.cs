@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 /// <summary>
@@ -12,16 +11,35 @@ public class SourcePathResolver
 	public void Register(int index, string path)
 	{
 		lock (_Paths)
-		{
 			_Paths[(uint)index] = path;
-			NextIndex = Math.Max(NextIndex, index + 1);
+	}
+
+	/// <summary>
+	/// The first index after all the registered ones: where the files of the next unit start.
+	/// </summary>
+	public int NextIndex
+	{
+		get
+		{
+			lock (_Paths)
+			{
+				int next = 0;
+				foreach (uint index in _Paths.Keys)
+					if (index != uint.MaxValue && index + 1 > next)
+						next = (int)index + 1;
+				return next;
+			}
 		}
 	}
 
 	/// <summary>
-	/// One past the highest index registered, where the next unit's files start.
+	/// Every registered file, by its index.
 	/// </summary>
-	public int NextIndex { get; private set; }
+	public KeyValuePair<uint, string>[] GetAll()
+	{
+		lock (_Paths)
+			return new List<KeyValuePair<uint, string>>(_Paths).ToArray();
+	}
 
 	public string GetPath(SourceFile file)
 	{
