@@ -26,7 +26,7 @@ public class SshSession2 : SshSession
   {
     // Held in a field so the delegate stays alive while native code can still call it.
     forwardingCallback = new Ssh2Interop.DebugCallback(OnForwardedConnection);
-    Ssh2Interop.NativeMethods.RegisterCallback(SessionHandle, 4, forwardingCallback);
+    Ssh2Interop.Api.SessionCallbackSet(SessionHandle, 4, forwardingCallback);
     RequestPty = true;
     ForwardAllConnections = forwardAllConnections;
     workerThread = new Thread(WorkerThreadProc);

@@ -120,6 +120,6 @@ public class SftpChannelStream : Stream
 
 	int libssh2_channel_close()
 	{
-		return Ssh2Interop.NativeMethods.libssh2_channel_close(channelHandle);
+		return Ssh2Interop.Api.ChannelClose(channelHandle);
 	}
 }

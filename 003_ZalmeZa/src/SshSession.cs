@@ -1147,6 +1147,11 @@ public class SshSession : IDisposable
     {
         public long BytesSent;
         public long BytesReceived;
+
+        /// <summary>
+        /// Changes whenever bytes go either way.
+        /// </summary>
+        public long Revision => BytesSent + BytesReceived;
     }
 
     public delegate void KeyboardPromptHandler(string name, string instruction, KeyboardPrompt[] prompts, string[] answers);

@@ -78,7 +78,7 @@ public class SftpFileStream : SftpChannelStream, IReaderHandler, IToggleable2
 
 		// End of stream is reported once. When the pump supplies an action list, Closed is
 		// deferred to it rather than raised inline.
-		if (Ssh2Interop.NativeMethods.libssh2_channel_eof(channelHandle) > 0 && !_eofSignaled)
+		if (Ssh2Interop.Api.ChannelEof(channelHandle) > 0 && !_eofSignaled)
 		{
 			if (Closed != null)
 			{
@@ -173,7 +173,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 
 	int RequestX11Forwarding(int screenNumber)
 	{
-		return sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_x11_req_ex(channelHandle, 0, null, null, screenNumber), -1);
+		return sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelX11Request(channelHandle, 0, null, null, screenNumber), -1);
 	}
 
 	void WritePtySize(int width, int height, string termType = "ansi", string environment = null, int pixelWidth = 0, int pixelHeight = 0)
@@ -181,7 +181,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 		// ApplyThrottle and RecordOperationStart bracket the PTY request so the session can space
 		// out consecutive PTY requests. PtyRequestException points users to those delay settings.
 		sshSession.ApplyThrottle();
-		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_request_pty_ex(channelHandle, termType, termType.Length, environment, environment == null ? 0 : environment.Length, width, height, pixelWidth, pixelHeight), -1);
+		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelRequestPty(channelHandle, termType, termType.Length, environment, environment == null ? 0 : environment.Length, width, height, pixelWidth, pixelHeight), -1);
 		if (result != 0)
 			throw new PtyRequestException(new Libssh2Exception(result));
 		sshSession.RecordOperationStart();
@@ -189,7 +189,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 
 	public void ResizePty(int width, int height, int pixelWidth = 0, int pixelHeight = 0)
 	{
-		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_request_pty_size_ex(channelHandle, width, height, pixelWidth, pixelHeight), -1);
+		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelRequestPtySize(channelHandle, width, height, pixelWidth, pixelHeight), -1);
 		if (result != 0)
 			throw new Libssh2Exception(result);
 	}
@@ -287,7 +287,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 			}
 		}
 
-		if (!_eofSignaled && Ssh2Interop.NativeMethods.libssh2_channel_eof(channelHandle) > 0)
+		if (!_eofSignaled && Ssh2Interop.Api.ChannelEof(channelHandle) > 0)
 		{
 			if (EndOfStream != null)
 				EndOfStream(this);
@@ -297,7 +297,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 
 		// _exitStatus acts as a once-only flag, not as the remote exit code. Interlocked.Exchange
 		// ensures Closed is raised only once, whether by the pump or by Dispose.
-		if (_exitStatus == 0 && Ssh2Interop.NativeMethods.libssh2_channel_wait_closed(channelHandle) >= 0)
+		if (_exitStatus == 0 && Ssh2Interop.Api.ChannelWaitClosed(channelHandle) >= 0)
 		{
 			if (System.Threading.Interlocked.Exchange(ref _exitStatus, 1) == 0)
 			{
@@ -329,7 +329,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 	void CloseStreamTag()
 	{
 		if (sshSession.Logger != null)
-			sshSession.Logger.Log(string.Format("SSH [{0}] closed after {1:f0} msec", _tagID, (DateTime.Now - _startDate).TotalMilliseconds), PrintFlags.None);
+			sshSession.Logger.Write(string.Format("SSH [{0}] closed after {1:f0} msec", _tagID, (DateTime.Now - _startDate).TotalMilliseconds), PrintFlags.None);
 	}
 
 	/// <summary>
@@ -348,7 +348,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 				if (m_SSHChannelMode == value)
 					return;
 				m_SSHChannelMode = value;
-				int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_handle_extended_data2(channelHandle, (int)value), -1);
+				int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelHandleExtendedData(channelHandle, (int)value), -1);
 				if (result != 0)
 					throw new Libssh2Exception(result);
 			}
@@ -367,7 +367,7 @@ public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
 	{
 		get
 		{
-			return Ssh2Interop.NativeMethods.libssh2_channel_get_exit_status(channelHandle);
+			return Ssh2Interop.Api.ChannelGetExitStatus(channelHandle);
 		}
 	}
 

@@ -559,7 +559,7 @@ public class DssKey : SshKeyBase, IPackageInfo, ISigner
                 // The signature buffer is allocated through the library's own allocator, so the
                 // native side can free it. It returns 0 on success and -1 on any exception, with
                 // signature and length left at zero on failure.
-                signature = Ssh2Interop.NativeMethods.LibraryMemoryAlloc(session, signatureLength);
+                signature = Ssh2Interop.Api.Alloc(session, signatureLength);
                 Marshal.Copy(byteSignature, 0, signature, (int)signatureLength);
 
                 return 0;
@@ -677,7 +677,7 @@ public class RsaKey : SshKeyBase, IPackageInfo
                     // The buffer is allocated the same way as in DssKey. It returns 0 on success
                     // and -1 on any failure, including a hash name that HashAlgorithm.Create does
                     // not know.
-                    signature = Ssh2Interop.NativeMethods.LibraryMemoryAlloc(session, signatureLength);
+                    signature = Ssh2Interop.Api.Alloc(session, signatureLength);
                     Marshal.Copy(byteSignature, 0, signature, (int)signatureLength);
 
                     return 0;

@@ -28,11 +28,11 @@ namespace ZalmeZa.Terminal.LowLevel
 		/// </summary>
 		public struct ColorWrapper
 		{
-			public byte A, R, G, B;
+			public byte Alpha, Red, Green, Blue;
 
 			public static ColorWrapper FromARGB(int a, int r, int g, int b)
 			{
-				return new ColorWrapper { A = (byte)a, R = (byte)r, G = (byte)g, B = (byte)b };
+				return new ColorWrapper { Alpha = (byte)a, Red = (byte)r, Green = (byte)g, Blue = (byte)b };
 			}
 		}
 
