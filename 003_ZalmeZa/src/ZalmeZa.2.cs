@@ -385,7 +385,7 @@ public static class JsonSerializer
 		// A null value is written as "{}" on a new line, not as null.
 		if (root == null)
 		{
-			sb.WriteIndent("{}");
+			sb.WriteLine("{}");
 			return;
 		}
 		var type = root.GetType();
@@ -393,36 +393,36 @@ public static class JsonSerializer
 		// Only int and string are written as scalars. Other primitives fall through to the class
 		// branch and come out as objects made of their public members.
 		if (type == typeof(int))
-			sb.Write(root.ToString());
+			sb.AppendToLastLine(root.ToString());
 		else if (type == typeof(string))
-			sb.Write("\"" + EscapeString((string)root) + "\"");
+			sb.AppendToLastLine("\"" + EscapeString((string)root) + "\"");
 		else if (type.IsArray)
 		{
 			var first = true;
-			sb.Write("[");
-			using (sb.CreateIndentDisposable())
+			sb.AppendToLastLine("[");
+			using (sb.IndentScope())
 			{
-				sb.WriteIndent("");
+				sb.WriteLine("");
 				foreach (var item in (Array)root)
 				{
 					if (first)
 						first = false;
 					else
 					{
-						sb.Write(",");
-						sb.WriteIndent("");
+						sb.AppendToLastLine(",");
+						sb.WriteLine("");
 					}
 					Serialize(item, sb);
 				}
 			}
-			sb.WriteIndent("]");
+			sb.WriteLine("]");
 		}
 		else if (type.IsClass || type.IsValueType)
 		{
-			sb.Write("{");
-			using (sb.CreateIndentDisposable())
+			sb.AppendToLastLine("{");
+			using (sb.IndentScope())
 			{
-				sb.WriteIndent("");
+				sb.WriteLine("");
 				var first = true;
 				// Properties are written first, then fields. Both skip null values.
 				foreach (var property in type.GetProperties())
@@ -449,10 +449,10 @@ public static class JsonSerializer
 						first = false;
 					else
 					{
-						sb.Write(",");
-						sb.WriteIndent("");
+						sb.AppendToLastLine(",");
+						sb.WriteLine("");
 					}
-					sb.Write("\"" + EscapeString(name) + "\": ");
+					sb.AppendToLastLine("\"" + EscapeString(name) + "\": ");
 					Serialize(value, sb);
 				}
 				foreach (var field in type.GetFields())
@@ -474,14 +474,14 @@ public static class JsonSerializer
 						first = false;
 					else
 					{
-						sb.Write(",");
-						sb.WriteIndent("");
+						sb.AppendToLastLine(",");
+						sb.WriteLine("");
 					}
-					sb.Write("\"" + EscapeString(name) + "\": ");
+					sb.AppendToLastLine("\"" + EscapeString(name) + "\": ");
 					Serialize(value, sb);
 				}
 			}
-			sb.WriteIndent("}");
+			sb.WriteLine("}");
 		}
 		else
 			throw new Exception("Unsupported object type for JSON serialization");
@@ -532,13 +532,13 @@ public static class JsonSerializer
 	{
 		var writer = new JsonWriter();
 		Serialize(value, writer);
-		return writer.DumpInOneBuffer();
+		return writer.ToText();
 	}
 
 	public static string[] SerializeLines(object value)
 	{
 		var writer = new JsonWriter();
 		Serialize(value, writer);
-		return writer.GetBuffers();
+		return writer.GetLines();
 	}
 }
