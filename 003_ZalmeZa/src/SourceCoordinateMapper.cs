@@ -15,11 +15,11 @@ public class SourceCoordinateMapper
 			for (int nLines = _session.ThreadId, li = 0; li < nLines; li++)
 			{
 				var curLine=_session.GetFrame(li);
-				if (curLine.text == null)
+				if (curLine.Text == null)
 					break;
-				if ((atBeginningOfLineN + curLine.text.Length) > charIndex)
+				if ((atBeginningOfLineN + curLine.Text.Length) > charIndex)
 					return new SourceCoordinates(li, charIndex - atBeginningOfLineN);
-				atBeginningOfLineN += curLine.text.Length;
+				atBeginningOfLineN += curLine.Text.Length;
 			}
 		return SourceCoordinates.Invalid;
 	}
@@ -31,13 +31,13 @@ public class SourceCoordinateMapper
 			for (int nLines = _session.ThreadId, li = 0; li < nLines; li++)
 			{
 				var curLine = _session.GetFrame(li);
-				if (curLine.text == null)
+				if (curLine.Text == null)
 					break;
 				// The offset within the line is not checked against the line length, and -1 means
 				// the line was not found.
 				if (li==pos.Line)
 					return atBeginningOfLineN + pos.CharOffset;
-				atBeginningOfLineN += curLine.text.Length;
+				atBeginningOfLineN += curLine.Text.Length;
 			}
 		return -1;
 	}

@@ -33,7 +33,7 @@ public static class TraceFileWriter
 		writer.Write(titleBytes);
 		// The compressed view state follows the two lengths and the title bytes. The stream is
 		// then truncated, so stale bytes from an older, longer save are dropped.
-		StreamHelper.WriteAtomically(dstStream, bytes);
+		StreamHelper.WriteBytes(dstStream, bytes);
 		dstStream.SetLength(dstStream.Position);
 		return rc;
 	}

@@ -78,11 +78,11 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
         this.context = context;
         using (var outstr = page_store.CreateArea(null, ColorIndex.Color1, ArchiveFormat.EntryType.Area, 0, ArchiveFormat.EntryFlags.None, null, null)) // write header
         {
-            StreamHelper.WriteBuffer(outstr, BitConverter.GetBytes(FormatVersion));
-            StreamHelper.WriteBuffer(outstr, BitConverter.GetBytes(context.StartIndex));
-            StreamHelper.WriteBuffer(outstr, BitConverter.GetBytes(context.EndIndex));
-            StreamHelper.WriteBuffer(outstr, BitConverter.GetBytes(defaultPageSize));
-            StreamHelper.WriteBuffer(outstr, BitConverter.GetBytes(StartTime.ToFileTimeUtc()));
+            StreamHelper.WriteBytes(outstr, BitConverter.GetBytes(FormatVersion));
+            StreamHelper.WriteBytes(outstr, BitConverter.GetBytes(context.StartIndex));
+            StreamHelper.WriteBytes(outstr, BitConverter.GetBytes(context.EndIndex));
+            StreamHelper.WriteBytes(outstr, BitConverter.GetBytes(defaultPageSize));
+            StreamHelper.WriteBytes(outstr, BitConverter.GetBytes(StartTime.ToFileTimeUtc()));
         }
         tracesDataStream = page_store.CreateArea("tracedata", ColorIndex.Color2, ArchiveFormat.EntryType.Area, 0, ArchiveFormat.EntryFlags.None, null, null);
         // A single leading byte is written so that no event payload starts at offset 0.
@@ -340,12 +340,12 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
         // BinaryWriter could be missing.
         bw.Flush();
         using (var os = store.OpenArea(null, ColorIndex.Color8))
-            StreamHelper.WriteBuffer(os, indexBuffer.ToArray());
+            StreamHelper.WriteBytes(os, indexBuffer.ToArray());
 
         // The identifier table is written last, after every WriteTo call has registered its
         // strings through GetIdentifier.
         using (var os = store.OpenArea(null, ColorIndex.Color7))
-            StreamHelper.WriteBuffer(os, identifiers.GetPayload());
+            StreamHelper.WriteBytes(os, identifiers.GetPayload());
 
         if (documentLoader != null)
         {

@@ -153,13 +153,13 @@ namespace ZalmeZa.Commands
 
 		public ShellCommand ToPortableProcessRequest(string workingDirectoryBase = null)
 		{
-			return new ShellCommand(CommandLine, RemoteHost?.AsTargetID, PathApi.Combine2(workingDirectoryBase, WorkingDirectory, PathSemanticsFlags.Default), Environment);
+			return new ShellCommand(CommandLine, RemoteHost?.AsTargetID, PathApi.Combine(workingDirectoryBase, WorkingDirectory, PathSemanticsFlags.Default), Environment);
 		}
 
 		public CommandLineAction WithFullPath(string rootDir)
 		{
 			var clone = Clone();
-			clone.WorkingDirectory = PathApi.Combine2(rootDir, WorkingDirectory, PathSemanticsFlags.Default);
+			clone.WorkingDirectory = PathApi.Combine(rootDir, WorkingDirectory, PathSemanticsFlags.Default);
 			return clone;
 		}
 

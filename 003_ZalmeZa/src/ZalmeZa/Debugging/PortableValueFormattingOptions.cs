@@ -18,5 +18,7 @@ namespace ZalmeZa.Debugging
         /// If PortableValue is a string this parameter specifies if '\x##' substrings where #s are hex digits is to be interpreted as 8bit symbols (not utf-8 chars)
         /// </summary>
         public bool Unescape8BitCharacters;
+        public int FPDecimalPlaces;//digits shown after the decimal point of floating-point values
+        public int MaximumStringLength;//strings longer than this are cut; zero or less means no limit
     }
 }

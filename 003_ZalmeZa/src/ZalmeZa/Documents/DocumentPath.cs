@@ -11,11 +11,11 @@ namespace ZalmeZa.Documents
 		public string TargetID;
 		public bool IsCaseSensitive;
 
-		public string Extension {get {return PathApi.GetExtension(FullPath);}}
+		public string Extension {get {return PathApi.GetExtension2(FullPath);}}
 
-		public string NameWithoutExtension { get{return PathApi.GetNameWithoutExtension(FullPath);} }
+		public string NameWithoutExtension { get{return PathApi.GetFileNameWithoutExtension(FullPath);} }
 
-		public string FileName { get{return PathApi.GetFileName2(FullPath);} }
+		public string FileName { get{return PathApi.GetFileName(FullPath);} }
 
 		public DocumentPath(string fullPath, string targetID = null, bool? isCaseSensitive = null)
 		{
@@ -26,7 +26,7 @@ namespace ZalmeZa.Documents
 			// a TargetID makes everything except Unix-style case-sensitive.
 			if(isCaseSensitive == null)
 			{
-				if (PathApi.IsUrl(fullPath))
+				if ((PathApi.GetPathKind(fullPath) & PathKind.Url) != 0)
 					isCaseSensitive = false;
 				else if (TargetID != null)
 					isCaseSensitive = PlatformInfo.CurrentPlatform != ReviewStage.UnixStyle;
@@ -106,7 +106,7 @@ namespace ZalmeZa.Documents
 
 		public DocumentPath CombineWithComponent(string subPath)
 		{
-			return new DocumentPath(PathApi.Combine2(FullPath, subPath, SemanticsFlags), TargetID);
+			return new DocumentPath(PathApi.Combine(FullPath, subPath, SemanticsFlags), TargetID);
 		}
 
 		public DocumentPath Parent()

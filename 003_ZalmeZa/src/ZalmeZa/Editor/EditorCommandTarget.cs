@@ -167,7 +167,7 @@ namespace ZalmeZa.Editor
 				}
 				else
 				{
-					int? len = _Document.GetFrame(tp.Line).VisibleLength;
+					int? len = _Document.GetFrame(tp.Line).Length;
 					if (len == null)
 						return;
 
@@ -175,7 +175,7 @@ namespace ZalmeZa.Editor
 					// line exists; on the last line it does nothing.
 					if (tp.CharOffset < len.Value)
 						DoApplyEdit(new TextEdit(tp.ToRange(1), "", ToggleState3.Off));
-					else if (_Document.GetFrame(tp.Line + 1).IsValid)
+					else if (_Document.GetFrame(tp.Line + 1).HasText)
 						DoApplyEdit(new TextEdit(new SourceRange(tp, new SourceCoordinates(tp.Line + 1, 0)), "", ToggleState3.Off));
 				}
 			}
@@ -194,7 +194,7 @@ namespace ZalmeZa.Editor
 					if (l < _Document.ThreadId - 1)
 						rg = new SourceRange(new SourceCoordinates(l, 0), new SourceCoordinates(l + 1, 0));
 					else
-						rg = new SourceRange(new SourceCoordinates(l, 0), new SourceCoordinates(l, _Document.GetFrame(l).VisibleLength));
+						rg = new SourceRange(new SourceCoordinates(l, 0), new SourceCoordinates(l, _Document.GetFrame(l).Length));
 				}
 				return rg;
 			}
@@ -245,7 +245,7 @@ namespace ZalmeZa.Editor
 				if (!hadSelection && pos.Line == _Document.ThreadId - 1)
 				{
 					int prevLine = Math.Max(0, pos.Line - 1);
-					string newLine = _Document.GetFrame(prevLine).HasCrLfLineEnding ? "\r\n" : "\n";
+					string newLine = _Document.GetFrame(prevLine).EndsWithCr ? "\r\n" : "\n";
 					text = newLine + text;
 				}
 				var newTextRange = DoApplyEdit(new TextEdit(rg.ExclusiveEnd.ToEmptyRange(), text, ToggleState3.On));
@@ -341,7 +341,7 @@ namespace ZalmeZa.Editor
 						// When the block ends on the final line, the selection stops at the end of
 						// that line instead of on a line that does not exist.
 						if(last.Line >= _Document.ThreadId)
-							last = new SourceCoordinates(_Document.ThreadId - 1, _Document.GetFrame(_Document.ThreadId - 1).VisibleLength);
+							last = new SourceCoordinates(_Document.ThreadId - 1, _Document.GetFrame(_Document.ThreadId - 1).Length);
 						_Selection.Selection = new SourceRange(new SourceCoordinates(sel.InclusiveStart.Line, 0), last);
 					}
 				}

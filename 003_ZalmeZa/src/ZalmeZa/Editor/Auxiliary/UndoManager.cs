@@ -84,11 +84,11 @@ namespace ZalmeZa.Editor.Auxiliary
                 if (!_IsRedo)
                     oldState.End = _Edit.RecordedEdits[_Index].SavedLineStates.End;
                 else
-                    _Edit.RecordedEdits[_Index].SavedLineStates.End = report.RecordedLineStates.End;
+                    _Edit.RecordedEdits[_Index].SavedLineStates.End = report.Bounds.End;
                 if (_GoingTowardsSavedState)
                     oldState.Start = _Edit.RecordedEdits[_Index].SavedLineStates.Start;
                 else
-                    _Edit.RecordedEdits[_Index].SavedLineStates.Start = report.RecordedLineStates.Start;
+                    _Edit.RecordedEdits[_Index].SavedLineStates.Start = report.Bounds.Start;
                 return oldState;
             }
         }
@@ -206,7 +206,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     SavedLineStates = mask;
                 }
 
-                public RecordedEdit(TranslatedEdit edit) : this(edit.OldRange, edit.Text, edit.Change.Text, edit.RecordedLineStates)
+                public RecordedEdit(TranslatedEdit edit) : this(edit.OldRange, edit.Text, edit.Change.Text, edit.Bounds)
                 {
                 }
 
