@@ -92,7 +92,7 @@ public struct PathFilter2
 
 			// Ancestors must be included so the walk can descend into the folders that hold the
 			// listed paths.
-			for (string s = PathHelper.GetParentDir(canonicalized); !string.IsNullOrEmpty(s); s = PathHelper.GetParentDir(s))
+			for (string s = PathHelper.GetParentDirectory(canonicalized); !string.IsNullOrEmpty(s); s = PathHelper.GetParentDirectory(s))
 				allParents.Add(s);
 		}
 

@@ -589,13 +589,13 @@ class SyncPlan
                         // A directory link gets a target only when its resolved path was scanned
                         // as a directory in this run.
                         if (_sourceStatusChecks.TryGetValue(localFilePath.Value, out var newCheckSource))
-                            target = PathHelper.wgk1("/" + path.Path, "/" + newCheckSource.Path.ToString(), false);
+                            target = PathHelper.GetRelativePath("/" + path.Path, "/" + newCheckSource.Path.ToString(), false);
                     }
                     else if (_sourceStatusChecks.TryGetValue(localFilePath.GetParent().Value, out var parentCheckInfo) &&
                         parentCheckInfo.IsDirectoryLink &&
                         MatchesFilter(localFilePath.NormalizedPath, _options.Children))
                     {
-                        string remote = PathHelper.wgk1("/" + path.Path, "/" + parentCheckInfo.Path.ToString(), false);
+                        string remote = PathHelper.GetRelativePath("/" + path.Path, "/" + parentCheckInfo.Path.ToString(), false);
                         string local = localFilePath.NormalizedPath;
                         // Example: with a remote part of "." and a local part of "b/c", the target
                         // is "b/c". With a remote part of "up", it is "up/b/c".

@@ -218,14 +218,14 @@ public class RemoteFileSet
 					else if (srvOpcode==v7w2.pol1)
 					{
 						var targetDir=GetDirectory(dirId);
-						linkInfo.Directory.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=linkInfo.Name,IsDirectory=true,Target=PathHelper.wgk1("/"+linkInfo.Directory.FullPath,"/"+targetDir.FullPath,false)});
+						linkInfo.Directory.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=linkInfo.Name,IsDirectory=true,Target=PathHelper.GetRelativePath("/"+linkInfo.Directory.FullPath,"/"+targetDir.FullPath,false)});
 					}
 					else if (srvOpcode==v7w2.lxo1)
 					{
 						PendingTarget target;
 						if (!TargetFiles.TryGetValue(dirId,out target) || target.Directory==null)
 							throw new ProtocolException("Invalid target file ID: "+dirId);
-						linkInfo.Directory.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=linkInfo.Name,IsDirectory=false,Target=PathHelper.wgk1("/"+linkInfo.Directory.FullPath,"/"+target.FullName,false)});
+						linkInfo.Directory.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=linkInfo.Name,IsDirectory=false,Target=PathHelper.GetRelativePath("/"+linkInfo.Directory.FullPath,"/"+target.FullName,false)});
 					}
 					else if (srvOpcode==v7w2.uqe2)
 					{
@@ -273,7 +273,7 @@ public class RemoteFileSet
 					var idx=proto.ReadInt();
 					var name=proto.ReadString();
 					var subdir=GetDirectory(idx);
-					dir.Links.Add(new RemoteDirectory.SymlinkRecord{IsDirectory=true,LinkName=name,Target=PathHelper.wgk1("/"+dir.FullPath,"/"+subdir.FullPath,false)});
+					dir.Links.Add(new RemoteDirectory.SymlinkRecord{IsDirectory=true,LinkName=name,Target=PathHelper.GetRelativePath("/"+dir.FullPath,"/"+subdir.FullPath,false)});
 				}
 				else if (opcode==v7w2.igq1)
 				{

@@ -679,7 +679,7 @@ public class SshSession : IDisposable
                 if (RunCommand("test -w " + QuoteForShell(path), true) == null)
                     return new UploadException(target, JobStatus.Done, null);
             }
-            else if (RunCommand("test -w " + QuoteForShell(PathHelper.a3o(path)), true) == null)
+            else if (RunCommand("test -w " + QuoteForShell(PathHelper.GetParentDirectory(path)), true) == null)
             {
                 return new UploadException(target, JobStatus.Failed, null);
             }

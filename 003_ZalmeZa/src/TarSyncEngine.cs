@@ -102,13 +102,13 @@ class TarSyncEngine : SyncEngineBase
 							}
 							output.Write(headers.CreateHeader(rtd.Combine(u.Path).Path,true,0,dirTime.AddSeconds(options.Position.tqi1),out padding,null),0,512);
 						}
-						remotePath=PathHelper.haa1(remotePath,u.Path);
+						remotePath=PathHelper.Combine(remotePath,u.Path);
 						rtd=rtd.Combine(u.Path);
 						writer.WriteLine(string.Format("cd \"{0}\" || echo \"cmdfail:{1}\"",remotePath,i));
 						continue;
 					case SyncPlan.ActionType.GoToParentDirectory:
-						remotePath=PathHelper.a3o(remotePath);
-						rtd=new RemotePath(PathHelper.a3o(rtd.Path));
+						remotePath=PathHelper.GetParentDirectory(remotePath);
+						rtd=new RemotePath(PathHelper.GetParentDirectory(rtd.Path));
 						writer.WriteLine("cd \""+remotePath+"\"");
 						continue;
 					case SyncPlan.ActionType.CreateRemoteSymlink:

@@ -697,8 +697,8 @@ namespace ZalmeZa.Building
                     if (scope != null)
                     {
                         var _ = Record;
-                        if (StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.GetLastPathComponent(scope), Record.Location.Path.FileName) != 0)
-                            return "(" + PathHelper.GetLastPathComponent(scope) + ")";
+                        if (StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.GetFileName(scope), Record.Location.Path.FileName) != 0)
+                            return "(" + PathHelper.GetFileName(scope) + ")";
                     }
                     
                     return null;
