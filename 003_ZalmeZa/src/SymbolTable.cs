@@ -1469,7 +1469,7 @@ public partial class SymbolTable
 			BinaryCursor cursor = new BinaryCursor(Deltas, startPosition, -1);
 			int scopeOffset = cursor.ReadVarInt();
 			int lineOffset = scopeOffset;
-			while (cursor.Position < endPosition)
+			while (cursor.position < endPosition)
 			{
 				lineOffset += cursor.ReadVarInt();
 				yield return new AddressRange2(table, scopeOffset, lineOffset);

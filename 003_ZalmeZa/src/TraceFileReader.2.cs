@@ -85,13 +85,13 @@ public partial class TraceFileReader
 		public LogicalTracepoint2(TraceFileReader owner, int index, ref BinaryCursor reader, ProviderAdapters.EncodedTextReader sharedData, SourceFileRecord[] fileList, IRequestParser filter)
 		{
 			_Owner = owner;
-			uint options = reader.AdvanceUInt32();
+			uint options = reader.ReadUInt32();
 			TracepointLocation = PersistentTracepointLocation.Deserialize(ref reader, sharedData);
-			_Name = sharedData.ReadString(reader.AdvanceInt32());
-			_Icon = (TracepointTypeIcon)reader.AdvanceByte();
-			_MinSerial = reader.AdvanceInt32();
-			_MaxSerial = reader.AdvanceInt32();
-			_EventCount = reader.AdvanceInt32();
+			_Name = sharedData.ReadString(reader.ReadInt32());
+			_Icon = (TracepointTypeIcon)reader.ReadByte();
+			_MinSerial = reader.ReadInt32();
+			_MaxSerial = reader.ReadInt32();
+			_EventCount = reader.ReadInt32();
 
 			// Bit 0 means a configuration block follows. It can only be parsed when a filter is
 			// available; without one, the remaining bytes could not be skipped.
@@ -105,23 +105,23 @@ public partial class TraceFileReader
 			// Bit 1 means a source location follows. The stored line is 0-based, hence the +1.
 			if ((options & 2u) != 0)
 			{
-				string path = reader.ReadRawStringWithLength();
-				var line = reader.AdvanceInt32();
-				var cppShortFuncName = reader.ReadRawStringWithLength().NullIfEmpty();
-				var cppFullFuncName = reader.ReadRawStringWithLength().NullIfEmpty();
-				var demangledName = reader.ReadRawStringWithLength().NullIfEmpty();
+				string path = reader.ReadString();
+				var line = reader.ReadInt32();
+				var cppShortFuncName = reader.ReadString().NullIfEmpty();
+				var cppFullFuncName = reader.ReadString().NullIfEmpty();
+				var demangledName = reader.ReadString().NullIfEmpty();
 				var source = new DebuggerSourceLocation(new DocumentPath(path, DefaultFileName, null), line+1);
 				_SourceLocation = new TracepointSourceBinding(this, source, cppShortFuncName, cppFullFuncName, demangledName);
 			}
 
 			// The first key frame is read here; its end is set later, once the next tracepoint is
 			// known.
-			_KeyFrameIndex = new KeyFrameCursor(reader.AdvanceInt32());
+			_KeyFrameIndex = new KeyFrameCursor(reader.ReadInt32());
 
 			var physicalTracepointsData = new int[TraceFileReader.ReadCount(ref reader, 4)];
 			for (var i = 0; i < physicalTracepointsData.Length; i++)
 			{
-				var tracepointIndex = reader.AdvanceInt32();
+				var tracepointIndex = reader.ReadInt32();
 				// Indexes are checked against the physical tracepoints, which are already loaded.
 				if (tracepointIndex < 0 || tracepointIndex >= _Owner._Tracepoints.Length)
 					throw new Exception("Invalid physical tracepoint index: " + tracepointIndex);
@@ -203,10 +203,10 @@ public partial class TraceFileReader
 
 		public PhysicalTracepoint(int formatVersion, int index, IStyleApplier options, SourceFileRecord file, int lineNumber, ref BinaryCursor reader, ProviderAdapters.EncodedTextReader sharedData) : base(index, options, file, lineNumber)
 		{
-			FirstEventIndex = reader.AdvanceInt32();
-			SourceEventCount = reader.AdvanceInt32();
-			EventCount = reader.AdvanceInt32();
-			var dataCollected = reader.AdvanceInt64();
+			FirstEventIndex = reader.ReadInt32();
+			SourceEventCount = reader.ReadInt32();
+			EventCount = reader.ReadInt32();
+			var dataCollected = reader.ReadInt64();
 			DataCollected = dataCollected;
 			// Postprocessors exist only from version 2 onward.
 			if (formatVersion >= 2)
@@ -223,8 +223,8 @@ public partial class TraceFileReader
 
 		public static PhysicalTracepoint Create(int index, ref BinaryCursor reader, ProviderAdapters.EncodedTextReader sharedData, SourceFileRecord[] fileList, IRequestParser dropFilter, int formatVersion)
 		{
-			var fileEntryIndex = reader.AdvanceInt32();
-			var lineNumber = reader.AdvanceInt32();
+			var fileEntryIndex = reader.ReadInt32();
+			var lineNumber = reader.ReadInt32();
 			// The file index is 1-based, so 0 or an out-of-range value gives no source file.
 			return new PhysicalTracepoint(formatVersion, index, dropFilter?.ParseAhead(ref reader, sharedData), fileList.TryGet(fileEntryIndex - 1), lineNumber, ref reader, sharedData);
 		}

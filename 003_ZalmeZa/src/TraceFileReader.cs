@@ -138,8 +138,8 @@ public partial class TraceFileReader : IDisposable, IStreamSession, TraceNavigat
 	/// </summary>
 	private static int ReadCount(ref BinaryCursor reader, int minItemSize)
 	{
-		var count = reader.AdvanceInt32();
-		if (count < 0 || count > reader.BytesLeft / minItemSize)
+		var count = reader.ReadInt32();
+		if (count < 0 || count > reader.Remaining / minItemSize)
 			throw new Exception("Unexpected item count: " + count);
 		return count;
 	}
@@ -152,22 +152,22 @@ public partial class TraceFileReader : IDisposable, IStreamSession, TraceNavigat
 		var primeHeader = _Archive.FindEntry(ColorIndex.Color1, "Missing primary header").ReadBytes(null);
 		{
 			var reader = new BinaryCursor(primeHeader, 0, -1);
-			formatVersion = reader.AdvanceInt32();
+			formatVersion = reader.ReadInt32();
 			// Versions above 4 are rejected; older versions stay readable, and the branches below
 			// differ by version.
 			if (formatVersion > 4)
 				throw new Exception("Unexpected format version");
-			var tagCount = reader.AdvanceInt32();
+			var tagCount = reader.ReadInt32();
 			var reserved = 255;
 			// Before version 3 the header has no field here, so the second bound of the range
 			// defaults to 255.
 			if (formatVersion >= 3)
-				reserved = reader.AdvanceInt32();
+				reserved = reader.ReadInt32();
 			_EssentialProperties = new IndexRange(tagCount, reserved);
-			_EventPayloadSize = reader.AdvanceInt32();
+			_EventPayloadSize = reader.ReadInt32();
 			// The stamp is stored as a Windows file time, in 100-nanosecond ticks, and is
 			// converted to local time.
-			_CreationTime = DateTime.FromFileTime(reader.AdvanceInt64());
+			_CreationTime = DateTime.FromFileTime(reader.ReadInt64());
 		}
 
 		{
@@ -185,9 +185,9 @@ public partial class TraceFileReader : IDisposable, IStreamSession, TraceNavigat
 			// its length must be an exact multiple of 32. For example, 320 bytes hold 10 events.
 			if (formatVersion < 4)
 			{
-				if (reader.BytesLeft % 32 != 0)
-					throw new Exception("Unexpected event table size: " + reader.BytesLeft);
-				_Traces = new EventRecord[reader.BytesLeft / 32];
+				if (reader.Remaining % 32 != 0)
+					throw new Exception("Unexpected event table size: " + reader.Remaining);
+				_Traces = new EventRecord[reader.Remaining / 32];
 				for (var i = 0; i < _Traces.Length; i++)
 					_Traces[i].Read(ref reader, formatVersion);
 			}

@@ -814,12 +814,12 @@ public struct EventRecord
 
     public void Read(ref BinaryCursor br, int version)
     {
-        Offset = br.ReadLong();
-        EventId = br.ReadInt();
-        TimestampMs = br.ReadInt();
-        NextIndex = br.ReadInt();
-        ParentIndex = br.ReadInt();
-        ThreadIndex = br.ReadInt();
+        Offset = br.ReadInt64();
+        EventId = br.ReadInt32();
+        TimestampMs = br.ReadInt32();
+        NextIndex = br.ReadInt32();
+        ParentIndex = br.ReadInt32();
+        ThreadIndex = br.ReadInt32();
         // Before format version 4 the flag bit was not used, so the offset is kept as read and no
         // BriefLength is read.
         if (version >= 4)
@@ -828,7 +828,7 @@ public struct EventRecord
             // The flag bit is cleared so that Offset holds the real position again.
             Offset &= long.MaxValue;
             if (hasExt)
-                BriefLength = br.ReadInt();
+                BriefLength = br.ReadInt32();
         }
     }
 
