@@ -9,27 +9,27 @@ public static class RequestTreeDumper
 		JsonWriter cc = new JsonWriter();
 		foreach (var tr in requests)
 		{
-			cc.SmartConcatenateItem(string.Format("[L] {0}", tr));
-			using (cc.PlusTabIndentedFrame())
+			cc.WriteLine(string.Format("[L] {0}", tr));
+			using (cc.IndentScope())
 			{
 				foreach (var doc in tr.Documents)
 				{
-					cc.SmartConcatenateItem(string.Format("[A] {0}", doc));
-					using (cc.PlusTabIndentedFrame())
+					cc.WriteLine(string.Format("[A] {0}", doc));
+					using (cc.IndentScope())
 					{
 						foreach (var model in doc.Symbols)
 						{
-							cc.SmartConcatenateItem(string.Format("[P] {0}", model));
-							using (cc.PlusTabIndentedFrame())
+							cc.WriteLine(string.Format("[P] {0}", model));
+							using (cc.IndentScope())
 							{
 								foreach (var loc in model.Locations)
 								{
-									cc.SmartConcatenateItem(string.Format("[D] {0} ({1}, {2})", loc.Document, loc.Position.Line + 1, loc.Position.CharOffset + 1));
+									cc.WriteLine(string.Format("[D] {0} ({1}, {2})", loc.Document, loc.Position.Line + 1, loc.Position.CharOffset + 1));
 									if (loc.IsResolved)
 									{
-										using (cc.PlusTabIndentedFrame())
+										using (cc.IndentScope())
 										{
-											cc.SmartConcatenateItem(string.Format("[S] {0}", loc.Binding.Node));
+											cc.WriteLine(string.Format("[S] {0}", loc.Binding.Node));
 										}
 									}
 								}

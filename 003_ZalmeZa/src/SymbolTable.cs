@@ -251,7 +251,7 @@ public partial class SymbolTable
 	internal static SymbolTable FromCompileUnit(FrameSet.DwarfContext context, CompilationUnit unit, IScopedSession session, int fileIndexBase)
 	{
 		SymbolBuilder builder = new SymbolBuilder(context, new UnitHeader(unit), (long)unit.UnitOffset, session);
-		unit.WalkEntries(context.ElfFile.DebugInfo.OpenStream(true), context.ElfFile.GetAbbrevTable(unit.AbbrevOffset), builder, null);
+		unit.WalkEntries(context.ElfFile.DebugInfo.GetStream(true), context.ElfFile.GetAbbrevTable(unit.AbbrevOffset), builder, null);
 
 		SymbolCompiler.CompiledSymbols compiled = null;
 		bool[] fileFilter = null;
@@ -265,7 +265,7 @@ public partial class SymbolTable
 				state = new ScanState2();
 			try
 			{
-				builder.InitLineProgram(context.ElfFile.DebugLine.OpenStream(true), context.ElfFile, unit, state);
+				builder.InitLineProgram(context.ElfFile.DebugLine.GetStream(true), context.ElfFile, unit, state);
 			}
 			catch
 			{
@@ -277,7 +277,7 @@ public partial class SymbolTable
 					fileFilter = new bool[state.FileTable.Count];
 				try
 				{
-					compiled = SymbolCompiler.Compile(state, context.ElfFile.DebugLine.OpenStream(true), context.IsEnabled(ViewFlags.Visible), ref fileFilter);
+					compiled = SymbolCompiler.Compile(state, context.ElfFile.DebugLine.GetStream(true), context.IsEnabled(ViewFlags.Visible), ref fileFilter);
 				}
 				catch
 				{

@@ -53,7 +53,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 		WriteWelcomeData(m_ssc);
 
 		var rws = new RemoteFileSet.RemoteFileSetReader(
-				new DravidorStreamReader(m_ssc, 65536), m_record.Position.tqi1);
+				new DravidorStreamReader(m_ssc, 65536), m_record.Position.Offset);
 		rws.Warning += ReportWarning;
 
 		var rw = rws.Read();
@@ -108,7 +108,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 		int fileIdx3 = -1;
 
-		using (var uf = new ActionWriter(m_ssc, Options.BufferSize, callbacks, m_record.Position.tqi1))
+		using (var uf = new ActionWriter(m_ssc, Options.BufferSize, callbacks, m_record.Position.Offset))
 		{
 			foreach (var fl in session.plan)
 			{

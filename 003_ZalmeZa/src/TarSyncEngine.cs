@@ -100,7 +100,7 @@ class TarSyncEngine : SyncEngineBase
 								baseTime=SshSession.UnixEpoch;
 								dirTime=baseTime.AddSeconds(u.Argument);
 							}
-							output.Write(headers.CreateHeader(rtd.Combine(u.Path).Path,true,0,dirTime.AddSeconds(options.Position.tqi1),out padding,null),0,512);
+							output.Write(headers.CreateHeader(rtd.Combine(u.Path).Path,true,0,dirTime.AddSeconds(options.Position.Offset),out padding,null),0,512);
 						}
 						remotePath=PathHelper.Combine(remotePath,u.Path);
 						rtd=rtd.Combine(u.Path);
@@ -128,7 +128,7 @@ class TarSyncEngine : SyncEngineBase
 							using (var src=commands.GetInfo(filters[u.Argument]))
 							{
 								long srcFileTime=src.GetPosition();
-								srcFileTime+=options.Position.tqi1*10000000L;
+								srcFileTime+=options.Position.Offset*10000000L;
 
 								long fileSize=src.GetLength();
 								failureReason=QuickSyncWarningType.CannotCreateTargetFile;
