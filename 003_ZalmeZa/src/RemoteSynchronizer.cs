@@ -275,7 +275,7 @@ public class RemoteSynchronizer
 
 		if (ssh.AgentPath == null && !skipAgent)
 		{
-			string agentPath = _AgentLocator?.Transform(ssh.HostName);
+			string agentPath = _AgentLocator?.Transform(ssh.Host);
 			if (agentPath != null && ssh.RunCommand("test -f " + QuoteShellArgument(agentPath), true, null) != null)
 				ssh.AgentPath = agentPath;
 			else
@@ -806,7 +806,7 @@ public class RemoteSynchronizer
 		{
 			get
 			{
-				return _Session.HostName;
+				return _Session.Host;
 			}
 		}
 
@@ -823,7 +823,7 @@ public class RemoteSynchronizer
 
 			byte[] data = File.ReadAllBytes(_SourceFile);
 			// Octal 666 gives rw for everyone, before the server's umask applies.
-			using (SftpChannelStream stream = _Session.CreateRemoteFile(remoteSource, data.Length, default(DateTime), Convert.ToInt32("666", 8)))
+			using (SftpChannelStream stream = _Session.Upload(remoteSource, data.Length, default(DateTime), Convert.ToInt32("666", 8)))
 			{
 				stream.Write(data, 0, data.Length);
 			}

@@ -25,7 +25,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 			target = matcher != null ? matcher.gl2(chdir) : null;
 
 
-		m_ssc = m_session.fbf(   // start the remote-side sync engine
+		m_ssc = m_session.OpenChannel(   // start the remote-side sync engine
 
 			target?.Name ?? chdir,  // chdir using a user-requested path, or from the relative/absolute chdir
 			null,

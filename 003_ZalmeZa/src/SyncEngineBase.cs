@@ -166,7 +166,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
         string scriptPath = connection.GetCommandScriptPath(SyncFallbackPrefix + cmd);
         try
         {
-            using (var fs = connection.OpenFileForWritingByAbsolutePath(scriptPath, script.Length, default(DateTime), null))
+            using (var fs = connection.Upload(scriptPath, script.Length, default(DateTime), null))
                 fs.Write(script, 0, script.Length);
 
             events?.Show(new RemoteOperation.ScriptOperation(script));
@@ -219,7 +219,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
         IEnumerable<string> ListNames(string cmd)
         {
             owner.events?.Show(new RemoteOperation.CommandOperation(cmd));
-            return connection.RunCommandLines(cmd, true, null);
+            return connection.RunCommand(cmd, true, null);
         }
 
         public void Walk(RemoteFileSet.RemoteDirectory root)
