@@ -382,7 +382,7 @@ public enum ErrorCode
     Internal = 4000,
 }
 
-public enum Visibility
+public enum ElementVisibility
 {
     Hidden = 0,
     Visible = 1,
