@@ -16,7 +16,7 @@ public class TreeGridCellHost : TreeGridViewBase
     public const double PixelCenterOffset = 0.5;
     public const double HalfPixelShift = 0.5;
 
-    public TreeGridCellHost(TreeGridOwner owner) : base(owner)
+    public TreeGridCellHost(Selector owner) : base(owner)
     {
     }
 
@@ -41,7 +41,7 @@ public class TreeGridCellHost : TreeGridViewBase
         // Leaves arrow keys to a focused TextBox so editing a cell can still move the caret.
         if (Keyboard.FocusedElement is TextBox)
             return;
-        var selectedItem = (sender as Selector)?.SelectedItem as ExpandableNode;
+        var selectedItem = (sender as Selector)?.SelectedItem as ITreeRow;
         if (selectedItem == null)
             return;
         switch(e.Key)
@@ -49,16 +49,16 @@ public class TreeGridCellHost : TreeGridViewBase
             case Key.Left:
                 // Left and right only collapse or expand nodes that have children; on leaves the
                 // key is not handled and keeps its default behaviour.
-                if(selectedItem.GetNodeInfo(NodeStateKind.Logical).HasChildren)
+                if(selectedItem.GetChildren().HasChildren)
                 {
-                    selectedItem.SetIsExpandedFromGUIThread(false, ExpandReason.UserAction);
+                    selectedItem.SetIsExpandedFromGUIThread(false, ToggleState2.On);
                     e.Handled = true;
                 }
                 break;
             case Key.Right:
-                if (selectedItem.GetNodeInfo(NodeStateKind.Logical).HasChildren)
+                if (selectedItem.GetChildren().HasChildren)
                 {
-                    selectedItem.SetIsExpandedFromGUIThread(true, ExpandReason.UserAction);
+                    selectedItem.SetIsExpandedFromGUIThread(true, ToggleState2.On);
                     e.Handled = true;
                 }
                 break;
@@ -79,10 +79,10 @@ public class TreeGridCellHost : TreeGridViewBase
     {
         // Uses the clicked element's DataContext, so a click anywhere on a row's cell toggles that
         // node.
-        ExpandableNode data = (e.OriginalSource as FrameworkElement)?.DataContext as ExpandableNode;
+        ITreeRow data = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeRow;
         if (data != null)
-            if(data.GetNodeInfo(NodeStateKind.Logical).HasChildren)
-                data.SetIsExpandedFromGUIThread(!data.IsExpanded(), ExpandReason.UserAction);
+            if(data.GetChildren().HasChildren)
+                data.SetIsExpandedFromGUIThread(!data.IsExpanded, ToggleState2.On);
     }
 
 
@@ -99,7 +99,7 @@ public class TreeGridCellHost : TreeGridViewBase
         Brush foreground;
         Pen forkPen, childPen;
 
-        ExpandableNode item { get { return DataContext as ExpandableNode; } }
+        ITreeRow item { get { return DataContext as ITreeRow; } }
         public TreeLineElement()
         {
             // Aliased edges keep the 1 px lines sharp rather than blurred over two pixels.
@@ -116,7 +116,7 @@ public class TreeGridCellHost : TreeGridViewBase
                 return base.MeasureOverride(constraint);
             // Width only; height 0 lets the row's other cells decide the height. Example: level 2
             // gives 16 + 2*19 = 54.
-            return new Size(DEF_VisualIndent + itm.GetNodeInfo(NodeStateKind.Logical).Level * DEF_ColumnWidth, 0);
+            return new Size(DEF_VisualIndent + itm.GetChildren().RecursionDepth * DEF_ColumnWidth, 0);
         }
 
         protected override Size ArrangeOverride(Size arrangeBounds)
@@ -134,8 +134,8 @@ public class TreeGridCellHost : TreeGridViewBase
                     var pt = e.GetPosition(this);
                     // Hit test uses the bounds saved at the last render. The click is swallowed
                     // even when it misses the expander.
-                    if (expanderBounds.Contains(pt) && item.GetNodeInfo(NodeStateKind.Visual).HasChildren)
-                        item.SetIsExpandedFromGUIThread(!item.IsExpanded(), ExpandReason.UserAction);
+                    if (expanderBounds.Contains(pt) && item.GetChildren().HasChildren)
+                        item.SetIsExpandedFromGUIThread(!item.IsExpanded, ToggleState2.On);
                     e.Handled = true;
                 }
             }
@@ -170,11 +170,11 @@ public class TreeGridCellHost : TreeGridViewBase
                 // A transparent fill makes the whole row hit-testable; without it, clicks between
                 // lines fall through.
                 dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, actualSize.Width, actualSize.Height - 1));
-                var attribs = item.GetNodeInfo(NodeStateKind.Visual);
+                var attribs = item.GetChildren();
                 var fp = forkPen;
                 var cp = childPen;
 
-                var indentWithMargin = attribs.Level * DEF_ColumnWidth + DEF_VisualIndentWithMargin;
+                var indentWithMargin = attribs.RecursionDepth * DEF_ColumnWidth + DEF_VisualIndentWithMargin;
                 // Both values start at the row's middle. Nodes with children move them 4 px apart
                 // so lines stop at the 8 px expander box.
                 int expanderCenterYWithMargin, expanderCenterYWithoutMargin = expanderCenterYWithMargin = (int)Math.Round(actualSize.Height) / 2;
@@ -192,16 +192,16 @@ public class TreeGridCellHost : TreeGridViewBase
 
                     // Middle children, and first children below the root level, connect both
                     // upwards and downwards.
-                    if (!attribs.IsFirstChild && !attribs.IsLastChild || (attribs.IsFirstChild && !attribs.IsLastChild && attribs.Level != 0))
+                    if (!attribs.IsFirst && !attribs.IsLast || (attribs.IsFirst && !attribs.IsLast && attribs.RecursionDepth != 0))
                     {
                         dc.DrawVerticalLine(cp, rect.Left, expanderCenterYWithoutMargin, rect.Bottom);     //Fork pointing down to the treeView children
                         dc.DrawVerticalLine(cp, rect.Left, expanderCenterYWithMargin, rect.Top);     //Fork pointing up to the treeView children
                     }
-                    else if (attribs.IsFirstChild && !attribs.IsLastChild && attribs.Level == 0)
+                    else if (attribs.IsFirst && !attribs.IsLast && attribs.RecursionDepth == 0)
                     {
                         dc.DrawVerticalLine(cp, rect.Left, expanderCenterYWithoutMargin, rect.Bottom);     //Fork pointing down to the treeView children
                     }
-                    else if(!attribs.IsFirstChild && attribs.IsLastChild || (attribs.IsFirstChild && attribs.IsLastChild && attribs.Level != 0))
+                    else if(!attribs.IsFirst && attribs.IsLast || (attribs.IsFirst && attribs.IsLast && attribs.RecursionDepth != 0))
                     {
                         dc.DrawVerticalLine(cp, rect.Left, expanderCenterYWithMargin, rect.Top);     //Fork pointing up to the treeView children
                     }
@@ -209,15 +209,15 @@ public class TreeGridCellHost : TreeGridViewBase
                     // Bit i of LineMask means ancestor level i still has siblings below, so a line
                     // passes through this row. Only bits 0-62 are read.
                     for (int i = 0; i < 63; i++)
-                        if ((attribs.LineMask & (ulong)(1L <<i)) != 0)
+                        if ((attribs.HorizontalLinesMask & (ulong)(1L <<i)) != 0)
                         {
                             //Vertical line continuing an ancestor level
                             rect = new Rect(DEF_VisualIndentWithMargin + DEF_ColumnWidth * i, rect.Y, rect.Width, rect.Height);
                             dc.DrawVerticalLine(cp, rect.Left, rect.Top, rect.Bottom);
                         }
                     // Levels beyond the mask are listed separately.
-                    if(attribs.ExtraLineLevels != null)
-                        foreach (var i in attribs.ExtraLineLevels)
+                    if(attribs.ContinuationIndices != null)
+                        foreach (var i in attribs.ContinuationIndices)
                         {
                             //Vertical line continuing an ancestor level
                             rect = new Rect(DEF_VisualIndentWithMargin + DEF_ColumnWidth * i, rect.Y, rect.Width, rect.Height);
@@ -280,18 +280,18 @@ public class TreeGridCellHost : TreeGridViewBase
             return depth * DEF_ColumnWidth + DEF_VisualIndentWithMargin;
         }
 
-        public static RowGeometry BuildRowGeometry(TreeNodeInfo info, Size renderSize)
+        public static RowGeometry BuildRowGeometry(NodeSlot info, Size renderSize)
         {
-            var indentWithMargin = info.Level * DEF_ColumnWidth + DEF_VisualIndentWithMargin;
+            var indentWithMargin = info.RecursionDepth * DEF_ColumnWidth + DEF_VisualIndentWithMargin;
             int expanderCenterYWithoutMargin = (int)Math.Round(renderSize.Height) / 2;
-            return new RowGeometry(indentWithMargin, expanderCenterYWithoutMargin, info.GetStyle(), info.Level, info.LineMask, info.ExtraLineLevels, info.HasChildren);
+            return new RowGeometry(indentWithMargin, expanderCenterYWithoutMargin, info.GetStyle(), info.RecursionDepth, info.HorizontalLinesMask, info.ContinuationIndices, info.HasChildren);
         }
 
         public struct RowGeometry
         {
             public readonly int X;
             public readonly int Y;
-            public readonly TreeNodeInfo.NodeStyle Style;
+            public readonly NodeStyle Style;
             public readonly int Level;
 
             public readonly ulong ChildMask;
@@ -300,7 +300,7 @@ public class TreeGridCellHost : TreeGridViewBase
 
             public const int ExpanderSize = 8;
 
-            public RowGeometry(int x, int y, TreeNodeInfo.NodeStyle style, int level, ulong childMask, List<int> childLevels, bool hasChildren)
+            public RowGeometry(int x, int y, NodeStyle style, int level, ulong childMask, List<int> childLevels, bool hasChildren)
             {
                 this.X = x;
                 this.Y = y;

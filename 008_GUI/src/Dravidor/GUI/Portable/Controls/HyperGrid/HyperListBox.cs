@@ -568,7 +568,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 		public bool AutoScrollToEnd { get; set; }
 
-		public event EventHandler<ItemsCheckedEventArgs<CheckableItem>> ToggleItemsChecked;
+		public event EventHandler<ItemsCheckedEventArgs<ITreeNode2>> ToggleItemsChecked;
 		int _UserActionGeneration;
 
 
@@ -592,8 +592,8 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			if (e.Key == Key.Space && ToggleItemsChecked != null)
 			{
-				var selected = SelectedItems.OfType<CheckableItem>().ToArray();
-				ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<CheckableItem>(selected));
+				var selected = SelectedItems.OfType<ITreeNode2>().ToArray();
+				ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<ITreeNode2>(selected));
 				e.Handled = true;
 			}
 		}

@@ -57,11 +57,11 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			// the clicked element's DataContext is a CheckableItem with children.
 			if (!e.Handled)
 			{
-				var item = (e.OriginalSource as FrameworkElement)?.DataContext as CheckableItem;
+				var item = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeNode2;
 
 				if (item != null && item.HasChildren)
 				{
-					item.SetIsExpandedFromGUIThread(!item.GetIsExpanded(), ExpandReason.DirectUserAction);
+					item.SetIsExpandedFromGUIThread(!item.IsExpanded, ToggleState2.On);
 				}
 			}
 		}
@@ -72,14 +72,14 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			var pressEvt = evt as KeyboardEventArgs.KeyChord;
 			if (pressEvt != null)
 			{
-				var node = SelectedItem as CheckableItem;
+				var node = SelectedItem as ITreeNode2;
 				if (node != null && node.HasChildren)
 				{
 					if (pressEvt.Key == PortableKeyCode.Right || pressEvt.Key == PortableKeyCode.Left)
 					{
 						// Right expands and Left collapses; the key is marked handled only for a
 						// selected node with children, so other rows keep default arrow behaviour.
-						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ExpandReason.DirectUserAction);
+						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ToggleState2.On);
 						pressEvt.SetHandled(true);
 					}
 				}
@@ -110,7 +110,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			// indentation, an expander and connector lines.
 			if (column is HyperTreeGridColumn)
 			{
-				var node = itemContent as ExpandableNode;
+				var node = itemContent as ITreeRow;
 				if (node != null)
 					return new HyperTreeListBox.TreeNodeContentControl(_TreeGridLinesOverlay, node, baseCtl);
 			}

@@ -44,7 +44,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 		internal override IItemContentPresenter CreateItemContentPresenter(DataTemplate template, object item)
 		{
 			// Non-node items fall back to the base presenter and get no indentation or lines.
-			var node = item as ExpandableNode;
+			var node = item as ITreeRow;
 			if (node != null)
 				return new TreeNodeContentControl(_TreeGridLinesOverlay, node, new ContentPresenter { ContentTemplate = template, Content = node });
 			return base.CreateItemContentPresenter(template, item);
@@ -68,11 +68,11 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			base.OnMouseDoubleClick(e);
 			if (!e.Handled)
 			{
-				var item = (e.OriginalSource as FrameworkElement)?.DataContext as CheckableItem;
+				var item = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeNode2;
 
 				if (item != null && item.HasChildren)
 				{
-					item.SetIsExpandedFromGUIThread(!item.GetIsExpanded(), ExpandReason.DirectUserAction);
+					item.SetIsExpandedFromGUIThread(!item.IsExpanded, ToggleState2.On);
 				}
 			}
 		}
@@ -83,12 +83,12 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			var pressEvt = evt as global::KeyboardEventArgs.KeyChord;
 			if (pressEvt != null)
 			{
-				var node = SelectedItem as CheckableItem;
+				var node = SelectedItem as ITreeNode2;
 				if (node != null && node.HasChildren)
 				{
 					if (pressEvt.Key == PortableKeyCode.Right || pressEvt.Key == PortableKeyCode.Left)
 					{
-						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ExpandReason.DirectUserAction);
+						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ToggleState2.On);
 						pressEvt.SetHandled(true);
 					}
 				}
@@ -371,10 +371,10 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 		public class TreeNodeContentControl : ContentControl, IItemContentPresenter
 		{
 			TreeGridLinesOverlay _Overlay;
-			ExpandableNode _Node;
-			TreeNodeInfo _SummaryUsedForLayout;
+			ITreeRow _Node;
+			NodeSlot _SummaryUsedForLayout;
 
-			public TreeNodeContentControl(TreeGridLinesOverlay overlay, ExpandableNode node, FrameworkElement contentPresenter)
+			public TreeNodeContentControl(TreeGridLinesOverlay overlay, ITreeRow node, FrameworkElement contentPresenter)
 			{
 				_Overlay = overlay;
 				_Node = node;
@@ -399,8 +399,8 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			{
 				// The rendering summary is captured at measure time; arrange, render and click
 				// handling all use this snapshot until InvalidateIfNeeded sees it change.
-				_SummaryUsedForLayout = _Node.GetRenderingSummary(NodeStateKind.BaseMask);
-				_LeftPadding = TreeGridCellHost.TreeLineElement.ComputeIndentedWidth(_SummaryUsedForLayout.Depth);
+				_SummaryUsedForLayout = _Node.GetChildren();
+				_LeftPadding = TreeGridCellHost.TreeLineElement.ComputeIndentedWidth(_SummaryUsedForLayout.RecursionDepth);
 				// The content is shifted right by the indent width for its depth, leaving room for
 				// lines and the expander.
 				_ContentPresenter.Margin = new Thickness(_LeftPadding, 0, 0, 0);
@@ -426,8 +426,8 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 					{
 						// A click inside the expander area is always consumed, but it toggles only
 						// when a toggle button is shown.
-						if (_SummaryUsedForLayout.ShowGridToggleButton)
-							_Node.SetIsExpandedFromGUIThread(!_Node.GetIsExpanded(), ExpandReason.DirectUserAction);
+						if (_SummaryUsedForLayout.HasChildren)
+							_Node.SetIsExpandedFromGUIThread(!_Node.IsExpanded, ToggleState2.On);
 						e.Handled = true;
 					}
 				}
@@ -449,7 +449,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
 				// The drawn button rect is kept for OnMouseDown hit-testing, so clicks before the
 				// first render match an empty rect.
-				_ExpandButtonRect = TreeGridCellHost.TreeLineElement.DrawExpander(dc, new Size(TreeGridCellHost.TreeLineElement.ComputeIndentedWidth(ComputedLayout.Level), LayoutMetrics.GetActualHeight(this)), _SummaryUsedForLayout.ShowGridToggleButton, _SummaryUsedForLayout.Kind, ComputedLayout.X, _Pen, _Overlay?.GridPen);
+				_ExpandButtonRect = TreeGridCellHost.TreeLineElement.DrawExpander(dc, new Size(TreeGridCellHost.TreeLineElement.ComputeIndentedWidth(ComputedLayout.Level), LayoutMetrics.GetActualHeight(this)), _SummaryUsedForLayout.HasChildren, _SummaryUsedForLayout.IsCollapsed, ComputedLayout.X, _Pen, _Overlay?.GridPen);
 			}
 
 			Pen _Pen;
@@ -458,7 +458,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			{
 				// Measure and render are skipped when the node's summary equals the one used for
 				// the last layout.
-				if (_Node.GetRenderingSummary(NodeStateKind.BaseMask).Equals(_SummaryUsedForLayout))
+				if (_Node.GetChildren().Equals(_SummaryUsedForLayout))
 					return;
 				this.InvalidateMeasure();
 				this.InvalidateVisual();

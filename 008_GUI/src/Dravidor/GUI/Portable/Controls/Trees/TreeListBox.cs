@@ -91,7 +91,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             }
         }
 
-        public event EventHandler<ItemsCheckedEventArgs<CheckableItem>> ToggleItemsChecked;
+        public event EventHandler<ItemsCheckedEventArgs<ITreeNode2>> ToggleItemsChecked;
         private void _DragController_LocateDraggedItem(object sender, DragStartedEventArgs e)
         {
             LocateDraggedItem?.Invoke(this, e);
@@ -109,8 +109,8 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             {
                 if (e.OriginalSource is TextBox)  //Skip renaming TextBox
                     return;
-                var objects = SelectedItems.OfType<CheckableItem>().ToArray();
-                ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<CheckableItem>(objects));
+                var objects = SelectedItems.OfType<ITreeNode2>().ToArray();
+                ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<ITreeNode2>(objects));
                 e.Handled = true;
             }
         }
@@ -145,15 +145,15 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             {
                 // Double-clicking a node with children toggles it, unless an inner element already
                 // handled the click.
-                if ((e.OriginalSource as FrameworkElement)?.DataContext is CheckableItem nd)
+                if ((e.OriginalSource as FrameworkElement)?.DataContext is ITreeNode2 nd)
                     if (nd.HasChildren)
-                        ((ExpandableNode)nd).SetIsExpandedFromGUIThread(!((ExpandableNode)nd).GetIsExpanded(), ExpandReason.UserAction);
+                        ((ITreeRow)nd).SetIsExpandedFromGUIThread(!((ITreeRow)nd).IsExpanded, ToggleState2.On);
             }
         }
 
         void FixKeyboardFocus()
         {
-            if (SelectedItem is CheckableItem nd)
+            if (SelectedItem is ITreeNode2 nd)
             {
                 var item = ItemContainerGenerator.ContainerFromItem(nd) as IInputElement;
                 if (item != null)
@@ -168,10 +168,10 @@ namespace Dravidor.GUI.Portable.Controls.Trees
         {
             base.OnKeyDown(e);
 
-            if (SelectedItem is CheckableItem nd && nd.HasChildren)
+            if (SelectedItem is ITreeNode2 nd && nd.HasChildren)
                 if (e.Key == Key.Right || e.Key == Key.Left)
                 {
-                    ((ExpandableNode)nd).SetIsExpandedFromGUIThread(e.Key == Key.Right, ExpandReason.UserAction);
+                    ((ITreeRow)nd).SetIsExpandedFromGUIThread(e.Key == Key.Right, ToggleState2.On);
 
                     InvokeWhenContainersUpdated(FixKeyboardFocus);
                 }
