@@ -54,7 +54,7 @@ public class GeometryMarker : LayoutElementBase, IPositioned
 
 public static class ScrollBarMarkerExtensions
 {
-    public static IScrollMarkSource GetScrollBarMarkers<T>(this ThemeManager themeManager, HighlightSource<T> highlighter) where T : struct, Enum
+    public static IScrollMarkSource GetScrollBarMarkers<T>(this ThemeManager themeManager, IHighlightSource<T> highlighter) where T : struct, Enum
     {
         // With either argument null this returns null instead of throwing, so callers must handle
         // a null source.
@@ -66,7 +66,7 @@ public static class ScrollBarMarkerExtensions
         return new CachedMarkerSet<T>(highlighter, new MarkerAttributeProvider<T>(brushMap));
     }
 
-    public static IScrollMarkSource CreateScrollBarMarkers<T>(HighlightSource<T> highlighter, IAttributeMerger<T> merger) where T : struct, Enum
+    public static IScrollMarkSource CreateScrollBarMarkers<T>(IHighlightSource<T> highlighter, IAttributeMerger<T> merger) where T : struct, Enum
     {
         return new CachedMarkerSet<T>(highlighter, merger);
     }
@@ -103,7 +103,7 @@ public static class ScrollBarMarkerExtensions
     /// </summary>
     private class CachedMarkerSet<T> : IScrollMarkSource where T : struct, Enum
     {
-        private HighlightSource<T> _highlighter;
+        private IHighlightSource<T> _highlighter;
         private readonly IAttributeMerger<T> _attributesForType;
         private OverlaySegment[] _itemsCached;
         private int _cachedItemHeight, _cachedWholeHeight, _cachedGeneration;
@@ -112,7 +112,7 @@ public static class ScrollBarMarkerExtensions
         public int MarkerCount => _highlighter.Generation;
 
         EqualityComparer<T> _comparer = EqualityComparer<T>.Default;
-        public CachedMarkerSet(HighlightSource<T> highlighter, IAttributeMerger<T> attributesForType)
+        public CachedMarkerSet(IHighlightSource<T> highlighter, IAttributeMerger<T> attributesForType)
         {
             _highlighter = highlighter;
             _attributesForType = attributesForType;
