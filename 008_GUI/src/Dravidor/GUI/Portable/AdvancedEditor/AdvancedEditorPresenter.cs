@@ -1762,7 +1762,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Only one generic popup is shown at a time; the previous one is closed first.
     /// </summary>
-    public void ShowContentAsPopup(IPopupContent a2, SourceCoordinates? a3 = null)
+    public void ShowContentAsPopup(PopupContent a2, SourceCoordinates? a3 = null)
     {
         if (_GenericInteractivePopup != null)
         {
@@ -1771,7 +1771,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
         _GenericInteractivePopup = new InteractivePopup(this, a2, a3);
         if (a2 != null)
-            ((IPresentableController)a2).OnIsDisplayedChanged(true);
+            ((IPresentableItem)a2).OnIsDisplayedChanged(true);
         _GenericInteractivePopup.IsOpen = true;
     }
 
@@ -1840,7 +1840,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// told it is hidden and disposed before the new one is added. A null controller returns focus
     /// to the text area.
     /// </summary>
-    public void ShowContentAsOverlay(OverlaySlot a2, IPresentableController a3)
+    public void ShowContentAsOverlay(DefaultKind a2, IPresentableItem a3)
     {
         if (_TopRightOverlay?.Controller != a3)
         {
@@ -1880,7 +1880,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Replaces any previous overlay. a3 is a line number, looked up at column 0; when no line is
     /// found, no overlay is shown.
     /// </summary>
-    public void SetLineAttachedOverlay(IPresentableController a2, int a3)
+    public void SetLineAttachedOverlay(IPresentableItem a2, int a3)
     {
         ActionDisposable.Dispose(ref _LineLinkedOverlay);
         var element = (a2?.PresentableControl) as FrameworkElement;
@@ -3745,17 +3745,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private class InteractivePopup : InteractivePopupBase
     {
-        private readonly IPopupContent _Popup;
+        private readonly PopupContent _Popup;
 
-        public InteractivePopup(AdvancedEditorPresenter a2, IPopupContent a3, SourceCoordinates? a4)
+        public InteractivePopup(AdvancedEditorPresenter a2, PopupContent a3, SourceCoordinates? a4)
             : base(a2, a4)
         {
             _Popup = a3;
-            Child = ((IPresentableController)a3).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
-            ((IPresentableController)a3).RequestingClose += Popup_RequestingClose;
+            Child = ((IPresentableItem)a3).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
+            ((IPresentableItem)a3).RequestingClose += Popup_RequestingClose;
         }
 
-        private void Popup_RequestingClose(IPresentableController a2, EventArgs a3)
+        private void Popup_RequestingClose(IPresentableItem a2, EventArgs a3)
         {
             RequestClose();
         }
@@ -3765,9 +3765,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         protected override void HandleClosed()
         {
-            ((IPresentableController)_Popup).RequestingClose -= Popup_RequestingClose;
+            ((IPresentableItem)_Popup).RequestingClose -= Popup_RequestingClose;
             base.HandleClosed();
-            ((IPresentableController)_Popup)?.OnIsDisplayedChanged(false);
+            ((IPresentableItem)_Popup)?.OnIsDisplayedChanged(false);
         }
     }
 
@@ -3940,14 +3940,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private class PresentableOverlay : IDisposable
     {
-        public IPresentableController Controller;
+        public IPresentableItem Controller;
         public FrameworkElement Control;
         private AdvancedEditorPresenter _Presenter;
-        private OverlaySlot _Slot;
+        private DefaultKind _Slot;
         private Rect _LastRect;
         private double? _ResizeBase;
 
-        public PresentableOverlay(AdvancedEditorPresenter a2, IPresentableController a3, FrameworkElement a4, OverlaySlot a5)
+        public PresentableOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, DefaultKind a5)
         {
             Controller = a3;
             Control = a4;
@@ -4038,7 +4038,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private class LineLinkedOverlay : PortableSimpleControlWithChildren, IDisposable
     {
         private AdvancedEditorPresenter _Presenter;
-        private IPresentableController _Content;
+        private IPresentableItem _Content;
         private readonly FrameworkElement _Element;
         private TextLine _PresentedLine;
         private LayoutMetrics _Metrics;
@@ -4047,7 +4047,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private int _PostLineContentMargin = 10;
         private int _TagTriangleWidth = 10;
 
-        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableController a3, FrameworkElement a4, TextLine a5)
+        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, TextLine a5)
         {
             _Presenter = a2;
             _Presenter.Children.Add(this);
