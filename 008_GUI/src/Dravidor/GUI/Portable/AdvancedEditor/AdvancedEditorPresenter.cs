@@ -350,7 +350,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return true;
     }
 
-    private void GoToVisualPosition(SelectionContext a2, LinePosition2 a3, ViewMode a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor a2, LinePosition2 a3, ViewMode a4, bool a5, bool a6)
     {
         _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
     }
@@ -2092,7 +2092,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private IEditorHost Document => _Editor._Document;
 
-        private SelectionContext CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Editor._Document);
+        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Editor._Document);
 
         /// <summary>
         /// Focus and mouse capture are taken only when isLeftPress; capture lets drags reach
@@ -2464,7 +2464,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Editor = a2;
         }
 
-        public void ScrollLines(SelectionContext a2, int a3)
+        public void ScrollLines(ICommandExecutor a2, int a3)
         {
             // a3 counts lines.
             _Editor.DoScrollAndUpdateBars(new Vector(0, a3));
