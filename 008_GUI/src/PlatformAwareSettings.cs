@@ -30,7 +30,7 @@ public class PlatformAwareSettings : SettingsHostBase
 
 	public void RegisterForPlatform(BoundSettingContainerBase settings)
 	{
-		base.Add(PlatformName, settings);
+		base.RegisterSubtree(PlatformName, settings);
 	}
 
 	Action<PlatformAwareSettings> _callback;
