@@ -133,6 +133,10 @@ namespace CppProjectEngine.Interfaces
 		public T InvokeSync<T>(Func<T> func) => func();
 	}
 
+	public interface IProjectConfiguration
+	{
+	}
+
 	public interface IProjectModel
 	{
 		IEnumerable<object> AllDocuments { get; }
@@ -265,7 +269,7 @@ namespace CppProjectEngine.Interfaces
 	/// <summary>
 	/// A project as the engine sees it: its files, index, settings and the window it runs in.
 	/// </summary>
-	public class CppProject : IProjectServices, IMainWindowProvider
+	public class CppProject : IProjectServices, IMainWindowProvider, IProjectConfiguration
 	{
 		readonly string _FilePath;
 		readonly IServiceHost _ServiceHost = new ServiceHost();
@@ -275,7 +279,6 @@ namespace CppProjectEngine.Interfaces
 		public readonly FileTracker FileTracker = new FileTracker();
 		public readonly ProjectModel ProjectModel = new ProjectModel();
 		public readonly ProjectIndex Index = new ProjectIndex();
-		public global::IProjectConfiguration Configuration;
 
 		public CppProject(string filePath, object mainWindow)
 		{
@@ -285,7 +288,7 @@ namespace CppProjectEngine.Interfaces
 
 		public IServiceHost GetServiceHost() => _ServiceHost;
 
-		public global::IProjectConfiguration GetProjectConfiguration() => Configuration;
+		public IProjectConfiguration GetProjectConfiguration() => this;
 
 		public string GetFileName() => System.IO.Path.GetFileName(_FilePath);
 
@@ -302,12 +305,12 @@ namespace CppProjectEngine.Interfaces
 	{
 	}
 
-	public class CodeSymbol
+	public class NavigationSymbol
 	{
 		public readonly string Name;
 		public readonly GeneralizedSymbolType Kind;
 
-		public CodeSymbol(string name, GeneralizedSymbolType kind)
+		public NavigationSymbol(string name, GeneralizedSymbolType kind)
 		{
 			Name = name;
 			Kind = kind;
@@ -319,11 +322,11 @@ namespace CppProjectEngine.Interfaces
 	/// </summary>
 	public class CodeNavigationTarget
 	{
-		public readonly CodeSymbol Symbol;
+		public readonly NavigationSymbol Symbol;
 		public readonly string FilePath;
 		public readonly int Line;
 
-		public CodeNavigationTarget(CodeSymbol symbol, string filePath, int line)
+		public CodeNavigationTarget(NavigationSymbol symbol, string filePath, int line)
 		{
 			Symbol = symbol;
 			FilePath = filePath;
