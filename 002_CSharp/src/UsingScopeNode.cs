@@ -3,7 +3,7 @@ using Dravidor.LanguageDriver.CSharp.ProjectIntegration;
 using ZalmeZa.Parsing;
 using ZalmeZa.Tools;
 
-internal class UsingScopeNode
+internal class UsingScopeNode : SourceOrigin
 {
 	protected readonly ReconstructedOutline context;
 
