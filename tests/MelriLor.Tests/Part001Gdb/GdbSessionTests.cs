@@ -129,10 +129,18 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 
 		[Fact]
-		public void InterruptStopsTheRunningProgram()
+		public void BreakpointsAreSetWhileTheProgramRunsAndInterruptStopsIt()
 		{
 			GdbSession session = target.Start("0 run");
 			target.NextStop();
+			session.Continue();
+			System.Threading.Thread.Sleep(300);
+			GdbProcess process = session.SessionWrapper.GetProcess();
+			GdbBreakpoint run;
+			using (process.BeginBreakpointUpdate(false))
+				run = session.CreateBreakpoint(new BreakpointSpec.Source(new RawSourceLocation(new RawSourceFilePath(target.Source), target.Line("RUN")), target.Source));
+			Assert.IsType<GdbStopReason.Breakpoint>(target.NextStop().Reason);
+			run.Delete();
 			session.Continue();
 			System.Threading.Thread.Sleep(300);
 			session.Interrupt();
