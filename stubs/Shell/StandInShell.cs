@@ -3,6 +3,7 @@
 // attached as a portable project host, and opens projects and language drivers for them.
 using System;
 using System.IO;
+using System.Linq;
 using CppProjectEngine.Interfaces;
 using Dravidor.GUI.Portable.Dialogs;
 
@@ -15,6 +16,7 @@ public class StandInShell
 	public readonly VisualGDBProjectCore Core;
 	public readonly MessageBoxLog MessageBoxes = new MessageBoxLog();
 	public IPortableProjectHost[] PortableHosts { get; private set; }
+	public VisualGDB.Interfaces.IUserApplicationPackage[] Packages { get; private set; }
 
 	readonly string _ConfigurationDirectory;
 
@@ -36,9 +38,18 @@ public class StandInShell
 	}
 
 	/// <summary>
-	/// Creates the plug-in hosts, as their [AttachToRuntime] attributes ask.
+	/// Creates the plug-in hosts, as their [AttachToRuntime] attributes ask, and the package
+	/// providers that [UserApplicationPackage] marks.
 	/// </summary>
-	public IPortableProjectHost[] Start() => PortableHosts = Core.AttachPlugins<IPortableProjectHost>();
+	public IPortableProjectHost[] Start()
+	{
+		PortableHosts = Core.AttachPlugins<IPortableProjectHost>();
+		Packages = typeof(StandInShell).Assembly.GetTypes()
+			.Where(t => t.GetCustomAttributes(typeof(VisualGDB.Interfaces.UserApplicationPackageAttribute), false).Length > 0)
+			.Select(t => (VisualGDB.Interfaces.IUserApplicationPackage)Activator.CreateInstance(t))
+			.ToArray();
+		return PortableHosts;
+	}
 
 	public IPortableProject OpenProject(string settingsFile) => Services.OpenProject(settingsFile);
 

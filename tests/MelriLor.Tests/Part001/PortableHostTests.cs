@@ -71,7 +71,7 @@ namespace MelriLor.Tests.Part001
 				settings.Save();
 				Assert.True(File.Exists(Path.Combine(fixture.Root, "config", "VisualGDBSettings.tree")));
 
-				var provider = new XilinxVitisProjectProvider();
+				var provider = (XilinxVitisProjectProvider)fixture.Shell.Packages.Single();
 				string esp = Path.Combine(fixture.Root, "blink");
 				Directory.CreateDirectory(esp);
 				File.WriteAllText(Path.Combine(esp, "CMakeLists.txt"), "include($ENV{IDF_PATH}/tools/cmake/project.cmake)\nproject(blink)\n");
