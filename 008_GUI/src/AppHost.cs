@@ -204,7 +204,7 @@ public class AppHost : AppBase
             ReportError(ex);
             return;
         }
-        Messages.Show(t.StatusMessage?.GetBestMessage() ?? context, CommonMessageBoxImageType.Error);
+        Messages.Show(t.StatusMessage?.Text ?? context, CommonMessageBoxImageType.Error);
     }
 
     public static void ReportError(FrameworkElement control, Exception ex)
@@ -354,7 +354,7 @@ public class AppHost : AppBase
             grid.Children.Add(bar);
             Grid.SetRow(bar, row);
             Grid.SetColumnSpan(bar, 99);
-            if (window.TryFindResource(CommonThemeKeys.ThemedWindow.BorderBrushKey) is Brush b)
+            if (window.TryFindResource(Dravidor.GUI.Portable.CommonThemeKeys.ThemedWindow.BorderBrushKey) is Brush b)
             {
                 window.BorderBrush = b;
                 window.BorderThickness = new Thickness(1);
