@@ -421,7 +421,7 @@ public class AppHost : AppBase
             }
             if (mi.GetImageUri() != null)
             {
-                menuItem.Icon = Icons.GetImage(mi.GetImageUri()).GetControlContent();
+                menuItem.Icon = Icons.GetImage(mi.GetImageUri()).CreateImageControl();
             }
             if (mi.GetOnClick() != null)
             {

@@ -167,7 +167,7 @@ public class FileDialogService
 
         grid.Children.Add(ctl);
 
-        var wnd = new InternalResourceLoader.Window
+        var wnd = new Window
         {
             Content = grid,
             Title = waitContext.Title,
