@@ -60,7 +60,7 @@ public class ThemedReflectedSettingWrapper : ReflectedSettingChunkWrapper, ISett
 
 	public void NotifyImportCompleted()
 	{
-		(Object as IImportNotifier)?.OnImportCompleted();
+		(Object as IImportAware)?.OnImportCompleted();
 	}
 
 	/// <summary>
