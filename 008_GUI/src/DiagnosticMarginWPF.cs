@@ -139,10 +139,10 @@ public class HighlightLayer : ILayoutPassProvider
 		struct SegmentSpan
 		{
 			public readonly Brush Brush;
-			public LinePosition2 Start;
-			public LinePosition2 End;
+			public TextPosition Start;
+			public TextPosition End;
 
-			public SegmentSpan(Brush brush, LinePosition2 start, LinePosition2 end)
+			public SegmentSpan(Brush brush, TextPosition start, TextPosition end)
 			{	Brush = brush;
 				Start = start;
 				End = end;
@@ -168,7 +168,7 @@ public class HighlightLayer : ILayoutPassProvider
 				if (token == null || !_Layer.ShouldHighlight(token.GetHighlightKind()))
 					continue;
 				if (_Layer._HighlightKindToBrushMapping.Get(token.GetHighlightKind()).Brush is Brush currentBrush)
-				{	yield return new SegmentSpan(currentBrush, new LinePosition2(line, entry.GetStartSpan(), 0), new LinePosition2(line, entry.GetEndSpan(), entry.GetEndSpan()?.GetLength() ?? 0));
+				{	yield return new SegmentSpan(currentBrush, new TextPosition(line, entry.GetStartSpan(), 0), new TextPosition(line, entry.GetEndSpan(), entry.GetEndSpan()?.GetLength() ?? 0));
 				}
 			}
 		}

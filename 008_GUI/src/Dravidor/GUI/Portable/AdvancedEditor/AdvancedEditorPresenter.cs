@@ -339,7 +339,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private bool RaiseClickedWithModifiers(PortableKeyModifiers a2, MouseEventArgs a3, bool a4)
     {
         Point e = a3.GetPosition(this);
-        LinePosition2 k = PixelCoordinatesToVisualPosition(e);
+        TextPosition k = PixelCoordinatesToVisualPosition(e);
         if (!k.IsValid())
             return false;
         ModifiedClickArgs args = new ModifiedClickArgs(a2, k, a4);
@@ -350,7 +350,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return true;
     }
 
-    private void GoToVisualPosition(ICommandExecutor a2, LinePosition2 a3, ViewMode a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, ViewMode a4, bool a5, bool a6)
     {
         _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
     }
@@ -1310,7 +1310,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         _VerticalScrollBar.Value = _View.GetScrollInfo().GetVerticalValue();
 
                     lineRenderingCollection = default;
-                    LinePosition2 m = _Document.GetCaretPosition();
+                    TextPosition m = _Document.GetCaretPosition();
                     ///When the user reports that the cursor has moved, the view might place the cursor somewhere way down (due to us using a conservative estimate of the number of glyphs fitting in the area and not correctly tracking wraps).
                     ///Since we don't know the exact target position, we first render starting from the caret and make it centered.
                     LayoutPassClip cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
@@ -1557,7 +1557,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// area high. It then scrolls so the last line reached becomes the first line in view and runs
     /// a full pass.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(LinePosition2 m, LayoutPassClip cs1)
+    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition m, LayoutPassClip cs1)
     {
         _View.GetScrollInfo().ScrollToLine(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
 
@@ -1590,7 +1590,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// lines remained, and runs a full pass. With a5 set, the scroll is skipped when the distance
     /// from that line to the current first line in view is positive.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(LinePosition2 a2, LayoutPassClip a3, TextLine a4, bool a5 = false)
+    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, TextLine a4, bool a5 = false)
     {
         DocumentLayoutPass.PassSummary e;
         using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
@@ -1718,7 +1718,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Points outside the text area give an invalid position.
     /// </summary>
-    public LinePosition2 PixelCoordinatesToVisualPosition(Point a2)
+    public TextPosition PixelCoordinatesToVisualPosition(Point a2)
     {
         if (!_LastKnownTextAreaClip.Contains(a2))
             return default;
@@ -1977,7 +1977,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _OrderedLines.Add(a2);
         }
 
-        public LinePosition2 TranslatePixelCoordinatesToPosition(Point a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out ViewMode a3)
         {
             return TranslatePixelCoordinatesToPosition(new Vector(a2.X, a2.Y), out a3);
         }
@@ -1988,7 +1988,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// at 0–16 and 16–32, y 16 hits the first line. With no lines the result is an invalid
         /// position.
         /// </summary>
-        public LinePosition2 TranslatePixelCoordinatesToPosition(Vector a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out ViewMode a3)
         {
             foreach (var line in _OrderedLines)
             {
@@ -1998,7 +1998,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
                     a3 = target.LastViewMode;
                     ColumnSpan element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
-                    return new LinePosition2(target.Line, element, offset);
+                    return new TextPosition(target.Line, element, offset);
                 }
             }
             a3 = ViewMode.Default;
@@ -2010,7 +2010,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
         {
-            LinePosition2 position = ((SourceMapDocument)_Editor.Document.GetView()).LookupPosition(a2);
+            TextPosition position = ((SourceMapDocument)_Editor.Document.GetView()).LookupPosition(a2);
             if (position.Line == null)
                 return null;
             foreach (var line in _OrderedLines)
@@ -2122,13 +2122,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (a2.ClickCount == 2 & isLeftPress)
                 {
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
                     _Editor._CommandTarget?.Selection.SelectCurrentWordEx(CurrentSelectionContext, position, _Editor._EnableTerminalCaretSemantics);
                     _Editor.AutoCopySelectionIfEnabled();
                 }
                 else
                 {
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
 
@@ -2268,7 +2268,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (AutoScrollDelta != 0)
                 {
                     Vector corner = AutoScrollDelta <= 0 ? new Vector(0, 0) : new Vector(Bounds.Width, Bounds.Height);
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(corner, out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(corner, out ViewMode mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
                 AutoScrollDelta = 0;
@@ -2304,7 +2304,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         return;
                     }
                     Point point = a2.GetPosition(this);
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(point, out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(point, out ViewMode mode);
                     LinePresenter line = position.Line?.GetAttachment() as LinePresenter;
                     // Auto-scrolls up when the pointer is above the line it maps to. It scrolls
                     // down when the pointer is below that line and also below the text area. The
@@ -2898,7 +2898,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// below TopMargin. With a pane clip it is marked clipped out when it lies wholly left of
         /// the active area or starts right of it, measured in scrolled content coordinates.
         /// </summary>
-        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(LinePosition2 a2, LayoutPassClip a3)
+        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition a2, LayoutPassClip a3)
         {
             Vector pixelOffset = StructuredPositionToPixels(a2.Element, a2.Offset).PixelOffset;
             Vector position = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + pixelOffset;
@@ -3405,7 +3405,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// line in view. A line that starts at or above the bottom is still laid out, so the last
         /// line may be cut off. HasMoreLinesToRender is set only when a further line was left out.
         /// </summary>
-        public PassSummary Run(LayoutPassClip a2, LinePosition2 a3, IEnumerable<TextLine> a4 = null, double a5 = 1)
+        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<TextLine> a4 = null, double a5 = 1)
         {
             IEnumerable<TextLine> lines = a4 ?? _Editor._View.EnumLines(_Editor._View.GetScrollInfo().GetFirstLineInView(), 0, 1, true);
             var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.GetScrollInfo().IsAtStart() };
