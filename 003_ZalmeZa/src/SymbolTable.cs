@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
 using static DwarfConstants;
+using ZalmeZa.ELFParser;
 using DebugAttribute = CompilationUnit.DebugEntry.DebugAttribute;
 using AddressAttribute = CompilationUnit.DebugEntry.DebugAttribute.AddressAttributeBase;
 using StringAttribute = CompilationUnit.DebugEntry.DebugAttribute.StringAttributeBase;
 using BlockAttribute = CompilationUnit.DebugEntry.DebugAttribute.BlockAttribute;
+using static DwarfConstants;
 
 public partial class SymbolTable
 {
