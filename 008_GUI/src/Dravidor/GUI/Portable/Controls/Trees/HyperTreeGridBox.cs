@@ -54,7 +54,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 		{
 			base.OnMouseDoubleClick(e);
 			// Double-click toggles expansion only when no earlier handler claimed the event and
-			// the clicked element's DataContext is a CheckableItem with children.
+			// the clicked element's DataContext is a tree node (ITreeNode2) with children.
 			if (!e.Handled)
 			{
 				var item = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeNode2;
