@@ -94,20 +94,6 @@ internal interface IColumnMetrics
 	int ColumnCount { get; }
 }
 
-public interface IObjectCollection : IDisposable
-{
-	bool Add(ILayoutElementSource source, bool flag);
-	void RemoveWhere(ILayoutElementSource source, Predicate<object> predicate, bool flag);
-	bool Contains(ILayoutElementSource source);
-	void Clear();
-	object[] Items { get; }
-}
-
-public interface ISuspendScope : IDisposable
-{
-	ILayoutElementSource Suspend();
-}
-
 public interface IElementFactory
 {
 	UIElement CreateElement(ElementSpec spec);
@@ -147,17 +133,6 @@ public interface IRenderedDocument
 {
 	IEditorHost Document { get; }
 	IInlineTextLine[] RenderedLines { get; }
-}
-
-public interface IChangeTracker
-{
-	int Version { get; }
-	event MeldeTia.Tools.TypedEventHandler<IChangeTracker, GridEventArgs> Changed;
-	ILayoutElementSource GetItem(NavigationTarget target);
-	/// <summary>
-	/// Takes a snapshot of the given viewport range.
-	/// </summary>
-	ScrollSlice CreateSnapshot(bool flag, ViewportRange range);
 }
 
 public interface IObservableSuggestionSource : IAutoCompleteSource, INotifyPropertyChanged

@@ -1,0 +1,6 @@
+using System;
+
+public interface ISuspendScope : IDisposable
+{
+	ILayoutElementSource Suspend();
+}
