@@ -37,7 +37,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 		public VariableCompletionSuggestion(SuggestionModel.SuggestionItem s)
 		{
 			this.SortOrder = 0;
-			this.Icon = (s.Type == SuggestionModel.SuggestionKind.Directory) ? SettingTextSuggestionType.Directory : SettingTextSuggestionType.File;
+			this.Icon = (s.Type == SuggestionModel.SuggestionKind.Directory) ? SettingTextSuggestionType.Folder : SettingTextSuggestionType.File;
 			
 			// Path suggestions leave VariableValue null, so IsVariable is false for them.
 			this.Label = this.InsertText = s.SchemaElement;
