@@ -10,11 +10,16 @@ public class SectionWrapper
 	public ulong LoadBaseAddress;
 
 	public SectionWrapper(ElfReader.ElfSection section)
+		: this(section.SectionName, section.Address, section.Size, section.Address)
 	{
-		Name = section.SectionName;
-		Address = section.Address;
-		Size = section.Size;
-		LoadBaseAddress = section.Address;
+	}
+
+	public SectionWrapper(string name, ulong address, ulong size, ulong loadBaseAddress)
+	{
+		Name = name;
+		Address = address;
+		Size = size;
+		LoadBaseAddress = loadBaseAddress;
 	}
 
 	/// <summary>
