@@ -679,7 +679,7 @@ public class SshSession : IDisposable
                 if (RunCommand("test -w " + QuoteForShell(path), true) == null)
                     return new UploadException(target, JobStatus.Done, null);
             }
-            else if (RunCommand("test -w " + QuoteForShell(PathHelper.a3o(path)), true) == null)
+            else if (RunCommand("test -w " + QuoteForShell(PathHelper.GetParentDirectory(path)), true) == null)
             {
                 return new UploadException(target, JobStatus.Failed, null);
             }
@@ -1147,6 +1147,11 @@ public class SshSession : IDisposable
     {
         public long BytesSent;
         public long BytesReceived;
+
+        /// <summary>
+        /// Changes whenever bytes go either way.
+        /// </summary>
+        public long Revision => BytesSent + BytesReceived;
     }
 
     public delegate void KeyboardPromptHandler(string name, string instruction, KeyboardPrompt[] prompts, string[] answers);
