@@ -10,36 +10,17 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Dravidor.ObjectSystem.Keyboard;
 using MeldeTia.Tools;
-using Dravidor.GUI.Portable.AddressBar;
 using Dravidor.GUI.Portable.Abstractions;
-using ZalmeZa.Editor.Styling;
 using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
-using ZalmeZa.Editor.GlyphFactory;
 using ZalmeZa.Editor.Hex;
-using ZalmeZa.Editor.LineContentPresenters;
 using MeldeTia;
-using ZalmeZa.Editor.TextTokenization;
-using ZalmeZa.Threading;
-using ZalmeZa.Editor.StyleableText;
-using ZalmeZa.Editor.Selection;
-using ZalmeZa.Editor.Terminal;
-using ZalmeZa.Editor.TextDocumentCommands;
-using Dravidor.GUI.Portable.Completions;
-using ZalmeZa.Editor.ExternalObjects;
-using Dravidor.GUI.Portable.AuxiliaryControls.ArgumentHints;
-using ZalmeZa.Editor.Formatting;
-using ZalmeZa.Editor.GutterAnnotations;
-using ZalmeZa.Editor.GutterAnnotations.AnnotationSeverities;
+using static ZalmeZa.Editor.TextDocumentCommands;
 using System.Windows.Controls.Primitives;
-using ZalmeZa.Editor.VirtualElements;
 using Dravidor.ObjectSystem;
-using Dravidor.GUI.Portable.Wpf;
 using Dravidor.GUI.Portable.AttachedProperties;
 using System.Collections;
-using Dravidor.GUI.Portable.AuxiliaryControls;
 using ZalmeZa.Editor.Disassembly;
-using Dravidor.GUI.Portable.AuxiliaryControls.AdvancedHeaderTray;
 using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 
 namespace Dravidor.GUI.Portable.AdvancedEditor;
@@ -358,7 +339,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private bool RaiseClickedWithModifiers(PortableKeyModifiers a2, MouseEventArgs a3, bool a4)
     {
         Point e = a3.GetPosition(this);
-        LinePosition2 k = PixelCoordinatesToVisualPosition(e);
+        TextPosition k = PixelCoordinatesToVisualPosition(e);
         if (!k.IsValid())
             return false;
         ModifiedClickArgs args = new ModifiedClickArgs(a2, k, a4);
@@ -369,7 +350,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return true;
     }
 
-    private void GoToVisualPosition(SelectionContext a2, LinePosition2 a3, ViewMode a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, ViewMode a4, bool a5, bool a6)
     {
         _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
     }
@@ -1329,7 +1310,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         _VerticalScrollBar.Value = _View.GetScrollInfo().GetVerticalValue();
 
                     lineRenderingCollection = default;
-                    LinePosition2 m = _Document.GetCaretPosition();
+                    TextPosition m = _Document.GetCaretPosition();
                     ///When the user reports that the cursor has moved, the view might place the cursor somewhere way down (due to us using a conservative estimate of the number of glyphs fitting in the area and not correctly tracking wraps).
                     ///Since we don't know the exact target position, we first render starting from the caret and make it centered.
                     LayoutPassClip cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
@@ -1576,7 +1557,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// area high. It then scrolls so the last line reached becomes the first line in view and runs
     /// a full pass.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(LinePosition2 m, LayoutPassClip cs1)
+    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition m, LayoutPassClip cs1)
     {
         _View.GetScrollInfo().ScrollToLine(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
 
@@ -1609,7 +1590,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// lines remained, and runs a full pass. With a5 set, the scroll is skipped when the distance
     /// from that line to the current first line in view is positive.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(LinePosition2 a2, LayoutPassClip a3, TextLine a4, bool a5 = false)
+    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, TextLine a4, bool a5 = false)
     {
         DocumentLayoutPass.PassSummary e;
         using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
@@ -1737,7 +1718,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Points outside the text area give an invalid position.
     /// </summary>
-    public LinePosition2 PixelCoordinatesToVisualPosition(Point a2)
+    public TextPosition PixelCoordinatesToVisualPosition(Point a2)
     {
         if (!_LastKnownTextAreaClip.Contains(a2))
             return default;
@@ -1762,7 +1743,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Only one generic popup is shown at a time; the previous one is closed first.
     /// </summary>
-    public void ShowContentAsPopup(IPopupContent a2, SourceCoordinates? a3 = null)
+    public void ShowContentAsPopup(PopupContent a2, SourceCoordinates? a3 = null)
     {
         if (_GenericInteractivePopup != null)
         {
@@ -1771,7 +1752,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
         _GenericInteractivePopup = new InteractivePopup(this, a2, a3);
         if (a2 != null)
-            ((IPresentableController)a2).OnIsDisplayedChanged(true);
+            ((IPresentableItem)a2).OnIsDisplayedChanged(true);
         _GenericInteractivePopup.IsOpen = true;
     }
 
@@ -1840,7 +1821,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// told it is hidden and disposed before the new one is added. A null controller returns focus
     /// to the text area.
     /// </summary>
-    public void ShowContentAsOverlay(OverlaySlot a2, IPresentableController a3)
+    public void ShowContentAsOverlay(DefaultKind a2, IPresentableItem a3)
     {
         if (_TopRightOverlay?.Controller != a3)
         {
@@ -1880,7 +1861,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Replaces any previous overlay. a3 is a line number, looked up at column 0; when no line is
     /// found, no overlay is shown.
     /// </summary>
-    public void SetLineAttachedOverlay(IPresentableController a2, int a3)
+    public void SetLineAttachedOverlay(IPresentableItem a2, int a3)
     {
         ActionDisposable.Dispose(ref _LineLinkedOverlay);
         var element = (a2?.PresentableControl) as FrameworkElement;
@@ -1996,7 +1977,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _OrderedLines.Add(a2);
         }
 
-        public LinePosition2 TranslatePixelCoordinatesToPosition(Point a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out ViewMode a3)
         {
             return TranslatePixelCoordinatesToPosition(new Vector(a2.X, a2.Y), out a3);
         }
@@ -2007,7 +1988,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// at 0–16 and 16–32, y 16 hits the first line. With no lines the result is an invalid
         /// position.
         /// </summary>
-        public LinePosition2 TranslatePixelCoordinatesToPosition(Vector a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out ViewMode a3)
         {
             foreach (var line in _OrderedLines)
             {
@@ -2017,7 +1998,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
                     a3 = target.LastViewMode;
                     ColumnSpan element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
-                    return new LinePosition2(target.Line, element, offset);
+                    return new TextPosition(target.Line, element, offset);
                 }
             }
             a3 = ViewMode.Default;
@@ -2029,7 +2010,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
         {
-            LinePosition2 position = ((SourceMapDocument)_Editor.Document.GetView()).LookupPosition(a2);
+            TextPosition position = ((SourceMapDocument)_Editor.Document.GetView()).LookupPosition(a2);
             if (position.Line == null)
                 return null;
             foreach (var line in _OrderedLines)
@@ -2111,7 +2092,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private IEditorHost Document => _Editor._Document;
 
-        private SelectionContext CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Editor._Document);
+        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Editor._Document);
 
         /// <summary>
         /// Focus and mouse capture are taken only when isLeftPress; capture lets drags reach
@@ -2141,13 +2122,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (a2.ClickCount == 2 & isLeftPress)
                 {
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
                     _Editor._CommandTarget?.Selection.SelectCurrentWordEx(CurrentSelectionContext, position, _Editor._EnableTerminalCaretSemantics);
                     _Editor.AutoCopySelectionIfEnabled();
                 }
                 else
                 {
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
 
@@ -2287,7 +2268,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (AutoScrollDelta != 0)
                 {
                     Vector corner = AutoScrollDelta <= 0 ? new Vector(0, 0) : new Vector(Bounds.Width, Bounds.Height);
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(corner, out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(corner, out ViewMode mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
                 AutoScrollDelta = 0;
@@ -2323,7 +2304,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         return;
                     }
                     Point point = a2.GetPosition(this);
-                    LinePosition2 position = TranslatePixelCoordinatesToPosition(point, out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(point, out ViewMode mode);
                     LinePresenter line = position.Line?.GetAttachment() as LinePresenter;
                     // Auto-scrolls up when the pointer is above the line it maps to. It scrolls
                     // down when the pointer is below that line and also below the text area. The
@@ -2483,7 +2464,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Editor = a2;
         }
 
-        public void ScrollLines(SelectionContext a2, int a3)
+        public void ScrollLines(ICommandExecutor a2, int a3)
         {
             // a3 counts lines.
             _Editor.DoScrollAndUpdateBars(new Vector(0, a3));
@@ -2917,7 +2898,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// below TopMargin. With a pane clip it is marked clipped out when it lies wholly left of
         /// the active area or starts right of it, measured in scrolled content coordinates.
         /// </summary>
-        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(LinePosition2 a2, LayoutPassClip a3)
+        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition a2, LayoutPassClip a3)
         {
             Vector pixelOffset = StructuredPositionToPixels(a2.Element, a2.Offset).PixelOffset;
             Vector position = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + pixelOffset;
@@ -3424,7 +3405,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// line in view. A line that starts at or above the bottom is still laid out, so the last
         /// line may be cut off. HasMoreLinesToRender is set only when a further line was left out.
         /// </summary>
-        public PassSummary Run(LayoutPassClip a2, LinePosition2 a3, IEnumerable<TextLine> a4 = null, double a5 = 1)
+        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<TextLine> a4 = null, double a5 = 1)
         {
             IEnumerable<TextLine> lines = a4 ?? _Editor._View.EnumLines(_Editor._View.GetScrollInfo().GetFirstLineInView(), 0, 1, true);
             var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.GetScrollInfo().IsAtStart() };
@@ -3745,17 +3726,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private class InteractivePopup : InteractivePopupBase
     {
-        private readonly IPopupContent _Popup;
+        private readonly PopupContent _Popup;
 
-        public InteractivePopup(AdvancedEditorPresenter a2, IPopupContent a3, SourceCoordinates? a4)
+        public InteractivePopup(AdvancedEditorPresenter a2, PopupContent a3, SourceCoordinates? a4)
             : base(a2, a4)
         {
             _Popup = a3;
-            Child = ((IPresentableController)a3).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
-            ((IPresentableController)a3).RequestingClose += Popup_RequestingClose;
+            Child = ((IPresentableItem)a3).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
+            ((IPresentableItem)a3).RequestingClose += Popup_RequestingClose;
         }
 
-        private void Popup_RequestingClose(IPresentableController a2, EventArgs a3)
+        private void Popup_RequestingClose(IPresentableItem a2, EventArgs a3)
         {
             RequestClose();
         }
@@ -3765,9 +3746,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         protected override void HandleClosed()
         {
-            ((IPresentableController)_Popup).RequestingClose -= Popup_RequestingClose;
+            ((IPresentableItem)_Popup).RequestingClose -= Popup_RequestingClose;
             base.HandleClosed();
-            ((IPresentableController)_Popup)?.OnIsDisplayedChanged(false);
+            ((IPresentableItem)_Popup)?.OnIsDisplayedChanged(false);
         }
     }
 
@@ -3940,14 +3921,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private class PresentableOverlay : IDisposable
     {
-        public IPresentableController Controller;
+        public IPresentableItem Controller;
         public FrameworkElement Control;
         private AdvancedEditorPresenter _Presenter;
-        private OverlaySlot _Slot;
+        private DefaultKind _Slot;
         private Rect _LastRect;
         private double? _ResizeBase;
 
-        public PresentableOverlay(AdvancedEditorPresenter a2, IPresentableController a3, FrameworkElement a4, OverlaySlot a5)
+        public PresentableOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, DefaultKind a5)
         {
             Controller = a3;
             Control = a4;
@@ -4038,7 +4019,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private class LineLinkedOverlay : PortableSimpleControlWithChildren, IDisposable
     {
         private AdvancedEditorPresenter _Presenter;
-        private IPresentableController _Content;
+        private IPresentableItem _Content;
         private readonly FrameworkElement _Element;
         private TextLine _PresentedLine;
         private LayoutMetrics _Metrics;
@@ -4047,7 +4028,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private int _PostLineContentMargin = 10;
         private int _TagTriangleWidth = 10;
 
-        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableController a3, FrameworkElement a4, TextLine a5)
+        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, TextLine a5)
         {
             _Presenter = a2;
             _Presenter.Children.Add(this);
