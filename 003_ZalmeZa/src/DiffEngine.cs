@@ -112,7 +112,7 @@ public static class DiffEngine
 	/// The edit that replaces the hunk's original lines with its modified lines. With
 	/// ignoreLineEndings the new text's CRLF line breaks become LF.
 	/// </summary>
-	public static TextEdit CreateTextEdit(LineMap.DiffHunk hunk, TextBlock original, TextBlock modified, bool ignoreLineEndings)
+	public static TextEdit CreateTextEdit(LineMap.DiffHunk hunk, TextBlock2 original, TextBlock2 modified, bool ignoreLineEndings)
 	{
 		var text = new StringBuilder();
 		for (int i = hunk.StartB; i < hunk.EndB; i++)
@@ -124,7 +124,7 @@ public static class DiffEngine
 	/// <summary>
 	/// A line past the last one stands for the end of the text.
 	/// </summary>
-	static SourceCoordinates LineStart(TextBlock block, int line)
+	static SourceCoordinates LineStart(TextBlock2 block, int line)
 	{
 		if (line < block.LineCount)
 			return new SourceCoordinates(line, 0);

@@ -42,7 +42,7 @@ public struct TextLine
     }
 }
 
-public struct LineSegment
+public struct LineSegment2
 {
     public readonly int LineNumber;
     public readonly int Start;
@@ -54,7 +54,7 @@ public struct LineSegment
         get { return Length + TerminatorLength; }
     }
 
-    public LineSegment(int lineNumber, int start, int length, int terminatorLength)
+    public LineSegment2(int lineNumber, int start, int length, int terminatorLength)
     {
         LineNumber = lineNumber;
         Start = start;
@@ -127,7 +127,7 @@ public class LineSplitter
         }
     }
 
-    public static IEnumerable<LineSegment> EnumerateTextLines(string text, bool includeFinalEmpty)
+    public static IEnumerable<LineSegment2> EnumerateTextLines(string text, bool includeFinalEmpty)
     {
         int lineIndex = 0;
         bool lastLineTerminated = true;
@@ -149,23 +149,23 @@ public class LineSplitter
                 terminatorLength++;
             }
             lastLineTerminated = terminatorLength != 0;
-            yield return new LineSegment(lineIndex, start, len, terminatorLength);
+            yield return new LineSegment2(lineIndex, start, len, terminatorLength);
             start = end + 1;
         }
         
         // Text ending in a newline gets an extra zero-length line at text.Length. "a\n" gives two
         // lines.
         if (includeFinalEmpty && lastLineTerminated)
-            yield return new LineSegment(lineIndex++, text.Length, 0, 0);
+            yield return new LineSegment2(lineIndex++, text.Length, 0, 0);
     }
 }
 
-public struct TextBlock
+public struct TextBlock2
 {
     public readonly string Text;
-    public readonly LineSegment[] Lines;
+    public readonly LineSegment2[] Lines;
 
-    public TextBlock(string text, IEnumerable<LineSegment> ranges)
+    public TextBlock2(string text, IEnumerable<LineSegment2> ranges)
     {
         Text = text; 
         
@@ -177,9 +177,9 @@ public struct TextBlock
         get { return Lines.Length; }
     }
 
-    public static TextBlock FromText(string text, bool includeFinalEmpty)
+    public static TextBlock2 FromText(string text, bool includeFinalEmpty)
     {
-        return new TextBlock(text, LineSplitter.EnumerateTextLines(text, includeFinalEmpty));
+        return new TextBlock2(text, LineSplitter.EnumerateTextLines(text, includeFinalEmpty));
     }
 
     public IEnumerable<string> GetLineTexts(AccessMask options)

@@ -9,8 +9,8 @@ using ZalmeZa.Tools;
 
 public partial class TextDiffer {
     public readonly DiffItem[] Items;
-    public readonly TextBlock Original;
-    public readonly TextBlock Modified;
+    public readonly TextBlock2 Original;
+    public readonly TextBlock2 Modified;
 
     private readonly ReadFlags flags;
     private string label;
@@ -57,7 +57,7 @@ public partial class TextDiffer {
 
     bool HasFlag(ReadFlags flag) { return (flags & flag) != 0; }
     public bool IgnoreLineEndings { get { return HasFlag(ReadFlags.Shared); } }
-    public static TextBlock FromText(string text) { return TextBlock.FromText(text, true); }
+    public static TextBlock2 FromText(string text) { return TextBlock2.FromText(text, true); }
 
     public TextDiffer(string originalText, string modifiedText, ReadFlags flags = ReadFlags.None)
       : this(new DiffInput(originalText, modifiedText), flags) { }
@@ -65,11 +65,11 @@ public partial class TextDiffer {
     private TextDiffer(DiffInput input, ReadFlags flags) : this(input.OriginalText, input.ModifiedText, input.Hunks, flags) { }
 
     public struct DiffInput {
-        public readonly TextBlock OriginalText;
-        public readonly TextBlock ModifiedText;
+        public readonly TextBlock2 OriginalText;
+        public readonly TextBlock2 ModifiedText;
         public readonly IEnumerable<LineMap.DiffHunk> Hunks;
 
-        public DiffInput(TextBlock originalText, TextBlock modifiedText, IEnumerable<LineMap.DiffHunk> hunks) { OriginalText = originalText; ModifiedText = modifiedText; Hunks = hunks; }
+        public DiffInput(TextBlock2 originalText, TextBlock2 modifiedText, IEnumerable<LineMap.DiffHunk> hunks) { OriginalText = originalText; ModifiedText = modifiedText; Hunks = hunks; }
         public DiffInput(string originalText, string modifiedText) {
             OriginalText = FromText(originalText);
             ModifiedText = FromText(modifiedText);
@@ -77,7 +77,7 @@ public partial class TextDiffer {
         }
     }
 
-    public TextDiffer(TextBlock original, TextBlock modified, IEnumerable<LineMap.DiffHunk> hunks, ReadFlags flags = ReadFlags.None)
+    public TextDiffer(TextBlock2 original, TextBlock2 modified, IEnumerable<LineMap.DiffHunk> hunks, ReadFlags flags = ReadFlags.None)
     {
         this.flags = flags;
         Original = original; Modified = modified;

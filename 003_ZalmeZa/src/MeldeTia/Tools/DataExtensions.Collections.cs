@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+
+namespace MeldeTia.Tools
+{
+	public static partial class DataExtensions
+	{
+		/// <summary>
+		/// The item at index, or the default value when the list is null or the index is outside it.
+		/// </summary>
+		public static T TryGet<T>(this IList<T> list, int index)
+		{
+			if (list == null || index < 0 || index >= list.Count)
+				return default(T);
+			return list[index];
+		}
+
+		/// <summary>
+		/// The value under key; a missing key gets a new value, which is stored and returned.
+		/// </summary>
+		public static TValue GetOrInsertNew<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
+		{
+			TValue value;
+			if (!dictionary.TryGetValue(key, out value))
+				dictionary[key] = value = new TValue();
+			return value;
+		}
+
+		/// <summary>
+		/// The value under key; for a missing key, factory makes the value from the key, and it is
+		/// stored and returned.
+		/// </summary>
+		public static TValue GetOrInsert<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> factory)
+		{
+			TValue value;
+			if (!dictionary.TryGetValue(key, out value))
+				dictionary[key] = value = factory(key);
+			return value;
+		}
+
+		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class
+		{
+			if (items == null)
+				yield break;
+			foreach (var item in items)
+				if (item != null)
+					yield return item;
+		}
+	}
+}
