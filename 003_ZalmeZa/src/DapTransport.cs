@@ -191,7 +191,7 @@ public class DapTransport : IDisposable
 
             int pos = have;
             if (left > 0)
-                if (StreamHelper.ReadExactFromStream(_stream, ret, pos, left) < left)
+                if (StreamHelper.ReadFully(_stream, ret, pos, left) < left)
                     throw new EndOfStreamException();
 
             return new ByteSegment(ret, 0, length);

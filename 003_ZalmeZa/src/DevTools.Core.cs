@@ -21,8 +21,8 @@ public class BinarySerializer
 		// Strings are written as a 4-byte UTF-8 byte count followed by the bytes. BitConverter
 		// uses the machine's byte order.
 		var bytes = Encoding.UTF8.GetBytes(val);
-		StreamHelper.WriteAll(stm, BitConverter.GetBytes(bytes.Length));
-		StreamHelper.WriteAll(stm, bytes);
+		StreamHelper.WriteBytes(stm, BitConverter.GetBytes(bytes.Length));
+		StreamHelper.WriteBytes(stm, bytes);
 	}
 
 	static void SerializeValue(Stream stm, object obj, Assembly asm, Type type, SerializerFlags flags)
@@ -32,10 +32,10 @@ public class BinarySerializer
 		if(type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>))
 		{
 			if(obj == null)
-				StreamHelper.WriteAll(stm, new byte[1]);
+				StreamHelper.WriteBytes(stm, new byte[1]);
 			else
 			{
-				StreamHelper.WriteAll(stm, new byte[] { 1 });
+				StreamHelper.WriteBytes(stm, new byte[] { 1 });
 				SerializeValue(stm, obj, asm, obj.GetType(), flags);
 			}
 			return;
@@ -46,11 +46,11 @@ public class BinarySerializer
 		{
 			if(obj == null)
 			{
-				StreamHelper.WriteAll(stm, new byte[1]);
+				StreamHelper.WriteBytes(stm, new byte[1]);
 				return;
 			}
 			else
-				StreamHelper.WriteAll(stm, new byte[] { 1 });
+				StreamHelper.WriteBytes(stm, new byte[] { 1 });
 		}
 		// Without a marker, a null string is written as "" and a null byte[] as empty, so they
 		// read back as non-null. A null of any other type throws.
@@ -71,32 +71,32 @@ public class BinarySerializer
 		if(obj is Int32)
 		{
 			int val = (int)obj;
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(val));
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(val));
 			return;
 		}
 		if(obj is UInt32)
 		{
 			var val = (uint)obj;
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(val));
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(val));
 			return;
 		}
 		if(obj is UInt64)
 		{
 			var val = (ulong)obj;
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(val));
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(val));
 			return;
 		}
 		if(obj is Int64)
 		{
 			var val = (long)obj;
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(val));
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(val));
 			return;
 		}
 
 		if(obj is Boolean)
 		{
 			bool val = (bool)obj;
-			StreamHelper.WriteAll(stm, new byte[] { val ? (byte)1 : (byte)0 });
+			StreamHelper.WriteBytes(stm, new byte[] { val ? (byte)1 : (byte)0 });
 			return;
 		}
 
@@ -104,15 +104,15 @@ public class BinarySerializer
 		// not fit in an int throws.
 		if(type.IsEnum)
 		{
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(Convert.ToInt32(obj)));
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(Convert.ToInt32(obj)));
 			return;
 		}
 
 		if(obj is byte[])
 		{
 			int len = ((byte[])obj).Length;
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(len));
-			StreamHelper.WriteAll(stm, (byte[])obj);
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(len));
+			StreamHelper.WriteBytes(stm, (byte[])obj);
 			return;
 		}
 
@@ -121,7 +121,7 @@ public class BinarySerializer
 			var a = ((Array)obj);
 			var n = a.Length;
 			var et = type.GetElementType();
-			StreamHelper.WriteAll(stm, BitConverter.GetBytes(n));
+			StreamHelper.WriteBytes(stm, BitConverter.GetBytes(n));
 			for(int i = 0; i < n; i++)
 				SerializeValue(stm, a.GetValue(i), asm, et, flags);
 			return;

@@ -21,6 +21,13 @@ public enum ConnectionState4
     Failed = 4,
     Lost = 5,
     Info = 6,
+    Normal = 7,
+    Warning = 8,
+    Error = 9,
+    Success = 10,
+    CommandLine = 11,
+    Outgoing = 12,
+    NonParsedRegular = 13,
 }
 
 public enum ExportFormat3
@@ -43,6 +50,11 @@ public enum LineFlags
     None = 0,
     Default = 0,
     Modified = 1,
+    Error = 2,
+    Warning = 4,
+    Low = 8,
+    NonCritical = 16,
+    NoInteractionNeeded = 32,
 }
 
 [Flags]
@@ -91,6 +103,9 @@ public enum AccessFlags3
     Execute = 4,
     Delete = 8,
     DefaultValueForMissingFile = 16,
+    NoLockingAfterLoad = 32,
+    KeepBackup = 64,
+    IgnoreSaveErrors = 128,
     Default = 0,
 }
 

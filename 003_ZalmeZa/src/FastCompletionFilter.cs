@@ -41,7 +41,7 @@ public class FastCompletionFilter : SuggestionFilter
 		}
 		catch (Exception ex)
 		{
-			Logger.ReportError(ex, "while trying to perform fast completion", LineFlags.h882);
+			Logger.ReportError(ex, "while trying to perform fast completion", LineFlags.Default);
 		}
 		// Any failure is logged and reported as no completion.
 		return false;

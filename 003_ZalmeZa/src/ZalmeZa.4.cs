@@ -1365,6 +1365,8 @@ public enum MessageKind3
 {
     Normal = 0,
     Error = 1,
+    Stdout = 0,
+    Stderr = 1,
 }
 
 [System.Flags]
