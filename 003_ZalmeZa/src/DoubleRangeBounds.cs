@@ -42,7 +42,7 @@ public struct DoubleRangeBounds : IEquatable<DoubleRangeBounds>
 
 	public static DoubleRangeBounds Union(DoubleRangeBounds a, DoubleRangeBounds b)
 	{
-		return new DoubleRangeBounds(Range1D.Combine(a.XRange, b.XRange), Range1D.Combine(a.YRange, b.YRange));
+		return new DoubleRangeBounds(Range1D.Union(a.XRange, b.XRange), Range1D.Union(a.YRange, b.YRange));
 	}
 
 	/// <summary>
@@ -51,8 +51,8 @@ public struct DoubleRangeBounds : IEquatable<DoubleRangeBounds>
 	public static DoubleRangeBounds Union(IEnumerable<DoubleRangeBounds> bounds)
 	{
 		return new DoubleRangeBounds(
-			Range1D.Combine(bounds.Select(b => b.XRange)),
-			Range1D.Combine(bounds.Select(b => b.YRange)));
+			Range1D.Union(bounds.Select(b => b.XRange)),
+			Range1D.Union(bounds.Select(b => b.YRange)));
 	}
 
 	public override string ToString()

@@ -164,6 +164,8 @@ public enum ToggleState5
 {
     Off = 0,
     On = 1,
+    Lenient = 2,
+    Strict = 3,
 }
 
 public enum SwitchState
@@ -269,6 +271,16 @@ public enum AccessRights
     Execute = 4,
     Delete = 8,
     ChangePermissions = 16,
+    TextChanged = 32,
+    ContentChanged = 64,
+    DimensionsModified = 128,
+    MultiLineSelectionChanged = 256,
+    ScrolledToEnd = 512,
+    AutoScroll = 1024,
+    Copy = 2048,
+    Edit = 4096,
+    Save = 8192,
+    All = 0x3fff,
 }
 
 [Flags]
@@ -284,6 +296,8 @@ public enum ViewOptions
     ReadOnly = 64,
     CanPopTypeName = 128,
     StringOrCommentBit = 256,
+    ReplaceWholeToken = 512,
+    Default = 0,
 }
 
 public enum PowerState
@@ -327,6 +341,8 @@ public enum ToggleKind
 {
     Button = 0,
     Checkbox = 1,
+    NothingChanged = 2,
+    RequiresNextCharacter = 3,
 }
 
 [Flags]

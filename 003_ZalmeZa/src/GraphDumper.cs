@@ -422,10 +422,10 @@ public class ReplaySession : IDisposable
         {
             lock (m_Data)
             {
-                writer.WriteDouble(m_Bounds.XRange.Minimum);
-                writer.WriteDouble(m_Bounds.XRange.Maximum);
-                writer.WriteDouble(m_Bounds.YRange.Minimum);
-                writer.WriteDouble(m_Bounds.YRange.Maximum);
+                writer.WriteDouble(m_Bounds.XRange.Min);
+                writer.WriteDouble(m_Bounds.XRange.Max);
+                writer.WriteDouble(m_Bounds.YRange.Min);
+                writer.WriteDouble(m_Bounds.YRange.Max);
                 writer.WriteInt32(m_Samples.Length);
                 for (int i = 0; i < m_Samples.Length; i++)
                     m_Samples[i].Write(writer);
