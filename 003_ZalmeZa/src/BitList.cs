@@ -1,10 +1,11 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
 /// A fixed list of flags, one for each line of an edited range.
 /// </summary>
-public struct BitList
+public struct BitList : IEnumerable<bool>
 {
 	readonly bool[] _Bits;
 
@@ -13,7 +14,11 @@ public struct BitList
 		_Bits = bits.ToArray();
 	}
 
-	public int Count => _Bits?.Length ?? 0;
+	public int BitCount => _Bits?.Length ?? 0;
 
 	public bool this[int index] => _Bits[index];
+
+	public IEnumerator<bool> GetEnumerator() => ((IEnumerable<bool>)(_Bits ?? new bool[0])).GetEnumerator();
+
+	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -207,7 +207,7 @@ public partial class TextDiffer {
         var ignoreLineEndings = HasFlag(ReadFlags.Shared);
         // Edits are emitted from the end of the text backwards, so applying them in list order
         // does not shift the positions of edits still to apply.
-        foreach (var item in Items.Reverse())
+        foreach (var item in Enumerable.Reverse(Items))
             if (item is DiffChange) {
                 var change = ((DiffChange)item).ToChange(ignoreLineEndings);
                 // Two block changes starting at the same place are merged into one edit, since
@@ -221,7 +221,7 @@ public partial class TextDiffer {
                 // A changed line ending is emitted before the character edits of that line
                 // because, in reverse order, it lies after them in the text.
                 if (((LineChange)item).TryGetChange(out newlineChange)) changes.Add(newlineChange);
-                foreach (var edit in ((LineChange)item).Edits.Reverse()) changes.Add(edit.ToChange(ignoreLineEndings));
+                foreach (var edit in Enumerable.Reverse(((LineChange)item).Edits)) changes.Add(edit.ToChange(ignoreLineEndings));
             }
         return changes.ToArray();
     }
@@ -236,7 +236,7 @@ public partial class TextDiffer {
         // Because items are walked in reverse, first is the earlier item in document order, so its
         // text comes first.
         var text = first.Text + second.Text;
-        return new TextEdit(range, text, first.State);
+        return new TextEdit(range, text, first.Mode);
     }
 
     public class DiffChange : DiffItem, ISelectionState {
@@ -329,7 +329,7 @@ public partial class TextDiffer {
         public ColoredTextBlockCollection ToColoredBlocks(string text, bool original, int startOffset = 0)
         {
             var blocks = new List<ColoredTextBlock>();
-            var kind = original ? DiffTextKind.Removed : DiffTextKind.Added;
+            var kind = original ? DiffTextKind.Removed : DiffTextKind.New;
             var position = startOffset;
             foreach (var edit in Edits) {
                 var start = original ? edit.Hunk.StartA : edit.Hunk.StartB;
