@@ -139,6 +139,8 @@ public enum PermissionFlags
     None = 0,
     AllowSideEffects = 1,
     AllowCalls = 2,
+    Immediate = 4,
+    Blocking = 8,
 }
 
 public enum GreekStage

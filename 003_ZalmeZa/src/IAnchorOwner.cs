@@ -1,6 +1,6 @@
 /// <summary>
-/// Marks a span that owns an editor anchor.
+/// A span that owns an editor anchor at a fixed offset of its line; it is the anchor's annotation.
 /// </summary>
-public interface IAnchorOwner
+public interface IAnchorOwner : IFixedAnchorAnnotation
 {
 }

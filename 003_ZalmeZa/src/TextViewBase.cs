@@ -3,6 +3,18 @@
 /// </summary>
 public abstract class TextViewBase : ISystematicHolder
 {
+	protected TextViewBase()
+	{
+	}
+
+	/// <summary>
+	/// A view that its host gives a command node when it is made.
+	/// </summary>
+	protected TextViewBase(ICommandSource systematicNode)
+	{
+		SystematicNode = systematicNode;
+	}
+
 	public ICommandSource SystematicNode { get; set; }
 
 	public virtual void Dispose()

@@ -38,6 +38,24 @@ namespace MeldeTia.Tools
 			return value;
 		}
 
+		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
+		{
+			var result = new List<T>();
+			foreach (var item in WhereNotNull(items))
+				result.Add(item);
+			return result.ToArray();
+		}
+
+		public static T[] ArrayWhere<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+		{
+			var result = new List<T>();
+			if (items != null)
+				foreach (var item in items)
+					if (predicate(item))
+						result.Add(item);
+			return result.ToArray();
+		}
+
 		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class
 		{
 			if (items == null)
