@@ -72,7 +72,7 @@ public class DapTransport : IDisposable
 
             var body = ReadBlock(length);
 
-            var sMsg = Encoding.UTF8.GetString(body.Buffer, body.Start, body.Length);
+            var sMsg = Encoding.UTF8.GetString(body.Array, body.Offset, body.Count);
             logger?.Emit("DAP reply: " + sMsg);
             return ProtocolMessage.Parse(sMsg);
         }

@@ -143,7 +143,7 @@ public class DwarfSymbolLocator
         state = new ScanState2();
         // Without a readable DW_AT_comp_dir, relative paths in the line program are resolved
         // against ".".
-        LineProgram.Parse(file.DebugLine.CreateStream(true), table.Header.LineProgramOffset, compilationDir ?? ".", file, infoReader.Unit, table.Name, state);
+        LineProgram.Parse(file.DebugLine.OpenStream(true), table.Header.LineProgramOffset, compilationDir ?? ".", file, infoReader.Unit, table.Name, state);
         // 65535 forces a file-name lookup on the first row, because a row's index would otherwise
         // rarely equal the starting value.
         matcher.LastFileIndex = 65535;
@@ -154,7 +154,7 @@ public class DwarfSymbolLocator
           matcher.BestLine = int.MaxValue;
           matcher.Addresses = new List<ulong>();
           matcher.Matched = false;
-          LineProgramRunner.Execute(state, file.DebugLine.CreateStream(true), new LineProgramRunner.LineCallbacks.RecordHandler(matcher.HandleLineRecord));
+          LineProgramRunner.Execute(state, file.DebugLine.OpenStream(true), new LineProgramRunner.LineCallbacks.RecordHandler(matcher.HandleLineRecord));
           foreach (ulong address in matcher.Addresses)
             addressLines[address] = matcher.BestLine;
         }

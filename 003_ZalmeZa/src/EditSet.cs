@@ -76,9 +76,9 @@ public class EditSet
             {
                 hunks.Add(new LineMap.DiffHunk()
                 {
-                    baj1 = edit.Start,
-                    zs62 = edit.Start + offset,
-                    g4d2 = edit.DeletedA
+                    StartA = edit.Start,
+                    StartB = edit.Start + offset,
+                    LengthA = edit.DeletedA
                 });
                 lines.RemoveRange(edit.Start + offset, edit.DeletedA);
             }
@@ -90,25 +90,25 @@ public class EditSet
                 TextDiffer.DiffInput diff = new TextDiffer.DiffInput(oldText, newText);
                 // The sub-diff must see the same line counts as the edit range. A mismatch would
                 // corrupt the mapping of hunk positions.
-                if (diff.OriginalText.ah72 != edit.DeletedA)
+                if (diff.OriginalText.LineCount != edit.DeletedA)
                     throw new System.Exception("Inconsistent line counts");
-                if (diff.ModifiedText.ah72 != edit.InsertedB)
+                if (diff.ModifiedText.LineCount != edit.InsertedB)
                     throw new System.Exception("Inconsistent line counts");
                 foreach (LineMap.DiffHunk hunk in diff.Hunks)
                     hunks.Add(new LineMap.DiffHunk()
                     {
-                        baj1 = edit.Start + hunk.baj1,
-                        zs62 = edit.Start + offset + hunk.zs62,
-                        g4d2 = hunk.g4d2,
-                        m7e1 = hunk.m7e1
+                        StartA = edit.Start + hunk.StartA,
+                        StartB = edit.Start + offset + hunk.StartB,
+                        LengthA = hunk.LengthA,
+                        LengthB = hunk.LengthB
                     });
             }
             else
                 hunks.Add(new LineMap.DiffHunk()
                 {
-                    baj1 = edit.Start,
-                    zs62 = edit.Start + offset,
-                    m7e1 = edit.InsertedB
+                    StartA = edit.Start,
+                    StartB = edit.Start + offset,
+                    LengthB = edit.InsertedB
                 });
             lines.InsertRange(edit.Start + offset, (System.Collections.Generic.IEnumerable<TextLine2>)newLines);
             offset += edit.InsertedB - edit.DeletedA;

@@ -46,6 +46,14 @@ public class ElfReader
 			return stream;
 		}
 
+		/// <summary>
+		/// A stream of its own over the section, for a reader that must not move the shared one.
+		/// </summary>
+		public SectionStream OpenStream(bool throwIfMissing = true)
+		{
+			return file.GetSectionStream(sectionName, throwIfMissing);
+		}
+
 		public IDisposable BeginHold()
 		{
 			Interlocked.Increment(ref holdCount);

@@ -377,6 +377,11 @@ public enum AccessLevel
     ReadWrite = 3,
     Execute = 4,
     Admin = 8,
+    Public = 16,
+    Protected = 32,
+    Private = 64,
+    Internal = 128,
+    Default = Public,
 }
 
 public enum PriorityLevel
