@@ -139,6 +139,8 @@ public enum PermissionFlags
     None = 0,
     AllowSideEffects = 1,
     AllowCalls = 2,
+    Immediate = 4,
+    Blocking = 8,
 }
 
 public enum GreekStage
@@ -375,6 +377,11 @@ public enum AccessLevel
     ReadWrite = 3,
     Execute = 4,
     Admin = 8,
+    Public = 16,
+    Protected = 32,
+    Private = 64,
+    Internal = 128,
+    Default = Public,
 }
 
 public enum PriorityLevel

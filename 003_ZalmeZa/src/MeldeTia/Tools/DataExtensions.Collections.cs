@@ -38,6 +38,35 @@ namespace MeldeTia.Tools
 			return value;
 		}
 
+		/// <summary>
+		/// The count items of list that start at start.
+		/// </summary>
+		public static T[] Slice<T>(IList<T> list, int start, int count)
+		{
+			var result = new T[count];
+			for (int i = 0; i < count; i++)
+				result[i] = list[start + i];
+			return result;
+		}
+
+		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
+		{
+			var result = new List<T>();
+			foreach (var item in WhereNotNull(items))
+				result.Add(item);
+			return result.ToArray();
+		}
+
+		public static T[] ArrayWhere<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+		{
+			var result = new List<T>();
+			if (items != null)
+				foreach (var item in items)
+					if (predicate(item))
+						result.Add(item);
+			return result.ToArray();
+		}
+
 		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class
 		{
 			if (items == null)
