@@ -13,7 +13,7 @@ public class IconEnumRegistry
 {
 	public const string UndefinedValue = "UNDEFINED";
 
-	PersistentSettingTree _AttachedTree;
+	SettingsTree _AttachedTree;
 
 	EnumIconContainer GetContainerForEnum(Type t)
 	{
@@ -52,15 +52,15 @@ public class IconEnumRegistry
 			// Overrides apply only when the attached tree holds a folder for the whole path.
 			if (subfolder != null && length == path.Length)
 				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(_AttachedTree, (IEnumerableSetting)result, subfolder,
-					new PersistentSettingTree.ValueDecoder(_AttachedTree), SettingsStoreBase.CreateDefaultFormatter());
+					new SettingsTree.SettingLinkResolver(_AttachedTree), SettingsStoreBase.CreateDefaultFormatter());
 		}
 
 		return result;
 	}
 
-	public PersistentSettingTree BuildTree()
+	public SettingsTree BuildTree()
 	{
-		PersistentSettingTree tree = new PersistentSettingTree(false);
+		SettingsTree tree = new SettingsTree(false);
 		SettingsStoreBase.SettingTreeUtil.BuildFolderTree(tree.Root, _IconFolder, null, SettingsStoreBase.CreateDefaultFormatter());
 		return tree;
 	}
@@ -73,12 +73,12 @@ public class IconEnumRegistry
 	VirtualFolder _IconFolder = new VirtualFolder((string)null);
 	Dictionary<Type, EnumIconContainer> _ContainersByEnumerationType = new Dictionary<Type, EnumIconContainer>();
 
-	public void AttachTree(PersistentSettingTree tree)
+	public void AttachTree(SettingsTree tree)
 	{
 		// Only the most recent tree is kept; containers registered later read their overrides from
 		// this one.
 		_AttachedTree = tree;
-		SettingsStoreBase.SettingTreeUtil.ApplyTreeValues(tree, _IconFolder, tree.Root, new PersistentSettingTree.ValueDecoder(tree), SettingsStoreBase.CreateDefaultFormatter());
+		SettingsStoreBase.SettingTreeUtil.ApplyTreeValues(tree, _IconFolder, tree.Root, new SettingsTree.SettingLinkResolver(tree), SettingsStoreBase.CreateDefaultFormatter());
 	}
 
 	public IconGeometry GetSettingResult(object value, IndexHolder size)

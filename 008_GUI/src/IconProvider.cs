@@ -16,7 +16,7 @@ public class IconProvider : IRuleLookup
 {
 	public const string UndefinedValue = "UNDEFINED";
 
-	PersistentSettingTree _OverridesTree;
+	SettingsTree _OverridesTree;
 	IKeyedStore _AttachedResolver;
 
 	/// <summary>
@@ -75,7 +75,7 @@ public class IconProvider : IRuleLookup
 			// matching just a prefix is skipped.
 			if (subfolder != null && length == path.Length)
 				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(_OverridesTree, result, subfolder,
-					new PersistentSettingTree.ValueDecoder(_OverridesTree), SettingsStoreBase.CreateDefaultFormatter());
+					new SettingsTree.SettingLinkResolver(_OverridesTree), SettingsStoreBase.CreateDefaultFormatter());
 		}
 
 		// A registered loader may bring its own overrides file, loaded after the path-based
@@ -86,11 +86,11 @@ public class IconProvider : IRuleLookup
 		return result;
 	}
 
-	public PersistentSettingTree BuildTree()
+	public SettingsTree BuildTree()
 	{
-		PersistentSettingTree tree = new PersistentSettingTree(false);
+		SettingsTree tree = new SettingsTree(false);
 		SettingsStoreBase.SettingTreeUtil.BuildFolderTree(tree.Root, _IconFolder, null, SettingsStoreBase.CreateDefaultFormatter());
-		tree.SealRecursively();
+		tree.RemoveEmptyFolders();
 		return tree;
 	}
 
@@ -114,19 +114,19 @@ public class IconProvider : IRuleLookup
 		if (!File.Exists(fileName))
 			return;
 
-		var res = PersistentSettingTree.DeserializeFromPlainText(fileName, false);
+		var res = SettingsTree.Load(fileName, false);
 		AttachTree(res);
 	}
 
-	public void AttachTree(PersistentSettingTree tree)
+	public void AttachTree(SettingsTree tree)
 	{
 		if (_OverridesTree == null)
-			_OverridesTree = new PersistentSettingTree(false);
+			_OverridesTree = new SettingsTree(false);
 
 		// Each loaded tree is merged into one accumulated overrides tree, so containers registered
 		// later can still pick up its folders.
-		tree.MoveTo(_OverridesTree);
-		SettingsStoreBase.SettingTreeUtil.ApplyTreeValues(_OverridesTree, _IconFolder, _OverridesTree.Root, new PersistentSettingTree.ValueDecoder(_OverridesTree), SettingsStoreBase.CreateDefaultFormatter());
+		_OverridesTree.CopyFrom(tree);
+		SettingsStoreBase.SettingTreeUtil.ApplyTreeValues(_OverridesTree, _IconFolder, _OverridesTree.Root, new SettingsTree.SettingLinkResolver(_OverridesTree), SettingsStoreBase.CreateDefaultFormatter());
 	}
 
 	public PresentationRule LookupRule(object icon)
