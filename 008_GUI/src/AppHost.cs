@@ -608,12 +608,12 @@ public class WindowEventArgs : EventArgs
     }
 }
 
-public class DialogAdapter : DialogBase
+public class DialogAdapter : IPrompt
 {
     private AppHost _app;
     private FrameworkElement _element;
 
-    public TaskDispatcher Dispatcher
+    public TaskDispatcher Options
     {
         get
         {
@@ -641,14 +641,14 @@ public class DialogAdapter : DialogBase
         _app = app;
     }
 
-    public bool? Ask(string question)
+    public bool? TryAnswer(string question)
     {
         if (_app == null)
             _app = AppHost.FromElement(_element, false);
         return _app?.Messages?.Confirm(question, CommonMessageBoxImageType.Question);
     }
 
-    public bool AskYesNo(ref YesNoAsk setting, string question)
+    public bool ShowPrompt(ref YesNoAsk setting, string question)
     {
         if (_app == null)
             _app = AppHost.FromElement(_element, false);

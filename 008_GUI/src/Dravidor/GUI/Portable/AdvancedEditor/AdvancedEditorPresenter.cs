@@ -811,7 +811,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             // The first matching document type picks the command target.
             if (_Document is TextDocument3 k)
             {
-                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), (IClipboardAccessor)CreateClipboardAccessor(), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
+                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), (INamedItem2)CreateClipboardAccessor(), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
             }
             else if (_Document is TextDocument @as)
             {
@@ -819,7 +819,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             else if (_Document is DisassemblyDocument at)
             {
-                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, (IClipboardAccessor)CreateClipboardAccessor());
+                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, (INamedItem2)CreateClipboardAccessor());
             }
             if (((SystematicDocument)_Document).SystematicNode != null)
             {
