@@ -508,7 +508,7 @@ public class AppHost : AppBase
         {
             Enter();
 
-            return new ActionDisposable(EndScope);
+            return new DisposeHelper(EndScope);
         }
 
         /// <summary>

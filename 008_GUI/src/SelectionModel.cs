@@ -249,7 +249,7 @@ public class SelectionModel : IChangeTracker
                 result = true;
             }
             if (updateStartReference && pos is ModelItem e)
-                ActionDisposable.Replace(ref _rangeStart, e.CreateSelectionTracker(FocusState.Unfocused, "TrackingSetToggle"));
+                DisposeHelper.ReplaceDisposable(ref _rangeStart, e.CreateSelectionTracker(FocusState.Unfocused, "TrackingSetToggle"));
             return result;
         }
 
@@ -274,7 +274,7 @@ public class SelectionModel : IChangeTracker
                         _TrackingSet.Add(item);
             }
             if (updateStartReference)
-                ActionDisposable.Replace(ref _rangeStart, p.CreateSelectionTracker(FocusState.Unfocused, "TrackingSetRange"));
+                DisposeHelper.ReplaceDisposable(ref _rangeStart, p.CreateSelectionTracker(FocusState.Unfocused, "TrackingSetRange"));
         }
 
         public bool Contains(ILayoutElementSource pos)

@@ -69,7 +69,7 @@ public static class WpfExtensions
 	public static IDisposable PushClipScope(this DrawingContext self, Rect rc)
 	{
 		self.PushClip(new RectangleGeometry(rc));
-		return new ActionDisposable(self.Pop);
+		return new DisposeHelper(self.Pop);
 	}
 
 	public static Color ToColor(this HexColor b)

@@ -108,7 +108,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 		{
 			DependencyPropertyChangedEventHandler h = (s, e) => handler((bool)e.NewValue);
 			element.IsVisibleChanged += h;
-			return new ActionDisposable(() => element.IsVisibleChanged -= h);
+			return new DisposeHelper(() => element.IsVisibleChanged -= h);
 		}
 
 		/// <summary>
@@ -118,7 +118,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 		{
 			DependencyPropertyChangedEventHandler h = (s, e) => handler((bool)e.NewValue);
 			element.IsKeyboardFocusedChanged += h;
-			return new ActionDisposable(() => element.IsKeyboardFocusedChanged -= h);
+			return new DisposeHelper(() => element.IsKeyboardFocusedChanged -= h);
 		}
 
 		/// <summary>

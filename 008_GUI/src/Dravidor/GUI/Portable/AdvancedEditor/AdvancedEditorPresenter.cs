@@ -796,15 +796,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         if (_Document != null)
         {
             _Document.RemoveVisualStateChangedHandler(_Document_VisualStateChanged);
-            ActionDisposable.Dispose(ref _CommandTargetRegistration);
+            DisposeHelper.Dispose(ref _CommandTargetRegistration);
         }
         _Document = a2;
         _ScrollBarUpdatePending = true;
         _View = a2?.GetView();
         _TextArea.OnDocumentChanged(_Document);
-        ActionDisposable.Dispose(ref _ThemeHandle);
-        ActionDisposable.Dispose(ref _KeyboardShortcutSink);
-        ActionDisposable.Dispose(ref _EditorObject);
+        DisposeHelper.Dispose(ref _ThemeHandle);
+        DisposeHelper.Dispose(ref _KeyboardShortcutSink);
+        DisposeHelper.Dispose(ref _EditorObject);
         if (_Document != null)
         {
             _Document.AddVisualStateChangedHandler(_Document_VisualStateChanged);
@@ -1104,7 +1104,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             else
             {
-                ActionDisposable.Dispose(ref _TooltipManager);
+                DisposeHelper.Dispose(ref _TooltipManager);
             }
         }
     }
@@ -1829,7 +1829,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 Children.Remove(_TopRightOverlay.Control);
                 _TopRightOverlay.Controller.OnIsDisplayedChanged(false);
-                ActionDisposable.Dispose(ref _TopRightOverlay);
+                DisposeHelper.Dispose(ref _TopRightOverlay);
             }
 
             var c = (a3?.PresentableControl) as FrameworkElement;
@@ -1863,7 +1863,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     public void SetLineAttachedOverlay(IPresentableItem a2, int a3)
     {
-        ActionDisposable.Dispose(ref _LineLinkedOverlay);
+        DisposeHelper.Dispose(ref _LineLinkedOverlay);
         var element = (a2?.PresentableControl) as FrameworkElement;
         if (element != null)
         {
@@ -2220,8 +2220,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // A zero-size rect removes both highlight presenters.
                 if (value.Width == 0 && value.Height == 0)
                 {
-                    ActionDisposable.Dispose(ref _SelectedLineFill);
-                    ActionDisposable.Dispose(ref _SelectedLineBorder);
+                    DisposeHelper.Dispose(ref _SelectedLineFill);
+                    DisposeHelper.Dispose(ref _SelectedLineBorder);
                     return;
                 }
 
@@ -2232,13 +2232,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // Moved in place when the size is unchanged, rebuilt otherwise.
                 if (_SelectedLineFill?.TryMove(value) != true)
                 {
-                    ActionDisposable.Dispose(ref _SelectedLineFill);
+                    DisposeHelper.Dispose(ref _SelectedLineFill);
                     if (_Editor._Theme.EditedLineFill != null)
                         _SelectedLineFill = new SelectedLineHighlightPresenter(U1_SelectedLineHighlight, _Editor, value, false, sameColor);
                 }
                 if (_SelectedLineBorder?.TryMove(value) != true)
                 {
-                    ActionDisposable.Dispose(ref _SelectedLineBorder);
+                    DisposeHelper.Dispose(ref _SelectedLineBorder);
                     if (_Editor._Theme.EditedLineBorder != null && !sameColor)
                         _SelectedLineBorder = new SelectedLineHighlightPresenter(OverlayLayer, _Editor, value, true, false);
                 }
@@ -2342,8 +2342,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         internal void OnThemeChanged()
         {
-            ActionDisposable.Dispose(ref _SelectedLineFill);
-            ActionDisposable.Dispose(ref _SelectedLineBorder);
+            DisposeHelper.Dispose(ref _SelectedLineFill);
+            DisposeHelper.Dispose(ref _SelectedLineBorder);
         }
 
         public void FocusProgrammatically()

@@ -557,7 +557,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			{
 				if (value == AllowDraggingItems)
 					return;
-				ActionDisposable.Dispose(ref _DragController);
+				DisposeHelper.Dispose(ref _DragController);
 				if (value)
 				{
 					_DragController = new DragStarter(_ItemsArea);
@@ -669,7 +669,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 					//The layout pass re-created all divs since FirstVisibleItem has moved and located the last item in cropped state.
 					//It means that not all items are currently displayed and that FirstVisibleItem must be adjusted.
-					ActionDisposable.Dispose(ref _FirstVisibleItem);
+					DisposeHelper.Dispose(ref _FirstVisibleItem);
 					DoLayoutPass(constraint);
 				}
 				if (_CollectionChangedRecently && _AutoScrollEngaged && !_LastLayoutPass.ReachedEnd)
@@ -720,7 +720,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				if (iterator == null || iterator.Element != _Box._VirtualItemsSource)
 				{
 					iterator = _Box._VirtualItemsSource?.GetItem(null);
-					ActionDisposable.Dispose(ref _AdvancedSelectionSet);
+					DisposeHelper.Dispose(ref _AdvancedSelectionSet);
 					SetFirstVisibleItem(iterator);
 				}
 				DoLayoutPass(size, ref iterator, flags);
@@ -926,7 +926,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 						foreach (var presenter in _LastLayoutPass.PresentedItems ?? new HyperGridBoxItem[0])
 							presenter.IsSelected = false;
 						if (multiSelectionMode == MultiSelectionMode.None)
-							ActionDisposable.Dispose(ref _AdvancedSelectionSet);
+							DisposeHelper.Dispose(ref _AdvancedSelectionSet);
 						else _AdvancedSelectionSet?.Clear();
 					}
 					if (multiSelectionMode != MultiSelectionMode.None)
@@ -1284,7 +1284,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				/// </summary>
 				public void SetItem(HyperGridBoxItem item)
 				{
-					ActionDisposable.Dispose(ref _Tracker);
+					DisposeHelper.Dispose(ref _Tracker);
 					_IsFocusedItemMissing = false;
 					Item = item?.DataItem;
 					_Tracker = item?.LayoutInfo?.Resolve(FocusState.Focused, "FocusedItem");
@@ -1292,7 +1292,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 				public void AttachNewItemWithTracker(ISuspendScope tracker, object itemPosition, bool isFocusedItemMissing)
 				{
-					ActionDisposable.Dispose(ref _Tracker);
+					DisposeHelper.Dispose(ref _Tracker);
 					_Tracker = tracker;
 					_IsFocusedItemMissing = isFocusedItemMissing;
 					this.Item = itemPosition;
@@ -1445,7 +1445,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 			void SetFirstVisibleItem(ILayoutElementSource iterator)
 			{
-				ActionDisposable.Dispose(ref _FirstVisibleItem);
+				DisposeHelper.Dispose(ref _FirstVisibleItem);
 				_FirstVisibleItem = iterator?.Resolve(FocusState.Unfocused, "FirstVisibleItem");
 			}
 			public void NavigateBasedOnScrollBarEvent(ScrollValueEventArgs e)

@@ -81,7 +81,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                     return;
                 // Any previous drag starter is disposed before a new one is made, so at most one
                 // is attached.
-                ActionDisposable.Dispose(ref _DragController);
+                DisposeHelper.Dispose(ref _DragController);
 
                 if (value)
                 {
