@@ -25,18 +25,18 @@ namespace Dravidor.GUI.Portable.Lists
         /// </summary>
         void ProcessListChange(EditableList newList)
         {
-            using (var l = _Breaker.Lock())
-                if (l.Acquired)
+            using (var l = _Breaker.Acquire())
+                if (l.IsFirstHolder)
                     Array = newList.Values;
         }
 
-        readonly ReentrancyGuard _Breaker = new ReentrancyGuard();
+        readonly ReferenceCounter _Breaker = new ReferenceCounter();
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
             if (ArrayProperty.IsProperty(e.Property))
-                using (var l = _Breaker.Lock())
-                    if (l.Acquired)
+                using (var l = _Breaker.Acquire())
+                    if (l.IsFirstHolder)
                     {
                         // Every new Array value gets a new EditableList, and the list's edits are
                         // written back to Array through the guard.

@@ -86,7 +86,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
             /// While active, selection changes caused by list rebuilding are not sent back to the
             /// editor.
             /// </summary>
-            private ReentrancyGuard _ProgrammaticUpdateInProgress = new ReentrancyGuard();
+            private ReferenceCounter _ProgrammaticUpdateInProgress = new ReferenceCounter();
 
             private LineClassOption _SelectedLineEnding;
 
@@ -118,7 +118,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
                     return;
                 if (value != null)
                 {
-                    using (_ProgrammaticUpdateInProgress.Increment())
+                    using (_ProgrammaticUpdateInProgress.Acquire())
                     {
                         var index = LineEndings.IndexOf(e => e == value) ?? -1;
                         if (index < 0)
@@ -143,7 +143,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
                 _SelectedLineEnding = value;
                 OnPropertyChanged(nameof(SelectedLineEnding));
                 // Null requests LineClassKind.None.
-                if (requestUpdate && !_ProgrammaticUpdateInProgress.IsActive())
+                if (requestUpdate && !_ProgrammaticUpdateInProgress.IsHeld)
                     _Editor.RequestLineClassChange((value?.Type) ?? LineClassKind.None);
             }
 
@@ -153,7 +153,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
                     return;
                 if (value != null)
                 {
-                    using (_ProgrammaticUpdateInProgress.Increment())
+                    using (_ProgrammaticUpdateInProgress.Acquire())
                     {
                         var index = IndentStyles.IndexOf(e => e == value) ?? -1;
                         if (index < 0)
@@ -174,7 +174,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 
                 _SelectedIndentStyle = value;
                 OnPropertyChanged(nameof(SelectedIndentStyle));
-                if (requestUpdate && !_ProgrammaticUpdateInProgress.IsActive())
+                if (requestUpdate && !_ProgrammaticUpdateInProgress.IsHeld)
                     _Editor.RequestLineClassChange((value?.Type) ?? LineClassKind.None);
             }
 

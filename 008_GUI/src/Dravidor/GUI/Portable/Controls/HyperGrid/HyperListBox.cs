@@ -285,14 +285,14 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 		{
 			// Marks this write as coming from inside, so OnPropertyChanged does not push it back
 			// into the selection model.
-			using (_SelectionPropagationMonitor.ResetValueWithinScope())
+			using (_SelectionPropagationMonitor.Acquire())
 			{
 				if (item != SelectedItem)
 					SelectedItem = item;
 			}
 		}
 
-		ReentrancyGuard _SelectionPropagationMonitor = new ReentrancyGuard();
+		ReferenceCounter _SelectionPropagationMonitor = new ReferenceCounter();
 
 		public event EventHandler<IsItemSelectableEventArgs> IsItemSelectable;
 
@@ -348,11 +348,11 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			else if (e.IsEventForProperty(SelectedItemProperty))
 			{
-				using (var cookie = _SelectionPropagationMonitor.ResetValueWithinScope())
+				using (var cookie = _SelectionPropagationMonitor.Acquire())
 				{
 					// Only outside writes of SelectedItem are forwarded to the source, which then
 					// reports back through OnVirtualItemsSourceChanged.
-					if (cookie.ValueWasMissing)
+					if (cookie.IsFirstHolder)
 						(_VirtualItemsSource as SelectionModel)?.RequestSelection(e.NewValue);
 				}
 			}
