@@ -3,7 +3,7 @@ using System;
 /// <summary>
 /// Execute does nothing when no action was given. Icon can be any enum value.
 /// </summary>
-public class MenuItem : IMenuItem
+public class ActionMenuItem : IMenuItem
 {
     readonly Enum icon;
     readonly string swa;
@@ -11,7 +11,7 @@ public class MenuItem : IMenuItem
 
     public Enum Icon { get { return icon; } }
     public string Text { get { return swa; } }
-    public MenuItem(Enum icon, string text, Action selected)
+    public ActionMenuItem(Enum icon, string text, Action selected)
     {
         this.icon = icon;
         swa = text;

@@ -403,7 +403,7 @@ public class AppHost : AppBase
         return new[] { new CustomPopupPlacement(menuScreenCoordinates, axis) };
     }
 
-    public void BuildMenu<T1>(ContextMenu ctm, IEnumerable<T1> items, Func<T1, MenuEntry> getItemInfo, bool replaceExistingItems)
+    public void BuildMenu<T1>(ContextMenu ctm, IEnumerable<T1> items, Func<T1, ContextMenuItem> getItemInfo, bool replaceExistingItems)
     {
         if (replaceExistingItems)
         {
@@ -414,20 +414,19 @@ public class AppHost : AppBase
         foreach (var item in items)
         {
             var mi = getItemInfo(item);
-            MenuItem menuItem = new MenuItem { Header = mi.GetTitle() };
-            if (mi.IsChecked())
+            MenuItem menuItem = new MenuItem { Header = mi.Text };
+            if (mi.IsChecked)
             {
                 menuItem.IsChecked = true;
             }
-            if (mi.GetImageUri() != null)
+            if (mi.Icon != null)
             {
-                menuItem.Icon = Icons.GetImage(mi.GetImageUri()).CreateImageControl();
+                menuItem.Icon = Icons.GetImage(mi.Icon).CreateImageControl();
             }
-            if (mi.GetOnClick() != null)
+            if (mi.Handler != null)
             {
-                // GetOnClick is called again when the item is clicked, so the handler run is
-                // whatever the entry returns at that moment.
-                menuItem.Click += (a, b) => mi.GetOnClick()();
+                // The entry's handler runs when the item is clicked.
+                menuItem.Click += (a, b) => mi.Handler();
             }
             ctm.Items.Add(menuItem);
         }
