@@ -19,7 +19,7 @@ using System.Windows.Controls;
 using Dravidor.ObjectSystem.Keyboard;
 using System.Windows.Controls.Primitives;
 
-public class AppHost : AppBase
+public class AppHost : IVersioned
 {
     public readonly string AppName;
     readonly Assembly _entryAssembly;
