@@ -12,13 +12,13 @@ public class PlatformAwareSettings : SettingsHostBase
 	{
 		get
 		{
-			switch (HostPlatform.Current)
+			switch (PlatformInfo.CurrentPlatform)
 			{
-				case PlatformKind.Windows:
+				case ReviewStage.WindowsStyle:
 					return "Windows";
-				case PlatformKind.Linux:
+				case ReviewStage.UnixStyle:
 					return "Linux";
-				case PlatformKind.MacOS:
+				case ReviewStage.MacStyle:
 					return "MacOS";
 				default:
 					return "Default";

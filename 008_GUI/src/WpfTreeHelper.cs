@@ -182,9 +182,9 @@ public static class WpfTreeHelper
 	}
 	public static string SaveCommandLine(CommandLineAction action, RemoteHostSettings remoteHostSettings, AppHost host)
 	{
-		// A remote host or a non-zero host platform produces a shell script; otherwise a batch
+		// A remote host or a host other than Windows produces a shell script; otherwise a batch
 		// file.
-		bool isShellScript = RemoteHostSettings.IsValid(remoteHostSettings) || HostPlatform.Current != 0;
+		bool isShellScript = RemoteHostSettings.IsValid(remoteHostSettings) || PlatformInfo.CurrentPlatform != ReviewStage.WindowsStyle;
 		var dialog = isShellScript
 			? new FileDialogOptions(FileDialogType.Save, "Save Command Line to Script File", "Script files|*.sh")
 			: new FileDialogOptions(FileDialogType.Save, "Save Command Line to Batch File", "Batch files|*.bat");

@@ -90,7 +90,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
                 throw new Exception("OperationWaitContext already started");
             WorkerThread = new Thread(Operation);
             // The worker is made STA on Windows so the operation can use COM or UI objects.
-            if (HostPlatform.CurrentPlatform == PlatformKind.Windows)
+            if (PlatformInfo.CurrentPlatform == ReviewStage.WindowsStyle)
                 WorkerThread.SetApartmentState(ApartmentState.STA);
             WorkerThread.Start();
         }
