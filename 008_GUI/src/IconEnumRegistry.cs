@@ -182,7 +182,7 @@ public class IconEnumRegistry
 				{
 					foreach (var option in parts[1].Split(';'))
 					{
-						var kv = StringHelper.SplitIntoTwoParts(option, '=', null, null);
+						var kv = StringHelpers.SplitKeyValue(option, '=', null, null);
 						// Only "linejoin" is recognised; an unknown value falls back to Miter.
 						if (kv.Key.ToLower() == "linejoin")
 							lineJoin = EnumParser<PenLineJoin>.TryParse(kv.Value).GetValueOrDefault();

@@ -260,7 +260,7 @@ public class IconProvider : IRuleLookup
 					// Macros are expanded from the resolver's entries before range parsing, so a
 					// macro may itself produce a "{a-b}" range.
 					if (pathExpression.Contains("${"))
-						pathExpression = StringExtensions.ExpandMacros(pathExpression, StringExtensions.DollarLabelMacroStart, l => provider?.Entries?.GetOrDefault(l));
+						pathExpression = EnvironmentSyntax.Expand(pathExpression, EnvironmentSyntax.DollarBraces, l => provider?.Entries?.GetOrDefault(l));
 
 					if (pathExpression.Contains("{"))
 					{
@@ -293,7 +293,7 @@ public class IconProvider : IRuleLookup
 					{
 						// "a + b" overlays b on a; this result is never cached, so it is rebuilt
 						// on every call.
-						var addition = StringHelper.SplitIntoTwoParts(pathExpression, " + ", null, null);
+						var addition = StringHelpers.SplitKeyValue(pathExpression, " + ", null, null);
 						if (addition.Key != null)
 						{
 							var img1 = ResolveRelativeIconPath(provider, addition.Key);
