@@ -25,6 +25,7 @@ namespace VisualGDBExtensibility
 		bool _Exited;
 		int _CurrentThreadId = 1;
 		int _SilentStops;
+		int _SilentResumes;
 		internal ResumeReason NextResumeReason;
 		internal bool DelayedThreadLoading;
 
@@ -77,14 +78,15 @@ namespace VisualGDBExtensibility
 				_Stopped = false;
 			ResumeReason reason = NextResumeReason;
 			NextResumeReason = ResumeReason.Continue;
-			if (Volatile.Read(ref _SilentStops) != 0)
+			if (Interlocked.Decrement(ref _SilentResumes) >= 0)
 				return null;
+			Interlocked.Increment(ref _SilentResumes);
 			return () => _ResumeHandler?.Invoke(this, reason);
 		}
 
 		/// <summary>
-		/// Records a stop. Returns false for a stop that BeginBreakpointUpdate asked for, which the
-		/// front end does not see.
+		/// Records a stop. Returns false for the stop that BeginBreakpointUpdate asked for, which
+		/// the front end does not see (nor the resume that ends it).
 		/// </summary>
 		internal bool OnStopped(MIRecord record)
 		{
@@ -98,8 +100,9 @@ namespace VisualGDBExtensibility
 				if (thread > 0)
 					_CurrentThreadId = thread;
 				Monitor.PulseAll(_StateLock);
-				if (_SilentStops > 0 && !_Exited)
+				if (!_Exited && Interlocked.Decrement(ref _SilentStops) >= 0)
 					return false;
+				Interlocked.Increment(ref _SilentStops);
 				return true;
 			}
 		}
@@ -143,9 +146,11 @@ namespace VisualGDBExtensibility
 			}
 			return new BreakpointUpdateScope(() =>
 			{
-				if (!stayStopped && !HasExited())
-					TryRunCommand("-exec-continue", out _);
-				Interlocked.Decrement(ref _SilentStops);
+				if (stayStopped || HasExited())
+					return;
+				Interlocked.Increment(ref _SilentResumes);
+				if (!TryRunCommand("-exec-continue", out _))
+					Interlocked.Decrement(ref _SilentResumes);
 			});
 		}
 	}

@@ -53,7 +53,7 @@ namespace MelriLor.Tests.Part001Gdb
 
 		public StopEvent NextStop()
 		{
-			Assert.True(Stops.TryTake(out StopEvent stop, 20000), "gdb did not stop");
+			Assert.True(Stops.TryTake(out StopEvent stop, 20000), "gdb did not stop\n" + string.Join("\n", Session.SessionWrapper.GetLog().Lines));
 			return stop;
 		}
 
