@@ -176,9 +176,9 @@ class ExpressionNode : IExpressionObject
 			// The pointer captured when the node was built is used directly; only otherwise is the
 			// address re-evaluated, which may give null.
 			if (_result is ExpressionValue.Integral integral && integral.IsPointer)
-				return new MemoryRange(integral.Value);
+				return new MeldeTia.BinaryFiles.MemoryRange(integral.Value);
 
-			return MemoryRange.TryCreateMemoryMap(_node.EvaluateAddress(host));
+			return MeldeTia.BinaryFiles.MemoryRange.TryCreateMemoryMap(_node.EvaluateAddress(host));
 		}
 	}
 }
