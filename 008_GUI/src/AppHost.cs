@@ -19,7 +19,7 @@ using System.Windows.Controls;
 using Dravidor.ObjectSystem.Keyboard;
 using System.Windows.Controls.Primitives;
 
-public class AppHost : AppBase
+public class AppHost : IVersioned
 {
     public readonly string AppName;
     readonly Assembly _entryAssembly;
@@ -403,7 +403,7 @@ public class AppHost : AppBase
         return new[] { new CustomPopupPlacement(menuScreenCoordinates, axis) };
     }
 
-    public void BuildMenu<T1>(ContextMenu ctm, IEnumerable<T1> items, Func<T1, MenuEntry> getItemInfo, bool replaceExistingItems)
+    public void BuildMenu<T1>(ContextMenu ctm, IEnumerable<T1> items, Func<T1, ContextMenuItem> getItemInfo, bool replaceExistingItems)
     {
         if (replaceExistingItems)
         {
@@ -414,20 +414,19 @@ public class AppHost : AppBase
         foreach (var item in items)
         {
             var mi = getItemInfo(item);
-            MenuItem menuItem = new MenuItem { Header = mi.GetTitle() };
-            if (mi.IsChecked())
+            MenuItem menuItem = new MenuItem { Header = mi.Text };
+            if (mi.IsChecked)
             {
                 menuItem.IsChecked = true;
             }
-            if (mi.GetImageUri() != null)
+            if (mi.Icon != null)
             {
-                menuItem.Icon = Icons.GetImage(mi.GetImageUri()).CreateImageControl();
+                menuItem.Icon = Icons.GetImage(mi.Icon).CreateImageControl();
             }
-            if (mi.GetOnClick() != null)
+            if (mi.Handler != null)
             {
-                // GetOnClick is called again when the item is clicked, so the handler run is
-                // whatever the entry returns at that moment.
-                menuItem.Click += (a, b) => mi.GetOnClick()();
+                // The entry's handler runs when the item is clicked.
+                menuItem.Click += (a, b) => mi.Handler();
             }
             ctm.Items.Add(menuItem);
         }
@@ -508,7 +507,7 @@ public class AppHost : AppBase
         {
             Enter();
 
-            return new ActionDisposable(EndScope);
+            return new DisposeHelper(EndScope);
         }
 
         /// <summary>
@@ -608,12 +607,12 @@ public class WindowEventArgs : EventArgs
     }
 }
 
-public class DialogAdapter : DialogBase
+public class DialogAdapter : IPrompt
 {
     private AppHost _app;
     private FrameworkElement _element;
 
-    public TaskDispatcher Dispatcher
+    public TaskDispatcher Options
     {
         get
         {
@@ -641,14 +640,14 @@ public class DialogAdapter : DialogBase
         _app = app;
     }
 
-    public bool? Ask(string question)
+    public bool? TryAnswer(string question)
     {
         if (_app == null)
             _app = AppHost.FromElement(_element, false);
         return _app?.Messages?.Confirm(question, CommonMessageBoxImageType.Question);
     }
 
-    public bool AskYesNo(ref YesNoAsk setting, string question)
+    public bool ShowPrompt(ref YesNoAsk setting, string question)
     {
         if (_app == null)
             _app = AppHost.FromElement(_element, false);
