@@ -20,6 +20,11 @@ public class SshSession2 : SshSession
   private byte[] exchangeBuffer;
   public TcpClientFactory ConnectFactory;
 
+  /// <summary>
+  /// Where the remote sync agent was found on this host; null until a sync looks for it.
+  /// </summary>
+  public string AgentPath { get; set; }
+
   public SshSession2(Socket socket, string host, int port,
                      bool debugTcpData, bool forwardAllConnections, ILogger2 logger)
     : base(socket, host, port, debugTcpData, logger)
