@@ -841,7 +841,7 @@ public class RemoteSynchronizer
 					command += " -D_FILE_OFFSET_BITS=64";
 
 				int? exitCode;
-				List<string> output = _Session.RunCommand(command, out exitCode, null);
+				List<string> output = _Session.RunCommandWithExit(command, out exitCode, null);
 				previousFlags = flags;
 				foreach (string line in DataExtensions.EnsureNotNull(output))
 				{
@@ -855,7 +855,7 @@ public class RemoteSynchronizer
 
 				if (exitCode == 0)
 				{
-					List<string> selfTestOutput = _Session.RunCommand(QuoteShellArgument(_TargetPath) + " --selftest", out exitCode, null);
+					List<string> selfTestOutput = _Session.RunCommandWithExit(QuoteShellArgument(_TargetPath) + " --selftest", out exitCode, null);
 					if (exitCode == 0)
 						return;
 					foreach (string line in DataExtensions.EnsureNotNull(selfTestOutput))

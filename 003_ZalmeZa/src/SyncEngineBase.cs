@@ -96,7 +96,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
             if ((options.Options & ExpressionOptions.Raw) != 0)
                 target = preprocessor?.FindTarget(cmd);
 
-            using (var h = connection.RunCommand(target?.Name ?? cmd, null, ExportFormat.Text))
+            using (var h = connection.OpenChannel(target?.Name ?? cmd, null, ExportFormat.Text))
             {
                 target?.Attach(h, "File synchronization");
 
