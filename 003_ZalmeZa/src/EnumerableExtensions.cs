@@ -214,6 +214,8 @@ public static class EnumerableExtensions
     }
 
     public static bool IsNullOrEmpty<T1>(this T1[] aa) { return aa == null || aa.Length == 0; }
+    public static bool IsNullOrEmpty<T1>(this IEnumerable<T1> items) { return items == null || !items.Any(); }
+    public static bool IsNullOrEmpty(this string text) { return string.IsNullOrEmpty(text); }
     #endregion
 
     #region String format

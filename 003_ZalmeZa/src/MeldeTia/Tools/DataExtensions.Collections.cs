@@ -67,6 +67,22 @@ namespace MeldeTia.Tools
 			return result.ToArray();
 		}
 
+		public static string NullIfEmpty(this string text)
+		{
+			return string.IsNullOrEmpty(text) ? null : text;
+		}
+
+		/// <summary>
+		/// The items of a non-generic collection, such as an XmlNodeList; none when it is null.
+		/// </summary>
+		public static IEnumerable<object> EnsureNotNull(this System.Collections.IEnumerable items)
+		{
+			if (items == null)
+				yield break;
+			foreach (var item in items)
+				yield return item;
+		}
+
 		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class
 		{
 			if (items == null)
