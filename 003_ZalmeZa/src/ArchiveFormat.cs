@@ -496,6 +496,12 @@ public static class ArchiveFormat
 		/// </summary>
 		FirstPreloadedStreamType = 1,
 		LastPreloadedStreamType = 5,
+		/// <summary>
+		/// The writer's names of the two hash tables: exact names are looked up in the case-sensitive
+		/// one, names in any case in the other.
+		/// </summary>
+		CaseSensitiveHashTable = NameOnlyIndex,
+		CaseInsensitiveHashTable = FullPathIndex,
 	}
 
 	public enum DecompressorKind

@@ -327,7 +327,7 @@ public class ArchiveReader : IDisposable
 			ArchiveFormat.DecompressorKind compressionType = (ArchiveFormat.DecompressorKind)header.Extra;
 			RawEntryStream rawStream = new RawEntryStream(this);
 
-			if (compressionType == ArchiveFormat.DecompressorKind.Uncompressed)
+			if (compressionType == ArchiveFormat.DecompressorKind.None)
 				return rawStream;
 
 			IStreamOpener decompressor = _parent._locator.CreateStream(compressionType) ?? throw new Exception("Failed to locate a matching decompressor");
@@ -538,7 +538,7 @@ public class ArchiveReader : IDisposable
 			if (options == null)
 				options = new CopyProgress(null);
 
-			long actualSize = WithStream(stm => options.ExecuteCopy(stm, output, descriptor.PrimaryValue));
+			long actualSize = WithStream(stm => options.CopyTo(stm, output, descriptor.PrimaryValue));
 			if (actualSize != descriptor.PrimaryValue)
 				throw new Exception("Failed to read file at offset " + actualSize.ToString());
 		}

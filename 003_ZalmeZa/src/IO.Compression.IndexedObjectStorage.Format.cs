@@ -321,7 +321,7 @@ public class IndexedStorageWriter : IDisposable
 			if (Ptr != null)
 			{
 				if (!CaseSpecific)
-					Ptr = PathHelper.NormalizeCase(Ptr);
+					Ptr = PathHelper.CasePreservingToLower(Ptr);
 				uint h = ArchiveFormat.ComputeHash(Ptr);
 
 				// Each bucket holds 8-byte stamps of record index and hash. The layout is assumed
@@ -537,7 +537,7 @@ public class IndexedStorageWriter : IDisposable
 				throw new Exception("Unexpected temporary file state");
 			mHeader.Start = Owner.mUnderlyingStream.Position;
 			mTemporaryStream.Position = 0;
-			if (CopyProgress.CopyBytes(mTemporaryStream, Owner.mUnderlyingStream, null, -1) != mHeader.Length)
+			if (CopyProgress.CopyTo(mTemporaryStream, Owner.mUnderlyingStream, null, -1) != mHeader.Length)
 				throw new Exception("Failed to merge the stream");
 			Owner.mCompletedStreamHeaders.ProvideSlot(mIndex) = mHeader;
 			mTemporaryStream.Dispose();

@@ -95,7 +95,7 @@ public class XzCodec : IStreamSource2, IStreamOpener
 		{
 			try	//In case our parent comstringTable does not execute succesfully, we may not have any data at the stdout of the process
 			{
-				CopyProgress.CopyBytes(process.StandardOutput.BaseStream, TargetStream, null, long.MaxValue);
+				CopyProgress.CopyTo(process.StandardOutput.BaseStream, TargetStream, null, long.MaxValue);
 			}
 			catch (Exception ex)
 			{
@@ -166,7 +166,7 @@ public class XzCodec : IStreamSource2, IStreamOpener
 		{
 			try
 			{
-				CopyProgress.CopyBytes(SourceStream, process.StandardInput.BaseStream, null, SourceStream.Length);
+				CopyProgress.CopyTo(SourceStream, process.StandardInput.BaseStream, null, SourceStream.Length);
 				process.StandardInput.Close();
 			}
 			catch (Exception ex)

@@ -13,4 +13,6 @@ public struct ProgressInfo
     {
         return new ProgressInfo { Percent = percent };
     }
+
+    public static ProgressInfo FromPercent(double? percent) => percent;
 }
