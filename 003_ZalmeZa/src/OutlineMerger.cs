@@ -373,7 +373,7 @@ public class OutlineMerger
                         .Where(n => (n.Candidate.Node.Flags & SemanticOutlineNodeFlags.MatchUsingChildrenIDs) != 0)
                         .SelectMany(n => n.Candidate.Node.ChildNodes.AllNodes.Select(ch => new ParentChildPair<MatchedNode, RootedSemanticOutlineNode>(n, ch)))
                         .ToArray();
-                    _ChildNameLength = OutlineDiffer.FindNameShift(pairs.Select(p => p.Child));
+                    _ChildNameLength = OutlineDiffer.FindNameShift(pairs.Select(p => p.ChildKey));
                     _ChildMatchCache = pairs
                         .GroupBy(n => ComputeKey(n))
                         .ToOverridingDictionary(n => n.Key, n => n.Select(ch => ch.Parent).ToArray(), default(IEqualityComparer<string>));
@@ -417,7 +417,7 @@ public class OutlineMerger
         }
 
         string ComputeKey(MatchedNode node) => NodeNameExtensions.WithDisambiguation(node.Candidate.Node.Name, _RootNameLength);
-        string ComputeKey(ParentChildPair<MatchedNode, RootedSemanticOutlineNode> node) => NodeNameExtensions.WithDisambiguation(node.Child.Name, _ChildNameLength);
+        string ComputeKey(ParentChildPair<MatchedNode, RootedSemanticOutlineNode> node) => NodeNameExtensions.WithDisambiguation(node.ChildKey.Name, _ChildNameLength);
 
         /// <summary>
         /// Places nodes that matched nothing at this level. With no candidates the matcher's own

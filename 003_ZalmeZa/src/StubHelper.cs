@@ -1,5 +1,5 @@
 /// <summary>
-/// Both methods ignore their text, so calls here produce no output.
+/// The methods ignore their text, so calls here produce no output.
 /// </summary>
 public static class StubHelper
 {
@@ -8,6 +8,13 @@ public static class StubHelper
 	}
 
 	public static void WriteWarning(string text)
+	{
+	}
+
+	/// <summary>
+	/// Marks a code path that is not finished yet.
+	/// </summary>
+	public static void Unfinished(string text)
 	{
 	}
 }

@@ -180,7 +180,7 @@ public class TaskProgressModel : NotifyPropertyChangedImpl
 
 	internal void AppendException(TaskStage stage, System.Exception error)
 	{
-		string text = StatusMessage.FormatException(error, null) ?? "";
+		string text = StatusMessage.BuildDetails(error, null) ?? "";
 		System.Collections.Generic.List<LogEntry> diagnosticDataToAdd = _DiagnosticDataToAdd;
 		lock (diagnosticDataToAdd)
 		{

@@ -237,7 +237,7 @@ public class TextDocument: IDebugSession, IRangeResolver
     if (!IsEmpty)
         return;
     if (mode == ZalmeZa.Editor.Interfaces.LineEndingMode.Unspecified)
-        mode = PlatformInfo.CurrentPlatform == PlatformInfo.HostPlatform.Windows ? ZalmeZa.Editor.Interfaces.LineEndingMode.CRLF : ZalmeZa.Editor.Interfaces.LineEndingMode.LF;
+        mode = PlatformInfo.CurrentPlatform == ReviewStage.WindowsStyle ? ZalmeZa.Editor.Interfaces.LineEndingMode.CRLF : ZalmeZa.Editor.Interfaces.LineEndingMode.LF;
     lines[0] = TextLine2.Create("", mode == ZalmeZa.Editor.Interfaces.LineEndingMode.CRLF);
     }
     public object State
