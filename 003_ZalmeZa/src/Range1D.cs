@@ -43,6 +43,12 @@ public struct Range1D : IEquatable<Range1D>
 		return new Range1D(Math.Min(a.Min, b.Min), Math.Max(a.Max, b.Max));
 	}
 
+	/// <summary>Get the common part of <paramref name="a" /> and <paramref name="b" />; Min exceeds Max when they do not overlap</summary>
+	public static Range1D Intersect(Range1D a, Range1D b)
+	{
+		return new Range1D(Math.Max(a.Min, b.Min), Math.Min(a.Max, b.Max));
+	}
+
 	/// <summary>Get combined bounds for bounds collection</summary>
 	public static Range1D Union(IEnumerable<Range1D> bounds)
 	{
