@@ -526,7 +526,7 @@ public abstract class TaskDispatcher
 			m_Function = function;
 			// The progress model is bound before the thread starts, so it exists before any work
 			// can report through it.
-			progress.Bind(this, owner);
+			progress.ApplyToDispatcherSlow(this, owner);
 			m_Progress = progress;
 		}
 
