@@ -28,7 +28,7 @@ public class ChannelBase : IDisposable
 	{
 		get
 		{
-			int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_eof(channelHandle), -1);
+			int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelEof(channelHandle), -1);
 			if (result < 0)
 				throw new Libssh2Exception(result);
 			return result != 0;
@@ -37,21 +37,21 @@ public class ChannelBase : IDisposable
 
 	public void FlushStream(int streamId)
 	{
-		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_flush_ex(channelHandle, streamId), -1);
+		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelFlush(channelHandle, streamId), -1);
 		if (result < 0)
 			throw new Libssh2Exception(result);
 	}
 
 	public void SendEof()
 	{
-		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_send_eof(channelHandle), -1);
+		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelSendEof(channelHandle), -1);
 		if (result != 0)
 			throw new Libssh2Exception(result);
 	}
 
 	public void WaitClosed()
 	{
-		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_wait_closed(channelHandle), -1);
+		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelWaitClosed(channelHandle), -1);
 		if (result != 0)
 			throw new Libssh2Exception(result);
 	}
@@ -59,14 +59,14 @@ public class ChannelBase : IDisposable
 	public bool PollClosed()
 	{
 		// Polls once without retrying. Only a positive result counts as closed.
-		return sshSession.InvokeLocked(() => Ssh2Interop.NativeMethods.libssh2_channel_wait_closed(channelHandle)) > 0;
+		return sshSession.InvokeLocked(() => Ssh2Interop.Api.ChannelWaitClosed(channelHandle)) > 0;
 	}
 
 	public bool TryWaitReadable(int timeout = -1)
 	{
 		// With a finite timeout, EAGAIN means the wait ran out and returns false. Any other
 		// nonzero result throws.
-		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_wait_eof(channelHandle), timeout);
+		int result = sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelWaitEof(channelHandle), timeout);
 		if (result == -37 /*LIBSSH2_ERROR_EAGAIN*/)
 			return false;
 		if (result != 0)
@@ -83,7 +83,7 @@ public class ChannelBase : IDisposable
 		if (!disposed)
 		{
 			disposed = true;
-			sshSession.InvokeWithRetry(() => Ssh2Interop.NativeMethods.libssh2_channel_close(channelHandle), -1);
+			sshSession.InvokeWithRetry(() => Ssh2Interop.Api.ChannelClose(channelHandle), -1);
 		}
 
 		if (channelHandle != IntPtr.Zero)

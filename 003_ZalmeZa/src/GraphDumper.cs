@@ -815,7 +815,7 @@ public static class WatchValueFactory
             m_Series.AddPoints(points);
             IValueFormatter nodeValue = m_Node.Value;
             if (nodeValue != null && (nodeValue.Flags & TraceEventFlags.Return) != 0)
-                m_Status = new StatusMessage(MeldeTia.StatusReportType.Error, nodeValue.Format(default(MeldeTia.BinaryFiles.PortableValueFormattingOptions)), (Func<string>)null);
+                m_Status = new StatusMessage(MeldeTia.StatusReportType.Error, nodeValue.Format(default(ZalmeZa.Debugging.PortableValueFormattingOptions)), (Func<string>)null);
             else if (statusText != null)
                 m_Status = new StatusMessage(statusText, -1d);
             else if (points.Count == 0 && (m_Node.Children?.Items?.Length ?? 0) > 0)

@@ -188,7 +188,7 @@ public class XzCodec : IStreamSource2, IStreamOpener
 		{
 			if (thrownException != null)
 				throw new TargetInvocationException(thrownException);
-			return StreamHelper.ReadBlock(process.StandardOutput.BaseStream, buffer, offset, count);
+			return StreamHelper.ReadFully(process.StandardOutput.BaseStream, buffer, offset, count);
 		}
 	}
 }

@@ -21,16 +21,16 @@ internal class KnownHosts : IDisposable
 
 	internal KnownHosts(IntPtr session, string fileName, bool mustExist)
 	{
-		_handle = Ssh2Interop.NativeMethods.libssh2_knownhost_init(session);
+		_handle = Ssh2Interop.Api.KnownHostInit(session);
 		if (_handle == IntPtr.Zero)
-			throw new Libssh2Exception(Ssh2Interop.NativeMethods.libssh2_session_last_errno(session));
+			throw new Libssh2Exception(Ssh2Interop.Api.SessionLastErrno(session));
 
 		_fileName = fileName;
 		// A missing file yields an empty list unless mustExist is set. Save will then create the
 		// file.
 		if (File.Exists(fileName))
 		{
-			int result = Ssh2Interop.NativeMethods.libssh2_knownhost_readfile(_handle, fileName, 1);
+			int result = Ssh2Interop.Api.KnownHostReadFile(_handle, fileName, 1);
 			if (result < 0)
 				throw new Libssh2Exception(result);
 		}
@@ -40,7 +40,7 @@ internal class KnownHosts : IDisposable
 
 	public void Save()
 	{
-		int result = Ssh2Interop.NativeMethods.libssh2_knownhost_writefile(_handle, _fileName, 1);
+		int result = Ssh2Interop.Api.KnownHostWriteFile(_handle, _fileName, 1);
 		if (result < 0)
 			throw new Libssh2Exception(result);
 	}
@@ -63,14 +63,14 @@ internal class KnownHosts : IDisposable
 		}
 
 		// Hosts are stored as plain names. The port argument is not passed to libssh2 here.
-		int result = Ssh2Interop.NativeMethods.libssh2_knownhost_addc(_handle, host, null, key, keyLength, comment, comment == null ? 0 : comment.Length, TypePlain | FormatOpenSsh | typeMask, IntPtr.Zero);
+		int result = Ssh2Interop.Api.KnownHostAdd(_handle, host, null, key, keyLength, comment, comment == null ? 0 : comment.Length, TypePlain | FormatOpenSsh | typeMask, IntPtr.Zero);
 		if (result < 0)
 			throw new Libssh2Exception(result);
 	}
 
 	public ButtonKind CheckHost(string host, int port, IntPtr key, int keyLength)
 	{
-		ButtonKind result = Ssh2Interop.NativeMethods.libssh2_knownhost_checkp(_handle, host, port, key, keyLength, TypePlain | FormatOpenSsh, IntPtr.Zero);
+		ButtonKind result = Ssh2Interop.Api.KnownHostCheck(_handle, host, port, key, keyLength, TypePlain | FormatOpenSsh, IntPtr.Zero);
 		// Results from 0 to 2 are returned as they are. Any other value, including a negative
 		// error, is reported as ButtonKind.Yes.
 		if ((int)result >= 0 && (int)result <= 2)
@@ -82,7 +82,7 @@ internal class KnownHosts : IDisposable
 	{
 		if (_handle != IntPtr.Zero)
 		{
-			Ssh2Interop.NativeMethods.libssh2_knownhost_free(_handle);
+			Ssh2Interop.Api.KnownHostFree(_handle);
 			_handle = IntPtr.Zero;
 		}
 	}
