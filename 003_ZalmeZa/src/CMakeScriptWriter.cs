@@ -34,11 +34,11 @@ public class CMakeScriptWriter
 	public IDisposable If(string condition)
 	{
 		writer.WriteLine("if(" + condition + ")");
-		var scope = writer.Indent();
+		var scope = writer.IndentScope();
 		return new DisposeHelper(() => { scope.Dispose(); writer.WriteLine("endif()"); });
 	}
 
-	public string ReadText() => writer.GetText();
+	public string ReadText() => writer.ToText();
 
 	/// <summary>
 	/// Empty values and values containing spaces, semicolons or quotes are quoted so CMake reads
@@ -51,5 +51,5 @@ public class CMakeScriptWriter
 		return value;
 	}
 	
-	public IDisposable OpenScope() => writer.Indent();
+	public IDisposable OpenScope() => writer.IndentScope();
 }

@@ -49,6 +49,21 @@ partial class CompilationUnit
 
 			public partial class ValueAttribute<T1> : AddressAttributeBase
 			{
+				/// <summary>
+				/// A signed value keeps its bits, so -1 becomes 0xFFFFFFFFFFFFFFFF.
+				/// </summary>
+				public static ulong ConvertToUInt64(T1 value)
+				{
+					switch ((object)value)
+					{
+						case long l: return unchecked((ulong)l);
+						case int i: return unchecked((ulong)(long)i);
+						case short s: return unchecked((ulong)(long)s);
+						case sbyte b: return unchecked((ulong)(long)b);
+						default: return Convert.ToUInt64(value);
+					}
+				}
+
 				public readonly T1 Value;
 				public ValueAttribute(DwarfConstants.dwarf_attribute name, T1 value, AttributeForm form) : base(name, form)
 				{

@@ -467,7 +467,7 @@ public class StringTableBuilder
     private MemoryStream buf = new MemoryStream();
 
     public StringTableBuilder() {
-        buf.Write(new byte[1]);
+        buf.WriteBytes(new byte[1]);
     }
 
     public byte[] ToArray()
@@ -492,7 +492,7 @@ public class StringTableBuilder
         // The offset is the buffer length before appending, so it points at the first byte of this
         // string.
         int res = offset_map[str] = (int)buf.Length;
-        buf.Write(Encoding.UTF8.GetBytes(str + ZeroLetter));
+        buf.WriteBytes(Encoding.UTF8.GetBytes(str + ZeroLetter));
         return res;
     }
 

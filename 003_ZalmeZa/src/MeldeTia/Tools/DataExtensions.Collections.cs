@@ -41,7 +41,7 @@ namespace MeldeTia.Tools
 		/// <summary>
 		/// The count items of list that start at start.
 		/// </summary>
-		public static T[] Slice<T>(IList<T> list, int start, int count)
+		public static T[] Slice<T>(this IList<T> list, int start, int count)
 		{
 			var result = new T[count];
 			for (int i = 0; i < count; i++)
@@ -65,6 +65,23 @@ namespace MeldeTia.Tools
 					if (predicate(item))
 						result.Add(item);
 			return result.ToArray();
+		}
+
+		/// <summary>
+		/// A dictionary of the items by key; an item whose key came before replaces the earlier one.
+		/// </summary>
+		public static Dictionary<TKey, TValue> ToOverridingDictionary<TKey, TValue>(this IEnumerable<TValue> items, Func<TValue, TKey> keySelector, IEqualityComparer<TKey> comparer = null)
+		{
+			return ToOverridingDictionary(items, keySelector, item => item, comparer);
+		}
+
+		public static Dictionary<TKey, TValue> ToOverridingDictionary<TSource, TKey, TValue>(this IEnumerable<TSource> items, Func<TSource, TKey> keySelector, Func<TSource, TValue> valueSelector, IEqualityComparer<TKey> comparer = null)
+		{
+			var result = new Dictionary<TKey, TValue>(comparer ?? EqualityComparer<TKey>.Default);
+			if (items != null)
+				foreach (var item in items)
+					result[keySelector(item)] = valueSelector(item);
+			return result;
 		}
 
 		public static string NullIfEmpty(this string text)
