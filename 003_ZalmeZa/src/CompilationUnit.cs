@@ -60,7 +60,7 @@ partial class CompilationUnit
 						case int i: return unchecked((ulong)(long)i);
 						case short s: return unchecked((ulong)(long)s);
 						case sbyte b: return unchecked((ulong)(long)b);
-						default: return Convert.ToUInt64(value);
+						default: return System.Convert.ToUInt64(value);
 					}
 				}
 
