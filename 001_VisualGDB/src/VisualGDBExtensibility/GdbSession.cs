@@ -12,6 +12,7 @@ namespace VisualGDBExtensibility
 {
 	/// <summary>
 	/// How a session starts gdb: the gdb binary, the program and the commands run before it starts.
+	/// The program stops at EntryPoint, or runs on when it is null.
 	/// </summary>
 	public class GdbDebugEngine
 	{
@@ -264,12 +265,15 @@ namespace VisualGDBExtensibility
 					process.RunCommand("-exec-arguments " + _Engine.Arguments);
 				foreach (string command in _Engine.StartupCommands ?? new string[0])
 					process.RunCommand(command);
-				_EntryBreakpoint = process.RunCommand("-break-insert -t " + _Engine.EntryPoint).Results.GetInt("bkpt.number", 0);
+				if (_Engine.EntryPoint != null)
+					_EntryBreakpoint = process.RunCommand("-break-insert -t " + _Engine.EntryPoint).Results.GetInt("bkpt.number", 0);
 				Process = process;
 				process.OnRunStarted();
 				process.RunCommand("-exec-run");
 				_State = GdbSessionState.Running;
-				if (process.WaitForStop(_Engine.StartTimeout))
+				if (_Engine.EntryPoint == null)
+					ActivationEvent = SessionActivationResult.Running;
+				else if (process.WaitForStop(_Engine.StartTimeout))
 					ActivationEvent = process.HasExited() ? SessionActivationResult.Failed : SessionActivationResult.StoppedAtEntryPoint;
 				else
 					ActivationEvent = SessionActivationResult.Running;

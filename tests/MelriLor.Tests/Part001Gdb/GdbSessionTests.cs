@@ -153,9 +153,8 @@ namespace MelriLor.Tests.Part001Gdb
 		[Fact]
 		public void ProgramExitCodeIsReported()
 		{
-			GdbSession session = target.Start("7");
-			target.NextStop();
-			session.Continue();
+			GdbSession session = target.Start("7", entryPoint: null);
+			Assert.Equal(SessionActivationResult.Running, session.ActivationEvent);
 			var exited = Assert.IsType<GdbStopReason.Exited>(target.NextStop().Reason);
 			Assert.Equal(7, exited.ExitCode);
 		}

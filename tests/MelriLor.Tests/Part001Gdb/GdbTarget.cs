@@ -43,9 +43,9 @@ namespace MelriLor.Tests.Part001Gdb
 			return Array.FindIndex(lines, l => l.Contains("/* " + marker + " */")) + 1;
 		}
 
-		public GdbSession Start(string arguments = null, string gdbPath = "gdb")
+		public GdbSession Start(string arguments = null, string gdbPath = "gdb", string entryPoint = "main")
 		{
-			Session = new GdbSession(new GdbDebugEngine { GdbPath = gdbPath, Executable = Executable, Arguments = arguments });
+			Session = new GdbSession(new GdbDebugEngine { GdbPath = gdbPath, Executable = Executable, Arguments = arguments, EntryPoint = entryPoint });
 			Session.Stopped += (s, e) => Stops.Add(e);
 			Session.Start();
 			return Session;
