@@ -21,6 +21,13 @@ public enum ConnectionState4
     Failed = 4,
     Lost = 5,
     Info = 6,
+    Normal = 7,
+    Warning = 8,
+    Error = 9,
+    Success = 10,
+    CommandLine = 11,
+    Outgoing = 12,
+    NonParsedRegular = 13,
 }
 
 public enum ExportFormat3
@@ -43,6 +50,11 @@ public enum LineFlags
     None = 0,
     Default = 0,
     Modified = 1,
+    Error = 2,
+    Warning = 4,
+    Low = 8,
+    NonCritical = 16,
+    NoInteractionNeeded = 32,
 }
 
 [Flags]
@@ -91,6 +103,9 @@ public enum AccessFlags3
     Execute = 4,
     Delete = 8,
     DefaultValueForMissingFile = 16,
+    NoLockingAfterLoad = 32,
+    KeepBackup = 64,
+    IgnoreSaveErrors = 128,
     Default = 0,
 }
 
@@ -124,6 +139,8 @@ public enum PermissionFlags
     None = 0,
     AllowSideEffects = 1,
     AllowCalls = 2,
+    Immediate = 4,
+    Blocking = 8,
 }
 
 public enum GreekStage
@@ -149,6 +166,8 @@ public enum ToggleState5
 {
     Off = 0,
     On = 1,
+    Lenient = 2,
+    Strict = 3,
 }
 
 public enum SwitchState
@@ -254,6 +273,16 @@ public enum AccessRights
     Execute = 4,
     Delete = 8,
     ChangePermissions = 16,
+    TextChanged = 32,
+    ContentChanged = 64,
+    DimensionsModified = 128,
+    MultiLineSelectionChanged = 256,
+    ScrolledToEnd = 512,
+    AutoScroll = 1024,
+    Copy = 2048,
+    Edit = 4096,
+    Save = 8192,
+    All = 0x3fff,
 }
 
 [Flags]
@@ -269,6 +298,8 @@ public enum ViewOptions
     ReadOnly = 64,
     CanPopTypeName = 128,
     StringOrCommentBit = 256,
+    ReplaceWholeToken = 512,
+    Default = 0,
 }
 
 public enum PowerState
@@ -312,6 +343,8 @@ public enum ToggleKind
 {
     Button = 0,
     Checkbox = 1,
+    NothingChanged = 2,
+    RequiresNextCharacter = 3,
 }
 
 [Flags]
