@@ -38,6 +38,17 @@ namespace MeldeTia.Tools
 			return value;
 		}
 
+		/// <summary>
+		/// The count items of list that start at start.
+		/// </summary>
+		public static T[] Slice<T>(IList<T> list, int start, int count)
+		{
+			var result = new T[count];
+			for (int i = 0; i < count; i++)
+				result[i] = list[start + i];
+			return result;
+		}
+
 		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
 		{
 			var result = new List<T>();
@@ -54,6 +65,22 @@ namespace MeldeTia.Tools
 					if (predicate(item))
 						result.Add(item);
 			return result.ToArray();
+		}
+
+		public static string NullIfEmpty(this string text)
+		{
+			return string.IsNullOrEmpty(text) ? null : text;
+		}
+
+		/// <summary>
+		/// The items of a non-generic collection, such as an XmlNodeList; none when it is null.
+		/// </summary>
+		public static IEnumerable<object> EnsureNotNull(this System.Collections.IEnumerable items)
+		{
+			if (items == null)
+				yield break;
+			foreach (var item in items)
+				yield return item;
 		}
 
 		public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class
