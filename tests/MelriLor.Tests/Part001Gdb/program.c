@@ -31,5 +31,5 @@ int main(int argc, char **argv)
 	if (argc > 2)
 		for (i = 0; i < 300; i++)
 			counter = counter + usleep(10000) + 1; /* RUN */
-	return argc > 1 ? atoi(argv[1]) : 0;
+	return argc > 1 ? atoi(argv[1]) : 3;
 }
