@@ -66,12 +66,14 @@ namespace MelriLor.Tests.Part001Gdb
 
 		public PortableBreakpointRequest At(string marker) => new PortableBreakpointRequest.BySourceLocation { Location = new DebuggerSourceLocation(new DocumentPath(Source), Line(marker)) };
 
+		public IDebuggerBreakpoint StartBreakpoint;
+
 		public IStopState StartAt(string marker)
 		{
 			Assert.Equal(SessionActivationResult.StoppedAtEntryPoint, Session.StartSession());
 			IStopState entry = NextStop();
 			Assert.IsAssignableFrom<IEntryPointStop>(entry.Stop.Source);
-			Break(At(marker));
+			StartBreakpoint = Break(At(marker));
 			entry.ExecuteCommand(VisualGDBExtensibility.ExecutionCommand.Continue, entry.Thread);
 			return NextStop();
 		}
@@ -118,6 +120,8 @@ namespace MelriLor.Tests.Part001Gdb
 				stop = target.NextStop();
 				Assert.Equal(target.Line("FOR"), ((IFileLocation)stop.Frame.Location).Location.OneBasedLine);
 
+				using (IBreakpointHandler handler = target.Session.CreateBreakpointHandler(null))
+					handler.RemoveBreakpoint(target.StartBreakpoint);
 				IDebuggerBreakpoint loop = target.Break(target.At("LOOP"), new BasicBreakpointConfiguration { Condition = new BasicBreakpointConfiguration.BreakpointCondition("i == 3", false) });
 				stop.ExecuteCommand(VisualGDBExtensibility.ExecutionCommand.Continue, stop.Thread);
 				stop = target.NextStop();
