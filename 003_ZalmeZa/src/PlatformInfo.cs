@@ -7,7 +7,7 @@ public static class PlatformInfo
     /// </summary>
     private static ReviewStage DetectPlatform()
     {
-        return ReviewStage.Windows;
+        return ReviewStage.WindowsStyle;
     }
 
     public static bool IsDebugBuild
@@ -17,7 +17,7 @@ public static class PlatformInfo
 
     public static bool IsPrimaryPlatform
     {
-        get { return DetectPlatform() == ReviewStage.Windows; }
+        get { return DetectPlatform() == ReviewStage.WindowsStyle; }
     }
 
     public static string ExecutableExtension

@@ -436,9 +436,9 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 			{
 				// Bytes are split into complete lines; a trailing partial line waits in the buffer
 				// for more data.
-				var buffer = data.Kind == default(MessageKind3) ? _defaultKindLines : _otherKindLines;
+				var buffer = data.Channel == default(MessageKind3) ? _defaultKindLines : _otherKindLines;
 				foreach (string line in buffer.Append(data.Data.Array, data.Data.Offset, data.Data.Count))
-					Finished?.Invoke(this, new CommandEventArgs.CommandOutputEventArgs(line, data.Kind));
+					Finished?.Invoke(this, new CommandEventArgs.CommandOutputEventArgs(line, data.Channel));
 			}
 			else if (args is ProcessEventArgs.ExitEventArgs exit)
 			{

@@ -30,9 +30,9 @@ public class ReferenceSummary
 			var change = item as TextDiffer.DiffChange;
 			if (change != null)
 			{
-				if (change.Hunk.m7e1 > 0)
+				if (change.Hunk.LengthB > 0)
 					_WarningCounter.Add(item);
-				if (change.Hunk.g4d2 > 0)
+				if (change.Hunk.LengthA > 0)
 					_ErrorCounter.Add(item);
 			}
 			else
@@ -40,9 +40,9 @@ public class ReferenceSummary
 				var edit = item as TextDiffer.LineChange.CharacterEdit;
 				if (edit != null)
 				{
-					if (edit.Hunk.m7e1 > 0)
+					if (edit.Hunk.LengthB > 0)
 						_WarningCounter.Add(item);
-					if (edit.Hunk.g4d2 > 0)
+					if (edit.Hunk.LengthA > 0)
 						_ErrorCounter.Add(item);
 				}
 			}

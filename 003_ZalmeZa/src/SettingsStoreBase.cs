@@ -315,7 +315,7 @@ public abstract class SettingsStoreBase : IFactory2
 					VirtualPathElement element;
 					// Link values from the loaded tree are copied back unchanged, since the
 					// formatter cannot produce them from the live value.
-					if (defaultValueSource?.TryGetElement(setting.Name) is SettingsTree.ISettingElement rawValue && rawValue.IsLink)
+					if (defaultValueSource?.TryGetElement(item.Name) is SettingsTree.ISettingElement rawValue && rawValue.IsLink)
 						element = SettingsTree.CreateElement(rawValue.Value, true);
 					else
 					{
@@ -327,7 +327,7 @@ public abstract class SettingsStoreBase : IFactory2
 						element = SettingsTree.CreateElement(currentValue, false);
 					}
 
-					target.RegisterElementRecursively(setting.Name, element, VirtualFolder.ElementReplacementPolicy.Throw);
+					target.RegisterElementRecursively(item.Name, element, VirtualFolder.ElementReplacementPolicy.Throw);
 				}
 			}
 		}
