@@ -210,7 +210,7 @@ namespace ZalmeZa.Editor.Auxiliary
                 {
                 }
 
-                public SourceCoordinates EndCoordinates => CoordinateCalculator.At(Range.InclusiveStart, NewText);
+                public SourceCoordinates EndCoordinates => CoordinateCalculator.GetEndPosition(Range.InclusiveStart, NewText);
 
                 public MergeableType Type
                 {
