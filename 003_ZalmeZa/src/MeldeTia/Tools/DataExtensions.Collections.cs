@@ -38,17 +38,6 @@ namespace MeldeTia.Tools
 			return value;
 		}
 
-		/// <summary>
-		/// The count items of list that start at start.
-		/// </summary>
-		public static T[] Slice<T>(this IList<T> list, int start, int count)
-		{
-			var result = new T[count];
-			for (int i = 0; i < count; i++)
-				result[i] = list[start + i];
-			return result;
-		}
-
 		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
 		{
 			var result = new List<T>();
