@@ -44,8 +44,8 @@ public static class FileSystemTypes
 
             // Seconds are truncated to int, so the range is about 68 years either side of the
             // epoch.
-            int mySeconds = (int)(Modified - PathHelper.Epoch).TotalSeconds;
-            int otherSeconds = (int)(other.Modified - PathHelper.Epoch).TotalSeconds;
+            int mySeconds = (int)(Modified - EpochTime.Epoch).TotalSeconds;
+            int otherSeconds = (int)(other.Modified - EpochTime.Epoch).TotalSeconds;
             return mySeconds == otherSeconds;
         }
     }

@@ -38,6 +38,25 @@ namespace MeldeTia.Tools
 			return value;
 		}
 
+		public static bool IsNullOrEmpty<T>(ICollection<T> items)
+		{
+			return items == null || items.Count == 0;
+		}
+
+		/// <summary>
+		/// The index of the first value at or after start, looking at no more than maxCount items;
+		/// -1 when there is none.
+		/// </summary>
+		public static int IndexOf<T>(this T[] array, T value, int start, int maxCount)
+		{
+			var comparer = EqualityComparer<T>.Default;
+			long end = Math.Min((long)start + maxCount, array.Length);
+			for (int i = start; i < end; i++)
+				if (comparer.Equals(array[i], value))
+					return i;
+			return -1;
+		}
+
 		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
 		{
 			var result = new List<T>();
