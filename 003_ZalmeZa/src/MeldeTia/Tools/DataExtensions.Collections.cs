@@ -57,6 +57,38 @@ namespace MeldeTia.Tools
 			return -1;
 		}
 
+		/// <summary>
+		/// The index of the first item that matches; -1 when none does.
+		/// </summary>
+		public static int IndexOfArray<T>(this T[] array, Func<T, bool> predicate)
+		{
+			for (int i = 0; i < array.Length; i++)
+				if (predicate(array[i]))
+					return i;
+			return -1;
+		}
+
+		/// <summary>
+		/// The item at index, or null when the array is null or the index is outside it.
+		/// </summary>
+		public static T? TryGet2<T>(this T[] array, int index) where T : struct
+		{
+			if (array == null || index < 0 || index >= array.Length)
+				return null;
+			return array[index];
+		}
+
+		/// <summary>
+		/// The items with one more in front.
+		/// </summary>
+		public static IEnumerable<T> PrependSlow<T>(this IEnumerable<T> items, T first)
+		{
+			yield return first;
+			if (items != null)
+				foreach (var item in items)
+					yield return item;
+		}
+
 		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
 		{
 			var result = new List<T>();
