@@ -197,7 +197,7 @@ public interface IBuildReporter
 {
     IBuildScope CreateBuildScope(CompilerDiagnostic diagnostic);
     IPendingMessage CreatePendingMessage(IBuildScope scope, INamedItem3 item);
-    void AppendLine(MessageSpan line, INamedItem3 item, IPendingMessage pendingMessage, IBuildScope scope, ZalmeZa.Commands.CommandLineAction action = null);
+    void AppendLine(MessageSpan line, INamedItem3 item = null, IPendingMessage pendingMessage = null, IBuildScope scope = null, ZalmeZa.Commands.CommandLineAction action = null);
     void Complete(CompletionStatus status, IItemsHolder items);
     void OnAllProjectsSkipped();
     BuildCounters MessageCounts { get; }
