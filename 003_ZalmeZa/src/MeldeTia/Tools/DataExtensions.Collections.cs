@@ -41,7 +41,7 @@ namespace MeldeTia.Tools
 		/// <summary>
 		/// The count items of list that start at start.
 		/// </summary>
-		public static T[] Slice<T>(IList<T> list, int start, int count)
+		public static T[] Slice<T>(this IList<T> list, int start, int count)
 		{
 			var result = new T[count];
 			for (int i = 0; i < count; i++)
