@@ -24,7 +24,7 @@ public struct TaskOutcome<T1>
 		if (WasCancelled)
 			throw new OperationCanceledException();
 
-		if (Error is CancellationException)
+		if (Error is OperationCanceledException)
 			throw Error;
 
 		throw new System.Reflection.TargetInvocationException(Error);

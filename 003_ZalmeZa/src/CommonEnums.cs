@@ -315,6 +315,7 @@ public enum MessageKind
 public enum SingleOption
 {
     Default = 0,
+    Throw = 1,
 }
 
 [Flags]

@@ -89,6 +89,8 @@ public enum ProfileKind
 {
     Local = 0,
     Remote = 1,
+    Accepted = 2,
+    Completed = 3,
 }
 
 /// <summary>
@@ -185,6 +187,10 @@ public enum CustomKind
 {
     Builtin = 0,
     Custom = 1,
+    Undefined = 2,
+    Word = 3,
+    Forward = 4,
+    Backward = 5,
 }
 
 /// <summary>

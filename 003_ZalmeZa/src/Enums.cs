@@ -228,6 +228,7 @@ public enum StyleFlags : int
     Underline = 1,
     Strikethrough = 2,
     Overline = 4,
+    Bold = 8,
 }
 
 public enum Visibility2 : int
