@@ -100,6 +100,17 @@ namespace MeldeTia.Tools
 					yield return item;
 		}
 
+		/// <summary>
+		/// The items with one more at the end.
+		/// </summary>
+		public static IEnumerable<T> AppendSlow<T>(this IEnumerable<T> items, T last)
+		{
+			if (items != null)
+				foreach (var item in items)
+					yield return item;
+			yield return last;
+		}
+
 		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
 		{
 			var result = new List<T>();
