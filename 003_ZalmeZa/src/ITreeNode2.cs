@@ -4,6 +4,10 @@
 /// </summary>
 public interface ITreeNode2 : ITreeRow
 {
+	/// <summary>
+	/// The name that children are sorted by when no comparison is given.
+	/// </summary>
+	string Name { get; }
 	int FlatIndex { get; set; }
 	bool IsHidden { get; set; }
 	bool IsPlaceholder2 { get; }
