@@ -67,6 +67,23 @@ namespace MeldeTia.Tools
 			return result.ToArray();
 		}
 
+		/// <summary>
+		/// A dictionary of the items by key; an item whose key came before replaces the earlier one.
+		/// </summary>
+		public static Dictionary<TKey, TValue> ToOverridingDictionary<TKey, TValue>(this IEnumerable<TValue> items, Func<TValue, TKey> keySelector, IEqualityComparer<TKey> comparer = null)
+		{
+			return ToOverridingDictionary(items, keySelector, item => item, comparer);
+		}
+
+		public static Dictionary<TKey, TValue> ToOverridingDictionary<TSource, TKey, TValue>(this IEnumerable<TSource> items, Func<TSource, TKey> keySelector, Func<TSource, TValue> valueSelector, IEqualityComparer<TKey> comparer = null)
+		{
+			var result = new Dictionary<TKey, TValue>(comparer ?? EqualityComparer<TKey>.Default);
+			if (items != null)
+				foreach (var item in items)
+					result[keySelector(item)] = valueSelector(item);
+			return result;
+		}
+
 		public static string NullIfEmpty(this string text)
 		{
 			return string.IsNullOrEmpty(text) ? null : text;
