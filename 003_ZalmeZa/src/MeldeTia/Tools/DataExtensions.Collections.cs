@@ -38,15 +38,55 @@ namespace MeldeTia.Tools
 			return value;
 		}
 
-		/// <summary>
-		/// The count items of list that start at start.
-		/// </summary>
-		public static T[] Slice<T>(this IList<T> list, int start, int count)
+		public static bool IsNullOrEmpty<T>(ICollection<T> items)
 		{
-			var result = new T[count];
-			for (int i = 0; i < count; i++)
-				result[i] = list[start + i];
-			return result;
+			return items == null || items.Count == 0;
+		}
+
+		/// <summary>
+		/// The index of the first value at or after start, looking at no more than maxCount items;
+		/// -1 when there is none.
+		/// </summary>
+		public static int IndexOf<T>(this T[] array, T value, int start, int maxCount)
+		{
+			var comparer = EqualityComparer<T>.Default;
+			long end = Math.Min((long)start + maxCount, array.Length);
+			for (int i = start; i < end; i++)
+				if (comparer.Equals(array[i], value))
+					return i;
+			return -1;
+		}
+
+		/// <summary>
+		/// The index of the first item that matches; -1 when none does.
+		/// </summary>
+		public static int IndexOfArray<T>(this T[] array, Func<T, bool> predicate)
+		{
+			for (int i = 0; i < array.Length; i++)
+				if (predicate(array[i]))
+					return i;
+			return -1;
+		}
+
+		/// <summary>
+		/// The item at index, or null when the array is null or the index is outside it.
+		/// </summary>
+		public static T? TryGet2<T>(this T[] array, int index) where T : struct
+		{
+			if (array == null || index < 0 || index >= array.Length)
+				return null;
+			return array[index];
+		}
+
+		/// <summary>
+		/// The items with one more in front.
+		/// </summary>
+		public static IEnumerable<T> PrependSlow<T>(this IEnumerable<T> items, T first)
+		{
+			yield return first;
+			if (items != null)
+				foreach (var item in items)
+					yield return item;
 		}
 
 		public static T[] WhereNotNullArray<T>(this IEnumerable<T> items) where T : class
