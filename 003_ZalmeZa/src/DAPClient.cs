@@ -128,10 +128,10 @@ public class DebugAdapterClient : IDisposable
 				        r.Reset();
 				    }
                     // A default context is passed when the caller gives none, so waiting and
-                    // cancellation depend entirely on what WaitOrThrow and ThrowIfCancelled do for
+                    // cancellation depend entirely on what Wait and ThrowIfCancellationRequested do for
                     // that value.
-                    task.WaitOrThrow(r, -1);
-                    task.ThrowIfCancelled();
+                    task.Wait(r, -1);
+                    task.ThrowIfCancellationRequested();
                 }
             }
             finally

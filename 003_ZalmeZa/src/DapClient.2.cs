@@ -66,13 +66,13 @@ public class DapClient : IDisposable
         {
             channel.Send(new ProtocolMessage.RequestMessage(rid, command));
 
-            if (!cancel.CanBeCanceled)
+            if (!cancel.IsValid)
                 response.Arrived.WaitOne();
             else
             {
                 // Index 0 is the reply event; any other result means the wait ended without a
                 // reply.
-                if (cancel.WaitAny(response.Arrived, -1) != 0)
+                if (cancel.Wait(response.Arrived, -1) != IRequestContext.WaitResult.Signaled)
                     cancel.ThrowIfCancellationRequested();
             }
 
