@@ -68,6 +68,7 @@ public enum ViewMode2
 {
     Simple = 0,
     Detailed = 1,
+    Forward = 2,
 }
 
 [Flags]

@@ -6,6 +6,10 @@ public enum BuildPhase
     Preparing = 1,
     Building = 2,
     Completed = 3,
+    CreateNew = 4,
+    Overwrite = 5,
+    Append = 6,
+    Writing = 7,
 }
 
 /// <summary>
@@ -176,6 +180,7 @@ public enum SwitchState
 {
     Off = 0,
     On = 1,
+    IgnoreCase = 2,
 }
 
 public enum DefaultKind
@@ -246,6 +251,9 @@ public enum AltKind
     None = 0,
     First = 1,
     Second = 2,
+    StartRename = 3,
+    CancelRename = 4,
+    ApplyRename = 5,
 }
 
 public enum SeverityLevel
@@ -254,6 +262,7 @@ public enum SeverityLevel
     Warning = 1,
     Error = 2,
     Fatal = 3,
+    Normal = 4,
 }
 
 internal enum ModeToggle
@@ -396,4 +405,7 @@ public enum PriorityLevel
     Normal = 1,
     High = 2,
     Critical = 3,
+    RequiredFrom = 4,
+    In = 5,
+    FirstDeclared = 6,
 }

@@ -405,7 +405,7 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 				{
 					Name = entry.Name,
 					Size = entry.FileIndex,
-					Kind = entry.HasAttribute(FileAttributes.Directory) ? FileSystemTypes.FileEntryKind.Directory : FileSystemTypes.FileEntryKind.File,
+					Kind = entry.HasAttribute(FileAttributes.Directory) ? FileSystemTypes.FileEntryKind.Directory : FileSystemTypes.FileEntryKind.Regular,
 					Inode = (int)(DateTime.FromFileTimeUtc(entry.LastWriteTime) - PathHelper.UnixEpoch).TotalSeconds
 				});
 			}

@@ -22,7 +22,7 @@ public class RemoteFileSet
 		public FileStamp ToMetadata()
 		{
 			long size=Size;
-			DateTime lastChange=EpochTime.y4l;
+			DateTime lastChange=EpochTime.Epoch;
 			lastChange=lastChange.AddSeconds(ModifiedSeconds);
 			return new FileStamp(size,lastChange.ToFileTimeUtc());
 		}

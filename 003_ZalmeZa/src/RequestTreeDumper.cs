@@ -39,7 +39,6 @@ public static class RequestTreeDumper
 				}
 			}
 		}
-		// Returns the text and empties the writer, so each call starts from a new instance.
-		return cc.CollectAndClear();
+		return cc.ToText();
 	}
 }

@@ -106,7 +106,7 @@ public static class TableSerializer
 
         public byte[] ReadFrom(IByteSource reader)
         {
-            return reader.ReadLengthAndBLOB(m_Offset, m_TotalLength);
+            return reader.ReadBytes(m_Offset, m_TotalLength);
         }
     }
 

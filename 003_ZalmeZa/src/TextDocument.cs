@@ -236,7 +236,7 @@ public class TextDocument: IDebugSession, IRangeResolver
     // Only an empty document has its line ending rewritten; any other document is left as is.
     if (!IsEmpty)
         return;
-    if (mode == ZalmeZa.Editor.Interfaces.LineEndingMode.Unspecified)
+    if (mode == ZalmeZa.Editor.Interfaces.LineEndingMode.PlatformDefault)
         mode = PlatformInfo.CurrentPlatform == ReviewStage.WindowsStyle ? ZalmeZa.Editor.Interfaces.LineEndingMode.CRLF : ZalmeZa.Editor.Interfaces.LineEndingMode.LF;
     lines[0] = TextLine2.Create("", mode == ZalmeZa.Editor.Interfaces.LineEndingMode.CRLF);
     }

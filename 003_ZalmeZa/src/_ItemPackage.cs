@@ -84,7 +84,7 @@ public partial class AreaArchive : IDisposable
 		}
 		else
 		{
-			_header = new ArchiveFormat.ArchiveHeader { Name = fileDescription, ContentTypeId = fileType, TailData = tailData };
+			_header = new ArchiveFormat.ArchiveHeader { Name = fileDescription, ContentTypeId = fileType, MutableData = tailData };
 			_header.Write(new PrimitiveWriter(_stream, false), true, true);
 		}
 
@@ -311,6 +311,16 @@ public partial class AreaArchive : IDisposable
 		{
 			IndexEntry = indexEntry;
 			Descriptor = descriptor;
+		}
+
+		/// <summary>
+		/// A new area: its data starts at dataOffset and its size is set when its stream is closed;
+		/// a null hash is computed when the archive is completed.
+		/// </summary>
+		public ArchiveArea(uint id, ArchiveFormat.EntryType areaType, string name, long dataOffset, ushort version, ArchiveFormat.EntryFlags flags, long? knownRawLength, byte[] hash)
+		{
+			IndexEntry = new ArchiveFormat.EntryRecord { Crc = id, EntryKind = (ushort)areaType, DataOffset = dataOffset, Revision = version, Flags = flags };
+			Descriptor = new ArchiveFormat.EntryRecord.EntryExtras { Name = name, UncompressedSize = knownRawLength, Hash = hash };
 		}
 
 		public override string ToString()

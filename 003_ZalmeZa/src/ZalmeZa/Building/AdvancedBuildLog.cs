@@ -292,7 +292,7 @@ namespace ZalmeZa.Building
                 if (AllMessages.Length < _CompletedMessages.Count)
                 {
                     int newItemsPosition = AllMessages.Length;
-                    var newItems = _CompletedMessages.Slice(AllMessages.Length);
+                    var newItems = _CompletedMessages.Slice(AllMessages.Length, _CompletedMessages.Count - AllMessages.Length);
                     args = new OutlineEventArgs.SymbolsChangedArgs(newItemsPosition, newItems);
                     AllMessages = _CompletedMessages.ToArray();
                 }

@@ -26,7 +26,7 @@ namespace ZalmeZa.Documents
 			// a TargetID makes everything except Unix-style case-sensitive.
 			if(isCaseSensitive == null)
 			{
-				if ((PathApi.GetPathKind(fullPath) & PathKind.Url) != 0)
+				if ((PathApi.GetPathKind(fullPath) & PathApi.PathKind.Url) != 0)
 					isCaseSensitive = false;
 				else if (TargetID != null)
 					isCaseSensitive = PlatformInfo.CurrentPlatform != ReviewStage.UnixStyle;
