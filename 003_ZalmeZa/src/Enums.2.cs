@@ -166,6 +166,8 @@ public enum GreekStage
     Nu = 12,
     Xi = 13,
     Omicron = 14,
+    TracepointListView = 15,
+    InitialSelection = 16,
 }
 
 public enum ToggleState5
@@ -236,6 +238,7 @@ public enum OnOffState
 {
     Off = 0,
     On = 1,
+    StackPointerView = 2,
 }
 
 [Flags]
@@ -321,6 +324,8 @@ public enum PowerState
 {
     Off = 0,
     On = 1,
+    MoveNext = 2,
+    MovePrev = 3,
 }
 
 public enum DisplayKind

@@ -15,7 +15,7 @@ public class SshSession2 : SshSession
   private readonly Thread workerThread;
   private bool disposing;
   private Ssh2Interop.DebugCallback forwardingCallback;
-  public readonly bool ForwardAllConnections;
+  public readonly bool SupportsTarTransfers;
   internal string ChannelName;
   private byte[] exchangeBuffer;
   public TcpClientFactory ConnectFactory;
@@ -26,14 +26,14 @@ public class SshSession2 : SshSession
   public string AgentPath { get; set; }
 
   public SshSession2(Socket socket, string host, int port,
-                     bool debugTcpData, bool forwardAllConnections, ILogger2 logger)
-    : base(socket, host, port, debugTcpData, logger)
+                     bool compress, bool supportsTarTransfers, ILogger2 logger)
+    : base(socket, host, port, compress, logger)
   {
     // Held in a field so the delegate stays alive while native code can still call it.
     forwardingCallback = new Ssh2Interop.DebugCallback(OnForwardedConnection);
     Ssh2Interop.Api.SessionCallbackSet(SessionHandle, 4, forwardingCallback);
     RequestPty = true;
-    ForwardAllConnections = forwardAllConnections;
+    SupportsTarTransfers = supportsTarTransfers;
     workerThread = new Thread(WorkerThreadProc);
     workerThread.Start();
   }

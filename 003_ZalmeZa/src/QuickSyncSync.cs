@@ -476,7 +476,7 @@ class SyncPlan
             {
                 if (entry.HasAttribute(FileAttributes.Directory))
                 {
-                    if (!(_filenameConversionProvider?.ey6(zPath, entry.Name) ?? false))
+                    if (!(_filenameConversionProvider?.IsExcluded(zPath, entry.Name) ?? false))
                     {
                         if (MatchesFilter(path.Combine(entry.Name).Path, _options.Items))
                             remoteFilesOrdered.Add(new RemoteEntry
@@ -489,7 +489,7 @@ class SyncPlan
                 }
                 else if (isOptional)
                 {
-                    if (!(_filenameConversionProvider?.bh5(zPath, entry.Name) ?? false))
+                    if (!(_filenameConversionProvider?.IsMatch(zPath, entry.Name) ?? false))
                     {
                         if (MatchesFilter(entry.Name, _options.Children))
                             remoteFilesOrdered.Add(new RemoteEntry

@@ -42,7 +42,7 @@ public class RemoteSynchronizer
 			{
 				IEditorCommands fileSystem = matcher?.Commands ?? new DirectFileSystem();
 				fileSystem.Cut(record);
-				ssh.StatusLog?.StatusWriteLine(string.Format("Synchronizing '{0}' <=> '{1}' [{2}, {3}] via {4}", record.Path, record.Title, record.State, record.OverwriteTrigger, engine), PrintFlags.None);
+				ssh.Logger?.Write(string.Format("Synchronizing '{0}' <=> '{1}' [{2}, {3}] via {4}", record.Path, record.Title, record.State, record.OverwriteTrigger, engine), PrintFlags.None);
 
 				progress?.Hide(new SyncProgress() { Stage = Priority3.Normal });
 				(progress as IMarkerSink)?.ClearMarkers();
@@ -292,7 +292,7 @@ public class RemoteSynchronizer
 					// text the shell prints before pwd's output.
 					string workingDirectory = output?.FirstOrDefault(line => line.StartsWith("/"));
 					if (workingDirectory == null)
-						workingDirectory = PathHelper.GetDirectoryName(ssh.GetTempFilePath("test"));
+						workingDirectory = PathHelper.GetDirectoryName(ssh.ResolvePath("test"));
 
 					agentPath = workingDirectory + "/.DravidorSync/" + agentName;
 					if (ssh.RunCommand("test -f " + QuoteShellArgument(agentPath), true, null) != null)
@@ -817,7 +817,7 @@ public class RemoteSynchronizer
 		/// </summary>
 		public void UploadAndBuild(Action<string> logger)
 		{
-			string remoteSource = _Session.GetTempFilePath("DravidorSync.cpp");
+			string remoteSource = _Session.ResolvePath("DravidorSync.cpp");
 			if (logger != null)
 				logger("Sending " + _SourceFile + " to " + remoteSource + "...");
 

@@ -117,7 +117,7 @@ public class ReportWriter : IDisposable
             if (expected == 0)
                 continue;
             var doc = outputFiles.GetDocumentPath(i, SwitchState.IgnoreCase).ToDocumentPath();
-            int actual = UnixTime.GetFileTimeForTimestampComparison(System.IO.File.GetLastWriteTime(doc.FullPath));
+            int actual = System.IO.File.GetLastWriteTime(doc.FullPath).ToUniversalTime().ToUnixSeconds();
             if (actual == expected)
                 m_TouchedFiles.Add(doc.FullPath);
             else

@@ -238,6 +238,15 @@ public partial class SymbolTable
 		LineTable = lineTable;
 	}
 
+	/// <summary>
+	/// A table built from a compile unit: the entries are encoded with their strings; their types
+	/// are already assigned from the type table.
+	/// </summary>
+	internal SymbolTable(string name, SymbolEntry[] entries, SourcePathResolver resolver, TypeTable types, SymbolCompiler.CompiledSymbols symbols, SymbolFlags flags, int topLevelCount, UnitHeader header, LineIndex lineTable)
+		: this(name, EncodeEntries(entries, flags, out byte[] strings), strings, resolver, null, symbols, flags, topLevelCount, header, lineTable)
+	{
+	}
+
 	public override string ToString()
 	{
 		return Name;

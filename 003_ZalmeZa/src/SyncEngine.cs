@@ -22,7 +22,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 		INamedTarget target = null;
 		if ((opts.Options & ExpressionOptions.Raw) != 0)
-			target = matcher != null ? matcher.gl2(chdir) : null;
+			target = matcher != null ? matcher.FindTarget(chdir) : null;
 
 
 		m_ssc = m_session.OpenChannel(   // start the remote-side sync engine
@@ -521,7 +521,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 				WriteInt(stamp.UnixSeconds + maxPayload); 
 				
-				WriteInt(callbacks?.Content?.gi5(path) ?? DefaultFileAttr);
+				WriteInt(callbacks?.Content?.IndexOf(path) ?? DefaultFileAttr);
 				WriteString(whichName);
 
 				do

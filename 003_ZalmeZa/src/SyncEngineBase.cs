@@ -163,7 +163,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
     /// </summary>
     protected List<string> RunScript(string cmd, byte[] script)
     {
-        string scriptPath = connection.GetCommandScriptPath(SyncFallbackPrefix + cmd);
+        string scriptPath = connection.ResolvePath(SyncFallbackPrefix + cmd);
         try
         {
             using (var fs = connection.Upload(scriptPath, script.Length, default(DateTime), null))
@@ -245,7 +245,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                 }
             }
 
-            var resolver = new StatCommandBuilder(flavor, connection.Dialect);
+            var resolver = new StatCommandBuilder(flavor, connection.Shell);
             var rootLines = RunCommand(resolver.BuildSingleStatCommand(path, true));
             // When the root stat fails, a default entry is used, so the root depth is 0.
             var rootEntry = rootLines == null
@@ -326,7 +326,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                             var target = resolver.ParseStatEntry(line);
                             // Shifts the stat time by the configured offset; ApplyAttributes adds
                             // the same offset back.
-                            target.Inode -= options.Position.TimeOffset;
+                            target.Inode -= options.Position.Offset;
 
                             if (target.Kind == FileSystemTypes.FileEntryKind.Link)
                             {

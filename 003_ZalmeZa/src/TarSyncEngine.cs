@@ -16,10 +16,10 @@ class TarSyncEngine : SyncEngineBase
 	}
 	public override void Populate(List<SyncPlan.SyncAction> actions,List<ExtendedPath> paths,ref SyncStatistics stats,IEditorCommands commands)
 	{
-		string command=SshSession.BuildLangCommand(connection.Shell)+RemoteSyncClient.TarCommands.ExtractCommand(options.Title,options.Position.qlg1);
+		string command=SshSession.BuildLangCommand(connection.Shell)+RemoteSyncClient.TarCommands.ExtractCommand(options.Title,options.Position.IsHighlighted);
 		INamedTarget logFile=null;
 		if ((options.Options & ExpressionOptions.Raw)!=0)
-			logFile=preprocessor?.gl2(command);
+			logFile=preprocessor?.FindTarget(command);
 		ScriptPayload upload;
 
 		var sizes=new FileStamp[paths.Count];

@@ -114,7 +114,7 @@ public abstract class TaskDispatcher
 		// anything else is wrapped in TargetInvocationException.
 		return TryInvoke(function, (e) =>
 		{
-			if (e is CancellationException || e is OperationCanceledException)
+			if (e is OperationCanceledException)
 				throw e;
 			throw new TargetInvocationException(e);
 		}, default(T1), true);

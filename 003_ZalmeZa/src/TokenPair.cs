@@ -54,7 +54,7 @@ public struct TokenPair
 				string text = token.GetText(spec.Text);
 				if (token.Type == Tokenizer2.TokenType.Identifier)
 				{
-					if (!DataExtensions.IsNullOrEmpty(text) && !char.IsDigit(text[0]) && templateDepth == 0)
+					if (!string.IsNullOrEmpty(text) && !char.IsDigit(text[0]) && templateDepth == 0)
 						result.Add(text);
 				}
 				else if (text == "<")

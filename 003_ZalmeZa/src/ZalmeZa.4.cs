@@ -695,6 +695,7 @@ public enum Priority3
     High = 2,
     Urgent = 3,
     Critical = 4,
+    Preparing = 5,
 }
 
 public interface ITracepointGroup : System.ComponentModel.INotifyPropertyChanged

@@ -14,6 +14,6 @@ namespace ZalmeZa.Parsing.SemanticOutline.Patcher
 	/// </summary>
 	public enum TaggedLineKind
 	{
-		Unknown, New, Edited
+		Unknown, New, Edited, Plain, Assertion
 	}
 }
