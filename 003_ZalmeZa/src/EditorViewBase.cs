@@ -74,14 +74,14 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 
 	void NotifyChanged(OptionsEventArgs args = null)
 	{
-		_Selection.Caret2.Refresh();
-		_Selection.SelectionStart.Refresh();
-		_Selection.SelectionEnd.Refresh();
+		_Selection.Caret2.Invalidate();
+		_Selection.SelectionStart.Invalidate();
+		_Selection.SelectionEnd.Invalidate();
 
 		// After a rebuild the caret can point at a line that no longer exists, so it is moved to
 		// column 0 of the first line.
-		if (!_Selection.Caret2.Value.IsValid)
-			_Selection.Caret2.Value = new TextPosition(_Lines.FirstOrDefault(), null, 0);
+		if (!_Selection.Caret2.Visual.IsValid)
+			_Selection.Caret2.Visual = new TextPosition(_Lines.FirstOrDefault(), null, 0);
 		if (args == null)
 			args = new OptionsEventArgs(AccessRights.ContentChanged);
 		ViewChanged?.Invoke(this, args);
@@ -110,19 +110,19 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 
 	public TextPosition Caret
 	{
-		get { return _Selection.Caret2.Value; }
-		set { _Selection.Caret2.Value = value; }
+		get { return _Selection.Caret2.Visual; }
+		set { _Selection.Caret2.Visual = value; }
 	}
 
 	public TextRange SelectionRange
 	{
-		get { return new TextRange(_Selection.SelectionStart.Value, _Selection.SelectionEnd.Value); }
+		get { return new TextRange(_Selection.SelectionStart.Visual, _Selection.SelectionEnd.Visual); }
 		set
 		{
 			if (value.Equals(SelectionRange))
 				return;
-			_Selection.SelectionStart.Value = value.Start;
-			_Selection.SelectionEnd.Value = value.End;
+			_Selection.SelectionStart.Visual = value.Start;
+			_Selection.SelectionEnd.Visual = value.End;
 		}
 	}
 
@@ -182,12 +182,12 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 	{
 		ViewChanged?.Invoke(this, new OptionsEventArgs.OptionFlags(e.Reason));
 		if (sender == _Selection.Caret2 && e.Kind == OutputKind.Binary)
-			_PageCache.OnCoordinatesChanged(_Selection.Caret2.Coordinates);
+			_PageCache.OnCoordinatesChanged(_Selection.Caret2.Logical);
 
 		// Moving the caret onto any line but the last stops the view from following new output.
 		if (sender == _Selection.Caret2 && AutoScrollEnabled)
 		{
-			SourceCoordinates caret = _Selection.Caret2.Coordinates;
+			SourceCoordinates caret = _Selection.Caret2.Logical;
 			if (caret.Valid && caret.Line < _Lines.Count - 1)
 				_FollowEnd = false;
 		}
@@ -252,7 +252,7 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 		// is on.
 		if (AutoScrollEnabled && _FollowEnd)
 		{
-			_Selection.Caret2.Refresh();
+			_Selection.Caret2.Invalidate();
 			flags |= AccessRights.ScrolledToEnd;
 		}
 		// Raising the generation tells ScrollBarSource that its message marks are out of date.
