@@ -18,6 +18,11 @@ public struct BitList : IEnumerable<bool>
 
 	public bool this[int index] => _Bits[index];
 
+	/// <summary>
+	/// The bit at index, or null when the list holds no such bit.
+	/// </summary>
+	public bool? TryGetBit(int index) => _Bits != null && index >= 0 && index < _Bits.Length ? _Bits[index] : (bool?)null;
+
 	public IEnumerator<bool> GetEnumerator() => ((IEnumerable<bool>)(_Bits ?? new bool[0])).GetEnumerator();
 
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

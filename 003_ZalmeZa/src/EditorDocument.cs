@@ -385,7 +385,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                                 // A candidate that starts beyond the current token can no longer
                                 // match it, so the search stops and keeps the candidate for later
                                 // tokens.
-                                if (candidate == null || candidate.Site.CharOffset + cursor.Offset > token.Start)
+                                if (candidate == null || candidate.Site.Offset + cursor.Offset > token.Start)
                                     break;
                                 if (builder.TryMatch(token.Type, tokenText, candidate))
                                 {
@@ -573,7 +573,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                         while (true)
                         {
                             PageCache.TextElement candidate = cursor.Current;
-                            if (candidate == null || candidate.Site.CharOffset > token.Start)
+                            if (candidate == null || candidate.Site.Offset > token.Start)
                                 break;
                             if (builder.TryMatch(token.Type, tokenText, candidate))
                             {
@@ -1426,8 +1426,8 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             if (start < 0 || start >= Name.Length || end < start || end > Name.Length)
                 return null;
             PageCache.ElementSite site = Site;
-            site.CharOffset += start;
-            site.VisualColumn += start;
+            site.Offset += start;
+            site.Column += start;
             return new TextSegment(Session, Appearance, Name.Substring(start, end - start)) { Site = site };
         }
     }
@@ -1488,8 +1488,8 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         private void Place(PageCache.TextElement segment)
         {
             segment.Site = cursor;
-            cursor.VisualColumn += segment.Width;
-            cursor.CharOffset += segment.Index;
+            cursor.Column += segment.Width;
+            cursor.Offset += segment.Index;
         }
 
         /// <summary>
@@ -1514,7 +1514,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             {
                 int? limit = null;
                 if (kind == WhitespaceClassification.Tab && indentSize > 0)
-                    limit = LineTokenizer.GetTabWidth(cursor.VisualColumn, indentSize);
+                    limit = LineTokenizer.DistanceToNextTabStop(cursor.Column, indentSize);
                 var whitespace = segment as WhitespaceSegment;
                 if (whitespace != null && whitespace.Limit == limit)
                     return true;
@@ -1543,7 +1543,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             {
                 int? limit = null;
                 if (kind == WhitespaceClassification.Tab && indentSize > 0)
-                    limit = LineTokenizer.GetTabWidth(cursor.VisualColumn, indentSize);
+                    limit = LineTokenizer.DistanceToNextTabStop(cursor.Column, indentSize);
                 return new WhitespaceSegment(owner, text, limit);
             }
             return new TextSegment(owner, kind, text);
