@@ -1,6 +1,6 @@
 /// <summary>
 /// An option that navigation and toggle settings take.
 /// </summary>
-public interface IOptionNode
+public interface IOptionNode : IAnchorAnnotation
 {
 }

@@ -389,6 +389,12 @@ public interface IStatusFlags : IDebugNode
     Direction Direction { get; }
     void SetExpanded(bool expanded);
     bool Refresh();
+    bool IsLive { get; }
+    bool IsFresh { get; }
+    bool CanRefresh { get; }
+    bool CanPause { get; }
+    void SetPaused(bool paused);
+    bool TryRefresh();
 }
 
 public interface IEntryProvider

@@ -72,7 +72,7 @@ internal class OutlineDiffer
 	{
 		if (newLineMap != null)
 			return newLineMap;
-		var result = new int[diff.Modified.NormalizedLineCount];
+		var result = new int[diff.Modified.LineCount];
 		var cursor = default(DiffEngine.UnchangedLineCursor);
 		DiffEngine.LinePairHandler onUnchangedLine = (oldLine, newLine) => result[newLine] = oldLine + 1;
 		foreach (var ch in diff.Items)
@@ -86,7 +86,7 @@ internal class OutlineDiffer
 				result[line.ModifiedLine] = line.OriginalLine + 1;
 			}
 		// Lines after the last change are reported as unchanged up to both ends.
-		cursor.SkipToEnd(diff.Original.NormalizedLineCount, diff.Modified.NormalizedLineCount).Report(onUnchangedLine);
+		cursor.SkipToEnd(diff.Original.LineCount, diff.Modified.LineCount).Report(onUnchangedLine);
 		return newLineMap = result;
 	}
 
@@ -98,23 +98,23 @@ internal class OutlineDiffer
 		var hunks = LineMap.Diff(oldNodes.ArraySelect(n => NodeNameExtensions.WithDisambiguation(n.Name, mln) ?? ""),
 			newArray.ArraySelect(n => NodeNameExtensions.WithDisambiguation(n.Name, mln) ?? ""), StringComparer.OrdinalIgnoreCase);
 		var result = new List<PresentableSemanticOutlineNode>();
-		foreach (var block in DiffSegmenter.MapCorrespondence(hunks, oldNodes.Length, newArray.Length))
-			if (!block.IsComplete && block.LeftSize > 0 && block.RightSize > 0)
+		foreach (var block in DiffSegmenter.ToDiffSegments(hunks, oldNodes.Length, newArray.Length))
+			if (!block.IsChanged && block.LengthA > 0 && block.LengthB > 0)
 			{
 				var lm = BuildLineMap();
-				var linePositions = new int[block.RightSize];
+				var linePositions = new int[block.LengthB];
 				var oldLineIndex = 0;
-				for (var i = 0; i < block.RightSize; i++)
+				for (var i = 0; i < block.LengthB; i++)
 				{
 					// TryGet result minus one turns the stored old line back to zero-based; -1
 					// means the new line has no old line.
-					var nextMappedOldLine = lm.TryGet(newArray[block.RightOffset + i].PrimaryLocation.Line) - 1;
+					var nextMappedOldLine = lm.TryGet(newArray[block.StartB + i].PrimaryLocation.Line) - 1;
 					linePositions[i] = -1;
 					// oldLineIndex is not reset, so matches only move forward and each old node is
 					// claimed at most once.
-					for (; oldLineIndex < block.LeftSize; oldLineIndex++)
+					for (; oldLineIndex < block.LengthA; oldLineIndex++)
 					{
-						var nextActualOldLine = oldNodes[block.LeftOffset + oldLineIndex].PrimaryLocation.Line;
+						var nextActualOldLine = oldNodes[block.StartA + oldLineIndex].PrimaryLocation.Line;
 						if (nextActualOldLine == nextMappedOldLine)
 						{
 							linePositions[i] = oldLineIndex;
@@ -126,7 +126,7 @@ internal class OutlineDiffer
 							break;
 					}
 				}
-				foreach (var x in DiffSegmenter.Realign(block.Slice(), linePositions))
+				foreach (var x in DiffSegmenter.ToSegmentsWithMatches(block.ToDiffHunk(), linePositions))
 					OnBlock(parentInNewTree, newArray, result, x);
 			}
 			else
@@ -140,25 +140,25 @@ internal class OutlineDiffer
 	{
 		// A complete block pairs nodes one-to-one and diffs their children; otherwise old nodes
 		// are listed as removed before new ones.
-		if (block.IsComplete)
-			for (var i = 0; i < block.ExtendedLength; i++)
+		if (block.IsChanged)
+			for (var i = 0; i < block.LengthA; i++)
 			{
-				var oldNode = oldNodes[block.LeftOffset + i];
+				var oldNode = oldNodes[block.StartA + i];
 				var childDiffer = TryCreateChildDiffer(oldNode);
-				dest.Add(new PresentableSemanticOutlineNode(parentInNewTree, presenter, newNodes[block.RightOffset + i], childDiffer)
+				dest.Add(new PresentableSemanticOutlineNode(parentInNewTree, presenter, newNodes[block.StartB + i], childDiffer)
 				{
 					PreviousVersionNode = oldNode
 				});
 			}
 		else
 		{
-			for (var i = 0; i < block.LeftSize; i++)
-				dest.Add(new PresentableSemanticOutlineNode(parentInNewTree, presenter, oldNodes[block.LeftOffset + i], null)
+			for (var i = 0; i < block.LengthA; i++)
+				dest.Add(new PresentableSemanticOutlineNode(parentInNewTree, presenter, oldNodes[block.StartA + i], null)
 				{
 					DiffState = DiffTextKind.Removed
 				});
-			for (var i = 0; i < block.RightSize; i++)
-				dest.Add(new PresentableSemanticOutlineNode(parentInNewTree, presenter, newNodes[block.RightOffset + i], null)
+			for (var i = 0; i < block.LengthB; i++)
+				dest.Add(new PresentableSemanticOutlineNode(parentInNewTree, presenter, newNodes[block.StartB + i], null)
 				{
 					DiffState = DiffTextKind.New
 				});

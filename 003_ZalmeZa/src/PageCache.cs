@@ -65,8 +65,8 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 
 		// Both ends of the change are checked, so any locked group left open around either edge
 		// gets collapsed.
-		OnCoordinatesChanged(e.Document.oey2.ud61.InclusiveStart);
-		OnCoordinatesChanged(e.Document.t4i1);
+		OnCoordinatesChanged(e.Document.Change.Range.InclusiveStart);
+		OnCoordinatesChanged(e.Document.NewEnd);
 
 		// The incremental patch is only valid if the list has not been replaced while the
 		// highlighter or coordinate callbacks ran, and only in expanded view. Any other case falls
@@ -297,10 +297,10 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 
 	public static int CompareRanges(IDocumentGroupBase first, IDocumentGroupBase second)
 	{
-		int result = first.tt5.Position.CompareTo(second.tt5.Position);
+		int result = first.Start.Position.CompareTo(second.Start.Position);
 		if (result != 0)
 			return result;
-		return first.ak3.Position.CompareTo(second.ak3.Position);
+		return first.End.Position.CompareTo(second.End.Position);
 	}
 
 	public void SetExpanded(bool expanded)
@@ -315,7 +315,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 
 	void RaiseLinesRebuilt()
 	{
-		LinesRebuilt?.Invoke(this, new OptionsEventArgs(AccessRights.wd11));
+		LinesRebuilt?.Invoke(this, new OptionsEventArgs(AccessRights.ContentChanged));
 	}
 
 	internal void Invalidate()
@@ -360,13 +360,13 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 					var group = item.Annotation as ILockedGroup;
 					if (group != null)
 					{
-						if (group.qk4)
+						if (group.IsLocked)
 						{
 							if (item.Options == SelectionMode.Single)
 							{
 								if (current?.CurrentMarker == null)
 								{
-									IItemProvider endLine = group.ak3?.Line;
+									IItemProvider endLine = group.End?.Line;
 									// A group that opens and closes on the same line, or whose end
 									// line is unknown, is not folded, so the line stays a plain
 									// visible line.
@@ -375,9 +375,9 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 									if (current == null)
 										current = StartVisibleLine(list, line);
 									current.CurrentMarker = group;
-									current.AddRegion(line, regionStart, group.tt5);
+									current.AddRegion(line, regionStart, group.Start);
 									regionStart = null;
-									current.AddElement(group.ce6, null);
+									current.AddElement(group.Owner, null);
 									continue;
 								}
 							}
@@ -389,7 +389,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 								if (item.Annotation == current?.CurrentMarker)
 								{
 									current.CurrentMarker = null;
-									regionStart = group.ak3;
+									regionStart = group.End;
 								}
 							}
 						}
@@ -466,7 +466,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 		{
 			foreach (ILayerSet layer in tokens.OfType<ILayerSet>())
 			{
-				foreach (SourceLine nested in DataExtensions.EnsureNotNull<IPositionMapper>(layer.ld2).OfType<SourceLine>())
+				foreach (SourceLine nested in DataExtensions.EnsureNotNull<IPositionMapper>(layer.Layers).OfType<SourceLine>())
 				{
 					nested.VisualIndex = list.Count;
 					list.Add(nested);
@@ -515,7 +515,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 				foreach (IDocumentSession3 item in items)
 				{
 					var group = item.Annotation as ILockedGroup;
-					if (group != null && group.qk4)
+					if (group != null && group.IsLocked)
 					{
 						if (isTargetLine && item.Position.CharOffset >= coords.CharOffset)
 							return result;
@@ -1409,7 +1409,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 				line.ClearFragment(_Slot);
 			_Owner._Placeholder.ClearFragment(_Slot);
 
-			DisposeHelper.jko(ref _Registrations);
+			DisposeHelper.DisposeEnumerable(ref _Registrations);
 			_Owner._HasActiveSets = _Owner._AugmentationSets.Any(s => s != null && s._AffectsLayout);
 			if (_Owner.Anchor == _Loader)
 				_Owner.Anchor = null;
@@ -1738,7 +1738,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 					{
 						foreach (ILayerSet layer in tokens.OfType<ILayerSet>())
 						{
-							foreach (SourceLine nested in DataExtensions.EnsureNotNull<IPositionMapper>(layer.ld2).OfType<SourceLine>())
+							foreach (SourceLine nested in DataExtensions.EnsureNotNull<IPositionMapper>(layer.Layers).OfType<SourceLine>())
 							{
 								IEnumSelector<T> nestedSelector = nested.GetTokens(false)?.OfType<IEnumSelector<T>>().FirstOrDefault();
 								if (!_Comparer.Equals(nestedSelector != null ? nestedSelector.Mode : default(T), default(T)))

@@ -115,12 +115,12 @@ public partial class TextDiffer {
                 var lineMapping = MatchLines(tokenHunks, hunk.LengthA, hunk.LengthB, originalTokens, modifiedTokens);
                 // Split returns matched single-line pairs, refined to characters, and unmatched
                 // runs, which become block changes.
-                foreach (var segment in DiffSegmenter.Split(hunk, lineMapping))
-                    if (segment.IsMatched) {
-                        if (segment.Count != 1) throw new Exception("Matched items should be reported one-by-one");
+                foreach (var segment in DiffSegmenter.ToSegmentsWithMatches(hunk, lineMapping))
+                    if (segment.IsChanged) {
+                        if (segment.LengthA != 1) throw new Exception("Matched items should be reported one-by-one");
                         items.Add(CreateLineChange(segment.StartA, segment.StartB, originalLines[segment.StartA], modifiedLines[segment.StartB]));
                     }
-                    else AddOrMergeHunk(items, segment.ToHunk());
+                    else AddOrMergeHunk(items, segment.ToDiffHunk());
             }
             else
                 items.Add(new DiffChange(this, hunk));

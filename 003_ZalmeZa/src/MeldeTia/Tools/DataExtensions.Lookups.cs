@@ -22,6 +22,21 @@ namespace MeldeTia.Tools
 			return found;
 		}
 
+		/// <summary>
+		/// The index of the first item that matches, or null when none does.
+		/// </summary>
+		public static int? IndexOf<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+		{
+			int index = 0;
+			foreach (var item in items)
+			{
+				if (predicate(item))
+					return index;
+				index++;
+			}
+			return null;
+		}
+
 		public static HashSet<T> ToHashSet2<T>(this IEnumerable<T> items, IEqualityComparer<T> comparer = null)
 		{
 			return new HashSet<T>(items, comparer ?? EqualityComparer<T>.Default);

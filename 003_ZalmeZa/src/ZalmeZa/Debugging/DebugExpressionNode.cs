@@ -339,7 +339,7 @@ namespace ZalmeZa.Debugging
 			{
 				RefreshName();
 				if (e.Details != null)
-					Session.NameFilter.AddDetails(e.Details);
+					Session.NameFilter.ApplyFilterChangeScope(e.Details);
 			}
 
 			if (e.reason == DebugStopEventArgs.StopReason.Breakpoint || e.reason == DebugStopEventArgs.StopReason.Step)
@@ -350,7 +350,7 @@ namespace ZalmeZa.Debugging
 				// Details are added to the name filter only on the first breakpoint stop after a
 				// source is attached; the count is reset when the Source setter runs.
 				if (m_StopCount++ == 0 && e.Details != null)
-					Session.NameFilter.AddDetails(e.Details);
+					Session.NameFilter.ApplyFilterChangeScope(e.Details);
 			}
 
 			if (e.reason == DebugStopEventArgs.StopReason.Signal)
@@ -658,7 +658,7 @@ namespace ZalmeZa.Debugging
 			}
 		}
 
-		public Enum LabelForegroundKey { get { return IsFresh ? DebugExpressionColor.ChangedValue : DebugExpressionColor.Normal; } }
+		public Enum LabelForegroundKey { get { return IsFresh ? DebugExpressionColor.RecentlyChanged : DebugExpressionColor.None; } }
 
 		public bool IsPale
 		{
@@ -714,7 +714,7 @@ namespace ZalmeZa.Debugging
 				// Without separate evaluation text, the name is preprocessed and the result
 				// replaces the request built just above.
 				if (forEval == null)
-					m_Request = WatchExpressionRequest.PreprocessIfNeeded(newValue, Session.Context.PreprocessorOptions);
+					m_Request = WatchExpressionRequest.PreprocessIfNeeded(newValue, Session.Context.Session);
 
 				m_NeedsReevaluation = true;
 				if (m_IsPinned)
@@ -1101,7 +1101,7 @@ namespace ZalmeZa.Debugging
 			{
 				// Progress is reported whichever way the method returns, including whether this
 				// node is still waiting for data.
-				term.Progress?.ReportNode(this, m_State == EvaluationState.Pending || m_State == EvaluationState.Deferred, matched);
+				term.Progress?.RecordNode(this, m_State == EvaluationState.Pending || m_State == EvaluationState.Deferred, matched);
 			}
 		}
 

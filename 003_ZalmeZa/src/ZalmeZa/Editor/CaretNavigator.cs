@@ -242,8 +242,8 @@ namespace ZalmeZa.Editor
 		: base(layout,doc)
 	{
 		_Document=doc;
-		_Document.Document.AdvancedEditEvent += InnerDocument_ProcessAdvancedEditEvent;
-		_Document.Editor2.CaretMoved += LogicalSelection_CaretMoved;
+		_Document.Document.StateChanged += InnerDocument_ProcessAdvancedEditEvent;
+		_Document.Editor2.SelectionChanged += LogicalSelection_CaretMoved;
 	}
 	void LogicalSelection_CaretMoved(object sender,ChangedEventArgs e)
 	{
@@ -259,7 +259,7 @@ namespace ZalmeZa.Editor
 		// Stores the caret and selection with the edit group so an undo or redo can put them back.
 		// The restore step is skipped when no state was saved.
 		if (e is SaveStateEventArgs save)
-			save.Context.State=new global::SavedPosition() { Caret = _Document.Editor2.CaretCoordinates, Range = _Document.Editor2.SelectedRange };
+			save.Context.State=new global::SavedPosition() { Caret = _Document.Editor2.Caret, Range = _Document.Editor2.Selection };
 		else if (e is RestoreStateEventArgs restore)
 		{
 			if (restore.Context.Context is IStateHolder holder)
@@ -267,8 +267,8 @@ namespace ZalmeZa.Editor
 				global::SavedPosition state=holder.RestoredState;
 				if (state!=null)
 				{
-					_Document.Editor2.CaretCoordinates=state.Caret;
-					_Document.Editor2.SelectedRange=state.Range;
+					_Document.Editor2.Caret=state.Caret;
+					_Document.Editor2.Selection=state.Range;
 				}
 			}
 		}
@@ -287,7 +287,7 @@ namespace ZalmeZa.Editor
 				var coords = (positionType==RelativePositionType.PreviousWord?wordRange.InclusiveStart:wordRange.ExclusiveEnd);
 				if (!extendsSelection)
 				{
-					string file = _Document.Document.GetLine(coords.Line).Text;
+					string file = _Document.Document.GetFrame(coords.Line).Text;
 					if (file != null)
 					{
 						if (positionType==RelativePositionType.NextWord)
@@ -295,7 +295,7 @@ namespace ZalmeZa.Editor
 							// For NextWord the caret first moves past one character when it
 							// already sits at the word end, then past any whitespace, so it lands
 							// at the start of the next word.
-							if (coords==_Document.Editor2.CaretCoordinates && coords.CharOffset<file.Length) coords.CharOffset++;//Skip a char to ensure that we will get the next word if we are at the end of the current one
+							if (coords==_Document.Editor2.Caret && coords.CharOffset<file.Length) coords.CharOffset++;//Skip a char to ensure that we will get the next word if we are at the end of the current one
 							while(coords.CharOffset<file.Length&&char.IsWhiteSpace(file[coords.CharOffset])) coords.CharOffset++;
 						}
 						else if (wordRange.InclusiveStart.CharOffset==wordRange.ExclusiveEnd.CharOffset && coords.CharOffset>0) 
@@ -304,7 +304,7 @@ namespace ZalmeZa.Editor
 				}
 				// When the word move would leave the caret where it is, it falls back to a
 				// single-character step so the caret always moves.
-				if (coords==_Document.Editor2.CaretCoordinates) return base.GetCaretPosAfterMove(positionType==RelativePositionType.PreviousWord?RelativePositionType.Left:RelativePositionType.Right,position,ref lookup,extendsSelection);
+				if (coords==_Document.Editor2.Caret) return base.GetCaretPosAfterMove(positionType==RelativePositionType.PreviousWord?RelativePositionType.Left:RelativePositionType.Right,position,ref lookup,extendsSelection);
 				return _Document.Presenter.ToPosition(coords);
 			}
 			break;
@@ -318,8 +318,8 @@ namespace ZalmeZa.Editor
 		var wordRange=EditorTextExtensions.GetWordRange(_Document,CustomKind.Word,false,null);
 		if (wordRange.IsValid)
 		{
-			_Document.Editor2.CaretCoordinates=wordRange.ExclusiveEnd;
-			_Document.Editor2.SelectedRange=wordRange;
+			_Document.Editor2.Caret=wordRange.ExclusiveEnd;
+			_Document.Editor2.Selection=wordRange;
 			return;
 		}
 	}
@@ -335,7 +335,7 @@ namespace ZalmeZa.Editor
 			var wordRange=EditorTextExtensions.GetWordRange(_Document,CustomKind.Word,false,coords);
 			if (wordRange.IsValid)
 			{
-				_Document.Editor2.SelectedRange=wordRange;
+				_Document.Editor2.Selection=wordRange;
 				return;
 			}
 		}
