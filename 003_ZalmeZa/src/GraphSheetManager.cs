@@ -111,7 +111,7 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 	internal IWorkspaceServices CreateGrapher(IDebugNode node)
 	{
 		// Returns null when no evaluator is set or the evaluator gives no session.
-		var session = _Evaluator?.CreateSession(node, null);
+		var session = _Evaluator?.CreateChildSession(node, null);
 		if (session == null)
 			return null;
 		return new GrapherBinding(this, session);
@@ -351,7 +351,7 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 					// Contexts of the other nodes on the sheet are passed in; this node is left
 					// out so it does not see itself.
 					var otherContexts = DataExtensions.WhereNotNullArray(Sheet.Nodes.Where(n => n != this).Select(n => n.Grapher?.Context2));
-					Grapher = evaluator.CreateExpressionSession(_Node.Expression, _Node.GrapherID, _Node.Style, otherContexts);
+					Grapher = evaluator.CreateSession(_Node.Expression, _Node.GrapherID, _Node.Style, otherContexts);
 				}
 			}
 			catch (Exception ex)
