@@ -376,7 +376,7 @@ public class OutlineMerger
                     _ChildNameLength = OutlineDiffer.FindNameShift(pairs.Select(p => p.ChildKey));
                     _ChildMatchCache = pairs
                         .GroupBy(n => ComputeKey(n))
-                        .ToOverridingDictionary(n => n.Key, n => n.Select(ch => ch.Parent).ToArray(), default(IEqualityComparer<string>));
+                        .ToOverridingDictionary(n => n.Key, n => n.Select(ch => ch.ParentKey).ToArray(), default(IEqualityComparer<string>));
                 }
                 var hits = new Dictionary<MatchedNode, int>();
                 foreach(var child in incomingNode.ChildNodes.AllNodes)
@@ -394,9 +394,9 @@ public class OutlineMerger
 
                 if(hits.Count > 0)
                 {
-                    // Ties in child-name hits go to whichever parent MaxOrDefaultBy picks; only
+                    // Ties in child-name hits go to whichever parent MaxBy picks; only
                     // one candidate is returned.
-                    var r = hits.MaxOrDefaultBy(n => n.Value).Key;
+                    var r = EnumerableExtensions.MaxBy(hits, n => n.Value).Key;
                     candidates = new[] { r };
                 }
             }
@@ -535,7 +535,7 @@ public class OutlineMerger
             var coordinates = node.PrimaryLocation;
             if (!coordinates.Valid)
                 coordinates = node.EntireRange.InclusiveStart;
-            return LineTokenizer.Normalize(sourceLines.TryGet(coordinates.Line));
+            return LineTokenizer.GetLeadingWhitespace(sourceLines.TryGet(coordinates.Line));
         }
 
         public class ReplaceNodeOperation : PatchOperation
@@ -572,7 +572,7 @@ public class OutlineMerger
                 var indentationChange = new IndentationChange(GetNodeSourceLine(OldNode, Source.Snippet.Lines), GetNodeSourceLine(NewCandidate.Candidate.Node, NewCandidate.Document.Tags));
 
                 var indentation = persistence.GetParameters(NewCandidate.Document.SourcePath).Indentation;
-                return new CoarseTextEdit(NewCandidate.Document.SourcePath, replacedNodeStart, replacedNodeEnd, indentationChange.Reindent(newNodeHeaderLines, indentation));
+                return new CoarseTextEdit(NewCandidate.Document.SourcePath, replacedNodeStart, replacedNodeEnd, indentationChange.ChangeLines(newNodeHeaderLines, indentation));
             }
         }
 
@@ -645,7 +645,7 @@ public class OutlineMerger
 
                 // Start and end are equal, so the edit inserts at that line without removing any
                 // text.
-                return new CoarseTextEdit(Anchor.Document.SourcePath, firstExistingStartLine, firstExistingStartLine, indentationChange.Reindent(newLines, i2));
+                return new CoarseTextEdit(Anchor.Document.SourcePath, firstExistingStartLine, firstExistingStartLine, indentationChange.ChangeLines(newLines, i2));
             }
         }
 

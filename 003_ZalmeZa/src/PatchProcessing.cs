@@ -143,10 +143,10 @@ public class DiffApplier2
 
 					if (actualOriginal != patchOriginal)
 					{
-						var t = new IndentationChange(LineTokenizer.GetIndentationStep(patchOriginal), LineTokenizer.GetIndentationStep(actualOriginal));
+						var t = new IndentationChange(LineTokenizer.GetLeadingWhitespace(patchOriginal), LineTokenizer.GetLeadingWhitespace(actualOriginal));
 						// A line that differs only by a consistent indentation step is accepted,
 						// and that step is reused to re-indent added lines.
-						if (t.Apply(patchOriginal, settings) != actualOriginal)
+						if (t.ChangeLine(patchOriginal, settings) != actualOriginal)
 							throw new PatchException($"Mismatching line. Original line #{oldLine+1}: '{oldActualLine}', removed line: '{text}', position: @@{oldBlockLine} + {oldOffset}");
 						else
 							heuristic = t;
@@ -171,8 +171,8 @@ public class DiffApplier2
 
 					if (actualOriginal != patchOriginal)
 					{
-						var t = new IndentationChange(LineTokenizer.GetIndentationStep(patchOriginal), LineTokenizer.GetIndentationStep(actualOriginal));
-						if (t.Apply(patchOriginal, settings) != actualOriginal)
+						var t = new IndentationChange(LineTokenizer.GetLeadingWhitespace(patchOriginal), LineTokenizer.GetLeadingWhitespace(actualOriginal));
+						if (t.ChangeLine(patchOriginal, settings) != actualOriginal)
 							failureMessage ??= $"Mismatching unchanged line. Original line #{oldLine+1}: '{oldActualLine}', expected: '{text}', position: @@{oldBlockLine} + {oldOffset}";
 						else
 							heuristic = t;
@@ -192,7 +192,7 @@ public class DiffApplier2
 					var kind = prefix == '$' ? TaggedLineKind.Assertion : TaggedLineKind.Plain;
 					if (current == null)
 						current = new PendingEdit{ StartLine = oldLine, EndLine = oldLine };
-					var adaptedText = heuristic.IsValid ? heuristic.Apply(text, settings) : text;
+					var adaptedText = heuristic.IsChange ? heuristic.ChangeLine(text, settings) : text;
 					current.Lines.Add(new TaggedLine{Text = adaptedText, Kind = kind});
 					oldOffset++;
 					oldAdded++;

@@ -38,7 +38,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 		OutputProcessingDependencies = extension;
 		// The extension edits StartInfo before the agent wrapping, so any FileName it sets is the
 		// one the agent ends up launching.
-		OutputProcessingDependencies?.ModifyProcessStartInfo(ChildProcess.StartInfo);
+		OutputProcessingDependencies?.PrepareStartInfo(ChildProcess.StartInfo);
 		bool useBak = (flags & ProcessOptions.Background) != 0;
 		// When a break command is given, the real executable becomes the first argument of the
 		// agent, and every later signal goes through the agent instead of the process.
@@ -124,7 +124,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 	/// </summary>
 	public void SelectItem(string line)
 	{
-		if (OutputProcessingDependencies?.IsDormant ?? false)
+		if (!(OutputProcessingDependencies?.IsAvailable ?? true))
 			return;
 		SignalHandler?.ClearCtrlSent();
 		ChildProcess.StandardInput.WriteLine(line);
@@ -208,7 +208,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 				SignalHandler.MarkTerminating();
 			// An extension that detaches leaves the process running, and the handler is then not
 			// disposed.
-			if (OutputProcessingDependencies != null && OutputProcessingDependencies.ShouldDetachOnClose(ChildProcess))
+			if (OutputProcessingDependencies != null && OutputProcessingDependencies.Register(ChildProcess))
 				return;
 
 			if (!ProcessIsRemote)

@@ -166,7 +166,7 @@ public class TraceEventNavigator : NotifyPropertyChangedImpl, ITraceEventNavigat
 			if (attachedEventList == value)
 				return;
 			var oldSelection = SelectedEvents;
-			attachedEventList?.ReleaseData(false);
+			attachedEventList?.SetReadOnly(false);
 			attachedEventList = value;
 			OnPropertyChanged(nameof(AttachedEventList));
 			AttachedEventListChanged?.Invoke(this, EventArgs.Empty);
@@ -177,7 +177,7 @@ public class TraceEventNavigator : NotifyPropertyChangedImpl, ITraceEventNavigat
 				SetSelectedEvents(GreekStage.InitialSelection, false);
 				SetSelectedEvents(GreekStage.InitialSelection, false, oldSelection);
 			}
-			value?.ReleaseData(true);
+			value?.SetReadOnly(true);
 		}
 	}
 

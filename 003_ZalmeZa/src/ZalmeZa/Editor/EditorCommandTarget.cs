@@ -85,7 +85,7 @@ namespace ZalmeZa.Editor
 				if (IsReadOnly || !_Selection.HasSelection())
 					return;
 				StringOrValue<EditingHandler> indentation = default(StringOrValue<EditingHandler>);
-				if (text.IsLineBreak())
+				if (StringHelpers.IsLineBreak(text))
 				{
 					var thisLine = _Selection.Caret;
 					if (thisLine.Valid)
@@ -99,7 +99,7 @@ namespace ZalmeZa.Editor
 							var prefix = _Document.GetFrame(thisLine.Line).Text;
 							if (thisLine.CharOffset >= 0 && thisLine.CharOffset < prefix.Length)
 								prefix = prefix.Substring(0, thisLine.CharOffset);
-							text += prefix.GetSourceIndentation();
+							text += LineTokenizer.GetLeadingWhitespace(prefix);
 						}
 						else if (indentation.Text != null)
 							text = indentation.Text;
@@ -282,7 +282,7 @@ namespace ZalmeZa.Editor
 				string data = _Document.GetFrame(line).Text;
 				if (data == null)
 					return null;
-				string origIndent = data.GetSourceIndentation();
+				string origIndent = LineTokenizer.GetLeadingWhitespace(data);
 				string newIndent;
 
 				if (offset >= 0 && offset <= origIndent.Length)
@@ -352,7 +352,7 @@ namespace ZalmeZa.Editor
 					string orig = _Document.GetFrame(coords.Line).Text;
 					if (orig == null)
 						return;
-					string origIndent = orig.GetSourceIndentation();
+					string origIndent = LineTokenizer.GetLeadingWhitespace(orig);
 					// Tab reindents only when the caret is inside the leading whitespace;
 					// shift-tab always reindents; otherwise a literal tab is typed.
 					if (coords.CharOffset <= origIndent.Length || backwards)

@@ -26,7 +26,7 @@ namespace ZalmeZa.Editor.Interfaces
 			DefaultLineEnding = LineEndingMode.PlatformDefault;
 		}
 
-		public int GetExpandedTabSize(int column) => LineTokenizer.ExpandTab(column, Indentation.IndentSize);
+		public int GetExpandedTabSize(int column) => LineTokenizer.DistanceToNextTabStop(column, Indentation.IndentSize);
 
 		/// <summary>
 		/// An offset past the end of the line is clamped, so it yields the width of the whole line.
@@ -37,7 +37,7 @@ namespace ZalmeZa.Editor.Interfaces
 			for (int i = 0; i < Math.Min(line.Length, offset); i++)
 			{
 				if (line[i] == '\t')
-					column += LineTokenizer.ExpandTab(column, Indentation.IndentSize);
+					column += LineTokenizer.DistanceToNextTabStop(column, Indentation.IndentSize);
 				else
 					column++;
 			}
@@ -58,7 +58,7 @@ namespace ZalmeZa.Editor.Interfaces
 					return i;
 
 				if (line[i] == '\t')
-					col += LineTokenizer.ExpandTab(col, Indentation.IndentSize);
+					col += LineTokenizer.DistanceToNextTabStop(col, Indentation.IndentSize);
 				else
 					col++;
 			}
@@ -110,7 +110,7 @@ namespace ZalmeZa.Editor.Interfaces
 			{
 				int expandedSize;
 				if (indent[i] == '\t')
-					expandedSize = LineTokenizer.ExpandTab(col, Indentation.IndentSize);
+					expandedSize = LineTokenizer.DistanceToNextTabStop(col, Indentation.IndentSize);
 				else
 					expandedSize = 1;
 

@@ -35,7 +35,7 @@ public static class PatchFileMatcher
         }
 
         // Disabled targets are left out, and targets with the same name keep the last one.
-        var presentFiles = patches.Where(f => f.Source?.IsEnabled ?? true).ToOverridingDictionary(f => f.Name ?? "???");
+        var presentFiles = patches.Where(f => f.Source?.IsCached ?? true).ToOverridingDictionary(f => f.Name ?? "???");
         var diffs = new List<PatchDocument>();
         foreach (var f in found.Values)
         {
@@ -53,11 +53,11 @@ public static class PatchFileMatcher
             {
                 DiffLines = f1.SourceFile.Lines,
                 OriginalLines = patch.Lines,
-                Lines = patch.Source.Lines,
+                Lines = patch.Source.Tags,
                 LineNumbers = patch.Offsets,
                 EditKind = f1.Kind,
                 EditId = f1.Id,
-                FilePath = patch.Source.Path
+                FilePath = patch.Source.SourcePath
             });
         }
 
