@@ -156,8 +156,8 @@ public static class PathApi
 			}
 			if ((mode & PathMode.ResolveFullPaths) != 0)
 			{
-				baseDir = NameSanitizer.bor(baseDir);
-				path = NameSanitizer.bor(path);
+				baseDir = NameSanitizer.CanonicalizePath(baseDir);
+				path = NameSanitizer.CanonicalizePath(path);
 			}
 			baseDir = NormalizeDotSegments(baseDir);
 			path = NormalizeDotSegments(path);

@@ -124,7 +124,7 @@ public class RemoteSyncClient
 		{
 			excludeRegexes = new Regex[excludeMasks.Length];
 			for (int i = 0; i < excludeMasks.Length; i++)
-				excludeRegexes[i] = WildcardPattern.ToRegex(excludeMasks[i], false, false);
+				excludeRegexes[i] = GlobPattern.MakeFileNameFilter(excludeMasks[i], false, false);
 		}
 
 		if (!CountBeforeTransfer || !CountRemoteFiles(remoteDir, out totalFiles, out totalBytes, excludeRegexes))

@@ -52,7 +52,7 @@ public class BasePath
 	{
 		if (isPosix)
 			return PathHelper.GetRelativePath(path, otherPath, true);
-		return NameSanitizer.GetRelativePath(path, otherPath, false);
+		return NameSanitizer.GetPathDifferenceFromDirPath(path, otherPath, false);
 	}
 
 	public override bool Equals(object obj)
@@ -128,7 +128,7 @@ public class RootedPath
 			}
 
 			if (NameSanitizer.IsAbsolute(relativePath))
-				RelativePath = NameSanitizer.GetRelativePath(this.root.path, relativePath, false);
+				RelativePath = NameSanitizer.GetPathDifferenceFromDirPath(this.root.path, relativePath, false);
 			RelativePath = RelativePath.Replace('/', '\\');
 		}
 	}
@@ -150,7 +150,7 @@ public class RootedPath
 
 		if (newRoot.isPosix)
 			return newRoot.CreateRelative(PathHelper.GetRelativePath(newRoot.path, fullPath, true));
-		return newRoot.CreateRelative(NameSanitizer.GetRelativePath(newRoot.path, fullPath, false));
+		return newRoot.CreateRelative(NameSanitizer.GetPathDifferenceFromDirPath(newRoot.path, fullPath, false));
 	}
 
 	public override string ToString()
