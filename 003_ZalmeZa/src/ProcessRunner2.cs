@@ -399,7 +399,7 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 			// in whole seconds since the Unix epoch; the value truncates to int.
 			ExtendedPath extendedPath = ExtendedPath.FromPath(path);
 			var result = new List<FileSystemTypes.FileEntry>();
-			foreach (FileMetadata entry in EpochTime.DirectoryEnumerator.EnumerateEntries(extendedPath, false))
+			foreach (FileMetadata entry in EpochTime.FileSystem.EnumerateEntries(extendedPath, false))
 			{
 				result.Add(new FileSystemTypes.FileEntry
 				{

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+public static partial class EpochTime
+{
+	/// <summary>
+	/// The local file system that the sync, the process runner and the link helpers work on.
+	/// </summary>
+	public static readonly ExtendedFileSystem FileSystem = new ExtendedFileSystem();
+}
+
+/// <summary>
+/// Local files and folders by their ExtendedPath (long-path form on Windows): listings as
+/// FileMetadata (FileIndex holding the size, LastWriteTime a UTC file time), file handles for
+/// reading and writing, links and deletion.
+/// </summary>
+public class ExtendedFileSystem
+{
+	/// <summary>
+	/// The entries directly in the folder. With ignoreErrors, a folder that can't be listed gives
+	/// no entries instead of an exception.
+	/// </summary>
+	public IEnumerable<FileMetadata> EnumerateEntries(ExtendedPath folder, bool ignoreErrors)
+	{
+		FileSystemInfo[] items;
+		try
+		{
+			items = new DirectoryInfo(folder.Value).GetFileSystemInfos();
+		}
+		catch
+		{
+			if (ignoreErrors)
+				return new FileMetadata[0];
+			throw;
+		}
+		var result = new List<FileMetadata>();
+		foreach (FileSystemInfo item in items)
+		{
+			result.Add(new FileMetadata
+			{
+				Name = item.Name,
+				Attributes = item.Attributes,
+				FileIndex = (item as FileInfo)?.Length ?? 0,
+				LastWriteTime = item.LastWriteTimeUtc.ToFileTimeUtc()
+			});
+		}
+		return result;
+	}
+
+	public IEnumerable<FileMetadata> EnumerateFiles(ExtendedPath folder, bool ignoreErrors)
+	{
+		return EnumerateEntries(folder, ignoreErrors);
+	}
+
+	public void CreateDirectory(ExtendedPath path)
+	{
+		Directory.CreateDirectory(path.Value);
+	}
+
+	/// <summary>
+	/// ToggleMode.On opens an existing file for reading; Off creates or truncates it for writing.
+	/// </summary>
+	public FileInfoHandle OpenFile(ExtendedPath path, ToggleMode mode)
+	{
+		if (mode == ToggleMode.On)
+			return new FileInfoHandle(path.Value, new FileStream(path.Value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+		return new FileInfoHandle(path.Value, new FileStream(path.Value, FileMode.Create, FileAccess.ReadWrite, FileShare.Read));
+	}
+
+	public void CreateFileSymlink(ExtendedPath path, string target, CacheFlags flags, Action<LabeledItem> onFailure)
+	{
+		ReparsePoints.CreateSymbolicLink(ExtendedPath.RemovePrefix(path.Value), target, false);
+	}
+
+	public void CreateDirectorySymlink(ExtendedPath path, string target, CacheFlags flags, Action<LabeledItem> onFailure)
+	{
+		ReparsePoints.CreateSymbolicLink(ExtendedPath.RemovePrefix(path.Value), target, true);
+	}
+
+	/// <summary>
+	/// With force, a read-only file is made writable first. A folder is deleted with its contents
+	/// only when recursive is set.
+	/// </summary>
+	public void DeleteFile(ExtendedPath path, bool force, bool recursive)
+	{
+		if (Directory.Exists(path.Value) && (File.GetAttributes(path.Value) & FileAttributes.ReparsePoint) == 0)
+		{
+			Directory.Delete(path.Value, recursive);
+			return;
+		}
+		if (force && File.Exists(path.Value))
+			File.SetAttributes(path.Value, File.GetAttributes(path.Value) & ~FileAttributes.ReadOnly);
+		if (Directory.Exists(path.Value))
+			Directory.Delete(path.Value, false);
+		else
+			File.Delete(path.Value);
+	}
+
+	public void Delete(ExtendedPath path, bool force, bool recursive)
+	{
+		DeleteFile(path, force, recursive);
+	}
+
+	public void RemoveDirectory(ExtendedPath path)
+	{
+		Directory.Delete(path.Value, false);
+	}
+
+	/// <summary>
+	/// The full path with "." and ".." resolved, in the same form.
+	/// </summary>
+	public ExtendedPath Resolve(ExtendedPath path)
+	{
+		return ExtendedPath.FromPath(Path.GetFullPath(ExtendedPath.RemovePrefix(path.Value)));
+	}
+}
+
+/// <summary>
+/// An open local file: written through IByteSink, read through IStreamReader2, whose GetPosition
+/// gives the file's last write time (a UTC file time).
+/// </summary>
+public class FileInfoHandle : IByteSink, IStreamReader2
+{
+	readonly string _Path;
+	readonly FileStream _Stream;
+
+	public FileInfoHandle(string path, FileStream stream)
+	{
+		_Path = path;
+		_Stream = stream;
+	}
+
+	public int Write(byte[] buffer, int length)
+	{
+		_Stream.Write(buffer, 0, length);
+		return length;
+	}
+
+	public void SetPosition(long position)
+	{
+		_Stream.Position = position;
+	}
+
+	public long GetLength()
+	{
+		return _Stream.Length;
+	}
+
+	public long GetPosition()
+	{
+		return File.GetLastWriteTimeUtc(_Path).ToFileTimeUtc();
+	}
+
+	public int ReadInto(byte[] buffer, int count)
+	{
+		return _Stream.Read(buffer, 0, count);
+	}
+
+	public void Dispose()
+	{
+		_Stream.Dispose();
+	}
+}
