@@ -749,6 +749,10 @@ public interface IQueryHost
     IEditorDocument Document { get; }
     bool IsReadOnly { get; }
     event Action<RangeMapping> RangeChanged;
+    /// <summary>
+    /// True once the editor has reported its first state, so a buffer cached from it matches it.
+    /// </summary>
+    bool InitialNotificationsSent { get; }
     int LineCount { get; }
     int GetLineLength(int line);
     string GetText(ZalmeZa.Editor.Coordinates.SourceRange range);

@@ -31,7 +31,7 @@ public struct PortableTarget : IEquatable<PortableTarget>
     public IScopedResource Resolve()
     {
         // Throws when Service is null, since it is called without a check.
-        return Service.Create(RemoteHost);
+        return Service.Connect(RemoteHost);
     }
 
     public override string ToString() => $"PortableTargetDefinition {{ Service = {Service}, RemoteHost = {RemoteHost} }}";

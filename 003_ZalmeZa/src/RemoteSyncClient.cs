@@ -161,7 +161,7 @@ public class RemoteSyncClient
 			Directory.CreateDirectory(localDir);
 			channel.DataReceived += output.AppendOutput;
 			channel.ExtendedDataFirst = true;
-			channel.InputStream.BlockingReads = true;
+			channel.InputStream.readFully = true;
 			LinkingFileSink sink = new LinkingFileSink(localDir, null, null, null)
 			{
 				IgnoreErrors = true
@@ -205,7 +205,7 @@ public class RemoteSyncClient
 				{
 					retryChannel.DataReceived += output.AppendOutput;
 					retryChannel.ExtendedDataFirst = true;
-					retryChannel.InputStream.BlockingReads = true;
+					retryChannel.InputStream.readFully = true;
 					LinkingFileSink retrySink = new LinkingFileSink(localDir, null, null, null)
 					{
 						IgnoreErrors = true
@@ -580,7 +580,7 @@ public class RemoteSyncClient
 		{
 			channel.DataReceived += output.AppendOutput;
 			channel.ExtendedDataFirst = true;
-			channel.InputStream.BlockingReads = true;
+			channel.InputStream.readFully = true;
 			WriteTarEntries(new TarHeaderBuilder(excludeMasks), channel.InputStream, localDir, "", ref fileCount, ref byteCount, filter, padding);
 			channel.OutputStream.Write(padding, 0, 1024);
 			channel.SendEof();
@@ -658,12 +658,12 @@ public class RemoteSyncClient
 		{
 			sourceChannel.DataReceived += output.AppendOutput;
 			sourceChannel.ExtendedDataFirst = true;
-			sourceChannel.InputStream.BlockingReads = true;
+			sourceChannel.InputStream.readFully = true;
 			using (ShellChannel targetChannel = target.OpenChannel(extractCommand, null, ExportFormat.Text))
 			{
 				targetChannel.DataReceived += output.AppendOutput;
 				targetChannel.ExtendedDataFirst = true;
-				targetChannel.InputStream.BlockingReads = true;
+				targetChannel.InputStream.readFully = true;
 				byte[] buffer = new byte[262144];
 				while (true)
 				{

@@ -85,7 +85,7 @@ public class SeriesCsvExporter
             return new SamplePosition(currentX, null, nextX);
         }
 
-        string value = source.GetRowValue(index)?.Format(options);
+        string value = source.GetRowValue(index)?.FormatValue(options);
         if (value == null)
         {
             // Falls back to the raw Y value when the row has no formatted value.

@@ -1031,9 +1031,9 @@ public class SshSession : IDisposable
             {
                 foreach (var channel in Channels)
                 {
-                    ClosableChannel closable = channel as ClosableChannel;
+                    TcpForwarder closable = channel as TcpForwarder;
                     if (closable != null)
-                        closable.r772();
+                        closable.CloseSocket();
                 }
                 return;
             }

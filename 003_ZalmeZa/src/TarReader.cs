@@ -18,6 +18,7 @@ public class TarReader
 
 	long _Offset;
 	int _FileIndex;
+	long _FileBytes;
 
 	public Stream TarFileStream { get; set; }
 
@@ -89,6 +90,7 @@ public class TarReader
 			{
 				long entryOffset = _Offset;
 				int fileIndex = _FileIndex++;
+				_FileBytes += size;
 				using (Stream output = _Store.OpenRead(name, (int)Math.Min(size, int.MaxValue)))
 				{
 					CopyData(size, output);
@@ -103,6 +105,18 @@ public class TarReader
 				ReadData(size);
 		}
 		return links;
+	}
+
+	/// <summary>
+	/// Adds the files read so far and their bytes to the statistics; null statistics are left
+	/// alone.
+	/// </summary>
+	public void UpdateStatistics(DirectoryStatistics statistics)
+	{
+		if (statistics == null)
+			return;
+		statistics.TotalFiles += _FileIndex;
+		statistics.TotalBytes += _FileBytes;
 	}
 
 	bool ReadBlock(byte[] block)

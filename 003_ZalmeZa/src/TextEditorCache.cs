@@ -147,7 +147,7 @@ public class TextEditorCache
 				int length = _editor.GetLineLength(i);
 				Lines[i] = _editor.GetText(SourceRange.MakeSingleLine(i, 0, length));
 			}
-			_editor.TextChanged += OnTextChanged;
+			_editor.RangeChanged += OnTextChanged;
 			_editor.Document.Saved += OnSavedOrClosed;
 			_editor.Document.Closed += OnSavedOrClosed;
 		}
@@ -178,7 +178,7 @@ public class TextEditorCache
 		{
 			_editor.Document.Saved -= OnSavedOrClosed;
 			_editor.Document.Closed -= OnSavedOrClosed;
-			_editor.TextChanged -= OnTextChanged;
+			_editor.RangeChanged -= OnTextChanged;
 			_disposed = true;
 		}
 
@@ -210,7 +210,7 @@ public class TextEditorCache
 				throw new ObjectDisposedException(DocumentPath.ToString() + " has been closed");
 			int oldVersion = _version;
 			_editor.ApplyEdit(new TextEdit(range, string.Join("\n", lines), ToggleState3.Off));
-			// ApplyEdit must raise TextChanged synchronously; otherwise the edit list would miss
+			// ApplyEdit must raise RangeChanged synchronously; otherwise the edit list would miss
 			// this change and later remapping would be wrong.
 			if (_version <= oldVersion)
 				throw new Exception("The underlying document does not report change events properly. Automatic editing is not possible.");
