@@ -1428,7 +1428,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             PageCache.ElementSite site = Site;
             site.Offset += start;
             site.Column += start;
-            return new TextSegment(Session, Appearance, Name.Substring(start, end - start)) { Site = site };
+            return new TextSegment(_Session, Appearance, Name.Substring(start, end - start)) { Site = site };
         }
     }
 

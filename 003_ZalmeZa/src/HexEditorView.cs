@@ -401,7 +401,7 @@ public class HexEditorView : IOutlineCursor, ICoordinateConverter
 
         public void ApplyScroll(StepCounter counter)
         {
-            GridCell cell = _view._editor.GetCell(counter);
+            GridCell cell = _view._editor.CreateGridCell(counter);
             if (cell != _view._cell || _view._currentGroup == null)
             {
                 _view._cell = cell;
@@ -534,7 +534,7 @@ public class HexEditorView : IOutlineCursor, ICoordinateConverter
                 return null;
 
             string newText = Name.Substring(0, position) + text + Name.Substring(position + 1);
-            EditableSpan replacement = new EditableSpan(Session, _container, _container.View.EditedStatus, newText, Index2);
+            EditableSpan replacement = new EditableSpan(_Session, _container, _container.View.EditedStatus, newText, Index2);
             _container.ReplaceElement(this, replacement);
 
             // The record is written only when the last character of the span is typed. Earlier
