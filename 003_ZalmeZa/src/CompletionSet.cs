@@ -22,7 +22,7 @@ public class CompletionSet
 		Decorator = decorator;
 		Source = source;
 		// Logger is never null after construction, so later calls need no null checks.
-		Logger = logger ?? new NullLogger();
+		Logger = logger ?? new Logger();
 	}
 	
 	public CompletionSet(EditContext context)
@@ -94,7 +94,7 @@ public class CompletionSet
 		IRecordInfo item;
 		
 		item = Source.Rows[index];
-		int? count = (item as INullableCounter)?.GetCount();
+		int? count = (item as INullableCounter)?.Value;
 		return count ?? UnderscorePrefixComparer.CountLeadingUnderscores(item.DisplayText);
 	}
 	
