@@ -23,9 +23,9 @@ public static class BuildLogExtensions
         // Only stderr output is tagged separately. Every other kind is stored as plain raw output.
         if (kind == MessageKind3.Stderr)
         {
-            session.AppendOutputLine(text, OutputLineType.RawStderr, scope, null);
+            session.AddLine(text, OutputLineType.RawStderr, scope, null);
             return;
         }
-        session.AppendOutputLine(text, OutputLineType.Raw, scope, null);
+        session.AddLine(text, OutputLineType.Raw, scope, null);
     }
 }

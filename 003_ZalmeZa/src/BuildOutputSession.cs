@@ -203,7 +203,7 @@ public class BuildOutputSession : IDisposable
 		action = null;
 		// A completed command closes its scope and resets the priority, so any rule may start the
 		// next one.
-		if (_activeParser?.ParseCommandLine(line, out action) == ProfileKind.Completed)
+		if (_activeParser?.Parse(line, out action) == ProfileKind.Completed)
 		{
 			_activeParser = null;
 			_activeScope?.Dispose();
@@ -217,13 +217,13 @@ public class BuildOutputSession : IDisposable
 				ICommandParser parser = rule.ReadRegister(line, ref configContext);
 				// A rule's parser counts only when it accepts the line itself; otherwise the
 				// current parser stays.
-				if (parser != null && parser.ParseCommandLine(line, out action) != ProfileKind.Accepted)
+				if (parser != null && parser.Parse(line, out action) != ProfileKind.Accepted)
 					parser = null;
 				if (parser != null)
 				{
 					_activeScope?.Dispose();
 					_activeParser = parser;
-					_activeScope = _coordinator?.CreateBuildScope(parser.Diagnostic);
+					_activeScope = _coordinator?.CreateBuildScope(parser.LastDiagnostic);
 					_activeRulePriority = rule.Size;
 				}
 			}
