@@ -4,6 +4,14 @@ using System.Linq;
 public static class TimeFormatter
 {
     /// <summary>
+    /// A trace time as hours, minutes, seconds and milliseconds of its day.
+    /// </summary>
+    public static string FormatTimestampDifferenceWithDefaultUnits(DateTime time)
+    {
+        return time.ToString("HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
     /// The sign is always shown and values are truncated to the largest unit. There are no hours.
     /// Example: 125 gives "+2 minutes", 0.0123 gives "+12 ms".
     /// </summary>

@@ -96,7 +96,7 @@ public static class TraceCodec
 	{
 		var threads = new List<ThreadInfo>();
 		int activeThreadIndex = -1;
-		IObservableCollection[] all = panel.Toolbar?.Threads;
+		IObservableCollection[] all = panel.Toolbar?.Collections;
 		IObservableCollection active = panel.Frame;
 		if (DataExtensions.IsNullOrEmpty(all) && active != null)
 			all = new IObservableCollection[] { active };
@@ -118,13 +118,13 @@ public static class TraceCodec
 				{
 					// A frame without source info gets a default location while still keeping its
 					// module and function names.
-					DebuggerSourceLocation loc = state.Kind.SourceInfo?.SourceLocation ?? default(DebuggerSourceLocation);
+					DebuggerSourceLocation loc = state.Kind.Registers?.DebuggerLocation ?? default(DebuggerSourceLocation);
 					frames.Add(new FrameInfo()
 					{
-						ModuleName = state.Kind.ModuleName,
-						FileId = getFileId(loc.File, state.Kind.FunctionName),
+						ModuleName = state.Kind.Description,
+						FileId = getFileId(loc.File, state.Kind.Name),
 						Line = loc.OneBasedLine - 1,
-						FunctionName = state.Kind.FunctionName,
+						FunctionName = state.Kind.Name,
 						Location = state.Location
 					});
 				}
