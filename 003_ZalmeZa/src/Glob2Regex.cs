@@ -1,8 +1,12 @@
+using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 /// <summary>
-/// A sync rule as a path regex: a leading '!' sets Exclude; a rule without '/' matches a file name
-/// in any folder, one with '/' matches from the root (a leading '/' is dropped).
+/// A sync rule as a path regex. The rule holds masks separated by ';' and may start with '-'.
+/// Masks without '/' match a file name in any folder; with '/' they match the path from the root
+/// (a leading '/' is dropped). Wildcards stop at '/'. Exclude is set for a rule without
+/// the '-' sign: PathFilter2.FromWildcard reads it inverted.
 /// </summary>
 public static class Glob2Regex
 {
@@ -14,11 +18,16 @@ public static class Glob2Regex
 
 	public static TranslatedGlob TranslateGlob(string rule, bool caseInsensitive)
 	{
-		bool exclude = rule.StartsWith("!");
-		if (exclude)
+		bool negated = rule.StartsWith("-");
+		if (negated)
 			rule = rule.Substring(1);
-		string prefix = rule.IndexOf('/') == -1 ? "(^|.*/)" : "^";
-		var regex = new Regex(prefix + GlobPattern.TranslateMask(rule.TrimStart('/'), false) + "$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None);
-		return new TranslatedGlob { Regex = regex, Exclude = exclude };
+		string[] masks = rule.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+		string pattern;
+		if (masks.All(m => m.IndexOf('/') == -1))
+			pattern = "(^|.*/)(" + string.Join("|", masks.Select(m => GlobPattern.TranslateMask(m, false))) + ")$";
+		else
+			pattern = "^(" + string.Join("|", masks.Select(m => m.IndexOf('/') == -1 ? "(.*/)?" + GlobPattern.TranslateMask(m, false) : GlobPattern.TranslateMask(m.TrimStart('/'), false))) + ")$";
+		var regex = new Regex(pattern, caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None);
+		return new TranslatedGlob { Regex = regex, Exclude = !negated };
 	}
 }
