@@ -331,7 +331,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 			{
 				foreach (IMarshalService processor in processors)
 				{
-					BufferOptions required = processor.GetRequiredOptions(this, change);
+					BufferOptions required = processor.GetBufferOptions(this, change);
 					// Write is added whenever a processor's required options lack Write.
 					if ((required & BufferOptions.Write) != BufferOptions.Write)
 						options |= BufferOptions.Write;
@@ -360,7 +360,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 					// Not atomic; concurrent transitions may lose an increment.
 					_Owner.Revision++;
 					foreach (IMarshalService processor in processors)
-						processor.OnEntryChanged(scope, change);
+						processor.Release(scope, change);
 				}
 			}
 			catch (Exception)
