@@ -389,6 +389,12 @@ public interface IStatusFlags : IDebugNode
     Direction Direction { get; }
     void SetExpanded(bool expanded);
     bool Refresh();
+    bool IsLive { get; }
+    bool IsFresh { get; }
+    bool CanRefresh { get; }
+    bool CanPause { get; }
+    void SetPaused(bool paused);
+    bool TryRefresh();
 }
 
 public interface IEntryProvider
@@ -743,6 +749,10 @@ public interface IQueryHost
     IEditorDocument Document { get; }
     bool IsReadOnly { get; }
     event Action<RangeMapping> RangeChanged;
+    /// <summary>
+    /// True once the editor has reported its first state, so a buffer cached from it matches it.
+    /// </summary>
+    bool InitialNotificationsSent { get; }
     int LineCount { get; }
     int GetLineLength(int line);
     string GetText(ZalmeZa.Editor.Coordinates.SourceRange range);
