@@ -152,7 +152,7 @@ public partial class ComponentRegistry
 				try
 				{
 					System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(file);
-					string relativePath = PathApi.TranslatePath(basePath, file, PathApi.PathMode.Relative, MeldeTia.Tools.PathSemanticsFlags.Default);
+					string relativePath = PathApi.GetRelativePath2(basePath, file, PathApi.PathMode.ReturnTargetIfUnrelated, MeldeTia.Tools.PathSemanticsFlags.Default);
 					foreach (System.Type type in GetLoadableTypes(assembly))
 					{
 						foreach (object attribute in type.GetCustomAttributes(false))

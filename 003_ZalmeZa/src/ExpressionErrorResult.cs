@@ -62,7 +62,7 @@ public class ExpressionErrorResult : IDebugNode
 		callback?.Invoke(new InvalidOperationException("The value of " + Name + " cannot be changed"));
 	}
 
-	public IAsyncResult2<T> BeginLoadingDetail<T>(IProvider<T> provider) => new CompletedTask<T>(provider.Provide(null));
+	public IAsyncResult2<T> BeginLoadingDetail<T>(IProvider<T> provider) => new CompletedTask<T>(provider.Provide(default(IRequestContext)));
 
 	public IAsyncResult2<DebuggerSourceLocation> BeginLocatingDefinition() => new CompletedTask<DebuggerSourceLocation>(default(DebuggerSourceLocation));
 

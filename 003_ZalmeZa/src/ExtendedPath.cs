@@ -10,7 +10,7 @@ public struct ExtendedPath
 {
 	public readonly string Value;
 
-	public string NormalizedPath { get { return PathApi.GetFileName2(Value); } }
+	public string NormalizedPath { get { return PathApi.NormalizeDotSegments(Value); } }
 
 	ExtendedPath(string value) { Value = value; }
 
@@ -48,7 +48,7 @@ public struct ExtendedPath
 	public ExtendedPath Combine(string delta)
 	{
 		if (!PlatformInfo.IsPrimaryPlatform)
-			return new ExtendedPath(PathApi.Combine2(Value, delta, MeldeTia.Tools.PathSemanticsFlags.Default));
+			return new ExtendedPath(PathApi.Combine(Value, delta, MeldeTia.Tools.PathSemanticsFlags.Default));
 
 		// Deltas with separators or dot segments are applied one segment at a time, so "a/../b"
 		// from X yields X\b.
@@ -79,11 +79,11 @@ public struct ExtendedPath
 	public ExtendedPath GetParent()
 	{
 		if(!PlatformInfo.IsPrimaryPlatform)
-			return new ExtendedPath(PathHelper.GetParentPath(Value));
+			return new ExtendedPath(PathHelper.GetParentDirectory(Value));
 
 		// The index found in the normalized form is used to cut the raw Value, so both must place
 		// their backslashes alike.
-		var n = PathApi.NormalizePath(Value).LastIndexOf('\\');
+		var n = PathApi.NormalizeDotSegments(Value).LastIndexOf('\\');
 		// A value with no backslash has no parent and throws.
 		if (n == -1)
 			throw new Exception("Cannot get parent path for " + Value);

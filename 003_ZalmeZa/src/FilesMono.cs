@@ -34,7 +34,7 @@ public class FileSink : IFileStore
 
     protected string ResolvePath(string aName)
     {
-        aName = PathApi.NormalizePath(aName);
+        aName = PathApi.NormalizeDotSegments(aName);
         if (m_Converter != null)
             m_Converter(rootPath, ref aName);
         return System.IO.Path.Combine(rootPath, aName);
@@ -107,7 +107,7 @@ public class FileSink : IFileStore
 
     bool HandleTooLongPath(Exception e, string aPath, bool aIsSymLink)
     {
-        if (PlatformInfo.CurrentPlatform == ReviewStage.Windows && aPath.Length >= 260)
+        if (PlatformInfo.CurrentPlatform == ReviewStage.WindowsStyle && aPath.Length >= 260)
         {
             if (TooLongFilePath != null)
             {

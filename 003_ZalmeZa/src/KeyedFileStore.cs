@@ -135,7 +135,7 @@ public class KeyedFileStore<T1, T2> where T2 : class, new()
 						try
 						{
 							// Names are relative with '/' separators so they match those Add uses.
-							var rel = PathApi.GetRelativePath(rootDir, x, PathApi.PathMode.Relative).Replace('\\', '/');
+							var rel = PathApi.GetRelativePath2(rootDir, x, PathApi.PathMode.ReturnTargetIfUnrelated).Replace('\\', '/');
 							if (!filesByName.ContainsKey(rel))
 							{
 								var item = new KeyedFileItem(this, rel);

@@ -16,7 +16,7 @@ public class MachineFingerprint
         byte[] salt = Encoding.ASCII.GetBytes("{E01D58A6-A400-4C26-9D21-555DB98FCB19}");
         SHA256 hasher = SHA256.Create();
 
-        if (PlatformInfo.CurrentPlatform == PlatformInfo.HostPlatform.Windows)
+        if (PlatformInfo.CurrentPlatform == ReviewStage.WindowsStyle)
         {
             string machineGuidString = (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography").GetValue("MachineGuid") as string);
 
