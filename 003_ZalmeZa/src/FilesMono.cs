@@ -111,9 +111,9 @@ public class FileSink : IFileStore
         {
             if (TooLongFilePath != null)
             {
-                PathTooLongEventArgs a = new PathTooLongEventArgs() { Path = aPath, SymLink = aIsSymLink };
+                PathTooLongEventArgs a = new PathTooLongEventArgs() { Message = aPath, IsRequired = aIsSymLink };
                 TooLongFilePath(this, a);
-                if (a.Ignore)
+                if (a.IsHandled)
                     return true;
             }
             throw new PathTooLongException("Path too long: " + aPath, e);
