@@ -166,7 +166,7 @@ public class DiffApplier
                         }
                         // The indentation shift measured at match time is applied only when the
                         // change says it is needed. Otherwise the added text is kept as written.
-                        string text = delta.bb8 ? delta.ru71(hunkLine.Text, indentation) : hunkLine.Text;
+                        string text = delta.IsChange ? delta.ChangeLine(hunkLine.Text, indentation) : hunkLine.Text;
                         pending.Lines.Add(new TaggedLine()
                         {
                             Text = text,
@@ -339,7 +339,7 @@ public class DiffApplier
                         if (i == 0)
                         {
                             string actual = context.Document.GetLine(new SourceLineMap.LineIndex(start + i))?.TrimEnd() ?? "";
-                            candidateIndentation = new IndentationChange(LineTokenizer.yme(expected), LineTokenizer.yme(actual));
+                            candidateIndentation = new IndentationChange(LineTokenizer.GetLeadingWhitespace(expected), LineTokenizer.GetLeadingWhitespace(actual));
                         }
                     }
                     else if (documentLines[start + i] != expected)
