@@ -41,7 +41,7 @@ public class TerminalConnection : IDisposable
 
 	public override string ToString()
 	{
-		return _Device.GetDisplayNameAndVersion(false);
+		return _Device.GetPath(false);
 	}
 
 	void GUIInvoke(System.Action action)
@@ -64,7 +64,7 @@ public class TerminalConnection : IDisposable
 			{
 				try
 				{
-					_Device.Connect();
+					_Device.Create();
 					break;
 				}
 				catch
@@ -97,7 +97,7 @@ public class TerminalConnection : IDisposable
 
 		try
 		{
-			var stream = _Device.Open();
+			var stream = _Device.OpenStream();
 			byte[] buffer = new byte[1024];
 			while (!_DoStop)
 			{
@@ -121,7 +121,7 @@ public class TerminalConnection : IDisposable
 		}
 		try
 		{
-			_Device.Close();
+			_Device.Clear();
 		}
 		catch
 		{
@@ -153,7 +153,7 @@ public class TerminalConnection : IDisposable
 				WriteRequest write;
 				lock (_PendingWrites)
 					write = _PendingWrites.Dequeue();
-				_Device.Open().Write(write.Data, 0, write.Length);
+				_Device.OpenStream().Write(write.Data, 0, write.Length);
 			}
 			catch
 			{
@@ -191,7 +191,7 @@ public class TerminalConnection : IDisposable
 		_WriteSemaphore.Release();
 		try
 		{
-			_Device.Close();
+			_Device.Clear();
 			_Device.Dispose();
 		}
 		catch
@@ -236,7 +236,7 @@ public class TerminalConnection : IDisposable
 
 	public string GetName(bool full)
 	{
-		return _Device.GetDisplayNameAndVersion(full);
+		return _Device.GetPath(full);
 	}
 
 	public bool MatchesPort(string config)
@@ -265,7 +265,7 @@ public class TerminalConnection : IDisposable
 	void OnDataReceiverInitiated()
 	{
 		if (StateChanged != null && !_IsDisposed)
-			StateChanged(this, _ConnectionState, _Device.DisplayDetails);
+			StateChanged(this, _ConnectionState, _Device.Path);
 	}
 
 	public event DataReceivedHandler DataReceived;
