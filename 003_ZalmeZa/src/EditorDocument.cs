@@ -612,7 +612,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     {
         if (CaretTrackingEnabled)
         {
-            double position = Presenter.Position.VerticalOffset;
+            double position = Presenter.Position.Offset;
             if (position > _LastScrollPosition && summary.IsAtEnd)
                 _FollowEnd = true;
             else if (position < _LastScrollPosition && !summary.IsAtEnd)

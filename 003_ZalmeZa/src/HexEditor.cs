@@ -175,7 +175,7 @@ public class HexEditor : TextViewBase, IRemoteSession, ISessionBase, ISystematic
     {
         if (this.PartialCaretRecognitionEnabled)
         {
-            double position = this.Presenter.Position.qh3;
+            double position = this.Presenter.Position.Offset;
             // With partial caret recognition, scrolling down to the end turns following on and
             // scrolling up away from it turns it off.
             if (position > this._LastScrollPosition && summary.IsAtEnd)
