@@ -206,11 +206,11 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         if (line != null)
         {
             var element = position.Anchor as PageCache.TextElement;
-            // A negative StartOffset marks an element with no source column. Otherwise the column
+            // A negative Offset marks an element with no source column. Otherwise the column
             // is the element start plus the caret offset within it.
-            if (element != null && element.Site.StartOffset >= 0)
+            if (element != null && element.Site.Offset >= 0)
             {
-                int column = element.Site.StartOffset + position.Offset;
+                int column = element.Site.Offset + position.Offset;
                 return line.GetWordAt(column);
             }
         }

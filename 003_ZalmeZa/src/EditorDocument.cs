@@ -435,7 +435,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                 {
                     // The old unsaved and recently-edited bits are stored on the edit so an
                     // observer, such as undo, can restore them.
-                    edit.OriginalLineStates = new OptionalBounds(new BitList(oldLines.Select(l => l.IsUnsaved)), new BitList(oldLines.Select(l => l.IsRecentlyEdited)));
+                    edit.Bounds = new OptionalBounds(new BitList(oldLines.Select(l => l.IsUnsaved)), new BitList(oldLines.Select(l => l.IsRecentlyEdited)));
                     OptionalBounds observed = (requestor as ILineEditObserver)?.OnLinesEdited(edit) ?? default(OptionalBounds);
                     bool markUnsaved = !(requestor is SavedStateEditRequestor);
                     // When the requestor is focused, edited lines are not marked automatically,

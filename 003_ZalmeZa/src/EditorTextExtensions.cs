@@ -21,7 +21,7 @@ public static class EditorTextExtensions
 			var lastLine = Math.Min(range.ExclusiveEnd.Line, maxLine);
 			for (int i = range.InclusiveStart.Line; i <= range.ExclusiveEnd.Line; i++)
 			{
-				var text = doc.GetFrame(i).jyg1;
+				var text = doc.GetFrame(i).FullText;
 				int start, end;
 				if (i == range.InclusiveStart.Line)
 				{
@@ -60,28 +60,28 @@ public static class EditorTextExtensions
 	}
 	public static SourceRange GetWordRange(this ISession4 ed, CustomKind purpose, bool skipWhitespace, SourceCoordinates? coords = null)
 	{
-		var tmp = coords ?? ed.Editor2.ih3;
+		var tmp = coords ?? ed.Editor2.Caret;
 		if (!tmp.Valid)
 			return SourceRange.Invalid;
-		var lineText = ed.Document.GetFrame(tmp.Line).cuo;
+		var lineText = ed.Document.GetFrame(tmp.Line).Text;
 		if (lineText == null)
 			return SourceRange.Invalid;
 		// Steps back over whitespace to the left of the caret so a word just before trailing
 		// spaces is still found.
-		if (purpose == CustomKind.kjz2 && skipWhitespace && lineText != null)
+		if (purpose == CustomKind.Backward && skipWhitespace && lineText != null)
 			while (tmp.CharOffset > 0 && tmp.CharOffset <= lineText.Length && char.IsWhiteSpace(lineText[tmp.CharOffset - 1]))
 				tmp.CharOffset--;
 		var extents = ed.Editor?.GetWordExtents(tmp, purpose) ?? SourceRange.Invalid;
 		// Falls back to the tokenizer when the editor has no view or reports no word extents.
 		if (!extents.IsValid)
-			extents = Tokenizer2.hpl(lineText, tmp, purpose);
+			extents = Tokenizer2.GetCharacterTypeSelectionRanges(lineText, tmp, purpose);
 		return extents;
 	}
 	public static string[] GetAllLines(this IDebugSession document)
 	{
 		// One entry per line, indexed from zero.
 		string[] ret = new string[document.ThreadId];
-		for (int i = 0; i < ret.Length; i++) ret[i] = document.GetFrame(i).cuo;
+		for (int i = 0; i < ret.Length; i++) ret[i] = document.GetFrame(i).Text;
 		return ret;
 	}
 }

@@ -48,7 +48,7 @@ class FileByFileSyncEngine : SyncEngineBase
                     // the local file could not be read.
                     readErrorType = QuickSyncWarningType.CannotCreateTargetFile;
 
-                    using (var wf = connection.OpenFileForWritingByAbsolutePath(remoteHandles[entryIndex].TargetFullPath, file.GetLength(), default(DateTime), null))
+                    using (var wf = connection.Upload(remoteHandles[entryIndex].TargetFullPath, file.GetLength(), default(DateTime), null))
                     {
                         for (; ; )
                         {
@@ -215,7 +215,7 @@ class FileByFileSyncEngine : SyncEngineBase
                         sw.WriteLine("chmod " + Convert.ToString(mode, 8) + " " + QuoteShellArgument(stat.Path));
                         // Adds back the offset that the scan subtracted, so the remote times match
                         // the local file times.
-                        sw.WriteLine($"touch -d @{new FileStamp(0, remoteHandles[stat.Argument].Timestamp + options.Position.TimeOffset).UnixSeconds} {QuoteShellArgument(stat.Path)}");
+                        sw.WriteLine($"touch -d @{new FileStamp(0, remoteHandles[stat.Argument].Timestamp + options.Position.Offset).UnixSeconds} {QuoteShellArgument(stat.Path)}");
 
                         break;
 
@@ -269,7 +269,7 @@ class FileByFileSyncEngine : SyncEngineBase
             this.fileInformation = fileInformation;
             try
             {
-                file = owner.connection.OpenFileForReading(fileInformation.FilePath);
+                file = owner.connection.Download(fileInformation.FilePath);
             }
             catch
             {
