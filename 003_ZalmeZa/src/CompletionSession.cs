@@ -85,7 +85,7 @@ public class CompletionSession
 				IsActive = true;
 			}
 			// With a fixed symbol the caret returns to the start of the buffer.
-			Editor.Editor2.ih3 = new SourceCoordinates(0, 0);
+			Editor.Editor2.Caret = new SourceCoordinates(0, 0);
 			UpdateView();
 		}
 	}

@@ -21,7 +21,7 @@ public static class EditorTextExtensions
 			var lastLine = Math.Min(range.ExclusiveEnd.Line, maxLine);
 			for (int i = range.InclusiveStart.Line; i <= range.ExclusiveEnd.Line; i++)
 			{
-				var text = doc.GetFrame(i).jyg1;
+				var text = doc.GetFrame(i).FullText;
 				int start, end;
 				if (i == range.InclusiveStart.Line)
 				{
@@ -60,7 +60,7 @@ public static class EditorTextExtensions
 	}
 	public static SourceRange GetWordRange(this ISession4 ed, CustomKind purpose, bool skipWhitespace, SourceCoordinates? coords = null)
 	{
-		var tmp = coords ?? ed.Editor2.ih3;
+		var tmp = coords ?? ed.Editor2.Caret;
 		if (!tmp.Valid)
 			return SourceRange.Invalid;
 		var lineText = ed.Document.GetFrame(tmp.Line).cuo;
@@ -81,7 +81,7 @@ public static class EditorTextExtensions
 	{
 		// One entry per line, indexed from zero.
 		string[] ret = new string[document.ThreadId];
-		for (int i = 0; i < ret.Length; i++) ret[i] = document.GetFrame(i).cuo;
+		for (int i = 0; i < ret.Length; i++) ret[i] = document.GetFrame(i).Text;
 		return ret;
 	}
 }
