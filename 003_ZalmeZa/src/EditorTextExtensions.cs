@@ -63,7 +63,7 @@ public static class EditorTextExtensions
 		var tmp = coords ?? ed.Editor2.Caret;
 		if (!tmp.Valid)
 			return SourceRange.Invalid;
-		var lineText = ed.Document.GetFrame(tmp.Line).cuo;
+		var lineText = ed.Document.GetFrame(tmp.Line).Text;
 		if (lineText == null)
 			return SourceRange.Invalid;
 		// Steps back over whitespace to the left of the caret so a word just before trailing
