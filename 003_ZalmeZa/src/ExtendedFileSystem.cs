@@ -102,6 +102,59 @@ public class ExtendedFileSystem
 		DeleteFile(path, force, recursive);
 	}
 
+	/// <summary>
+	/// Deletes the folder with everything in it. What can't be deleted is handed to onFailure and
+	/// the rest goes on: a file as Weekday.Monday (it may still be moved away), a folder that stays
+	/// as Weekday.Tuesday.
+	/// </summary>
+	public void DeleteTree(ExtendedPath folder, Action<LabeledItem> onFailure)
+	{
+		foreach (string file in Directory.GetFiles(folder.Value))
+		{
+			try
+			{
+				File.SetAttributes(file, FileAttributes.Normal);
+				File.Delete(file);
+			}
+			catch (Exception ex)
+			{
+				onFailure?.Invoke(new LabeledItem(Weekday.Monday, file, ex.HResult));
+			}
+		}
+		foreach (string directory in Directory.GetDirectories(folder.Value))
+		{
+			if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0)
+			{
+				try
+				{
+					Directory.Delete(directory, false);
+				}
+				catch (Exception ex)
+				{
+					onFailure?.Invoke(new LabeledItem(Weekday.Tuesday, directory, ex.HResult));
+				}
+			}
+			else
+				DeleteTree(ExtendedPath.Wrap(directory), onFailure);
+		}
+		try
+		{
+			Directory.Delete(folder.Value, false);
+		}
+		catch (Exception ex)
+		{
+			onFailure?.Invoke(new LabeledItem(Weekday.Tuesday, folder.Value, ex.HResult));
+		}
+	}
+
+	public void MoveItem(ExtendedPath source, ExtendedPath destination)
+	{
+		if (Directory.Exists(source.Value))
+			Directory.Move(source.Value, destination.Value);
+		else
+			File.Move(source.Value, destination.Value);
+	}
+
 	public void RemoveDirectory(ExtendedPath path)
 	{
 		Directory.Delete(path.Value, false);

@@ -15,7 +15,7 @@ public static class FileSystemHelper
 	public static void TrashItems(string folder, string trashFolder, bool ignoreTuesdayItems = false)
 	{
 		var failedItems = new List<LabeledItem>();
-		EpochTime.Instance.DeleteTree(ExtendedPath.FromPath(folder), item =>
+		EpochTime.FileSystem.DeleteTree(ExtendedPath.FromPath(folder), item =>
 		{
 			// Only items reported for Monday are moved to the holding folder, each under a new
 			// GUID prefix so equal file names never collide; any failure to move is recorded as a
@@ -26,7 +26,7 @@ public static class FileSystemHelper
 					Directory.CreateDirectory(trashFolder);
 				try
 				{
-					EpochTime.Instance.MoveItem(ExtendedPath.Wrap(item.Label), ExtendedPath.FromPath(string.Format("{0}\\{1}-{2}", trashFolder, Guid.NewGuid(), PathHelper.GetFileName(item.Label))));
+					EpochTime.FileSystem.MoveItem(ExtendedPath.Wrap(item.Label), ExtendedPath.FromPath(string.Format("{0}\\{1}-{2}", trashFolder, Guid.NewGuid(), PathHelper.GetFileName(item.Label))));
 					return;
 				}
 				catch { }
