@@ -104,7 +104,7 @@ public class CompletionSession
 		public SourceSubscription(CompletionSession p, ChangeNotifier notifier)
 		{
 			parent = p;
-			subscription = notifier.d5h1((source, text) =>
+			subscription = notifier.Subscribe((source, text) =>
 			{
 				// The null check drops callbacks that arrive after Dispose has cleared the
 				// subscription.

@@ -13,7 +13,7 @@ public static class EqualityHelpers
 			return first == second;
 		}
 		
-		return first.IsEquivalentTo(second);
+		return first.Matches(second);
 	}
 	
 	public static bool AreValuesEqual(IPresentable first, IPresentable second)
