@@ -87,6 +87,7 @@ public interface ITaggable
 {
     void SetTag(string tag);
     int GetTagCount();
+    int GetTraceEventIndex();
 }
 
 public interface IKeyNamer
@@ -596,6 +597,7 @@ public interface IOutlineNode : ITextExtractor, IOffsetConverter, ILineLocator
 {
     int LineCount { get; }
     int GetLineStart(int line);
+    int GetVisibleLengthOfLine(int line);
     ScanState GetScanState(ZalmeZa.Editor.Coordinates.SourceCoordinates coordinates);
 }
 
