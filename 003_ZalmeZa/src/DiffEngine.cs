@@ -71,6 +71,31 @@ public static class DiffEngine
 	}
 
 	/// <summary>
+	/// Joins hunks that touch, where one ends at the original line the next starts at, and drops
+	/// hunks that change nothing.
+	/// </summary>
+	public static List<LineMap.DiffHunk> MergeAdjacentHunks(IEnumerable<LineMap.DiffHunk> hunks)
+	{
+		var result = new List<LineMap.DiffHunk>();
+		foreach (var hunk in hunks)
+		{
+			if (!hunk.HasChanges)
+				continue;
+			int last = result.Count - 1;
+			if (last >= 0 && result[last].EndA == hunk.StartA && result[last].EndB == hunk.StartB)
+			{
+				var merged = result[last];
+				merged.LengthA += hunk.LengthA;
+				merged.LengthB += hunk.LengthB;
+				result[last] = merged;
+			}
+			else
+				result.Add(hunk);
+		}
+		return result;
+	}
+
+	/// <summary>
 	/// Turns a hunk of token indexes into a hunk of character offsets in the two texts.
 	/// </summary>
 	public static LineMap.DiffHunk ToCharacterHunk(LineMap.DiffHunk hunk, DiffToken[] originalTokens, DiffToken[] modifiedTokens, int originalLength, int modifiedLength)

@@ -113,7 +113,7 @@ public class EditSet
             lines.InsertRange(edit.Start + offset, (System.Collections.Generic.IEnumerable<TextLine2>)newLines);
             offset += edit.InsertedB - edit.DeletedA;
         }
-        return new TextDiffer(TextDiffer.FromText(text), TextDiffer.FromText(TextLine2.Join(lines)), DiffEngine.zzp(hunks), flags);
+        return new TextDiffer(TextDiffer.FromText(text), TextDiffer.FromText(TextLine2.Join(lines)), DiffEngine.MergeAdjacentHunks(hunks), flags);
     }
 
     [System.Serializable]
