@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using ZalmeZa.Documents;
+using ZalmeZa.Editor.Auxiliary;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
 

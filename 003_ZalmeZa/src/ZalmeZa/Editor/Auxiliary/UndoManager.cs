@@ -54,7 +54,7 @@ namespace ZalmeZa.Editor.Auxiliary
             }
         }
 
-        private class UndoEditRequestor : EditRequestorBase, IEditRequestor, ILineEditObserver
+        private class UndoEditRequestor : SavedStateEditRequestor, IEditRequestor, ILineEditObserver
         {
             EditRecord _Edit;
             int _Index;
