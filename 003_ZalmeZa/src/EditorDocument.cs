@@ -34,6 +34,39 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     private bool _CaretTracking;
     private bool _FollowEnd;
 
+    /// <summary>
+    /// The lines are tokenized from the document at once and follow its edits from then on. A
+    /// setting that tells of its changes is followed; with trackLineStatus the unsaved and edited
+    /// state of each line is kept.
+    /// </summary>
+    public EditorDocument(ISystematicHolder holder, TextDocument document, bool trackLineStatus, ObservableSetting<EditingParameters> editingParametersSetting, IEnumValueHandler<Capability> undoHistory)
+        : base(holder?.SystematicNode)
+    {
+        _TextDocument = document;
+        _TrackLineStatus = trackLineStatus;
+        _UndoHistory = undoHistory;
+        _Lines = new List<EditorLine>();
+        _LineCollection = new LineCollection(_Lines);
+        _LineStatistics = new LineStatistics();
+        // Presenter returns _PageCache, so the cache must be created before the selection.
+        _PageCache = new PageCache(_LineCollection, undoHistory, trackLineStatus);
+        _PageCache.LinesRebuilt += OnPresenterChanged;
+        _Selection = new SelectionPositions(Presenter, document, undoHistory);
+        _Selection.Changed += OnPositionChanged;
+        _EditingParametersSetting = editingParametersSetting;
+        if (editingParametersSetting is IObservableValue<EditingParameters> observable)
+            observable.ValueChanged += OnEditingParametersChanged;
+        UpdateEditingParameters();
+        document.Stopped += OnDocumentSaved;
+        document.StateChanged += OnDocumentRestored;
+        document.Breakpoints.Subscribe((sender, e) =>
+        {
+            OnDocumentEdited(sender, e);
+            return default(ErrorCode);
+        });
+        RetokenizeAll();
+    }
+
     public int LineOffset { get => _LineOffset; private set => _LineOffset = value; }
 
     public IOutlineCursor Presenter => _PageCache;
