@@ -621,4 +621,41 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 			return true;
 		}
 	}
+
+	/// <summary>
+	/// Makes the pane's own command node below the host's: commands and queries go to the host's
+	/// node; the owner is the one given, if any.
+	/// </summary>
+	static class ModelFactory
+	{
+		public static ICommandSource Create(ICommandSource parent, ISystematicHolder owner)
+		{
+			return new ChildCommandSource(parent, owner);
+		}
+
+		class ChildCommandSource : ICommandSource
+		{
+			readonly ICommandSource _Parent;
+
+			public ChildCommandSource(ICommandSource parent, ISystematicHolder owner)
+			{
+				_Parent = parent;
+				Owner = owner;
+			}
+
+			public ISystematicHolder Owner { get; }
+
+			public ICommandContext Source => _Parent.Source;
+
+			public ILogContext Parent => _Parent;
+
+			public LogSeverity Level => _Parent.Level;
+
+			public ICommandHost Properties => _Parent.Properties;
+
+			public IAttachable Run(string command, ICommandHost host = null) => _Parent.Run(command, host);
+
+			public IScopedLogContext Query(string command, ICommandHost host = null) => _Parent.Query(command, host);
+		}
+	}
 }
