@@ -19,7 +19,7 @@ public class EnvironmentExpander
 	public void Set(string name, string value, EnvironmentSyntax.ExpansionMode? formatHint)
 	{
 		if (formatHint != null)
-			value = value.AutoConvertPath(formatHint.Value, p => Get(p));
+			value = EnvironmentSyntax.Expand(value, formatHint.Value, p => Get(p));
 		_entries[name] = value;
 	}
 

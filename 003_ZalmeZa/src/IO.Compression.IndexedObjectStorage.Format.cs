@@ -261,7 +261,7 @@ public class IndexedStorageWriter : IDisposable
 
 		// The descriptor list is written first, so it becomes the direct stream. The later index
 		// streams start only after it closes.
-		using (var disp = new PrimitiveWriter(new AutoFlushingStream(BeginObjectStream(null, ArchiveFormat.ObjectStreamType.ObjectDescriptorList), true, false, true), true))
+		using (var disp = new PrimitiveWriter(new TransportStream(BeginObjectStream(null, ArchiveFormat.ObjectStreamType.ObjectDescriptorList), true, false, true), true))
 		{
 			var FullDirList = new ArchiveFormat.ObjectDescriptor
 			{
