@@ -156,3 +156,34 @@ class ByteSwappingReader: IBinaryReader
 		}
 	}
 }
+
+/// <summary>
+/// Reads a record of any other struct type through its marshalled layout; Position is the
+/// marshalled size.
+/// </summary>
+class DefaultSerializer: IBinaryReader
+{
+	readonly Type m_type;
+	readonly int m_size;
+
+	public DefaultSerializer(Type type)
+	{
+		m_type = type;
+		m_size = Marshal.SizeOf(type);
+	}
+
+	public int Position { get { return m_size; } }
+
+	public object ReadValue(byte[] ab, int position)
+	{
+		var handle = GCHandle.Alloc(ab, GCHandleType.Pinned);
+		try
+		{
+			return Marshal.PtrToStructure(handle.AddrOfPinnedObject() + position, m_type);
+		}
+		finally
+		{
+			handle.Free();
+		}
+	}
+}
