@@ -63,6 +63,17 @@ public static partial class PathHelper
 		return path.Substring(path.LastIndexOf('/') + 1);
 	}
 
+	/// <summary>
+	/// The file name of a Windows or Unix path, in quotes: C:\gcc\bin\make.exe gives "make.exe".
+	/// Null stays null.
+	/// </summary>
+	public static string ShortenAndQuote(string path)
+	{
+		if (path == null)
+			return null;
+		return "\"" + path.Substring(path.LastIndexOfAny(new[] { '/', '\\' }) + 1) + "\"";
+	}
+
 	public static string GetParentDirectory(string path)
 	{
 		return GetDirectoryName(path.Length > 1 ? path.TrimEnd('/') : path);

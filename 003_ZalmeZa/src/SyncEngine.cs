@@ -152,7 +152,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 							if (rlp.Key == null || rlp.Value == null)
 								throw new Exception("Invalid queued symlink: " + fl.Path);
 
-							var srcTildeExpanded = PathHelper.ufb(rlp.Key);
+							var srcTildeExpanded = PathHelper.Normalize(rlp.Key);
 
 							if (session.symlinks != null)
 								lock(session.symlinks)

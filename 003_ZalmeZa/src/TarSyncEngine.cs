@@ -113,7 +113,7 @@ class TarSyncEngine : SyncEngineBase
 						continue;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
 						var kv=StringHelpers.SplitKeyValue(u.Path,'\n',null,null);
-						var remoteFn=PathHelper.ufb(kv.Key);
+						var remoteFn=PathHelper.Normalize(kv.Key);
 						if (kv.Key==null || kv.Value==null)
 							throw new Exception("Invalid queued symlink: "+u.Path);
 						writer.WriteLine("rm -f \""+EscapeShellArg(remoteFn)+"\"");
