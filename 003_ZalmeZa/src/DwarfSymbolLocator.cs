@@ -249,3 +249,178 @@ public class DwarfSymbolLocator
 }
 
 #endregion
+
+#region LocationListReader
+
+/// <summary>
+/// Reads one location list of .debug_loc (DWARF 2 to 4): start and end address pairs, each
+/// followed by a 2-byte length and the location expression. An all-ones start sets a new base
+/// address; two zeros end the list. Addresses are offsets from the base, which starts at 0.
+/// </summary>
+public class LocationListReader : IChunkReader
+{
+  readonly ElfReader.SectionStream _Stream;
+  readonly long _Offset;
+  MemoryChunk[] _Entries;
+
+  public LocationListReader(ElfReader.SectionStream stream, long offset)
+  {
+    _Stream = stream;
+    _Offset = offset;
+  }
+
+  /// <summary>
+  /// The entries whose address range overlaps size bytes from address. With cached set, the
+  /// list read by an earlier call is used again.
+  /// </summary>
+  public MemoryChunk[] ReadChunks(long address, ulong size, bool cached)
+  {
+    if (_Entries == null || !cached)
+      _Entries = ReadList();
+    return LocationLists.Overlapping(_Entries, (ulong)address, size);
+  }
+
+  MemoryChunk[] ReadList()
+  {
+    var result = new List<MemoryChunk>();
+    bool is64Bit = _Stream.Is64Bit;
+    ulong baseSelector = is64Bit ? ulong.MaxValue : uint.MaxValue;
+    ulong baseAddress = 0;
+    lock (_Stream)
+    {
+      _Stream.Position = _Offset;
+      while (!_Stream.AtEnd)
+      {
+        ulong start = _Stream.ReadUIntPointer(is64Bit);
+        ulong end = _Stream.ReadUIntPointer(is64Bit);
+        if (start == 0 && end == 0)
+          break;
+        if (start == baseSelector)
+        {
+          baseAddress = end;
+          continue;
+        }
+        var data = new byte[_Stream.ReadUInt16()];
+        _Stream.Read(data, 0, data.Length);
+        result.Add(new MemoryChunk { Start = baseAddress + start, End = baseAddress + end, Data = data });
+      }
+    }
+    return result.ToArray();
+  }
+}
+
+#endregion
+
+#region LocationListsReader
+
+/// <summary>
+/// Reads one location list of .debug_loclists (DWARF 5). Each entry starts with a DW_LLE code;
+/// indexed addresses are looked up in .debug_addr through the address reader, and each range is
+/// followed by the ULEB128 length of its location expression. Offset pairs count from the base
+/// address, which starts at 0.
+/// </summary>
+public class LocationListsReader : IChunkReader
+{
+  const byte DW_LLE_end_of_list = 0, DW_LLE_base_addressx = 1, DW_LLE_startx_endx = 2, DW_LLE_startx_length = 3,
+    DW_LLE_offset_pair = 4, DW_LLE_default_location = 5, DW_LLE_base_address = 6, DW_LLE_start_end = 7,
+    DW_LLE_start_length = 8;
+
+  readonly ElfReader.SectionStream _Stream;
+  readonly long _Offset;
+  readonly IHashProvider2 _AddressReader;
+  MemoryChunk[] _Entries;
+
+  /// <summary>
+  /// isDwarf64 is the unit's offset size; no location list entry holds an offset, so the
+  /// address size comes from the ELF class.
+  /// </summary>
+  public LocationListsReader(ElfReader.SectionStream stream, long offset, bool isDwarf64, IHashProvider2 addressReader)
+  {
+    _Stream = stream;
+    _Offset = offset;
+    _AddressReader = addressReader;
+  }
+
+  /// <summary>
+  /// The entries whose address range overlaps size bytes from address. With cached set, the
+  /// list read by an earlier call is used again.
+  /// </summary>
+  public MemoryChunk[] ReadChunks(long address, ulong size, bool cached)
+  {
+    if (_Entries == null || !cached)
+      _Entries = ReadList();
+    return LocationLists.Overlapping(_Entries, (ulong)address, size);
+  }
+
+  MemoryChunk[] ReadList()
+  {
+    var result = new List<MemoryChunk>();
+    bool is64Bit = _Stream.Is64Bit;
+    byte addressSize = (byte)(is64Bit ? 8 : 4);
+    ulong baseAddress = 0;
+    lock (_Stream)
+    {
+      _Stream.Position = _Offset;
+      while (!_Stream.AtEnd)
+      {
+        byte kind = (byte)_Stream.ReadByte();
+        ulong start, end;
+        switch (kind)
+        {
+          case DW_LLE_end_of_list:
+            return result.ToArray();
+          case DW_LLE_base_addressx:
+            baseAddress = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            continue;
+          case DW_LLE_base_address:
+            baseAddress = _Stream.ReadUIntPointer(is64Bit);
+            continue;
+          case DW_LLE_startx_endx:
+            start = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            end = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            break;
+          case DW_LLE_startx_length:
+            start = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            end = start + _Stream.ReadUnsignedLeb();
+            break;
+          case DW_LLE_offset_pair:
+            start = baseAddress + _Stream.ReadUnsignedLeb();
+            end = baseAddress + _Stream.ReadUnsignedLeb();
+            break;
+          case DW_LLE_default_location:
+            start = 0;
+            end = ulong.MaxValue;
+            break;
+          case DW_LLE_start_end:
+            start = _Stream.ReadUIntPointer(is64Bit);
+            end = _Stream.ReadUIntPointer(is64Bit);
+            break;
+          case DW_LLE_start_length:
+            start = _Stream.ReadUIntPointer(is64Bit);
+            end = start + _Stream.ReadUnsignedLeb();
+            break;
+          default:
+            throw new Exception("Unknown location list entry kind " + kind + " at 0x" + (_Stream.Position - 1).ToString("x"));
+        }
+        var data = new byte[_Stream.ReadUnsignedLeb()];
+        _Stream.Read(data, 0, data.Length);
+        result.Add(new MemoryChunk { Start = start, End = end, Data = data });
+      }
+    }
+    return result.ToArray();
+  }
+}
+
+static class LocationLists
+{
+  public static MemoryChunk[] Overlapping(MemoryChunk[] entries, ulong address, ulong size)
+  {
+    var result = new List<MemoryChunk>();
+    foreach (var entry in entries)
+      if (entry.Start < address + size && address < entry.End)
+        result.Add(entry);
+    return result.ToArray();
+  }
+}
+
+#endregion

@@ -1429,6 +1429,7 @@ public class ElfReader
 		public long ReadIntPointer(bool is64Bit) { return ReadIntPointer(is64Bit ? 8 : 4); }
 
 		public bool AtEnd { get { return Position >= Length; } }
+		public bool Is64Bit { get { return file.Header.IsValid; } }
 	}
 
 	public static uint ReadMachineType(string path)
