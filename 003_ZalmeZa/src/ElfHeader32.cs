@@ -37,6 +37,6 @@ internal class ElfHeader32 : IPacketHeader
 	ushort IPacketHeader.Urgent { get { return SectionHeaderCount; } set { SectionHeaderCount = value; } }
 	ushort IPacketHeader.Padding { get { return SectionNameIndex; } set { SectionNameIndex = value; } }
 
-	public bool IsValid { get { return true; } }
+	public bool IsValid { get { return false; } }
 	public bool IsFinal { get { return Ident[5] == 2; } }
 }
