@@ -1494,4 +1494,65 @@ public class ElfReader
 
 	ElfSection[] sectionsByAddress;
 }
+
+/// <summary>
+/// The program headers (segments) of an ELF file and the sections they hold.
+/// </summary>
+public static class ElfLayout
+{
+	public class ElfLayoutReader
+	{
+		readonly ElfReader _File;
+		readonly IPacketHeader _Header;
+		IRegisterSet[] _Segments;
+
+		public ElfLayoutReader(ElfReader file, IPacketHeader header)
+		{
+			_File = file;
+			_Header = header;
+		}
+
+		/// <summary>
+		/// The program headers in file order: the header's Offset field is where the table
+		/// starts, Window the size of an entry and Priority their count.
+		/// </summary>
+		public IRegisterSet[] l332
+		{
+			get
+			{
+				if (_Segments == null)
+				{
+					var reader = _File.GetSerializer(typeof(IRegisterSet));
+					var segments = new IRegisterSet[_Header.Priority];
+					for (int i = 0; i < segments.Length; i++)
+					{
+						var data = _File.ReadBytesAt((long)_Header.Offset + i * (long)_Header.Window, reader.Position);
+						segments[i] = (IRegisterSet)reader.ReadValue(data, 0);
+					}
+					_Segments = segments;
+				}
+				return _Segments;
+			}
+		}
+
+		/// <summary>
+		/// Sets the Segment of each allocated section to the loadable segment (type 1) whose
+		/// memory range holds it; the others keep null.
+		/// </summary>
+		public void rd23(ElfReader.ElfSection[] sections)
+		{
+			foreach (var section in sections)
+			{
+				if (!section.IsAllocated)
+					continue;
+				foreach (var segment in l332)
+					if (segment.Control == 1 && section.Address >= segment.Address1 && section.Address + section.Size <= segment.Address1 + segment.Address4)
+					{
+						section.Segment = segment;
+						break;
+					}
+			}
+		}
+	}
+}
 #endregion
