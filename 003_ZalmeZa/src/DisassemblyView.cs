@@ -540,7 +540,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             tokens.Clear();
 
             var builder = new EditorDocument.SegmentBuilder(View._document, this, 16);
-            foreach (LexToken token in EditorDocument.TokenSplitter.Split(new Sequence<LexToken>(new LexToken(null, 0, Text2.Length, Text2)), Text2))
+            foreach (LexToken token in EditorDocument.TokenSplitter.Split(new SingleItemList<LexToken>(new LexToken(null, 0, Text2.Length, Text2)), Text2))
                 tokens.Add((IIndexedNode)builder.CreateSegment(token.Type, token.GetText(Text2)));
             return true;
         }

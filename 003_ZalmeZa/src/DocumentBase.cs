@@ -1,10 +1,11 @@
+using System.ComponentModel;
 using ZalmeZa.Documents;
 
 /// <summary>
 /// A document open in the IDE: its path, the project it was opened for, and whether it has
 /// unsaved changes.
 /// </summary>
-public abstract class DocumentBase : IDocument, IOpenDocument
+public abstract class DocumentBase : IDocument, IOpenDocument, INotifyPropertyChanged
 {
 	readonly IAttachable _CommandOwner;
 
@@ -38,5 +39,12 @@ public abstract class DocumentBase : IDocument, IOpenDocument
 	/// </summary>
 	public virtual void Save(DocumentPath path)
 	{
+	}
+
+	public event PropertyChangedEventHandler PropertyChanged;
+
+	protected void OnPropertyChanged(string propertyName)
+	{
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 	}
 }
