@@ -32,7 +32,7 @@ public class ProjectDocument : IProjectServices
 
 	public IServiceHost ServiceProvider => _Project.GetServiceHost();
 
-	public IProjectConfiguration ProjectConfiguration => _Project.GetProjectConfiguration();
+	public CppProjectEngine.Interfaces.IProjectConfiguration ProjectConfiguration => _Project.GetProjectConfiguration();
 
 	public string FileName => _Project.GetFileName();
 
