@@ -148,3 +148,9 @@ public interface IRectHitFilter
 /// Set handled to stop the exception going any further.
 /// </summary>
 public delegate void ExceptionHandler(Exception exception, ref bool handled);
+
+public interface IValueProvider<T>
+{
+	string Label { get; }
+	T GetValue();
+}

@@ -7,7 +7,7 @@ public class DispatcherTimerAdapter : DispatcherTimer, IService
 	/// Defaults to Normal priority and the calling thread's dispatcher, so it must be created on
 	/// the UI thread it should tick on.
 	/// </summary>
-	public DispatcherTimerAdapter(double timeoutMs, EventHandler handler, bool enabled, DispatcherPriority? priority = null, Dispatcher dispatcher = null) : base(TimeSpan.FromMilliseconds(timeoutMs), priority ?? DispatcherPriority.Normal, handler, dispatcher ?? DefaultDispatcher)
+	public DispatcherTimerAdapter(double timeoutMs, EventHandler handler, bool enabled, DispatcherPriority? priority = null, System.Windows.Threading.Dispatcher dispatcher = null) : base(TimeSpan.FromMilliseconds(timeoutMs), priority ?? DispatcherPriority.Normal, handler, dispatcher ?? DefaultDispatcher)
 	{
 		IsEnabled = enabled;
 	}

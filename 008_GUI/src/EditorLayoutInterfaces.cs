@@ -67,12 +67,6 @@ public struct ThemeOverrideSet
 	public Brush Background;
 }
 
-public interface IValueProvider<T>
-{
-	string Label { get; }
-	T GetValue();
-}
-
 /// <summary>
 /// Disposable, so the caller must dispose the builder when done creating elements.
 /// </summary>

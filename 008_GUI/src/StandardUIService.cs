@@ -7,6 +7,7 @@ using MeldeTia.Tasks;
 using Dravidor.GUI.Portable.Controls.Status;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Dialogs.Common;
+using Dravidor.GUI.Portable.FilesAndLists;
 using Dravidor.GUI.Portable.Services;
 
 public struct FileDialogOptions

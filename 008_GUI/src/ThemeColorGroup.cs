@@ -24,7 +24,7 @@ public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource, IColorRegistr
 		_RegisterForTheming = registerForTheming;
 	}
 
-	public int Generation => _Manager.GetGeneration();
+	public int Generation => _Manager.Revision;
 
 	public Color? GetTokenColor(object token)
 	{
@@ -42,7 +42,7 @@ public class ThemeColorGroup : ColorSourceBase, IThemeBrushSource, IColorRegistr
 	void AddSet(Type type, StaticColorSet set, string name)
 	{
 		_ColorSets[type] = set;
-		_Manager.Register(_Name + "\\" + name, set);
+		_Manager.RegisterSubtree(_Name + "\\" + name, set);
 		// A group not registered for theming keeps its sets out of the manager's color lookups,
 		// though they are still saved as settings.
 		if (_RegisterForTheming)

@@ -4,13 +4,13 @@ using System.Windows.Threading;
 
 public class UiDispatcherScheduler : TaskDispatcher
 {
-	public readonly Dispatcher UiDispatcher;
+	public readonly System.Windows.Threading.Dispatcher UiDispatcher;
 
 	public UiDispatcherScheduler()
 	{
 		// Must be constructed on the UI thread, since CurrentDispatcher creates a dispatcher for
 		// whatever thread calls it.
-		UiDispatcher = Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher not present");
+		UiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher ?? throw new Exception("Dispatcher not present");
 	}
 
 	public override bool RunsSynchronously => UiDispatcher.CheckAccess();

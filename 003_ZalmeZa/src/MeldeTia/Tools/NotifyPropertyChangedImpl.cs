@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace MeldeTia.Tools
 {
@@ -6,7 +7,7 @@ namespace MeldeTia.Tools
 	{
 		public event PropertyChangedEventHandler PropertyChanged;
 
-		protected virtual void OnPropertyChanged(string propertyName)
+		protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
 		{
 			// The local copy stops a concurrent unsubscribe from nulling the handler after the
 			// check.

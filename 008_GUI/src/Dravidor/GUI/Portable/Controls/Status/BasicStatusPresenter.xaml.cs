@@ -168,7 +168,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 					// Only a Success status has an icon. The icon part shows unless the status is
 					// a success and the flag is false; the data part shows only for a success
 					// while the flag is false.
-					bool iconVisible = status.MessageType == StatusReportType.Success;
+					bool iconVisible = status.MessageType == StatusReportType.Checkmark;
 					if (IsIconPart)
 						ok = !iconVisible || v;     //Either no icon or always show
 					else
