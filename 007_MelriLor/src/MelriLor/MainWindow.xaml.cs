@@ -11,6 +11,10 @@ namespace MelriLor
 		{
 			InitializeComponent();
 
+			var host = new StickyWindowHelper(null, typeof(App).Assembly, null);
+			StickyWindowHelper.LoadStickyStyles(host);
+			host.SetMainWindow(this);
+
 			var splash = new SimpleSplashScreen();
 			root.Children.Add(splash);
 			splash.Launcher.PropertyChanged += (s, e) => root.Children.Remove(splash);
