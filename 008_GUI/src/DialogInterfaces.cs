@@ -154,3 +154,14 @@ public interface IValueProvider<T>
 	string Label { get; }
 	T GetValue();
 }
+
+public interface IWindowValidator
+{
+	string WindowTitle { get; }
+	void Validate();
+}
+
+public interface IEditableMarker
+{
+	bool IsEditable { get; }
+}

@@ -140,11 +140,6 @@ public interface IObservableSuggestionSource : IAutoCompleteSource, INotifyPrope
 	event EventHandler<SuggestionUpdateArgs> SuggestionsChanged;
 }
 
-public interface IEditableMarker
-{
-	bool IsEditable { get; }
-}
-
 public interface IAttributeMerger<T1>
 {
 	OverlayBlockStyle GetAttributesForType(T1 value);

@@ -22,12 +22,6 @@ public interface IEditorLayoutInvalidator
 	void InvalidateEditorLayout();
 }
 
-public interface IWindowValidator
-{
-	string WindowTitle { get; }
-	void Validate();
-}
-
 public interface IEditorRenderContext
 {
 	ITextRange SelectionRange { get; }
