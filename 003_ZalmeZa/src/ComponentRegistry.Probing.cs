@@ -32,7 +32,7 @@ public partial class ComponentRegistry
 	/// The types of the assembly that load; one that needs an assembly missing on this machine
 	/// leaves out only itself, not the other components of the file.
 	/// </summary>
-	static Type[] GetLoadableTypes(System.Reflection.Assembly assembly)
+	internal static Type[] GetLoadableTypes(System.Reflection.Assembly assembly)
 	{
 		try
 		{

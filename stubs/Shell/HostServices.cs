@@ -612,7 +612,7 @@ public class HostServices : FrameworkSpecificProjectContext, IHostServices
 	public IPortableProject OpenProject(string file)
 	{
 		string rootElement = System.Xml.Linq.XDocument.Load(file).Root.Name.LocalName;
-		var provider = typeof(HostServices).Assembly.GetTypes()
+		var provider = ComponentRegistry.GetLoadableTypes(typeof(HostServices).Assembly)
 			.Where(t => t.GetCustomAttribute<ProjectProviderIDAttribute>() != null)
 			.Select(t => new { Type = t, Extension = t.GetCustomAttributes<PublicProjectExtensionAttribute>().FirstOrDefault(a => a.Extension == rootElement) })
 			.Where(t => t.Extension != null)

@@ -240,7 +240,7 @@ public class VisualGDBProjectCore
 	/// </summary>
 	public T[] AttachPlugins<T>() where T : class
 	{
-		return typeof(VisualGDBProjectCore).Assembly.GetTypes()
+		return ComponentRegistry.GetLoadableTypes(typeof(VisualGDBProjectCore).Assembly)
 			.Where(t => t.GetCustomAttribute<AttachToRuntimeAttribute>()?.Contract == typeof(T))
 			.Select(t => (T)Activator.CreateInstance(t, this))
 			.ToArray();

@@ -44,7 +44,7 @@ public class StandInShell
 	public IPortableProjectHost[] Start()
 	{
 		PortableHosts = Core.AttachPlugins<IPortableProjectHost>();
-		Packages = typeof(StandInShell).Assembly.GetTypes()
+		Packages = ComponentRegistry.GetLoadableTypes(typeof(StandInShell).Assembly)
 			.Where(t => t.GetCustomAttributes(typeof(VisualGDB.Interfaces.UserApplicationPackageAttribute), false).Length > 0)
 			.Select(t => (VisualGDB.Interfaces.IUserApplicationPackage)Activator.CreateInstance(t))
 			.ToArray();

@@ -1,11 +1,10 @@
-// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
-#if PART001_IN_BUILD
 using System.IO;
 using Xunit;
 
 namespace MelriLor.Tests.Part001
 {
 	[Collection("Part001 shell")]
+	[Trait("Needs", "WPF")]
 	public class DocumentTests
 	{
 		[Fact]
@@ -33,4 +32,3 @@ namespace MelriLor.Tests.Part001
 		}
 	}
 }
-#endif

@@ -1,5 +1,3 @@
-// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
-#if PART001_IN_BUILD
 using System.IO;
 using System.Linq;
 using Dravidor.IDE.Interfaces.ProjectSystem;
@@ -9,6 +7,7 @@ using Xunit;
 namespace MelriLor.Tests.Part001
 {
 	[Collection("Part001 shell")]
+	[Trait("Needs", "WPF")]
 	public class ItemMenuTests
 	{
 		[Fact]
@@ -52,4 +51,3 @@ namespace MelriLor.Tests.Part001
 		}
 	}
 }
-#endif

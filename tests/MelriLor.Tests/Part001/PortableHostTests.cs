@@ -1,5 +1,3 @@
-// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
-#if PART001_IN_BUILD
 using System.IO;
 using System.Linq;
 using Dravidor.ProjectSystem.VisualGDB;
@@ -10,6 +8,7 @@ using Xunit;
 namespace MelriLor.Tests.Part001
 {
 	[Collection("Part001 shell")]
+	[Trait("Needs", "WPF")]
 	public class PortableHostTests
 	{
 		[Fact]
@@ -105,4 +104,3 @@ namespace MelriLor.Tests.Part001
 		}
 	}
 }
-#endif

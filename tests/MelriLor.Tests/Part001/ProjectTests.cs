@@ -1,5 +1,3 @@
-// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
-#if PART001_IN_BUILD
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -8,6 +6,7 @@ using ZalmeZa.Documents;
 namespace MelriLor.Tests.Part001
 {
 	[Collection("Part001 shell")]
+	[Trait("Needs", "WPF")]
 	public class ProjectTests
 	{
 		[Fact]
@@ -77,4 +76,3 @@ namespace MelriLor.Tests.Part001
 		}
 	}
 }
-#endif

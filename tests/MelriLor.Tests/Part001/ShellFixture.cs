@@ -1,5 +1,3 @@
-// Part 001's project files wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
-#if PART001_IN_BUILD
 using System;
 using System.IO;
 
@@ -59,4 +57,3 @@ namespace MelriLor.Tests.Part001
 		}
 	}
 }
-#endif

@@ -1,5 +1,3 @@
-// GdbDebugSession, r1a2, ExpressionNode and the live watch wait outside the build for 003's core types; these tests run once they are in (define PART001_IN_BUILD until then).
-#if PART001_IN_BUILD
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -86,6 +84,7 @@ namespace MelriLor.Tests.Part001Gdb
 	}
 
 	[Collection("Part001 shell")]
+	[Trait("Needs", "WPF")]
 	public class GdbDebugSessionTests
 	{
 		static string Text(IExpressionValue value) => value.Value.Format(new PortableValueFormattingOptions { PrimaryRadix = 10 });
@@ -216,6 +215,7 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 	}
 
+	[Trait("Needs", "WPF")]
 	public class LiveWatchSessionTests : IDisposable
 	{
 		readonly GdbTarget target = new GdbTarget();
@@ -249,4 +249,3 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 	}
 }
-#endif
