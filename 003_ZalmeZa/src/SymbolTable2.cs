@@ -43,7 +43,7 @@ public class SymbolTable2
 		var combined = new List<CombinedSymbol>();
 		foreach (var symbol in _ElfSymbols)
 		{
-			if (symbol.ValueAddress == 0 || symbol.Name == null)
+			if (symbol.ValueAddress == 0 || string.IsNullOrEmpty(symbol.Name))
 				continue;
 			EntryHandle location;
 			entriesByAddress.TryGetValue(symbol.ValueAddress, out location);

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace MelriLor.Tests.Part003a
+{
+	public class ElfDwarfTests : IDisposable
+	{
+		const string MainSource = @"#include <stdio.h>
+
+int counter;
+
+int add(int a, int b)
+{
+	int sum = a + b;
+	return sum;
+}
+
+int other(int y);
+
+int main(void)
+{
+	counter = add(2, 3) + other(1);
+	printf(""%d\n"", counter);
+	return 0;
+}
+";
+		const string OtherSource = @"static int twice(int x)
+{
+	return x * 2;
+}
+
+int other(int y)
+{
+	return twice(y) + 1;
+}
+";
+		readonly NativeBuild build = new NativeBuild();
+		readonly string executable;
+		readonly DwarfSymbolLocator locator = new DwarfSymbolLocator();
+		readonly List<string> errors = new List<string>();
+
+		public ElfDwarfTests()
+		{
+			build.Write("prog.c", MainSource);
+			build.Write("other.c", OtherSource);
+			// Without unwind tables gcc puts the frame rules of the code it compiles into .debug_frame.
+			executable = build.Build("prog", "-g -O0 -fno-unwind-tables -fno-asynchronous-unwind-tables prog.c other.c");
+			locator.ErrorOccurred += (ex, context) => errors.Add(context + ": " + ex.Message);
+		}
+
+		public void Dispose() => build.Dispose();
+
+		SymbolTable2 BuildTable(DwarfElfFile file, ViewFlags view) => file.BuildSymbolTable(AccessLevel.Public, view, SymbolFilter.All, locator, null);
+
+		[Fact]
+		public void ElfAndDwarfGiveSectionsSymbolsUnitsFunctionsLinesAndFrameRules()
+		{
+			using (var file = new DwarfElfFile(executable))
+			{
+				var sectionNames = file.Sections.Select(s => s.SectionName).ToList();
+				Assert.Contains(".text", sectionNames);
+				Assert.Contains(".debug_info", sectionNames);
+				Assert.Contains(".debug_frame", sectionNames);
+
+				ElfSymbol add = file.GetSymbols(SymbolFilter.Default).Single(s => s.Name == "add");
+				Assert.NotEqual(0UL, add.Size);
+				Assert.Equal(2, file.ReadCompilationUnits().Length);
+
+				// Address → function: an address inside add finds add and where its debug info declares it.
+				SymbolTable2 table = BuildTable(file, ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Modified);
+				Assert.Equal(2, table.Dwarf.Units.Length);
+				FunctionSymbol function = table.FindSymbol(add.ValueAddress + add.Size - 1).Function;
+				Assert.Equal("add", function.Name);
+				Assert.Equal("prog.c", Path.GetFileName(function.FileName));
+				Assert.Equal(5, function.Line);
+
+				// Line → address through the line program, checked against binutils' addr2line.
+				var match = locator.FindSymbolsByName(file, table, new FunctionSymbol(null, Path.Combine(build.Folder, "prog.c"), 8, 0, 0)).Single();
+				Assert.Equal(add.ValueAddress, match.Symbol.Address);
+				Assert.Equal(8, match.Line);
+				string line = build.Run("addr2line", "-e prog 0x" + (match.Symbol.Address + match.Offset).ToString("x")).Trim();
+				Assert.Equal("prog.c:8", Path.GetFileName(line));
+
+				// Frame rules: the FDE of add covers it; the CFA moves in the prologue and is back at the return.
+				UnwindTable unwind = locator.FindCallFrameInfo(file, table.Dwarf.Units[0].Header.AddressSize);
+				var cies = new Dictionary<long, UnwindTable.CommonInfoEntry>();
+				UnwindTable.FrameDescriptionEntry fde = null;
+				while (fde == null && !unwind.IsAtEnd)
+				{
+					var entry = unwind.ReadEntry(true);
+					if (entry is UnwindTable.CommonInfoEntry cie)
+						cies[cie.StartOffset] = cie;
+					else if (((UnwindTable.FrameDescriptionEntry)entry).InitialLocation == add.ValueAddress)
+						fde = (UnwindTable.FrameDescriptionEntry)entry;
+				}
+				Assert.Equal(add.Size, fde.AddressRange);
+				string Cfa(ulong address) => UnwindTable.ComputeRow(locator, cies[fde.CiePointer], fde, file.IsBigEndian, address + 1).Cfa.ToString();
+				Assert.NotEqual(Cfa(fde.InitialLocation), Cfa(match.Symbol.Address + match.Offset));
+				Assert.Equal(Cfa(fde.InitialLocation), Cfa(fde.AddressEnd - 1));
+			}
+			Assert.Empty(errors);
+		}
+
+		[Fact]
+		public void SymbolTableSavedToACacheLoadsBackTheSameSymbolsOnlyForItsTimestamp()
+		{
+			using (var file = new DwarfElfFile(executable))
+			{
+				ViewFlags view = ViewFlags.Enabled | ViewFlags.Selected;
+				SymbolTable2 table = BuildTable(file, view);
+				var cache = new MemoryStream();
+				table.Save(cache, view, 42);
+
+				cache.Position = 0;
+				SymbolTable2 loaded = SymbolTable2.Load(cache, 42, AccessLevel.Public, view, null);
+				Assert.Equal(table.Symbols.Select(s => s.ToString()), loaded.Symbols.Select(s => s.ToString()));
+				ElfSymbol other = file.GetSymbols(SymbolFilter.Default).Single(s => s.Name == "other");
+				Assert.Equal("other", loaded.FindSymbol(other.ValueAddress).Function.Name);
+				var match = locator.FindSymbolsByName(file, loaded, new FunctionSymbol(null, Path.Combine(build.Folder, "other.c"), 8, 0, 0)).Single();
+				Assert.Equal(other.ValueAddress, match.Symbol.Address);
+
+				cache.Position = 0;
+				Assert.ThrowsAny<Exception>(() => SymbolTable2.Load(cache, 43, AccessLevel.Public, view, null));
+			}
+			Assert.Empty(errors);
+		}
+	}
+}
