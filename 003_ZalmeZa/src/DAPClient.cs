@@ -148,14 +148,12 @@ public class DebugAdapterClient : IDisposable
 
     public void Initialize(RequestArguments.InitializeArguments caps, bool waitForInit = true)
     {
-        // Keys and properties are paired here as written: clientName takes PathFormat and
-        // pathFormat takes Locale.
         JSONObject.Dictionary dict = new JSONObject.Dictionary()
         {
             ["adapterID"] = caps.AdapterId,
             ["clientID"] = caps.ClientId,
-            ["clientName"] = caps.PathFormat,
-            ["pathFormat"] = caps.Locale
+            ["pathFormat"] = caps.PathFormat,
+            ["locale"] = caps.Locale
         };
         Request(new CommandRequest("initialize", dict), waitForInit);
     }
@@ -165,6 +163,7 @@ public class DebugAdapterClient : IDisposable
         JSONObject.Dictionary dict = new JSONObject.Dictionary();
         dict["noDebug"] = prefs.NoDebug;
         dict["stopOnEntry"] = prefs.StopOnEntry;
+        dict["program"] = prefs.Program;
         Request(new CommandRequest("launch", dict));
     }
 

@@ -18,6 +18,7 @@ public static class RequestArguments
     {
         public Boolean? NoDebug; //If true, the program is launched without enabling debugging.
         public Boolean? StopOnEntry; //Automatically stop target after launch.
+        public String Program; //The program that the adapter launches.
         public override string ToString() => $"StopOnEntry: {StopOnEntry}";
     }
 
