@@ -18,7 +18,8 @@ public static class JsonReader
 		var tokens = new Tokenizer2(null, null, false).Tokenize(json.Replace('\n', ' ').Replace('\r', ' '), ref prevToken, 0);
 		if(tokens == null)
 			return null;
-		using(var enumerator = ((IEnumerable<Tokenizer2.Token>)tokens).GetEnumerator())
+		// Whitespace and comments separate values only; the parsers read the other tokens.
+		using(var enumerator = tokens.Where(t => t.Type != Tokenizer2.TokenType.Whitespace && t.Type != Tokenizer2.TokenType.Comment).GetEnumerator())
 		{
             // Moves onto the first token. The recursive parsers expect Current to be the value
             // that is being read.

@@ -1366,8 +1366,9 @@ public enum MessageKind3
 {
     Normal = 0,
     Error = 1,
-    Stdout = 0,
-    Stderr = 1,
+    // The process runners report standard output as Error and standard error as Normal.
+    Stdout = 1,
+    Stderr = 0,
 }
 
 [System.Flags]

@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.Linq;
+using ZalmeZa.Commands;
+using Xunit;
+
+namespace MelriLor.Tests.Part003b
+{
+	public class ProcessTests
+	{
+		const string Script = "sh -c \"echo $GREETING; echo oops >&2; exit 3\"";
+
+		[Fact]
+		public void ThreadedProcessRunnerDeliversLinesByStreamAndTheExitCode()
+		{
+			var action = CommandLineAction.FromSingleLine(Script);
+			action.Environment = ModifiedEnvirionment.FromSingleString("GREETING=hello|<setup.sh");
+			var lines = new List<KeyValuePair<MessageKind3, string>>();
+			var collector = new LineCollector { LineCallback = (scope, kind, line) => { lock (lines) lines.Add(new KeyValuePair<MessageKind3, string>(kind, line)); } };
+
+			// Job objects are Windows-only, so the runner starts without one.
+			var runner = new ThreadedProcessRunner(action, collector, null, ProcessRunner.ProcessOptions.None);
+			runner.Start();
+			runner.Reset();
+
+			Assert.True(collector.WaitForCompletion(5000));
+			Assert.Equal(3, collector.ExitCode);
+			Assert.Contains(new KeyValuePair<MessageKind3, string>(MessageKind3.Stdout, "hello"), lines);
+			Assert.Contains(new KeyValuePair<MessageKind3, string>(MessageKind3.Stderr, "oops"), lines);
+		}
+
+		[Fact]
+		public void ProcessRunner2SessionCapturesOutputAndReportsFailure()
+		{
+			var runner = new ProcessRunner2();
+			var ok = CommandLineAction.FromSingleLine("echo $GREETING");
+			ok.Environment = new ModifiedEnvirionment("GREETING", "hi there");
+			Assert.Equal(new[] { "hi there" }, runner.CaptureLines(ok, SingleOption.Throw, 5000));
+
+			var failed = Assert.Throws<CommandFailedException>(() => runner.CaptureLines(CommandLineAction.FromSingleLine(Script), SingleOption.Throw, 5000));
+			Assert.Equal(3, failed.ExitCode);
+			Assert.Contains("oops", failed.outputLines);
+		}
+
+		[Fact]
+		public void ProcessOutputCaptureReturnsOutputThenErrors()
+		{
+			var capture = new ProcessOutputCapture("sh", "-c \"echo $GREETING; echo oops >&2\"", null, new ModifiedEnvirionment("GREETING", "hello"));
+			Assert.Equal(new[] { "hello", "oops" }, capture.GetOutput());
+
+			Assert.Null(new ProcessOutputCapture("sh", "-c \"exit 1\"").GetOutput());
+		}
+
+		[Fact]
+		public void EnvironmentMergeReplacesSelfReferencesAndParsesSetupFiles()
+		{
+			var env = ModifiedEnvirionment.FromSingleString("PATH=a|X=1|<setup.sh");
+			var merged = ModifiedEnvirionment.Merge(env, ModifiedEnvirionment.FromMultiLineString("PATH=%PATH%;b\nY = 2\n"));
+
+			Assert.Equal("PATH=a;b|X=1|Y=2|<setup.sh", merged.ToString());
+			Assert.False(ModifiedEnvirionment.TestConversionFromSingleString("novalue", out _));
+		}
+
+		[Fact]
+		public void CommandLineActionSplitsTheFirstTokenAndBuildsShellLines()
+		{
+			var action = CommandLineAction.FromSingleLine("\"/opt/my tool/run\"  -a  b");
+			Assert.Equal("\"/opt/my tool/run\"", action.Command);
+			Assert.Equal("-a  b", action.Arguments);
+			Assert.Equal("\"/opt/my tool/run\" -a  b", action.CommandLine);
+			Assert.Equal("source \"env.sh\" && cd \"/w\" && \"make\" all", CommandLineAction.BuildCommandLine("make", "all", "/w", new[] { "env.sh" }));
+		}
+	}
+}
