@@ -148,7 +148,7 @@ public class ArchiveReader : IDisposable
 					if (curName != name)
 						continue;
 				}
-				else if (PathHelper.CasePreservingToLower(curName) != name)
+				else if (PathHelper.CasePreservingToLower(curName) != PathHelper.CasePreservingToLower(name))
 					continue;
 
 				if (desc.SecondaryFlag && followLinks)

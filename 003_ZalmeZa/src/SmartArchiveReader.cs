@@ -311,7 +311,7 @@ public class DecompressedReadStream : Stream
         base.Dispose(disposing);
         if (_DisposeParent)
             DisposeHelper.Dispose(ref _Parent);
-        DisposeHelper.DisposeAll(_Dependencies);
+        DisposeHelper.DisposeEach(_Dependencies);
     }
 
     public override bool CanRead => true;
