@@ -62,9 +62,9 @@ public partial class Tokenizer2
 	static bool IsBracket(char c) => IsStartingBracket(c) || c == ')' || c == ']' || c == '}';
 
 	/// <summary>
-	/// Accepts every character but whitespace.
+	/// Accepts the identifier characters, so a tracepoint's token stands alone between others.
 	/// </summary>
-	public static bool DefaultCharClassifierForTracepoints(char c) => !char.IsWhiteSpace(c);
+	public static bool DefaultCharClassifierForTracepoints(char c) => IsIdentifierChar(c);
 
 	/// <summary>
 	/// Counts the whitespace characters of text from offset on.

@@ -115,8 +115,8 @@ public class TracepointRequest
 		foreach (var cand in candidates)
 		{
 			// The prefix runs from the line start through the end of the token. With hint "int x"
-			// and line "x = x;", the normalized hint is "intx", the prefixes are "x" and "x=x",
-			// and the second (distance 1) is chosen.
+			// and line "x = x;", the normalized hint is "intx", the prefixes are "x" and "xx",
+			// and the second (distance 2) is chosen.
 			var line2 = NormalizeText(line.Substring(0, cand + this.Token.Length));
 			if (line2 == ignoreWhitesPaceSig)
 			{

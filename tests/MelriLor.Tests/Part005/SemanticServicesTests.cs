@@ -73,7 +73,7 @@ namespace MelriLor.Tests.Part005
 			}
 		}
 
-		[Fact(Skip = "The reference search through the project host finds no locations yet (issue 6).")]
+		[Fact]
 		public void ReferencesOverridesAndDerivedClassesComeFromTheProjectHost()
 		{
 			using (var fixture = new ProjectHostFixture())
