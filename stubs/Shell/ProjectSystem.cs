@@ -7,24 +7,27 @@ using ZalmeZa.Building;
 using ZalmeZa.Documents;
 
 /// <summary>
-/// Names the project type that a provider class opens; the shell creates the class for it.
+/// Names the project type that a provider class opens; the shell creates the class for it. A
+/// component of the registry too, built from a ProjectCreationContext.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class)]
-public class ProjectProviderIDAttribute : Attribute
+public class ProjectProviderIDAttribute : ComponentAttribute
 {
 	public readonly string ID;
 
 	public ProjectProviderIDAttribute(string id)
+		: base(id, typeof(ProjectCreationContext), typeof(IPortableProject))
 	{
 		ID = id;
 	}
 }
 
 /// <summary>
-/// A settings-file extension (without the dot's kind prefix) that the provider opens, with its rank.
+/// A settings-file extension (without the dot's kind prefix) that the provider opens, with its rank;
+/// the registry probes file names with it.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public class PublicProjectExtensionAttribute : Attribute
+public class PublicProjectExtensionAttribute : Attribute, IProbingSource
 {
 	public readonly string Extension;
 	public readonly int Priority;
@@ -34,6 +37,8 @@ public class PublicProjectExtensionAttribute : Attribute
 		Extension = extension;
 		Priority = priority;
 	}
+
+	public MeldeTia.Components.ComponentRegistrySnapshot.ProbingRule Rule => new MeldeTia.Components.ComponentRegistrySnapshot.ProbingRule.ByExtension { Extensions = Extension, Score = Priority };
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -8,7 +8,7 @@ using ZalmeZa.Documents;
 namespace MelriLor.Tests.Part005
 {
 	/// <summary>
-	/// A small .csproj on disk, opened by the shell stand-in through the C# plug-in, whose loader
+	/// A small .csproj on disk, opened through the C# plug-in that the component registry gives, whose loader
 	/// starts the C# project host stand-in found where the loader looks (the registry value).
 	/// </summary>
 	public class ProjectHostFixture : IDisposable
@@ -36,8 +36,10 @@ namespace MelriLor.Tests.Part005
 			Workspace = new ProjectWorkspace(new UIContext(new CommandNode("Shell", null), new Dispatcher()), Root);
 			Host = new PluginHost(new HostServices(Workspace));
 			var loaded = new ManualResetEvent(false);
-			Project = new CSharpProject(new ProjectCreationContext(ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"),
-				new DocumentPath(Path.Combine(ProjectDirectory, "App.csproj")), new ProjectHosts.ConnectedHost(Workspace), Host));
+			// The component registry gives the plug-in's project type for the file, as it gives drivers.
+			string file = Path.Combine(ProjectDirectory, "App.csproj");
+			Project = (CSharpProject)Part004.Drivers.Registry.GetComponentForFile<ProjectCreationContext, IPortableProject>(file).Convert(new ProjectCreationContext(
+				ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"), new DocumentPath(file), new ProjectHosts.ConnectedHost(Workspace), Host));
 			// The host program starts and loads the project on the loader's thread.
 			Project.Loaded += (s, e) => loaded.Set();
 			loaded.WaitOne(TimeSpan.FromSeconds(60));
