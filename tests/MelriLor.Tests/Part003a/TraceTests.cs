@@ -1,0 +1,149 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ZalmeZa.Debugging;
+using ZalmeZa.Debugging.Tracing;
+using ZalmeZa.FileFormats.TraceFiles;
+using Xunit;
+
+namespace MelriLor.Tests.Part003a
+{
+	public class TraceTests : IDisposable
+	{
+		readonly string folder = Path.Combine(Path.GetTempPath(), "melrilor-trace-" + Guid.NewGuid().ToString("N"));
+
+		public TraceTests() => Directory.CreateDirectory(folder);
+
+		public void Dispose() => Directory.Delete(folder, true);
+
+		/// <summary>
+		/// What the reader's caller hands in to read the tracepoint configuration stored with each
+		/// tracepoint: the style byte that TracepointSchema.ApplyStyle writes, then the schema.
+		/// </summary>
+		class StoredSchemaParser : IRequestParser
+		{
+			public IQueueWriter Parse(ref BinaryCursor cursor, ProviderAdapters.EncodedTextReader reader) => throw new NotSupportedException();
+
+			public IStyleApplier ParseAhead(ref BinaryCursor cursor, ProviderAdapters.EncodedTextReader reader) => cursor.ReadByte() == 1 ? TracepointSchema.Deserialize(ref cursor, reader) : null;
+		}
+
+		/// <summary>
+		/// One hit's values as the recorder packs them: a length byte before each value.
+		/// </summary>
+		static ByteReader Pack(params byte[][] values) => new ByteReader(values.SelectMany(v => new[] { (byte)v.Length }.Concat(v)).ToArray());
+
+		static string Values(ITraceEvent traceEvent)
+		{
+			var data = new ByteReader(traceEvent.Data);
+			var values = ((TracepointSchema)((TraceEventSource)traceEvent.Tracepoint).Schema).ReadRecords(ref data, false);
+			return string.Concat(values.Records.Select(r => r.Spec.Prefix + r.ToValueNode()));
+		}
+
+		[Fact]
+		public void TracepointHitsAreRecordedReadBackAndNavigated()
+		{
+			string[] source = { "\tGIGATRACEPOINT(\"loop\", 1, \"i=%d, sum=%x\", i, sum); // each pass", "\ti++;" };
+			var tracepoint = Tracepoint.Parse(source, 11, null);
+			Assert.Equal(("\"loop\"", "1", "i=%d, sum=%x"), (tracepoint.NameSegment.Text, tracepoint.IndexName, tracepoint.FormatText));
+			Assert.Equal(new[] { "i", "sum" }, tracepoint.ArgumentTexts);
+			var schema = TracepointSchema.FromExpressions(source, "loop", null);
+			Assert.Equal(new[] { TracepointSchema.ValueKind.Default, TracepointSchema.ValueKind.Hexadecimal }, schema.Variables.Select(v => v.Kind).ToArray());
+
+			string path = Path.Combine(folder, "run.trace");
+			using (var writer = new TraceFileWriter2(path, null, new IndexRange(0, 255), 4, null, null, null, null))
+			{
+				var group = (TraceFileWriter2.TracepointGroup)writer.AddTracepoint(new PersistentTracepointLocation("main.c", null, "12"), "loop", TracepointTypeIcon.SourceLine);
+				var physical = (TraceFileWriter2.PhysicalTracepoint)group.CreatePhysicalTracepoint(new SourceLocation3("/src/main.c", 11), null, schema, null);
+				for (int i = 0; i < 10; i++)
+					physical.Write(new[] { Pack(BitConverter.GetBytes(i), BitConverter.GetBytes(i * i)) });
+				writer.Close();
+				writer.SaveViewState(new TraceViewingPreferences());
+			}
+
+			using (var reader = new TraceFileReader(path, null, new StoredSchemaParser()))
+			using (var session = new TraceViewingSession(reader, new Dispatcher(), false, 3, null))
+			{
+				Assert.Equal(10, reader.Count);
+				var group = reader.Frames.Single();
+				Assert.Equal(("loop", 10, "main.c:12"), (group.Name, group.EventCount, group.Tracepoints.Single().SourceLocation.ToString()));
+				Assert.NotNull(reader.LoadViewState().Preferences);
+
+				var initial = session.InitialEvent;
+				Assert.Equal("i=3, sum=0x9", Values(initial));
+				var navigator = session.Navigator;
+				navigator.SetSelectedEvents(GreekStage.InitialSelection, false, initial);
+				Assert.Equal("4/10 events", navigator.CurrentEventLabel);
+				Assert.Same(group, navigator.SelectedTracepoints.Single());
+				Assert.True(navigator.Navigate(OnOffState.StackPointerView, PowerState.MoveNext));
+				Assert.Equal("i=4, sum=0x10", Values(navigator.SelectedEvents.Single()));
+				Assert.Equal(10, session.IterateAllEvents().Size);
+			}
+		}
+
+		[Fact]
+		public void ReplaySessionSavesWatchedSeriesThatReplayAndExportToCsv()
+		{
+			var dispatcher = new SynchronousDispatcher(null);
+			var graphPreferences = new ValueHolder<DebuggerGraphPreferences>();
+			var watchPreferences = new ValueHolder<LiveWatchPreferences>();
+			var saved = new MemoryStream();
+			using (var session = new ReplaySession(dispatcher, graphPreferences, watchPreferences, null))
+			{
+				var counter = session.SubscribeToVariable("counter", out IRowSource counterSeries);
+				var temperature = session.SubscribeToVariable("temperature", out IRowSource temperatureSeries);
+				for (int i = 0; i < 5; i++)
+				{
+					counter.Attach(ScalarValue.CreateInteger((ulong)i, 32, true, false));
+					if (i % 2 == 0)
+						temperature.Attach(ScalarValue.FromDouble(20.5 + i));
+					Thread.Sleep(5);
+				}
+				Assert.Equal(5, counterSeries.RowCount);
+				string csv = Path.Combine(folder, "series.csv");
+				new SeriesCsvExporter(new[] { (IRowSourceEx)counterSeries, (IRowSourceEx)temperatureSeries }, new PortableValueFormattingOptions()).WriteCsv(csv);
+				var rows = File.ReadAllLines(csv).Select(l => l.Split(',')).ToArray();
+				Assert.Equal(new[] { "Time", "counter", "temperature" }, rows[0]);
+				Assert.Equal(new[] { "0", "" }, rows[1].Skip(1));
+				Assert.Equal(new[] { "0", "1", "2", "3", "4" }, rows.Skip(1).Select(r => r[1]).Distinct());
+				Assert.Equal(new[] { "", "20.5", "22.5", "24.5" }, rows.Skip(1).Select(r => r[2]).Distinct());
+				Assert.Equal(rows.Skip(1).Select(r => double.Parse(r[0])).OrderBy(t => t), rows.Skip(1).Select(r => double.Parse(r[0])));
+				session.Save(saved);
+			}
+			Assert.Equal(new[] { "counter", "temperature" }, ReplaySession.ReadExpressionNames(new MemoryStream(saved.ToArray())));
+
+			using (var session = new ReplaySession(dispatcher, graphPreferences, watchPreferences, new MemoryStream(saved.ToArray())))
+			{
+				session.SubscribeToVariable("counter", out IRowSource counter);
+				session.SubscribeToVariable("temperature", out IRowSource temperature);
+				var counterSeries = (IRowSourceEx)counter;
+				var temperatureSeries = (IRowSourceEx)temperature;
+				// The replayed samples, then the gap marker that a new subscription adds after them.
+				Assert.Equal(new[] { "0", "1", "2", "3", "4", "NaN" }, Enumerable.Range(0, counterSeries.RowCount).Select(i => counterSeries.GetOffset(i).ToString()));
+				Assert.Equal(new[] { "20.5", "22.5", "24.5", "NaN" }, Enumerable.Range(0, temperatureSeries.RowCount).Select(i => temperatureSeries.GetOffset(i).ToString()));
+			}
+		}
+
+		[Fact]
+		public void ExpressionIndexBuiltDuringATraceLoadsBackAsTheGlobalIndex()
+		{
+			var builder = new ExpressionIndexBuilder();
+			var state = new ExpressionErrorResult("state", "", null, TraceEventFlags.None) { FullName = "state", Type = "struct S" };
+			var count = new ExpressionErrorResult("count", "", null, TraceEventFlags.None) { FullName = "state.count", Type = "int" };
+			var mapping = builder.CreateMapping(null);
+			var stateId = mapping.Diff(state, null);
+			var countId = mapping.Diff(count, state);
+			Assert.Equal(countId, mapping.Diff(count, state));
+			mapping.SetRangeEnd(4);
+			var stored = new MemoryStream();
+			builder.Save(stored);
+
+			var index = GlobalExpressionIndex.Load(new MemoryStream(stored.ToArray()));
+			var info = index.CreateBinding(countId);
+			Assert.Equal((4, "int", "state.count"), (info.TraceEventNumber, info.Type, info.Expression.FullName));
+			Assert.Equal("state", index.GetItem(info.Expression.ParentExpressionId).FullName);
+			Assert.Equal(-1, index.GetItem(index.CreateBinding(stateId).ExpressionId).ParentExpressionId);
+			Assert.Equal(default(ExpressionSnapshotInfo), index.CreateBinding(new ExpressionSnapshotID(3)));
+		}
+	}
+}
