@@ -27,7 +27,8 @@ public static class SymbolCompiler
 	}
 
 	/// <summary>
-	/// Without keepRows only the file filter is filled and the result holds no rows.
+	/// Without keepRows only the file filter is filled and no compiled symbols are given, so the
+	/// unit's table stays one that the symbol cache can save.
 	/// </summary>
 	public static CompiledSymbols Compile(ScanState2 state, Stream stream, bool keepRows, ref bool[] fileFilter)
 	{
@@ -40,6 +41,6 @@ public static class SymbolCompiler
 			if (keepRows)
 				rows.Add(new LineRow { Address = record.Address, FileIndex = record.FileIndex, Line = record.Line, IsStatement = record.IsStatement, EndsSequence = kind == LineProgramRunner.LineCallbacks.LineRecordKind.EndSequence });
 		});
-		return new CompiledSymbols(rows.ToArray());
+		return keepRows ? new CompiledSymbols(rows.ToArray()) : null;
 	}
 }

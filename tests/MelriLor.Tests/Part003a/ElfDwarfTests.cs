@@ -109,7 +109,8 @@ int other(int y)
 		{
 			using (var file = new DwarfElfFile(executable))
 			{
-				ViewFlags view = ViewFlags.Enabled | ViewFlags.Selected;
+				// The view of a full load in DwarfUnitCache, which keeps the used files of the line programs.
+				ViewFlags view = ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Hidden | ViewFlags.ReadOnly | ViewFlags.Modified | ViewFlags.Pinned | ViewFlags.Dirty;
 				SymbolTable2 table = BuildTable(file, view);
 				var cache = new MemoryStream();
 				table.Save(cache, view, 42);
