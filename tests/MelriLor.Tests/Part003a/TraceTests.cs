@@ -58,6 +58,7 @@ namespace MelriLor.Tests.Part003a
 				for (int i = 0; i < 10; i++)
 					physical.Write(new[] { Pack(BitConverter.GetBytes(i), BitConverter.GetBytes(i * i)) });
 				writer.Close();
+				writer.GetEventDescription(5, true).IsFavorite = true;
 				writer.SaveViewState(new TraceViewingPreferences());
 			}
 
@@ -78,6 +79,7 @@ namespace MelriLor.Tests.Part003a
 				Assert.True(navigator.Navigate(OnOffState.StackPointerView, PowerState.MoveNext));
 				Assert.Equal("i=4, sum=0x10", Values(navigator.SelectedEvents.Single()));
 				Assert.Equal(10, session.IterateAllEvents().Size);
+				Assert.Equal(new[] { 5 }, Enumerable.Range(0, 10).Where(i => reader.GetEventDescription(i, false)?.IsFavorite == true));
 			}
 		}
 
