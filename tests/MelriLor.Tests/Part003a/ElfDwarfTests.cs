@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace MelriLor.Tests.Part003a
@@ -37,6 +38,21 @@ int other(int y)
 	return twice(y) + 1;
 }
 ";
+		const string BareSource = @"int counter;
+
+int add(int a, int b)
+{
+	int sum = a + b;
+	return sum;
+}
+
+void _start(void)
+{
+	counter = add(2, 3);
+	for (;;)
+		;
+}
+";
 		readonly NativeBuild build = new NativeBuild();
 		readonly string executable;
 		readonly DwarfSymbolLocator locator = new DwarfSymbolLocator();
@@ -55,11 +71,15 @@ int other(int y)
 
 		SymbolTable2 BuildTable(DwarfElfFile file, ViewFlags view) => file.BuildSymbolTable(AccessLevel.Public, view, SymbolFilter.All, locator, null);
 
-		[Fact]
-		public void ElfAndDwarfGiveSectionsSymbolsUnitsFunctionsLinesAndFrameRules()
+		/// <summary>
+		/// Reads a program as the program does: its sections, the symbol and the debug info entry of
+		/// add (declared at declLine), the address of bodyLine, and the frame rules of add.
+		/// </summary>
+		void AssertReads(string program, string source, bool bigEndian, int units, int declLine, int bodyLine)
 		{
-			using (var file = new DwarfElfFile(executable))
+			using (var file = new DwarfElfFile(program))
 			{
+				Assert.Equal(bigEndian, file.IsBigEndian);
 				var sectionNames = file.Sections.Select(s => s.SectionName).ToList();
 				Assert.Contains(".text", sectionNames);
 				Assert.Contains(".debug_info", sectionNames);
@@ -67,22 +87,22 @@ int other(int y)
 
 				ElfSymbol add = file.GetSymbols(SymbolFilter.Default).Single(s => s.Name == "add");
 				Assert.NotEqual(0UL, add.Size);
-				Assert.Equal(2, file.ReadCompilationUnits().Length);
+				Assert.Equal(units, file.ReadCompilationUnits().Length);
 
 				// Address → function: an address inside add finds add and where its debug info declares it.
 				SymbolTable2 table = BuildTable(file, ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Modified);
-				Assert.Equal(2, table.Dwarf.Units.Length);
+				Assert.Equal(units, table.Dwarf.Units.Length);
 				FunctionSymbol function = table.FindSymbol(add.ValueAddress + add.Size - 1).Function;
 				Assert.Equal("add", function.Name);
-				Assert.Equal("prog.c", Path.GetFileName(function.FileName));
-				Assert.Equal(5, function.Line);
+				Assert.Equal(source, Path.GetFileName(function.FileName));
+				Assert.Equal(declLine, function.Line);
 
 				// Line → address through the line program, checked against binutils' addr2line.
-				var match = locator.FindSymbolsByName(file, table, new FunctionSymbol(null, Path.Combine(build.Folder, "prog.c"), 8, 0, 0)).Single();
+				var match = locator.FindSymbolsByName(file, table, new FunctionSymbol(null, Path.Combine(build.Folder, source), bodyLine, 0, 0)).Single();
 				Assert.Equal(add.ValueAddress, match.Symbol.Address);
-				Assert.Equal(8, match.Line);
-				string line = build.Run("addr2line", "-e prog 0x" + (match.Symbol.Address + match.Offset).ToString("x")).Trim();
-				Assert.Equal("prog.c:8", Path.GetFileName(line));
+				Assert.Equal(bodyLine, match.Line);
+				string line = build.Run("addr2line", "-e " + Path.GetFileName(program) + " 0x" + (match.Symbol.Address + match.Offset).ToString("x")).Trim();
+				Assert.Equal(source + ":" + bodyLine, Path.GetFileName(line));
 
 				// Frame rules: the FDE of add covers it; the CFA moves in the prologue and is back at the return.
 				UnwindTable unwind = locator.FindCallFrameInfo(file, table.Dwarf.Units[0].Header.AddressSize);
@@ -102,6 +122,37 @@ int other(int y)
 				Assert.Equal(Cfa(fde.InitialLocation), Cfa(fde.AddressEnd - 1));
 			}
 			Assert.Empty(errors);
+		}
+
+		[Fact]
+		public void ElfAndDwarfGiveSectionsSymbolsUnitsFunctionsLinesAndFrameRules()
+		{
+			AssertReads(executable, "prog.c", false, 2, 5, 8);
+		}
+
+		/// <summary>
+		/// The 32-bit ELF layouts of the machine's own architecture, in both byte orders where gcc
+		/// has them: compiled without a C library and linked by ld.
+		/// </summary>
+		public static IEnumerable<object[]> ThirtyTwoBitTargets()
+		{
+			if (RuntimeInformation.OSArchitecture == Architecture.Arm64)
+			{
+				yield return new object[] { "-mabi=ilp32", "aarch64linux32", false };
+				yield return new object[] { "-mabi=ilp32 -mbig-endian", "aarch64elf32b", true };
+			}
+			else
+				yield return new object[] { "-m32", "elf_i386", false };
+		}
+
+		[Theory]
+		[MemberData(nameof(ThirtyTwoBitTargets))]
+		public void ThirtyTwoBitAndBigEndianElfFilesAreReadAlike(string compilerFlags, string linkerEmulation, bool bigEndian)
+		{
+			build.Write("bare.c", BareSource);
+			build.Run("gcc", compilerFlags + " -g -O0 -fno-unwind-tables -fno-asynchronous-unwind-tables -ffreestanding -c bare.c -o bare.o");
+			build.Run("ld", "-m " + linkerEmulation + " -e _start -o bare bare.o");
+			AssertReads(Path.Combine(build.Folder, "bare"), "bare.c", bigEndian, 1, 3, 6);
 		}
 
 		[Fact]
