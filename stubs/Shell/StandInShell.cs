@@ -44,11 +44,20 @@ public class StandInShell
 	public IPortableProjectHost[] Start()
 	{
 		PortableHosts = Core.AttachPlugins<IPortableProjectHost>();
-		Packages = ComponentRegistry.GetLoadableTypes(typeof(StandInShell).Assembly)
+		LoadPackages();
+		return PortableHosts;
+	}
+
+	/// <summary>
+	/// The package providers stand apart from the plug-in hosts: they are made from their
+	/// attribute alone.
+	/// </summary>
+	public VisualGDB.Interfaces.IUserApplicationPackage[] LoadPackages()
+	{
+		return Packages = ComponentRegistry.GetLoadableTypes(typeof(StandInShell).Assembly)
 			.Where(t => t.GetCustomAttributes(typeof(VisualGDB.Interfaces.UserApplicationPackageAttribute), false).Length > 0)
 			.Select(t => (VisualGDB.Interfaces.IUserApplicationPackage)Activator.CreateInstance(t))
 			.ToArray();
-		return PortableHosts;
 	}
 
 	public IPortableProject OpenProject(string settingsFile) => Services.OpenProject(settingsFile);

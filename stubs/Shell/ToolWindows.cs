@@ -8,15 +8,16 @@ using System.Windows.Controls;
 namespace Dravidor.DockingFramework
 {
 	/// <summary>
-	/// Where a tool window docks: a side of the main window, then a share of that side.
+	/// Where a tool window docks: a side of the main window, then a share of that side. The sides
+	/// are WPF's Dock values, kept boxed so that loading this class does not load WPF.
 	/// </summary>
 	public class DockableObjectLocation
 	{
-		public readonly Dock Side;
-		public readonly Dock? SubSide;
+		public readonly Enum Side;
+		public readonly Enum SubSide;
 		public readonly double Share;
 
-		DockableObjectLocation(Dock side, Dock? subSide, double share)
+		DockableObjectLocation(Enum side, Enum subSide, double share)
 		{
 			Side = side;
 			SubSide = subSide;

@@ -61,36 +61,6 @@ namespace MelriLor.Tests.Part001
 			}
 		}
 
-		[Fact]
-		public void SettingsAndTheProviderOfNewCMakeProjects()
-		{
-			using (var fixture = new ShellFixture())
-			{
-				var settings = (ManagedVisualGDBSettings)fixture.Host.Settings;
-				settings.Save();
-				Assert.True(File.Exists(Path.Combine(fixture.Root, "config", "VisualGDBSettings.tree")));
-
-				var provider = (XilinxVitisProjectProvider)fixture.Shell.Packages.Single();
-				string esp = Path.Combine(fixture.Root, "blink");
-				Directory.CreateDirectory(esp);
-				File.WriteAllText(Path.Combine(esp, "CMakeLists.txt"), "include($ENV{IDF_PATH}/tools/cmake/project.cmake)\nproject(blink)\n");
-				var espSettings = provider.CreateProjectSettings(new CMakeProjectOpenContext { ProjectDirectory = esp });
-				Assert.Equal(Path.Combine(esp, "blink.vgdbcmake"), espSettings.FileName);
-				Assert.Equal("com.dravidor.arm.portable.openocd.esp32", ((EmbeddedDebugSubsystemSettings)espSettings.Debug).DebugMethod.ID);
-
-				string plain = Path.Combine(fixture.Root, "plain");
-				Directory.CreateDirectory(plain);
-				var plainSettings = provider.CreateProjectSettings(new CMakeProjectOpenContext { ProjectDirectory = plain });
-				Assert.Equal("arm-none-eabi", plainSettings.Build.ToolchainID);
-				Assert.Equal("com.dravidor.arm.portable.openocd", ((EmbeddedDebugSubsystemSettings)plainSettings.Debug).DebugMethod.ID);
-
-				var methods = new System.Collections.Generic.List<BSPEngine.LoadedBSP.LoadedDebugMethod>();
-				provider.LoadDebugMethods(null, methods);
-				Assert.Equal(new[] { "com.dravidor.arm.portable.openocd", "com.dravidor.arm.portable.openocd.esp32", "com.dravidor.arm.portable.segger" }, methods.Select(m => m.ID).ToArray());
-				Assert.IsType<ESP8266DebugPackage.ESP32DebugController>(methods[1].Controller);
-			}
-		}
-
 		class RerunRequest : IRerunActionDescriptor
 		{
 			public RerunRequest(string projectFile)

@@ -4,7 +4,8 @@ using System.IO;
 namespace MelriLor.Tests.Part001
 {
 	/// <summary>
-	/// The stand-in shell with the plug-in started in it, and a small CMake project on disk.
+	/// The stand-in shell, with the plug-in started in it unless startPlugin is false (its start
+	/// docks tool windows with WPF's Dock), and a small CMake project on disk.
 	/// </summary>
 	sealed class ShellFixture : IDisposable
 	{
@@ -12,11 +13,12 @@ namespace MelriLor.Tests.Part001
 		public readonly StandInShell Shell;
 		public readonly PortableHost Host;
 
-		public ShellFixture()
+		public ShellFixture(bool startPlugin = true)
 		{
 			Directory.CreateDirectory(Root);
 			Shell = new StandInShell(Path.Combine(Root, "config"));
-			Host = (PortableHost)Shell.Start()[0];
+			if (startPlugin)
+				Host = (PortableHost)Shell.Start()[0];
 		}
 
 		public string ProjectDirectory => Path.Combine(Root, "demo");
@@ -27,6 +29,12 @@ namespace MelriLor.Tests.Part001
 		/// Writes a C program, its CMakeLists.txt and the project's settings file.
 		/// </summary>
 		public VisualGDBProject OpenProject()
+		{
+			WriteProject();
+			return (VisualGDBProject)Shell.OpenProject(SettingsFile);
+		}
+
+		public void WriteProject()
 		{
 			Directory.CreateDirectory(ProjectDirectory);
 			File.WriteAllText(Path.Combine(ProjectDirectory, "CMakeLists.txt"), "cmake_minimum_required(VERSION 3.10)\nproject(demo C)\nadd_executable(demo main.c)\n");
@@ -42,7 +50,6 @@ namespace MelriLor.Tests.Part001
 	</Build>
 </VisualGDBProjectSettings2>
 ");
-			return (VisualGDBProject)Shell.OpenProject(SettingsFile);
 		}
 
 		public void Dispose()

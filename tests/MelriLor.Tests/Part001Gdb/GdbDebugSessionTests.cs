@@ -83,13 +83,17 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 	}
 
+	/// <summary>
+	/// The project that creates the session comes from the plug-in's start, which docks tool
+	/// windows with WPF's Dock: those tests need WPF.
+	/// </summary>
 	[Collection("Part001 shell")]
-	[Trait("Needs", "WPF")]
 	public class GdbDebugSessionTests
 	{
 		static string Text(IExpressionValue value) => value.Value.Format(new PortableValueFormattingOptions { PrimaryRadix = 10 });
 
 		[Fact]
+		[Trait("Needs", "WPF")]
 		public void AProjectsSessionHitsASourceBreakpointWithItsThreadAndStack()
 		{
 			using (var target = new DebuggedProject())
@@ -105,6 +109,7 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 
 		[Fact]
+		[Trait("Needs", "WPF")]
 		public void SteppingConditionsHitCountsAndDataBreakpoints()
 		{
 			using (var target = new DebuggedProject())
@@ -139,6 +144,7 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 
 		[Fact]
+		[Trait("Needs", "WPF")]
 		public void LocalsStructChildrenAndConvenienceVariables()
 		{
 			using (var target = new DebuggedProject())
@@ -165,6 +171,7 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 
 		[Fact]
+		[Trait("Needs", "WPF")]
 		public void MemoryAndTheDisassemblyAroundTheStopWithSymbolsAndLines()
 		{
 			using (var target = new DebuggedProject())
@@ -190,6 +197,7 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 
 		[Fact]
+		[Trait("Needs", "WPF")]
 		public void TheExitAndItsCodeAreReportedWithTheGdbLog()
 		{
 			using (var target = new DebuggedProject())
@@ -215,7 +223,6 @@ namespace MelriLor.Tests.Part001Gdb
 		}
 	}
 
-	[Trait("Needs", "WPF")]
 	public class LiveWatchSessionTests : IDisposable
 	{
 		readonly GdbTarget target = new GdbTarget();
@@ -233,18 +240,15 @@ namespace MelriLor.Tests.Part001Gdb
 				live.Initialize(session.SessionWrapper);
 				var counter = (LiveWatchViewModel)live.EvaluateExpression(new WatchExpressionRequest("counter"), VariableFlags.None);
 				counter.RequestedFields = TreeItemRequestedFields.ItemVisible;
-				Thread.Sleep(500);
-				Assert.Equal("0", counter.StringValue);
+				Assert.True(SpinWait.SpinUntil(() => counter.StringValue == "0", 10000), counter.StringValue);
 
 				session.CreateBreakpoint(new BreakpointSpec.Source(new RawSourceLocation(new RawSourceFilePath(target.Source), target.Line("DONE")), target.Source));
 				session.Continue();
 				target.NextStop();
-				Thread.Sleep(500);
-				Assert.Equal("5", counter.StringValue);
+				Assert.True(SpinWait.SpinUntil(() => counter.StringValue == "5", 10000), counter.StringValue);
 
 				session.Continue();
-				Thread.Sleep(1000);
-				Assert.True(int.Parse(counter.StringValue) > 5);
+				Assert.True(SpinWait.SpinUntil(() => int.TryParse(counter.StringValue, out int value) && value > 5, 10000), counter.StringValue);
 			}
 		}
 	}

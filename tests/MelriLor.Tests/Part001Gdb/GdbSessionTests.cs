@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using VisualGDBExpressions;
 using VisualGDBExtensibility;
+using ZalmeZa.Debugging;
+using ZalmeZa.Documents;
 using Xunit;
 
 namespace MelriLor.Tests.Part001Gdb
@@ -126,6 +128,44 @@ namespace MelriLor.Tests.Part001Gdb
 			Assert.Equal(3, instructions.Length);
 			Assert.Equal(pc, instructions[0].StackPointer);
 			Assert.True(instructions[1].StackPointer > pc);
+		}
+
+		/// <summary>
+		/// The instructions before the stop and their annotation, as GdbDebugSession asks
+		/// DisassemblyReader for them with the session's process.
+		/// </summary>
+		[Fact]
+		public void TheInstructionsBeforeTheStopAreAnnotatedWithTheirSymbolAndLines()
+		{
+			GdbSession session = StartAt("SQUARE");
+			GdbProcess process = session.SessionWrapper.GetProcess();
+			Assert.True(process.TryEvaluateULong("$pc", out ulong pc, 1, 0));
+			InstructionWindow before = DisassemblyReader.GetInstructionWindow(process, pc, StackTraceExtractionMode.CheckLargeAlignedStackFrames, 10);
+			Assert.NotEmpty(before.Lines);
+			Assert.All(before.Lines, l => Assert.True(l.Address < pc));
+			AnnotatedLine[] annotated = DisassemblyReader.AnnotateSourceLocations(process, before.Lines, SourceMappingOptions.ClosestSymbol | SourceMappingOptions.DebugSymbols, file => new DocumentPath(session.MapToHostPath(file), null, null));
+			Assert.All(annotated, a => Assert.Equal("square", a.FunctionName));
+			Assert.Equal(0UL, annotated[0].OffsetInFunction);
+			Assert.Contains(annotated, a => a.CodeLocation.File.FullPath == target.Source);
+		}
+
+		/// <summary>
+		/// Display values as GdbDebugSession builds them from the session's expressions.
+		/// </summary>
+		[Fact]
+		public void ExpressionNodesShowAStringAsTextAPointerAsBytesAndAStructAsExpandable()
+		{
+			GdbSession session = StartAt("SQUARE");
+			ExpressionEvaluatorStateProvider context = session.CreateExpressionContext(session.GetThread(1).GetStackFrames(StackFrameOptions.None, 0, 1, null)[0]);
+			IGeneralFormattableData message = ExpressionNode.Build(context.CreateExpression("message", 10, null, null), context, null).Value;
+			Assert.Equal("hello", Assert.IsType<ExpressionNode.TextViewDetail>(message.AvailableDetails[0]).Load(null));
+
+			IGeneralFormattableData pointer = ExpressionNode.Build(context.CreateExpression("&counter", 10, null, null), context, null).Value;
+			Assert.IsType<ExpressionNode.BytesViewDetail>(Assert.Single(pointer.AvailableDetails));
+
+			IGeneralFormattableData origin = ExpressionNode.Build(context.CreateExpression("origin", 10, null, null), context, null).Value;
+			Assert.Equal(FormattableKnownValueFlags.Expandable | FormattableKnownValueFlags.HasChildren, origin.Flags & (FormattableKnownValueFlags.Expandable | FormattableKnownValueFlags.HasChildren));
+			Assert.Empty(origin.AvailableDetails);
 		}
 
 		[Fact]
