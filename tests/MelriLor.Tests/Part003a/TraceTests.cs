@@ -19,13 +19,25 @@ namespace MelriLor.Tests.Part003a
 
 		/// <summary>
 		/// What the reader's caller hands in to read the tracepoint configuration stored with each
-		/// tracepoint: the style byte that TracepointSchema.ApplyStyle writes, then the schema.
+		/// tracepoint: the style byte that TracepointSchema and WatchExpressionFactory write, then
+		/// the schema.
 		/// </summary>
 		class StoredSchemaParser : IRequestParser
 		{
 			public IQueueWriter Parse(ref BinaryCursor cursor, ProviderAdapters.EncodedTextReader reader) => throw new NotSupportedException();
 
-			public IStyleApplier ParseAhead(ref BinaryCursor cursor, ProviderAdapters.EncodedTextReader reader) => cursor.ReadByte() == 1 ? TracepointSchema.Deserialize(ref cursor, reader) : null;
+			public IStyleApplier ParseAhead(ref BinaryCursor cursor, ProviderAdapters.EncodedTextReader reader)
+			{
+				switch (cursor.ReadByte())
+				{
+					case 1:
+						return TracepointSchema.Deserialize(ref cursor, reader);
+					case 2:
+						return new WatchExpressionFactory();
+					default:
+						return null;
+				}
+			}
 		}
 
 		/// <summary>
@@ -127,25 +139,49 @@ namespace MelriLor.Tests.Part003a
 		}
 
 		[Fact]
-		public void ExpressionIndexBuiltDuringATraceLoadsBackAsTheGlobalIndex()
+		public void WatchSnapshotsRecordedInATraceReplayThroughTheirExpressionIndex()
 		{
-			var builder = new ExpressionIndexBuilder();
-			var state = new ExpressionErrorResult("state", "", null, TraceEventFlags.None) { FullName = "state", Type = "struct S" };
-			var count = new ExpressionErrorResult("count", "", null, TraceEventFlags.None) { FullName = "state.count", Type = "int" };
-			var mapping = builder.CreateMapping(null);
-			var stateId = mapping.Diff(state, null);
-			var countId = mapping.Diff(count, state);
-			Assert.Equal(countId, mapping.Diff(count, state));
-			mapping.SetRangeEnd(4);
-			var stored = new MemoryStream();
-			builder.Save(stored);
+			// A watched structure with one field, as the debugger hands it over when the program stops.
+			var count = new ExpressionErrorResult("count", new WrappedScalarValue(ScalarValue.CreateInteger(7, 32, true, false))) { FullName = "state.count", Type = "int" };
+			var state = new ExpressionErrorResult("state", new TextValue("{...}", TraceEventFlags.Call), new IDebugNode[] { count }) { FullName = "state", Type = "struct S" };
+			var index = new ExpressionIndexBuilder();
+			var mapping = index.CreateMapping(null);
+			var snapshot = new TraceCodec.ExpressionSnapshot(TraceCodec.BuildValueNode(state, null, new PortableValueFormattingOptions(), mapping), 0, 0);
+			var stop = new TraceCodec.ThreadsReport
+			{
+				Threads = new[] { new TraceCodec.ThreadInfo { ThreadName = "1", DisplayName = "main thread", Frames = new[] { new TraceCodec.FrameInfo { ModuleName = "prog", FileId = 1, Line = 11, FunctionName = "main" } } } },
+			};
+			var packet = new MemoryStream();
+			var packetWriter = new PrimitiveWriter(packet, false);
+			stop.WriteThreadsReport(packetWriter, new[] { snapshot });
 
-			var index = GlobalExpressionIndex.Load(new MemoryStream(stored.ToArray()));
-			var info = index.CreateBinding(countId);
-			Assert.Equal((4, "int", "state.count"), (info.TraceEventNumber, info.Type, info.Expression.FullName));
-			Assert.Equal("state", index.GetItem(info.Expression.ParentExpressionId).FullName);
-			Assert.Equal(-1, index.GetItem(index.CreateBinding(stateId).ExpressionId).ParentExpressionId);
-			Assert.Equal(default(ExpressionSnapshotInfo), index.CreateBinding(new ExpressionSnapshotID(3)));
+			string path = Path.Combine(folder, "watch.trace");
+			var storedIndex = new MemoryStream();
+			using (var writer = new TraceFileWriter2(path, null, new IndexRange(0, 255), 0, null, null, null, null))
+			{
+				var group = (TraceFileWriter2.TracepointGroup)writer.AddTracepoint(new PersistentTracepointLocation("main.c", null, "12"), "stop", TracepointTypeIcon.SourceLine);
+				var physical = (TraceFileWriter2.PhysicalTracepoint)group.CreatePhysicalTracepoint(new SourceLocation3("/src/main.c", 11), null, new WatchExpressionFactory(), null);
+				mapping.SetRangeEnd(physical.Write(new[] { new ByteReader(packet.ToArray()) }));
+				writer.Close();
+			}
+			index.Save(storedIndex);
+
+			using (var reader = new TraceFileReader(path, null, new StoredSchemaParser()))
+			{
+				var recorded = TraceNavigator.CreateEventAt(reader, 0);
+				var data = new ByteReader(recorded.Data);
+				var resolved = ((ITracepointResolver)((TraceEventSource)recorded.Tracepoint).Schema).ResolveTracepoint(recorded.Tracepoint, ref data, GlobalExpressionIndex.Load(new MemoryStream(storedIndex.ToArray())));
+				Assert.Equal("main", resolved.Snapshot.Threads.Single().Frames.Single().FunctionName);
+
+				var replayed = resolved.Variables.Locate(0, 0).Evaluate(new WatchExpressionRequest("state"), PermissionFlags.None);
+				var field = replayed.Children.Items.Single();
+				Assert.Equal(("count", "state.count", "int", "7"), (field.Name, field.FullName, field.Type, field.Value.Format(new PortableValueFormattingOptions())));
+				Assert.Equal("struct S", replayed.Type);
+				var key = resolved.Variables.FindKey(mapping.Diff(count, state)).Value;
+				Assert.Equal("state", key.Name);
+				Assert.Equal(new[] { "count" }, key.Frames);
+				Assert.Equal(0, GlobalExpressionIndex.Load(new MemoryStream(storedIndex.ToArray())).CreateBinding(mapping.Diff(count, state)).TraceEventNumber);
+			}
 		}
 	}
 }
