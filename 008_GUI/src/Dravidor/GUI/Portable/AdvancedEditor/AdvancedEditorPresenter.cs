@@ -2161,7 +2161,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     var chord = a2 as KeyboardEventArgs.KeyChord;
                     // A plain Enter becomes the text input "\n". When a shortcut map exists, every
-                    // other chord goes only to that map and never reaches KeyRouting.
+                    // other chord goes only to that map and never reaches KeyboardHandler.
                     if (chord != null && chord.Key == PortableKeyCode.Enter && chord.Modifiers == PortableKeyModifiers.None)
                     {
                         HandleKeyEvent(new KeyboardEventArgs.TextInputEvent("\n"));
@@ -2194,7 +2194,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 return;
             if (a2 is KeyboardEventArgs.KeyChord chord)
             {
-                if (KeyRouting.TryRouteKey(chord, target))
+                if (KeyboardHandler.TryHandleKey(chord.WithoutLeftRight(), target))
                     chord.SetHandled(true);
             }
             else if (a2 is KeyboardEventArgs.TextInputEvent input)
