@@ -363,8 +363,10 @@ public enum ToggleKind
 {
     Button = 0,
     Checkbox = 1,
-    NothingChanged = 2,
-    RequiresNextCharacter = 3,
+    // The hex editor tests its typing result as a flag: nothing set, or the bit that moves the
+    // caret on to the next cell.
+    NothingChanged = 0,
+    RequiresNextCharacter = 2,
 }
 
 [Flags]

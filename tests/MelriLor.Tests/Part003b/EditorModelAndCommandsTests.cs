@@ -1,0 +1,45 @@
+using System.IO;
+using ZalmeZa.Editor;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Hex;
+using Xunit;
+
+namespace MelriLor.Tests.Part003b
+{
+	public class EditorModelAndCommandsTests
+	{
+		class TextClipboard : INamedItem2
+		{
+			public string Title { get; set; }
+		}
+
+		[Fact]
+		public void CommandTargetsEditTextAndHexDocuments()
+		{
+			var text = new TextDocument("a\n\tb\nc");
+			var editor = new EditorDocument(null, text, true, null, null);
+			var clipboard = new TextClipboard();
+			var target = new EditorCommandTarget(editor, editor.Presenter, null, clipboard, null);
+			editor.Editor2.Caret = new SourceCoordinates(1, 1);
+			target.Editing.CopyToClipboard(null, true);
+			Assert.Equal("\tb\n", clipboard.Title);
+			Assert.Equal("a\nc", text.Text);
+			editor.Editor2.Caret = new SourceCoordinates(0, 0);
+			target.Editing.PasteFromClipboard(null);
+			Assert.Equal("\tb\na\nc", text.Text);
+			target.Editing.SelectAll(null);
+			target.Editing.HandleTab(null, false);
+			Assert.Equal("\t\tb\n\ta\n\tc", text.Text);
+
+			var bytes = new MemoryStream(new byte[] { 0x10, 0x20, 0x30 });
+			var hex = new HexEditor(null, new StreamDocument(bytes, true), false);
+			hex.Presenter.Position.ApplyScroll(new StepCounter(100, 1, 0));
+			var hexTarget = new HexEditorCommandTarget(hex, hex.Presenter);
+			hex.Caret = new TextPosition(hex.Presenter.Position.Anchor, null, 0);
+			hexTarget.Editing.ProcessTypedText(null, "a");
+			hexTarget.Editing.ProcessTypedText(null, "B");
+			hexTarget.Editing.ProcessTypedText(null, "7");
+			Assert.Equal(new byte[] { 0xAB, 0x20, 0x30 }, bytes.ToArray());
+		}
+	}
+}
