@@ -27,7 +27,7 @@ namespace MelriLor.Tests.Part003b
 			quoting.SetQuoteDetail(ns, Priority2.High);
 			quoting.SetQuoteDetail(type, Priority2.High);
 			quoting.SetQuoteDetail(type.ChildNodes.AllNodes.Last(), Priority2.Critical);
-			var request = new MergeRequest(Code.Split('\n'), "C.cs", new DocumentPath("/src/C.cs"), false, 0, null);
+			var request = new MergeRequest(Code.Split('\n'), "C.cs", new DocumentPath("/src/C.cs"), true, 0, null);
 			var quoted = quoting.Merge(outline, request);
 			// Only B is quoted whole; its namespace and class are quoted around it.
 			Assert.Equal("namespace N|{|\tclass C|\t{|\t\tint B()|\t\t{|\t\t\treturn 2;|\t\t}|\t}|}", string.Join("|", quoted.Lines));
@@ -41,6 +41,14 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("/src/C.cs", file.File.FullPath);
 			var differ = new EditSet(file.Edits).ApplyTo(Code, "C.cs");
 			Assert.Equal(Code.Replace("return 2;", "return 3;").Replace("\t\t}\n\t}", "\t\t}\n\n\t\tint D()\n\t\t{\n\t\t\treturn 4;\n\t\t}\n\t}"), differ.Modified.Text);
+
+			// An answer given as a diff of the quote: a hunk by its source line, and one found by its context lines.
+			var diff = new Snippet { Name = "C.cs", MetadataJson = "{\"id\": \"e1\", \"type\": \"patch\", \"summary\": \"B returns 5\"}", Lines = new[] { "@@12", "-\t\t\treturn 2;", "+\t\t\treturn 5;" } };
+			var context = new Snippet { Name = "C.cs", MetadataJson = "{\"id\": \"e2\", \"type\": \"patch\"}", Lines = new[] { " \t\tint B()", "-\t\t{", "+\t\t{ // B" } };
+			patches = new PatchBuilder();
+			new DiffApplier2(new[] { quoted }, new Settings()).ApplyPatches(0, new[] { diff, context }, patches, out var rejected);
+			Assert.Empty(rejected);
+			Assert.Equal(new[] { "11-12:\t\t\treturn 5;", "10-11:\t\t{ // B" }, patches.Files.Single().Edits.Select(e => e.Start + "-" + e.Limit + ":" + string.Join("|", e.NewLines)));
 		}
 	}
 }
