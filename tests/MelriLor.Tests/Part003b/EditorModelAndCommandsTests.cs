@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Hex;
@@ -40,6 +41,10 @@ namespace MelriLor.Tests.Part003b
 			hexTarget.Editing.ProcessTypedText(null, "B");
 			hexTarget.Editing.ProcessTypedText(null, "7");
 			Assert.Equal(new byte[] { 0xAB, 0x20, 0x30 }, bytes.ToArray());
+
+			var snapshot = new TokenSnapshot { FileName = "main.c", Lines = new[] { new TokenSnapshot.LineTokens(new[] { new TokenSnapshot.TokenSpan(200, 5, 0) }) }, Folds = new[] { new TokenSnapshot.FoldRegion(new SourceRange(new SourceCoordinates(1, 4), new SourceCoordinates(300, 1)), "{...}", true) } };
+			var read = TokenSnapshot.Read(new MemoryStream(new TokenSnapshot.SnapshotWrapper(snapshot, null, new TokenSnapshot.TokenTypeTable()).ToBytes()), out _);
+			Assert.Equal("main.c 200..205 (type=0) Range=(2, 5) - (301, 2), Banner={...}, IsCollapsed=True", read.FileName + " " + read.Lines.Single().Tokens.Single() + " " + read.Folds.Single());
 		}
 	}
 }

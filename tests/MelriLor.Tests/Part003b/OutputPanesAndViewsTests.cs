@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ZalmeZa.Building;
 using ZalmeZa.Parsing.BuildLog;
+using ZalmeZa.Editor.Disassembly;
 using Xunit;
 
 namespace MelriLor.Tests.Part003b
@@ -21,6 +22,11 @@ namespace MelriLor.Tests.Part003b
 
 		enum SymbolKind { Function }
 
+		class TextClipboard : INamedItem2
+		{
+			public string Title { get; set; }
+		}
+
 		class FileNode : SimpleTreeNode<FileNode>
 		{
 			public FileNode(string name, params FileNode[] children) : base(name)
@@ -28,6 +34,40 @@ namespace MelriLor.Tests.Part003b
 				foreach (var child in children)
 					Children.Add(child);
 			}
+		}
+
+		class Location : IOffsetHolder
+		{
+			public ulong? Address { get; set; }
+		}
+
+		class Instruction : ICommandSpec
+		{
+			public ulong Address { get; set; }
+			public IOffsetHolder Location => new Location { Address = Address };
+			public string MnemonicAndArguments => "add r" + (Address & 0xFF) / 4;
+			public string Hex => "e2";
+			public string Text => MnemonicAndArguments;
+			public DocumentRequest2 ToRequest() => new DocumentRequest2.AddressSource(Location);
+		}
+
+		// The debugger's side: instructions 4 bytes apart; an initial fetch starts at the address,
+		// later ones go on after it or end just before it.
+		class Debugger : IAsyncTaskSource
+		{
+			public int? Count => 4;
+			public bool IsCancelable => false;
+			public IAsyncResult2<IOffsetHolder> Query(DocumentRequest2 request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((DocumentRequest2.AddressSource)request).Anchor);
+			public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
+			{
+				ulong start = ((DocumentRequest2.AddressSource)range.Request).Anchor.Address.Value;
+				if (range.Order == SortOrder2.Ascending)
+					start += 4;
+				else if (range.Order == SortOrder2.Default)
+					start -= 4 * (ulong)range.Count;
+				return new CompletedTask<DisassemblyResult>(new DisassemblyResult(Enumerable.Range(0, range.Count).Select(i => (ICommandSpec)new Instruction { Address = start + 4 * (ulong)i }).ToArray()));
+			}
+			public IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options) => new CompletedTask<ICommandResult[]>(commands.Select(c => new ICommandResult("main.c:" + c.Address)).ToArray());
 		}
 
 		class Pane : IFocusable
@@ -60,6 +100,19 @@ namespace MelriLor.Tests.Part003b
 			log.AppendLine(new MessageSpan("cc -c main.c", ConnectionState4.Normal, default(SourceLocation)), null, null, null);
 			log.AppendLine(new MessageSpan("ld -o app main.o", ConnectionState4.Normal, default(SourceLocation)), null, null, null);
 			Assert.Equal("cc -c main.c\nld -o app main.o\n", view.DocumentText.Replace("\r\n", "\n"));
+
+			var disassembly = new DisassemblyDocument(null, new Debugger(), null, new SynchronousDispatcher(null), null);
+			var clipboard = new TextClipboard();
+			var disassemblyTarget = new DiasssemblyViewCommandTarget(disassembly, disassembly.Presenter, clipboard);
+			disassembly.UpdateView(new DocumentRequest2.AddressSource(new Location { Address = 0x1008 }), true);
+			var shown = disassembly.Presenter.EnumerateRange(null, 0, 1, false).Take(3).ToArray();
+			disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 3, false));
+			disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 3, false));
+			Assert.Equal(new[] { "0x00001008", "0x0000100C", "0x00001010" }, shown.Select(l => l.Text));
+			Assert.Equal("main.c:4108", DisassemblyView.GetInstructionInfo(shown[1]).Details.Value.Text);
+			disassembly.SelectionRange = new TextRange(new TextPosition(shown[1], null, 0), new TextPosition(shown[0], null, 0));
+			disassemblyTarget.Editing.CopyToClipboard(null, false);
+			Assert.Equal("0x00001008: add r2 e2" + System.Environment.NewLine + "0x0000100C: add r3 e2", clipboard.Title);
 
 			var tree = new FilteredTree<FileNode>();
 			tree.Nodes.Add(new FileNode("src", new FileNode("main.c"), new FileNode("util.c")));
