@@ -127,6 +127,13 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("value", completion.Items[result.BestMatch.Index].DisplayText);
 			result = completion.Search("gn", CompletionSet.SearchOptions.Default);
 			Assert.Equal("GetName", completion.Items[result.BestMatch.Index].DisplayText);
+			var hint = new CompletionSession(null, new SynchronousDispatcher(null));
+			hint.Commit(null, "printf");
+			Assert.Equal("printf", hint.Editor.GetText());
+			var notifier = new ChangeNotifier();
+			hint.Commit(notifier, null);
+			notifier.Append("(fmt");
+			Assert.Equal("(fmt", hint.Editor.GetText());
 		}
 	}
 }
