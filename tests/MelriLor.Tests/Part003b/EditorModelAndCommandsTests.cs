@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using MeldeTia.Tools;
+using ZalmeZa.Documents;
 using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Hex;
@@ -12,6 +14,35 @@ namespace MelriLor.Tests.Part003b
 		class TextClipboard : INamedItem2
 		{
 			public string Title { get; set; }
+		}
+
+		class OpenDocument : IEditorDocument
+		{
+			public OpenDocument(string path)
+			{
+				FullPath = new DocumentPath(path);
+			}
+
+			public DocumentPath FullPath { get; }
+			public ILanguageService AttachedLanguageService => null;
+			public IParseRequest AttachedSourceContext => null;
+			public bool IsUnsaved => false;
+			public ReadOptions3 StateFlags => default(ReadOptions3);
+			public event EventHandlerWithArgs<IEditorDocument> Saved;
+			public event EventHandlerWithArgs<IEditorDocument> Closed;
+			public event TypedEventHandler<IEditorDocument, DocumentPathChangedEventArgs> Renamed;
+			public IQueryHost GetTextEditor() => null;
+		}
+
+		static string Visit(NavigationHistory.IHistoryEntry entry, IRecorder caret)
+		{
+			// The editor opens the entry's document and puts the caret there while the navigation lasts.
+			using (entry.BeginNavigation())
+			{
+				caret.Activate();
+				caret.Update(entry.Location, ContextFlags.None);
+			}
+			return entry.Path.FullPath + ":" + entry.Location.Line;
 		}
 
 		[Fact]
@@ -41,6 +72,18 @@ namespace MelriLor.Tests.Part003b
 			hexTarget.Editing.ProcessTypedText(null, "B");
 			hexTarget.Editing.ProcessTypedText(null, "7");
 			Assert.Equal(new byte[] { 0xAB, 0x20, 0x30 }, bytes.ToArray());
+
+			var history = new NavigationHistory(new SourceNavigationTracker());
+			var a = history.CreateTrackingPoint(new OpenDocument("/a.c"), new SourceCoordinates(0, 0));
+			var b = history.CreateTrackingPoint(new OpenDocument("/b.c"), new SourceCoordinates(0, 0));
+			a.Activate();
+			a.Update(new SourceCoordinates(40, 0), ContextFlags.None);
+			a.Update(new SourceCoordinates(45, 0), ContextFlags.None);
+			a.Update(new SourceCoordinates(80, 0), ContextFlags.None);
+			b.Activate();
+			Assert.Equal("/a.c:80", Visit(history.Navigate(ViewMode2.Simple), a));
+			Assert.Equal("/a.c:45", Visit(history.Navigate(ViewMode2.Simple), a));
+			Assert.Equal("/a.c:80", Visit(history.Navigate(ViewMode2.Forward), a));
 
 			var snapshot = new TokenSnapshot { FileName = "main.c", Lines = new[] { new TokenSnapshot.LineTokens(new[] { new TokenSnapshot.TokenSpan(200, 5, 0) }) }, Folds = new[] { new TokenSnapshot.FoldRegion(new SourceRange(new SourceCoordinates(1, 4), new SourceCoordinates(300, 1)), "{...}", true) } };
 			var read = TokenSnapshot.Read(new MemoryStream(new TokenSnapshot.SnapshotWrapper(snapshot, null, new TokenSnapshot.TokenTypeTable()).ToBytes()), out _);
