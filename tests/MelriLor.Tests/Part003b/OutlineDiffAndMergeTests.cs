@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Interfaces;
 using ZalmeZa.Parsing.SemanticOutline;
@@ -15,6 +17,46 @@ namespace MelriLor.Tests.Part003b
 		{
 			public EditingParameters GetParameters(DocumentPath path) => EditingParameters.Default;
 		}
+
+		// The editor's side of the outline pane: the presenter only follows its caret.
+		class Editor : IEditorEvents
+		{
+			public event Action<SourceCoordinates> CaretMoved;
+			public event EventHandler<ModeChangedEventArgs> TextChanged;
+			public event EventHandler<OutcomeEventArgs> SelectionChanged;
+			public ReviewStatus Mode => default(ReviewStatus);
+			public string GetLineText(int line) => null;
+			public SourceRange Range { get; set; }
+			public void ReplaceText(SourceRange range, string text)
+			{
+			}
+			public SourceCoordinates CaretPosition { get; set; }
+			public string ExtractText(SourceRange range, bool trim = true) => null;
+			public int LineCount => 0;
+			public int GetLineStart(int line) => 0;
+			public int GetVisibleLengthOfLine(int line) => 0;
+			public ScanState GetScanState(SourceCoordinates coordinates) => default(ScanState);
+			public int GetOffset(SourceCoordinates position) => 0;
+			public SourceCoordinates GetCoordinates(int offset) => default(SourceCoordinates);
+			public IDisposable BeginScope(string name = null) => null;
+			public SourceCoordinates GetSourceCoordinates() => default(SourceCoordinates);
+		}
+
+		// A parsed outline as the pane loads it.
+		class Snapshot : IOutlineSnapshot
+		{
+			readonly IReconstructedSemanticOutline _Outline;
+			public Snapshot(IReconstructedSemanticOutline outline)
+			{
+				_Outline = outline;
+			}
+			public ISemanticOutlineNode[] TopLevelNodes => _Outline.TopLevelNodes;
+			public ISemanticOutlineParser Parser => _Outline.Parser;
+			public string AILanguageHint => _Outline.AILanguageHint;
+			public int NodeCount => 1;
+		}
+
+		static string Members(SemanticOutlinePresenter presenter) => string.Join(" ", presenter.PresentedNodes.Single().Children.Single().Children.Select(n => n.InnerNode.Name.PrimaryName + ":" + n.DiffState));
 
 		[Fact]
 		public void AnAnswerIsMergedIntoTheQuotedFileByItsOutline()
@@ -40,6 +82,14 @@ namespace MelriLor.Tests.Part003b
 			var file = patches.Files.Single();
 			Assert.Equal("/src/C.cs", file.File.FullPath);
 			var differ = new EditSet(file.Edits).ApplyTo(Code, "C.cs");
+			// The outline pane shows the merge against the file: D is new, A and B stay.
+			var pane = new SemanticOutlinePresenter(new Editor(), null, null, null);
+			pane.LoadOutline(new Snapshot(parser.ComputeSemanticOutline(new LocatedReference(Code, 0), null)), null, 0);
+			using (pane.BeginSession(differ, null))
+			{
+				pane.LoadOutline(new Snapshot(parser.ComputeSemanticOutline(new LocatedReference(differ.Modified.Text, 0), null)), null, 0);
+				Assert.Equal("A:Normal B:Normal D:New", Members(pane));
+			}
 			Assert.Equal(Code.Replace("return 2;", "return 3;").Replace("\t\t}\n\t}", "\t\t}\n\n\t\tint D()\n\t\t{\n\t\t\treturn 4;\n\t\t}\n\t}"), differ.Modified.Text);
 
 			// An answer given as a diff of the quote: a hunk by its source line, and one found by its context lines.
