@@ -46,7 +46,7 @@ namespace MelriLor.Tests.Part003b
 		}
 
 		[Fact]
-		public void CommandTargetsEditTextAndHexDocuments()
+		public void CommandTargetsEditTextAndBytesWhileHistoryAndSnapshotsKeepTheirPlaces()
 		{
 			var text = new TextDocument("a\n\tb\nc");
 			var editor = new EditorDocument(null, text, true, null, null);
