@@ -8,8 +8,9 @@ using System.Threading;
 namespace MelriLor.Tests.Part003b
 {
 	/// <summary>
-	/// Starts Debian's OpenSSH server on 127.0.0.1 on a free port, with a host key and a client RSA
-	/// key (PEM) made for the run; the current user logs in with the client key.
+	/// Starts Debian's OpenSSH server on 127.0.0.1 on a free port, with an RSA host key and a client
+	/// RSA key (PEM) made for the run; the current user logs in with the client key or with a key
+	/// added to AuthorizedKeys.
 	/// </summary>
 	public sealed class SshServerFixture : IDisposable
 	{
@@ -17,15 +18,16 @@ namespace MelriLor.Tests.Part003b
 		public readonly int Port;
 		public readonly string UserName = Environment.UserName;
 		public string ClientKey => Path.Combine(Folder, "client_rsa");
-		public string HostKey => Path.Combine(Folder, "host_ed25519");
+		public string HostKey => Path.Combine(Folder, "host_rsa");
+		public string AuthorizedKeys => Path.Combine(Folder, "authorized_keys");
 		readonly Process _Server;
 
 		public SshServerFixture()
 		{
 			Directory.CreateDirectory(Folder);
-			Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f \"{HostKey}\"");
+			Run("ssh-keygen", $"-q -t rsa -b 2048 -N \"\" -f \"{HostKey}\"");
 			Run("ssh-keygen", $"-q -t rsa -b 2048 -m PEM -N \"\" -f \"{ClientKey}\"");
-			File.Copy(ClientKey + ".pub", Path.Combine(Folder, "authorized_keys"));
+			File.Copy(ClientKey + ".pub", AuthorizedKeys);
 			Port = FindFreePort();
 			string config = Path.Combine(Folder, "sshd_config");
 			File.WriteAllLines(config, new[]
@@ -33,7 +35,7 @@ namespace MelriLor.Tests.Part003b
 				"Port " + Port,
 				"ListenAddress 127.0.0.1",
 				"HostKey " + HostKey,
-				"AuthorizedKeysFile " + Path.Combine(Folder, "authorized_keys"),
+				"AuthorizedKeysFile " + AuthorizedKeys,
 				"PidFile " + Path.Combine(Folder, "sshd.pid"),
 				"UsePAM no",
 				"StrictModes no",
@@ -42,6 +44,8 @@ namespace MelriLor.Tests.Part003b
 				// Debian's libssh2 1.10 signs with RSA keys as ssh-rsa (SHA-1), which OpenSSH 9 no longer takes
 				// by default.
 				"PubkeyAcceptedAlgorithms +ssh-rsa",
+				// The same for an RSA host key; the program's host key checks (KnownHosts) take RSA and DSS keys.
+				"HostKeyAlgorithms +ssh-rsa",
 				"Subsystem sftp /usr/lib/openssh/sftp-server",
 			});
 			if (UserName == "root")
