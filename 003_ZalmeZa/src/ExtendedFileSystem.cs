@@ -18,6 +18,17 @@ public static partial class EpochTime
 public class ExtendedFileSystem
 {
 	/// <summary>
+	/// The path as this machine's file API takes it: the long-path form on Windows; elsewhere
+	/// (under Mono) without the prefix and with '/' between its parts.
+	/// </summary>
+	static string Native(ExtendedPath path)
+	{
+		if (Path.DirectorySeparatorChar == '\\')
+			return path.Value;
+		return ExtendedPath.RemovePrefix(path.Value).Replace('\\', '/');
+	}
+
+	/// <summary>
 	/// The entries directly in the folder. With ignoreErrors, a folder that can't be listed gives
 	/// no entries instead of an exception.
 	/// </summary>
@@ -26,7 +37,7 @@ public class ExtendedFileSystem
 		FileSystemInfo[] items;
 		try
 		{
-			items = new DirectoryInfo(folder.Value).GetFileSystemInfos();
+			items = new DirectoryInfo(Native(folder)).GetFileSystemInfos();
 		}
 		catch
 		{
@@ -55,7 +66,7 @@ public class ExtendedFileSystem
 
 	public void CreateDirectory(ExtendedPath path)
 	{
-		Directory.CreateDirectory(path.Value);
+		Directory.CreateDirectory(Native(path));
 	}
 
 	/// <summary>
@@ -64,8 +75,8 @@ public class ExtendedFileSystem
 	public FileInfoHandle OpenFile(ExtendedPath path, ToggleMode mode)
 	{
 		if (mode == ToggleMode.On)
-			return new FileInfoHandle(path.Value, new FileStream(path.Value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-		return new FileInfoHandle(path.Value, new FileStream(path.Value, FileMode.Create, FileAccess.ReadWrite, FileShare.Read));
+			return new FileInfoHandle(Native(path), new FileStream(Native(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+		return new FileInfoHandle(Native(path), new FileStream(Native(path), FileMode.Create, FileAccess.ReadWrite, FileShare.Read));
 	}
 
 	public void CreateFileSymlink(ExtendedPath path, string target, CacheFlags flags, Action<LabeledItem> onFailure)
@@ -84,17 +95,17 @@ public class ExtendedFileSystem
 	/// </summary>
 	public void DeleteFile(ExtendedPath path, bool force, bool recursive)
 	{
-		if (Directory.Exists(path.Value) && (File.GetAttributes(path.Value) & FileAttributes.ReparsePoint) == 0)
+		if (Directory.Exists(Native(path)) && (File.GetAttributes(Native(path)) & FileAttributes.ReparsePoint) == 0)
 		{
-			Directory.Delete(path.Value, recursive);
+			Directory.Delete(Native(path), recursive);
 			return;
 		}
-		if (force && File.Exists(path.Value))
-			File.SetAttributes(path.Value, File.GetAttributes(path.Value) & ~FileAttributes.ReadOnly);
-		if (Directory.Exists(path.Value))
-			Directory.Delete(path.Value, false);
+		if (force && File.Exists(Native(path)))
+			File.SetAttributes(Native(path), File.GetAttributes(Native(path)) & ~FileAttributes.ReadOnly);
+		if (Directory.Exists(Native(path)))
+			Directory.Delete(Native(path), false);
 		else
-			File.Delete(path.Value);
+			File.Delete(Native(path));
 	}
 
 	public void Delete(ExtendedPath path, bool force, bool recursive)
@@ -109,7 +120,7 @@ public class ExtendedFileSystem
 	/// </summary>
 	public void DeleteTree(ExtendedPath folder, Action<LabeledItem> onFailure)
 	{
-		foreach (string file in Directory.GetFiles(folder.Value))
+		foreach (string file in Directory.GetFiles(Native(folder)))
 		{
 			try
 			{
@@ -121,7 +132,7 @@ public class ExtendedFileSystem
 				onFailure?.Invoke(new LabeledItem(Weekday.Monday, file, ex.HResult));
 			}
 		}
-		foreach (string directory in Directory.GetDirectories(folder.Value))
+		foreach (string directory in Directory.GetDirectories(Native(folder)))
 		{
 			if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0)
 			{
@@ -139,25 +150,25 @@ public class ExtendedFileSystem
 		}
 		try
 		{
-			Directory.Delete(folder.Value, false);
+			Directory.Delete(Native(folder), false);
 		}
 		catch (Exception ex)
 		{
-			onFailure?.Invoke(new LabeledItem(Weekday.Tuesday, folder.Value, ex.HResult));
+			onFailure?.Invoke(new LabeledItem(Weekday.Tuesday, Native(folder), ex.HResult));
 		}
 	}
 
 	public void MoveItem(ExtendedPath source, ExtendedPath destination)
 	{
-		if (Directory.Exists(source.Value))
-			Directory.Move(source.Value, destination.Value);
+		if (Directory.Exists(Native(source)))
+			Directory.Move(Native(source), Native(destination));
 		else
-			File.Move(source.Value, destination.Value);
+			File.Move(Native(source), Native(destination));
 	}
 
 	public void RemoveDirectory(ExtendedPath path)
 	{
-		Directory.Delete(path.Value, false);
+		Directory.Delete(Native(path), false);
 	}
 
 	/// <summary>
@@ -165,7 +176,7 @@ public class ExtendedFileSystem
 	/// </summary>
 	public ExtendedPath Resolve(ExtendedPath path)
 	{
-		return ExtendedPath.FromPath(Path.GetFullPath(ExtendedPath.RemovePrefix(path.Value)));
+		return ExtendedPath.FromPath(Path.GetFullPath(Native(path)));
 	}
 }
 

@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using ManagedLibSSH2.QuickSync;
+using Xunit;
+
+namespace MelriLor.Tests.Part003b
+{
+	public class RemoteSyncTests : IClassFixture<SshServerFixture>, IContentHost
+	{
+		readonly SshServerFixture _Server;
+		readonly List<string> _Warnings = new List<string>();
+
+		public RemoteSyncTests(SshServerFixture server) => _Server = server;
+
+		public IIndexLookup Content => null;
+		public void Show(RemoteOperation operation) { }
+		public void Hide(SyncProgress progress) { }
+		public void Update(SyncError error) => _Warnings.Add(error.ToString());
+
+		SshSession2 Connect()
+		{
+			var session = new SshSession2(new TcpClient("127.0.0.1", _Server.Port).Client, "127.0.0.1", _Server.Port, true, true, null);
+			Assert.True(session.AuthenticateWithKeyFile(_Server.UserName, out bool passphraseRequired, _Server.ClientKey));
+			return session;
+		}
+
+		[Fact]
+		public void TarEngineUploadsTheFolderThenOnlyWhatChanged()
+		{
+			string local = Path.Combine(_Server.Folder, "tar-local"), remote = Path.Combine(_Server.Folder, "tar-remote");
+			Directory.CreateDirectory(Path.Combine(local, "src"));
+			File.WriteAllText(Path.Combine(local, "readme.txt"), "top");
+			File.WriteAllText(Path.Combine(local, "src", "main.c"), "int main() { return 0; }\n");
+			File.WriteAllText(Path.Combine(local, "src", "main.o"), "object");
+			var record = new SyncRecord
+			{
+				State = SyncKind.Remote,
+				Path = local,
+				Title = remote,
+				Options = ExpressionOptions.Quoted,
+				OverwriteTrigger = QuickSyncOverwriteTrigger.Always,
+				Children = PathFilter2.ParseExcludes(new[] { "*.o" }, true),
+			};
+			using (var session = Connect())
+			{
+				var stats = new RemoteSynchronizer(null).Synchronize(session, record, this);
+				Assert.Equal(2, stats.FilesCopied);
+				Assert.Equal("top", File.ReadAllText(Path.Combine(remote, "readme.txt")));
+				Assert.Equal("int main() { return 0; }\n", File.ReadAllText(Path.Combine(remote, "src", "main.c")));
+				Assert.False(File.Exists(Path.Combine(remote, "src", "main.o")));
+
+				// Again with the remote listing compared by size and time: only the changed file goes,
+				// and a file that is only on the server is removed.
+				File.WriteAllText(Path.Combine(local, "readme.txt"), "changed");
+				File.WriteAllText(Path.Combine(remote, "stale.txt"), "old");
+				record.OverwriteTrigger = QuickSyncOverwriteTrigger.Stat;
+				record.Options |= ExpressionOptions.Hex;
+				stats = new RemoteSynchronizer(null) { InstallMode = RemoteSynchronizer.AgentInstallMode.ForceAgent }.Synchronize(session, record, this);
+				Assert.Equal(1, stats.FilesCopied);
+				Assert.Equal(1, stats.FilesUpToDate);
+				Assert.Equal("changed", File.ReadAllText(Path.Combine(remote, "readme.txt")));
+				Assert.False(File.Exists(Path.Combine(remote, "stale.txt")));
+			}
+			Assert.Empty(_Warnings);
+		}
+	}
+}
