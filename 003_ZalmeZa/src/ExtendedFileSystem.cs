@@ -181,13 +181,14 @@ public class ExtendedFileSystem
 }
 
 /// <summary>
-/// An open local file: written through IByteSink, read through IStreamReader2, whose GetPosition
-/// gives the file's last write time (a UTC file time).
+/// An open local file: written through IByteSink, read through IStreamReader2. GetPosition gives
+/// the file's last write time (a UTC file time) and SetPosition sets it, once the file is closed.
 /// </summary>
 public class FileInfoHandle : IByteSink, IStreamReader2
 {
 	readonly string _Path;
 	readonly FileStream _Stream;
+	long? _WriteTime;
 
 	public FileInfoHandle(string path, FileStream stream)
 	{
@@ -203,7 +204,7 @@ public class FileInfoHandle : IByteSink, IStreamReader2
 
 	public void SetPosition(long position)
 	{
-		_Stream.Position = position;
+		_WriteTime = position;
 	}
 
 	public long GetLength()
@@ -224,5 +225,7 @@ public class FileInfoHandle : IByteSink, IStreamReader2
 	public void Dispose()
 	{
 		_Stream.Dispose();
+		if (_WriteTime.HasValue)
+			File.SetLastWriteTimeUtc(_Path, DateTime.FromFileTimeUtc(_WriteTime.Value));
 	}
 }

@@ -15,9 +15,9 @@ internal class KnownHosts : IDisposable
 	public const int FormatOpenSsh = 65536;
 	public const int KeyEncodingPlain = 1;
 	public const int KeyEncodingBase64 = 2;
-	public const int KeyTypeRsa = 262144;
-	public const int KeyTypeDss = 524288;
-	public const int KeyTypeEcdsa = 786432;
+	public const int KeyTypeRsa = 524288;
+	public const int KeyTypeDss = 786432;
+	public const int KeyTypeEcdsa = 1048576;
 
 	internal KnownHosts(IntPtr session, string fileName, bool mustExist)
 	{
@@ -48,15 +48,14 @@ internal class KnownHosts : IDisposable
 	public void AddHostKey(string host, int port, IntPtr key, int keyLength, int keyType, string comment = null)
 	{
 		int typeMask;
-		// Only key types 1 and 2 are accepted. They map to the RSA and ECDSA masks; DSS has no
-		// case and throws.
+		// Only RSA (1) and DSS (2) host keys are accepted; any other type throws.
 		switch (keyType)
 		{
 			case 1:
 				typeMask = KeyTypeRsa;
 				break;
 			case 2:
-				typeMask = KeyTypeEcdsa;
+				typeMask = KeyTypeDss;
 				break;
 			default:
 				throw new Exception("Unknown host key type");

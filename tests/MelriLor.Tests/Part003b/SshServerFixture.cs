@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -10,7 +11,9 @@ namespace MelriLor.Tests.Part003b
 	/// <summary>
 	/// Starts Debian's OpenSSH server on 127.0.0.1 on a free port, with an RSA host key and a client
 	/// RSA key (PEM) made for the run; the current user logs in with the client key or with a key
-	/// added to AuthorizedKeys.
+	/// added to AuthorizedKeys or to Home/.ssh/authorized_keys. Home is the user's home folder on
+	/// this server: sshd reads the user database through nss_wrapper (Debian's libnss-wrapper), from
+	/// a copy of /etc/passwd that points the user's home there.
 	/// </summary>
 	public sealed class SshServerFixture : IDisposable
 	{
@@ -20,6 +23,7 @@ namespace MelriLor.Tests.Part003b
 		public string ClientKey => Path.Combine(Folder, "client_rsa");
 		public string HostKey => Path.Combine(Folder, "host_rsa");
 		public string AuthorizedKeys => Path.Combine(Folder, "authorized_keys");
+		public string Home => Path.Combine(Folder, "home");
 		readonly Process _Server;
 
 		public SshServerFixture()
@@ -28,6 +32,15 @@ namespace MelriLor.Tests.Part003b
 			Run("ssh-keygen", $"-q -t rsa -b 2048 -N \"\" -f \"{HostKey}\"");
 			Run("ssh-keygen", $"-q -t rsa -b 2048 -m PEM -N \"\" -f \"{ClientKey}\"");
 			File.Copy(ClientKey + ".pub", AuthorizedKeys);
+			Directory.CreateDirectory(Home);
+			string passwd = Path.Combine(Folder, "passwd");
+			File.WriteAllLines(passwd, File.ReadAllLines("/etc/passwd").Select(line =>
+			{
+				string[] fields = line.Split(':');
+				if (fields.Length == 7 && fields[0] == UserName)
+					fields[5] = Home;
+				return string.Join(":", fields);
+			}));
 			Port = FindFreePort();
 			string config = Path.Combine(Folder, "sshd_config");
 			File.WriteAllLines(config, new[]
@@ -35,7 +48,7 @@ namespace MelriLor.Tests.Part003b
 				"Port " + Port,
 				"ListenAddress 127.0.0.1",
 				"HostKey " + HostKey,
-				"AuthorizedKeysFile " + AuthorizedKeys,
+				"AuthorizedKeysFile " + AuthorizedKeys + " %h/.ssh/authorized_keys",
 				"PidFile " + Path.Combine(Folder, "sshd.pid"),
 				"UsePAM no",
 				"StrictModes no",
@@ -50,7 +63,11 @@ namespace MelriLor.Tests.Part003b
 			});
 			if (UserName == "root")
 				Directory.CreateDirectory("/run/sshd");
-			_Server = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f \"{config}\"") { UseShellExecute = false, RedirectStandardError = true });
+			var start = new ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f \"{config}\"") { UseShellExecute = false, RedirectStandardError = true };
+			start.EnvironmentVariables["LD_PRELOAD"] = "libnss_wrapper.so";
+			start.EnvironmentVariables["NSS_WRAPPER_PASSWD"] = passwd;
+			start.EnvironmentVariables["NSS_WRAPPER_GROUP"] = "/etc/group";
+			_Server = Process.Start(start);
 			_Server.ErrorDataReceived += (s, e) => { };
 			_Server.BeginErrorReadLine();
 			for (int i = 0; i < 100; i++)
