@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using ManagedLibSSH2.QuickSync;
 using Xunit;
@@ -63,6 +64,38 @@ namespace MelriLor.Tests.Part003b
 				Assert.False(File.Exists(Path.Combine(remote, "stale.txt")));
 			}
 			Assert.Empty(_Warnings);
+		}
+
+		[Fact]
+		public void AgentBuiltOnTheServerUploadsAndDownloadsAFolder()
+		{
+			string local = Path.Combine(_Server.Folder, "agent-local"), remote = Path.Combine(_Server.Folder, "agent-remote"), back = Path.Combine(_Server.Folder, "agent-back");
+			Directory.CreateDirectory(Path.Combine(local, "src"));
+			File.WriteAllText(Path.Combine(local, "Makefile"), "all:\n");
+			File.WriteAllText(Path.Combine(local, "src", "main.c"), "int main() { return 0; }\n");
+			File.WriteAllText(Path.Combine(local, "src", "main.o"), "object");
+			Directory.CreateDirectory(remote);
+			File.WriteAllText(Path.Combine(remote, "stale.txt"), "old");
+			var synchronizer = new RemoteSynchronizer(Path.Combine(Path.GetDirectoryName(typeof(RemoteSynchronizer).Assembly.Location), "DravidorSync.cpp"));
+			var excludeObjects = PathFilter2.ParseExcludes(new[] { "*.o" }, true);
+			using (var session = Connect())
+			{
+				// The agent's source goes up to the folder that the session's own setting names.
+				session.RemoteRootProvider = () => _Server.Folder;
+				var up = synchronizer.Synchronize(session, new SyncRecord { State = SyncKind.Remote, Path = local, Title = remote, Options = ExpressionOptions.Quoted | ExpressionOptions.Hex, OverwriteTrigger = QuickSyncOverwriteTrigger.Stat, Children = excludeObjects }, this);
+				Assert.Equal(_Server.Home + "/.DravidorSync/" + RemoteSynchronizer.AgentFileName, session.AgentPath);
+				Assert.Equal(2, up.FilesCopied);
+
+				var down = synchronizer.Synchronize(session, new SyncRecord { State = SyncKind.Local, Path = back, Title = remote, Options = ExpressionOptions.Quoted }, this);
+				Assert.Equal(2, down.FilesCopied);
+			}
+			Assert.Empty(_Warnings);
+			Assert.Equal(new[] { "Makefile", "src" }, Directory.GetFileSystemEntries(remote).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
+			Assert.Equal("int main() { return 0; }\n", File.ReadAllText(Path.Combine(remote, "src", "main.c")));
+			Assert.False(File.Exists(Path.Combine(remote, "src", "main.o")));
+			Assert.Equal("all:\n", File.ReadAllText(Path.Combine(back, "Makefile")));
+			Assert.Equal("int main() { return 0; }\n", File.ReadAllText(Path.Combine(back, "src", "main.c")));
+			Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(remote, "src", "main.c")), File.GetLastWriteTimeUtc(Path.Combine(back, "src", "main.c")));
 		}
 	}
 }
