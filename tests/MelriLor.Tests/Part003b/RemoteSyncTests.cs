@@ -14,10 +14,10 @@ namespace MelriLor.Tests.Part003b
 
 		public RemoteSyncTests(SshServerFixture server) => _Server = server;
 
-		public IIndexLookup Content => null;
-		public void Show(RemoteOperation operation) { }
-		public void Hide(SyncProgress progress) { }
-		public void Update(SyncError error) => _Warnings.Add(error.ToString());
+		IIndexLookup IContentHost.Content => null;
+		void IContentHost.Show(RemoteOperation operation) { }
+		void IContentHost.Hide(SyncProgress progress) { }
+		void IContentHost.Update(SyncError error) => _Warnings.Add(error.ToString());
 
 		SshSession2 Connect()
 		{

@@ -17,36 +17,51 @@ namespace MelriLor.Tests.Part003b
 		readonly List<string> _Fingerprints = new List<string>();
 		readonly List<Exception> _Errors = new List<Exception>();
 		SshSession2 _Connected;
+		bool _AcceptChangedKey;
+		int _Mismatches;
 
 		public SessionConnectorTests(SshServerFixture server) => _Server = server;
 
-		public TaskDispatcher Dispatcher { get; } = new SynchronousDispatcher(null);
-		public void OnStatus(SessionConnector sender, string text, Exception ex)
+		TaskDispatcher SessionConnector.IConnectorHost.Dispatcher { get; } = new SynchronousDispatcher(null);
+		void SessionConnector.IConnectorHost.OnStatus(SessionConnector sender, string text, Exception ex)
 		{
 			if (ex != null)
 				_Errors.Add(ex);
 		}
-		public void OnConnected(SessionConnector sender, SshSession2 session, SSHConnectionSettings settings) => _Connected = session;
-		public bool PromptCredentials(SessionConnector sender, SSHConnectionSettings settings, ref string password, bool forKeyFile) => false;
-		public bool PromptProxyAuth(SessionConnector sender, string realm, ref string proxyAuth) => false;
-		public bool ConfirmKeyPrompt(SessionConnector sender, SessionConnector.PromptKind kind, string text) => false;
-		public bool ValidateHostKeyFingerprint(SessionConnector sender, SSHConnectionSettings settings, string fingerprint)
+		void SessionConnector.IConnectorHost.OnConnected(SessionConnector sender, SshSession2 session, SSHConnectionSettings settings) => _Connected = session;
+		bool SessionConnector.IConnectorHost.PromptCredentials(SessionConnector sender, SSHConnectionSettings settings, ref string password, bool forKeyFile) => false;
+		bool SessionConnector.IConnectorHost.PromptProxyAuth(SessionConnector sender, string realm, ref string proxyAuth) => false;
+		bool SessionConnector.IConnectorHost.ConfirmKeyPrompt(SessionConnector sender, SessionConnector.PromptKind kind, string text) => false;
+		bool SessionConnector.IConnectorHost.ValidateHostKeyFingerprint(SessionConnector sender, SSHConnectionSettings settings, string fingerprint)
 		{
 			_Fingerprints.Add(fingerprint);
 			return true;
 		}
-		public bool OnKeyMismatch(SessionConnector sender, SSHConnectionSettings settings, SshSession.PublicKeyInfo key, string reason) => false;
+		bool SessionConnector.IConnectorHost.OnKeyMismatch(SessionConnector sender, SSHConnectionSettings settings, SshSession.PublicKeyInfo key, string reason)
+		{
+			_Mismatches++;
+			return _AcceptChangedKey;
+		}
+
+		string Host => "127.0.0.1:" + _Server.Port;
+
+		/// <summary>
+		/// portable.txt beside the program keeps its data (KnownHosts.xml) beside it.
+		/// </summary>
+		static void KeepProgramDataBesideIt()
+		{
+			string programFolder = Path.GetDirectoryName(typeof(SessionConnector).Assembly.Location);
+			File.WriteAllText(Path.Combine(programFolder, "portable.txt"), "");
+			File.Delete(Path.Combine(programFolder, "PortableSettings", "KnownHosts.xml"));
+		}
 
 		[Fact]
 		public void SavedConnectionLogsInWithTheProgramsKeyAfterTheHostKeyCheck()
 		{
-			// portable.txt beside the program keeps its data (KnownHosts.xml) beside it.
-			string programFolder = Path.GetDirectoryName(typeof(SessionConnector).Assembly.Location);
-			File.WriteAllText(Path.Combine(programFolder, "portable.txt"), "");
-			File.Delete(Path.Combine(programFolder, "PortableSettings", "KnownHosts.xml"));
-			File.AppendAllText(_Server.AuthorizedKeys, KeyFactory.Default.Create(PublicKeyType.RSA).FormatAuthorizedKey("test") + "\n");
+			KeepProgramDataBesideIt();
+			File.AppendAllText(_Server.AuthorizedKeys, KeyFactory.Default.Create(PublicKeyType.RSA).FormatAuthorizedKey("program-rsa") + "\n");
 
-			string host = "127.0.0.1:" + _Server.Port;
+			string host = Host;
 			string folder = Path.Combine(_Server.Folder, "SavedConnections");
 			new SavedConnectionStore(folder).Save(new SSHConnectionSettings
 			{
@@ -79,6 +94,36 @@ namespace MelriLor.Tests.Part003b
 			var saved = new SavedConnectionStore(folder).Find(host, _Server.UserName);
 			Assert.Equal(PublicKeyType.RSA, saved.KeyType);
 			Assert.NotEqual(0, saved.LastConnectionTime);
+
+			// Without the RSA key on the server, Auto falls back to the DSA key and keeps to it.
+			File.WriteAllLines(_Server.AuthorizedKeys, File.ReadAllLines(_Server.AuthorizedKeys).Where(line => !line.EndsWith(" program-rsa")));
+			File.AppendAllText(_Server.AuthorizedKeys, KeyFactory.Default.Create(PublicKeyType.DSA).FormatAuthorizedKey("program-dsa") + "\n");
+			saved.KeyType = PublicKeyType.Auto;
+			using (var connector = new SessionConnector(this))
+			using (var session = connector.Connect(saved, null, false, false))
+				Assert.NotNull(session);
+			Assert.Equal(PublicKeyType.DSA, new SavedConnectionStore(folder).Find(host, _Server.UserName).KeyType);
+		}
+
+		[Fact]
+		public void ChangedHostKeyIsAskedAboutAndRememberedOnlyWhenAccepted()
+		{
+			KeepProgramDataBesideIt();
+			var known = new KnownHostsStore();
+			known.Remember(Host, new SshSession.PublicKeyInfo { Algorithm = "ssh-rsa", Blob = new byte[] { 1, 2, 3 } });
+			known.Save();
+			var settings = new SSHConnectionSettings { HostName = Host, UserName = _Server.UserName, AuthenticationType = AuthType.OpenSSHKey, ExplicitKeyFile = _Server.ClientKey };
+			using (var connector = new SessionConnector(this))
+			{
+				Assert.Null(connector.Connect(settings, null, false, false));
+				Assert.IsType<OperationCanceledException>(Assert.Single(_Errors));
+				_AcceptChangedKey = true;
+				using (var session = connector.Connect(settings, null, false, false))
+					Assert.Equal(new[] { "ok" }, session.RunCommand("echo ok", true));
+			}
+			Assert.Equal(2, _Mismatches);
+			Assert.Empty(_Fingerprints);
+			Assert.Equal(File.ReadAllText(_Server.HostKey + ".pub").Split(' ')[1], new KnownHostsStore().FindKnownHost(Host).KeyBase64);
 		}
 	}
 }

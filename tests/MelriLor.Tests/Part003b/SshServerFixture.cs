@@ -55,8 +55,8 @@ namespace MelriLor.Tests.Part003b
 				"PermitRootLogin yes",
 				"PasswordAuthentication no",
 				// Debian's libssh2 1.10 signs with RSA keys as ssh-rsa (SHA-1), which OpenSSH 9 no longer takes
-				// by default.
-				"PubkeyAcceptedAlgorithms +ssh-rsa",
+				// by default, nor the program's DSS keys.
+				"PubkeyAcceptedAlgorithms +ssh-rsa,ssh-dss",
 				// The same for an RSA host key; the program's host key checks (KnownHosts) take RSA and DSS keys.
 				"HostKeyAlgorithms +ssh-rsa",
 				"Subsystem sftp /usr/lib/openssh/sftp-server",
