@@ -10,7 +10,10 @@ namespace MelriLor.Tests.Part003b
 {
 	/// <summary>
 	/// The test is the caller of SessionConnector and answers its prompts as its IConnectorHost.
+	/// It runs apart from SshHelperTests: both make the program's keys (KeyFactory.Default) on
+	/// first use.
 	/// </summary>
+	[Collection("ProgramKeys")]
 	public class SessionConnectorTests : IClassFixture<SshServerFixture>, SessionConnector.IConnectorHost
 	{
 		readonly SshServerFixture _Server;

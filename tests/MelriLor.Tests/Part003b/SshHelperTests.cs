@@ -7,6 +7,8 @@ using Xunit;
 
 namespace MelriLor.Tests.Part003b
 {
+	// One at a time: both make the program's keys (KeyFactory.Default) on first use.
+	[Collection("ProgramKeys")]
 	public class SshHelperTests : IClassFixture<SshServerFixture>, IContentHost
 	{
 		readonly SshServerFixture _Server;
