@@ -1,6 +1,6 @@
 /// <summary>
 /// The model data that a node holds for its view.
 /// </summary>
-public class ModelData
+public interface ModelData
 {
 }

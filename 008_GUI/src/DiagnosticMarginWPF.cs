@@ -117,11 +117,11 @@ public class HighlightLayer : ILayoutPassProvider
 	class HighlightLayoutPass : ILineLayoutBuilder, System.IDisposable
 	{
 		readonly HighlightLayer _Layer;
-		readonly EditorView _View;
+		readonly IOutlineCursor _View;
 		private readonly Brush _StaleLineBrush;
 
 		public ExpansionState Pass => ExpansionState.Expanded;
-		public HighlightLayoutPass(HighlightLayer layer, EditorView view, AdvancedEditorPresenter presenter, AdvancedEditorTheme theme)
+		public HighlightLayoutPass(HighlightLayer layer, IOutlineCursor view, AdvancedEditorPresenter presenter, AdvancedEditorTheme theme)
 		{	_Layer = layer;
 			_View = view;
 			// The stale-line brush is the presenter foreground with alpha from StaleLineOpacity as

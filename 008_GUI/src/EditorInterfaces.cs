@@ -60,7 +60,7 @@ internal interface IInlineLayoutHost : LayoutDestination
 	void SetWrapIndex(int? index);
 }
 
-internal interface IInlineElementLayout : IInlineNode
+internal interface IInlineElementLayout : ModelData
 {
 	/// <summary>
 	/// Compared with the current pass to spot layouts that are stale.
@@ -120,7 +120,7 @@ public interface ILineRenderContext
 	/// <summary>
 	/// Converts a text position on the given wrapped sub-line to pixels.
 	/// </summary>
-	LinePosition StructuredPositionToPixels(TextPosition2 position, int subLine);
+	LinePosition StructuredPositionToPixels(IModelHolder position, int subLine);
 	IEditorLayoutInvalidator Rebuilder { get; }
 }
 

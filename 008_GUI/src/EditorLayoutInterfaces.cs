@@ -24,13 +24,13 @@ public interface IEditorLayoutInvalidator
 
 public interface IEditorRenderContext
 {
-	ITextRange SelectionRange { get; }
+	TextRange SelectionRange { get; }
 	int AutoScrollDelta { get; }
 	Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorTheme Theme { get; }
 	ThemeOverrideSet ThemeOverrides { get; }
-	EditorView View { get; }
+	IOutlineCursor View { get; }
 	bool HasLineLinkedOverlay { get; }
-	Brush TryGetBrushForTokenType(TokenStyle tokenType);
+	Brush TryGetBrushForTokenType(IPresentable tokenType);
 }
 
 public interface ILayerOwner

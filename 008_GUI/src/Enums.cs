@@ -122,6 +122,11 @@ public enum WrapMode
 {
 	NoWrap = 0,
 	Wrap = 1,
+	/// <summary>
+	/// The path kinds that ExpandableListEditor asks an IPathTransformer for (MapPathEventArgs.PathKind).
+	/// </summary>
+	NameOnly = 2,
+	FullPath = 3,
 }
 
 public static class ViewDefaults

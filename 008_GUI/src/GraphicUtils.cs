@@ -23,7 +23,7 @@ public class GeometryMarker : LayoutElementBase, IPositioned
         _BorderThickness = borderThickness;
         _Brush = brush;
         _LeftPadding = leftPaddingInPixels;
-        _FormattedText = host.Styles.FormatLine(s, new IndexHolder { Index = borderThickness });
+        _FormattedText = host.Styles.GetSettingResult(s, new IndexHolder { Index = borderThickness });
 
         // Height comes from borderThickness, the same value passed to FormatLine as the index, so
         // the marker is as tall as that value.
@@ -158,10 +158,10 @@ public static class ScrollBarMarkerExtensions
 
             List<OverlaySegment> result = new List<OverlaySegment>();
             OverlaySegment lastBlock = new OverlaySegment();
-            foreach (var h in marks ?? new HighlightBlock<T>[0])
+            foreach (var h in marks ?? new EnumRange<T>[0])
             {
-                var s = ScaleToTrack(h.StartPosition);
-                var e = ScaleToTrack(h.GetEndPosition());
+                var s = ScaleToTrack(h.Start);
+                var e = ScaleToTrack(h.End);
                 var newLength = e - s;
 
                 // A new block starts only when the gap past the previous block exceeds minimum
@@ -171,8 +171,8 @@ public static class ScrollBarMarkerExtensions
                 {
                     if (lastBlock.Length > 0)
                         result.Add(lastBlock);
-                    _lastValue = h.Value;
-                    lastBlock = new OverlaySegment(_attributesForType.GetAttributesForType(h.Value), s,
+                    _lastValue = h.Kind;
+                    lastBlock = new OverlaySegment(_attributesForType.GetAttributesForType(h.Kind), s,
                         Math.Max(theme.MinimumHighlightBlockLength, newLength));
                 }
                 else
@@ -183,21 +183,21 @@ public static class ScrollBarMarkerExtensions
                     // A differing value gets its own segment only when the merged span can hold
                     // two minimum-length parts, e.g. with a minimum of 3 the span must be at least
                     // 6.
-                    if (!_comparer.Equals(h.Value, _lastValue) && updatedEnd - lastBlock.Start >= 2 * theme.MinimumHighlightBlockLength)
+                    if (!_comparer.Equals(h.Kind, _lastValue) && updatedEnd - lastBlock.Start >= 2 * theme.MinimumHighlightBlockLength)
                     {
                         // The split point is clamped so each part keeps at least the minimum
                         // length.
                         var middleStart = Math.Max(s, lastBlock.Start + theme.MinimumHighlightBlockLength);
                         middleStart = Math.Min(middleStart, updatedEnd - theme.MinimumHighlightBlockLength);
                         result.Add(new OverlaySegment(lastBlock.Style, lastBlock.Start, middleStart - lastBlock.Start));
-                        lastBlock = new OverlaySegment(_attributesForType.GetAttributesForType(h.Value), middleStart, updatedEnd - middleStart);
-                        _lastValue = h.Value;
+                        lastBlock = new OverlaySegment(_attributesForType.GetAttributesForType(h.Kind), middleStart, updatedEnd - middleStart);
+                        _lastValue = h.Kind;
                     }
                     else
                     {
                         // Equal values, or spans too short to split, fold into one block colored
                         // by the combined value.
-                        _lastValue = _attributesForType.CombineValues(_lastValue, h.Value);
+                        _lastValue = _attributesForType.CombineValues(_lastValue, h.Kind);
                         lastBlock = new OverlaySegment(_attributesForType.GetAttributesForType(_lastValue), lastBlock.Start, updatedEnd - lastBlock.Start);
                     }
                 }

@@ -21,9 +21,9 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 
 	private class SelectionLayoutPass : ILineLayoutBuilder, IDisposable
 	{
-		private ITextRange _normalizedSelection;
-		private ITextRange _originalSelection;
-		private readonly EditorView _view;
+		private TextRange _normalizedSelection;
+		private TextRange _originalSelection;
+		private readonly IOutlineCursor _view;
 		private readonly ThemeOverrideSet _themeOverrides;
 		private readonly AdvancedEditorTheme _theme;
 		private readonly int _autoScrollDelta;
@@ -35,7 +35,7 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 			get { return ExpansionState.Expanded; }
 		}
 
-		public SelectionLayoutPass(ITextRange range, AdvancedEditorTheme theme, int autoScrollDelta, EditorView view, ThemeOverrideSet themeOverrides)
+		public SelectionLayoutPass(TextRange range, AdvancedEditorTheme theme, int autoScrollDelta, IOutlineCursor view, ThemeOverrideSet themeOverrides)
 		{
 			range = range.jqz(view);
 			
@@ -127,15 +127,15 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 		/// </summary>
 		private class SelectionHighlightBuilder
 		{
-			private readonly EditorView _view;
-			private readonly ITextRange _range;
+			private readonly IOutlineCursor _view;
+			private readonly TextRange _range;
 			private readonly int _autoScrollDelta;
 			private readonly AdvancedEditorTheme _theme;
 			private readonly ThemeOverrideSet _themeOverrides;
 			private HighlightPhase _phase;
 			private bool _isFirstLine = true;
 
-			public SelectionHighlightBuilder(SelectionLayoutPass owner, ITextRange range)
+			public SelectionHighlightBuilder(SelectionLayoutPass owner, TextRange range)
 			{
 				_view = owner._view;
 				_range = range;

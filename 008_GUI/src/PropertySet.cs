@@ -9,6 +9,11 @@ public class DependencyPropertyHolder
         dependencyProperty = prop;
     }
     public bool IsProperty(DependencyProperty p) => dependencyProperty == p;
+
+    /// <summary>
+    /// Lets the portable property-change tests take a plain WPF property as well as a typed one.
+    /// </summary>
+    public static implicit operator DependencyPropertyHolder(DependencyProperty prop) => new DependencyPropertyHolder(prop);
 }
 
 /// <summary>

@@ -216,7 +216,7 @@ public class TooltipHoverController : IDisposable
 	private void OnOwnerMouseMove(object sender, MouseEventArgs e)
 	{
 		// Moves with a button held are ignored so drags do not start a tooltip.
-		if(!WpfExtensions.IsLeftButtonDown(e, _Owner) && !WpfExtensions.IsRightButtonDown(e, _Owner) && TimeHelper.HasElapsed(_LastDirectionChange, 200))
+		if(!WpfExtensions.IsLeftButtonDown(e, _Owner) && !WpfExtensions.IsRightButtonDown(e, _Owner) && TimeHelpers.HasElapsed(_LastDirectionChange, 200))
 		{	_LastMouseArgs = e;
 			_LastMouseMove = DateTime.Now;
 			_IsOnSameDirection = true;

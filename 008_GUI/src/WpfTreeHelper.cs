@@ -188,7 +188,7 @@ public static class WpfTreeHelper
 		var dialog = isShellScript
 			? new FileDialogOptions(FileDialogType.Save, "Save Command Line to Script File", "Script files|*.sh")
 			: new FileDialogOptions(FileDialogType.Save, "Save Command Line to Batch File", "Batch files|*.bat");
-		string file = host.Resources.AskForFile(dialog);
+		string file = host.Resources.PickFile(dialog);
 		// A cancelled dialog returns null and nothing is written.
 		if (string.IsNullOrEmpty(file))
 			return null;

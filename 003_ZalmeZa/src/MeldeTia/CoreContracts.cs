@@ -200,6 +200,10 @@ namespace Dravidor.ObjectSystem.Keyboard
 		Control = 2,
 		Shift = 4,
 		Meta = 8,
+		/// <summary>
+		/// The modifier that toggles items in a multi-selection list; on Windows it is Control.
+		/// </summary>
+		ControlOrAlt = Control,
 	}
 }
 

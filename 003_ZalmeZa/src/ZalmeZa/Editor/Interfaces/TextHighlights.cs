@@ -49,7 +49,11 @@ namespace ZalmeZa.Editor.Interfaces
 		AddedElements,
 		RemovedElements,
 		ReplacedElements,
-		Mixed
+		Mixed,
+		Conflict,
+		ThisLineChanged,
+		FollowingLineChanged,
+		PreviousLineChanged
 	}
 
 	/// <summary>

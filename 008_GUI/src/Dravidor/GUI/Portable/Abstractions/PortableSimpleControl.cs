@@ -33,6 +33,11 @@ namespace Dravidor.GUI.Portable.Abstractions
 		/// </summary>
 		protected PortableKeyModifiers LastKnownKeyModifiers => _LastKnownKeyModifiers;
 
+		/// <summary>
+		/// The control's own area: its render size at the origin.
+		/// </summary>
+		public Rect Bounds => new Rect(RenderSize);
+
 		public new event EventHandler<PortableMouseWheelEventArgs> PreviewMouseWheel;
 
 		protected sealed override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
@@ -157,11 +162,15 @@ namespace Dravidor.GUI.Portable.Abstractions
 			NewValue = e.NewValue;
 		}
 
-		public bool HasProperty(DependencyProperty property) => Property == property;
+		public bool HasProperty(DependencyPropertyHolder property) => property.IsProperty(Property);
 
-		public bool IsPropertyChanged(DependencyProperty property) => Property == property;
+		public bool IsPropertyChanged(DependencyPropertyHolder property) => property.IsProperty(Property);
 
-		public bool IsEventForProperty(DependencyProperty property) => Property == property;
+		public bool IsEventForProperty(DependencyPropertyHolder property) => property.IsProperty(Property);
+
+		public bool IsProperty(DependencyPropertyHolder property) => property.IsProperty(Property);
+
+		public bool DPChanged(DependencyPropertyHolder property) => property.IsProperty(Property);
 	}
 
 	/// <summary>

@@ -53,7 +53,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private bool _IsReadOnly;
     private IEditorHost _Document;
     private bool _ScrollBarUpdatePending;
-    private EditorView _View;
+    private IOutlineCursor _View;
     protected ThemeOverrideSet _ThemeOverrides;
     private CaretPresenter _Caret;
     private OverlayPanel _OverlayLayer;
@@ -924,10 +924,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Brushes are cached on the TokenStyle and reused while the color source's Generation is
+    /// Brushes are cached on the IPresentable and reused while the color source's Generation is
     /// unchanged. A null result is cached too, and callers fall back to Foreground.
     /// </summary>
-    private Brush DoComputeTokenBrush(TokenStyle a2)
+    private Brush DoComputeTokenBrush(IPresentable a2)
     {
         ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.TokenColors;
         if (a2 == null)
@@ -949,7 +949,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     br = new SolidColorBrush(color.Value);
                 // Muted tokens get half opacity, using the foreground color when the token has no
                 // color of its own.
-                if ((a2.Flags & TokenStyle.FormattingFlags.Muted) != 0)
+                if ((a2.Flags & IPresentable.FormattingFlags.Muted) != 0)
                 {
                     if (br == null && Foreground is SolidColorBrush fg)
                         br = new SolidColorBrush(fg.Color);
@@ -2115,7 +2115,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return;
                 if (!isLeftPress)
                 {
-                    ITextRange selection = _Editor.Document.GetSelectionRange();
+                    TextRange selection = _Editor.Document.GetSelectionRange();
                     if (selection.IsNonEmpty())
                         return;
                 }
@@ -2715,7 +2715,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if ((_ExternalElements?.Length ?? 0) < a2.Scopes.Length)
                 Array.Resize(ref _ExternalElements, a2.Scopes.Length);
 
-            foreach (TextPosition2 element in _Editor._View.EnumLineElements(Line, null, 0, 1))
+            foreach (IModelHolder element in _Editor._View.EnumLineElements(Line, null, 0, 1))
                 pass.AddPresenterFromElement(element);
             pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Collapsed);
 
@@ -2855,7 +2855,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return _LastLayoutPass?.LocatePrecedingTextElement(a2, a3, out a4);
         }
 
-        public LinePosition StructuredPositionToPixels(TextPosition2 a2, int a3)
+        public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
         {
             return _LastLayoutPass?.StructuredPositionToPixels(a2, a3) ?? default;
         }
@@ -2928,7 +2928,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// A holder attaches to its destination once. IsBroken becomes true when its element or
         /// slot no longer refers back to it.
         /// </summary>
-        private abstract class PresenterHolderBase : IInlineElementLayout, IInlineNode
+        private abstract class PresenterHolderBase : IInlineElementLayout, ModelData
         {
             private bool _IsAttached;
 
@@ -2964,14 +2964,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private class LineElementPresenterHolder : PresenterHolderBase
         {
-            public readonly TextPosition2 Element;
+            public readonly IModelHolder Element;
             public readonly int ThemeGeneration;
             public readonly LinePresenter OwningLinePresenter;
             private ExternalInvalidationReason _ExternalInvalidationReason;
 
             public override bool IsBroken => Element.GetPresenterHolder() != this;
 
-            public LineElementPresenterHolder(LinePresenter a2, TextPosition2 a3, ILineLayoutElement a4, int a5)
+            public LineElementPresenterHolder(LinePresenter a2, IModelHolder a3, ILineLayoutElement a4, int a5)
                 : base(a4)
             {
                 OwningLinePresenter = a2;
@@ -3082,7 +3082,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _CurrentAdvancedPass = ExpansionState.Expanded;
             }
 
-            private ILineLayoutElement CreateInlinePresenter(TextPosition2 a2)
+            private ILineLayoutElement CreateInlinePresenter(IModelHolder a2)
             {
                 if (a2 is TokenElement token)
                 {
@@ -3108,7 +3108,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (a2 is OverlayElement overlay)
                 {
                     Brush brush = _Line._Editor.Foreground;
-                    TokenStyle style = overlay.GetTokenStyle();
+                    IPresentable style = overlay.GetTokenStyle();
                     if (style != null)
                         brush = _Line._Editor.DoComputeTokenBrush(style);
                     return new ElementLayer<DropDownArrow>(_Line._Editor._OverlayLayer, new DropDownArrow(overlay.GetArrowState(), brush), LayoutMode.Unset);
@@ -3132,7 +3132,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// A cached holder is reused only if it was built for the current theme generation and
             /// the same LinePresenter. Otherwise it is detached and rebuilt.
             /// </summary>
-            public void AddPresenterFromElement(TextPosition2 a2)
+            public void AddPresenterFromElement(IModelHolder a2)
             {
                 var holder = a2.GetPresenterHolder() as LineElementPresenterHolder;
                 if (holder != null && holder.ThemeGeneration != _Line._Editor._ThemeGeneration)
@@ -3256,7 +3256,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// int.MaxValue stands for the end of the line: the right edge of the last positioned
             /// inline element, or the start of the inline area when there is none.
             /// </summary>
-            public LinePosition StructuredPositionToPixels(TextPosition2 a2, int a3)
+            public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
             {
                 ThrowIfInlineLayoutIncomplete();
                 if (a3 == int.MaxValue)
@@ -3385,14 +3385,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 Scopes[i] = ElementSources[i].BeginLayoutPass(this);
         }
 
-        public ITextRange SelectionRange { get; }
+        public TextRange SelectionRange { get; }
         public int AutoScrollDelta => _Editor._TextArea.AutoScrollDelta;
         public AdvancedEditorTheme Theme => _Editor._Theme;
         public ThemeOverrideSet ThemeOverrides => _Editor._ThemeOverrides;
-        public EditorView View => _Editor._View;
+        public IOutlineCursor View => _Editor._View;
         public bool HasLineLinkedOverlay => _Editor._LineLinkedOverlay != null;
 
-        public Brush TryGetBrushForTokenType(TokenStyle a2) => _Editor.DoComputeTokenBrush(a2);
+        public Brush TryGetBrushForTokenType(IPresentable a2) => _Editor.DoComputeTokenBrush(a2);
 
         public void Dispose()
         {

@@ -20,7 +20,7 @@ namespace Dravidor.GUI.Portable.Converters
 			if (values[0] != null)
 			{
 				if (values[1] is ILayerOwner layerOwner && layerOwner?.Layer is AppHost host)
-					try { return host.ThemeStyler.FindType(values[0].GetType()).Colors?.GetColor(System.Convert.ToInt32(values[0])) ?? values[2]; }
+					try { return host.ThemeStyler.GetBrush3((Enum)values[0]) ?? values[2]; }
 					catch { }
 			}
 

@@ -21,8 +21,8 @@ namespace Dravidor.GUI.Portable.Converters
 					var fi = value.GetType().GetField(value.ToString());
 					if (fi != null)
 					{
-						if ((fi.GetCustomAttributes(typeof(EnumAnnotationAttribute), false)?.FirstOrDefault()) is EnumAnnotationAttribute attr)
-							return attr.MenuCaption;
+						if ((fi.GetCustomAttributes(typeof(DisplayInfoAttribute), false)?.FirstOrDefault()) is DisplayInfoAttribute attr)
+							return attr.Name;
 					}
 				}
 				catch

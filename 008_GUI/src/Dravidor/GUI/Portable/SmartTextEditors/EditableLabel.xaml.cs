@@ -146,7 +146,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
                 var rules = AppHost.FromElement(this, false);
                 if (rules != null)
                 {
-                    var br = rules.ThemeStyler?.GetBrushForKey(src);
+                    var br = rules.ThemeStyler?.GetBrush3(src);
                     if (br != null)
                     {
                         Controller.LabelForeground = br;

@@ -91,7 +91,7 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 			/// <summary>
 			/// Item changes can move the selected item, so it is scrolled back into view.
 			/// </summary>
-			private void ItemContainerGenerator_ItemsChanged(object sender, ItemsChangedEventArgs e)
+			private void ItemContainerGenerator_ItemsChanged(object sender, System.Windows.Controls.Primitives.ItemsChangedEventArgs e)
 			{
 				if(_Box.SelectedItem!=null)
 					ScrollItemIntoView(_Box.SelectedItem);

@@ -1058,7 +1058,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 				// The overlay is redrawn only when the lines, ranges or header height actually
 				// change.
-				if (!ArrayComparer.NonNullSequenceEqual(vLines, _VerticalLines, null) || !ArrayComparer.NonNullSequenceEqual(hLines, _HorizontalLines, null) || !ArrayComparer.NonNullSequenceEqual(excludedRanges, _ExcludedVerticalRanges, null) || _HeaderHeight != headerHeight)
+				if (!EnumerableExtensions.ArrayEquals(vLines, _VerticalLines, null) || !EnumerableExtensions.ArrayEquals(hLines, _HorizontalLines, null) || !EnumerableExtensions.ArrayEquals(excludedRanges, _ExcludedVerticalRanges, null) || _HeaderHeight != headerHeight)
 				{
 					_VerticalLines = vLines;
 					_HorizontalLines = hLines;

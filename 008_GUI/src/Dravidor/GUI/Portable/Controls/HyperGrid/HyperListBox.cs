@@ -140,7 +140,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 					_ItemsArea.MoveSelection(ItemsArea.SelectionMoveType.End);
 				else
 					return;
-				e.SetIsHandled(true);
+				e.SetHandled(true);
 			}
 		}
 
@@ -375,7 +375,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			{
 				if (e.NewValue is bool ch)
 					if (_Header != null)
-						_Header.SetVisible(!ch);
+						_Header.SetVisibility(!ch);
 			}
 		}
 
@@ -471,11 +471,11 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 			_Header?.Arrange(new Rect(t.Left, t.Top, Math.Max(0, arrangeBounds.Width - t.Left - t.Right), headerHeight));
 
-			_VerticalScrollBar.SetVisible(_ShowVerticalScrollBar);
+			_VerticalScrollBar.SetVisibility(_ShowVerticalScrollBar);
 			if (_ShowVerticalScrollBar)
 				_VerticalScrollBar.Arrange(new Rect(arrangeBounds.Width - vsbWidth - t.Right, t.Top + headerHeight, vsbWidth, Math.Max(0, height - headerHeight)));
 
-			_HorizontalScrollBar.SetVisible(_ShowHorizontalScrollBar);
+			_HorizontalScrollBar.SetVisibility(_ShowHorizontalScrollBar);
 			if (_ShowHorizontalScrollBar)
 				_HorizontalScrollBar.Arrange(new Rect(t.Left, arrangeBounds.Height - hsbHeight - t.Bottom, width - vsbWidth, hsbHeight));
 
@@ -839,7 +839,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 				var layoutedItems = newlyLaidOutItems.ToArray();
 
-				foreach (var presenter in disappeared ?? oldPresenters.Values)
+				foreach (var presenter in (IEnumerable<HyperGridBoxItem>)disappeared ?? oldPresenters.Values)
 				{
 					// Focus is moved to the box before a focused presenter is removed, so keyboard
 					// focus is not lost to a detached element.

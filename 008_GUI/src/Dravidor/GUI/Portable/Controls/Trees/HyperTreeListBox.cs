@@ -359,7 +359,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
 				// Repaint only when the line set or the parent column offset changed, which avoids
 				// a redraw on every layout pass.
-				if (_ComputedLines == null || !ArrayComparer.SequenceEqual(_ComputedLines, pendingLines, (ix, iy) => ix.MatchesLine(iy)) || _LastXOffset != scheduledParentColumnOffset)
+				if (_ComputedLines == null || !EnumerableExtensions.SequenceEqual(_ComputedLines, pendingLines, (ix, iy) => ix.MatchesLine(iy)) || _LastXOffset != scheduledParentColumnOffset)
 				{
 					_ComputedLines = pendingLines.ToArray();
 					_LastXOffset = scheduledParentColumnOffset;
