@@ -106,7 +106,7 @@ public interface IElementRegistrar
 
 public interface ILineRenderContext
 {
-	TextLine Line { get; }
+	IEditorLine Line { get; }
 	ViewMode ViewMode { get; }
 	LayoutDestination InteractiveControlsLayer { get; }
 	LayoutDestination BelowSelectionHighlightLayer { get; }

@@ -13,7 +13,7 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 {
 	public ILineLayoutBuilder BeginLayoutPass(IEditorRenderContext state)
 	{
-		if (state.SelectionRange.k2m())
+		if (state.SelectionRange.IsValid)
 			return new SelectionLayoutPass(state.SelectionRange, state.Theme, state.AutoScrollDelta, state.View, state.ThemeOverrides);
 		return null;
 
@@ -37,12 +37,12 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 
 		public SelectionLayoutPass(TextRange range, AdvancedEditorTheme theme, int autoScrollDelta, IOutlineCursor view, ThemeOverrideSet themeOverrides)
 		{
-			range = range.jqz(view);
+			range = range.Normalize(view);
 			
-			IRangeAdjuster adjuster = view.pf3();
+			IDocumentLoader adjuster = view.Anchor;
 			// When there is no adjuster, or it declines, both the normalized and the original
 			// range become the same range.
-			if (adjuster == null || !adjuster.gv(range, ref _normalizedSelection, ref _originalSelection))
+			if (adjuster == null || !adjuster.TryResolve(range, out _normalizedSelection, out _originalSelection))
 				_normalizedSelection = _originalSelection = range;
 
 			_view  = view;
@@ -154,10 +154,10 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 				{
 					// On the first line, a selection that began above the viewport (start index <
 					// 0 but end >= 0) is treated as already started.
-					int? startLine = LineIndexResolver.bc91(_view, _range.bew1.oph, item.Line);
+					int? startLine = _view.DistanceBetween(_range.Start.Line, item.Line);
 					if (startLine < 0)
 					{
-						int? endLine = LineIndexResolver.bc91(_view, _range.xq71.oph, item.Line);
+						int? endLine = _view.DistanceBetween(_range.End.Line, item.Line);
 						if (endLine >= 0)
 							_phase = HighlightPhase.Started;
 					}
@@ -167,10 +167,10 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 						_phase = HighlightPhase.Started;
 				}
 
-				if (_phase == HighlightPhase.None && item.Line == _range.bew1.oph)
+				if (_phase == HighlightPhase.None && item.Line == _range.Start.Line)
 				{
 					_phase = HighlightPhase.Started;
-					startPos = item.StructuredPositionToPixels(_range.bew1.gmh2, _range.bew1.k9r1);
+					startPos = item.StructuredPositionToPixels(_range.Start.Anchor, _range.Start.Offset);
 				}
 				else if (_phase == HighlightPhase.Started)
 					startPos = item.StructuredPositionToPixels(null, 0);
@@ -179,9 +179,9 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 
 				// While auto-scrolling downward (delta > 0) the end line is never reached, so the
 				// highlight runs to line ends.
-				if (item.Line == _range.xq71.oph && _autoScrollDelta <= 0)
+				if (item.Line == _range.End.Line && _autoScrollDelta <= 0)
 				{
-					endPos = item.StructuredPositionToPixels(_range.xq71.gmh2, _range.xq71.k9r1);
+					endPos = item.StructuredPositionToPixels(_range.End.Anchor, _range.End.Offset);
 					_phase = HighlightPhase.Finished;
 				}
 				else
