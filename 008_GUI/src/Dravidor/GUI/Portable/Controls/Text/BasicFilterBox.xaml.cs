@@ -34,7 +34,7 @@ namespace Dravidor.GUI.Portable.Controls.Text
 		public bool StealFocus
 		{
 			get { return (AdvancedFocusManager.GetAdvancedFocusRole(txtEdit) == AdvancedFocusRole.FocusTargetWithSelectAll); }
-			set { AdvancedFocusManager.SetAdvancedFocusRole(txtEdit, value  ? AdvancedFocusRole.FocusTargetWithSelectAll : AdvancedFocusRole.NotANamedTarget); }
+			set { AdvancedFocusManager.SetAdvancedFocusRole(txtEdit, value  ? AdvancedFocusRole.FocusTargetWithSelectAll : AdvancedFocusRole.None); }
 		}
 
 		public event EventHandler TextChanged;

@@ -39,11 +39,11 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                 {
                     case Key.Escape:
 
-                        nd.HandleEditAction(EditAction.CancelRenaming);
+                        nd.BeginRename(AltKind.CancelRename);
                         break;
 
                     case Key.Return:
-                        nd.HandleEditAction(EditAction.CommitRenaming);
+                        nd.BeginRename(AltKind.ApplyRename);
                         break;
                 }
             }
@@ -67,14 +67,12 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                 switch (e.Key)
                 {
                     case Key.F2:
-                        nd.HandleEditAction(EditAction.BeginRenaming);
+                        nd.BeginRename(AltKind.StartRename);
                         break;
                     case Key.Delete:
-                        // The name shown in the prompt comes from casting the node to
-                        // CheckableItem, so a node that is not one fails here and the error is
-                        // reported.
-                        if (AppHost.FromElement(this, false).Messages.ShowMbrBox_YesNo("Are you sure you want to delete '" + ((CheckableItem)nd).Name + "'?", Dialogs.CommonMessageBoxImageType.Question))
-                            nd.EditCurrentItem();
+                        // The prompt names the node; only a confirmed delete reaches the node.
+                        if (AppHost.FromElement(this, false).Messages.Confirm("Are you sure you want to delete '" + nd.Name + "'?", Dialogs.CommonMessageBoxImageType.Question))
+                            nd.Commit();
                         break;
                 }
             }
@@ -105,7 +103,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
         /// <summary>
         /// The node under the drop point becomes the new parent; empty space or a non-editable item
-        /// passes null to ReplaceParentWith.
+        /// passes null to MoveTo.
         /// </summary>
         void TreeListBox_Drop(object sender, DragEventArgs e)
         {
@@ -115,7 +113,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             if (!(DragDropHelpers.GetDroppedData<IEditableTreeNode>(e) is IEditableTreeNode item))
                 return;
             var targetItem = lb.ItemFromPosition(e.GetPosition(lb));
-            item.ReplaceParentWith(targetItem as IEditableTreeNode);
+            item.MoveTo(targetItem as IEditableTreeNode);
         }
 
 
@@ -133,7 +131,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                 if (!(tb.DataContext is IEditableTreeNode nd))
                     return;
 
-                nd.HandleEditAction(EditAction.CommitRenaming);
+                nd.BeginRename(AltKind.ApplyRename);
             }
             catch (Exception ex)
             {
