@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 public interface IInlineTextLine
 {
-	TextLine Line { get; }
+	IEditorLine Line { get; }
 	Rect InlineRectangleRelativeToTextArea { get; }
 }
 

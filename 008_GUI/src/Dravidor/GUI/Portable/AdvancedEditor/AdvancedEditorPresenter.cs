@@ -1803,7 +1803,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    public void ShowArgumentHint(ArgumentHintSession a2)
+    public void ShowArgumentHint(IEditorHintState a2)
     {
         if (_ActiveHintPopup != null)
         {
@@ -3870,7 +3870,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private partial class ArgumentHintPopup : InteractivePopupBase
     {
         public const int ArgumentHintToCompletionPopupOffset = 1;
-        private ArgumentHintSession _Session;
+        private IEditorHintState _Session;
 
         protected override void HandleOpened()
         {

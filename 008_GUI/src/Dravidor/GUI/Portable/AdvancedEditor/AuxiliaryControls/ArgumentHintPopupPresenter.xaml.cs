@@ -8,9 +8,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
         /// <summary>
         /// The session shown by this popup, fixed at construction.
         /// </summary>
-        public ArgumentHintSession Session { get; }
+        public IEditorHintState Session { get; }
 
-        public ArgumentHintPopupPresenter(ArgumentHintSession session)
+        public ArgumentHintPopupPresenter(IEditorHintState session)
         {
             InitializeComponent();
             Session = session;
