@@ -131,7 +131,7 @@ public interface ILayoutAdjuster
 
 public interface IRenderedDocument
 {
-	IEditorHost Document { get; }
+	ISessionBase Document { get; }
 	IInlineTextLine[] RenderedLines { get; }
 }
 

@@ -38,6 +38,10 @@ namespace Dravidor.GUI.Portable.Abstractions
 		/// </summary>
 		public Rect Bounds => new Rect(RenderSize);
 
+		public T GetValue<T>(TypedProperty<T> property) => property.GetValue(this);
+
+		public void SetValue<T>(TypedProperty<T> property, T value) => property.SetValue(this, value);
+
 		public new event EventHandler<PortableMouseWheelEventArgs> PreviewMouseWheel;
 
 		protected sealed override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

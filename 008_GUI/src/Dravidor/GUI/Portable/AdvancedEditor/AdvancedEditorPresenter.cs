@@ -26,7 +26,7 @@ using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 namespace Dravidor.GUI.Portable.AdvancedEditor;
 
 ///<summary>This is the main class of the advanced editor component.</summary>
-public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IPresenterSurface, IPresenterHost2, IElementWithFocusHook, IPopupHost
+public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IEditorHost, ICompletionHost, IElementWithFocusHook, IPopupHost
 {
     [Flags]
     public enum AdvancedEditorPresenterFlags
@@ -51,7 +51,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     private bool _IsReadOnly;
-    private IEditorHost _Document;
+    private ISessionBase _Document;
     private bool _ScrollBarUpdatePending;
     private IOutlineCursor _View;
     protected ThemeOverrideSet _ThemeOverrides;
@@ -93,10 +93,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private ArrangeTimeAnalyzer _ArrangeTimeAnalyzer = new ArrangeTimeAnalyzer();
     private int _ThemeGeneration = 1;
 
-    public static readonly TypedProperty<IEditorHost> DocumentProperty = DependencyPropertyFactory<IEditorHost>.RegisterFrameworkProperty<AdvancedEditorPresenter>(nameof(Document), null,
+    public static readonly TypedProperty<ISessionBase> DocumentProperty = DependencyPropertyFactory<ISessionBase>.RegisterFrameworkProperty<AdvancedEditorPresenter>(nameof(Document), null,
         PropertyOptions.None);
 
-    public IEditorHost Document
+    public ISessionBase Document
     {
         get => GetValue(DocumentProperty);
         set => SetValue(DocumentProperty, value);
@@ -356,21 +356,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Copies only a non-empty selection of a TextDocument3. Clipboard failures are swallowed, so
+    /// Copies only a non-empty selection of a ISession4. Clipboard failures are swallowed, so
     /// the mouse gesture that triggered the copy still completes.
     /// </summary>
     private void AutoCopySelectionIfEnabled()
     {
         if (!AutoCopySelection)
             return;
-        if (_Document is TextDocument3 e)
+        if (_Document is ISession4 e)
         {
-            SourceRange k = e.GetSelectionState().GetNonEmptySelectionRange();
+            SourceRange k = e.Editor2.GetSelection();
             if (k.IsValid && k.ExclusiveEnd != k.InclusiveStart)
             {
                 try
                 {
-                    _CommandTarget?.Editing.CopyToClipboard(_Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Document), false);
+                    _CommandTarget?.Editing.CopyToClipboard(_Document == null ? null : EditorServices.GetSelectionContext((ISystematicHolder)_Document), false);
                 }
                 catch
                 {
@@ -462,7 +462,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// tray is created, so _HorizontalScrollbarTray is non-null from here on; the vertical bar is
     /// null when hidden.
     /// </summary>
-    public AdvancedEditorPresenter(IEditorHost a2, AdvancedEditorPresenterFlags a3 = AdvancedEditorPresenterFlags.UseCodeFonts)
+    public AdvancedEditorPresenter(ISessionBase a2, AdvancedEditorPresenterFlags a3 = AdvancedEditorPresenterFlags.UseCodeFonts)
     {
         _CaretTimer = CreateDisabledTimer(_Theme.CaretBlinkInterval, CaretTimer_Tick);
         _Rebuilder = new Rebuilder(this);
@@ -514,9 +514,32 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             UseTerminalFont = true;
     }
 
+    /// <summary>
+    /// Hands a scroll-bar action to a view that scrolls itself, as the wheel event that it takes:
+    /// line and page steps, a wheel turn by its delta, a thumb drag to its value. The action counts
+    /// as handled when the view consumed it.
+    /// </summary>
+    private static void NotifyScrollInvoked(IListener a2, ScrollBarActionEventArgs a3)
+    {
+        ConnectionState2 unit;
+        switch (a3.ActionType)
+        {
+            case ScrollBarAction.DecrementScrollBarValue: unit = ConnectionState2.Idle; break;
+            case ScrollBarAction.IncrementScrollBarValue: unit = ConnectionState2.Connecting; break;
+            case ScrollBarAction.PageBack: unit = ConnectionState2.Connected; break;
+            case ScrollBarAction.PageForward: unit = ConnectionState2.Faulted; break;
+            case ScrollBarAction.Scroll: unit = ConnectionState2.Closed; break;
+            default: unit = ConnectionState2.Closing; break;
+        }
+        var args = new WheelEventArgs(unit, a3.MouseWheelDelta);
+        a2.Notify(args);
+        a3.IsHandled |= args.Handled;
+    }
+
     private void _VerticalScrollBar_FilterScrollBarAction(object a2, ScrollBarActionEventArgs a3)
     {
-        (_View?.GetScrollInfo() as ScrollTarget)?.NotifyScrollInvoked(a3);
+        if (_View?.Position is IListener listener)
+            NotifyScrollInvoked(listener, a3);
     }
 
     public bool UseCodeFont
@@ -600,7 +623,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception cm) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, cm, "failed to process mouse wheel");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, cm, "failed to process mouse wheel");
         }
     }
 
@@ -620,7 +643,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception k) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, k, "failed to process scroll bar update");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, k, "failed to process scroll bar update");
         }
     }
 
@@ -694,7 +717,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             else if (a2.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
             {
-                OnDocumentChanged(a2.NewValue as IEditorHost);
+                OnDocumentChanged(a2.NewValue as ISessionBase);
             }
             else if (a2.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && a2.NewValue is bool at)
             {
@@ -736,7 +759,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception en) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, en, "failed to update text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, en, "failed to update text editor");
         }
     }
 
@@ -789,27 +812,27 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// node are disposed even when the new document is null. The scroll bar reloads from the new
     /// view on the next arrange.
     /// </summary>
-    private void OnDocumentChanged(IEditorHost a2)
+    private void OnDocumentChanged(ISessionBase a2)
     {
         if (ReferenceEquals(a2, _Document))
             return;
         if (_Document != null)
         {
-            _Document.RemoveVisualStateChangedHandler(_Document_VisualStateChanged);
+            _Document.ViewChanged -= _Document_VisualStateChanged;
             DisposeHelper.Dispose(ref _CommandTargetRegistration);
         }
         _Document = a2;
         _ScrollBarUpdatePending = true;
-        _View = a2?.GetView();
+        _View = a2?.Presenter;
         _TextArea.OnDocumentChanged(_Document);
         DisposeHelper.Dispose(ref _ThemeHandle);
         DisposeHelper.Dispose(ref _KeyboardShortcutSink);
         DisposeHelper.Dispose(ref _EditorObject);
         if (_Document != null)
         {
-            _Document.AddVisualStateChangedHandler(_Document_VisualStateChanged);
+            _Document.ViewChanged += _Document_VisualStateChanged;
             // The first matching document type picks the command target.
-            if (_Document is TextDocument3 k)
+            if (_Document is ISession4 k)
             {
                 _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), (INamedItem2)CreateClipboardAccessor(), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
             }
@@ -821,9 +844,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, (INamedItem2)CreateClipboardAccessor());
             }
-            if (((SystematicDocument)_Document).SystematicNode != null)
+            if (((ISystematicHolder)_Document).SystematicNode != null)
             {
-                _EditorObject = new SystematicEditorObject(EditorServices.CreateChild(((SystematicDocument)_Document).SystematicNode, "Editor"));
+                _EditorObject = new SystematicEditorObject(EditorServices.CreateChild(((ISystematicHolder)_Document).SystematicNode, "Editor"));
                 if (_CommandTarget != null)
                     _CommandTargetRegistration = EditorServices.RegisterCommandTarget((ISystematicNodeHandle)_EditorObject.SystematicNode, _CommandTarget, CommandTargetPriority.Default);
                 _KeyboardShortcutSink = ((ISystematicNodeHandle)_EditorObject.SystematicNode).GetObjectRegistry().CreateShortcutMap(this);
@@ -860,7 +883,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateEverything();
     }
 
-    public EditFilterSet EditFilter { get => _CommandTarget?.EditFilter;
+    public IRuleChecker EditFilter { get => _CommandTarget?.EditFilter;
         set
         {
             if (_CommandTarget != null) {
@@ -869,10 +892,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void _Document_VisualStateChanged(object a2, VisualStateChangedArgs a3)
+    private void _Document_VisualStateChanged(object a2, OptionsEventArgs a3)
     {
         var caretTracker = _HorizontalScrollbarTray as HorizontalScrollBarTray;
-        if (a3 is VisualStateChangedArgs.SelectionChange)
+        if (a3 is OptionsEventArgs.OptionFlags)
         {
             // Restarts blinking so the caret shows solid right after it moves.
             if (IsKeyboardFocusWithin)
@@ -883,13 +906,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
 
             if (caretTracker != null) {
-                if (_Document is TextDocument3 e)
+                if (_Document is ISession4 e)
                 {
-                    var sel = e.GetSelectionState();
+                    var sel = e.Editor2;
                     if (sel != null)
                     {
-                        caretTracker.Model.CurrentCoordinates = sel?.GetCaretCoordinates().ToString();
-                        var range = sel?.GetNonEmptySelectionRange() ?? default;
+                        caretTracker.Model.CurrentCoordinates = sel?.Caret.ToString();
+                        var range = sel?.GetSelection() ?? default;
                         // The size is shown only for a single-line selection: offsets 4 to 10 show
                         // "Sel 6 chr".
                         if (!range.IsEmpty && range.InclusiveStart.Line == range.ExclusiveEnd.Line)
@@ -900,7 +923,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
         }
-        if (a3 is VisualStateChangedArgs.DocumentLinesChange && caretTracker != null)
+        if (a3 is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
         {
             caretTracker.Model.ApplyLineCounts(_Document.GetLineCounts());
         }
@@ -908,17 +931,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // Checked in priority order. An edit recenters only when the caret is off screen, a reset
         // always recenters, and a selection change keeps the caret's row. A plain position change
         // keeps the row only if the caret was visible in the last pass.
-        if (a3.HasFlag(InvalidationFlags.ContentChanged))
+        if (a3.HasFlag(AccessRights.TextChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.RecenterIfNotVisible;
-        else if (a3.HasFlag(InvalidationFlags.Reset))
+        else if (a3.HasFlag(AccessRights.ContentChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.ForceRecenter;
-        else if (a3.HasFlag(InvalidationFlags.SelectionChanged))
+        else if (a3.HasFlag(AccessRights.Copy))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
-        else if (a3.HasFlag(InvalidationFlags.PositionChanged) && _CaretIsWithinViewport)
+        else if (a3.HasFlag(AccessRights.Edit) && _CaretIsWithinViewport)
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
 
         // Scroll-to-end runs in the next arrange unless a caret scroll takes over.
-        if (a3.HasFlag(InvalidationFlags.EnsureEnd))
+        if (a3.HasFlag(AccessRights.AutoScroll))
             _ScrollToEndPending = true;
         InvalidateLayout();
     }
@@ -969,7 +992,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     public Vector ScrollOffset
     {
-        get => new Vector(_ScrollX, _View?.GetScrollInfo().GetVerticalValue() ?? 0);
+        get => new Vector(_ScrollX, _View?.Position.Zoom ?? 0);
         set
         {
             Vector e = ScrollOffset;
@@ -989,7 +1012,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _ScrollingFractionAccumulator.OnScrollOffsetApplied(value);
             _ScrollX = value.X;
             if (_View != null)
-                _View.GetScrollInfo().SetVerticalValue(value.Y);
+                _View.Position.Zoom = value.Y;
             InvalidateLayout();
         }
     }
@@ -1009,16 +1032,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         var r = ScrollOffset;
         _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref r);
 
-        if (_View?.GetScrollInfo() is ScrollTarget v)
+        if (_View?.Position is IListener v)
         {
             var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, a2.Y);
-            v.NotifyScrollInvoked(sa);
+            NotifyScrollInvoked(v, sa);
             // When the scroll target consumes the vertical step, only the bar is resynced, and any
             // horizontal part continues on its own.
             if (sa.ScrollHandleConsumed)
             {
                 if (_VerticalScrollBar != null)
-                    _VerticalScrollBar.Value = ((IScrollable)v).GetVerticalValue();
+                    _VerticalScrollBar.Value = v.Zoom;
                 if (a2.X == 0)
                     return;
                 else
@@ -1081,7 +1104,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return e;
     }
 
-    private bool IsSameLine(TextLine a2, TextLine a3)
+    private bool IsSameLine(IEditorLine a2, IEditorLine a3)
     {
         return LineIndexResolver.ComputeLineDistance(_View, a2, a3) == 0;
     }
@@ -1263,7 +1286,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _OverlayLayer.Arrange(new Rect(0, 0, a2.Width, a2.Height));
                 TextAreaSize = at.Size;
                 // Vertical scroll values are in lines, not pixels; the view supplies the maximum.
-                _LogicalDocumentHeight = _View?.GetScrollInfo()?.GetVerticalMaxValue() ?? 0;
+                _LogicalDocumentHeight = _View?.Position?.Offset ?? 0;
                 AdvancedScrollBar VerticalScrollBar = _VerticalScrollBar;
                 if (VerticalScrollBar != null)
                 {
@@ -1275,7 +1298,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (_ScrollBarUpdatePending)
                     {
                         VerticalScrollBar.MaxValue = _LogicalDocumentHeight;
-                        VerticalScrollBar.Value = _View?.GetScrollInfo()?.GetVerticalValue() ?? 0;
+                        VerticalScrollBar.Value = _View?.Position?.Zoom ?? 0;
                         _ScrollBarUpdatePending = false;
                     }
                     else if (VerticalScrollBar.MaxValue != _LogicalDocumentHeight)
@@ -1290,7 +1313,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             if (VerticalScrollBar.MaxValue <= 2)
                             {
                                 VerticalScrollBar.Value = 0;
-                                _View?.GetScrollInfo()?.SetVerticalValue(VerticalScrollBar.Value);
+                                if (_View != null)
+                                    _View.Position.Zoom = VerticalScrollBar.Value;
                             }
                             else
                                 _ScrollToEndPending = true;
@@ -1303,14 +1327,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The view gets the current width and character width before lines are
                     // enumerated, because split positions depend on them.
-                    _View.GetScrollInfo().OnGeometryChanged(new SplitterLayoutInput(at.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
+                    _View.Position.ApplyScroll(new StepCounter(at.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
                     // Resyncs the bar when the view's vertical position has moved more than 3
                     // lines away from it.
-                    if (_VerticalScrollBar != null && Math.Abs(_VerticalScrollBar.Value - _View.GetScrollInfo().GetVerticalValue()) > 3 && _VerticalScrollBar != null)
-                        _VerticalScrollBar.Value = _View.GetScrollInfo().GetVerticalValue();
+                    if (_VerticalScrollBar != null && Math.Abs(_VerticalScrollBar.Value - _View.Position.Zoom) > 3 && _VerticalScrollBar != null)
+                        _VerticalScrollBar.Value = _View.Position.Zoom;
 
                     lineRenderingCollection = default;
-                    TextPosition m = _Document.GetCaretPosition();
+                    TextPosition m = _Document.Caret;
                     ///When the user reports that the cursor has moved, the view might place the cursor somewhere way down (due to us using a conservative estimate of the number of glyphs fitting in the area and not correctly tracking wraps).
                     ///Since we don't know the exact target position, we first render starting from the caret and make it centered.
                     LayoutPassClip cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
@@ -1343,18 +1367,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             {
                                 // Scrolls to the caret line with its previous row from the top,
                                 // passed as zero or a negative offset, so the caret keeps its row.
-                                _View.GetScrollInfo().ScrollToLine(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+                                _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
                                 using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
                                     lineRenderingCollection = pass.Run(cs1, m);
 
                             }
                             ///If the caret is still not visible and lies above the rendered area, re-render starting from the caret line.
-                            TextLine topStartingLine = null;
+                            IEditorLine topStartingLine = null;
                             if (!lineRenderingCollection.FoundCaret)
                             {
                                 if (top < 0)
                                 {
-                                    _View.GetScrollInfo().ScrollToLine(m.Line, 0);
+                                    _View.Position.ScrollTo(m.Line, 0);
                                     using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
                                         lineRenderingCollection = pass.Run(cs1, m);
                                 }
@@ -1366,10 +1390,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             // the first, the caret was found past the old top, the pass ran out of
                             // lines, and the view is scrolled down. In the second, the caret line
                             // was stored as the starting line above.
-                            if (lineRenderingCollection.FoundCaret && top > 0 && !lineRenderingCollection.HasMoreLinesToRender && _View.GetScrollInfo().GetVerticalValue() > 0 || topStartingLine != null)
+                            if (lineRenderingCollection.FoundCaret && top > 0 && !lineRenderingCollection.HasMoreLinesToRender && _View.Position.Zoom > 0 || topStartingLine != null)
                                 lineRenderingCollection = DoScrollToEndAndRender(m, cs1, topStartingLine);
                             if (_VerticalScrollBar != null)
-                                _VerticalScrollBar.Value = _View.GetScrollInfo().GetVerticalValue();
+                                _VerticalScrollBar.Value = _View.Position.Zoom;
                             // Suppresses the scroll-to-end handling below for this arrange.
                             scrolledToCaret = true;
                         }
@@ -1485,7 +1509,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     _LineLinkedOverlay?.OnLayoutPassCompleted(lineRenderingCollection, at);
                     // The last argument tells the document whether the pass reached the bottom of
                     // the content.
-                    _Document.NotifyLayoutPassCompleted(new LayoutSummary(lineRenderingCollection.PresentedLines?.ArraySelect(lp => lp?.Line), lineRenderingCollection.LinesRendered, !lineRenderingCollection.HasMoreLinesToRender));
+                    _Document.ApplyViewUpdate(new EditorLayoutPassSummary(lineRenderingCollection.PresentedLines?.ArraySelect(lp => lp?.Line), lineRenderingCollection.LinesRendered, !lineRenderingCollection.HasMoreLinesToRender));
                     if (_HorizontalScrollbarTray != null && _HorizontalScrollbarTray.ScrollBar.ViewportSize != at.Width)
                         _HorizontalScrollbarTray.ScrollBar.ViewportSize = at.Width;
                     // Keeps the horizontal maximum at least at the current offset. For example, a
@@ -1541,7 +1565,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception du) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, du, "failed to update the text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, du, "failed to update the text editor");
             return a2;
         }
         finally
@@ -1559,7 +1583,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition m, LayoutPassClip cs1)
     {
-        _View.GetScrollInfo().ScrollToLine(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+        _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
 
         DocumentLayoutPass.PassSummary lineRenderingCollection;
         var textArea = cs1.TextAreaBounds;
@@ -1571,7 +1595,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         if (lineRenderingCollection.LastLine != null)
         {
-            _View.GetScrollInfo().ScrollToLine(lineRenderingCollection.LastLine.Line, 0);
+            _View.Position.ScrollTo(lineRenderingCollection.LastLine.Line, 0);
             using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
                 lineRenderingCollection = pass.Run(cs1, m);
         }
@@ -1590,7 +1614,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// lines remained, and runs a full pass. With a5 set, the scroll is skipped when the distance
     /// from that line to the current first line in view is positive.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, TextLine a4, bool a5 = false)
+    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, IEditorLine a4, bool a5 = false)
     {
         DocumentLayoutPass.PassSummary e;
         using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
@@ -1601,14 +1625,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         bool k = false;
         if (a5)
         {
-            var d = LineIndexResolver.ComputeLineDistance(_View, e.LastLine.Line, _View.GetScrollInfo().GetFirstLineInView());
+            var d = LineIndexResolver.ComputeLineDistance(_View, e.LastLine.Line, _View.Position.Anchor);
             if (d is int d2 && d2 > 0)
                 k = true;
         }
         if (!k)
         {
             var n = e.LastLine.Line;
-            _View.GetScrollInfo().ScrollToLine(n, e.HasMoreLinesToRender ? 1 : 0);
+            _View.Position.ScrollTo(n, e.HasMoreLinesToRender ? 1 : 0);
         }
         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
             e = aDocumentLayoutPass.Run(a3, a2);
@@ -1756,9 +1780,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         _GenericInteractivePopup.IsOpen = true;
     }
 
-    public void ShowCompletionPopup(CompletionRequest a2)
+    public void ShowCompletionPopup(AnchorSource a2)
     {
-        // Opening completion closes any generic popup. Completion is shown only for TextDocument3
+        // Opening completion closes any generic popup. Completion is shown only for ISession4
         // documents.
         if (_GenericInteractivePopup != null)
         {
@@ -1766,14 +1790,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _GenericInteractivePopup = null;
         }
 
-        if (Document is TextDocument3 m)
+        if (Document is ISession4 m)
         {
             if (_ActiveCompletionPopup != null)
             {
                 _ActiveCompletionPopup.RequestClose();
                 _ActiveCompletionPopup = null;
             }
-            _ActiveCompletionPopup = new CompletionPopup(this, a2.Controller, a2.Coordinates, m)
+            _ActiveCompletionPopup = new CompletionPopup(this, a2.Source, a2.Anchor, m)
             {
                 IsOpen = true
             };
@@ -1867,7 +1891,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         var element = (a2?.PresentableControl) as FrameworkElement;
         if (element != null)
         {
-            var line = _Document?.GetView()?.LookupPosition(new SourceCoordinates(a3, 0)).Line;
+            var line = _Document?.Presenter?.LookupPosition(new SourceCoordinates(a3, 0)).Line;
             if (line != null)
                 _LineLinkedOverlay = new LineLinkedOverlay(this, a2, element, line);
         }
@@ -1890,7 +1914,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         _TextArea.SynthesizeCharEvent(a2);
     }
 
-    public double? GetLineBottom(TextLine a2)
+    public double? GetLineBottom(IEditorLine a2)
     {
         return _TextArea.GetLineBottom(a2);
     }
@@ -2024,7 +2048,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public double? GetLineBottom(TextLine a2)
+        public double? GetLineBottom(IEditorLine a2)
         {
             foreach (var line in _OrderedLines)
             {
@@ -2034,7 +2058,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public TextLine LocateLineForPosition(int a2)
+        public IEditorLine LocateLineForPosition(int a2)
         {
             foreach (var line in _OrderedLines)
             {
@@ -2090,9 +2114,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 line.OnCustomElementSourceDeleted(a2);
         }
 
-        private IEditorHost Document => _Editor._Document;
+        private ISessionBase Document => _Editor._Document;
 
-        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Editor._Document);
+        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((ISystematicHolder)_Editor._Document);
 
         /// <summary>
         /// Focus and mouse capture are taken only when isLeftPress; capture lets drags reach
@@ -2115,7 +2139,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return;
                 if (!isLeftPress)
                 {
-                    TextRange selection = _Editor.Document.GetSelectionRange();
+                    TextRange selection = _Editor.Document.SelectionRange;
                     if (selection.IsNonEmpty())
                         return;
                 }
@@ -2141,7 +2165,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process mouse down");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse down");
             }
         }
 
@@ -2179,7 +2203,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process keydown");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process keydown");
             }
         }
 
@@ -2281,7 +2305,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process mouse up");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse up");
             }
         }
 
@@ -2324,7 +2348,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process mouse move");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse move");
             }
         }
 
@@ -2335,7 +2359,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.OnIsKeyboardFocusedChanged(a2);
         }
 
-        internal void OnDocumentChanged(IEditorHost a2)
+        internal void OnDocumentChanged(ISessionBase a2)
         {
             _IsMouseDown = false;
         }
@@ -2674,9 +2698,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Lays out one TextLine in this order: blocks above the text, blocks below it, inline elements
+    /// Lays out one IEditorLine in this order: blocks above the text, blocks below it, inline elements
     /// with optional wrapping, elements stretched over the line, then elements sent to bar
-    /// destinations. It is held as the TextLine's attachment and reused across passes.
+    /// destinations. It is held as the IEditorLine's attachment and reused across passes.
     /// </summary>
     private class LinePresenter : LineAttachmentBase
     {
@@ -2686,13 +2710,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private ExternalElementPresenterHolder[] _ExternalElements;
         private LineLayoutPass _LastLayoutPass;
 
-        public TextLine Line { get; }
+        public IEditorLine Line { get; }
         public int Height { get; private set; }
         public int TopMargin { get; private set; }
         public int BaseHeight => _Editor.GlyphFactory.LineHeight;
         public IEditorLayoutInvalidator Rebuilder => _Editor._Rebuilder;
 
-        public LinePresenter(AdvancedEditorPresenter a2, TextLine a3)
+        public LinePresenter(AdvancedEditorPresenter a2, IEditorLine a3)
         {
             InlinePresenter = new LineContentPresenter();
             _Editor = a2;
@@ -3053,7 +3077,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 return a2 < _ActiveAreaStart || a2 > _ActiveAreaEnd;
             }
 
-            public TextLine Line => _Line.Line;
+            public IEditorLine Line => _Line.Line;
             public Rect InlineAreaRelativeToLine => _InlineAreaRelativeToLine;
             public Rect EntireAreaRelativeToLine => _InlineAreaWithMarginsRelativeToLine;
             public Rect InlineRectangleRelativeToTextArea => _InlineAreaRelativeToLine.OffsetBy(_Line.InlinePresenter.OffsetRelativeToEditor - new Vector(0, _TopBarHeight));
@@ -3378,7 +3402,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             ElementSources = a2._ElementSources.ToArray();
             Scopes = new ILineLayoutBuilder[ElementSources.Length];
-            SelectionRange = a2._Document?.GetSelectionRange() ?? default;
+            SelectionRange = a2._Document?.SelectionRange ?? default;
             _Editor = a2;
             _LayoutGeneration = a3;
             for (int i = 0; i < ElementSources.Length; i++)
@@ -3405,10 +3429,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// line in view. A line that starts at or above the bottom is still laid out, so the last
         /// line may be cut off. HasMoreLinesToRender is set only when a further line was left out.
         /// </summary>
-        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<TextLine> a4 = null, double a5 = 1)
+        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<IEditorLine> a4 = null, double a5 = 1)
         {
-            IEnumerable<TextLine> lines = a4 ?? _Editor._View.EnumLines(_Editor._View.GetScrollInfo().GetFirstLineInView(), 0, 1, true);
-            var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.GetScrollInfo().IsAtStart() };
+            IEnumerable<IEditorLine> lines = a4 ?? _Editor._View.EnumLines(_Editor._View.Position.Anchor, 0, 1, true);
+            var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.Position.CanScroll };
             summary.LinesRendered = 0;
             double y = a2.TextAreaBounds.Top;
             double bottom = a2.TextAreaBounds.Bottom;
@@ -3419,7 +3443,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             IRangeAdjuster splitter = _Editor._View.GetSplitAdjuster();
             SplitLineSummary splitLines = null;
-            foreach (TextLine line in lines)
+            foreach (IEditorLine line in lines)
             {
                 if (y > bottom)
                 {
@@ -3427,8 +3451,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     break;
                 }
 
-                TextLine primaryLine = line;
-                TextLine secondaryLine = null;
+                IEditorLine primaryLine = line;
+                IEditorLine secondaryLine = null;
                 LayoutPassClip primaryClip = a2;
                 LayoutPassClip secondaryClip = primaryClip;
                 MultiViewLineContext context = null;
@@ -3437,7 +3461,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (splitter != null)
                 {
                     AdvancedEditorTheme theme = Theme;
-                    int? position = _Editor.Document?.GetView()?.GetSplitAdjuster()?.GetSplitterPosition(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
+                    int? position = _Editor.Document?.Presenter?.GetSplitAdjuster()?.GetSplitterPosition(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
                     // Without a position from the view, the splitter sits at half the width, e.g.
                     // 400 in an 800 px area.
                     int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(a2.TextAreaBounds.Width / 2);
@@ -3478,7 +3502,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     }
                 }
 
-                // Presenters are cached on the TextLine attachment and reused across passes; new
+                // Presenters are cached on the IEditorLine attachment and reused across passes; new
                 // ones are added to the text area.
                 var presenter = primaryLine.GetAttachment() as LinePresenter;
                 if (presenter == null)
@@ -3589,7 +3613,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private DocumentLayoutPass.PassSummary _Summary;
         private IInlineTextLine[] _RenderedLines;
 
-        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary a2, IEditorHost a3)
+        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary a2, ISessionBase a3)
         {
             _Summary = a2;
             Document = a3;
@@ -3605,7 +3629,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        public IEditorHost Document { get; }
+        public ISessionBase Document { get; }
     }
 
     private struct LayoutPassClip
@@ -3758,18 +3782,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private class CompletionPopup : InteractivePopupBase
     {
-        private CompletionController _Controller;
-        private TextDocument3 _Document;
+        private ICompletionHandler _Controller;
+        private ISession4 _Document;
         private bool _Disconnected;
 
-        public CompletionPopup(AdvancedEditorPresenter a2, CompletionController a3, SourceCoordinates? a4, TextDocument3 a5)
+        public CompletionPopup(AdvancedEditorPresenter a2, ICompletionHandler a3, SourceCoordinates? a4, ISession4 a5)
             : base(a2, a4)
         {
             _Controller = a3;
             Child = a3.Control as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
             a3.CloseRequested += RequestClose;
             _Document = a5;
-            _Document.GetSelectionState().AddCaretMovedHandler(LogicalSelection_CaretMoved);
+            _Document.Editor2.SelectionChanged += LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
             _Document.GetCore().GetEvents().Subscribe(new TypedEventHandler<DocumentEditSender, DocumentEditArgs>(_Editor_DocumentEdited), DocumentEventKind.AfterEdit);
         }
@@ -3789,7 +3813,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if (_Disconnected)
                 return;
             _Disconnected = true;
-            _Document.GetSelectionState().RemoveCaretMovedHandler(LogicalSelection_CaretMoved);
+            _Document.Editor2.SelectionChanged -= LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent -= _Editor_PreviewPortableKeyboardEvent;
             _Document.GetCore().GetEvents().Unsubscribe(new TypedEventHandler<DocumentEditSender, DocumentEditArgs>(_Editor_DocumentEdited));
             if (_Editor._ActiveCompletionPopup == this)
@@ -3812,7 +3836,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex)
             {
                 if (_Editor.Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor.Document, ex, "failed to refilter suggestions");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor.Document, ex, "failed to refilter suggestions");
             }
         }
 
@@ -3826,16 +3850,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 switch (chord.Key)
                 {
                     case PortableKeyCode.Up:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.Up));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Up));
                         return;
                     case PortableKeyCode.Down:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.Down));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Down));
                         return;
                     case PortableKeyCode.PageUp:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.PageUp));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageUp));
                         return;
                     case PortableKeyCode.PageDown:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.PageDown));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageDown));
                         return;
                     case PortableKeyCode.Escape:
                         RequestClose();
@@ -3861,9 +3885,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 a2.SetHandled(true);
         }
 
-        private void LogicalSelection_CaretMoved(object a2, CaretMovedArgs a3)
+        private void LogicalSelection_CaretMoved(object a2, ChangedEventArgs a3)
         {
-            _Controller.OnCaretMoved(_Document.GetSelectionState().GetCaretCoordinates());
+            _Controller.OnCaretMoved(_Document.Editor2.Caret);
         }
     }
 
@@ -4021,14 +4045,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private AdvancedEditorPresenter _Presenter;
         private IPresentableItem _Content;
         private readonly FrameworkElement _Element;
-        private TextLine _PresentedLine;
+        private IEditorLine _PresentedLine;
         private LayoutMetrics _Metrics;
         private Rect _ElementRect;
         private System.Windows.Size _LastReportedElementSize;
         private int _PostLineContentMargin = 10;
         private int _TagTriangleWidth = 10;
 
-        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, TextLine a5)
+        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, IEditorLine a5)
         {
             _Presenter = a2;
             _Presenter.Children.Add(this);
