@@ -317,6 +317,10 @@ public enum ViewOptions
     CanPopTypeName = 128,
     StringOrCommentBit = 256,
     ReplaceWholeToken = 512,
+    /// <summary>
+    /// The editor draws a muted token at half opacity.
+    /// </summary>
+    Muted = 1024,
     Default = 0,
 }
 
@@ -333,6 +337,13 @@ public enum DisplayKind
     Default = 0,
     Compact = 1,
     Detailed = 2,
+    // The code editor's line views: the panes of a split view, a wrapped line's sub-lines, a
+    // fragment and the minimap.
+    LeftPane = 3,
+    RightPane = 4,
+    SubLine = 5,
+    Fragment = 6,
+    Minimap = 7,
 }
 
 public enum SizeOption

@@ -290,6 +290,11 @@ public enum KeyAction : int
     Accept = 1,
     Cancel = 2,
     Navigate = 3,
+    // The keys that the editor's completion popup hands to the completion handler.
+    Up = 4,
+    Down = 5,
+    PageUp = 6,
+    PageDown = 7,
 }
 
 public enum ErrorSeverity : int

@@ -107,7 +107,7 @@ public interface IElementRegistrar
 public interface ILineRenderContext
 {
 	IEditorLine Line { get; }
-	ViewMode ViewMode { get; }
+	DisplayKind ViewMode { get; }
 	LayoutDestination InteractiveControlsLayer { get; }
 	LayoutDestination BelowSelectionHighlightLayer { get; }
 	LayoutDestination DebuggerHighlightsLayer { get; }

@@ -29,7 +29,7 @@ public abstract class LineNumberBarWithText : LineNumberBar
     protected override ILineLayoutElement CreateLineElement(ILineRenderContext context, ILineLayoutElement existingElement)
     {
         // The minimap shows no line numbers.
-        if (context.ViewMode == ViewMode.Minimap)
+        if (context.ViewMode == DisplayKind.Minimap)
             return null;
 
         string text = GetLineText(context);

@@ -57,7 +57,7 @@ public class SelectionLayoutProvider : ILayoutPassProvider
 			// Sub-line views use the original selection, built lazily; other views use the
 			// normalized selection built in the constructor. Each builder keeps its own phase
 			// state.
-			if (line.ViewMode == ViewMode.SubLine)
+			if (line.ViewMode == DisplayKind.SubLine)
 				return (m_SelectionCache1 ?? (m_SelectionCache1 = new SelectionHighlightBuilder(this, _originalSelection))).CreateElement(line, lineElement);
 			else
 				return m_BackgroundLayerPass.CreateElement(line, lineElement);

@@ -900,13 +900,6 @@ public enum ViewMode
     Default = 0,
     Compact = 1,
     Detailed = 2,
-    // The code editor's line views: the panes of a split view, a wrapped line's sub-lines, a
-    // fragment and the minimap.
-    LeftPane = 3,
-    RightPane = 4,
-    SubLine = 5,
-    Fragment = 6,
-    Minimap = 7,
 }
 
 public enum ChangeKind

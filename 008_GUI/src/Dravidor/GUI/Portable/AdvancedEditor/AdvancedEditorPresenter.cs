@@ -340,7 +340,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         Point e = a3.GetPosition(this);
         TextPosition k = PixelCoordinatesToVisualPosition(e);
-        if (!k.IsValid())
+        if (!k.IsValid)
             return false;
         ModifiedClickArgs args = new ModifiedClickArgs(a2, k, a4);
         ((IClickHandlerDocument)_Document)?.GetClickHandler()?.HandleClickWithModifiers(args);
@@ -350,7 +350,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return true;
     }
 
-    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, ViewMode a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, DisplayKind a4, bool a5, bool a6)
     {
         _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
     }
@@ -765,7 +765,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private void ApplyAutoFocusReceiver(bool a2)
     {
-        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.Controller : AdvancedFocusRole.Normal);
+        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.FocusInitiator : AdvancedFocusRole.None);
     }
 
     public bool MinimizeWidth { get; set; }
@@ -952,7 +952,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private Brush DoComputeTokenBrush(IPresentable a2)
     {
-        ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.TokenColors;
+        ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
         if (a2 == null)
             return null;
 
@@ -972,7 +972,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     br = new SolidColorBrush(color.Value);
                 // Muted tokens get half opacity, using the foreground color when the token has no
                 // color of its own.
-                if ((a2.Flags & IPresentable.FormattingFlags.Muted) != 0)
+                if ((a2.Flags & ViewOptions.Muted) != 0)
                 {
                     if (br == null && Foreground is SolidColorBrush fg)
                         br = new SolidColorBrush(fg.Color);
@@ -1106,7 +1106,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private bool IsSameLine(IEditorLine a2, IEditorLine a3)
     {
-        return LineIndexResolver.ComputeLineDistance(_View, a2, a3) == 0;
+        return _View.DistanceBetween(a2, a3) == 0;
     }
 
     private GlyphTextMeasurer _GlyphFactory;
@@ -1355,12 +1355,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (_PendingScrollIntoViewAction == ScrollIntoViewAction.OffsetPreserving || _PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
                     {
                         Rect textArea = cs1.TextAreaBounds;
-                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && m.IsValid() && lineRenderingCollection.LinesRendered > 0)
+                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && m.IsValid && lineRenderingCollection.LinesRendered > 0)
                         {
                             // Signed distance between the caret line and the first rendered line.
                             // Its sign selects the fallback below when the caret is still not
                             // found.
-                            var top = LineIndexResolver.ComputeLineDistance(_View, m.Line, lineRenderingCollection.FirstLine?.Line);
+                            var top = _View.DistanceBetween(m.Line, lineRenderingCollection.FirstLine?.Line);
                             if (_PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
                                 lineRenderingCollection = DoLayoutPassCenteredAroundCaret(m, cs1);
                             else
@@ -1407,7 +1407,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null);
 
                         ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas. (Issue 1330)
-                        else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetVisualHeight() * ScrollToEndProportion)
+                        else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetActualHeight() * ScrollToEndProportion)
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null, true);
                     }
 
@@ -1591,7 +1591,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // can reach.
         var clip = new LayoutPassClip(new Rect(textArea.Left, textArea.Top, textArea.Right, textArea.Bottom / 2), cs1.XScrollOffset);
         using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            lineRenderingCollection = pass.Run(clip, m, _View.EnumLines(m.Line, 0, -1, true));
+            lineRenderingCollection = pass.Run(clip, m, _View.EnumerateRange(m.Line, 0, -1, true));
 
         if (lineRenderingCollection.LastLine != null)
         {
@@ -1618,14 +1618,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         DocumentLayoutPass.PassSummary e;
         using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = a.Run(a3, a2, _View.EnumLines(a4, 0, -1, true), ScrollToEndProportion);
+            e = a.Run(a3, a2, _View.EnumerateRange(a4, 0, -1, true), ScrollToEndProportion);
         // When no line was reached, the summary is returned without scrolling or another pass.
         if (e.LastLine == null)
             return e;
         bool k = false;
         if (a5)
         {
-            var d = LineIndexResolver.ComputeLineDistance(_View, e.LastLine.Line, _View.Position.Anchor);
+            var d = _View.DistanceBetween(e.LastLine.Line, _View.Position.Anchor);
             if (d is int d2 && d2 > 0)
                 k = true;
         }
@@ -1677,7 +1677,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         if (_Padding.Bottom > 0 || _Padding.Right > 0)
         {
-            a2.DrawRectangle(Background, null, new Rect(0, 0, this.GetVisualWidth(), this.GetVisualHeight()));
+            a2.DrawRectangle(Background, null, new Rect(0, 0, this.GetActualWidth(), this.GetActualHeight()));
         }
     }
 
@@ -1746,7 +1746,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         if (!_LastKnownTextAreaClip.Contains(a2))
             return default;
-        ViewMode md;
+        DisplayKind md;
         return _TextArea.TranslatePixelCoordinatesToPosition(this.TranslatePointNullable(a2, _TextArea).GetValueOrDefault(), out md);
     }
 
@@ -1891,7 +1891,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         var element = (a2?.PresentableControl) as FrameworkElement;
         if (element != null)
         {
-            var line = _Document?.Presenter?.LookupPosition(new SourceCoordinates(a3, 0)).Line;
+            var line = _Document?.Presenter?.ToPosition(new SourceCoordinates(a3, 0)).Line;
             if (line != null)
                 _LineLinkedOverlay = new LineLinkedOverlay(this, a2, element, line);
         }
@@ -2001,7 +2001,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _OrderedLines.Add(a2);
         }
 
-        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out DisplayKind a3)
         {
             return TranslatePixelCoordinatesToPosition(new Vector(a2.X, a2.Y), out a3);
         }
@@ -2012,7 +2012,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// at 0–16 and 16–32, y 16 hits the first line. With no lines the result is an invalid
         /// position.
         /// </summary>
-        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out DisplayKind a3)
         {
             foreach (var line in _OrderedLines)
             {
@@ -2025,7 +2025,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return new TextPosition(target.Line, element, offset);
                 }
             }
-            a3 = ViewMode.Default;
+            a3 = DisplayKind.Default;
             return default;
         }
 
@@ -2034,7 +2034,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
         {
-            TextPosition position = ((SourceMapDocument)_Editor.Document.GetView()).LookupPosition(a2);
+            TextPosition position = _Editor.Document.Presenter.ToPosition(a2);
             if (position.Line == null)
                 return null;
             foreach (var line in _OrderedLines)
@@ -2146,13 +2146,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (a2.ClickCount == 2 & isLeftPress)
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
                     _Editor._CommandTarget?.Selection.SelectCurrentWordEx(CurrentSelectionContext, position, _Editor._EnableTerminalCaretSemantics);
                     _Editor.AutoCopySelectionIfEnabled();
                 }
                 else
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
 
@@ -2292,7 +2292,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (AutoScrollDelta != 0)
                 {
                     Vector corner = AutoScrollDelta <= 0 ? new Vector(0, 0) : new Vector(Bounds.Width, Bounds.Height);
-                    TextPosition position = TranslatePixelCoordinatesToPosition(corner, out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(corner, out DisplayKind mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
                 AutoScrollDelta = 0;
@@ -2328,8 +2328,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         return;
                     }
                     Point point = a2.GetPosition(this);
-                    TextPosition position = TranslatePixelCoordinatesToPosition(point, out ViewMode mode);
-                    LinePresenter line = position.Line?.GetAttachment() as LinePresenter;
+                    TextPosition position = TranslatePixelCoordinatesToPosition(point, out DisplayKind mode);
+                    LinePresenter line = position.Line?.Attributes as LinePresenter;
                     // Auto-scrolls up when the pointer is above the line it maps to. It scrolls
                     // down when the pointer is below that line and also below the text area. The
                     // timer then scrolls one line per tick.
@@ -2702,7 +2702,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// with optional wrapping, elements stretched over the line, then elements sent to bar
     /// destinations. It is held as the IEditorLine's attachment and reused across passes.
     /// </summary>
-    private class LinePresenter : LineAttachmentBase
+    private class LinePresenter : LineAttributes
     {
         internal int Generation;
         private readonly AdvancedEditorPresenter _Editor;
@@ -2730,7 +2730,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public IInlineTextLine LastLayoutSummary => _LastLayoutPass;
 
-        public int DoLayout(DocumentLayoutPass a2, LayoutPassClip a3, int a4, MultiViewLineContext a5, ViewMode a6)
+        public int DoLayout(DocumentLayoutPass a2, LayoutPassClip a3, int a4, MultiViewLineContext a5, DisplayKind a6)
         {
             int effectiveWidth = a3.GetEffectiveWidth();
             int textAreaTop = (int)a3.TextAreaBounds.Top;
@@ -2739,7 +2739,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if ((_ExternalElements?.Length ?? 0) < a2.Scopes.Length)
                 Array.Resize(ref _ExternalElements, a2.Scopes.Length);
 
-            foreach (IModelHolder element in _Editor._View.EnumLineElements(Line, null, 0, 1))
+            foreach (IModelHolder element in _Editor._View.EnumerateNodes(Line, null, 0, 1))
                 pass.AddPresenterFromElement(element);
             pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Collapsed);
 
@@ -2869,7 +2869,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public void DetachFromLine()
         {
-            Line.SetAttachment(null);
+            Line.Attributes = null;
             InlinePresenter.SetWrapIndex(null);
         }
 
@@ -2915,7 +2915,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public LinePresenter LinkedPresenter { get; set; }
 
-        public ViewMode LastViewMode => _LastLayoutPass.ViewMode;
+        public DisplayKind LastViewMode => _LastLayoutPass.ViewMode;
 
         /// <summary>
         /// The caret is 1 px wide, or one M width in overwrite mode, and one base line high, placed
@@ -2993,7 +2993,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public readonly LinePresenter OwningLinePresenter;
             private ExternalInvalidationReason _ExternalInvalidationReason;
 
-            public override bool IsBroken => Element.GetPresenterHolder() != this;
+            public override bool IsBroken => Element.Model != this;
 
             public LineElementPresenterHolder(LinePresenter a2, IModelHolder a3, ILineLayoutElement a4, int a5)
                 : base(a4)
@@ -3005,8 +3005,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public override void DetachFromElement()
             {
-                if (Element.GetPresenterHolder() == this)
-                    Element.SetPresenterHolder(null);
+                if (Element.Model == this)
+                    Element.Model = null;
             }
 
             internal void OnInvalidatedExternally(ExternalInvalidationReason a2)
@@ -3053,10 +3053,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private List<IInlineElementLayout> _Holders = new List<IInlineElementLayout>();
 
             public IEnumerable<IInlineElementLayout> AllHolders => _Holders;
-            public ViewMode ViewMode { get; }
+            public DisplayKind ViewMode { get; }
             public IEditorLayoutInvalidator Rebuilder => _Line.Rebuilder;
 
-            public LineLayoutPass(LinePresenter a2, int a3, int a4, ViewMode a5, double a6, double a7)
+            public LineLayoutPass(LinePresenter a2, int a3, int a4, DisplayKind a5, double a6, double a7)
             {
                 Generation = a3;
                 _TopBarHeight = a4;
@@ -3158,7 +3158,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// </summary>
             public void AddPresenterFromElement(IModelHolder a2)
             {
-                var holder = a2.GetPresenterHolder() as LineElementPresenterHolder;
+                var holder = a2.Model as LineElementPresenterHolder;
                 if (holder != null && holder.ThemeGeneration != _Line._Editor._ThemeGeneration)
                 {
                     holder.OnInvalidatedExternally(ExternalInvalidationReason.ChangedTheme);
@@ -3176,7 +3176,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (presenter == null)
                         return;
                     holder = new LineElementPresenterHolder(_Line, a2, presenter, _Line._Editor._ThemeGeneration);
-                    a2.SetPresenterHolder(holder);
+                    a2.Model = holder;
                 }
                 AddOrDetachIfBroken(holder);
             }
@@ -3295,7 +3295,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 // Elements without a holder in this pass map to the start of the inline area.
-                var layout = a2?.GetPresenterHolder() as IInlineElementLayout;
+                var layout = a2?.Model as IInlineElementLayout;
                 if (layout == null)
                     return new LinePosition(_InlineAreaRelativeToLine.Left, 0, _Line.BaseHeight);
 
@@ -3431,7 +3431,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<IEditorLine> a4 = null, double a5 = 1)
         {
-            IEnumerable<IEditorLine> lines = a4 ?? _Editor._View.EnumLines(_Editor._View.Position.Anchor, 0, 1, true);
+            IEnumerable<IEditorLine> lines = a4 ?? _Editor._View.EnumerateRange(_Editor._View.Position.Anchor, 0, 1, true);
             var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.Position.CanScroll };
             summary.LinesRendered = 0;
             double y = a2.TextAreaBounds.Top;
@@ -3441,7 +3441,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if (a5 > 0 && a5 < 1)
                 bottom = y + a2.TextAreaBounds.Height * a5;
 
-            IRangeAdjuster splitter = _Editor._View.GetSplitAdjuster();
+            IDocumentLoader splitter = _Editor._View.Anchor;
             SplitLineSummary splitLines = null;
             foreach (IEditorLine line in lines)
             {
@@ -3456,12 +3456,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 LayoutPassClip primaryClip = a2;
                 LayoutPassClip secondaryClip = primaryClip;
                 MultiViewLineContext context = null;
-                ViewMode primaryMode = ViewMode.Default;
-                ViewMode secondaryMode = ViewMode.LeftPane;
+                DisplayKind primaryMode = DisplayKind.Default;
+                DisplayKind secondaryMode = DisplayKind.LeftPane;
                 if (splitter != null)
                 {
                     AdvancedEditorTheme theme = Theme;
-                    int? position = _Editor.Document?.Presenter?.GetSplitAdjuster()?.GetSplitterPosition(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
+                    int? position = _Editor.Document?.Presenter?.Anchor?.Compare(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
                     // Without a position from the view, the splitter sits at half the width, e.g.
                     // 400 in an 800 px area.
                     int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(a2.TextAreaBounds.Width / 2);
@@ -3469,7 +3469,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // px before and 2 px after.
                     int thicknessBefore = theme.VerticalSplitterThickness / 2;
                     int thicknessAfter = theme.VerticalSplitterThickness - thicknessBefore;
-                    SplitAssignment split = splitter.SplitLine(line);
+                    LineRange3 split = splitter.Load(line);
                     if (split.LeftLine != null || split.RightLine != null)
                     {
                         if (splitLines == null)
@@ -3485,29 +3485,29 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         secondaryLine = split.LeftLine;
                         primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
                         secondaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
-                        primaryMode = ViewMode.RightPane;
+                        primaryMode = DisplayKind.RightPane;
                         context = new MultiViewLineContext();
                     }
                     else if (split.LeftLine != null)
                     {
                         primaryLine = split.LeftLine;
                         primaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
-                        primaryMode = ViewMode.LeftPane;
+                        primaryMode = DisplayKind.LeftPane;
                     }
                     else if (split.RightLine != null)
                     {
                         primaryLine = split.RightLine;
                         primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
-                        primaryMode = ViewMode.RightPane;
+                        primaryMode = DisplayKind.RightPane;
                     }
                 }
 
                 // Presenters are cached on the IEditorLine attachment and reused across passes; new
                 // ones are added to the text area.
-                var presenter = primaryLine.GetAttachment() as LinePresenter;
+                var presenter = primaryLine.Attributes as LinePresenter;
                 if (presenter == null)
                 {
-                    primaryLine.SetAttachment(presenter = new LinePresenter(_Editor, primaryLine));
+                    primaryLine.Attributes = presenter = new LinePresenter(_Editor, primaryLine);
                     _Editor._TextArea.AddLinePresenter(presenter, false);
                 }
                 summary.PresentedLines.Add(presenter);
@@ -3524,10 +3524,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (secondaryLine != null)
                 {
-                    var secondary = secondaryLine.GetAttachment() as LinePresenter;
+                    var secondary = secondaryLine.Attributes as LinePresenter;
                     if (secondary == null)
                     {
-                        secondaryLine.SetAttachment(secondary = new LinePresenter(_Editor, secondaryLine));
+                        secondaryLine.Attributes = secondary = new LinePresenter(_Editor, secondaryLine);
                         _Editor._TextArea.AddLinePresenter(secondary, true);
                     }
                     secondary.InlinePresenter.SetOffsetAndClip(secondaryClip, y);
@@ -3738,7 +3738,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             ArgumentHintPopup hint = _Editor._ActiveHintPopup;
             if (hint != null && hint.IsOpen && hint != this && hint.Child is FrameworkElement hintChild)
-                position = position.WithY(position.Y + hintChild.GetVisualHeight() + 1);
+                position = position.WithY(position.Y + hintChild.GetActualHeight() + 1);
 
             Rect? workArea = MonitorNative.GetWorkAreaForElement(PlacementTarget);
             if (workArea.HasValue && PlacementTarget.PointToScreen(position).Y + caretHeight + a2.Height > workArea.Value.Height)
@@ -3902,7 +3902,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             // A hint that opens while completion is shown pushes the completion popup down by the
             // hint's height plus 1.
             if (_Editor._ActiveCompletionPopup != null && Child is FrameworkElement child)
-                _Editor._ActiveCompletionPopup.VerticalOffset += child.GetVisualHeight() + 1;
+                _Editor._ActiveCompletionPopup.VerticalOffset += child.GetActualHeight() + 1;
         }
 
         private void _Editor_PreviewPortableKeyboardEvent(object a2, KeyboardEventArgs a3)
