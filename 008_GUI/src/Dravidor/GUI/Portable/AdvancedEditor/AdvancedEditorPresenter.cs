@@ -1973,7 +1973,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public void ResetLines()
         {
-            Children.RemoveAll(DataExtensions.ToHashSet(_OrderedLines.Concat(_AuxiliaryLines).Select(l => l.InlinePresenter), null));
+            Children.RemoveAll(DataExtensions.ToHashSet2(_OrderedLines.Concat(_AuxiliaryLines).Select(l => l.InlinePresenter), null));
             foreach (var line in _OrderedLines.Concat(_AuxiliaryLines))
                 line.DetachFromLine();
             _OrderedLines.Clear();
@@ -2021,7 +2021,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     double x = a2.X - line.InlinePresenter.RelativeX;
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
                     a3 = target.LastViewMode;
-                    ColumnSpan element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
+                    ILengthed element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
                     return new TextPosition(target.Line, element, offset);
                 }
             }
@@ -2041,7 +2041,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 if (line.Line == position.Line)
                 {
-                    LinePosition pixels = line.StructuredPositionToPixels(position.Element, position.Offset);
+                    LinePosition pixels = line.StructuredPositionToPixels(position.Anchor, position.Offset);
                     return new Point(line.InlinePresenter.RelativeX + pixels.X, line.InlinePresenter.RelativeY + line.TopMargin + pixels.Top);
                 }
             }
@@ -2140,7 +2140,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (!isLeftPress)
                 {
                     TextRange selection = _Editor.Document.SelectionRange;
-                    if (selection.IsNonEmpty())
+                    if (selection.IsValid && !selection.Start.SameAs(selection.End))
                         return;
                 }
 
@@ -2873,7 +2873,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             InlinePresenter.SetWrapIndex(null);
         }
 
-        public ColumnSpan LocatePrecedingTextElement(double a2, double a3, out int a4)
+        public ILengthed LocatePrecedingTextElement(double a2, double a3, out int a4)
         {
             a4 = 0;
             return _LastLayoutPass?.LocatePrecedingTextElement(a2, a3, out a4);
@@ -2924,7 +2924,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition a2, LayoutPassClip a3)
         {
-            Vector pixelOffset = StructuredPositionToPixels(a2.Element, a2.Offset).PixelOffset;
+            Vector pixelOffset = StructuredPositionToPixels(a2.Anchor, a2.Offset).PixelOffset;
             Vector position = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + pixelOffset;
             double width = 1;
             if (_Editor._CommandTarget?.Editing.IsOverwriteMode ?? false)
@@ -3113,7 +3113,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     Brush brush = _Line._Editor.DoComputeTokenBrush(token.GetTokenStyle()) ?? _Line._Editor.Foreground;
                     var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.GetText(), out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.GetText());
                     // StaleLineOpacity is a percentage: 40 gives an opacity of 0.4.
-                    if (_IsStale || (((ColumnSpan)token).GetFlags() & ColumnSpanFlags.Stale) != 0)
+                    if (_IsStale || (((ILengthed)token).GetFlags() & ColumnSpanFlags.Stale) != 0)
                         run.Opacity = _Line._Editor._Theme.StaleLineOpacity / 100.0;
                     return run;
                 }
@@ -3229,7 +3229,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            public ColumnSpan LocatePrecedingTextElement(double a2, double a3, out int a4)
+            public ILengthed LocatePrecedingTextElement(double a2, double a3, out int a4)
             {
                 ThrowIfInlineLayoutIncomplete();
                 a4 = 0;
@@ -3240,7 +3240,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 foreach (var holder in _Holders.OfType<LineElementPresenterHolder>())
                 {
-                    var span = holder.Element as ColumnSpan;
+                    var span = holder.Element as ILengthed;
                     bool notInline = holder.Presenter == null || holder.Presenter.LayoutKind != LayoutMode.Unset;
                     if (!notInline && span != null)
                     {
@@ -3249,25 +3249,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         {
                             if (holder.Presenter is IColumnMetrics metrics)
                                 a4 = metrics.GetColumnIndex(a2 - holder.InlineX);
-                            else if (last?.Element is ColumnSpan lastSpan)
+                            else if (last?.Element is ILengthed lastSpan)
                             {
                                 // Without column metrics, the offset snaps to the nearer end of
                                 // the span: a point right of the middle gives the span's full
                                 // length.
                                 double middle = holder.InlineX + holder.InlineWidth / 2;
                                 if (a2 > middle)
-                                    a4 = lastSpan.GetLength();
+                                    a4 = lastSpan.Length;
                             }
                             return span;
                         }
                     }
                 }
 
-                if (last?.Element is ColumnSpan finalSpan)
+                if (last?.Element is ILengthed finalSpan)
                     a4 = finalSpan.GetLength();
                 else if (last?.Presenter is SpacerElement)
                     a4 = 1;
-                return last?.Element as ColumnSpan;
+                return last?.Element as ILengthed;
             }
 
             private void ThrowIfInlineLayoutIncomplete()
@@ -3470,7 +3470,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     int thicknessBefore = theme.VerticalSplitterThickness / 2;
                     int thicknessAfter = theme.VerticalSplitterThickness - thicknessBefore;
                     LineRange3 split = splitter.Load(line);
-                    if (split.LeftLine != null || split.RightLine != null)
+                    if (split.Start != null || split.End != null)
                     {
                         if (splitLines == null)
                             splitLines = new SplitLineSummary { TotalWidth = (int)a2.TextAreaBounds.Width, VerticalSplitterPosition = splitterPosition - thicknessBefore, VerticalSplitterThickness = theme.VerticalSplitterThickness };
@@ -3479,24 +3479,24 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // When both sides are present, the right line is the primary presenter, used
                     // for hit tests and listed in the summary. The left line becomes an auxiliary
                     // presenter linked to it.
-                    if (split.LeftLine != null && split.RightLine != null)
+                    if (split.Start != null && split.End != null)
                     {
-                        primaryLine = split.RightLine;
-                        secondaryLine = split.LeftLine;
+                        primaryLine = split.End;
+                        secondaryLine = split.Start;
                         primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
                         secondaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
                         primaryMode = DisplayKind.RightPane;
                         context = new MultiViewLineContext();
                     }
-                    else if (split.LeftLine != null)
+                    else if (split.Start != null)
                     {
-                        primaryLine = split.LeftLine;
+                        primaryLine = split.Start;
                         primaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
                         primaryMode = DisplayKind.LeftPane;
                     }
-                    else if (split.RightLine != null)
+                    else if (split.End != null)
                     {
-                        primaryLine = split.RightLine;
+                        primaryLine = split.End;
                         primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
                         primaryMode = DisplayKind.RightPane;
                     }
@@ -3881,7 +3881,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private void ProcessTypedChar(KeyboardEventArgs a2, char a3)
         {
-            if (_Controller.OnCharacterIntercepted(a3).Handled)
+            if (_Controller.OnCharacterIntercepted(a3).IsLineBreak)
                 a2.SetHandled(true);
         }
 
@@ -3921,7 +3921,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         // completion navigation takes precedence.
                         if (_Editor._ActiveCompletionPopup == null)
                         {
-                            if (_Session.SwitchOverload(chord.Key == PortableKeyCode.Up ? -1 : 1))
+                            if (_Session.TryMove(chord.Key == PortableKeyCode.Up ? -1 : 1))
                                 a3.SetHandled(true);
                         }
                         return;
