@@ -21,7 +21,7 @@ public interface IScrollBarAdorner : IEdgeDockedControl
 
 public interface IPositionedAdornment : IEdgeDockedControl
 {
-	void Arrange(TooltipRequestedEventArgs args, TextLine line);
+	void Arrange(TooltipRequestedEventArgs args, IEditorLine line);
 }
 
 public interface IScrollMarkSource

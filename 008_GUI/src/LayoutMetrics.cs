@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media;
 
 /// <summary>
 /// Size, visibility, typed-property, key-preview and theme helpers of the portable controls.
@@ -52,6 +53,17 @@ public static class LayoutMetrics
 	/// Shows the element, or collapses it so that it takes no room.
 	/// </summary>
 	public static void SetVisibility(this UIElement element, bool visible) => element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+
+	/// <summary>
+	/// Redraws the element and every element below it in the visual tree.
+	/// </summary>
+	public static void InvalidateDeep(this Visual visual)
+	{
+		(visual as UIElement)?.InvalidateVisual();
+		for (int i = 0; i < VisualTreeHelper.GetChildrenCount(visual); i++)
+			if (VisualTreeHelper.GetChild(visual, i) is Visual child)
+				child.InvalidateDeep();
+	}
 
 	public static void AttachKeyDownPreview(UIElement element, KeyEventHandler handler) => element.PreviewKeyDown += handler;
 

@@ -68,7 +68,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 	/// Only in diff mode, and only when the line holds exactly one diff region, does the tooltip
 	/// get that region's text; zero or several regions leave the tooltip untouched.
 	/// </summary>
-	public void Arrange(TooltipRequestedEventArgs args, TextLine line)
+	public void Arrange(TooltipRequestedEventArgs args, IEditorLine line)
 	{
 		if (!DiffMode)
 			return;

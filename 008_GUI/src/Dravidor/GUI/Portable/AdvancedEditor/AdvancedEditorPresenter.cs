@@ -333,7 +333,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     /// <summary>
     /// Returns false for points outside the text area. a4 is false on press and true on release. A
-    /// non-null document must implement IClickHandlerDocument for the cast below; a null document
+    /// non-null document must implement IEditorSource for the cast below; a null document
     /// skips the call.
     /// </summary>
     private bool RaiseClickedWithModifiers(PortableKeyModifiers a2, MouseEventArgs a3, bool a4)
@@ -342,8 +342,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         TextPosition k = PixelCoordinatesToVisualPosition(e);
         if (!k.IsValid)
             return false;
-        ModifiedClickArgs args = new ModifiedClickArgs(a2, k, a4);
-        ((IClickHandlerDocument)_Document)?.GetClickHandler()?.HandleClickWithModifiers(args);
+        KeyCommandEventArgs args = new KeyCommandEventArgs(a2, k, a4);
+        ((IEditorSource)_Document)?.Editor?.HandleClickWithModifiers(args);
         if (!args.Handled)
             return false;
         a3.Handled = true;
@@ -834,15 +834,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             // The first matching document type picks the command target.
             if (_Document is ISession4 k)
             {
-                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), (INamedItem2)CreateClipboardAccessor(), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
+                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), ClipboardText.FromElement(this), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
             }
-            else if (_Document is TextDocument @as)
+            else if (_Document is IRemoteSession @as)
             {
                 _CommandTarget = new HexEditorCommandTarget(@as, _View);
             }
             else if (_Document is DisassemblyDocument at)
             {
-                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, (INamedItem2)CreateClipboardAccessor());
+                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, ClipboardText.FromElement(this));
             }
             if (((ISystematicHolder)_Document).SystematicNode != null)
             {
@@ -853,7 +853,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             // Each theme delivery bumps _ThemeGeneration, which forces every cached line element
             // presenter to be rebuilt at its next layout.
-            _ThemeHandle = this.RegisterPortableJob<AdvancedEditorTheme>(aw =>
+            _ThemeHandle = LayoutMetrics.SubscribeToTheme<AdvancedEditorTheme>(this, aw =>
             {
                 _Theme = aw;
                 _ThemeGeneration++;
@@ -863,7 +863,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 InvalidateEverything();
             });
             if (_HorizontalScrollbarTray is HorizontalScrollBarTray aw2) {
-                aw2.Model.ApplyLineCounts(_Document.GetLineCounts());
+                aw2.Model.ApplyLineCounts(_Document.GetStyle());
             }
         }
         else
@@ -925,7 +925,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
         if (a3 is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
         {
-            caretTracker.Model.ApplyLineCounts(_Document.GetLineCounts());
+            caretTracker.Model.ApplyLineCounts(_Document.GetStyle());
         }
 
         // Checked in priority order. An edit recenters only when the caret is off screen, a reset
@@ -1900,7 +1900,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     internal void RequestLineClassChange(LineClassKind a2)
     {
-        _Document.RequestClassChange(a2, 0);
+        _Document.OnLayoutChanged((Severity)a2, 0);
         _TextArea.FocusProgrammatically();
     }
 
@@ -3264,7 +3264,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 if (last?.Element is ILengthed finalSpan)
-                    a4 = finalSpan.GetLength();
+                    a4 = finalSpan.Length;
                 else if (last?.Presenter is SpacerElement)
                     a4 = 1;
                 return last?.Element as ILengthed;

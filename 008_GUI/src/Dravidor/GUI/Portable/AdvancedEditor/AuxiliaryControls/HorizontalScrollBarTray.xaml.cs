@@ -111,6 +111,26 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
                 _Editor = editor;
             }
 
+            /// <summary>
+            /// Shows the line ending and the indentation that the document's lines use (counts of
+            /// CRLF, LF, tab and space lines, as ISessionBase.GetStyle gives them) without asking
+            /// for a change. A mix shows the more common kind with a warning; choosing that entry
+            /// asks for no change.
+            /// </summary>
+            public void ApplyLineCounts(Margins counts)
+            {
+                UpdateSelectedLineEnding(PickOption(LineEndings, counts.Left, counts.Top, "Mixed line endings"), false);
+                UpdateSelectedIndentStyle(PickOption(IndentStyles, counts.Right, counts.Bottom, "Mixed indentation"), false);
+            }
+
+            static LineClassOption PickOption(LineClassOption[] options, int firstCount, int secondCount, string warning)
+            {
+                if (firstCount == 0 && secondCount == 0)
+                    return null;
+                var option = firstCount >= secondCount ? options[0] : options[1];
+                return firstCount > 0 && secondCount > 0 ? option.CloneWithWarning(warning) : option;
+            }
+
             private void UpdateSelectedLineEnding(LineClassOption value, bool requestUpdate)
             {
                 // Compares by reference, so only the same option instance counts as unchanged.
