@@ -3108,19 +3108,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             private ILineLayoutElement CreateInlinePresenter(IModelHolder a2)
             {
-                if (a2 is TokenElement token)
+                if (a2 is IStyledElement token)
                 {
-                    Brush brush = _Line._Editor.DoComputeTokenBrush(token.GetTokenStyle()) ?? _Line._Editor.Foreground;
-                    var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.GetText(), out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.GetText());
+                    Brush brush = _Line._Editor.DoComputeTokenBrush(token.Appearance) ?? _Line._Editor.Foreground;
+                    var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.Name, out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.Name);
                     // StaleLineOpacity is a percentage: 40 gives an opacity of 0.4.
-                    if (_IsStale || (((ILengthed)token).GetFlags() & ColumnSpanFlags.Stale) != 0)
+                    if (_IsStale || (token.Owner & Severity2.Critical) != 0)
                         run.Opacity = _Line._Editor._Theme.StaleLineOpacity / 100.0;
                     return run;
                 }
 
                 // A spacer without its own width counts as 1.
-                if (a2 is SpacerElement2 spacer)
-                    return new SpacerElement(_Line.InlinePresenter, spacer.GetWidth().GetValueOrDefault(1), _Line._Editor.GlyphFactory.SpaceWidth);
+                if (a2 is IRangedSetting spacer)
+                    return new SpacerElement(_Line.InlinePresenter, spacer.Limit.GetValueOrDefault(1), _Line._Editor.GlyphFactory.SpaceWidth);
 
                 if (a2 is DecoratedElement decorated)
                 {
@@ -3138,13 +3138,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return new ElementLayer<DropDownArrow>(_Line._Editor._OverlayLayer, new DropDownArrow(overlay.GetArrowState(), brush), LayoutMode.Unset);
                 }
 
-                if (a2 is CollapsibleBannerElement banner)
+                if (a2 is INodeWithLabel banner)
                 {
                     Brush background = _Line._Editor.Background;
                     Brush foreground = _Line._Editor._Theme.CollapsibleRegionBannerText;
-                    var glyphs = new ClickableGlyphRun(_Line._Editor.GlyphFactory.GetGlyphRun(banner.GetText(), out double[] advances), advances, background, foreground, _Line.BaseHeight, banner.GetText());
-                    glyphs.Clicked += (sender, args) => banner.Toggle();
-                    glyphs.ToolTip = banner.GetToolTip();
+                    var glyphs = new ClickableGlyphRun(_Line._Editor.GlyphFactory.GetGlyphRun(banner.Label, out double[] advances), advances, background, foreground, _Line.BaseHeight, banner.Label);
+                    glyphs.Clicked += (sender, args) => banner.Activate();
+                    glyphs.ToolTip = banner.Tag;
                     return new ElementLayer<ClickableGlyphRun>(_Line._Editor._OverlayLayer, glyphs, LayoutMode.Unset);
                 }
 
@@ -3795,7 +3795,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Document = a5;
             _Document.Editor2.SelectionChanged += LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
-            _Document.GetCore().GetEvents().Subscribe(new TypedEventHandler<DocumentEditSender, DocumentEditArgs>(_Editor_DocumentEdited), DocumentEventKind.AfterEdit);
+            _Document.Document.StateChanged += _Editor_DocumentEdited;
         }
 
         /// <summary>
@@ -3815,7 +3815,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Disconnected = true;
             _Document.Editor2.SelectionChanged -= LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent -= _Editor_PreviewPortableKeyboardEvent;
-            _Document.GetCore().GetEvents().Unsubscribe(new TypedEventHandler<DocumentEditSender, DocumentEditArgs>(_Editor_DocumentEdited));
+            _Document.Document.StateChanged -= _Editor_DocumentEdited;
             if (_Editor._ActiveCompletionPopup == this)
                 _Editor._ActiveCompletionPopup = null;
         }
@@ -3826,8 +3826,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.RequestClose();
         }
 
-        private void _Editor_DocumentEdited(DocumentEditSender a2, DocumentEditArgs a3)
+        private void _Editor_DocumentEdited(object a2, DocumentEventArgs a3)
         {
+            // The document reports each edit before and after it is applied; only the second
+            // counts here.
+            if (!(a3 is EditEventArgs))
+                return;
             try
             {
                 // Each edit refilters the list.
@@ -3896,6 +3900,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public const int ArgumentHintToCompletionPopupOffset = 1;
         private IEditorHintState _Session;
 
+        /// <summary>
+        /// Shows the session's hint at its position; the session's Refreshed event (its dismissal)
+        /// closes the popup, and Refresh detaches it once the popup has closed.
+        /// </summary>
+        public ArgumentHintPopup(AdvancedEditorPresenter a2, IEditorHintState a3)
+            : base(a2, a3.Position)
+        {
+            _Session = a3;
+            Child = new ArgumentHintPopupPresenter(a3);
+            a3.Refreshed += _Session_Dismissed;
+            _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
+        }
+
         protected override void HandleOpened()
         {
             base.HandleOpened();
@@ -3938,7 +3955,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             base.HandleClosed();
             _Editor._ActiveHintPopup = null;
-            _Session.Detach();
+            _Session.Refreshed -= _Session_Dismissed;
+            _Session.Refresh();
             _Editor.PreviewPortableKeyboardEvent -= _Editor_PreviewPortableKeyboardEvent;
         }
     }
