@@ -8,22 +8,25 @@ public class DocumentLineNumberBar : LineNumberBarWithText
     }
 
     /// <summary>
-    /// Falls back to five digits when the document is not a TextDocument.
+    /// As many digits as the text document's line count has; five when the document is no text
+    /// document.
     /// </summary>
     protected override int MaxTextWidthInCharacters
     {
         get
         {
-            var document = presenter.Document as TextDocument;
-            if (document != null)
-                return document.GetLineNumberDigitCount();
+            var document = presenter.Document as ISession4;
+            if (document?.Document != null)
+                return document.Document.ThreadId.ToString().Length;
             return 5;
         }
     }
 
     protected override string GetLineText(ILineRenderContext context)
     {
-        // Lines without a line object get no number, because null produces no element.
-        return context.Line?.GetLineNumberText();
+        // Lines without a line number (a negative index) get none, because null produces no
+        // element; the numbers shown start at 1.
+        int index = (context.Line as ICounter)?.Count2 ?? -1;
+        return index < 0 ? null : (index + 1).ToString();
     }
 }

@@ -76,12 +76,12 @@ class ClickableGlyphRun : PortableSimpleControl
 /// </summary>
 class DropDownArrow : PortableSimpleControl
 {
-	private readonly MenuSourceHolder _menuSource;
+	private readonly object _menuSource;
 	private readonly Brush _foreground;
 	double _size;
 	public int ArrowWidth = 5;
 	
-	public DropDownArrow(MenuSourceHolder menuSource, Brush foreground)
+	public DropDownArrow(object menuSource, Brush foreground)
 	{
 		_menuSource = menuSource;
 		_foreground = foreground;

@@ -16,14 +16,14 @@ public abstract class LineNumberBarWithText : LineNumberBar
     }
 
     /// <summary>
-    /// Width is CharacterWidth × MaxTextWidthInCharacters plus padding on both sides, e.g. 8 × 5 +
+    /// Width is CapitalMWidth × MaxTextWidthInCharacters plus padding on both sides, e.g. 8 × 5 +
     /// 2 × 4 = 48.
     /// </summary>
     protected override Size MeasureOverride(Size availableSize)
     {
         // The width is stored for new line elements, so measurement must happen before elements
         // are created.
-        return new Size(measuredWidth = presenter.GlyphFactory.CharacterWidth * MaxTextWidthInCharacters + presenter.PortableTheme.LineNumberBarPadding * 2, availableSize.Height);
+        return new Size(measuredWidth = presenter.GlyphFactory.CapitalMWidth * MaxTextWidthInCharacters + presenter.PortableTheme.LineNumberBarPadding * 2, availableSize.Height);
     }
 
     protected override ILineLayoutElement CreateLineElement(ILineRenderContext context, ILineLayoutElement existingElement)
@@ -42,8 +42,8 @@ public abstract class LineNumberBarWithText : LineNumberBar
             return existing;
 
         double[] advanceWidths;
-        GlyphRun glyphRun = presenter.GlyphFactory.CreateGlyphRun(text, out advanceWidths);
-        return new LineNumberGlyphElement(this, glyphRun, advanceWidths, presenter.PortableTheme.LineNumberText, presenter.GlyphFactory.Baseline, Target, text, measuredWidth)
+        GlyphRun glyphRun = presenter.GlyphFactory.GetGlyphRun(text, out advanceWidths);
+        return new LineNumberGlyphElement(this, glyphRun, advanceWidths, presenter.PortableTheme.LineNumberText, presenter.GlyphFactory.LineHeight, Target, text, measuredWidth)
         {
             LayoutKind = LayoutMode.Wrap
         };

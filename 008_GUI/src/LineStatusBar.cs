@@ -57,7 +57,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 	private IEnumBrushMap<DiffLineStatus> GetDiffBrushes()
 	{
 		if (_DiffBrushes == null)
-			_DiffBrushes = _AppLocator.App?.ThemeStyler.GetEnumBrushes(typeof(DiffLineStatus)).BrushSource;
+			_DiffBrushes = _AppLocator.App?.ThemeStyler.GetColorLookup(typeof(DiffLineStatus)).ColorCollection;
 		// Returns null when the cached source is not a map keyed by DiffLineStatus.
 		return _DiffBrushes as IEnumBrushMap<DiffLineStatus>;
 	}
@@ -73,10 +73,10 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 		if (!DiffMode)
 			return;
 
-		var diffElements = line?.GetElements(true)?.OfType<DiffRegionElement>().ToArray();
+		var diffElements = line?.GetTokens(true)?.OfType<IDiffLine>().ToArray();
 		if (diffElements != null && diffElements.Length == 1)
 		{
-			string text = diffElements[0].GetTooltipText();
+			string text = diffElements[0].GetText();
 			if (text != null)
 				args.Content = new TextBlock { Text = text };
 		}
@@ -96,21 +96,21 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 		{
 			if (_Owner.DiffMode)
 			{
-				var elements = context.Line?.GetElements(true)?.OfType<DiffRegionElement>();
+				var elements = context.Line?.GetTokens(true)?.OfType<IDiffLine>();
 				var status = DiffLineStatus.None;
 				// Folds all region statuses into one: all equal gives that status, any two
-				// different give Mixed, and no regions give None, which draws nothing.
+				// different give Multiple, and no regions give None, which draws nothing.
 				foreach (var element in DataExtensions.EnsureNotNull(elements))
 				{
 					// A region whose own status is None matches the start value and is skipped, so
-					// it never forces Mixed.
-					if (element.GetStatus() != status)
+					// it never forces Multiple.
+					if (element.Status != status)
 					{
 						if (status == DiffLineStatus.None)
-							status = element.GetStatus();
+							status = element.Status;
 						else
 						{
-							status = DiffLineStatus.Mixed;
+							status = DiffLineStatus.Multiple;
 							break;
 						}
 					}
@@ -128,8 +128,8 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 			}
 
 			// Outside diff mode context.Line is read without a null check, unlike the diff branch.
-			var kind = context.Line.GetStatus();
-			if (kind == TextLineStatusKind.Unchanged)
+			var kind = context.Line.Status;
+			if (kind == TextLineStatusKind.None)
 				return null;
 
 			var lastEl = previousElement as TextLineStatusElement;
@@ -197,9 +197,9 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 				// spans the strip width.
 				int size = (int)_Rect.Width;
 				int thickness = 2;
-				// Mixed has no brush of its own; its plus uses the Added brush and its minus
+				// Multiple has no brush of its own; its plus uses the Added brush and its minus
 				// switches to the Removed brush below.
-				var pen = new Pen(_Brushes?.GetBrush(Status == DiffLineStatus.Mixed ? DiffLineStatus.Added : Status), thickness);
+				var pen = new Pen(_Brushes?.GetBrush(Status == DiffLineStatus.Multiple ? DiffLineStatus.Added : Status), thickness);
 
 				switch (Status)
 				{
@@ -210,15 +210,15 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 					case DiffLineStatus.Removed:
 						drawingContext.DrawLine(pen, new Point(_Rect.Left, centerY), new Point(_Rect.Right, centerY));
 						break;
-					case DiffLineStatus.ShiftedRight:
+					case DiffLineStatus.IndentationIncreased:
 						drawingContext.DrawLine(pen, new Point(_Rect.Left, _Rect.Top + margin), new Point(_Rect.Right, centerY));
 						drawingContext.DrawLine(pen, new Point(_Rect.Left, _Rect.Bottom - margin), new Point(_Rect.Right, centerY));
 						break;
-					case DiffLineStatus.ShiftedLeft:
+					case DiffLineStatus.IndentationDecreased:
 						drawingContext.DrawLine(pen, new Point(_Rect.Right, _Rect.Top + margin), new Point(_Rect.Left, centerY));
 						drawingContext.DrawLine(pen, new Point(_Rect.Right, _Rect.Bottom - margin), new Point(_Rect.Left, centerY));
 						break;
-					case DiffLineStatus.Mixed:
+					case DiffLineStatus.Multiple:
 						int gap = 2;
 						// Vertically centres a plus of height size, a gap and a stroke; with
 						// height 20, size 10, thickness 2 and gap 2, top is 3. This value is

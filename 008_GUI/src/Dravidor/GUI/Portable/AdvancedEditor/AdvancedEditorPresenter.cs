@@ -79,7 +79,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private int _LastKnownRelativeCaretLine;
     private bool _CaretIsWithinViewport;
     private IEditableDocument _CommandTarget;
-    private CommandRegistration _CommandTargetRegistration;
+    private IDisposable _CommandTargetRegistration;
     private KeyboardShortcutHandler _KeyboardShortcutSink;
     private Rect _LastKnownTextAreaClip;
     private IDisposable _ThemeHandle;
@@ -2193,7 +2193,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     }
                     else if (_Editor._KeyboardShortcutSink != null && chord != null)
                     {
-                        if (_Editor._KeyboardShortcutSink?.ProcessShortcut(chord.ToShortcut()) ?? false)
+                        if (_Editor._KeyboardShortcutSink?.ProcessShortcut(chord.WithoutLeftRight()) ?? false)
                             a2.SetHandled(true);
                     }
                     else
@@ -2495,9 +2495,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private class SystematicEditorObject : SystematicObjectBase
+    private class SystematicEditorObject : TextViewBase
     {
-        public SystematicEditorObject(SystematicNodeRoot a2)
+        public SystematicEditorObject(ICommandSource a2)
             : base(a2)
         {
         }
