@@ -82,7 +82,7 @@ namespace MelriLor.Tests.Part003b
 		}
 
 		[Fact]
-		public void BuildOutputBecomesMessagesAndCompletionRanksMatches()
+		public void PanesDisassemblyTreeAndCompletionShowWhatTheirSourcesGive()
 		{
 			var coordinator = new RecordingCoordinator();
 			using (var session = new BuildOutputSession(coordinator, null))
