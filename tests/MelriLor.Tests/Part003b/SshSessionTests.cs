@@ -49,5 +49,17 @@ namespace MelriLor.Tests.Part003b
 				Assert.Equal(data, copy.ToArray());
 			}
 		}
+
+		[Fact]
+		public void FailedUploadIsExplainedByWhatIsWrongWithTheTarget()
+		{
+			var client = new TcpClient("127.0.0.1", _Server.Port);
+			using (var session = new SshSession2(client.Client, "127.0.0.1", _Server.Port, true, true, null))
+			{
+				Assert.True(session.AuthenticateWithKeyFile(_Server.UserName, out bool passphraseRequired, _Server.ClientKey));
+				Assert.Equal(JobStatus.Failed, Assert.Throws<UploadException>(() => session.Upload(_Server.Folder + "/missing/file.bin", 3)).Reason);
+				Assert.Equal(JobStatus.Pending, Assert.Throws<UploadException>(() => session.Upload(_Server.Folder + "/", 3)).Reason);
+			}
+		}
 	}
 }
