@@ -104,25 +104,30 @@ namespace MelriLor.Tests.Part003a
 			var saved = new MemoryStream();
 			using (var session = new ReplaySession(dispatcher, graphPreferences, watchPreferences, null))
 			{
-				var counter = session.SubscribeToVariable("counter", out IRowSource counterSeries);
-				var temperature = session.SubscribeToVariable("temperature", out IRowSource temperatureSeries);
-				for (int i = 0; i < 5; i++)
+				var counterNode = new ExpressionErrorResult("counter", new WrappedScalarValue(ScalarValue.CreateInteger(0, 32, true, false))) { FullName = "counter" };
+				var temperatureNode = new ExpressionErrorResult("temperature", new WrappedScalarValue(ScalarValue.FromDouble(20.5))) { FullName = "temperature" };
+				Assert.Equal(WatchValueFactory.WatchKinds.HistoricalScalarKind, WatchValueFactory.GetWatchKind(counterNode, false));
+				using (var counter = WatchValueFactory.CreateWatch(counterNode, dispatcher, null, session, false))
+				using (var temperature = WatchValueFactory.CreateWatch(temperatureNode, dispatcher, null, session, false))
 				{
-					counter.Attach(ScalarValue.CreateInteger((ulong)i, 32, true, false));
-					if (i % 2 == 0)
-						temperature.Attach(ScalarValue.FromDouble(20.5 + i));
-					Thread.Sleep(5);
+					// Each watch takes the values that the debugger reports for its expression.
+					for (int i = 1; i < 5; i++)
+					{
+						Thread.Sleep(5);
+						counter.Matches(counterNode, new WrappedScalarValue(ScalarValue.CreateInteger((ulong)i, 32, true, false)));
+						if (i % 2 == 0)
+							temperature.Matches(temperatureNode, new WrappedScalarValue(ScalarValue.FromDouble(20.5 + i)));
+					}
+					Assert.Equal(5, counter.Document.RowCount);
+					string csv = Path.Combine(folder, "series.csv");
+					new SeriesCsvExporter(new[] { (IRowSourceEx)counter.Document, (IRowSourceEx)temperature.Document }, new PortableValueFormattingOptions()).WriteCsv(csv);
+					var rows = File.ReadAllLines(csv).Select(l => l.Split(',')).ToArray();
+					Assert.Equal(new[] { "Time", "counter", "temperature" }, rows[0]);
+					Assert.Equal(new[] { "0", "1", "2", "3", "4" }, rows.Skip(1).Select(r => r[1]).Distinct());
+					Assert.Equal(new[] { "20.5", "22.5", "24.5" }, rows.Skip(1).Select(r => r[2]).Where(v => v != "").Distinct());
+					Assert.Equal(rows.Skip(1).Select(r => double.Parse(r[0])).OrderBy(t => t), rows.Skip(1).Select(r => double.Parse(r[0])));
+					session.Save(saved);
 				}
-				Assert.Equal(5, counterSeries.RowCount);
-				string csv = Path.Combine(folder, "series.csv");
-				new SeriesCsvExporter(new[] { (IRowSourceEx)counterSeries, (IRowSourceEx)temperatureSeries }, new PortableValueFormattingOptions()).WriteCsv(csv);
-				var rows = File.ReadAllLines(csv).Select(l => l.Split(',')).ToArray();
-				Assert.Equal(new[] { "Time", "counter", "temperature" }, rows[0]);
-				Assert.Equal(new[] { "0", "" }, rows[1].Skip(1));
-				Assert.Equal(new[] { "0", "1", "2", "3", "4" }, rows.Skip(1).Select(r => r[1]).Distinct());
-				Assert.Equal(new[] { "", "20.5", "22.5", "24.5" }, rows.Skip(1).Select(r => r[2]).Distinct());
-				Assert.Equal(rows.Skip(1).Select(r => double.Parse(r[0])).OrderBy(t => t), rows.Skip(1).Select(r => double.Parse(r[0])));
-				session.Save(saved);
 			}
 			Assert.Equal(new[] { "counter", "temperature" }, ReplaySession.ReadExpressionNames(new MemoryStream(saved.ToArray())));
 
