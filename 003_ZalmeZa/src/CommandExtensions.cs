@@ -101,8 +101,10 @@ public static class CommandExtensions
             var lines = new List<string>();
             session.Finished += (sender, e) =>
             {
+                // Standard output and standard error report from their own threads.
                 if (e is CommandEventArgs.CommandOutputEventArgs output)
-                    lines.Add(output.Text);
+                    lock (lines)
+                        lines.Add(output.Text);
             };
 
             session.Reset();

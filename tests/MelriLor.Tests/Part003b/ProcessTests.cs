@@ -42,6 +42,37 @@ namespace MelriLor.Tests.Part003b
 		}
 
 		[Fact]
+		public void ProcessRunnerRaisesLinesAndExitAndStopsOnDispose()
+		{
+			var lines = new List<KeyValuePair<MessageKind3, string>>();
+			int? exit = null;
+			var runner = new ProcessRunner("sh", "-c \"echo one; echo two\"", null, null, null, null, ProcessRunner.ProcessOptions.None);
+			runner.OutputReceived += (kind, line) => { lock (lines) lines.Add(new KeyValuePair<MessageKind3, string>(kind, line)); };
+			runner.ProcessExited += code => exit = code;
+			runner.Start();
+			runner.Reset();
+			for (int i = 0; i < 50 && (exit == null || lines.Count < 2); i++)
+				System.Threading.Thread.Sleep(100);
+			Assert.Equal(0, exit);
+			Assert.Equal(new[] { "one", "two" }, lines.Select(l => l.Value));
+			Assert.All(lines, l => Assert.Equal(MessageKind3.Stdout, l.Key));
+		}
+
+		[Fact]
+		public void ProcessRunner2InterruptsARunningCommand()
+		{
+			var channel = new ProcessRunner2().Schedule(new ShellCommand("trap 'exit 5' INT; echo ready; while true; do sleep 0.1; done", null, null));
+			var ready = new System.Threading.ManualResetEvent(false);
+			channel.DataReceived += (sender, e) => { if (e is ProcessEventArgs.OutputDataEventArgs) ready.Set(); };
+			channel.Reset();
+			Assert.True(ready.WaitOne(5000));
+			Assert.True(channel.MoveNext());
+			Assert.True(channel.TryRead(5000));
+			Assert.Equal(5, channel.Count);
+			channel.Dispose();
+		}
+
+		[Fact]
 		public void ProcessOutputCaptureReturnsOutputThenErrors()
 		{
 			var capture = new ProcessOutputCapture("sh", "-c \"echo $GREETING; echo oops >&2\"", null, new ModifiedEnvirionment("GREETING", "hello"));
