@@ -20,7 +20,7 @@ namespace MelriLor.Tests.Part003a
 		/// </summary>
 		class Decompressors : IStreamFactory
 		{
-			public IStreamOpener CreateStream(ArchiveFormat.DecompressorKind kind) => kind == ArchiveFormat.DecompressorKind.Default ? new GzipCodec() : null;
+			public IStreamOpener CreateStream(ArchiveFormat.DecompressorKind kind) => kind == ArchiveFormat.DecompressorKind.Default ? new GzipCodec() : kind == ArchiveFormat.DecompressorKind.Xz ? new XzCodec("/usr/bin/xz") : (IStreamOpener)null;
 		}
 
 		[Fact]
@@ -35,6 +35,7 @@ namespace MelriLor.Tests.Part003a
 				{
 					store.WriteFile("src/Main.c", big, time, new GzipCodec());
 					store.WriteFile("src/util.h", Encoding.UTF8.GetBytes("#pragma once\n"), time, new GzipCodec());
+					store.WriteFile("docs/big.txt", big, time, new XzCodec("/usr/bin/xz"));
 					store.AddEntry("include", "src", true);
 					store.Complete(IndexedStorageWriter.CompletionFlags.All);
 				}
@@ -50,6 +51,7 @@ namespace MelriLor.Tests.Part003a
 					var main = (ArchiveReader.FileItem)store.FindItem("src/Main.c");
 					Assert.Equal(big, main.ReadAllBytes());
 					Assert.Equal(time, main.LastWriteTime);
+					Assert.Equal(big, ((ArchiveReader.FileItem)store.FindItem("docs/big.txt")).ReadAllBytes());
 					Assert.Equal("#pragma once\n", Encoding.UTF8.GetString(((ArchiveReader.FileItem)store.FindItem("include/util.h", ArchiveReader.SearchOptions.SearchDirectoryLinks | ArchiveReader.SearchOptions.FollowLinks)).ReadAllBytes()));
 					Assert.Equal("src/Main.c", store.FindByName("SRC/main.C", false).Single().Name);
 					Assert.Null(store.FindItem("src/none.c"));
