@@ -155,7 +155,7 @@ namespace MelriLor.Tests.Part003a
 		}
 
 		[Fact]
-		public void CsvWriterAndEnvironmentExpander()
+		public void CsvAndJsonWritersAndEnvironmentExpander()
 		{
 			string file = Path.Combine(root, "out.csv");
 			using (var csv = new CsvWriter(file, CSVSeparatorType.Semicolon))
@@ -164,6 +164,24 @@ namespace MelriLor.Tests.Part003a
 				csv.WriteRow(null, "v", new[] { "1", "2" });
 			}
 			Assert.Equal(new[] { "a;b", "v;1;2" }, File.ReadAllLines(file));
+
+			var json = new FastJsonWriter();
+			using (var obj = json.BeginObject())
+			{
+				obj.WriteField("name", "a \"b\"");
+				using (var array = obj.BeginNestedArray("items", true))
+				{
+					array.WriteValue(-5);
+					using (var item = array.BeginObject())
+						item.WriteField("ok", true);
+				}
+				obj.WriteRawObject("raw", " {\"x\": 1} ");
+			}
+			var parsed = JsonReader.Parse(json.GetJson());
+			Assert.Equal("a \"b\"", parsed.TryLookupByPath("name").ToString());
+			Assert.Equal("-5", parsed.TryLookupByPath("items[0]").ToString());
+			Assert.Equal("True", parsed.TryLookupByPath("items[1].ok").ToString());
+			Assert.Equal("1", parsed.TryLookupByPath("raw.x").ToString());
 
 			var env = new EnvironmentExpander(StringComparer.OrdinalIgnoreCase);
 			env.Set("ROOT", "/opt", null);
