@@ -20,6 +20,16 @@ namespace MelriLor.Tests.Part003b
 			Dark,
 		}
 
+		public struct Margins
+		{
+			public int Left, Right;
+		}
+
+		public class Profile
+		{
+			public int Speed;
+		}
+
 		[SerializableSettingsChunk("Editor/General")]
 		public class EditorSettings
 		{
@@ -27,6 +37,9 @@ namespace MelriLor.Tests.Part003b
 			public string Font = "Mono";
 			public bool ShowLineNumbers;
 			public Theme Theme;
+			public Margins Margin;
+			[DictionarySetting]
+			public System.Collections.Generic.Dictionary<string, Profile> Profiles = new System.Collections.Generic.Dictionary<string, Profile>();
 		}
 
 		[Fact]
@@ -37,12 +50,16 @@ namespace MelriLor.Tests.Part003b
 			var chunk = settings.ProvideChunk<EditorSettings>();
 			chunk.MarkUnsaved().TabSize = 8;
 			chunk.Value.Theme = Theme.Dark;
+			chunk.Value.Margin.Left = 7;
+			chunk.Value.Profiles["jtag"] = new Profile { Speed = 4000 };
 			chunk.TrySaveIfDirty();
 
 			var loaded = new FileBackedSettings(file, true).ProvideChunk<EditorSettings>();
 			Assert.Equal(8, loaded.Value.TabSize);
 			Assert.Equal(Theme.Dark, loaded.Value.Theme);
 			Assert.Equal("Mono", loaded.Value.Font);
+			Assert.Equal(7, loaded.Value.Margin.Left);
+			Assert.Equal(4000, loaded.Value.Profiles["jtag"].Speed);
 
 			loaded.MarkUnsaved().Font = "Fira Code";
 			loaded.TrySaveIfDirty();

@@ -8,7 +8,7 @@ using MeldeTia.Tools;
 
 namespace MeldeTia.Settings
 {
-	public class ReflectedSettingChunkWrapper : BoundSettingContainerBase, IPageSettings
+	public class ReflectedSettingChunkWrapper : BoundSettingContainerBase, IPageSettings, IResettableSettingNode
 	{
 		public readonly object Object;
 		private readonly string _NameOverride;
@@ -34,6 +34,15 @@ namespace MeldeTia.Settings
 		public override string Name => _NameOverride ?? base.Name;
 
 		public readonly StructFieldContext FieldContext;
+
+		/// <summary>
+		/// Called once the loaded values are set: a boxed struct copy is written back into its
+		/// parent's field, so the values reach the settings object.
+		/// </summary>
+		public void Reset()
+		{
+			FieldContext.Field?.SetValue(FieldContext.Parent.Object, Object);
+		}
 
 		#region List generation
 
