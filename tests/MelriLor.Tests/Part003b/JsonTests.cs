@@ -44,6 +44,12 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal(1.5, ((JSONObject.Float)json.TryLookupValue("f")).Value);
 			Assert.True(json.TryGetBool("b"));
 			Assert.IsType<JSONObject.Null>(json.TryLookupValue("z"));
+
+			var nested = JsonReader.Parse("{\"a\": [], \"b\": {}, \"c\": [1, [2e3, \"\\u00e9\\n\"]]}");
+			Assert.Empty(((JSONObject.List)nested.TryLookupByPath("a")).Contents ?? new JSONObject[0]);
+			Assert.Empty(((JSONObject.Dictionary)nested.TryLookupByPath("b")).Contents);
+			Assert.Equal(2000.0, ((JSONObject.Float)nested.TryLookupByPath("c[1][0]")).Value);
+			Assert.Equal("\u00e9\n", nested.TryLookupByPath("c[1][1]").ToString());
 		}
 
 		[Fact]
