@@ -21,7 +21,7 @@ public interface IScrollBarAdorner : IEdgeDockedControl
 
 public interface IPositionedAdornment : IEdgeDockedControl
 {
-	void Arrange(TooltipRequestedEventArgs args, TextLine line);
+	void Arrange(TooltipRequestedEventArgs args, IEditorLine line);
 }
 
 public interface IScrollMarkSource
@@ -107,7 +107,7 @@ public interface IElementRegistrar
 public interface ILineRenderContext
 {
 	IEditorLine Line { get; }
-	ViewMode ViewMode { get; }
+	DisplayKind ViewMode { get; }
 	LayoutDestination InteractiveControlsLayer { get; }
 	LayoutDestination BelowSelectionHighlightLayer { get; }
 	LayoutDestination DebuggerHighlightsLayer { get; }
@@ -131,7 +131,7 @@ public interface ILayoutAdjuster
 
 public interface IRenderedDocument
 {
-	IEditorHost Document { get; }
+	ISessionBase Document { get; }
 	IInlineTextLine[] RenderedLines { get; }
 }
 
