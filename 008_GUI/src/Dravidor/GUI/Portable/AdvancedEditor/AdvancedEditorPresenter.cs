@@ -931,7 +931,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // Checked in priority order. An edit recenters only when the caret is off screen, a reset
         // always recenters, and a selection change keeps the caret's row. A plain position change
         // keeps the row only if the caret was visible in the last pass.
-        if (a3.HasFlag(AccessRights.TextChanged))
+        if (a3.HasFlag(AccessRights.TextChanged | AccessRights.DimensionsModified))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.RecenterIfNotVisible;
         else if (a3.HasFlag(AccessRights.ContentChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.ForceRecenter;
@@ -941,7 +941,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
 
         // Scroll-to-end runs in the next arrange unless a caret scroll takes over.
-        if (a3.HasFlag(AccessRights.AutoScroll))
+        if (a3.HasFlag(AccessRights.AutoScroll | AccessRights.ScrolledToEnd | AccessRights.MultiLineSelectionChanged))
             _ScrollToEndPending = true;
         InvalidateLayout();
     }
