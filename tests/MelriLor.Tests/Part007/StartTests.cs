@@ -19,6 +19,18 @@ namespace MelriLor.Tests.Part007
 		public void Dispose() => Directory.Delete(root, true);
 
 		[Fact]
+		public void AFileTheProgramIsStartedWithOpensWithTheDriverTheRegistryGives()
+		{
+			string file = Path.Combine(root, "data.json");
+			File.WriteAllText(file, "{ \"name\": 1 }");
+			var document = SourceFiles.Open(SourceFiles.LoadRegistry(Path.Combine(root, "settings")), file);
+
+			Assert.True(File.Exists(Path.Combine(root, "settings", ComponentRegistry.RegistryFileName)));
+			Assert.Equal("{ \"name\": 1 }", document.GetText());
+			Assert.Contains(("\"name\"", (object)Lexer.TokenType.String), Part004.Drivers.Tokenize(document.Editor.Tokenizer, new[] { "{ \"name\": 1 }" })[0]);
+		}
+
+		[Fact]
 		public void InstallFolderKeepsMainVersionAndListsVersionFolders()
 		{
 			var folder = new InstallFolder(root);
