@@ -21,7 +21,7 @@ public interface IScrollBarAdorner : IEdgeDockedControl
 
 public interface IPositionedAdornment : IEdgeDockedControl
 {
-	void Arrange(TooltipRequestedEventArgs args, TextLine line);
+	void Arrange(TooltipRequestedEventArgs args, IEditorLine line);
 }
 
 public interface IScrollMarkSource
@@ -60,7 +60,7 @@ internal interface IInlineLayoutHost : LayoutDestination
 	void SetWrapIndex(int? index);
 }
 
-internal interface IInlineElementLayout : IInlineNode
+internal interface IInlineElementLayout : ModelData
 {
 	/// <summary>
 	/// Compared with the current pass to spot layouts that are stale.
@@ -106,8 +106,8 @@ public interface IElementRegistrar
 
 public interface ILineRenderContext
 {
-	TextLine Line { get; }
-	ViewMode ViewMode { get; }
+	IEditorLine Line { get; }
+	DisplayKind ViewMode { get; }
 	LayoutDestination InteractiveControlsLayer { get; }
 	LayoutDestination BelowSelectionHighlightLayer { get; }
 	LayoutDestination DebuggerHighlightsLayer { get; }
@@ -120,7 +120,7 @@ public interface ILineRenderContext
 	/// <summary>
 	/// Converts a text position on the given wrapped sub-line to pixels.
 	/// </summary>
-	LinePosition StructuredPositionToPixels(TextPosition2 position, int subLine);
+	LinePosition StructuredPositionToPixels(IModelHolder position, int subLine);
 	IEditorLayoutInvalidator Rebuilder { get; }
 }
 
@@ -131,7 +131,7 @@ public interface ILayoutAdjuster
 
 public interface IRenderedDocument
 {
-	IEditorHost Document { get; }
+	ISessionBase Document { get; }
 	IInlineTextLine[] RenderedLines { get; }
 }
 

@@ -33,6 +33,15 @@ namespace Dravidor.GUI.Portable.Abstractions
 		/// </summary>
 		protected PortableKeyModifiers LastKnownKeyModifiers => _LastKnownKeyModifiers;
 
+		/// <summary>
+		/// The control's own area: its render size at the origin.
+		/// </summary>
+		public Rect Bounds => new Rect(RenderSize);
+
+		public T GetValue<T>(TypedProperty<T> property) => property.GetValue(this);
+
+		public void SetValue<T>(TypedProperty<T> property, T value) => property.SetValue(this, value);
+
 		public new event EventHandler<PortableMouseWheelEventArgs> PreviewMouseWheel;
 
 		protected sealed override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
@@ -157,11 +166,15 @@ namespace Dravidor.GUI.Portable.Abstractions
 			NewValue = e.NewValue;
 		}
 
-		public bool HasProperty(DependencyProperty property) => Property == property;
+		public bool HasProperty(DependencyPropertyHolder property) => property.IsProperty(Property);
 
-		public bool IsPropertyChanged(DependencyProperty property) => Property == property;
+		public bool IsPropertyChanged(DependencyPropertyHolder property) => property.IsProperty(Property);
 
-		public bool IsEventForProperty(DependencyProperty property) => Property == property;
+		public bool IsEventForProperty(DependencyPropertyHolder property) => property.IsProperty(Property);
+
+		public bool IsProperty(DependencyPropertyHolder property) => property.IsProperty(Property);
+
+		public bool DPChanged(DependencyPropertyHolder property) => property.IsProperty(Property);
 	}
 
 	/// <summary>

@@ -26,7 +26,7 @@ using Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls;
 namespace Dravidor.GUI.Portable.AdvancedEditor;
 
 ///<summary>This is the main class of the advanced editor component.</summary>
-public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IPresenterSurface, IPresenterHost2, IElementWithFocusHook, IPopupHost
+public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IEditorHost, ICompletionHost, IElementWithFocusHook, IPopupHost
 {
     [Flags]
     public enum AdvancedEditorPresenterFlags
@@ -51,9 +51,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     private bool _IsReadOnly;
-    private IEditorHost _Document;
+    private ISessionBase _Document;
     private bool _ScrollBarUpdatePending;
-    private EditorView _View;
+    private IOutlineCursor _View;
     protected ThemeOverrideSet _ThemeOverrides;
     private CaretPresenter _Caret;
     private OverlayPanel _OverlayLayer;
@@ -93,10 +93,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private ArrangeTimeAnalyzer _ArrangeTimeAnalyzer = new ArrangeTimeAnalyzer();
     private int _ThemeGeneration = 1;
 
-    public static readonly TypedProperty<IEditorHost> DocumentProperty = DependencyPropertyFactory<IEditorHost>.RegisterFrameworkProperty<AdvancedEditorPresenter>(nameof(Document), null,
+    public static readonly TypedProperty<ISessionBase> DocumentProperty = DependencyPropertyFactory<ISessionBase>.RegisterFrameworkProperty<AdvancedEditorPresenter>(nameof(Document), null,
         PropertyOptions.None);
 
-    public IEditorHost Document
+    public ISessionBase Document
     {
         get => GetValue(DocumentProperty);
         set => SetValue(DocumentProperty, value);
@@ -333,44 +333,44 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     /// <summary>
     /// Returns false for points outside the text area. a4 is false on press and true on release. A
-    /// non-null document must implement IClickHandlerDocument for the cast below; a null document
+    /// non-null document must implement IEditorSource for the cast below; a null document
     /// skips the call.
     /// </summary>
     private bool RaiseClickedWithModifiers(PortableKeyModifiers a2, MouseEventArgs a3, bool a4)
     {
         Point e = a3.GetPosition(this);
         TextPosition k = PixelCoordinatesToVisualPosition(e);
-        if (!k.IsValid())
+        if (!k.IsValid)
             return false;
-        ModifiedClickArgs args = new ModifiedClickArgs(a2, k, a4);
-        ((IClickHandlerDocument)_Document)?.GetClickHandler()?.HandleClickWithModifiers(args);
+        KeyCommandEventArgs args = new KeyCommandEventArgs(a2, k, a4);
+        ((IEditorSource)_Document)?.Editor?.HandleClickWithModifiers(args);
         if (!args.Handled)
             return false;
         a3.Handled = true;
         return true;
     }
 
-    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, ViewMode a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, DisplayKind a4, bool a5, bool a6)
     {
         _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
     }
 
     /// <summary>
-    /// Copies only a non-empty selection of a TextDocument3. Clipboard failures are swallowed, so
+    /// Copies only a non-empty selection of a ISession4. Clipboard failures are swallowed, so
     /// the mouse gesture that triggered the copy still completes.
     /// </summary>
     private void AutoCopySelectionIfEnabled()
     {
         if (!AutoCopySelection)
             return;
-        if (_Document is TextDocument3 e)
+        if (_Document is ISession4 e)
         {
-            SourceRange k = e.GetSelectionState().GetNonEmptySelectionRange();
+            SourceRange k = e.Editor2.GetSelection();
             if (k.IsValid && k.ExclusiveEnd != k.InclusiveStart)
             {
                 try
                 {
-                    _CommandTarget?.Editing.CopyToClipboard(_Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Document), false);
+                    _CommandTarget?.Editing.CopyToClipboard(_Document == null ? null : EditorServices.GetSelectionContext((ISystematicHolder)_Document), false);
                 }
                 catch
                 {
@@ -462,7 +462,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// tray is created, so _HorizontalScrollbarTray is non-null from here on; the vertical bar is
     /// null when hidden.
     /// </summary>
-    public AdvancedEditorPresenter(IEditorHost a2, AdvancedEditorPresenterFlags a3 = AdvancedEditorPresenterFlags.UseCodeFonts)
+    public AdvancedEditorPresenter(ISessionBase a2, AdvancedEditorPresenterFlags a3 = AdvancedEditorPresenterFlags.UseCodeFonts)
     {
         _CaretTimer = CreateDisabledTimer(_Theme.CaretBlinkInterval, CaretTimer_Tick);
         _Rebuilder = new Rebuilder(this);
@@ -514,9 +514,32 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             UseTerminalFont = true;
     }
 
+    /// <summary>
+    /// Hands a scroll-bar action to a view that scrolls itself, as the wheel event that it takes:
+    /// line and page steps, a wheel turn by its delta, a thumb drag to its value. The action counts
+    /// as handled when the view consumed it.
+    /// </summary>
+    private static void NotifyScrollInvoked(IListener a2, ScrollBarActionEventArgs a3)
+    {
+        ConnectionState2 unit;
+        switch (a3.ActionType)
+        {
+            case ScrollBarAction.DecrementScrollBarValue: unit = ConnectionState2.Idle; break;
+            case ScrollBarAction.IncrementScrollBarValue: unit = ConnectionState2.Connecting; break;
+            case ScrollBarAction.PageBack: unit = ConnectionState2.Connected; break;
+            case ScrollBarAction.PageForward: unit = ConnectionState2.Faulted; break;
+            case ScrollBarAction.Scroll: unit = ConnectionState2.Closed; break;
+            default: unit = ConnectionState2.Closing; break;
+        }
+        var args = new WheelEventArgs(unit, a3.MouseWheelDelta);
+        a2.Notify(args);
+        a3.IsHandled |= args.Handled;
+    }
+
     private void _VerticalScrollBar_FilterScrollBarAction(object a2, ScrollBarActionEventArgs a3)
     {
-        (_View?.GetScrollInfo() as ScrollTarget)?.NotifyScrollInvoked(a3);
+        if (_View?.Position is IListener listener)
+            NotifyScrollInvoked(listener, a3);
     }
 
     public bool UseCodeFont
@@ -600,7 +623,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception cm) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, cm, "failed to process mouse wheel");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, cm, "failed to process mouse wheel");
         }
     }
 
@@ -620,7 +643,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception k) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, k, "failed to process scroll bar update");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, k, "failed to process scroll bar update");
         }
     }
 
@@ -694,7 +717,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             else if (a2.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
             {
-                OnDocumentChanged(a2.NewValue as IEditorHost);
+                OnDocumentChanged(a2.NewValue as ISessionBase);
             }
             else if (a2.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && a2.NewValue is bool at)
             {
@@ -736,13 +759,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception en) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, en, "failed to update text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, en, "failed to update text editor");
         }
     }
 
     private void ApplyAutoFocusReceiver(bool a2)
     {
-        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.Controller : AdvancedFocusRole.Normal);
+        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.FocusInitiator : AdvancedFocusRole.None);
     }
 
     public bool MinimizeWidth { get; set; }
@@ -789,48 +812,48 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// node are disposed even when the new document is null. The scroll bar reloads from the new
     /// view on the next arrange.
     /// </summary>
-    private void OnDocumentChanged(IEditorHost a2)
+    private void OnDocumentChanged(ISessionBase a2)
     {
         if (ReferenceEquals(a2, _Document))
             return;
         if (_Document != null)
         {
-            _Document.RemoveVisualStateChangedHandler(_Document_VisualStateChanged);
+            _Document.ViewChanged -= _Document_VisualStateChanged;
             DisposeHelper.Dispose(ref _CommandTargetRegistration);
         }
         _Document = a2;
         _ScrollBarUpdatePending = true;
-        _View = a2?.GetView();
+        _View = a2?.Presenter;
         _TextArea.OnDocumentChanged(_Document);
         DisposeHelper.Dispose(ref _ThemeHandle);
         DisposeHelper.Dispose(ref _KeyboardShortcutSink);
         DisposeHelper.Dispose(ref _EditorObject);
         if (_Document != null)
         {
-            _Document.AddVisualStateChangedHandler(_Document_VisualStateChanged);
+            _Document.ViewChanged += _Document_VisualStateChanged;
             // The first matching document type picks the command target.
-            if (_Document is TextDocument3 k)
+            if (_Document is ISession4 k)
             {
-                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), (INamedItem2)CreateClipboardAccessor(), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
+                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), ClipboardText.FromElement(this), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
             }
-            else if (_Document is TextDocument @as)
+            else if (_Document is IRemoteSession @as)
             {
                 _CommandTarget = new HexEditorCommandTarget(@as, _View);
             }
             else if (_Document is DisassemblyDocument at)
             {
-                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, (INamedItem2)CreateClipboardAccessor());
+                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, ClipboardText.FromElement(this));
             }
-            if (((SystematicDocument)_Document).SystematicNode != null)
+            if (((ISystematicHolder)_Document).SystematicNode != null)
             {
-                _EditorObject = new SystematicEditorObject(EditorServices.CreateChild(((SystematicDocument)_Document).SystematicNode, "Editor"));
+                _EditorObject = new SystematicEditorObject(EditorServices.CreateChild(((ISystematicHolder)_Document).SystematicNode, "Editor"));
                 if (_CommandTarget != null)
                     _CommandTargetRegistration = EditorServices.RegisterCommandTarget((ISystematicNodeHandle)_EditorObject.SystematicNode, _CommandTarget, CommandTargetPriority.Default);
                 _KeyboardShortcutSink = ((ISystematicNodeHandle)_EditorObject.SystematicNode).GetObjectRegistry().CreateShortcutMap(this);
             }
             // Each theme delivery bumps _ThemeGeneration, which forces every cached line element
             // presenter to be rebuilt at its next layout.
-            _ThemeHandle = this.RegisterPortableJob<AdvancedEditorTheme>(aw =>
+            _ThemeHandle = LayoutMetrics.SubscribeToTheme<AdvancedEditorTheme>(this, aw =>
             {
                 _Theme = aw;
                 _ThemeGeneration++;
@@ -840,7 +863,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 InvalidateEverything();
             });
             if (_HorizontalScrollbarTray is HorizontalScrollBarTray aw2) {
-                aw2.Model.ApplyLineCounts(_Document.GetLineCounts());
+                aw2.Model.ApplyLineCounts(_Document.GetStyle());
             }
         }
         else
@@ -860,7 +883,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateEverything();
     }
 
-    public EditFilterSet EditFilter { get => _CommandTarget?.EditFilter;
+    public IRuleChecker EditFilter { get => _CommandTarget?.EditFilter;
         set
         {
             if (_CommandTarget != null) {
@@ -869,10 +892,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void _Document_VisualStateChanged(object a2, VisualStateChangedArgs a3)
+    private void _Document_VisualStateChanged(object a2, OptionsEventArgs a3)
     {
         var caretTracker = _HorizontalScrollbarTray as HorizontalScrollBarTray;
-        if (a3 is VisualStateChangedArgs.SelectionChange)
+        if (a3 is OptionsEventArgs.OptionFlags)
         {
             // Restarts blinking so the caret shows solid right after it moves.
             if (IsKeyboardFocusWithin)
@@ -883,13 +906,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
 
             if (caretTracker != null) {
-                if (_Document is TextDocument3 e)
+                if (_Document is ISession4 e)
                 {
-                    var sel = e.GetSelectionState();
+                    var sel = e.Editor2;
                     if (sel != null)
                     {
-                        caretTracker.Model.CurrentCoordinates = sel?.GetCaretCoordinates().ToString();
-                        var range = sel?.GetNonEmptySelectionRange() ?? default;
+                        caretTracker.Model.CurrentCoordinates = sel?.Caret.ToString();
+                        var range = sel?.GetSelection() ?? default;
                         // The size is shown only for a single-line selection: offsets 4 to 10 show
                         // "Sel 6 chr".
                         if (!range.IsEmpty && range.InclusiveStart.Line == range.ExclusiveEnd.Line)
@@ -900,36 +923,36 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
         }
-        if (a3 is VisualStateChangedArgs.DocumentLinesChange && caretTracker != null)
+        if (a3 is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
         {
-            caretTracker.Model.ApplyLineCounts(_Document.GetLineCounts());
+            caretTracker.Model.ApplyLineCounts(_Document.GetStyle());
         }
 
         // Checked in priority order. An edit recenters only when the caret is off screen, a reset
         // always recenters, and a selection change keeps the caret's row. A plain position change
         // keeps the row only if the caret was visible in the last pass.
-        if (a3.HasFlag(InvalidationFlags.ContentChanged))
+        if (a3.HasFlag(AccessRights.TextChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.RecenterIfNotVisible;
-        else if (a3.HasFlag(InvalidationFlags.Reset))
+        else if (a3.HasFlag(AccessRights.ContentChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.ForceRecenter;
-        else if (a3.HasFlag(InvalidationFlags.SelectionChanged))
+        else if (a3.HasFlag(AccessRights.Copy))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
-        else if (a3.HasFlag(InvalidationFlags.PositionChanged) && _CaretIsWithinViewport)
+        else if (a3.HasFlag(AccessRights.Edit) && _CaretIsWithinViewport)
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
 
         // Scroll-to-end runs in the next arrange unless a caret scroll takes over.
-        if (a3.HasFlag(InvalidationFlags.EnsureEnd))
+        if (a3.HasFlag(AccessRights.AutoScroll))
             _ScrollToEndPending = true;
         InvalidateLayout();
     }
 
     /// <summary>
-    /// Brushes are cached on the TokenStyle and reused while the color source's Generation is
+    /// Brushes are cached on the IPresentable and reused while the color source's Generation is
     /// unchanged. A null result is cached too, and callers fall back to Foreground.
     /// </summary>
-    private Brush DoComputeTokenBrush(TokenStyle a2)
+    private Brush DoComputeTokenBrush(IPresentable a2)
     {
-        ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.TokenColors;
+        ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
         if (a2 == null)
             return null;
 
@@ -949,7 +972,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     br = new SolidColorBrush(color.Value);
                 // Muted tokens get half opacity, using the foreground color when the token has no
                 // color of its own.
-                if ((a2.Flags & TokenStyle.FormattingFlags.Muted) != 0)
+                if ((a2.Flags & ViewOptions.Muted) != 0)
                 {
                     if (br == null && Foreground is SolidColorBrush fg)
                         br = new SolidColorBrush(fg.Color);
@@ -969,7 +992,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     public Vector ScrollOffset
     {
-        get => new Vector(_ScrollX, _View?.GetScrollInfo().GetVerticalValue() ?? 0);
+        get => new Vector(_ScrollX, _View?.Position.Zoom ?? 0);
         set
         {
             Vector e = ScrollOffset;
@@ -989,7 +1012,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _ScrollingFractionAccumulator.OnScrollOffsetApplied(value);
             _ScrollX = value.X;
             if (_View != null)
-                _View.GetScrollInfo().SetVerticalValue(value.Y);
+                _View.Position.Zoom = value.Y;
             InvalidateLayout();
         }
     }
@@ -1009,16 +1032,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         var r = ScrollOffset;
         _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref r);
 
-        if (_View?.GetScrollInfo() is ScrollTarget v)
+        if (_View?.Position is IListener v)
         {
             var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, a2.Y);
-            v.NotifyScrollInvoked(sa);
+            NotifyScrollInvoked(v, sa);
             // When the scroll target consumes the vertical step, only the bar is resynced, and any
             // horizontal part continues on its own.
             if (sa.ScrollHandleConsumed)
             {
                 if (_VerticalScrollBar != null)
-                    _VerticalScrollBar.Value = ((IScrollable)v).GetVerticalValue();
+                    _VerticalScrollBar.Value = v.Zoom;
                 if (a2.X == 0)
                     return;
                 else
@@ -1081,9 +1104,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return e;
     }
 
-    private bool IsSameLine(TextLine a2, TextLine a3)
+    private bool IsSameLine(IEditorLine a2, IEditorLine a3)
     {
-        return LineIndexResolver.ComputeLineDistance(_View, a2, a3) == 0;
+        return _View.DistanceBetween(a2, a3) == 0;
     }
 
     private GlyphTextMeasurer _GlyphFactory;
@@ -1263,7 +1286,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _OverlayLayer.Arrange(new Rect(0, 0, a2.Width, a2.Height));
                 TextAreaSize = at.Size;
                 // Vertical scroll values are in lines, not pixels; the view supplies the maximum.
-                _LogicalDocumentHeight = _View?.GetScrollInfo()?.GetVerticalMaxValue() ?? 0;
+                _LogicalDocumentHeight = _View?.Position?.Offset ?? 0;
                 AdvancedScrollBar VerticalScrollBar = _VerticalScrollBar;
                 if (VerticalScrollBar != null)
                 {
@@ -1275,7 +1298,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (_ScrollBarUpdatePending)
                     {
                         VerticalScrollBar.MaxValue = _LogicalDocumentHeight;
-                        VerticalScrollBar.Value = _View?.GetScrollInfo()?.GetVerticalValue() ?? 0;
+                        VerticalScrollBar.Value = _View?.Position?.Zoom ?? 0;
                         _ScrollBarUpdatePending = false;
                     }
                     else if (VerticalScrollBar.MaxValue != _LogicalDocumentHeight)
@@ -1290,7 +1313,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             if (VerticalScrollBar.MaxValue <= 2)
                             {
                                 VerticalScrollBar.Value = 0;
-                                _View?.GetScrollInfo()?.SetVerticalValue(VerticalScrollBar.Value);
+                                if (_View != null)
+                                    _View.Position.Zoom = VerticalScrollBar.Value;
                             }
                             else
                                 _ScrollToEndPending = true;
@@ -1303,14 +1327,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The view gets the current width and character width before lines are
                     // enumerated, because split positions depend on them.
-                    _View.GetScrollInfo().OnGeometryChanged(new SplitterLayoutInput(at.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
+                    _View.Position.ApplyScroll(new StepCounter(at.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
                     // Resyncs the bar when the view's vertical position has moved more than 3
                     // lines away from it.
-                    if (_VerticalScrollBar != null && Math.Abs(_VerticalScrollBar.Value - _View.GetScrollInfo().GetVerticalValue()) > 3 && _VerticalScrollBar != null)
-                        _VerticalScrollBar.Value = _View.GetScrollInfo().GetVerticalValue();
+                    if (_VerticalScrollBar != null && Math.Abs(_VerticalScrollBar.Value - _View.Position.Zoom) > 3 && _VerticalScrollBar != null)
+                        _VerticalScrollBar.Value = _View.Position.Zoom;
 
                     lineRenderingCollection = default;
-                    TextPosition m = _Document.GetCaretPosition();
+                    TextPosition m = _Document.Caret;
                     ///When the user reports that the cursor has moved, the view might place the cursor somewhere way down (due to us using a conservative estimate of the number of glyphs fitting in the area and not correctly tracking wraps).
                     ///Since we don't know the exact target position, we first render starting from the caret and make it centered.
                     LayoutPassClip cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
@@ -1331,30 +1355,30 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (_PendingScrollIntoViewAction == ScrollIntoViewAction.OffsetPreserving || _PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
                     {
                         Rect textArea = cs1.TextAreaBounds;
-                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && m.IsValid() && lineRenderingCollection.LinesRendered > 0)
+                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && m.IsValid && lineRenderingCollection.LinesRendered > 0)
                         {
                             // Signed distance between the caret line and the first rendered line.
                             // Its sign selects the fallback below when the caret is still not
                             // found.
-                            var top = LineIndexResolver.ComputeLineDistance(_View, m.Line, lineRenderingCollection.FirstLine?.Line);
+                            var top = _View.DistanceBetween(m.Line, lineRenderingCollection.FirstLine?.Line);
                             if (_PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
                                 lineRenderingCollection = DoLayoutPassCenteredAroundCaret(m, cs1);
                             else
                             {
                                 // Scrolls to the caret line with its previous row from the top,
                                 // passed as zero or a negative offset, so the caret keeps its row.
-                                _View.GetScrollInfo().ScrollToLine(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+                                _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
                                 using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
                                     lineRenderingCollection = pass.Run(cs1, m);
 
                             }
                             ///If the caret is still not visible and lies above the rendered area, re-render starting from the caret line.
-                            TextLine topStartingLine = null;
+                            IEditorLine topStartingLine = null;
                             if (!lineRenderingCollection.FoundCaret)
                             {
                                 if (top < 0)
                                 {
-                                    _View.GetScrollInfo().ScrollToLine(m.Line, 0);
+                                    _View.Position.ScrollTo(m.Line, 0);
                                     using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
                                         lineRenderingCollection = pass.Run(cs1, m);
                                 }
@@ -1366,10 +1390,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             // the first, the caret was found past the old top, the pass ran out of
                             // lines, and the view is scrolled down. In the second, the caret line
                             // was stored as the starting line above.
-                            if (lineRenderingCollection.FoundCaret && top > 0 && !lineRenderingCollection.HasMoreLinesToRender && _View.GetScrollInfo().GetVerticalValue() > 0 || topStartingLine != null)
+                            if (lineRenderingCollection.FoundCaret && top > 0 && !lineRenderingCollection.HasMoreLinesToRender && _View.Position.Zoom > 0 || topStartingLine != null)
                                 lineRenderingCollection = DoScrollToEndAndRender(m, cs1, topStartingLine);
                             if (_VerticalScrollBar != null)
-                                _VerticalScrollBar.Value = _View.GetScrollInfo().GetVerticalValue();
+                                _VerticalScrollBar.Value = _View.Position.Zoom;
                             // Suppresses the scroll-to-end handling below for this arrange.
                             scrolledToCaret = true;
                         }
@@ -1383,7 +1407,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null);
 
                         ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas. (Issue 1330)
-                        else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetVisualHeight() * ScrollToEndProportion)
+                        else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetActualHeight() * ScrollToEndProportion)
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null, true);
                     }
 
@@ -1485,7 +1509,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     _LineLinkedOverlay?.OnLayoutPassCompleted(lineRenderingCollection, at);
                     // The last argument tells the document whether the pass reached the bottom of
                     // the content.
-                    _Document.NotifyLayoutPassCompleted(new LayoutSummary(lineRenderingCollection.PresentedLines?.ArraySelect(lp => lp?.Line), lineRenderingCollection.LinesRendered, !lineRenderingCollection.HasMoreLinesToRender));
+                    _Document.ApplyViewUpdate(new EditorLayoutPassSummary(lineRenderingCollection.PresentedLines?.ArraySelect(lp => lp?.Line), lineRenderingCollection.LinesRendered, !lineRenderingCollection.HasMoreLinesToRender));
                     if (_HorizontalScrollbarTray != null && _HorizontalScrollbarTray.ScrollBar.ViewportSize != at.Width)
                         _HorizontalScrollbarTray.ScrollBar.ViewportSize = at.Width;
                     // Keeps the horizontal maximum at least at the current offset. For example, a
@@ -1541,7 +1565,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception du) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((SystematicDocument)_Document, du, "failed to update the text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, du, "failed to update the text editor");
             return a2;
         }
         finally
@@ -1559,7 +1583,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition m, LayoutPassClip cs1)
     {
-        _View.GetScrollInfo().ScrollToLine(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+        _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
 
         DocumentLayoutPass.PassSummary lineRenderingCollection;
         var textArea = cs1.TextAreaBounds;
@@ -1567,11 +1591,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // can reach.
         var clip = new LayoutPassClip(new Rect(textArea.Left, textArea.Top, textArea.Right, textArea.Bottom / 2), cs1.XScrollOffset);
         using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            lineRenderingCollection = pass.Run(clip, m, _View.EnumLines(m.Line, 0, -1, true));
+            lineRenderingCollection = pass.Run(clip, m, _View.EnumerateRange(m.Line, 0, -1, true));
 
         if (lineRenderingCollection.LastLine != null)
         {
-            _View.GetScrollInfo().ScrollToLine(lineRenderingCollection.LastLine.Line, 0);
+            _View.Position.ScrollTo(lineRenderingCollection.LastLine.Line, 0);
             using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
                 lineRenderingCollection = pass.Run(cs1, m);
         }
@@ -1590,25 +1614,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// lines remained, and runs a full pass. With a5 set, the scroll is skipped when the distance
     /// from that line to the current first line in view is positive.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, TextLine a4, bool a5 = false)
+    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, IEditorLine a4, bool a5 = false)
     {
         DocumentLayoutPass.PassSummary e;
         using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = a.Run(a3, a2, _View.EnumLines(a4, 0, -1, true), ScrollToEndProportion);
+            e = a.Run(a3, a2, _View.EnumerateRange(a4, 0, -1, true), ScrollToEndProportion);
         // When no line was reached, the summary is returned without scrolling or another pass.
         if (e.LastLine == null)
             return e;
         bool k = false;
         if (a5)
         {
-            var d = LineIndexResolver.ComputeLineDistance(_View, e.LastLine.Line, _View.GetScrollInfo().GetFirstLineInView());
+            var d = _View.DistanceBetween(e.LastLine.Line, _View.Position.Anchor);
             if (d is int d2 && d2 > 0)
                 k = true;
         }
         if (!k)
         {
             var n = e.LastLine.Line;
-            _View.GetScrollInfo().ScrollToLine(n, e.HasMoreLinesToRender ? 1 : 0);
+            _View.Position.ScrollTo(n, e.HasMoreLinesToRender ? 1 : 0);
         }
         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
             e = aDocumentLayoutPass.Run(a3, a2);
@@ -1653,7 +1677,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         if (_Padding.Bottom > 0 || _Padding.Right > 0)
         {
-            a2.DrawRectangle(Background, null, new Rect(0, 0, this.GetVisualWidth(), this.GetVisualHeight()));
+            a2.DrawRectangle(Background, null, new Rect(0, 0, this.GetActualWidth(), this.GetActualHeight()));
         }
     }
 
@@ -1722,7 +1746,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         if (!_LastKnownTextAreaClip.Contains(a2))
             return default;
-        ViewMode md;
+        DisplayKind md;
         return _TextArea.TranslatePixelCoordinatesToPosition(this.TranslatePointNullable(a2, _TextArea).GetValueOrDefault(), out md);
     }
 
@@ -1756,9 +1780,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         _GenericInteractivePopup.IsOpen = true;
     }
 
-    public void ShowCompletionPopup(CompletionRequest a2)
+    public void ShowCompletionPopup(AnchorSource a2)
     {
-        // Opening completion closes any generic popup. Completion is shown only for TextDocument3
+        // Opening completion closes any generic popup. Completion is shown only for ISession4
         // documents.
         if (_GenericInteractivePopup != null)
         {
@@ -1766,14 +1790,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _GenericInteractivePopup = null;
         }
 
-        if (Document is TextDocument3 m)
+        if (Document is ISession4 m)
         {
             if (_ActiveCompletionPopup != null)
             {
                 _ActiveCompletionPopup.RequestClose();
                 _ActiveCompletionPopup = null;
             }
-            _ActiveCompletionPopup = new CompletionPopup(this, a2.Controller, a2.Coordinates, m)
+            _ActiveCompletionPopup = new CompletionPopup(this, a2.Source, a2.Anchor, m)
             {
                 IsOpen = true
             };
@@ -1803,7 +1827,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    public void ShowArgumentHint(ArgumentHintSession a2)
+    public void ShowArgumentHint(IEditorHintState a2)
     {
         if (_ActiveHintPopup != null)
         {
@@ -1867,7 +1891,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         var element = (a2?.PresentableControl) as FrameworkElement;
         if (element != null)
         {
-            var line = _Document?.GetView()?.LookupPosition(new SourceCoordinates(a3, 0)).Line;
+            var line = _Document?.Presenter?.ToPosition(new SourceCoordinates(a3, 0)).Line;
             if (line != null)
                 _LineLinkedOverlay = new LineLinkedOverlay(this, a2, element, line);
         }
@@ -1876,7 +1900,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     internal void RequestLineClassChange(LineClassKind a2)
     {
-        _Document.RequestClassChange(a2, 0);
+        _Document.OnLayoutChanged((Severity)a2, 0);
         _TextArea.FocusProgrammatically();
     }
 
@@ -1890,7 +1914,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         _TextArea.SynthesizeCharEvent(a2);
     }
 
-    public double? GetLineBottom(TextLine a2)
+    public double? GetLineBottom(IEditorLine a2)
     {
         return _TextArea.GetLineBottom(a2);
     }
@@ -1949,7 +1973,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public void ResetLines()
         {
-            Children.RemoveAll(DataExtensions.ToHashSet(_OrderedLines.Concat(_AuxiliaryLines).Select(l => l.InlinePresenter), null));
+            Children.RemoveAll(DataExtensions.ToHashSet2(_OrderedLines.Concat(_AuxiliaryLines).Select(l => l.InlinePresenter), null));
             foreach (var line in _OrderedLines.Concat(_AuxiliaryLines))
                 line.DetachFromLine();
             _OrderedLines.Clear();
@@ -1977,7 +2001,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _OrderedLines.Add(a2);
         }
 
-        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out DisplayKind a3)
         {
             return TranslatePixelCoordinatesToPosition(new Vector(a2.X, a2.Y), out a3);
         }
@@ -1988,7 +2012,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// at 0–16 and 16–32, y 16 hits the first line. With no lines the result is an invalid
         /// position.
         /// </summary>
-        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out ViewMode a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out DisplayKind a3)
         {
             foreach (var line in _OrderedLines)
             {
@@ -1997,11 +2021,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     double x = a2.X - line.InlinePresenter.RelativeX;
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
                     a3 = target.LastViewMode;
-                    ColumnSpan element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
+                    ILengthed element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
                     return new TextPosition(target.Line, element, offset);
                 }
             }
-            a3 = ViewMode.Default;
+            a3 = DisplayKind.Default;
             return default;
         }
 
@@ -2010,21 +2034,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
         {
-            TextPosition position = ((SourceMapDocument)_Editor.Document.GetView()).LookupPosition(a2);
+            TextPosition position = _Editor.Document.Presenter.ToPosition(a2);
             if (position.Line == null)
                 return null;
             foreach (var line in _OrderedLines)
             {
                 if (line.Line == position.Line)
                 {
-                    LinePosition pixels = line.StructuredPositionToPixels(position.Element, position.Offset);
+                    LinePosition pixels = line.StructuredPositionToPixels(position.Anchor, position.Offset);
                     return new Point(line.InlinePresenter.RelativeX + pixels.X, line.InlinePresenter.RelativeY + line.TopMargin + pixels.Top);
                 }
             }
             return null;
         }
 
-        public double? GetLineBottom(TextLine a2)
+        public double? GetLineBottom(IEditorLine a2)
         {
             foreach (var line in _OrderedLines)
             {
@@ -2034,7 +2058,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public TextLine LocateLineForPosition(int a2)
+        public IEditorLine LocateLineForPosition(int a2)
         {
             foreach (var line in _OrderedLines)
             {
@@ -2090,9 +2114,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 line.OnCustomElementSourceDeleted(a2);
         }
 
-        private IEditorHost Document => _Editor._Document;
+        private ISessionBase Document => _Editor._Document;
 
-        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((SystematicDocument)_Editor._Document);
+        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((ISystematicHolder)_Editor._Document);
 
         /// <summary>
         /// Focus and mouse capture are taken only when isLeftPress; capture lets drags reach
@@ -2115,20 +2139,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return;
                 if (!isLeftPress)
                 {
-                    ITextRange selection = _Editor.Document.GetSelectionRange();
-                    if (selection.IsNonEmpty())
+                    TextRange selection = _Editor.Document.SelectionRange;
+                    if (selection.IsValid && !selection.Start.SameAs(selection.End))
                         return;
                 }
 
                 if (a2.ClickCount == 2 & isLeftPress)
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
                     _Editor._CommandTarget?.Selection.SelectCurrentWordEx(CurrentSelectionContext, position, _Editor._EnableTerminalCaretSemantics);
                     _Editor.AutoCopySelectionIfEnabled();
                 }
                 else
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
 
@@ -2141,7 +2165,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process mouse down");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse down");
             }
         }
 
@@ -2161,7 +2185,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     var chord = a2 as KeyboardEventArgs.KeyChord;
                     // A plain Enter becomes the text input "\n". When a shortcut map exists, every
-                    // other chord goes only to that map and never reaches KeyRouting.
+                    // other chord goes only to that map and never reaches KeyboardHandler.
                     if (chord != null && chord.Key == PortableKeyCode.Enter && chord.Modifiers == PortableKeyModifiers.None)
                     {
                         HandleKeyEvent(new KeyboardEventArgs.TextInputEvent("\n"));
@@ -2179,7 +2203,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process keydown");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process keydown");
             }
         }
 
@@ -2194,7 +2218,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 return;
             if (a2 is KeyboardEventArgs.KeyChord chord)
             {
-                if (KeyRouting.TryRouteKey(chord, target))
+                if (KeyboardHandler.TryHandleKey(chord.WithoutLeftRight(), target))
                     chord.SetHandled(true);
             }
             else if (a2 is KeyboardEventArgs.TextInputEvent input)
@@ -2268,7 +2292,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (AutoScrollDelta != 0)
                 {
                     Vector corner = AutoScrollDelta <= 0 ? new Vector(0, 0) : new Vector(Bounds.Width, Bounds.Height);
-                    TextPosition position = TranslatePixelCoordinatesToPosition(corner, out ViewMode mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(corner, out DisplayKind mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
                 AutoScrollDelta = 0;
@@ -2281,7 +2305,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process mouse up");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse up");
             }
         }
 
@@ -2304,8 +2328,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         return;
                     }
                     Point point = a2.GetPosition(this);
-                    TextPosition position = TranslatePixelCoordinatesToPosition(point, out ViewMode mode);
-                    LinePresenter line = position.Line?.GetAttachment() as LinePresenter;
+                    TextPosition position = TranslatePixelCoordinatesToPosition(point, out DisplayKind mode);
+                    LinePresenter line = position.Line?.Attributes as LinePresenter;
                     // Auto-scrolls up when the pointer is above the line it maps to. It scrolls
                     // down when the pointer is below that line and also below the text area. The
                     // timer then scrolls one line per tick.
@@ -2324,7 +2348,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor._Document, ex, "failed to process mouse move");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse move");
             }
         }
 
@@ -2335,7 +2359,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.OnIsKeyboardFocusedChanged(a2);
         }
 
-        internal void OnDocumentChanged(IEditorHost a2)
+        internal void OnDocumentChanged(ISessionBase a2)
         {
             _IsMouseDown = false;
         }
@@ -2674,11 +2698,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Lays out one TextLine in this order: blocks above the text, blocks below it, inline elements
+    /// Lays out one IEditorLine in this order: blocks above the text, blocks below it, inline elements
     /// with optional wrapping, elements stretched over the line, then elements sent to bar
-    /// destinations. It is held as the TextLine's attachment and reused across passes.
+    /// destinations. It is held as the IEditorLine's attachment and reused across passes.
     /// </summary>
-    private class LinePresenter : LineAttachmentBase
+    private class LinePresenter : LineAttributes
     {
         internal int Generation;
         private readonly AdvancedEditorPresenter _Editor;
@@ -2686,13 +2710,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private ExternalElementPresenterHolder[] _ExternalElements;
         private LineLayoutPass _LastLayoutPass;
 
-        public TextLine Line { get; }
+        public IEditorLine Line { get; }
         public int Height { get; private set; }
         public int TopMargin { get; private set; }
         public int BaseHeight => _Editor.GlyphFactory.LineHeight;
         public IEditorLayoutInvalidator Rebuilder => _Editor._Rebuilder;
 
-        public LinePresenter(AdvancedEditorPresenter a2, TextLine a3)
+        public LinePresenter(AdvancedEditorPresenter a2, IEditorLine a3)
         {
             InlinePresenter = new LineContentPresenter();
             _Editor = a2;
@@ -2706,7 +2730,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public IInlineTextLine LastLayoutSummary => _LastLayoutPass;
 
-        public int DoLayout(DocumentLayoutPass a2, LayoutPassClip a3, int a4, MultiViewLineContext a5, ViewMode a6)
+        public int DoLayout(DocumentLayoutPass a2, LayoutPassClip a3, int a4, MultiViewLineContext a5, DisplayKind a6)
         {
             int effectiveWidth = a3.GetEffectiveWidth();
             int textAreaTop = (int)a3.TextAreaBounds.Top;
@@ -2715,7 +2739,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if ((_ExternalElements?.Length ?? 0) < a2.Scopes.Length)
                 Array.Resize(ref _ExternalElements, a2.Scopes.Length);
 
-            foreach (TextPosition2 element in _Editor._View.EnumLineElements(Line, null, 0, 1))
+            foreach (IModelHolder element in _Editor._View.EnumerateNodes(Line, null, 0, 1))
                 pass.AddPresenterFromElement(element);
             pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Collapsed);
 
@@ -2845,17 +2869,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public void DetachFromLine()
         {
-            Line.SetAttachment(null);
+            Line.Attributes = null;
             InlinePresenter.SetWrapIndex(null);
         }
 
-        public ColumnSpan LocatePrecedingTextElement(double a2, double a3, out int a4)
+        public ILengthed LocatePrecedingTextElement(double a2, double a3, out int a4)
         {
             a4 = 0;
             return _LastLayoutPass?.LocatePrecedingTextElement(a2, a3, out a4);
         }
 
-        public LinePosition StructuredPositionToPixels(TextPosition2 a2, int a3)
+        public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
         {
             return _LastLayoutPass?.StructuredPositionToPixels(a2, a3) ?? default;
         }
@@ -2891,7 +2915,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public LinePresenter LinkedPresenter { get; set; }
 
-        public ViewMode LastViewMode => _LastLayoutPass.ViewMode;
+        public DisplayKind LastViewMode => _LastLayoutPass.ViewMode;
 
         /// <summary>
         /// The caret is 1 px wide, or one M width in overwrite mode, and one base line high, placed
@@ -2900,7 +2924,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition a2, LayoutPassClip a3)
         {
-            Vector pixelOffset = StructuredPositionToPixels(a2.Element, a2.Offset).PixelOffset;
+            Vector pixelOffset = StructuredPositionToPixels(a2.Anchor, a2.Offset).PixelOffset;
             Vector position = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + pixelOffset;
             double width = 1;
             if (_Editor._CommandTarget?.Editing.IsOverwriteMode ?? false)
@@ -2928,7 +2952,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// A holder attaches to its destination once. IsBroken becomes true when its element or
         /// slot no longer refers back to it.
         /// </summary>
-        private abstract class PresenterHolderBase : IInlineElementLayout, IInlineNode
+        private abstract class PresenterHolderBase : IInlineElementLayout, ModelData
         {
             private bool _IsAttached;
 
@@ -2964,14 +2988,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private class LineElementPresenterHolder : PresenterHolderBase
         {
-            public readonly TextPosition2 Element;
+            public readonly IModelHolder Element;
             public readonly int ThemeGeneration;
             public readonly LinePresenter OwningLinePresenter;
             private ExternalInvalidationReason _ExternalInvalidationReason;
 
-            public override bool IsBroken => Element.GetPresenterHolder() != this;
+            public override bool IsBroken => Element.Model != this;
 
-            public LineElementPresenterHolder(LinePresenter a2, TextPosition2 a3, ILineLayoutElement a4, int a5)
+            public LineElementPresenterHolder(LinePresenter a2, IModelHolder a3, ILineLayoutElement a4, int a5)
                 : base(a4)
             {
                 OwningLinePresenter = a2;
@@ -2981,8 +3005,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public override void DetachFromElement()
             {
-                if (Element.GetPresenterHolder() == this)
-                    Element.SetPresenterHolder(null);
+                if (Element.Model == this)
+                    Element.Model = null;
             }
 
             internal void OnInvalidatedExternally(ExternalInvalidationReason a2)
@@ -3029,10 +3053,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private List<IInlineElementLayout> _Holders = new List<IInlineElementLayout>();
 
             public IEnumerable<IInlineElementLayout> AllHolders => _Holders;
-            public ViewMode ViewMode { get; }
+            public DisplayKind ViewMode { get; }
             public IEditorLayoutInvalidator Rebuilder => _Line.Rebuilder;
 
-            public LineLayoutPass(LinePresenter a2, int a3, int a4, ViewMode a5, double a6, double a7)
+            public LineLayoutPass(LinePresenter a2, int a3, int a4, DisplayKind a5, double a6, double a7)
             {
                 Generation = a3;
                 _TopBarHeight = a4;
@@ -3053,7 +3077,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 return a2 < _ActiveAreaStart || a2 > _ActiveAreaEnd;
             }
 
-            public TextLine Line => _Line.Line;
+            public IEditorLine Line => _Line.Line;
             public Rect InlineAreaRelativeToLine => _InlineAreaRelativeToLine;
             public Rect EntireAreaRelativeToLine => _InlineAreaWithMarginsRelativeToLine;
             public Rect InlineRectangleRelativeToTextArea => _InlineAreaRelativeToLine.OffsetBy(_Line.InlinePresenter.OffsetRelativeToEditor - new Vector(0, _TopBarHeight));
@@ -3082,21 +3106,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _CurrentAdvancedPass = ExpansionState.Expanded;
             }
 
-            private ILineLayoutElement CreateInlinePresenter(TextPosition2 a2)
+            private ILineLayoutElement CreateInlinePresenter(IModelHolder a2)
             {
-                if (a2 is TokenElement token)
+                if (a2 is IStyledElement token)
                 {
-                    Brush brush = _Line._Editor.DoComputeTokenBrush(token.GetTokenStyle()) ?? _Line._Editor.Foreground;
-                    var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.GetText(), out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.GetText());
+                    Brush brush = _Line._Editor.DoComputeTokenBrush(token.Appearance) ?? _Line._Editor.Foreground;
+                    var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.Name, out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.Name);
                     // StaleLineOpacity is a percentage: 40 gives an opacity of 0.4.
-                    if (_IsStale || (((ColumnSpan)token).GetFlags() & ColumnSpanFlags.Stale) != 0)
+                    if (_IsStale || (token.Owner & Severity2.Critical) != 0)
                         run.Opacity = _Line._Editor._Theme.StaleLineOpacity / 100.0;
                     return run;
                 }
 
                 // A spacer without its own width counts as 1.
-                if (a2 is SpacerElement2 spacer)
-                    return new SpacerElement(_Line.InlinePresenter, spacer.GetWidth().GetValueOrDefault(1), _Line._Editor.GlyphFactory.SpaceWidth);
+                if (a2 is IRangedSetting spacer)
+                    return new SpacerElement(_Line.InlinePresenter, spacer.Limit.GetValueOrDefault(1), _Line._Editor.GlyphFactory.SpaceWidth);
 
                 if (a2 is DecoratedElement decorated)
                 {
@@ -3108,19 +3132,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (a2 is OverlayElement overlay)
                 {
                     Brush brush = _Line._Editor.Foreground;
-                    TokenStyle style = overlay.GetTokenStyle();
+                    IPresentable style = overlay.GetTokenStyle();
                     if (style != null)
                         brush = _Line._Editor.DoComputeTokenBrush(style);
                     return new ElementLayer<DropDownArrow>(_Line._Editor._OverlayLayer, new DropDownArrow(overlay.GetArrowState(), brush), LayoutMode.Unset);
                 }
 
-                if (a2 is CollapsibleBannerElement banner)
+                if (a2 is INodeWithLabel banner)
                 {
                     Brush background = _Line._Editor.Background;
                     Brush foreground = _Line._Editor._Theme.CollapsibleRegionBannerText;
-                    var glyphs = new ClickableGlyphRun(_Line._Editor.GlyphFactory.GetGlyphRun(banner.GetText(), out double[] advances), advances, background, foreground, _Line.BaseHeight, banner.GetText());
-                    glyphs.Clicked += (sender, args) => banner.Toggle();
-                    glyphs.ToolTip = banner.GetToolTip();
+                    var glyphs = new ClickableGlyphRun(_Line._Editor.GlyphFactory.GetGlyphRun(banner.Label, out double[] advances), advances, background, foreground, _Line.BaseHeight, banner.Label);
+                    glyphs.Clicked += (sender, args) => banner.Activate();
+                    glyphs.ToolTip = banner.Tag;
                     return new ElementLayer<ClickableGlyphRun>(_Line._Editor._OverlayLayer, glyphs, LayoutMode.Unset);
                 }
 
@@ -3132,9 +3156,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// A cached holder is reused only if it was built for the current theme generation and
             /// the same LinePresenter. Otherwise it is detached and rebuilt.
             /// </summary>
-            public void AddPresenterFromElement(TextPosition2 a2)
+            public void AddPresenterFromElement(IModelHolder a2)
             {
-                var holder = a2.GetPresenterHolder() as LineElementPresenterHolder;
+                var holder = a2.Model as LineElementPresenterHolder;
                 if (holder != null && holder.ThemeGeneration != _Line._Editor._ThemeGeneration)
                 {
                     holder.OnInvalidatedExternally(ExternalInvalidationReason.ChangedTheme);
@@ -3152,7 +3176,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (presenter == null)
                         return;
                     holder = new LineElementPresenterHolder(_Line, a2, presenter, _Line._Editor._ThemeGeneration);
-                    a2.SetPresenterHolder(holder);
+                    a2.Model = holder;
                 }
                 AddOrDetachIfBroken(holder);
             }
@@ -3205,7 +3229,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            public ColumnSpan LocatePrecedingTextElement(double a2, double a3, out int a4)
+            public ILengthed LocatePrecedingTextElement(double a2, double a3, out int a4)
             {
                 ThrowIfInlineLayoutIncomplete();
                 a4 = 0;
@@ -3216,7 +3240,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 foreach (var holder in _Holders.OfType<LineElementPresenterHolder>())
                 {
-                    var span = holder.Element as ColumnSpan;
+                    var span = holder.Element as ILengthed;
                     bool notInline = holder.Presenter == null || holder.Presenter.LayoutKind != LayoutMode.Unset;
                     if (!notInline && span != null)
                     {
@@ -3225,25 +3249,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         {
                             if (holder.Presenter is IColumnMetrics metrics)
                                 a4 = metrics.GetColumnIndex(a2 - holder.InlineX);
-                            else if (last?.Element is ColumnSpan lastSpan)
+                            else if (last?.Element is ILengthed lastSpan)
                             {
                                 // Without column metrics, the offset snaps to the nearer end of
                                 // the span: a point right of the middle gives the span's full
                                 // length.
                                 double middle = holder.InlineX + holder.InlineWidth / 2;
                                 if (a2 > middle)
-                                    a4 = lastSpan.GetLength();
+                                    a4 = lastSpan.Length;
                             }
                             return span;
                         }
                     }
                 }
 
-                if (last?.Element is ColumnSpan finalSpan)
-                    a4 = finalSpan.GetLength();
+                if (last?.Element is ILengthed finalSpan)
+                    a4 = finalSpan.Length;
                 else if (last?.Presenter is SpacerElement)
                     a4 = 1;
-                return last?.Element as ColumnSpan;
+                return last?.Element as ILengthed;
             }
 
             private void ThrowIfInlineLayoutIncomplete()
@@ -3256,7 +3280,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// int.MaxValue stands for the end of the line: the right edge of the last positioned
             /// inline element, or the start of the inline area when there is none.
             /// </summary>
-            public LinePosition StructuredPositionToPixels(TextPosition2 a2, int a3)
+            public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
             {
                 ThrowIfInlineLayoutIncomplete();
                 if (a3 == int.MaxValue)
@@ -3271,7 +3295,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 // Elements without a holder in this pass map to the start of the inline area.
-                var layout = a2?.GetPresenterHolder() as IInlineElementLayout;
+                var layout = a2?.Model as IInlineElementLayout;
                 if (layout == null)
                     return new LinePosition(_InlineAreaRelativeToLine.Left, 0, _Line.BaseHeight);
 
@@ -3378,21 +3402,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             ElementSources = a2._ElementSources.ToArray();
             Scopes = new ILineLayoutBuilder[ElementSources.Length];
-            SelectionRange = a2._Document?.GetSelectionRange() ?? default;
+            SelectionRange = a2._Document?.SelectionRange ?? default;
             _Editor = a2;
             _LayoutGeneration = a3;
             for (int i = 0; i < ElementSources.Length; i++)
                 Scopes[i] = ElementSources[i].BeginLayoutPass(this);
         }
 
-        public ITextRange SelectionRange { get; }
+        public TextRange SelectionRange { get; }
         public int AutoScrollDelta => _Editor._TextArea.AutoScrollDelta;
         public AdvancedEditorTheme Theme => _Editor._Theme;
         public ThemeOverrideSet ThemeOverrides => _Editor._ThemeOverrides;
-        public EditorView View => _Editor._View;
+        public IOutlineCursor View => _Editor._View;
         public bool HasLineLinkedOverlay => _Editor._LineLinkedOverlay != null;
 
-        public Brush TryGetBrushForTokenType(TokenStyle a2) => _Editor.DoComputeTokenBrush(a2);
+        public Brush TryGetBrushForTokenType(IPresentable a2) => _Editor.DoComputeTokenBrush(a2);
 
         public void Dispose()
         {
@@ -3405,10 +3429,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// line in view. A line that starts at or above the bottom is still laid out, so the last
         /// line may be cut off. HasMoreLinesToRender is set only when a further line was left out.
         /// </summary>
-        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<TextLine> a4 = null, double a5 = 1)
+        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<IEditorLine> a4 = null, double a5 = 1)
         {
-            IEnumerable<TextLine> lines = a4 ?? _Editor._View.EnumLines(_Editor._View.GetScrollInfo().GetFirstLineInView(), 0, 1, true);
-            var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.GetScrollInfo().IsAtStart() };
+            IEnumerable<IEditorLine> lines = a4 ?? _Editor._View.EnumerateRange(_Editor._View.Position.Anchor, 0, 1, true);
+            var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.Position.CanScroll };
             summary.LinesRendered = 0;
             double y = a2.TextAreaBounds.Top;
             double bottom = a2.TextAreaBounds.Bottom;
@@ -3417,9 +3441,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if (a5 > 0 && a5 < 1)
                 bottom = y + a2.TextAreaBounds.Height * a5;
 
-            IRangeAdjuster splitter = _Editor._View.GetSplitAdjuster();
+            IDocumentLoader splitter = _Editor._View.Anchor;
             SplitLineSummary splitLines = null;
-            foreach (TextLine line in lines)
+            foreach (IEditorLine line in lines)
             {
                 if (y > bottom)
                 {
@@ -3427,17 +3451,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     break;
                 }
 
-                TextLine primaryLine = line;
-                TextLine secondaryLine = null;
+                IEditorLine primaryLine = line;
+                IEditorLine secondaryLine = null;
                 LayoutPassClip primaryClip = a2;
                 LayoutPassClip secondaryClip = primaryClip;
                 MultiViewLineContext context = null;
-                ViewMode primaryMode = ViewMode.Default;
-                ViewMode secondaryMode = ViewMode.LeftPane;
+                DisplayKind primaryMode = DisplayKind.Default;
+                DisplayKind secondaryMode = DisplayKind.LeftPane;
                 if (splitter != null)
                 {
                     AdvancedEditorTheme theme = Theme;
-                    int? position = _Editor.Document?.GetView()?.GetSplitAdjuster()?.GetSplitterPosition(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
+                    int? position = _Editor.Document?.Presenter?.Anchor?.Compare(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
                     // Without a position from the view, the splitter sits at half the width, e.g.
                     // 400 in an 800 px area.
                     int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(a2.TextAreaBounds.Width / 2);
@@ -3445,8 +3469,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // px before and 2 px after.
                     int thicknessBefore = theme.VerticalSplitterThickness / 2;
                     int thicknessAfter = theme.VerticalSplitterThickness - thicknessBefore;
-                    SplitAssignment split = splitter.SplitLine(line);
-                    if (split.LeftLine != null || split.RightLine != null)
+                    LineRange3 split = splitter.Load(line);
+                    if (split.Start != null || split.End != null)
                     {
                         if (splitLines == null)
                             splitLines = new SplitLineSummary { TotalWidth = (int)a2.TextAreaBounds.Width, VerticalSplitterPosition = splitterPosition - thicknessBefore, VerticalSplitterThickness = theme.VerticalSplitterThickness };
@@ -3455,35 +3479,35 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // When both sides are present, the right line is the primary presenter, used
                     // for hit tests and listed in the summary. The left line becomes an auxiliary
                     // presenter linked to it.
-                    if (split.LeftLine != null && split.RightLine != null)
+                    if (split.Start != null && split.End != null)
                     {
-                        primaryLine = split.RightLine;
-                        secondaryLine = split.LeftLine;
+                        primaryLine = split.End;
+                        secondaryLine = split.Start;
                         primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
                         secondaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
-                        primaryMode = ViewMode.RightPane;
+                        primaryMode = DisplayKind.RightPane;
                         context = new MultiViewLineContext();
                     }
-                    else if (split.LeftLine != null)
+                    else if (split.Start != null)
                     {
-                        primaryLine = split.LeftLine;
+                        primaryLine = split.Start;
                         primaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
-                        primaryMode = ViewMode.LeftPane;
+                        primaryMode = DisplayKind.LeftPane;
                     }
-                    else if (split.RightLine != null)
+                    else if (split.End != null)
                     {
-                        primaryLine = split.RightLine;
+                        primaryLine = split.End;
                         primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
-                        primaryMode = ViewMode.RightPane;
+                        primaryMode = DisplayKind.RightPane;
                     }
                 }
 
-                // Presenters are cached on the TextLine attachment and reused across passes; new
+                // Presenters are cached on the IEditorLine attachment and reused across passes; new
                 // ones are added to the text area.
-                var presenter = primaryLine.GetAttachment() as LinePresenter;
+                var presenter = primaryLine.Attributes as LinePresenter;
                 if (presenter == null)
                 {
-                    primaryLine.SetAttachment(presenter = new LinePresenter(_Editor, primaryLine));
+                    primaryLine.Attributes = presenter = new LinePresenter(_Editor, primaryLine);
                     _Editor._TextArea.AddLinePresenter(presenter, false);
                 }
                 summary.PresentedLines.Add(presenter);
@@ -3500,10 +3524,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (secondaryLine != null)
                 {
-                    var secondary = secondaryLine.GetAttachment() as LinePresenter;
+                    var secondary = secondaryLine.Attributes as LinePresenter;
                     if (secondary == null)
                     {
-                        secondaryLine.SetAttachment(secondary = new LinePresenter(_Editor, secondaryLine));
+                        secondaryLine.Attributes = secondary = new LinePresenter(_Editor, secondaryLine);
                         _Editor._TextArea.AddLinePresenter(secondary, true);
                     }
                     secondary.InlinePresenter.SetOffsetAndClip(secondaryClip, y);
@@ -3589,7 +3613,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private DocumentLayoutPass.PassSummary _Summary;
         private IInlineTextLine[] _RenderedLines;
 
-        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary a2, IEditorHost a3)
+        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary a2, ISessionBase a3)
         {
             _Summary = a2;
             Document = a3;
@@ -3605,7 +3629,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        public IEditorHost Document { get; }
+        public ISessionBase Document { get; }
     }
 
     private struct LayoutPassClip
@@ -3714,7 +3738,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             ArgumentHintPopup hint = _Editor._ActiveHintPopup;
             if (hint != null && hint.IsOpen && hint != this && hint.Child is FrameworkElement hintChild)
-                position = position.WithY(position.Y + hintChild.GetVisualHeight() + 1);
+                position = position.WithY(position.Y + hintChild.GetActualHeight() + 1);
 
             Rect? workArea = MonitorNative.GetWorkAreaForElement(PlacementTarget);
             if (workArea.HasValue && PlacementTarget.PointToScreen(position).Y + caretHeight + a2.Height > workArea.Value.Height)
@@ -3758,20 +3782,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private class CompletionPopup : InteractivePopupBase
     {
-        private CompletionController _Controller;
-        private TextDocument3 _Document;
+        private ICompletionHandler _Controller;
+        private ISession4 _Document;
         private bool _Disconnected;
 
-        public CompletionPopup(AdvancedEditorPresenter a2, CompletionController a3, SourceCoordinates? a4, TextDocument3 a5)
+        public CompletionPopup(AdvancedEditorPresenter a2, ICompletionHandler a3, SourceCoordinates? a4, ISession4 a5)
             : base(a2, a4)
         {
             _Controller = a3;
             Child = a3.Control as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
             a3.CloseRequested += RequestClose;
             _Document = a5;
-            _Document.GetSelectionState().AddCaretMovedHandler(LogicalSelection_CaretMoved);
+            _Document.Editor2.SelectionChanged += LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
-            _Document.GetCore().GetEvents().Subscribe(new TypedEventHandler<DocumentEditSender, DocumentEditArgs>(_Editor_DocumentEdited), DocumentEventKind.AfterEdit);
+            _Document.Document.StateChanged += _Editor_DocumentEdited;
         }
 
         /// <summary>
@@ -3789,9 +3813,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             if (_Disconnected)
                 return;
             _Disconnected = true;
-            _Document.GetSelectionState().RemoveCaretMovedHandler(LogicalSelection_CaretMoved);
+            _Document.Editor2.SelectionChanged -= LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent -= _Editor_PreviewPortableKeyboardEvent;
-            _Document.GetCore().GetEvents().Unsubscribe(new TypedEventHandler<DocumentEditSender, DocumentEditArgs>(_Editor_DocumentEdited));
+            _Document.Document.StateChanged -= _Editor_DocumentEdited;
             if (_Editor._ActiveCompletionPopup == this)
                 _Editor._ActiveCompletionPopup = null;
         }
@@ -3802,8 +3826,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.RequestClose();
         }
 
-        private void _Editor_DocumentEdited(DocumentEditSender a2, DocumentEditArgs a3)
+        private void _Editor_DocumentEdited(object a2, DocumentEventArgs a3)
         {
+            // The document reports each edit before and after it is applied; only the second
+            // counts here.
+            if (!(a3 is EditEventArgs))
+                return;
             try
             {
                 // Each edit refilters the list.
@@ -3812,7 +3840,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex)
             {
                 if (_Editor.Document != null)
-                    EditorServices.ReportPluginException((SystematicDocument)_Editor.Document, ex, "failed to refilter suggestions");
+                    EditorServices.ReportPluginException((ISystematicHolder)_Editor.Document, ex, "failed to refilter suggestions");
             }
         }
 
@@ -3826,16 +3854,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 switch (chord.Key)
                 {
                     case PortableKeyCode.Up:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.Up));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Up));
                         return;
                     case PortableKeyCode.Down:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.Down));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Down));
                         return;
                     case PortableKeyCode.PageUp:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.PageUp));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageUp));
                         return;
                     case PortableKeyCode.PageDown:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(CompletionKey.PageDown));
+                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageDown));
                         return;
                     case PortableKeyCode.Escape:
                         RequestClose();
@@ -3857,20 +3885,33 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private void ProcessTypedChar(KeyboardEventArgs a2, char a3)
         {
-            if (_Controller.OnCharacterIntercepted(a3).Handled)
+            if (_Controller.OnCharacterIntercepted(a3).IsLineBreak)
                 a2.SetHandled(true);
         }
 
-        private void LogicalSelection_CaretMoved(object a2, CaretMovedArgs a3)
+        private void LogicalSelection_CaretMoved(object a2, ChangedEventArgs a3)
         {
-            _Controller.OnCaretMoved(_Document.GetSelectionState().GetCaretCoordinates());
+            _Controller.OnCaretMoved(_Document.Editor2.Caret);
         }
     }
 
     private partial class ArgumentHintPopup : InteractivePopupBase
     {
         public const int ArgumentHintToCompletionPopupOffset = 1;
-        private ArgumentHintSession _Session;
+        private IEditorHintState _Session;
+
+        /// <summary>
+        /// Shows the session's hint at its position; the session's Refreshed event (its dismissal)
+        /// closes the popup, and Refresh detaches it once the popup has closed.
+        /// </summary>
+        public ArgumentHintPopup(AdvancedEditorPresenter a2, IEditorHintState a3)
+            : base(a2, a3.Position)
+        {
+            _Session = a3;
+            Child = new ArgumentHintPopupPresenter(a3);
+            a3.Refreshed += _Session_Dismissed;
+            _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
+        }
 
         protected override void HandleOpened()
         {
@@ -3878,7 +3919,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             // A hint that opens while completion is shown pushes the completion popup down by the
             // hint's height plus 1.
             if (_Editor._ActiveCompletionPopup != null && Child is FrameworkElement child)
-                _Editor._ActiveCompletionPopup.VerticalOffset += child.GetVisualHeight() + 1;
+                _Editor._ActiveCompletionPopup.VerticalOffset += child.GetActualHeight() + 1;
         }
 
         private void _Editor_PreviewPortableKeyboardEvent(object a2, KeyboardEventArgs a3)
@@ -3897,7 +3938,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         // completion navigation takes precedence.
                         if (_Editor._ActiveCompletionPopup == null)
                         {
-                            if (_Session.SwitchOverload(chord.Key == PortableKeyCode.Up ? -1 : 1))
+                            if (_Session.TryMove(chord.Key == PortableKeyCode.Up ? -1 : 1))
                                 a3.SetHandled(true);
                         }
                         return;
@@ -3914,7 +3955,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             base.HandleClosed();
             _Editor._ActiveHintPopup = null;
-            _Session.Detach();
+            _Session.Refreshed -= _Session_Dismissed;
+            _Session.Refresh();
             _Editor.PreviewPortableKeyboardEvent -= _Editor_PreviewPortableKeyboardEvent;
         }
     }
@@ -4021,14 +4063,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private AdvancedEditorPresenter _Presenter;
         private IPresentableItem _Content;
         private readonly FrameworkElement _Element;
-        private TextLine _PresentedLine;
+        private IEditorLine _PresentedLine;
         private LayoutMetrics _Metrics;
         private Rect _ElementRect;
         private System.Windows.Size _LastReportedElementSize;
         private int _PostLineContentMargin = 10;
         private int _TagTriangleWidth = 10;
 
-        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, TextLine a5)
+        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, IEditorLine a5)
         {
             _Presenter = a2;
             _Presenter.Children.Add(this);
