@@ -28,16 +28,6 @@ namespace MelriLor.Tests.Part003a
 		public string Greet() => null;
 	}
 
-	/// <summary>
-	/// The scan loads the plug-in into an AppDomain and unloads it; with MONO_IOMAP set, Mono now
-	/// and then crashes when that runs beside other tests, so this collection runs alone.
-	/// </summary>
-	[CollectionDefinition("AppDomain scan", DisableParallelization = true)]
-	public class AppDomainScanCollection
-	{
-	}
-
-	[Collection("AppDomain scan")]
 	public class ComponentRegistryTests : IDisposable
 	{
 		readonly string root = Path.Combine(Path.GetTempPath(), "melrilor-components-" + Guid.NewGuid().ToString("N"));
