@@ -35,6 +35,12 @@ namespace MelriLor.Tests.Part003a
 			add.Write(writer);
 			Assert.Equal(new[] { "add_executable(app", "    main.c", "    \"my util.c\"", "    \"extra dir/x.c\")" }, writer.GetLines());
 
+			var sources = parser.EnumerateFileCommands("CMakeLists.txt", new[] { "target_sources(app PRIVATE", "\ta.c b.c", "\tc.c d.c)" }).Single();
+			sources.Children.Add(new CMakeNode.CMakeArgument("e.c", true, parser));
+			var pairs = new CMakeNode.NodeWriter(sources.DetectStyle());
+			sources.Write(pairs);
+			Assert.Equal(new[] { "target_sources(app PRIVATE", "\ta.c b.c", "\tc.c d.c", "\te.c)" }, pairs.GetLines());
+
 			var single = new CMakeNode.NodeWriter(commands[2].DetectStyle());
 			commands[2].Write(single);
 			Assert.Equal(new[] { lines[4] }, single.GetLines());
