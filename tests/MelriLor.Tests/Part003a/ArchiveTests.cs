@@ -55,6 +55,7 @@ namespace MelriLor.Tests.Part003a
 					Assert.Equal("#pragma once\n", Encoding.UTF8.GetString(((ArchiveReader.FileItem)store.FindItem("include/util.h", ArchiveReader.SearchOptions.SearchDirectoryLinks | ArchiveReader.SearchOptions.FollowLinks)).ReadAllBytes()));
 					Assert.Equal("src/Main.c", store.FindByName("SRC/main.C", false).Single().Name);
 					Assert.Null(store.FindItem("src/none.c"));
+					Assert.Equal(new[] { "src/Main.c", "src/util.h" }, ((ArchiveReader.FolderItem)store.FindItem("src")).Children.Select(c => c.Name).OrderBy(n => n));
 				}
 			}
 		}
