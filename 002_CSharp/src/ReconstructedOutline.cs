@@ -6,7 +6,7 @@ using System.Linq;
 using xrr=ZalmeZa.Parsing.SemanticOutline;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
-public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutline
+public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutline, IOutlineSnapshot
 {
 	CompilationUnitSyntax root;
 	SourceText reporter;
@@ -58,6 +58,11 @@ public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutli
 	public string AILanguageHint => CSharpLanguageDriver.LanguageKey;
 
 	public int Order => order;
+
+	/// <summary>
+	/// The version of the text that the outline was computed from (the outline pane's edit generation).
+	/// </summary>
+	int IOutlineSnapshot.NodeCount => order;
 
     public ConditionEntry[] CollectEntries() => Candidates.Select(d => d.GetHoverInfo()).Where(d => d.IsUsable).ToArray();
 

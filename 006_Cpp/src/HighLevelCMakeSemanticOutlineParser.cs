@@ -74,7 +74,7 @@ internal abstract class SemanticOutlineNodeBase : ISemanticOutlineNode
 	public IndexableNameSubtype FilterableKind => default(IndexableNameSubtype);
 }
 
-internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersionedOutline
+internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersionedOutline, IOutlineSnapshot
 {
 	private readonly int _Version;
 	private readonly ISemanticOutlineParser _Parser;
@@ -133,6 +133,8 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 	}
 
 	public int Version => _Version;
+
+	int IOutlineSnapshot.NodeCount => _Version;
 
 	public ISemanticOutlineParser Parser => _Parser;
 

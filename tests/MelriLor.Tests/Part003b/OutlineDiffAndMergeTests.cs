@@ -42,20 +42,6 @@ namespace MelriLor.Tests.Part003b
 			public SourceCoordinates GetSourceCoordinates() => default(SourceCoordinates);
 		}
 
-		// A parsed outline as the pane loads it.
-		class Snapshot : IOutlineSnapshot
-		{
-			readonly IReconstructedSemanticOutline _Outline;
-			public Snapshot(IReconstructedSemanticOutline outline)
-			{
-				_Outline = outline;
-			}
-			public ISemanticOutlineNode[] TopLevelNodes => _Outline.TopLevelNodes;
-			public ISemanticOutlineParser Parser => _Outline.Parser;
-			public string AILanguageHint => _Outline.AILanguageHint;
-			public int NodeCount => 1;
-		}
-
 		static string Members(SemanticOutlinePresenter presenter) => string.Join(" ", presenter.PresentedNodes.Single().Children.Single().Children.Select(n => n.InnerNode.Name.PrimaryName + ":" + n.DiffState));
 
 		[Fact]
@@ -84,10 +70,13 @@ namespace MelriLor.Tests.Part003b
 			var differ = new EditSet(file.Edits).ApplyTo(Code, "C.cs");
 			// The outline pane shows the merge against the file: D is new, A and B stay.
 			var pane = new SemanticOutlinePresenter(new Editor(), null, null, null);
-			pane.LoadOutline(new Snapshot(parser.ComputeSemanticOutline(new LocatedReference(Code, 0), null)), null, 0);
+			pane.LoadOutline((IOutlineSnapshot)parser.ComputeSemanticOutline(new LocatedReference(Code, 0), null), null, 0);
 			using (pane.BeginSession(differ, null))
 			{
-				pane.LoadOutline(new Snapshot(parser.ComputeSemanticOutline(new LocatedReference(differ.Modified.Text, 0), null)), null, 0);
+				pane.LoadOutline((IOutlineSnapshot)parser.ComputeSemanticOutline(new LocatedReference(differ.Modified.Text, 1), null), null, 0);
+				// The pane takes results only for the text version that its outline was computed from.
+				Assert.Null(pane.GetOutlineIfCurrent(0));
+				Assert.NotNull(pane.GetOutlineIfCurrent(1));
 				Assert.Equal("A:Normal B:Normal D:New", Members(pane));
 			}
 			Assert.Equal(Code.Replace("return 2;", "return 3;").Replace("\t\t}\n\t}", "\t\t}\n\n\t\tint D()\n\t\t{\n\t\t\treturn 4;\n\t\t}\n\t}"), differ.Modified.Text);
