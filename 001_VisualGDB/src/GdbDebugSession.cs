@@ -1025,7 +1025,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		}
 	}
 
-	class StopState : IStopState
+	class StopState : IStopState, IAsyncTaskSource
 	{
 		readonly GdbDebugSession _Owner;
 		readonly GdbProcess _Process;
@@ -1266,6 +1266,30 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public AnnotatedLine[] MapSourceFiles(DisassemblyLine[] lines, SourceMappingOptions options)
 		{
 			return DisassemblyReader.AnnotateSourceLocations(_Process, lines, options, _Owner.MapToDocument);
+		}
+
+		// The disassembly view's source (IAsyncTaskSource) is the stop: its first fetch takes the
+		// instructions from the address on, later ones those after the last loaded one or those
+		// before the first, and the details are each instruction's function and source line.
+		// The address width is left to the view (Count), and a stop is never busy.
+		public int? Count => null;
+
+		public bool IsCancelable => false;
+
+		static LocationRequest ToLocation(DocumentRequest2 request) => new LocationRequest.ByAddress { Address = ((DocumentRequest2.AddressSource)request).Anchor.Address.Value };
+
+		public IAsyncResult2<IOffsetHolder> Query(DocumentRequest2 request, bool refresh = false) => new CompletedTask<IOffsetHolder>(GetLocation(ToLocation(request), false));
+
+		public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
+		{
+			StackTraceExtractionMode mode = range.Order == SortOrder2.Ascending ? StackTraceExtractionMode.Unwind : range.Order == SortOrder2.Default ? StackTraceExtractionMode.CheckLargeAlignedStackFrames : StackTraceExtractionMode.Forward;
+			return new CompletedTask<DisassemblyResult>(new DisassemblyResult(DisassembleRange(new DisassemblyRequest { Location = ToLocation(range.Request), Mode = mode, Count = range.Count })?.Lines));
+		}
+
+		public IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options)
+		{
+			AnnotatedLine[] lines = MapSourceFiles(Array.ConvertAll(commands, c => (DisassemblyLine)c), SourceMappingOptions.ClosestSymbol | SourceMappingOptions.DebugSymbols);
+			return new CompletedTask<ICommandResult[]>(Array.ConvertAll(lines, l => new ICommandResult(string.Format("{0}+{1} {2}", l.FunctionName, l.OffsetInFunction, l.CodeLocation.IsValid ? l.CodeLocation.ToString() : ""))));
 		}
 
 		public void PrepareStepTo(IDebuggedThread thread, LocationRequest target, IRequestTag tag)

@@ -283,9 +283,10 @@ namespace VisualGDBExtensibility
 	}
 
 	/// <summary>
-	/// An instruction: its address and its text.
+	/// An instruction: its address and its text. It is the disassembly view's instruction
+	/// (ICommandSpec); gdb's disassembly here carries no opcode bytes.
 	/// </summary>
-	public class DisassemblyLine
+	public class DisassemblyLine : ICommandSpec
 	{
 		public readonly ulong Address;
 		public readonly string Text;
@@ -297,6 +298,13 @@ namespace VisualGDBExtensibility
 		}
 
 		public ulong? GetBestMemoryAddress() => Address;
+
+		ulong ICommandSpec.Address => Address;
+		string ICommandSpec.Text => Text;
+		string ICommandSpec.MnemonicAndArguments => Text;
+		string ICommandSpec.Hex => null;
+		public IOffsetHolder Location => new AddressLocation(Address);
+		public DocumentRequest2 ToRequest() => new DocumentRequest2.AddressSource(Location);
 	}
 
 	public class InstructionWindow

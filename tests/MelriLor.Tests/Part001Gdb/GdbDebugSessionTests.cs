@@ -190,6 +190,14 @@ namespace MelriLor.Tests.Part001Gdb
 				Assert.All(annotated, a => Assert.Equal("square", a.FunctionName));
 				Assert.Equal(0UL, annotated[0].OffsetInFunction);
 				Assert.Contains(annotated, a => a.CodeLocation.File.FullPath == target.Source);
+				// The disassembly view reads the stop: the instructions from the stop on, with their function.
+				var disassembly = new DisassemblyDocument(null, (IAsyncTaskSource)stop, null, new SynchronousDispatcher(null), null);
+				disassembly.UpdateView(new DocumentRequest2.AddressSource(new AddressLocation(pc)), true);
+				var shown = disassembly.Presenter.EnumerateRange(null, 0, 1, false).Take(2).ToArray();
+				disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 2, false));
+				disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 2, false));
+				Assert.Equal("0x" + pc.ToString("X8"), shown[0].Text);
+				Assert.StartsWith("square+", DisassemblyView.GetInstructionInfo(shown[1]).Details.Value.Text);
 				LocationInfo info = stop.ExpressionEvaluator.GetExpressionInfo(new LocationRequest.ByAddress { Address = pc }, LocationInfoFlags.Symbol | LocationInfoFlags.SymbolSize, null);
 				Assert.Equal("square", info.Symbol);
 				Assert.True(info.SymbolSize > (int)info.SymbolOffset.Value);
