@@ -2021,7 +2021,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     double x = a2.X - line.InlinePresenter.RelativeX;
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
                     a3 = target.LastViewMode;
-                    ILengthed element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
+                    IIndexedNode element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
                     return new TextPosition(target.Line, element, offset);
                 }
             }
@@ -2873,7 +2873,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             InlinePresenter.SetWrapIndex(null);
         }
 
-        public ILengthed LocatePrecedingTextElement(double a2, double a3, out int a4)
+        public IIndexedNode LocatePrecedingTextElement(double a2, double a3, out int a4)
         {
             a4 = 0;
             return _LastLayoutPass?.LocatePrecedingTextElement(a2, a3, out a4);
@@ -3229,7 +3229,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            public ILengthed LocatePrecedingTextElement(double a2, double a3, out int a4)
+            public IIndexedNode LocatePrecedingTextElement(double a2, double a3, out int a4)
             {
                 ThrowIfInlineLayoutIncomplete();
                 a4 = 0;
@@ -3240,7 +3240,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 foreach (var holder in _Holders.OfType<LineElementPresenterHolder>())
                 {
-                    var span = holder.Element as ILengthed;
+                    var span = holder.Element as IIndexedNode;
                     bool notInline = holder.Presenter == null || holder.Presenter.LayoutKind != LayoutMode.Unset;
                     if (!notInline && span != null)
                     {
@@ -3249,25 +3249,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         {
                             if (holder.Presenter is IColumnMetrics metrics)
                                 a4 = metrics.GetColumnIndex(a2 - holder.InlineX);
-                            else if (last?.Element is ILengthed lastSpan)
+                            else if (last?.Element is IIndexedNode lastSpan)
                             {
                                 // Without column metrics, the offset snaps to the nearer end of
                                 // the span: a point right of the middle gives the span's full
                                 // length.
                                 double middle = holder.InlineX + holder.InlineWidth / 2;
                                 if (a2 > middle)
-                                    a4 = lastSpan.Length;
+                                    a4 = lastSpan.Index;
                             }
                             return span;
                         }
                     }
                 }
 
-                if (last?.Element is ILengthed finalSpan)
-                    a4 = finalSpan.Length;
+                if (last?.Element is IIndexedNode finalSpan)
+                    a4 = finalSpan.Index;
                 else if (last?.Presenter is SpacerElement)
                     a4 = 1;
-                return last?.Element as ILengthed;
+                return last?.Element as IIndexedNode;
             }
 
             private void ThrowIfInlineLayoutIncomplete()
