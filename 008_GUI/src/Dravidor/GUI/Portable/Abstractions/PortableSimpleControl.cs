@@ -178,7 +178,8 @@ namespace Dravidor.GUI.Portable.Abstractions
 	}
 
 	/// <summary>
-	/// A mouse-wheel event; the delta is a vector so that horizontal wheels fit in X.
+	/// A mouse-wheel event; the delta is a vector so that horizontal wheels fit in X, counted in
+	/// wheel steps (WPF gives 120 a step).
 	/// </summary>
 	public class PortableMouseWheelEventArgs : EventArgs
 	{
@@ -190,7 +191,7 @@ namespace Dravidor.GUI.Portable.Abstractions
 			_Args = args;
 		}
 
-		public Vector Delta => new Vector(0, _Args.Delta);
+		public Vector Delta => new Vector(0, _Args.Delta / 120d);
 
 		public object OriginalSource => _Args.OriginalSource;
 
