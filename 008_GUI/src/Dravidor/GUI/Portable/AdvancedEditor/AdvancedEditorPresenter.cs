@@ -365,7 +365,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return;
         if (_Document is ISession4 e)
         {
-            SourceRange k = e.Editor2.GetSelection();
+            SourceRange k = e.Editor2.Selection;
             if (k.IsValid && k.ExclusiveEnd != k.InclusiveStart)
             {
                 try
@@ -912,7 +912,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (sel != null)
                     {
                         caretTracker.Model.CurrentCoordinates = sel?.Caret.ToString();
-                        var range = sel?.GetSelection() ?? default;
+                        var range = sel?.Selection ?? default;
                         // The size is shown only for a single-line selection: offsets 4 to 10 show
                         // "Sel 6 chr".
                         if (!range.IsEmpty && range.InclusiveStart.Line == range.ExclusiveEnd.Line)
