@@ -765,7 +765,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private void ApplyAutoFocusReceiver(bool a2)
     {
-        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.FocusInitiator : AdvancedFocusRole.None);
+        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.FocusTarget : AdvancedFocusRole.None);
     }
 
     public bool MinimizeWidth { get; set; }
