@@ -5,7 +5,7 @@ namespace MelriLor
 {
 	/// <summary>
 	/// The files the program is started with (the installer associates source files with it): each becomes an editor
-	/// document coloured by the language driver that the component registry gives for its name.
+	/// document tokenized by the language driver that the component registry gives for its name.
 	/// </summary>
 	public static class SourceFiles
 	{
