@@ -99,6 +99,13 @@ public class SftpChannelStream : Stream
 		if (!_closed)
 		{
 			_closed = true;
+			// An upload ends with EOF and waits for the remote's EOF (scp or cat has written the
+			// whole file and exited) before the channel closes.
+			if (!_readStream)
+			{
+				session.InvokeWithRetry(() => Ssh2Interop.Api.ChannelSendEof(channelHandle));
+				session.InvokeWithRetry(() => Ssh2Interop.Api.ChannelWaitEof(channelHandle));
+			}
 			session.InvokeWithRetry(libssh2_channel_close, -1);
 		}
 
