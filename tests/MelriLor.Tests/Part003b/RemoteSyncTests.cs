@@ -19,13 +19,6 @@ namespace MelriLor.Tests.Part003b
 		void IContentHost.Hide(SyncProgress progress) { }
 		void IContentHost.Update(SyncError error) => _Warnings.Add(error.ToString());
 
-		SshSession2 Connect()
-		{
-			var session = new SshSession2(new TcpClient("127.0.0.1", _Server.Port).Client, "127.0.0.1", _Server.Port, true, true, null);
-			Assert.True(session.AuthenticateWithKeyFile(_Server.UserName, out bool passphraseRequired, _Server.ClientKey));
-			return session;
-		}
-
 		[Fact]
 		public void TarEngineUploadsTheFolderThenOnlyWhatChanged()
 		{
@@ -43,7 +36,7 @@ namespace MelriLor.Tests.Part003b
 				OverwriteTrigger = QuickSyncOverwriteTrigger.Always,
 				Children = PathFilter2.ParseExcludes(new[] { "*.o" }, true),
 			};
-			using (var session = Connect())
+			using (var session = _Server.Connect())
 			{
 				var stats = new RemoteSynchronizer(null).Synchronize(session, record, this);
 				Assert.Equal(2, stats.FilesCopied);
@@ -78,7 +71,7 @@ namespace MelriLor.Tests.Part003b
 			File.WriteAllText(Path.Combine(remote, "stale.txt"), "old");
 			var synchronizer = new RemoteSynchronizer(Path.Combine(Path.GetDirectoryName(typeof(RemoteSynchronizer).Assembly.Location), "DravidorSync.cpp"));
 			var excludeObjects = PathFilter2.ParseExcludes(new[] { "*.o" }, true);
-			using (var session = Connect())
+			using (var session = _Server.Connect())
 			{
 				// The agent's source goes up to the folder that the session's own setting names.
 				session.RemoteRootProvider = () => _Server.Folder;

@@ -21,18 +21,11 @@ namespace MelriLor.Tests.Part003b
 		void IContentHost.Hide(SyncProgress progress) { }
 		void IContentHost.Update(SyncError error) => _Warnings.Add(error.ToString());
 
-		SshSession2 Connect()
-		{
-			var session = new SshSession2(new TcpClient("127.0.0.1", _Server.Port).Client, "127.0.0.1", _Server.Port, true, true, null);
-			Assert.True(session.AuthenticateWithKeyFile(_Server.UserName, out bool passphraseRequired, _Server.ClientKey));
-			return session;
-		}
-
 		[Fact]
 		public void KnownHostsFileRemembersTheHostKeyAndFlagsAnotherKey()
 		{
 			string file = Path.Combine(_Server.Folder, "ssh", "known_hosts");
-			using (var session = Connect())
+			using (var session = _Server.Connect())
 			{
 				Assert.Equal(ButtonKind.Cancel, session.OpenFile(file));
 				session.ReceiveFile(file);
@@ -47,7 +40,7 @@ namespace MelriLor.Tests.Part003b
 		public void AuthorizedKeysAddsTheProgramsKeySoItLogsInAndRemovesIt()
 		{
 			var key = KeyFactory.Default.Create(PublicKeyType.RSA);
-			using (var session = Connect())
+			using (var session = _Server.Connect())
 			{
 				Assert.Equal(new[] { _Server.Home }, session.RunCommand("pwd", true));
 				Assert.False(AuthorizedKeys.IsKeyAuthorized(session, key.GetPublicBlob()));
@@ -70,7 +63,7 @@ namespace MelriLor.Tests.Part003b
 			File.WriteAllText(Path.Combine(local, "main.c"), "#include \"inc/a.h\"\n");
 			File.WriteAllText(Path.Combine(local, "inc", "a.h"), "#define A 1\n");
 			var synchronizer = new RemoteSynchronizer(null) { InstallMode = RemoteSynchronizer.AgentInstallMode.FileByFile };
-			using (var session = Connect())
+			using (var session = _Server.Connect())
 			{
 				synchronizer.Synchronize(session, new SyncRecord { State = SyncKind.Remote, Path = local, Title = remote, Options = ExpressionOptions.Quoted }, this);
 				Assert.Equal("#define A 1\n", File.ReadAllText(Path.Combine(remote, "inc", "a.h")));
