@@ -339,7 +339,7 @@ namespace VisualGDBExpressions
 
 			public override string ToString(ValueFormattingOptions options)
 			{
-				if (options == null || options.PrimaryRadix == 0)
+				if (options == null || options.PrimaryRadix == 0 || IsPointer)
 					return Text;
 				string text = Format(options.PrimaryRadix, options.GroupSeparator);
 				if (options.ShowSecondaryRadix && options.SecondaryRadix != 0 && options.SecondaryRadix != options.PrimaryRadix)
@@ -350,7 +350,7 @@ namespace VisualGDBExpressions
 			string Format(int radix, string separator)
 			{
 				ulong value = SizeInBits > 0 && SizeInBits < 64 ? Value & ((1UL << SizeInBits) - 1) : Value;
-				if (radix == 10 || IsPointer && radix == 0)
+				if (radix == 10)
 				{
 					string digits;
 					if (IsSigned && !IsPointer)

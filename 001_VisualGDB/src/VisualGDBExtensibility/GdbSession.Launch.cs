@@ -26,12 +26,15 @@ namespace VisualGDBExtensibility
 		public readonly LiveWatchSession LiveWatch;
 
 		/// <summary>
-		/// A session that a project launches, with the live watch that polls it.
+		/// A session that a project launches, with the live watch that polls it. With
+		/// StartWithNoEntryStop the program runs on from its start, as with no entry point.
 		/// </summary>
 		public GdbSession(GDBSessionLaunchOptions options, GdbDebugEngine engine, LiveWatchSession liveWatch) : this(engine)
 		{
 			LaunchOptions = options;
 			LiveWatch = liveWatch;
+			if (options.SpecialStartMode == DebugSessionStartMode.StartWithNoEntryStop)
+				engine.EntryPoint = null;
 		}
 	}
 }

@@ -153,7 +153,7 @@ namespace MelriLor.Tests.Part001Gdb
 		/// Display values as GdbDebugSession builds them from the session's expressions.
 		/// </summary>
 		[Fact]
-		public void ExpressionNodesShowAStringAsTextAPointerAsBytesAndAStructAsExpandable()
+		public void ExpressionNodesShowAStringAsTextAPointerInHexAsBytesAndAStructAsExpandable()
 		{
 			GdbSession session = StartAt("SQUARE");
 			ExpressionEvaluatorStateProvider context = session.CreateExpressionContext(session.GetThread(1).GetStackFrames(StackFrameOptions.None, 0, 1, null)[0]);
@@ -162,6 +162,7 @@ namespace MelriLor.Tests.Part001Gdb
 
 			IGeneralFormattableData pointer = ExpressionNode.Build(context.CreateExpression("&counter", 10, null, null), context, null).Value;
 			Assert.IsType<ExpressionNode.BytesViewDetail>(Assert.Single(pointer.AvailableDetails));
+			Assert.Matches("^0x[0-9a-f]+ <counter>$", pointer.Format(new PortableValueFormattingOptions { PrimaryRadix = 10 }));
 
 			IGeneralFormattableData origin = ExpressionNode.Build(context.CreateExpression("origin", 10, null, null), context, null).Value;
 			Assert.Equal(FormattableKnownValueFlags.Expandable | FormattableKnownValueFlags.HasChildren, origin.Flags & (FormattableKnownValueFlags.Expandable | FormattableKnownValueFlags.HasChildren));
@@ -197,6 +198,14 @@ namespace MelriLor.Tests.Part001Gdb
 			Assert.Equal(SessionActivationResult.Running, session.ActivationEvent);
 			var exited = Assert.IsType<GdbStopReason.Exited>(target.NextStop().Reason);
 			Assert.Equal(7, exited.ExitCode);
+		}
+
+		[Fact]
+		public void WithNoEntryStopTheProgramRunsToItsEnd()
+		{
+			GdbSession session = target.Start("7", startMode: DebugSessionStartMode.StartWithNoEntryStop);
+			Assert.Equal(SessionActivationResult.Running, session.ActivationEvent);
+			Assert.IsType<GdbStopReason.Exited>(target.NextStop().Reason);
 		}
 
 		[Fact]

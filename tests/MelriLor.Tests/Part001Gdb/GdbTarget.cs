@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using VisualGDBExtensibility;
+using ZalmeZa.Debugging;
 using Xunit;
 
 namespace MelriLor.Tests.Part001Gdb
@@ -43,9 +44,9 @@ namespace MelriLor.Tests.Part001Gdb
 			return Array.FindIndex(lines, l => l.Contains("/* " + marker + " */")) + 1;
 		}
 
-		public GdbSession Start(string arguments = null, string gdbPath = "gdb", string entryPoint = "main")
+		public GdbSession Start(string arguments = null, string gdbPath = "gdb", string entryPoint = "main", DebugSessionStartMode startMode = DebugSessionStartMode.Unknown)
 		{
-			Session = new GdbSession(new GdbDebugEngine { GdbPath = gdbPath, Executable = Executable, Arguments = arguments, EntryPoint = entryPoint });
+			Session = new GdbSession(new GDBSessionLaunchOptions { SpecialStartMode = startMode }, new GdbDebugEngine { GdbPath = gdbPath, Executable = Executable, Arguments = arguments, EntryPoint = entryPoint }, null);
 			Session.Stopped += (s, e) => Stops.Add(e);
 			Session.Start();
 			return Session;
