@@ -18,6 +18,7 @@ namespace MelriLor
 			var host = new StickyWindowHelper(null, typeof(App).Assembly, null);
 			StickyWindowHelper.LoadStickyStyles(host);
 			host.SetMainWindow(this);
+			ThemeResourceContainer.Instance.ApplyThemeToApplication(Application.Current);
 
 			var splash = new SimpleSplashScreen();
 			root.Children.Add(splash);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using CppProjectEngine.Interfaces;
 
 namespace MelriLor
 {
@@ -25,11 +27,31 @@ namespace MelriLor
 			return new ComponentRegistry(Path.GetDirectoryName(program), registryFile);
 		}
 
+		/// <summary>
+		/// A file that no language driver claims takes the document driver of the code services driver that claims it
+		/// (CMake).
+		/// </summary>
 		public static EditorDocument Open(ComponentRegistry registry, string path)
 		{
 			var document = new EditorDocument(null, new TextDocument(File.ReadAllText(path)), false, null, null);
-			document.Editor = registry.GetComponentForFile<DriverInitArgs, IDriverInfo>(path)?.Convert(new DriverInitArgs(null, null))?.CreateSession(new SessionContext(), new ScopeInfo());
+			document.Editor = registry.GetComponentForFile<DriverInitArgs, IDriverInfo>(path)?.Convert(new DriverInitArgs(null, null))?.CreateSession(new SessionContext(), new ScopeInfo())
+				?? OpenCodeServices(registry, path);
 			return document;
+		}
+
+		/// <summary>
+		/// The C/C++ service is built only for a project, so a lone C/C++ file stays plain text.
+		/// </summary>
+		static ILanguageService2 OpenCodeServices(ComponentRegistry registry, string path)
+		{
+			try
+			{
+				return registry.GetComponentForFile<VisualGdbLanguageServiceProps, ICodeOrganizationService>(path)?.Convert(new VisualGdbLanguageServiceProps())?.CreateDocumentDriver(new SessionContext(), null);
+			}
+			catch (TargetInvocationException)
+			{
+				return null;
+			}
 		}
 	}
 }

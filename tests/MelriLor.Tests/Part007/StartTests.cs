@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Dravidor.LanguageDrivers.Cpp;
 using MelriLor;
 using MelriLor.Shared;
 using Microsoft.Win32;
@@ -23,11 +24,20 @@ namespace MelriLor.Tests.Part007
 		{
 			string file = Path.Combine(root, "data.json");
 			File.WriteAllText(file, "{ \"name\": 1 }");
-			var document = SourceFiles.Open(SourceFiles.LoadRegistry(Path.Combine(root, "settings")), file);
+			var registry = SourceFiles.LoadRegistry(Path.Combine(root, "settings"));
+			var document = SourceFiles.Open(registry, file);
 
 			Assert.True(File.Exists(Path.Combine(root, "settings", ComponentRegistry.RegistryFileName)));
 			Assert.Equal("{ \"name\": 1 }", document.GetText());
 			Assert.Contains(("\"name\"", (object)Lexer.TokenType.String), Part004.Drivers.Tokenize(document.Editor.Tokenizer, new[] { "{ \"name\": 1 }" })[0]);
+
+			// CMake has a code services driver; the C/C++ one needs a project, so a lone C file stays plain text.
+			File.WriteAllText(file = Path.Combine(root, "CMakeLists.txt"), "add_executable(demo main.c) # app");
+			var line = Part004.Drivers.Tokenize(SourceFiles.Open(registry, file).Editor.Tokenizer, new[] { "add_executable(demo main.c) # app" })[0];
+			Assert.Equal(("add_executable", (object)HighLevelCMakeTokenType.Statement), line[0]);
+			Assert.Equal(("# app", (object)HighLevelCMakeTokenType.Comment), line[line.Count - 1]);
+			File.WriteAllText(file = Path.Combine(root, "main.c"), "int main;");
+			Assert.Null(SourceFiles.Open(registry, file).Editor);
 		}
 
 		[Fact]
