@@ -34,7 +34,7 @@ public class CSharpProject : DockedEditorBase, IPortableProject, IDocument, IDis
 		this.mErrorLog = context.Host;
 		this.mProjectRootNode = new ProjectNode(this);
 		this.mSemanticStore = new SymbolResolver(this);
-		this.mSemanticStore.ResolveHandler = context.Host.Resolvers.Register<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>(this.mSemanticStore);
+		this.mSemanticStore.ResolveHandler = context.Resolvers.Register<IRemoteSymbolResolver, ProjectIntegrationPlaceholder>(this.mSemanticStore);
 		this.mLoader = context.Host.GetService<CSharpProjectLoader>();
 		this.mLoader.QueueLoad(this);
 	}

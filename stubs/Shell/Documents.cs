@@ -1,10 +1,12 @@
 // Stand-in for the IDE shell that hosts the 001 plug-in (the shell is not part of this project):
-// its open documents, text buffers and editor views, with only the members that 001 calls. A text
-// document holds its file's lines and writes them back on Save.
+// its open documents, text buffers and editor views, with only the members that 001 calls, and
+// the language session of a document's editor. A text document holds its file's lines and writes
+// them back on Save.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MeldeTia.Text;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
@@ -103,6 +105,11 @@ public class ShellTextDocument : DocumentBase, ITextDocumentObject
 	/// </summary>
 	public int Version { get; private set; }
 
+	/// <summary>
+	/// The language session of the editor that the document is open in.
+	/// </summary>
+	public ILanguageService2 Session;
+
 	public override void Save(DocumentPath path)
 	{
 		if (!path.IsValid)
@@ -110,6 +117,27 @@ public class ShellTextDocument : DocumentBase, ITextDocumentObject
 		File.WriteAllText(path.FullPath, Text);
 		FullPath = path;
 		IsUnsaved = false;
+	}
+
+	/// <summary>
+	/// The document as its language session reads it: its path and text.
+	/// </summary>
+	public class ParseRequest : SessionContext, IParseRequest
+	{
+		readonly ShellTextDocument _Document;
+
+		public ParseRequest(ShellTextDocument document)
+		{
+			_Document = document;
+		}
+
+		public IEditorDocument Options => null;
+		public IHasPosition Scope => null;
+		public DocumentPath Path => _Document.FullPath;
+		public void Prepare(PermissionSet permissions = PermissionSet.None) { }
+		public SearchOptions Settings { get; set; }
+		public SimpleIndentationSettings Indentation => default(SimpleIndentationSettings);
+		public string GetText() => _Document.Text;
 	}
 
 	public class Editor : ITextEditor

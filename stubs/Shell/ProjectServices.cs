@@ -1,7 +1,8 @@
 // Stand-in for the IDE shell that hosts the C# project plug-in (005_part): what it hands to a
 // plug-in service and to a project it opens, its output panes, the monitor of unsaved documents,
-// and the channel through which a project hands its symbol resolver to the documents that
-// subscribe to it. Only the members that the plug-in and the C# driver call.
+// the channel through which a project hands its symbol resolver to its documents that subscribe
+// to it, and the editor session of a project's document that it opens. Only the members that the
+// plug-in and the C# driver call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,6 +46,10 @@ public class ProjectCreationContext
 	public readonly DocumentPath ProjectFile;
 	public readonly IPortableProjectSite ProjectHost;
 	public readonly PluginHost Host;
+	/// <summary>
+	/// Where the project registers its resolvers; the shell hands them to the project's documents.
+	/// </summary>
+	public readonly ResolverRegistry Resolvers = new ResolverRegistry();
 
 	public ProjectCreationContext(EditorContext context, DocumentPath projectFile, IPortableProjectSite projectHost, PluginHost host)
 	{
@@ -52,6 +57,7 @@ public class ProjectCreationContext
 		ProjectFile = projectFile;
 		ProjectHost = projectHost;
 		Host = host;
+		host.Resolvers[projectFile] = Resolvers;
 	}
 }
 
@@ -61,7 +67,10 @@ public class ProjectCreationContext
 public class PluginHost
 {
 	public readonly HostServices Shell;
-	public readonly ResolverRegistry Resolvers = new ResolverRegistry();
+	/// <summary>
+	/// The resolvers that each project registers, by the project's file.
+	/// </summary>
+	public readonly Dictionary<DocumentPath, ResolverRegistry> Resolvers = new Dictionary<DocumentPath, ResolverRegistry>();
 	readonly Dictionary<Type, object> _Services = new Dictionary<Type, object>();
 	readonly Dictionary<string, OutputPane> _Panes = new Dictionary<string, OutputPane>();
 
@@ -104,6 +113,23 @@ public class PluginHost
 	public void ReportError(Exception ex)
 	{
 		ProjectHelpers.LogException(this, ex, "project error");
+	}
+
+	/// <summary>
+	/// Opens a file in an editor, as the shell does for a project's document: its session comes
+	/// from the language driver that the component registry gives for the file, and subscribes to
+	/// the resolvers of the loaded project that holds the file (to none when no project holds it).
+	/// </summary>
+	public ShellTextDocument OpenDocument(ComponentRegistry registry, DocumentPath path)
+	{
+		var project = Shell.Workspace.Documents.GetAllDocuments().OfType<IPortableProject>().FirstOrDefault(p => p.FindDocument(path).IsValid());
+		var document = (ShellTextDocument)Shell.OpenDocument(path, project, DocumentOpenFlags.None);
+		ResolverRegistry resolvers = null;
+		if (project != null)
+			Resolvers.TryGetValue(project.ProjectPath, out resolvers);
+		var driver = registry.GetComponentForFile<DriverInitArgs, IDriverInfo>(path.FullPath)?.Convert(new DriverInitArgs(null, null));
+		document.Session = driver?.CreateSession(new ShellTextDocument.ParseRequest(document), (driver as CSharpLanguageDriver)?.Subscribe(null, resolvers));
+		return document;
 	}
 }
 
@@ -149,8 +175,8 @@ public class OutputPane : IBuildCoordinator, IDisposable
 }
 
 /// <summary>
-/// Hands each resolver that a project registers to the documents that subscribe to its kind, now
-/// and whenever the project signals a new one.
+/// Hands each resolver that one project registers to the project's documents that subscribe to its
+/// kind, now and whenever the project signals a new one.
 /// </summary>
 public class ResolverRegistry : IFactory
 {

@@ -20,29 +20,40 @@ namespace MelriLor.Tests.Part005
 		public readonly PluginHost Host;
 		public readonly CSharpProject Project;
 
-		public string ProjectDirectory => Path.Combine(Root, "App");
-		public string ShapesPath => Path.Combine(ProjectDirectory, "Code", "Shapes.cs");
+		public string ShapesPath => Path.Combine(Root, "App", "Code", "Shapes.cs");
 
 		public ProjectHostFixture()
 		{
-			Directory.CreateDirectory(Path.Combine(ProjectDirectory, "Code"));
-			Directory.CreateDirectory(Path.Combine(ProjectDirectory, "Views"));
-			File.WriteAllText(Path.Combine(ProjectDirectory, "App.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\">\n<ItemGroup><ProjectReference Include=\"../Lib/Lib.csproj\" /></ItemGroup>\n</Project>\n");
-			File.WriteAllText(ShapesPath, Shapes);
-			File.WriteAllText(Path.Combine(ProjectDirectory, "Views", "Main.xaml.cs"), "partial class Main { }\n");
-			File.WriteAllText(Path.Combine(ProjectDirectory, "Broken.cs"), "class Broken { int x = ; }\n");
-
 			Registry.SetValue(@"HKEY_CURRENT_USER\Software\Dravidor\CSProjectHost", "Location", HostProgram);
 			Workspace = new ProjectWorkspace(new UIContext(new CommandNode("Shell", null), new Dispatcher()), Root);
 			Host = new PluginHost(new HostServices(Workspace));
+			Project = Load("App");
+		}
+
+		/// <summary>
+		/// Writes the project under Root/name and opens it in the workspace, as the shell opens a project.
+		/// </summary>
+		public CSharpProject Load(string name)
+		{
+			string directory = Path.Combine(Root, name);
+			Directory.CreateDirectory(Path.Combine(directory, "Code"));
+			Directory.CreateDirectory(Path.Combine(directory, "Views"));
+			File.WriteAllText(Path.Combine(directory, name + ".csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\">\n<ItemGroup><ProjectReference Include=\"../Lib/Lib.csproj\" /></ItemGroup>\n</Project>\n");
+			File.WriteAllText(Path.Combine(directory, "Code", "Shapes.cs"), Shapes);
+			File.WriteAllText(Path.Combine(directory, "Views", "Main.xaml.cs"), "partial class Main { }\n");
+			File.WriteAllText(Path.Combine(directory, "Broken.cs"), "class Broken { int x = ; }\n");
+
 			var loaded = new ManualResetEvent(false);
+			var site = new ProjectHosts.ConnectedHost(Workspace);
 			// The component registry gives the plug-in's project type for the file, as it gives drivers.
-			string file = Path.Combine(ProjectDirectory, "App.csproj");
-			Project = (CSharpProject)Part004.Drivers.Registry.GetComponentForFile<ProjectCreationContext, IPortableProject>(file).Convert(new ProjectCreationContext(
-				ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"), new DocumentPath(file), new ProjectHosts.ConnectedHost(Workspace), Host));
+			string file = Path.Combine(directory, name + ".csproj");
+			var project = (CSharpProject)Part004.Drivers.Registry.GetComponentForFile<ProjectCreationContext, IPortableProject>(file).Convert(new ProjectCreationContext(
+				ObjectSystemHelpers.CreateEditorContext(Workspace.GetUIContext().Node, "Projects"), new DocumentPath(file), site, Host));
+			Workspace.Documents.Add(site.Project = project);
 			// The host program starts and loads the project on the loader's thread.
-			Project.Loaded += (s, e) => loaded.Set();
+			project.Loaded += (s, e) => loaded.Set();
 			loaded.WaitOne(TimeSpan.FromSeconds(60));
+			return project;
 		}
 
 		/// <summary>

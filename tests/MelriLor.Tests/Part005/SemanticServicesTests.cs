@@ -1,4 +1,5 @@
 using MeldeTia.Text;
+using System.IO;
 using System.Linq;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor;
@@ -11,28 +12,6 @@ namespace MelriLor.Tests.Part005
 {
 	public class SemanticServicesTests
 	{
-		/// <summary>
-		/// The editor's side of a document: its path and text.
-		/// </summary>
-		class EditorRequest : SessionContext, IParseRequest
-		{
-			readonly string _Path, _Text;
-
-			public EditorRequest(string path, string text)
-			{
-				_Path = path;
-				_Text = text;
-			}
-
-			public IEditorDocument Options => null;
-			public IHasPosition Scope => null;
-			public DocumentPath Path => new DocumentPath(_Path);
-			public void Prepare(PermissionSet permissions = PermissionSet.None) { }
-			public SearchOptions Settings { get; set; }
-			public SimpleIndentationSettings Indentation => default(SimpleIndentationSettings);
-			public string GetText() => _Text;
-		}
-
 		class Request : EditorContracts.IAnnotatedNode, DocumentPositions.IGoToRequest
 		{
 			public Request(ParseLocation details) { Details = details; }
@@ -51,25 +30,30 @@ namespace MelriLor.Tests.Part005
 			public WrappedSemanticOutline WrapOutline(IHasFlag2 source) => null;
 		}
 
+		/// <summary>
+		/// Two projects loaded in the shell: each document that the shell opens gets the colours and definitions
+		/// of the project that holds it.
+		/// </summary>
 		[Fact]
-		public void ColouringAndDefinitionComeFromTheProjectHost()
+		public void EachOpenDocumentGetsTheColouringAndDefinitionsOfItsOwnProject()
 		{
 			using (var fixture = new ProjectHostFixture())
 			{
-				var driver = new CSharpLanguageDriver(new DriverInitArgs(null, null));
-				var session = driver.CreateSession(new EditorRequest(fixture.ShapesPath, ProjectHostFixture.Shapes), driver.Subscribe(null, fixture.Host.Resolvers));
-				var cache = (SemanticEditorSession.TokenCache)session.CreateTokenizationRequestTemplate().Kind;
-				Assert.NotNull(cache.RemoteService);
-				var path = new DocumentPath(fixture.ShapesPath);
+				fixture.Load("Other");
+				foreach (var file in new[] { fixture.ShapesPath, Path.Combine(fixture.Root, "Other", "Code", "Shapes.cs") })
+				{
+					var path = new DocumentPath(file);
+					var session = (SemanticEditorSession)fixture.Host.OpenDocument(Part004.Drivers.Registry, path).Session;
+					var cache = (SemanticEditorSession.TokenCache)session.CreateTokenizationRequestTemplate().Kind;
 
-				driver.OutlineParser.CreateMatcher(new Request(new ParseLocation(path, ProjectHostFixture.Shapes, default(SourceCoordinates), 0, default(LexToken), null, cache))).Convert(null);
-				Assert.Equal(CSharpTokenType.Type, cache.TokenTypes[new SourceCoordinates(12, 10)]);
-				Assert.Equal(CSharpTokenType.Method, cache.TokenTypes[new SourceCoordinates(14, 12)]);
+					session.Configuration.CreateMatcher(new Request(new ParseLocation(path, ProjectHostFixture.Shapes, default(SourceCoordinates), 0, default(LexToken), null, cache))).Convert(null);
+					Assert.Equal(CSharpTokenType.Type, cache.TokenTypes[new SourceCoordinates(12, 10)]);
+					Assert.Equal(CSharpTokenType.Method, cache.TokenTypes[new SourceCoordinates(14, 12)]);
 
-				var definition = (DocumentPositions.IDocumentPosition)driver.OutlineParser.CreateSource(new Request(new ParseLocation(path, ProjectHostFixture.Shapes, new SourceCoordinates(14, 12), 14, default(LexToken), "Run", cache))).Convert(null);
-				Assert.Equal(fixture.ShapesPath, definition.Document.FullPath);
-				Assert.Equal(new SourceCoordinates(4, 21), definition.Coordinates);
-
+					var definition = (DocumentPositions.IDocumentPosition)session.Configuration.CreateSource(new Request(new ParseLocation(path, ProjectHostFixture.Shapes, new SourceCoordinates(14, 12), 14, default(LexToken), "Run", cache))).Convert(null);
+					Assert.Equal(file, definition.Document.FullPath);
+					Assert.Equal(new SourceCoordinates(4, 21), definition.Coordinates);
+				}
 			}
 		}
 
@@ -79,9 +63,8 @@ namespace MelriLor.Tests.Part005
 			using (var fixture = new ProjectHostFixture())
 			{
 				var driver = new CSharpLanguageDriver(new DriverInitArgs(null, null));
-				var session = driver.CreateSession(new EditorRequest(fixture.ShapesPath, ProjectHostFixture.Shapes), driver.Subscribe(null, fixture.Host.Resolvers));
-				var cache = (SemanticEditorSession.TokenCache)session.CreateTokenizationRequestTemplate().Kind;
 				var path = new DocumentPath(fixture.ShapesPath);
+				var cache = (SemanticEditorSession.TokenCache)fixture.Host.OpenDocument(Part004.Drivers.Registry, path).Session.CreateTokenizationRequestTemplate().Kind;
 				var references = new TracepointRequest(TokenKind.References, "Run", path, 4, null);
 				var overrides = new TracepointRequest(TokenKind.Overrides, "Run", path, 4, null);
 				var derived = new TracepointRequest(TokenKind.ChildClasses, "Base", path, 2, null);
