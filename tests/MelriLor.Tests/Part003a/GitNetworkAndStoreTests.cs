@@ -43,7 +43,8 @@ namespace MelriLor.Tests.Part003a
 			Git(source, "commit -q -a -m two");
 
 			var cloner = new GitCloner(new ProcessRunner2(), new ShellCommand("git", null, root));
-			var clone = cloner.CreateClone(source, Path.Combine(root, "my clone"), "feature");
+			// Over file:// git reports its progress, each step of a line ended by a lone '\r'.
+			var clone = cloner.CreateClone("file://" + source, Path.Combine(root, "my clone"), "feature");
 			var progress = TaskProgressModel.Create("Cloning");
 			var task = new SynchronousDispatcher(null).CreateResultTask(entry => { clone.Run(entry); return true; }, progress);
 			for (int i = 0; i < 300 && task.Result2() == null; i++)
@@ -52,6 +53,7 @@ namespace MelriLor.Tests.Part003a
 			var outcome = task.Result2().Value;
 			Assert.Null(outcome.Error);
 			Assert.Equal("feature", File.ReadAllText(Path.Combine(root, "my clone", "README")));
+			Assert.Equal(1.0, progress.Progress);
 
 			var failed = cloner.CreateClone(Path.Combine(root, "none"), Path.Combine(root, "x"));
 			var failedTask = new SynchronousDispatcher(null).CreateResultTask(entry => { failed.Run(entry); return true; }, TaskProgressModel.Create("Cloning"));
