@@ -4,13 +4,14 @@ using System.Net.Sockets;
 /// <summary>
 /// The device of a low-level terminal whose endpoint is a TCP address (the Network endpoint
 /// icon): TerminalConnection connects it with Create, reads and writes the socket through
-/// OpenStream and closes it with Clear, which ends the blocking read.
+/// OpenStream (a read returns what has arrived) and closes it with Clear, which ends the
+/// blocking read.
 /// </summary>
 public class NetworkTerminalDevice : ITempWorkspace
 {
 	readonly string _Host;
 	readonly int _Port;
-	TransportStream _Stream;
+	Stream _Stream;
 
 	public NetworkTerminalDevice(string host, int port)
 	{
@@ -26,7 +27,7 @@ public class NetworkTerminalDevice : ITempWorkspace
 	public void Create()
 	{
 		var client = new TcpClient(_Host, _Port);
-		_Stream = new TransportStream(new SocketTransport(client.Client), true, true, true);
+		_Stream = client.GetStream();
 	}
 
 	public void Clear()

@@ -28,10 +28,11 @@ namespace MelriLor.Tests.Part003b
 			var received = new MemoryStream();
 			var states = new List<ConnectionStateEnum>();
 			var ended = new ManualResetEvent(false);
+			var arrived = new ManualResetEvent(false);
 			var terminal = new TerminalConnection(new NetworkTerminalDevice("127.0.0.1", port), new SynchronousDispatcher(null), 0, store.Connections);
 			try
 			{
-				terminal.DataReceived += (sender, data, length) => received.Write(data, 0, length);
+				terminal.DataReceived += (sender, data, length) => { received.Write(data, 0, length); arrived.Set(); };
 				terminal.StateChanged += (sender, state, message) =>
 				{
 					states.Add(state);
@@ -47,6 +48,8 @@ namespace MelriLor.Tests.Part003b
 					Assert.Equal(command.Length, peer.ReceiveFully(buffer));
 					Assert.Equal("AT\r\n", Encoding.ASCII.GetString(buffer));
 					peer.Send(Encoding.ASCII.GetBytes("OK\r\n"));
+					// What the device sent shows while it stays connected.
+					Assert.True(arrived.WaitOne(5000));
 				}
 				Assert.True(ended.WaitOne(10000));
 				Assert.Equal("OK\r\n", Encoding.ASCII.GetString(received.ToArray()));
