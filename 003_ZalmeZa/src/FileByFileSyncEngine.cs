@@ -66,6 +66,7 @@ class FileByFileSyncEngine : SyncEngineBase
                             });
                         }
                     }
+                    stats.FilesCopied++;
                 }
             }
             catch (OperationCanceledException)

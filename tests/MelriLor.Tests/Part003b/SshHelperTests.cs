@@ -65,7 +65,8 @@ namespace MelriLor.Tests.Part003b
 			var synchronizer = new RemoteSynchronizer(null) { InstallMode = RemoteSynchronizer.AgentInstallMode.FileByFile };
 			using (var session = _Server.Connect())
 			{
-				synchronizer.Synchronize(session, new SyncRecord { State = SyncKind.Remote, Path = local, Title = remote, Options = ExpressionOptions.Quoted }, this);
+				var up = synchronizer.Synchronize(session, new SyncRecord { State = SyncKind.Remote, Path = local, Title = remote, Options = ExpressionOptions.Quoted }, this);
+				Assert.Equal(2, up.FilesCopied);
 				Assert.Equal("#define A 1\n", File.ReadAllText(Path.Combine(remote, "inc", "a.h")));
 
 				var down = synchronizer.Synchronize(session, new SyncRecord { State = SyncKind.Local, Path = back, Title = remote, Options = ExpressionOptions.Quoted }, this);
