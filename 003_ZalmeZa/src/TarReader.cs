@@ -81,8 +81,10 @@ public class TarReader
 
 			if (type == '5')
 			{
+				// With its trailing separator, a store that strips the first segment takes the
+				// top folder for its own root.
 				if (name.Length > 0)
-					_Store.SetModified(name, PreserveTimestamps ? modified : default(DateTime));
+					_Store.SetModified(name + "/", PreserveTimestamps ? modified : default(DateTime));
 			}
 			else if (type == '1' || type == '2')
 				links.Add(new ArchiveEntry { path = name, linkTarget = linkName, modifiedTime = modified, usesRoot = linkName.StartsWith("/") });

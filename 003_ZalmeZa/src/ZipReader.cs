@@ -62,9 +62,9 @@ public class ZipReader : IDisposable
 		}
 
 		/// <summary>
-		/// The name with forward slashes, without the trailing one of a directory.
+		/// The name with forward slashes; a directory's keeps its trailing one.
 		/// </summary>
-		public string FileName => Archived.FullName.Replace('\\', '/').TrimEnd('/');
+		public string FileName => Archived.FullName.Replace('\\', '/');
 
 		public bool IsDirectory => Archived.FullName.EndsWith("/") || Archived.FullName.EndsWith("\\");
 

@@ -87,7 +87,7 @@ namespace MelriLor.Tests.Part003a
 			if (compressor == "zip")
 			{
 				string zip = Path.Combine(root, "p.zip");
-				using (var process = Process.Start(new ProcessStartInfo("python3", "-m zipfile -c " + zip + " sub b.txt") { WorkingDirectory = Path.Combine(source, "top"), UseShellExecute = false }))
+				using (var process = Process.Start(new ProcessStartInfo("python3", "-m zipfile -c " + zip + " top") { WorkingDirectory = source, UseShellExecute = false }))
 					process.WaitForExit();
 				package = File.ReadAllBytes(zip);
 			}
@@ -101,10 +101,11 @@ namespace MelriLor.Tests.Part003a
 			Symlink("/usr/bin/xzdec", Path.Combine(bin, "xzdec.exe"));
 
 			string target = Path.Combine(root, "out");
-			ArchiveExtractor.Extract(new MemoryStream(package), new LinkingFileSink(target, compressor == "zip" ? null : (FileSink.PathMapper)ArchiveExtractor.StripFirstSegment), null, bin);
+			ArchiveExtractor.Extract(new MemoryStream(package), new LinkingFileSink(target, ArchiveExtractor.StripFirstSegment), null, bin);
 
 			Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "sub", "a.txt")));
 			Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "b.txt")));
+			Assert.Equal(new[] { "b.txt", "sub" }, Directory.GetFileSystemEntries(target).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
 		}
 
 		static void Symlink(string target, string link)
