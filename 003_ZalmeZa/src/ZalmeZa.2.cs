@@ -391,10 +391,14 @@ public static class JsonSerializer
 		}
 		var type = root.GetType();
 
-		// Only int and string are written as scalars. Other primitives fall through to the class
-		// branch and come out as objects made of their public members.
-		if (type == typeof(int))
+		// Numbers, bools and strings are written as JSONObject's formatter writes them, so that
+		// JsonReader and Deserialize read them back.
+		if (type == typeof(int) || type == typeof(long))
 			sb.AppendToLastLine(root.ToString());
+		else if (type == typeof(bool))
+			sb.AppendToLastLine(root.ToString().ToLower());
+		else if (type == typeof(double))
+			sb.AppendToLastLine(((double)root).ToString(CultureInfo.InvariantCulture));
 		else if (type == typeof(string))
 			sb.AppendToLastLine("\"" + EscapeString((string)root) + "\"");
 		else if (type.IsArray)

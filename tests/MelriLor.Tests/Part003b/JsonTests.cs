@@ -14,12 +14,15 @@ namespace MelriLor.Tests.Part003b
 			[JsonProperty("alias", true)]
 			public string[] Tags;
 			public Dictionary<string, string> Env;
+			public bool Enabled;
+			public long Size;
+			public double Scale;
 		}
 
 		[Fact]
 		public void SerializedObjectsParseAndDeserializeBack()
 		{
-			var target = new Target { Name = "board \"A\"\n", Port = 2331, Tags = new[] { "x", "y" } };
+			var target = new Target { Name = "board \"A\"\n", Port = 2331, Tags = new[] { "x", "y" }, Enabled = true, Size = 1L << 40, Scale = -0.25 };
 			string text = JsonSerializer.Serialize(target);
 
 			var json = (JSONObject.Dictionary)JsonReader.Parse(text);
@@ -28,6 +31,9 @@ namespace MelriLor.Tests.Part003b
 			var back = JsonSerializer.Deserialize<Target>(json);
 			Assert.Equal(target.Name, back.Name);
 			Assert.Equal(2331, back.Port);
+			Assert.True(back.Enabled);
+			Assert.Equal(1L << 40, back.Size);
+			Assert.Equal(-0.25, back.Scale);
 			Assert.Equal(new[] { "x", "y" }, back.Tags);
 			Assert.Equal("V", back.Env["K"]);
 			Assert.Equal("1", back.Env["N"]);
