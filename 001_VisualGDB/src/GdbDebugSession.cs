@@ -346,7 +346,9 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			if (spec != null)
 			{
 				GdbBreakpoint created = _Owner._Session.CreateBreakpoint(spec);
-				return new BreakpointImpl(_Owner, created, request, context);
+				BreakpointImpl impl = new BreakpointImpl(_Owner, created, request, context);
+				impl.ApplyConfiguration(configuration);
+				return impl;
 			}
 			return null;
 		}
