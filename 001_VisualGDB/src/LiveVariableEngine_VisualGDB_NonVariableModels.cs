@@ -203,7 +203,7 @@ class GlobalsSource : LiveWatchSource
                 ILiveWatchNode newNode;
                 if (node is DebugVariable)
                 {
-                    newNode = null;
+                    newNode = ExpressionEngineExtensions.CreateLiveWatchNode(node, session, default, 0);
                 }
                 else
                 {
