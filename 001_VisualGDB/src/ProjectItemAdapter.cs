@@ -192,7 +192,7 @@ internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockabl
                 if (projectCommand == ProjectCommandId.ItemProperties)
                     return false;
             }
-            return _Object.IsCommandEnabled(command);
+            return _Object?.IsCommandEnabled(command);
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ internal class ProjectItemAdapter : DockedEditorBase, IProjectItemView, IDockabl
         public void Activate()
         {
             if (_Command.Command != null)
-                _Object.ExecuteCommand(_Context, _Command.Command);
+                _Object?.ExecuteCommand(_Context, _Command.Command);
         }
 
         public event Action ModelChanged;
