@@ -68,8 +68,9 @@ class ProjectPropertiesPresenter : DockedEditorBase, IEmbeddedEditor, IDockableE
     private void ModelImpl()
     {
         MultipleProjectPropertiesEditModel wrapper = new PropertiesEditModelBuilder(_projectManager, null);
-        _innerModel.Model.InnerModel = wrapper.PopulatePropertiesMerger();
-        wrapper.PopulatePropertiesMerger().PropertyChanged += PropertiesMergerOnPropertyChanged;
+        var merger = wrapper.PopulatePropertiesMerger();
+        _innerModel.Model.InnerModel = merger;
+        merger.PropertyChanged += PropertiesMergerOnPropertyChanged;
     }
 
     private void PropertiesMergerOnPropertyChanged(object sender, PropertyChangedEventArgs args)
