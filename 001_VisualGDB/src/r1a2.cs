@@ -45,12 +45,13 @@ static class DisassemblyReader
 
         AnnotatedLine[] result = new AnnotatedLine[values.Length];
 
-        // Walks frames from last to first, reusing the previous symbol while addresses stay at or
-        // above its start, so lookups are skipped for frames in the same function.
+        // Walks frames from last to first, reusing the previous symbol while addresses stay between
+        // its start and an address already resolved to it, so lookups are skipped for frames in the same function.
         if (0 != (resultTypes & SourceMappingOptions.ClosestSymbol))
         {
             ulong? lastMemoryOffset = null;
             string lastMemoryFunction = null;
+            ulong lastResolvedAddress = 0;
             for (int i = values.Length - 1; i >= 0; i--)
             {
                 ulong? memoryOffset = values[i].GetBestMemoryAddress();
@@ -58,7 +59,7 @@ static class DisassemblyReader
                 {
                     ulong actualMemoryOffset = memoryOffset.Value;
 
-                    if (lastMemoryOffset.HasValue && actualMemoryOffset >= lastMemoryOffset.Value && lastMemoryFunction != null)
+                    if (lastMemoryOffset.HasValue && actualMemoryOffset >= lastMemoryOffset.Value && actualMemoryOffset <= lastResolvedAddress && lastMemoryFunction != null)
                     {
                         result[i].FunctionName = lastMemoryFunction;
                         // Example: symbol start 0x1000 and address 0x1010 give offset 0x10.
@@ -70,6 +71,7 @@ static class DisassemblyReader
                         // Stores the symbol start (address minus offset) so later frames can be
                         // measured against it.
                         lastMemoryOffset = actualMemoryOffset - result[i].OffsetInFunction;
+                        lastResolvedAddress = actualMemoryOffset;
                     }
                 }
             }
