@@ -71,9 +71,14 @@ public class AnnotationBuilder : ITraceReader
 			// pending.
 			if(index >= 0)
 			{
-				// Overwrites any accumulator already stored at that index instead of merging with
-				// it.
-				AnnotationsByAIToolEventIndex[index] = pair.Value;
+				// Merges into any accumulator already stored at that index.
+				if(AnnotationsByAIToolEventIndex.TryGetValue(index, out var existing))
+				{
+					existing.LinkedSteps.AddRange(pair.Value.LinkedSteps);
+					existing.ToolCalls.AddRange(pair.Value.ToolCalls);
+				}
+				else
+					AnnotationsByAIToolEventIndex[index] = pair.Value;
 				resolved.Add(pair.Key);
 			}
 		}
