@@ -12,9 +12,10 @@ public static class AuthorizedKeys
 		try
 		{
 			var pwd = session.RunCommand("pwd", true, null);
-			if (pwd == null || pwd.Count<1)
+			var home = pwd?.Find(v => v.StartsWith("/"));
+			if (home == null)
 				return false;
-			using (Stream str = session.Download(pwd[0] + "/.ssh/authorized_keys"))
+			using (Stream str = session.Download(home + "/.ssh/authorized_keys"))
 			using (StreamReader sr = new StreamReader(str))
 			{
 				for (; ; )
@@ -23,9 +24,9 @@ public static class AuthorizedKeys
 					if (line == null)
 						break;
 					var lw = line.Split(new char[] { ' ' });
-					// Only lines with at least type, base64 blob and comment are compared; the
-					// blob is the second field.
-					if (lw.Length < 3)
+					// Only lines with at least type and base64 blob are compared; the blob is the
+					// second field.
+					if (lw.Length < 2)
 						continue;
 					try
 					{
@@ -74,7 +75,7 @@ public static class AuthorizedKeys
 
 		MemoryStream ms = new MemoryStream();
 
-		using (Stream str = session.Download(pwd[0] + "/.ssh/authorized_keys"))
+		using (Stream str = session.Download(baseDir + "/.ssh/authorized_keys"))
 		using (StreamReader sr = new StreamReader(str))
 		{
 			StreamWriter sw = new StreamWriter(ms);
@@ -89,7 +90,7 @@ public static class AuthorizedKeys
 						break;
 					var lw = line.Split(new char[] { ' ' });
 					// Short lines are kept verbatim so options and comments survive the rewrite.
-					if (lw.Length < 3)
+					if (lw.Length < 2)
 					{
 						sw.WriteLine(line);
 						continue;
