@@ -37,7 +37,14 @@ public class OnDemandWorker : IDisposable
                 }
                 toExecute = workItems.Dequeue();
             }
-            toExecute?.Invoke();
+            try
+            {
+                toExecute?.Invoke();
+            }
+            catch (Exception)
+            {
+                // One failing item must not stop the remaining items from running.
+            }
         }
     }
 
