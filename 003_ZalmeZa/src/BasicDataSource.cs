@@ -11,7 +11,7 @@ public class DirectPointProvider : ISampleSource
 {
 	readonly IRowSource _data;
 
-	public bool HasData => _data.RowCount == 0;
+	public bool HasData => _data.RowCount != 0;
 
 	public DirectPointProvider(IRowSource data)
 	{
@@ -47,7 +47,7 @@ public class BucketedPointProvider : ISampleSource
 	readonly double _buferZone;
 
 
-	public bool HasData => _data.RowCount == 0;
+	public bool HasData => _data.RowCount != 0;
 
 	public BucketedPointProvider(IRowSource data, double buferZone)
 	{
@@ -111,7 +111,7 @@ public class CachedPointProvider : ISampleSource, IDisposable
 	private SegmentMerger _currentFilter;
 	private int _pendingSourceIndex;
 
-	public bool HasData => _data.RowCount == 0;
+	public bool HasData => _data.RowCount != 0;
 
 	readonly MeldeTia.Collections.CompactArray<CacheEntry> _visiblePoints = new MeldeTia.Collections.CompactArray<CacheEntry>(256, 4, 3);
 
@@ -141,12 +141,11 @@ public class CachedPointProvider : ISampleSource, IDisposable
 			var checkFrom = e.Index;
 			var forceRemoveFrom = _visiblePoints.Length;
 			// Walks back from the newest entry and marks every entry that touches the changed row
-			// or starts after it. It stops at the first entry that starts before the row and does
-			// not end on it.
+			// or starts after it. It stops at the first entry that ends before the row.
 			for (int i = _visiblePoints.Length - 1; i >= 0; i--)
 			{
 				ref var point = ref _visiblePoints[i];
-				if (point.StartIndex < checkFrom && point.EndIndex != checkFrom)
+				if (point.EndIndex < checkFrom)
 				{
 					//No overlap, we can stop the search
 					break;
