@@ -177,6 +177,10 @@ public class BinaryCursor
 		// The length comes from an unsigned varint prefix and is followed by that many UTF-8
 		// bytes.
 		int length = (int)ReadVarLong(signed: false);
+		if (length < 0 || length > limit - position)
+		{
+			throw new Exception(BlockName + " corrupt at offset " + position);
+		}
 		string @string = Encoding.UTF8.GetString(buffer, position, length);
 		position += length;
 		return @string;
