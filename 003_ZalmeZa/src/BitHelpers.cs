@@ -350,7 +350,7 @@ public class BitHelpers
 
 	public static string ExtractBinaryBits(string hex, int firstBit, int bitCount)
 	{
-		return ToBinaryString(ParseHex(hex), firstBit, bitCount);
+		return ToBinaryString(ParseHex(hex) >> firstBit, firstBit, bitCount);
 	}
 
 	public static string MergeHexBits(string hex, string binary, int firstBit, int bitCount)
