@@ -7,6 +7,7 @@ public class BlockingQueue<T1> : IDisposable
 	readonly int mSize;
 	Semaphore mCapacity, mSync;
 	int mCount;
+	int mWaiters, mOverflow;
 	bool isClosing;
 	bool mQueueClosed;
 	bool mCompleted;
@@ -44,61 +45,83 @@ public class BlockingQueue<T1> : IDisposable
 	/// </summary>
 	void Enqueue(T1 item, bool nonblocking = false)
 	{
-		if (nonblocking)
-			mCapacity.WaitOne(0);
-		else
-			mCapacity.WaitOne();
+		Interlocked.Increment(ref mWaiters);
+		try
+		{
+			bool took;
+			if (nonblocking)
+				took = mCapacity.WaitOne(0);
+			else
+				took = mCapacity.WaitOne();
 
-		// Gives back the slot it took so other blocked producers can wake and see the shutdown as
-		// well.
-		if (isClosing)
-		{
-			mCapacity.Release();
-			throw new QueueShutdownException();
+			// Gives back the slot it took so other blocked producers can wake and see the shutdown as
+			// well.
+			if (isClosing)
+			{
+				mCapacity.Release();
+				throw new QueueShutdownException();
+			}
+			lock (mBuffer)
+			{
+				mBuffer.Enqueue(item);
+				if (!took)
+					mOverflow++;
+				mCount = mBuffer.Count;
+			}
+			mSync.Release();
 		}
-		lock (mBuffer)
+		finally
 		{
-			mBuffer.Enqueue(item);
-			mCount = mBuffer.Count;
+			Interlocked.Decrement(ref mWaiters);
 		}
-		mSync.Release();
 	}
 
 	/// <summary>Dequeues the item waiting up to the specified number of milliseconds for it.</summary>
 	/// <remarks>Threads calling this will be blocked.</remarks>
 	public T1 Dequeue(int millisecondsTimeout = int.MaxValue)
 	{
-		// int.MaxValue means wait without a timeout; on a timeout the default value is returned,
-		// which looks the same as a default item.
-		if (millisecondsTimeout == int.MaxValue)
+		Interlocked.Increment(ref mWaiters);
+		try
 		{
-			if (!mSync.WaitOne())
+			// int.MaxValue means wait without a timeout; on a timeout the default value is returned,
+			// which looks the same as a default item.
+			if (millisecondsTimeout == int.MaxValue)
+			{
+				if (!mSync.WaitOne())
+					return default(T1);
+			}
+			else if (!mSync.WaitOne(millisecondsTimeout))
 				return default(T1);
-		}
-		else if (!mSync.WaitOne(millisecondsTimeout))
-			return default(T1);
-		if (isClosing)
-		{
-			// Passes the signal on so every waiting consumer is woken and throws in turn.
-			mSync.Release();
-			throw new QueueShutdownException();
-		}
-		T1 ret = default(T1);
-		lock (mBuffer)
-		{
-			if (mBuffer.Count > 0)
+			if (isClosing)
 			{
-				ret = mBuffer.Dequeue();
-				mCapacity.Release();
-			}
-			else if (mQueueClosed)
-			{
-				IsCompleted = true;
+				// Passes the signal on so every waiting consumer is woken and throws in turn.
 				mSync.Release();
+				throw new QueueShutdownException();
 			}
-			mCount = mBuffer.Count;
+			T1 ret = default(T1);
+			lock (mBuffer)
+			{
+				if (mBuffer.Count > 0)
+				{
+					ret = mBuffer.Dequeue();
+					if (mOverflow > 0)
+						mOverflow--;
+					else
+						mCapacity.Release();
+				}
+				else if (mQueueClosed)
+				{
+					IsCompleted = true;
+					mSync.Release();
+				}
+				mCount = mBuffer.Count;
+			}
+			return ret;
 		}
-		return ret;
+		finally
+		{
+			Interlocked.Decrement(ref mWaiters);
+		}
 	}
 
 	public override string ToString() { return string.Format("({0}/{1} items queued)", mCount, mSize); }
@@ -106,6 +129,7 @@ public class BlockingQueue<T1> : IDisposable
 	public void Dispose()
 	{
 		Shutdown();
+		SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref mWaiters, 0, 0) == 0);
 		mCapacity.Close();
 		mSync.Close();
 	}
