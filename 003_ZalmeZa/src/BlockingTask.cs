@@ -103,16 +103,20 @@ public static class TaskExtensions
 			return null;
 
 		// If the task is already done, the processor runs synchronously on the calling thread.
-		// Otherwise it runs once, from the Completed handler.
+		// Otherwise it runs once, from the Completed handler, or on the calling thread if the task
+		// finished while the handler was being attached.
 		if (t.IsCompleted)
 			resultProcessor(t.Result);
 		else
 		{
 			EventHandler callback = null;
+			int ran = 0;
 			// The handler removes itself before calling the processor, so a second Completed raise
 			// cannot run it again.
-			callback = delegate { t.Completed -= callback; resultProcessor(t.Result); };
+			callback = delegate { t.Completed -= callback; if (System.Threading.Interlocked.Exchange(ref ran, 1) == 0) resultProcessor(t.Result); };
 			t.Completed += callback;
+			if (t.IsCompleted)
+				callback(t, EventArgs.Empty);
 		}
 		return t;
 	}
