@@ -106,6 +106,8 @@ public class BuildOutputSession : IDisposable
 					if (options.IsEditable || line == null)
 						return default(OutputLineData);
 				}
+				if (line == null)
+					return default(OutputLineData);
 			}
 
 			IBuildScope effectiveScope = scope ?? _activeScope;
@@ -207,6 +209,7 @@ public class BuildOutputSession : IDisposable
 		{
 			_activeParser = null;
 			_activeScope?.Dispose();
+			_activeScope = null;
 			_activeRulePriority = 0;
 		}
 
