@@ -158,9 +158,9 @@ public abstract class CMakeNode
 			{
 				var arg = Children[i];
 
-				// Empty arguments are dropped from output, yet i still advances so
+				// Empty unquoted arguments are dropped from output, yet i still advances so
 				// forceNewLineUntil indices stay aligned with Children.
-				if (arg is CMakeArgument && String.IsNullOrEmpty(arg.ValueText))
+				if (arg is CMakeArgument emptyArg && !emptyArg.SourceToken.IsVariable && String.IsNullOrEmpty(arg.ValueText))
 					continue;
 
 				if (i < forceNewLineUntil)
