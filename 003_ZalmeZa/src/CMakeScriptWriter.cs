@@ -42,13 +42,13 @@ public class CMakeScriptWriter
 
 	/// <summary>
 	/// Empty values and values containing spaces, semicolons or quotes are quoted so CMake reads
-	/// them as one argument; inner quotes are escaped with a backslash.
+	/// them as one argument; inner quotes are escaped with a backslash, and backslashes are doubled.
 	/// </summary>
 	static string QuoteIfNeeded(string value)
 	{
 		if (string.IsNullOrEmpty(value) || value.Contains(' ') || value.Contains(';') || value.Contains('"'))
-			return "\"" + value.Replace("\"", "\\\"") + "\"";
-		return value;
+			return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+		return value.Replace("\\", "\\\\");
 	}
 	
 	public IDisposable OpenScope() => writer.IndentScope();
