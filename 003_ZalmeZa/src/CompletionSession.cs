@@ -81,7 +81,10 @@ public class CompletionSession
 			Editor.CaretTrackingEnabled = false;
 			if (!string.IsNullOrEmpty(symbol))
 			{
-				document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll(symbol, ToggleState3.On) });
+				if (appendMode)
+					document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), symbol, ToggleState3.On) });
+				else
+					document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll(symbol, ToggleState3.On) });
 				IsActive = true;
 			}
 			// With a fixed symbol the caret returns to the start of the buffer.
