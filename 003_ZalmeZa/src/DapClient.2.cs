@@ -95,7 +95,17 @@ public class DapClient : IDisposable
             {
                 try
                 {
-                    var msg = channel.Receive();
+                    ProtocolMessage msg;
+                    try
+                    {
+                        msg = channel.Receive();
+                    }
+                    catch (Exception ex) when (!(ex is WriterException))
+                    {
+                        // A read error cannot be recovered from, so it ends the loop; a body that
+                        // does not parse leaves the framing intact and is skipped below.
+                        return;
+                    }
                     // A null message means end of stream or a bad header, and ends the loop.
                     if (msg == null)
                         return;
@@ -123,7 +133,7 @@ public class DapClient : IDisposable
                 }
                 catch (Exception)
                 {
-                    // Errors while reading or handling are swallowed and the loop goes on; once
+                    // Errors while handling a message are swallowed and the loop goes on; once
                     // shutdown is requested they end it.
                     if (shutdownRequested)
                         return;
