@@ -9,6 +9,7 @@ public class DapTransport : IDisposable
 {
     private readonly Stream _stream;
     private readonly IEmitter logger;
+    private readonly object sendLock = new object();
 
     public DapTransport(Stream stream, IEmitter logger = null)
     {
@@ -28,9 +29,12 @@ public class DapTransport : IDisposable
         var h = string.Format("{0} {1}\r\n\r\n", ContentLength, b.Length);
         var bHeader = Encoding.ASCII.GetBytes(h);
 
-        _stream.Write(bHeader, 0, bHeader.Length);
-        _stream.Write(b, 0, b.Length);
-        _stream.Flush();
+        lock (sendLock)
+        {
+            _stream.Write(bHeader, 0, bHeader.Length);
+            _stream.Write(b, 0, b.Length);
+            _stream.Flush();
+        }
     }
 
     const string ContentLength = "Content-Length:";
