@@ -212,7 +212,7 @@ public class DebugRequest
 	static void RangeFromString(string? str, out ulong first, out ulong last)
 	{
 		// Both bounds start at 0, and a missing, empty or unparsable string leaves them there.
-		// With first = last = 0 the half-open trigger ranges match nothing.
+		// With first = last = 0 the half-open address range matches nothing.
 		first = last = 0;
 		if (string.IsNullOrEmpty(str))
 			return;
@@ -320,10 +320,10 @@ public class DebugRequest
 				if (!string.Equals(sourceFile, SourceFile, StringComparison.OrdinalIgnoreCase))
 					return false;
 				
-				// The range is half-open: LastLine is excluded, so "10-20" matches lines 10
-				// through 19. A negative sourceLine casts to a huge unsigned value and so never
+				// The range is closed: LastLine is included, so "10-20" matches lines 10
+				// through 20. A negative sourceLine casts to a huge unsigned value and so never
 				// falls inside a parsed range.
-				return (UInt64?)sourceLine >= FirstLine && (UInt64?)sourceLine < LastLine;
+				return (UInt64?)sourceLine >= FirstLine && (UInt64?)sourceLine <= LastLine;
 			}
 		}
 
@@ -336,7 +336,7 @@ public class DebugRequest
 				if (!currentAddress.HasValue)
 					return false;
 
-				// EndAddress is excluded, mirroring the source-line range.
+				// EndAddress is excluded, unlike the source-line range.
 				return currentAddress.Value >= StartAddress &&
 					currentAddress.Value < EndAddress;
 			}

@@ -35,7 +35,8 @@ namespace MelriLor.Tests.Part003a
 			var sourceRange = request.SubroutineTriggers["t1"];
 			Assert.Equal(DebugRequest.SubroutineTrigger.FrameFilter2.Visible, sourceRange.FrameFilter);
 			Assert.True(sourceRange.Matches("MAIN.c", 10, null, null));
-			Assert.False(sourceRange.Matches("main.c", 20, null, null));
+			Assert.True(sourceRange.Matches("main.c", 20, null, null));
+			Assert.False(sourceRange.Matches("main.c", 21, null, null));
 			Assert.True(request.SubroutineTriggers["t2"].Matches(null, 0, null, 0x1fff));
 			Assert.False(request.SubroutineTriggers["t2"].Matches(null, 0, null, 0x2000));
 			Assert.True(request.SubroutineTriggers["t3"].Matches(null, 0, "add (int a, int b)", null));
