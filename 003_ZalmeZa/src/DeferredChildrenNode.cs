@@ -71,7 +71,7 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 			// Text mode replaces the children; Binary appends.
 			if (mode != ReadMode2.Binary)
 				m_Intermediate.Clear();
-			m_Intermediate.AddRange(children);
+			m_Intermediate.AddRange(list);
 		}
 
 		lock (m_UpdateManager.Owner)
