@@ -26,6 +26,7 @@ public class DetailedSectionReport
 		// If identities repeat, the later symbol overwrites the earlier one in the dictionary.
 		var curSymbolsByIdentity = oldSymbols.ToOverridingDictionary(s => s.Identity);
 		var hangingSymbols = new Dictionary<string, MergeGroup>();
+		var matchedOldSymbols = new HashSet<ElfReport.Symbol>();
 		foreach (var sym in EnumerateSymbols())
 		{
 			ElfReport.Symbol old;
@@ -33,12 +34,13 @@ public class DetailedSectionReport
 			if (curSymbolsByIdentity.TryGetValue(sym.Identity, out old) && !old.IsPlaceholder)
 			{
 				sym.InheritAttributesFrom(old);
+				matchedOldSymbols.Add(old);
 			}
 			else
 				hangingSymbols.GetOrInsertNew(sym.SymbolIdentityWithoutVariant).newSymbols.Add(sym);
 		}
-		// Every non-placeholder old symbol is grouped, including ones already matched above.
-		var oldRenamedSymbols = oldSymbols.Where(s => !s.IsPlaceholder);
+		// Every non-placeholder old symbol is grouped, except ones already matched above.
+		var oldRenamedSymbols = oldSymbols.Where(s => !s.IsPlaceholder && !matchedOldSymbols.Contains(s));
 		foreach (var sym in oldRenamedSymbols)
 			hangingSymbols.GetOrInsertNew(sym.SymbolIdentityWithoutVariant).oldSymbols.Add(sym);
 
