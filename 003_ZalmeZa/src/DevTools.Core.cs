@@ -785,6 +785,8 @@ public class FileDownloader
 								ProgressExtensions.ReportDebugLine2(progress, "Downloading " + url + " using " + np + " parallel threads...", RetryMode.Never);
 							dl.StartWorkers(np);
 							dl.WaitForWorkers();
+							if(progress?.IsCancelled ?? false)
+								throw new OperationCanceledException();
 							var errors = dl.GetErrors();
 							if(errors != null)
 							{
@@ -819,6 +821,7 @@ public class FileDownloader
 					{
 						var completed = new ManualResetEvent(false);
 						var startTime = DateTime.Now;
+						bool cancelled = false;
 						if(progress != null)
 						{
 							cli.DownloadProgressChanged += (s, e) =>
@@ -831,6 +834,7 @@ public class FileDownloader
 							};
 							((ISubscribable)progress).Subscribe(delegate
 							{
+								cancelled = true;
 								completed.Set();
 								cli.CancelAsync();
 							}, true);
@@ -850,6 +854,8 @@ public class FileDownloader
 								cli.CancelAsync();
 								throw new OperationCanceledException();
 							}
+						if(cancelled || (progress?.IsCancelled ?? false))
+							throw new OperationCanceledException();
 						if(asyncEx != null)
 							throw asyncEx;
 						if(onCompletion != null)
