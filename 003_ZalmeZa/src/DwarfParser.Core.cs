@@ -123,10 +123,15 @@ public partial class CompilationUnit
 
 		if (version >= 5)
 		{
-			reader.ReadByte(); // unit type
+			byte unitType = (byte)reader.ReadByte(); // unit type
 			addrSize = (byte)reader.ReadByte();
 
 			abbrevOffset = ReadOffset(reader, buf, is64Bit, isBigEndian, "abbreviation table offset");
+
+			if (unitType == 2 || unitType == 6) // DW_UT_type, DW_UT_split_type: type signature and type offset
+				reader.Seek(8 + (is64Bit ? 8 : 4), System.IO.SeekOrigin.Current);
+			else if (unitType == 4 || unitType == 5) // DW_UT_skeleton, DW_UT_split_compile: unit ID
+				reader.Seek(8, System.IO.SeekOrigin.Current);
 		}
 		else
 		{
