@@ -319,7 +319,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 			else if (kind == TransitionKind.Attach)
 				change = ChangeKind2.None;
 			else if (kind == TransitionKind.Detach)
-				change = ChangeKind2.Modified;
+				change = ChangeKind2.Removed;
 			else
 				change = ChangeKind2.Removed;
 
@@ -332,8 +332,8 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 				foreach (IMarshalService processor in processors)
 				{
 					BufferOptions required = processor.GetBufferOptions(this, change);
-					// Write is added whenever a processor's required options lack Write.
-					if ((required & BufferOptions.Write) != BufferOptions.Write)
+					// Write is added whenever a processor's required options include Write.
+					if ((required & BufferOptions.Write) == BufferOptions.Write)
 						options |= BufferOptions.Write;
 					if ((required & BufferOptions.Read) == 0)
 						options &= ~BufferOptions.Read;
