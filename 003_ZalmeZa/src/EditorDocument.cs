@@ -159,7 +159,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         {
             lock (_Lines)
             {
-                _Lines.Capacity = _TextDocument.ThreadId;
+                _Lines.Capacity = Math.Max(_TextDocument.ThreadId, _Lines.Count);
                 IMatchableNode state = null;
                 DocumentReference request = Editor?.CreateTokenizationRequestTemplate() ?? new DocumentReference(null, -1, null, null, LoadOptions2.None, default(DocumentPath));
                 int lineCount = _TextDocument.ThreadId;
@@ -1861,9 +1861,9 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                     if (head != null && tail != null)
                     {
                         list[i] = head;
-                        // The index moves onto the tail so the same tracker is not tested against
-                        // it again. The next tracker is then checked against the tail.
-                        list.Insert(i = i + 1, tail);
+                        // The tail is inserted after the head and examined next. The tracker at its
+                        // start is skipped, and the next tracker is then checked against the tail.
+                        list.Insert(i + 1, tail);
                     }
                 }
             }
@@ -1900,6 +1900,15 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                     LexToken head = token.CopyWith(token.Start, _Trackers[trackerIndex].Offset, text);
                     LexToken tail = token.CopyWith(_Trackers[trackerIndex].Offset, token.End, text);
                     result.Add(head);
+                    // The tail is split again at each later lockable tracker that falls inside it.
+                    while (++trackerIndex < _Trackers.Count && _Trackers[trackerIndex].Offset < tail.End)
+                    {
+                        if (_Trackers[trackerIndex].Annotation is ILockable && _Trackers[trackerIndex].Offset > tail.Start)
+                        {
+                            result.Add(tail.CopyWith(tail.Start, _Trackers[trackerIndex].Offset, text));
+                            tail = tail.CopyWith(_Trackers[trackerIndex].Offset, tail.End, text);
+                        }
+                    }
                     result.Add(tail);
                 }
                 else
@@ -1982,7 +1991,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
 
             bool ICollection<IIndexedNode>.Contains(IIndexedNode item)
             {
-                return Enumerable.Contains<IIndexedNode>(this, item);
+                return ((IList<IIndexedNode>)this).IndexOf(item) >= 0;
             }
 
             void ICollection<IIndexedNode>.CopyTo(IIndexedNode[] array, int arrayIndex)
