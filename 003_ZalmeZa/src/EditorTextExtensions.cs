@@ -19,7 +19,7 @@ public static class EditorTextExtensions
 			// Clamped to the last existing line so a range ending past the document still trims
 			// the final line's line break.
 			var lastLine = Math.Min(range.ExclusiveEnd.Line, maxLine);
-			for (int i = range.InclusiveStart.Line; i <= range.ExclusiveEnd.Line; i++)
+			for (int i = range.InclusiveStart.Line; i <= lastLine; i++)
 			{
 				var text = doc.GetFrame(i).FullText;
 				int start, end;
