@@ -66,7 +66,7 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 		if (!IsFocused)
 			tokenizer = null;
 		LexToken[] result = tokenizer?.TokenizeLine(request, ref state)?.ToArray();
-		if (result == null)
+		if (result == null || result.Length == 0)
 			result = new[] { new LexToken(null, 0, request.Name.Length, request.Name) };
 
 		return EditorDocument.TokenSplitter.Split(result, request.Name);
