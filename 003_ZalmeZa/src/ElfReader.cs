@@ -607,11 +607,11 @@ public class ElfReader
 					else
 					{
 						var info = new DebugLinkInfo() { FileName = Encoding.UTF8.GetString(data, 0, terminator) };
-						// The CRC is read only if at least 4 bytes follow the name terminator.
-						// Otherwise Crc32 stays 0. It is read at terminator + 1 without any
-						// alignment step.
-						if (data.Length - terminator - 1 >= 4)
-							info.Crc32 = BitConverter.ToUInt32(data, terminator + 1);
+						// The CRC is read only if 4 bytes remain at the first 4-byte aligned
+						// offset after the name terminator. Otherwise Crc32 stays 0.
+						int crcOffset = (terminator + 4) & ~3;
+						if (data.Length - crcOffset >= 4)
+							info.Crc32 = BitConverter.ToUInt32(data, crcOffset);
 						return info;
 					}
 				}
@@ -1254,9 +1254,12 @@ public class ElfReader
 				if (count == 0)
 					return total;
 
-				// Each refill allocates a new 64 KB block. The loop keeps reading until count is
-				// satisfied or a read returns 0, so one call can span several blocks.
-				var block = new byte[65536];
+				// Each refill allocates a new block of up to 64 KB that ends no later than the
+				// section's end. The loop keeps reading until count is satisfied or a read
+				// returns 0, so one call can span several blocks.
+				var block = new byte[Math.Max(0L, Math.Min(65536L, (long)section.Size - position))];
+				if (block.Length == 0)
+					return total;
 				ulong blockStart;
 				int read;
 				blockStart = (ulong)position;
@@ -1323,13 +1326,13 @@ public class ElfReader
 					result = Position + offset;
 					break;
 				case SeekOrigin.End:
-					result = (long)section.Size - offset;
+					result = (long)section.Size + offset;
 					break;
 				default:
 					throw new ArgumentException("origin");
 			}
 			// The allowed range is 0 to Size - 1, so seeking exactly to the end throws. Position
-			// can still be set to Size directly. SeekOrigin.End subtracts the offset, so Seek(4,
+			// can still be set to Size directly. SeekOrigin.End adds the offset, so Seek(-4,
 			// End) on a 100-byte section lands at 96.
 			if (result < 0 || (ulong)result >= section.Size)
 				throw new ArgumentException($"Invalid offset: {result} out of {section.Size}");
@@ -1435,7 +1438,7 @@ public class ElfReader
 	public static uint ReadMachineType(string path)
 	{
 		// Twenty bytes cover the signature and the 16-bit machine field at offset 0x12. The value
-		// is read in host byte order.
+		// is read in the byte order given by the identification.
 		var headerBytes = new byte[20];
 		using (var fs = new FileStream(path ?? throw new Exception("ELF file path is not specified"), FileMode.Open, FileAccess.Read, FileShare.Read))
 		{
@@ -1443,7 +1446,9 @@ public class ElfReader
 				throw new Exception($"{path} is too small");
 			if (!HasElfSignature(headerBytes))
 				throw new Exception($"{path} is not an ELF file");
-			return BitConverter.ToUInt16(headerBytes, MachineOffset);
+			if (headerBytes[EndiannessOffset] == 2)
+				return (uint)((headerBytes[MachineOffset] << 8) | headerBytes[MachineOffset + 1]);
+			return (uint)(headerBytes[MachineOffset] | (headerBytes[MachineOffset + 1] << 8));
 		}
 	}
 
