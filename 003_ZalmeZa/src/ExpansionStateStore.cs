@@ -37,7 +37,7 @@ public class ExpansionStateStore : IDocumentNamer
 		ExpansionRecord record;
 		if (m_Records.TryGetValue(id, out record))
 		{
-			record.UserOverride = null;
+			record.UserOverride = userOverride;
 			if (record.IsEmpty)
 				m_Records.Remove(id);
 		}
