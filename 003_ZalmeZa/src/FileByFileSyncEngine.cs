@@ -75,7 +75,8 @@ class FileByFileSyncEngine : SyncEngineBase
             }
             catch (Exception ex)
             {
-                events.Update(new SyncError { Cause = ex, Warning = new SyncWarning(readErrorType, remoteHandles[entryIndex].TargetFullPath, 0) });
+                events?.Update(new SyncError { Cause = ex, Warning = new SyncWarning(readErrorType, remoteHandles[entryIndex].TargetFullPath, 0) });
+                remoteHandles[entryIndex].TargetFullPath = null;
             }
         }
 
@@ -211,6 +212,8 @@ class FileByFileSyncEngine : SyncEngineBase
                         break;
 
                     case SyncPlan.ActionType.TransferFile:
+                        if (remoteHandles[stat.Argument].TargetFullPath == null)
+                            break;
                         remoteHandles[stat.Argument].TargetFullPath = PathHelper.Combine(currentDir, stat.Path);
                         var mode = fiProvider != null ? fiProvider.IndexOf(sourceEntries[stat.Argument]) : defaultMode;
                         sw.WriteLine("chmod " + Convert.ToString(mode, 8) + " " + QuoteShellArgument(stat.Path));
