@@ -80,7 +80,7 @@ public static class FileSystemHelper
 		{
 			// Relative part is taken by length, so source and destination children keep the same
 			// tail; e.g. "C:\a\x.txt" under "C:\a" moved to "D:\b" gives "D:\b\x.txt".
-			string dest = where + f.Substring(who.Length);
+			string dest = where + f.Substring(who.TrimEnd('\\').Length);
 			// File.Move cannot overwrite, so an existing target is removed first; merged moves
 			// therefore let source files replace destination files.
 			if (File.Exists(dest)) File.Delete(dest);
@@ -90,7 +90,7 @@ public static class FileSystemHelper
 		{
 			if (subfolderToSkip == null || StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(d), subfolderToSkip) != 0)
 			{
-				var dest = where + d.Substring(who.Length);
+				var dest = where + d.Substring(who.TrimEnd('\\').Length);
 				MoveDirectory(d, dest);
 			}
 		}
