@@ -284,7 +284,7 @@ public class LinkingFileSink : FileSink, IFilterBuilder, IFileStore
                     if (aTarballRoot != null && aAbsoluteTargetPath.StartsWith(aTarballRoot))
                     {
                         // Convert to a relative path
-                        int aBacks = CountLeadingUpLevels(aFile.path, false);
+                        int aBacks = CountLeadingUpLevels(aFile.path, false) - 1;
                         for (int i = 0; i < aBacks; i++)
                             aRelativeTargetPath += "../";
 
