@@ -48,7 +48,7 @@ public class FunctionToolCall : ToolCallBase
 		}
 		else
 		{
-            if (RawCall?.TryLookupValue("arguments") is JSONObject.Dictionary argsNode)
+            if (RawCall?.TryLookupByPath("function.arguments") is JSONObject.Dictionary argsNode)
 				argsDict = argsNode;
         }
 
