@@ -444,7 +444,10 @@ public class ReplaySession : IDisposable
                 m_LastValueRepeated = false;
                 m_Data.ClearPreservingInternalBuffer();
                 m_Bounds = new DoubleRangeBounds(double.NaN, double.NaN, double.NaN, double.NaN);
+                SampleCount = 0;
+                m_FirstChangedSample = 0;
             }
+            m_Session.m_UpdateThrottle.Toggle(false);
         }
 
         private void AddValue(ScalarValue value, bool onlyIfNotEmpty)
