@@ -43,6 +43,8 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 	public void LoadGraphs(DebuggerExpressionGraph[] states)
 	{
 		// Replaces all sheets; a null array leaves the manager with no sheets.
+		foreach (var oldNode in _Sheets.SelectMany(s => s.Nodes))
+			oldNode.Dispose();
 		_Sheets.Clear();
 		// Null sheet, band or node arrays are treated as empty. Nodes with an empty expression are
 		// dropped, yet their band is still created, so a band may load empty.
@@ -99,7 +101,11 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 	{
 		// Raises a change only when the sheet was actually present.
 		if (_Sheets.Remove(sheet))
+		{
+			foreach (var node in sheet.Nodes)
+				node.Dispose();
 			OnPropertyChanged(nameof(Sheets));
+		}
 	}
 
 	void SortAndNotify()
