@@ -322,7 +322,7 @@ public class HexEditorView : IOutlineCursor, ICoordinateConverter
         INode2 node = first.StartNode;
         for (;;)
         {
-            int? remaining = node.IndexOf(last.StartNode);
+            int? remaining = node?.IndexOf(last.StartNode);
             if (!remaining.HasValue || remaining.Value > 0)
                 break;
 
