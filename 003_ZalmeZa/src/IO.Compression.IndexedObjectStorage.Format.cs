@@ -697,9 +697,9 @@ public class IndexedStorageWriter : IDisposable
 				if (dirComparison != 0)
 					return dirComparison;
 
-				// Both names skip the folder prefix and its separator, so only the leaf names are
+				// Both names skip the folder prefix and its separator, if any, so only the leaf names are
 				// compared.
-				return StringComparer.InvariantCulture.Compare(xx.Substring(xx_dir.Length + 1), yy.Substring(yy_dir.Length + 1));
+				return StringComparer.InvariantCulture.Compare(xx.Substring(xx_dir.Length == 0 ? 0 : xx_dir.Length + 1), yy.Substring(yy_dir.Length == 0 ? 0 : yy_dir.Length + 1));
 			}
 
 			public readonly static StringComparer InvariantComparer = StringComparer.InvariantCulture;
