@@ -135,6 +135,8 @@ public class XzCodec : IStreamSource2, IStreamOpener
 			// Joined before checking the exit code so all compressed output has reached the
 			// target.
 			copyingThread.Join();
+			if (thrownException != null)
+				throw new TargetInvocationException(thrownException);
 
 			if (processKilled || process.ExitCode != 0)
 				throw new Exception("xz executable exited with an error");
