@@ -46,9 +46,10 @@ public class JsonWriter
 
 	public void SaveToFile(string fileName)
 	{
-		// A bare file name has no directory part, so CreateDirectory gets an empty path and
-		// throws.
-		Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+		// A bare file name has no directory part, so there is no directory to create.
+		string directory = Path.GetDirectoryName(fileName);
+		if (!string.IsNullOrEmpty(directory))
+			Directory.CreateDirectory(directory);
 		File.WriteAllText(fileName, ToText());
 	}
 
