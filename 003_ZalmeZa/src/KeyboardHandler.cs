@@ -32,9 +32,8 @@ public static class KeyboardHandler
 			{d.Editing.SelectAll(null);return true;}
 		 case PortableKeyCode.Z:
 			{
-				// Control+Shift+Z redoes. Z and Y break out of the switch instead of returning, so
-				// the key drops into the navigation switch and the method returns false unless
-				// that switch matches the key.
+				// Control+Shift+Z redoes. Z and Y return true whether or not the document has an
+				// undo manager.
 				if (c.HasModifier(PortableKeyModifiers.Shift))
 				{
 					var redo=d.Undo;if (redo!=null) redo.Redo(null);
@@ -44,12 +43,12 @@ public static class KeyboardHandler
 					var undo=d.Undo;if (undo!=null) undo.Undo(null);
 				}
 			}
-			break;
+			return true;
 		 case PortableKeyCode.Y:
 			{
 				var undoManager=d.Undo;if (undoManager!=null) undoManager.Redo(null);
 			}
-			break;
+			return true;
 		}
 		// From here on Shift means extend the selection for every movement key.
 		bool extend=c.HasModifier(PortableKeyModifiers.Shift);
