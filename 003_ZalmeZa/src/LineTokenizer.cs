@@ -47,7 +47,7 @@ public static class LineTokenizer
 		// Example: original "\t\t", origin "\t", new "  \t\t" gives suffix "\t" and result "  \t".
 		if (originalIndent.StartsWith(origin))
 		{
-			string suffix = originalIndent.Substring(originalIndent.Length - origin.Length);
+			string suffix = originalIndent.Substring(origin.Length);
 			if (newIndent.EndsWith(suffix))
 				return newIndent.Substring(0, newIndent.Length - suffix.Length);
 		}
