@@ -71,7 +71,7 @@ public class MappedMemoryView : IDisposable
 	{
 		// A negative size means write the whole array from fromIndex.
 		if (size < 0)
-			size = data.Length;
+			size = data.Length - fromIndex;
 		if (offset < 0 || size < 0 || offset > Length || offset + size > Length)
 			throw new Exception(string.Format("Could not write mapped data of size {0} at {1}..{2}", Length, offset, offset + size));
 		Marshal.Copy(data, fromIndex, OffsetAddress(offset), size);
