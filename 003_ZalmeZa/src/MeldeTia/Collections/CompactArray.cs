@@ -28,12 +28,12 @@ namespace MeldeTia.Collections
 		/// </summary>
 		public void Resize(int newSize)
 		{
-			if(newSize < _Data?.Length)
+			if(newSize <= 0 || newSize < _Data?.Length)
 			{
 				_Length = newSize;
 				return;
 			}
-			ProvideSlot(newSize);
+			ProvideSlot(newSize - 1);
 		}
 
 		public CompactArray(int initialSize = 1024, int incrementMultiplier = 4, int incrementDivider = 3)
