@@ -139,9 +139,9 @@ public class OutlineMerger2
             if ((flags & SemanticOutlineNodeFlags.ExportedAtomically) != 0 && mode == Priority2.High)
                 mode = Priority2.Critical;
 
-            // With imports suppressed, import statements are raised to Critical.
+            // With imports suppressed, import statements are excluded.
             if (_SuppressImports && (flags & SemanticOutlineNodeFlags.IsImportStatement) != 0)
-                mode = Priority2.Critical;
+                mode = 0;
 
             if (mode != 0)
             {
