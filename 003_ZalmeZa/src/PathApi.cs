@@ -336,13 +336,14 @@ public static class PathApi
 				// segment.
 				list.RemoveAt(i--);
 			}
-			else if (text == ".." && i > 0)
+			else if (text == ".." && i > 0 && list[i - 1].TrimStart('\\', '/') != "..")
 			{
 				list.RemoveRange(i - 1, 2);
 				i -= 2;
 			}
 		}
-		return string.Join("", list.ToArray());
+		string result = string.Join("", list.ToArray());
+		return (path[0] == '/' || path[0] == '\\') ? result : result.TrimStart('\\', '/');
 	}
 
 	private static bool HasAnyFlag(this PathKind value, PathKind flags)
