@@ -98,13 +98,13 @@ public struct PathFilter2
 
 		var rules = new List<PathFilter2>();
 		if (allParents.Count > 0)
-			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", allParents.ArraySelect(Regex.Escape)) + ")$"), QuickSyncAction.Include));
+			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", allParents.ArraySelect(Regex.Escape)) + ")$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
 
 		if (files2.Count > 0)
-			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", files2.ArraySelect(Regex.Escape)) + ")($|/.*)"), QuickSyncAction.Include));
+			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", files2.ArraySelect(Regex.Escape)) + ")($|/.*)", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
 
 		if (dirsWithContents.Count > 0)
-			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", dirsWithContents.ArraySelect(Regex.Escape)) + ")/\\.$"), QuickSyncAction.Include));
+			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", dirsWithContents.ArraySelect(Regex.Escape)) + ")/\\.$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
 
 		if (hasEverything)
 			rules.Add(new PathFilter2(new Regex(@"^\.$"), QuickSyncAction.Include));
