@@ -128,9 +128,9 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 				if (string.IsNullOrEmpty(_process.StartInfo.FileName))
 					_process.StartInfo.FileName = "bash";
 
-				// The script name is built from the process id and the thread id, so two handles
-				// created on the same thread share one file name.
-				_scriptFile = Path.Combine(Path.GetTempPath(), "termcmd" + Process.GetCurrentProcess().Id + "-" + Thread.CurrentThread.ManagedThreadId + ".sh");
+				// The script name is built from the process id, the thread id and a unique suffix,
+				// so each handle gets its own file name.
+				_scriptFile = Path.Combine(Path.GetTempPath(), "termcmd" + Process.GetCurrentProcess().Id + "-" + Thread.CurrentThread.ManagedThreadId + "-" + Guid.NewGuid().ToString("N") + ".sh");
 				using (var writer = new StreamWriter(_scriptFile))
 					command.WriteScript(writer, false);
 				_process.StartInfo.Arguments = "\"" + _scriptFile + "\"";
@@ -179,10 +179,10 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 
 			Stream stdout = _process.StandardOutput.BaseStream;
 			Stream stderr = _process.StandardError.BaseStream;
-			// The stdout pump reports MessageKind3.Error and the stderr pump reports
-			// MessageKind3.Normal; listeners see these kinds as given.
-			_stdoutThread = new Thread(() => PumpOutput(stdout, MessageKind3.Error));
-			_stderrThread = new Thread(() => PumpOutput(stderr, MessageKind3.Normal));
+			// The stdout pump reports MessageKind3.Normal and the stderr pump reports
+			// MessageKind3.Error; listeners see these kinds as given.
+			_stdoutThread = new Thread(() => PumpOutput(stdout, MessageKind3.Normal));
+			_stderrThread = new Thread(() => PumpOutput(stderr, MessageKind3.Error));
 			_stdoutThread.Start();
 			_stderrThread.Start();
 		}
@@ -259,6 +259,7 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 			{
 			}
 
+			_job?.Dispose();
 			_process.Dispose();
 		}
 
