@@ -64,7 +64,7 @@ public static class ProgressExtensions
 
 	public static void ReportDebugLine2(this IPersistableEntry entry, string text, RetryMode level = RetryMode.Never)
 	{
-		entry.Kind.AppendLog(text, level);
+		entry.Kind?.AppendLog(text, level);
 	}
 
 	public static IDebugLogger AsProgressReporter(this IPersistableEntry entry)
