@@ -36,6 +36,6 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
             Items.RemoveAt(index);
         }
 
-        OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removedItems));
+        OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removedItems.ToList(), index));
     }
 }
