@@ -57,15 +57,21 @@ public class RecordStreamReader : IBlockWriter2
         {
             while (true)
             {
+                int start = position;
                 DecodedRecord? record = TryReadRecord(buffer, ref position, end);
                 if (!record.HasValue)
-                    break;
+                {
+                    if (position == start)
+                        break;
+                    continue;
+                }
                 records.Add(record.Value);
             }
         }
         catch (Exception ex)
         {
             _sink.Notify(ex.Message);
+            position = end;
         }
 
         if (records.Count > 0)
