@@ -77,6 +77,8 @@ public static class RegistryPersistence
 
 		foreach (var f in instance.GetType().GetFields())
 		{
+			if (f.IsStatic)
+				continue;
 			var type = f.FieldType;
 			if (type.IsEnum || type == typeof(int))
 			{
