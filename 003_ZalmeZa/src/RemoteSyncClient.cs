@@ -168,7 +168,7 @@ public class RemoteSyncClient
 			};
 			TarReader reader = new TarReader(channel.InputStream, sink)
 			{
-				PreserveTimestamps = true
+				PreserveTimestamps = preserveTimestamps
 			};
 			if (SkipFileRequested != null)
 				sink.FileFilter += SkipFileRequested;
@@ -581,7 +581,7 @@ public class RemoteSyncClient
 			channel.DataReceived += output.AppendOutput;
 			channel.ExtendedDataFirst = true;
 			channel.InputStream.readFully = true;
-			WriteTarEntries(new TarHeaderBuilder(excludeMasks), channel.InputStream, localDir, "", ref fileCount, ref byteCount, filter, padding);
+			WriteTarEntries(new TarHeaderBuilder(excludeMasks), channel.OutputStream, localDir, "", ref fileCount, ref byteCount, filter, padding);
 			channel.OutputStream.Write(padding, 0, 1024);
 			channel.SendEof();
 		}
