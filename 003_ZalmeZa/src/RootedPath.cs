@@ -92,8 +92,8 @@ public class RootedPath
 		if (basePath == null)
 			return false;
 		string normalizedBase = basePath.path.Replace('\\', '/');
-		// The check adds "/" so that "/a/bc" does not count as under "/a/b".
-		if (NormalizedPath == normalizedBase || NormalizedPath.StartsWith(normalizedBase + "/"))
+		// The check adds "/" when the base lacks one, so that "/a/bc" does not count as under "/a/b".
+		if (NormalizedPath == normalizedBase || NormalizedPath.StartsWith(normalizedBase.EndsWith("/") ? normalizedBase : normalizedBase + "/"))
 			return true;
 		return false;
 	}
