@@ -146,6 +146,21 @@ public class RunMap<T>
 		}
 		else
 		{
+			// Runs after the replaced stretch move by the size change, e.g. replacing 2 items with
+			// 5 shifts them by 3.
+			var adjust = (newArray.Length - itemCount);
+			if (adjust != 0)
+			{
+				// neighbor is the first run after the cut, so only it and later runs are shifted,
+				// before the new runs, which already carry final positions, are inserted.
+				var shifted = neighbor;
+				while (shifted != null)
+				{
+					shifted.Value.Run.Start += adjust;
+					shifted = shifted.Next;
+				}
+			}
+
 			LinkedListNode<RunNode> anchor = null;
 			foreach (var v in newRanges)
 			{
@@ -153,20 +168,6 @@ public class RunMap<T>
 					anchor = AddBeforeSimilarRange(neighbor, v);
 				else
 					anchor = _Ranges.AddAfter(anchor, new RunNode { Run = v });
-			}
-
-			// Runs after the replaced stretch move by the size change, e.g. replacing 2 items with
-			// 5 shifts them by 3.
-			var adjust = (newArray.Length - itemCount);
-			if (adjust != 0)
-			{
-				// neighbor is the first run after the cut, so only later runs are shifted; the
-				// inserted runs already carry final positions.
-				while (neighbor != null)
-				{
-					neighbor.Value.Run.Start += adjust;
-					neighbor = neighbor.Next;
-				}
 			}
 		}
 	}
