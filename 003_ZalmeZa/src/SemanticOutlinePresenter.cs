@@ -122,7 +122,11 @@ public class SemanticOutlinePresenter : IDisposable
 					SetSelectedNode(firstParent, new SelectionChangeArgs());
 				}
 				else
+				{
+					DisposeHelper.Dispose(ref _previousNodeHints);
+					_previousNodeHints = lucBag;
 					SetSelectedNode(null, new SelectionChangeArgs());
+				}
 			}
 		}
 	}
@@ -238,6 +242,8 @@ public class SemanticOutlinePresenter : IDisposable
 
 	public void Dispose()
 	{
+		_editor.CaretMoved-=CaretLocationChanged;
+		DisposeHelper.Dispose(ref _previousNodeHints);
 		DisposeHelper.Dispose(ref _coordinatesTranslator);
 	}
 
