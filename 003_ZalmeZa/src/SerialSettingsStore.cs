@@ -35,7 +35,17 @@ public class SerialSettingsStore
 			var rs = XmlSerializationHelper.LoadFile<LowLevelTerminalSettingsCollection>(_FileName, new Type[0]);
 			if (rs != null)
 			{
-				_SerialPortSettings = rs.ToDictionary();
+				var loaded = rs.ToDictionary();
+				// Ports already handed out keep their objects so models created earlier stay live.
+				foreach (var key in loaded.Keys.ToList())
+				{
+					if (_SerialPortSettings.TryGetValue(key, out var existing))
+					{
+						loaded[key].AdvancedSettings.CopyTo(existing.AdvancedSettings);
+						loaded[key] = existing;
+					}
+				}
+				_SerialPortSettings = loaded;
 				// Recorded only after a successful parse, so a failed load is retried on the next
 				// call.
 				_LastSaveTime = ct;
