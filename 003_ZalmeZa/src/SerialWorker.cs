@@ -11,6 +11,7 @@ public class SerialWorker
 	object mLock = new object();
 	List<WorkItem> mQueued = new List<WorkItem>();
 	WorkItem mCurrent;
+	bool mThreadRunning;
 	TaskDispatcher mDispatcher; Action<Exception> mOnError;
 	public SerialWorker(TaskDispatcher dispatcher, Action<Exception> onErrorCallback) { mDispatcher = dispatcher; mOnError = onErrorCallback; }
 
@@ -58,8 +59,11 @@ public class SerialWorker
 			}
 			// Only one worker thread exists at a time; it loops while replacements or deferred
 			// items keep arriving.
-			if (!already_running)
+			if (!mThreadRunning)
+			{
+				mThreadRunning = true;
 				new Thread(ThreadFunc).Start();
+			}
 		}
 		return true;
 
@@ -86,12 +90,12 @@ public class SerialWorker
 			{ mOnError?.Invoke(ex); }
 			finally
 			{
-				try { t.Job?.Dispose(); }
+				try { if (t.Job?.NeedsGUIThreadCompletion != true) t.Job?.Dispose(); }
 				catch { }
 			}
 		var gui_threaded = snapshot.Where(a => a.Job.NeedsGUIThreadCompletion).ToArray();
 		if (gui_threaded.Length == 0) return;
-		mDispatcher.InvokeOrDispatch(delegate { foreach (var r in gui_threaded) r.Job.CompleteFromGUIThread(); }, ViewMode.Default);
+		mDispatcher.InvokeOrDispatch(delegate { foreach (var r in gui_threaded) using (r.Job) r.Job.CompleteFromGUIThread(); }, ViewMode.Default);
 	}
 
 	void ThreadFunc()
@@ -115,7 +119,7 @@ public class SerialWorker
 					else th?.Job.Dispose();
 					// Exits only when nothing is current and no deferred work is left; otherwise
 					// another pass drains the queue.
-					if (mQueued.Count == 0) break;
+					if (mQueued.Count == 0) { mThreadRunning = false; break; }
 				}
 				else th?.Job.Dispose();
 		}
