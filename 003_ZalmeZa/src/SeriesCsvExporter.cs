@@ -55,6 +55,11 @@ public class SeriesCsvExporter
     /// </summary>
     private static SamplePosition GetSampleAt(IRowSourceEx source, int count, ref int index, double x, PortableValueFormattingOptions options)
     {
+        if (count == 0)
+        {
+            return new SamplePosition(x, null, double.MaxValue);
+        }
+
         while (index < count - 1 && source.GetHeight(index + 1) <= x)
         {
             index = index + 1;
