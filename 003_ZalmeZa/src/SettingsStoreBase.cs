@@ -85,9 +85,9 @@ public abstract class SettingsStoreBase : IFactory2
 		// under the subclass, not under T.
 		AllChunks[defaultValue.GetType()] = newChunk;
 
-		// Records the type's full name, not the registry path, so IsPathRegistered is only true
-		// when given a type name.
-		RegisteredPaths.Add(defaultValue.GetType().FullName);
+		// Records the registry path, so IsPathRegistered reflects the paths registered in the tree.
+		if (regPath != null)
+			RegisteredPaths.Add(regPath);
 		return newChunk;
 	}
 
