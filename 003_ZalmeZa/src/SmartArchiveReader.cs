@@ -236,7 +236,10 @@ public class ArchiveReader2 : IDisposable
                 if (str.Length > int.MaxValue)
                     throw new Exception("Area too large to read");
                 var byArea = new byte[(int)str.Length];
-                if (str.Read(byArea, 0, byArea.Length) != byArea.Length)
+                int total = 0, done;
+                while (total < byArea.Length && (done = str.Read(byArea, total, byArea.Length - total)) > 0)
+                    total += done;
+                if (total != byArea.Length)
                     throw new Exception("Failed to read area");
                 return byArea;
                 }
