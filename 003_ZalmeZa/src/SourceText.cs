@@ -283,7 +283,7 @@ public class SourceText
 
 				// The scan starts after the caret char, so that char is included whatever it is.
 				// With "mov r0" and caret 0 the length is 3.
-				int end = Math.Min(caret.CharOffset + 1, line.Text.Length - 1);
+				int end = Math.Min(caret.CharOffset + 1, line.Text.Length);
 				for (; end >= 0 && end < line.Text.Length; end++)
 				{
 					if (!Tokenizer2.IsIdentifierChar(line.Text[end]))
