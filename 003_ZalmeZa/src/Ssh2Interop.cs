@@ -71,155 +71,157 @@ internal static class Ssh2Interop
 	{
 		private const string LibraryName = "libssh2-x86";
 
-		[DllImport(LibraryName, EntryPoint = "libssh2_init")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_init", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_init(int flags);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_init_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_init_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_session_init_ex(IntPtr allocFunc, IntPtr freeFunc, IntPtr reallocFunc, IntPtr context);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_free")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_free", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_session_free(IntPtr session);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_handshake")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_handshake", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_session_handshake(IntPtr session, IntPtr socket);
-		[DllImport(LibraryName, EntryPoint = "libssh2_keepalive_send")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_keepalive_send", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_keepalive_send(IntPtr session, out int secondsToNext);
-		[DllImport(LibraryName, EntryPoint = "libssh2_keepalive_config")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_keepalive_config", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void libssh2_keepalive_config(IntPtr session, int wantReply, int interval);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_flag")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_flag", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_session_flag(IntPtr session, SessionFlag flag, int value);
 		/// <summary>
 		/// The strings are converted to the system ANSI code page. The length arguments must be the
 		/// byte count after that conversion. For text with non-ASCII characters, this can differ
 		/// from string.Length.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_password_ex", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_password_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_userauth_password_ex(IntPtr session, string userName, int userNameLength, string password, int passwordLength, IntPtr changeCallback);
-		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_authenticated")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_authenticated", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_userauth_authenticated(IntPtr session);
 		/// <summary>
 		/// channelTypeLength and messageLength tell the native side how many bytes to read. A null
 		/// message needs a length of 0.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_open_ex", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_open_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_channel_open_ex(IntPtr session, string channelType, int channelTypeLength, int windowSize, int packetSize, string message, int messageLength);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_setenv_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_setenv_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_setenv_ex(IntPtr channel, string name, int nameLength, string value, int valueLength);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_free")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_free", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_free(IntPtr channel);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_close")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_close", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_close(IntPtr channel);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_process_startup", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_process_startup", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_process_startup(IntPtr channel, string request, int requestLength, string message, int messageLength);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_eof")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_eof", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_eof(IntPtr channel);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_flush_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_flush_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_flush_ex(IntPtr channel, int streamId);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_send_eof")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_send_eof", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_send_eof(IntPtr channel);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_wait_closed")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_wait_closed", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_wait_closed(IntPtr channel);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_wait_eof")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_wait_eof", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_wait_eof(IntPtr channel);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_get_exit_status")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_get_exit_status", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_get_exit_status(IntPtr channel);
 		/// <summary>
 		/// A negative result is an error code. Otherwise the result is the number of bytes actually
 		/// taken, which can be less than length. The caller must loop until the whole buffer is
 		/// sent.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_write_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_write_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_write_ex(IntPtr channel, int streamId, IntPtr buffer, int length);
 		/// <summary>
 		/// Reads into unmanaged memory that the caller owns and keeps alive for the call.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_read_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_read_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_read_ex(IntPtr channel, int streamId, IntPtr buffer, int length);
 		/// <summary>
 		/// Same native entry point as the overload above, but for a managed array. [Out] makes the
 		/// marshaller copy the filled bytes back into the array. length must not exceed
 		/// buffer.Length.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_read_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_read_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_read_ex(IntPtr channel, int streamId, [Out] byte[] buffer, int length);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_request_pty_ex", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_request_pty_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_request_pty_ex(IntPtr channel, string term, int termLength, string modes, int modesLength, int width, int height, int widthPixels, int heightPixels);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_request_pty_size_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_request_pty_size_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_request_pty_size_ex(IntPtr channel, int width, int height, int widthPixels, int heightPixels);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_block_directions")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_block_directions", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_session_block_directions(IntPtr session);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_last_errno")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_last_errno", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_session_last_errno(IntPtr session);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_set_blocking")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_set_blocking", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void libssh2_session_set_blocking(IntPtr session, int blocking);
 		/// <summary>
 		/// size is an IntPtr so that it matches the native size_t width on both 32-bit and 64-bit
 		/// builds.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_alloc")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_alloc", CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_alloc(IntPtr session, IntPtr size);
 		/// <summary>
 		/// The returned pointer refers to key bytes held by the session. The length comes back
 		/// through the out parameter because the data is binary and has no terminator.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_hostkey")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_hostkey", CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_session_hostkey(IntPtr session, out int length, out int type);
-		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_keyboard_interactive_ex")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_keyboard_interactive_ex", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_userauth_keyboard_interactive_ex(IntPtr session, string userName, int userNameLength, KeyboardInteractiveCallback callback);
 		/// <summary>
 		/// stat is filled by the native side. Its field layout must match FileStat exactly.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_scp_recv2", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_scp_recv2", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_scp_recv2(IntPtr session, string path, out FileStat stat);
 		/// <summary>
 		/// size is 64-bit, so files larger than 2 GB can be described. The times stay 32-bit ints.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_scp_send64", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_scp_send64", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_scp_send64(IntPtr session, string path, int mode, long size, int modifiedTime, int accessTime);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_handle_extended_data2")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_handle_extended_data2", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_handle_extended_data2(IntPtr channel, int mode);
 		/// <summary>
 		/// The delegate is handed to native code as a function pointer. The caller must keep a
 		/// reference to it for as long as the session may call it, or the garbage collector can
 		/// reclaim it.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_callback_set")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_callback_set", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void libssh2_session_callback_set(IntPtr session, int callbackType, DebugCallback callback);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_enable_blocking_send")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_enable_blocking_send", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void libssh2_session_enable_blocking_send(IntPtr session);
-		[DllImport(LibraryName, EntryPoint = "libssh2_channel_x11_req_ex", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_channel_x11_req_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_channel_x11_req_ex(IntPtr channel, int singleConnection, string authProtocol, string authCookie, int screenNumber);
 		/// <summary>
 		/// The returned native string is marshalled into a new managed string.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_banner_get", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_banner_get", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern string libssh2_session_banner_get(IntPtr session);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_stats_get")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_banner_get", CallingConvention = CallingConvention.Cdecl)]
+		public static extern IntPtr libssh2_session_banner_get_ptr(IntPtr session);
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_stats_get", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void libssh2_session_stats_get(IntPtr session, out long sent, out long received);
 		/// <summary>
 		/// publicKey is marked [In] only, so nothing is copied back. The sign callback must stay
 		/// referenced until this call returns.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_publickey", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_publickey", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_userauth_publickey(IntPtr session, string userName, [In] byte[] publicKey, int publicKeyLength, PublicKeySignCallback signCallback, IntPtr context);
-		[DllImport(LibraryName, EntryPoint = "libssh2_session_disconnect_ex", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_disconnect_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_session_disconnect_ex(IntPtr session, DisconnectCode reason, string description, string language);
-		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_publickey_fromfile_ex", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_publickey_fromfile_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_userauth_publickey_fromfile_ex(IntPtr session, string userName, int userNameLength, string publicKeyFile, string privateKeyFile, string passphrase);
-		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_list", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_userauth_list", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_userauth_list(IntPtr session, string userName, int userNameLength);
-		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_init")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_init", CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr libssh2_knownhost_init(IntPtr session);
-		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_free")]
+		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_free", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void libssh2_knownhost_free(IntPtr knownHosts);
-		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_readfile", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_readfile", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_knownhost_readfile(IntPtr knownHosts, string fileName, int type);
-		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_writefile", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_writefile", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_knownhost_writefile(IntPtr knownHosts, string fileName, int type);
 		/// <summary>
 		/// The result is cast straight from the native return code, so the members of ButtonKind
 		/// must carry the native numeric values.
 		/// </summary>
-		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_checkp", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_checkp", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern ButtonKind libssh2_knownhost_checkp(IntPtr knownHosts, string host, int port, IntPtr key, int keyLength, int typeMask, IntPtr knownHost);
-		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_addc", CharSet = CharSet.Ansi)]
+		[DllImport(LibraryName, EntryPoint = "libssh2_knownhost_addc", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int libssh2_knownhost_addc(IntPtr knownHosts, string host, string salt, IntPtr key, int keyLength, string comment, int commentLength, int typeMask, IntPtr store);
 
 		int ISsh2Api.Init(int flags) { return libssh2_init(flags); }
@@ -259,7 +261,7 @@ internal static class Ssh2Interop
 		void ISsh2Api.SessionCallbackSet(IntPtr session, int callbackType, DebugCallback callback) { libssh2_session_callback_set(session, callbackType, callback); }
 		void ISsh2Api.SessionEnableBlockingSend(IntPtr session) { libssh2_session_enable_blocking_send(session); }
 		int ISsh2Api.ChannelX11Request(IntPtr channel, int singleConnection, string authProtocol, string authCookie, int screenNumber) { return libssh2_channel_x11_req_ex(channel, singleConnection, authProtocol, authCookie, screenNumber); }
-		string ISsh2Api.SessionBannerGet(IntPtr session) { return libssh2_session_banner_get(session); }
+		string ISsh2Api.SessionBannerGet(IntPtr session) { return Marshal.PtrToStringAnsi(libssh2_session_banner_get_ptr(session)); }
 		void ISsh2Api.SessionStatsGet(IntPtr session, out long sent, out long received) { libssh2_session_stats_get(session, out sent, out received); }
 		int ISsh2Api.UserAuthPublicKey(IntPtr session, string userName, byte[] publicKey, int publicKeyLength, PublicKeySignCallback signCallback, IntPtr context) { return libssh2_userauth_publickey(session, userName, publicKey, publicKeyLength, signCallback, context); }
 		int ISsh2Api.SessionDisconnect(IntPtr session, DisconnectCode reason, string description, string language) { return libssh2_session_disconnect_ex(session, reason, description, language); }
@@ -409,7 +411,11 @@ internal static class Ssh2Interop
 		int ISsh2Api.SessionLastErrno(IntPtr session) { return libssh2_session_last_errno(session); }
 		void ISsh2Api.SessionSetBlocking(IntPtr session, int blocking) { libssh2_session_set_blocking(session, blocking); }
 		IntPtr ISsh2Api.Alloc(IntPtr session, IntPtr size) { return libssh2_alloc(session, size); }
-		IntPtr ISsh2Api.SessionHostKey(IntPtr session, out int length, out int type) { return libssh2_session_hostkey(session, out length, out type); }
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_hostkey")]
+		public static extern IntPtr libssh2_session_hostkey(IntPtr session, out IntPtr length, out int type);
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_banner_get")]
+		public static extern IntPtr libssh2_session_banner_get_ptr(IntPtr session);
+		IntPtr ISsh2Api.SessionHostKey(IntPtr session, out int length, out int type) { IntPtr nativeLength; IntPtr key = libssh2_session_hostkey(session, out nativeLength, out type); length = (int)nativeLength; return key; }
 		int ISsh2Api.UserAuthKeyboardInteractive(IntPtr session, string userName, int userNameLength, KeyboardInteractiveCallback callback) { return libssh2_userauth_keyboard_interactive_ex(session, userName, userNameLength, callback); }
 		IntPtr ISsh2Api.ScpRecv(IntPtr session, string path, out FileStat stat) { return libssh2_scp_recv2(session, path, out stat); }
 		IntPtr ISsh2Api.ScpSend64(IntPtr session, string path, int mode, long size, int modifiedTime, int accessTime) { return libssh2_scp_send64(session, path, mode, size, modifiedTime, accessTime); }
@@ -417,7 +423,7 @@ internal static class Ssh2Interop
 		void ISsh2Api.SessionCallbackSet(IntPtr session, int callbackType, DebugCallback callback) { libssh2_session_callback_set(session, callbackType, callback); }
 		void ISsh2Api.SessionEnableBlockingSend(IntPtr session) { libssh2_session_enable_blocking_send(session); }
 		int ISsh2Api.ChannelX11Request(IntPtr channel, int singleConnection, string authProtocol, string authCookie, int screenNumber) { return libssh2_channel_x11_req_ex(channel, singleConnection, authProtocol, authCookie, screenNumber); }
-		string ISsh2Api.SessionBannerGet(IntPtr session) { return libssh2_session_banner_get(session); }
+		string ISsh2Api.SessionBannerGet(IntPtr session) { return Marshal.PtrToStringAnsi(libssh2_session_banner_get_ptr(session)); }
 		void ISsh2Api.SessionStatsGet(IntPtr session, out long sent, out long received) { libssh2_session_stats_get(session, out sent, out received); }
 		int ISsh2Api.UserAuthPublicKey(IntPtr session, string userName, byte[] publicKey, int publicKeyLength, PublicKeySignCallback signCallback, IntPtr context) { return libssh2_userauth_publickey(session, userName, publicKey, publicKeyLength, signCallback, context); }
 		int ISsh2Api.SessionDisconnect(IntPtr session, DisconnectCode reason, string description, string language) { return libssh2_session_disconnect_ex(session, reason, description, language); }
@@ -566,7 +572,11 @@ internal static class Ssh2Interop
 		int ISsh2Api.SessionLastErrno(IntPtr session) { return libssh2_session_last_errno(session); }
 		void ISsh2Api.SessionSetBlocking(IntPtr session, int blocking) { libssh2_session_set_blocking(session, blocking); }
 		IntPtr ISsh2Api.Alloc(IntPtr session, IntPtr size) { return libssh2_alloc(session, size); }
-		IntPtr ISsh2Api.SessionHostKey(IntPtr session, out int length, out int type) { return libssh2_session_hostkey(session, out length, out type); }
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_hostkey")]
+		public static extern IntPtr libssh2_session_hostkey(IntPtr session, out IntPtr length, out int type);
+		[DllImport(LibraryName, EntryPoint = "libssh2_session_banner_get")]
+		public static extern IntPtr libssh2_session_banner_get_ptr(IntPtr session);
+		IntPtr ISsh2Api.SessionHostKey(IntPtr session, out int length, out int type) { IntPtr nativeLength; IntPtr key = libssh2_session_hostkey(session, out nativeLength, out type); length = (int)nativeLength; return key; }
 		int ISsh2Api.UserAuthKeyboardInteractive(IntPtr session, string userName, int userNameLength, KeyboardInteractiveCallback callback) { return libssh2_userauth_keyboard_interactive_ex(session, userName, userNameLength, callback); }
 		IntPtr ISsh2Api.ScpRecv(IntPtr session, string path, out FileStat stat) { return libssh2_scp_recv2(session, path, out stat); }
 		IntPtr ISsh2Api.ScpSend64(IntPtr session, string path, int mode, long size, int modifiedTime, int accessTime) { return libssh2_scp_send64(session, path, mode, size, modifiedTime, accessTime); }
@@ -574,7 +584,7 @@ internal static class Ssh2Interop
 		void ISsh2Api.SessionCallbackSet(IntPtr session, int callbackType, DebugCallback callback) { libssh2_session_callback_set(session, callbackType, callback); }
 		void ISsh2Api.SessionEnableBlockingSend(IntPtr session) { libssh2_session_enable_blocking_send(session); }
 		int ISsh2Api.ChannelX11Request(IntPtr channel, int singleConnection, string authProtocol, string authCookie, int screenNumber) { return libssh2_channel_x11_req_ex(channel, singleConnection, authProtocol, authCookie, screenNumber); }
-		string ISsh2Api.SessionBannerGet(IntPtr session) { return libssh2_session_banner_get(session); }
+		string ISsh2Api.SessionBannerGet(IntPtr session) { return Marshal.PtrToStringAnsi(libssh2_session_banner_get_ptr(session)); }
 		void ISsh2Api.SessionStatsGet(IntPtr session, out long sent, out long received) { libssh2_session_stats_get(session, out sent, out received); }
 		int ISsh2Api.UserAuthPublicKey(IntPtr session, string userName, byte[] publicKey, int publicKeyLength, PublicKeySignCallback signCallback, IntPtr context) { return libssh2_userauth_publickey(session, userName, publicKey, publicKeyLength, signCallback, context); }
 		int ISsh2Api.SessionDisconnect(IntPtr session, DisconnectCode reason, string description, string language) { return libssh2_session_disconnect_ex(session, reason, description, language); }
