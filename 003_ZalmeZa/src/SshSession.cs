@@ -640,7 +640,7 @@ public class SshSession : IDisposable
     public SftpChannelStream Upload(string path, long size, DateTime time = default(DateTime), int? mode = null)
     {
         if (time.Equals(default(DateTime)))
-            time = DateTime.Now;
+            time = DateTime.UtcNow;
         Logger?.Write(string.Format("Uploading '{0}' (size={1}, time={2}, mode={3}) via ", path, size, time, mode) + (UseCat ? "cat" : "scp"), PrintFlags.None);
         if (UseCat)
         {
