@@ -19,9 +19,9 @@ public class SftpFileStream : SftpChannelStream, IReaderHandler, IToggleable2
 	internal SftpFileStream(SshSession session, IntPtr libsshPtr, Ssh2Interop.FileStat attributes)
 		: base(session, libsshPtr, true, attributes.Size)
 	{
-		AccessedAt = new DateTime(1970, 1, 1).AddSeconds(attributes.ChangeTime);
+		AccessedAt = new DateTime(1970, 1, 1).AddSeconds(attributes.AccessTime);
 		ModifiedAt = new DateTime(1970, 1, 1).AddSeconds(attributes.ModifiedTime);
-		ChangedAt = new DateTime(1970, 1, 1).AddSeconds(attributes.AccessTime);
+		ChangedAt = new DateTime(1970, 1, 1).AddSeconds(attributes.ChangeTime);
 	}
 
 	public bool IsListening
