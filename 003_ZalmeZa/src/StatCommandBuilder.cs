@@ -84,6 +84,8 @@ public class StatCommandBuilder
 		// Fields 2 to 5 are read the same way for both tags; any non-numeric value rejects the
 		// whole line.
 		var parts = line.Split('|');
+		if (parts.Length < 6)
+			return default(FileSystemTypes.FileEntry);
 		if (!long.TryParse(parts[2], out rec.Inode))
 			return default(FileSystemTypes.FileEntry);
 		if (!int.TryParse(parts[3], out rec.Depth))
