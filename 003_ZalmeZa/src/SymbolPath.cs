@@ -53,7 +53,7 @@ public struct SymbolPath
         if (Names == null)
             Array.Resize(ref Names, 4);
         if (Depth >= Names.Length)
-            Array.Resize(ref Names, (Names.Length * 4 / 3));
+            Array.Resize(ref Names, Math.Max(Names.Length + 1, Names.Length * 4 / 3));
         Names[Depth++] = new IndexedName { Text = value, Subtype = subtype, Suffix = arguments };
     }
 
