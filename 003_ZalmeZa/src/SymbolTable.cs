@@ -1226,6 +1226,14 @@ public partial class SymbolTable
 					// before its fields are copied into this entry.
 					target.Resolve(builder);
 					Entry.Merge(target.Entry);
+					// The target may have been processed before this reference was seen, so the
+					// referenced-declaration outcome is applied here as well.
+					if (target.m_IsDeclaration)
+					{
+						target.Entry.Flags = (byte)(target.Entry.Flags & ~SymbolEntry.EntryFlags.MergedFlag);
+						if (builder.m_InlineScopes == null || !target.Entry.IsResolvedGlobal)
+							target.IsDropped = true;
+					}
 				}
 			}
 
