@@ -469,7 +469,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 			{
 				if (count >= buffer.Length && bufferCounter == 0)
 				{	// write bulk data from caller's buffer directly
-					m_ssc.InputStream.Write(data, from, count);
+					m_ssc.OutputStream.Write(data, from, count);
 					break;
 				}
 				while (bufferCounter < buffer.Length && count > 0)
@@ -480,7 +480,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 				if (bufferCounter == buffer.Length)
 				{   // flush full buffers
-					m_ssc.InputStream.Write(buffer, 0, bufferCounter);
+					m_ssc.OutputStream.Write(buffer, 0, bufferCounter);
 					bufferCounter = 0;
 					continue;
 
@@ -492,7 +492,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 		{
 			if (bufferCounter > 0)
 			{	// flush the current buffer
-				m_ssc.InputStream.Write(buffer, 0, bufferCounter);
+				m_ssc.OutputStream.Write(buffer, 0, bufferCounter);
 				bufferCounter = 0;
 			}
 		}
