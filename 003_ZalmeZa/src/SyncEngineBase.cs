@@ -453,6 +453,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                             case FileSystemTypes.FileEntryKind.Directory:
                                 if (!currentDir.IsEnterable || !MatchesAnyPattern(fi2.Name, options.Children))
                                     break;
+                                fi2.Inode -= options.Position.Offset;
                                 currentDir.node.Files.Add(new RemoteFileSet.RemoteEntry { Id = PendingFiles.Count, Name = fi2.Name, Size = fi2.Size, ModifiedSeconds = fi2.InodeLow });
                                 PendingFiles.Add(new PendingFile { FilePath = path, Size = fi2.InodeLow });
                                 break;
