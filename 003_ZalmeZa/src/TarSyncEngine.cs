@@ -23,7 +23,7 @@ class TarSyncEngine : SyncEngineBase
 		ScriptPayload upload;
 
 		var sizes=new FileStamp[paths.Count];
-		if (connection.RunCommand("mkdir -p \""+options.Title+"\"",true,null)==null)
+		if (connection.RunCommand("mkdir -p \""+EscapeShellArg(options.Title)+"\"",true,null)==null)
 			throw new Exception("Failed to create "+options.Title);
 		using (var tar=connection.OpenChannel(logFile?.Name ?? command,null,ExportFormat.Text))
 		{
@@ -79,7 +79,7 @@ class TarSyncEngine : SyncEngineBase
 		using (var writer=new StreamWriter(result){NewLine="\n"})
 		{
 			writer.WriteLine("echo "+marker);
-			writer.WriteLine("cd \""+options.Title+"\" || exit 1");
+			writer.WriteLine("cd \""+EscapeShellArg(options.Title)+"\" || exit 1");
 			for (int i=0;i<update.Count;i++)
 			{
 				var u=update[i];
@@ -104,12 +104,12 @@ class TarSyncEngine : SyncEngineBase
 						}
 						remotePath=PathHelper.Combine(remotePath,u.Path);
 						rtd=rtd.Combine(u.Path);
-						writer.WriteLine(string.Format("cd \"{0}\" || echo \"cmdfail:{1}\"",remotePath,i));
+						writer.WriteLine(string.Format("cd \"{0}\" || echo \"cmdfail:{1}\"",EscapeShellArg(remotePath),i));
 						continue;
 					case SyncPlan.ActionType.GoToParentDirectory:
 						remotePath=PathHelper.GetParentDirectory(remotePath);
 						rtd=new RemotePath(PathHelper.GetParentDirectory(rtd.Path));
-						writer.WriteLine("cd \""+remotePath+"\"");
+						writer.WriteLine("cd \""+EscapeShellArg(remotePath)+"\"");
 						continue;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
 						var kv=StringHelpers.SplitKeyValue(u.Path,'\n',null,null);
@@ -171,7 +171,7 @@ class TarSyncEngine : SyncEngineBase
 									tarPacket=new byte[padding];
 								output.Write(tarPacket,0,padding);
 								if (failureEncountered)
-									events.Update(new SyncError{Warning=new SyncWarning(QuickSyncWarningType.CannotReadLocalFile,filters[u.Argument].Value,0)});
+									events?.Update(new SyncError{Warning=new SyncWarning(QuickSyncWarningType.CannotReadLocalFile,filters[u.Argument].Value,0)});
 							}
 							continue;
 						}
@@ -180,7 +180,7 @@ class TarSyncEngine : SyncEngineBase
 						{
 							if (startedUpload)
 								throw;
-							events.Update(new SyncError{Cause=ex,Warning=new SyncWarning(failureReason,filters[u.Argument].Value,0)});
+							events?.Update(new SyncError{Cause=ex,Warning=new SyncWarning(failureReason,filters[u.Argument].Value,0)});
 						}
 						continue;
 					case SyncPlan.ActionType.DeleteTargetFile:
