@@ -173,6 +173,8 @@ public class TaskProgressModel : NotifyPropertyChangedImpl
 				return;
 
 			_Stages.RemoveAt(index);
+			foreach (var s in newStages)
+				s.SetOwner(this);
 			_Stages.InsertRange(index, newStages);
 			_RebuildStageArray();
 		}
