@@ -138,7 +138,7 @@ public class TerminalConnection : IDisposable
 	{
 		while(!_DoStop)
 		{
-			// _WasStopped is true while waiting for data, so IsWriting reports true when idle.
+			// _WasStopped is true while waiting for data, so IsWriting reports false when idle.
 			_WasStopped = true;
 			GUIInvoke(OnConnectionStopped);
 			_WriteSemaphore.WaitOne();
@@ -212,7 +212,7 @@ public class TerminalConnection : IDisposable
 
 	public bool IsWriting
 	{
-		get { return _WasStopped; }
+		get { return !_WasStopped; }
 	}
 
 	public IFileStore2 AsSerialTransport
