@@ -178,8 +178,8 @@ public partial class TextDiffer {
                         // Ties go to the lowest original line index, since only a strictly larger
                         // count replaces best.
                         if (votes[x] > votes[best]) best = x;
-                        votes[x] = 0;
                     }
+                    Array.Clear(votes, 0, votes.Length);
                     // currentLine is -1 before the first match, so there is no earlier line to
                     // store.
                     if (currentLine >= 0)
