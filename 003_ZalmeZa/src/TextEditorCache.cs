@@ -223,7 +223,7 @@ public class TextEditorCache
 
 		public bool IsReadOnly
 		{
-			get { return !_disposed; }
+			get { return _disposed; }
 		}
 
 		public int Version
