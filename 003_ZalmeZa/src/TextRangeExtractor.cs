@@ -43,9 +43,9 @@ public static class TextRangeExtractor {
                     end=curLine.Length;                        
             }
             
-            // Stops at the first empty line or zero end column. Later lines are left out, not
-            // returned as blanks.
-            if (end==0 || string.IsNullOrEmpty(curLine))
+            // Stops on a last line that is empty or has a zero end column. Empty lines before it
+            // are returned as blanks.
+            if (i==lastLine && (end==0 || string.IsNullOrEmpty(curLine)))
                 break;
 
             // Columns past the line end, for example int.MaxValue, are clamped to the line length
