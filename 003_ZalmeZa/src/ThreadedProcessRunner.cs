@@ -45,8 +45,8 @@ public class ThreadedProcessRunner : ProcessRunner
 	{
 		stderrReader = new Thread(ReaderWorker);
 		stdoutReader = new Thread(ReaderWorker);
-		stderrReader.Start(new ReaderState() { reader = ChildProcess.StandardOutput, kind = MessageKind3.Error});
-		stdoutReader.Start(new ReaderState() { reader = ChildProcess.StandardError, kind = MessageKind3.Normal});
+		stderrReader.Start(new ReaderState() { reader = ChildProcess.StandardError, kind = MessageKind3.Error});
+		stdoutReader.Start(new ReaderState() { reader = ChildProcess.StandardOutput, kind = MessageKind3.Normal});
 	}
 
 	void ReaderWorker(object argsAsObject)

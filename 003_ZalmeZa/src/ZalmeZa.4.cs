@@ -1366,9 +1366,8 @@ public enum MessageKind3
 {
     Normal = 0,
     Error = 1,
-    // The process runners report standard output as Error and standard error as Normal.
-    Stdout = 1,
-    Stderr = 0,
+    Stdout = 0,
+    Stderr = 1,
 }
 
 [System.Flags]
