@@ -33,7 +33,7 @@ public static class TokenizerExtensions
 			if (!startingFromContinuation)
 			{
 				// Lines wholly before StartOffset are skipped but still counted in lineNumber.
-				if (StartOffset > nextLine)
+				if (StartOffset > nextLine || (StartOffset == nextLine && !endsWithContinuation && nextLine < SourceText.Length))
 				{
 					p = nextLine;
 					lineNumber++;
