@@ -172,8 +172,8 @@ public class Tracepoint : ISourceIndex
             throw new InvalidOperationException("Cannot find closing bracket.");
 
         var argSet = new HashSet<int>(arguments);
-        // Note that PropagateRemovals may add width-argument indexes to argSet. Yet the loop below
-        // walks the caller's array, so only those indexes get argument edits.
+        // Note that PropagateRemovals may add width-argument indexes to argSet. The loop below
+        // walks argSet, so those indexes get argument edits too.
         var specs = TracepointSchema.Tokenize(FormatText ?? "");
         HashSet<int> removedSpecs = PropagateRemovals(argSet, specs);
 
@@ -188,7 +188,7 @@ public class Tracepoint : ISourceIndex
 
         // Each argument edit is made against the original ranges. Callers must apply them as one
         // batch rather than re-parsing between edits.
-        foreach (int arg in arguments)
+        foreach (int arg in argSet)
         {
             if (arg < 0 || arg >= this.Arguments.Length)
                 continue;
