@@ -326,8 +326,8 @@ public class UnwindTable {
         }
         public class SetAddressInstruction : UnwindTable.Instruction.SingleOperandInstruction<UnwindOperands.AddressOperand> {
             protected override bool ApplyOperand(UnwindTable.UnwindExecutor executor, UnwindOperands.AddressOperand address) {
-                // Here the address is absolute but is still multiplied by the code alignment.
-                return executor.SetLocation(address.Address, false, true);
+                // Here the address is absolute and is not multiplied by the code alignment.
+                return executor.SetLocation(address.Address, false, false);
             }
             public SetAddressInstruction() {
             }
