@@ -61,6 +61,8 @@ public class Utf8Helper
             cur += sz;
             cur++;
         }
+        while (index < offsets.Length && offsets[index] <= cur)
+            offsets[index++] -= edited;
     }
 
     struct SortEntry
@@ -90,6 +92,8 @@ public class Utf8Helper
             cur += sz;
             cur++;
         }
+        while (index < sortedOffsets.Length && sortedOffsets[index].Value <= cur)
+            sortedOffsets[index++].Value -= edited;
     }
 
     public interface ISortAccessor<T>
@@ -184,6 +188,8 @@ public class Utf8Helper
             cur += sz;
             cur++;
         }
+        while (index < offsets.Length && offsets[index] <= (cur - edited))
+            offsets[index++] += edited;
     }
 
     /// <summary>
