@@ -35,10 +35,9 @@ public class VersionedFileStore : IStreamProvider
                 return File.OpenRead(name);
             case SpinMode.Spin:
                 Directory.CreateDirectory(Path.GetDirectoryName(name));
-                // Writes to the temporary file; Close then moves it into place. OpenWrite does not
-                // truncate, so leftover bytes from an older temporary file beyond the new length
-                // remain.
-                return File.OpenWrite(name + "t");
+                // Writes to the temporary file; Close then moves it into place. Create truncates,
+                // so no bytes from an older temporary file remain.
+                return File.Create(name + "t");
             default:
                 throw new ArgumentException("Invalid mode" + mode.ToString());
         }
