@@ -49,7 +49,7 @@ public class FileBackedSettings : SettingsStoreBase, IFileSystemSupportStateObje
 			var root = CreateFolderTree();
 			if (_NextRoot != null)
 			{
-				root.CopyFrom(_NextRoot);
+				_NextRoot.CopyFrom(root);
 				_NextRoot.SaveToFile(FilePath, CaptureFlags.None, null);
 			}
 			else

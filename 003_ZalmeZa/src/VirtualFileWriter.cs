@@ -97,7 +97,7 @@ public partial class SettingsTree
 
 	public void CopyFrom(SettingsTree other)
 	{
-		CopyChildren(Root, other.Root, null);
+		CopyChildren(other.Root, Root, null);
 	}
 
 	/// <summary>
@@ -281,11 +281,11 @@ public partial class SettingsTree
 				// The first line of a level fixes its indent, which must start with the parent's.
 				if (indent == null)
 				{
+					// A first line at or above the header's own indent means the section is empty.
+					if (maxIndent != null && maxIndent.StartsWith(newIndent))
+						return;
 					if (!newIndent.StartsWith(maxIndent ?? ""))
 						throw new ThemeParseException(_fileName, _curLine, "Inconsistent theme indent: " + curText);
-					// A first line at the header's own indent means the section is empty.
-					if (newIndent == maxIndent && maxIndent != null)
-						return;
 					indent = newIndent;
 				}
 				else if (newIndent != indent)
