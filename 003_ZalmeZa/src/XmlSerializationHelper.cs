@@ -362,9 +362,8 @@ public class XmlSerializationHelper
 	public static string GetXmlTypeName(Type type)
 	{
 		var x = type.GetCustomAttributes(typeof(XmlTypeAttribute), true);
-		// Falls back to the CLR name when no XmlType attribute is present or TypeName comes from
-		// it as set.
-		if (x.Length != 0 && x[0] is XmlTypeAttribute)
+		// Falls back to the CLR name when no XmlType attribute is present or it sets no TypeName.
+		if (x.Length != 0 && x[0] is XmlTypeAttribute && !string.IsNullOrEmpty((x[0] as XmlTypeAttribute).TypeName))
 			return (x[0] as XmlTypeAttribute).TypeName;
 		return type.Name;
 	}
