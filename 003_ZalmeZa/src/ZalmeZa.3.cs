@@ -123,6 +123,7 @@ public class PipeHandle : IDisposable
     public void Close()
     {
         NativePipeMethods.CloseHandleSafe(handle);
+        handle = IntPtr.Zero;
     }
 
     public void Dispose()
@@ -239,6 +240,7 @@ public class NativePipeMethods
     const uint ERROR_PIPE_CONNECTED = 0x217;
     const uint ERROR_IO_PENDING = 997;
     const int ERROR_PIPE_BUSY = 0xE7;
+    const int ERROR_MORE_DATA = 234;
     public const int ErrorBrokenPipe = 109;
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
@@ -373,6 +375,8 @@ public class NativePipeMethods
         if (!ReadFile(aHandle, aBuffer, (uint)aCount, ref aBytesRead, IntPtr.Zero))
         {
             int aLastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+            if (aLastError == ERROR_MORE_DATA)
+                return aBytesRead;
             throw new System.ComponentModel.Win32Exception(aLastError, string.Format("ReadFile failed, win32 error code {0}", aLastError));
         }
         return aBytesRead;
