@@ -375,10 +375,11 @@ namespace ZalmeZa.Building
                 List<LineRecord> log = new List<LineRecord>();
                 if (projectNameFilter?.IsEnabled ?? false)
                 {
-                    context.FilteredLines = new List<LineRecord>
-                    {
-                        Capacity = _PermanentLines.Count
-                    };
+                    if (context.FilteredLines == null || context.LastPermanentLineCount == 0)
+                        context.FilteredLines = new List<LineRecord>
+                        {
+                            Capacity = _PermanentLines.Count
+                        };
                     // LastPermanentLineCount counts the source lines scanned, not the lines the
                     // filter accepted.
                     while (context.LastPermanentLineCount < _PermanentLines.Count)
@@ -409,8 +410,8 @@ namespace ZalmeZa.Building
                     context.TemporaryLines = _UncommittedLines.ArrayWhere(d => projectNameFilter.Accepts(d.Owner));
                 else
                     context.TemporaryLines = _UncommittedLines.ToArray();
-                foreach (var n in _UncommittedLines)
-                    log.Add(n);
+                if (context.TemporaryLines != null)
+                    log.AddRange(context.TemporaryLines);
                 return new GeneratedLogLines(log, firstChangedLine);
             }
         }
@@ -427,7 +428,8 @@ namespace ZalmeZa.Building
                 // Indexes below the permanent count resolve into the permanent or filtered list.
                 // Indexes above it are offset into the temporary lines. For example, a count of 10
                 // and index 12 gives TemporaryLines[2].
-                if (lineIndex < context.LastPermanentLineCount)
+                int permanentCount = context.FilteredLines?.Count ?? context.LastPermanentLineCount;
+                if (lineIndex < permanentCount)
                 {
                     var effectiveLines = context.FilteredLines ?? _PermanentLines;
                     if(lineIndex < effectiveLines.Count)
@@ -437,7 +439,7 @@ namespace ZalmeZa.Building
                 }
                 else
                 {
-                    var index = lineIndex - context.LastPermanentLineCount;
+                    var index = lineIndex - permanentCount;
                     if (context.TemporaryLines != null && index < context.TemporaryLines.Length)
                         return context.TemporaryLines[index];
                     else
