@@ -152,9 +152,9 @@ namespace ZalmeZa.Building
         public void Complete(CompletionStatus result)
         {
             _Completed = true;
-            // Only the Warning result counts as success when choosing which post-build links to
-            // show.
-            bool succeeded = result == CompletionStatus.Warning;
+            // Both the Success and Warning results count as success when choosing which
+            // post-build links to show.
+            bool succeeded = result == CompletionStatus.Success || result == CompletionStatus.Warning;
             lock (_RegisteredPostBuildLinks)
             {
                 ActivePostBuildLinks = _RegisteredPostBuildLinks.Where(d => d.ShouldRun(succeeded)).ToArray();
