@@ -174,7 +174,7 @@ namespace ZalmeZa.Commands
 				return null;
 
 			// Strips the prefix and its dash, so "p-vm" yields "vm". The "-vm-user" form written
-			// by GetURLQualifier does not reduce to "vm" here.
+			// by GetURLQualifier yields "vm-user" and is handled separately below.
 			id = id.Substring(linuxPrefix.Length + 1);
 			var loginAndHost = targetID.Substring(pos + 3);
 
@@ -183,11 +183,14 @@ namespace ZalmeZa.Commands
 				pos = loginAndHost.Length;
 
 			if(id == "lxss")
+			{
+				remotePath = loginAndHost.Substring(pos);
 				return new RemoteHostSettings
 				{
 					Transport = TransportType.LinuxSubsystem,
 					HostName = loginAndHost.Substring(0, pos),
 				};
+			}
 
 			else
 			{
@@ -211,6 +214,15 @@ namespace ZalmeZa.Commands
 						Transport = TransportType.ManagedVM,
 						UserName = parsedLogin.Key,
 						HostName = parsedLogin.Value
+					};
+				}
+				else if (id.StartsWith("vm-"))
+				{
+					return new RemoteHostSettings
+					{
+						Transport = TransportType.ManagedVM,
+						UserName = id.Substring(3),
+						HostName = loginAndHost.Substring(0, pos)
 					};
 				}
 				else if (id == "vagrant")
