@@ -325,7 +325,7 @@ namespace ZalmeZa.Debugging
 			SetValueText(null, false);
 			m_PinnedChildren.Clear();
 			m_Parent?.ExpressionBecameBound(this, IsBound);
-			Children.Clear();
+			DeleteChildren(0);
 			DetachFromExpressionStatus();
 			ExpressionIsStale = false;
 		}
@@ -788,7 +788,7 @@ namespace ZalmeZa.Debugging
 			// Live sources keep updating on their own, so they are not marked stale.
 			if (!((Source as IStatusFlags)?.IsLive ?? false))
 			{
-				ExpressionIsStale = false;
+				ExpressionIsStale = markAsObsolete;
 				if (!IsUsingLiveSource)
 					IsStale = m_NeedsReevaluation = true;
 			}
