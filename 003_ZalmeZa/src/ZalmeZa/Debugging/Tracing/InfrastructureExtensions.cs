@@ -36,7 +36,7 @@ namespace ZalmeZa.Debugging.Tracing
 
 			Dictionary<int, int> newIndices = new Dictionary<int, int>();
 			List<IndexedTraceField> newList = new List<IndexedTraceField>();
-			foreach (var indexCollection in dataViews.AppendSlow(search))
+			foreach (var indexCollection in (dataViews ?? new TraceIndexCollection[0]).AppendSlow(search))
 			{
 				if (indexCollection?.TraceIndexes != null)
 				{
@@ -69,7 +69,7 @@ namespace ZalmeZa.Debugging.Tracing
 
 			return new TraceDataViewState
 			{
-				DataViews = dataViews.OfType<TraceDataView>().ToArray(),
+				DataViews = dataViews?.OfType<TraceDataView>().ToArray(),
 				SearchIndexes = search,
 				IndexedFieldTable = newList.ToArray(),
 			};
