@@ -31,7 +31,7 @@ namespace ZalmeZa.Documents
 				else if (TargetID != null)
 					isCaseSensitive = PlatformInfo.CurrentPlatform != ReviewStage.UnixStyle;
 				else
-					isCaseSensitive = PlatformInfo.CurrentPlatform == ReviewStage.WindowsStyle;
+					isCaseSensitive = PlatformInfo.CurrentPlatform != ReviewStage.WindowsStyle;
 			}
 			IsCaseSensitive = isCaseSensitive.Value;
 		}
