@@ -116,7 +116,7 @@ public static class TraceNavigator
                 if (text != null)
                     return text;
 
-                string name = Source.TracepointRenamer2?.GetTracepointNameOverride(Tracepoint.LogicalTracepoint.Location);
+                string name = Tracepoint?.LogicalTracepoint == null ? null : Source.TracepointRenamer2?.GetTracepointNameOverride(Tracepoint.LogicalTracepoint.Location);
                 if (name != null)
                     return name;
 
