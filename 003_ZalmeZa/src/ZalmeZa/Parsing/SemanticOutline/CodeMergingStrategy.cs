@@ -5,6 +5,7 @@ namespace ZalmeZa.Parsing.SemanticOutline
     [XmlInclude(typeof(FallbackDiff))]
     [XmlInclude(typeof(InteractiveDiff))]
     [XmlInclude(typeof(AnnotatingSlicer))]
+    [XmlInclude(typeof(ProgressiveEditIntegration))]
     public abstract class CodeMergingStrategy
     {
         public class Simple : CodeMergingStrategy
