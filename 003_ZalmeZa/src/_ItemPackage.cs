@@ -48,6 +48,8 @@ public partial class AreaArchive : IDisposable
 
 		FilePath = fileName;
 		_stream = new FileStream(fileName, mode == BuildPhase.Overwrite ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+		try
+		{
 		_headerOffset = _stream.Position;
 
 		if (_stream.Length > 0)
@@ -92,6 +94,12 @@ public partial class AreaArchive : IDisposable
 		// read.
 		if (HasTailArea)
 			throw new Exception("The archive contains a tail area and cannot be edited using regular means");
+		}
+		catch
+		{
+			_stream.Dispose();
+			throw;
+		}
 	}
 
 	/// <summary>
