@@ -29,6 +29,18 @@ class OutlineBuilder
             // its index again equals Depth. Opener at 2 with count 6 takes entries 3 to 5.
             int firstChild = existing.Depth + 1;
             existing.Close(tag, Tags.Slice(firstChild, Tags.Count - firstChild).ToArray());
+            for (int i = Tags.Count - 1; i >= firstChild; i--)
+            {
+                string childName = Tags[i].ToString();
+                OpenTag open;
+                if (childName != null && LastTagOfName.TryGetValue(childName, out open) && open == Tags[i])
+                {
+                    if (open.Parent != null)
+                        LastTagOfName[childName] = open.Parent;
+                    else
+                        LastTagOfName.Remove(childName);
+                }
+            }
             Tags.RemoveRange(firstChild, Tags.Count - firstChild);
             var parent = existing.Parent;
             if (parent != null)
