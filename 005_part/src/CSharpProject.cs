@@ -257,13 +257,16 @@ public class CSharpProject : DockedEditorBase, IPortableProject, IDocument, IDis
 		public FolderNode GetOrAddFolder(string subpart)
 		{
 			FolderNode child;
-			if (!_ChildNodes.TryGetValue(subpart, out child))
+			lock (_ChildNodes)
 			{
-				child = new FolderNode(project, this, subpart);
-				_ChildNodes[subpart] = child;
-				// GetOrAddFolder does not take the _ChildNodes lock, even though GetChildren reads
-				// this dictionary under it.
-				children = null;
+				if (!_ChildNodes.TryGetValue(subpart, out child))
+				{
+					child = new FolderNode(project, this, subpart);
+					_ChildNodes[subpart] = child;
+					// GetOrAddFolder takes the _ChildNodes lock, as GetChildren reads this
+					// dictionary under it.
+					children = null;
+				}
 			}
 
 			return child;
