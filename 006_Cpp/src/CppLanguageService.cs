@@ -7,6 +7,7 @@ using System;
 public class CppLanguageService : VisualGdbLanguageService
 {
 	IDisposable _ProjectActivationWatcher;
+	bool _Disposed;
 	public CppLanguageService(VisualGdbLanguageServiceProps services)
 		:base(new ProjectDocument(services.Project, services.WorkspaceSettings, services.ConfigurationIndex, null), services.DocumentLifetimes, GetMainWindow(services), services.Project.GetServiceHost().GetSettings<CppLanguageServiceSettings>())
 	{
@@ -23,6 +24,8 @@ public class CppLanguageService : VisualGdbLanguageService
 	{
 		void ApplySettings()
 		{
+			if (_Disposed)
+				return;
 			// Before applying settings again, the previous watcher is disposed, so only one is
 			// active at a time.
 			DisposeHelper.Dispose(ref _ProjectActivationWatcher);
@@ -37,7 +40,8 @@ public class CppLanguageService : VisualGdbLanguageService
 
 	public override void Dispose()
 	{
-		// Only the watcher is released here; the change handler stays registered.
+		_Disposed = true;
+		// The change handler stays registered but applies nothing once the service is disposed.
 		DisposeHelper.Dispose(ref _ProjectActivationWatcher);
 		base.Dispose();
 	}
