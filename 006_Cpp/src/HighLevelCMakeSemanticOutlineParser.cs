@@ -91,9 +91,9 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 		for (int i = 0; i < allStatements.Length; i++)
 		{
 			var statement = allStatements[i];
-			// Name comparison is case-sensitive, so "FUNCTION" becomes a plain node. The end-name
-			// argument, by contrast, is compared without regard to case.
-			if (statement.Name == "function" || statement.Name == "macro")
+			// Name comparison ignores case, so "FUNCTION" is also a definition. The end-name
+			// argument is likewise compared without regard to case.
+			if (string.Equals(statement.Name, "function", StringComparison.OrdinalIgnoreCase) || string.Equals(statement.Name, "macro", StringComparison.OrdinalIgnoreCase))
 			{
 				string name = statement.Children.FirstOrDefault()?.ValueText;
 				int end = FindMatchingEnd(allStatements, i, name);
@@ -121,7 +121,7 @@ internal class CMakeReconstructedOutline : IReconstructedSemanticOutline, IVersi
 		for (int i = start + 1; i < statements.Length; i++)
 		{
 			var statement = statements[i];
-			if (statement.Name == endName)
+			if (string.Equals(statement.Name, endName, StringComparison.OrdinalIgnoreCase))
 			{
 				string endArgument = statement.Children.FirstOrDefault()?.ValueText;
 				if (endArgument == null || string.Equals(endArgument, name, StringComparison.OrdinalIgnoreCase))
