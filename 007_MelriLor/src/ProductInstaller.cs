@@ -180,13 +180,12 @@ static partial class ProductInstaller
                                 if (o != null)
                                 {
                                     o.DeleteValue(PS.ShellProgID, false);
-                                    // The extension key is removed only when OpenWithProgIds is
-                                    // left empty; a key that has no OpenWithProgIds at all is also
-                                    // removed.
-                                    canDelete = o.GetValueNames().Length == 0 && o.GetSubKeyNames().Length == 0;
+                                    // The extension key is removed only when no default handler
+                                    // remains and OpenWithProgIds is left empty or is missing.
+                                    canDelete = r.GetValue(null) == null && o.GetValueNames().Length == 0 && o.GetSubKeyNames().Length == 0;
                                 }
                                 else
-                                    canDelete = true;
+                                    canDelete = r.GetValue(null) == null;
                             }
                         }
                         if (canDelete)
