@@ -309,6 +309,7 @@ public class PipeServer : IDisposable
 
 	protected void ListenLoop()
 	{
+		var listening = false;
 		try
 		{
 			Thread.CurrentThread.Name = "Server thread";
@@ -325,6 +326,7 @@ public class PipeServer : IDisposable
 			try
 			{
 				new Thread(ListenLoop).Start();
+				listening = true;
 				if (newConnectionCreated != null)
 					newConnectionCreated(current);
 			}
@@ -339,6 +341,17 @@ public class PipeServer : IDisposable
 		catch
 		{
 			// expected exception when the last instance of this pipe closes
+			if (!disposed && !listening)
+			{
+				try
+				{
+					Interlocked.Exchange(ref currentPipe, ServerPipe.Create(pipeName, NativePipe.PipeDirection.InOut, allowMultipleInstances))?.Dispose();
+					new Thread(ListenLoop).Start();
+				}
+				catch
+				{
+				}
+			}
 		}
 	}
 
