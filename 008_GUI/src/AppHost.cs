@@ -131,8 +131,8 @@ public class AppHost : IVersioned
         try
         {
             _slotData.MarkActive(e);
-            // Here the event carries the window just pushed, tagged Inactive.
-            WindowChanged?.Invoke(this, new WindowEventArgs(e.Window, ActivationState.Inactive));
+            // Here the event carries the window just pushed, tagged Active.
+            WindowChanged?.Invoke(this, new WindowEventArgs(e.Window, ActivationState.Active));
         }
         catch
         { }
