@@ -85,7 +85,7 @@ public class BindingValueWriter
 		// Only a TypeConverter declared on the value's type is applied; a failed creation throws
 		// instead of returning false.
 		var converters = valueType?.GetCustomAttributes(typeof(TypeConverterAttribute), false)?.FirstOrDefault();
-		if (converters is TypeConverterAttribute conv)
+		if (converters is TypeConverterAttribute conv && !TargetProperty.PropertyType.IsAssignableFrom(valueType))
 		{	TypeConverter instance = Activator.CreateInstance(Type.GetType(conv.ConverterTypeName)) as TypeConverter;
 			if (instance == null)
 				throw new Exception("Failed to create a type converter for " + conv.ConverterTypeName);
