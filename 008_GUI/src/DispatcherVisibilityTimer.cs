@@ -8,6 +8,7 @@ public class DispatcherVisibilityTimer : IDisposable
 {
 	DispatcherTimer _pollingTimer;
 	private readonly Action _periodicFunction;
+	private bool _disposed;
 
 	public bool IsRunning
 	{
@@ -53,11 +54,12 @@ public class DispatcherVisibilityTimer : IDisposable
 	/// </summary>
 	public void Dispose()
 	{
+		_disposed = true;
 		IsRunning = false;
 	}
 
 	void OnVisibilityChanged(bool isVisible)
 	{
-		_pollingTimer.IsEnabled = isVisible;
+		_pollingTimer.IsEnabled = isVisible && !_disposed;
 	}
 }
