@@ -29,10 +29,12 @@ namespace Dravidor.GUI.Portable.Abstractions
         protected sealed override Visual GetVisualChild(int index) => Children[index];
         protected sealed override int VisualChildrenCount => Children.Count;
         /// <summary>
-        /// Asks for all of the available space. This is infinite when the parent does not limit the
-        /// size.
+        /// Asks for all of the available space, and for none along a dimension the parent does not
+        /// limit.
         /// </summary>
-        protected override Size MeasureOverride(Size availableSize) => availableSize;
+        protected override Size MeasureOverride(Size availableSize) => new Size(
+            double.IsInfinity(availableSize.Width) ? 0 : availableSize.Width,
+            double.IsInfinity(availableSize.Height) ? 0 : availableSize.Height);
 
         /// <summary>
         /// The hiding overloads are obsolete as errors so subclasses must go through Children and
@@ -61,7 +63,10 @@ namespace Dravidor.GUI.Portable.Abstractions
             public void Clear()
             {
                 foreach(var c in _VisualChildren)
+                {
                     _Control.RemoveVisualChild(c);
+                    _Control.RemoveLogicalChild(c);
+                }
                 _VisualChildren.Clear();
             }
 
@@ -69,6 +74,7 @@ namespace Dravidor.GUI.Portable.Abstractions
             {
                 _VisualChildren.Remove(a);
                 _Control.RemoveVisualChild(a);
+                _Control.RemoveLogicalChild(a);
             }
 
             public void RemoveAll<TRem>(HashSet<TRem> items)
@@ -78,7 +84,10 @@ namespace Dravidor.GUI.Portable.Abstractions
                 // the visual tree, including items that were never children.
                 _VisualChildren.RemoveAll(a => a is TRem r && items.Contains(r));
                 foreach(var m in items)
+                {
                     _Control.RemoveVisualChild(m);
+                    _Control.RemoveLogicalChild(m);
+                }
             }
 
 
@@ -106,7 +115,10 @@ namespace Dravidor.GUI.Portable.Abstractions
                 // The visual tree is detached first while the indexes are still valid; the list is
                 // cut afterward.
                 for(int i = 0; i < count; i++)
+                {
                     _Control.RemoveVisualChild(_VisualChildren[index + i]);
+                    _Control.RemoveLogicalChild(_VisualChildren[index + i]);
+                }
                 _VisualChildren.RemoveRange(index, count);
             }
 
