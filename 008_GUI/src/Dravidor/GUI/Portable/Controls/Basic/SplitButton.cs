@@ -171,9 +171,11 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 				else if (dropDown is UIElement elt)
 				{
 					Popup mainPopup;
+					ContentControl wrapper = null;
 					if (shouldWrap)
 					{
-						var border = new Border { Child = new ContentControl { Content = elt } };
+						wrapper = new ContentControl { Content = elt };
+						var border = new Border { Child = wrapper };
 						mainPopup = new Popup { Child = border };
 						if (TrimPopupPadding)
 							border.Padding = new Thickness(0, 0, 0, 0);
@@ -192,6 +194,8 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 						// Detaching the child lets the same DropDown element be placed in a fresh
 						// popup next time, since an element can have only one parent.
 						mainPopup.Child = null;
+						if (wrapper != null)
+							wrapper.Content = null;
 						OnDropDownClosed();
 					};
 					// Handlers receive the ContextMenu or the Popup, not the DropDown content
