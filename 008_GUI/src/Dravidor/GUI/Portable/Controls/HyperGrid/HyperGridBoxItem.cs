@@ -221,9 +221,9 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 		protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
 		{
-			// Background is painted in OnRender and not through a template, so a change must force
-			// a redraw. Margin and Padding feed MeasureOverride.
-			if (e.Property == BackgroundProperty)
+			// Background and borders are painted in OnRender and not through a template, so a change
+			// must force a redraw. Margin and Padding feed MeasureOverride.
+			if (e.Property == BackgroundProperty || e.Property == BorderBrushProperty || e.Property == BorderThicknessProperty)
 				InvalidateVisual();
 			else if(e.Property == MarginProperty || e.Property == PaddingProperty)
 				InvalidateMeasure();
