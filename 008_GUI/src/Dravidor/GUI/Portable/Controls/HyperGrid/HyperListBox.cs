@@ -1468,7 +1468,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				else if (e.ActionType == ScrollBarAction.MouseWheelForward)
 					PanViewport(-e.MouseWheelDelta / 40.0);
 				else if (e.ActionType == ScrollBarAction.MouseWheelBack)
-					PanViewport(e.MouseWheelDelta);
+					PanViewport(e.MouseWheelDelta / 40.0);
 				else
 					return;
 				e.IsHandled = true;
