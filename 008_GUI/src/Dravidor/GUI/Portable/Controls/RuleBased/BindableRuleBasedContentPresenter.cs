@@ -19,9 +19,9 @@ namespace Dravidor.GUI.Portable.Controls.RuleBased
 			base.OnPropertyChanged(e);
 			if (BindableTemplatesProperty.IsProperty(e.Property))
 			{
-				// A null or non-matching value leaves DataTemplates null, and template selection
-				// would then fail while enumerating.
-				DataTemplates = e.NewValue as ConditionalDataTemplateCollection;
+				// A null or non-matching value leaves DataTemplates empty, so template selection
+				// still has a collection to enumerate.
+				DataTemplates = e.NewValue as ConditionalDataTemplateCollection ?? new ConditionalDataTemplateCollection();
 				// A new selector instance makes WPF select the template again for the current
 				// content.
 				ContentTemplateSelector = new SimpleRuleBasedSelector(this);
