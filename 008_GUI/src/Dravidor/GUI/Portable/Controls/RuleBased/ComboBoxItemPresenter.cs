@@ -11,9 +11,9 @@ namespace Dravidor.GUI.Portable.Controls.RuleBased
 	{
 		public ComboBoxItemPresenter()
 		{
-			// An empty Binding makes the ContentTemplate follow the DataContext; the selector from
+			// An empty Binding makes the Content follow the DataContext; the selector from
 			// the base constructor picks the template.
-			this.SetBinding(ContentTemplateProperty, new Binding());
+			this.SetBinding(ContentProperty, new Binding());
 		}
 
 		public DataTemplate SelectionBoxTemplate { get; set; }
