@@ -119,7 +119,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 			}
 
 			foreach (var b in _Blocks)
-				b.Y = Math.Round((b.Text.Height - maxHeight) / 2);
+				b.Y = Math.Round((maxHeight - b.Text.Height) / 2);
 
 			return new Size(pos, maxHeight);
 		}
