@@ -122,7 +122,11 @@ namespace Dravidor.GUI.Portable.Controls.Status
 				get { return _Progress; }
 				set
 				{
+					if (_ShowDetails)
+						_Progress?.SetLogSink(null);
 					_Progress = value;
+					if (_ShowDetails)
+						_Progress?.SetLogSink(this);
 					OnPropertyChanged(nameof(Progress));
 				}
 			}
