@@ -156,9 +156,9 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 						RawValue = ulong.Parse(value, ns) * (uint)multiplier; break;
 					case TargetType.Int:
 					default:
-						// Int parsing rejects values above int.MaxValue, so int targets reject
-						// "2G"; the parse exceptions are shown as ErrorText by the controller.
-						RawValue = int.Parse(value, ns) * multiplier; break;
+						// The checked product rejects values above int.MaxValue, so int targets
+						// reject "2G"; the exceptions are shown as ErrorText by the controller.
+						RawValue = checked(int.Parse(value, ns) * multiplier); break;
 				}
 			}
 
