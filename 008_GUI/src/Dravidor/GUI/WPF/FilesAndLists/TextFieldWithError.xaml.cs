@@ -90,7 +90,11 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 					value = Convert.ChangeType(Controller.Text, bindingValue.TargetProperty.PropertyType);
 
 
-				bindingValue.TrySetValue(value);
+				if (!bindingValue.TrySetValue(value))
+				{
+					Controller.ErrorText = "The value could not be stored.";
+					return;
+				}
 
 				// Reached only when conversion and the write both succeed; any exception leaves
 				// its message in ErrorText instead.
