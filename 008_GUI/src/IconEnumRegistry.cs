@@ -67,7 +67,7 @@ public class IconEnumRegistry
 
 	public bool HasAnyValues
 	{
-		get => _ContainersByEnumerationType.Values.Any(c => c.HasValues);
+		get => _ContainersByEnumerationType.Values.Any(c => c != null && c.HasValues);
 	}
 
 	VirtualFolder _IconFolder = new VirtualFolder((string)null);
@@ -95,9 +95,9 @@ public class IconEnumRegistry
 		readonly int _ForcedSize;
 
 		/// <summary>
-		/// Reports true when at least one member is still undefined.
+		/// Reports true when at least one member has a defined value.
 		/// </summary>
-		public bool HasValues => _Items.Any(item => item?.IsUndefined ?? false);
+		public bool HasValues => _Items.Any(item => item != null && !item.IsUndefined);
 
 		CompactArray<GeometryNode> _Items = new CompactArray<GeometryNode>(1024, 4, 3);
 
