@@ -105,7 +105,7 @@ public class IconProvider : IRuleLookup
 
 	public bool HasRules
 	{
-		get => _CachesByEnumerationType.Values.Any(c => c.HasValues);
+		get => _CachesByEnumerationType.Values.Any(c => c != null && c.HasValues);
 	}
 
 	public void LoadTreeFile(string fileName)
@@ -182,9 +182,9 @@ public class IconProvider : IRuleLookup
 		public readonly RuleBasedIconPackDefinition source;
 
 		/// <summary>
-		/// Reports true when at least one member is still undefined.
+		/// Reports true when at least one member has a defined value.
 		/// </summary>
-		public bool HasValues => _Items.Any(item => item?.IsUndefined ?? false);
+		public bool HasValues => _Items.Any(item => item != null && !item.IsUndefined);
 
 		CompactArray<EnumRuleNode> _Items = new CompactArray<EnumRuleNode>(1024, 4, 3);
 
