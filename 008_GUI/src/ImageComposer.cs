@@ -21,8 +21,8 @@ public class ImageComposer
 		DrawingVisual drawingVisual = new DrawingVisual();
 		using (DrawingContext drawingContext = drawingVisual.RenderOpen())
 		{
-			drawingContext.DrawImage(ss1, new Rect(0, 0, ss1.PixelWidth, ss1.PixelHeight));
-			drawingContext.DrawImage(ss2, new Rect(0, 0, ss2.PixelWidth, ss2.PixelHeight));
+			drawingContext.DrawImage(ss1, new Rect(0, 0, ss1.PixelWidth * 96.0 / ss1.DpiX, ss1.PixelHeight * 96.0 / ss1.DpiY));
+			drawingContext.DrawImage(ss2, new Rect(0, 0, ss2.PixelWidth * 96.0 / ss1.DpiX, ss2.PixelHeight * 96.0 / ss1.DpiY));
 		}
 		// The result has the back image's size and DPI, so any part of the front image beyond it
 		// is clipped.
