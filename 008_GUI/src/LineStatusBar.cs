@@ -221,9 +221,9 @@ public class LineStatusBar : PortableSimpleControlWithChildren, ILayoutNodeWithD
 					case DiffLineStatus.Multiple:
 						int gap = 2;
 						// Vertically centres a plus of height size, a gap and a stroke; with
-						// height 20, size 10, thickness 2 and gap 2, top is 3. This value is
-						// measured from 0, not from _Rect.Top.
-						int top = (int)(_Rect.Height - size - thickness - gap) / 2;
+						// height 20, size 10, thickness 2 and gap 2, top is 3 below _Rect.Top.
+						// This value is offset by _Rect.Top.
+						int top = (int)_Rect.Top + (int)(_Rect.Height - size - thickness - gap) / 2;
 						drawingContext.DrawLine(pen, new Point(_Rect.Left, top + size / 2), new Point(_Rect.Right, top + size / 2));
 						drawingContext.DrawLine(pen, new Point(centerX, top), new Point(centerX, top + size));
 						pen = new Pen(_Brushes?.GetBrush(DiffLineStatus.Removed), thickness);
