@@ -11,6 +11,7 @@ using System.Windows.Media;
 public class MessageLog
 {
     private List<LogEntry> _entries = new List<LogEntry>();
+    private int _clears;
 
     public MessageLog()
     { }
@@ -56,6 +57,7 @@ public class MessageLog
         lock (_entries)
         {
             _entries.Clear();
+            _clears++;
         }
         Changed?.Invoke(this, EventArgs.Empty);
     }
@@ -96,6 +98,7 @@ public class MessageLog
     {
         private MessageLog consoleModel;
         private int outLinesSinceLastExtraction;
+        private int seenClears;
 
         public LogCursor(MessageLog consoleModel)
         {
@@ -106,9 +109,13 @@ public class MessageLog
         {
             lock (consoleModel._entries)
             {
+                if (seenClears != consoleModel._clears)
+                {
+                    seenClears = consoleModel._clears;
+                    outLinesSinceLastExtraction = 0;
+                }
                 LogEntry[] newLines = Enumerable.ToArray(Enumerable.Skip(consoleModel._entries, outLinesSinceLastExtraction));
-                // After Clear the count goes back to 0, but entries added later are still skipped
-                // until the count passes the old position.
+                // After Clear the cursor starts again from the first entry.
                 outLinesSinceLastExtraction = consoleModel._entries.Count;
                 return newLines;
             }
