@@ -58,15 +58,15 @@ public class StickyWindowHelper : AppHost
 	}
 
 	/// <summary>
-	/// Both branches apply the Win32 owner workaround before the base shows the window. The style
-	/// branch only reads the attached mode and discards it.
+	/// The style branch applies the attached workaround mode, and the other branch applies the
+	/// Win32 owner workaround, before the base shows the window.
 	/// </summary>
 	public override Nullable<bool> ShowWindow(System.Windows.Window window)
 	{
 		if (window.Style != null)
 		{
-			WindowOrderWorkaround.GetWorkaroundMode(window);
-			(GetWindowEntry(window) as OwnerWindowHandler)?.ApplyOwnerWorkaround(WindowOrderWorkaroundMode.Win32);
+			var mode = WindowOrderWorkaround.GetWorkaroundMode(window);
+			(GetWindowEntry(window) as OwnerWindowHandler)?.ApplyOwnerWorkaround(mode);
 		}
 		else
 			(GetWindowEntry(window) as OwnerWindowHandler)?.ApplyOwnerWorkaround(WindowOrderWorkaroundMode.Win32);
