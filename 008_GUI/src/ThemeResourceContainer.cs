@@ -286,5 +286,7 @@ public class ThemeResourceContainer : BoundSettingContainerBase, ISettingMarker,
 			foreach (var item in cls.EnumerateItems())
 				(item as IRefreshable)?.Refresh();
 		}
+		foreach (var item in new ThemeKeysContainer(this, typeof(Dravidor.GUI.Portable.CommonThemeKeys.Fonts)).EnumerateItems())
+			(item as IRefreshable)?.Refresh();
 	}
 }
