@@ -22,7 +22,7 @@ public class UtilizationBar : FrameworkElement
         DependencyProperty.Register("RedDeltaBrush", typeof(Brush), typeof(UtilizationBar), new PropertyMetadata(Brushes.Red));
 
     public static readonly DependencyProperty BarBackgroundProperty =
-        DependencyProperty.Register("Background", typeof(Brush), typeof(UtilizationBar));
+        DependencyProperty.Register("BarBackground", typeof(Brush), typeof(UtilizationBar));
 
     public static readonly DependencyProperty GreenDeltaBrushProperty =
         DependencyProperty.Register("GreenDeltaBrush", typeof(Brush), typeof(UtilizationBar), new PropertyMetadata(Brushes.Green));
