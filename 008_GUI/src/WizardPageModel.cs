@@ -343,8 +343,8 @@ public class WizardViewModel : NotifyPropertyChangedImpl
 
 		bool canRunWholeWizard = hasErrors || hasUncheckedPages;
 
-		if (this.SelectedPage.IsBusy())
-			canRunWholeWizard = false;
+		if (this.SelectedPage != null && this.SelectedPage.IsBusy())
+			canRunWholeWizard = true;
 
 		PrevEnabled = !first;
 		// Both are reset first, so property change notifications fire even when the final values
