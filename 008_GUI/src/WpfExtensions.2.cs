@@ -90,6 +90,8 @@ public static class WpfExtensions
 	/// </summary>
 	public static Rect InflateBy(this Rect r, double dx, double dy)
 	{
+		if(r.IsEmpty)
+			return r;
 		r.Inflate(dx, dy);
 		return r;
 	}
