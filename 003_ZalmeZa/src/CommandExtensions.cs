@@ -55,7 +55,7 @@ public static class CommandExtensions
     public static void RunCommand(this IScheduler scheduler, ShellCommand command, IPersistableEntry session, Func<string, ProgressInfo> progressParser = null, bool echoOutput = false, Action<MessageKind3, string> externalLineHandler = null)
     {
         double? progress = null;
-        session.Kind.AppendLog(command.Command, RetryMode.Never);
+        session.Kind?.AppendLog(command.Command, RetryMode.Never);
 
         IStreamChannel channel = scheduler.Schedule(command, NodeFlags.ReadOnly);
         ((ISubscribable)session).Subscribe(channel.KillIfRunning, false);
