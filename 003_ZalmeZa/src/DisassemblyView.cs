@@ -1032,6 +1032,9 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
                     return true;
                 }
                 operation.Completed += OnCompleted;
+                // The operation may have finished while the handler was being attached.
+                if (operation.IsCompleted)
+                    OnCompleted(operation, EventArgs.Empty);
                 return false;
             }
 
