@@ -81,13 +81,26 @@ namespace MelriLor.Tests.Part003b
 			}
 		}
 
+		class CommentFilter : IReaderState
+		{
+			public int Position => 0;
+			public void Read(ref string text, ref ViewOptions2 options)
+			{
+				if (text.StartsWith("#"))
+					text = null;
+			}
+		}
+
 		[Fact]
 		public void PanesDisassemblyTreeAndCompletionShowWhatTheirSourcesGive()
 		{
 			var coordinator = new RecordingCoordinator();
 			using (var session = new BuildOutputSession(coordinator, null))
 			{
+				session.AddLineFilter(new CommentFilter());
 				session.AddLine("make: Entering directory\r\n");
+				// A line the filter drops is not stored.
+				session.AddLine("# generated");
 				session.AddLine("main.c: undefined reference", OutputLineType.Error);
 				session.CompleteBuild(VirtualProjectBuildType.Build, false);
 			}
