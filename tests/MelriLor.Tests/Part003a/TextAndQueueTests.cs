@@ -75,6 +75,19 @@ namespace MelriLor.Tests.Part003a
 				Assert.Equal(Enumerable.Range(1, 10), received);
 			}
 
+			// An item that TryEnqueue adds past the limit takes no slot, so dequeuing it frees none.
+			var bounded = new BlockingQueue<int>(1);
+			bounded.TryEnqueue(1);
+			bounded.TryEnqueue(2);
+			bounded.Dequeue();
+			bounded.Dequeue();
+			bounded.Enqueue(3);
+			var producer = new Thread(() => bounded.Enqueue(4));
+			producer.Start();
+			Assert.False(producer.Join(200));
+			Assert.Equal(3, bounded.Dequeue());
+			Assert.True(producer.Join(5000));
+
 			var closed = new BlockingQueue<string>(1);
 			closed.Shutdown();
 			Assert.Throws<QueueShutdownException>(() => closed.Dequeue(1000));
