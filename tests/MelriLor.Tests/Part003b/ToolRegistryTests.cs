@@ -71,7 +71,9 @@ namespace MelriLor.Tests.Part003b
 			((IToolCallSink<Session>)tools.Query(failing)).Handle(session);
 			Assert.StartsWith("***", failing.Reply);
 
-			var open = (OpenFile)tools.Query(Call("{\"function\":{\"name\":\"openfile\",\"arguments\":{\"Path\":\"a.c\",\"Preview\":true}}}"));
+			var openCall = Call("{\"function\":{\"name\":\"openfile\",\"arguments\":{\"Path\":\"a.c\",\"Preview\":true}}}");
+			var open = (OpenFile)tools.Query(openCall);
+			Assert.Equal("openfile(Path=a.c, Preview=true)", openCall.FormatCall());
 			Assert.Equal("a.c", open.Path);
 			Assert.True(open.Preview);
 			Assert.Null(tools.Query(Call("{\"function\":{\"name\":\"Code_Skipped\"}}")));
