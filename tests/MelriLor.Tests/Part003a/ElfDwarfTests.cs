@@ -11,7 +11,7 @@ namespace MelriLor.Tests.Part003a
 	{
 		const string MainSource = @"#include <stdio.h>
 
-int counter;
+extern int counter; int counter;
 
 int add(int a, int b)
 {
@@ -128,6 +128,9 @@ void _start(void)
 		public void ElfAndDwarfGiveSectionsSymbolsUnitsFunctionsLinesAndFrameRules()
 		{
 			AssertReads(executable, "prog.c", false, 2, 5, 8);
+			// The declaration of counter comes before the definition that refers to it, and is merged into it.
+			using (var file = new DwarfElfFile(executable))
+				Assert.Single(BuildTable(file, ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Modified).Dwarf.Units[0].Entries, e => e.ToString() == "counter");
 		}
 
 		/// <summary>
