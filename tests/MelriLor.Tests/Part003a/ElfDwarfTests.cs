@@ -84,6 +84,9 @@ void _start(void)
 				Assert.Contains(".text", sectionNames);
 				Assert.Contains(".debug_info", sectionNames);
 				Assert.Contains(".debug_frame", sectionNames);
+				// A read past the end of a section gives only the section's bytes.
+				using (var abbrev = file.GetSectionStream(".debug_abbrev"))
+					Assert.Equal(abbrev.Length, abbrev.Read(new byte[abbrev.Length + 16], 0, (int)abbrev.Length + 16));
 
 				ElfSymbol add = file.GetSymbols(SymbolFilter.Default).Single(s => s.Name == "add");
 				Assert.NotEqual(0UL, add.Size);
