@@ -52,6 +52,12 @@ namespace MelriLor.Tests.Part003b
 
 				AuthorizedKeys.RemoveKey(session, key.GetPublicBlob());
 				Assert.False(AuthorizedKeys.IsKeyAuthorized(session, key.GetPublicBlob()));
+
+				// A key stored without a comment is found and removed alike.
+				AuthorizedKeys.AppendKey(session, key.FormatAuthorizedKey("").TrimEnd());
+				Assert.True(AuthorizedKeys.IsKeyAuthorized(session, key.GetPublicBlob()));
+				AuthorizedKeys.RemoveKey(session, key.GetPublicBlob());
+				Assert.False(AuthorizedKeys.IsKeyAuthorized(session, key.GetPublicBlob()));
 			}
 		}
 
