@@ -22,7 +22,7 @@ namespace MelriLor.Tests.Part003b
 		[Fact]
 		public void TarEngineUploadsTheFolderThenOnlyWhatChanged()
 		{
-			string local = Path.Combine(_Server.Folder, "tar-local"), remote = Path.Combine(_Server.Folder, "tar-remote");
+			string local = Path.Combine(_Server.Folder, "tar-local"), remote = Path.Combine(_Server.Folder, "tar$remote");
 			Directory.CreateDirectory(Path.Combine(local, "src"));
 			File.WriteAllText(Path.Combine(local, "readme.txt"), "top");
 			File.WriteAllText(Path.Combine(local, "src", "main.c"), "int main() { return 0; }\n");
@@ -45,16 +45,16 @@ namespace MelriLor.Tests.Part003b
 				Assert.False(File.Exists(Path.Combine(remote, "src", "main.o")));
 
 				// Again with the remote listing compared by size and time: only the changed file goes,
-				// and a file that is only on the server is removed.
+				// and a file that is only on the server is removed, under a folder whose name holds a $.
 				File.WriteAllText(Path.Combine(local, "readme.txt"), "changed");
-				File.WriteAllText(Path.Combine(remote, "stale.txt"), "old");
+				File.WriteAllText(Path.Combine(remote, "src", "stale.txt"), "old");
 				record.OverwriteTrigger = QuickSyncOverwriteTrigger.Stat;
 				record.Options |= ExpressionOptions.Hex;
 				stats = new RemoteSynchronizer(null) { InstallMode = RemoteSynchronizer.AgentInstallMode.ForceAgent }.Synchronize(session, record, this);
 				Assert.Equal(1, stats.FilesCopied);
 				Assert.Equal(1, stats.FilesUpToDate);
 				Assert.Equal("changed", File.ReadAllText(Path.Combine(remote, "readme.txt")));
-				Assert.False(File.Exists(Path.Combine(remote, "stale.txt")));
+				Assert.False(File.Exists(Path.Combine(remote, "src", "stale.txt")));
 			}
 			Assert.Empty(_Warnings);
 		}
