@@ -107,7 +107,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                     if (streamType == 1)
                     {
                         foreach (var line in stderrConverter.Append(buf, offset, length))
-                            events.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
+                            events?.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
                     }
                 };
                 // Set before stdout is read, so the stderr handler is in place for the whole run.
@@ -134,7 +134,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
         }
         catch (Exception ex)
         {
-            events.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.RemoteCommandFailed, cmd, 0), Cause = ex });
+            events?.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.RemoteCommandFailed, cmd, 0), Cause = ex });
             return null;
         }
     }
