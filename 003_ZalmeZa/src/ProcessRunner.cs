@@ -173,7 +173,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 		{
 			try
 			{
-				RaiseLineReceived(MessageKind3.Error, e.Data);
+				RaiseLineReceived(MessageKind3.Normal, e.Data);
 			}
 			catch { }
 		}
@@ -185,7 +185,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 		{
 			try
 			{
-				RaiseLineReceived(MessageKind3.Normal, e.Data);
+				RaiseLineReceived(MessageKind3.Error, e.Data);
 			}
 			catch { }
 		}
