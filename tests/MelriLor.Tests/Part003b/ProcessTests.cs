@@ -63,7 +63,7 @@ namespace MelriLor.Tests.Part003b
 		{
 			var channel = new ProcessRunner2().Schedule(new ShellCommand("trap 'exit 5' INT; echo ready; while true; do sleep 0.1; done", null, null));
 			var ready = new System.Threading.ManualResetEvent(false);
-			channel.DataReceived += (sender, e) => { if (e is ProcessEventArgs.OutputDataEventArgs) ready.Set(); };
+			channel.DataReceived += (sender, e) => { if (e is ProcessEventArgs.OutputDataEventArgs data && data.Channel == MessageKind3.Stdout) ready.Set(); };
 			channel.Reset();
 			Assert.True(ready.WaitOne(5000));
 			Assert.True(channel.MoveNext());
