@@ -92,6 +92,8 @@ namespace MelriLor.Tests.Part003b
 
 			File.WriteAllLines(file, new[] { "A:", "  x = 1", " y = 2" });
 			Assert.Throws<ThemeParseException>(() => SettingsTree.Load(file));
+			File.WriteAllLines(file, new[] { "A:", "\tB:", "C = 1" });
+			Assert.Equal("1", new SettingsTree.SettingLinkResolver(SettingsTree.Load(file)).Resolve("C"));
 		}
 
 		public class Record
@@ -110,12 +112,16 @@ namespace MelriLor.Tests.Part003b
 
 			IStreamProvider store = new VersionedFileStore(Path.Combine(root, "v", "data"));
 			Assert.Null(store.OpenStream(7, SpinMode.None));
+			// A failed earlier write left a longer temporary file behind.
+			Directory.CreateDirectory(Path.Combine(root, "v"));
+			File.WriteAllText(Path.Combine(root, "v", "data.007t"), "left by a failed write");
 			foreach (var text in new[] { "first version", "second" })
 			{
 				store.Open(7);
 				using (var writer = new StreamWriter(store.OpenStream(7, SpinMode.Spin)))
 					writer.Write(text);
 				store.Close(7);
+				Assert.Equal(text, File.ReadAllText(Path.Combine(root, "v", "data.007")));
 			}
 			using (var reader = new StreamReader(store.OpenStream(7, SpinMode.None)))
 				Assert.Equal("second", reader.ReadToEnd());
