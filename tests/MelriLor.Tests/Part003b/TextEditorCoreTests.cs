@@ -33,7 +33,7 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("intx a;\nintx a;\nint b;", text.Text);
 			Assert.Equal(new SourceCoordinates(2, 4), anchor.Position);
 
-			Key(target, PortableKeyCode.Z, PortableKeyModifiers.Control);
+			Assert.True(Key(target, PortableKeyCode.Z, PortableKeyModifiers.Control));
 			Assert.Equal("intx a;\nint b;", text.Text);
 			Assert.Equal(new SourceCoordinates(1, 4), anchor.Position);
 			Key(target, PortableKeyCode.Z, PortableKeyModifiers.Control);
