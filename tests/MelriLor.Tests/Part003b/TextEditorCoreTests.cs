@@ -1,3 +1,4 @@
+using System.Linq;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Editor;
 using ZalmeZa.Editor.Coordinates;
@@ -10,6 +11,11 @@ namespace MelriLor.Tests.Part003b
 		class TextClipboard : INamedItem2
 		{
 			public string Title { get; set; }
+		}
+
+		class LockedMark : IAnchorAnnotation, ILockable
+		{
+			public bool IsLocked => true;
 		}
 
 		static bool Key(EditorCommandTarget target, PortableKeyCode key, PortableKeyModifiers modifiers = PortableKeyModifiers.None) => KeyboardHandler.TryHandleKey(new KeyPress(modifiers, key), target);
@@ -42,6 +48,24 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("int a;\nint b;", text.Text);
 			Key(target, PortableKeyCode.Z, PortableKeyModifiers.Control | PortableKeyModifiers.Shift);
 			Assert.Equal("intxy a;\nint b;", text.Text);
+		}
+
+		[Fact]
+		public void LockedAnchorsSplitTheLineAtEachOffsetThroughEditsAndRetokenizing()
+		{
+			var text = new TextDocument("abcdefgh");
+			var editor = new EditorDocument(null, text, true, null, null);
+			var target = new EditorCommandTarget(editor, editor.Presenter, null, new TextClipboard(), null);
+			editor.CreateAnchorCore(new SourceCoordinates(0, 2), SelectionMode.None, new LockedMark());
+			var line = (PageCache.SourceLine)editor.CreateAnchorCore(new SourceCoordinates(0, 5), SelectionMode.None, new LockedMark()).Line;
+
+			editor.Editor2.Caret = new SourceCoordinates(0, 0);
+			target.Editing.ProcessTypedText(null, "x");
+			var segments = line.GetElements();
+			Assert.Equal(new[] { 3, 3, 3 }, segments.Select(s => s.Index));
+			Assert.True(segments.Contains(segments[2]));
+			editor.Clear();
+			Assert.Equal(new[] { 3, 3, 3 }, line.GetElements().Select(s => s.Index));
 		}
 	}
 }
