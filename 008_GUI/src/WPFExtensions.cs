@@ -66,6 +66,7 @@ public class TooltipHoverController : IDisposable
 	private int _DelayMs;
 	private int _ToleranceDistance;
 	private DateTime _LastDirectionChange;
+	private IDisposable _VisibilityMonitor;
 
 	public int InitialShowDelay => ToolTipService.GetInitialShowDelay(_Owner);
 	bool _IsOnSameDirection = true;
@@ -78,7 +79,7 @@ public class TooltipHoverController : IDisposable
 		// The hover timer runs only while the owner is visible, and OnVisibilityChanged keeps it
 		// that way.
 		_HoverTimer = new DispatcherTimerAdapter(CalculateTimerIntervalForDelay(_DelayMs), OnTimerTick, _Owner.IsVisible, null, null);
-		PortableSimpleControl.MonitorVisibility(_Owner, OnVisibilityChanged);
+		_VisibilityMonitor = PortableSimpleControl.MonitorVisibility(_Owner, OnVisibilityChanged);
 	}
 
 	/// <summary>
@@ -226,6 +227,7 @@ public class TooltipHoverController : IDisposable
 	public void Dispose()
 	{	_Owner.PreviewMouseMove -= OnOwnerMouseMove;
 		_Owner.PreviewMouseDown -= _Owner_PreviewMouseDown;
+		_VisibilityMonitor.Dispose();
 
 		_HoverTimer?.Stop();
 		_DelayedHoverTimer?.Stop();
