@@ -24,6 +24,7 @@ public class MessageLog2
     }
 
     private List<LogEntry> _LogEntries = new List<LogEntry>();
+    private int _Clears;
 
     public int Count => _LogEntries.Count;
 
@@ -78,7 +79,10 @@ public class MessageLog2
     public void Clear()
     {
         lock (_LogEntries)
+        {
             _LogEntries.Clear();
+            _Clears++;
+        }
 
         Changed?.Invoke(this, EventArgs.Empty);
     }
@@ -118,6 +122,7 @@ public class MessageLog2
     {
         private MessageLog2 _Log;
         private int _FirstUnreadIndex;
+        private int _SeenClears;
 
         public NewEntriesReader(MessageLog2 log)
         {
@@ -130,8 +135,12 @@ public class MessageLog2
             {
                 // Taking the entries and moving the position under one lock means an entry
                 // appended at the same moment is either returned now or on the next call, never
-                // lost or returned twice. After Clear the saved position can exceed Count, and
-                // Skip then returns nothing until the log grows past it.
+                // lost or returned twice. After Clear the reader starts again from the first entry.
+                if (_SeenClears != _Log._Clears)
+                {
+                    _SeenClears = _Log._Clears;
+                    _FirstUnreadIndex = 0;
+                }
                 var result = _Log._LogEntries.Skip(_FirstUnreadIndex).ToArray();
                 _FirstUnreadIndex = _Log._LogEntries.Count;
                 return result;
