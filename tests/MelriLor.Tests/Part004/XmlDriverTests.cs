@@ -29,6 +29,9 @@ namespace MelriLor.Tests.Part004
 			Assert.Equal("root", root.Name.PrimaryName);
 			Assert.Equal((0, 6), (root.EntireRange.InclusiveStart.Line, root.EntireRange.ExclusiveEnd.Line));
 			Assert.Equal(new[] { ("item", 3, 3), ("item", 4, 5) }, root.ChildNodes.Select(n => (n.Name.PrimaryName, n.EntireRange.InclusiveStart.Line, n.EntireRange.ExclusiveEnd.Line)));
+
+			var mixed = driver.OutlineParser.ComputeSemanticOutline(new LocatedReference("<r>\n<a><b>\n</a>\n</b>\n</r>", 0), null).TopLevelNodes.Single();
+			Assert.Equal("a", mixed.ChildNodes[0].Name.PrimaryName);
 		}
 	}
 }
