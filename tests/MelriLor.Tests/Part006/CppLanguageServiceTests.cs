@@ -21,6 +21,8 @@ namespace MelriLor.Tests.Part006
 			Assert.Same(changed, indexer.CurrentSettings);
 			((IDisposable)service).Dispose();
 			Assert.Null(indexer.CurrentSettings);
+			project.GetServiceHost().GetSettings<CppLanguageServiceSettings>().Set(new CppLanguageServiceSettings());
+			Assert.Null(indexer.CurrentSettings);
 		}
 
 		[Fact]
