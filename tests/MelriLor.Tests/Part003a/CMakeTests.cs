@@ -44,6 +44,11 @@ namespace MelriLor.Tests.Part003a
 			var single = new CMakeNode.NodeWriter(commands[2].DetectStyle());
 			commands[2].Write(single);
 			Assert.Equal(new[] { lines[4] }, single.GetLines());
+
+			var empty = parser.EnumerateFileCommands("CMakeLists.txt", new[] { "set(A \"\" B)" }).Single();
+			var kept = new CMakeNode.NodeWriter(empty.DetectStyle());
+			empty.Write(kept);
+			Assert.Equal(new[] { "set(A \"\" B)" }, kept.GetLines());
 		}
 
 		[Fact]
