@@ -71,6 +71,10 @@ namespace MelriLor.Tests.Part003a
 				script.Command("add_definitions(-DWIN)");
 
 			Assert.Equal("set(SOURCES a.c \"my file.c\" \"\")\nif(WIN32)\n\tadd_definitions(-DWIN)\nendif()\n", script.ReadText().Replace("\r\n", "\n"));
+
+			var paths = new CMakeScriptWriter();
+			paths.SetVariable("DIRS", new[] { @"C:\My Apps\", @"C:\src" });
+			Assert.Equal(@"set(DIRS ""C:\\My Apps\\"" C:\\src)", paths.ReadText().TrimEnd());
 		}
 
 		[Fact]
