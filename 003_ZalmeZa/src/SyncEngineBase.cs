@@ -107,7 +107,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                     if (streamType == 1)
                     {
                         foreach (var line in stderrConverter.Append(buf, offset, length))
-                            events.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
+                            events?.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
                     }
                 };
                 // Set before stdout is read, so the stderr handler is in place for the whole run.
@@ -134,7 +134,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
         }
         catch (Exception ex)
         {
-            events.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.RemoteCommandFailed, cmd, 0), Cause = ex });
+            events?.Update(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.RemoteCommandFailed, cmd, 0), Cause = ex });
             return null;
         }
     }
@@ -453,6 +453,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
                             case FileSystemTypes.FileEntryKind.Directory:
                                 if (!currentDir.IsEnterable || !MatchesAnyPattern(fi2.Name, options.Children))
                                     break;
+                                fi2.Inode -= options.Position.Offset;
                                 currentDir.node.Files.Add(new RemoteFileSet.RemoteEntry { Id = PendingFiles.Count, Name = fi2.Name, Size = fi2.Size, ModifiedSeconds = fi2.InodeLow });
                                 PendingFiles.Add(new PendingFile { FilePath = path, Size = fi2.InodeLow });
                                 break;

@@ -44,6 +44,11 @@ namespace MelriLor.Tests.Part003a
 			var single = new CMakeNode.NodeWriter(commands[2].DetectStyle());
 			commands[2].Write(single);
 			Assert.Equal(new[] { lines[4] }, single.GetLines());
+
+			var empty = parser.EnumerateFileCommands("CMakeLists.txt", new[] { "set(A \"\" B)" }).Single();
+			var kept = new CMakeNode.NodeWriter(empty.DetectStyle());
+			empty.Write(kept);
+			Assert.Equal(new[] { "set(A \"\" B)" }, kept.GetLines());
 		}
 
 		[Fact]
@@ -66,6 +71,10 @@ namespace MelriLor.Tests.Part003a
 				script.Command("add_definitions(-DWIN)");
 
 			Assert.Equal("set(SOURCES a.c \"my file.c\" \"\")\nif(WIN32)\n\tadd_definitions(-DWIN)\nendif()\n", script.ReadText().Replace("\r\n", "\n"));
+
+			var paths = new CMakeScriptWriter();
+			paths.SetVariable("DIRS", new[] { @"C:\My Apps\", @"C:\src" });
+			Assert.Equal(@"set(DIRS ""C:\\My Apps\\"" C:\\src)", paths.ReadText().TrimEnd());
 		}
 
 		[Fact]

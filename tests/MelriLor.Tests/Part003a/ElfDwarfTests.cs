@@ -11,7 +11,7 @@ namespace MelriLor.Tests.Part003a
 	{
 		const string MainSource = @"#include <stdio.h>
 
-int counter;
+extern int counter; int counter;
 
 int add(int a, int b)
 {
@@ -84,6 +84,9 @@ void _start(void)
 				Assert.Contains(".text", sectionNames);
 				Assert.Contains(".debug_info", sectionNames);
 				Assert.Contains(".debug_frame", sectionNames);
+				// A read past the end of a section gives only the section's bytes.
+				using (var abbrev = file.GetSectionStream(".debug_abbrev"))
+					Assert.Equal(abbrev.Length, abbrev.Read(new byte[abbrev.Length + 16], 0, (int)abbrev.Length + 16));
 
 				ElfSymbol add = file.GetSymbols(SymbolFilter.Default).Single(s => s.Name == "add");
 				Assert.NotEqual(0UL, add.Size);
@@ -128,6 +131,9 @@ void _start(void)
 		public void ElfAndDwarfGiveSectionsSymbolsUnitsFunctionsLinesAndFrameRules()
 		{
 			AssertReads(executable, "prog.c", false, 2, 5, 8);
+			// The declaration of counter comes before the definition that refers to it, and is merged into it.
+			using (var file = new DwarfElfFile(executable))
+				Assert.Single(BuildTable(file, ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Modified).Dwarf.Units[0].Entries, e => e.ToString() == "counter");
 		}
 
 		/// <summary>
