@@ -1,5 +1,5 @@
-// Stand-in for the C# project host program, the server that CSharpProjectLoader (005_part) starts with a pipe name
-// as its only argument. It answers the messages of RequestReply.cs (002_CSharp) over that named pipe, each framed as
+// Stand-in for the C# project host program, the server that CSharpProjectLoader (CSharpProject) starts with a pipe name
+// as its only argument. It answers the messages of RequestReply.cs (CSharp) over that named pipe, each framed as
 // a 4-byte length in the machine's byte order followed by the XML body, and does the work with Roslyn: it reads the
 // .csproj, compiles its files, reports the compiler's messages and resolves symbols in the compilation.
 using System;

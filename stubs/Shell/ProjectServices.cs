@@ -1,4 +1,4 @@
-// Stand-in for the IDE shell that hosts the C# project plug-in (005_part): what it hands to a
+// Stand-in for the IDE shell that hosts the C# project plug-in (CSharpProject): what it hands to a
 // plug-in service and to a project it opens, its output panes, the monitor of unsaved documents,
 // the channel through which a project hands its symbol resolver to its documents that subscribe
 // to it, and the editor session of a project's document that it opens. Only the members that the
