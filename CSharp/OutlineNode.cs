@@ -21,10 +21,10 @@ partial class OutlineNode
 		m_Name = name;
 		m_Icon = symbolType;
 		m_RangeStart = m_RangeEnd = m_PrimaryLocation = SourceCoordinates.Invalid;
-		scatList.Add(new SCAT(n.SpanStart, c => m_RangeStart = c));
-		scatList.Add(new SCAT(n.Span.End, c => m_RangeEnd = c));
+		scatList.Add(new PendingSourcePosition(n.SpanStart, c => m_RangeStart = c));
+		scatList.Add(new PendingSourcePosition(n.Span.End, c => m_RangeEnd = c));
 		if (navigationCriteria >= 0)
-			scatList.Add(new SCAT(navigationCriteria, c => m_PrimaryLocation = c));
+			scatList.Add(new PendingSourcePosition(navigationCriteria, c => m_PrimaryLocation = c));
 		if (useParentNamespace)
 			m_ChildNodes = sc.WrapNodes(n.ChildNodes().Select(c => CreateNode(sc, this, c, scatList)).Where(c => c != null).ToArray(), this);
 	}

@@ -215,9 +215,9 @@ abstract class ScopedOutlineNode : OutlineNode, IBracedNode
 			// Three offsets are queued to be turned into coordinates later: the open brace, the
 			// end of the token before it (the end of the header), and the close brace. The setters
 			// below receive the results, so the brace fields stay Invalid until that pass runs.
-			scatList.Add(new SCAT(this.openBraceToken.SpanStart, SetStartCoords));
-			scatList.Add(new SCAT(innerCoordPos, SetStartBraceCoord));
-			scatList.Add(new SCAT(this.closeBraceToken.SpanStart, SetEndCoords));
+			scatList.Add(new PendingSourcePosition(this.openBraceToken.SpanStart, SetStartCoords));
+			scatList.Add(new PendingSourcePosition(innerCoordPos, SetStartBraceCoord));
+			scatList.Add(new PendingSourcePosition(this.closeBraceToken.SpanStart, SetEndCoords));
 
 			sc.Candidates.Add(this);
 		}

@@ -5,11 +5,11 @@ using ZalmeZa.Editor.Coordinates;
 /// A source offset queued while the outline is built; SourceText.ApplyPositions hands its
 /// coordinates to the setter.
 /// </summary>
-class SCAT : ICounted
+class PendingSourcePosition : ICounted
 {
 	readonly Action<SourceCoordinates> _Setter;
 
-	public SCAT(int position, Action<SourceCoordinates> setter)
+	public PendingSourcePosition(int position, Action<SourceCoordinates> setter)
 	{
 		Position = position;
 		_Setter = setter;
