@@ -32,11 +32,11 @@ internal class DravidorStreamReader
 		}
 	}
 
-	public v7w2 ReadRecordType()
+	public SyncRecordType ReadRecordType()
 	{
 		byte[] opCode=new byte[1];
 		ReadExactly(opCode,1);
-		return (v7w2)opCode[0];
+		return (SyncRecordType)opCode[0];
 	}
 	public int ReadInt()
 	{

@@ -180,7 +180,7 @@ public class RemoteFileSet
 		{
 			var srvOpcode=proto.ReadRecordType();
 			RemoteDirectory root;
-			if (srvOpcode==v7w2.yk71)
+			if (srvOpcode==SyncRecordType.RootDirectory)
 			{
 				root=GetOrCreateDirectory(proto.ReadInt(),null,null);//Create the root directory
 			}
@@ -189,12 +189,12 @@ public class RemoteFileSet
 			while(true)
 			{
 				srvOpcode=proto.ReadRecordType();
-				if (srvOpcode==v7w2.z5c)
+				if (srvOpcode==SyncRecordType.DirectoryBody)
 				{
 					var id=proto.ReadInt();
 					ReadDirectoryContents(GetDirectory(id));
 				}
-				else if (srvOpcode==v7w2.koe1)
+				else if (srvOpcode==SyncRecordType.DirectoryError)
 				{
 					var id=proto.ReadInt();
 					var errno=proto.ReadInt();
@@ -203,42 +203,42 @@ public class RemoteFileSet
 						continue;//Do not report the target directory missing
 					Warning?.Invoke(new SyncWarning(QuickSyncWarningType.UnreadableRemoteDirectory,dir.FullPath,errno));
 				}
-				else if (srvOpcode==v7w2.pol1 || srvOpcode==v7w2.rbo1 || srvOpcode==v7w2.lxo1 || srvOpcode==v7w2.uqe2)
+				else if (srvOpcode==SyncRecordType.QueuedLinkToKnownDirectory || srvOpcode==SyncRecordType.QueuedLinkAsSubdirectory || srvOpcode==SyncRecordType.QueuedLinkToKnownFile || srvOpcode==SyncRecordType.QueuedLinkAsFile)
 				{
 					var tag=proto.ReadInt();
 					var dirId=proto.ReadInt();
 					PendingSymlink linkInfo;
 					if (!Symlinks.TryGetValue(tag,out linkInfo) || linkInfo.Directory==null)
 						throw new ProtocolException("Unexpected queued symlink ID: "+tag);
-					if (srvOpcode==v7w2.rbo1)
+					if (srvOpcode==SyncRecordType.QueuedLinkAsSubdirectory)
 					{
 						var subdir=GetOrCreateDirectory(dirId,linkInfo.Directory,linkInfo.Name,true);
 						linkInfo.Directory.Subdirectories.Add(subdir);
 					}
-					else if (srvOpcode==v7w2.pol1)
+					else if (srvOpcode==SyncRecordType.QueuedLinkToKnownDirectory)
 					{
 						var targetDir=GetDirectory(dirId);
 						linkInfo.Directory.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=linkInfo.Name,IsDirectory=true,Target=PathHelper.GetRelativePath("/"+linkInfo.Directory.FullPath,"/"+targetDir.FullPath,false)});
 					}
-					else if (srvOpcode==v7w2.lxo1)
+					else if (srvOpcode==SyncRecordType.QueuedLinkToKnownFile)
 					{
 						PendingTarget target;
 						if (!TargetFiles.TryGetValue(dirId,out target) || target.Directory==null)
 							throw new ProtocolException("Invalid target file ID: "+dirId);
 						linkInfo.Directory.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=linkInfo.Name,IsDirectory=false,Target=PathHelper.GetRelativePath("/"+linkInfo.Directory.FullPath,"/"+target.FullName,false)});
 					}
-					else if (srvOpcode==v7w2.uqe2)
+					else if (srvOpcode==SyncRecordType.QueuedLinkAsFile)
 					{
-						if (proto.ReadRecordType()!=v7w2.g3m2)
+						if (proto.ReadRecordType()!=SyncRecordType.File)
 							throw new ProtocolException("In-tree symlink not followed by file record");
 						linkInfo.Directory.Files.Add(ReadFileRecord(linkInfo.Directory));
 					}
 				}
-				else if (srvOpcode==v7w2.wg72)
+				else if (srvOpcode==SyncRecordType.EndOfSet)
 				{
 					break;
 				}
-				else if (srvOpcode==v7w2.hfn)
+				else if (srvOpcode==SyncRecordType.IgnoredValue)
 				{
 					proto.ReadInt();
 				}
@@ -252,15 +252,15 @@ public class RemoteFileSet
 
 		void ReadDirectoryContents(RemoteDirectory dir)
 		{
-			v7w2 opcode;
+			SyncRecordType opcode;
 			while(true)
 			{
 				opcode=proto.ReadRecordType();
-				if (opcode==v7w2.g3m2)
+				if (opcode==SyncRecordType.File)
 				{
 					dir.Files.Add(ReadFileRecord(dir));
 				}
-				else if (opcode==v7w2.y7r)
+				else if (opcode==SyncRecordType.QueuedLink)
 				{
 					var queueID=proto.ReadInt();
 					var name=proto.ReadString();
@@ -268,38 +268,38 @@ public class RemoteFileSet
 						throw new ProtocolException("Unexpected queued symlink ID: "+queueID);
 					Symlinks[queueID]=new PendingSymlink(dir,name);
 				}
-				else if (opcode==v7w2.zyq2)
+				else if (opcode==SyncRecordType.LinkToKnownDirectory)
 				{
 					var idx=proto.ReadInt();
 					var name=proto.ReadString();
 					var subdir=GetDirectory(idx);
 					dir.Links.Add(new RemoteDirectory.SymlinkRecord{IsDirectory=true,LinkName=name,Target=PathHelper.GetRelativePath("/"+dir.FullPath,"/"+subdir.FullPath,false)});
 				}
-				else if (opcode==v7w2.igq1)
+				else if (opcode==SyncRecordType.Subdirectory)
 				{
 					var subdirID=proto.ReadInt();
 					var subdirName=proto.ReadString();
 					var subdir=GetOrCreateDirectory(subdirID,dir,subdirName,false);
 					dir.Subdirectories.Add(subdir);
 				}
-				else if (opcode==v7w2.ql82)
+				else if (opcode==SyncRecordType.UnreadableLink)
 				{
 					var id=proto.ReadInt();
 					var name=proto.ReadString();
 					Warning?.Invoke(new SyncWarning(QuickSyncWarningType.UnreadableSourceSymlink,dir.CombinePath(name),id));
 				}
-				else if (opcode==v7w2.kha1 || opcode==v7w2.sl7)
+				else if (opcode==SyncRecordType.DirectoryLink || opcode==SyncRecordType.FileLink)
 				{
 					var link=proto.ReadString();
 					var text=proto.ReadString();
-					dir.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=link,Target=text,IsDirectory=opcode==v7w2.kha1});
+					dir.Links.Add(new RemoteDirectory.SymlinkRecord{LinkName=link,Target=text,IsDirectory=opcode==SyncRecordType.DirectoryLink});
 				}
 				else
 				{
 					break;
 				}
 			}
-			if (opcode!=v7w2.z0p)
+			if (opcode!=SyncRecordType.EndOfDirectory)
 				throw new ProtocolException("Unexpected directory entry in remote file set: "+opcode);
 		}
 

@@ -2,7 +2,7 @@
 // builds there with g++ and checks with --selftest, and that SyncEngine then drives over an SSH
 // channel. The maker's agent is not part of this project; this one is written from SyncEngine,
 // RemoteFileSet.RemoteFileSetReader and DravidorStreamReader, with the record numbers of
-// stubs/ZalmeZa/v7w2.cs: it lists the target folder (filtered like the command-based walker of
+// stubs/ZalmeZa/SyncRecordType.cs: it lists the target folder (filtered like the command-based walker of
 // SyncEngineBase), then carries out the action list (upload) or sends the files asked for
 // (download). Numbers go as little-endian int32/int64, strings as int32 length and UTF-8 bytes.
 #include <cerrno>
