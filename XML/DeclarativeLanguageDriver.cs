@@ -95,12 +95,12 @@ class EmbeddedObjectNode : OutlineNodeBase2
 	int firstQuoteLine;
 	int lastQuoteLine;
 	public readonly string ObjectValue;
-	public EmbeddedObjectNode(ParsedOutline outline, OutlineBuilder.OutlineEntry entry, SourceRange location, OutlineNodeBase parent, ParsedOutline.OutlineSource source) : base(outline, location, new LocalVisitableNodeName("embedded object", null), (GeneralizedSymbolType)12, parent)
+	public EmbeddedObjectNode(ParsedOutline outline, OutlineBuilder.OutlineEntry entry, SourceRange location, OutlineNodeBase parent, ParsedOutline.OutlineSource source) : base(outline, location, new LocalVisitableNodeName("embedded object", null), GeneralizedSymbolType.CodeBlock, parent)
 	{
 		ObjectValue = entry.Name;
 		// Failures while parsing embedded content are swallowed, so such a node simply has no
 		// children.
-		Flags |= (SemanticOutlineNodeFlags)0x10008;
+		Flags |= SemanticOutlineNodeFlags.ChildrenMayHaveAnnotations | SemanticOutlineNodeFlags.InlineChildren;
 		try
 		{
 			var lines = source.GetLinesInRange(EntireRange, true);
