@@ -23,8 +23,7 @@ internal abstract class SemanticOutlineNodeBase : ISemanticOutlineNode
 		_Location = location;
 		_Icon = icon;
 		_ChildNodes = null;
-		// The flags value is a raw number taken as it stands.
-		_Flags = (SemanticOutlineNodeFlags)2;
+		_Flags = SemanticOutlineNodeFlags.CanAutoSelectFromRange;
 	}
 
 	public LocalVisitableNodeName Name => _Name;
