@@ -918,9 +918,9 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		{
 			Event = signal;
 			if (Event.IsFatal)
-				_Icon = (StatusReportType)4;
+				_Icon = StatusReportType.Error;
 			else
-				_Icon = (GeneralizedSymbolType)18;
+				_Icon = GeneralizedSymbolType.Event;
 		}
 
 		public string Summary => Event.Description;
@@ -934,7 +934,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		public TraceEvent? GetTraceEvent()
 		{
-			return new TraceEvent((TraceEventIcon)8, Summary, 0, TraceEventFlags.None);
+			return new TraceEvent(TraceEventIcon.Signal, Summary, 0, TraceEventFlags.None);
 		}
 	}
 
@@ -950,7 +950,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			_Breakpoint = breakpoint;
 			_Owner = owner;
 			_Summary = breakpoint?.Request.FormatStopReason(false);
-			_Icon = (DebuggerActionIcons)1;
+			_Icon = DebuggerActionIcons.Breakpoint;
 		}
 
 		public string Summary => _Summary;
@@ -970,14 +970,14 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		public void ShowBreakpointsWindow()
 		{
-			_Owner._Project.Context.Host.ToolWindows.ShowToolWindow((DebugToolWindowType)0, ToolWindowShowMode.Activate);
+			_Owner._Project.Context.Host.ToolWindows.ShowToolWindow(DebugToolWindowType.Breakpoints, ToolWindowShowMode.Activate);
 		}
 
 		void IStopEntryBase.Activate() => ShowBreakpointsWindow();
 
 		public TraceEvent? GetTraceEvent()
 		{
-			return new TraceEvent((TraceEventIcon)4, _Breakpoint?.Request.FormatStopReason(true) ?? "Breakpoint", 0, TraceEventFlags.None);
+			return new TraceEvent(TraceEventIcon.Breakpoint, _Breakpoint?.Request.FormatStopReason(true) ?? "Breakpoint", 0, TraceEventFlags.None);
 		}
 	}
 
@@ -989,7 +989,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public UnknownBreakpointStopEntry(string summary = null)
 		{
 			_Summary = summary ?? "Triggered an unknown breakpoint";
-			_Icon = (DebuggerActionIcons)1;
+			_Icon = DebuggerActionIcons.Breakpoint;
 		}
 
 		public string Summary => _Summary;
@@ -998,7 +998,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		public TraceEvent? GetTraceEvent()
 		{
-			return new TraceEvent((TraceEventIcon)4, "Unknown Breakpoint", 0, TraceEventFlags.None);
+			return new TraceEvent(TraceEventIcon.Breakpoint, "Unknown Breakpoint", 0, TraceEventFlags.None);
 		}
 
 		public void Activate()
@@ -1009,12 +1009,12 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 	class EntryPointStopEntry : IStopEntryBase, IFrameAnnotation, IStopDescriptionSource, ITraceEventSource, IEntryPointStop
 	{
 		public string Summary => "Entry point reached";
-		public Enum Icon => (DebuggerActionIcons)1;
+		public Enum Icon => DebuggerActionIcons.Breakpoint;
 		public bool CanActivate => true;
 
 		public TraceEvent? GetTraceEvent()
 		{
-			return new TraceEvent((TraceEventIcon)1, "Entry Point", 0, TraceEventFlags.None);
+			return new TraceEvent(TraceEventIcon.StepIn, "Entry Point", 0, TraceEventFlags.None);
 		}
 
 		public void Activate()
