@@ -13,7 +13,7 @@ using ZalmeZa.Documents;
 [PublicProjectExtension(".csproj", 1000)]
 public class CSharpProject : DockedEditorBase, IPortableProject, IDocument, IDisposable
 {
-	private const PathSemanticsFlags PathSemantics = (PathSemanticsFlags)6;
+	private const PathSemanticsFlags PathSemantics = PathSemanticsFlags.Default;
 
 	private readonly ProjectNode mProjectRootNode;
 	private readonly SymbolResolver mSemanticStore;
