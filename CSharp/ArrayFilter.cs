@@ -7,7 +7,7 @@ static class ArrayFilter
 	/// Replaces each run of adjacent items that match the predicate with the one item that wrap
 	/// makes of the run; the other items keep their places.
 	/// </summary>
-	public static T[] kgx1<T>(T[] items, Func<T, bool> predicate, Func<T[], T> wrap)
+	public static T[] WrapAdjacentRuns<T>(T[] items, Func<T, bool> predicate, Func<T[], T> wrap)
 	{
 		var result = new List<T>();
 		var run = new List<T>();

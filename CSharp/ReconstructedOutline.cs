@@ -51,7 +51,7 @@ public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutli
     }
 
 	internal xrr.ISemanticOutlineNode[] WrapNodes(xrr.ISemanticOutlineNode[] nodes, xrr.ISemanticOutlineNode parent) =>
-		ArrayFilter.kgx1<xrr.ISemanticOutlineNode>(nodes, a => a is UsingNode, group => new UsingDirectiveGroupNode(this, parent, group));
+		ArrayFilter.WrapAdjacentRuns<xrr.ISemanticOutlineNode>(nodes, a => a is UsingNode, group => new UsingDirectiveGroupNode(this, parent, group));
 
 	public xrr.ISemanticOutlineNode[] TopLevelNodes => topLevelNodes;
 	public xrr.ISemanticOutlineParser Parser => parser;
