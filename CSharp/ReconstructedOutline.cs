@@ -3,16 +3,16 @@ using Microsoft.CodeAnalysis.CSharp;
 using System.Collections.Generic;
 using Microsoft.CodeAnalysis.Text;
 using System.Linq;
-using xrr=ZalmeZa.Parsing.SemanticOutline;
+using SemanticOutline=ZalmeZa.Parsing.SemanticOutline;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
-public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutline, IOutlineSnapshot
+public class ReconstructedOutline : IOutlineRoot,SemanticOutline.IReconstructedSemanticOutline, IOutlineSnapshot
 {
 	CompilationUnitSyntax root;
 	SourceText reporter;
 
-	private readonly xrr.ISemanticOutlineNode[] topLevelNodes;
-	private readonly xrr.ISemanticOutlineParser parser;
+	private readonly SemanticOutline.ISemanticOutlineNode[] topLevelNodes;
+	private readonly SemanticOutline.ISemanticOutlineParser parser;
 	private readonly int order;
 
     internal List<OutlineNode> Candidates = new List<OutlineNode>();
@@ -50,11 +50,11 @@ public class ReconstructedOutline : IOutlineRoot,xrr.IReconstructedSemanticOutli
 		reporter.ApplyPositions(globalFuncs, Encoding2.Ascii);
     }
 
-	internal xrr.ISemanticOutlineNode[] WrapNodes(xrr.ISemanticOutlineNode[] nodes, xrr.ISemanticOutlineNode parent) =>
-		ArrayFilter.WrapAdjacentRuns<xrr.ISemanticOutlineNode>(nodes, a => a is UsingNode, group => new UsingDirectiveGroupNode(this, parent, group));
+	internal SemanticOutline.ISemanticOutlineNode[] WrapNodes(SemanticOutline.ISemanticOutlineNode[] nodes, SemanticOutline.ISemanticOutlineNode parent) =>
+		ArrayFilter.WrapAdjacentRuns<SemanticOutline.ISemanticOutlineNode>(nodes, a => a is UsingNode, group => new UsingDirectiveGroupNode(this, parent, group));
 
-	public xrr.ISemanticOutlineNode[] TopLevelNodes => topLevelNodes;
-	public xrr.ISemanticOutlineParser Parser => parser;
+	public SemanticOutline.ISemanticOutlineNode[] TopLevelNodes => topLevelNodes;
+	public SemanticOutline.ISemanticOutlineParser Parser => parser;
 	public string AILanguageHint => CSharpLanguageDriver.LanguageKey;
 
 	public int Order => order;
