@@ -414,7 +414,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 	private class FlashMemoryCommand : IToolbarCommand
 	{
 		private IProjectWithPeripheralAccess _Target;
-		public FlashMemoryCommand(IProjectWithPeripheralAccess a2) { _Target = a2; }
+		public FlashMemoryCommand(IProjectWithPeripheralAccess target) { _Target = target; }
 		public string Label => "Program FLASH memory";
 
 		public void Execute()
@@ -426,7 +426,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 	private class ProviderAdapter : ICodeSenseProviderHost, IProjectCommands, IReloadableProject
 	{
 		private VisualGDBProject _Owner;
-		public ProviderAdapter(VisualGDBProject a2) { _Owner = a2; }
+		public ProviderAdapter(VisualGDBProject owner) { _Owner = owner; }
 
 		public ICodeSenseProvider Provider => (_Owner._ProjectSettings as ICodeSenseProviderOwner)?.ProvideCodeSenseProvider();
 		public ProviderOutput GetOutput(bool inBackground = true) => null;
@@ -441,16 +441,16 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 	private class PropertiesNodeFactory : IDocumentProvider, IGenericProjectItemService<VirtualDocumentRequest.ProjectBased>
 	{
 		private VisualGDBProject _Owner;
-		public PropertiesNodeFactory(VisualGDBProject a2) { _Owner = a2; }
+		public PropertiesNodeFactory(VisualGDBProject owner) { _Owner = owner; }
 
-		public IEmbeddedEditor CreateNode(VirtualDocumentRequest.ProjectBased a2)
+		public IEmbeddedEditor CreateNode(VirtualDocumentRequest.ProjectBased request)
 		{
 			// Only property requests are handled. A specific item opens item properties, otherwise
 			// project-wide settings open. Any other kind returns null.
-			if (a2.Kind == VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties)
+			if (request.Kind == VirtualDocumentRequest.ProjectBased.ProjectOrItemProperties)
 			{
-				if (!a2.SpecificProjectItem.IsNullOrEmpty())
-					return new ItemPropertiesEditor(ProjectHelpers.CreateVirtualChildNode(_Owner.SystematicNode, "Properties"), _Owner, a2.SpecificProjectItem, _Owner._Node);
+				if (!request.SpecificProjectItem.IsNullOrEmpty())
+					return new ItemPropertiesEditor(ProjectHelpers.CreateVirtualChildNode(_Owner.SystematicNode, "Properties"), _Owner, request.SpecificProjectItem, _Owner._Node);
 				else
 					return new ProjectPropertiesPresenter(ProjectHelpers.CreateVirtualChildNode(_Owner.SystematicNode, "VisualGDBSettings"), _Owner);
 			}
@@ -463,11 +463,11 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		VisualGDBProject _Owner;
 		CanonicalDocumentPath[] _CanonicalFiles;
 
-		public ProjectEventSink(VisualGDBProject a2) { _Owner = a2; }
+		public ProjectEventSink(VisualGDBProject owner) { _Owner = owner; }
 
 		public CanonicalDocumentPath[] CanonicalFiles { get => _CanonicalFiles; private set => _CanonicalFiles = value; }
 
-		public void OnPropertyChanged(PropertyChangeInfo a2)
+		public void OnPropertyChanged(PropertyChangeInfo change)
 		{
 		}
 
@@ -491,9 +491,9 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		/// Paths are canonicalized before being stored, and the manager's source sets are
 		/// invalidated so they pick up the new list. A null array clears the list.
 		/// </summary>
-		public void SetDocuments(DocumentPath[] a2)
+		public void SetDocuments(DocumentPath[] documents)
 		{
-			CanonicalFiles = a2?.ArraySelect(x => CanonicalDocumentPath.Make(x));
+			CanonicalFiles = documents?.ArraySelect(x => CanonicalDocumentPath.Make(x));
 			_Owner.HostEnvironment.Workspace.GetProjectManager().InvalidateSourceSets();
 		}
 	}
@@ -508,32 +508,32 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 
 		public RichICodeSenseProcessingListener<CodeSenseCompilationInput, ChangedSourceFileReasons> Output { get => _Output; set => _Output = value; }
 
-		public CodeSenseUpdater(VisualGDBProject a2) { _Owner = a2; }
+		public CodeSenseUpdater(VisualGDBProject owner) { _Owner = owner; }
 
-		public void SetProvider(ICodeSenseProvider a2)
+		public void SetProvider(ICodeSenseProvider provider)
 		{
 			// A null provider is ignored. A second non-null provider throws, because the
 			// regeneration handler would otherwise be attached twice.
-			if (a2 == null)
+			if (provider == null)
 				return;
 
 			if (_Provider != null)
 				throw new InvalidOperationException("CodeSenseProvider is already set");
-			_Provider = a2;
+			_Provider = provider;
 			_Provider.AddRegenerationHandler(CodeSense_EngineReady);
 			Output?.ReportStatus(null);
 		}
 
-		private void CodeSense_EngineReady(object sender, CodeSenseRegenerationEventArgs a3)
+		private void CodeSense_EngineReady(object sender, CodeSenseRegenerationEventArgs e)
 		{
 			var lastInput = _LastInput;
 			if (lastInput != null)
 			{
-				var newProfile = a3.CodeSenseProfile;
+				var newProfile = e.CodeSenseProfile;
 				if (newProfile != null)
 				{
 					var oldProfile = _LastProfile;
-					if (oldProfile != null && !a3.ForceFullReindex)
+					if (oldProfile != null && !e.ForceFullReindex)
 					{
 						// The old file list comes from the input handed out by the last
 						// CreateInput call. The new list is read on the options dispatcher, so the
@@ -572,11 +572,11 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 			// or when more than ten files changed. Open documents are recolored only after
 			// reindexing completes or a dependency changes.
 			Output?.ReportStatus(null);
-			if (a3.EvaluationResult == EvaluationResult.ReindexingCompleted || a3.ConfigurationHasDependencyChanged)
+			if (e.EvaluationResult == EvaluationResult.ReindexingCompleted || e.ConfigurationHasDependencyChanged)
 				_Owner.HostEnvironment.Options.BeginInvoke(RefreshColorsLabelingValue, DispatchPriority.Normal);
 		}
 
-		public CodeSenseCompilationInput CreateInput(CodeSenseRequest a2)
+		public CodeSenseCompilationInput CreateInput(CodeSenseRequest request)
 		{
 			if (_Provider == null)
 				return null;
@@ -606,16 +606,16 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		VisualGDBProject _Owner;
 		public readonly IBuildConfiguration Item;
 		public string Name => Item.GetName();
-		public ProjectConfigurationItem(VisualGDBProject a2, IBuildConfiguration a3) { _Owner = a2; Item = a3; }
+		public ProjectConfigurationItem(VisualGDBProject owner, IBuildConfiguration item) { _Owner = owner; Item = item; }
 
-		public IBuildOperation CreateOperation(BuildActivityExecutionOptions a2, IBuildLogger a3)
+		public IBuildOperation CreateOperation(BuildActivityExecutionOptions options, IBuildLogger logger)
 		{
-			return _Owner._ProjectSettings is IBuildActivityEngine engine ? new BuildOperation(this, a2, a3, engine) : null;
+			return _Owner._ProjectSettings is IBuildActivityEngine engine ? new BuildOperation(this, options, logger, engine) : null;
 		}
 
-		public IBuildTask CreateBuildTask(IBuildLogger a2, EventWaitHandle a3)
+		public IBuildTask CreateBuildTask(IBuildLogger logger, EventWaitHandle cancelEvent)
 		{
-			return (_Owner._ProjectSettings as IBuildActivityEngine)?.StartSession(null, VirtualProjectBuildType.Build, a3, a2) as IBuildTask;
+			return (_Owner._ProjectSettings as IBuildActivityEngine)?.StartSession(null, VirtualProjectBuildType.Build, cancelEvent, logger) as IBuildTask;
 		}
 
 		class BuildOperation : IBuildOperation, IFixableErrorResolver, IDisposable
@@ -628,18 +628,18 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 			private readonly BuildActivityExecutionOptions _Request;
 			public BuildActivityExecutionOptions Request => _Request;
 
-			public BuildOperation(ProjectConfigurationItem a2, BuildActivityExecutionOptions a3, IBuildLogger a4, IBuildActivityEngine a5)
+			public BuildOperation(ProjectConfigurationItem configuration, BuildActivityExecutionOptions request, IBuildLogger logger, IBuildActivityEngine engine)
 			{
-				_Configuration = a2;
-				_Request = a3;
-				_Logger = a4;
-				_Engine = a5;
+				_Configuration = configuration;
+				_Request = request;
+				_Logger = logger;
+				_Engine = engine;
 				// The logging session opens in the constructor, so every BuildOperation must be
 				// disposed even if TryExecute is never called.
-				_Session = a5.StartSession(null, a3.BuildType, Request.CancelEvent, _Logger);
+				_Session = engine.StartSession(null, request.BuildType, Request.CancelEvent, _Logger);
 			}
 
-			public bool TryExecute(ITaskContext a2)
+			public bool TryExecute(ITaskContext context)
 			{
 				var mutex = _Engine.GetMultiInstanceLock();
 				// First waits up to 500 ms, then blocks with no timeout, so a build never skips
