@@ -66,12 +66,12 @@ public class ReconstructedOutline : IOutlineRoot,SemanticOutline.IReconstructedS
 
     public ConditionEntry[] CollectEntries() => Candidates.Select(d => d.GetHoverInfo()).Where(d => d.IsUsable).ToArray();
 
-    internal string GetSpanText(TextSpan a2) {
+    internal string GetSpanText(TextSpan span) {
         var text = reporter.Text;
         // Spans outside the reported text, or inverted spans, yield null instead of throwing from
         // Substring.
-        if (a2.Start > text.Length || a2.End > text.Length || a2.End < a2.Start)
+        if (span.Start > text.Length || span.End > text.Length || span.End < span.Start)
             return null;
-        return text.Substring(a2.Start, a2.Length);
+        return text.Substring(span.Start, span.Length);
     }
 }
