@@ -76,15 +76,15 @@ internal partial class CSharpProjectLoader : DockedEditorBase
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			CSharpProjectLoader.mRequestSerializer.Serialize(memoryStream, request);
-			byte[] array = memoryStream.ToArray();
+			byte[] body = memoryStream.ToArray();
 			// The frame is a 4-byte length prefix in the machine's byte order, followed by the XML
 			// body, so both ends must agree on endianness and on the prefix width.
-			byte[] bytes = BitConverter.GetBytes(array.Length);
+			byte[] bytes = BitConverter.GetBytes(body.Length);
 			// The prefix must be written before the body because the reader sizes its buffer from
 			// it; flushing in between is part of the protocol as written.
 			pipe.Write(bytes, 0, 4);
 			pipe.Flush();
-			pipe.Write(array, 0, array.Length);
+			pipe.Write(body, 0, body.Length);
 			pipe.Flush();
 		}
 	}
@@ -95,12 +95,12 @@ internal partial class CSharpProjectLoader : DockedEditorBase
 	/// </summary>
 	private static RemoteProjectReply ReceiveReply(Stream pipe)
 	{
-		byte[] array = new byte[4];
-		CSharpProjectLoader.ReadBytes(pipe, array, 4);
-		int num = BitConverter.ToInt32(array, 0);
-		byte[] array2 = new byte[num];
-		CSharpProjectLoader.ReadBytes(pipe, array2, num);
-		using (MemoryStream memoryStream = new MemoryStream(array2))
+		byte[] lengthBytes = new byte[4];
+		CSharpProjectLoader.ReadBytes(pipe, lengthBytes, 4);
+		int length = BitConverter.ToInt32(lengthBytes, 0);
+		byte[] body = new byte[length];
+		CSharpProjectLoader.ReadBytes(pipe, body, length);
+		using (MemoryStream memoryStream = new MemoryStream(body))
 		{
 			return (RemoteProjectReply)CSharpProjectLoader.mReplySerializer.Deserialize(memoryStream);
 		}
@@ -113,15 +113,15 @@ internal partial class CSharpProjectLoader : DockedEditorBase
 	/// </summary>
 	private static void ReadBytes(Stream pipe, byte[] target, int count)
 	{
-		int num = 0;
-		while (num < count)
+		int offset = 0;
+		while (offset < count)
 		{
-			int num2 = pipe.Read(target, num, count - num);
-			if (num2 <= 0)
+			int read = pipe.Read(target, offset, count - offset);
+			if (read <= 0)
 			{
 				throw new EndOfStreamException("Pipe closed unexpectedly");
 			}
-			num += num2;
+			offset += read;
 		}
 	}
 
