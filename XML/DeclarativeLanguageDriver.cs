@@ -39,7 +39,7 @@ class ParsedOutline : OutlineResultBase
 		// themselves.
 		TopLevelNodes = allTags.ArraySelect(x => CreateNode(x, source, null));
 	}
-	internal ISemanticOutlineNode CreateNode(OutlineBuilder.OutlineEntry entry, OutlineSource source, OutlineNodeBase2 parent)
+	internal ISemanticOutlineNode CreateNode(OutlineBuilder.OutlineEntry entry, OutlineSource source, DeclarativeOutlineNodeBase parent)
 	{
 		// A node spans from its start tag's first token to the end of the closing tag's content
 		// token; with no closing tag it collapses to an empty range at the start.
@@ -76,21 +76,21 @@ class ParsedOutline : OutlineResultBase
 	}
 }
 
-class OutlineNodeBase2 : OutlineNodeBase
+class DeclarativeOutlineNodeBase : OutlineNodeBase
 {
-	public OutlineNodeBase2(ParsedOutline outline, SourceRange location, LocalVisitableNodeName name, GeneralizedSymbolType type, OutlineNodeBase parent) : base(outline, location, name, type, parent, default(IndexableNameSubtype))
+	public DeclarativeOutlineNodeBase(ParsedOutline outline, SourceRange location, LocalVisitableNodeName name, GeneralizedSymbolType type, OutlineNodeBase parent) : base(outline, location, name, type, parent, default(IndexableNameSubtype))
 	{
 	}
 }
 
-partial class SymbolOutlineNode : OutlineNodeBase2
+partial class SymbolOutlineNode : DeclarativeOutlineNodeBase
 {
 	int firstQuoteLine;
 	int lastQuoteLine;
 	public override ExportSnippet BuildQuote(ColorScheme result) => ExportSnippet.TryCreateFromLineCount(this, result, firstQuoteLine, lastQuoteLine) ?? base.BuildQuote(result);
 }
 
-class EmbeddedObjectNode : OutlineNodeBase2
+class EmbeddedObjectNode : DeclarativeOutlineNodeBase
 {
 	int firstQuoteLine;
 	int lastQuoteLine;

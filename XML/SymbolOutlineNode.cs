@@ -8,7 +8,7 @@ using ZalmeZa.Tools;
 /// </summary>
 partial class SymbolOutlineNode
 {
-	public SymbolOutlineNode(ParsedOutline outline, SourceRange location, LocalVisitableNodeName name, OutlineNodeBase2 parent, OutlineBuilder.OutlineEntry entry, ParsedOutline.OutlineSource source)
+	public SymbolOutlineNode(ParsedOutline outline, SourceRange location, LocalVisitableNodeName name, DeclarativeOutlineNodeBase parent, OutlineBuilder.OutlineEntry entry, ParsedOutline.OutlineSource source)
 		: base(outline, location, name, GeneralizedSymbolType.CodeBlock, parent)
 	{
 		PrimaryLocation = location.InclusiveStart;
