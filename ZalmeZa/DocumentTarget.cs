@@ -7,7 +7,7 @@ public struct DocumentTarget
 {
 	public readonly DocumentPath DefaultPath;
 	public readonly DocumentPath OverridePath;
-	public readonly cza1 Provider;
+	public readonly IDocumentTargetProvider Provider;
 	public readonly IHasPosition Resolver;
 
 	public DocumentTarget(DocumentPath defaultPath, IHasPosition resolver, DocumentPath overridePath = default(DocumentPath))
@@ -18,7 +18,7 @@ public struct DocumentTarget
 		Resolver = resolver;
 	}
 
-	public DocumentTarget(DocumentPath defaultPath, cza1 provider)
+	public DocumentTarget(DocumentPath defaultPath, IDocumentTargetProvider provider)
 	{
 		OverridePath = default(DocumentPath);
 		Resolver = null;

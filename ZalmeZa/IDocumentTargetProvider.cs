@@ -1,6 +1,6 @@
 /// <summary>
 /// The provider that a document target names instead of a resolver.
 /// </summary>
-public interface cza1
+public interface IDocumentTargetProvider
 {
 }
