@@ -1456,7 +1456,7 @@ public partial class SymbolTable
 			return string.Format("({0} bytes)", Addresses.Length * 4 + Offsets.Length * 4 + Deltas.Length);
 		}
 
-		public IEnumerable<AddressRange2> GetRanges(SymbolTable table, int functionIndex)
+		public IEnumerable<InlinedCallSite> GetRanges(SymbolTable table, int functionIndex)
 		{
 			if (IsValid)
 			{
@@ -1473,7 +1473,7 @@ public partial class SymbolTable
 					return EnumerateRanges(table, Offsets[index], Deltas.Length);
 				}
 			}
-			return new AddressRange2[0];
+			return new InlinedCallSite[0];
 		}
 
 		/// <summary>
@@ -1481,7 +1481,7 @@ public partial class SymbolTable
 		/// the delta from the previous offset. Example: scope 100 with sites 120 and 150 is stored
 		/// as 100, 20, 30.
 		/// </summary>
-		private IEnumerable<AddressRange2> EnumerateRanges(SymbolTable table, int startPosition, int endPosition)
+		private IEnumerable<InlinedCallSite> EnumerateRanges(SymbolTable table, int startPosition, int endPosition)
 		{
 			BinaryCursor cursor = new BinaryCursor(Deltas, startPosition, -1);
 			int scopeOffset = cursor.ReadVarInt();
@@ -1489,7 +1489,7 @@ public partial class SymbolTable
 			while (cursor.position < endPosition)
 			{
 				lineOffset += cursor.ReadVarInt();
-				yield return new AddressRange2(table, scopeOffset, lineOffset);
+				yield return new InlinedCallSite(table, scopeOffset, lineOffset);
 			}
 		}
 

@@ -2,13 +2,13 @@
 /// An inlined call site of a SymbolTable's function: the offsets of the inlining scope and of the
 /// call site's entry.
 /// </summary>
-public struct AddressRange2
+public struct InlinedCallSite
 {
 	public readonly SymbolTable Table;
 	public readonly int ScopeOffset;
 	public readonly int LineOffset;
 
-	public AddressRange2(SymbolTable table, int scopeOffset, int lineOffset)
+	public InlinedCallSite(SymbolTable table, int scopeOffset, int lineOffset)
 	{
 		Table = table;
 		ScopeOffset = scopeOffset;
