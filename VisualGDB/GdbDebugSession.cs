@@ -1278,9 +1278,9 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		public bool IsCancelable => false;
 
-		static LocationRequest ToLocation(DocumentRequest2 request) => new LocationRequest.ByAddress { Address = ((DocumentRequest2.AddressSource)request).Anchor.Address.Value };
+		static LocationRequest ToLocation(MemoryLocationRequest request) => new LocationRequest.ByAddress { Address = ((MemoryLocationRequest.AddressSource)request).Anchor.Address.Value };
 
-		public IAsyncResult2<IOffsetHolder> Query(DocumentRequest2 request, bool refresh = false) => new CompletedTask<IOffsetHolder>(GetLocation(ToLocation(request), false));
+		public IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(GetLocation(ToLocation(request), false));
 
 		public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
 		{

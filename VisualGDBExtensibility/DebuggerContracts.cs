@@ -304,7 +304,7 @@ namespace VisualGDBExtensibility
 		string ICommandSpec.MnemonicAndArguments => Text;
 		string ICommandSpec.Hex => null;
 		public IOffsetHolder Location => new AddressLocation(Address);
-		public DocumentRequest2 ToRequest() => new DocumentRequest2.AddressSource(Location);
+		public MemoryLocationRequest ToRequest() => new MemoryLocationRequest.AddressSource(Location);
 	}
 
 	public class InstructionWindow

@@ -279,7 +279,7 @@ internal interface IPlanBuilder : IDisposable
 public interface IQueryableSource
 {
     int? Count { get; }
-    IAsyncResult2<IOffsetHolder> Query(DocumentRequest2 request, bool refresh = false);
+    IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false);
 }
 
 public interface ISubscribable : IHasFlag2
@@ -805,9 +805,9 @@ public interface IStringTransformer
 
 public interface IQueryProvider : IQueryableSource
 {
-    IAsyncResult2<MemoryRange> QueryA(DocumentRequest2 request, ReportFlags flags);
-    IAsyncResult2<MemoryReadResult> QueryB(DocumentRequest2 request, int size, CompressionLevel level);
-    IAsyncResult2<int> QueryC(DocumentRequest2 request, byte[] data, CompressionLevel level);
+    IAsyncResult2<MemoryRange> QueryA(MemoryLocationRequest request, ReportFlags flags);
+    IAsyncResult2<MemoryReadResult> QueryB(MemoryLocationRequest request, int size, CompressionLevel level);
+    IAsyncResult2<int> QueryC(MemoryLocationRequest request, byte[] data, CompressionLevel level);
 }
 
 internal interface IReaderHandler

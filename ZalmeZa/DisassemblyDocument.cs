@@ -24,7 +24,7 @@ public class DisassemblyDocument : DocumentBase, IStoreSession, ISessionBase, IS
 
 	private bool _isEmpty = true;
 
-	public DisassemblyDocument(IAttachable owner, IAsyncTaskSource host, DocumentRequest2 request, TaskDispatcher dispatcher, IEnumValueHandler<Capability> undoHistory) : base(owner)
+	public DisassemblyDocument(IAttachable owner, IAsyncTaskSource host, MemoryLocationRequest request, TaskDispatcher dispatcher, IEnumValueHandler<Capability> undoHistory) : base(owner)
 	{
 		_dispatcher = dispatcher;
 		_isFirstSourceUpdate = true;
@@ -33,7 +33,7 @@ public class DisassemblyDocument : DocumentBase, IStoreSession, ISessionBase, IS
 		_host = host;
 	}
 
-	public void UpdateView(DocumentRequest2 request, bool force)
+	public void UpdateView(MemoryLocationRequest request, bool force)
 	{
 		_view.Reload(request, force);
 	}

@@ -157,7 +157,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         _controller.Load(summary);
     }
 
-    internal void Reload(DocumentRequest2 request, bool reset)
+    internal void Reload(MemoryLocationRequest request, bool reset)
     {
         _controller.Refresh(request, reset);
     }
@@ -290,7 +290,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
     private class LineWindow
     {
         private ViewLine _CurrentLine;
-        private DocumentRequest2 _request;
+        private MemoryLocationRequest _request;
         private bool _IsContinuous;
         private int _HostBefore;
         private int _MaxAfterIndex;
@@ -307,7 +307,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         public readonly List<ViewLine> linesBefore = new List<ViewLine>();
         public readonly List<ViewLine> linesAfter = new List<ViewLine>();
 
-        public LineWindow(DisassemblyView view, DocumentRequest2 request, bool includeAnchor)
+        public LineWindow(DisassemblyView view, MemoryLocationRequest request, bool includeAnchor)
         {
             CurrentLine = new ViewLine(view, this, 0);
             _request = request;
@@ -448,7 +448,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             // loaded instructions are kept. The run is then marked not continuous, so the next
             // fetch restarts from the new anchor address.
             CurrentLine = lines[centerIndex];
-            _request = new DocumentRequest2.AddressSource(anchor);
+            _request = new MemoryLocationRequest.AddressSource(anchor);
             _containsCenter = false;
             for (int i = 0; i < lines.Length; i++)
             {
@@ -945,7 +945,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             return true;
         }
 
-        internal void Refresh(DocumentRequest2 request, bool reset)
+        internal void Refresh(MemoryLocationRequest request, bool reset)
         {
             _readFailed = false;
             if (reset)
@@ -960,7 +960,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             _view._document.NotifyChanged(true);
         }
 
-        private void OnAnchorRead(DocumentRequest2 request, bool reset, IAsyncResult2<IOffsetHolder> result)
+        private void OnAnchorRead(MemoryLocationRequest request, bool reset, IAsyncResult2<IOffsetHolder> result)
         {
             IOffsetHolder anchor = result.Result;
             if (anchor != null)

@@ -3,11 +3,11 @@
 /// </summary>
 public struct FetchRange
 {
-	public readonly DocumentRequest2 Request;
+	public readonly MemoryLocationRequest Request;
 	public readonly int Count;
 	public readonly SortOrder2 Order;
 
-	public FetchRange(DocumentRequest2 request, int count, SortOrder2 order)
+	public FetchRange(MemoryLocationRequest request, int count, SortOrder2 order)
 	{
 		Request = request;
 		Count = count;

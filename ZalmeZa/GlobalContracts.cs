@@ -162,18 +162,18 @@ public interface IRemoteFileSystem
 	TriggerFilterSet OpenStream(IRequestContext context, IPathSpec path, OutputFlags flags);
 	IEquatableNode[] ListEntries(IRequestContext context);
 	void MoveEntry(LogLevel2 level, IEquatableNode node);
-	void CopyEntry(IEquatableNode node, DocumentRequest2 request, IRequestContext context);
+	void CopyEntry(IEquatableNode node, MemoryLocationRequest request, IRequestContext context);
 	PresentableThreadInfo GetEntryInfo(IEquatableNode node, IRequestContext context);
 	NameHolder GetEntryStatus(IEquatableNode node, IRequestContext context);
 	DisassemblyResult ResolveSymlink(FetchRange range);
-	IOffsetHolder OpenDirectory(DocumentRequest2 request, bool flag);
+	IOffsetHolder OpenDirectory(MemoryLocationRequest request, bool flag);
 	ICommandResult[] ExecuteCommands(ICommandSpec[] commands, LoadOptions options);
-	MemoryReadResult ReadBlock(DocumentRequest2 request, int size, CompressionLevel compression, IRequestContext context);
+	MemoryReadResult ReadBlock(MemoryLocationRequest request, int size, CompressionLevel compression, IRequestContext context);
 	/// <summary>
 	/// The written count comes back as the return value, and the offset comes back through the out
 	/// parameter.
 	/// </summary>
-	int WriteBlock(DocumentRequest2 request, byte[] data, CompressionLevel compression, out IOffsetHolder offset, IRequestContext context);
+	int WriteBlock(MemoryLocationRequest request, byte[] data, CompressionLevel compression, out IOffsetHolder offset, IRequestContext context);
 	IDebugValueResolver Capabilities { get; }
 	/// <summary>
 	/// A null value means no size limit has been set, which is different from a limit of zero.

@@ -8,5 +8,5 @@ public interface ICommandSpec
 	string MnemonicAndArguments { get; }
 	string Hex { get; }
 	string Text { get; }
-	DocumentRequest2 ToRequest();
+	MemoryLocationRequest ToRequest();
 }

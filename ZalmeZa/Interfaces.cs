@@ -85,7 +85,7 @@ public interface IDebugValueResolver
     void Refresh(ValueHandle value);
     IRecordQuery GetChildren(ValueHandle value);
     void SetValue(ValueHandle value, string newValue, IRequestContext context);
-    MemoryRange EvaluateSignature(DocumentRequest2 request, ReportFlags flags, IRequestContext context);
+    MemoryRange EvaluateSignature(MemoryLocationRequest request, ReportFlags flags, IRequestContext context);
     T ResolveAs<T>(IProvider<T> provider, IRequestContext context);
     ResolvedValue[] ResolveAll(IPathSpec path, WatchBatch batch, IRequestContext context);
     string GetDisplayText(ValueHandle value, IRequestContext context);

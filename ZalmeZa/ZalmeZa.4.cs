@@ -934,7 +934,7 @@ public interface IDebugSession3
 {
     void AddWatch(ZalmeZa.Debugging.WatchExpressionRequest request, string expression, ICaretLocation location = null);
     void RemoveWatch(ProgressStage stage);
-    void SetWatchEnabled(DocumentRequest2 request, bool enabled);
+    void SetWatchEnabled(MemoryLocationRequest request, bool enabled);
     ITextOperationTarget SetBreakpoint(ZalmeZa.Debugging.DebuggerSourceLocation location, IDebuggerLocated owner = null, bool temporary = false);
     void WriteMemory(ulong address, long value, string text);
     void ReadMemory(ulong address, int size);

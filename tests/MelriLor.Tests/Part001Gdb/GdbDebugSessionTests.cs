@@ -192,7 +192,7 @@ namespace MelriLor.Tests.Part001Gdb
 				Assert.Contains(annotated, a => a.CodeLocation.File.FullPath == target.Source);
 				// The disassembly view reads the stop: the instructions from the stop on, with their function.
 				var disassembly = new DisassemblyDocument(null, (IAsyncTaskSource)stop, null, new SynchronousDispatcher(null), null);
-				disassembly.UpdateView(new DocumentRequest2.AddressSource(new AddressLocation(pc)), true);
+				disassembly.UpdateView(new MemoryLocationRequest.AddressSource(new AddressLocation(pc)), true);
 				var shown = disassembly.Presenter.EnumerateRange(null, 0, 1, false).Take(2).ToArray();
 				disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 2, false));
 				disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 2, false));

@@ -48,7 +48,7 @@ namespace MelriLor.Tests.Part003b
 			public string MnemonicAndArguments => "add r" + (Address & 0xFF) / 4;
 			public string Hex => "e2";
 			public string Text => MnemonicAndArguments;
-			public DocumentRequest2 ToRequest() => new DocumentRequest2.AddressSource(Location);
+			public MemoryLocationRequest ToRequest() => new MemoryLocationRequest.AddressSource(Location);
 		}
 
 		// The debugger's side: instructions 4 bytes apart; an initial fetch starts at the address,
@@ -57,10 +57,10 @@ namespace MelriLor.Tests.Part003b
 		{
 			public int? Count => 4;
 			public bool IsCancelable => false;
-			public IAsyncResult2<IOffsetHolder> Query(DocumentRequest2 request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((DocumentRequest2.AddressSource)request).Anchor);
+			public IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((MemoryLocationRequest.AddressSource)request).Anchor);
 			public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
 			{
-				ulong start = ((DocumentRequest2.AddressSource)range.Request).Anchor.Address.Value;
+				ulong start = ((MemoryLocationRequest.AddressSource)range.Request).Anchor.Address.Value;
 				if (range.Order == SortOrder2.Ascending)
 					start += 4;
 				else if (range.Order == SortOrder2.Default)
@@ -117,7 +117,7 @@ namespace MelriLor.Tests.Part003b
 			var disassembly = new DisassemblyDocument(null, new Debugger(), null, new SynchronousDispatcher(null), null);
 			var clipboard = new TextClipboard();
 			var disassemblyTarget = new DiasssemblyViewCommandTarget(disassembly, disassembly.Presenter, clipboard);
-			disassembly.UpdateView(new DocumentRequest2.AddressSource(new Location { Address = 0x1008 }), true);
+			disassembly.UpdateView(new MemoryLocationRequest.AddressSource(new Location { Address = 0x1008 }), true);
 			var shown = disassembly.Presenter.EnumerateRange(null, 0, 1, false).Take(3).ToArray();
 			disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 3, false));
 			disassembly.ApplyViewUpdate(new EditorLayoutPassSummary(shown, 3, false));

@@ -1,12 +1,12 @@
 /// <summary>
 /// Where in the target a memory or disassembly request starts.
 /// </summary>
-public abstract class DocumentRequest2
+public abstract class MemoryLocationRequest
 {
 	/// <summary>
 	/// A request that starts at a known address.
 	/// </summary>
-	public sealed class AddressSource : DocumentRequest2
+	public sealed class AddressSource : MemoryLocationRequest
 	{
 		public readonly IOffsetHolder Anchor;
 
