@@ -64,7 +64,7 @@ public enum SortOrder2
     Descending = 2,
 }
 
-public enum ViewMode2
+public enum HistoryDirection
 {
     Simple = 0,
     Detailed = 1,

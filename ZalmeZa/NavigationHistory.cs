@@ -81,10 +81,10 @@ public class NavigationHistory
 		AddHistoryNode(tracker.Entry, tracker.Position, true);
 	}
 
-	public IHistoryEntry Navigate(ViewMode2 direction)
+	public IHistoryEntry Navigate(HistoryDirection direction)
 	{
 		HistoryNode node;
-		if (direction != ViewMode2.Forward)
+		if (direction != HistoryDirection.Forward)
 			node = _CurrentNode?.Previous;
 		else
 			node = _CurrentNode?.Next;

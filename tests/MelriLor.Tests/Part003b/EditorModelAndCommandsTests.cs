@@ -81,9 +81,9 @@ namespace MelriLor.Tests.Part003b
 			a.Update(new SourceCoordinates(45, 0), ContextFlags.None);
 			a.Update(new SourceCoordinates(80, 0), ContextFlags.None);
 			b.Activate();
-			Assert.Equal("/a.c:80", Visit(history.Navigate(ViewMode2.Simple), a));
-			Assert.Equal("/a.c:45", Visit(history.Navigate(ViewMode2.Simple), a));
-			Assert.Equal("/a.c:80", Visit(history.Navigate(ViewMode2.Forward), a));
+			Assert.Equal("/a.c:80", Visit(history.Navigate(HistoryDirection.Simple), a));
+			Assert.Equal("/a.c:45", Visit(history.Navigate(HistoryDirection.Simple), a));
+			Assert.Equal("/a.c:80", Visit(history.Navigate(HistoryDirection.Forward), a));
 
 			var snapshot = new TokenSnapshot { FileName = "main.c", Lines = new[] { new TokenSnapshot.LineTokens(new[] { new TokenSnapshot.TokenSpan(200, 5, 0) }) }, Folds = new[] { new TokenSnapshot.FoldRegion(new SourceRange(new SourceCoordinates(1, 4), new SourceCoordinates(300, 1)), "{...}", true) } };
 			var read = TokenSnapshot.Read(new MemoryStream(new TokenSnapshot.SnapshotWrapper(snapshot, null, new TokenSnapshot.TokenTypeTable()).ToBytes()), out _);
