@@ -159,7 +159,7 @@ public class TracepointSchema:IStyleApplier, ITracepointResolver{
                 // sign extension.
                 bool isSigned = Spec.Kind == ValueKind.Default;
                 int bits = size * 8;
-                ulong raw = (ulong)0;
+                ulong raw = 0;
                 // Sizes other than 1, 2, 4 or 8 leave raw at 0 while bits still follows the size.
                 // For example, 3 bytes gives 24 bits with value 0.
                 switch (size)
