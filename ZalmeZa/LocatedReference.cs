@@ -5,7 +5,7 @@
 public class LocatedReference
 {
 	public readonly DocumentTarget Document;
-	readonly g142 _source;
+	readonly IReferenceSource _source;
 	readonly string _key;
 	readonly int _index;
 
@@ -20,13 +20,13 @@ public class LocatedReference
 		_index = index;
 	}
 
-	public LocatedReference(string key, g142 source)
+	public LocatedReference(string key, IReferenceSource source)
 	{
 		_key = key;
 		_source = source;
 	}
 
-	public g142 Source => _source;
+	public IReferenceSource Source => _source;
 	public string Key => _key;
 	public int Index => _index;
 }

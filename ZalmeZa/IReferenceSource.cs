@@ -1,6 +1,6 @@
 /// <summary>
 /// The source that a located reference names instead of an index.
 /// </summary>
-public interface g142
+public interface IReferenceSource
 {
 }
