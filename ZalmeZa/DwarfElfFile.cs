@@ -153,7 +153,7 @@ public class DwarfElfFile : ElfReader
 	/// </summary>
 	private readonly Dictionary<ulong, AbbrevTable> _AbbreviationTables = new Dictionary<ulong, AbbrevTable>();
 
-	public DwarfElfFile(Stream stream, ReadOptions options = null, bool leaveOpen = true, ElfSectionFilter[] additionalSections = null, string fileName = null, bool addSectionSearchLogs = false) : base(stream, options, leaveOpen, additionalSections, fileName, addSectionSearchLogs)
+	public DwarfElfFile(Stream stream, ReadOptions options = null, bool disposeStream = true, ElfSectionFilter[] additionalSections = null, string fileName = null, bool addSectionSearchLogs = false) : base(stream, options, disposeStream, additionalSections, fileName, addSectionSearchLogs)
 	{
 		// Only .debug_str is created with true as its third argument; the other sections use
 		// false.
