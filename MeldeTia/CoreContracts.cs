@@ -50,7 +50,7 @@ namespace MeldeTia.Settings
 		void OnEditedByUser();
 	}
 
-	public interface IPresentableEnumSetting : ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableEnumSetting : ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, IFlatTreeNode, ITreeRow
 	{
 		DisplayPair[] Values { get; }
 		DisplayPair SelectedValue { get; set; }
@@ -60,17 +60,17 @@ namespace MeldeTia.Settings
 	/// Besides choosing from Values, a user can enter text that is not in the list, through
 	/// TextValue.
 	/// </summary>
-	public interface IPresentableEnumSettingWithCustomText : IPresentableEnumSetting, ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableEnumSettingWithCustomText : IPresentableEnumSetting, ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, IFlatTreeNode, ITreeRow
 	{
 		string TextValue { get; set; }
 	}
 
-	public interface IPresentableListSetting : ISettingValueNode<string[]>, ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableListSetting : ISettingValueNode<string[]>, ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, IFlatTreeNode, ITreeRow
 	{
 		string ValueAsString { get; set; }
 	}
 
-	public interface IPresentableSettingNode2 : IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableSettingNode2 : IPresentableTreeNodeWithHighlightBlocks, IFlatTreeNode, ITreeRow
 	{
 		bool IsBold { get; }
 		bool IsReadOnly { get; }
@@ -147,7 +147,7 @@ namespace MeldeTia.Tools
 
 namespace MeldeTia.Trees.Presentable
 {
-	public interface IEditableTreeNode : ITreeNode2, ITreeRow
+	public interface IEditableTreeNode : IFlatTreeNode, ITreeRow
 	{
 		string RenameLabel { get; set; }
 		bool IsRenaming { get; }
@@ -165,7 +165,7 @@ namespace MeldeTia.Trees.Presentable
 		void BeginRename(AltKind kind);
 	}
 
-	public interface IPresentableTreeNodeWithHighlightBlocks : ITreeNode2, ITreeRow
+	public interface IPresentableTreeNodeWithHighlightBlocks : IFlatTreeNode, ITreeRow
 	{
 		MeldeTia.Text.ColoredTextBlockCollection HighlightBlocks { get; }
 	}

@@ -251,8 +251,8 @@ public interface ISequenceProvider
 
 public interface ITreeNode3
 {
-    IEnumerable<ITreeNode2> LinearNodeCollection { get; }
-    ITreeNode2 GetParent();
+    IEnumerable<IFlatTreeNode> LinearNodeCollection { get; }
+    IFlatTreeNode GetParent();
     void SetChildren(object[] children);
 }
 
@@ -304,7 +304,7 @@ public interface IContentHost
     void Update(SyncError error);
 }
 
-public interface IChildCollection<T> where T : class, ITreeNode2
+public interface IChildCollection<T> where T : class, IFlatTreeNode
 {
     object Parent { get; }
     object Owner { get; }
@@ -380,7 +380,7 @@ public interface IAction
     void Execute(IValidator validator);
 }
 
-public interface IObservableList<T> : IList<T>, ICollection<T>, IEnumerable<T>, System.Collections.IEnumerable where T : class, ITreeNode2
+public interface IObservableList<T> : IList<T>, ICollection<T>, IEnumerable<T>, System.Collections.IEnumerable where T : class, IFlatTreeNode
 {
     /// <summary>
     /// The TItem : T constraint lets a sequence of a derived node type be inserted without
@@ -741,7 +741,7 @@ public interface ISession2 : IDisposable
     void Reset();
 }
 
-public interface IFilterableTree<T> where T : class, ITreeNode2
+public interface IFilterableTree<T> where T : class, IFlatTreeNode
 {
     FilterOutcome ApplyFilterToNode(T node);
     bool ShowAllNodes { get; }

@@ -9,7 +9,7 @@ using MeldeTia.Trees;
 /// Child list that attaches each added node to the owning tree and detaches removed ones, raising a
 /// change event after each edit.
 /// </summary>
-internal class ChildCollection<T1>: IObservableList<T1>, IList<T1> where T1 : class, ITreeNode2
+internal class ChildCollection<T1>: IObservableList<T1>, IList<T1> where T1 : class, IFlatTreeNode
 {
     IContextHolder owner;
     List<T1> items = new List<T1>();
@@ -47,7 +47,7 @@ internal class ChildCollection<T1>: IObservableList<T1>, IList<T1> where T1 : cl
             // The old item is detached before the new one is attached at the same index.
             if (value == null)
                 throw new ArgumentNullException(nameof(value));
-            (items[index] as ITreeNode2)?.SetTree(null);
+            (items[index] as IFlatTreeNode)?.SetTree(null);
             items[index] = Attach(value);
             RaiseChanged(new TreeChangedEventArgs.ContentChangedArgs());
         }

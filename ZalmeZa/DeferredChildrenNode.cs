@@ -8,7 +8,7 @@ using System.Threading;
 /// Node whose child changes and expansion changes are queued and later applied on the display
 /// thread through Flush.
 /// </summary>
-public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1> where T1 : class, ITreeNode2
+public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1> where T1 : class, IFlatTreeNode
 {
 	readonly IChildCollection<T1> m_UpdateManager;
 	ReadMode2 m_PendingMode;

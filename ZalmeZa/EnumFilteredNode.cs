@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// Node whose text filter matches its name case-insensitively and highlights matches with the given
 /// enum style.
 /// </summary>
-public class EnumFilteredNode<T1, T2> : TreeNodeBase<T1>, IFilterableNode, ITreeNode2, ITreeRow, IPresentableTreeNodeWithHighlightBlocks where T1 : class, ITreeNode2 where T2 : Enum
+public class EnumFilteredNode<T1, T2> : TreeNodeBase<T1>, IFilterableNode, IFlatTreeNode, ITreeRow, IPresentableTreeNodeWithHighlightBlocks where T1 : class, IFlatTreeNode where T2 : Enum
 {
     private readonly T2 highlightStyle;
     public new IObservableList<T1> Children => base.Children;

@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 /// Flat tree model that hides nodes failing any registered filter and keeps branches to matches and
 /// the selected node expanded.
 /// </summary>
-public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, ITreeNode2
+public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, IFlatTreeNode
 {
     private readonly NodeFilter<T1> textFilter;
     private IDocumentNamer source;
@@ -106,7 +106,7 @@ public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, ITreeNode2
             rebuildDepth--;
         }
     }
-    static void ResetHidden<T0>(IEnumerable<T0> nodes) where T0 : class, ITreeNode2
+    static void ResetHidden<T0>(IEnumerable<T0> nodes) where T0 : class, IFlatTreeNode
     {
         if (nodes == null)
             return;

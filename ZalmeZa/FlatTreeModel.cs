@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// Flattens the expanded parts of the tree into the rows shown, with per-row connector data in
 /// m_Slots.
 /// </summary>
-public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, ITreeNode3, IContextHolder, IObjectHolder where T1 : class, ITreeNode2
+public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, ITreeNode3, IContextHolder, IObjectHolder where T1 : class, IFlatTreeNode
 {
 	public readonly IObservableList<T1> Nodes;
 	T1 m_SelectedNode;
@@ -50,7 +50,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 		SelectionChanged?.Invoke(this, new SelectionChangedArgs<T1, FilterBase>(node, filter, old));
 	}
 
-	public IEnumerable<ITreeNode2> LinearNodeCollection
+	public IEnumerable<IFlatTreeNode> LinearNodeCollection
 	{
 		get { return linearNodes; }
 	}
@@ -153,7 +153,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 		m_RebuildPending = true;
 	}
 
-	public ITreeNode2 GetParent() => SelectedNode;
+	public IFlatTreeNode GetParent() => SelectedNode;
 
 	public T1[] Items { get; private set; }
 
@@ -192,7 +192,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 		public LinearNodeBuilder(T1[] arrayInput)
 		{
 			slots = new CompactArray<NodeSlot>(1024, 4, 3);
-			ITreeNode2[] arrayInput1 = arrayInput;
+			IFlatTreeNode[] arrayInput1 = arrayInput;
 			ProcessingRecursionDown(arrayInput1);
 		}
 
@@ -205,11 +205,11 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 		/// Depth-first walk over visible nodes; each row records its depth, first and last flags
 		/// and the connector lines still open from ancestors.
 		/// </summary>
-		void ProcessingRecursionDown(ITreeNode2[] arrayInput)
+		void ProcessingRecursionDown(IFlatTreeNode[] arrayInput)
 		{
 			bool isFirstChild = true;
 			// find the last node that can be visible for the tree view
-			ITreeNode2 lasNonHiddenNode = null;
+			IFlatTreeNode lasNonHiddenNode = null;
 			for (int i = arrayInput.Length - 1; i >= 0; i--)
 			{
 				if (!arrayInput[i].IsPlaceholder2 && !arrayInput[i].IsHidden)

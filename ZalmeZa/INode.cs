@@ -1,6 +1,6 @@
 /// <summary>
 /// A tree node whose children are nodes of type T.
 /// </summary>
-public interface INode<T> where T : class, ITreeNode2
+public interface INode<T> where T : class, IFlatTreeNode
 {
 }

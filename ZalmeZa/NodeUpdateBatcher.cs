@@ -7,7 +7,7 @@ using System.Threading;
 /// Collects flushable nodes from any thread and applies them in one batch on the display thread, at
 /// least 300 ms apart.
 /// </summary>
-public class NodeUpdateBatcher<T1> : FilterBase, IChildCollection<T1>, IDisposable where T1 : class, ITreeNode2
+public class NodeUpdateBatcher<T1> : FilterBase, IChildCollection<T1>, IDisposable where T1 : class, IFlatTreeNode
 {
 	TaskDispatcher m_Dispatcher;
 	readonly FlatTreeModel<T1> m_Model;

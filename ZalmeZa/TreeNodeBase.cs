@@ -5,7 +5,7 @@ using System.Linq;
 /// <summary>
 /// Base node with lazily created children, change notification and a hidden flag the filter writes.
 /// </summary>
-public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, ITreeNode2, ITreeRow where T1 : class, ITreeNode2
+public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, IFlatTreeNode, ITreeRow where T1 : class, IFlatTreeNode
 {
     string name;
     bool isExpanded = true;
@@ -70,7 +70,7 @@ public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, ITreeNode2
 
     public bool IsPlaceholder2 => false;
 
-    int ITreeNode2.FlatIndex
+    int IFlatTreeNode.FlatIndex
     {
         get => index;
         set => index = value;
@@ -81,7 +81,7 @@ public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, ITreeNode2
     /// </summary>
     protected virtual bool ComputeHidden() => isHidden;
 
-    bool ITreeNode2.IsHidden
+    bool IFlatTreeNode.IsHidden
     {
         get => ComputeHidden();
         set => isHidden = value;
@@ -108,9 +108,9 @@ public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, ITreeNode2
 
     public override string ToString() => name;
 
-    void ITreeNode2.SetTree(IContextHolder newTree) => SetTree(newTree);
+    void IFlatTreeNode.SetTree(IContextHolder newTree) => SetTree(newTree);
 
-    ITreeNode2[] ITreeNode2.GetChildNodes(bool forceCreation)
+    IFlatTreeNode[] IFlatTreeNode.GetChildNodes(bool forceCreation)
     {
         // Without forcing, unmaterialized children return null rather than being created; callers
         // must handle null.

@@ -956,7 +956,7 @@ public interface IBlockReader
     int Capacity { get; }
 }
 
-public interface IFilterableNode : ITreeNode2, ITreeRow
+public interface IFilterableNode : IFlatTreeNode, ITreeRow
 {
     FilterOutcome ApplyTextFilter(string filter);
 }

@@ -5,7 +5,7 @@ using MeldeTia.Trees.Presentable;
 /// Base for tree nodes with a three-state check box and in-place renaming; true, false and null
 /// (mixed) flow down to children and up to ancestors.
 /// </summary>
-public abstract class CheckableTreeNode<TBase, TCriterion> : EnumFilteredNode<TBase, TCriterion>, IEditableTreeNode, ITreeNode2, ITreeRow where TBase : class, ITreeNode2 where TCriterion : System.Enum
+public abstract class CheckableTreeNode<TBase, TCriterion> : EnumFilteredNode<TBase, TCriterion>, IEditableTreeNode, IFlatTreeNode, ITreeRow where TBase : class, IFlatTreeNode where TCriterion : System.Enum
 {
     private TBase _Parent;
     private string _RenameLabel;
@@ -226,7 +226,7 @@ public abstract class CheckableTreeNode<TBase, TCriterion> : EnumFilteredNode<TB
 /// Name filter applied to tree nodes. Nodes that implement IFilterableNode decide for themselves;
 /// all other nodes match on a case-insensitive substring of Name.
 /// </summary>
-public class NodeFilter<TBase> : NotifyPropertyChangedImpl, IFilterableTree<TBase> where TBase : class, ITreeNode2
+public class NodeFilter<TBase> : NotifyPropertyChangedImpl, IFilterableTree<TBase> where TBase : class, IFlatTreeNode
 {
     private string _NameFilter;
     public event System.EventHandler FilterChanged;

@@ -568,7 +568,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 		public bool AutoScrollToEnd { get; set; }
 
-		public event EventHandler<ItemsCheckedEventArgs<ITreeNode2>> ToggleItemsChecked;
+		public event EventHandler<ItemsCheckedEventArgs<IFlatTreeNode>> ToggleItemsChecked;
 		int _UserActionGeneration;
 
 
@@ -592,8 +592,8 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			}
 			if (e.Key == Key.Space && ToggleItemsChecked != null)
 			{
-				var selected = SelectedItems.OfType<ITreeNode2>().ToArray();
-				ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<ITreeNode2>(selected));
+				var selected = SelectedItems.OfType<IFlatTreeNode>().ToArray();
+				ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<IFlatTreeNode>(selected));
 				e.Handled = true;
 			}
 		}

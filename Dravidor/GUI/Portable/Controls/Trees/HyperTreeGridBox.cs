@@ -54,10 +54,10 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 		{
 			base.OnMouseDoubleClick(e);
 			// Double-click toggles expansion only when no earlier handler claimed the event and
-			// the clicked element's DataContext is a tree node (ITreeNode2) with children.
+			// the clicked element's DataContext is a tree node (IFlatTreeNode) with children.
 			if (!e.Handled)
 			{
-				var item = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeNode2;
+				var item = (e.OriginalSource as FrameworkElement)?.DataContext as IFlatTreeNode;
 
 				if (item != null && item.HasChildren)
 				{
@@ -72,7 +72,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			var pressEvt = evt as KeyboardEventArgs.KeyChord;
 			if (pressEvt != null)
 			{
-				var node = SelectedItem as ITreeNode2;
+				var node = SelectedItem as IFlatTreeNode;
 				if (node != null && node.HasChildren)
 				{
 					if (pressEvt.Key == PortableKeyCode.Right || pressEvt.Key == PortableKeyCode.Left)

@@ -68,7 +68,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			base.OnMouseDoubleClick(e);
 			if (!e.Handled)
 			{
-				var item = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeNode2;
+				var item = (e.OriginalSource as FrameworkElement)?.DataContext as IFlatTreeNode;
 
 				if (item != null && item.HasChildren)
 				{
@@ -83,7 +83,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 			var pressEvt = evt as global::KeyboardEventArgs.KeyChord;
 			if (pressEvt != null)
 			{
-				var node = SelectedItem as ITreeNode2;
+				var node = SelectedItem as IFlatTreeNode;
 				if (node != null && node.HasChildren)
 				{
 					if (pressEvt.Key == PortableKeyCode.Right || pressEvt.Key == PortableKeyCode.Left)

@@ -91,7 +91,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             }
         }
 
-        public event EventHandler<ItemsCheckedEventArgs<ITreeNode2>> ToggleItemsChecked;
+        public event EventHandler<ItemsCheckedEventArgs<IFlatTreeNode>> ToggleItemsChecked;
         private void _DragController_LocateDraggedItem(object sender, DragStartedEventArgs e)
         {
             LocateDraggedItem?.Invoke(this, e);
@@ -109,8 +109,8 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             {
                 if (e.OriginalSource is TextBox)  //Skip renaming TextBox
                     return;
-                var objects = SelectedItems.OfType<ITreeNode2>().ToArray();
-                ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<ITreeNode2>(objects));
+                var objects = SelectedItems.OfType<IFlatTreeNode>().ToArray();
+                ToggleItemsChecked.Invoke(this, new ItemsCheckedEventArgs<IFlatTreeNode>(objects));
                 e.Handled = true;
             }
         }
@@ -145,7 +145,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             {
                 // Double-clicking a node with children toggles it, unless an inner element already
                 // handled the click.
-                if ((e.OriginalSource as FrameworkElement)?.DataContext is ITreeNode2 nd)
+                if ((e.OriginalSource as FrameworkElement)?.DataContext is IFlatTreeNode nd)
                     if (nd.HasChildren)
                         ((ITreeRow)nd).SetIsExpandedFromGUIThread(!((ITreeRow)nd).IsExpanded, ToggleState2.On);
             }
@@ -153,7 +153,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
         void FixKeyboardFocus()
         {
-            if (SelectedItem is ITreeNode2 nd)
+            if (SelectedItem is IFlatTreeNode nd)
             {
                 var item = ItemContainerGenerator.ContainerFromItem(nd) as IInputElement;
                 if (item != null)
@@ -168,7 +168,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
         {
             base.OnKeyDown(e);
 
-            if (SelectedItem is ITreeNode2 nd && nd.HasChildren)
+            if (SelectedItem is IFlatTreeNode nd && nd.HasChildren)
                 if (e.Key == Key.Right || e.Key == Key.Left)
                 {
                     ((ITreeRow)nd).SetIsExpandedFromGUIThread(e.Key == Key.Right, ToggleState2.On);

@@ -2,7 +2,7 @@
 /// A node of a flattened tree (FlatTreeModel): its row index, the hidden flag that filters set,
 /// and its children.
 /// </summary>
-public interface ITreeNode2 : ITreeRow
+public interface IFlatTreeNode : ITreeRow
 {
 	/// <summary>
 	/// The name that children are sorted by when no comparison is given.
@@ -13,5 +13,5 @@ public interface ITreeNode2 : ITreeRow
 	bool IsPlaceholder2 { get; }
 	bool HasChildren { get; }
 	void SetTree(IContextHolder newTree);
-	ITreeNode2[] GetChildNodes(bool forceCreation);
+	IFlatTreeNode[] GetChildNodes(bool forceCreation);
 }
