@@ -12,7 +12,7 @@ public class ChangeDispatcher {
     {
         // Loops over the snapshot, so a listener that subscribes or unsubscribes during a callback
         // changes only the next Notify.
-        foreach (IChangeListener2 t in snapshot)
+        foreach (ITextMoveListener t in snapshot)
             t.OnTextMoved(mapping.Start, mapping.End, mapping.Target);
     }
 
@@ -38,15 +38,15 @@ public class ChangeDispatcher {
         // callback given to Subscription.
         return watcher.GetToken();
     }
-    List<IChangeListener2> listeners=new List<IChangeListener2>();
-    IChangeListener2[] snapshot=new IChangeListener2[0];
+    List<ITextMoveListener> listeners=new List<ITextMoveListener>();
+    ITextMoveListener[] snapshot=new ITextMoveListener[0];
 
     /// <summary>
     /// One listener in the list. It records each move, and as the token it carries positions and
     /// ranges taken before the moves through them; clones share it, and disposing the last one
     /// removes it through the callback.
     /// </summary>
-    class Subscription : IChangeListener2, ICloneable
+    class Subscription : ITextMoveListener, ICloneable
     {
         readonly Action<Subscription> remove;
         readonly List<RangeMapping> segments=new List<RangeMapping>();
@@ -94,7 +94,7 @@ public class ChangeDispatcher {
         /// A position inside text that a move replaced can't be carried unless allowOutsideRange
         /// is set; it then goes to where the replacement ends.
         /// </summary>
-        public bool TryMoveToNext(ref SourceCoordinates position, bool allowOutsideRange = true, IChangeListener2.ChangeMode mode = IChangeListener2.ChangeMode.Default)
+        public bool TryMoveToNext(ref SourceCoordinates position, bool allowOutsideRange = true, ITextMoveListener.ChangeMode mode = ITextMoveListener.ChangeMode.Default)
         {
             foreach (RangeMapping m in Segments)
             {
@@ -105,7 +105,7 @@ public class ChangeDispatcher {
             return true;
         }
 
-        public SourceCoordinates MoveBy(SourceCoordinates position, IChangeListener2.ChangeMode mode, bool allowOutsideRange = true, bool strict = false)
+        public SourceCoordinates MoveBy(SourceCoordinates position, ITextMoveListener.ChangeMode mode, bool allowOutsideRange = true, bool strict = false)
         {
             return TryMoveToNext(ref position, allowOutsideRange || !strict, mode) ? position : SourceCoordinates.Invalid;
         }

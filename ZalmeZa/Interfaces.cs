@@ -57,8 +57,8 @@ public interface ILineMatcher
     /// position is passed by ref and is moved in place; the bool result tells whether a move
     /// happened.
     /// </summary>
-    bool TryMoveToNext(ref SourceCoordinates position, bool allowOutsideRange = true, IChangeListener2.ChangeMode mode = IChangeListener2.ChangeMode.Default);
-    SourceCoordinates MoveBy(SourceCoordinates position, IChangeListener2.ChangeMode mode, bool allowOutsideRange = true, bool strict = false);
+    bool TryMoveToNext(ref SourceCoordinates position, bool allowOutsideRange = true, ITextMoveListener.ChangeMode mode = ITextMoveListener.ChangeMode.Default);
+    SourceCoordinates MoveBy(SourceCoordinates position, ITextMoveListener.ChangeMode mode, bool allowOutsideRange = true, bool strict = false);
     bool IntersectsRange(SourceRange range);
 }
 

@@ -83,7 +83,7 @@ public class SemanticOutlinePresenter : IDisposable
 		// A null translator skips the move and proceeds; only an explicit false from the line
 		// matcher means the caret cannot be mapped into the loaded text version, and then
 		// selection is left unchanged.
-		if (((ILineMatcher)_coordinatesTranslator)?.TryMoveToNext(ref value, false, IChangeListener2.ChangeMode.Default) == false)
+		if (((ILineMatcher)_coordinatesTranslator)?.TryMoveToNext(ref value, false, ITextMoveListener.ChangeMode.Default) == false)
 			return;
 		// Resolving the selection is skipped when nothing would observe it: no row updater to
 		// highlight rows and no selection subscribers.
@@ -317,7 +317,7 @@ public class SemanticOutlinePresenter : IDisposable
 		_view?.Publish(CollapseUnchangedItems ? _viewState : null);
 	}
 
-	public SourceCoordinates MapCoordinates(SourceCoordinates coords, IChangeListener2.ChangeMode a_callerOverrides = IChangeListener2.ChangeMode.Default)
+	public SourceCoordinates MapCoordinates(SourceCoordinates coords, ITextMoveListener.ChangeMode a_callerOverrides = ITextMoveListener.ChangeMode.Default)
 	{
 		if (!coords.Valid)
 			return coords;

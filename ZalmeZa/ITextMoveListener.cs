@@ -3,7 +3,7 @@ using ZalmeZa.Editor.Coordinates;
 /// <summary>
 /// Told when a piece of text moves, so that it can move the positions it keeps.
 /// </summary>
-public interface IChangeListener2
+public interface ITextMoveListener
 {
 	void OnTextMoved(SourceCoordinates start, SourceCoordinates end, SourceCoordinates target);
 
