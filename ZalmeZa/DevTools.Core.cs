@@ -155,7 +155,7 @@ public class BinarySerializer
 
 public abstract class FileBackedCache<T> where T : new()
 {
-	readonly AccessFlags3 _Flags;
+	readonly FileBackedCacheFlags _Flags;
 	public readonly string FilePath;
 	protected readonly object syncRoot = new object();
 	DateTime _LastLoadedTime;
@@ -163,7 +163,7 @@ public abstract class FileBackedCache<T> where T : new()
 	private const int MaxRetries = 5;
 	DateTime _LastEvaluationTime;
 	T _Item;
-	protected FileBackedCache(string path, AccessFlags3 flags = AccessFlags3.Default)
+	protected FileBackedCache(string path, FileBackedCacheFlags flags = FileBackedCacheFlags.Default)
 	{
 		_Flags = flags;
 		FilePath = path;
@@ -180,7 +180,7 @@ public abstract class FileBackedCache<T> where T : new()
 		{
 			// With NoLockingAfterLoad, once an item exists it is returned without the lock or any
 			// file check, so later file changes are not seen.
-			if((_Flags & AccessFlags3.NoLockingAfterLoad) != 0 && _Item != null)
+			if((_Flags & FileBackedCacheFlags.NoLockingAfterLoad) != 0 && _Item != null)
 				return _Item;
 			lock(syncRoot)
 			return Evaluate();
@@ -223,7 +223,7 @@ public abstract class FileBackedCache<T> where T : new()
 			_LastEvaluationTime = DateTime.Now;
 			return _Item;
 		}
-		catch(Exception) when((_Flags & AccessFlags3.DefaultValueForMissingFile) != 0)
+		catch(Exception) when((_Flags & FileBackedCacheFlags.DefaultValueForMissingFile) != 0)
 		{
 			_LastEvaluationTime = DateTime.Now;
 			return _Item = new T();
@@ -251,7 +251,7 @@ public abstract class FileBackedCache<T> where T : new()
 			lock(syncRoot)
 			{
 				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
-				if((_Flags & AccessFlags3.KeepBackup) != 0)
+				if((_Flags & FileBackedCacheFlags.KeepBackup) != 0)
 				{
 					try
 					{
@@ -280,7 +280,7 @@ public abstract class FileBackedCache<T> where T : new()
 				_LastLoadedTime = File.GetLastWriteTime(FilePath);
 			}
 		}
-		catch when((_Flags & AccessFlags3.IgnoreSaveErrors) != 0) { }
+		catch when((_Flags & FileBackedCacheFlags.IgnoreSaveErrors) != 0) { }
 	}
 
 	public void Update(Func<T, T> updater)
@@ -302,7 +302,7 @@ public abstract class FileBackedCache<T> where T : new()
 						else
 						{
 							try { obj = Deserialize(fs); }
-							catch when((_Flags & AccessFlags3.IgnoreSaveErrors) != 0) { obj = new T(); }
+							catch when((_Flags & FileBackedCacheFlags.IgnoreSaveErrors) != 0) { obj = new T(); }
 						}
 						var newVersion = updater(obj);
 						fs.Position = 0;
@@ -319,14 +319,14 @@ public abstract class FileBackedCache<T> where T : new()
 				}
 			}
 		}
-		catch when((_Flags & AccessFlags3.IgnoreSaveErrors) != 0) { }
+		catch when((_Flags & FileBackedCacheFlags.IgnoreSaveErrors) != 0) { }
 	}
 }
 
 [CacheEntity]
 public class SerializedFileCache<T> : FileBackedCache<T>, IValueHolder<T> where T : new()
 {
-	public SerializedFileCache(string path, AccessFlags3 flags = AccessFlags3.Default) : base(path, flags)
+	public SerializedFileCache(string path, FileBackedCacheFlags flags = FileBackedCacheFlags.Default) : base(path, flags)
 	{
 	}
 

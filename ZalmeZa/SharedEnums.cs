@@ -101,7 +101,7 @@ public enum ProfileKind
 /// Values are powers of two but the enum lacks the Flags attribute, so ToString of a combination
 /// prints a number, not names.
 /// </summary>
-public enum AccessFlags3
+public enum FileBackedCacheFlags
 {
     None = 0,
     Read = 1,

@@ -429,7 +429,7 @@ public class XmlSerializationHelper
 	/// Returns a class that allows one to cache deserialized object. It then tracks changes to the source file.
 	/// </summary>
 	[ExposedMethod]
-	public static SerializedFileCache<T1> CreateStore<T1>(string fileName, AccessFlags3 flags = AccessFlags3.Default) where T1 : new()
+	public static SerializedFileCache<T1> CreateStore<T1>(string fileName, FileBackedCacheFlags flags = FileBackedCacheFlags.Default) where T1 : new()
 	{
 		return new SerializedFileCache<T1>(fileName, flags);
 	}
