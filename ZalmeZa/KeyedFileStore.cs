@@ -45,7 +45,7 @@ public class KeyedFileStore<T1, T2> where T2 : class, new()
 		/// </summary>
 		public KeyedFileItem(KeyedFileStore<T1, T2> store, string fileName) : this(store, fileName, default(T1), default(T2), default(DateTime))
 		{
-			var x = Find(ToggleState5.Strict);
+			var x = Find(LoadStrictness.Strict);
 			Key2 = this.store.keySelector(x);
 		}
 
@@ -65,12 +65,12 @@ public class KeyedFileStore<T1, T2> where T2 : class, new()
 			lastWriteTime = File.GetLastWriteTime(Key);
 		}
 
-		public T2 Current => Find(ToggleState5.Lenient);
+		public T2 Current => Find(LoadStrictness.Lenient);
 
 		/// <summary>
 		/// Gets the last loaded value of the profile, possibly updated from the file.
 		/// </summary>
-		public T2 Find(ToggleState5 mode)
+		public T2 Find(LoadStrictness mode)
 		{
 			var lastWrite = default(DateTime);
 			try
@@ -84,7 +84,7 @@ public class KeyedFileStore<T1, T2> where T2 : class, new()
 				lastWriteTime = lastWrite;
 				return value;
 			}
-			catch (Exception) when (mode == ToggleState5.Lenient && value != null)
+			catch (Exception) when (mode == LoadStrictness.Lenient && value != null)
 			{
 				return value;
 			}

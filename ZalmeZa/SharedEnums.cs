@@ -170,7 +170,7 @@ public enum GreekStage
     InitialSelection = 16,
 }
 
-public enum ToggleState5
+public enum LoadStrictness
 {
     Off = 0,
     On = 1,

@@ -1420,7 +1420,7 @@ public interface ICollectionStore<T1>
     string Label { get; }
     void Add2(T1 item);
     T1 Current { get; }
-    T1 Find(ToggleState5 state);
+    T1 Find(LoadStrictness state);
     void Clear();
 }
 
