@@ -54,7 +54,7 @@ public class CSharpOutlineParser : ParseProviderBase, ISemanticOutlineProvider, 
 		return new DefinitionLocator(this, request);
 	}
 
-	public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference contents, IHasFlag2 options)
+	public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference contents, ICancellationFlag options)
 	{
 		var renderer = new SourceText(contents.Key);
 		// The tree is parsed from the reporter's text rather than the raw contents, so offsets in

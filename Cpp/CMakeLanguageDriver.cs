@@ -52,12 +52,12 @@ public class CMakeLanguageDriver : AbstractPlainTextDriver, ICodeOrganizationSer
 		/// taskControl and syncParse are accepted but never read, so parsing is always a full
 		/// synchronous pass. Splitting on '\n' leaves any '\r' at the end of each line.
 		/// </summary>
-		private CMakeReconstructedOutline ComputeSemanticOutline(LocatedReference quote, IHasFlag2 taskControl, bool syncParse = false)
+		private CMakeReconstructedOutline ComputeSemanticOutline(LocatedReference quote, ICancellationFlag taskControl, bool syncParse = false)
 		{
 			return new CMakeReconstructedOutline(new CMakeParser(null, 0).EnumerateFileCommands(null, quote.Key.Split('\n')), quote.Index, this);
 		}
 
-		public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference quote, IHasFlag2 taskControl)
+		public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference quote, ICancellationFlag taskControl)
 		{
 			return ComputeSemanticOutline(quote, taskControl, false);
 		}

@@ -148,7 +148,7 @@ class JsonDriver : OutlineParserBase
 
 	internal override LineTokenizerBase Tokenizer => _Formatter;
 
-	internal override OutlineResultBase BuildOutline(LocatedReference doc, int versionID, IHasFlag2 options, bool onOutlining = false)
+	internal override OutlineResultBase BuildOutline(LocatedReference doc, int versionID, ICancellationFlag options, bool onOutlining = false)
 	{
 		// Splitting on '\n' leaves any '\r' at the end of each line for the lexer.
 		var lines = doc.Key.Split('\n');

@@ -10,7 +10,7 @@ public abstract class OutlineParserBase : CodeServicesDriverBase, ISemanticOutli
 
 	internal abstract LineTokenizerBase Tokenizer { get; }
 
-	internal abstract OutlineResultBase BuildOutline(LocatedReference doc, int versionID, IHasFlag2 options, bool onOutlining = false);
+	internal abstract OutlineResultBase BuildOutline(LocatedReference doc, int versionID, ICancellationFlag options, bool onOutlining = false);
 
 	public string DriverID => _DriverID;
 
@@ -21,7 +21,7 @@ public abstract class OutlineParserBase : CodeServicesDriverBase, ISemanticOutli
 		_DriverID = driverID;
 	}
 
-	public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference doc, IHasFlag2 options)
+	public IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference doc, ICancellationFlag options)
 	{
 		// Version 0 is passed every time; the result does not track the snapshot version.
 		return BuildOutline(doc, 0, options, false);

@@ -52,7 +52,7 @@ public class QuoteSnapshotData
 /// <summary>
 /// Lets the editor cancel a running outline computation.
 /// </summary>
-public class TaskControl : IHasFlag2
+public class TaskControl : ICancellationFlag
 {
 	public bool IsCancelled { get; set; }
 }

@@ -29,7 +29,7 @@ internal class HtmlEmbeddedHighlighter : XmlTokenizer, IOutlineProvider3
 
 	ITokenizer IOutlineProvider3.Tokenizer => Highlighter;
 
-	public IReconstructedSemanticOutline BuildOutline(SourceAnchor extent, IHasFlag2 options)
+	public IReconstructedSemanticOutline BuildOutline(SourceAnchor extent, ICancellationFlag options)
 	{
 		return BuildOutline(extent.Anchor, extent.Offset, options, false);
 	}

@@ -56,7 +56,7 @@ internal class XmlTokenizer : OutlineParserBase
 		return default(TagInfo);
 	}
 
-	internal override OutlineResultBase BuildOutline(LocatedReference snapshot, int linesToAdd, IHasFlag2 options, bool returnOutlineEvenIfEmpty = false)
+	internal override OutlineResultBase BuildOutline(LocatedReference snapshot, int linesToAdd, ICancellationFlag options, bool returnOutlineEvenIfEmpty = false)
 	{
 		OutlineBuilder builder = new OutlineBuilder();
 		// Splits on newlines only, so a trailing carriage return stays in each line's text.

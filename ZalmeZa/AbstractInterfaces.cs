@@ -69,7 +69,7 @@ public interface IRefreshable : IRefreshTarget
     void Refresh();
 }
 
-public interface IPersistableNode : ISubscribable, IHasFlag2
+public interface IPersistableNode : ISubscribable, ICancellationFlag
 {
     TaskDispatcher Owner { get; }
     void Attach(StatusMessage message);
@@ -282,7 +282,7 @@ public interface IQueryableSource
     IAsyncResult2<IOffsetHolder> Query(DocumentRequest2 request, bool refresh = false);
 }
 
-public interface ISubscribable : IHasFlag2
+public interface ISubscribable : ICancellationFlag
 {
     /// <summary>
     /// Disposing the returned handle unsubscribes; when invokeNow is true the handler is also
@@ -422,7 +422,7 @@ public interface IFileEntry : IPathItem, IUniqueItem
     string FullPath { get; }
 }
 
-public interface IPersistableEntry : IPersistableNode, ISubscribable, IHasFlag2
+public interface IPersistableEntry : IPersistableNode, ISubscribable, ICancellationFlag
 {
     TaskProgressModel Kind { get; }
 }

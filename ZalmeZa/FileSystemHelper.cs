@@ -328,14 +328,14 @@ public static class FileSystemHelper
 			}
 	}
 
-	public static FolderStats GetFolderStats(string fullName, IHasFlag2 cancelable = null)
+	public static FolderStats GetFolderStats(string fullName, ICancellationFlag cancelable = null)
 	{
 		var info = new FolderStats();
 		GetFolderStats(ref info, fullName, cancelable);
 		return info;
 	}
 
-	static void GetFolderStats(ref FolderStats info, string path, IHasFlag2 cancelable)
+	static void GetFolderStats(ref FolderStats info, string path, ICancellationFlag cancelable)
 	{
 		// Counts the root folder too, so an empty folder reports one directory.
 		info.directoryCount++;

@@ -386,7 +386,7 @@ public interface IOutlineProvider2
     string Name { get; }
     DocumentTarget Outline { get; }
     ISemanticOutlineParser Parser { get; }
-    WrappedSemanticOutline WrapOutline(IHasFlag2 source);
+    WrappedSemanticOutline WrapOutline(ICancellationFlag source);
 }
 
 public interface IRateCalculator
@@ -458,7 +458,7 @@ public interface INamedItem2
 
 public interface IProjectContext2 : IOutlineSource, ILanguageService, IDisposable
 {
-    TokenSnapshot.SnapshotWrapper Resolve(LocatedReference reference, IHasFlag2 source);
+    TokenSnapshot.SnapshotWrapper Resolve(LocatedReference reference, ICancellationFlag source);
     ICaretLocation Evaluate(IRangeDescriber range, SourceCoordinates position, IEditingContext context);
 }
 

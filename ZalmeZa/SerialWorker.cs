@@ -125,7 +125,7 @@ public class SerialWorker
 		}
 	}
 
-	class WorkItem : IRunnable, IHasFlag2
+	class WorkItem : IRunnable, ICancellationFlag
 	{
 		readonly SerialWorker mOwner; public readonly IGuiDispatchJob Job; readonly bool mQueued; readonly bool mHadPredecessor;
 		bool mCancelled, mRunning;

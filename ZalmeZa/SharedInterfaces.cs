@@ -170,7 +170,7 @@ public interface IScaler : IRowSource
     ISampleSource GetDownsampler(double factor);
 }
 
-public interface IRunnable : IHasFlag2
+public interface IRunnable : ICancellationFlag
 {
     bool HadPredecessor { get; }
     void OnFinished();
@@ -251,7 +251,7 @@ public interface IDocumentTab : ISystematicHolder, IDisposable
     object EmbeddedPresenter { get; }
 }
 
-public interface IHasFlag2
+public interface ICancellationFlag
 {
     bool IsCancelled { get; }
 }
@@ -264,7 +264,7 @@ public interface ILayerSet : ILayer
 public interface IOutlineProvider3
 {
     ITokenizer Tokenizer { get; }
-    ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline BuildOutline(SourceAnchor anchor, IHasFlag2 cancellation);
+    ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline BuildOutline(SourceAnchor anchor, ICancellationFlag cancellation);
 }
 
 internal interface IEncoder
@@ -484,7 +484,7 @@ public interface ISemanticOutlineProvider : ZalmeZa.Parsing.SemanticOutline.ISem
 
 public interface IApplier : IDisposable
 {
-    void Apply(SymbolRequest[] requests, IHasFlag2 cancellation);
+    void Apply(SymbolRequest[] requests, ICancellationFlag cancellation);
 }
 
 public interface IHighlightSource<T> where T : struct, Enum

@@ -6,7 +6,7 @@ using System.Linq;
 /// Shutdown registry. After CloseAndInvokeAll, IsCancelled stays true and later subscriptions run
 /// at once instead of being stored.
 /// </summary>
-public class ShutdownHooks : ISubscribable, IHasFlag2
+public class ShutdownHooks : ISubscribable, ICancellationFlag
 {
 	HashSet<HookRegistration> _Set = new HashSet<HookRegistration>();
 	object _Lock = new object();

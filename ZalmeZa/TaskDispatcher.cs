@@ -297,7 +297,7 @@ public abstract class TaskDispatcher
 	/// A task runs once on its own thread; errors become a StatusMessage, and status change notices
 	/// are throttled through the owner.
 	/// </summary>
-	public abstract class BackgroundTask : NotifyPropertyChangedImpl, IRunningTask, IPersistableNode, ISubscribable, IHasFlag2
+	public abstract class BackgroundTask : NotifyPropertyChangedImpl, IRunningTask, IPersistableNode, ISubscribable, ICancellationFlag
 	{
 		StatusMessage m_StatusMessage;
 		Thread m_Thread;

@@ -7,7 +7,7 @@ namespace ZalmeZa.Parsing.SemanticOutline
 	/// </summary>
 	public interface ISemanticOutlineParser
 	{
-		IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference source, IHasFlag2 options);
+		IReconstructedSemanticOutline ComputeSemanticOutline(LocatedReference source, ICancellationFlag options);
 		string DriverID { get; }
 	}
 }

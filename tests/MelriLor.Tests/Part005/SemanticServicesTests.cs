@@ -27,7 +27,7 @@ namespace MelriLor.Tests.Part005
 			public string Name => null;
 			public DocumentTarget Outline { get; }
 			public ISemanticOutlineParser Parser => null;
-			public WrappedSemanticOutline WrapOutline(IHasFlag2 source) => null;
+			public WrappedSemanticOutline WrapOutline(ICancellationFlag source) => null;
 		}
 
 		/// <summary>
