@@ -57,8 +57,8 @@ public interface ILineMatcher
     /// position is passed by ref and is moved in place; the bool result tells whether a move
     /// happened.
     /// </summary>
-    bool TryMoveToNext(ref SourceCoordinates position, bool allowOutsideRange = true, IChangeListener2.ChangeMode mode = IChangeListener2.ChangeMode.Default);
-    SourceCoordinates MoveBy(SourceCoordinates position, IChangeListener2.ChangeMode mode, bool allowOutsideRange = true, bool strict = false);
+    bool TryMoveToNext(ref SourceCoordinates position, bool allowOutsideRange = true, ITextMoveListener.ChangeMode mode = ITextMoveListener.ChangeMode.Default);
+    SourceCoordinates MoveBy(SourceCoordinates position, ITextMoveListener.ChangeMode mode, bool allowOutsideRange = true, bool strict = false);
     bool IntersectsRange(SourceRange range);
 }
 
@@ -386,7 +386,7 @@ public interface IOutlineProvider2
     string Name { get; }
     DocumentTarget Outline { get; }
     ISemanticOutlineParser Parser { get; }
-    WrappedSemanticOutline WrapOutline(IHasFlag2 source);
+    WrappedSemanticOutline WrapOutline(ICancellationFlag source);
 }
 
 public interface IRateCalculator
@@ -458,7 +458,7 @@ public interface INamedItem2
 
 public interface IProjectContext2 : IOutlineSource, ILanguageService, IDisposable
 {
-    TokenSnapshot.SnapshotWrapper Resolve(LocatedReference reference, IHasFlag2 source);
+    TokenSnapshot.SnapshotWrapper Resolve(LocatedReference reference, ICancellationFlag source);
     ICaretLocation Evaluate(IRangeDescriber range, SourceCoordinates position, IEditingContext context);
 }
 
