@@ -62,7 +62,7 @@ public partial class TraceFileReader
 		}
 	}
 
-	private class LogicalTracepoint2 : MeldeTia.Tools.NotifyPropertyChangedImpl, ITracepointGroup, INotifyPropertyChanged, TraceNavigator.ITracepointBounds
+	private class LogicalTracepoint : MeldeTia.Tools.NotifyPropertyChangedImpl, ITracepointGroup, INotifyPropertyChanged, TraceNavigator.ITracepointBounds
 	{
 		private readonly TraceFileReader _Owner;
 		private readonly KeyFrameCursor _KeyFrameIndex;
@@ -82,7 +82,7 @@ public partial class TraceFileReader
 		public IFrameInfo Owner => _SourceLocation;
 		public object Tag { get => _Customization; set { _Customization = value; } }
 
-		public LogicalTracepoint2(TraceFileReader owner, int index, ref BinaryCursor reader, ProviderAdapters.EncodedTextReader sharedData, SourceFileRecord[] fileList, IRequestParser filter)
+		public LogicalTracepoint(TraceFileReader owner, int index, ref BinaryCursor reader, ProviderAdapters.EncodedTextReader sharedData, SourceFileRecord[] fileList, IRequestParser filter)
 		{
 			_Owner = owner;
 			uint options = reader.ReadUInt32();
@@ -174,7 +174,7 @@ public partial class TraceFileReader
 		private readonly string demangledName;
 		public ITracepointGroup AttachedTracepoint => _AttachedTraceDescription;
 
-		public TracepointSourceBinding(LogicalTracepoint2 owner, DebuggerSourceLocation source, string shortCppFuncName, string fullCppName, string demangledName)
+		public TracepointSourceBinding(LogicalTracepoint owner, DebuggerSourceLocation source, string shortCppFuncName, string fullCppName, string demangledName)
 		{
 			_AttachedTraceDescription = owner;
 			_Source = source;

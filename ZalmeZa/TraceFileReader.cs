@@ -22,7 +22,7 @@ public partial class TraceFileReader : IDisposable, IStreamSession, TraceNavigat
 	protected readonly int formatVersion;
 	private readonly ITracepointRenamer _Renamer;
 	private readonly PhysicalTracepoint[] _Tracepoints;
-	private readonly LogicalTracepoint2[] _LogicalTracepoints;
+	private readonly LogicalTracepoint[] _LogicalTracepoints;
 
 	private readonly IndexTable _IndexTable;
 
@@ -217,9 +217,9 @@ public partial class TraceFileReader : IDisposable, IStreamSession, TraceNavigat
 
 		{
 			var reader = new BinaryCursor(GetArchiveEntry(ColorIndex.Color5, "Missing logical tracepoint list").ReadBytes(null), 0, -1);
-			_LogicalTracepoints = new LogicalTracepoint2[ReadCount(ref reader, 4)];
+			_LogicalTracepoints = new LogicalTracepoint[ReadCount(ref reader, 4)];
 			for (var i = 0; i < _LogicalTracepoints.Length; i++)
-				_LogicalTracepoints[i] = new LogicalTracepoint2(this, i, ref reader, sharedData, sourceFiles, filter);
+				_LogicalTracepoints[i] = new LogicalTracepoint(this, i, ref reader, sharedData, sourceFiles, filter);
 		}
 
 		// A positive scale means one key frame per IndexScale events, so the key frame stream
