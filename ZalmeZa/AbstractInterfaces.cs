@@ -479,7 +479,7 @@ public interface ISession : IDocumentSession, IDisposable
 public interface IOutputSink
 {
     void Write(IConnection connection);
-    void WriteLine(string text, MessageKind3 kind);
+    void WriteLine(string text, OutputStreamKind kind);
     void SetIndent(int? indent);
 }
 

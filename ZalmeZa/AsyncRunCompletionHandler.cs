@@ -7,11 +7,11 @@ using MeldeTia.Tools;
 
 public class LineCollector : ILineListener2
 {
-	public Action<ISessionScope, MessageKind3, string> LineCallback;
+	public Action<ISessionScope, OutputStreamKind, string> LineCallback;
 
 	public int? ExitCode { get; private set; }
 
-	public void LineReceived(ISessionScope scope, MessageKind3 kind, string line)
+	public void LineReceived(ISessionScope scope, OutputStreamKind kind, string line)
 	{
 		// Lines may arrive from several threads, so the list is locked and Lines returns a
 		// snapshot.
@@ -69,7 +69,7 @@ public class LineFileWriter : ILineListener2, IDisposable
 		_stream = new System.IO.FileStream(path, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
 	}
 
-	public void LineReceived(ISessionScope scope, MessageKind3 kind, string line)
+	public void LineReceived(ISessionScope scope, OutputStreamKind kind, string line)
 	{
 		// The count and the last non-empty line are updated outside the lock.
 		LineCount++;

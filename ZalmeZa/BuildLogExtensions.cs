@@ -18,10 +18,10 @@ public static class BuildLogExtensions
     /// <summary>
     /// Stores a raw output line, marking it as coming from stderr when applicable.
     /// </summary>
-    public static void AppendRawOutput(this BuildOutputSession session, string text, MessageKind3 kind, IBuildScope scope = null)
+    public static void AppendRawOutput(this BuildOutputSession session, string text, OutputStreamKind kind, IBuildScope scope = null)
     {
         // Only stderr output is tagged separately. Every other kind is stored as plain raw output.
-        if (kind == MessageKind3.Stderr)
+        if (kind == OutputStreamKind.Stderr)
         {
             session.AddLine(text, OutputLineType.RawStderr, scope, null);
             return;

@@ -16,7 +16,7 @@ public static class CommandExtensions
     /// <summary>
     /// Each stream has its own line buffer, so partial lines from stdout and stderr never mix.
     /// </summary>
-    public static void SubscribeOutput(this IStreamChannel channel, Action<MessageKind3, string> lineHandler)
+    public static void SubscribeOutput(this IStreamChannel channel, Action<OutputStreamKind, string> lineHandler)
     {
         var stderrDecoder = new LineBuffer();
         var stdoutDecoder = new LineBuffer();
@@ -26,14 +26,14 @@ public static class CommandExtensions
             if (e is ProcessEventArgs.OutputDataEventArgs data)
             {
                 // Any channel other than Stdout uses the stderr buffer.
-                var decoder = data.Channel == MessageKind3.Stdout ? stdoutDecoder : stderrDecoder;
+                var decoder = data.Channel == OutputStreamKind.Stdout ? stdoutDecoder : stderrDecoder;
                 foreach (var line in decoder.Append(data.Data.Array, data.Data.Offset, data.Data.Count))
                     lineHandler(data.Channel, line);
             }
 
             if (e is ProcessEventArgs.OutputTextEventArgs done)
             {
-                var decoder = done.Channel == MessageKind3.Stdout ? stdoutDecoder : stderrDecoder;
+                var decoder = done.Channel == OutputStreamKind.Stdout ? stdoutDecoder : stderrDecoder;
                 // The line left without a terminator is sent once the channel reports its text is
                 // done.
                 string rest = decoder.PendingText;
@@ -43,7 +43,7 @@ public static class CommandExtensions
         };
     }
 
-    public static void RunCommand(this IScheduler scheduler, CommandLineAction action, IPersistableEntry session, Func<string, ProgressInfo> progressParser = null, bool echoOutput = false, Action<MessageKind3, string> externalLineHandler = null)
+    public static void RunCommand(this IScheduler scheduler, CommandLineAction action, IPersistableEntry session, Func<string, ProgressInfo> progressParser = null, bool echoOutput = false, Action<OutputStreamKind, string> externalLineHandler = null)
     {
         scheduler.RunCommand(action.ToPortableProcessRequest(null), session, progressParser, echoOutput, externalLineHandler);
     }
@@ -52,7 +52,7 @@ public static class CommandExtensions
     /// Runs the command, forwarding each line to the session log and progress. It throws on
     /// cancellation or on a nonzero Count.
     /// </summary>
-    public static void RunCommand(this IScheduler scheduler, ShellCommand command, IPersistableEntry session, Func<string, ProgressInfo> progressParser = null, bool echoOutput = false, Action<MessageKind3, string> externalLineHandler = null)
+    public static void RunCommand(this IScheduler scheduler, ShellCommand command, IPersistableEntry session, Func<string, ProgressInfo> progressParser = null, bool echoOutput = false, Action<OutputStreamKind, string> externalLineHandler = null)
     {
         double? progress = null;
         session.Kind?.AppendLog(command.Command, RetryMode.Never);
@@ -67,7 +67,7 @@ public static class CommandExtensions
 
             // Stdout lines get RetryMode.Always unless echoOutput is set; all other lines, and
             // echoed stdout, get RetryMode.Never.
-            RetryMode mode = (kind != MessageKind3.Stdout || echoOutput) ? RetryMode.Never : RetryMode.Always;
+            RetryMode mode = (kind != OutputStreamKind.Stdout || echoOutput) ? RetryMode.Never : RetryMode.Always;
             ProgressExtensions.ReportDebugLine2(session, line, mode);
 
             ProgressInfo info = progressParser?.Invoke(line) ?? default(ProgressInfo);

@@ -13,9 +13,9 @@ public class ProcessEventArgs : EventArgs
         /// subscriber.
         /// </summary>
         public readonly ByteSegment Data;
-        public readonly MessageKind3 Channel;
+        public readonly OutputStreamKind Channel;
 
-        public OutputDataEventArgs(ByteSegment data, MessageKind3 channel)
+        public OutputDataEventArgs(ByteSegment data, OutputStreamKind channel)
         {
             Data = data;
             Channel = channel;
@@ -37,13 +37,13 @@ public class ProcessEventArgs : EventArgs
 
     public class OutputTextEventArgs : ProcessEventArgs
     {
-        public readonly MessageKind3 Channel;
+        public readonly OutputStreamKind Channel;
 
         /// <summary>
         /// Carries only the channel; subscribers treat it as the cue to flush any partial line
         /// still buffered for that channel.
         /// </summary>
-        public OutputTextEventArgs(MessageKind3 channel)
+        public OutputTextEventArgs(OutputStreamKind channel)
         {
             Channel = channel;
         }
@@ -58,9 +58,9 @@ public class CommandEventArgs : EventArgs
     public class CommandOutputEventArgs : CommandEventArgs
     {
         public readonly string Text;
-        public readonly MessageKind3 Channel;
+        public readonly OutputStreamKind Channel;
 
-        public CommandOutputEventArgs(string text, MessageKind3 channel)
+        public CommandOutputEventArgs(string text, OutputStreamKind channel)
         {
             Text = text;
             Channel = channel;

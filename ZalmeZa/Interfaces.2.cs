@@ -873,7 +873,7 @@ public interface ISubscribable2
 
 public interface ILineListener2
 {
-    void LineReceived(ISessionScope scope, MessageKind3 kind, string line);
+    void LineReceived(ISessionScope scope, OutputStreamKind kind, string line);
     /// <summary>
     /// exitCode is null when no exit code is available.
     /// </summary>

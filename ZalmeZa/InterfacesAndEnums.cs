@@ -671,7 +671,7 @@ public enum ExpansionFlags
     Expanded = 1,
 }
 
-public delegate void StatusCallback(string message, MessageKind3 kind);
+public delegate void StatusCallback(string message, OutputStreamKind kind);
 
 public interface IActionableItem
 {
@@ -1362,7 +1362,7 @@ public enum Flags2
     Active = 2,
 }
 
-public enum MessageKind3
+public enum OutputStreamKind
 {
     Normal = 0,
     Error = 1,

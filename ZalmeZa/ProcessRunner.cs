@@ -160,7 +160,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 		ProcessExited?.Invoke(ChildProcess.ExitCode);
 	}
 
-	public event Action<MessageKind3, string> OutputReceived;
+	public event Action<OutputStreamKind, string> OutputReceived;
 	public event Action<int> ProcessExited;
 
 	/// <summary>
@@ -173,7 +173,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 		{
 			try
 			{
-				RaiseLineReceived(MessageKind3.Normal, e.Data);
+				RaiseLineReceived(OutputStreamKind.Normal, e.Data);
 			}
 			catch { }
 		}
@@ -185,13 +185,13 @@ public class ProcessRunner : ISessionScope, IDisposable
 		{
 			try
 			{
-				RaiseLineReceived(MessageKind3.Error, e.Data);
+				RaiseLineReceived(OutputStreamKind.Error, e.Data);
 			}
 			catch { }
 		}
 	}
 
-	protected void RaiseLineReceived(MessageKind3 lineType, string data)
+	protected void RaiseLineReceived(OutputStreamKind lineType, string data)
 	{
 		consumer?.LineReceived(this, lineType, data);
 		OutputReceived?.Invoke(lineType, data);

@@ -179,15 +179,15 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 
 			Stream stdout = _process.StandardOutput.BaseStream;
 			Stream stderr = _process.StandardError.BaseStream;
-			// The stdout pump reports MessageKind3.Normal and the stderr pump reports
-			// MessageKind3.Error; listeners see these kinds as given.
-			_stdoutThread = new Thread(() => PumpOutput(stdout, MessageKind3.Normal));
-			_stderrThread = new Thread(() => PumpOutput(stderr, MessageKind3.Error));
+			// The stdout pump reports OutputStreamKind.Normal and the stderr pump reports
+			// OutputStreamKind.Error; listeners see these kinds as given.
+			_stdoutThread = new Thread(() => PumpOutput(stdout, OutputStreamKind.Normal));
+			_stderrThread = new Thread(() => PumpOutput(stderr, OutputStreamKind.Error));
 			_stdoutThread.Start();
 			_stderrThread.Start();
 		}
 
-		void PumpOutput(Stream stream, MessageKind3 kind)
+		void PumpOutput(Stream stream, OutputStreamKind kind)
 		{
 			try
 			{
@@ -437,7 +437,7 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 			{
 				// Bytes are split into complete lines; a trailing partial line waits in the buffer
 				// for more data.
-				var buffer = data.Channel == default(MessageKind3) ? _defaultKindLines : _otherKindLines;
+				var buffer = data.Channel == default(OutputStreamKind) ? _defaultKindLines : _otherKindLines;
 				foreach (string line in buffer.Append(data.Data.Array, data.Data.Offset, data.Data.Count))
 					Finished?.Invoke(this, new CommandEventArgs.CommandOutputEventArgs(line, data.Channel));
 			}

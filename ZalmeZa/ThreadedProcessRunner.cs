@@ -45,8 +45,8 @@ public class ThreadedProcessRunner : ProcessRunner
 	{
 		stderrReader = new Thread(ReaderWorker);
 		stdoutReader = new Thread(ReaderWorker);
-		stderrReader.Start(new ReaderState() { reader = ChildProcess.StandardError, kind = MessageKind3.Error});
-		stdoutReader.Start(new ReaderState() { reader = ChildProcess.StandardOutput, kind = MessageKind3.Normal});
+		stderrReader.Start(new ReaderState() { reader = ChildProcess.StandardError, kind = OutputStreamKind.Error});
+		stdoutReader.Start(new ReaderState() { reader = ChildProcess.StandardOutput, kind = OutputStreamKind.Normal});
 	}
 
 	void ReaderWorker(object argsAsObject)
@@ -84,7 +84,7 @@ public class ThreadedProcessRunner : ProcessRunner
 	class ReaderState
 	{
 		public StreamReader reader;
-		public MessageKind3 kind;
+		public OutputStreamKind kind;
 	}
 
 }

@@ -14,8 +14,8 @@ namespace MelriLor.Tests.Part003b
 		{
 			var action = CommandLineAction.FromSingleLine(Script);
 			action.Environment = ModifiedEnvirionment.FromSingleString("GREETING=hello|<setup.sh");
-			var lines = new List<KeyValuePair<MessageKind3, string>>();
-			var collector = new LineCollector { LineCallback = (scope, kind, line) => { lock (lines) lines.Add(new KeyValuePair<MessageKind3, string>(kind, line)); } };
+			var lines = new List<KeyValuePair<OutputStreamKind, string>>();
+			var collector = new LineCollector { LineCallback = (scope, kind, line) => { lock (lines) lines.Add(new KeyValuePair<OutputStreamKind, string>(kind, line)); } };
 
 			// Job objects are Windows-only, so the runner starts without one.
 			var runner = new ThreadedProcessRunner(action, collector, null, ProcessRunner.ProcessOptions.None);
@@ -24,8 +24,8 @@ namespace MelriLor.Tests.Part003b
 
 			Assert.True(collector.WaitForCompletion(5000));
 			Assert.Equal(3, collector.ExitCode);
-			Assert.Contains(new KeyValuePair<MessageKind3, string>(MessageKind3.Stdout, "hello"), lines);
-			Assert.Contains(new KeyValuePair<MessageKind3, string>(MessageKind3.Stderr, "oops"), lines);
+			Assert.Contains(new KeyValuePair<OutputStreamKind, string>(OutputStreamKind.Stdout, "hello"), lines);
+			Assert.Contains(new KeyValuePair<OutputStreamKind, string>(OutputStreamKind.Stderr, "oops"), lines);
 		}
 
 		[Fact]
@@ -44,10 +44,10 @@ namespace MelriLor.Tests.Part003b
 		[Fact]
 		public void ProcessRunnerRaisesLinesAndExitAndStopsOnDispose()
 		{
-			var lines = new List<KeyValuePair<MessageKind3, string>>();
+			var lines = new List<KeyValuePair<OutputStreamKind, string>>();
 			int? exit = null;
 			var runner = new ProcessRunner("sh", "-c \"echo one; echo two\"", null, null, null, null, ProcessRunner.ProcessOptions.None);
-			runner.OutputReceived += (kind, line) => { lock (lines) lines.Add(new KeyValuePair<MessageKind3, string>(kind, line)); };
+			runner.OutputReceived += (kind, line) => { lock (lines) lines.Add(new KeyValuePair<OutputStreamKind, string>(kind, line)); };
 			runner.ProcessExited += code => exit = code;
 			runner.Start();
 			runner.Reset();
@@ -55,7 +55,7 @@ namespace MelriLor.Tests.Part003b
 				System.Threading.Thread.Sleep(100);
 			Assert.Equal(0, exit);
 			Assert.Equal(new[] { "one", "two" }, lines.Select(l => l.Value));
-			Assert.All(lines, l => Assert.Equal(MessageKind3.Stdout, l.Key));
+			Assert.All(lines, l => Assert.Equal(OutputStreamKind.Stdout, l.Key));
 		}
 
 		[Fact]
@@ -63,7 +63,7 @@ namespace MelriLor.Tests.Part003b
 		{
 			var channel = new ProcessRunner2().Schedule(new ShellCommand("trap 'exit 5' INT; echo ready; while true; do sleep 0.1; done", null, null));
 			var ready = new System.Threading.ManualResetEvent(false);
-			channel.DataReceived += (sender, e) => { if (e is ProcessEventArgs.OutputDataEventArgs data && data.Channel == MessageKind3.Stdout) ready.Set(); };
+			channel.DataReceived += (sender, e) => { if (e is ProcessEventArgs.OutputDataEventArgs data && data.Channel == OutputStreamKind.Stdout) ready.Set(); };
 			channel.Reset();
 			Assert.True(ready.WaitOne(5000));
 			Assert.True(channel.MoveNext());
