@@ -609,20 +609,20 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             string text = Text2;
             if (text == null || column < 0 || column >= text.Length)
                 return null;
-            if (!Tokenizer2.IsIdentifierChar(text[column]))
+            if (!CStyleTokenizer.IsIdentifierChar(text[column]))
                 return null;
             int start = column;
             // The word is widened left and right from the column while identifier characters
             // continue. The column itself must be one.
             for (; start > 0; start--)
             {
-                if (!Tokenizer2.IsIdentifierChar(text[start - 1]))
+                if (!CStyleTokenizer.IsIdentifierChar(text[start - 1]))
                     break;
             }
             int end = column;
             for (; end < text.Length - 1; end++)
             {
-                if (!Tokenizer2.IsIdentifierChar(text[end + 1]))
+                if (!CStyleTokenizer.IsIdentifierChar(text[end + 1]))
                     break;
             }
             return text.Substring(start, end - start + 1);

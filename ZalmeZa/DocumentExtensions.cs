@@ -5,7 +5,7 @@ public static class DocumentExtensions
 {
 	public static SourceRange GetWordRange(this ITextExtractor lmsLineCopy, SourceCoordinates coords, CustomKind preferredSelectionType)
 	{
-		return Tokenizer2.GetCharacterTypeSelectionRanges(lmsLineCopy.GetLineText(coords.Line), coords, preferredSelectionType);
+		return CStyleTokenizer.GetCharacterTypeSelectionRanges(lmsLineCopy.GetLineText(coords.Line), coords, preferredSelectionType);
 	}
 
 	/// <summary>
@@ -60,7 +60,7 @@ public static class DocumentExtensions
 
 			// The filter continues the previous word when it reaches the end of the line or the
 			// next character is not a word character.
-			isContinuationFromPrevious = filter.Length == line.Length || !Tokenizer2.IsWordCharacter(line[filter.Length]);
+			isContinuationFromPrevious = filter.Length == line.Length || !CStyleTokenizer.IsWordCharacter(line[filter.Length]);
 
 			if (reporter != null)
 				reporter.Write($"Updated filter for ({range}): '{filter}' ({filter?.Length} characters)", PrintFlags.None);

@@ -74,7 +74,7 @@ public static class EditorTextExtensions
 		var extents = ed.Editor?.GetWordExtents(tmp, purpose) ?? SourceRange.Invalid;
 		// Falls back to the tokenizer when the editor has no view or reports no word extents.
 		if (!extents.IsValid)
-			extents = Tokenizer2.GetCharacterTypeSelectionRanges(lineText, tmp, purpose);
+			extents = CStyleTokenizer.GetCharacterTypeSelectionRanges(lineText, tmp, purpose);
 		return extents;
 	}
 	public static string[] GetAllLines(this IDebugSession document)

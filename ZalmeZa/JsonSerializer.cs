@@ -12,14 +12,14 @@ public static class JsonReader
 	///<summary>Decodes a JSON string</summary>
 	public static ZalmeZa.FileFormats.JSONObject Parse(string json)
 	{
-		Tokenizer2.TokenType prevToken = Tokenizer2.TokenType.Whitespace;
+		CStyleTokenizer.TokenType prevToken = CStyleTokenizer.TokenType.Whitespace;
 		// Line breaks become spaces before tokenizing, so every token position still indexes into
 		// the original json string; ParseValue and Unescape rely on that.
-		var tokens = new Tokenizer2(null, null, false).Tokenize(json.Replace('\n', ' ').Replace('\r', ' '), ref prevToken, 0);
+		var tokens = new CStyleTokenizer(null, null, false).Tokenize(json.Replace('\n', ' ').Replace('\r', ' '), ref prevToken, 0);
 		if(tokens == null)
 			return null;
 		// Whitespace and comments separate values only; the parsers read the other tokens.
-		using(var enumerator = tokens.Where(t => t.Type != Tokenizer2.TokenType.Whitespace && t.Type != Tokenizer2.TokenType.Comment).GetEnumerator())
+		using(var enumerator = tokens.Where(t => t.Type != CStyleTokenizer.TokenType.Whitespace && t.Type != CStyleTokenizer.TokenType.Comment).GetEnumerator())
 		{
             // Moves onto the first token. The recursive parsers expect Current to be the value
             // that is being read.
@@ -32,20 +32,20 @@ public static class JsonReader
 	/// Reads one value that starts at tokens.Current. On return the enumerator is positioned just
 	/// past that value.
 	/// </summary>
-	internal static ZalmeZa.FileFormats.JSONObject ParseValue(IEnumerator<Tokenizer2.Token> tokens, string json)
+	internal static ZalmeZa.FileFormats.JSONObject ParseValue(IEnumerator<CStyleTokenizer.Token> tokens, string json)
 	{
 		// Brackets are told apart by reading the character in json at the token's start.
-		if (tokens.Current.Type == Tokenizer2.TokenType.Bracket && json[tokens.Current.StartPosition] == '{')
+		if (tokens.Current.Type == CStyleTokenizer.TokenType.Bracket && json[tokens.Current.StartPosition] == '{')
 			return ZalmeZa.FileFormats.JSONObject.Dictionary.Parse(tokens, json);
-		else if (tokens.Current.Type == Tokenizer2.TokenType.Bracket && json[tokens.Current.StartPosition] == '[')
+		else if (tokens.Current.Type == CStyleTokenizer.TokenType.Bracket && json[tokens.Current.StartPosition] == '[')
 			return ZalmeZa.FileFormats.JSONObject.List.Parse(tokens, json);
-		else if (tokens.Current.Type == Tokenizer2.TokenType.StringLiteral)
+		else if (tokens.Current.Type == CStyleTokenizer.TokenType.StringLiteral)
 		{
 			var ret = new ZalmeZa.FileFormats.JSONObject.String() {Value = Unescape(json.Substring(tokens.Current.StartPosition, tokens.Current.Length))};
 			tokens.MoveNext();				
 			return ret;
 		}
-		else if (tokens.Current.Type == Tokenizer2.TokenType.Identifier)
+		else if (tokens.Current.Type == CStyleTokenizer.TokenType.Identifier)
 		{
 			var token = json.Substring(tokens.Current.StartPosition, tokens.Current.Length);
 
@@ -74,7 +74,7 @@ public static class JsonReader
 			tokens.MoveNext();
 			return result;
 		}
-		else if (tokens.Current.Type == Tokenizer2.TokenType.Operator && json[tokens.Current.StartPosition] == '-')
+		else if (tokens.Current.Type == CStyleTokenizer.TokenType.Operator && json[tokens.Current.StartPosition] == '-')
 		{
 			tokens.MoveNext();
 			var val = ParseValue(tokens, json);
@@ -183,14 +183,14 @@ public static class JsonReader
 	///<summary>Parses JSON text. C++ style comments are allowed.</summary>
 	public static ZalmeZa.FileFormats.JSONObject ParseLines(string path)
 	{
-		var tokenizer = new Tokenizer2(null, null, false);
+		var tokenizer = new CStyleTokenizer(null, null, false);
 
 		var lines = path.Split(new char[] { '\r', '\n' });
         for (var i = 0; i < lines.Length; ++i)
         {
             // The token state is reset for each line, so a string literal that spans lines is not
             // tracked.
-            var prevToken = Tokenizer2.TokenType.Whitespace;
+            var prevToken = CStyleTokenizer.TokenType.Whitespace;
             foreach (var token in tokenizer.Tokenize(lines[i], ref prevToken, 0))
             {
                 // The line is cut at the first token that begins with "//". A "//" inside a string

@@ -224,7 +224,7 @@ public class SourceText
 			{
 				SourceCoordinates coords = new SourceCoordinates(line, offsets[index] - lineStart);
 				if (skipWhitespace != null && skipWhitespace(items[index].Value))
-					coords = coords.AddChars(Tokenizer2.CountWhitespace(Text, offsets[index]));
+					coords = coords.AddChars(CStyleTokenizer.CountWhitespace(Text, offsets[index]));
 				result.Add(new KeyedItem<MappedPosition, T>(new MappedPosition(coords, offsets[index]), items[index].Value));
 				index++;
 			}
@@ -286,7 +286,7 @@ public class SourceText
 				int end = Math.Min(caret.CharOffset + 1, line.Text.Length);
 				for (; end >= 0 && end < line.Text.Length; end++)
 				{
-					if (!Tokenizer2.IsIdentifierChar(line.Text[end]))
+					if (!CStyleTokenizer.IsIdentifierChar(line.Text[end]))
 						break;
 				}
 
@@ -299,7 +299,7 @@ public class SourceText
 	/// lineStart and caret are byte offsets into Utf8Bytes. A negative lineStart gives "". The
 	/// result is the line cut before the first token that starts after the caret, then trimmed.
 	/// </summary>
-	public string GetTrimmedLineText(int lineStart, int caret, Tokenizer2 tokenizer)
+	public string GetTrimmedLineText(int lineStart, int caret, CStyleTokenizer tokenizer)
 	{
 		if (lineStart < 0)
 			return "";
@@ -324,8 +324,8 @@ public class SourceText
 			}
 		}
 
-		Tokenizer2.TokenType state = Tokenizer2.TokenType.Whitespace;
-		Tokenizer2.Token[] tokens = tokenizer.Tokenize(text, ref state, 0);
+		CStyleTokenizer.TokenType state = CStyleTokenizer.TokenType.Whitespace;
+		CStyleTokenizer.Token[] tokens = tokenizer.Tokenize(text, ref state, 0);
 		for (int i = 0; i < tokens.Length; i++)
 		{
 			if (tokens[i].StartPosition > caretChar)

@@ -33,7 +33,7 @@ public struct TokenPair
 	/// </summary>
 	public HashSet<string> CollectIdentifiers(int count)
 	{
-		Tokenizer2 tokenizer = new Tokenizer2(null, null, false);
+		CStyleTokenizer tokenizer = new CStyleTokenizer(null, null, false);
 		HashSet<string> result = new HashSet<string>();
 		IEnumerable<ICommandSpec> left = (LeftTokens ?? new ICommandSpec[0]).Take(count);
 		IEnumerable<ICommandSpec> right = (RightTokens ?? new ICommandSpec[0]).Take(count);
@@ -44,15 +44,15 @@ public struct TokenPair
 
 			// Each spec is tokenized from a fresh whitespace state, so no state carries over
 			// between specs.
-			Tokenizer2.TokenType state = Tokenizer2.TokenType.Whitespace;
-			Tokenizer2.Token[] tokens = tokenizer.Tokenize(spec.Text, ref state, 0);
+			CStyleTokenizer.TokenType state = CStyleTokenizer.TokenType.Whitespace;
+			CStyleTokenizer.Token[] tokens = tokenizer.Tokenize(spec.Text, ref state, 0);
 			// This is not clamped. After an unmatched '>' it goes negative, and identifiers are
 			// skipped until a later '<' brings it back to zero.
 			int templateDepth = 0;
-			foreach (Tokenizer2.Token token in tokens)
+			foreach (CStyleTokenizer.Token token in tokens)
 			{
 				string text = token.GetText(spec.Text);
-				if (token.Type == Tokenizer2.TokenType.Identifier)
+				if (token.Type == CStyleTokenizer.TokenType.Identifier)
 				{
 					if (!string.IsNullOrEmpty(text) && !char.IsDigit(text[0]) && templateDepth == 0)
 						result.Add(text);

@@ -4,11 +4,11 @@ using ZalmeZa.Editor.Coordinates;
 
 public static class TokenizerExtensions
 {
-	public static IEnumerable<TokenizedLine> TokenizeLines(this Tokenizer2 Tokenizer, string SourceText, int StartOffset, int EndOffset = -1)
+	public static IEnumerable<TokenizedLine> TokenizeLines(this CStyleTokenizer Tokenizer, string SourceText, int StartOffset, int EndOffset = -1)
 	{
 		int lineNumber = 0;
 		// Passed by ref so that state left by one line carries into the next.
-		Tokenizer2.TokenType lastToken = Tokenizer2.TokenType.Whitespace;
+		CStyleTokenizer.TokenType lastToken = CStyleTokenizer.TokenType.Whitespace;
 		bool startingFromContinuation = false;
 
 		for (int p = 0; p < SourceText.Length;)
@@ -44,7 +44,7 @@ public static class TokenizerExtensions
 			}
 
 			OffsetLine line = new OffsetLine(SourceText.Substring(p, nextLine - p)) { Offset = p, LineNumber = lineNumber };
-			Tokenizer2.Token[] tokens;
+			CStyleTokenizer.Token[] tokens;
 			// The line break is trimmed before tokenizing, but line.Text keeps it.
 			if (0 == startIndex)
 				tokens = Tokenizer.Tokenize(line.Text.TrimEnd('\r', '\n'), ref lastToken, 0);
@@ -52,7 +52,7 @@ public static class TokenizerExtensions
 				tokens = Tokenizer.Tokenize(line.Text.Substring(startIndex).TrimEnd('\r', '\n'), ref lastToken, 0);
 
 			if (null == tokens)
-				tokens = new Tokenizer2.Token[0];
+				tokens = new CStyleTokenizer.Token[0];
 			// Shift positions by startIndex so they index the whole line text.
 			if (0 != startIndex)
 				for (int i = 0; i < tokens.Length; i++)
@@ -78,15 +78,15 @@ public static class TokenizerExtensions
 		}
 	}
 
-	public static bool EndsInContinuation(string in_line, Tokenizer2.Token[] tokens)
+	public static bool EndsInContinuation(string in_line, CStyleTokenizer.Token[] tokens)
 	{
 		if (0 == tokens.Length)
 			return false;
-		Tokenizer2.Token token_of_last_char = tokens[tokens.Length - 1];
+		CStyleTokenizer.Token token_of_last_char = tokens[tokens.Length - 1];
 		// The last token is a single backslash.
 		if (token_of_last_char.Length == 1 && token_of_last_char.StartPosition < in_line.Length && in_line[token_of_last_char.StartPosition] == '\\') // line ends with a continuation backslash
 			return true;
-		if (token_of_last_char.Type == Tokenizer2.TokenType.Comment && token_of_last_char.Length >= 2 && token_of_last_char.EndPosition <= in_line.Length && in_line[token_of_last_char.StartPosition + 1] != '/') // also multi-line comment handling
+		if (token_of_last_char.Type == CStyleTokenizer.TokenType.Comment && token_of_last_char.Length >= 2 && token_of_last_char.EndPosition <= in_line.Length && in_line[token_of_last_char.StartPosition + 1] != '/') // also multi-line comment handling
 		{
 			if (in_line[token_of_last_char.EndPosition - 2] != '*' || in_line[token_of_last_char.EndPosition - 1] != '/') // not ending by multi-line
 				return true;
@@ -119,8 +119,8 @@ public static class TokenizerExtensions
 	public struct TokenizedLine
 	{
 		public SourceLine Line;
-		public Tokenizer2.Token[] Tokens;
-		public TokenizedLine(SourceLine _line, Tokenizer2.Token[] ana)
+		public CStyleTokenizer.Token[] Tokens;
+		public TokenizedLine(SourceLine _line, CStyleTokenizer.Token[] ana)
 		{
 			Line = _line;
 			Tokens = ana;
@@ -133,7 +133,7 @@ public static class TokenizerExtensions
 
 	public struct LineToken
 	{
-		public Tokenizer2.Token Token;
+		public CStyleTokenizer.Token Token;
 		public SourceLine Line;
 
 		public string Text; // actual present text in source file, null if none
@@ -151,7 +151,7 @@ public static class TokenizerExtensions
 		public bool HasText { get { return null != Text; } } // true if this token has text in the source
 	}
 
-	public static IEnumerable<LineToken> ToLineTokens(this Tokenizer2 _t, IEnumerable<TokenizedLine> Lines, bool SkipTrivia = false, bool SkipDirectives = false)
+	public static IEnumerable<LineToken> ToLineTokens(this CStyleTokenizer _t, IEnumerable<TokenizedLine> Lines, bool SkipTrivia = false, bool SkipDirectives = false)
 	{
 		bool is_continued_preproc = false;
 		bool previousLineContinues = false;
@@ -160,7 +160,7 @@ public static class TokenizerExtensions
 			// Set only at the start of a logical line, so the continuation lines of a directive
 			// are skipped with it.
 			if (!previousLineContinues)
-				is_continued_preproc = l.Tokens.Length != 0 && l.Tokens[0].Type == Tokenizer2.TokenType.PreprocessorDirective;
+				is_continued_preproc = l.Tokens.Length != 0 && l.Tokens[0].Type == CStyleTokenizer.TokenType.PreprocessorDirective;
 
 			if (!SkipDirectives || !is_continued_preproc)
 				for (int i = 0; i < l.Tokens.Length; i++)
@@ -168,7 +168,7 @@ public static class TokenizerExtensions
 					// Drops the backslash or open-comment tail that joins this line to the next.
 					if (SkipTrivia && l.Line.EndsInContinuation && i == l.Tokens.Length - 1)
 						continue;
-					if (SkipTrivia && (l.Tokens[i].Type == Tokenizer2.TokenType.Comment || l.Tokens[i].Type == Tokenizer2.TokenType.Whitespace))
+					if (SkipTrivia && (l.Tokens[i].Type == CStyleTokenizer.TokenType.Comment || l.Tokens[i].Type == CStyleTokenizer.TokenType.Whitespace))
 						continue;
 
 					int beginningOfLastTokenChange = 0;

@@ -93,8 +93,8 @@ public class TracepointRequest
 				continue;
 			// A match counts only when the characters right before and right after it are not of
 			// the class the classifier accepts, so "ab" inside "xaby" is rejected.
-			bool bol = idx > 0 && Tokenizer2.DefaultCharClassifierForTracepoints(line[idx - 1]);
-			bool eol = idx + this.Token.Length < line.Length && Tokenizer2.DefaultCharClassifierForTracepoints(line[idx + this.Token.Length]);
+			bool bol = idx > 0 && CStyleTokenizer.DefaultCharClassifierForTracepoints(line[idx - 1]);
+			bool eol = idx + this.Token.Length < line.Length && CStyleTokenizer.DefaultCharClassifierForTracepoints(line[idx + this.Token.Length]);
 			if (!bol && !eol)
 				candidates.Add(idx);
 		}
@@ -144,7 +144,7 @@ public class TracepointRequest
 		var client = new StringBuilder();
 		foreach (var c in str)
 		{
-			if (!Tokenizer2.DefaultCharClassifierForTracepoints(c)) //excludes whitespace
+			if (!CStyleTokenizer.DefaultCharClassifierForTracepoints(c)) //excludes whitespace
 				continue;
 			client.Append(c);
 		}

@@ -267,11 +267,11 @@ public class Tracepoint : ISourceIndex
     /// </summary>
     private static IEnumerable<PositionedToken> Tokenize(IEnumerable<string> document, int line, int suggestedMaxContinuationLines, ILogger2 logger)
     {
-        Tokenizer2 fTokenizer = new Tokenizer2(null, null, false);
-        Tokenizer2.TokenType fPreviousType = Tokenizer2.TokenType.Whitespace;
+        CStyleTokenizer fTokenizer = new CStyleTokenizer(null, null, false);
+        CStyleTokenizer.TokenType fPreviousType = CStyleTokenizer.TokenType.Whitespace;
         int firstLine = 0, documentLine = line;
         string lineOfText;
-        Tokenizer2.Token[] array;
+        CStyleTokenizer.Token[] array;
         using (var lines = document.GetEnumerator())
         {
             while (lines.MoveNext())
@@ -318,12 +318,12 @@ public class Tracepoint : ISourceIndex
                 if (t.LineNumber > endLineNumber)
                     break;
 
-                if (t.Type != Tokenizer2.TokenType.Whitespace && t.Type != Tokenizer2.TokenType.Comment && t.Text != ";")
+                if (t.Type != CStyleTokenizer.TokenType.Whitespace && t.Type != CStyleTokenizer.TokenType.Comment && t.Text != ";")
                     sawCodeAfterTracepoint = true; //Some sort of code after the tracepoint command
                 continue;
             }
 
-            if (t.Type == Tokenizer2.TokenType.Whitespace || t.Type == Tokenizer2.TokenType.Comment)
+            if (t.Type == CStyleTokenizer.TokenType.Whitespace || t.Type == CStyleTokenizer.TokenType.Comment)
                 continue;
 
             var srcBegin = new SourceCoordinates(t.LineNumber, t.Token.StartPosition);
@@ -333,7 +333,7 @@ public class Tracepoint : ISourceIndex
             // stops and the result has no keyword.
             if (!result.HasKeyword)
             {
-                if (t.Type != Tokenizer2.TokenType.Identifier)
+                if (t.Type != CStyleTokenizer.TokenType.Identifier)
                     break;
 
                 bool hasName;
@@ -348,7 +348,7 @@ public class Tracepoint : ISourceIndex
             // tracepoint.
             if (!isOpenBracketFound)
             {
-                if (t.Type != Tokenizer2.TokenType.Bracket || t.Text != "(")
+                if (t.Type != CStyleTokenizer.TokenType.Bracket || t.Text != "(")
                     break;
 
                 var tok = new Segment(range, t.Text, SegmentKind.OpenBracket);
@@ -359,9 +359,9 @@ public class Tracepoint : ISourceIndex
                 continue;
             }
 
-            if (t.Type == Tokenizer2.TokenType.Bracket)
+            if (t.Type == CStyleTokenizer.TokenType.Bracket)
             {
-                if (Tokenizer2.IsStartingBracket(t.Text[0]))
+                if (CStyleTokenizer.IsStartingBracket(t.Text[0]))
                 {
                     bracketLevel++;
                     tb.Append(t.Text, srcBegin, srcEnd);
@@ -390,7 +390,7 @@ public class Tracepoint : ISourceIndex
             }
             else
             {
-                if (bracketLevel == 1 && t.Type == Tokenizer2.TokenType.Operator && t.Text == ",")
+                if (bracketLevel == 1 && t.Type == CStyleTokenizer.TokenType.Operator && t.Text == ",")
                 {
                     if (tb.HasText)
                         result.AddArgument(tb.Build(SegmentKind.Argument, lastComma));
@@ -540,22 +540,22 @@ public class Tracepoint : ISourceIndex
 
     private struct PositionedToken : IEquatable<PositionedToken>
     {
-        private Tokenizer2.Token _token;
+        private CStyleTokenizer.Token _token;
         private string _text;
         private int _line;
 
-        public PositionedToken(Tokenizer2.Token tok, string text, int line)
+        public PositionedToken(CStyleTokenizer.Token tok, string text, int line)
         {
             _token = tok;
             _text = text;
             _line = line;
         }
 
-        public Tokenizer2.Token Token { get { return _token; } set { _token = value; } }
+        public CStyleTokenizer.Token Token { get { return _token; } set { _token = value; } }
         public string Text { get { return _text; } set { _text = value; } }
         public int LineNumber { get { return _line; } set { _line = value; } }
 
-        public Tokenizer2.TokenType Type { get { return Token.Type; } }
+        public CStyleTokenizer.TokenType Type { get { return Token.Type; } }
 
         public override string ToString()
         {
@@ -583,13 +583,13 @@ public class Tracepoint : ISourceIndex
         public static bool operator !=(PositionedToken left, PositionedToken right) => !(left == right);
         public static bool operator ==(PositionedToken left, PositionedToken right) => left.Equals(right);
 
-        public override int GetHashCode() { return (((EqualityComparer<Tokenizer2.Token>.Default.GetHashCode(_token) * -1521134295) + EqualityComparer<string>.Default.GetHashCode(_text)) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(_line); }
+        public override int GetHashCode() { return (((EqualityComparer<CStyleTokenizer.Token>.Default.GetHashCode(_token) * -1521134295) + EqualityComparer<string>.Default.GetHashCode(_text)) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(_line); }
 
         public override bool Equals(object obj) { return obj is PositionedToken && Equals((PositionedToken)obj); }
 
-        public bool Equals(PositionedToken other) { return EqualityComparer<Tokenizer2.Token>.Default.Equals(_token, other._token) && EqualityComparer<string>.Default.Equals(_text, other._text) && EqualityComparer<int>.Default.Equals(_line, other._line); }
+        public bool Equals(PositionedToken other) { return EqualityComparer<CStyleTokenizer.Token>.Default.Equals(_token, other._token) && EqualityComparer<string>.Default.Equals(_text, other._text) && EqualityComparer<int>.Default.Equals(_line, other._line); }
 
-        public void Deconstruct(out Tokenizer2.Token token, out string text, out int line)
+        public void Deconstruct(out CStyleTokenizer.Token token, out string text, out int line)
         {
             token = this.Token;
             text = this.Text;

@@ -118,9 +118,9 @@ namespace ZalmeZa.FileFormats
 			#endregion
 
 			#region	Serialization
-			internal static JSONObject.Dictionary Parse(System.Collections.Generic.IEnumerator<Tokenizer2.Token> elements, string json)
+			internal static JSONObject.Dictionary Parse(System.Collections.Generic.IEnumerator<CStyleTokenizer.Token> elements, string json)
 			{
-				if (elements.Current.Type != Tokenizer2.TokenType.Bracket || json[elements.Current.StartPosition] != '{')
+				if (elements.Current.Type != CStyleTokenizer.TokenType.Bracket || json[elements.Current.StartPosition] != '{')
 					throw new WriterException("JSON object does not start with '{' at offset " + elements.Current.StartPosition);
 				var contents = new System.Collections.Generic.Dictionary<string, JSONObject>();
 				// A '{' with no following token is accepted as an empty object rather than
@@ -130,13 +130,13 @@ namespace ZalmeZa.FileFormats
 
 				while (true)
 				{
-					if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == '}')
+					if (elements.Current.Type == CStyleTokenizer.TokenType.Bracket && json[elements.Current.StartPosition] == '}')
 						break;
-					else if (elements.Current.Type != Tokenizer2.TokenType.StringLiteral)
+					else if (elements.Current.Type != CStyleTokenizer.TokenType.StringLiteral)
 						throw new WriterException("Expected a string within a JSON list at offset " + elements.Current.StartPosition);
 
 					var key = JsonReader.Unescape(json.Substring(elements.Current.StartPosition, elements.Current.Length));
-					if (!elements.MoveNext() || elements.Current.Type != Tokenizer2.TokenType.Operator || json[elements.Current.StartPosition] != ':')
+					if (!elements.MoveNext() || elements.Current.Type != CStyleTokenizer.TokenType.Operator || json[elements.Current.StartPosition] != ':')
 						throw new WriterException("Expected a ':' within a JSON list at offset " + elements.Current.StartPosition);
 					
 					if (!elements.MoveNext())
@@ -148,7 +148,7 @@ namespace ZalmeZa.FileFormats
 					// A value that is not followed by an operator ends the loop, and the check
 					// below then requires '}'. A ',' at the end of input returns what has been
 					// read so far.
-					if (elements.Current.Type != Tokenizer2.TokenType.Operator)
+					if (elements.Current.Type != CStyleTokenizer.TokenType.Operator)
 						break;
 					else if (json[elements.Current.StartPosition] == ',')
 					{
@@ -160,7 +160,7 @@ namespace ZalmeZa.FileFormats
 
 				// After the closing brace the enumerator is advanced so the caller sees the token
 				// after this object, the same as ParseValue leaves it after any value.
-				if (elements.Current.Type != Tokenizer2.TokenType.Bracket || json[elements.Current.StartPosition] != '}')
+				if (elements.Current.Type != CStyleTokenizer.TokenType.Bracket || json[elements.Current.StartPosition] != '}')
 					throw new WriterException("Expected ',' or '}' within a JSON list at offset " + elements.Current.StartPosition);
 				else
 					elements.MoveNext();
@@ -437,9 +437,9 @@ namespace ZalmeZa.FileFormats
 			#endregion
 
 			#region	Serialization
-			internal static JSONObject.List Parse(System.Collections.Generic.IEnumerator<Tokenizer2.Token> elements, string json)
+			internal static JSONObject.List Parse(System.Collections.Generic.IEnumerator<CStyleTokenizer.Token> elements, string json)
 			{
-				if (elements.Current.Type != Tokenizer2.TokenType.Bracket || json[elements.Current.StartPosition] != '[')
+				if (elements.Current.Type != CStyleTokenizer.TokenType.Bracket || json[elements.Current.StartPosition] != '[')
 					throw new WriterException("JSON list does not start with '[' at offset " + elements.Current.StartPosition);
 				var contents = new System.Collections.Generic.List<JSONObject>();
 				if (!elements.MoveNext())
@@ -447,7 +447,7 @@ namespace ZalmeZa.FileFormats
 
 				// An empty list "[]" must be handled before the loop, because ParseValue would
 				// otherwise be handed the ']'.
-				if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
+				if (elements.Current.Type == CStyleTokenizer.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
 				{
 					elements.MoveNext();
 					return new JSONObject.List(contents);
@@ -456,20 +456,20 @@ namespace ZalmeZa.FileFormats
 				do
 				{
 					contents.Add(JsonReader.ParseValue(elements, json));
-					if (elements.Current.Type == Tokenizer2.TokenType.Operator && json[elements.Current.StartPosition] == ',')
+					if (elements.Current.Type == CStyleTokenizer.TokenType.Operator && json[elements.Current.StartPosition] == ',')
 					{
 						if (!elements.MoveNext())
 							break;
 						// A ']' straight after a ',' closes the list, so a trailing comma as in
 						// "[1,2,]" is accepted.
-						if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
+						if (elements.Current.Type == CStyleTokenizer.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
 						{
 							elements.MoveNext();
 							break;
 						}
 						continue;
 					}
-					else if (elements.Current.Type == Tokenizer2.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
+					else if (elements.Current.Type == CStyleTokenizer.TokenType.Bracket && json[elements.Current.StartPosition] == ']')
 					{
 						elements.MoveNext();
 						break;

@@ -8,7 +8,7 @@ namespace MelriLor.Tests.Part003b
 		[Fact]
 		public void LogicalLineFollowsContinuationsAndSkipsTrivia()
 		{
-			var tokenizer = new Tokenizer2(null, null, false);
+			var tokenizer = new CStyleTokenizer(null, null, false);
 			const string source = "#define TWICE(a) \\\n  ((a) * 2) /* doubled\n  value */\nint x;\n";
 
 			var lines = tokenizer.TokenizeLines(source, 0).ToArray();
@@ -18,7 +18,7 @@ namespace MelriLor.Tests.Part003b
 
 			var tokens = tokenizer.ToLineTokens(lines, SkipTrivia: true).ToArray();
 			Assert.Equal("#define TWICE ( a ) ( ( a ) * 2 )", string.Join(" ", tokens.Select(t => t.Text)));
-			Assert.Equal(Tokenizer2.TokenType.PreprocessorDirective, tokens[0].Token.Type);
+			Assert.Equal(CStyleTokenizer.TokenType.PreprocessorDirective, tokens[0].Token.Type);
 			Assert.Equal(2, tokens[5].Start.CharOffset);
 			Assert.Empty(tokenizer.ToLineTokens(lines, SkipDirectives: true));
 		}

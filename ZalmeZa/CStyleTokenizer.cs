@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// state passed by ref carries a block comment, or a string literal when multiLineStrings is set,
 /// into the next line.
 /// </summary>
-public partial class Tokenizer2
+public partial class CStyleTokenizer
 {
 	public enum TokenType
 	{
@@ -46,7 +46,7 @@ public partial class Tokenizer2
 	/// <summary>
 	/// Null arguments select the C defaults: IsIdentifierChar and "//".
 	/// </summary>
-	public Tokenizer2(Func<char, bool> identifierCharClassifier, string lineCommentStart, bool multiLineStrings)
+	public CStyleTokenizer(Func<char, bool> identifierCharClassifier, string lineCommentStart, bool multiLineStrings)
 	{
 		_IsIdentifierChar = identifierCharClassifier ?? IsIdentifierChar;
 		_LineCommentStart = lineCommentStart ?? "//";

@@ -1,6 +1,6 @@
 using ZalmeZa.Editor.Coordinates;
 
-public partial class Tokenizer2
+public partial class CStyleTokenizer
 {
 	/// <summary>
 	/// The run of characters of one type (identifier characters, white space or other characters)
