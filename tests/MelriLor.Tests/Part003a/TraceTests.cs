@@ -63,10 +63,10 @@ namespace MelriLor.Tests.Part003a
 			Assert.Equal(new[] { TracepointSchema.ValueKind.Default, TracepointSchema.ValueKind.Hexadecimal }, schema.Variables.Select(v => v.Kind).ToArray());
 
 			string path = Path.Combine(folder, "run.trace");
-			using (var writer = new TraceFileWriter2(path, null, new IndexRange(0, 255), 4, null, null, null, null))
+			using (var writer = new TraceFileRecorder(path, null, new IndexRange(0, 255), 4, null, null, null, null))
 			{
-				var group = (TraceFileWriter2.TracepointGroup)writer.AddTracepoint(new PersistentTracepointLocation("main.c", null, "12"), "loop", TracepointTypeIcon.SourceLine);
-				var physical = (TraceFileWriter2.PhysicalTracepoint)group.CreatePhysicalTracepoint(new SourceLocation3("/src/main.c", 11), null, schema, null);
+				var group = (TraceFileRecorder.TracepointGroup)writer.AddTracepoint(new PersistentTracepointLocation("main.c", null, "12"), "loop", TracepointTypeIcon.SourceLine);
+				var physical = (TraceFileRecorder.PhysicalTracepoint)group.CreatePhysicalTracepoint(new SourceLocation3("/src/main.c", 11), null, schema, null);
 				for (int i = 0; i < 10; i++)
 					physical.Write(new[] { Pack(BitConverter.GetBytes(i), BitConverter.GetBytes(i * i)) });
 				writer.Close();
@@ -162,10 +162,10 @@ namespace MelriLor.Tests.Part003a
 
 			string path = Path.Combine(folder, "watch.trace");
 			var storedIndex = new MemoryStream();
-			using (var writer = new TraceFileWriter2(path, null, new IndexRange(0, 255), 0, null, null, null, null))
+			using (var writer = new TraceFileRecorder(path, null, new IndexRange(0, 255), 0, null, null, null, null))
 			{
-				var group = (TraceFileWriter2.TracepointGroup)writer.AddTracepoint(new PersistentTracepointLocation("main.c", null, "12"), "stop", TracepointTypeIcon.SourceLine);
-				var physical = (TraceFileWriter2.PhysicalTracepoint)group.CreatePhysicalTracepoint(new SourceLocation3("/src/main.c", 11), null, new WatchExpressionFactory(), null);
+				var group = (TraceFileRecorder.TracepointGroup)writer.AddTracepoint(new PersistentTracepointLocation("main.c", null, "12"), "stop", TracepointTypeIcon.SourceLine);
+				var physical = (TraceFileRecorder.PhysicalTracepoint)group.CreatePhysicalTracepoint(new SourceLocation3("/src/main.c", 11), null, new WatchExpressionFactory(), null);
 				mapping.SetRangeEnd(physical.Write(new[] { new ByteReader(packet.ToArray()) }));
 				writer.Close();
 			}

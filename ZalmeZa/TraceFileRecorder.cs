@@ -11,7 +11,7 @@ using ZalmeZa.Debugging.Tracing;
 using ZalmeZa.Debugging.Tracing.Annotations;
 using System.ComponentModel;
 
-public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITraceSource, ITracepointSink
+public class TraceFileRecorder : IDisposable, IStreamSession, TraceNavigator.ITraceSource, ITracepointSink
 {
     protected readonly IDocumentResolver SymbolResolver;
     private readonly TypedArchive<ColorIndex> page_store;
@@ -64,7 +64,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
     private List<PhysicalTracepoint> allBriefs = new List<PhysicalTracepoint>();
     Dictionary<PersistentTracepointLocation, TracepointGroup> tracepoints = new Dictionary<PersistentTracepointLocation, TracepointGroup>();
 
-    public TraceFileWriter2(string path, IDocumentResolver symbolResolver, IndexRange context, int defaultPageSize, ITraceSink savedEventSerializer, TraceDataViewState initialViewState, ITracepointRenamer renamer, IDocumentLoader2 documentLoader)
+    public TraceFileRecorder(string path, IDocumentResolver symbolResolver, IndexRange context, int defaultPageSize, ITraceSink savedEventSerializer, TraceDataViewState initialViewState, ITracepointRenamer renamer, IDocumentLoader2 documentLoader)
     {
         Name = path;
         SymbolResolver = symbolResolver;
@@ -124,7 +124,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
         return viewState;
     }
 
-    public event Action<TraceFileWriter2> Changed;
+    public event Action<TraceFileRecorder> Changed;
 
     public TraceEventDescription GetEventDescription(int eventIndex, bool createMissing)
     {
@@ -508,7 +508,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
     public class TracepointGroup : NotifyPropertyChangedImpl, ITracepointGroup, INotifyPropertyChanged, IEvaluationRegistry, TraceNavigator.ITracepointBounds
     {
         private int m_eventCount;
-        private readonly TraceFileWriter2 owningTraceFile;
+        private readonly TraceFileRecorder owningTraceFile;
         private readonly IndexBuilder perThreadStorage;
         private object tag;
         private IQueueWriter details;
@@ -531,7 +531,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
         private int m_firstEvent = -1, m_lastEvent = -1;
         List<PhysicalTracepoint> calls = new List<PhysicalTracepoint>();
 
-        public TracepointGroup(TraceFileWriter2 owningTraceFile, PersistentTracepointLocation location, string fn_name, TracepointTypeIcon type, IBindableViewModel metadata)
+        public TracepointGroup(TraceFileRecorder owningTraceFile, PersistentTracepointLocation location, string fn_name, TracepointTypeIcon type, IBindableViewModel metadata)
         {
             this.owningTraceFile = owningTraceFile;
             this.id = location;
@@ -689,7 +689,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
 
     public class PhysicalTracepoint : TraceEventSource, IStoredPhysicalTracepoint, IBufferWriter
     {
-        private readonly TraceFileWriter2 mtraceFile;
+        private readonly TraceFileRecorder mtraceFile;
         private readonly TracepointGroup xTracepointInfo;
 
         public ITracepointGroup LogicalTracepoint { get { return xTracepointInfo; } }
@@ -701,7 +701,7 @@ public class TraceFileWriter2 : IDisposable, IStreamSession, TraceNavigator.ITra
 
         int firstTraceEventRecord = -1, lastTraceEventRecord = -1;
 
-        public PhysicalTracepoint(TraceFileWriter2 owner, TracepointGroup group, int index, IStyleApplier schema, SourceFileRecord source, int line, Postprocessor[] postprocessors)
+        public PhysicalTracepoint(TraceFileRecorder owner, TracepointGroup group, int index, IStyleApplier schema, SourceFileRecord source, int line, Postprocessor[] postprocessors)
             : base(index, schema, source, line)
         {
             mtraceFile = owner;
