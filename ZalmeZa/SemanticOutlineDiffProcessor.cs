@@ -37,7 +37,7 @@ static class ReferenceBuilder
 	/// Brief mode quotes the scope at High with its siblings at Normal unless the scope is exported
 	/// atomically; otherwise the scope alone is Critical. Every ancestor is quoted at High.
 	/// </summary>
-	static void AddScope(OutlineMerger2 t, RootedSemanticOutlineNode scope, ReferencedNodeQuotingMode mode)
+	static void AddScope(OutlineSnippetBuilder t, RootedSemanticOutlineNode scope, ReferencedNodeQuotingMode mode)
 	{
 		if (mode is ReferencedNodeQuotingMode.Brief && (scope.Flags & SemanticOutlineNodeFlags.ExportedAtomically) == 0)
 		{
@@ -91,7 +91,7 @@ static class ReferenceBuilder
 	public static Snippet Build(MergeRequest request, WrappedSemanticOutline outline,
 		params PersistentScope[] referencedScopes)
 	{
-		var t = new OutlineMerger2(outline, request.MergingStrategy);
+		var t = new OutlineSnippetBuilder(outline, request.MergingStrategy);
 
 		foreach (var scope in referencedScopes)
 		{

@@ -51,7 +51,7 @@ namespace MelriLor.Tests.Part003b
 			var outline = WrappedSemanticOutline.Wrap(parser.ComputeSemanticOutline(new LocatedReference(Code, 0), null));
 			var ns = outline.TopLevelNodes.AllNodes.Single();
 			var type = ns.ChildNodes.AllNodes.Single();
-			var quoting = new OutlineMerger2(outline, null);
+			var quoting = new OutlineSnippetBuilder(outline, null);
 			quoting.SetQuoteDetail(ns, Priority2.High);
 			quoting.SetQuoteDetail(type, Priority2.High);
 			quoting.SetQuoteDetail(type.ChildNodes.AllNodes.Last(), Priority2.Critical);

@@ -2,7 +2,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Parsing.SemanticOutline;
 using System.Collections.Generic;
 
-public class OutlineMerger2
+public class OutlineSnippetBuilder
 {
     public enum LineKind
     {
@@ -108,7 +108,7 @@ public class OutlineMerger2
     private readonly CodeMergingStrategy _CodeMergingMode;
     bool _SuppressImports;
 
-    public OutlineMerger2(WrappedSemanticOutline Outline, CodeMergingStrategy codeMergingMode)
+    public OutlineSnippetBuilder(WrappedSemanticOutline Outline, CodeMergingStrategy codeMergingMode)
     {
         _Outline = Outline;
         _CodeMergingMode = codeMergingMode;
