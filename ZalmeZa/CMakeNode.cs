@@ -160,7 +160,7 @@ public abstract class CMakeNode
 
 				// Empty unquoted arguments are dropped from output, yet i still advances so
 				// forceNewLineUntil indices stay aligned with Children.
-				if (arg is CMakeArgument emptyArg && !emptyArg.SourceToken.IsVariable && String.IsNullOrEmpty(arg.ValueText))
+				if (arg is CMakeArgument emptyArg && !emptyArg.SourceToken.IsQuoted && String.IsNullOrEmpty(arg.ValueText))
 					continue;
 
 				if (i < forceNewLineUntil)
@@ -337,8 +337,8 @@ public abstract class CMakeNode
 
 		public CommandInvocation.CommandArgument ToArgument()
 		{
-			// The quoted flag comes from the token's IsVariable property.
-			return new CommandInvocation.CommandArgument(Value, SourceToken.IsVariable);
+			// The quoted flag comes from the token's IsQuoted property.
+			return new CommandInvocation.CommandArgument(Value, SourceToken.IsQuoted);
 		}
 
 		public string Value

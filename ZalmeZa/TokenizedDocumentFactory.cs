@@ -87,7 +87,7 @@ public class TokenizedDocumentFactory
 		/// <summary>
 		///		True for tokens that may contain quotes around them.
 		/// </summary>
-		public bool IsVariable
+		public bool IsQuoted
 		{
 			get
 			{
