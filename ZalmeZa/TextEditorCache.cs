@@ -131,7 +131,7 @@ public class TextEditorCache
 		int _version;
 		readonly TextEditorCache _owner;
 		readonly Dictionary<object, object> _properties = new Dictionary<object, object>();
-		LinkedList<EditRecord2> _edits = new LinkedList<EditRecord2>();
+		LinkedList<EditRecord> _edits = new LinkedList<EditRecord>();
 
 		public CachedBuffer(TextEditorCache owner, CanonicalDocumentPath path, IQueryHost editor)
 		{
@@ -163,7 +163,7 @@ public class TextEditorCache
 			SourceCoordinates end = mapping.End;
 			SourceCoordinates target = mapping.Target;
 			// Each edit is appended in order; MapRange replays them in this same order.
-			_edits.AddLast(new EditRecord2(start, end, target));
+			_edits.AddLast(new EditRecord(start, end, target));
 			_version++;
 		}
 
@@ -258,9 +258,9 @@ public class TextEditorCache
 		/// whole range, keeping its size. An edit starting inside the range moves only the end. Any
 		/// other overlap throws EditRejectedException.
 		/// </summary>
-		SourceRange MapRange(SourceRange range, LinkedListNode<EditRecord2> after)
+		SourceRange MapRange(SourceRange range, LinkedListNode<EditRecord> after)
 		{
-			LinkedListNode<EditRecord2> first;
+			LinkedListNode<EditRecord> first;
 			if (after != null)
 				first = after.Next;
 			else
@@ -350,7 +350,7 @@ public class TextEditorCache
 			return new EditableRange(this, range, _edits.Last);
 		}
 
-		struct EditRecord2
+		struct EditRecord
 		{
 			public SourceCoordinates ChangeEnd;
 			public SourceCoordinates ChangeStart;
@@ -360,7 +360,7 @@ public class TextEditorCache
 			/// Arguments are stored in the order end, start, new end, matching how OnTextChanged
 			/// passes start, end, target.
 			/// </summary>
-			public EditRecord2(SourceCoordinates changeEnd, SourceCoordinates changeStart, SourceCoordinates newEnd)
+			public EditRecord(SourceCoordinates changeEnd, SourceCoordinates changeStart, SourceCoordinates newEnd)
 			{
 				ChangeEnd = changeEnd;
 				ChangeStart = changeStart;
@@ -383,7 +383,7 @@ public class TextEditorCache
 		{
 			protected readonly CachedBuffer owner;
 			bool _erased;
-			readonly LinkedListNode<EditRecord2> _anchor;
+			readonly LinkedListNode<EditRecord> _anchor;
 			readonly SourceRange _originalRange;
 
 			public int Count
@@ -398,7 +398,7 @@ public class TextEditorCache
 				get { return owner; }
 			}
 
-			public EditableRange(CachedBuffer buffer, SourceRange range, LinkedListNode<EditRecord2> anchor)
+			public EditableRange(CachedBuffer buffer, SourceRange range, LinkedListNode<EditRecord> anchor)
 			{
 				_anchor = anchor;
 				_originalRange = range;
