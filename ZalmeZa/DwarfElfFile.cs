@@ -231,7 +231,7 @@ public class DwarfElfFile : ElfReader
 			return context.Parse();
 	}
 
-	public SymbolTable2 BuildSymbolTable(AccessLevel access, ViewFlags flags, SymbolFilter filter, DwarfSymbolLocator locator = null, IErrorHandler log = null)
+	public ElfSymbolTable BuildSymbolTable(AccessLevel access, ViewFlags flags, SymbolFilter filter, DwarfSymbolLocator locator = null, IErrorHandler log = null)
 	{
 		ElfSymbol[] symbols = GetSymbols(filter, false).ToArray();
 		// When non-null, rvas is indexed in parallel with Sections, one load base per section.
@@ -248,7 +248,7 @@ public class DwarfElfFile : ElfReader
 		// Frames are relocated only after the section bases above are set, because the relocation
 		// uses them.
 		if (rvas != null)
-			SymbolTable2.RelocateFrames(frames, sect);
+			ElfSymbolTable.RelocateFrames(frames, sect);
 
 		// The FDE index is built only with the Modified flag, a locator and at least one frame
 		// table.
@@ -261,7 +261,7 @@ public class DwarfElfFile : ElfReader
 
 		if (log != null)
 			log.Log("Matching ELF/DWARF symbols...");
-		var ret = new SymbolTable2(frames, symbols, access, Header.Flags, sect, null, fdeIndex, null, new DwarfRangeProvider(this), false);
+		var ret = new ElfSymbolTable(frames, symbols, access, Header.Flags, sect, null, fdeIndex, null, new DwarfRangeProvider(this), false);
 		if (log != null)
 			log.Log(string.Format("Built {0} combined symbols", ret.Symbols.Length));
 		return ret;
@@ -326,7 +326,7 @@ public class DwarfElfFile : ElfReader
 
 		public SymbolLookup(DwarfElfFile reader)
 		{
-			foreach (SymbolTable2.CombinedSymbol sym in reader.BuildSymbolTable(AccessLevel.Default, ViewFlags.Expanded, SymbolFilter.Default, null, null).Symbols)
+			foreach (ElfSymbolTable.CombinedSymbol sym in reader.BuildSymbolTable(AccessLevel.Default, ViewFlags.Expanded, SymbolFilter.Default, null, null).Symbols)
 			{
 				ulong address = sym.Address;
 				// Addresses 0 and ulong.MaxValue are not indexed by address; such symbols can

@@ -90,12 +90,12 @@ public class DwarfSymbolLocator
     return new DebugInfoParser(this, dwarfReader);
   }
 
-  public FunctionScope CreateFunctionScope(DwarfElfFile file, SymbolTable2 symbols, SymbolTable table, int offset, string name, bool flag)
+  public FunctionScope CreateFunctionScope(DwarfElfFile file, ElfSymbolTable symbols, SymbolTable table, int offset, string name, bool flag)
   {
     return new FunctionScope(file, symbols, this, table, offset, name, flag);
   }
 
-  public FunctionScope CreateFunctionScope(DwarfElfFile file, SymbolTable2 symbols, SymbolTable2.CombinedSymbol symbol)
+  public FunctionScope CreateFunctionScope(DwarfElfFile file, ElfSymbolTable symbols, ElfSymbolTable.CombinedSymbol symbol)
   {
     SymbolTable.SymbolEntry entry = symbol.Location.Entry;
     // Flag bit 8 of the entry is passed on as the scope's boolean argument.
@@ -107,11 +107,11 @@ public class DwarfSymbolLocator
   /// Each unit and each address is tried on its own, so one failure is reported through
   /// ErrorOccurred and the search goes on.
   /// </summary>
-  public SymbolTable2.SymbolMatch[] FindSymbolsByName(DwarfElfFile file, SymbolTable2 symbols, FunctionSymbol target)
+  public ElfSymbolTable.SymbolMatch[] FindSymbolsByName(DwarfElfFile file, ElfSymbolTable symbols, FunctionSymbol target)
   {
     SymbolSearchContext context = new SymbolSearchContext();
     context.Target = target;
-    List<SymbolTable2.SymbolMatch> result = new List<SymbolTable2.SymbolMatch>();
+    List<ElfSymbolTable.SymbolMatch> result = new List<ElfSymbolTable.SymbolMatch>();
     context.NormalizedName = SourcePathResolver.Normalize(context.Target.FileName);
     if (string.IsNullOrEmpty(context.NormalizedName))
       return null;
@@ -169,14 +169,14 @@ public class DwarfSymbolLocator
     {
       try
       {
-        SymbolTable2.CombinedSymbol symbol = symbols.FindSymbol(pair.Key);
+        ElfSymbolTable.CombinedSymbol symbol = symbols.FindSymbol(pair.Key);
         if (!symbol.IsFound)
           continue;
         // Skipping addresses below the symbol start keeps the unsigned offset subtraction from
         // wrapping.
         if (pair.Key < symbol.Address)
           continue;
-        result.Add(new SymbolTable2.SymbolMatch(symbol, pair.Key - symbol.Address, pair.Value));
+        result.Add(new ElfSymbolTable.SymbolMatch(symbol, pair.Key - symbol.Address, pair.Value));
       }
       catch (Exception ex)
       {

@@ -231,7 +231,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 			}
 		}
 
-		private SymbolTable2 LoadSymbols(IProgressReporter progress, bool full, ElfSectionFilter[] filters)
+		private ElfSymbolTable LoadSymbols(IProgressReporter progress, bool full, ElfSectionFilter[] filters)
 		{
 			// Full adds protected and private members and extra view flags; the Delete flag adds
 			// internal members.
@@ -258,7 +258,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 					using (FileStream stream = new FileStream(cachePath, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
 						progress?.ReportProgress("Loading cache...", null);
-						return SymbolTable2.Load(stream, timestamp, access, view, filters);
+						return ElfSymbolTable.Load(stream, timestamp, access, view, filters);
 					}
 				}
 				catch (Exception ex)
@@ -271,7 +271,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 			using (DwarfElfFile file = new DwarfElfFile(Source.OpenStream(progress), null, true, filters, null, false))
 			{
 				progress?.ReportProgress("Loading " + Name + "...", null);
-				SymbolTable2 table = file.BuildSymbolTable(access, view, SymbolFilter.All, _Owner.Log, new UnitProgressHandler(Name, progress, _Owner.Log));
+				ElfSymbolTable table = file.BuildSymbolTable(access, view, SymbolFilter.All, _Owner.Log, new UnitProgressHandler(Name, progress, _Owner.Log));
 				// Saves only when the build was not aborted, so a partial table is never cached.
 				if (cachePath != null && (progress == null || !progress.AbortRequested))
 				{
@@ -378,7 +378,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 			private readonly ItemSet _Items;
 			private bool _Active;
 			private DwarfElfFile _File;
-			private SymbolTable2 _Symbols;
+			private ElfSymbolTable _Symbols;
 			private bool _LoadedFull;
 			private DateTime _SourceTimestamp;
 			private DateTime _LastCheckTime;
@@ -492,7 +492,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 					get { return _State._Entry; }
 				}
 
-				public SymbolTable2 Cache
+				public ElfSymbolTable Cache
 				{
 					get { return _State._Symbols; }
 				}

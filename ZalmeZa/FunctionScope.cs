@@ -5,7 +5,7 @@
 public class FunctionScope
 {
 	public readonly DwarfElfFile File;
-	public readonly SymbolTable2 Symbols;
+	public readonly ElfSymbolTable Symbols;
 	public readonly DwarfSymbolLocator Locator;
 	public readonly SymbolTable Table;
 	public readonly int Offset;
@@ -15,7 +15,7 @@ public class FunctionScope
 	/// </summary>
 	public readonly bool FrameBaseIsCfa;
 
-	public FunctionScope(DwarfElfFile file, SymbolTable2 symbols, DwarfSymbolLocator locator, SymbolTable table, int offset, string name, bool frameBaseIsCfa)
+	public FunctionScope(DwarfElfFile file, ElfSymbolTable symbols, DwarfSymbolLocator locator, SymbolTable table, int offset, string name, bool frameBaseIsCfa)
 	{
 		File = file;
 		Symbols = symbols;

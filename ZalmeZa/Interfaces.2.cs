@@ -907,7 +907,7 @@ public interface ITreeSource : IDisposable
 public interface IScopeContext : IDisposable
 {
     IFileContext Entry { get; }
-    SymbolTable2 Cache { get; }
+    ElfSymbolTable Cache { get; }
     DwarfElfFile Compiled { get; }
     DateTime Timestamp { get; }
 }

@@ -69,7 +69,7 @@ void _start(void)
 
 		public void Dispose() => build.Dispose();
 
-		SymbolTable2 BuildTable(DwarfElfFile file, ViewFlags view) => file.BuildSymbolTable(AccessLevel.Public, view, SymbolFilter.All, locator, null);
+		ElfSymbolTable BuildTable(DwarfElfFile file, ViewFlags view) => file.BuildSymbolTable(AccessLevel.Public, view, SymbolFilter.All, locator, null);
 
 		/// <summary>
 		/// Reads a program as the program does: its sections, the symbol and the debug info entry of
@@ -93,7 +93,7 @@ void _start(void)
 				Assert.Equal(units, file.ReadCompilationUnits().Length);
 
 				// Address → function: an address inside add finds add and where its debug info declares it.
-				SymbolTable2 table = BuildTable(file, ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Modified);
+				ElfSymbolTable table = BuildTable(file, ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Modified);
 				Assert.Equal(units, table.Dwarf.Units.Length);
 				FunctionSymbol function = table.FindSymbol(add.ValueAddress + add.Size - 1).Function;
 				Assert.Equal("add", function.Name);
@@ -168,12 +168,12 @@ void _start(void)
 			{
 				// The view of a full load in DwarfUnitCache, which keeps the used files of the line programs.
 				ViewFlags view = ViewFlags.Enabled | ViewFlags.Selected | ViewFlags.Hidden | ViewFlags.ReadOnly | ViewFlags.Modified | ViewFlags.Pinned | ViewFlags.Dirty;
-				SymbolTable2 table = BuildTable(file, view);
+				ElfSymbolTable table = BuildTable(file, view);
 				var cache = new MemoryStream();
 				table.Save(cache, view, 42);
 
 				cache.Position = 0;
-				SymbolTable2 loaded = SymbolTable2.Load(cache, 42, AccessLevel.Public, view, null);
+				ElfSymbolTable loaded = ElfSymbolTable.Load(cache, 42, AccessLevel.Public, view, null);
 				Assert.Equal(table.Symbols.Select(s => s.ToString()), loaded.Symbols.Select(s => s.ToString()));
 				ElfSymbol other = file.GetSymbols(SymbolFilter.Default).Single(s => s.Name == "other");
 				Assert.Equal("other", loaded.FindSymbol(other.ValueAddress).Function.Name);
@@ -181,7 +181,7 @@ void _start(void)
 				Assert.Equal(other.ValueAddress, match.Symbol.Address);
 
 				cache.Position = 0;
-				Assert.ThrowsAny<Exception>(() => SymbolTable2.Load(cache, 43, AccessLevel.Public, view, null));
+				Assert.ThrowsAny<Exception>(() => ElfSymbolTable.Load(cache, 43, AccessLevel.Public, view, null));
 			}
 			Assert.Empty(errors);
 		}

@@ -8,7 +8,7 @@ using System.Linq;
 /// entry at its address, sorted by address, and the units' symbol tables with an index of the
 /// units by source file. It can be saved to a cache file and loaded from it.
 /// </summary>
-public class SymbolTable2
+public class ElfSymbolTable
 {
 	const int FormatVersion = 1;
 
@@ -25,7 +25,7 @@ public class SymbolTable2
 	/// <summary>
 	/// types and resolver default to the ones that the frames share.
 	/// </summary>
-	public SymbolTable2(FrameSet frames, ElfSymbol[] symbols, AccessLevel access, ushort machine, SectionWrapper[] sections, TypeTable types, FdeEntry[] fdeIndex, SourcePathResolver resolver, ISequenceSource ranges, bool loadedFromCache)
+	public ElfSymbolTable(FrameSet frames, ElfSymbol[] symbols, AccessLevel access, ushort machine, SectionWrapper[] sections, TypeTable types, FdeEntry[] fdeIndex, SourcePathResolver resolver, ISequenceSource ranges, bool loadedFromCache)
 	{
 		_ElfSymbols = symbols ?? new ElfSymbol[0];
 		Access = access;
@@ -160,7 +160,7 @@ public class SymbolTable2
 	/// Reads a table that Save wrote for the same timestamp and view; anything else throws, so that
 	/// the caller builds the table again. filters give the sections' load addresses now.
 	/// </summary>
-	public static SymbolTable2 Load(Stream stream, long timestamp, AccessLevel access, ViewFlags view, ElfSectionFilter[] filters)
+	public static ElfSymbolTable Load(Stream stream, long timestamp, AccessLevel access, ViewFlags view, ElfSectionFilter[] filters)
 	{
 		var reader = new BinaryReader(stream);
 		if (reader.ReadInt32() != FormatVersion)
@@ -203,7 +203,7 @@ public class SymbolTable2
 						section.LoadBaseAddress = filter.Address;
 			RelocateFrames(frames, sections);
 		}
-		return new SymbolTable2(frames, symbols, access, machine, sections, null, null, resolver, null, true);
+		return new ElfSymbolTable(frames, symbols, access, machine, sections, null, null, resolver, null, true);
 	}
 
 	/// <summary>
