@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 /// A sync rule as a path regex. The rule holds masks separated by ';' and may start with '-'.
 /// Masks without '/' match a file name in any folder; with '/' they match the path from the root
 /// (a leading '/' is dropped). Wildcards stop at '/'. Exclude is set for a rule without
-/// the '-' sign: PathFilter2.FromWildcard reads it inverted.
+/// the '-' sign: SyncFilterRule.FromWildcard reads it inverted.
 /// </summary>
 public static class Glob2Regex
 {

@@ -142,7 +142,7 @@ class SyncPlan
             WarningRaised?.Invoke(warning, ex);
         }
 
-        protected bool MatchesFilter(string path, PathFilter2[] patterns)
+        protected bool MatchesFilter(string path, SyncFilterRule[] patterns)
         {
             return RemoteSynchronizer.IsPathIncluded(path, patterns);
         }

@@ -172,7 +172,7 @@ public class RemoteSynchronizer
 	/// With no SSH session the path is read as a local folder. Otherwise this runs an
 	/// upload-direction sync that is cut short as soon as the remote listing arrives.
 	/// </summary>
-	public RemoteFileSet GetRemoteFileSet(SshSession2 ssh, string path, IContentHost progress, ExpressionOptions options = ExpressionOptions.None, PathFilter2[] filters = null)
+	public RemoteFileSet GetRemoteFileSet(SshSession2 ssh, string path, IContentHost progress, ExpressionOptions options = ExpressionOptions.None, SyncFilterRule[] filters = null)
 	{
 		if (ssh == null)
 		{
@@ -207,12 +207,12 @@ public class RemoteSynchronizer
 	/// The first filter that matches decides. With filters given, a path that no filter matches is
 	/// excluded, while a null filter array or an empty path is always included.
 	/// </summary>
-	public static bool IsPathIncluded(string path, PathFilter2[] filters)
+	public static bool IsPathIncluded(string path, SyncFilterRule[] filters)
 	{
 		if (string.IsNullOrEmpty(path) || filters == null)
 			return true;
 
-		foreach (PathFilter2 filter in filters)
+		foreach (SyncFilterRule filter in filters)
 		{
 			if (filter.Matches(path))
 				return filter.Action == QuickSyncAction.Include;

@@ -408,16 +408,16 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 		initialMessage.AddRange(BitConverter.GetBytes((int)rf));
 
-		initialMessage.AddRange(BitConverter.GetBytes(m_record.Items?.Length ?? PathFilter2.DefaultFilters.Length));
-		initialMessage.AddRange(BitConverter.GetBytes(m_record.Children?.Length ?? PathFilter2.DefaultFilters.Length));
+		initialMessage.AddRange(BitConverter.GetBytes(m_record.Items?.Length ?? SyncFilterRule.DefaultFilters.Length));
+		initialMessage.AddRange(BitConverter.GetBytes(m_record.Children?.Length ?? SyncFilterRule.DefaultFilters.Length));
 
 		MarshalString(initialMessage, m_record.Title);
 
-		foreach (var ii in m_record.Items ?? PathFilter2.DefaultFilters)
+		foreach (var ii in m_record.Items ?? SyncFilterRule.DefaultFilters)
 		{
 			AddMatchRule(initialMessage, ii);
 		}
-		foreach (var ii in m_record.Children ?? PathFilter2.DefaultFilters)
+		foreach (var ii in m_record.Children ?? SyncFilterRule.DefaultFilters)
 		{
 			AddMatchRule(initialMessage, ii);
 		}
@@ -425,7 +425,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 		d2.OutputStream.Write(initialMessage.ToArray(), 0, initialMessage.Count);
 	}
-	static void AddMatchRule(List<byte> initialMessage, PathFilter2 rule)
+	static void AddMatchRule(List<byte> initialMessage, SyncFilterRule rule)
 	{
 		initialMessage.AddRange(BitConverter.GetBytes(rule.Action == ManagedLibSSH2.QuickSync.QuickSyncAction.Include ? 1 : 0));
 		MarshalString(initialMessage, rule.Pattern != null ? rule.Pattern.ToString() : ".*");

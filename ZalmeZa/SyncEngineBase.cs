@@ -60,7 +60,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
         this.settings = settings;
     }
 
-    public static bool MatchesAnyPattern(string Name, PathFilter2[] Patterns)
+    public static bool MatchesAnyPattern(string Name, SyncFilterRule[] Patterns)
     {
         return RemoteSynchronizer.IsPathIncluded(Name, Patterns);
     }

@@ -367,8 +367,8 @@ public struct SyncRecord
     public SyncKind State;
     public string Title;
     public string Path;
-    public PathFilter2[] Items;
-    public PathFilter2[] Children;
+    public SyncFilterRule[] Items;
+    public SyncFilterRule[] Children;
     public ExpressionOptions Options;
     public ManagedLibSSH2.QuickSync.QuickSyncOverwriteTrigger OverwriteTrigger;
     public SourcePosition Position;

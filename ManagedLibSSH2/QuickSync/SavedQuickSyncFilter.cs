@@ -43,17 +43,17 @@ namespace ManagedLibSSH2.QuickSync
 		}
 
 		/// <summary>
-		/// An invalid pattern gives default(PathFilter2) rather than throwing.
+		/// An invalid pattern gives default(SyncFilterRule) rather than throwing.
 		/// </summary>
-		public PathFilter2 ToFilter(bool ignoreCase)
+		public SyncFilterRule ToFilter(bool ignoreCase)
 		{
 			try
 			{
-				return new PathFilter2(new Regex(RegularExpression, ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None), Action);
+				return new SyncFilterRule(new Regex(RegularExpression, ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None), Action);
 			}
 			catch
 			{
-				return default(PathFilter2);
+				return default(SyncFilterRule);
 			}
 		}
 	}

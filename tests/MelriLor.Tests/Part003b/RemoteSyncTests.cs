@@ -34,7 +34,7 @@ namespace MelriLor.Tests.Part003b
 				Title = remote,
 				Options = ExpressionOptions.Quoted,
 				OverwriteTrigger = QuickSyncOverwriteTrigger.Always,
-				Children = PathFilter2.ParseExcludes(new[] { "*.o" }, true),
+				Children = SyncFilterRule.ParseExcludes(new[] { "*.o" }, true),
 			};
 			using (var session = _Server.Connect())
 			{
@@ -70,7 +70,7 @@ namespace MelriLor.Tests.Part003b
 			Directory.CreateDirectory(remote);
 			File.WriteAllText(Path.Combine(remote, "stale.txt"), "old");
 			var synchronizer = new RemoteSynchronizer(Path.Combine(Path.GetDirectoryName(typeof(RemoteSynchronizer).Assembly.Location), "DravidorSync.cpp"));
-			var excludeObjects = PathFilter2.ParseExcludes(new[] { "*.o" }, true);
+			var excludeObjects = SyncFilterRule.ParseExcludes(new[] { "*.o" }, true);
 			using (var session = _Server.Connect())
 			{
 				// The agent's source goes up to the folder that the session's own setting names.

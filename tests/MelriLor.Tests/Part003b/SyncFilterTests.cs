@@ -6,7 +6,7 @@ namespace MelriLor.Tests.Part003b
 {
 	public class SyncFilterTests
 	{
-		static QuickSyncAction? FirstMatch(PathFilter2[] filters, string path)
+		static QuickSyncAction? FirstMatch(SyncFilterRule[] filters, string path)
 		{
 			var hit = filters.FirstOrDefault(f => f.Matches(path));
 			return hit.Pattern == null ? (QuickSyncAction?)null : hit.Action;
@@ -15,7 +15,7 @@ namespace MelriLor.Tests.Part003b
 		[Fact]
 		public void ExcludeMasksDropMatchingFilesAndKeepTheRest()
 		{
-			var filters = PathFilter2.ParseExcludes(new[] { "*.o", "obj;*.tmp", "build/*.log" }, true);
+			var filters = SyncFilterRule.ParseExcludes(new[] { "*.o", "obj;*.tmp", "build/*.log" }, true);
 
 			Assert.Equal(QuickSyncAction.Exclude, FirstMatch(filters, "src/deep/main.O"));
 			Assert.Equal(QuickSyncAction.Exclude, FirstMatch(filters, "x/obj"));

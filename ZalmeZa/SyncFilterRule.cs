@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 /// Pairs a path regex with the action to apply when it matches; a default instance has a null
 /// Pattern and matches nothing.
 /// </summary>
-public struct PathFilter2
+public struct SyncFilterRule
 {
 	public readonly Regex Pattern;
 	public readonly QuickSyncAction Action;
@@ -24,7 +24,7 @@ public struct PathFilter2
 	/// <summary>
 	/// Tries to parse the rule, where wildcarded symbols are regex-specific
 	/// </summary>
-	public static PathFilter2 Parse(string rule, bool caseInsensitive)
+	public static SyncFilterRule Parse(string rule, bool caseInsensitive)
 	{
 		if (rule == null)
 			throw new ArgumentException("mask");
@@ -36,13 +36,13 @@ public struct PathFilter2
 			rule = rule.Substring(1);
 		}
 
-		return new PathFilter2(new Regex(rule, caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), action);
+		return new SyncFilterRule(new Regex(rule, caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), action);
 	}
 
 	/// <summary>
 	/// Parses a wildcard rule, using forward slashes as path separators
 	/// </summary>
-	public static PathFilter2 FromWildcard(string rule, bool caseInsensitive)
+	public static SyncFilterRule FromWildcard(string rule, bool caseInsensitive)
 	{
 		if (rule == null)
 			throw new ArgumentException("mask");
@@ -51,10 +51,10 @@ public struct PathFilter2
 		var parsed = Glob2Regex.TranslateGlob(rule, caseInsensitive);
 		// Glob2Regex reports its Exclude flag inverted relative to the action chosen here, so a
 		// true flag yields Include.
-		return new PathFilter2(parsed.Regex, parsed.Exclude ? QuickSyncAction.Include : QuickSyncAction.Exclude);
+		return new SyncFilterRule(parsed.Regex, parsed.Exclude ? QuickSyncAction.Include : QuickSyncAction.Exclude);
 	}
 
-	public PathFilter2(Regex mask, QuickSyncAction filterAction)
+	public SyncFilterRule(Regex mask, QuickSyncAction filterAction)
 	{
 		Pattern = mask;
 		Action = filterAction;
@@ -73,7 +73,7 @@ public struct PathFilter2
 	private readonly Regex m_FileNameOnlyPattern;
 	private readonly bool m_Fast;
 
-	public static PathFilter2[] FromPathList(IEnumerable<string> files, bool caseInsensitive)
+	public static SyncFilterRule[] FromPathList(IEnumerable<string> files, bool caseInsensitive)
 	{
 		HashSet<string> allParents = new HashSet<string>(), files2 = new HashSet<string>(), dirsWithContents = new HashSet<string>();
 		bool hasEverything = false;
@@ -96,23 +96,23 @@ public struct PathFilter2
 				allParents.Add(s);
 		}
 
-		var rules = new List<PathFilter2>();
+		var rules = new List<SyncFilterRule>();
 		if (allParents.Count > 0)
-			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", allParents.ArraySelect(Regex.Escape)) + ")$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
+			rules.Add(new SyncFilterRule(new Regex("^(" + string.Join("|", allParents.ArraySelect(Regex.Escape)) + ")$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
 
 		if (files2.Count > 0)
-			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", files2.ArraySelect(Regex.Escape)) + ")($|/.*)", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
+			rules.Add(new SyncFilterRule(new Regex("^(" + string.Join("|", files2.ArraySelect(Regex.Escape)) + ")($|/.*)", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
 
 		if (dirsWithContents.Count > 0)
-			rules.Add(new PathFilter2(new Regex("^(" + string.Join("|", dirsWithContents.ArraySelect(Regex.Escape)) + ")/\\.$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
+			rules.Add(new SyncFilterRule(new Regex("^(" + string.Join("|", dirsWithContents.ArraySelect(Regex.Escape)) + ")/\\.$", caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None), QuickSyncAction.Include));
 
 		if (hasEverything)
-			rules.Add(new PathFilter2(new Regex(@"^\.$"), QuickSyncAction.Include));
+			rules.Add(new SyncFilterRule(new Regex(@"^\.$"), QuickSyncAction.Include));
 
 		return rules.ToArray();
 	}
 
-	public static PathFilter2[] ParseMultiple(string input, bool caseInsensitive, char delimiter = ';')
+	public static SyncFilterRule[] ParseMultiple(string input, bool caseInsensitive, char delimiter = ';')
 	{
 		if (input == null)
 			return null;
@@ -128,13 +128,13 @@ public struct PathFilter2
 	/// ["a","b","-c","d"] gives three filters: include "a;b", exclude "c", include "d". Order is
 	/// kept, which matters if filters are applied first-match.
 	/// </summary>
-	public static PathFilter2[] ParseMultiple(IEnumerable<string> files, bool caseInsensitive)
+	public static SyncFilterRule[] ParseMultiple(IEnumerable<string> files, bool caseInsensitive)
 	{
 		if (files == null)
 			return null;
 		List<string> rulePartials = new List<string>();
 		bool previousExclusionState = false;
-		var result = new List<PathFilter2>();
+		var result = new List<SyncFilterRule>();
 		foreach (var file in files)
 		{
 			// true means include here; a leading '-' switches it to exclude.
@@ -183,7 +183,7 @@ public struct PathFilter2
 		return Pattern.IsMatch(extractedPath);
 	}
 
-	public static PathFilter2[] ParseExcludes(string[] excludePatterns, bool caseInsensitive)
+	public static SyncFilterRule[] ParseExcludes(string[] excludePatterns, bool caseInsensitive)
 	{
 		if (excludePatterns == null)
 			return null;
@@ -192,6 +192,6 @@ public struct PathFilter2
 		return ParseMultiple(excludePatterns.Select(s => "-" + s).AppendSlow("*"), caseInsensitive);
 	}
 
-	public static readonly PathFilter2 MatchAll = new PathFilter2(new Regex(".*"), QuickSyncAction.Include);
-	public static readonly PathFilter2[] DefaultFilters = new PathFilter2[] { MatchAll };
+	public static readonly SyncFilterRule MatchAll = new SyncFilterRule(new Regex(".*"), QuickSyncAction.Include);
+	public static readonly SyncFilterRule[] DefaultFilters = new SyncFilterRule[] { MatchAll };
 }
