@@ -6,7 +6,7 @@ using System.IO;
 class FileByFileSyncEngine : SyncEngineBase
 {
     public int BufferSize { get { return settings.BufferSize; } }
-    public FileByFileSyncEngine(SshSession2 connection, SyncRecord options, IContentHost events, IProcessor localFiles, SyncOptions settings, IKeyMatcher preprocessor) : base(connection, options, events, localFiles, settings, preprocessor) { }
+    public FileByFileSyncEngine(ThreadedSshSession connection, SyncRecord options, IContentHost events, IProcessor localFiles, SyncOptions settings, IKeyMatcher preprocessor) : base(connection, options, events, localFiles, settings, preprocessor) { }
 
     public override string ToString()
     {

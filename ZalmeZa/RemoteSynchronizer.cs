@@ -27,7 +27,7 @@ public class RemoteSynchronizer
 		_AgentLocator = agentLocator;
 	}
 
-	public SyncStatistics Synchronize(SshSession2 ssh, SyncRecord record, IContentHost progress, IProcessor processor = null, IKeyMatcher matcher = null, StreamWriter debugLogWriter = null)
+	public SyncStatistics Synchronize(ThreadedSshSession ssh, SyncRecord record, IContentHost progress, IProcessor processor = null, IKeyMatcher matcher = null, StreamWriter debugLogWriter = null)
 	{
 		if (debugLogWriter != null)
 			progress = new LoggingProgressSink(progress, debugLogWriter);
@@ -172,7 +172,7 @@ public class RemoteSynchronizer
 	/// With no SSH session the path is read as a local folder. Otherwise this runs an
 	/// upload-direction sync that is cut short as soon as the remote listing arrives.
 	/// </summary>
-	public RemoteFileSet GetRemoteFileSet(SshSession2 ssh, string path, IContentHost progress, ExpressionOptions options = ExpressionOptions.None, SyncFilterRule[] filters = null)
+	public RemoteFileSet GetRemoteFileSet(ThreadedSshSession ssh, string path, IContentHost progress, ExpressionOptions options = ExpressionOptions.None, SyncFilterRule[] filters = null)
 	{
 		if (ssh == null)
 		{
@@ -239,7 +239,7 @@ public class RemoteSynchronizer
 		ExecutePlan(root, plan, null, progress, ref stats, fileSystem, true);
 	}
 
-	public void UploadAgent(SshSession2 ssh, string targetPath, Action<string> logger)
+	public void UploadAgent(ThreadedSshSession ssh, string targetPath, Action<string> logger)
 	{
 		var uploader = new AgentUploader(ssh, _AgentSourcePath, targetPath);
 		uploader.UploadAndBuild(logger);
@@ -251,7 +251,7 @@ public class RemoteSynchronizer
 	/// built from source. If all of these fail it falls back to file-by-file unless the mode is
 	/// Required.
 	/// </summary>
-	private IPlanBuilder CreateEngine(SshSession2 ssh, SyncRecord record, IContentHost progress, IProcessor processor, IKeyMatcher matcher)
+	private IPlanBuilder CreateEngine(ThreadedSshSession ssh, SyncRecord record, IContentHost progress, IProcessor processor, IKeyMatcher matcher)
 	{
 		if (progress != null)
 			progress.Hide(new SyncProgress() { Stage = Priority3.Preparing });
@@ -791,11 +791,11 @@ public class RemoteSynchronizer
 
 	private class AgentUploader : ISubscribable2
 	{
-		private readonly SshSession2 _Session;
+		private readonly ThreadedSshSession _Session;
 		private readonly string _SourceFile;
 		private string _TargetPath;
 
-		public AgentUploader(SshSession2 session, string sourceFile, string targetPath)
+		public AgentUploader(ThreadedSshSession session, string sourceFile, string targetPath)
 		{
 			_Session = session;
 			_SourceFile = sourceFile;

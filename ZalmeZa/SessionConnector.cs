@@ -44,7 +44,7 @@ public class SessionConnector : IDisposable
 	}
 	#endregion
 
-	void ReportSuccess(SshSession2 session, SSHConnectionSettings connectionSettings)
+	void ReportSuccess(ThreadedSshSession session, SSHConnectionSettings connectionSettings)
 	{
 		if (OnUI())
 			m_UI.InvokeOrDispatch(() => ReportSuccess(session, connectionSettings), ViewMode.Default);
@@ -231,9 +231,9 @@ public class SessionConnector : IDisposable
 		return Dns.EndGetHostEntry(r).AddressList;
 	}
 
-	SshSession2 ConnectTCP(SSHConnectionSettings connectionSettings, string password, ConnectionState conn, bool TryBlank, bool BypassKeyCheck = false)
+	ThreadedSshSession ConnectTCP(SSHConnectionSettings connectionSettings, string password, ConnectionState conn, bool TryBlank, bool BypassKeyCheck = false)
 	{
-		SshSession2 ret = null;
+		ThreadedSshSession ret = null;
 		try
 		{
 			int port = 22;
@@ -276,7 +276,7 @@ public class SessionConnector : IDisposable
 				}
 			}
 			ReportStatus(conn, "Handshaking...");
-			ret = new SshSession2(conn.GetSocket(), connectionSettings.HostName, 22, connectionSettings.EnableCompression, connectionSettings.EnableOnTheFlyTAR, m_Logger);
+			ret = new ThreadedSshSession(conn.GetSocket(), connectionSettings.HostName, 22, connectionSettings.EnableCompression, connectionSettings.EnableOnTheFlyTAR, m_Logger);
 
 			ReportStatus(conn, "Checking key...");
 			var ki = ret.GetHostKey();
@@ -423,7 +423,7 @@ public class SessionConnector : IDisposable
 		conn.Worker.Start();
 	}
 
-	public SshSession2 Connect(SSHConnectionSettings connectionSettings, string password, bool TryBlank, bool BypassKeyCheck)
+	public ThreadedSshSession Connect(SSHConnectionSettings connectionSettings, string password, bool TryBlank, bool BypassKeyCheck)
 	{
 		Disconnect();
 		ConnectionState conn = m_CurrentConnection = new ConnectionState();
@@ -500,7 +500,7 @@ public class SessionConnector : IDisposable
 	{
 		TaskDispatcher Dispatcher { get; }
 		void OnStatus(SessionConnector sender, string text, Exception ex);
-		void OnConnected(SessionConnector sender, SshSession2 session, SSHConnectionSettings settings);
+		void OnConnected(SessionConnector sender, ThreadedSshSession session, SSHConnectionSettings settings);
 		bool PromptCredentials(SessionConnector sender, SSHConnectionSettings settings, ref string password, bool forKeyFile);
 		bool PromptProxyAuth(SessionConnector sender, string realm, ref string proxyAuth);
 		bool ConfirmKeyPrompt(SessionConnector sender, PromptKind kind, string text);

@@ -11,7 +11,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 {
 	public override string ToString() { return "DravidorSync synchronization engine"; }
 
-	public SyncEngine(SshSession2 session, SyncRecord opts, IContentHost oh, IProcessor cache, SyncOptions options, string directory, IKeyMatcher matcher)
+	public SyncEngine(ThreadedSshSession session, SyncRecord opts, IContentHost oh, IProcessor cache, SyncOptions options, string directory, IKeyMatcher matcher)
 	{
 		m_session = session;
 		Options = options;
@@ -39,7 +39,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 	}
 
-	SshSession2 m_session;
+	ThreadedSshSession m_session;
 	SyncRecord m_record;
 	IContentHost callbacks;
 	readonly IProcessor cache;

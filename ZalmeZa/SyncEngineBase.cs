@@ -13,7 +13,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
     /// </summary>
     public const string SyncFallbackPrefix = "DravidorSyncFallback-";
 
-    protected readonly SshSession2 connection;
+    protected readonly ThreadedSshSession connection;
     protected readonly SyncRecord options;
     protected readonly IContentHost events;
     protected readonly IProcessor localFiles;
@@ -50,7 +50,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
 
     bool IsRemoteMode { get { return options.State == SyncKind.Remote; } }
 
-    protected SyncEngineBase(SshSession2 connection, SyncRecord options, IContentHost events, IProcessor localFiles, SyncOptions settings, IKeyMatcher preprocessor)
+    protected SyncEngineBase(ThreadedSshSession connection, SyncRecord options, IContentHost events, IProcessor localFiles, SyncOptions settings, IKeyMatcher preprocessor)
     {
         this.connection = connection;
         this.preprocessor = preprocessor;
@@ -187,7 +187,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
     /// </summary>
     class DirectoryWalker : IDisposable
     {
-        SshSession2 connection;
+        ThreadedSshSession connection;
         readonly SyncEngineBase owner;
         string path;
         readonly SyncRecord options;

@@ -5,7 +5,7 @@ using ManagedLibSSH2.QuickSync;
 
 class TarSyncEngine : SyncEngineBase
 {
-	public TarSyncEngine(SshSession2 session,SyncRecord record,IContentHost host,IProcessor processor,SyncOptions syncOptions,IKeyMatcher matcher) : base(session,record,host,processor,syncOptions,matcher) {}
+	public TarSyncEngine(ThreadedSshSession session,SyncRecord record,IContentHost host,IProcessor processor,SyncOptions syncOptions,IKeyMatcher matcher) : base(session,record,host,processor,syncOptions,matcher) {}
 	public override string ToString()
 	{
 		return "TAR synchronization engine";

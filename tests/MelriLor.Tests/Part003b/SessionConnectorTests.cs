@@ -19,7 +19,7 @@ namespace MelriLor.Tests.Part003b
 		readonly SshServerFixture _Server;
 		readonly List<string> _Fingerprints = new List<string>();
 		readonly List<Exception> _Errors = new List<Exception>();
-		SshSession2 _Connected;
+		ThreadedSshSession _Connected;
 		bool _AcceptChangedKey;
 		int _Mismatches;
 
@@ -31,7 +31,7 @@ namespace MelriLor.Tests.Part003b
 			if (ex != null)
 				_Errors.Add(ex);
 		}
-		void SessionConnector.IConnectorHost.OnConnected(SessionConnector sender, SshSession2 session, SSHConnectionSettings settings) => _Connected = session;
+		void SessionConnector.IConnectorHost.OnConnected(SessionConnector sender, ThreadedSshSession session, SSHConnectionSettings settings) => _Connected = session;
 		bool SessionConnector.IConnectorHost.PromptCredentials(SessionConnector sender, SSHConnectionSettings settings, ref string password, bool forKeyFile) => false;
 		bool SessionConnector.IConnectorHost.PromptProxyAuth(SessionConnector sender, string realm, ref string proxyAuth) => false;
 		bool SessionConnector.IConnectorHost.ConfirmKeyPrompt(SessionConnector sender, SessionConnector.PromptKind kind, string text) => false;

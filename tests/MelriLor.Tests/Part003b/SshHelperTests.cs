@@ -47,7 +47,7 @@ namespace MelriLor.Tests.Part003b
 				AuthorizedKeys.AppendKey(session, key.FormatAuthorizedKey("test@melrilor"));
 				Assert.True(AuthorizedKeys.IsKeyAuthorized(session, key.GetPublicBlob()));
 
-				using (var second = new SshSession2(new TcpClient("127.0.0.1", _Server.Port).Client, "127.0.0.1", _Server.Port, true, true, null))
+				using (var second = new ThreadedSshSession(new TcpClient("127.0.0.1", _Server.Port).Client, "127.0.0.1", _Server.Port, true, true, null))
 					Assert.True(second.AuthenticateWithKeys(_Server.UserName, key));
 
 				AuthorizedKeys.RemoveKey(session, key.GetPublicBlob());

@@ -107,9 +107,9 @@ namespace MelriLor.Tests.Part003b
 		/// <summary>
 		/// A session logged in with the client key.
 		/// </summary>
-		public SshSession2 Connect()
+		public ThreadedSshSession Connect()
 		{
-			var session = new SshSession2(new TcpClient("127.0.0.1", Port).Client, "127.0.0.1", Port, true, true, null);
+			var session = new ThreadedSshSession(new TcpClient("127.0.0.1", Port).Client, "127.0.0.1", Port, true, true, null);
 			Xunit.Assert.True(session.AuthenticateWithKeyFile(UserName, out bool passphraseRequired, ClientKey));
 			return session;
 		}

@@ -16,7 +16,7 @@ namespace MelriLor.Tests.Part003b
 		public void SessionRunsCommandAndShellAndCopiesFiles()
 		{
 			var client = new TcpClient("127.0.0.1", _Server.Port);
-			using (var session = new SshSession2(client.Client, "127.0.0.1", _Server.Port, true, true, null))
+			using (var session = new ThreadedSshSession(client.Client, "127.0.0.1", _Server.Port, true, true, null))
 			{
 				Assert.True(session.AuthenticateWithKeyFile(_Server.UserName, out bool passphraseRequired, _Server.ClientKey));
 
@@ -54,7 +54,7 @@ namespace MelriLor.Tests.Part003b
 		public void FailedUploadIsExplainedByWhatIsWrongWithTheTarget()
 		{
 			var client = new TcpClient("127.0.0.1", _Server.Port);
-			using (var session = new SshSession2(client.Client, "127.0.0.1", _Server.Port, true, true, null))
+			using (var session = new ThreadedSshSession(client.Client, "127.0.0.1", _Server.Port, true, true, null))
 			{
 				Assert.True(session.AuthenticateWithKeyFile(_Server.UserName, out bool passphraseRequired, _Server.ClientKey));
 				Assert.Equal(JobStatus.Failed, Assert.Throws<UploadException>(() => session.Upload(_Server.Folder + "/missing/file.bin", 3)).Reason);

@@ -7,7 +7,7 @@ using System.Threading;
 /// Runs a worker thread that moves data between SSH channels and local sockets, and forwards
 /// incoming X11 connections to the local X server or to ConnectFactory.
 /// </summary>
-public class SshSession2 : SshSession
+public class ThreadedSshSession : SshSession
 {
   const int s_TerminatedInLoop = -43;
   const int ErrorEagain = -37;
@@ -25,7 +25,7 @@ public class SshSession2 : SshSession
   /// </summary>
   public string AgentPath { get; set; }
 
-  public SshSession2(Socket socket, string host, int port,
+  public ThreadedSshSession(Socket socket, string host, int port,
                      bool compress, bool supportsTarTransfers, ILogger2 logger)
     : base(socket, host, port, compress, logger)
   {
