@@ -145,7 +145,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 		}
 		else
 		{
-			return ProcessRunner2.TryInterrupt(ChildProcess.Id);
+			return LocalCommandRunner.TryInterrupt(ChildProcess.Id);
 		}
 	}
 

@@ -42,7 +42,7 @@ namespace MelriLor.Tests.Part003a
 			File.WriteAllText(Path.Combine(source, "README"), "feature");
 			Git(source, "commit -q -a -m two");
 
-			var cloner = new GitCloner(new ProcessRunner2(), new ShellCommand("git", null, root));
+			var cloner = new GitCloner(new LocalCommandRunner(), new ShellCommand("git", null, root));
 			// Over file:// git reports its progress, each step of a line ended by a lone '\r'.
 			var clone = cloner.CreateClone("file://" + source, Path.Combine(root, "my clone"), "feature");
 			var progress = TaskProgressModel.Create("Cloning");

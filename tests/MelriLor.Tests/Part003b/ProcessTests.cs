@@ -29,9 +29,9 @@ namespace MelriLor.Tests.Part003b
 		}
 
 		[Fact]
-		public void ProcessRunner2SessionCapturesOutputAndReportsFailure()
+		public void LocalCommandRunnerSessionCapturesOutputAndReportsFailure()
 		{
-			var runner = new ProcessRunner2();
+			var runner = new LocalCommandRunner();
 			var ok = CommandLineAction.FromSingleLine("echo $GREETING");
 			ok.Environment = new ModifiedEnvirionment("GREETING", "hi there");
 			Assert.Equal(new[] { "hi there" }, runner.CaptureLines(ok, SingleOption.Throw, 5000));
@@ -59,9 +59,9 @@ namespace MelriLor.Tests.Part003b
 		}
 
 		[Fact]
-		public void ProcessRunner2InterruptsARunningCommand()
+		public void LocalCommandRunnerInterruptsARunningCommand()
 		{
-			var channel = new ProcessRunner2().Schedule(new ShellCommand("trap 'exit 5' INT; echo ready; while true; do sleep 0.1; done", null, null));
+			var channel = new LocalCommandRunner().Schedule(new ShellCommand("trap 'exit 5' INT; echo ready; while true; do sleep 0.1; done", null, null));
 			var ready = new System.Threading.ManualResetEvent(false);
 			channel.DataReceived += (sender, e) => { if (e is ProcessEventArgs.OutputDataEventArgs data && data.Channel == MessageKind3.Stdout) ready.Set(); };
 			channel.Reset();

@@ -10,7 +10,7 @@ using System.Threading;
 using MeldeTia.Tools;
 using ZalmeZa.Commands;
 
-public class ProcessRunner2 : IScheduler, ICommandRunner2
+public class LocalCommandRunner : IScheduler, ICommandRunner2
 {
 	const int SigInt = 2;
 
@@ -22,7 +22,7 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 	string _agentPath;
 	readonly string _agentDirectory;
 
-	public ProcessRunner2() : this(null)
+	public LocalCommandRunner() : this(null)
 	{
 	}
 
@@ -30,7 +30,7 @@ public class ProcessRunner2 : IScheduler, ICommandRunner2
 
 	readonly IFileSystem _fileSystem = new LocalFileSystem();
 
-	public ProcessRunner2(string agentDirectory)
+	public LocalCommandRunner(string agentDirectory)
 	{
 		_agentDirectory = agentDirectory;
 	}
