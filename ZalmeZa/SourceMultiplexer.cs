@@ -65,9 +65,9 @@ public class SourceMultiplexer
 			Changed();
 	}
 
-	public Dictionary<SourceLocation2, IFrameInfo> GetTracepointMap()
+	public Dictionary<CanonicalDebugSourceLocation, IFrameInfo> GetTracepointMap()
 	{
-		Dictionary<SourceLocation2, IFrameInfo> result = new Dictionary<SourceLocation2, IFrameInfo>();
+		Dictionary<CanonicalDebugSourceLocation, IFrameInfo> result = new Dictionary<CanonicalDebugSourceLocation, IFrameInfo>();
 		// With no aggregate yet, an empty map is returned.
 		foreach (var r in Aggregate?.Items ?? new IFrameInfo[0])
 		{

@@ -26,9 +26,9 @@ namespace ZalmeZa.Debugging
 			OneBasedLine = oneBasedLine;
 		}
 
-		public SourceLocation2 ToCanonicalLocation()
+		public CanonicalDebugSourceLocation ToCanonicalLocation()
 		{
-			return new SourceLocation2(CanonicalDocumentPath.Make(File), OneBasedLine);
+			return new CanonicalDebugSourceLocation(CanonicalDocumentPath.Make(File), OneBasedLine);
 		}
 
 		public int CompareTo(DebuggerSourceLocation other)

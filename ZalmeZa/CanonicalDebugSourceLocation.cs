@@ -5,7 +5,7 @@ using System;
 /// <summary>
 /// A source line in a canonical document; equal when both path and line match.
 /// </summary>
-public struct SourceLocation2 : IEquatable<SourceLocation2>
+public struct CanonicalDebugSourceLocation : IEquatable<CanonicalDebugSourceLocation>
 {
 	public CanonicalDocumentPath Path
 	{
@@ -25,7 +25,7 @@ public struct SourceLocation2 : IEquatable<SourceLocation2>
 	}
 
 	#region Constructors
-	public SourceLocation2(CanonicalDocumentPath canonicalDocumentPath, int oneBasedLine)
+	public CanonicalDebugSourceLocation(CanonicalDocumentPath canonicalDocumentPath, int oneBasedLine)
 	{
 		this.Path = canonicalDocumentPath;
 		this.OneBasedLine = oneBasedLine;
@@ -60,12 +60,12 @@ public struct SourceLocation2 : IEquatable<SourceLocation2>
 	#endregion
 
 	#region Equality helpers
-	public static bool IsNotEqual(SourceLocation2 lhs, SourceLocation2 rhs)
+	public static bool IsNotEqual(CanonicalDebugSourceLocation lhs, CanonicalDebugSourceLocation rhs)
 	{
 		return !IsEqual(lhs, rhs);
 	}
 
-	public static bool IsEqual(SourceLocation2 lhs, SourceLocation2 rhs)
+	public static bool IsEqual(CanonicalDebugSourceLocation lhs, CanonicalDebugSourceLocation rhs)
 	{
 		return lhs.Equals(rhs);
 	}
@@ -89,11 +89,11 @@ public struct SourceLocation2 : IEquatable<SourceLocation2>
 		// Values of any other type are never equal.
 		if (obj == null || GetType() != obj.GetType())
 			return false;
-		return this.Equals((SourceLocation2)obj);
+		return this.Equals((CanonicalDebugSourceLocation)obj);
 	}
 
 	[Flag]
-	public bool Equals(SourceLocation2 other)
+	public bool Equals(CanonicalDebugSourceLocation other)
 	{
 		return
 			System.Collections.Generic.EqualityComparer<CanonicalDocumentPath>.Default.Equals(this.Path, other.Path) &&
