@@ -129,7 +129,7 @@ public class DwarfSymbolLocator
         SymbolTable table = symbols.Dwarf.Units[unitIndex];
         CompilationUnit.DebugInfoReader infoReader = table.CreateSourceLocator(file);
         string compilationDir = null;
-        ScanState2 state;
+        LineProgramHeader state;
         try
         {
           long entryOffset = (long)infoReader.Unit.FirstDieOffset;
@@ -140,7 +140,7 @@ public class DwarfSymbolLocator
           OnErrorOccurred(ex, "failed to read the base directory for " + table.Name);
         }
 
-        state = new ScanState2();
+        state = new LineProgramHeader();
         // Without a readable DW_AT_comp_dir, relative paths in the line program are resolved
         // against ".".
         LineProgram.Parse(file.DebugLine.OpenStream(true), table.Header.LineProgramOffset, compilationDir ?? ".", file, infoReader.Unit, table.Name, state);

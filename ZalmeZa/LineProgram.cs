@@ -4,14 +4,14 @@ using System.Text;
 using static DwarfConstants;
 
 /// <summary>
-/// Reads the header of a unit's line-number program into a ScanState2; the opcodes themselves
+/// Reads the header of a unit's line-number program into a LineProgramHeader; the opcodes themselves
 /// are run by LineProgramRunner.
 /// </summary>
 public class LineProgram
 {
-	public readonly ScanState2 State;
+	public readonly LineProgramHeader State;
 
-	LineProgram(ScanState2 state)
+	LineProgram(LineProgramHeader state)
 	{
 		State = state;
 	}
@@ -19,14 +19,14 @@ public class LineProgram
 	/// <summary>
 	/// A null state gets a new one.
 	/// </summary>
-	public static LineProgram Load(ElfReader.SectionStream stream, ulong offset, string compilationDir, DwarfElfFile elfFile, CompilationUnit unit, string unitName, ScanState2 state)
+	public static LineProgram Load(ElfReader.SectionStream stream, ulong offset, string compilationDir, DwarfElfFile elfFile, CompilationUnit unit, string unitName, LineProgramHeader state)
 	{
-		state = state ?? new ScanState2();
+		state = state ?? new LineProgramHeader();
 		Parse(stream, offset, compilationDir, elfFile, unit, unitName, state);
 		return new LineProgram(state);
 	}
 
-	public static void Parse(Stream stream, ulong offset, string compilationDir, DwarfElfFile elfFile, CompilationUnit unit, string unitName, ScanState2 state)
+	public static void Parse(Stream stream, ulong offset, string compilationDir, DwarfElfFile elfFile, CompilationUnit unit, string unitName, LineProgramHeader state)
 	{
 		state.CompilationDir = compilationDir;
 		state.UnitName = unitName;
@@ -72,10 +72,10 @@ public class LineProgram
 			state.Directories.Add(compilationDir);
 			for (string dir; (dir = ReadString(reader)).Length > 0; )
 				state.Directories.Add(dir);
-			state.FileTable.Add(default(ScanState2.FileEntry));
+			state.FileTable.Add(default(LineProgramHeader.FileEntry));
 			for (string name; (name = ReadString(reader)).Length > 0; )
 			{
-				state.FileTable.Add(new ScanState2.FileEntry { Name = name, DirectoryIndex = (int)reader.ReadUnsignedLeb128() });
+				state.FileTable.Add(new LineProgramHeader.FileEntry { Name = name, DirectoryIndex = (int)reader.ReadUnsignedLeb128() });
 				reader.ReadUnsignedLeb128();
 				reader.ReadUnsignedLeb128();
 			}
@@ -89,13 +89,13 @@ public class LineProgram
 	/// A DWARF 5 directory or file table: the entry format (content type and form pairs), then
 	/// the entries. Only the path and the directory index are kept.
 	/// </summary>
-	static ScanState2.FileEntry[] ReadEntries(DwarfReader reader, ScanState2 state, DwarfElfFile elfFile)
+	static LineProgramHeader.FileEntry[] ReadEntries(DwarfReader reader, LineProgramHeader state, DwarfElfFile elfFile)
 	{
 		int formatCount = reader.ReadOpcode();
 		var format = new ulong[formatCount * 2];
 		for (int i = 0; i < format.Length; i++)
 			format[i] = reader.ReadUnsignedLeb128();
-		var entries = new ScanState2.FileEntry[(int)reader.ReadUnsignedLeb128()];
+		var entries = new LineProgramHeader.FileEntry[(int)reader.ReadUnsignedLeb128()];
 		for (int e = 0; e < entries.Length; e++)
 			for (int i = 0; i < formatCount; i++)
 			{
@@ -116,7 +116,7 @@ public class LineProgram
 		return entries;
 	}
 
-	static string ReadStringForm(DwarfReader reader, dwarf_form form, ScanState2 state, DwarfElfFile elfFile)
+	static string ReadStringForm(DwarfReader reader, dwarf_form form, LineProgramHeader state, DwarfElfFile elfFile)
 	{
 		switch (form)
 		{
@@ -152,7 +152,7 @@ public class LineProgram
 		}
 	}
 
-	static void SkipForm(DwarfReader reader, dwarf_form form, ScanState2 state)
+	static void SkipForm(DwarfReader reader, dwarf_form form, LineProgramHeader state)
 	{
 		switch (form)
 		{

@@ -17,7 +17,7 @@ public static class LineProgramRunner
 
 		public struct LineRecord
 		{
-			public ScanState2 Program;
+			public LineProgramHeader Program;
 			public ulong Address;
 			public ushort FileIndex;
 			public int Line;
@@ -31,7 +31,7 @@ public static class LineProgramRunner
 		public delegate void RecordHandler(LineRecordKind kind, long offset, LineRecord record);
 	}
 
-	public static void Execute(ScanState2 state, Stream stream, LineCallbacks.RecordHandler handler)
+	public static void Execute(LineProgramHeader state, Stream stream, LineCallbacks.RecordHandler handler)
 	{
 		if (!state.HasLines)
 			return;
@@ -100,7 +100,7 @@ public static class LineProgramRunner
 		}
 	}
 
-	static LineCallbacks.LineRecord NewRow(ScanState2 state)
+	static LineCallbacks.LineRecord NewRow(LineProgramHeader state)
 	{
 		return new LineCallbacks.LineRecord { Program = state, FileIndex = 1, Line = 1, IsStatement = state.DefaultIsStatement };
 	}

@@ -30,7 +30,7 @@ public static class SymbolCompiler
 	/// Without keepRows only the file filter is filled and no compiled symbols are given, so the
 	/// unit's table stays one that the symbol cache can save.
 	/// </summary>
-	public static CompiledSymbols Compile(ScanState2 state, Stream stream, bool keepRows, ref bool[] fileFilter)
+	public static CompiledSymbols Compile(LineProgramHeader state, Stream stream, bool keepRows, ref bool[] fileFilter)
 	{
 		var rows = new List<LineRow>();
 		bool[] filter = fileFilter;

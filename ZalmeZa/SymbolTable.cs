@@ -266,12 +266,12 @@ public partial class SymbolTable
 		bool[] fileFilter = null;
 		if (builder.LineProgramOffset != InvalidAddress)
 		{
-			ScanState2 state = null;
+			LineProgramHeader state = null;
 			// Line-program state is built only when one of these view flags is on. Failures while
 			// loading or compiling are swallowed so that the symbols are still produced without
 			// line info.
 			if (context.IsEnabled(ViewFlags.Visible | ViewFlags.Dirty))
-				state = new ScanState2();
+				state = new LineProgramHeader();
 			try
 			{
 				builder.InitLineProgram(context.ElfFile.DebugLine.GetStream(true), context.ElfFile, unit, state);
@@ -1162,7 +1162,7 @@ public partial class SymbolTable
 			get { return m_CompilationDir; }
 		}
 
-		public void InitLineProgram(ElfReader.SectionStream stream, DwarfElfFile elfFile, CompilationUnit unit, ScanState2 state)
+		public void InitLineProgram(ElfReader.SectionStream stream, DwarfElfFile elfFile, CompilationUnit unit, LineProgramHeader state)
 		{
 			m_LineProgram = LineProgram.Load(stream, m_Header.LineProgramOffset, CompilationDir, elfFile, unit, FullName, state);
 		}

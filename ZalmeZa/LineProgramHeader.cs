@@ -6,7 +6,7 @@ using System.IO;
 /// its state machine, its directories and files, and where its opcodes lie. The file table is
 /// indexed by the file numbers that the program and DW_AT_decl_file use (from 1 before DWARF 5).
 /// </summary>
-public class ScanState2
+public class LineProgramHeader
 {
 	public struct FileEntry
 	{
