@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 
 //File-reading API
-public class ArchiveReader2 : IDisposable
+public class SmartArchiveReader : IDisposable
 {
     private readonly string path;
     private readonly Entry _AliasEntry;
@@ -40,7 +40,7 @@ public class ArchiveReader2 : IDisposable
 
 		}
 
-		public ArchiveReader2(string path, Guid requiredContentType)
+		public SmartArchiveReader(string path, Guid requiredContentType)
 		{
 			try
 			{
@@ -142,7 +142,7 @@ public class ArchiveReader2 : IDisposable
 
     public class Entry
     {
-        private ArchiveReader2 _container;
+        private SmartArchiveReader _container;
         protected ArchiveFormat.EntryRecord _fields;
         public readonly ArchiveFormat.EntryRecord.EntryExtras info;
         public string EntryName => info.Name;
@@ -162,7 +162,7 @@ public class ArchiveReader2 : IDisposable
             return (Flags & flag) != 0;
         }
 
-        public Entry(ArchiveReader2 container, ArchiveFormat.EntryRecord fields, ArchiveFormat.EntryRecord.EntryExtras info)
+        public Entry(SmartArchiveReader container, ArchiveFormat.EntryRecord fields, ArchiveFormat.EntryRecord.EntryExtras info)
 		    {
 			    _container = container;
 			    _fields = fields;
@@ -253,7 +253,7 @@ public class ArchiveReader2 : IDisposable
 }
 
 
-public class TypedArchiveReader<TObjectType> : ArchiveReader2
+public class TypedArchiveReader<TObjectType> : SmartArchiveReader
 {
     public TypedArchiveReader(string path) : base(path, typeof(TObjectType).GUID)
     {
@@ -278,7 +278,7 @@ public class TypedArchiveReader<TObjectType> : ArchiveReader2
 
     public class ContainerSection : Entry
     {
-        public ContainerSection(ArchiveReader2 container, ArchiveFormat.EntryRecord fields, ArchiveFormat.EntryRecord.EntryExtras info) : base(container, fields, info)
+        public ContainerSection(SmartArchiveReader container, ArchiveFormat.EntryRecord fields, ArchiveFormat.EntryRecord.EntryExtras info) : base(container, fields, info)
         {
         }
 
