@@ -18,19 +18,19 @@ public class DiffApplier2
 	public Snippet[] Files;
 	public IEditingParamsProvider Options;
 
-	public DiffApplier2(Snippet[] patches, IEditingParamsProvider patchBuilder)
+	public DiffApplier2(Snippet[] files, IEditingParamsProvider options)
 	{
-		Files = patches;
-		Options = patchBuilder;
+		Files = files;
+		Options = options;
 	}
 
 	/// <summary>
 	/// A patch that throws is recorded as rejected, but edits already applied from it before the
 	/// throw stay applied.
 	/// </summary>
-	public void ApplyPatches(int failureMode, Snippet[] files, ISemanticPatcher manager, out ZalmeZa.Parsing.SemanticOutline.Patcher.RejectedEdit[] rejectedEdits)
+	public void ApplyPatches(int failureMode, Snippet[] patches, ISemanticPatcher manager, out ZalmeZa.Parsing.SemanticOutline.Patcher.RejectedEdit[] rejectedEdits)
 	{
-		var pairs = PatchFileMatcher.MatchPatchesToFiles(files, manager, Files);
+		var pairs = PatchFileMatcher.MatchPatchesToFiles(patches, manager, Files);
 		var rejected = new List<ZalmeZa.Parsing.SemanticOutline.Patcher.RejectedEdit>();
 		foreach (var pair in pairs)
 		{
