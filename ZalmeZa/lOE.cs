@@ -112,7 +112,7 @@ public class TraceViewingSession : ISimplifiedTraceViewingSession, ITracingSessi
 	public ISizedItem IterateAllEvents()
 	{
 		// The empty filter means no event is filtered out.
-		return _traceFile.Resolve(new EventFilterFactory.Empty2(), null, null);
+		return _traceFile.Resolve(new EventFilterFactory.Empty(), null, null);
 	}
 
 	public void Start(bool forced)

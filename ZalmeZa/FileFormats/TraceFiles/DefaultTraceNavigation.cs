@@ -40,8 +40,8 @@ public static class TraceNavigator
         if ((fallback as TraceEvent)?.Source != session)
             fallback = null;
 
-        // Empty2 means no tracepoint filter, so every recorded event is visited in order.
-        if (navigation is EventFilterFactory.Empty2)
+        // Empty means no tracepoint filter, so every recorded event is visited in order.
+        if (navigation is EventFilterFactory.Empty)
             return new SequentialEventCursor(session, source?.SerialNumber ?? -1);
 
         var arrayBacked = navigation as EventFilterFactory.ArrayBacked;

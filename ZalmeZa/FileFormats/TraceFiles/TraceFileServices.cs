@@ -11,9 +11,9 @@ public abstract class EventFilterFactory
         }
     }
 
-    public class Empty2 : EventFilterFactory
+    public class Empty : EventFilterFactory
     {
-        public Empty2()
+        public Empty()
         {
         }
     }
