@@ -50,7 +50,7 @@ namespace MeldeTia.Settings
 		void OnEditedByUser();
 	}
 
-	public interface IPresentableEnumSetting : ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableEnumSetting : ISettingBase, IBoundSettingNode, IPresentableSettingNode, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
 	{
 		DisplayPair[] Values { get; }
 		DisplayPair SelectedValue { get; set; }
@@ -60,17 +60,17 @@ namespace MeldeTia.Settings
 	/// Besides choosing from Values, a user can enter text that is not in the list, through
 	/// TextValue.
 	/// </summary>
-	public interface IPresentableEnumSettingWithCustomText : IPresentableEnumSetting, ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableEnumSettingWithCustomText : IPresentableEnumSetting, ISettingBase, IBoundSettingNode, IPresentableSettingNode, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
 	{
 		string TextValue { get; set; }
 	}
 
-	public interface IPresentableListSetting : ISettingValueNode<string[]>, ISettingBase, IBoundSettingNode, IPresentableSettingNode2, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableListSetting : ISettingValueNode<string[]>, ISettingBase, IBoundSettingNode, IPresentableSettingNode, IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
 	{
 		string ValueAsString { get; set; }
 	}
 
-	public interface IPresentableSettingNode2 : IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
+	public interface IPresentableSettingNode : IPresentableTreeNodeWithHighlightBlocks, ITreeNode2, ITreeRow
 	{
 		bool IsBold { get; }
 		bool IsReadOnly { get; }
