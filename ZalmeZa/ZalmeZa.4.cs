@@ -164,7 +164,7 @@ public interface IDocumentSession2 : IEditingParamsProvider
     string Key { get; }
     bool IsReadOnly { get; }
     InitialEditPosition Status { get; }
-    IEditableDocument2 Open(ZalmeZa.Documents.DocumentPath path, IEditFilterHost host, SearchScope2 scope = SearchScope2.Document);
+    IStructurallyEditableDocument Open(ZalmeZa.Documents.DocumentPath path, IEditFilterHost host, SearchScope2 scope = SearchScope2.Document);
     /// <summary>
     /// Both defaults are applied at the call site: null name and default(DocumentPath) base path.
     /// </summary>

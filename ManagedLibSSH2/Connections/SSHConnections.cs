@@ -1074,7 +1074,7 @@ public interface IStreamPair : IDisposable
     int Write(byte[] buffer, int offset, int count);
 }
 
-public interface IEditableDocument2 : IDisposable
+public interface IStructurallyEditableDocument : IDisposable
 {
     bool IsDirty { get; }
     IPipeline Parse(EditSet edits, RootedSemanticOutlineNode[] nodes);
