@@ -136,7 +136,7 @@ public class ExpressionWatchList : IDisposable
 
             //Dispose all expressions that had been open previously, but are no longer present
             foreach (DebugExpressionNode extra in oldNodesByWatch.Values)
-                extra.Shutdown2();
+                extra.Shutdown();
         }
 	}
 
@@ -194,7 +194,7 @@ public class ExpressionWatchList : IDisposable
                     // selects nothing at 2, so it falls back to b at index 1.
                     index = oldIndex;
                     Nodes.Nodes.RemoveAt(oldIndex);
-                    node.Shutdown2();
+                    node.Shutdown();
                 }
             }
 
@@ -254,7 +254,7 @@ public class ExpressionWatchList : IDisposable
             remainingExpressions.Clear();
 
             foreach (DebugExpressionNode node in Nodes.Nodes)
-                node.Shutdown2();
+                node.Shutdown();
             Nodes.Nodes.Clear();
 
             //Load all saved expressions

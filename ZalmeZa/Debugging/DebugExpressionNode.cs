@@ -722,7 +722,7 @@ namespace ZalmeZa.Debugging
 			}
 		}
 
-		public void Shutdown2()
+		public void Shutdown()
 		{
 			m_Source?.Shutdown();
 			m_SavedSource?.Shutdown();
@@ -777,7 +777,7 @@ namespace ZalmeZa.Debugging
 			// does not keep a reference to a detached child.
 			if (IsBound)
 				m_Parent?.ExpressionBecameBound(this, false);
-			Shutdown2();
+			Shutdown();
 		}
 
 		public void MarkStale(bool markAsObsolete)
@@ -850,7 +850,7 @@ namespace ZalmeZa.Debugging
 			}
 
 			if (e is LogEventArgs.FailureArgs)
-				Shutdown2();
+				Shutdown();
 
 			if (m_HasChildNodes)
 				foreach (var ch in Children)
@@ -870,7 +870,7 @@ namespace ZalmeZa.Debugging
 
 		public void ResetAndReevaluate()
 		{
-			Shutdown2();
+			Shutdown();
 			MarkForReevaluation();
 			RefreshWatchRequestIfNeeded();
 		}
