@@ -62,10 +62,10 @@ namespace ZalmeZa.Parsing.SemanticOutline.Patcher
             // Fields are assigned before the range check, but the exception still leaves no usable
             // value.
             if (limit < start)
-                throw new System.Exception($"Invalid line range: {(object) start}..{(object) limit}");
+                throw new System.Exception($"Invalid line range: {start}..{limit}");
         }
 
-        public CoarseTextEdit(DocumentPath file, int start, int limit, TaggedLine[] lines) : this(file, start, limit, ((System.Collections.Generic.IEnumerable<TaggedLine>)lines) == null ? null : MeldeTia.Tools.DataExtensions.ArraySelect<TaggedLine, string>((System.Collections.Generic.IEnumerable<TaggedLine>)lines, new System.Func<TaggedLine, string>((TaggedLine line) =>
+        public CoarseTextEdit(DocumentPath file, int start, int limit, TaggedLine[] lines) : this(file, start, limit, lines == null ? null : MeldeTia.Tools.DataExtensions.ArraySelect<TaggedLine, string>(lines, new System.Func<TaggedLine, string>((TaggedLine line) =>
         {
             return line.Text;
         })))
@@ -74,11 +74,11 @@ namespace ZalmeZa.Parsing.SemanticOutline.Patcher
             // so callers must handle null arrays.
             if (lines != null)
             {
-                if (System.Linq.Enumerable.Any<TaggedLine>((System.Collections.Generic.IEnumerable<TaggedLine>) lines, new System.Func<TaggedLine, bool>((TaggedLine line) =>
+                if (System.Linq.Enumerable.Any<TaggedLine>(lines, new System.Func<TaggedLine, bool>((TaggedLine line) =>
                 {
                     return line.Tag != null;
                 })))
-                    this.Tags = MeldeTia.Tools.DataExtensions.ArraySelect<TaggedLine, string>((System.Collections.Generic.IEnumerable<TaggedLine>)lines, new System.Func<TaggedLine, string>((TaggedLine line) =>
+                    this.Tags = MeldeTia.Tools.DataExtensions.ArraySelect<TaggedLine, string>(lines, new System.Func<TaggedLine, string>((TaggedLine line) =>
                 {
                     return line.Tag;
                 }));
@@ -86,11 +86,11 @@ namespace ZalmeZa.Parsing.SemanticOutline.Patcher
 
             if (lines != null)
             {
-                if (System.Linq.Enumerable.Any<TaggedLine>((System.Collections.Generic.IEnumerable<TaggedLine>) lines, new System.Func<TaggedLine, bool>((TaggedLine line) =>
+                if (System.Linq.Enumerable.Any<TaggedLine>(lines, new System.Func<TaggedLine, bool>((TaggedLine line) =>
                 {
                     return line.Kind != default(TaggedLineKind);
                 })))
-                    LineKinds = MeldeTia.Tools.DataExtensions.ArraySelect<TaggedLine, TaggedLineKind>((System.Collections.Generic.IEnumerable<TaggedLine>)lines, new System.Func<TaggedLine, TaggedLineKind>((TaggedLine line) =>
+                    LineKinds = MeldeTia.Tools.DataExtensions.ArraySelect<TaggedLine, TaggedLineKind>(lines, new System.Func<TaggedLine, TaggedLineKind>((TaggedLine line) =>
                 {
                     return line.Kind;
                 }));
@@ -100,8 +100,8 @@ namespace ZalmeZa.Parsing.SemanticOutline.Patcher
         public override string ToString()
         {
             if (this.Start == this.Limit)
-                return $"Insert {(object) this.NewLines?.Length} lines @{(object) this.Start}";
-            return $"{(object) this.Start}..{(object) this.Limit} => {(object) this.NewLines?.Length} lines";
+                return $"Insert {this.NewLines?.Length} lines @{this.Start}";
+            return $"{this.Start}..{this.Limit} => {this.NewLines?.Length} lines";
         }
 
         public CoarseTextEdit ThrowIfInvalid()
