@@ -26,7 +26,7 @@ public interface IPositionedAdornment : IEdgeDockedControl
 
 public interface IScrollMarkSource
 {
-	int MarkerCount { get; }
+	int Generation { get; }
 	/// <summary>
 	/// Marks for a window of lineCount lines starting at firstLine.
 	/// </summary>

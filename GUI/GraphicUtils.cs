@@ -109,7 +109,7 @@ public static class ScrollBarMarkerExtensions
         private int _cachedItemHeight, _cachedWholeHeight, _cachedGeneration;
         private T _lastValue;
 
-        public int MarkerCount => _highlighter.Generation;
+        public int Generation => _highlighter.Generation;
 
         EqualityComparer<T> _comparer = EqualityComparer<T>.Default;
         public CachedMarkerSet(IHighlightSource<T> highlighter, IAttributeMerger<T> attributesForType)

@@ -496,9 +496,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 					// Marker counts seen at this paint; InvalidateIfOverlaysChanged compares
 					// against these to repaint only when a source changed.
-					_LeftOverlayGeneration = _LeftOverlay?.MarkerCount ?? -1;
-					_RightOverlayGeneration = _RightOverlay?.MarkerCount ?? -1;
-					_MidOverlayGeneration = _MidOverlay?.MarkerCount ?? -1;
+					_LeftOverlayGeneration = _LeftOverlay?.Generation ?? -1;
+					_RightOverlayGeneration = _RightOverlay?.Generation ?? -1;
+					_MidOverlayGeneration = _MidOverlay?.Generation ?? -1;
 				}
 			}
 			catch
@@ -533,11 +533,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		IScrollMarkSource _LeftOverlay, _RightOverlay, _MidOverlay;
 		internal void InvalidateIfOverlaysChanged()
 		{
-			if (_LeftOverlay != null && _LeftOverlay.MarkerCount != _LeftOverlayGeneration)
+			if (_LeftOverlay != null && _LeftOverlay.Generation != _LeftOverlayGeneration)
 				InvalidateVisual();
-			if (_RightOverlay != null && _RightOverlay.MarkerCount != _RightOverlayGeneration)
+			if (_RightOverlay != null && _RightOverlay.Generation != _RightOverlayGeneration)
 				InvalidateVisual();
-			if (_MidOverlay != null && _MidOverlay.MarkerCount != _MidOverlayGeneration)
+			if (_MidOverlay != null && _MidOverlay.Generation != _MidOverlayGeneration)
 				InvalidateVisual();
 		}
 		int _LeftOverlayGeneration;
