@@ -103,13 +103,13 @@ public enum PagePreparationMode
 
 public enum ClickedButtonAction
 {
-	Identifier = 0,
-	Keyword = 1,
-	Literal = 2,
-	Operator = 3,
-	Comment = 4,
-	Str = 5,
-	Number = 6,
+	OtherButton = 0,
+	LeftPressed = 1,
+	LeftReleased = 2,
+	RightPressed = 3,
+	RightReleased = 4,
+	MiddlePressed = 5,
+	MiddleReleased = 6,
 }
 
 public enum SortDirection

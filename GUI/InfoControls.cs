@@ -109,7 +109,7 @@ class DropDownArrow : PortableSimpleControl
 	protected override void OnMouseDown(System.Windows.Input.MouseButtonEventArgs e)
 	{
 		base.OnMouseDown(e);
-		if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Keyword)
+		if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.LeftPressed)
 		{
 			// The menu is built only when the holder also implements IMenuSource; otherwise the
 			// click does nothing.

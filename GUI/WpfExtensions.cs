@@ -10,8 +10,8 @@ public static class WpfExtensions
 	public static bool IsElementVisible(this UIElement self) => self.IsVisible;
 
 	/// <summary>
-	/// Maps a mouse button and its state to a token kind: one kind for press and another for
-	/// release, for each of left, right and middle. Other buttons give Identifier.
+	/// Maps a mouse button and its state to an action: one for press and another for
+	/// release, for each of left, right and middle. Other buttons give OtherButton.
 	/// </summary>
 	public static ClickedButtonAction GetClickedButtonAction(this MouseButtonEventArgs target)
 	{
@@ -19,21 +19,21 @@ public static class WpfExtensions
 		{
 			case MouseButton.Left:
 				if(target.LeftButton != MouseButtonState.Pressed)
-					return ClickedButtonAction.Literal;
+					return ClickedButtonAction.LeftReleased;
 				else
-					return ClickedButtonAction.Keyword;
+					return ClickedButtonAction.LeftPressed;
 			case MouseButton.Right:
 				if(target.RightButton != MouseButtonState.Pressed)
-					return ClickedButtonAction.Comment;
+					return ClickedButtonAction.RightReleased;
 				else
-					return ClickedButtonAction.Operator;
+					return ClickedButtonAction.RightPressed;
 			case MouseButton.Middle:
 				if(target.MiddleButton != MouseButtonState.Pressed)
-					return ClickedButtonAction.Number;
+					return ClickedButtonAction.MiddleReleased;
 				else
-					return ClickedButtonAction.Str;
+					return ClickedButtonAction.MiddlePressed;
 			default:
-				return ClickedButtonAction.Identifier;
+				return ClickedButtonAction.OtherButton;
 		}
 	}
 

@@ -401,27 +401,27 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         if (PreviewTerminalMouseEvent == null)
             return false;
         TerminalMouseEventArgs e;
-        // Keyword and Literal map to Left, Operator and Comment to Middle, and Str and Number to
-        // Right. The second action of each pair passes true as the last argument. Any other action
-        // raises nothing and returns false.
+        // LeftPressed and LeftReleased map to Left, RightPressed and RightReleased to Middle, and
+        // MiddlePressed and MiddleReleased to Right. The second action of each pair passes true as
+        // the last argument. Any other action raises nothing and returns false.
         switch (a2.GetClickedButtonAction())
         {
-            case ClickedButtonAction.Keyword:
+            case ClickedButtonAction.LeftPressed:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, false);
                 break;
-            case ClickedButtonAction.Literal:
+            case ClickedButtonAction.LeftReleased:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
                 break;
-            case ClickedButtonAction.Operator:
+            case ClickedButtonAction.RightPressed:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
                 break;
-            case ClickedButtonAction.Comment:
+            case ClickedButtonAction.RightReleased:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
                 break;
-            case ClickedButtonAction.Str:
+            case ClickedButtonAction.MiddlePressed:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
                 break;
-            case ClickedButtonAction.Number:
+            case ClickedButtonAction.MiddleReleased:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
                 break;
             default:
@@ -2128,7 +2128,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.OnMouseDown(a2);
             try
             {
-                bool isLeftPress = a2.GetClickedButtonAction() == ClickedButtonAction.Keyword;
+                bool isLeftPress = a2.GetClickedButtonAction() == ClickedButtonAction.LeftPressed;
                 if (isLeftPress)
                     Focus();
                 if (_Editor.RaisePreviewTerminalMouseEvent(a2))
@@ -2274,8 +2274,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.OnMouseUp(a2);
             if (_Editor.RaisePreviewTerminalMouseEvent(a2))
                 return;
-            // Only the Literal action ends a drag here.
-            if (Document == null || a2.GetClickedButtonAction() != ClickedButtonAction.Literal)
+            // Only the LeftReleased action ends a drag here.
+            if (Document == null || a2.GetClickedButtonAction() != ClickedButtonAction.LeftReleased)
                 return;
             ProcessMouseUp(a2);
         }
@@ -2298,7 +2298,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 AutoScrollDelta = 0;
                 // A release detected in OnMouseMove is not a button event, so it raises no
                 // modified click.
-                bool isLeftRelease = a2 is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.Literal;
+                bool isLeftRelease = a2 is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.LeftReleased;
                 if (isLeftRelease && LastKnownKeyModifiers != PortableKeyModifiers.None)
                     _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, a2, true);
             }

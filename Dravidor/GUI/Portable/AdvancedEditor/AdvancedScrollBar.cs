@@ -240,7 +240,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		protected override void OnMouseDown(MouseButtonEventArgs e)
 		{
-			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Keyword)
+			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.LeftPressed)
 			{
 				if (!_ViewportFitsAll)
 				{
@@ -359,7 +359,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override void OnMouseUp(MouseButtonEventArgs e)
 		{
 			base.OnMouseUp(e);
-			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Literal)
+			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.LeftReleased)
 			{
 				if (!double.IsNaN(_MouseDownThumbOffset))
 					WpfExtensions.SetMouseCapture(e, this, false);

@@ -332,7 +332,7 @@ namespace Dravidor.GUI.Portable.Lists
 		/// </summary>
 		private void list_PreviewMouseDown(object sender, MouseButtonEventArgs e)
 		{
-			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Keyword)
+			if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.LeftPressed)
 				if (sender is ListBox list)
 				{
 					_MouseDownPos = e.GetPosition(list);

@@ -556,7 +556,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 			protected override void OnMouseDown(MouseButtonEventArgs e)
 			{
-				if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Keyword && _HoveredCell != null)
+				if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.LeftPressed && _HoveredCell != null)
 				{
 					WpfExtensions.SetMouseCapture(e, this, true);
 					if (_IsHoveredCellResizing)
@@ -582,7 +582,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 
 			protected override void OnMouseUp(MouseButtonEventArgs e)
 			{
-				if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.Literal)
+				if (WpfExtensions.GetClickedButtonAction(e) == ClickedButtonAction.LeftReleased)
 				{
 					if (_HoveredCell != null)
 						_HoveredCell.IsPressed = false;

@@ -73,7 +73,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 		{
 			// Only one mouse-button kind is handled here, before child elements see it, using the
 			// nearest HyperGridBoxItem ancestor of the hit element.
-			if (e.GetMouseButton() == ClickedButtonAction.Operator)
+			if (e.GetMouseButton() == ClickedButtonAction.RightPressed)
 				foreach (var elt in WpfTreeHelper.GetVisualAncestors(e.OriginalSource as DependencyObject))
 					if (elt is HyperGridBoxItem item)
 					{
@@ -519,7 +519,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			bool updateFocus = false;
 			// Clicking an item that is already part of a multi-selection with these buttons keeps
 			// the selection intact. The other button kind refocuses only in that case.
-			if (button == ClickedButtonAction.Keyword || button == ClickedButtonAction.Operator)
+			if (button == ClickedButtonAction.LeftPressed || button == ClickedButtonAction.RightPressed)
 			{
 				updateFocus = true;
 				var currentSelection = _ItemsArea.AllSelectedItems;
@@ -527,7 +527,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				if (currentSelection != null && currentSelection.Length > 1 && currentSelection.Contains(item?.DataContext))
 					updateFocus = false;
 			}
-			if (button == ClickedButtonAction.Literal)
+			if (button == ClickedButtonAction.LeftReleased)
 			{
 				var currentSelection = _ItemsArea.AllSelectedItems;
 				if (currentSelection != null && currentSelection.Length > 1 && currentSelection.Contains(item?.DataContext))

@@ -67,7 +67,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 		{
 			base.OnMouseDown(e);
 			// Only one button action starts a drag; other buttons fall through unhandled.
-			if (WpfExtensions.GetClickedButtonAction(e) != ClickedButtonAction.Keyword)
+			if (WpfExtensions.GetClickedButtonAction(e) != ClickedButtonAction.LeftPressed)
 				return;
 
 			var arg = new ResizerRequestEventArgs();
