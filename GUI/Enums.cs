@@ -24,9 +24,9 @@ public enum PropertyOptions
 
 public struct TextChangeTriple
 {
-	public int Line;
-	public int Column;
 	public int Offset;
+	public int AddedLength;
+	public int RemovedLength;
 }
 
 public struct SuggestionResult

@@ -5,8 +5,7 @@ using System.Linq;
 using System.Windows.Controls;
 
 /// <summary>
-/// Changes are stored as TextChangeTriple with Line = offset, Column = added length, Offset = removed
-/// length.
+/// Changes are stored as TextChangeTriple: the offset, the added length and the removed length.
 /// </summary>
 public class TextChangeArgs : EventArgs
 {
@@ -34,7 +33,7 @@ public class TextChangeArgs : EventArgs
 			if (_changes?.Length == 1)
 			{
 				var change = _changes[0];
-				return change.Column > 1 && change.Line == 0;
+				return change.AddedLength > 1 && change.Offset == 0;
 			}
 			return false;
 		}
@@ -53,8 +52,8 @@ public class TextChangeArgs : EventArgs
 			// A single one-character insertion counts as typing; TypedChar is the inserted
 			// character, read from the new text. Pastes, removals and multiple changes leave it
 			// '\0'.
-			if (change.Column == 1 && change.Line >= 0 && change.Line < s.Length)
-				TypedChar = s[change.Line];
+			if (change.AddedLength == 1 && change.Offset >= 0 && change.Offset < s.Length)
+				TypedChar = s[change.Offset];
 		}
 	}
 
@@ -71,14 +70,14 @@ public class TextChangeArgs : EventArgs
 			return false;
 		foreach (var change in _changes)
 		{
-			if (caretPosition >= change.Line)
+			if (caretPosition >= change.Offset)
 			{
 				// A caret sitting exactly at the end of the replaced range stays put unless
 				// insertions take preference.
-				if ((caretPosition == change.Line + change.Offset) && !insertionTakesPreference)
+				if ((caretPosition == change.Offset + change.RemovedLength) && !insertionTakesPreference)
 					continue;
-				if (caretPosition >= change.Line + change.Offset)
-					caretPosition = caretPosition + (change.Column - change.Offset);
+				if (caretPosition >= change.Offset + change.RemovedLength)
+					caretPosition = caretPosition + (change.AddedLength - change.RemovedLength);
 				else
 					return false;
 			}

@@ -227,7 +227,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
 		private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			var args = new TextChangeArgs(this, e.Changes?.Select(c => new TextChangeTriple { Line = c.Offset, Column = c.AddedLength, Offset = c.RemovedLength }));
+			var args = new TextChangeArgs(this, e.Changes?.Select(c => new TextChangeTriple { Offset = c.Offset, AddedLength = c.AddedLength, RemovedLength = c.RemovedLength }));
 			// A pending trigger is replaced by each change, so only the latest typed character
 			// starts a session on focus.
 			_PendingCompletionChar = '\0';
