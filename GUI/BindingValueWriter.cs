@@ -50,13 +50,13 @@ public class BindingValueWriter
 		}
 	}
 
-	public static void SetBoundValue(FrameworkElement element, DependencyProperty property, object value, BindingWriteFlags flags = BindingWriteFlags.MatchCase)
+	public static void SetBoundValue(FrameworkElement element, DependencyProperty property, object value, BindingWriteFlags flags = BindingWriteFlags.FallBackToSetValue)
 	{
-		// WholeWord and MatchCase are reused as option bits: WholeWord falls back to DataContext
-		// when the binding has no DataItem; MatchCase sets the dependency property directly when
-		// no bound source could be written.
-		bool useDataContext = (flags & BindingWriteFlags.WholeWord) != 0;
-		if (!new BindingValueWriter(element.GetBindingExpression(property), useDataContext ? element.DataContext : null).TrySetValue(value) && (flags & BindingWriteFlags.MatchCase) != 0)
+		// FallBackToDataContext falls back to DataContext when the binding has no DataItem;
+		// FallBackToSetValue sets the dependency property directly when no bound source could be
+		// written.
+		bool useDataContext = (flags & BindingWriteFlags.FallBackToDataContext) != 0;
+		if (!new BindingValueWriter(element.GetBindingExpression(property), useDataContext ? element.DataContext : null).TrySetValue(value) && (flags & BindingWriteFlags.FallBackToSetValue) != 0)
 			element.SetValue(property, value);
 	}
 
@@ -75,7 +75,7 @@ public class BindingValueWriter
 			{
 				if (disctoried.Name == TargetProperty.Name && DependencyPropertyDescriptor.FromProperty(disctoried) is DependencyPropertyDescriptor descriptor)
 				{
-					SetBoundValue(element, descriptor.DependencyProperty, value, BindingWriteFlags.MatchCase);
+					SetBoundValue(element, descriptor.DependencyProperty, value, BindingWriteFlags.FallBackToSetValue);
 					return true;
 				}
 			}

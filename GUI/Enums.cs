@@ -77,14 +77,14 @@ public enum LetterPositioningMode
 }
 
 /// <summary>
-/// Flags, so MatchCase | WholeWord is 3.
+/// Flags, so FallBackToSetValue | FallBackToDataContext is 3.
 /// </summary>
 [Flags]
 public enum BindingWriteFlags
 {
 	None = 0,
-	MatchCase = 1,
-	WholeWord = 2,
+	FallBackToSetValue = 1,
+	FallBackToDataContext = 2,
 }
 
 public enum ExpansionState

@@ -72,6 +72,6 @@ public class TypedProperty<T2> : DependencyPropertyHolder
     {
         if(o.IsLoaded)
             o.SetValue(dependencyProperty, value);
-        else BindingValueWriter.SetBoundValue(o, Property, value, BindingWriteFlags.MatchCase);
+        else BindingValueWriter.SetBoundValue(o, Property, value, BindingWriteFlags.FallBackToSetValue);
     }
 }
