@@ -71,9 +71,9 @@ public enum EditOperation
 
 public enum LetterPositioningMode
 {
-	Low = 0,
-	Medium = 1,
-	High = 2,
+	KeepSelection = 0,
+	CaretAtEnd = 1,
+	SelectAll = 2,
 }
 
 /// <summary>

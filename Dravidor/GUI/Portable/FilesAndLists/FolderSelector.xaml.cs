@@ -162,7 +162,7 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 		public event EventHandler<FileSelectionEventArgs> MapPath;
 		public void FocusTextBox()
 		{
-			txt.FocusOnEditBox(LetterPositioningMode.High);
+			txt.FocusOnEditBox(LetterPositioningMode.SelectAll);
 		}
 
 		/// <summary>

@@ -99,7 +99,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
                 return;
             if (e.ClickCount == 2 && EditOnDoubleClicks)
             {
-                BeginEdit(null, LetterPositioningMode.High);
+                BeginEdit(null, LetterPositioningMode.SelectAll);
                 e.Handled = true;
             }
             else if (e.ClickCount == 1 && IsSingleClickEditable)
@@ -112,7 +112,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
         private void BeginDelayedEdit()
         {
-            BeginEdit(null, LetterPositioningMode.High);
+            BeginEdit(null, LetterPositioningMode.SelectAll);
         }
 
         object _Label, _Edit;
@@ -128,7 +128,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             }
             else if (IsLoaded && EditOnLoadProperty.IsProperty(e.Property) && e.NewValue is bool && (bool)e.NewValue == true)
             {
-                BeginEdit(null, LetterPositioningMode.High, true);
+                BeginEdit(null, LetterPositioningMode.SelectAll, true);
                 // EditOnLoad is a one-shot request: it is cleared after use so a later reload does
                 // not start editing again.
                 EditOnLoadProperty.SetValueWhenLoaded(this, false);
@@ -163,7 +163,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             ProcessAttachedToVisualTree();
             if (EditOnLoad)
             {
-                BeginEdit(null, LetterPositioningMode.High, true);
+                BeginEdit(null, LetterPositioningMode.SelectAll, true);
                 EditOnLoadProperty.SetValueWhenLoaded(this, false);
             }
         }
@@ -228,7 +228,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             {
                 if (StartEditingOnKeyboardEvents)
                 {
-                    BeginEdit(ClipboardText.FromElement(this)?.Text, LetterPositioningMode.Medium);
+                    BeginEdit(ClipboardText.FromElement(this)?.Text, LetterPositioningMode.CaretAtEnd);
                     e.Handled = true;
                 }
             }
@@ -236,7 +236,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             // or Ctrl+Insert key.
             if (EditOnF2 && e.Key == Key.F2)
             {
-                BeginEdit(null, LetterPositioningMode.High);
+                BeginEdit(null, LetterPositioningMode.SelectAll);
                 e.Handled = true;
             }
 
@@ -266,7 +266,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
             }
         }
 
-        private void BeginEdit(string editReplacement = null, LetterPositioningMode whereToPlaceCursor = LetterPositioningMode.Medium, bool forceEdit = false)
+        private void BeginEdit(string editReplacement = null, LetterPositioningMode whereToPlaceCursor = LetterPositioningMode.CaretAtEnd, bool forceEdit = false)
         {
             // Only the selected row may start editing from typing or clicks; forceEdit lets
             // EditOnLoad start editing even when the row is not selected.

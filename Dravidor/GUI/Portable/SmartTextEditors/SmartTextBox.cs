@@ -202,7 +202,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			}
 		}
 
-		public void FocusOnEditBox(LetterPositioningMode letterPositioningMode = LetterPositioningMode.Low)
+		public void FocusOnEditBox(LetterPositioningMode letterPositioningMode = LetterPositioningMode.KeepSelection)
 		{
 			this.Focus();
 			Keyboard.Focus(this);
@@ -210,13 +210,13 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
 			switch (letterPositioningMode)
 			{
-			// Medium puts the caret at the end and High selects all; other values leave the
+			// CaretAtEnd puts the caret at the end and SelectAll selects all; other values leave the
 			// selection unchanged.
-			case LetterPositioningMode.Medium:
+			case LetterPositioningMode.CaretAtEnd:
 				this.SelectionStart = l;
 				SelectionLength = 0;
 				break;
-			case LetterPositioningMode.High:
+			case LetterPositioningMode.SelectAll:
 				SelectionStart = 0;
 				SelectionLength = l;
 				break;
