@@ -57,9 +57,9 @@ public abstract class GridEventArgs : EventArgs
     /// Raised by SelectionModel after every change to the item source, so every position a listener
     /// holds should be treated as stale.
     /// </summary>
-    public class ItemsChangedEventArgs2 : GridEventArgs
+    public class ItemsSourceChangedEventArgs : GridEventArgs
     {
-        public ItemsChangedEventArgs2()
+        public ItemsSourceChangedEventArgs()
         {
         }
     }

@@ -61,7 +61,7 @@ public class SelectionModel : IChangeTracker
             r.Refresh();
 
         _MultiPositionSelection?.OnModelChanged();
-        Changed?.Invoke(this, new GridEventArgs.ItemsChangedEventArgs2());
+        Changed?.Invoke(this, new GridEventArgs.ItemsSourceChangedEventArgs());
     }
 
     public void RequestSelection(object ev)

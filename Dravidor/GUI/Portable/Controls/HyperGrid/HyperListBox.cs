@@ -385,7 +385,7 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 			{
 				_ItemsArea.SetSelectedItemFromBinding(se);
 			}
-			else if (e is GridEventArgs.ItemsChangedEventArgs2)
+			else if (e is GridEventArgs.ItemsSourceChangedEventArgs)
 				InvalidateIfCollectionChanged();
 		}
 
