@@ -6,7 +6,7 @@ using System.Windows.Media;
 using Dravidor.GUI.Portable.AdvancedEditor;
 
 /// <summary>
-/// Starts a selection pass only when the selection range passes k2m; otherwise null means no
+/// Starts a selection pass only when the selection range is valid; otherwise null means no
 /// highlight this pass.
 /// </summary>
 public class SelectionLayoutProvider : ILayoutPassProvider
