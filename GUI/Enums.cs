@@ -123,7 +123,7 @@ public enum WrapMode
 	NoWrap = 0,
 	Wrap = 1,
 	/// <summary>
-	/// The path kinds that ExpandableListEditor asks an IPathTransformer for (MapPathEventArgs.PathKind).
+	/// The path kinds that ExpandableListEditor asks an IPathTransformer for (PathResolutionEventArgs.PathKind).
 	/// </summary>
 	NameOnly = 2,
 	FullPath = 3,
