@@ -24,9 +24,9 @@ public enum PropertyOptions
 
 public struct TextChangeTriple
 {
-	public int Line;
-	public int Column;
 	public int Offset;
+	public int AddedLength;
+	public int RemovedLength;
 }
 
 public struct SuggestionResult
@@ -71,20 +71,20 @@ public enum EditOperation
 
 public enum LetterPositioningMode
 {
-	Low = 0,
-	Medium = 1,
-	High = 2,
+	KeepSelection = 0,
+	CaretAtEnd = 1,
+	SelectAll = 2,
 }
 
 /// <summary>
-/// Flags, so MatchCase | WholeWord is 3.
+/// Flags, so FallBackToSetValue | FallBackToDataContext is 3.
 /// </summary>
 [Flags]
 public enum BindingWriteFlags
 {
 	None = 0,
-	MatchCase = 1,
-	WholeWord = 2,
+	FallBackToSetValue = 1,
+	FallBackToDataContext = 2,
 }
 
 public enum ExpansionState
@@ -103,13 +103,13 @@ public enum PagePreparationMode
 
 public enum ClickedButtonAction
 {
-	Identifier = 0,
-	Keyword = 1,
-	Literal = 2,
-	Operator = 3,
-	Comment = 4,
-	Str = 5,
-	Number = 6,
+	OtherButton = 0,
+	LeftPressed = 1,
+	LeftReleased = 2,
+	RightPressed = 3,
+	RightReleased = 4,
+	MiddlePressed = 5,
+	MiddleReleased = 6,
 }
 
 public enum SortDirection
@@ -123,7 +123,7 @@ public enum WrapMode
 	NoWrap = 0,
 	Wrap = 1,
 	/// <summary>
-	/// The path kinds that ExpandableListEditor asks an IPathTransformer for (MapPathEventArgs.PathKind).
+	/// The path kinds that ExpandableListEditor asks an IPathTransformer for (PathResolutionEventArgs.PathKind).
 	/// </summary>
 	NameOnly = 2,
 	FullPath = 3,

@@ -202,7 +202,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 			}
 		}
 
-		public void FocusOnEditBox(LetterPositioningMode letterPositioningMode = LetterPositioningMode.Low)
+		public void FocusOnEditBox(LetterPositioningMode letterPositioningMode = LetterPositioningMode.KeepSelection)
 		{
 			this.Focus();
 			Keyboard.Focus(this);
@@ -210,13 +210,13 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
 			switch (letterPositioningMode)
 			{
-			// Medium puts the caret at the end and High selects all; other values leave the
+			// CaretAtEnd puts the caret at the end and SelectAll selects all; other values leave the
 			// selection unchanged.
-			case LetterPositioningMode.Medium:
+			case LetterPositioningMode.CaretAtEnd:
 				this.SelectionStart = l;
 				SelectionLength = 0;
 				break;
-			case LetterPositioningMode.High:
+			case LetterPositioningMode.SelectAll:
 				SelectionStart = 0;
 				SelectionLength = l;
 				break;
@@ -227,7 +227,7 @@ namespace Dravidor.GUI.Portable.SmartTextEditors
 
 		private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			var args = new TextChangeArgs(this, e.Changes?.Select(c => new TextChangeTriple { Line = c.Offset, Column = c.AddedLength, Offset = c.RemovedLength }));
+			var args = new TextChangeArgs(this, e.Changes?.Select(c => new TextChangeTriple { Offset = c.Offset, AddedLength = c.AddedLength, RemovedLength = c.RemovedLength }));
 			// A pending trigger is replaced by each change, so only the latest typed character
 			// starts a session on focus.
 			_PendingCompletionChar = '\0';
