@@ -1406,7 +1406,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         if (_ScrollToEndPending && lineRenderingCollection.HasMoreLinesToRender)
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null);
 
-                        ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas. (Issue 1330)
+                        ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas.
                         else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetActualHeight() * ScrollToEndProportion)
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null, true);
                     }
