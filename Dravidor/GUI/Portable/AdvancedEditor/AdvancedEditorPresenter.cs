@@ -325,10 +325,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     public event EventHandler<KeyboardEventArgs> PreviewPortableKeyboardEvent;
 
-    private bool RaisePreviewPortableKeyboardEvent(KeyboardEventArgs a2)
+    private bool RaisePreviewPortableKeyboardEvent(KeyboardEventArgs e)
     {
-        PreviewPortableKeyboardEvent?.Invoke(this, a2);
-        return a2.IsHandled();
+        PreviewPortableKeyboardEvent?.Invoke(this, e);
+        return e.IsHandled();
     }
 
     /// <summary>
@@ -395,7 +395,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return new TerminalCoordinates((int)(a2.X / e), (int)(a2.Y / k));
     }
 
-    private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs a2)
+    private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs args)
     {
         // Without subscribers nothing is computed and the event stays unhandled.
         if (PreviewTerminalMouseEvent == null)
@@ -404,25 +404,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // Keyword and Literal map to Left, Operator and Comment to Middle, and Str and Number to
         // Right. The second action of each pair passes true as the last argument. Any other action
         // raises nothing and returns false.
-        switch (a2.GetClickedButtonAction())
+        switch (args.GetClickedButtonAction())
         {
             case ClickedButtonAction.Keyword:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, false);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, false);
                 break;
             case ClickedButtonAction.Literal:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
                 break;
             case ClickedButtonAction.Operator:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
                 break;
             case ClickedButtonAction.Comment:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
                 break;
             case ClickedButtonAction.Str:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
                 break;
             case ClickedButtonAction.Number:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
                 break;
             default:
                 e = null;
@@ -433,21 +433,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return e?.IsHandled() ?? false;
     }
 
-    private bool RaisePreviewTerminalMouseEvent(MouseEventArgs a2)
+    private bool RaisePreviewTerminalMouseEvent(MouseEventArgs args)
     {
         if (PreviewTerminalMouseEvent == null)
             return false;
-        var e = new TerminalMouseEventArgs.TerminalMoveEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), LastKnownKeyModifiers);
+        var e = new TerminalMouseEventArgs.TerminalMoveEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), LastKnownKeyModifiers);
         PreviewTerminalMouseEvent?.Invoke(this, e);
         return e.IsHandled();
     }
 
-    private bool RaisePreviewTerminalMouseEvent(PortableMouseWheelEventArgs a2)
+    private bool RaisePreviewTerminalMouseEvent(PortableMouseWheelEventArgs args)
     {
         if (PreviewTerminalMouseEvent == null)
             return false;
         // The vertical wheel delta is truncated to an int.
-        var e = new TerminalMouseEventArgs.TerminalWheelEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), LastKnownKeyModifiers, (int)a2.Delta.Y);
+        var e = new TerminalMouseEventArgs.TerminalWheelEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), LastKnownKeyModifiers, (int)args.Delta.Y);
         PreviewTerminalMouseEvent?.Invoke(this, e);
         return e.IsHandled();
     }
@@ -536,10 +536,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         a3.IsHandled |= args.Handled;
     }
 
-    private void _VerticalScrollBar_FilterScrollBarAction(object a2, ScrollBarActionEventArgs a3)
+    private void _VerticalScrollBar_FilterScrollBarAction(object sender, ScrollBarActionEventArgs e)
     {
         if (_View?.Position is IListener listener)
-            NotifyScrollInvoked(listener, a3);
+            NotifyScrollInvoked(listener, e);
     }
 
     public bool UseCodeFont
@@ -593,28 +593,28 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// sits in the line-attached overlay. Terminal reporting gets the first claim, and only wheel
     /// input over the text area scrolls.
     /// </summary>
-    private void HandlePreviewMouseWheel(object a2, PortableMouseWheelEventArgs a3)
+    private void HandlePreviewMouseWheel(object sender, PortableMouseWheelEventArgs args)
     {
         try
         {
-            if (a3.OriginalSource is DependencyObject e && !WpfTreeHelper.GetVisualAncestors(e).Any(gv => ReferenceEquals(gv, this)))
+            if (args.OriginalSource is DependencyObject e && !WpfTreeHelper.GetVisualAncestors(e).Any(gv => ReferenceEquals(gv, this)))
                 return;
 
             if (_LineLinkedOverlay != null)
             {
-                if (a3.OriginalSource is DependencyObject k && WpfTreeHelper.GetVisualAncestors(k).Contains(_LineLinkedOverlay))
+                if (args.OriginalSource is DependencyObject k && WpfTreeHelper.GetVisualAncestors(k).Contains(_LineLinkedOverlay))
                     return;
             }
 
-            Point @as = a3.GetPosition(this);
-            if (RaisePreviewTerminalMouseEvent(a3))
+            Point @as = args.GetPosition(this);
+            if (RaisePreviewTerminalMouseEvent(args))
                 return;
 
             if (_LastKnownTextAreaClip.Contains(@as))
             {
                 // Deltas are negated, so a positive wheel delta lowers the offset.
-                double at = -a3.Delta.X;
-                double aw = -a3.Delta.Y;
+                double at = -args.Delta.X;
+                double aw = -args.Delta.Y;
                 HorizontalScrollBar_FilterScrollDelta(ref at);
                 _VerticalScrollBar_FilterScrollDelta(ref aw);
                 DoScrollAndUpdateBars(new Vector(at, aw));
@@ -627,17 +627,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void OnScrollBarScrolled(object a2, ScrollValueEventArgs a3)
+    private void OnScrollBarScrolled(object sender, ScrollValueEventArgs e)
     {
         try
         {
-            if (a2 == _VerticalScrollBar)
+            if (sender == _VerticalScrollBar)
             {
-                ScrollOffset = new Vector(ScrollOffset.X, a3.NewValue);
+                ScrollOffset = new Vector(ScrollOffset.X, e.NewValue);
             }
             else
             {
-                ScrollOffset = new Vector(a3.NewValue, ScrollOffset.Y);
+                ScrollOffset = new Vector(e.NewValue, ScrollOffset.Y);
             }
         }
         catch (Exception k) when (CatchExceptions)
@@ -675,7 +675,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Each tick toggles visibility.
     /// </summary>
-    private void CaretTimer_Tick(object a2, EventArgs a3)
+    private void CaretTimer_Tick(object sender, EventArgs e)
     {
         if (_Caret == null)
             return;
@@ -692,22 +692,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateArrange();
     }
 
-    protected override void OnPropertyChanged(PortablePropertyChangedEventArgs a2)
+    protected override void OnPropertyChanged(PortablePropertyChangedEventArgs e)
     {
-        base.OnPropertyChanged(a2);
+        base.OnPropertyChanged(e);
         try
         {
-            if (a2.IsPropertyChanged(FontSizeProperty)
-                || a2.IsPropertyChanged(FontFamilyProperty)
-                || a2.IsPropertyChanged(FontStyleProperty)
-                || a2.IsPropertyChanged(FontWeightProperty)
-                || a2.IsPropertyChanged(FontStretchProperty))
+            if (e.IsPropertyChanged(FontSizeProperty)
+                || e.IsPropertyChanged(FontFamilyProperty)
+                || e.IsPropertyChanged(FontStyleProperty)
+                || e.IsPropertyChanged(FontWeightProperty)
+                || e.IsPropertyChanged(FontStretchProperty))
             {
                 // Dropped so that the next GlyphFactory access measures with the new font.
                 _GlyphFactory = null;
                 InvalidateLayout();
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && a2.NewValue is bool k)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool k)
             {
                 _MeasureFPS = k;
                 // The FPS rate is counted from this moment.
@@ -715,11 +715,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _LayoutGeneration = 0;
                 InvalidateLayout();
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
             {
-                OnDocumentChanged(a2.NewValue as ISessionBase);
+                OnDocumentChanged(e.NewValue as ISessionBase);
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && a2.NewValue is bool at)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool at)
             {
                 if (at && _LineNumberBar == null)
                 {
@@ -732,18 +732,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     _LineNumberBar = null;
                 }
             }
-            else if (a2.IsPropertyChanged(BackgroundProperty))
+            else if (e.IsPropertyChanged(BackgroundProperty))
             {
                 if (_HorizontalScrollbarTray is HorizontalScrollBarTray tray)
                 {
                     tray.Background = Background;
                 }
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)TokenColorsProperty))
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)TokenColorsProperty))
             {
-                _TokenColors = (ColorSourceBase)a2.NewValue;
+                _TokenColors = (ColorSourceBase)e.NewValue;
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && a2.NewValue is Thickness cm)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness cm)
             {
                 // BoxBounds holds margins as Width = left, Height = top, X = right and Y = bottom.
                 // MeasureBarMargins, ArrangeBars and PresentableOverlay.Rearrange use the same
@@ -751,7 +751,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _Padding = new BoxBounds { Height = cm.Top, Y = cm.Bottom, Width = cm.Left, X = cm.Right };
             }
 
-            if (a2.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && a2.NewValue is bool isReceiver)
+            if (e.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && e.NewValue is bool isReceiver)
             {
                 ApplyAutoFocusReceiver(isReceiver);
             }
@@ -774,31 +774,31 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// MinimizeWidth asks for zero width, and for MinHeight when height is unlimited. A single-line
     /// editor asks for exactly one line height.
     /// </summary>
-    protected override System.Windows.Size MeasureOverride(System.Windows.Size a2)
+    protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
     {
         System.Windows.Size e;
         if (MinimizeWidth)
         {
-            if (double.IsInfinity(a2.Height))
+            if (double.IsInfinity(availableSize.Height))
             {
                 e = new System.Windows.Size(0, MinHeight);
             }
             else
             {
-                e = new System.Windows.Size(0, a2.Height);
+                e = new System.Windows.Size(0, availableSize.Height);
             }
         }
         else if (IsSingleLine)
         {
-            e = new System.Windows.Size(a2.Width, GlyphFactory.LineHeight);
+            e = new System.Windows.Size(availableSize.Width, GlyphFactory.LineHeight);
         }
         else
         {
-            e = base.MeasureOverride(a2);
+            e = base.MeasureOverride(availableSize);
         }
 
         // The line-attached overlay is measured with the full available size on every measure.
-        _LineLinkedOverlay?.Measure(a2);
+        _LineLinkedOverlay?.Measure(availableSize);
         return e;
     }
 
@@ -892,10 +892,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void _Document_VisualStateChanged(object a2, OptionsEventArgs a3)
+    private void _Document_VisualStateChanged(object sender, OptionsEventArgs args)
     {
         var caretTracker = _HorizontalScrollbarTray as HorizontalScrollBarTray;
-        if (a3 is OptionsEventArgs.OptionFlags)
+        if (args is OptionsEventArgs.OptionFlags)
         {
             // Restarts blinking so the caret shows solid right after it moves.
             if (IsKeyboardFocusWithin)
@@ -923,7 +923,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
         }
-        if (a3 is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
+        if (args is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
         {
             caretTracker.Model.ApplyLineCounts(_Document.GetStyle());
         }
@@ -931,17 +931,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // Checked in priority order. An edit recenters only when the caret is off screen, a reset
         // always recenters, and a selection change keeps the caret's row. A plain position change
         // keeps the row only if the caret was visible in the last pass.
-        if (a3.HasFlag(AccessRights.TextChanged | AccessRights.DimensionsModified))
+        if (args.HasFlag(AccessRights.TextChanged | AccessRights.DimensionsModified))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.RecenterIfNotVisible;
-        else if (a3.HasFlag(AccessRights.ContentChanged))
+        else if (args.HasFlag(AccessRights.ContentChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.ForceRecenter;
-        else if (a3.HasFlag(AccessRights.Copy))
+        else if (args.HasFlag(AccessRights.Copy))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
-        else if (a3.HasFlag(AccessRights.Edit) && _CaretIsWithinViewport)
+        else if (args.HasFlag(AccessRights.Edit) && _CaretIsWithinViewport)
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
 
         // Scroll-to-end runs in the next arrange unless a caret scroll takes over.
-        if (a3.HasFlag(AccessRights.AutoScroll | AccessRights.ScrolledToEnd | AccessRights.MultiLineSelectionChanged))
+        if (args.HasFlag(AccessRights.AutoScroll | AccessRights.ScrolledToEnd | AccessRights.MultiLineSelectionChanged))
             _ScrollToEndPending = true;
         InvalidateLayout();
     }
@@ -1144,11 +1144,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// IPositionedAdornment and contains the pointer, together with the line at the pointer's
     /// height. Inside the text area, it goes to ProvideTooltipContent. Errors are ignored.
     /// </summary>
-    private void _TooltipManager_ProvideTooltipContent(object a2, TooltipRequestedEventArgs a3)
+    private void _TooltipManager_ProvideTooltipContent(object sender, TooltipRequestedEventArgs e)
     {
         try
         {
-            var relativeToUs = a3.MouseArgs.GetPosition(this);
+            var relativeToUs = e.MouseArgs.GetPosition(this);
             if (!_LastKnownTextAreaClip.Contains(relativeToUs))
             {
                 foreach (var bar in _Bars.OfType<IPositionedAdornment>())
@@ -1157,14 +1157,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     var size = bar.Control.GetRenderSize();
                     if (relativeToControl.X >= 0 && relativeToControl.X <= size.Width && relativeToControl.Y >= 0 && relativeToControl.Y <= size.Height)
                     {
-                        var line = _TextArea.LocateLineForPosition((int)a3.MouseArgs.GetPosition(_TextArea).Y);
-                        bar.Arrange(a3, line);
+                        var line = _TextArea.LocateLineForPosition((int)e.MouseArgs.GetPosition(_TextArea).Y);
+                        bar.Arrange(e, line);
                         return;
                     }
                 }
             }
             else
-                ProvideTooltipContent?.Invoke(this, a3);
+                ProvideTooltipContent?.Invoke(this, e);
         }
         catch { }
     }
@@ -1249,13 +1249,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// _LayoutGeneration. PostArrange at the end keeps only presenters stamped by the last pass, so
     /// lines laid out only by an earlier pass of this arrange are dropped.
     /// </summary>
-    protected override System.Windows.Size ArrangeOverride(System.Windows.Size a2)
+    protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
     {
         try
         {
             // A zero-height arrange runs no layout pass. It leaves pending scroll requests in
             // place and keeps the existing line presenters.
-            if (a2.Height == 0)
+            if (finalSize.Height == 0)
                 return new System.Windows.Size(0, 0);
 
             // While this counter is above zero, element sources cannot be added or removed; the
@@ -1268,13 +1268,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (_HorizontalScrollbarTray != null)
                     _HorizontalScrollbarTray.ScrollBar.Height = WpfTreeHelper.ScrollBarHeight;
 
-                BoxBounds f = MeasureBarMargins(a2);
-                ArrangeBars(a2);
+                BoxBounds f = MeasureBarMargins(finalSize);
+                ArrangeBars(finalSize);
 
                 // The text area starts after the left and top margins, which are the Width and
                 // Height fields of the bar margins.
-                Rect at = new Rect(f.Width, f.Height, Math.Max(0, a2.Width - f.Right),
-                    Math.Max(0, a2.Height - f.Bottom));
+                Rect at = new Rect(f.Width, f.Height, Math.Max(0, finalSize.Width - f.Right),
+                    Math.Max(0, finalSize.Height - f.Bottom));
                 _LastKnownTextAreaClip = at;
 
                 // Text area and overlay layer are arranged over the whole control and then clipped
@@ -1282,8 +1282,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // coordinates, and points taken relative to _TextArea need no further translation.
                 _TextArea.Clip = _OverlayLayer.Clip = new RectangleGeometry(at);
 
-                _TextArea.Arrange(new Rect(0, 0, a2.Width, a2.Height));
-                _OverlayLayer.Arrange(new Rect(0, 0, a2.Width, a2.Height));
+                _TextArea.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
+                _OverlayLayer.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
                 TextAreaSize = at.Size;
                 // Vertical scroll values are in lines, not pixels; the view supplies the maximum.
                 _LogicalDocumentHeight = _View?.Position?.Offset ?? 0;
@@ -1292,7 +1292,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The viewport is measured in lines. For example, 416 px of height minus a 16
                     // px bottom margin, at a 16 px line height, gives 25 lines.
-                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (a2.Height - f.Bottom) / GlyphFactory.LineHeight;
+                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (finalSize.Height - f.Bottom) / GlyphFactory.LineHeight;
                     // After a document change the bar takes both maximum and value from the new
                     // view once.
                     if (_ScrollBarUpdatePending)
@@ -1557,16 +1557,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // pushed left by the bar's width so it stays clear of the bar.
                     if (AutoHideVScrollBar && _VerticalScrollBar != null)
                         mm.X += _VerticalScrollBar.DesiredSize.Width;
-                    _TopRightOverlay.Rearrange(a2, mm);
+                    _TopRightOverlay.Rearrange(finalSize, mm);
                 }
-                return a2;
+                return finalSize;
             }
         }
         catch (Exception du) when (CatchExceptions)
         {
             if (_Document != null)
                 EditorServices.ReportPluginException((ISystematicHolder)_Document, du, "failed to update the text editor");
-            return a2;
+            return finalSize;
         }
         finally
         {
@@ -1603,9 +1603,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return lineRenderingCollection;
     }
 
-    public bool ProcessSynthesizedEvent(KeyboardEventArgs a2)
+    public bool ProcessSynthesizedEvent(KeyboardEventArgs e)
     {
-        return _TextArea.ProcessSynthesizedEvent(a2);
+        return _TextArea.ProcessSynthesizedEvent(e);
     }
 
     /// <summary>
@@ -1670,14 +1670,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     FrameworkElement IPopupHost.HostElement => this;
 
-    protected override void OnRender(DrawingContext a2)
+    protected override void OnRender(DrawingContext drawingContext)
     {
-        base.OnRender(a2);
+        base.OnRender(drawingContext);
         //Make sure editor displays native background outside the render regions
 
         if (_Padding.Bottom > 0 || _Padding.Right > 0)
         {
-            a2.DrawRectangle(Background, null, new Rect(0, 0, this.GetActualWidth(), this.GetActualHeight()));
+            drawingContext.DrawRectangle(Background, null, new Rect(0, 0, this.GetActualWidth(), this.GetActualHeight()));
         }
     }
 
@@ -1731,9 +1731,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// A resize keeps the caret's row unless another scroll request is already pending.
     /// </summary>
-    protected override void OnRenderSizeChanged(SizeChangedInfo a2)
+    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
     {
-        base.OnRenderSizeChanged(a2);
+        base.OnRenderSizeChanged(sizeInfo);
         if (_PendingScrollIntoViewAction == ScrollIntoViewAction.None)
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
         InvalidateLayout();
@@ -1980,15 +1980,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _AuxiliaryLines.Clear();
         }
 
-        private void AutoScrollTimer_Tick(object a2, EventArgs a3)
+        private void AutoScrollTimer_Tick(object sender, EventArgs e)
         {
             _Editor.DoScrollAndUpdateBars(new Vector(0, AutoScrollDelta));
         }
 
-        protected override void OnRender(DrawingContext a2)
+        protected override void OnRender(DrawingContext drawingContext)
         {
-            base.OnRender(a2);
-            a2.DrawRectangle(_Editor.Background, null, Bounds);
+            base.OnRender(drawingContext);
+            drawingContext.DrawRectangle(_Editor.Background, null, Bounds);
         }
 
         public void AddLinePresenter(LinePresenter a2, bool a3 = false)
@@ -2068,9 +2068,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        protected override System.Windows.Size ArrangeOverride(System.Windows.Size a2)
+        protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-            return base.ArrangeOverride(a2);
+            return base.ArrangeOverride(finalSize);
         }
 
         /// <summary>
@@ -2123,19 +2123,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// OnMouseMove. Terminal reporting gets the first claim. Any other press over a non-empty
         /// selection leaves the selection as it is.
         /// </summary>
-        protected override void OnMouseDown(MouseButtonEventArgs a2)
+        protected override void OnMouseDown(MouseButtonEventArgs e)
         {
-            base.OnMouseDown(a2);
+            base.OnMouseDown(e);
             try
             {
-                bool isLeftPress = a2.GetClickedButtonAction() == ClickedButtonAction.Keyword;
+                bool isLeftPress = e.GetClickedButtonAction() == ClickedButtonAction.Keyword;
                 if (isLeftPress)
                     Focus();
-                if (_Editor.RaisePreviewTerminalMouseEvent(a2))
+                if (_Editor.RaisePreviewTerminalMouseEvent(e))
                     return;
                 if (Document == null)
                     return;
-                if (isLeftPress && LastKnownKeyModifiers != PortableKeyModifiers.None && _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, a2, false))
+                if (isLeftPress && LastKnownKeyModifiers != PortableKeyModifiers.None && _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, e, false))
                     return;
                 if (!isLeftPress)
                 {
@@ -2144,22 +2144,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         return;
                 }
 
-                if (a2.ClickCount == 2 & isLeftPress)
+                if (e.ClickCount == 2 & isLeftPress)
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(e.GetPosition(this), out DisplayKind mode);
                     _Editor._CommandTarget?.Selection.SelectCurrentWordEx(CurrentSelectionContext, position, _Editor._EnableTerminalCaretSemantics);
                     _Editor.AutoCopySelectionIfEnabled();
                 }
                 else
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(e.GetPosition(this), out DisplayKind mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
 
                 if (isLeftPress)
                 {
                     _IsMouseDown = true;
-                    a2.SetMouseCapture(this, true);
+                    e.SetMouseCapture(this, true);
                 }
             }
             catch (Exception ex) when (_Editor.CatchExceptions)
@@ -2169,21 +2169,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnPortableKeyboardEvent(KeyboardEventArgs a2)
+        protected override void OnPortableKeyboardEvent(KeyboardEventArgs e)
         {
             // Popups subscribe here and can consume keys before the editor sees them.
-            if (_Editor.RaisePreviewPortableKeyboardEvent(a2))
+            if (_Editor.RaisePreviewPortableKeyboardEvent(e))
                 return;
-            DoHandlePortableKeyboardEvent(a2);
+            DoHandlePortableKeyboardEvent(e);
         }
 
-        private void DoHandlePortableKeyboardEvent(KeyboardEventArgs a2)
+        private void DoHandlePortableKeyboardEvent(KeyboardEventArgs e)
         {
             try
             {
                 using (new SelectionUpdater(this))
                 {
-                    var chord = a2 as KeyboardEventArgs.KeyChord;
+                    var chord = e as KeyboardEventArgs.KeyChord;
                     // A plain Enter becomes the text input "\n". When a shortcut map exists, every
                     // other chord goes only to that map and never reaches KeyboardHandler.
                     if (chord != null && chord.Key == PortableKeyCode.Enter && chord.Modifiers == PortableKeyModifiers.None)
@@ -2194,10 +2194,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     else if (_Editor._KeyboardShortcutSink != null && chord != null)
                     {
                         if (_Editor._KeyboardShortcutSink?.ProcessShortcut(chord.WithoutLeftRight()) ?? false)
-                            a2.SetHandled(true);
+                            e.SetHandled(true);
                     }
                     else
-                        HandleKeyEvent(a2);
+                        HandleKeyEvent(e);
                 }
             }
             catch (Exception ex) when (_Editor.CatchExceptions)
@@ -2211,17 +2211,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private bool IsSelectionModifierActive => (LastKnownKeyModifiers & PortableKeyModifiers.Shift) != 0;
 
-        private void HandleKeyEvent(KeyboardEventArgs a2)
+        private void HandleKeyEvent(KeyboardEventArgs e)
         {
             IEditableDocument target = _Editor._CommandTarget;
             if (target == null)
                 return;
-            if (a2 is KeyboardEventArgs.KeyChord chord)
+            if (e is KeyboardEventArgs.KeyChord chord)
             {
                 if (KeyboardHandler.TryHandleKey(chord.WithoutLeftRight(), target))
                     chord.SetHandled(true);
             }
-            else if (a2 is KeyboardEventArgs.TextInputEvent input)
+            else if (e is KeyboardEventArgs.TextInputEvent input)
             {
                 // A carriage return becomes "\n". Text starting with a control character is
                 // dropped, yet the event is still marked handled.
@@ -2269,24 +2269,24 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnMouseUp(MouseButtonEventArgs a2)
+        protected override void OnMouseUp(MouseButtonEventArgs e)
         {
-            base.OnMouseUp(a2);
-            if (_Editor.RaisePreviewTerminalMouseEvent(a2))
+            base.OnMouseUp(e);
+            if (_Editor.RaisePreviewTerminalMouseEvent(e))
                 return;
             // Only the Literal action ends a drag here.
-            if (Document == null || a2.GetClickedButtonAction() != ClickedButtonAction.Literal)
+            if (Document == null || e.GetClickedButtonAction() != ClickedButtonAction.Literal)
                 return;
-            ProcessMouseUp(a2);
+            ProcessMouseUp(e);
         }
 
-        private void ProcessMouseUp(MouseEventArgs a2)
+        private void ProcessMouseUp(MouseEventArgs e)
         {
             try
             {
                 _IsMouseDown = false;
                 _ScrollTimer.IsEnabled = false;
-                a2.SetMouseCapture(this, false);
+                e.SetMouseCapture(this, false);
                 // If auto-scroll was active, the selection ends at a text-area corner: top-left
                 // when scrolling up, bottom-right when scrolling down.
                 if (AutoScrollDelta != 0)
@@ -2298,9 +2298,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 AutoScrollDelta = 0;
                 // A release detected in OnMouseMove is not a button event, so it raises no
                 // modified click.
-                bool isLeftRelease = a2 is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.Literal;
+                bool isLeftRelease = e is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.Literal;
                 if (isLeftRelease && LastKnownKeyModifiers != PortableKeyModifiers.None)
-                    _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, a2, true);
+                    _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, e, true);
             }
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
@@ -2309,25 +2309,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnMouseMove(MouseEventArgs a2)
+        protected override void OnMouseMove(MouseEventArgs e)
         {
-            base.OnMouseMove(a2);
+            base.OnMouseMove(e);
             try
             {
                 // Updated before terminal reporting can consume the move, so auto-hidden bars
                 // react either way.
-                _Editor.UpdateAutoHiddenScrollBars(a2.GetPosition(_Editor));
-                if (_Editor.RaisePreviewTerminalMouseEvent(a2))
+                _Editor.UpdateAutoHiddenScrollBars(e.GetPosition(_Editor));
+                if (_Editor.RaisePreviewTerminalMouseEvent(e))
                     return;
                 if (_IsMouseDown)
                 {
                     // A release missed while capture was held is handled as a mouse-up.
-                    if (!a2.IsLeftButtonDown(this))
+                    if (!e.IsLeftButtonDown(this))
                     {
-                        ProcessMouseUp(a2);
+                        ProcessMouseUp(e);
                         return;
                     }
-                    Point point = a2.GetPosition(this);
+                    Point point = e.GetPosition(this);
                     TextPosition position = TranslatePixelCoordinatesToPosition(point, out DisplayKind mode);
                     LinePresenter line = position.Line?.Attributes as LinePresenter;
                     // Auto-scrolls up when the pointer is above the line it maps to. It scrolls
@@ -2352,11 +2352,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnIsKeyboardFocusedChanged(EventArgs a2)
+        protected override void OnIsKeyboardFocusedChanged(EventArgs e)
         {
             // Caret visibility and blinking follow keyboard focus.
             _Editor.DisplayCaret = _Editor._CaretTimer.IsEnabled = IsKeyboardFocused;
-            base.OnIsKeyboardFocusedChanged(a2);
+            base.OnIsKeyboardFocusedChanged(e);
         }
 
         internal void OnDocumentChanged(ISessionBase a2)
@@ -2395,10 +2395,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             DoHandlePortableKeyboardEvent(new KeyboardEventArgs.TextInputEvent(new string(a2, 1)));
         }
 
-        public bool ProcessSynthesizedEvent(KeyboardEventArgs a2)
+        public bool ProcessSynthesizedEvent(KeyboardEventArgs e)
         {
-            DoHandlePortableKeyboardEvent(a2);
-            return a2.IsHandled();
+            DoHandlePortableKeyboardEvent(e);
+            return e.IsHandled();
         }
 
         /// <summary>
@@ -2450,7 +2450,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 TryMove(a4);
             }
 
-            public override void Render(DrawingContext a2)
+            public override void Render(DrawingContext drawingContext)
             {
                 Rect rect = new Rect(new Point(0, 0), _Size);
                 // Grows 1 px on each side to cover where the border would be.
@@ -2458,10 +2458,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     rect = new Rect(-1, -1, _Size.Width + 2, _Size.Height + 2);
                 if (_IsFrame)
                 {
-                    a2.DrawRectangle(null, new Pen(_Editor.PortableTheme.EditedLineBorder, 1), rect);
+                    drawingContext.DrawRectangle(null, new Pen(_Editor.PortableTheme.EditedLineBorder, 1), rect);
                     return;
                 }
-                a2.DrawRectangle(_Editor._Theme.EditedLineFill, null, rect);
+                drawingContext.DrawRectangle(_Editor._Theme.EditedLineFill, null, rect);
             }
 
             public bool TryMove(Rect a2)
@@ -2559,11 +2559,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public Brush LastUsedBrush { get; private set; }
 
-        public override void Render(DrawingContext a2)
+        public override void Render(DrawingContext drawingContext)
         {
             // Remembered so that ArrangeOverride rebuilds the caret when Foreground changes.
             LastUsedBrush = _Editor.Foreground;
-            a2.DrawRectangle(LastUsedBrush, null, new Rect(0, 0, Width, Height));
+            drawingContext.DrawRectangle(LastUsedBrush, null, new Rect(0, 0, Width, Height));
         }
     }
 
@@ -2623,12 +2623,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             Lines = a3;
         }
 
-        public override void Render(DrawingContext a2)
+        public override void Render(DrawingContext drawingContext)
         {
             Pen pen = new Pen(_Theme.VerticalSplitterColor, _Theme.VerticalSplitterThickness);
             // The half-pixel offset centers the line on a pixel column.
             foreach (var segment in Lines.VerticalSplitSegments)
-                a2.DrawLine(pen, new Point(Lines.VerticalSplitterPosition + 0.5, segment.Start), new Point(Lines.VerticalSplitterPosition + 0.5, segment.End));
+                drawingContext.DrawLine(pen, new Point(Lines.VerticalSplitterPosition + 0.5, segment.Start), new Point(Lines.VerticalSplitterPosition + 0.5, segment.End));
         }
     }
 
@@ -3710,9 +3710,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Editor._TextArea.FocusProgrammatically();
         }
 
-        private CustomPopupPlacement[] InteractivePopup_PlacementCallback(System.Windows.Size a2, System.Windows.Size a3, Point a4)
+        private CustomPopupPlacement[] InteractivePopup_PlacementCallback(System.Windows.Size popupSize, System.Windows.Size targetSize, Point offset)
         {
-            return AppHost.ComputePlacement(ComputePosition(a2), _Editor, PopupPrimaryAxis.Vertical);
+            return AppHost.ComputePlacement(ComputePosition(popupSize), _Editor, PopupPrimaryAxis.Vertical);
         }
 
         /// <summary>
@@ -3826,11 +3826,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.RequestClose();
         }
 
-        private void _Editor_DocumentEdited(object a2, DocumentEventArgs a3)
+        private void _Editor_DocumentEdited(object sender, DocumentEventArgs e)
         {
             // The document reports each edit before and after it is applied; only the second
             // counts here.
-            if (!(a3 is EditEventArgs))
+            if (!(e is EditEventArgs))
                 return;
             try
             {
@@ -3844,42 +3844,42 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        private void _Editor_PreviewPortableKeyboardEvent(object a2, KeyboardEventArgs a3)
+        private void _Editor_PreviewPortableKeyboardEvent(object sender, KeyboardEventArgs e)
         {
             // Navigation keys go to the controller, which decides whether to consume them, and
             // Escape closes the popup. Tab and single-character text go through
             // OnCharacterIntercepted. Other chords pass through.
-            if (a3 is KeyboardEventArgs.KeyChord chord)
+            if (e is KeyboardEventArgs.KeyChord chord)
             {
                 switch (chord.Key)
                 {
                     case PortableKeyCode.Up:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Up));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Up));
                         return;
                     case PortableKeyCode.Down:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Down));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Down));
                         return;
                     case PortableKeyCode.PageUp:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageUp));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageUp));
                         return;
                     case PortableKeyCode.PageDown:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageDown));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageDown));
                         return;
                     case PortableKeyCode.Escape:
                         RequestClose();
-                        a3.SetHandled(true);
+                        e.SetHandled(true);
                         return;
                     case PortableKeyCode.Tab:
-                        ProcessTypedChar(a3, '\t');
+                        ProcessTypedChar(e, '\t');
                         return;
                 }
                 return;
             }
 
-            if (a3 is KeyboardEventArgs.TextInputEvent input)
+            if (e is KeyboardEventArgs.TextInputEvent input)
             {
                 if (input.Text?.Length == 1)
-                    ProcessTypedChar(a3, input.Text[0]);
+                    ProcessTypedChar(e, input.Text[0]);
             }
         }
 
@@ -3889,7 +3889,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 a2.SetHandled(true);
         }
 
-        private void LogicalSelection_CaretMoved(object a2, ChangedEventArgs a3)
+        private void LogicalSelection_CaretMoved(object sender, ChangedEventArgs e)
         {
             _Controller.OnCaretMoved(_Document.Editor2.Caret);
         }
@@ -3922,15 +3922,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _Editor._ActiveCompletionPopup.VerticalOffset += child.GetActualHeight() + 1;
         }
 
-        private void _Editor_PreviewPortableKeyboardEvent(object a2, KeyboardEventArgs a3)
+        private void _Editor_PreviewPortableKeyboardEvent(object sender, KeyboardEventArgs e)
         {
-            if (a3 is KeyboardEventArgs.KeyChord chord)
+            if (e is KeyboardEventArgs.KeyChord chord)
             {
                 switch (chord.Key)
                 {
                     case PortableKeyCode.Escape:
                         RequestClose();
-                        a3.SetHandled(true);
+                        e.SetHandled(true);
                         return;
                     case PortableKeyCode.Up:
                     case PortableKeyCode.Down:
@@ -3939,14 +3939,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         if (_Editor._ActiveCompletionPopup == null)
                         {
                             if (_Session.TryMove(chord.Key == PortableKeyCode.Up ? -1 : 1))
-                                a3.SetHandled(true);
+                                e.SetHandled(true);
                         }
                         return;
                 }
             }
         }
 
-        private void _Session_Dismissed(object a2, EventArgs a3)
+        private void _Session_Dismissed(object sender, EventArgs e)
         {
             RequestClose();
         }
@@ -3986,46 +3986,46 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        private void Control_MouseUp(object a2, MouseButtonEventArgs a3)
+        private void Control_MouseUp(object sender, MouseButtonEventArgs e)
         {
             if (_ResizeBase.HasValue)
             {
                 _ResizeBase = null;
-                a3.SetMouseCapture(Control, false);
+                e.SetMouseCapture(Control, false);
             }
         }
 
-        private void Control_MouseDown(object a2, MouseButtonEventArgs a3)
+        private void Control_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Point position = a3.GetPosition(Control);
+            Point position = e.GetPosition(Control);
             if (position.X > 0 && position.X < 5)
             {
                 double width = Control.ActualWidth;
                 // The anchor is the pointer X plus the current width, so width = anchor - pointer
                 // keeps the right edge fixed. Pressing at 400 with width 200 gives 600; moving to
                 // 350 then makes the width 250.
-                _ResizeBase = a3.GetPosition(_Presenter).X + width;
-                a3.SetMouseCapture(Control, true);
+                _ResizeBase = e.GetPosition(_Presenter).X + width;
+                e.SetMouseCapture(Control, true);
             }
         }
 
-        private void Control_MouseMove(object a2, MouseEventArgs a3)
+        private void Control_MouseMove(object sender, MouseEventArgs e)
         {
             if (_ResizeBase.HasValue)
             {
-                (Controller as IResizableOverlay).SetWidth(_ResizeBase.Value - a3.GetPosition(_Presenter).X);
+                (Controller as IResizableOverlay).SetWidth(_ResizeBase.Value - e.GetPosition(_Presenter).X);
                 _Presenter.InvalidateArrange();
                 return;
             }
 
-            Point position = a3.GetPosition(Control);
+            Point position = e.GetPosition(Control);
             if (position.X > 0 && position.X < 5)
                 Control.Cursor = Cursors.SizeWE;
             else
                 Control.Cursor = null;
         }
 
-        private void OnRequestingClose(object a2, EventArgs a3)
+        private void OnRequestingClose(object sender, EventArgs e)
         {
             // Closing goes through ShowContentAsOverlay, which removes and disposes this overlay.
             if (_Presenter._TopRightOverlay == this)
@@ -4080,11 +4080,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             Children.Add(a4);
         }
 
-        protected override System.Windows.Size MeasureOverride(System.Windows.Size a2)
+        protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
         {
             // Height is limited to MaxLineAttachmentHeightInLines lines: 16 px lines and the
             // default of 10 allow 160 px.
-            _Element.Measure(new System.Windows.Size(a2.Width, Math.Min(a2.Height, (double)(_Presenter.GlyphFactory.LineHeight * _Presenter.MaxLineAttachmentHeightInLines))));
+            _Element.Measure(new System.Windows.Size(availableSize.Width, Math.Min(availableSize.Height, (double)(_Presenter.GlyphFactory.LineHeight * _Presenter.MaxLineAttachmentHeightInLines))));
             System.Windows.Size size = _Element.DesiredSize;
             if (_LastReportedElementSize != size)
             {
@@ -4094,23 +4094,23 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return size;
         }
 
-        protected override System.Windows.Size ArrangeOverride(System.Windows.Size a2)
+        protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-            double width = Math.Min(a2.Width, _Element.DesiredSize.Width);
+            double width = Math.Min(finalSize.Width, _Element.DesiredSize.Width);
             // Placed right of the farthest line end among the lines it covers, plus the 10 px
             // margin and 10 px tag triangle, but never past the right edge.
-            double left = Math.Min(Math.Max(_Metrics.MaxAffectedLineEndX, _Metrics.MaxTriggerLineX) + _PostLineContentMargin + _TagTriangleWidth, a2.Width);
+            double left = Math.Min(Math.Max(_Metrics.MaxAffectedLineEndX, _Metrics.MaxTriggerLineX) + _PostLineContentMargin + _TagTriangleWidth, finalSize.Width);
             _ElementRect = new Rect(left, _Metrics.ElementTop, width, _Metrics.ElementHeight);
             _Element.Arrange(_ElementRect);
-            return base.ArrangeOverride(a2);
+            return base.ArrangeOverride(finalSize);
         }
 
-        protected override void OnRender(DrawingContext a2)
+        protected override void OnRender(DrawingContext drawingContext)
         {
-            base.OnRender(a2);
-            DrawingContextExtensions.DrawHorizontalLine(a2, new Pen(_Presenter.Foreground, 1), _Metrics.MaxTriggerLineX + _PostLineContentMargin, _ElementRect.Left - _TagTriangleWidth, _Metrics.ElementTop + _Metrics.CenterMarkerOffset, false);
+            base.OnRender(drawingContext);
+            DrawingContextExtensions.DrawHorizontalLine(drawingContext, new Pen(_Presenter.Foreground, 1), _Metrics.MaxTriggerLineX + _PostLineContentMargin, _ElementRect.Left - _TagTriangleWidth, _Metrics.ElementTop + _Metrics.CenterMarkerOffset, false);
             PathGeometry tag = ShapeGeometry.CreateTag(_ElementRect.Left - _TagTriangleWidth, _ElementRect.Top, _TagTriangleWidth, _ElementRect.Width, _ElementRect.Height, _ElementRect.Top + _Metrics.CenterMarkerOffset);
-            a2.DrawGeometry(_Presenter.Background, new Pen(_Presenter.Foreground, 1), tag);
+            drawingContext.DrawGeometry(_Presenter.Background, new Pen(_Presenter.Foreground, 1), tag);
         }
 
         public void Dispose()
