@@ -1959,9 +1959,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private readonly List<LinePresenter> _OrderedLines = new List<LinePresenter>();
         private readonly List<LinePresenter> _AuxiliaryLines = new List<LinePresenter>();
 
-        public TextArea(AdvancedEditorPresenter a2)
+        public TextArea(AdvancedEditorPresenter editor)
         {
-            _Editor = a2;
+            _Editor = editor;
             _ScrollTimer = CreateDisabledTimer(_Editor._Theme.AutoScrollInterval, AutoScrollTimer_Tick);
             Children.Add(U1_SelectedLineHighlight = new AttachedVisualHost());
             Children.Add(U2_CustomTextHighlights = new AttachedVisualHost());
@@ -2410,10 +2410,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private TextArea _TextArea;
             private bool _WasOverwriteMode;
 
-            public SelectionUpdater(TextArea a2)
+            public SelectionUpdater(TextArea textArea)
             {
-                _TextArea = a2;
-                _WasOverwriteMode = a2._Editor._CommandTarget?.Editing.IsOverwriteMode ?? false;
+                _TextArea = textArea;
+                _WasOverwriteMode = textArea._Editor._CommandTarget?.Editing.IsOverwriteMode ?? false;
             }
 
             public void Dispose()
@@ -2438,16 +2438,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private readonly bool _ExtendRect;
             private System.Windows.Size _Size;
 
-            public SelectedLineHighlightPresenter(ChildVisualContainer a2, AdvancedEditorPresenter a3, Rect a4, bool a5, bool a6 = false)
+            public SelectedLineHighlightPresenter(ChildVisualContainer container, AdvancedEditorPresenter editor, Rect rect, bool isFrame, bool extendRect = false)
             {
-                _Container = a2;
-                _Editor = a3;
-                _IsFrame = a5;
-                _ExtendRect = a6;
+                _Container = container;
+                _Editor = editor;
+                _IsFrame = isFrame;
+                _ExtendRect = extendRect;
                 // The size is fixed, and TryMove refuses any other size.
-                _Size = a4.Size;
+                _Size = rect.Size;
                 _Container.ChildVisuals.Add(this);
-                TryMove(a4);
+                TryMove(rect);
             }
 
             public override void Render(DrawingContext drawingContext)
@@ -2483,9 +2483,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         private AdvancedEditorPresenter _Editor;
 
-        public ViewCommandsImpl(AdvancedEditorPresenter a2)
+        public ViewCommandsImpl(AdvancedEditorPresenter editor)
         {
-            _Editor = a2;
+            _Editor = editor;
         }
 
         public void ScrollLines(ICommandExecutor a2, int a3)
@@ -2497,8 +2497,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     private class SystematicEditorObject : TextViewBase
     {
-        public SystematicEditorObject(ICommandSource a2)
-            : base(a2)
+        public SystematicEditorObject(ICommandSource source)
+            : base(source)
         {
         }
     }
@@ -2537,10 +2537,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public readonly Brush Brush;
         public readonly int Generation;
 
-        public BrushCache(Brush a2, int a3)
+        public BrushCache(Brush brush, int generation)
         {
-            Brush = a2;
-            Generation = a3;
+            Brush = brush;
+            Generation = generation;
         }
     }
 
@@ -2550,11 +2550,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public readonly double Width;
         public readonly double Height;
 
-        public CaretPresenter(AdvancedEditorPresenter a2, double a3, double a4)
+        public CaretPresenter(AdvancedEditorPresenter editor, double width, double height)
         {
-            _Editor = a2;
-            Width = a3;
-            Height = a4;
+            _Editor = editor;
+            Width = width;
+            Height = height;
         }
 
         public Brush LastUsedBrush { get; private set; }
@@ -2580,10 +2580,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public int Start;
             public int End;
 
-            public Segment(int a2, int a3)
+            public Segment(int start, int end)
             {
-                Start = a2;
-                End = a3;
+                Start = start;
+                End = end;
             }
         }
 
@@ -2617,10 +2617,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public readonly SplitLineSummary Lines;
         private AdvancedEditorTheme _Theme;
 
-        public SplitLinePresenter(AdvancedEditorTheme a2, SplitLineSummary a3)
+        public SplitLinePresenter(AdvancedEditorTheme theme, SplitLineSummary lines)
         {
-            _Theme = a2;
-            Lines = a3;
+            _Theme = theme;
+            Lines = lines;
         }
 
         public override void Render(DrawingContext drawingContext)
@@ -2686,9 +2686,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         private AdvancedEditorPresenter _AdvancedEditorPresenter;
 
-        public Rebuilder(AdvancedEditorPresenter a2)
+        public Rebuilder(AdvancedEditorPresenter editor)
         {
-            _AdvancedEditorPresenter = a2;
+            _AdvancedEditorPresenter = editor;
         }
 
         public void InvalidateEditorLayout()
@@ -2716,11 +2716,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public int BaseHeight => _Editor.GlyphFactory.LineHeight;
         public IEditorLayoutInvalidator Rebuilder => _Editor._Rebuilder;
 
-        public LinePresenter(AdvancedEditorPresenter a2, IEditorLine a3)
+        public LinePresenter(AdvancedEditorPresenter editor, IEditorLine line)
         {
             InlinePresenter = new LineContentPresenter();
-            _Editor = a2;
-            Line = a3;
+            _Editor = editor;
+            Line = line;
         }
 
         public override string ToString()
@@ -2962,9 +2962,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public int InlineX { get; set; } = -1;
             public int InlineWidth { get; set; } = -1;
 
-            public PresenterHolderBase(ILineLayoutElement a2)
+            public PresenterHolderBase(ILineLayoutElement presenter)
             {
-                Presenter = a2;
+                Presenter = presenter;
             }
 
             public ILineLayoutElement Presenter { get; }
@@ -2995,12 +2995,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public override bool IsBroken => Element.Model != this;
 
-            public LineElementPresenterHolder(LinePresenter a2, IModelHolder a3, ILineLayoutElement a4, int a5)
-                : base(a4)
+            public LineElementPresenterHolder(LinePresenter owningLinePresenter, IModelHolder element, ILineLayoutElement presenter, int themeGeneration)
+                : base(presenter)
             {
-                OwningLinePresenter = a2;
-                Element = a3;
-                ThemeGeneration = a5;
+                OwningLinePresenter = owningLinePresenter;
+                Element = element;
+                ThemeGeneration = themeGeneration;
             }
 
             public override void DetachFromElement()
@@ -3024,12 +3024,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public override bool IsBroken => _Line._ExternalElements?.TryGet(Index) != this;
 
-            public ExternalElementPresenterHolder(LinePresenter a2, int a3, ILineLayoutElement a4)
-                : base(a4)
+            public ExternalElementPresenterHolder(LinePresenter line, int index, ILineLayoutElement element)
+                : base(element)
             {
-                _Line = a2;
-                Index = a3;
-                Element = a4;
+                _Line = line;
+                Index = index;
+                Element = element;
             }
 
             public override void DetachFromElement()
@@ -3056,14 +3056,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public DisplayKind ViewMode { get; }
             public IEditorLayoutInvalidator Rebuilder => _Line.Rebuilder;
 
-            public LineLayoutPass(LinePresenter a2, int a3, int a4, DisplayKind a5, double a6, double a7)
+            public LineLayoutPass(LinePresenter line, int generation, int topBarHeight, DisplayKind viewMode, double activeAreaStart, double activeAreaEnd)
             {
-                Generation = a3;
-                _TopBarHeight = a4;
-                _ActiveAreaStart = a6;
-                _ActiveAreaEnd = a7;
-                _Line = a2;
-                ViewMode = a5;
+                Generation = generation;
+                _TopBarHeight = topBarHeight;
+                _ActiveAreaStart = activeAreaStart;
+                _ActiveAreaEnd = activeAreaEnd;
+                _Line = line;
+                ViewMode = viewMode;
                 _IsStale = false;
             }
 
@@ -3372,9 +3372,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private readonly ArrangeTimeAnalyzer _Analyzer;
             private readonly DateTime _StartTime;
 
-            public Scope(ArrangeTimeAnalyzer a2)
+            public Scope(ArrangeTimeAnalyzer analyzer)
             {
-                _Analyzer = a2;
+                _Analyzer = analyzer;
                 _StartTime = DateTime.Now;
             }
 
@@ -3398,13 +3398,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Snapshots the element sources. Each source gets one builder for this pass, disposed with
         /// the pass; null builders are skipped.
         /// </summary>
-        public DocumentLayoutPass(AdvancedEditorPresenter a2, int a3)
+        public DocumentLayoutPass(AdvancedEditorPresenter editor, int layoutGeneration)
         {
-            ElementSources = a2._ElementSources.ToArray();
+            ElementSources = editor._ElementSources.ToArray();
             Scopes = new ILineLayoutBuilder[ElementSources.Length];
-            SelectionRange = a2._Document?.SelectionRange ?? default;
-            _Editor = a2;
-            _LayoutGeneration = a3;
+            SelectionRange = editor._Document?.SelectionRange ?? default;
+            _Editor = editor;
+            _LayoutGeneration = layoutGeneration;
             for (int i = 0; i < ElementSources.Length; i++)
                 Scopes[i] = ElementSources[i].BeginLayoutPass(this);
         }
@@ -3613,10 +3613,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private DocumentLayoutPass.PassSummary _Summary;
         private IInlineTextLine[] _RenderedLines;
 
-        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary a2, ISessionBase a3)
+        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary summary, ISessionBase document)
         {
-            _Summary = a2;
-            Document = a3;
+            _Summary = summary;
+            Document = document;
         }
 
         public IInlineTextLine[] RenderedLines
@@ -3645,17 +3645,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public bool HasClip => ActiveAreaStart > 0 || ActiveAreaEnd > 0;
 
-        public LayoutPassClip(Rect a2, int a3)
-            : this(a2, a3, 0, 0)
+        public LayoutPassClip(Rect textAreaBounds, int xScrollOffset)
+            : this(textAreaBounds, xScrollOffset, 0, 0)
         {
         }
 
-        private LayoutPassClip(Rect a2, int a3, double a4, double a5)
+        private LayoutPassClip(Rect textAreaBounds, int xScrollOffset, double activeAreaStart, double activeAreaEnd)
         {
-            TextAreaBounds = a2;
-            XScrollOffset = a3;
-            ActiveAreaStart = a4;
-            ActiveAreaEnd = a5;
+            TextAreaBounds = textAreaBounds;
+            XScrollOffset = xScrollOffset;
+            ActiveAreaStart = activeAreaStart;
+            ActiveAreaEnd = activeAreaEnd;
             ClipRectRelativeToLine = new Rect(ActiveAreaStart + XScrollOffset, 0, ActiveAreaEnd - ActiveAreaStart, TextAreaBounds.Height);
         }
 
@@ -3682,11 +3682,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         protected readonly SourceCoordinates? _SpecificCoordinates;
         protected bool _CloseRequested;
 
-        public InteractivePopupBase(AdvancedEditorPresenter a2, SourceCoordinates? a3)
+        public InteractivePopupBase(AdvancedEditorPresenter editor, SourceCoordinates? specificCoordinates)
         {
-            _Editor = a2;
-            _SpecificCoordinates = a3;
-            PlacementTarget = a2;
+            _Editor = editor;
+            _SpecificCoordinates = specificCoordinates;
+            PlacementTarget = editor;
             StaysOpen = false;
             SnapsToDevicePixels = true;
             Placement = PlacementMode.Custom;
@@ -3752,12 +3752,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         private readonly PopupContent _Popup;
 
-        public InteractivePopup(AdvancedEditorPresenter a2, PopupContent a3, SourceCoordinates? a4)
-            : base(a2, a4)
+        public InteractivePopup(AdvancedEditorPresenter editor, PopupContent popup, SourceCoordinates? specificCoordinates)
+            : base(editor, specificCoordinates)
         {
-            _Popup = a3;
-            Child = ((IPresentableItem)a3).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
-            ((IPresentableItem)a3).RequestingClose += Popup_RequestingClose;
+            _Popup = popup;
+            Child = ((IPresentableItem)popup).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
+            ((IPresentableItem)popup).RequestingClose += Popup_RequestingClose;
         }
 
         private void Popup_RequestingClose(IPresentableItem a2, EventArgs a3)
@@ -3786,13 +3786,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private ISession4 _Document;
         private bool _Disconnected;
 
-        public CompletionPopup(AdvancedEditorPresenter a2, ICompletionHandler a3, SourceCoordinates? a4, ISession4 a5)
-            : base(a2, a4)
+        public CompletionPopup(AdvancedEditorPresenter editor, ICompletionHandler controller, SourceCoordinates? specificCoordinates, ISession4 document)
+            : base(editor, specificCoordinates)
         {
-            _Controller = a3;
-            Child = a3.Control as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
-            a3.CloseRequested += RequestClose;
-            _Document = a5;
+            _Controller = controller;
+            Child = controller.Control as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
+            controller.CloseRequested += RequestClose;
+            _Document = document;
             _Document.Editor2.SelectionChanged += LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
             _Document.Document.StateChanged += _Editor_DocumentEdited;
@@ -3904,12 +3904,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Shows the session's hint at its position; the session's Refreshed event (its dismissal)
         /// closes the popup, and Refresh detaches it once the popup has closed.
         /// </summary>
-        public ArgumentHintPopup(AdvancedEditorPresenter a2, IEditorHintState a3)
-            : base(a2, a3.Position)
+        public ArgumentHintPopup(AdvancedEditorPresenter editor, IEditorHintState hintState)
+            : base(editor, hintState.Position)
         {
-            _Session = a3;
-            Child = new ArgumentHintPopupPresenter(a3);
-            a3.Refreshed += _Session_Dismissed;
+            _Session = hintState;
+            Child = new ArgumentHintPopupPresenter(hintState);
+            hintState.Refreshed += _Session_Dismissed;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
         }
 
@@ -3970,13 +3970,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private Rect _LastRect;
         private double? _ResizeBase;
 
-        public PresentableOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, DefaultKind a5)
+        public PresentableOverlay(AdvancedEditorPresenter presenter, IPresentableItem controller, FrameworkElement control, DefaultKind slot)
         {
-            Controller = a3;
-            Control = a4;
-            _Presenter = a2;
-            _Slot = a5;
-            a3.RequestingClose += OnRequestingClose;
+            Controller = controller;
+            Control = control;
+            _Presenter = presenter;
+            _Slot = slot;
+            controller.RequestingClose += OnRequestingClose;
             // Only resizable controllers get the drag grip along the left edge, 5 px wide.
             if (Controller is IResizableOverlay)
             {
@@ -4070,14 +4070,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private int _PostLineContentMargin = 10;
         private int _TagTriangleWidth = 10;
 
-        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, IEditorLine a5)
+        public LineLinkedOverlay(AdvancedEditorPresenter presenter, IPresentableItem content, FrameworkElement element, IEditorLine presentedLine)
         {
-            _Presenter = a2;
+            _Presenter = presenter;
             _Presenter.Children.Add(this);
-            _Content = a3;
-            _Element = a4;
-            _PresentedLine = a5;
-            Children.Add(a4);
+            _Content = content;
+            _Element = element;
+            _PresentedLine = presentedLine;
+            Children.Add(element);
         }
 
         protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
