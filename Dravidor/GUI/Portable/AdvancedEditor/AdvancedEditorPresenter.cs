@@ -306,11 +306,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateArrange();
     }
 
-    public void RemoveEditorBar(IEdgeDockedControl a2)
+    public void RemoveEditorBar(IEdgeDockedControl bar)
     {
-        _Bars.Remove(a2);
-        Children.Remove(a2.Control);
-        if (a2 is ILayoutNodeWithDestination a && a.HostElement != null)
+        _Bars.Remove(bar);
+        Children.Remove(bar.Control);
+        if (bar is ILayoutNodeWithDestination a && a.HostElement != null)
         {
             RemoveCustomElementSource(a.HostElement);
             if (a.Target is IInlineLayoutHost b)
@@ -332,27 +332,27 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Returns false for points outside the text area. a4 is false on press and true on release. A
+    /// Returns false for points outside the text area. isRelease is false on press and true on release. A
     /// non-null document must implement IEditorSource for the cast below; a null document
     /// skips the call.
     /// </summary>
-    private bool RaiseClickedWithModifiers(PortableKeyModifiers a2, MouseEventArgs a3, bool a4)
+    private bool RaiseClickedWithModifiers(PortableKeyModifiers modifiers, MouseEventArgs mouseArgs, bool isRelease)
     {
-        Point e = a3.GetPosition(this);
+        Point e = mouseArgs.GetPosition(this);
         TextPosition k = PixelCoordinatesToVisualPosition(e);
         if (!k.IsValid)
             return false;
-        KeyCommandEventArgs args = new KeyCommandEventArgs(a2, k, a4);
+        KeyCommandEventArgs args = new KeyCommandEventArgs(modifiers, k, isRelease);
         ((IEditorSource)_Document)?.Editor?.HandleClickWithModifiers(args);
         if (!args.Handled)
             return false;
-        a3.Handled = true;
+        mouseArgs.Handled = true;
         return true;
     }
 
-    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, DisplayKind a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor executor, TextPosition position, DisplayKind kind, bool extendSelection, bool isDragging)
     {
-        _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
+        _CommandTarget?.Selection.GoToVisualPosition(executor, position, kind, extendSelection, isDragging);
     }
 
     /// <summary>
@@ -573,17 +573,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Horizontal steps count in characters: 3 steps at an 8 px M width move 24 px.
     /// </summary>
-    private void HorizontalScrollBar_FilterScrollDelta(ref double a2)
+    private void HorizontalScrollBar_FilterScrollDelta(ref double delta)
     {
-        a2 = a2 * GlyphFactory.CapitalMWidth;
+        delta = delta * GlyphFactory.CapitalMWidth;
     }
 
     /// <summary>
     /// Vertical steps are multiplied by _VerticalScrollingSpeed, so one step moves 3 lines.
     /// </summary>
-    private void _VerticalScrollBar_FilterScrollDelta(ref double a2)
+    private void _VerticalScrollBar_FilterScrollDelta(ref double delta)
     {
-        a2 = a2 * _VerticalScrollingSpeed;
+        delta = delta * _VerticalScrollingSpeed;
     }
 
     private double _VerticalScrollingSpeed = 3;
@@ -651,11 +651,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Throws during layout because each pass copies this list into arrays indexed in step with
     /// every line's external slots.
     /// </summary>
-    public void AddCustomElementSource(ILayoutPassProvider a2)
+    public void AddCustomElementSource(ILayoutPassProvider source)
     {
         if (_LayoutInProgress > 0)
             throw new InvalidOperationException("Cannot add custom element sources while the a layout is active");
-        _ElementSources.Add(a2);
+        _ElementSources.Add(source);
         InvalidateLayout();
     }
 
@@ -763,9 +763,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void ApplyAutoFocusReceiver(bool a2)
+    private void ApplyAutoFocusReceiver(bool isReceiver)
     {
-        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.FocusTarget : AdvancedFocusRole.None);
+        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, isReceiver ? AdvancedFocusRole.FocusTarget : AdvancedFocusRole.None);
     }
 
     public bool MinimizeWidth { get; set; }
@@ -812,18 +812,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// node are disposed even when the new document is null. The scroll bar reloads from the new
     /// view on the next arrange.
     /// </summary>
-    private void OnDocumentChanged(ISessionBase a2)
+    private void OnDocumentChanged(ISessionBase newDocument)
     {
-        if (ReferenceEquals(a2, _Document))
+        if (ReferenceEquals(newDocument, _Document))
             return;
         if (_Document != null)
         {
             _Document.ViewChanged -= _Document_VisualStateChanged;
             DisposeHelper.Dispose(ref _CommandTargetRegistration);
         }
-        _Document = a2;
+        _Document = newDocument;
         _ScrollBarUpdatePending = true;
-        _View = a2?.Presenter;
+        _View = newDocument?.Presenter;
         _TextArea.OnDocumentChanged(_Document);
         DisposeHelper.Dispose(ref _ThemeHandle);
         DisposeHelper.Dispose(ref _KeyboardShortcutSink);
@@ -1027,14 +1027,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Adds any deferred fraction first so that repeated small steps add up.
     /// </summary>
-    private void DoScrollAndUpdateBars(Vector a2)
+    private void DoScrollAndUpdateBars(Vector delta)
     {
         var r = ScrollOffset;
         _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref r);
 
         if (_View?.Position is IListener v)
         {
-            var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, a2.Y);
+            var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, delta.Y);
             NotifyScrollInvoked(v, sa);
             // When the scroll target consumes the vertical step, only the bar is resynced, and any
             // horizontal part continues on its own.
@@ -1042,21 +1042,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 if (_VerticalScrollBar != null)
                     _VerticalScrollBar.Value = v.Zoom;
-                if (a2.X == 0)
+                if (delta.X == 0)
                     return;
                 else
-                    a2 = new Vector(a2.X, 0);
+                    delta = new Vector(delta.X, 0);
             }
         }
 
         // X is clamped to [0, bar maximum] and Y to [0, document height in lines].
-        var DesiredHorizontalOffset = r.X + a2.X;
+        var DesiredHorizontalOffset = r.X + delta.X;
         if (DesiredHorizontalOffset < 0)
             DesiredHorizontalOffset = 0;
         else if (_HorizontalScrollbarTray != null && DesiredHorizontalOffset > _HorizontalScrollbarTray.ScrollBar.MaxValue)
             DesiredHorizontalOffset = _HorizontalScrollbarTray.ScrollBar.MaxValue;
 
-        double e = r.Y + a2.Y;
+        double e = r.Y + delta.Y;
         if (e < 0)
             e = 0;
         else if (e > _LogicalDocumentHeight)
@@ -1081,12 +1081,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Auto-hidden scroll bars are measured but add no margin, so they sit over the text.
     /// </summary>
-    private BoxBounds MeasureBarMargins(System.Windows.Size a2)
+    private BoxBounds MeasureBarMargins(System.Windows.Size size)
     {
         BoxBounds e = _Padding;
         foreach (IEdgeDockedControl k in OrderedBars)
         {
-            k.Control.Measure(a2);
+            k.Control.Measure(size);
             if (AutoHideVScrollBar && k == _VerticalScrollBar)
                 continue;
             if (AutoHideHScrollBar && k == _HorizontalScrollbarTray)
@@ -1132,9 +1132,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    public void SetTooltipDelay(int? a2)
+    public void SetTooltipDelay(int? delay)
     {
-        _TooltipManager?.SetShowDelay(a2);
+        _TooltipManager?.SetShowDelay(delay);
     }
 
     public event EventHandler<TooltipRequestedEventArgs> ProvideTooltipContent;
@@ -1181,7 +1181,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    protected virtual void OnTextAreaResized(System.Windows.Size a2) { }
+    protected virtual void OnTextAreaResized(System.Windows.Size newSize) { }
 
     Point _LastKnownPointerPositionForScrollBars;
     private System.Windows.Size _TextAreaSize;
@@ -1191,12 +1191,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// at int.MaxValue before the first arrange, so auto-hidden bars start hidden. The vertical bar
     /// also stays visible while a top-right overlay is shown.
     /// </summary>
-    private void UpdateAutoHiddenScrollBars(Point a2)
+    private void UpdateAutoHiddenScrollBars(Point pointerPosition)
     {
-        _LastKnownPointerPositionForScrollBars = a2;
+        _LastKnownPointerPositionForScrollBars = pointerPosition;
         if (AutoHideVScrollBar)
         {
-            _VerticalScrollBar?.SetVisibility(a2.X >= _RightAutoHideBarTrigger || _TopRightOverlay != null);
+            _VerticalScrollBar?.SetVisibility(pointerPosition.X >= _RightAutoHideBarTrigger || _TopRightOverlay != null);
         }
         else
         {
@@ -1204,7 +1204,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
 
         if (AutoHideHScrollBar && _HorizontalScrollbarTray != null) {
-            _HorizontalScrollbarTray.ShouldShow = !HideHorizontalScrollBar && a2.Y >= _BottomAutoHideBarTrigger;
+            _HorizontalScrollbarTray.ShouldShow = !HideHorizontalScrollBar && pointerPosition.Y >= _BottomAutoHideBarTrigger;
         } else {
             _HorizontalScrollbarTray.ShouldShow = !HideHorizontalScrollBar;
         }
@@ -1686,41 +1686,41 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// bottom bars. Sizes are rounded to whole pixels. Auto-hidden scroll bars are placed but take
     /// no margin.
     /// </summary>
-    private BoxBounds ArrangeBars(System.Windows.Size a2)
+    private BoxBounds ArrangeBars(System.Windows.Size size)
     {
         BoxBounds e = _Padding;
         // A 500 px width, for example, puts the vertical trigger at x 480.
-        _BottomAutoHideBarTrigger = (int)(a2.Height - 20);
-        _RightAutoHideBarTrigger = (int)(a2.Width - 20);
+        _BottomAutoHideBarTrigger = (int)(size.Height - 20);
+        _RightAutoHideBarTrigger = (int)(size.Width - 20);
         foreach (IEdgeDockedControl k in OrderedBars)
         {
             if (k.Edge == PortableDirection.Left)
             {
                 int @as = (int)Math.Round(k.Control.DesiredSize.Width);
-                int at = (int)Math.Max(0, a2.Height - e.Height - e.Y);
+                int at = (int)Math.Max(0, size.Height - e.Height - e.Y);
                 k.Control.Arrange(new Rect(e.Width, e.Height, @as, at));
                 e.Width += @as;
             }
             else if (k.Edge == PortableDirection.Right)
             {
                 int aw = (int)Math.Round(k.Control.DesiredSize.Width);
-                int by = (int)Math.Max(0, a2.Height - e.Height - e.Y);
-                k.Control.Arrange(new Rect(a2.Width - e.X - aw, e.Height, aw, by));
+                int by = (int)Math.Max(0, size.Height - e.Height - e.Y);
+                k.Control.Arrange(new Rect(size.Width - e.X - aw, e.Height, aw, by));
                 if (k != _VerticalScrollBar || !AutoHideVScrollBar)
                     e.X += aw;
             }
             else if (k.Edge == PortableDirection.Top)
             {
                 int cm = (int)Math.Round(k.Control.DesiredSize.Height);
-                int indentMargin = (int)Math.Max(0, a2.Width - e.Width - e.X);
+                int indentMargin = (int)Math.Max(0, size.Width - e.Width - e.X);
                 k.Control.Arrange(new Rect(e.Width, e.Height, indentMargin, cm));
                 e.Height += cm;
             }
             else if (k.Edge == PortableDirection.Bottom)
             {
                 int en = (int)Math.Round(k.Control.DesiredSize.Height);
-                int gv = (int)Math.Max(0, a2.Width - e.Width - e.X);
-                k.Control.Arrange(new Rect(e.Width, a2.Height - e.Y - en, gv, en));
+                int gv = (int)Math.Max(0, size.Width - e.Width - e.X);
+                k.Control.Arrange(new Rect(e.Width, size.Height - e.Y - en, gv, en));
                 if (k != _HorizontalScrollbarTray || !AutoHideHScrollBar)
                     e.Y += en;
             }
@@ -1742,20 +1742,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Points outside the text area give an invalid position.
     /// </summary>
-    public TextPosition PixelCoordinatesToVisualPosition(Point a2)
+    public TextPosition PixelCoordinatesToVisualPosition(Point point)
     {
-        if (!_LastKnownTextAreaClip.Contains(a2))
+        if (!_LastKnownTextAreaClip.Contains(point))
             return default;
         DisplayKind md;
-        return _TextArea.TranslatePixelCoordinatesToPosition(this.TranslatePointNullable(a2, _TextArea).GetValueOrDefault(), out md);
+        return _TextArea.TranslatePixelCoordinatesToPosition(this.TranslatePointNullable(point, _TextArea).GetValueOrDefault(), out md);
     }
 
-    public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
+    public Point? TranslateCoordinatesToPosition(SourceCoordinates coordinates)
     {
-        return _TextArea.TranslateCoordinatesToPosition(a2);
+        return _TextArea.TranslateCoordinatesToPosition(coordinates);
     }
 
-    public void AttachPopup(Popup a2)
+    public void AttachPopup(Popup popup)
     {
 
     }
@@ -1767,20 +1767,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Only one generic popup is shown at a time; the previous one is closed first.
     /// </summary>
-    public void ShowContentAsPopup(PopupContent a2, SourceCoordinates? a3 = null)
+    public void ShowContentAsPopup(PopupContent content, SourceCoordinates? coordinates = null)
     {
         if (_GenericInteractivePopup != null)
         {
             _GenericInteractivePopup.RequestClose();
             _GenericInteractivePopup = null;
         }
-        _GenericInteractivePopup = new InteractivePopup(this, a2, a3);
-        if (a2 != null)
-            ((IPresentableItem)a2).OnIsDisplayedChanged(true);
+        _GenericInteractivePopup = new InteractivePopup(this, content, coordinates);
+        if (content != null)
+            ((IPresentableItem)content).OnIsDisplayedChanged(true);
         _GenericInteractivePopup.IsOpen = true;
     }
 
-    public void ShowCompletionPopup(AnchorSource a2)
+    public void ShowCompletionPopup(AnchorSource anchor)
     {
         // Opening completion closes any generic popup. Completion is shown only for ISession4
         // documents.
@@ -1797,7 +1797,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _ActiveCompletionPopup.RequestClose();
                 _ActiveCompletionPopup = null;
             }
-            _ActiveCompletionPopup = new CompletionPopup(this, a2.Source, a2.Anchor, m)
+            _ActiveCompletionPopup = new CompletionPopup(this, anchor.Source, anchor.Anchor, m)
             {
                 IsOpen = true
             };
@@ -1807,19 +1807,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Copies family and style from the nearest Control ancestor; size is not copied.
     /// </summary>
-    public void CopyParentFontTo(FrameworkElement a2)
+    public void CopyParentFontTo(FrameworkElement element)
     {
-        if (a2 == null)
+        if (element == null)
             return;
         var parent = WpfTreeHelper.GetVisualAncestors(this).OfType<Control>().FirstOrDefault();
         if (parent != null)
         {
-            if (a2 is Control ctl)
+            if (element is Control ctl)
             {
                 ctl.FontFamily = parent.FontFamily;
                 ctl.FontStyle = parent.FontStyle;
             }
-            else if (a2 is PortableSimpleControl sctl)
+            else if (element is PortableSimpleControl sctl)
             {
                 sctl.FontFamily = parent.FontFamily;
                 sctl.FontStyle = parent.FontStyle;
@@ -1827,14 +1827,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    public void ShowArgumentHint(IEditorHintState a2)
+    public void ShowArgumentHint(IEditorHintState hintState)
     {
         if (_ActiveHintPopup != null)
         {
             _ActiveHintPopup.RequestClose();
             _ActiveHintPopup = null;
         }
-        _ActiveHintPopup = new ArgumentHintPopup(this, a2)
+        _ActiveHintPopup = new ArgumentHintPopup(this, hintState)
         {
             IsOpen = true
         };
@@ -1845,9 +1845,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// told it is hidden and disposed before the new one is added. A null controller returns focus
     /// to the text area.
     /// </summary>
-    public void ShowContentAsOverlay(DefaultKind a2, IPresentableItem a3)
+    public void ShowContentAsOverlay(DefaultKind slot, IPresentableItem item)
     {
-        if (_TopRightOverlay?.Controller != a3)
+        if (_TopRightOverlay?.Controller != item)
         {
             if (_TopRightOverlay != null)
             {
@@ -1856,21 +1856,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 DisposeHelper.Dispose(ref _TopRightOverlay);
             }
 
-            var c = (a3?.PresentableControl) as FrameworkElement;
+            var c = (item?.PresentableControl) as FrameworkElement;
             if (c != null)
             {
-                _TopRightOverlay = new PresentableOverlay(this, a3, c, a2);
+                _TopRightOverlay = new PresentableOverlay(this, item, c, slot);
                 Children.Add(c);
-                a3.OnIsDisplayedChanged(true);
+                item.OnIsDisplayedChanged(true);
                 UpdateAutoHiddenScrollBars(_LastKnownPointerPositionForScrollBars);
 
             }
             InvalidateArrange();
         }
 
-        if (a3 == null)
+        if (item == null)
             _TextArea.FocusProgrammatically();
-        else if (a3 is IResizableOverlay q)
+        else if (item is IResizableOverlay q)
             q.RequestFocus(FocusRequestOptions.Initial);
     }
 
@@ -1882,25 +1882,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private PresentableOverlay _TopRightOverlay;
 
     /// <summary>
-    /// Replaces any previous overlay. a3 is a line number, looked up at column 0; when no line is
+    /// Replaces any previous overlay. lineNumber is a line number, looked up at column 0; when no line is
     /// found, no overlay is shown.
     /// </summary>
-    public void SetLineAttachedOverlay(IPresentableItem a2, int a3)
+    public void SetLineAttachedOverlay(IPresentableItem item, int lineNumber)
     {
         DisposeHelper.Dispose(ref _LineLinkedOverlay);
-        var element = (a2?.PresentableControl) as FrameworkElement;
+        var element = (item?.PresentableControl) as FrameworkElement;
         if (element != null)
         {
-            var line = _Document?.Presenter?.ToPosition(new SourceCoordinates(a3, 0)).Line;
+            var line = _Document?.Presenter?.ToPosition(new SourceCoordinates(lineNumber, 0)).Line;
             if (line != null)
-                _LineLinkedOverlay = new LineLinkedOverlay(this, a2, element, line);
+                _LineLinkedOverlay = new LineLinkedOverlay(this, item, element, line);
         }
         InvalidateEverything();
     }
 
-    internal void RequestLineClassChange(LineClassKind a2)
+    internal void RequestLineClassChange(LineClassKind kind)
     {
-        _Document.OnLayoutChanged((Severity)a2, 0);
+        _Document.OnLayoutChanged((Severity)kind, 0);
         _TextArea.FocusProgrammatically();
     }
 
@@ -1909,14 +1909,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         _TextArea.FocusProgrammatically();
     }
 
-    public void SynthesizeCharEvent(char a2)
+    public void SynthesizeCharEvent(char ch)
     {
-        _TextArea.SynthesizeCharEvent(a2);
+        _TextArea.SynthesizeCharEvent(ch);
     }
 
-    public double? GetLineBottom(IEditorLine a2)
+    public double? GetLineBottom(IEditorLine line)
     {
-        return _TextArea.GetLineBottom(a2);
+        return _TextArea.GetLineBottom(line);
     }
 
     public PortableKeyModifiers GetPortableKeyModifiers()
@@ -1991,19 +1991,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             drawingContext.DrawRectangle(_Editor.Background, null, Bounds);
         }
 
-        public void AddLinePresenter(LinePresenter a2, bool a3 = false)
+        public void AddLinePresenter(LinePresenter presenter, bool isAuxiliary = false)
         {
             // Inserted before the last child so that OverlayLayer remains last.
-            Children.Insert(Children.Count - 1, a2.InlinePresenter);
-            if (a3)
-                _AuxiliaryLines.Add(a2);
+            Children.Insert(Children.Count - 1, presenter.InlinePresenter);
+            if (isAuxiliary)
+                _AuxiliaryLines.Add(presenter);
             else
-                _OrderedLines.Add(a2);
+                _OrderedLines.Add(presenter);
         }
 
-        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out DisplayKind a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Point point, out DisplayKind kind)
         {
-            return TranslatePixelCoordinatesToPosition(new Vector(a2.X, a2.Y), out a3);
+            return TranslatePixelCoordinatesToPosition(new Vector(point.X, point.Y), out kind);
         }
 
         /// <summary>
@@ -2012,29 +2012,29 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// at 0–16 and 16–32, y 16 hits the first line. With no lines the result is an invalid
         /// position.
         /// </summary>
-        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out DisplayKind a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Vector point, out DisplayKind kind)
         {
             foreach (var line in _OrderedLines)
             {
-                if (!(line.InlinePresenter.RelativeY + line.Height < a2.Y) || line == _OrderedLines.LastOrDefault())
+                if (!(line.InlinePresenter.RelativeY + line.Height < point.Y) || line == _OrderedLines.LastOrDefault())
                 {
-                    double x = a2.X - line.InlinePresenter.RelativeX;
+                    double x = point.X - line.InlinePresenter.RelativeX;
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
-                    a3 = target.LastViewMode;
-                    IIndexedNode element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
+                    kind = target.LastViewMode;
+                    IIndexedNode element = target.LocatePrecedingTextElement(x, point.Y - line.InlinePresenter.RelativeY, out int offset);
                     return new TextPosition(target.Line, element, offset);
                 }
             }
-            a3 = DisplayKind.Default;
+            kind = DisplayKind.Default;
             return default;
         }
 
         /// <summary>
         /// Only lines presented in the last layout can be resolved.
         /// </summary>
-        public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
+        public Point? TranslateCoordinatesToPosition(SourceCoordinates coordinates)
         {
-            TextPosition position = _Editor.Document.Presenter.ToPosition(a2);
+            TextPosition position = _Editor.Document.Presenter.ToPosition(coordinates);
             if (position.Line == null)
                 return null;
             foreach (var line in _OrderedLines)
@@ -2058,11 +2058,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public IEditorLine LocateLineForPosition(int a2)
+        public IEditorLine LocateLineForPosition(int y)
         {
             foreach (var line in _OrderedLines)
             {
-                if (!(line.InlinePresenter.RelativeY + line.Height < a2) || line == _OrderedLines.LastOrDefault())
+                if (!(line.InlinePresenter.RelativeY + line.Height < y) || line == _OrderedLines.LastOrDefault())
                     return line.Line;
             }
             return null;
@@ -2076,42 +2076,42 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// <summary>
         /// Drops stale presenters, then sorts the rest by Y for hit testing.
         /// </summary>
-        internal void PostArrange(int a2)
+        internal void PostArrange(int generation)
         {
-            CleanupPresenters(_OrderedLines, a2);
+            CleanupPresenters(_OrderedLines, generation);
             if (_AuxiliaryLines.Count > 0)
-                CleanupPresenters(_AuxiliaryLines, a2);
+                CleanupPresenters(_AuxiliaryLines, generation);
             _OrderedLines.Sort((x, y) => x.InlinePresenter.RelativeY.CompareTo(y.InlinePresenter.RelativeY));
-            U1_SelectedLineHighlight.SetWrapIndex(a2);
-            U2_CustomTextHighlights.SetWrapIndex(a2);
-            U3_DebuggerHighlights.SetWrapIndex(a2);
-            U4_SelectionHighlights.SetWrapIndex(a2);
-            OverlayLayer.SetWrapIndex(a2);
+            U1_SelectedLineHighlight.SetWrapIndex(generation);
+            U2_CustomTextHighlights.SetWrapIndex(generation);
+            U3_DebuggerHighlights.SetWrapIndex(generation);
+            U4_SelectionHighlights.SetWrapIndex(generation);
+            OverlayLayer.SetWrapIndex(generation);
         }
 
-        private void CleanupPresenters(List<LinePresenter> a2, int a3)
+        private void CleanupPresenters(List<LinePresenter> lines, int generation)
         {
             // Stale presenters are collected first and removed afterwards, so the list is not
             // changed while it is iterated.
             var removedPresenters = new HashSet<Visual>();
-            foreach (var line in a2)
+            foreach (var line in lines)
             {
-                if (line.Generation != a3)
+                if (line.Generation != generation)
                 {
                     line.DetachFromLine();
                     removedPresenters.Add(line.InlinePresenter);
                 }
             }
-            a2.RemoveAll(l => removedPresenters.Contains(l.InlinePresenter));
+            lines.RemoveAll(l => removedPresenters.Contains(l.InlinePresenter));
             Children.RemoveAll(removedPresenters);
         }
 
-        public void OnCustomElementSourceDeleted(int a2)
+        public void OnCustomElementSourceDeleted(int index)
         {
             foreach (var line in _OrderedLines)
-                line.OnCustomElementSourceDeleted(a2);
+                line.OnCustomElementSourceDeleted(index);
             foreach (var line in _AuxiliaryLines)
-                line.OnCustomElementSourceDeleted(a2);
+                line.OnCustomElementSourceDeleted(index);
         }
 
         private ISessionBase Document => _Editor._Document;
@@ -2359,7 +2359,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.OnIsKeyboardFocusedChanged(e);
         }
 
-        internal void OnDocumentChanged(ISessionBase a2)
+        internal void OnDocumentChanged(ISessionBase newDocument)
         {
             _IsMouseDown = false;
         }
@@ -2378,21 +2378,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             Focus();
         }
 
-        internal void SynthesizeCharEvent(char a2)
+        internal void SynthesizeCharEvent(char ch)
         {
             // Backspace and tab are sent as key chords because text input drops control
             // characters.
-            if (a2 == '\b')
+            if (ch == '\b')
             {
                 DoHandlePortableKeyboardEvent(new KeyboardEventArgs.KeyChord(PortableKeyCode.Backspace, PortableKeyModifiers.None));
                 return;
             }
-            if (a2 == '\t')
+            if (ch == '\t')
             {
                 DoHandlePortableKeyboardEvent(new KeyboardEventArgs.KeyChord(PortableKeyCode.Tab, PortableKeyModifiers.None));
                 return;
             }
-            DoHandlePortableKeyboardEvent(new KeyboardEventArgs.TextInputEvent(new string(a2, 1)));
+            DoHandlePortableKeyboardEvent(new KeyboardEventArgs.TextInputEvent(new string(ch, 1)));
         }
 
         public bool ProcessSynthesizedEvent(KeyboardEventArgs e)
@@ -2464,11 +2464,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 drawingContext.DrawRectangle(_Editor._Theme.EditedLineFill, null, rect);
             }
 
-            public bool TryMove(Rect a2)
+            public bool TryMove(Rect rect)
             {
-                if (a2.Size != _Size)
+                if (rect.Size != _Size)
                     return false;
-                Offset = new Vector(a2.Left, a2.Top);
+                Offset = new Vector(rect.Left, rect.Top);
                 return true;
             }
 
@@ -2488,10 +2488,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Editor = editor;
         }
 
-        public void ScrollLines(ICommandExecutor a2, int a3)
+        public void ScrollLines(ICommandExecutor executor, int lineCount)
         {
-            // a3 counts lines.
-            _Editor.DoScrollAndUpdateBars(new Vector(0, a3));
+            // lineCount counts lines.
+            _Editor.DoScrollAndUpdateBars(new Vector(0, lineCount));
         }
     }
 
@@ -2587,28 +2587,28 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        public void AppendVerticalSegment(int a2, int a3)
+        public void AppendVerticalSegment(int start, int end)
         {
             // Merges touching segments: (0, 16) followed by (16, 32) becomes (0, 32).
-            if (VerticalSplitSegments.Count > 0 && VerticalSplitSegments.Last().End == a2)
+            if (VerticalSplitSegments.Count > 0 && VerticalSplitSegments.Last().End == start)
             {
-                VerticalSplitSegments[VerticalSplitSegments.Count - 1] = new Segment(VerticalSplitSegments[VerticalSplitSegments.Count - 1].Start, a3);
+                VerticalSplitSegments[VerticalSplitSegments.Count - 1] = new Segment(VerticalSplitSegments[VerticalSplitSegments.Count - 1].Start, end);
                 return;
             }
-            VerticalSplitSegments.Add(new Segment(a2, a3));
+            VerticalSplitSegments.Add(new Segment(start, end));
         }
 
         /// <summary>
         /// Equal summaries let UpdateSplitLines keep the existing presenter.
         /// </summary>
-        public bool IsMatch(SplitLineSummary a2)
+        public bool IsMatch(SplitLineSummary other)
         {
-            return a2 != null
-                && TotalWidth == a2.TotalWidth
-                && VerticalSplitterPosition == a2.VerticalSplitterPosition
-                && VerticalSplitterThickness == a2.VerticalSplitterThickness
-                && HorizontalSplitPositions.SequenceEqual(a2.HorizontalSplitPositions)
-                && VerticalSplitSegments.SequenceEqual(a2.VerticalSplitSegments);
+            return other != null
+                && TotalWidth == other.TotalWidth
+                && VerticalSplitterPosition == other.VerticalSplitterPosition
+                && VerticalSplitterThickness == other.VerticalSplitterThickness
+                && HorizontalSplitPositions.SequenceEqual(other.HorizontalSplitPositions)
+                && VerticalSplitSegments.SequenceEqual(other.VerticalSplitSegments);
         }
     }
 
@@ -2848,9 +2848,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return x;
         }
 
-        private void ArrangeElementOnLayer(IInlineElementLayout a2, LineLayoutPass a3, ArrangeSlot a4)
+        private void ArrangeElementOnLayer(IInlineElementLayout layout, LineLayoutPass pass, ArrangeSlot slot)
         {
-            a2.Presenter.ArrangeOnLayer(a3, a4);
+            layout.Presenter.ArrangeOnLayer(pass, slot);
         }
 
         /// <summary>
@@ -2873,26 +2873,26 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             InlinePresenter.SetWrapIndex(null);
         }
 
-        public IIndexedNode LocatePrecedingTextElement(double a2, double a3, out int a4)
+        public IIndexedNode LocatePrecedingTextElement(double x, double y, out int index)
         {
-            a4 = 0;
-            return _LastLayoutPass?.LocatePrecedingTextElement(a2, a3, out a4);
+            index = 0;
+            return _LastLayoutPass?.LocatePrecedingTextElement(x, y, out index);
         }
 
-        public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
+        public LinePosition StructuredPositionToPixels(IModelHolder holder, int column)
         {
-            return _LastLayoutPass?.StructuredPositionToPixels(a2, a3) ?? default;
+            return _LastLayoutPass?.StructuredPositionToPixels(holder, column) ?? default;
         }
 
         /// <summary>
-        /// Mirrors the removal of source a2. Later slots shift down by one and their Index is
+        /// Mirrors the removal of the source at index. Later slots shift down by one and their Index is
         /// updated, so slot i keeps matching source i.
         /// </summary>
-        public void OnCustomElementSourceDeleted(int a2)
+        public void OnCustomElementSourceDeleted(int index)
         {
-            if (_ExternalElements != null && a2 < _ExternalElements.Length)
+            if (_ExternalElements != null && index < _ExternalElements.Length)
             {
-                for (int i = a2; i < _ExternalElements.Length - 1; i++)
+                for (int i = index; i < _ExternalElements.Length - 1; i++)
                 {
                     _ExternalElements[i] = _ExternalElements[i + 1];
                     if (_ExternalElements[i] != null)
@@ -2906,9 +2906,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// In split view, a point outside this pane's active area belongs to the linked pane's
         /// presenter; without a link, this presenter is used.
         /// </summary>
-        public LinePresenter SubstituteAuxiliaryLine(double a2)
+        public LinePresenter SubstituteAuxiliaryLine(double x)
         {
-            if (_LastLayoutPass?.IsOutOfActiveArea(a2) != true)
+            if (_LastLayoutPass?.IsOutOfActiveArea(x) != true)
                 return this;
             return LinkedPresenter ?? this;
         }
@@ -3009,9 +3009,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     Element.Model = null;
             }
 
-            internal void OnInvalidatedExternally(ExternalInvalidationReason a2)
+            internal void OnInvalidatedExternally(ExternalInvalidationReason reason)
             {
-                _ExternalInvalidationReason = a2;
+                _ExternalInvalidationReason = reason;
                 DetachFromElement();
             }
         }
@@ -3106,9 +3106,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _CurrentAdvancedPass = ExpansionState.Expanded;
             }
 
-            private ILineLayoutElement CreateInlinePresenter(IModelHolder a2)
+            private ILineLayoutElement CreateInlinePresenter(IModelHolder holder)
             {
-                if (a2 is IStyledElement token)
+                if (holder is IStyledElement token)
                 {
                     Brush brush = _Line._Editor.DoComputeTokenBrush(token.Appearance) ?? _Line._Editor.Foreground;
                     var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.Name, out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.Name);
@@ -3119,17 +3119,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 // A spacer without its own width counts as 1.
-                if (a2 is IRangedSetting spacer)
+                if (holder is IRangedSetting spacer)
                     return new SpacerElement(_Line.InlinePresenter, spacer.Limit.GetValueOrDefault(1), _Line._Editor.GlyphFactory.SpaceWidth);
 
-                if (a2 is DecoratedElement decorated)
+                if (holder is DecoratedElement decorated)
                 {
                     Brush brush = _Line._Editor.DoComputeTokenBrush(decorated.GetTokenStyle()) ?? _Line._Editor.Foreground;
                     AppHost app = _Line._Editor._GUIServiceLocator.App ?? throw new Exception("Missing GUI service");
                     return new GeometryMarker(_Line.InlinePresenter, _Line.BaseHeight, brush, app, decorated.Tag, decorated.Shape, decorated.Label);
                 }
 
-                if (a2 is OverlayElement overlay)
+                if (holder is OverlayElement overlay)
                 {
                     Brush brush = _Line._Editor.Foreground;
                     IPresentable style = overlay.GetTokenStyle();
@@ -3138,7 +3138,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return new ElementLayer<DropDownArrow>(_Line._Editor._OverlayLayer, new DropDownArrow(overlay.GetArrowState(), brush), LayoutMode.Unset);
                 }
 
-                if (a2 is INodeWithLabel banner)
+                if (holder is INodeWithLabel banner)
                 {
                     Brush background = _Line._Editor.Background;
                     Brush foreground = _Line._Editor._Theme.CollapsibleRegionBannerText;
@@ -3156,9 +3156,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// A cached holder is reused only if it was built for the current theme generation and
             /// the same LinePresenter. Otherwise it is detached and rebuilt.
             /// </summary>
-            public void AddPresenterFromElement(IModelHolder a2)
+            public void AddPresenterFromElement(IModelHolder element)
             {
-                var holder = a2.Model as LineElementPresenterHolder;
+                var holder = element.Model as LineElementPresenterHolder;
                 if (holder != null && holder.ThemeGeneration != _Line._Editor._ThemeGeneration)
                 {
                     holder.OnInvalidatedExternally(ExternalInvalidationReason.ChangedTheme);
@@ -3172,11 +3172,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (holder == null)
                 {
-                    ILineLayoutElement presenter = CreateInlinePresenter(a2);
+                    ILineLayoutElement presenter = CreateInlinePresenter(element);
                     if (presenter == null)
                         return;
-                    holder = new LineElementPresenterHolder(_Line, a2, presenter, _Line._Editor._ThemeGeneration);
-                    a2.Model = holder;
+                    holder = new LineElementPresenterHolder(_Line, element, presenter, _Line._Editor._ThemeGeneration);
+                    element.Model = holder;
                 }
                 AddOrDetachIfBroken(holder);
             }
@@ -3186,22 +3186,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// back to them, are detached and not laid out. The rest are stamped with this pass's
             /// generation.
             /// </summary>
-            private void AddOrDetachIfBroken(PresenterHolderBase a2)
+            private void AddOrDetachIfBroken(PresenterHolderBase holder)
             {
-                if (a2?.EnsureIsAttachedToDestination() != true)
+                if (holder?.EnsureIsAttachedToDestination() != true)
                 {
-                    a2?.DetachFromElement();
+                    holder?.DetachFromElement();
                     return;
                 }
-                if (a2.IsBroken)
+                if (holder.IsBroken)
                 {
-                    a2.DetachFromElement();
+                    holder.DetachFromElement();
                     return;
                 }
-                if (_CurrentAdvancedPass > ExpansionState.Expanded && a2.Presenter.LayoutKind != LayoutMode.Stretch)
+                if (_CurrentAdvancedPass > ExpansionState.Expanded && holder.Presenter.LayoutKind != LayoutMode.Stretch)
                     throw new EditorException("Can only add over-entire-line elements once the inline elements have been positioned.");
-                a2.LastLayoutGeneration = Generation;
-                _Holders.Add(a2);
+                holder.LastLayoutGeneration = Generation;
+                _Holders.Add(holder);
             }
 
             /// <summary>
@@ -3229,14 +3229,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            public IIndexedNode LocatePrecedingTextElement(double a2, double a3, out int a4)
+            public IIndexedNode LocatePrecedingTextElement(double x, double y, out int index)
             {
                 ThrowIfInlineLayoutIncomplete();
-                a4 = 0;
+                index = 0;
                 LineElementPresenterHolder last = null;
                 int subLine = 0;
                 if (SubLines.SubLineCount > 1 && _Line.BaseHeight > 0)
-                    subLine = (int)(a3 - _Line.TopMargin) / _Line.BaseHeight;
+                    subLine = (int)(y - _Line.TopMargin) / _Line.BaseHeight;
 
                 foreach (var holder in _Holders.OfType<LineElementPresenterHolder>())
                 {
@@ -3245,18 +3245,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (!notInline && span != null)
                     {
                         last = holder;
-                        if (holder.SubLineIfWrapped >= subLine && !(holder.InlineX + holder.InlineWidth < a2))
+                        if (holder.SubLineIfWrapped >= subLine && !(holder.InlineX + holder.InlineWidth < x))
                         {
                             if (holder.Presenter is IColumnMetrics metrics)
-                                a4 = metrics.GetColumnIndex(a2 - holder.InlineX);
+                                index = metrics.GetColumnIndex(x - holder.InlineX);
                             else if (last?.Element is IIndexedNode lastSpan)
                             {
                                 // Without column metrics, the offset snaps to the nearer end of
                                 // the span: a point right of the middle gives the span's full
                                 // length.
                                 double middle = holder.InlineX + holder.InlineWidth / 2;
-                                if (a2 > middle)
-                                    a4 = lastSpan.Index;
+                                if (x > middle)
+                                    index = lastSpan.Index;
                             }
                             return span;
                         }
@@ -3264,9 +3264,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 if (last?.Element is IIndexedNode finalSpan)
-                    a4 = finalSpan.Index;
+                    index = finalSpan.Index;
                 else if (last?.Presenter is SpacerElement)
-                    a4 = 1;
+                    index = 1;
                 return last?.Element as IIndexedNode;
             }
 
@@ -3322,10 +3322,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private Vector _AccumulatedDelta;
         private Vector _LastAppliedPosition;
 
-        public void OnScrollOffsetApplied(Vector a2)
+        public void OnScrollOffsetApplied(Vector position)
         {
             _AccumulatedDelta = default;
-            _LastAppliedPosition = a2;
+            _LastAppliedPosition = position;
         }
 
         public void OnScrollingDeferred(Vector a2, Vector a3)
@@ -3336,11 +3336,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _AccumulatedDelta = a3 - a2;
         }
 
-        public void ApplyAccumulatedOffset(ref Vector a2)
+        public void ApplyAccumulatedOffset(ref Vector offset)
         {
-            if (a2 == _LastAppliedPosition)
+            if (offset == _LastAppliedPosition)
             {
-                a2 = a2 + _AccumulatedDelta;
+                offset = offset + _AccumulatedDelta;
                 return;
             }
             _AccumulatedDelta = default;
@@ -3359,9 +3359,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         internal IDisposable Analyze() => new Scope(this);
 
-        private void AddScopeDuration(double a2)
+        private void AddScopeDuration(double msec)
         {
-            _totalMsec += a2;
+            _totalMsec += msec;
             _scopeCount++;
         }
 
@@ -3416,7 +3416,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public IOutlineCursor View => _Editor._View;
         public bool HasLineLinkedOverlay => _Editor._LineLinkedOverlay != null;
 
-        public Brush TryGetBrushForTokenType(IPresentable a2) => _Editor.DoComputeTokenBrush(a2);
+        public Brush TryGetBrushForTokenType(IPresentable token) => _Editor.DoComputeTokenBrush(token);
 
         public void Dispose()
         {
@@ -3670,7 +3670,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return (int)(ActiveAreaEnd - ActiveAreaStart);
         }
 
-        public LayoutPassClip WithExtraClip(double a2, double a3) => new LayoutPassClip(TextAreaBounds, XScrollOffset, a2, a3);
+        public LayoutPassClip WithExtraClip(double activeAreaStart, double activeAreaEnd) => new LayoutPassClip(TextAreaBounds, XScrollOffset, activeAreaStart, activeAreaEnd);
     }
 
     /// <summary>
@@ -3721,7 +3721,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// when it would pass the monitor work area. Otherwise it opens one caret height lower: a
         /// caret at y 100 with height 16 gives 116.
         /// </summary>
-        protected Point ComputePosition(System.Windows.Size a2)
+        protected Point ComputePosition(System.Windows.Size popupSize)
         {
             double caretHeight = _Editor._Caret?.Height ?? 0;
             Point position;
@@ -3741,8 +3741,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 position = position.WithY(position.Y + hintChild.GetActualHeight() + 1);
 
             Rect? workArea = MonitorNative.GetWorkAreaForElement(PlacementTarget);
-            if (workArea.HasValue && PlacementTarget.PointToScreen(position).Y + caretHeight + a2.Height > workArea.Value.Height)
-                return new Point(position.X, position.Y - a2.Height);
+            if (workArea.HasValue && PlacementTarget.PointToScreen(position).Y + caretHeight + popupSize.Height > workArea.Value.Height)
+                return new Point(position.X, position.Y - popupSize.Height);
 
             return position + new Vector(0, caretHeight);
         }
@@ -3760,7 +3760,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             ((IPresentableItem)popup).RequestingClose += Popup_RequestingClose;
         }
 
-        private void Popup_RequestingClose(IPresentableItem a2, EventArgs a3)
+        private void Popup_RequestingClose(IPresentableItem sender, EventArgs e)
         {
             RequestClose();
         }
@@ -3883,10 +3883,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        private void ProcessTypedChar(KeyboardEventArgs a2, char a3)
+        private void ProcessTypedChar(KeyboardEventArgs e, char ch)
         {
-            if (_Controller.OnCharacterIntercepted(a3).IsLineBreak)
-                a2.SetHandled(true);
+            if (_Controller.OnCharacterIntercepted(ch).IsLineBreak)
+                e.SetHandled(true);
         }
 
         private void LogicalSelection_CaretMoved(object sender, ChangedEventArgs e)
