@@ -306,11 +306,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateArrange();
     }
 
-    public void RemoveEditorBar(IEdgeDockedControl a2)
+    public void RemoveEditorBar(IEdgeDockedControl bar)
     {
-        _Bars.Remove(a2);
-        Children.Remove(a2.Control);
-        if (a2 is ILayoutNodeWithDestination a && a.HostElement != null)
+        _Bars.Remove(bar);
+        Children.Remove(bar.Control);
+        if (bar is ILayoutNodeWithDestination a && a.HostElement != null)
         {
             RemoveCustomElementSource(a.HostElement);
             if (a.Target is IInlineLayoutHost b)
@@ -325,34 +325,34 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     public event EventHandler<KeyboardEventArgs> PreviewPortableKeyboardEvent;
 
-    private bool RaisePreviewPortableKeyboardEvent(KeyboardEventArgs a2)
+    private bool RaisePreviewPortableKeyboardEvent(KeyboardEventArgs e)
     {
-        PreviewPortableKeyboardEvent?.Invoke(this, a2);
-        return a2.IsHandled();
+        PreviewPortableKeyboardEvent?.Invoke(this, e);
+        return e.IsHandled();
     }
 
     /// <summary>
-    /// Returns false for points outside the text area. a4 is false on press and true on release. A
+    /// Returns false for points outside the text area. isRelease is false on press and true on release. A
     /// non-null document must implement IEditorSource for the cast below; a null document
     /// skips the call.
     /// </summary>
-    private bool RaiseClickedWithModifiers(PortableKeyModifiers a2, MouseEventArgs a3, bool a4)
+    private bool RaiseClickedWithModifiers(PortableKeyModifiers modifiers, MouseEventArgs mouseArgs, bool isRelease)
     {
-        Point e = a3.GetPosition(this);
+        Point e = mouseArgs.GetPosition(this);
         TextPosition k = PixelCoordinatesToVisualPosition(e);
         if (!k.IsValid)
             return false;
-        KeyCommandEventArgs args = new KeyCommandEventArgs(a2, k, a4);
+        KeyCommandEventArgs args = new KeyCommandEventArgs(modifiers, k, isRelease);
         ((IEditorSource)_Document)?.Editor?.HandleClickWithModifiers(args);
         if (!args.Handled)
             return false;
-        a3.Handled = true;
+        mouseArgs.Handled = true;
         return true;
     }
 
-    private void GoToVisualPosition(ICommandExecutor a2, TextPosition a3, DisplayKind a4, bool a5, bool a6)
+    private void GoToVisualPosition(ICommandExecutor executor, TextPosition position, DisplayKind kind, bool extendSelection, bool isDragging)
     {
-        _CommandTarget?.Selection.GoToVisualPosition(a2, a3, a4, a5, a6);
+        _CommandTarget?.Selection.GoToVisualPosition(executor, position, kind, extendSelection, isDragging);
     }
 
     /// <summary>
@@ -395,7 +395,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return new TerminalCoordinates((int)(a2.X / e), (int)(a2.Y / k));
     }
 
-    private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs a2)
+    private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs args)
     {
         // Without subscribers nothing is computed and the event stays unhandled.
         if (PreviewTerminalMouseEvent == null)
@@ -404,25 +404,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // LeftPressed and LeftReleased map to Left, RightPressed and RightReleased to Middle, and
         // MiddlePressed and MiddleReleased to Right. The second action of each pair passes true as
         // the last argument. Any other action raises nothing and returns false.
-        switch (a2.GetClickedButtonAction())
+        switch (args.GetClickedButtonAction())
         {
             case ClickedButtonAction.LeftPressed:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, false);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, false);
                 break;
             case ClickedButtonAction.LeftReleased:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
                 break;
             case ClickedButtonAction.RightPressed:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
                 break;
             case ClickedButtonAction.RightReleased:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
                 break;
             case ClickedButtonAction.MiddlePressed:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
                 break;
             case ClickedButtonAction.MiddleReleased:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
                 break;
             default:
                 e = null;
@@ -433,21 +433,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return e?.IsHandled() ?? false;
     }
 
-    private bool RaisePreviewTerminalMouseEvent(MouseEventArgs a2)
+    private bool RaisePreviewTerminalMouseEvent(MouseEventArgs args)
     {
         if (PreviewTerminalMouseEvent == null)
             return false;
-        var e = new TerminalMouseEventArgs.TerminalMoveEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), LastKnownKeyModifiers);
+        var e = new TerminalMouseEventArgs.TerminalMoveEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), LastKnownKeyModifiers);
         PreviewTerminalMouseEvent?.Invoke(this, e);
         return e.IsHandled();
     }
 
-    private bool RaisePreviewTerminalMouseEvent(PortableMouseWheelEventArgs a2)
+    private bool RaisePreviewTerminalMouseEvent(PortableMouseWheelEventArgs args)
     {
         if (PreviewTerminalMouseEvent == null)
             return false;
         // The vertical wheel delta is truncated to an int.
-        var e = new TerminalMouseEventArgs.TerminalWheelEventArgs(GetTerminalCoordinates(a2.GetPosition(_TextArea)), LastKnownKeyModifiers, (int)a2.Delta.Y);
+        var e = new TerminalMouseEventArgs.TerminalWheelEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), LastKnownKeyModifiers, (int)args.Delta.Y);
         PreviewTerminalMouseEvent?.Invoke(this, e);
         return e.IsHandled();
     }
@@ -536,10 +536,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         a3.IsHandled |= args.Handled;
     }
 
-    private void _VerticalScrollBar_FilterScrollBarAction(object a2, ScrollBarActionEventArgs a3)
+    private void _VerticalScrollBar_FilterScrollBarAction(object sender, ScrollBarActionEventArgs e)
     {
         if (_View?.Position is IListener listener)
-            NotifyScrollInvoked(listener, a3);
+            NotifyScrollInvoked(listener, e);
     }
 
     public bool UseCodeFont
@@ -573,17 +573,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Horizontal steps count in characters: 3 steps at an 8 px M width move 24 px.
     /// </summary>
-    private void HorizontalScrollBar_FilterScrollDelta(ref double a2)
+    private void HorizontalScrollBar_FilterScrollDelta(ref double delta)
     {
-        a2 = a2 * GlyphFactory.CapitalMWidth;
+        delta = delta * GlyphFactory.CapitalMWidth;
     }
 
     /// <summary>
     /// Vertical steps are multiplied by _VerticalScrollingSpeed, so one step moves 3 lines.
     /// </summary>
-    private void _VerticalScrollBar_FilterScrollDelta(ref double a2)
+    private void _VerticalScrollBar_FilterScrollDelta(ref double delta)
     {
-        a2 = a2 * _VerticalScrollingSpeed;
+        delta = delta * _VerticalScrollingSpeed;
     }
 
     private double _VerticalScrollingSpeed = 3;
@@ -593,28 +593,28 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// sits in the line-attached overlay. Terminal reporting gets the first claim, and only wheel
     /// input over the text area scrolls.
     /// </summary>
-    private void HandlePreviewMouseWheel(object a2, PortableMouseWheelEventArgs a3)
+    private void HandlePreviewMouseWheel(object sender, PortableMouseWheelEventArgs args)
     {
         try
         {
-            if (a3.OriginalSource is DependencyObject e && !WpfTreeHelper.GetVisualAncestors(e).Any(gv => ReferenceEquals(gv, this)))
+            if (args.OriginalSource is DependencyObject e && !WpfTreeHelper.GetVisualAncestors(e).Any(gv => ReferenceEquals(gv, this)))
                 return;
 
             if (_LineLinkedOverlay != null)
             {
-                if (a3.OriginalSource is DependencyObject k && WpfTreeHelper.GetVisualAncestors(k).Contains(_LineLinkedOverlay))
+                if (args.OriginalSource is DependencyObject k && WpfTreeHelper.GetVisualAncestors(k).Contains(_LineLinkedOverlay))
                     return;
             }
 
-            Point @as = a3.GetPosition(this);
-            if (RaisePreviewTerminalMouseEvent(a3))
+            Point @as = args.GetPosition(this);
+            if (RaisePreviewTerminalMouseEvent(args))
                 return;
 
             if (_LastKnownTextAreaClip.Contains(@as))
             {
                 // Deltas are negated, so a positive wheel delta lowers the offset.
-                double at = -a3.Delta.X;
-                double aw = -a3.Delta.Y;
+                double at = -args.Delta.X;
+                double aw = -args.Delta.Y;
                 HorizontalScrollBar_FilterScrollDelta(ref at);
                 _VerticalScrollBar_FilterScrollDelta(ref aw);
                 DoScrollAndUpdateBars(new Vector(at, aw));
@@ -627,17 +627,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void OnScrollBarScrolled(object a2, ScrollValueEventArgs a3)
+    private void OnScrollBarScrolled(object sender, ScrollValueEventArgs e)
     {
         try
         {
-            if (a2 == _VerticalScrollBar)
+            if (sender == _VerticalScrollBar)
             {
-                ScrollOffset = new Vector(ScrollOffset.X, a3.NewValue);
+                ScrollOffset = new Vector(ScrollOffset.X, e.NewValue);
             }
             else
             {
-                ScrollOffset = new Vector(a3.NewValue, ScrollOffset.Y);
+                ScrollOffset = new Vector(e.NewValue, ScrollOffset.Y);
             }
         }
         catch (Exception k) when (CatchExceptions)
@@ -651,11 +651,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Throws during layout because each pass copies this list into arrays indexed in step with
     /// every line's external slots.
     /// </summary>
-    public void AddCustomElementSource(ILayoutPassProvider a2)
+    public void AddCustomElementSource(ILayoutPassProvider source)
     {
         if (_LayoutInProgress > 0)
             throw new InvalidOperationException("Cannot add custom element sources while the a layout is active");
-        _ElementSources.Add(a2);
+        _ElementSources.Add(source);
         InvalidateLayout();
     }
 
@@ -675,7 +675,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Each tick toggles visibility.
     /// </summary>
-    private void CaretTimer_Tick(object a2, EventArgs a3)
+    private void CaretTimer_Tick(object sender, EventArgs e)
     {
         if (_Caret == null)
             return;
@@ -692,22 +692,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateArrange();
     }
 
-    protected override void OnPropertyChanged(PortablePropertyChangedEventArgs a2)
+    protected override void OnPropertyChanged(PortablePropertyChangedEventArgs e)
     {
-        base.OnPropertyChanged(a2);
+        base.OnPropertyChanged(e);
         try
         {
-            if (a2.IsPropertyChanged(FontSizeProperty)
-                || a2.IsPropertyChanged(FontFamilyProperty)
-                || a2.IsPropertyChanged(FontStyleProperty)
-                || a2.IsPropertyChanged(FontWeightProperty)
-                || a2.IsPropertyChanged(FontStretchProperty))
+            if (e.IsPropertyChanged(FontSizeProperty)
+                || e.IsPropertyChanged(FontFamilyProperty)
+                || e.IsPropertyChanged(FontStyleProperty)
+                || e.IsPropertyChanged(FontWeightProperty)
+                || e.IsPropertyChanged(FontStretchProperty))
             {
                 // Dropped so that the next GlyphFactory access measures with the new font.
                 _GlyphFactory = null;
                 InvalidateLayout();
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && a2.NewValue is bool k)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool k)
             {
                 _MeasureFPS = k;
                 // The FPS rate is counted from this moment.
@@ -715,11 +715,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _LayoutGeneration = 0;
                 InvalidateLayout();
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
             {
-                OnDocumentChanged(a2.NewValue as ISessionBase);
+                OnDocumentChanged(e.NewValue as ISessionBase);
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && a2.NewValue is bool at)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool at)
             {
                 if (at && _LineNumberBar == null)
                 {
@@ -732,18 +732,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     _LineNumberBar = null;
                 }
             }
-            else if (a2.IsPropertyChanged(BackgroundProperty))
+            else if (e.IsPropertyChanged(BackgroundProperty))
             {
                 if (_HorizontalScrollbarTray is HorizontalScrollBarTray tray)
                 {
                     tray.Background = Background;
                 }
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)TokenColorsProperty))
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)TokenColorsProperty))
             {
-                _TokenColors = (ColorSourceBase)a2.NewValue;
+                _TokenColors = (ColorSourceBase)e.NewValue;
             }
-            else if (a2.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && a2.NewValue is Thickness cm)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness cm)
             {
                 // BoxBounds holds margins as Width = left, Height = top, X = right and Y = bottom.
                 // MeasureBarMargins, ArrangeBars and PresentableOverlay.Rearrange use the same
@@ -751,7 +751,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _Padding = new BoxBounds { Height = cm.Top, Y = cm.Bottom, Width = cm.Left, X = cm.Right };
             }
 
-            if (a2.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && a2.NewValue is bool isReceiver)
+            if (e.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && e.NewValue is bool isReceiver)
             {
                 ApplyAutoFocusReceiver(isReceiver);
             }
@@ -763,9 +763,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void ApplyAutoFocusReceiver(bool a2)
+    private void ApplyAutoFocusReceiver(bool isReceiver)
     {
-        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, a2 ? AdvancedFocusRole.FocusTarget : AdvancedFocusRole.None);
+        AdvancedFocusManager.SetAdvancedFocusRole(_TextArea, isReceiver ? AdvancedFocusRole.FocusTarget : AdvancedFocusRole.None);
     }
 
     public bool MinimizeWidth { get; set; }
@@ -774,31 +774,31 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// MinimizeWidth asks for zero width, and for MinHeight when height is unlimited. A single-line
     /// editor asks for exactly one line height.
     /// </summary>
-    protected override System.Windows.Size MeasureOverride(System.Windows.Size a2)
+    protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
     {
         System.Windows.Size e;
         if (MinimizeWidth)
         {
-            if (double.IsInfinity(a2.Height))
+            if (double.IsInfinity(availableSize.Height))
             {
                 e = new System.Windows.Size(0, MinHeight);
             }
             else
             {
-                e = new System.Windows.Size(0, a2.Height);
+                e = new System.Windows.Size(0, availableSize.Height);
             }
         }
         else if (IsSingleLine)
         {
-            e = new System.Windows.Size(a2.Width, GlyphFactory.LineHeight);
+            e = new System.Windows.Size(availableSize.Width, GlyphFactory.LineHeight);
         }
         else
         {
-            e = base.MeasureOverride(a2);
+            e = base.MeasureOverride(availableSize);
         }
 
         // The line-attached overlay is measured with the full available size on every measure.
-        _LineLinkedOverlay?.Measure(a2);
+        _LineLinkedOverlay?.Measure(availableSize);
         return e;
     }
 
@@ -812,18 +812,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// node are disposed even when the new document is null. The scroll bar reloads from the new
     /// view on the next arrange.
     /// </summary>
-    private void OnDocumentChanged(ISessionBase a2)
+    private void OnDocumentChanged(ISessionBase newDocument)
     {
-        if (ReferenceEquals(a2, _Document))
+        if (ReferenceEquals(newDocument, _Document))
             return;
         if (_Document != null)
         {
             _Document.ViewChanged -= _Document_VisualStateChanged;
             DisposeHelper.Dispose(ref _CommandTargetRegistration);
         }
-        _Document = a2;
+        _Document = newDocument;
         _ScrollBarUpdatePending = true;
-        _View = a2?.Presenter;
+        _View = newDocument?.Presenter;
         _TextArea.OnDocumentChanged(_Document);
         DisposeHelper.Dispose(ref _ThemeHandle);
         DisposeHelper.Dispose(ref _KeyboardShortcutSink);
@@ -892,10 +892,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    private void _Document_VisualStateChanged(object a2, OptionsEventArgs a3)
+    private void _Document_VisualStateChanged(object sender, OptionsEventArgs args)
     {
         var caretTracker = _HorizontalScrollbarTray as HorizontalScrollBarTray;
-        if (a3 is OptionsEventArgs.OptionFlags)
+        if (args is OptionsEventArgs.OptionFlags)
         {
             // Restarts blinking so the caret shows solid right after it moves.
             if (IsKeyboardFocusWithin)
@@ -923,7 +923,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
         }
-        if (a3 is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
+        if (args is OptionsEventArgs.SimpleFlagsEventArgs && caretTracker != null)
         {
             caretTracker.Model.ApplyLineCounts(_Document.GetStyle());
         }
@@ -931,17 +931,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         // Checked in priority order. An edit recenters only when the caret is off screen, a reset
         // always recenters, and a selection change keeps the caret's row. A plain position change
         // keeps the row only if the caret was visible in the last pass.
-        if (a3.HasFlag(AccessRights.TextChanged | AccessRights.DimensionsModified))
+        if (args.HasFlag(AccessRights.TextChanged | AccessRights.DimensionsModified))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.RecenterIfNotVisible;
-        else if (a3.HasFlag(AccessRights.ContentChanged))
+        else if (args.HasFlag(AccessRights.ContentChanged))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.ForceRecenter;
-        else if (a3.HasFlag(AccessRights.Copy))
+        else if (args.HasFlag(AccessRights.Copy))
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
-        else if (a3.HasFlag(AccessRights.Edit) && _CaretIsWithinViewport)
+        else if (args.HasFlag(AccessRights.Edit) && _CaretIsWithinViewport)
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
 
         // Scroll-to-end runs in the next arrange unless a caret scroll takes over.
-        if (a3.HasFlag(AccessRights.AutoScroll | AccessRights.ScrolledToEnd | AccessRights.MultiLineSelectionChanged))
+        if (args.HasFlag(AccessRights.AutoScroll | AccessRights.ScrolledToEnd | AccessRights.MultiLineSelectionChanged))
             _ScrollToEndPending = true;
         InvalidateLayout();
     }
@@ -1027,14 +1027,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Adds any deferred fraction first so that repeated small steps add up.
     /// </summary>
-    private void DoScrollAndUpdateBars(Vector a2)
+    private void DoScrollAndUpdateBars(Vector delta)
     {
         var r = ScrollOffset;
         _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref r);
 
         if (_View?.Position is IListener v)
         {
-            var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, a2.Y);
+            var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, delta.Y);
             NotifyScrollInvoked(v, sa);
             // When the scroll target consumes the vertical step, only the bar is resynced, and any
             // horizontal part continues on its own.
@@ -1042,21 +1042,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 if (_VerticalScrollBar != null)
                     _VerticalScrollBar.Value = v.Zoom;
-                if (a2.X == 0)
+                if (delta.X == 0)
                     return;
                 else
-                    a2 = new Vector(a2.X, 0);
+                    delta = new Vector(delta.X, 0);
             }
         }
 
         // X is clamped to [0, bar maximum] and Y to [0, document height in lines].
-        var DesiredHorizontalOffset = r.X + a2.X;
+        var DesiredHorizontalOffset = r.X + delta.X;
         if (DesiredHorizontalOffset < 0)
             DesiredHorizontalOffset = 0;
         else if (_HorizontalScrollbarTray != null && DesiredHorizontalOffset > _HorizontalScrollbarTray.ScrollBar.MaxValue)
             DesiredHorizontalOffset = _HorizontalScrollbarTray.ScrollBar.MaxValue;
 
-        double e = r.Y + a2.Y;
+        double e = r.Y + delta.Y;
         if (e < 0)
             e = 0;
         else if (e > _LogicalDocumentHeight)
@@ -1081,12 +1081,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Auto-hidden scroll bars are measured but add no margin, so they sit over the text.
     /// </summary>
-    private BoxBounds MeasureBarMargins(System.Windows.Size a2)
+    private BoxBounds MeasureBarMargins(System.Windows.Size size)
     {
         BoxBounds e = _Padding;
         foreach (IEdgeDockedControl k in OrderedBars)
         {
-            k.Control.Measure(a2);
+            k.Control.Measure(size);
             if (AutoHideVScrollBar && k == _VerticalScrollBar)
                 continue;
             if (AutoHideHScrollBar && k == _HorizontalScrollbarTray)
@@ -1132,9 +1132,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    public void SetTooltipDelay(int? a2)
+    public void SetTooltipDelay(int? delay)
     {
-        _TooltipManager?.SetShowDelay(a2);
+        _TooltipManager?.SetShowDelay(delay);
     }
 
     public event EventHandler<TooltipRequestedEventArgs> ProvideTooltipContent;
@@ -1144,11 +1144,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// IPositionedAdornment and contains the pointer, together with the line at the pointer's
     /// height. Inside the text area, it goes to ProvideTooltipContent. Errors are ignored.
     /// </summary>
-    private void _TooltipManager_ProvideTooltipContent(object a2, TooltipRequestedEventArgs a3)
+    private void _TooltipManager_ProvideTooltipContent(object sender, TooltipRequestedEventArgs e)
     {
         try
         {
-            var relativeToUs = a3.MouseArgs.GetPosition(this);
+            var relativeToUs = e.MouseArgs.GetPosition(this);
             if (!_LastKnownTextAreaClip.Contains(relativeToUs))
             {
                 foreach (var bar in _Bars.OfType<IPositionedAdornment>())
@@ -1157,14 +1157,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     var size = bar.Control.GetRenderSize();
                     if (relativeToControl.X >= 0 && relativeToControl.X <= size.Width && relativeToControl.Y >= 0 && relativeToControl.Y <= size.Height)
                     {
-                        var line = _TextArea.LocateLineForPosition((int)a3.MouseArgs.GetPosition(_TextArea).Y);
-                        bar.Arrange(a3, line);
+                        var line = _TextArea.LocateLineForPosition((int)e.MouseArgs.GetPosition(_TextArea).Y);
+                        bar.Arrange(e, line);
                         return;
                     }
                 }
             }
             else
-                ProvideTooltipContent?.Invoke(this, a3);
+                ProvideTooltipContent?.Invoke(this, e);
         }
         catch { }
     }
@@ -1181,7 +1181,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    protected virtual void OnTextAreaResized(System.Windows.Size a2) { }
+    protected virtual void OnTextAreaResized(System.Windows.Size newSize) { }
 
     Point _LastKnownPointerPositionForScrollBars;
     private System.Windows.Size _TextAreaSize;
@@ -1191,12 +1191,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// at int.MaxValue before the first arrange, so auto-hidden bars start hidden. The vertical bar
     /// also stays visible while a top-right overlay is shown.
     /// </summary>
-    private void UpdateAutoHiddenScrollBars(Point a2)
+    private void UpdateAutoHiddenScrollBars(Point pointerPosition)
     {
-        _LastKnownPointerPositionForScrollBars = a2;
+        _LastKnownPointerPositionForScrollBars = pointerPosition;
         if (AutoHideVScrollBar)
         {
-            _VerticalScrollBar?.SetVisibility(a2.X >= _RightAutoHideBarTrigger || _TopRightOverlay != null);
+            _VerticalScrollBar?.SetVisibility(pointerPosition.X >= _RightAutoHideBarTrigger || _TopRightOverlay != null);
         }
         else
         {
@@ -1204,7 +1204,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
 
         if (AutoHideHScrollBar && _HorizontalScrollbarTray != null) {
-            _HorizontalScrollbarTray.ShouldShow = !HideHorizontalScrollBar && a2.Y >= _BottomAutoHideBarTrigger;
+            _HorizontalScrollbarTray.ShouldShow = !HideHorizontalScrollBar && pointerPosition.Y >= _BottomAutoHideBarTrigger;
         } else {
             _HorizontalScrollbarTray.ShouldShow = !HideHorizontalScrollBar;
         }
@@ -1249,13 +1249,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// _LayoutGeneration. PostArrange at the end keeps only presenters stamped by the last pass, so
     /// lines laid out only by an earlier pass of this arrange are dropped.
     /// </summary>
-    protected override System.Windows.Size ArrangeOverride(System.Windows.Size a2)
+    protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
     {
         try
         {
             // A zero-height arrange runs no layout pass. It leaves pending scroll requests in
             // place and keeps the existing line presenters.
-            if (a2.Height == 0)
+            if (finalSize.Height == 0)
                 return new System.Windows.Size(0, 0);
 
             // While this counter is above zero, element sources cannot be added or removed; the
@@ -1268,13 +1268,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (_HorizontalScrollbarTray != null)
                     _HorizontalScrollbarTray.ScrollBar.Height = WpfTreeHelper.ScrollBarHeight;
 
-                BoxBounds f = MeasureBarMargins(a2);
-                ArrangeBars(a2);
+                BoxBounds f = MeasureBarMargins(finalSize);
+                ArrangeBars(finalSize);
 
                 // The text area starts after the left and top margins, which are the Width and
                 // Height fields of the bar margins.
-                Rect at = new Rect(f.Width, f.Height, Math.Max(0, a2.Width - f.Right),
-                    Math.Max(0, a2.Height - f.Bottom));
+                Rect at = new Rect(f.Width, f.Height, Math.Max(0, finalSize.Width - f.Right),
+                    Math.Max(0, finalSize.Height - f.Bottom));
                 _LastKnownTextAreaClip = at;
 
                 // Text area and overlay layer are arranged over the whole control and then clipped
@@ -1282,8 +1282,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // coordinates, and points taken relative to _TextArea need no further translation.
                 _TextArea.Clip = _OverlayLayer.Clip = new RectangleGeometry(at);
 
-                _TextArea.Arrange(new Rect(0, 0, a2.Width, a2.Height));
-                _OverlayLayer.Arrange(new Rect(0, 0, a2.Width, a2.Height));
+                _TextArea.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
+                _OverlayLayer.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
                 TextAreaSize = at.Size;
                 // Vertical scroll values are in lines, not pixels; the view supplies the maximum.
                 _LogicalDocumentHeight = _View?.Position?.Offset ?? 0;
@@ -1292,7 +1292,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The viewport is measured in lines. For example, 416 px of height minus a 16
                     // px bottom margin, at a 16 px line height, gives 25 lines.
-                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (a2.Height - f.Bottom) / GlyphFactory.LineHeight;
+                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (finalSize.Height - f.Bottom) / GlyphFactory.LineHeight;
                     // After a document change the bar takes both maximum and value from the new
                     // view once.
                     if (_ScrollBarUpdatePending)
@@ -1406,7 +1406,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         if (_ScrollToEndPending && lineRenderingCollection.HasMoreLinesToRender)
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null);
 
-                        ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas. (Issue 1330)
+                        ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas.
                         else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetActualHeight() * ScrollToEndProportion)
                             lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null, true);
                     }
@@ -1557,16 +1557,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // pushed left by the bar's width so it stays clear of the bar.
                     if (AutoHideVScrollBar && _VerticalScrollBar != null)
                         mm.X += _VerticalScrollBar.DesiredSize.Width;
-                    _TopRightOverlay.Rearrange(a2, mm);
+                    _TopRightOverlay.Rearrange(finalSize, mm);
                 }
-                return a2;
+                return finalSize;
             }
         }
         catch (Exception du) when (CatchExceptions)
         {
             if (_Document != null)
                 EditorServices.ReportPluginException((ISystematicHolder)_Document, du, "failed to update the text editor");
-            return a2;
+            return finalSize;
         }
         finally
         {
@@ -1603,9 +1603,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return lineRenderingCollection;
     }
 
-    public bool ProcessSynthesizedEvent(KeyboardEventArgs a2)
+    public bool ProcessSynthesizedEvent(KeyboardEventArgs e)
     {
-        return _TextArea.ProcessSynthesizedEvent(a2);
+        return _TextArea.ProcessSynthesizedEvent(e);
     }
 
     /// <summary>
@@ -1670,14 +1670,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
     FrameworkElement IPopupHost.HostElement => this;
 
-    protected override void OnRender(DrawingContext a2)
+    protected override void OnRender(DrawingContext drawingContext)
     {
-        base.OnRender(a2);
+        base.OnRender(drawingContext);
         //Make sure editor displays native background outside the render regions
 
         if (_Padding.Bottom > 0 || _Padding.Right > 0)
         {
-            a2.DrawRectangle(Background, null, new Rect(0, 0, this.GetActualWidth(), this.GetActualHeight()));
+            drawingContext.DrawRectangle(Background, null, new Rect(0, 0, this.GetActualWidth(), this.GetActualHeight()));
         }
     }
 
@@ -1686,41 +1686,41 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// bottom bars. Sizes are rounded to whole pixels. Auto-hidden scroll bars are placed but take
     /// no margin.
     /// </summary>
-    private BoxBounds ArrangeBars(System.Windows.Size a2)
+    private BoxBounds ArrangeBars(System.Windows.Size size)
     {
         BoxBounds e = _Padding;
         // A 500 px width, for example, puts the vertical trigger at x 480.
-        _BottomAutoHideBarTrigger = (int)(a2.Height - 20);
-        _RightAutoHideBarTrigger = (int)(a2.Width - 20);
+        _BottomAutoHideBarTrigger = (int)(size.Height - 20);
+        _RightAutoHideBarTrigger = (int)(size.Width - 20);
         foreach (IEdgeDockedControl k in OrderedBars)
         {
             if (k.Edge == PortableDirection.Left)
             {
                 int @as = (int)Math.Round(k.Control.DesiredSize.Width);
-                int at = (int)Math.Max(0, a2.Height - e.Height - e.Y);
+                int at = (int)Math.Max(0, size.Height - e.Height - e.Y);
                 k.Control.Arrange(new Rect(e.Width, e.Height, @as, at));
                 e.Width += @as;
             }
             else if (k.Edge == PortableDirection.Right)
             {
                 int aw = (int)Math.Round(k.Control.DesiredSize.Width);
-                int by = (int)Math.Max(0, a2.Height - e.Height - e.Y);
-                k.Control.Arrange(new Rect(a2.Width - e.X - aw, e.Height, aw, by));
+                int by = (int)Math.Max(0, size.Height - e.Height - e.Y);
+                k.Control.Arrange(new Rect(size.Width - e.X - aw, e.Height, aw, by));
                 if (k != _VerticalScrollBar || !AutoHideVScrollBar)
                     e.X += aw;
             }
             else if (k.Edge == PortableDirection.Top)
             {
                 int cm = (int)Math.Round(k.Control.DesiredSize.Height);
-                int indentMargin = (int)Math.Max(0, a2.Width - e.Width - e.X);
+                int indentMargin = (int)Math.Max(0, size.Width - e.Width - e.X);
                 k.Control.Arrange(new Rect(e.Width, e.Height, indentMargin, cm));
                 e.Height += cm;
             }
             else if (k.Edge == PortableDirection.Bottom)
             {
                 int en = (int)Math.Round(k.Control.DesiredSize.Height);
-                int gv = (int)Math.Max(0, a2.Width - e.Width - e.X);
-                k.Control.Arrange(new Rect(e.Width, a2.Height - e.Y - en, gv, en));
+                int gv = (int)Math.Max(0, size.Width - e.Width - e.X);
+                k.Control.Arrange(new Rect(e.Width, size.Height - e.Y - en, gv, en));
                 if (k != _HorizontalScrollbarTray || !AutoHideHScrollBar)
                     e.Y += en;
             }
@@ -1731,9 +1731,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// A resize keeps the caret's row unless another scroll request is already pending.
     /// </summary>
-    protected override void OnRenderSizeChanged(SizeChangedInfo a2)
+    protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
     {
-        base.OnRenderSizeChanged(a2);
+        base.OnRenderSizeChanged(sizeInfo);
         if (_PendingScrollIntoViewAction == ScrollIntoViewAction.None)
             _PendingScrollIntoViewAction = ScrollIntoViewAction.OffsetPreserving;
         InvalidateLayout();
@@ -1742,20 +1742,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Points outside the text area give an invalid position.
     /// </summary>
-    public TextPosition PixelCoordinatesToVisualPosition(Point a2)
+    public TextPosition PixelCoordinatesToVisualPosition(Point point)
     {
-        if (!_LastKnownTextAreaClip.Contains(a2))
+        if (!_LastKnownTextAreaClip.Contains(point))
             return default;
         DisplayKind md;
-        return _TextArea.TranslatePixelCoordinatesToPosition(this.TranslatePointNullable(a2, _TextArea).GetValueOrDefault(), out md);
+        return _TextArea.TranslatePixelCoordinatesToPosition(this.TranslatePointNullable(point, _TextArea).GetValueOrDefault(), out md);
     }
 
-    public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
+    public Point? TranslateCoordinatesToPosition(SourceCoordinates coordinates)
     {
-        return _TextArea.TranslateCoordinatesToPosition(a2);
+        return _TextArea.TranslateCoordinatesToPosition(coordinates);
     }
 
-    public void AttachPopup(Popup a2)
+    public void AttachPopup(Popup popup)
     {
 
     }
@@ -1767,20 +1767,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Only one generic popup is shown at a time; the previous one is closed first.
     /// </summary>
-    public void ShowContentAsPopup(PopupContent a2, SourceCoordinates? a3 = null)
+    public void ShowContentAsPopup(PopupContent content, SourceCoordinates? coordinates = null)
     {
         if (_GenericInteractivePopup != null)
         {
             _GenericInteractivePopup.RequestClose();
             _GenericInteractivePopup = null;
         }
-        _GenericInteractivePopup = new InteractivePopup(this, a2, a3);
-        if (a2 != null)
-            ((IPresentableItem)a2).OnIsDisplayedChanged(true);
+        _GenericInteractivePopup = new InteractivePopup(this, content, coordinates);
+        if (content != null)
+            ((IPresentableItem)content).OnIsDisplayedChanged(true);
         _GenericInteractivePopup.IsOpen = true;
     }
 
-    public void ShowCompletionPopup(AnchorSource a2)
+    public void ShowCompletionPopup(AnchorSource anchor)
     {
         // Opening completion closes any generic popup. Completion is shown only for ISession4
         // documents.
@@ -1797,7 +1797,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _ActiveCompletionPopup.RequestClose();
                 _ActiveCompletionPopup = null;
             }
-            _ActiveCompletionPopup = new CompletionPopup(this, a2.Source, a2.Anchor, m)
+            _ActiveCompletionPopup = new CompletionPopup(this, anchor.Source, anchor.Anchor, m)
             {
                 IsOpen = true
             };
@@ -1807,19 +1807,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// <summary>
     /// Copies family and style from the nearest Control ancestor; size is not copied.
     /// </summary>
-    public void CopyParentFontTo(FrameworkElement a2)
+    public void CopyParentFontTo(FrameworkElement element)
     {
-        if (a2 == null)
+        if (element == null)
             return;
         var parent = WpfTreeHelper.GetVisualAncestors(this).OfType<Control>().FirstOrDefault();
         if (parent != null)
         {
-            if (a2 is Control ctl)
+            if (element is Control ctl)
             {
                 ctl.FontFamily = parent.FontFamily;
                 ctl.FontStyle = parent.FontStyle;
             }
-            else if (a2 is PortableSimpleControl sctl)
+            else if (element is PortableSimpleControl sctl)
             {
                 sctl.FontFamily = parent.FontFamily;
                 sctl.FontStyle = parent.FontStyle;
@@ -1827,14 +1827,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
     }
 
-    public void ShowArgumentHint(IEditorHintState a2)
+    public void ShowArgumentHint(IEditorHintState hintState)
     {
         if (_ActiveHintPopup != null)
         {
             _ActiveHintPopup.RequestClose();
             _ActiveHintPopup = null;
         }
-        _ActiveHintPopup = new ArgumentHintPopup(this, a2)
+        _ActiveHintPopup = new ArgumentHintPopup(this, hintState)
         {
             IsOpen = true
         };
@@ -1845,9 +1845,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// told it is hidden and disposed before the new one is added. A null controller returns focus
     /// to the text area.
     /// </summary>
-    public void ShowContentAsOverlay(DefaultKind a2, IPresentableItem a3)
+    public void ShowContentAsOverlay(DefaultKind slot, IPresentableItem item)
     {
-        if (_TopRightOverlay?.Controller != a3)
+        if (_TopRightOverlay?.Controller != item)
         {
             if (_TopRightOverlay != null)
             {
@@ -1856,21 +1856,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 DisposeHelper.Dispose(ref _TopRightOverlay);
             }
 
-            var c = (a3?.PresentableControl) as FrameworkElement;
+            var c = (item?.PresentableControl) as FrameworkElement;
             if (c != null)
             {
-                _TopRightOverlay = new PresentableOverlay(this, a3, c, a2);
+                _TopRightOverlay = new PresentableOverlay(this, item, c, slot);
                 Children.Add(c);
-                a3.OnIsDisplayedChanged(true);
+                item.OnIsDisplayedChanged(true);
                 UpdateAutoHiddenScrollBars(_LastKnownPointerPositionForScrollBars);
 
             }
             InvalidateArrange();
         }
 
-        if (a3 == null)
+        if (item == null)
             _TextArea.FocusProgrammatically();
-        else if (a3 is IResizableOverlay q)
+        else if (item is IResizableOverlay q)
             q.RequestFocus(FocusRequestOptions.Initial);
     }
 
@@ -1882,25 +1882,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private PresentableOverlay _TopRightOverlay;
 
     /// <summary>
-    /// Replaces any previous overlay. a3 is a line number, looked up at column 0; when no line is
+    /// Replaces any previous overlay. lineNumber is a line number, looked up at column 0; when no line is
     /// found, no overlay is shown.
     /// </summary>
-    public void SetLineAttachedOverlay(IPresentableItem a2, int a3)
+    public void SetLineAttachedOverlay(IPresentableItem item, int lineNumber)
     {
         DisposeHelper.Dispose(ref _LineLinkedOverlay);
-        var element = (a2?.PresentableControl) as FrameworkElement;
+        var element = (item?.PresentableControl) as FrameworkElement;
         if (element != null)
         {
-            var line = _Document?.Presenter?.ToPosition(new SourceCoordinates(a3, 0)).Line;
+            var line = _Document?.Presenter?.ToPosition(new SourceCoordinates(lineNumber, 0)).Line;
             if (line != null)
-                _LineLinkedOverlay = new LineLinkedOverlay(this, a2, element, line);
+                _LineLinkedOverlay = new LineLinkedOverlay(this, item, element, line);
         }
         InvalidateEverything();
     }
 
-    internal void RequestLineClassChange(LineClassKind a2)
+    internal void RequestLineClassChange(LineClassKind kind)
     {
-        _Document.OnLayoutChanged((Severity)a2, 0);
+        _Document.OnLayoutChanged((Severity)kind, 0);
         _TextArea.FocusProgrammatically();
     }
 
@@ -1909,14 +1909,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         _TextArea.FocusProgrammatically();
     }
 
-    public void SynthesizeCharEvent(char a2)
+    public void SynthesizeCharEvent(char ch)
     {
-        _TextArea.SynthesizeCharEvent(a2);
+        _TextArea.SynthesizeCharEvent(ch);
     }
 
-    public double? GetLineBottom(IEditorLine a2)
+    public double? GetLineBottom(IEditorLine line)
     {
-        return _TextArea.GetLineBottom(a2);
+        return _TextArea.GetLineBottom(line);
     }
 
     public PortableKeyModifiers GetPortableKeyModifiers()
@@ -1959,9 +1959,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private readonly List<LinePresenter> _OrderedLines = new List<LinePresenter>();
         private readonly List<LinePresenter> _AuxiliaryLines = new List<LinePresenter>();
 
-        public TextArea(AdvancedEditorPresenter a2)
+        public TextArea(AdvancedEditorPresenter editor)
         {
-            _Editor = a2;
+            _Editor = editor;
             _ScrollTimer = CreateDisabledTimer(_Editor._Theme.AutoScrollInterval, AutoScrollTimer_Tick);
             Children.Add(U1_SelectedLineHighlight = new AttachedVisualHost());
             Children.Add(U2_CustomTextHighlights = new AttachedVisualHost());
@@ -1980,30 +1980,30 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _AuxiliaryLines.Clear();
         }
 
-        private void AutoScrollTimer_Tick(object a2, EventArgs a3)
+        private void AutoScrollTimer_Tick(object sender, EventArgs e)
         {
             _Editor.DoScrollAndUpdateBars(new Vector(0, AutoScrollDelta));
         }
 
-        protected override void OnRender(DrawingContext a2)
+        protected override void OnRender(DrawingContext drawingContext)
         {
-            base.OnRender(a2);
-            a2.DrawRectangle(_Editor.Background, null, Bounds);
+            base.OnRender(drawingContext);
+            drawingContext.DrawRectangle(_Editor.Background, null, Bounds);
         }
 
-        public void AddLinePresenter(LinePresenter a2, bool a3 = false)
+        public void AddLinePresenter(LinePresenter presenter, bool isAuxiliary = false)
         {
             // Inserted before the last child so that OverlayLayer remains last.
-            Children.Insert(Children.Count - 1, a2.InlinePresenter);
-            if (a3)
-                _AuxiliaryLines.Add(a2);
+            Children.Insert(Children.Count - 1, presenter.InlinePresenter);
+            if (isAuxiliary)
+                _AuxiliaryLines.Add(presenter);
             else
-                _OrderedLines.Add(a2);
+                _OrderedLines.Add(presenter);
         }
 
-        public TextPosition TranslatePixelCoordinatesToPosition(Point a2, out DisplayKind a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Point point, out DisplayKind kind)
         {
-            return TranslatePixelCoordinatesToPosition(new Vector(a2.X, a2.Y), out a3);
+            return TranslatePixelCoordinatesToPosition(new Vector(point.X, point.Y), out kind);
         }
 
         /// <summary>
@@ -2012,29 +2012,29 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// at 0–16 and 16–32, y 16 hits the first line. With no lines the result is an invalid
         /// position.
         /// </summary>
-        public TextPosition TranslatePixelCoordinatesToPosition(Vector a2, out DisplayKind a3)
+        public TextPosition TranslatePixelCoordinatesToPosition(Vector point, out DisplayKind kind)
         {
             foreach (var line in _OrderedLines)
             {
-                if (!(line.InlinePresenter.RelativeY + line.Height < a2.Y) || line == _OrderedLines.LastOrDefault())
+                if (!(line.InlinePresenter.RelativeY + line.Height < point.Y) || line == _OrderedLines.LastOrDefault())
                 {
-                    double x = a2.X - line.InlinePresenter.RelativeX;
+                    double x = point.X - line.InlinePresenter.RelativeX;
                     LinePresenter target = line.SubstituteAuxiliaryLine(x);
-                    a3 = target.LastViewMode;
-                    IIndexedNode element = target.LocatePrecedingTextElement(x, a2.Y - line.InlinePresenter.RelativeY, out int offset);
+                    kind = target.LastViewMode;
+                    IIndexedNode element = target.LocatePrecedingTextElement(x, point.Y - line.InlinePresenter.RelativeY, out int offset);
                     return new TextPosition(target.Line, element, offset);
                 }
             }
-            a3 = DisplayKind.Default;
+            kind = DisplayKind.Default;
             return default;
         }
 
         /// <summary>
         /// Only lines presented in the last layout can be resolved.
         /// </summary>
-        public Point? TranslateCoordinatesToPosition(SourceCoordinates a2)
+        public Point? TranslateCoordinatesToPosition(SourceCoordinates coordinates)
         {
-            TextPosition position = _Editor.Document.Presenter.ToPosition(a2);
+            TextPosition position = _Editor.Document.Presenter.ToPosition(coordinates);
             if (position.Line == null)
                 return null;
             foreach (var line in _OrderedLines)
@@ -2058,60 +2058,60 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public IEditorLine LocateLineForPosition(int a2)
+        public IEditorLine LocateLineForPosition(int y)
         {
             foreach (var line in _OrderedLines)
             {
-                if (!(line.InlinePresenter.RelativeY + line.Height < a2) || line == _OrderedLines.LastOrDefault())
+                if (!(line.InlinePresenter.RelativeY + line.Height < y) || line == _OrderedLines.LastOrDefault())
                     return line.Line;
             }
             return null;
         }
 
-        protected override System.Windows.Size ArrangeOverride(System.Windows.Size a2)
+        protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-            return base.ArrangeOverride(a2);
+            return base.ArrangeOverride(finalSize);
         }
 
         /// <summary>
         /// Drops stale presenters, then sorts the rest by Y for hit testing.
         /// </summary>
-        internal void PostArrange(int a2)
+        internal void PostArrange(int generation)
         {
-            CleanupPresenters(_OrderedLines, a2);
+            CleanupPresenters(_OrderedLines, generation);
             if (_AuxiliaryLines.Count > 0)
-                CleanupPresenters(_AuxiliaryLines, a2);
+                CleanupPresenters(_AuxiliaryLines, generation);
             _OrderedLines.Sort((x, y) => x.InlinePresenter.RelativeY.CompareTo(y.InlinePresenter.RelativeY));
-            U1_SelectedLineHighlight.SetWrapIndex(a2);
-            U2_CustomTextHighlights.SetWrapIndex(a2);
-            U3_DebuggerHighlights.SetWrapIndex(a2);
-            U4_SelectionHighlights.SetWrapIndex(a2);
-            OverlayLayer.SetWrapIndex(a2);
+            U1_SelectedLineHighlight.SetWrapIndex(generation);
+            U2_CustomTextHighlights.SetWrapIndex(generation);
+            U3_DebuggerHighlights.SetWrapIndex(generation);
+            U4_SelectionHighlights.SetWrapIndex(generation);
+            OverlayLayer.SetWrapIndex(generation);
         }
 
-        private void CleanupPresenters(List<LinePresenter> a2, int a3)
+        private void CleanupPresenters(List<LinePresenter> lines, int generation)
         {
             // Stale presenters are collected first and removed afterwards, so the list is not
             // changed while it is iterated.
             var removedPresenters = new HashSet<Visual>();
-            foreach (var line in a2)
+            foreach (var line in lines)
             {
-                if (line.Generation != a3)
+                if (line.Generation != generation)
                 {
                     line.DetachFromLine();
                     removedPresenters.Add(line.InlinePresenter);
                 }
             }
-            a2.RemoveAll(l => removedPresenters.Contains(l.InlinePresenter));
+            lines.RemoveAll(l => removedPresenters.Contains(l.InlinePresenter));
             Children.RemoveAll(removedPresenters);
         }
 
-        public void OnCustomElementSourceDeleted(int a2)
+        public void OnCustomElementSourceDeleted(int index)
         {
             foreach (var line in _OrderedLines)
-                line.OnCustomElementSourceDeleted(a2);
+                line.OnCustomElementSourceDeleted(index);
             foreach (var line in _AuxiliaryLines)
-                line.OnCustomElementSourceDeleted(a2);
+                line.OnCustomElementSourceDeleted(index);
         }
 
         private ISessionBase Document => _Editor._Document;
@@ -2123,19 +2123,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// OnMouseMove. Terminal reporting gets the first claim. Any other press over a non-empty
         /// selection leaves the selection as it is.
         /// </summary>
-        protected override void OnMouseDown(MouseButtonEventArgs a2)
+        protected override void OnMouseDown(MouseButtonEventArgs e)
         {
-            base.OnMouseDown(a2);
+            base.OnMouseDown(e);
             try
             {
-                bool isLeftPress = a2.GetClickedButtonAction() == ClickedButtonAction.LeftPressed;
+                bool isLeftPress = e.GetClickedButtonAction() == ClickedButtonAction.LeftPressed;
                 if (isLeftPress)
                     Focus();
-                if (_Editor.RaisePreviewTerminalMouseEvent(a2))
+                if (_Editor.RaisePreviewTerminalMouseEvent(e))
                     return;
                 if (Document == null)
                     return;
-                if (isLeftPress && LastKnownKeyModifiers != PortableKeyModifiers.None && _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, a2, false))
+                if (isLeftPress && LastKnownKeyModifiers != PortableKeyModifiers.None && _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, e, false))
                     return;
                 if (!isLeftPress)
                 {
@@ -2144,22 +2144,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         return;
                 }
 
-                if (a2.ClickCount == 2 & isLeftPress)
+                if (e.ClickCount == 2 & isLeftPress)
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(e.GetPosition(this), out DisplayKind mode);
                     _Editor._CommandTarget?.Selection.SelectCurrentWordEx(CurrentSelectionContext, position, _Editor._EnableTerminalCaretSemantics);
                     _Editor.AutoCopySelectionIfEnabled();
                 }
                 else
                 {
-                    TextPosition position = TranslatePixelCoordinatesToPosition(a2.GetPosition(this), out DisplayKind mode);
+                    TextPosition position = TranslatePixelCoordinatesToPosition(e.GetPosition(this), out DisplayKind mode);
                     _Editor.GoToVisualPosition(CurrentSelectionContext, position, mode, IsSelectionModifierActive, _Editor._EnableTerminalCaretSemantics);
                 }
 
                 if (isLeftPress)
                 {
                     _IsMouseDown = true;
-                    a2.SetMouseCapture(this, true);
+                    e.SetMouseCapture(this, true);
                 }
             }
             catch (Exception ex) when (_Editor.CatchExceptions)
@@ -2169,21 +2169,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnPortableKeyboardEvent(KeyboardEventArgs a2)
+        protected override void OnPortableKeyboardEvent(KeyboardEventArgs e)
         {
             // Popups subscribe here and can consume keys before the editor sees them.
-            if (_Editor.RaisePreviewPortableKeyboardEvent(a2))
+            if (_Editor.RaisePreviewPortableKeyboardEvent(e))
                 return;
-            DoHandlePortableKeyboardEvent(a2);
+            DoHandlePortableKeyboardEvent(e);
         }
 
-        private void DoHandlePortableKeyboardEvent(KeyboardEventArgs a2)
+        private void DoHandlePortableKeyboardEvent(KeyboardEventArgs e)
         {
             try
             {
                 using (new SelectionUpdater(this))
                 {
-                    var chord = a2 as KeyboardEventArgs.KeyChord;
+                    var chord = e as KeyboardEventArgs.KeyChord;
                     // A plain Enter becomes the text input "\n". When a shortcut map exists, every
                     // other chord goes only to that map and never reaches KeyboardHandler.
                     if (chord != null && chord.Key == PortableKeyCode.Enter && chord.Modifiers == PortableKeyModifiers.None)
@@ -2194,10 +2194,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     else if (_Editor._KeyboardShortcutSink != null && chord != null)
                     {
                         if (_Editor._KeyboardShortcutSink?.ProcessShortcut(chord.WithoutLeftRight()) ?? false)
-                            a2.SetHandled(true);
+                            e.SetHandled(true);
                     }
                     else
-                        HandleKeyEvent(a2);
+                        HandleKeyEvent(e);
                 }
             }
             catch (Exception ex) when (_Editor.CatchExceptions)
@@ -2211,17 +2211,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private bool IsSelectionModifierActive => (LastKnownKeyModifiers & PortableKeyModifiers.Shift) != 0;
 
-        private void HandleKeyEvent(KeyboardEventArgs a2)
+        private void HandleKeyEvent(KeyboardEventArgs e)
         {
             IEditableDocument target = _Editor._CommandTarget;
             if (target == null)
                 return;
-            if (a2 is KeyboardEventArgs.KeyChord chord)
+            if (e is KeyboardEventArgs.KeyChord chord)
             {
                 if (KeyboardHandler.TryHandleKey(chord.WithoutLeftRight(), target))
                     chord.SetHandled(true);
             }
-            else if (a2 is KeyboardEventArgs.TextInputEvent input)
+            else if (e is KeyboardEventArgs.TextInputEvent input)
             {
                 // A carriage return becomes "\n". Text starting with a control character is
                 // dropped, yet the event is still marked handled.
@@ -2269,24 +2269,24 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnMouseUp(MouseButtonEventArgs a2)
+        protected override void OnMouseUp(MouseButtonEventArgs e)
         {
-            base.OnMouseUp(a2);
-            if (_Editor.RaisePreviewTerminalMouseEvent(a2))
+            base.OnMouseUp(e);
+            if (_Editor.RaisePreviewTerminalMouseEvent(e))
                 return;
             // Only the LeftReleased action ends a drag here.
-            if (Document == null || a2.GetClickedButtonAction() != ClickedButtonAction.LeftReleased)
+            if (Document == null || e.GetClickedButtonAction() != ClickedButtonAction.LeftReleased)
                 return;
-            ProcessMouseUp(a2);
+            ProcessMouseUp(e);
         }
 
-        private void ProcessMouseUp(MouseEventArgs a2)
+        private void ProcessMouseUp(MouseEventArgs e)
         {
             try
             {
                 _IsMouseDown = false;
                 _ScrollTimer.IsEnabled = false;
-                a2.SetMouseCapture(this, false);
+                e.SetMouseCapture(this, false);
                 // If auto-scroll was active, the selection ends at a text-area corner: top-left
                 // when scrolling up, bottom-right when scrolling down.
                 if (AutoScrollDelta != 0)
@@ -2298,9 +2298,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 AutoScrollDelta = 0;
                 // A release detected in OnMouseMove is not a button event, so it raises no
                 // modified click.
-                bool isLeftRelease = a2 is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.LeftReleased;
+                bool isLeftRelease = e is MouseButtonEventArgs buttonArgs && buttonArgs.GetClickedButtonAction() == ClickedButtonAction.LeftReleased;
                 if (isLeftRelease && LastKnownKeyModifiers != PortableKeyModifiers.None)
-                    _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, a2, true);
+                    _Editor.RaiseClickedWithModifiers(LastKnownKeyModifiers, e, true);
             }
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
@@ -2309,25 +2309,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnMouseMove(MouseEventArgs a2)
+        protected override void OnMouseMove(MouseEventArgs e)
         {
-            base.OnMouseMove(a2);
+            base.OnMouseMove(e);
             try
             {
                 // Updated before terminal reporting can consume the move, so auto-hidden bars
                 // react either way.
-                _Editor.UpdateAutoHiddenScrollBars(a2.GetPosition(_Editor));
-                if (_Editor.RaisePreviewTerminalMouseEvent(a2))
+                _Editor.UpdateAutoHiddenScrollBars(e.GetPosition(_Editor));
+                if (_Editor.RaisePreviewTerminalMouseEvent(e))
                     return;
                 if (_IsMouseDown)
                 {
                     // A release missed while capture was held is handled as a mouse-up.
-                    if (!a2.IsLeftButtonDown(this))
+                    if (!e.IsLeftButtonDown(this))
                     {
-                        ProcessMouseUp(a2);
+                        ProcessMouseUp(e);
                         return;
                     }
-                    Point point = a2.GetPosition(this);
+                    Point point = e.GetPosition(this);
                     TextPosition position = TranslatePixelCoordinatesToPosition(point, out DisplayKind mode);
                     LinePresenter line = position.Line?.Attributes as LinePresenter;
                     // Auto-scrolls up when the pointer is above the line it maps to. It scrolls
@@ -2352,14 +2352,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        protected override void OnIsKeyboardFocusedChanged(EventArgs a2)
+        protected override void OnIsKeyboardFocusedChanged(EventArgs e)
         {
             // Caret visibility and blinking follow keyboard focus.
             _Editor.DisplayCaret = _Editor._CaretTimer.IsEnabled = IsKeyboardFocused;
-            base.OnIsKeyboardFocusedChanged(a2);
+            base.OnIsKeyboardFocusedChanged(e);
         }
 
-        internal void OnDocumentChanged(ISessionBase a2)
+        internal void OnDocumentChanged(ISessionBase newDocument)
         {
             _IsMouseDown = false;
         }
@@ -2378,27 +2378,27 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             Focus();
         }
 
-        internal void SynthesizeCharEvent(char a2)
+        internal void SynthesizeCharEvent(char ch)
         {
             // Backspace and tab are sent as key chords because text input drops control
             // characters.
-            if (a2 == '\b')
+            if (ch == '\b')
             {
                 DoHandlePortableKeyboardEvent(new KeyboardEventArgs.KeyChord(PortableKeyCode.Backspace, PortableKeyModifiers.None));
                 return;
             }
-            if (a2 == '\t')
+            if (ch == '\t')
             {
                 DoHandlePortableKeyboardEvent(new KeyboardEventArgs.KeyChord(PortableKeyCode.Tab, PortableKeyModifiers.None));
                 return;
             }
-            DoHandlePortableKeyboardEvent(new KeyboardEventArgs.TextInputEvent(new string(a2, 1)));
+            DoHandlePortableKeyboardEvent(new KeyboardEventArgs.TextInputEvent(new string(ch, 1)));
         }
 
-        public bool ProcessSynthesizedEvent(KeyboardEventArgs a2)
+        public bool ProcessSynthesizedEvent(KeyboardEventArgs e)
         {
-            DoHandlePortableKeyboardEvent(a2);
-            return a2.IsHandled();
+            DoHandlePortableKeyboardEvent(e);
+            return e.IsHandled();
         }
 
         /// <summary>
@@ -2410,10 +2410,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private TextArea _TextArea;
             private bool _WasOverwriteMode;
 
-            public SelectionUpdater(TextArea a2)
+            public SelectionUpdater(TextArea textArea)
             {
-                _TextArea = a2;
-                _WasOverwriteMode = a2._Editor._CommandTarget?.Editing.IsOverwriteMode ?? false;
+                _TextArea = textArea;
+                _WasOverwriteMode = textArea._Editor._CommandTarget?.Editing.IsOverwriteMode ?? false;
             }
 
             public void Dispose()
@@ -2438,19 +2438,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private readonly bool _ExtendRect;
             private System.Windows.Size _Size;
 
-            public SelectedLineHighlightPresenter(ChildVisualContainer a2, AdvancedEditorPresenter a3, Rect a4, bool a5, bool a6 = false)
+            public SelectedLineHighlightPresenter(ChildVisualContainer container, AdvancedEditorPresenter editor, Rect rect, bool isFrame, bool extendRect = false)
             {
-                _Container = a2;
-                _Editor = a3;
-                _IsFrame = a5;
-                _ExtendRect = a6;
+                _Container = container;
+                _Editor = editor;
+                _IsFrame = isFrame;
+                _ExtendRect = extendRect;
                 // The size is fixed, and TryMove refuses any other size.
-                _Size = a4.Size;
+                _Size = rect.Size;
                 _Container.ChildVisuals.Add(this);
-                TryMove(a4);
+                TryMove(rect);
             }
 
-            public override void Render(DrawingContext a2)
+            public override void Render(DrawingContext drawingContext)
             {
                 Rect rect = new Rect(new Point(0, 0), _Size);
                 // Grows 1 px on each side to cover where the border would be.
@@ -2458,17 +2458,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     rect = new Rect(-1, -1, _Size.Width + 2, _Size.Height + 2);
                 if (_IsFrame)
                 {
-                    a2.DrawRectangle(null, new Pen(_Editor.PortableTheme.EditedLineBorder, 1), rect);
+                    drawingContext.DrawRectangle(null, new Pen(_Editor.PortableTheme.EditedLineBorder, 1), rect);
                     return;
                 }
-                a2.DrawRectangle(_Editor._Theme.EditedLineFill, null, rect);
+                drawingContext.DrawRectangle(_Editor._Theme.EditedLineFill, null, rect);
             }
 
-            public bool TryMove(Rect a2)
+            public bool TryMove(Rect rect)
             {
-                if (a2.Size != _Size)
+                if (rect.Size != _Size)
                     return false;
-                Offset = new Vector(a2.Left, a2.Top);
+                Offset = new Vector(rect.Left, rect.Top);
                 return true;
             }
 
@@ -2483,22 +2483,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         private AdvancedEditorPresenter _Editor;
 
-        public ViewCommandsImpl(AdvancedEditorPresenter a2)
+        public ViewCommandsImpl(AdvancedEditorPresenter editor)
         {
-            _Editor = a2;
+            _Editor = editor;
         }
 
-        public void ScrollLines(ICommandExecutor a2, int a3)
+        public void ScrollLines(ICommandExecutor executor, int lineCount)
         {
-            // a3 counts lines.
-            _Editor.DoScrollAndUpdateBars(new Vector(0, a3));
+            // lineCount counts lines.
+            _Editor.DoScrollAndUpdateBars(new Vector(0, lineCount));
         }
     }
 
     private class SystematicEditorObject : TextViewBase
     {
-        public SystematicEditorObject(ICommandSource a2)
-            : base(a2)
+        public SystematicEditorObject(ICommandSource source)
+            : base(source)
         {
         }
     }
@@ -2537,10 +2537,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public readonly Brush Brush;
         public readonly int Generation;
 
-        public BrushCache(Brush a2, int a3)
+        public BrushCache(Brush brush, int generation)
         {
-            Brush = a2;
-            Generation = a3;
+            Brush = brush;
+            Generation = generation;
         }
     }
 
@@ -2550,20 +2550,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public readonly double Width;
         public readonly double Height;
 
-        public CaretPresenter(AdvancedEditorPresenter a2, double a3, double a4)
+        public CaretPresenter(AdvancedEditorPresenter editor, double width, double height)
         {
-            _Editor = a2;
-            Width = a3;
-            Height = a4;
+            _Editor = editor;
+            Width = width;
+            Height = height;
         }
 
         public Brush LastUsedBrush { get; private set; }
 
-        public override void Render(DrawingContext a2)
+        public override void Render(DrawingContext drawingContext)
         {
             // Remembered so that ArrangeOverride rebuilds the caret when Foreground changes.
             LastUsedBrush = _Editor.Foreground;
-            a2.DrawRectangle(LastUsedBrush, null, new Rect(0, 0, Width, Height));
+            drawingContext.DrawRectangle(LastUsedBrush, null, new Rect(0, 0, Width, Height));
         }
     }
 
@@ -2580,35 +2580,35 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public int Start;
             public int End;
 
-            public Segment(int a2, int a3)
+            public Segment(int start, int end)
             {
-                Start = a2;
-                End = a3;
+                Start = start;
+                End = end;
             }
         }
 
-        public void AppendVerticalSegment(int a2, int a3)
+        public void AppendVerticalSegment(int start, int end)
         {
             // Merges touching segments: (0, 16) followed by (16, 32) becomes (0, 32).
-            if (VerticalSplitSegments.Count > 0 && VerticalSplitSegments.Last().End == a2)
+            if (VerticalSplitSegments.Count > 0 && VerticalSplitSegments.Last().End == start)
             {
-                VerticalSplitSegments[VerticalSplitSegments.Count - 1] = new Segment(VerticalSplitSegments[VerticalSplitSegments.Count - 1].Start, a3);
+                VerticalSplitSegments[VerticalSplitSegments.Count - 1] = new Segment(VerticalSplitSegments[VerticalSplitSegments.Count - 1].Start, end);
                 return;
             }
-            VerticalSplitSegments.Add(new Segment(a2, a3));
+            VerticalSplitSegments.Add(new Segment(start, end));
         }
 
         /// <summary>
         /// Equal summaries let UpdateSplitLines keep the existing presenter.
         /// </summary>
-        public bool IsMatch(SplitLineSummary a2)
+        public bool IsMatch(SplitLineSummary other)
         {
-            return a2 != null
-                && TotalWidth == a2.TotalWidth
-                && VerticalSplitterPosition == a2.VerticalSplitterPosition
-                && VerticalSplitterThickness == a2.VerticalSplitterThickness
-                && HorizontalSplitPositions.SequenceEqual(a2.HorizontalSplitPositions)
-                && VerticalSplitSegments.SequenceEqual(a2.VerticalSplitSegments);
+            return other != null
+                && TotalWidth == other.TotalWidth
+                && VerticalSplitterPosition == other.VerticalSplitterPosition
+                && VerticalSplitterThickness == other.VerticalSplitterThickness
+                && HorizontalSplitPositions.SequenceEqual(other.HorizontalSplitPositions)
+                && VerticalSplitSegments.SequenceEqual(other.VerticalSplitSegments);
         }
     }
 
@@ -2617,18 +2617,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public readonly SplitLineSummary Lines;
         private AdvancedEditorTheme _Theme;
 
-        public SplitLinePresenter(AdvancedEditorTheme a2, SplitLineSummary a3)
+        public SplitLinePresenter(AdvancedEditorTheme theme, SplitLineSummary lines)
         {
-            _Theme = a2;
-            Lines = a3;
+            _Theme = theme;
+            Lines = lines;
         }
 
-        public override void Render(DrawingContext a2)
+        public override void Render(DrawingContext drawingContext)
         {
             Pen pen = new Pen(_Theme.VerticalSplitterColor, _Theme.VerticalSplitterThickness);
             // The half-pixel offset centers the line on a pixel column.
             foreach (var segment in Lines.VerticalSplitSegments)
-                a2.DrawLine(pen, new Point(Lines.VerticalSplitterPosition + 0.5, segment.Start), new Point(Lines.VerticalSplitterPosition + 0.5, segment.End));
+                drawingContext.DrawLine(pen, new Point(Lines.VerticalSplitterPosition + 0.5, segment.Start), new Point(Lines.VerticalSplitterPosition + 0.5, segment.End));
         }
     }
 
@@ -2686,9 +2686,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         private AdvancedEditorPresenter _AdvancedEditorPresenter;
 
-        public Rebuilder(AdvancedEditorPresenter a2)
+        public Rebuilder(AdvancedEditorPresenter editor)
         {
-            _AdvancedEditorPresenter = a2;
+            _AdvancedEditorPresenter = editor;
         }
 
         public void InvalidateEditorLayout()
@@ -2716,11 +2716,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public int BaseHeight => _Editor.GlyphFactory.LineHeight;
         public IEditorLayoutInvalidator Rebuilder => _Editor._Rebuilder;
 
-        public LinePresenter(AdvancedEditorPresenter a2, IEditorLine a3)
+        public LinePresenter(AdvancedEditorPresenter editor, IEditorLine line)
         {
             InlinePresenter = new LineContentPresenter();
-            _Editor = a2;
-            Line = a3;
+            _Editor = editor;
+            Line = line;
         }
 
         public override string ToString()
@@ -2848,9 +2848,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return x;
         }
 
-        private void ArrangeElementOnLayer(IInlineElementLayout a2, LineLayoutPass a3, ArrangeSlot a4)
+        private void ArrangeElementOnLayer(IInlineElementLayout layout, LineLayoutPass pass, ArrangeSlot slot)
         {
-            a2.Presenter.ArrangeOnLayer(a3, a4);
+            layout.Presenter.ArrangeOnLayer(pass, slot);
         }
 
         /// <summary>
@@ -2873,26 +2873,26 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             InlinePresenter.SetWrapIndex(null);
         }
 
-        public IIndexedNode LocatePrecedingTextElement(double a2, double a3, out int a4)
+        public IIndexedNode LocatePrecedingTextElement(double x, double y, out int index)
         {
-            a4 = 0;
-            return _LastLayoutPass?.LocatePrecedingTextElement(a2, a3, out a4);
+            index = 0;
+            return _LastLayoutPass?.LocatePrecedingTextElement(x, y, out index);
         }
 
-        public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
+        public LinePosition StructuredPositionToPixels(IModelHolder holder, int column)
         {
-            return _LastLayoutPass?.StructuredPositionToPixels(a2, a3) ?? default;
+            return _LastLayoutPass?.StructuredPositionToPixels(holder, column) ?? default;
         }
 
         /// <summary>
-        /// Mirrors the removal of source a2. Later slots shift down by one and their Index is
+        /// Mirrors the removal of the source at index. Later slots shift down by one and their Index is
         /// updated, so slot i keeps matching source i.
         /// </summary>
-        public void OnCustomElementSourceDeleted(int a2)
+        public void OnCustomElementSourceDeleted(int index)
         {
-            if (_ExternalElements != null && a2 < _ExternalElements.Length)
+            if (_ExternalElements != null && index < _ExternalElements.Length)
             {
-                for (int i = a2; i < _ExternalElements.Length - 1; i++)
+                for (int i = index; i < _ExternalElements.Length - 1; i++)
                 {
                     _ExternalElements[i] = _ExternalElements[i + 1];
                     if (_ExternalElements[i] != null)
@@ -2906,9 +2906,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// In split view, a point outside this pane's active area belongs to the linked pane's
         /// presenter; without a link, this presenter is used.
         /// </summary>
-        public LinePresenter SubstituteAuxiliaryLine(double a2)
+        public LinePresenter SubstituteAuxiliaryLine(double x)
         {
-            if (_LastLayoutPass?.IsOutOfActiveArea(a2) != true)
+            if (_LastLayoutPass?.IsOutOfActiveArea(x) != true)
                 return this;
             return LinkedPresenter ?? this;
         }
@@ -2962,9 +2962,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public int InlineX { get; set; } = -1;
             public int InlineWidth { get; set; } = -1;
 
-            public PresenterHolderBase(ILineLayoutElement a2)
+            public PresenterHolderBase(ILineLayoutElement presenter)
             {
-                Presenter = a2;
+                Presenter = presenter;
             }
 
             public ILineLayoutElement Presenter { get; }
@@ -2995,12 +2995,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public override bool IsBroken => Element.Model != this;
 
-            public LineElementPresenterHolder(LinePresenter a2, IModelHolder a3, ILineLayoutElement a4, int a5)
-                : base(a4)
+            public LineElementPresenterHolder(LinePresenter owningLinePresenter, IModelHolder element, ILineLayoutElement presenter, int themeGeneration)
+                : base(presenter)
             {
-                OwningLinePresenter = a2;
-                Element = a3;
-                ThemeGeneration = a5;
+                OwningLinePresenter = owningLinePresenter;
+                Element = element;
+                ThemeGeneration = themeGeneration;
             }
 
             public override void DetachFromElement()
@@ -3009,9 +3009,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     Element.Model = null;
             }
 
-            internal void OnInvalidatedExternally(ExternalInvalidationReason a2)
+            internal void OnInvalidatedExternally(ExternalInvalidationReason reason)
             {
-                _ExternalInvalidationReason = a2;
+                _ExternalInvalidationReason = reason;
                 DetachFromElement();
             }
         }
@@ -3024,12 +3024,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public override bool IsBroken => _Line._ExternalElements?.TryGet(Index) != this;
 
-            public ExternalElementPresenterHolder(LinePresenter a2, int a3, ILineLayoutElement a4)
-                : base(a4)
+            public ExternalElementPresenterHolder(LinePresenter line, int index, ILineLayoutElement element)
+                : base(element)
             {
-                _Line = a2;
-                Index = a3;
-                Element = a4;
+                _Line = line;
+                Index = index;
+                Element = element;
             }
 
             public override void DetachFromElement()
@@ -3056,14 +3056,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             public DisplayKind ViewMode { get; }
             public IEditorLayoutInvalidator Rebuilder => _Line.Rebuilder;
 
-            public LineLayoutPass(LinePresenter a2, int a3, int a4, DisplayKind a5, double a6, double a7)
+            public LineLayoutPass(LinePresenter line, int generation, int topBarHeight, DisplayKind viewMode, double activeAreaStart, double activeAreaEnd)
             {
-                Generation = a3;
-                _TopBarHeight = a4;
-                _ActiveAreaStart = a6;
-                _ActiveAreaEnd = a7;
-                _Line = a2;
-                ViewMode = a5;
+                Generation = generation;
+                _TopBarHeight = topBarHeight;
+                _ActiveAreaStart = activeAreaStart;
+                _ActiveAreaEnd = activeAreaEnd;
+                _Line = line;
+                ViewMode = viewMode;
                 _IsStale = false;
             }
 
@@ -3106,9 +3106,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _CurrentAdvancedPass = ExpansionState.Expanded;
             }
 
-            private ILineLayoutElement CreateInlinePresenter(IModelHolder a2)
+            private ILineLayoutElement CreateInlinePresenter(IModelHolder holder)
             {
-                if (a2 is IStyledElement token)
+                if (holder is IStyledElement token)
                 {
                     Brush brush = _Line._Editor.DoComputeTokenBrush(token.Appearance) ?? _Line._Editor.Foreground;
                     var run = new TextRunElement(_Line._Editor.GlyphFactory.GetGlyphRun(token.Name, out double[] advances), advances, brush, _Line.BaseHeight, _Line.InlinePresenter, token.Name);
@@ -3119,17 +3119,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 // A spacer without its own width counts as 1.
-                if (a2 is IRangedSetting spacer)
+                if (holder is IRangedSetting spacer)
                     return new SpacerElement(_Line.InlinePresenter, spacer.Limit.GetValueOrDefault(1), _Line._Editor.GlyphFactory.SpaceWidth);
 
-                if (a2 is DecoratedElement decorated)
+                if (holder is DecoratedElement decorated)
                 {
                     Brush brush = _Line._Editor.DoComputeTokenBrush(decorated.GetTokenStyle()) ?? _Line._Editor.Foreground;
                     AppHost app = _Line._Editor._GUIServiceLocator.App ?? throw new Exception("Missing GUI service");
                     return new GeometryMarker(_Line.InlinePresenter, _Line.BaseHeight, brush, app, decorated.Tag, decorated.Shape, decorated.Label);
                 }
 
-                if (a2 is OverlayElement overlay)
+                if (holder is OverlayElement overlay)
                 {
                     Brush brush = _Line._Editor.Foreground;
                     IPresentable style = overlay.GetTokenStyle();
@@ -3138,7 +3138,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return new ElementLayer<DropDownArrow>(_Line._Editor._OverlayLayer, new DropDownArrow(overlay.GetArrowState(), brush), LayoutMode.Unset);
                 }
 
-                if (a2 is INodeWithLabel banner)
+                if (holder is INodeWithLabel banner)
                 {
                     Brush background = _Line._Editor.Background;
                     Brush foreground = _Line._Editor._Theme.CollapsibleRegionBannerText;
@@ -3156,9 +3156,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// A cached holder is reused only if it was built for the current theme generation and
             /// the same LinePresenter. Otherwise it is detached and rebuilt.
             /// </summary>
-            public void AddPresenterFromElement(IModelHolder a2)
+            public void AddPresenterFromElement(IModelHolder element)
             {
-                var holder = a2.Model as LineElementPresenterHolder;
+                var holder = element.Model as LineElementPresenterHolder;
                 if (holder != null && holder.ThemeGeneration != _Line._Editor._ThemeGeneration)
                 {
                     holder.OnInvalidatedExternally(ExternalInvalidationReason.ChangedTheme);
@@ -3172,11 +3172,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (holder == null)
                 {
-                    ILineLayoutElement presenter = CreateInlinePresenter(a2);
+                    ILineLayoutElement presenter = CreateInlinePresenter(element);
                     if (presenter == null)
                         return;
-                    holder = new LineElementPresenterHolder(_Line, a2, presenter, _Line._Editor._ThemeGeneration);
-                    a2.Model = holder;
+                    holder = new LineElementPresenterHolder(_Line, element, presenter, _Line._Editor._ThemeGeneration);
+                    element.Model = holder;
                 }
                 AddOrDetachIfBroken(holder);
             }
@@ -3186,22 +3186,22 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// back to them, are detached and not laid out. The rest are stamped with this pass's
             /// generation.
             /// </summary>
-            private void AddOrDetachIfBroken(PresenterHolderBase a2)
+            private void AddOrDetachIfBroken(PresenterHolderBase holder)
             {
-                if (a2?.EnsureIsAttachedToDestination() != true)
+                if (holder?.EnsureIsAttachedToDestination() != true)
                 {
-                    a2?.DetachFromElement();
+                    holder?.DetachFromElement();
                     return;
                 }
-                if (a2.IsBroken)
+                if (holder.IsBroken)
                 {
-                    a2.DetachFromElement();
+                    holder.DetachFromElement();
                     return;
                 }
-                if (_CurrentAdvancedPass > ExpansionState.Expanded && a2.Presenter.LayoutKind != LayoutMode.Stretch)
+                if (_CurrentAdvancedPass > ExpansionState.Expanded && holder.Presenter.LayoutKind != LayoutMode.Stretch)
                     throw new EditorException("Can only add over-entire-line elements once the inline elements have been positioned.");
-                a2.LastLayoutGeneration = Generation;
-                _Holders.Add(a2);
+                holder.LastLayoutGeneration = Generation;
+                _Holders.Add(holder);
             }
 
             /// <summary>
@@ -3229,14 +3229,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            public IIndexedNode LocatePrecedingTextElement(double a2, double a3, out int a4)
+            public IIndexedNode LocatePrecedingTextElement(double x, double y, out int index)
             {
                 ThrowIfInlineLayoutIncomplete();
-                a4 = 0;
+                index = 0;
                 LineElementPresenterHolder last = null;
                 int subLine = 0;
                 if (SubLines.SubLineCount > 1 && _Line.BaseHeight > 0)
-                    subLine = (int)(a3 - _Line.TopMargin) / _Line.BaseHeight;
+                    subLine = (int)(y - _Line.TopMargin) / _Line.BaseHeight;
 
                 foreach (var holder in _Holders.OfType<LineElementPresenterHolder>())
                 {
@@ -3245,18 +3245,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (!notInline && span != null)
                     {
                         last = holder;
-                        if (holder.SubLineIfWrapped >= subLine && !(holder.InlineX + holder.InlineWidth < a2))
+                        if (holder.SubLineIfWrapped >= subLine && !(holder.InlineX + holder.InlineWidth < x))
                         {
                             if (holder.Presenter is IColumnMetrics metrics)
-                                a4 = metrics.GetColumnIndex(a2 - holder.InlineX);
+                                index = metrics.GetColumnIndex(x - holder.InlineX);
                             else if (last?.Element is IIndexedNode lastSpan)
                             {
                                 // Without column metrics, the offset snaps to the nearer end of
                                 // the span: a point right of the middle gives the span's full
                                 // length.
                                 double middle = holder.InlineX + holder.InlineWidth / 2;
-                                if (a2 > middle)
-                                    a4 = lastSpan.Index;
+                                if (x > middle)
+                                    index = lastSpan.Index;
                             }
                             return span;
                         }
@@ -3264,9 +3264,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 if (last?.Element is IIndexedNode finalSpan)
-                    a4 = finalSpan.Index;
+                    index = finalSpan.Index;
                 else if (last?.Presenter is SpacerElement)
-                    a4 = 1;
+                    index = 1;
                 return last?.Element as IIndexedNode;
             }
 
@@ -3322,10 +3322,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private Vector _AccumulatedDelta;
         private Vector _LastAppliedPosition;
 
-        public void OnScrollOffsetApplied(Vector a2)
+        public void OnScrollOffsetApplied(Vector position)
         {
             _AccumulatedDelta = default;
-            _LastAppliedPosition = a2;
+            _LastAppliedPosition = position;
         }
 
         public void OnScrollingDeferred(Vector a2, Vector a3)
@@ -3336,11 +3336,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _AccumulatedDelta = a3 - a2;
         }
 
-        public void ApplyAccumulatedOffset(ref Vector a2)
+        public void ApplyAccumulatedOffset(ref Vector offset)
         {
-            if (a2 == _LastAppliedPosition)
+            if (offset == _LastAppliedPosition)
             {
-                a2 = a2 + _AccumulatedDelta;
+                offset = offset + _AccumulatedDelta;
                 return;
             }
             _AccumulatedDelta = default;
@@ -3359,9 +3359,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         internal IDisposable Analyze() => new Scope(this);
 
-        private void AddScopeDuration(double a2)
+        private void AddScopeDuration(double msec)
         {
-            _totalMsec += a2;
+            _totalMsec += msec;
             _scopeCount++;
         }
 
@@ -3372,9 +3372,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             private readonly ArrangeTimeAnalyzer _Analyzer;
             private readonly DateTime _StartTime;
 
-            public Scope(ArrangeTimeAnalyzer a2)
+            public Scope(ArrangeTimeAnalyzer analyzer)
             {
-                _Analyzer = a2;
+                _Analyzer = analyzer;
                 _StartTime = DateTime.Now;
             }
 
@@ -3398,13 +3398,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Snapshots the element sources. Each source gets one builder for this pass, disposed with
         /// the pass; null builders are skipped.
         /// </summary>
-        public DocumentLayoutPass(AdvancedEditorPresenter a2, int a3)
+        public DocumentLayoutPass(AdvancedEditorPresenter editor, int layoutGeneration)
         {
-            ElementSources = a2._ElementSources.ToArray();
+            ElementSources = editor._ElementSources.ToArray();
             Scopes = new ILineLayoutBuilder[ElementSources.Length];
-            SelectionRange = a2._Document?.SelectionRange ?? default;
-            _Editor = a2;
-            _LayoutGeneration = a3;
+            SelectionRange = editor._Document?.SelectionRange ?? default;
+            _Editor = editor;
+            _LayoutGeneration = layoutGeneration;
             for (int i = 0; i < ElementSources.Length; i++)
                 Scopes[i] = ElementSources[i].BeginLayoutPass(this);
         }
@@ -3416,7 +3416,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         public IOutlineCursor View => _Editor._View;
         public bool HasLineLinkedOverlay => _Editor._LineLinkedOverlay != null;
 
-        public Brush TryGetBrushForTokenType(IPresentable a2) => _Editor.DoComputeTokenBrush(a2);
+        public Brush TryGetBrushForTokenType(IPresentable token) => _Editor.DoComputeTokenBrush(token);
 
         public void Dispose()
         {
@@ -3613,10 +3613,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private DocumentLayoutPass.PassSummary _Summary;
         private IInlineTextLine[] _RenderedLines;
 
-        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary a2, ISessionBase a3)
+        public LayoutSummaryWrapper(DocumentLayoutPass.PassSummary summary, ISessionBase document)
         {
-            _Summary = a2;
-            Document = a3;
+            _Summary = summary;
+            Document = document;
         }
 
         public IInlineTextLine[] RenderedLines
@@ -3645,17 +3645,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// </summary>
         public bool HasClip => ActiveAreaStart > 0 || ActiveAreaEnd > 0;
 
-        public LayoutPassClip(Rect a2, int a3)
-            : this(a2, a3, 0, 0)
+        public LayoutPassClip(Rect textAreaBounds, int xScrollOffset)
+            : this(textAreaBounds, xScrollOffset, 0, 0)
         {
         }
 
-        private LayoutPassClip(Rect a2, int a3, double a4, double a5)
+        private LayoutPassClip(Rect textAreaBounds, int xScrollOffset, double activeAreaStart, double activeAreaEnd)
         {
-            TextAreaBounds = a2;
-            XScrollOffset = a3;
-            ActiveAreaStart = a4;
-            ActiveAreaEnd = a5;
+            TextAreaBounds = textAreaBounds;
+            XScrollOffset = xScrollOffset;
+            ActiveAreaStart = activeAreaStart;
+            ActiveAreaEnd = activeAreaEnd;
             ClipRectRelativeToLine = new Rect(ActiveAreaStart + XScrollOffset, 0, ActiveAreaEnd - ActiveAreaStart, TextAreaBounds.Height);
         }
 
@@ -3670,7 +3670,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return (int)(ActiveAreaEnd - ActiveAreaStart);
         }
 
-        public LayoutPassClip WithExtraClip(double a2, double a3) => new LayoutPassClip(TextAreaBounds, XScrollOffset, a2, a3);
+        public LayoutPassClip WithExtraClip(double activeAreaStart, double activeAreaEnd) => new LayoutPassClip(TextAreaBounds, XScrollOffset, activeAreaStart, activeAreaEnd);
     }
 
     /// <summary>
@@ -3682,11 +3682,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         protected readonly SourceCoordinates? _SpecificCoordinates;
         protected bool _CloseRequested;
 
-        public InteractivePopupBase(AdvancedEditorPresenter a2, SourceCoordinates? a3)
+        public InteractivePopupBase(AdvancedEditorPresenter editor, SourceCoordinates? specificCoordinates)
         {
-            _Editor = a2;
-            _SpecificCoordinates = a3;
-            PlacementTarget = a2;
+            _Editor = editor;
+            _SpecificCoordinates = specificCoordinates;
+            PlacementTarget = editor;
             StaysOpen = false;
             SnapsToDevicePixels = true;
             Placement = PlacementMode.Custom;
@@ -3710,9 +3710,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _Editor._TextArea.FocusProgrammatically();
         }
 
-        private CustomPopupPlacement[] InteractivePopup_PlacementCallback(System.Windows.Size a2, System.Windows.Size a3, Point a4)
+        private CustomPopupPlacement[] InteractivePopup_PlacementCallback(System.Windows.Size popupSize, System.Windows.Size targetSize, Point offset)
         {
-            return AppHost.ComputePlacement(ComputePosition(a2), _Editor, PopupPrimaryAxis.Vertical);
+            return AppHost.ComputePlacement(ComputePosition(popupSize), _Editor, PopupPrimaryAxis.Vertical);
         }
 
         /// <summary>
@@ -3721,7 +3721,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// when it would pass the monitor work area. Otherwise it opens one caret height lower: a
         /// caret at y 100 with height 16 gives 116.
         /// </summary>
-        protected Point ComputePosition(System.Windows.Size a2)
+        protected Point ComputePosition(System.Windows.Size popupSize)
         {
             double caretHeight = _Editor._Caret?.Height ?? 0;
             Point position;
@@ -3741,8 +3741,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 position = position.WithY(position.Y + hintChild.GetActualHeight() + 1);
 
             Rect? workArea = MonitorNative.GetWorkAreaForElement(PlacementTarget);
-            if (workArea.HasValue && PlacementTarget.PointToScreen(position).Y + caretHeight + a2.Height > workArea.Value.Height)
-                return new Point(position.X, position.Y - a2.Height);
+            if (workArea.HasValue && PlacementTarget.PointToScreen(position).Y + caretHeight + popupSize.Height > workArea.Value.Height)
+                return new Point(position.X, position.Y - popupSize.Height);
 
             return position + new Vector(0, caretHeight);
         }
@@ -3752,15 +3752,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         private readonly PopupContent _Popup;
 
-        public InteractivePopup(AdvancedEditorPresenter a2, PopupContent a3, SourceCoordinates? a4)
-            : base(a2, a4)
+        public InteractivePopup(AdvancedEditorPresenter editor, PopupContent popup, SourceCoordinates? specificCoordinates)
+            : base(editor, specificCoordinates)
         {
-            _Popup = a3;
-            Child = ((IPresentableItem)a3).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
-            ((IPresentableItem)a3).RequestingClose += Popup_RequestingClose;
+            _Popup = popup;
+            Child = ((IPresentableItem)popup).PresentableControl as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
+            ((IPresentableItem)popup).RequestingClose += Popup_RequestingClose;
         }
 
-        private void Popup_RequestingClose(IPresentableItem a2, EventArgs a3)
+        private void Popup_RequestingClose(IPresentableItem sender, EventArgs e)
         {
             RequestClose();
         }
@@ -3786,13 +3786,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private ISession4 _Document;
         private bool _Disconnected;
 
-        public CompletionPopup(AdvancedEditorPresenter a2, ICompletionHandler a3, SourceCoordinates? a4, ISession4 a5)
-            : base(a2, a4)
+        public CompletionPopup(AdvancedEditorPresenter editor, ICompletionHandler controller, SourceCoordinates? specificCoordinates, ISession4 document)
+            : base(editor, specificCoordinates)
         {
-            _Controller = a3;
-            Child = a3.Control as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
-            a3.CloseRequested += RequestClose;
-            _Document = a5;
+            _Controller = controller;
+            Child = controller.Control as FrameworkElement ?? throw new InvalidOperationException("Invalid/missing control");
+            controller.CloseRequested += RequestClose;
+            _Document = document;
             _Document.Editor2.SelectionChanged += LogicalSelection_CaretMoved;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
             _Document.Document.StateChanged += _Editor_DocumentEdited;
@@ -3826,11 +3826,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             base.RequestClose();
         }
 
-        private void _Editor_DocumentEdited(object a2, DocumentEventArgs a3)
+        private void _Editor_DocumentEdited(object sender, DocumentEventArgs e)
         {
             // The document reports each edit before and after it is applied; only the second
             // counts here.
-            if (!(a3 is EditEventArgs))
+            if (!(e is EditEventArgs))
                 return;
             try
             {
@@ -3844,52 +3844,52 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        private void _Editor_PreviewPortableKeyboardEvent(object a2, KeyboardEventArgs a3)
+        private void _Editor_PreviewPortableKeyboardEvent(object sender, KeyboardEventArgs e)
         {
             // Navigation keys go to the controller, which decides whether to consume them, and
             // Escape closes the popup. Tab and single-character text go through
             // OnCharacterIntercepted. Other chords pass through.
-            if (a3 is KeyboardEventArgs.KeyChord chord)
+            if (e is KeyboardEventArgs.KeyChord chord)
             {
                 switch (chord.Key)
                 {
                     case PortableKeyCode.Up:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Up));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Up));
                         return;
                     case PortableKeyCode.Down:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Down));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.Down));
                         return;
                     case PortableKeyCode.PageUp:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageUp));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageUp));
                         return;
                     case PortableKeyCode.PageDown:
-                        a3.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageDown));
+                        e.SetHandled(_Controller.OnCompletionKeyIntercepted(KeyAction.PageDown));
                         return;
                     case PortableKeyCode.Escape:
                         RequestClose();
-                        a3.SetHandled(true);
+                        e.SetHandled(true);
                         return;
                     case PortableKeyCode.Tab:
-                        ProcessTypedChar(a3, '\t');
+                        ProcessTypedChar(e, '\t');
                         return;
                 }
                 return;
             }
 
-            if (a3 is KeyboardEventArgs.TextInputEvent input)
+            if (e is KeyboardEventArgs.TextInputEvent input)
             {
                 if (input.Text?.Length == 1)
-                    ProcessTypedChar(a3, input.Text[0]);
+                    ProcessTypedChar(e, input.Text[0]);
             }
         }
 
-        private void ProcessTypedChar(KeyboardEventArgs a2, char a3)
+        private void ProcessTypedChar(KeyboardEventArgs e, char ch)
         {
-            if (_Controller.OnCharacterIntercepted(a3).IsLineBreak)
-                a2.SetHandled(true);
+            if (_Controller.OnCharacterIntercepted(ch).IsLineBreak)
+                e.SetHandled(true);
         }
 
-        private void LogicalSelection_CaretMoved(object a2, ChangedEventArgs a3)
+        private void LogicalSelection_CaretMoved(object sender, ChangedEventArgs e)
         {
             _Controller.OnCaretMoved(_Document.Editor2.Caret);
         }
@@ -3904,12 +3904,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Shows the session's hint at its position; the session's Refreshed event (its dismissal)
         /// closes the popup, and Refresh detaches it once the popup has closed.
         /// </summary>
-        public ArgumentHintPopup(AdvancedEditorPresenter a2, IEditorHintState a3)
-            : base(a2, a3.Position)
+        public ArgumentHintPopup(AdvancedEditorPresenter editor, IEditorHintState hintState)
+            : base(editor, hintState.Position)
         {
-            _Session = a3;
-            Child = new ArgumentHintPopupPresenter(a3);
-            a3.Refreshed += _Session_Dismissed;
+            _Session = hintState;
+            Child = new ArgumentHintPopupPresenter(hintState);
+            hintState.Refreshed += _Session_Dismissed;
             _Editor.PreviewPortableKeyboardEvent += _Editor_PreviewPortableKeyboardEvent;
         }
 
@@ -3922,15 +3922,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _Editor._ActiveCompletionPopup.VerticalOffset += child.GetActualHeight() + 1;
         }
 
-        private void _Editor_PreviewPortableKeyboardEvent(object a2, KeyboardEventArgs a3)
+        private void _Editor_PreviewPortableKeyboardEvent(object sender, KeyboardEventArgs e)
         {
-            if (a3 is KeyboardEventArgs.KeyChord chord)
+            if (e is KeyboardEventArgs.KeyChord chord)
             {
                 switch (chord.Key)
                 {
                     case PortableKeyCode.Escape:
                         RequestClose();
-                        a3.SetHandled(true);
+                        e.SetHandled(true);
                         return;
                     case PortableKeyCode.Up:
                     case PortableKeyCode.Down:
@@ -3939,14 +3939,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         if (_Editor._ActiveCompletionPopup == null)
                         {
                             if (_Session.TryMove(chord.Key == PortableKeyCode.Up ? -1 : 1))
-                                a3.SetHandled(true);
+                                e.SetHandled(true);
                         }
                         return;
                 }
             }
         }
 
-        private void _Session_Dismissed(object a2, EventArgs a3)
+        private void _Session_Dismissed(object sender, EventArgs e)
         {
             RequestClose();
         }
@@ -3970,13 +3970,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private Rect _LastRect;
         private double? _ResizeBase;
 
-        public PresentableOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, DefaultKind a5)
+        public PresentableOverlay(AdvancedEditorPresenter presenter, IPresentableItem controller, FrameworkElement control, DefaultKind slot)
         {
-            Controller = a3;
-            Control = a4;
-            _Presenter = a2;
-            _Slot = a5;
-            a3.RequestingClose += OnRequestingClose;
+            Controller = controller;
+            Control = control;
+            _Presenter = presenter;
+            _Slot = slot;
+            controller.RequestingClose += OnRequestingClose;
             // Only resizable controllers get the drag grip along the left edge, 5 px wide.
             if (Controller is IResizableOverlay)
             {
@@ -3986,46 +3986,46 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
         }
 
-        private void Control_MouseUp(object a2, MouseButtonEventArgs a3)
+        private void Control_MouseUp(object sender, MouseButtonEventArgs e)
         {
             if (_ResizeBase.HasValue)
             {
                 _ResizeBase = null;
-                a3.SetMouseCapture(Control, false);
+                e.SetMouseCapture(Control, false);
             }
         }
 
-        private void Control_MouseDown(object a2, MouseButtonEventArgs a3)
+        private void Control_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Point position = a3.GetPosition(Control);
+            Point position = e.GetPosition(Control);
             if (position.X > 0 && position.X < 5)
             {
                 double width = Control.ActualWidth;
                 // The anchor is the pointer X plus the current width, so width = anchor - pointer
                 // keeps the right edge fixed. Pressing at 400 with width 200 gives 600; moving to
                 // 350 then makes the width 250.
-                _ResizeBase = a3.GetPosition(_Presenter).X + width;
-                a3.SetMouseCapture(Control, true);
+                _ResizeBase = e.GetPosition(_Presenter).X + width;
+                e.SetMouseCapture(Control, true);
             }
         }
 
-        private void Control_MouseMove(object a2, MouseEventArgs a3)
+        private void Control_MouseMove(object sender, MouseEventArgs e)
         {
             if (_ResizeBase.HasValue)
             {
-                (Controller as IResizableOverlay).SetWidth(_ResizeBase.Value - a3.GetPosition(_Presenter).X);
+                (Controller as IResizableOverlay).SetWidth(_ResizeBase.Value - e.GetPosition(_Presenter).X);
                 _Presenter.InvalidateArrange();
                 return;
             }
 
-            Point position = a3.GetPosition(Control);
+            Point position = e.GetPosition(Control);
             if (position.X > 0 && position.X < 5)
                 Control.Cursor = Cursors.SizeWE;
             else
                 Control.Cursor = null;
         }
 
-        private void OnRequestingClose(object a2, EventArgs a3)
+        private void OnRequestingClose(object sender, EventArgs e)
         {
             // Closing goes through ShowContentAsOverlay, which removes and disposes this overlay.
             if (_Presenter._TopRightOverlay == this)
@@ -4070,21 +4070,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         private int _PostLineContentMargin = 10;
         private int _TagTriangleWidth = 10;
 
-        public LineLinkedOverlay(AdvancedEditorPresenter a2, IPresentableItem a3, FrameworkElement a4, IEditorLine a5)
+        public LineLinkedOverlay(AdvancedEditorPresenter presenter, IPresentableItem content, FrameworkElement element, IEditorLine presentedLine)
         {
-            _Presenter = a2;
+            _Presenter = presenter;
             _Presenter.Children.Add(this);
-            _Content = a3;
-            _Element = a4;
-            _PresentedLine = a5;
-            Children.Add(a4);
+            _Content = content;
+            _Element = element;
+            _PresentedLine = presentedLine;
+            Children.Add(element);
         }
 
-        protected override System.Windows.Size MeasureOverride(System.Windows.Size a2)
+        protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
         {
             // Height is limited to MaxLineAttachmentHeightInLines lines: 16 px lines and the
             // default of 10 allow 160 px.
-            _Element.Measure(new System.Windows.Size(a2.Width, Math.Min(a2.Height, (double)(_Presenter.GlyphFactory.LineHeight * _Presenter.MaxLineAttachmentHeightInLines))));
+            _Element.Measure(new System.Windows.Size(availableSize.Width, Math.Min(availableSize.Height, (double)(_Presenter.GlyphFactory.LineHeight * _Presenter.MaxLineAttachmentHeightInLines))));
             System.Windows.Size size = _Element.DesiredSize;
             if (_LastReportedElementSize != size)
             {
@@ -4094,23 +4094,23 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return size;
         }
 
-        protected override System.Windows.Size ArrangeOverride(System.Windows.Size a2)
+        protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-            double width = Math.Min(a2.Width, _Element.DesiredSize.Width);
+            double width = Math.Min(finalSize.Width, _Element.DesiredSize.Width);
             // Placed right of the farthest line end among the lines it covers, plus the 10 px
             // margin and 10 px tag triangle, but never past the right edge.
-            double left = Math.Min(Math.Max(_Metrics.MaxAffectedLineEndX, _Metrics.MaxTriggerLineX) + _PostLineContentMargin + _TagTriangleWidth, a2.Width);
+            double left = Math.Min(Math.Max(_Metrics.MaxAffectedLineEndX, _Metrics.MaxTriggerLineX) + _PostLineContentMargin + _TagTriangleWidth, finalSize.Width);
             _ElementRect = new Rect(left, _Metrics.ElementTop, width, _Metrics.ElementHeight);
             _Element.Arrange(_ElementRect);
-            return base.ArrangeOverride(a2);
+            return base.ArrangeOverride(finalSize);
         }
 
-        protected override void OnRender(DrawingContext a2)
+        protected override void OnRender(DrawingContext drawingContext)
         {
-            base.OnRender(a2);
-            DrawingContextExtensions.DrawHorizontalLine(a2, new Pen(_Presenter.Foreground, 1), _Metrics.MaxTriggerLineX + _PostLineContentMargin, _ElementRect.Left - _TagTriangleWidth, _Metrics.ElementTop + _Metrics.CenterMarkerOffset, false);
+            base.OnRender(drawingContext);
+            DrawingContextExtensions.DrawHorizontalLine(drawingContext, new Pen(_Presenter.Foreground, 1), _Metrics.MaxTriggerLineX + _PostLineContentMargin, _ElementRect.Left - _TagTriangleWidth, _Metrics.ElementTop + _Metrics.CenterMarkerOffset, false);
             PathGeometry tag = ShapeGeometry.CreateTag(_ElementRect.Left - _TagTriangleWidth, _ElementRect.Top, _TagTriangleWidth, _ElementRect.Width, _ElementRect.Height, _ElementRect.Top + _Metrics.CenterMarkerOffset);
-            a2.DrawGeometry(_Presenter.Background, new Pen(_Presenter.Foreground, 1), tag);
+            drawingContext.DrawGeometry(_Presenter.Background, new Pen(_Presenter.Foreground, 1), tag);
         }
 
         public void Dispose()
