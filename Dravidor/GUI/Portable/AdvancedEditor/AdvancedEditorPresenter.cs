@@ -285,17 +285,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     private Dictionary<IInlineLayoutHost, ILayoutNodeWithDestination> _BarDestinations = new Dictionary<IInlineLayoutHost, ILayoutNodeWithDestination>();
 
     /// <summary>
-    /// With a3 the bar is inserted at the front, making it first in its edge group. A bar with a
+    /// With insertFirst the bar is inserted at the front, making it first in its edge group. A bar with a
     /// HostElement also becomes an element source, so this must not run during layout.
     /// </summary>
-    public void AddEditorBar(IEdgeDockedControl a2, bool a3 = false)
+    public void AddEditorBar(IEdgeDockedControl bar, bool insertFirst = false)
     {
-        if (a3)
-            _Bars.Insert(0, a2);
+        if (insertFirst)
+            _Bars.Insert(0, bar);
         else
-            _Bars.Add(a2);
-        Children.Add(a2.Control);
-        if (a2 is ILayoutNodeWithDestination a && a.HostElement != null)
+            _Bars.Add(bar);
+        Children.Add(bar.Control);
+        if (bar is ILayoutNodeWithDestination a && a.HostElement != null)
         {
             AddCustomElementSource(a.HostElement);
             if (a.Target is IInlineLayoutHost b)
@@ -386,13 +386,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// line height of 16 and point (20, 40) give (2, 2). A zero cell size gives the default
     /// coordinates.
     /// </summary>
-    private TerminalCoordinates GetTerminalCoordinates(Point a2)
+    private TerminalCoordinates GetTerminalCoordinates(Point point)
     {
         double e = GlyphFactory.CapitalMWidth;
         double k = GlyphFactory.LineHeight;
         if (e == 0 || k == 0)
             return default;
-        return new TerminalCoordinates((int)(a2.X / e), (int)(a2.Y / k));
+        return new TerminalCoordinates((int)(point.X / e), (int)(point.Y / k));
     }
 
     private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs args)
@@ -462,12 +462,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// tray is created, so _HorizontalScrollbarTray is non-null from here on; the vertical bar is
     /// null when hidden.
     /// </summary>
-    public AdvancedEditorPresenter(ISessionBase a2, AdvancedEditorPresenterFlags a3 = AdvancedEditorPresenterFlags.UseCodeFonts)
+    public AdvancedEditorPresenter(ISessionBase document, AdvancedEditorPresenterFlags flags = AdvancedEditorPresenterFlags.UseCodeFonts)
     {
         _CaretTimer = CreateDisabledTimer(_Theme.CaretBlinkInterval, CaretTimer_Tick);
         _Rebuilder = new Rebuilder(this);
         _GUIServiceLocator = new AppLocator(this);
-        _EnableTerminalCaretSemantics = (a3 & AdvancedEditorPresenterFlags.EnableTerminalCaretSemantics) != 0;
+        _EnableTerminalCaretSemantics = (flags & AdvancedEditorPresenterFlags.EnableTerminalCaretSemantics) != 0;
 
         Children.Add(_TextArea = new TextArea(this));
         Children.Add(_OverlayLayer = new OverlayPanel());
@@ -476,9 +476,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         AddEditorBar(_LineNumberBar = new DocumentLineNumberBar(this), false);
 
-        if ((a3 & AdvancedEditorPresenterFlags.HideVerticalScrollBar) == 0)
+        if ((flags & AdvancedEditorPresenterFlags.HideVerticalScrollBar) == 0)
             AddEditorBar(_VerticalScrollBar = new AdvancedScrollBar { Orientation = System.Windows.Controls.Orientation.Vertical}, false);
-        if((a3 & AdvancedEditorPresenterFlags.CreateAdvancedTray) !=0)
+        if((flags & AdvancedEditorPresenterFlags.CreateAdvancedTray) !=0)
             AddEditorBar(_HorizontalScrollbarTray = new HorizontalScrollBarTray(new HorizontalScrollBarTray.ModelImpl(this)), false);
         else
             AddEditorBar(_HorizontalScrollbarTray = new ScrollBarTrayPanel(), false);
@@ -497,20 +497,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         AddCustomElementSource(new SelectionLayoutProvider());
 
         PreviewMouseWheel += HandlePreviewMouseWheel;
-        // OnDocumentChanged returns early when a2 is already current, so this call applies a2 at
+        // OnDocumentChanged returns early when document is already current, so this call applies document at
         // most once even if the property change already did.
-        Document = a2;
-        OnDocumentChanged(a2);
+        Document = document;
+        OnDocumentChanged(document);
         ApplyAutoFocusReceiver(IsAutoFocusReceiver);
-        if ((a3 & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) == 0)
+        if ((flags & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) == 0)
         {
             SetBinding(ForegroundProperty, new Binding("ObservableTheme.Foreground") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
             SetBinding(BackgroundProperty, new Binding("ObservableTheme.Background") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
         }
         // Code fonts win when both font flags are set.
-        if ((a3 & AdvancedEditorPresenterFlags.UseCodeFonts) != 0)
+        if ((flags & AdvancedEditorPresenterFlags.UseCodeFonts) != 0)
             UseCodeFont = true;
-        else if ((a3 & AdvancedEditorPresenterFlags.UseTerminalFonts) != 0)
+        else if ((flags & AdvancedEditorPresenterFlags.UseTerminalFonts) != 0)
             UseTerminalFont = true;
     }
 
@@ -519,10 +519,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// line and page steps, a wheel turn by its delta, a thumb drag to its value. The action counts
     /// as handled when the view consumed it.
     /// </summary>
-    private static void NotifyScrollInvoked(IListener a2, ScrollBarActionEventArgs a3)
+    private static void NotifyScrollInvoked(IListener listener, ScrollBarActionEventArgs e)
     {
         ConnectionState2 unit;
-        switch (a3.ActionType)
+        switch (e.ActionType)
         {
             case ScrollBarAction.DecrementScrollBarValue: unit = ConnectionState2.Idle; break;
             case ScrollBarAction.IncrementScrollBarValue: unit = ConnectionState2.Connecting; break;
@@ -531,9 +531,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             case ScrollBarAction.Scroll: unit = ConnectionState2.Closed; break;
             default: unit = ConnectionState2.Closing; break;
         }
-        var args = new WheelEventArgs(unit, a3.MouseWheelDelta);
-        a2.Notify(args);
-        a3.IsHandled |= args.Handled;
+        var args = new WheelEventArgs(unit, e.MouseWheelDelta);
+        listener.Notify(args);
+        e.IsHandled |= args.Handled;
     }
 
     private void _VerticalScrollBar_FilterScrollBarAction(object sender, ScrollBarActionEventArgs e)
@@ -659,12 +659,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateLayout();
     }
 
-    public void RemoveCustomElementSource(ILayoutPassProvider a2)
+    public void RemoveCustomElementSource(ILayoutPassProvider source)
     {
         if (_LayoutInProgress > 0)
             throw new InvalidOperationException("Cannot add custom element sources while the a layout is active");
         // Lines shift their external slots past index e, so slot i keeps matching source i.
-        int e = _ElementSources.IndexOf(a2);
+        int e = _ElementSources.IndexOf(source);
         if (e < 0)
             return;
         _ElementSources.RemoveAt(e);
@@ -950,20 +950,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Brushes are cached on the IPresentable and reused while the color source's Generation is
     /// unchanged. A null result is cached too, and callers fall back to Foreground.
     /// </summary>
-    private Brush DoComputeTokenBrush(IPresentable a2)
+    private Brush DoComputeTokenBrush(IPresentable token)
     {
         ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
-        if (a2 == null)
+        if (token == null)
             return null;
 
-        var presenterCache = a2?.PresenterCache as BrushCache;
+        var presenterCache = token?.PresenterCache as BrushCache;
 
         if (presenterCache != null && presenterCache.Generation == e.Generation)
             return presenterCache.Brush;
 
-        if (a2 != null && e != null)
+        if (token != null && e != null)
         {
-            var inputToken = a2?.RawValueForColorMapping;
+            var inputToken = token?.RawValueForColorMapping;
             if (inputToken != null)
             {
                 var color = e.GetTokenColor(inputToken);
@@ -972,14 +972,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     br = new SolidColorBrush(color.Value);
                 // Muted tokens get half opacity, using the foreground color when the token has no
                 // color of its own.
-                if ((a2.Flags & ViewOptions.Muted) != 0)
+                if ((token.Flags & ViewOptions.Muted) != 0)
                 {
                     if (br == null && Foreground is SolidColorBrush fg)
                         br = new SolidColorBrush(fg.Color);
                     if (br != null)
                         br.Opacity = 0.5;
                 }
-                a2.PresenterCache = new BrushCache(br, e.Generation);
+                token.PresenterCache = new BrushCache(br, e.Generation);
                 return br;
             }
         }
@@ -1020,8 +1020,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Horizontal scroll values are pixels. Converting to whole pixels truncates, so 10.3 and 10.9
     /// both give 10.
     /// </summary>
-    double HorizontalScrollPixelsToValue(double a2) => a2;
-    int HorizontalScrollValueToPixels(double a2) => (int)a2;
+    double HorizontalScrollPixelsToValue(double pixels) => pixels;
+    int HorizontalScrollValueToPixels(double value) => (int)value;
     ScrollingFractionAccumulator _ScrollingFractionAccumulator;
 
     /// <summary>
@@ -1104,9 +1104,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         return e;
     }
 
-    private bool IsSameLine(IEditorLine a2, IEditorLine a3)
+    private bool IsSameLine(IEditorLine first, IEditorLine second)
     {
-        return _View.DistanceBetween(a2, a3) == 0;
+        return _View.DistanceBetween(first, second) == 0;
     }
 
     private GlyphTextMeasurer _GlyphFactory;
@@ -1609,21 +1609,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Renders lines from a4, with enumeration direction -1, into ScrollToEndProportion of the area
+    /// Renders lines from startLine, with enumeration direction -1, into ScrollToEndProportion of the area
     /// height. It then scrolls so the last line reached is first in view, offset by one line when
-    /// lines remained, and runs a full pass. With a5 set, the scroll is skipped when the distance
+    /// lines remained, and runs a full pass. With skipScrollDown set, the scroll is skipped when the distance
     /// from that line to the current first line in view is positive.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, IEditorLine a4, bool a5 = false)
+    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition caret, LayoutPassClip clip, IEditorLine startLine, bool skipScrollDown = false)
     {
         DocumentLayoutPass.PassSummary e;
         using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = a.Run(a3, a2, _View.EnumerateRange(a4, 0, -1, true), ScrollToEndProportion);
+            e = a.Run(clip, caret, _View.EnumerateRange(startLine, 0, -1, true), ScrollToEndProportion);
         // When no line was reached, the summary is returned without scrolling or another pass.
         if (e.LastLine == null)
             return e;
         bool k = false;
-        if (a5)
+        if (skipScrollDown)
         {
             var d = _View.DistanceBetween(e.LastLine.Line, _View.Position.Anchor);
             if (d is int d2 && d2 > 0)
@@ -1635,25 +1635,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _View.Position.ScrollTo(n, e.HasMoreLinesToRender ? 1 : 0);
         }
         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = aDocumentLayoutPass.Run(a3, a2);
+            e = aDocumentLayoutPass.Run(clip, caret);
         return e;
     }
 
     /// <summary>
     /// The presenter is kept when the new summary matches, and replaced or removed otherwise.
     /// </summary>
-    internal void UpdateSplitLines(SplitLineSummary a2, Rect a3)
+    internal void UpdateSplitLines(SplitLineSummary splitLines, Rect textArea)
     {
-        if (a2 != null && (_SplitLines?.Lines.IsMatch(a2) ?? false))
+        if (splitLines != null && (_SplitLines?.Lines.IsMatch(splitLines) ?? false))
             return;
         if (_SplitLines != null)
         {
             Children.Remove(_SplitLines);
             _SplitLines = null;
         }
-        if (a2 != null)
+        if (splitLines != null)
         {
-            _SplitLines = new SplitLinePresenter(_Theme, a2) { Offset = new Vector(a3.Left, 0) };
+            _SplitLines = new SplitLinePresenter(_Theme, splitLines) { Offset = new Vector(textArea.Left, 0) };
             Children.Add(_SplitLines);
         }
     }
@@ -2048,11 +2048,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public double? GetLineBottom(IEditorLine a2)
+        public double? GetLineBottom(IEditorLine editorLine)
         {
             foreach (var line in _OrderedLines)
             {
-                if (line.Line == a2)
+                if (line.Line == editorLine)
                     return line.InlinePresenter.RelativeY + line.Height;
             }
             return null;
@@ -2648,15 +2648,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public Vector OffsetRelativeToEditor => base.Offset;
 
-        public void SetOffsetAndClip(LayoutPassClip a2, double a3)
+        public void SetOffsetAndClip(LayoutPassClip clip, double y)
         {
             // Content shifts left by the horizontal offset, while the clip, given in content
             // coordinates, moves right by the same amount. The clip therefore stays on the same
             // screen columns: an active area of 0–300 with offset 50 clips the content to 50–350.
-            base.Offset = new Vector(a2.TextAreaBounds.Left - a2.XScrollOffset, a3);
-            if (a2.HasClip)
+            base.Offset = new Vector(clip.TextAreaBounds.Left - clip.XScrollOffset, y);
+            if (clip.HasClip)
             {
-                Rect rect = new Rect(a2.ActiveAreaStart + a2.XScrollOffset, 0, a2.ActiveAreaEnd - a2.ActiveAreaStart, a2.TextAreaBounds.Height);
+                Rect rect = new Rect(clip.ActiveAreaStart + clip.XScrollOffset, 0, clip.ActiveAreaEnd - clip.ActiveAreaStart, clip.TextAreaBounds.Height);
                 // Reuses the existing geometry.
                 if (_HasClip && Clip is RectangleGeometry geometry)
                 {
@@ -2730,18 +2730,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public IInlineTextLine LastLayoutSummary => _LastLayoutPass;
 
-        public int DoLayout(DocumentLayoutPass a2, LayoutPassClip a3, int a4, MultiViewLineContext a5, DisplayKind a6)
+        public int DoLayout(DocumentLayoutPass documentPass, LayoutPassClip clip, int generation, MultiViewLineContext context, DisplayKind viewMode)
         {
-            int effectiveWidth = a3.GetEffectiveWidth();
-            int textAreaTop = (int)a3.TextAreaBounds.Top;
-            LineLayoutPass pass = _LastLayoutPass = new LineLayoutPass(this, a4, textAreaTop, a6, a3.ActiveAreaStart, a3.ActiveAreaEnd);
+            int effectiveWidth = clip.GetEffectiveWidth();
+            int textAreaTop = (int)clip.TextAreaBounds.Top;
+            LineLayoutPass pass = _LastLayoutPass = new LineLayoutPass(this, generation, textAreaTop, viewMode, clip.ActiveAreaStart, clip.ActiveAreaEnd);
             // One external slot per element source; slot i belongs to source i for the whole pass.
-            if ((_ExternalElements?.Length ?? 0) < a2.Scopes.Length)
-                Array.Resize(ref _ExternalElements, a2.Scopes.Length);
+            if ((_ExternalElements?.Length ?? 0) < documentPass.Scopes.Length)
+                Array.Resize(ref _ExternalElements, documentPass.Scopes.Length);
 
             foreach (IModelHolder element in _Editor._View.EnumerateNodes(Line, null, 0, 1))
                 pass.AddPresenterFromElement(element);
-            pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Collapsed);
+            pass.AddPresentersFromExternalSources(pass, documentPass.Scopes, ExpansionState.Collapsed);
 
             int topHeight = 0, bottomHeight = 0;
             int baseHeight = BaseHeight;
@@ -2749,7 +2749,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Auto))
             {
                 int height = (int)Math.Round(holder.Presenter.Measure(new System.Windows.Size(effectiveWidth, double.MaxValue)).Height);
-                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight, effectiveWidth, height), holder.Presenter.Destination, a3));
+                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight, effectiveWidth, height), holder.Presenter.Destination, clip));
                 topHeight += height;
             }
 
@@ -2757,16 +2757,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Fixed))
             {
                 int height = (int)Math.Round(holder.Presenter.Measure(new System.Windows.Size(effectiveWidth, double.MaxValue)).Height);
-                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight + baseHeight + bottomHeight, effectiveWidth, height), holder.Presenter.Destination, a3));
+                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight + baseHeight + bottomHeight, effectiveWidth, height), holder.Presenter.Destination, clip));
                 bottomHeight += height;
             }
 
-            int x = (int)a3.ActiveAreaStart;
+            int x = (int)clip.ActiveAreaStart;
             int? firstTextX = null;
             int wrapOffset = 0;
             int subLine = 0;
             List<int> wrapPositions = null;
-            bool wrap = a2.WrapLines;
+            bool wrap = documentPass.WrapLines;
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Unset))
             {
                 System.Windows.Size size = holder.Presenter.Measure(new System.Windows.Size(double.MaxValue, baseHeight));
@@ -2775,13 +2775,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // Centers a shorter element within the base line: a height of 12 in a 16 px line
                 // gives 2 px of padding.
                 int verticalPadding = (baseHeight - height) / 2;
-                if (wrap && x + width > a3.TextAreaBounds.Width)
+                if (wrap && x + width > clip.TextAreaBounds.Width)
                 {
                     wrapOffset += baseHeight;
                     if (wrapPositions == null)
                         wrapPositions = new List<int>();
                     wrapPositions.Add(x);
-                    x = (int)a3.ActiveAreaStart;
+                    x = (int)clip.ActiveAreaStart;
                     subLine++;
                 }
 
@@ -2793,17 +2793,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 holder.InlineX = x;
                 holder.InlineWidth = width;
                 holder.SubLineIfWrapped = subLine;
-                ArrangeSlot slot = TranslateRect(new Rect(x, topHeight + verticalPadding + wrapOffset, width, height), holder.Presenter.Destination, a3);
-                if (a3.HasClip && !ReferenceEquals(holder.Presenter.Destination, InlinePresenter))
-                    slot.SetClipRect(a3.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
+                ArrangeSlot slot = TranslateRect(new Rect(x, topHeight + verticalPadding + wrapOffset, width, height), holder.Presenter.Destination, clip);
+                if (clip.HasClip && !ReferenceEquals(holder.Presenter.Destination, InlinePresenter))
+                    slot.SetClipRect(clip.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
                 ArrangeElementOnLayer(holder, pass, slot);
                 x += width;
             }
 
             int inlineHeight = baseHeight * (subLine + 1);
-            Rect inlineRect = new Rect(0, topHeight, effectiveWidth + a3.XScrollOffset, inlineHeight);
+            Rect inlineRect = new Rect(0, topHeight, effectiveWidth + clip.XScrollOffset, inlineHeight);
             // From here on, hit tests and pixel lookups on this pass are allowed.
-            pass.OnInlineElementsPositioned(inlineRect, a3, firstTextX.GetValueOrDefault(), x, topHeight, bottomHeight, new WrappedLineInfo(x, wrapPositions));
+            pass.OnInlineElementsPositioned(inlineRect, clip, firstTextX.GetValueOrDefault(), x, topHeight, bottomHeight, new WrappedLineInfo(x, wrapPositions));
 
             foreach (var holder in pass.AllHolders)
             {
@@ -2813,14 +2813,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             // Expanded-phase external elements are added only after the inline positions are
             // recorded.
-            pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Expanded);
+            pass.AddPresentersFromExternalSources(pass, documentPass.Scopes, ExpansionState.Expanded);
             // Stretch elements cover the line from its top to the end of the inline part,
             // excluding the blocks below.
             Rect lineRect = new Rect(inlineRect.Left, 0, inlineRect.Width, inlineRect.Height + inlineRect.Top);
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Stretch))
             {
                 System.Windows.Size size = holder.Presenter.Measure(new System.Windows.Size(double.MaxValue, inlineHeight));
-                ArrangeSlot slot = TranslateRect(lineRect, holder.Presenter.Destination, a3);
+                ArrangeSlot slot = TranslateRect(lineRect, holder.Presenter.Destination, clip);
                 // Content wider than the line is clipped when a pane clip applies.
                 if (slot.HasClip && size.Width > lineRect.Width)
                     slot.ForceClip = true;
@@ -2840,7 +2840,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            InlinePresenter.SetWrapIndex(a4);
+            InlinePresenter.SetWrapIndex(generation);
             // Total line height; TopMargin is the offset of the first text row within the line.
             Height = topHeight + inlineHeight + bottomHeight;
             TopMargin = topHeight;
@@ -2857,13 +2857,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Elements not on the line's own visual live on shared layers. Their rect is shifted by
         /// the line offset and given the pane clip.
         /// </summary>
-        private ArrangeSlot TranslateRect(Rect a2, LayoutDestination a3, LayoutPassClip a4)
+        private ArrangeSlot TranslateRect(Rect rect, LayoutDestination destination, LayoutPassClip clip)
         {
-            if (!ReferenceEquals(a3, InlinePresenter))
-                a2 = a2.OffsetBy(InlinePresenter.OffsetRelativeToEditor);
-            ArrangeSlot slot = new ArrangeSlot(a2);
-            if (a4.HasClip && !ReferenceEquals(a3, InlinePresenter))
-                slot.SetClipRect(a4.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
+            if (!ReferenceEquals(destination, InlinePresenter))
+                rect = rect.OffsetBy(InlinePresenter.OffsetRelativeToEditor);
+            ArrangeSlot slot = new ArrangeSlot(rect);
+            if (clip.HasClip && !ReferenceEquals(destination, InlinePresenter))
+                slot.SetClipRect(clip.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
             return slot;
         }
 
@@ -2922,20 +2922,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// below TopMargin. With a pane clip it is marked clipped out when it lies wholly left of
         /// the active area or starts right of it, measured in scrolled content coordinates.
         /// </summary>
-        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition a2, LayoutPassClip a3)
+        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition caret, LayoutPassClip clip)
         {
-            Vector pixelOffset = StructuredPositionToPixels(a2.Anchor, a2.Offset).PixelOffset;
+            Vector pixelOffset = StructuredPositionToPixels(caret.Anchor, caret.Offset).PixelOffset;
             Vector position = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + pixelOffset;
             double width = 1;
             if (_Editor._CommandTarget?.Editing.IsOverwriteMode ?? false)
                 width = _Editor.GlyphFactory.CapitalMWidth;
 
             var summary = new DocumentLayoutPass.CaretSummary { CaretRect = new Rect(position.X, position.Y + TopMargin, width, BaseHeight) };
-            if (a3.HasClip)
+            if (clip.HasClip)
             {
-                if (pixelOffset.X + width < a3.ActiveAreaStart + a3.XScrollOffset)
+                if (pixelOffset.X + width < clip.ActiveAreaStart + clip.XScrollOffset)
                     summary.ClippedOut = true;
-                if (pixelOffset.X > a3.ActiveAreaEnd + a3.XScrollOffset)
+                if (pixelOffset.X > clip.ActiveAreaEnd + clip.XScrollOffset)
                     summary.ClippedOut = true;
             }
             return summary;
@@ -3070,11 +3070,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// <summary>
             /// Without an active area (both ends at or below 0), every x counts as inside.
             /// </summary>
-            public bool IsOutOfActiveArea(double a2)
+            public bool IsOutOfActiveArea(double x)
             {
                 if (_ActiveAreaStart <= 0 && _ActiveAreaEnd <= 0)
                     return false;
-                return a2 < _ActiveAreaStart || a2 > _ActiveAreaEnd;
+                return x < _ActiveAreaStart || x > _ActiveAreaEnd;
             }
 
             public IEditorLine Line => _Line.Line;
@@ -3094,15 +3094,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// the horizontal offset. EntireAreaRelativeToLine adds the heights of the blocks above
             /// and below.
             /// </summary>
-            public void OnInlineElementsPositioned(Rect a2, LayoutPassClip a3, int a4, int a5, int a6, int a7, WrappedLineInfo a8)
+            public void OnInlineElementsPositioned(Rect inlineRect, LayoutPassClip clip, int firstTextX, int textEndX, int topHeight, int bottomHeight, WrappedLineInfo subLines)
             {
-                SubLines = a8;
-                if (a3.HasClip)
-                    _InlineAreaRelativeToLine = new Rect(a3.ActiveAreaStart, a2.Top, a3.ActiveAreaEnd - a3.ActiveAreaStart + a3.XScrollOffset, a2.Height);
+                SubLines = subLines;
+                if (clip.HasClip)
+                    _InlineAreaRelativeToLine = new Rect(clip.ActiveAreaStart, inlineRect.Top, clip.ActiveAreaEnd - clip.ActiveAreaStart + clip.XScrollOffset, inlineRect.Height);
                 else
-                    _InlineAreaRelativeToLine = a2;
-                NonWhitespaceTextAreaRelativeToLine = new Rect(a4, a2.Top, a5 - a4, a2.Height);
-                _InlineAreaWithMarginsRelativeToLine = new Rect(_InlineAreaRelativeToLine.Left, _InlineAreaRelativeToLine.Top - a6, _InlineAreaRelativeToLine.Width, _InlineAreaRelativeToLine.Height + a6 + a7);
+                    _InlineAreaRelativeToLine = inlineRect;
+                NonWhitespaceTextAreaRelativeToLine = new Rect(firstTextX, inlineRect.Top, textEndX - firstTextX, inlineRect.Height);
+                _InlineAreaWithMarginsRelativeToLine = new Rect(_InlineAreaRelativeToLine.Left, _InlineAreaRelativeToLine.Top - topHeight, _InlineAreaRelativeToLine.Width, _InlineAreaRelativeToLine.Height + topHeight + bottomHeight);
                 _CurrentAdvancedPass = ExpansionState.Expanded;
             }
 
@@ -3208,14 +3208,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// Each builder runs only in its own phase. Returning the previous element keeps the
             /// holder, a different element replaces it, and null empties the slot.
             /// </summary>
-            public void AddPresentersFromExternalSources(LineLayoutPass a2, ILineLayoutBuilder[] a3, ExpansionState a4)
+            public void AddPresentersFromExternalSources(LineLayoutPass pass, ILineLayoutBuilder[] builders, ExpansionState phase)
             {
-                for (int i = 0; i < a3.Length; i++)
+                for (int i = 0; i < builders.Length; i++)
                 {
-                    ILineLayoutBuilder builder = a3[i];
-                    if (builder != null && builder.Pass == a4)
+                    ILineLayoutBuilder builder = builders[i];
+                    if (builder != null && builder.Pass == phase)
                     {
-                        ILineLayoutElement element = a3[i]?.CreateLineRelatedElement(a2, _Line._ExternalElements[i]?.Element);
+                        ILineLayoutElement element = builders[i]?.CreateLineRelatedElement(pass, _Line._ExternalElements[i]?.Element);
                         if (element != _Line._ExternalElements[i]?.Element)
                         {
                             _Line._ExternalElements[i]?.DetachFromElement();
@@ -3280,10 +3280,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// int.MaxValue stands for the end of the line: the right edge of the last positioned
             /// inline element, or the start of the inline area when there is none.
             /// </summary>
-            public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
+            public LinePosition StructuredPositionToPixels(IModelHolder anchor, int column)
             {
                 ThrowIfInlineLayoutIncomplete();
-                if (a3 == int.MaxValue)
+                if (column == int.MaxValue)
                 {
                     foreach (var holder in Enumerable.Reverse(_Holders))
                     {
@@ -3295,7 +3295,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 // Elements without a holder in this pass map to the start of the inline area.
-                var layout = a2?.Model as IInlineElementLayout;
+                var layout = anchor?.Model as IInlineElementLayout;
                 if (layout == null)
                     return new LinePosition(_InlineAreaRelativeToLine.Left, 0, _Line.BaseHeight);
 
@@ -3303,9 +3303,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // edge.
                 double offset;
                 if (layout.Presenter is IColumnMetrics metrics)
-                    offset = metrics.GetColumnOffset(a3);
+                    offset = metrics.GetColumnOffset(column);
                 else
-                    offset = a3 == 0 ? 0 : layout.InlineWidth;
+                    offset = column == 0 ? 0 : layout.InlineWidth;
                 return new LinePosition(layout.InlineX + offset, layout.SubLineIfWrapped, _Line.BaseHeight);
             }
         }
@@ -3328,12 +3328,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _LastAppliedPosition = position;
         }
 
-        public void OnScrollingDeferred(Vector a2, Vector a3)
+        public void OnScrollingDeferred(Vector position, Vector target)
         {
-            _LastAppliedPosition = a2;
+            _LastAppliedPosition = position;
             // Replaces rather than adds, since the requested target already includes any earlier
             // deferred part.
-            _AccumulatedDelta = a3 - a2;
+            _AccumulatedDelta = target - position;
         }
 
         public void ApplyAccumulatedOffset(ref Vector offset)
@@ -3429,17 +3429,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// line in view. A line that starts at or above the bottom is still laid out, so the last
         /// line may be cut off. HasMoreLinesToRender is set only when a further line was left out.
         /// </summary>
-        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<IEditorLine> a4 = null, double a5 = 1)
+        public PassSummary Run(LayoutPassClip clip, TextPosition caret, IEnumerable<IEditorLine> linesToLayOut = null, double heightProportion = 1)
         {
-            IEnumerable<IEditorLine> lines = a4 ?? _Editor._View.EnumerateRange(_Editor._View.Position.Anchor, 0, 1, true);
+            IEnumerable<IEditorLine> lines = linesToLayOut ?? _Editor._View.EnumerateRange(_Editor._View.Position.Anchor, 0, 1, true);
             var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.Position.CanScroll };
             summary.LinesRendered = 0;
-            double y = a2.TextAreaBounds.Top;
-            double bottom = a2.TextAreaBounds.Bottom;
+            double y = clip.TextAreaBounds.Top;
+            double bottom = clip.TextAreaBounds.Bottom;
             // A proportion strictly between 0 and 1 shortens the area. For example, a height of
             // 400 with 0.75 stops once y passes 300.
-            if (a5 > 0 && a5 < 1)
-                bottom = y + a2.TextAreaBounds.Height * a5;
+            if (heightProportion > 0 && heightProportion < 1)
+                bottom = y + clip.TextAreaBounds.Height * heightProportion;
 
             IDocumentLoader splitter = _Editor._View.Anchor;
             SplitLineSummary splitLines = null;
@@ -3453,7 +3453,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 IEditorLine primaryLine = line;
                 IEditorLine secondaryLine = null;
-                LayoutPassClip primaryClip = a2;
+                LayoutPassClip primaryClip = clip;
                 LayoutPassClip secondaryClip = primaryClip;
                 MultiViewLineContext context = null;
                 DisplayKind primaryMode = DisplayKind.Default;
@@ -3461,10 +3461,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (splitter != null)
                 {
                     AdvancedEditorTheme theme = Theme;
-                    int? position = _Editor.Document?.Presenter?.Anchor?.Compare(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
+                    int? position = _Editor.Document?.Presenter?.Anchor?.Compare(clip.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
                     // Without a position from the view, the splitter sits at half the width, e.g.
                     // 400 in an 800 px area.
-                    int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(a2.TextAreaBounds.Width / 2);
+                    int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(clip.TextAreaBounds.Width / 2);
                     // Splits the splitter thickness around its position: a thickness of 3 gives 1
                     // px before and 2 px after.
                     int thicknessBefore = theme.VerticalSplitterThickness / 2;
@@ -3473,7 +3473,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (split.Start != null || split.End != null)
                     {
                         if (splitLines == null)
-                            splitLines = new SplitLineSummary { TotalWidth = (int)a2.TextAreaBounds.Width, VerticalSplitterPosition = splitterPosition - thicknessBefore, VerticalSplitterThickness = theme.VerticalSplitterThickness };
+                            splitLines = new SplitLineSummary { TotalWidth = (int)clip.TextAreaBounds.Width, VerticalSplitterPosition = splitterPosition - thicknessBefore, VerticalSplitterThickness = theme.VerticalSplitterThickness };
                     }
 
                     // When both sides are present, the right line is the primary presenter, used
@@ -3483,21 +3483,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     {
                         primaryLine = split.End;
                         secondaryLine = split.Start;
-                        primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
-                        secondaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
+                        primaryClip = clip.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, clip.TextAreaBounds.Width);
+                        secondaryClip = clip.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
                         primaryMode = DisplayKind.RightPane;
                         context = new MultiViewLineContext();
                     }
                     else if (split.Start != null)
                     {
                         primaryLine = split.Start;
-                        primaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
+                        primaryClip = clip.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
                         primaryMode = DisplayKind.LeftPane;
                     }
                     else if (split.End != null)
                     {
                         primaryLine = split.End;
-                        primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
+                        primaryClip = clip.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, clip.TextAreaBounds.Width);
                         primaryMode = DisplayKind.RightPane;
                     }
                 }
@@ -3519,8 +3519,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 presenter.LinkedPresenter = null;
                 int lineWidth = presenter.DoLayout(this, primaryClip, _LayoutGeneration, context, primaryMode);
                 // No caret is reported while drag auto-scroll is active.
-                if (_Editor.IsSameLine(primaryLine, a3.Line) && _Editor._TextArea.AutoScrollDelta == 0)
-                    summary.AttachCaretSummary(presenter.ComputeCaretLocation(a3, primaryClip));
+                if (_Editor.IsSameLine(primaryLine, caret.Line) && _Editor._TextArea.AutoScrollDelta == 0)
+                    summary.AttachCaretSummary(presenter.ComputeCaretLocation(caret, primaryClip));
 
                 if (secondaryLine != null)
                 {
@@ -3535,8 +3535,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     secondary.DoLayout(this, secondaryClip, _LayoutGeneration, context, secondaryMode);
                     presenter.LinkedPresenter = secondary;
                     secondary.LinkedPresenter = presenter;
-                    if (_Editor.IsSameLine(secondaryLine, a3.Line) && _Editor._TextArea.AutoScrollDelta == 0)
-                        summary.AttachCaretSummary(secondary.ComputeCaretLocation(a3, secondaryClip));
+                    if (_Editor.IsSameLine(secondaryLine, caret.Line) && _Editor._TextArea.AutoScrollDelta == 0)
+                        summary.AttachCaretSummary(secondary.ComputeCaretLocation(caret, secondaryClip));
                 }
 
                 summary.LinesRendered++;
@@ -3551,7 +3551,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 y += presenter.Height;
             }
 
-            summary.TotalUsedHeight = y - a2.TextAreaBounds.Top;
+            summary.TotalUsedHeight = y - clip.TextAreaBounds.Top;
             summary.SplitLines = splitLines;
             return summary;
         }
@@ -3575,13 +3575,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public bool FoundCaret => RelativeCaretLineNumber >= 0;
 
-            public bool IsCaretMissingOrVerticallyClipped(int a2)
+            public bool IsCaretMissingOrVerticallyClipped(int bottom)
             {
                 if (!FoundCaret)
                     return true;
                 // Only the bottom edge is checked, so a caret whose top lies above the area counts
                 // as visible.
-                return Caret.CaretRect.Bottom > a2;
+                return Caret.CaretRect.Bottom > bottom;
             }
 
             public LinePresenter FirstLine => PresentedLines?.FirstOrDefault();
@@ -3591,9 +3591,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// Records the caret's zero-based row. When both panes hold the caret line, the
             /// secondary one, attached later, wins.
             /// </summary>
-            public void AttachCaretSummary(CaretSummary a2)
+            public void AttachCaretSummary(CaretSummary caret)
             {
-                Caret = a2;
+                Caret = caret;
                 RelativeCaretLineNumber = LinesRendered;
             }
         }
@@ -4044,15 +4044,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Measured inside the margins and placed against the right and top margins (X and Height).
         /// An empty desired size leaves it unarranged.
         /// </summary>
-        internal void Rearrange(System.Windows.Size a2, BoxBounds a3)
+        internal void Rearrange(System.Windows.Size size, BoxBounds margins)
         {
-            Control.Measure(new System.Windows.Size(a2.Width - a3.Right, a2.Height - a3.Bottom));
+            Control.Measure(new System.Windows.Size(size.Width - margins.Right, size.Height - margins.Bottom));
             System.Windows.Size desired = Control.DesiredSize;
             if (desired.Width > 0 && desired.Height > 0)
             {
-                double width = Math.Min(desired.Width, a2.Width);
-                double height = Math.Min(desired.Height, a2.Height);
-                Rect rect = new Rect(a2.Width - a3.X - width, a3.Height, width, height);
+                double width = Math.Min(desired.Width, size.Width);
+                double height = Math.Min(desired.Height, size.Height);
+                Rect rect = new Rect(size.Width - margins.X - width, margins.Height, width, height);
                 Control.Arrange(_LastRect = rect);
             }
         }
@@ -4124,10 +4124,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// overlapping its height are scanned for their end X. The overlay is hidden when its line
         /// is not presented.
         /// </summary>
-        internal void OnLayoutPassCompleted(DocumentLayoutPass.PassSummary a2, Rect a3)
+        internal void OnLayoutPassCompleted(DocumentLayoutPass.PassSummary summary, Rect textArea)
         {
             bool found = false;
-            List<LinePresenter> lines = a2.PresentedLines;
+            List<LinePresenter> lines = summary.PresentedLines;
             for (int index = 0; index < (lines?.Count ?? 0); index++)
             {
                 LinePresenter line = lines[index];
@@ -4142,10 +4142,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     int center = (int)(line.InlinePresenter.OffsetRelativeToEditor.Y + line.Height / 2);
                     double height = Math.Max(_Element.DesiredSize.Height, line.Height);
                     double top = center - height / 2;
-                    top = Math.Max(top, a3.Top);
-                    top = Math.Min(top, a3.Bottom - height);
+                    top = Math.Max(top, textArea.Top);
+                    top = Math.Min(top, textArea.Bottom - height);
                     double triggerLineX = line.StructuredPositionToPixels(null, int.MaxValue).X - _Presenter._ScrollX;
-                    triggerLineX = Math.Min(triggerLineX, a3.Width);
+                    triggerLineX = Math.Min(triggerLineX, textArea.Width);
                     double maxLineEnd = 0;
                     for (int i = index; i >= 0; i--)
                     {
@@ -4162,8 +4162,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         maxLineEnd = Math.Max(maxLineEnd, other.StructuredPositionToPixels(null, int.MaxValue).X - _Presenter._ScrollX);
                     }
 
-                    Arrange(a3);
-                    var metrics = new LayoutMetrics((int)(center - top), triggerLineX, maxLineEnd, top - a3.Top, height);
+                    Arrange(textArea);
+                    var metrics = new LayoutMetrics((int)(center - top), triggerLineX, maxLineEnd, top - textArea.Top, height);
                     // Record equality avoids a relayout when nothing moved.
                     if (_Metrics != metrics)
                     {
