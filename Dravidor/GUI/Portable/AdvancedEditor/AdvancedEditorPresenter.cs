@@ -279,8 +279,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// group, list order is kept.
     /// </summary>
     private IEnumerable<IEdgeDockedControl> OrderedBars =>
-        _Bars.Where(a2 => a2.Edge == PortableDirection.Top || a2.Edge == PortableDirection.Bottom)
-        .Concat(_Bars.Where(a2 => a2.Edge == PortableDirection.Left || a2.Edge == PortableDirection.Right));
+        _Bars.Where(bar => bar.Edge == PortableDirection.Top || bar.Edge == PortableDirection.Bottom)
+        .Concat(_Bars.Where(bar => bar.Edge == PortableDirection.Left || bar.Edge == PortableDirection.Right));
 
     private Dictionary<IInlineLayoutHost, ILayoutNodeWithDestination> _BarDestinations = new Dictionary<IInlineLayoutHost, ILayoutNodeWithDestination>();
 
@@ -295,12 +295,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         else
             _Bars.Add(bar);
         Children.Add(bar.Control);
-        if (bar is ILayoutNodeWithDestination a && a.HostElement != null)
+        if (bar is ILayoutNodeWithDestination barWithDestination && barWithDestination.HostElement != null)
         {
-            AddCustomElementSource(a.HostElement);
-            if (a.Target is IInlineLayoutHost b)
+            AddCustomElementSource(barWithDestination.HostElement);
+            if (barWithDestination.Target is IInlineLayoutHost host)
             {
-                _BarDestinations[b] = a;
+                _BarDestinations[host] = barWithDestination;
             }
         }
         InvalidateArrange();
@@ -310,12 +310,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         _Bars.Remove(bar);
         Children.Remove(bar.Control);
-        if (bar is ILayoutNodeWithDestination a && a.HostElement != null)
+        if (bar is ILayoutNodeWithDestination barWithDestination && barWithDestination.HostElement != null)
         {
-            RemoveCustomElementSource(a.HostElement);
-            if (a.Target is IInlineLayoutHost b)
+            RemoveCustomElementSource(barWithDestination.HostElement);
+            if (barWithDestination.Target is IInlineLayoutHost host)
             {
-                _BarDestinations.Remove(b);
+                _BarDestinations.Remove(host);
             }
         }
         InvalidateArrange();
@@ -338,11 +338,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private bool RaiseClickedWithModifiers(PortableKeyModifiers modifiers, MouseEventArgs mouseArgs, bool isRelease)
     {
-        Point e = mouseArgs.GetPosition(this);
-        TextPosition k = PixelCoordinatesToVisualPosition(e);
-        if (!k.IsValid)
+        Point point = mouseArgs.GetPosition(this);
+        TextPosition position = PixelCoordinatesToVisualPosition(point);
+        if (!position.IsValid)
             return false;
-        KeyCommandEventArgs args = new KeyCommandEventArgs(modifiers, k, isRelease);
+        KeyCommandEventArgs args = new KeyCommandEventArgs(modifiers, position, isRelease);
         ((IEditorSource)_Document)?.Editor?.HandleClickWithModifiers(args);
         if (!args.Handled)
             return false;
@@ -388,11 +388,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private TerminalCoordinates GetTerminalCoordinates(Point point)
     {
-        double e = GlyphFactory.CapitalMWidth;
-        double k = GlyphFactory.LineHeight;
-        if (e == 0 || k == 0)
+        double charWidth = GlyphFactory.CapitalMWidth;
+        double lineHeight = GlyphFactory.LineHeight;
+        if (charWidth == 0 || lineHeight == 0)
             return default;
-        return new TerminalCoordinates((int)(point.X / e), (int)(point.Y / k));
+        return new TerminalCoordinates((int)(point.X / charWidth), (int)(point.Y / lineHeight));
     }
 
     private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs args)
@@ -606,24 +606,24 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return;
             }
 
-            Point @as = args.GetPosition(this);
+            Point position = args.GetPosition(this);
             if (RaisePreviewTerminalMouseEvent(args))
                 return;
 
-            if (_LastKnownTextAreaClip.Contains(@as))
+            if (_LastKnownTextAreaClip.Contains(position))
             {
                 // Deltas are negated, so a positive wheel delta lowers the offset.
-                double at = -args.Delta.X;
-                double aw = -args.Delta.Y;
-                HorizontalScrollBar_FilterScrollDelta(ref at);
-                _VerticalScrollBar_FilterScrollDelta(ref aw);
-                DoScrollAndUpdateBars(new Vector(at, aw));
+                double deltaX = -args.Delta.X;
+                double deltaY = -args.Delta.Y;
+                HorizontalScrollBar_FilterScrollDelta(ref deltaX);
+                _VerticalScrollBar_FilterScrollDelta(ref deltaY);
+                DoScrollAndUpdateBars(new Vector(deltaX, deltaY));
             }
         }
-        catch (Exception cm) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, cm, "failed to process mouse wheel");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to process mouse wheel");
         }
     }
 
@@ -640,10 +640,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 ScrollOffset = new Vector(e.NewValue, ScrollOffset.Y);
             }
         }
-        catch (Exception k) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, k, "failed to process scroll bar update");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to process scroll bar update");
         }
     }
 
@@ -663,12 +663,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         if (_LayoutInProgress > 0)
             throw new InvalidOperationException("Cannot add custom element sources while the a layout is active");
-        // Lines shift their external slots past index e, so slot i keeps matching source i.
-        int e = _ElementSources.IndexOf(source);
-        if (e < 0)
+        // Lines shift their external slots past that index, so slot i keeps matching source i.
+        int index = _ElementSources.IndexOf(source);
+        if (index < 0)
             return;
-        _ElementSources.RemoveAt(e);
-        _TextArea.OnCustomElementSourceDeleted(e);
+        _ElementSources.RemoveAt(index);
+        _TextArea.OnCustomElementSourceDeleted(index);
         InvalidateLayout();
     }
 
@@ -707,9 +707,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _GlyphFactory = null;
                 InvalidateLayout();
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool k)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool measureFps)
             {
-                _MeasureFPS = k;
+                _MeasureFPS = measureFps;
                 // The FPS rate is counted from this moment.
                 _MeasurementStart = DateTime.Now;
                 _LayoutGeneration = 0;
@@ -719,14 +719,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 OnDocumentChanged(e.NewValue as ISessionBase);
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool at)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool show)
             {
-                if (at && _LineNumberBar == null)
+                if (show && _LineNumberBar == null)
                 {
                     // Re-added at the front of the bar list.
                     AddEditorBar(_LineNumberBar = new DocumentLineNumberBar(this), true);
                 }
-                else if (!at && _LineNumberBar != null)
+                else if (!show && _LineNumberBar != null)
                 {
                     RemoveEditorBar(_LineNumberBar);
                     _LineNumberBar = null;
@@ -743,12 +743,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 _TokenColors = (ColorSourceBase)e.NewValue;
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness cm)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness padding)
             {
                 // BoxBounds holds margins as Width = left, Height = top, X = right and Y = bottom.
                 // MeasureBarMargins, ArrangeBars and PresentableOverlay.Rearrange use the same
                 // mapping.
-                _Padding = new BoxBounds { Height = cm.Top, Y = cm.Bottom, Width = cm.Left, X = cm.Right };
+                _Padding = new BoxBounds { Height = padding.Top, Y = padding.Bottom, Width = padding.Left, X = padding.Right };
             }
 
             if (e.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && e.NewValue is bool isReceiver)
@@ -756,10 +756,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 ApplyAutoFocusReceiver(isReceiver);
             }
         }
-        catch (Exception en) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, en, "failed to update text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to update text editor");
         }
     }
 
@@ -832,17 +832,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             _Document.ViewChanged += _Document_VisualStateChanged;
             // The first matching document type picks the command target.
-            if (_Document is ISession4 k)
+            if (_Document is ISession4 session)
             {
-                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), ClipboardText.FromElement(this), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
+                _CommandTarget = new EditorCommandTarget(session, _View, new ViewCommandsImpl(this), ClipboardText.FromElement(this), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
             }
-            else if (_Document is IRemoteSession @as)
+            else if (_Document is IRemoteSession remoteSession)
             {
-                _CommandTarget = new HexEditorCommandTarget(@as, _View);
+                _CommandTarget = new HexEditorCommandTarget(remoteSession, _View);
             }
-            else if (_Document is DisassemblyDocument at)
+            else if (_Document is DisassemblyDocument disassembly)
             {
-                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, ClipboardText.FromElement(this));
+                _CommandTarget = new DiasssemblyViewCommandTarget(disassembly, _View, ClipboardText.FromElement(this));
             }
             if (((ISystematicHolder)_Document).SystematicNode != null)
             {
@@ -853,17 +853,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             // Each theme delivery bumps _ThemeGeneration, which forces every cached line element
             // presenter to be rebuilt at its next layout.
-            _ThemeHandle = LayoutMetrics.SubscribeToTheme<AdvancedEditorTheme>(this, aw =>
+            _ThemeHandle = LayoutMetrics.SubscribeToTheme<AdvancedEditorTheme>(this, theme =>
             {
-                _Theme = aw;
+                _Theme = theme;
                 _ThemeGeneration++;
-                ObservableTheme.Background = aw.Background;
-                ObservableTheme.Foreground = aw.Foreground;
+                ObservableTheme.Background = theme.Background;
+                ObservableTheme.Foreground = theme.Foreground;
                 _TextArea.OnThemeChanged();
                 InvalidateEverything();
             });
-            if (_HorizontalScrollbarTray is HorizontalScrollBarTray aw2) {
-                aw2.Model.ApplyLineCounts(_Document.GetStyle());
+            if (_HorizontalScrollbarTray is HorizontalScrollBarTray tray) {
+                tray.Model.ApplyLineCounts(_Document.GetStyle());
             }
         }
         else
@@ -952,21 +952,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private Brush DoComputeTokenBrush(IPresentable token)
     {
-        ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
+        ColorSourceBase colorSource = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
         if (token == null)
             return null;
 
         var presenterCache = token?.PresenterCache as BrushCache;
 
-        if (presenterCache != null && presenterCache.Generation == e.Generation)
+        if (presenterCache != null && presenterCache.Generation == colorSource.Generation)
             return presenterCache.Brush;
 
-        if (token != null && e != null)
+        if (token != null && colorSource != null)
         {
             var inputToken = token?.RawValueForColorMapping;
             if (inputToken != null)
             {
-                var color = e.GetTokenColor(inputToken);
+                var color = colorSource.GetTokenColor(inputToken);
                 SolidColorBrush br = null;
                 if (color.HasValue)
                     br = new SolidColorBrush(color.Value);
@@ -979,7 +979,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (br != null)
                         br.Opacity = 0.5;
                 }
-                token.PresenterCache = new BrushCache(br, e.Generation);
+                token.PresenterCache = new BrushCache(br, colorSource.Generation);
                 return br;
             }
         }
@@ -995,17 +995,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         get => new Vector(_ScrollX, _View?.Position.Zoom ?? 0);
         set
         {
-            Vector e = ScrollOffset;
-            if (value.Equals(e))
+            Vector current = ScrollOffset;
+            if (value.Equals(current))
                 return;
 
             // A change that alters neither the whole-pixel X nor the rounded line Y is deferred
             // instead of triggering layout; Y 10.2 and 10.4 both round to 10, for example. During
             // FPS measurement every change is applied.
-            if (!_MeasureFPS && HorizontalScrollValueToPixels(e.X) == HorizontalScrollValueToPixels(value.X)
-                && ((int)Math.Round(e.Y) == (int)Math.Round(value.Y)))
+            if (!_MeasureFPS && HorizontalScrollValueToPixels(current.X) == HorizontalScrollValueToPixels(value.X)
+                && ((int)Math.Round(current.Y) == (int)Math.Round(value.Y)))
             {
-                _ScrollingFractionAccumulator.OnScrollingDeferred(e, value);
+                _ScrollingFractionAccumulator.OnScrollingDeferred(current, value);
                 return;
             }
 
@@ -1029,19 +1029,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private void DoScrollAndUpdateBars(Vector delta)
     {
-        var r = ScrollOffset;
-        _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref r);
+        var offset = ScrollOffset;
+        _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref offset);
 
-        if (_View?.Position is IListener v)
+        if (_View?.Position is IListener listener)
         {
-            var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, delta.Y);
-            NotifyScrollInvoked(v, sa);
+            var scrollArgs = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, delta.Y);
+            NotifyScrollInvoked(listener, scrollArgs);
             // When the scroll target consumes the vertical step, only the bar is resynced, and any
             // horizontal part continues on its own.
-            if (sa.ScrollHandleConsumed)
+            if (scrollArgs.ScrollHandleConsumed)
             {
                 if (_VerticalScrollBar != null)
-                    _VerticalScrollBar.Value = v.Zoom;
+                    _VerticalScrollBar.Value = listener.Zoom;
                 if (delta.X == 0)
                     return;
                 else
@@ -1050,17 +1050,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
 
         // X is clamped to [0, bar maximum] and Y to [0, document height in lines].
-        var DesiredHorizontalOffset = r.X + delta.X;
+        var DesiredHorizontalOffset = offset.X + delta.X;
         if (DesiredHorizontalOffset < 0)
             DesiredHorizontalOffset = 0;
         else if (_HorizontalScrollbarTray != null && DesiredHorizontalOffset > _HorizontalScrollbarTray.ScrollBar.MaxValue)
             DesiredHorizontalOffset = _HorizontalScrollbarTray.ScrollBar.MaxValue;
 
-        double e = r.Y + delta.Y;
-        if (e < 0)
-            e = 0;
-        else if (e > _LogicalDocumentHeight)
-            e = _LogicalDocumentHeight;
+        double desiredVerticalOffset = offset.Y + delta.Y;
+        if (desiredVerticalOffset < 0)
+            desiredVerticalOffset = 0;
+        else if (desiredVerticalOffset > _LogicalDocumentHeight)
+            desiredVerticalOffset = _LogicalDocumentHeight;
 
         // Keeps the last line at the bottom. At 400 px and 16 px per line, 25 lines are visible,
         // so a 100-line document caps the offset at 75.
@@ -1068,12 +1068,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             var visibleLineCount = (int)Math.Floor(_TextAreaSize.Height / GlyphFactory.LineHeight);
             if (_LogicalDocumentHeight > visibleLineCount)
-                e = Math.Min(e, _LogicalDocumentHeight - visibleLineCount);
+                desiredVerticalOffset = Math.Min(desiredVerticalOffset, _LogicalDocumentHeight - visibleLineCount);
         }
             
-        ScrollOffset = new Vector(DesiredHorizontalOffset, e);
+        ScrollOffset = new Vector(DesiredHorizontalOffset, desiredVerticalOffset);
         if (_VerticalScrollBar != null)
-            _VerticalScrollBar.Value = e;
+            _VerticalScrollBar.Value = desiredVerticalOffset;
         if (_HorizontalScrollbarTray != null)
             _HorizontalScrollbarTray.ScrollBar.Value = DesiredHorizontalOffset;
     }
@@ -1083,25 +1083,25 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private BoxBounds MeasureBarMargins(System.Windows.Size size)
     {
-        BoxBounds e = _Padding;
-        foreach (IEdgeDockedControl k in OrderedBars)
+        BoxBounds margins = _Padding;
+        foreach (IEdgeDockedControl bar in OrderedBars)
         {
-            k.Control.Measure(size);
-            if (AutoHideVScrollBar && k == _VerticalScrollBar)
+            bar.Control.Measure(size);
+            if (AutoHideVScrollBar && bar == _VerticalScrollBar)
                 continue;
-            if (AutoHideHScrollBar && k == _HorizontalScrollbarTray)
+            if (AutoHideHScrollBar && bar == _HorizontalScrollbarTray)
                 continue;
 
-            if (k.Edge == PortableDirection.Left)
-                e.Width += k.Control.DesiredSize.Width;
-            else if (k.Edge == PortableDirection.Right)
-                e.X += k.Control.DesiredSize.Width;
-            else if (k.Edge == PortableDirection.Top)
-                e.Height += k.Control.DesiredSize.Height;
-            else if (k.Edge == PortableDirection.Bottom)
-                e.Y += k.Control.DesiredSize.Height;
+            if (bar.Edge == PortableDirection.Left)
+                margins.Width += bar.Control.DesiredSize.Width;
+            else if (bar.Edge == PortableDirection.Right)
+                margins.X += bar.Control.DesiredSize.Width;
+            else if (bar.Edge == PortableDirection.Top)
+                margins.Height += bar.Control.DesiredSize.Height;
+            else if (bar.Edge == PortableDirection.Bottom)
+                margins.Y += bar.Control.DesiredSize.Height;
         }
-        return e;
+        return margins;
     }
 
     private bool IsSameLine(IEditorLine first, IEditorLine second)
@@ -1268,23 +1268,23 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (_HorizontalScrollbarTray != null)
                     _HorizontalScrollbarTray.ScrollBar.Height = WpfTreeHelper.ScrollBarHeight;
 
-                BoxBounds f = MeasureBarMargins(finalSize);
+                BoxBounds margins = MeasureBarMargins(finalSize);
                 ArrangeBars(finalSize);
 
                 // The text area starts after the left and top margins, which are the Width and
                 // Height fields of the bar margins.
-                Rect at = new Rect(f.Width, f.Height, Math.Max(0, finalSize.Width - f.Right),
-                    Math.Max(0, finalSize.Height - f.Bottom));
-                _LastKnownTextAreaClip = at;
+                Rect textAreaRect = new Rect(margins.Width, margins.Height, Math.Max(0, finalSize.Width - margins.Right),
+                    Math.Max(0, finalSize.Height - margins.Bottom));
+                _LastKnownTextAreaClip = textAreaRect;
 
                 // Text area and overlay layer are arranged over the whole control and then clipped
                 // to the text area. Line offsets computed from TextAreaBounds are therefore editor
                 // coordinates, and points taken relative to _TextArea need no further translation.
-                _TextArea.Clip = _OverlayLayer.Clip = new RectangleGeometry(at);
+                _TextArea.Clip = _OverlayLayer.Clip = new RectangleGeometry(textAreaRect);
 
                 _TextArea.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
                 _OverlayLayer.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
-                TextAreaSize = at.Size;
+                TextAreaSize = textAreaRect.Size;
                 // Vertical scroll values are in lines, not pixels; the view supplies the maximum.
                 _LogicalDocumentHeight = _View?.Position?.Offset ?? 0;
                 AdvancedScrollBar VerticalScrollBar = _VerticalScrollBar;
@@ -1292,7 +1292,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The viewport is measured in lines. For example, 416 px of height minus a 16
                     // px bottom margin, at a 16 px line height, gives 25 lines.
-                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (finalSize.Height - f.Bottom) / GlyphFactory.LineHeight;
+                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (finalSize.Height - margins.Bottom) / GlyphFactory.LineHeight;
                     // After a document change the bar takes both maximum and value from the new
                     // view once.
                     if (_ScrollBarUpdatePending)
@@ -1303,12 +1303,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     }
                     else if (VerticalScrollBar.MaxValue != _LogicalDocumentHeight)
                     {
-                        double du = VerticalScrollBar.Value;
+                        double oldValue = VerticalScrollBar.Value;
                         VerticalScrollBar.MaxValue = _LogicalDocumentHeight;
                         // When the document shrank below the current position, short documents
                         // (maximum of 2 lines or less) jump to the top. Longer ones are scrolled
                         // to the end later in this arrange.
-                        if (du > VerticalScrollBar.MaxValue)
+                        if (oldValue > VerticalScrollBar.MaxValue)
                         {
                             if (VerticalScrollBar.MaxValue <= 2)
                             {
@@ -1327,49 +1327,49 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The view gets the current width and character width before lines are
                     // enumerated, because split positions depend on them.
-                    _View.Position.ApplyScroll(new StepCounter(at.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
+                    _View.Position.ApplyScroll(new StepCounter(textAreaRect.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
                     // Resyncs the bar when the view's vertical position has moved more than 3
                     // lines away from it.
                     if (_VerticalScrollBar != null && Math.Abs(_VerticalScrollBar.Value - _View.Position.Zoom) > 3 && _VerticalScrollBar != null)
                         _VerticalScrollBar.Value = _View.Position.Zoom;
 
                     lineRenderingCollection = default;
-                    TextPosition m = _Document.Caret;
+                    TextPosition caret = _Document.Caret;
                     ///When the user reports that the cursor has moved, the view might place the cursor somewhere way down (due to us using a conservative estimate of the number of glyphs fitting in the area and not correctly tracking wraps).
                     ///Since we don't know the exact target position, we first render starting from the caret and make it centered.
-                    LayoutPassClip cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
+                    LayoutPassClip clip = new LayoutPassClip(textAreaRect, HorizontalScrollValueToPixels(_ScrollX));
                     // A forced recenter lays out around the caret first. The normal pass below
                     // runs only if that produced no lines.
-                    if (_PendingScrollIntoViewAction == ScrollIntoViewAction.ForceRecenter && m.Line != null)
-                        lineRenderingCollection = DoLayoutPassCenteredAroundCaret(m, cs1);
+                    if (_PendingScrollIntoViewAction == ScrollIntoViewAction.ForceRecenter && caret.Line != null)
+                        lineRenderingCollection = DoLayoutPassCenteredAroundCaret(caret, clip);
 
                     // A default summary has no presented lines, so LastLine is null here unless
                     // the centered pass rendered something.
                     if (lineRenderingCollection.LastLine == null)
                         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                            lineRenderingCollection = aDocumentLayoutPass.Run(cs1, m);
+                            lineRenderingCollection = aDocumentLayoutPass.Run(clip, caret);
 
                     bool scrolledToCaret = false;
                     // Only these two actions bring back a caret that is missing or cut off at the
                     // bottom. ForceRecenter was handled above, and None never scrolls.
                     if (_PendingScrollIntoViewAction == ScrollIntoViewAction.OffsetPreserving || _PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
                     {
-                        Rect textArea = cs1.TextAreaBounds;
-                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && m.IsValid && lineRenderingCollection.LinesRendered > 0)
+                        Rect textArea = clip.TextAreaBounds;
+                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && caret.IsValid && lineRenderingCollection.LinesRendered > 0)
                         {
                             // Signed distance between the caret line and the first rendered line.
                             // Its sign selects the fallback below when the caret is still not
                             // found.
-                            var top = _View.DistanceBetween(m.Line, lineRenderingCollection.FirstLine?.Line);
+                            var top = _View.DistanceBetween(caret.Line, lineRenderingCollection.FirstLine?.Line);
                             if (_PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
-                                lineRenderingCollection = DoLayoutPassCenteredAroundCaret(m, cs1);
+                                lineRenderingCollection = DoLayoutPassCenteredAroundCaret(caret, clip);
                             else
                             {
                                 // Scrolls to the caret line with its previous row from the top,
                                 // passed as zero or a negative offset, so the caret keeps its row.
-                                _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+                                _View.Position.ScrollTo(caret.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
                                 using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                                    lineRenderingCollection = pass.Run(cs1, m);
+                                    lineRenderingCollection = pass.Run(clip, caret);
 
                             }
                             ///If the caret is still not visible and lies above the rendered area, re-render starting from the caret line.
@@ -1378,12 +1378,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             {
                                 if (top < 0)
                                 {
-                                    _View.Position.ScrollTo(m.Line, 0);
+                                    _View.Position.ScrollTo(caret.Line, 0);
                                     using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                                        lineRenderingCollection = pass.Run(cs1, m);
+                                        lineRenderingCollection = pass.Run(clip, caret);
                                 }
                                 else if (top > 0)
-                                    topStartingLine = m.Line;
+                                    topStartingLine = caret.Line;
                             }
 
                             // The && chain binds before ||. This therefore runs in two cases. In
@@ -1391,7 +1391,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             // lines, and the view is scrolled down. In the second, the caret line
                             // was stored as the starting line above.
                             if (lineRenderingCollection.FoundCaret && top > 0 && !lineRenderingCollection.HasMoreLinesToRender && _View.Position.Zoom > 0 || topStartingLine != null)
-                                lineRenderingCollection = DoScrollToEndAndRender(m, cs1, topStartingLine);
+                                lineRenderingCollection = DoScrollToEndAndRender(caret, clip, topStartingLine);
                             if (_VerticalScrollBar != null)
                                 _VerticalScrollBar.Value = _View.Position.Zoom;
                             // Suppresses the scroll-to-end handling below for this arrange.
@@ -1404,11 +1404,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         // A pending scroll-to-end only acts when lines remain below the rendered
                         // area.
                         if (_ScrollToEndPending && lineRenderingCollection.HasMoreLinesToRender)
-                            lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null);
+                            lineRenderingCollection = DoScrollToEndAndRender(caret, clip, null);
 
                         ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas.
                         else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetActualHeight() * ScrollToEndProportion)
-                            lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null, true);
+                            lineRenderingCollection = DoScrollToEndAndRender(caret, clip, null, true);
                     }
 
 
@@ -1416,7 +1416,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // into the text area, followed by one more pass at the new horizontal offset.
                     if (_PendingScrollIntoViewAction != ScrollIntoViewAction.None && lineRenderingCollection.FoundCaret)
                     {
-                        if (lineRenderingCollection.Caret.CaretRect.Left < at.Left || lineRenderingCollection.Caret.CaretRect.Right > at.Right)
+                        if (lineRenderingCollection.Caret.CaretRect.Left < textAreaRect.Left || lineRenderingCollection.Caret.CaretRect.Right > textAreaRect.Right)
                         {
                             // OffsetPreserving and RecenterIfNotVisible shift by the smallest
                             // amount that works. ForceRecenter places the caret half the text-area
@@ -1425,21 +1425,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             {
                                 // Caret left 30 with area left 50 gives -20; caret right 620 with
                                 // area right 600 gives +20.
-                                double mc;
-                                if (lineRenderingCollection.Caret.CaretRect.Left < at.Left)
-                                    mc = lineRenderingCollection.Caret.CaretRect.Left - at.Left;
+                                double shift;
+                                if (lineRenderingCollection.Caret.CaretRect.Left < textAreaRect.Left)
+                                    shift = lineRenderingCollection.Caret.CaretRect.Left - textAreaRect.Left;
                                 else
-                                    mc = lineRenderingCollection.Caret.CaretRect.Right - at.Right;
-                                _ScrollX = Math.Round(_ScrollX + HorizontalScrollPixelsToValue(mc));
+                                    shift = lineRenderingCollection.Caret.CaretRect.Right - textAreaRect.Right;
+                                _ScrollX = Math.Round(_ScrollX + HorizontalScrollPixelsToValue(shift));
                             }
                             else
-                                _ScrollX = HorizontalScrollPixelsToValue(Math.Max(0, lineRenderingCollection.Caret.CaretRect.Left - at.Width / 2));
+                                _ScrollX = HorizontalScrollPixelsToValue(Math.Max(0, lineRenderingCollection.Caret.CaretRect.Left - textAreaRect.Width / 2));
                             if (_HorizontalScrollbarTray != null)
                                 _HorizontalScrollbarTray.ScrollBar.Value = _ScrollX;
 
-                            cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
+                            clip = new LayoutPassClip(textAreaRect, HorizontalScrollValueToPixels(_ScrollX));
                             using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                                lineRenderingCollection = pass.Run(cs1, m);
+                                lineRenderingCollection = pass.Run(clip, caret);
                         }
                     }
 
@@ -1454,7 +1454,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         
                         if (HighlightEditedLine)
                         {
-                            _TextArea.HighlightedLineRect = new Rect(at.Left, lineRenderingCollection.Caret.CaretRect.Top, at.Width, lineRenderingCollection.Caret.CaretRect.Height);
+                            _TextArea.HighlightedLineRect = new Rect(textAreaRect.Left, lineRenderingCollection.Caret.CaretRect.Top, textAreaRect.Width, lineRenderingCollection.Caret.CaretRect.Height);
                         }
                         else
                         {
@@ -1492,26 +1492,26 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         _Caret = null;
                         _TextArea.HighlightedLineRect = new Rect();
                     }
-                    UpdateSplitLines(lineRenderingCollection.SplitLines, at);
+                    UpdateSplitLines(lineRenderingCollection.SplitLines, textAreaRect);
                     // Page up and page down move by the number of lines in the final pass.
                     if (_CommandTarget != null)
                         _CommandTarget.PageUpDownAmount = lineRenderingCollection.LinesRendered;
 
-                    IRenderedDocument m2 = null;
+                    IRenderedDocument renderedDocument = null;
                     foreach (ILayoutPassListener customLayoutAwareEditorBar in _Bars.OfType<ILayoutPassListener>())
                     {
                         // One wrapper is shared by all listeners and built only when at least one
                         // listener exists.
-                        m2 = m2 ?? new LayoutSummaryWrapper(lineRenderingCollection, _Document);
-                        customLayoutAwareEditorBar.OnLayoutPassCompleted(m2);
+                        renderedDocument = renderedDocument ?? new LayoutSummaryWrapper(lineRenderingCollection, _Document);
+                        customLayoutAwareEditorBar.OnLayoutPassCompleted(renderedDocument);
                     }
 
-                    _LineLinkedOverlay?.OnLayoutPassCompleted(lineRenderingCollection, at);
+                    _LineLinkedOverlay?.OnLayoutPassCompleted(lineRenderingCollection, textAreaRect);
                     // The last argument tells the document whether the pass reached the bottom of
                     // the content.
                     _Document.ApplyViewUpdate(new EditorLayoutPassSummary(lineRenderingCollection.PresentedLines?.ArraySelect(lp => lp?.Line), lineRenderingCollection.LinesRendered, !lineRenderingCollection.HasMoreLinesToRender));
-                    if (_HorizontalScrollbarTray != null && _HorizontalScrollbarTray.ScrollBar.ViewportSize != at.Width)
-                        _HorizontalScrollbarTray.ScrollBar.ViewportSize = at.Width;
+                    if (_HorizontalScrollbarTray != null && _HorizontalScrollbarTray.ScrollBar.ViewportSize != textAreaRect.Width)
+                        _HorizontalScrollbarTray.ScrollBar.ViewportSize = textAreaRect.Width;
                     // Keeps the horizontal maximum at least at the current offset. For example, a
                     // 300 px offset survives when the visible lines need only 200.
                     if (lineRenderingCollection.MaxScrollLimit < (int)_ScrollX)
@@ -1552,20 +1552,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (_TopRightOverlay != null)
                 {
-                    var mm = f;
+                    var overlayMargins = margins;
                     // An auto-hidden vertical bar reserves no margin. The overlay is therefore
                     // pushed left by the bar's width so it stays clear of the bar.
                     if (AutoHideVScrollBar && _VerticalScrollBar != null)
-                        mm.X += _VerticalScrollBar.DesiredSize.Width;
-                    _TopRightOverlay.Rearrange(finalSize, mm);
+                        overlayMargins.X += _VerticalScrollBar.DesiredSize.Width;
+                    _TopRightOverlay.Rearrange(finalSize, overlayMargins);
                 }
                 return finalSize;
             }
         }
-        catch (Exception du) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, du, "failed to update the text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to update the text editor");
             return finalSize;
         }
         finally
@@ -1581,23 +1581,23 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// area high. It then scrolls so the last line reached becomes the first line in view and runs
     /// a full pass.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition m, LayoutPassClip cs1)
+    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition caret, LayoutPassClip fullClip)
     {
-        _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+        _View.Position.ScrollTo(caret.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
 
         DocumentLayoutPass.PassSummary lineRenderingCollection;
-        var textArea = cs1.TextAreaBounds;
+        var textArea = fullClip.TextAreaBounds;
         // The clip height is half the text-area bottom, which bounds how many lines the first pass
         // can reach.
-        var clip = new LayoutPassClip(new Rect(textArea.Left, textArea.Top, textArea.Right, textArea.Bottom / 2), cs1.XScrollOffset);
+        var clip = new LayoutPassClip(new Rect(textArea.Left, textArea.Top, textArea.Right, textArea.Bottom / 2), fullClip.XScrollOffset);
         using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            lineRenderingCollection = pass.Run(clip, m, _View.EnumerateRange(m.Line, 0, -1, true));
+            lineRenderingCollection = pass.Run(clip, caret, _View.EnumerateRange(caret.Line, 0, -1, true));
 
         if (lineRenderingCollection.LastLine != null)
         {
             _View.Position.ScrollTo(lineRenderingCollection.LastLine.Line, 0);
             using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                lineRenderingCollection = pass.Run(cs1, m);
+                lineRenderingCollection = pass.Run(fullClip, caret);
         }
 
         return lineRenderingCollection;
@@ -1616,27 +1616,27 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition caret, LayoutPassClip clip, IEditorLine startLine, bool skipScrollDown = false)
     {
-        DocumentLayoutPass.PassSummary e;
-        using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = a.Run(clip, caret, _View.EnumerateRange(startLine, 0, -1, true), ScrollToEndProportion);
+        DocumentLayoutPass.PassSummary summary;
+        using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
+            summary = pass.Run(clip, caret, _View.EnumerateRange(startLine, 0, -1, true), ScrollToEndProportion);
         // When no line was reached, the summary is returned without scrolling or another pass.
-        if (e.LastLine == null)
-            return e;
-        bool k = false;
+        if (summary.LastLine == null)
+            return summary;
+        bool skipScroll = false;
         if (skipScrollDown)
         {
-            var d = _View.DistanceBetween(e.LastLine.Line, _View.Position.Anchor);
-            if (d is int d2 && d2 > 0)
-                k = true;
+            var distance = _View.DistanceBetween(summary.LastLine.Line, _View.Position.Anchor);
+            if (distance is int lineDistance && lineDistance > 0)
+                skipScroll = true;
         }
-        if (!k)
+        if (!skipScroll)
         {
-            var n = e.LastLine.Line;
-            _View.Position.ScrollTo(n, e.HasMoreLinesToRender ? 1 : 0);
+            var lastLine = summary.LastLine.Line;
+            _View.Position.ScrollTo(lastLine, summary.HasMoreLinesToRender ? 1 : 0);
         }
         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = aDocumentLayoutPass.Run(clip, caret);
-        return e;
+            summary = aDocumentLayoutPass.Run(clip, caret);
+        return summary;
     }
 
     /// <summary>
@@ -1688,44 +1688,44 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private BoxBounds ArrangeBars(System.Windows.Size size)
     {
-        BoxBounds e = _Padding;
+        BoxBounds margins = _Padding;
         // A 500 px width, for example, puts the vertical trigger at x 480.
         _BottomAutoHideBarTrigger = (int)(size.Height - 20);
         _RightAutoHideBarTrigger = (int)(size.Width - 20);
-        foreach (IEdgeDockedControl k in OrderedBars)
+        foreach (IEdgeDockedControl bar in OrderedBars)
         {
-            if (k.Edge == PortableDirection.Left)
+            if (bar.Edge == PortableDirection.Left)
             {
-                int @as = (int)Math.Round(k.Control.DesiredSize.Width);
-                int at = (int)Math.Max(0, size.Height - e.Height - e.Y);
-                k.Control.Arrange(new Rect(e.Width, e.Height, @as, at));
-                e.Width += @as;
+                int width = (int)Math.Round(bar.Control.DesiredSize.Width);
+                int height = (int)Math.Max(0, size.Height - margins.Height - margins.Y);
+                bar.Control.Arrange(new Rect(margins.Width, margins.Height, width, height));
+                margins.Width += width;
             }
-            else if (k.Edge == PortableDirection.Right)
+            else if (bar.Edge == PortableDirection.Right)
             {
-                int aw = (int)Math.Round(k.Control.DesiredSize.Width);
-                int by = (int)Math.Max(0, size.Height - e.Height - e.Y);
-                k.Control.Arrange(new Rect(size.Width - e.X - aw, e.Height, aw, by));
-                if (k != _VerticalScrollBar || !AutoHideVScrollBar)
-                    e.X += aw;
+                int width = (int)Math.Round(bar.Control.DesiredSize.Width);
+                int height = (int)Math.Max(0, size.Height - margins.Height - margins.Y);
+                bar.Control.Arrange(new Rect(size.Width - margins.X - width, margins.Height, width, height));
+                if (bar != _VerticalScrollBar || !AutoHideVScrollBar)
+                    margins.X += width;
             }
-            else if (k.Edge == PortableDirection.Top)
+            else if (bar.Edge == PortableDirection.Top)
             {
-                int cm = (int)Math.Round(k.Control.DesiredSize.Height);
-                int indentMargin = (int)Math.Max(0, size.Width - e.Width - e.X);
-                k.Control.Arrange(new Rect(e.Width, e.Height, indentMargin, cm));
-                e.Height += cm;
+                int height = (int)Math.Round(bar.Control.DesiredSize.Height);
+                int width = (int)Math.Max(0, size.Width - margins.Width - margins.X);
+                bar.Control.Arrange(new Rect(margins.Width, margins.Height, width, height));
+                margins.Height += height;
             }
-            else if (k.Edge == PortableDirection.Bottom)
+            else if (bar.Edge == PortableDirection.Bottom)
             {
-                int en = (int)Math.Round(k.Control.DesiredSize.Height);
-                int gv = (int)Math.Max(0, size.Width - e.Width - e.X);
-                k.Control.Arrange(new Rect(e.Width, size.Height - e.Y - en, gv, en));
-                if (k != _HorizontalScrollbarTray || !AutoHideHScrollBar)
-                    e.Y += en;
+                int height = (int)Math.Round(bar.Control.DesiredSize.Height);
+                int width = (int)Math.Max(0, size.Width - margins.Width - margins.X);
+                bar.Control.Arrange(new Rect(margins.Width, size.Height - margins.Y - height, width, height));
+                if (bar != _HorizontalScrollbarTray || !AutoHideHScrollBar)
+                    margins.Y += height;
             }
         }
-        return e;
+        return margins;
     }
 
     /// <summary>
