@@ -235,8 +235,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         set
         {
             _IsReadOnly = value;
-            if (_CommandTarget is EditorCommandTarget e)
-                e.IsReadOnly = value;
+            if (_CommandTarget is EditorCommandTarget commandTarget)
+                commandTarget.IsReadOnly = value;
         }
     }
 
@@ -363,10 +363,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         if (!AutoCopySelection)
             return;
-        if (_Document is ISession4 e)
+        if (_Document is ISession4 session)
         {
-            SourceRange k = e.Editor2.Selection;
-            if (k.IsValid && k.ExclusiveEnd != k.InclusiveStart)
+            SourceRange selection = session.Editor2.Selection;
+            if (selection.IsValid && selection.ExclusiveEnd != selection.InclusiveStart)
             {
                 try
                 {
@@ -906,9 +906,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
 
             if (caretTracker != null) {
-                if (_Document is ISession4 e)
+                if (_Document is ISession4 session)
                 {
-                    var sel = e.Editor2;
+                    var sel = session.Editor2;
                     if (sel != null)
                     {
                         caretTracker.Model.CurrentCoordinates = sel?.Caret.ToString();
@@ -1790,14 +1790,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _GenericInteractivePopup = null;
         }
 
-        if (Document is ISession4 m)
+        if (Document is ISession4 session)
         {
             if (_ActiveCompletionPopup != null)
             {
                 _ActiveCompletionPopup.RequestClose();
                 _ActiveCompletionPopup = null;
             }
-            _ActiveCompletionPopup = new CompletionPopup(this, anchor.Source, anchor.Anchor, m)
+            _ActiveCompletionPopup = new CompletionPopup(this, anchor.Source, anchor.Anchor, session)
             {
                 IsOpen = true
             };
@@ -1856,11 +1856,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 DisposeHelper.Dispose(ref _TopRightOverlay);
             }
 
-            var c = (item?.PresentableControl) as FrameworkElement;
-            if (c != null)
+            var control = (item?.PresentableControl) as FrameworkElement;
+            if (control != null)
             {
-                _TopRightOverlay = new PresentableOverlay(this, item, c, slot);
-                Children.Add(c);
+                _TopRightOverlay = new PresentableOverlay(this, item, control, slot);
+                Children.Add(control);
                 item.OnIsDisplayedChanged(true);
                 UpdateAutoHiddenScrollBars(_LastKnownPointerPositionForScrollBars);
 
@@ -1870,8 +1870,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         if (item == null)
             _TextArea.FocusProgrammatically();
-        else if (item is IResizableOverlay q)
-            q.RequestFocus(FocusRequestOptions.Initial);
+        else if (item is IResizableOverlay resizable)
+            resizable.RequestFocus(FocusRequestOptions.Initial);
     }
 
     void IElementWithFocusHook.FocusProgrammatically()
