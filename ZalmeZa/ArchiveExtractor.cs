@@ -51,7 +51,7 @@ public class ArchiveExtractor
                 {
                     if (aWriter != null)
                     {
-                        aZip.ExtractEntry(aEntry, aWriter, (aDone, aTotal) => aFilter.Truncate(aEntry.FileName, aBytesDone + (long)aDone, (long)aZip.TotalCompressedSize));
+                        aZip.ExtractEntry(aEntry, aWriter, (aDone, aTotal) => aFilter.Truncate(aEntry.FileName, aBytesDone + aDone, aZip.TotalCompressedSize));
                     }
                 }
                 aBytesDone += aEntry.CompressedSize;
