@@ -34,10 +34,10 @@ public class ArgumentTokenizer
 		charKinds[' '] = charKinds['\t'] = charKinds['\r'] = charKinds['\n'] = TokenKind.None;
 
 		foreach (var ch in "|")
-			charKinds[(int)ch] = TokenKind.Separator;
+			charKinds[ch] = TokenKind.Separator;
 
 		foreach (var ch in "()[]<>")
-			charKinds[(int)ch] = TokenKind.Bracket;
+			charKinds[ch] = TokenKind.Bracket;
 		
 		charKinds['"'] = TokenKind.DoubleQuoted;
 		charKinds['\''] = TokenKind.SingleQuoted;
