@@ -21,7 +21,7 @@ public struct BitList : IEnumerable<bool>
 	/// <summary>
 	/// The bit at index, or null when the list holds no such bit.
 	/// </summary>
-	public bool? TryGetBit(int index) => _Bits != null && index >= 0 && index < _Bits.Length ? _Bits[index] : (bool?)null;
+	public bool? TryGetBit(int index) => _Bits != null && index >= 0 && index < _Bits.Length ? _Bits[index] : null;
 
 	public IEnumerator<bool> GetEnumerator() => ((IEnumerable<bool>)(_Bits ?? new bool[0])).GetEnumerator();
 
