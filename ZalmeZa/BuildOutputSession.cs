@@ -49,7 +49,7 @@ public class BuildOutputSession : IDisposable
 
 	public void AddLine(string line, OutputLineType type = OutputLineType.Raw, CommandLineAction action = null)
 	{
-		AddLine(line, type, (IBuildScope)null, action);
+		AddLine(line, type, null, action);
 	}
 
 	public void AddLineFilter(IReaderState filter)
@@ -61,7 +61,7 @@ public class BuildOutputSession : IDisposable
 
 	public void AddCommandLine(string prefix, CommandLineAction action)
 	{
-		AddCommandLine(prefix, action, (IBuildScope)null);
+		AddCommandLine(prefix, action, null);
 	}
 
 	public void AddCommandLine(string prefix, CommandLineAction action, IBuildScope scope)
