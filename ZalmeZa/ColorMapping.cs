@@ -42,7 +42,7 @@ public static class ColorMapping
 		/// </summary>
 		public override bool Equals(object obj)
 		{
-			return (obj as ColorMappedValue<T1>)?.value.Equals((object) value) == true;
+			return (obj as ColorMappedValue<T1>)?.value.Equals(value) == true;
 		}
 		
 		public override int GetHashCode()
