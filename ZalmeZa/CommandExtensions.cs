@@ -58,7 +58,7 @@ public static class CommandExtensions
         session.Kind?.AppendLog(command.Command, RetryMode.Never);
 
         IStreamChannel channel = scheduler.Schedule(command, NodeFlags.ReadOnly);
-        ((ISubscribable)session).Subscribe(channel.KillIfRunning, false);
+        session.Subscribe(channel.KillIfRunning, false);
 
         channel.SubscribeOutput((kind, line) =>
         {
