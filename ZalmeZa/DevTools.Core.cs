@@ -776,7 +776,7 @@ public class FileDownloader
 						{
 							if(progress != null)
 							{
-								((ISubscribable)progress).Subscribe(dl.Cancel, true);
+								progress.Subscribe(dl.Cancel, true);
 								dl.ProgressChanged += progressHandler;
 								if(progress.IsCancelled)
 									throw new OperationCanceledException();
@@ -832,7 +832,7 @@ public class FileDownloader
 									append = " @" + StringHelpers.FormatBytesTruncated((long)(e.BytesReceived / span.TotalSeconds), true) + "/sec";
 								ProgressExtensions.ReportProgressRatio(progress, e.BytesReceived, e.TotalBytesToReceive, (StringHelpers.FormatBytesTruncated(e.BytesReceived, true) + " done" + append));
 							};
-							((ISubscribable)progress).Subscribe(delegate
+							progress.Subscribe(delegate
 							{
 								cancelled = true;
 								completed.Set();
