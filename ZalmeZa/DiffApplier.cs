@@ -26,7 +26,7 @@ public class DiffApplier
     {
         System.Collections.Generic.List<PatchDocument> files = PatchFileMatcher.MatchPatchesToFiles(snippets, patcher, Documents);
         System.Collections.Generic.List<RejectedEdit> rejected = new System.Collections.Generic.List<RejectedEdit>();
-        foreach (System.Linq.IGrouping<DocumentPath, PatchDocument> group in System.Linq.Enumerable.GroupBy<PatchDocument, DocumentPath>((System.Collections.Generic.IEnumerable<PatchDocument>)files, DiffApplier.DelegateCache.DocumentSelector ?? (DiffApplier.DelegateCache.DocumentSelector = new System.Func<PatchDocument, DocumentPath>(DiffApplier.DelegateCache.Instance.GetDocument))))
+        foreach (System.Linq.IGrouping<DocumentPath, PatchDocument> group in System.Linq.Enumerable.GroupBy<PatchDocument, DocumentPath>(files, DiffApplier.DelegateCache.DocumentSelector ?? (DiffApplier.DelegateCache.DocumentSelector = new System.Func<PatchDocument, DocumentPath>(DiffApplier.DelegateCache.Instance.GetDocument))))
         {
             System.Collections.Generic.List<MappedHunk> hunks = new System.Collections.Generic.List<MappedHunk>();
             bool failed = false;
@@ -34,7 +34,7 @@ public class DiffApplier
             {
                 try
                 {
-                    hunks.AddRange((System.Collections.Generic.IEnumerable<MappedHunk>) this.MapHunks(file));
+                    hunks.AddRange(this.MapHunks(file));
                 }
                 catch (System.Exception ex)
                 {
@@ -49,7 +49,7 @@ public class DiffApplier
             {
                 // All hunks of a group are built against the first patch's line map. The patches
                 // in a group are assumed to share one source text.
-                foreach (CoarseTextEdit coarseTextEdit in DiffApplier.BuildEdits(System.Linq.Enumerable.First<PatchDocument>((System.Collections.Generic.IEnumerable<PatchDocument>)group), hunks))
+                foreach (CoarseTextEdit coarseTextEdit in DiffApplier.BuildEdits(System.Linq.Enumerable.First<PatchDocument>(group), hunks))
                     patcher.Apply(coarseTextEdit);
             }
         }
@@ -68,7 +68,7 @@ public class DiffApplier
         System.Collections.Generic.List<MappedHunk> result = new System.Collections.Generic.List<MappedHunk>();
         foreach (Hunk hunk in parsedHunks)
         {
-            if (System.Linq.Enumerable.Any<Hunk.HunkLine>((System.Collections.Generic.IEnumerable<Hunk.HunkLine>) hunk.Lines, DiffApplier.DelegateCache.IsChangedLine ?? (DiffApplier.DelegateCache.IsChangedLine = new System.Func<Hunk.HunkLine, bool>(DiffApplier.DelegateCache.Instance.IsNotContext))))
+            if (System.Linq.Enumerable.Any<Hunk.HunkLine>(hunk.Lines, DiffApplier.DelegateCache.IsChangedLine ?? (DiffApplier.DelegateCache.IsChangedLine = new System.Func<Hunk.HunkLine, bool>(DiffApplier.DelegateCache.Instance.IsNotContext))))
             {
                 Hunk.MatchResult match = hunk.Locate(document);
                 switch (match)
@@ -81,7 +81,7 @@ public class DiffApplier
                         switch (match)
                         {
                             case Hunk.MatchResult.AmbiguousMatch ambiguous:
-                                message += string.Format(" is ambiguous and corresponds to {0} possible locations. Rewrite the edit with more context.", (object) ambiguous.Candidates.Length);
+                                message += string.Format(" is ambiguous and corresponds to {0} possible locations. Rewrite the edit with more context.", ambiguous.Candidates.Length);
                                 break;
                             case Hunk.MatchResult.NoMatch noMatch:
                                 message += " could not be mapped to the original file.";
@@ -91,9 +91,9 @@ public class DiffApplier
                                 if (noMatch.MissingLines.Length == 0)
                                     message += " All original lines are found in the file, but not one after another.";
                                 else if (document.LineNumbers != null)
-                                    message += string.Format(" {0} hunk lines were not found in the original file excerpt.", (object) noMatch.MissingLines.Length);
+                                    message += string.Format(" {0} hunk lines were not found in the original file excerpt.", noMatch.MissingLines.Length);
                                 else
-                                    message += string.Format(" {0} hunk lines do not exist in the original file.", (object) noMatch.MissingLines.Length);
+                                    message += string.Format(" {0} hunk lines do not exist in the original file.", noMatch.MissingLines.Length);
                                 break;
                             default:
                                 message += " failed to apply.";
@@ -118,7 +118,7 @@ public class DiffApplier
         // Re-indentation of added lines uses a fixed 4-space, no-tabs setting, independent of the
         // host's editing parameters.
         MeldeTia.Text.SimpleIndentationSettings indentation = new MeldeTia.Text.SimpleIndentationSettings(4, false);
-        foreach (var mapped in System.Linq.Enumerable.OrderBy<MappedHunk, int>((System.Collections.Generic.IEnumerable<MappedHunk>)hunks, DiffApplier.DelegateCache.StartLineSelector ?? (DiffApplier.DelegateCache.StartLineSelector = new System.Func<MappedHunk, int>(DiffApplier.DelegateCache.Instance.GetStartLine))))
+        foreach (var mapped in System.Linq.Enumerable.OrderBy<MappedHunk, int>(hunks, DiffApplier.DelegateCache.StartLineSelector ?? (DiffApplier.DelegateCache.StartLineSelector = new System.Func<MappedHunk, int>(DiffApplier.DelegateCache.Instance.GetStartLine))))
         {
             PendingEdit pending;
             IndentationChange delta = mapped.IndentationDelta;
@@ -136,7 +136,7 @@ public class DiffApplier
                     // here.
                     string actual = MeldeTia.Tools.DataExtensions.TryGet<string>(state.Text.Lines, line) ?? "";
                     if (actual.Trim() != hunkLine.Text.Trim())
-                        throw new System.Exception(string.Format("Internal patcher error: mismatchign line #{0}. Expected: '{1}', got: '{2}'", (object)(line + 1), (object) hunkLine.Text, (object) actual));
+                        throw new System.Exception(string.Format("Internal patcher error: mismatchign line #{0}. Expected: '{1}', got: '{2}'", line + 1, hunkLine.Text, actual));
                 }
                 switch (hunkLine.Kind)
                 {
@@ -224,7 +224,7 @@ public class DiffApplier
                         ++removed;
                 }
             }
-            return string.Format("@@{0}: +{1}, -{2}", (object) this.Header, (object) added, (object) removed);
+            return string.Format("@@{0}: +{1}, -{2}", this.Header, added, removed);
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ public class DiffApplier
         {
             ParseState state;
             state.Hunks = new System.Collections.Generic.List<Hunk>();
-            state.CurrentHeader = (string) null;
+            state.CurrentHeader = null;
             state.CurrentLines = new System.Collections.Generic.List<HunkLine>();
             state.HasHeader = false;
             for (int i = 0; i < lines.Length; ++i)
@@ -278,7 +278,7 @@ public class DiffApplier
                             state.CurrentLines.Add(new HunkLine(HunkLineKind.Removed, text));
                             break;
                         default:
-                            throw new PatchException(string.Format("Invalid diff line at index {0}: '{1}'. Line must start with ' ', '+', or '-'.", (object) i, (object) line));
+                            throw new PatchException(string.Format("Invalid diff line at index {0}: '{1}'. Line must start with ' ', '+', or '-'.", i, line));
                     }
                 }
             }
@@ -363,7 +363,7 @@ public class DiffApplier
 
             // When nothing matched, each original line is classified as present anywhere in the
             // file or absent. This only feeds the error message.
-            System.Collections.Generic.HashSet<string> knownLines = new System.Collections.Generic.HashSet<string>((System.Collections.Generic.IEnumerable<string>) documentLines, (System.Collections.Generic.IEqualityComparer<string>) System.StringComparer.Ordinal);
+            System.Collections.Generic.HashSet<string> knownLines = new System.Collections.Generic.HashSet<string>(documentLines, System.StringComparer.Ordinal);
             System.Collections.Generic.List<string> foundLines = new System.Collections.Generic.List<string>();
             System.Collections.Generic.List<string> missingLines = new System.Collections.Generic.List<string>();
             foreach (string line in originalLines)
