@@ -28,7 +28,7 @@ public static class DocumentExtensions
 
 	public static string GetFullText(this IOutlineNode document)
 	{
-		return ((ITextExtractor)document).ExtractText(SourceRange.EntireDocument, true);
+		return document.ExtractText(SourceRange.EntireDocument, true);
 	}
 
 	public static string[] GetLines(this IOutlineNode document)
@@ -55,7 +55,7 @@ public static class DocumentExtensions
 			if (currentPosition <= caretPosition || range.InclusiveStart.Line != range.ExclusiveEnd.Line)
 				return "";
 			int length = range.ExclusiveEnd.CharOffset - range.InclusiveStart.CharOffset;
-			string line = ((ITextExtractor)document).ExtractText(new SourceRange(range.InclusiveStart, range.ExclusiveEnd.WithCharOffset(int.MaxValue)), true);
+			string line = document.ExtractText(new SourceRange(range.InclusiveStart, range.ExclusiveEnd.WithCharOffset(int.MaxValue)), true);
 			string filter = line.Substring(0, length);
 
 			// The filter continues the previous word when it reaches the end of the line or the
