@@ -222,7 +222,7 @@ public class DwarfElfFile : ElfReader
 	public IDisposable LockSections()
 	{
 		// Holds every mapped section at once until the returned lock is disposed.
-		return new SectionLock(_MappedSections.ArraySelect(m => (IDisposable)m.BeginHold()));
+		return new SectionLock(_MappedSections.ArraySelect(m => m.BeginHold()));
 	}
 
 	public FrameSet ParseFrames(ViewFlags flags, IErrorHandler log = null)
