@@ -198,7 +198,7 @@ public partial class CompilationUnit
 			return null;
 		}
 
-		if((long)chunkSize > reader.Length - reader.Position)
+		if(chunkSize > reader.Length - reader.Position)
 			throw new System.IO.IOException("Cannot read DWARF block data of size " + chunkSize + " from the ELF file");
 
 		byte[] ret = new byte[chunkSize];
@@ -248,38 +248,31 @@ public partial class CompilationUnit
 			case 1:
 				return form == DebugEntry.DebugAttribute.AttributeForm.Reference
 					? isSigned
-						? (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ReferenceAttribute<sbyte>(attribute, (sbyte) buf[0], form, UnitOffset)
-						: (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ReferenceAttribute<byte>(attribute, buf[0], form, UnitOffset)
+						? new DebugEntry.DebugAttribute.ReferenceAttribute<sbyte>(attribute, (sbyte) buf[0], form, UnitOffset)
+						: new DebugEntry.DebugAttribute.ReferenceAttribute<byte>(attribute, buf[0], form, UnitOffset)
 					: isSigned
-						? (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ValueAttribute<sbyte>(attribute, (sbyte) buf[0], form)
-						: (DebugEntry.DebugAttribute) new DebugEntry.DebugAttribute.ValueAttribute<byte>(attribute, buf[0],
+						? new DebugEntry.DebugAttribute.ValueAttribute<sbyte>(attribute, (sbyte) buf[0], form)
+						: new DebugEntry.DebugAttribute.ValueAttribute<byte>(attribute, buf[0],
 							form);
 			case 2:
 				return form == DebugEntry.DebugAttribute.AttributeForm.Reference
 					? isSigned
-						? (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ReferenceAttribute<short>(attribute,
+						? new DebugEntry.DebugAttribute.ReferenceAttribute<short>(attribute,
 								BitConverter.ToInt16(buf, 0), form, UnitOffset)
-						: (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ReferenceAttribute<ushort>(attribute,
+						: new DebugEntry.DebugAttribute.ReferenceAttribute<ushort>(attribute,
 								BitConverter.ToUInt16(buf, 0), form, UnitOffset)
 					: isSigned
-						? (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ValueAttribute<short>(attribute, BitConverter.ToInt16(buf, 0),
+						? new DebugEntry.DebugAttribute.ValueAttribute<short>(attribute, BitConverter.ToInt16(buf, 0),
 								form)
-						: (DebugEntry.DebugAttribute)
-							new DebugEntry.DebugAttribute.ValueAttribute<ushort>(attribute, BitConverter.ToUInt16(buf, 0),
+						: new DebugEntry.DebugAttribute.ValueAttribute<ushort>(attribute, BitConverter.ToUInt16(buf, 0),
 								form);
 			case 4:
 				if(form == DebugEntry.DebugAttribute.AttributeForm.Reference)
 					return
 						isSigned
-							? (DebugEntry.DebugAttribute)new DebugEntry.DebugAttribute.ReferenceAttribute<int>(attribute,
+							? new DebugEntry.DebugAttribute.ReferenceAttribute<int>(attribute,
 								BitConverter.ToInt32(buf, 0), form, UnitOffset)
-							: (DebugEntry.DebugAttribute)new DebugEntry.DebugAttribute.ReferenceAttribute<uint>(attribute,
+							: new DebugEntry.DebugAttribute.ReferenceAttribute<uint>(attribute,
 								BitConverter.ToUInt32(buf, 0), form, UnitOffset);
 				
 				if(isSigned)
@@ -295,9 +288,9 @@ public partial class CompilationUnit
 			case 8:
 				if(form == DebugEntry.DebugAttribute.AttributeForm.Reference)
 					return isSigned
-						? (DebugEntry.DebugAttribute)new DebugEntry.DebugAttribute.ReferenceAttribute<long>(attribute,
+						? new DebugEntry.DebugAttribute.ReferenceAttribute<long>(attribute,
 							BitConverter.ToInt64(buf, 0), form, UnitOffset)
-						: (DebugEntry.DebugAttribute)new DebugEntry.DebugAttribute.ReferenceAttribute<ulong>(attribute,
+						: new DebugEntry.DebugAttribute.ReferenceAttribute<ulong>(attribute,
 							BitConverter.ToUInt64(buf, 0), form, UnitOffset);
 				
 				if (isSigned)
