@@ -38,7 +38,7 @@ public class DwarfReader {
         // early.
         endPosition = System.Math.Min(offset + length, source.Length);
     }
-    public DwarfReader(byte[] data, int ptrSize, bool reverse, bool is64Bit) : this((System.IO.Stream)new System.IO.MemoryStream(data), 0L, (long)data.Length, ptrSize, reverse, is64Bit) {
+    public DwarfReader(byte[] data, int ptrSize, bool reverse, bool is64Bit) : this(new System.IO.MemoryStream(data), 0L, data.Length, ptrSize, reverse, is64Bit) {
     }
     private byte[] ReadRaw(int count) {
         if (count > 8) {
@@ -47,7 +47,7 @@ public class DwarfReader {
         // The scratch buffer is reused, so each result must be converted before the next read.
         byte[] buffer = scratchBuffer ?? (scratchBuffer = new byte[8]);
         if (stream.Read(buffer, 0, count) != count) {
-            throw new System.IO.IOException(string.Format("End of section reached while trying to read {0} bytes", (object)count));
+            throw new System.IO.IOException(string.Format("End of section reached while trying to read {0} bytes", count));
         }
         EndianHelper.ReverseIfNeeded(reverseByteOrder, buffer, 0, count);
         return buffer;
@@ -111,7 +111,7 @@ public class DwarfReader {
     public byte[] ReadExactBytes(int count) {
         byte[] result = new byte[count];
         if (stream.Read(result, 0, count) != count) {
-            throw new System.IO.IOException(string.Format("Reached the end of buffer while trying to read {0} bytes", (object)count));
+            throw new System.IO.IOException(string.Format("Reached the end of buffer while trying to read {0} bytes", count));
         }
         return result;
     }
