@@ -80,13 +80,13 @@ public class DwarfSymbolLocator
 
   public DebugInfoParser CreateInfoParser(byte[] data, SymbolTable.UnitHeader header, bool bigEndian)
   {
-    DwarfReader dwarfReader = new DwarfReader(data, (int)header.AddressSize, bigEndian, header.IsDwarf64);
+    DwarfReader dwarfReader = new DwarfReader(data, header.AddressSize, bigEndian, header.IsDwarf64);
     return new DebugInfoParser(this, dwarfReader);
   }
 
   public DebugInfoParser CreateInfoParser(ElfReader reader, long offset, SymbolTable.UnitHeader header)
   {
-    DwarfReader dwarfReader = new DwarfReader(reader.GetSectionStream(".debug_info", true), offset, -2L, (int)header.AddressSize, reader.IsBigEndian, header.IsDwarf64);
+    DwarfReader dwarfReader = new DwarfReader(reader.GetSectionStream(".debug_info", true), offset, -2L, header.AddressSize, reader.IsBigEndian, header.IsDwarf64);
     return new DebugInfoParser(this, dwarfReader);
   }
 
