@@ -7,7 +7,7 @@ public class EditSet
 
     public EditSet(System.Collections.Generic.IEnumerable<CoarseTextEdit> edits)
     {
-        CoarseTextEdit[] array = edits != null ? System.Linq.Enumerable.ToArray<CoarseTextEdit>(edits) : (CoarseTextEdit[]) null;
+        CoarseTextEdit[] array = edits != null ? System.Linq.Enumerable.ToArray<CoarseTextEdit>(edits) : null;
         if (array == null)
             throw new System.ArgumentNullException(nameof (edits));
         this.edits = array;
@@ -50,7 +50,7 @@ public class EditSet
     /// </summary>
     public TextDiffer ApplyTo(string text, string fileName)
     {
-        CoarseTextEdit[] sortedEdits = System.Linq.Enumerable.ToArray<CoarseTextEdit>((System.Collections.Generic.IEnumerable<CoarseTextEdit>)System.Linq.Enumerable.ThenBy<CoarseTextEdit, int>(System.Linq.Enumerable.OrderBy<CoarseTextEdit, int>((System.Collections.Generic.IEnumerable<CoarseTextEdit>)this.edits, EditSet.EditDelegates.StartSelector ?? (EditSet.EditDelegates.StartSelector = new System.Func<CoarseTextEdit, int>(EditSet.EditDelegates.Instance.GetStart))), EditSet.EditDelegates.LimitSelector ?? (EditSet.EditDelegates.LimitSelector = new System.Func<CoarseTextEdit, int>(EditSet.EditDelegates.Instance.GetLimit))));
+        CoarseTextEdit[] sortedEdits = System.Linq.Enumerable.ToArray<CoarseTextEdit>(System.Linq.Enumerable.ThenBy<CoarseTextEdit, int>(System.Linq.Enumerable.OrderBy<CoarseTextEdit, int>(this.edits, EditSet.EditDelegates.StartSelector ?? (EditSet.EditDelegates.StartSelector = new System.Func<CoarseTextEdit, int>(EditSet.EditDelegates.Instance.GetStart))), EditSet.EditDelegates.LimitSelector ?? (EditSet.EditDelegates.LimitSelector = new System.Func<CoarseTextEdit, int>(EditSet.EditDelegates.Instance.GetLimit))));
         ReadFlags flags = ReadFlags.Shared;
         // A single edit spanning 0..int.MaxValue is a whole-file replacement, and its range is
         // never treated as real line indices.
@@ -67,7 +67,7 @@ public class EditSet
         foreach (CoarseTextEdit edit in sortedEdits)
         {
             if (edit.Start < lastLimit)
-                throw new System.Exception(string.Format("Found overlapping edits to {0}: lines {1}..{2} after {3}", (object) fileName, (object) (edit.Start + 1), (object) edit.Limit, (object) (lastLimit + 1)));
+                throw new System.Exception(string.Format("Found overlapping edits to {0}: lines {1}..{2} after {3}", fileName, edit.Start + 1, edit.Limit, lastLimit + 1));
             lastLimit = edit.Limit;
             TextLine2[] newLines = MeldeTia.Tools.DataExtensions.ArraySelect<string, TextLine2>(edit.NewLines, EditSet.EditDelegates.LineParser ?? (EditSet.EditDelegates.LineParser = new System.Func<string, TextLine2>(EditSet.EditDelegates.Instance.ParseLine)));
             // An edit with no new lines is a pure deletion, recorded as a hunk with no inserted
@@ -84,7 +84,7 @@ public class EditSet
             }
             else if (edit.Start != edit.Limit)
             {
-                string oldText = TextLine2.Join(MeldeTia.Tools.DataExtensions.Slice<TextLine2>((System.Collections.Generic.IList<TextLine2>) lines, edit.Start + offset, edit.DeletedA));
+                string oldText = TextLine2.Join(MeldeTia.Tools.DataExtensions.Slice<TextLine2>(lines, edit.Start + offset, edit.DeletedA));
                 string newText = string.Join("\n", edit.NewLines);
                 lines.RemoveRange(edit.Start + offset, edit.DeletedA);
                 TextDiffer.DiffInput diff = new TextDiffer.DiffInput(oldText, newText);
@@ -110,7 +110,7 @@ public class EditSet
                     StartB = edit.Start + offset,
                     LengthB = edit.InsertedB
                 });
-            lines.InsertRange(edit.Start + offset, (System.Collections.Generic.IEnumerable<TextLine2>)newLines);
+            lines.InsertRange(edit.Start + offset, newLines);
             offset += edit.InsertedB - edit.DeletedA;
         }
         return new TextDiffer(TextDiffer.FromText(text), TextDiffer.FromText(TextLine2.Join(lines)), DiffEngine.MergeAdjacentHunks(hunks), flags);
