@@ -368,7 +368,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     for (int i = 0; i < rec.RecordedEdits.Length; i++)
                     {
                         var edit = rec.RecordedEdits[i].ToEditRequest();
-                        ((IRangeResolver)_InnerDocument).ResolveRange(new UndoEditRequestor(rec, i, true, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
+                        _InnerDocument.ResolveRange(new UndoEditRequestor(rec, i, true, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
                     }
                 }
 
@@ -405,7 +405,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     for (int i = rec.RecordedEdits.Length - 1; i >= 0; i--)
                     {
                         var edit = rec.RecordedEdits[i].MakeReverseEdit();
-						((IRangeResolver)_InnerDocument).ResolveRange(new UndoEditRequestor(rec, i, false, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
+						_InnerDocument.ResolveRange(new UndoEditRequestor(rec, i, false, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
 					}
                 }
                 CommandStatusChanged?.Invoke(this, null, null);
