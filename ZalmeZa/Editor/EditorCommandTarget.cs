@@ -76,7 +76,7 @@ namespace ZalmeZa.Editor
 				// other result lets it through.
 				if (IsReadOnly || EditFilter?.Check(reason, new[] { edit }) == false)
 					return SourceCoordinates.Invalid;
-				return ((IRangeResolver)_Document).ResolveRange(reason ?? _Requestor, new[] { edit });
+				return _Document.ResolveRange(reason ?? _Requestor, new[] { edit });
 			}
 			public void ProcessTypedText(ICommandExecutor ctx, string text)
 			{
@@ -336,7 +336,7 @@ namespace ZalmeZa.Editor
 						// reject the whole block indent at once.
 						if (EditFilter?.Check(null, edit.ToArray()) == false)
 							return;
-						((IRangeResolver)_Document).ResolveRange(null, edit.ToArray());
+						_Document.ResolveRange(null, edit.ToArray());
 						var last  = new SourceCoordinates(lastChangedLine + 1, 0);
 						// When the block ends on the final line, the selection stops at the end of
 						// that line instead of on a line that does not exist.
@@ -362,7 +362,7 @@ namespace ZalmeZa.Editor
 						{
 							if (EditFilter?.Check(null, new[] { edit }) == false)
 								return;
-							((IRangeResolver)_Document).ResolveRange(null, new[] { edit });
+							_Document.ResolveRange(null, new[] { edit });
 							_Selection.Caret = coords;
 							_Selection.Selection = SourceRange.Invalid;
 						}
