@@ -80,7 +80,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     internal EditorDocument CloneDocument()
     {
         var snapshot = new DocumentSnapshot(null);
-        ((IRangeResolver)snapshot.Document).ResolveRange(new PlaceholderEdit(), new[] { TextEdit.ReplaceAll(EditorTextExtensions.GetTextInRange(Document, SourceRange.EntireDocument), ToggleState3.On) });
+        snapshot.Document.ResolveRange(new PlaceholderEdit(), new[] { TextEdit.ReplaceAll(EditorTextExtensions.GetTextInRange(Document, SourceRange.EntireDocument), ToggleState3.On) });
         foreach (var line in snapshot._Lines)
             line.Detach(null);
         snapshot._Lines.Clear();
@@ -698,7 +698,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         {
             using (Document?.Attach(null, "Updating layout", true))
             {
-                ((IRangeResolver)Document).ResolveRange(null, edits.ToArray());
+                Document.ResolveRange(null, edits.ToArray());
             }
         }
         // The chosen mode is kept as a pending override so later setting changes do not undo it.
@@ -794,7 +794,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         get => new TextRange(_Selection.SelectionStart.Visual, _Selection.SelectionEnd.Visual);
         set
         {
-            if (value.Equals((object)SelectionRange))
+            if (value.Equals(SelectionRange))
                 return;
             _Selection.SelectionStart.Visual = value.Start;
             _Selection.SelectionEnd.Visual = value.End;
