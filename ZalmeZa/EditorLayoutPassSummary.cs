@@ -44,7 +44,7 @@ public struct EditorLayoutPassSummary : IEquatable<EditorLayoutPassSummary>
 	private bool PrintMembers(StringBuilder builder)
 	{
 		// Arrays and lines are appended through object.ToString, not element by element.
-		builder.Append("PresentedLines = "); builder.Append((object)PresentedLines); builder.Append(", LineCount = "); builder.Append(LineCount.ToString()); builder.Append(", IsAtEnd = "); builder.Append(IsAtEnd.ToString()); builder.Append(", FirstLine = "); builder.Append((object)FirstLine); builder.Append(", LastLine = "); builder.Append((object)LastLine);
+		builder.Append("PresentedLines = "); builder.Append(PresentedLines); builder.Append(", LineCount = "); builder.Append(LineCount.ToString()); builder.Append(", IsAtEnd = "); builder.Append(IsAtEnd.ToString()); builder.Append(", FirstLine = "); builder.Append(FirstLine); builder.Append(", LastLine = "); builder.Append(LastLine);
 		return true;
 	}
 	public static bool operator !=(EditorLayoutPassSummary left, EditorLayoutPassSummary right) => !(left == right);
