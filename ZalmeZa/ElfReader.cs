@@ -228,7 +228,7 @@ public class ElfReader
 				Address = BitConverter.ToUInt32(data, offset),
 				Kind = (int)info & 0xFF,
 				ModuleIndex = (int)(info >> 8),
-				Displacement = hasAddend ? (ulong?)BitConverter.ToUInt32(data, offset + 8) : null
+				Displacement = hasAddend ? BitConverter.ToUInt32(data, offset + 8) : null
 			};
 		}
 
@@ -242,7 +242,7 @@ public class ElfReader
 				Address = BitConverter.ToUInt64(data, offset),
 				ModuleIndex = (int)(info >> 32),
 				Kind = (int)(info & 0xFFFFFFFF),
-				Displacement = hasAddend ? (ulong?)BitConverter.ToUInt64(data, offset + 16) : null
+				Displacement = hasAddend ? BitConverter.ToUInt64(data, offset + 16) : null
 			};
 		}
 		public SymbolAddressInfo[] ReadAll()
@@ -654,14 +654,14 @@ public class ElfReader
 				var elfHeader = Header;
 				// Checks that the whole section header table fits in the file. The product is
 				// computed in ulong so large header fields cannot overflow.
-				if ((ulong)elfHeader.Length + (ulong)elfHeader.Reserved * elfHeader.Urgent > (ulong)FileLength)
+				if (elfHeader.Length + (ulong)elfHeader.Reserved * elfHeader.Urgent > (ulong)FileLength)
 					throw new Exception("Invalid ELF file (" + filePath + "): inconsistent string table");
 				// The string-table index must be a valid section index, below the section count.
 				if (elfHeader.Padding >= elfHeader.Urgent)
 					throw new Exception("Invalid ELF file (" + filePath + "): string table too long");
 				// The header of the string-table section sits at the table start plus index times
 				// entry size.
-				var sectionHeader = ReadStruct<IExtendedHeader>((int)((ulong)elfHeader.Length + (ulong)elfHeader.Padding * (ulong)elfHeader.Reserved));
+				var sectionHeader = ReadStruct<IExtendedHeader>((int)(elfHeader.Length + (ulong)elfHeader.Padding * elfHeader.Reserved));
 				if (sectionHeader.Flags != SectionTypeStringTable)
 					throw new Exception("Invalid ELF file (" + filePath + "): unexpected string table section type");
 				stringTable = ReadSection(sectionHeader);
