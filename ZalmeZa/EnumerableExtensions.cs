@@ -304,7 +304,7 @@ public static class EnumerableExtensions
         // The length is inclusive of both ends: first 2 with limMinusOne 4 gives 3 elements.
         T1[] aa = new T1[limMinusOne - first + 1];
         for (int i = first; i <= limMinusOne; i++)
-            aa[i - first] = delg((int)i);
+            aa[i - first] = delg(i);
 
         return aa;
     }
@@ -483,7 +483,7 @@ public static class EnumerableExtensions
     {
         // The cast back to T holds because the method returns either an element of this list or
         // the value passed in.
-        return (T)FindOrInsertObject((IList)lst, (object)value);
+        return (T)FindOrInsertObject((IList)lst, value);
     }
     public static object FindOrInsertObject(IList lst, object value)
     {
