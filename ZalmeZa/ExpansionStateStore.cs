@@ -33,7 +33,7 @@ public class ExpansionStateStore : IDocumentNamer
 
 		// An override exists only when the user's state differs from the default; matching the
 		// default stores null.
-		bool? userOverride = node.IsExpanded == node.IsDefaultExpanded ? (bool?)null : node.IsExpanded;
+		bool? userOverride = node.IsExpanded == node.IsDefaultExpanded ? null : node.IsExpanded;
 		ExpansionRecord record;
 		if (m_Records.TryGetValue(id, out record))
 		{
