@@ -123,7 +123,7 @@ public struct DebugEventWithVariables : IEquatable<DebugEventWithVariables>
         builder.Append("Snapshot = ");
         builder.Append(this.Snapshot.ToString());
         builder.Append(", Variables = ");
-        builder.Append((object)this.Variables);
+        builder.Append(this.Variables);
         return true;
     }
 
@@ -191,7 +191,7 @@ public struct ExportedDebuggerState : IEquatable<ExportedDebuggerState>
     private bool PrintMembers(System.Text.StringBuilder builder)
     {
         builder.Append("RecordedEvents = ");
-        builder.Append((object)this.RecordedEvents);
+        builder.Append(this.RecordedEvents);
         builder.Append(", CurrentEvent = ");
         builder.Append(this.CurrentEvent.ToString());
         builder.Append(", EffectiveGeneration = ");
