@@ -34,7 +34,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 		{
 			// Outside a batch update the hide-all filter is passed; during SetLinearNodes
 			// notification the show-all filter is passed.
-			SetSelected(value, m_BatchUpdateCounter <= 0 ? (FilterBase)HideAllFilter.Instance : ShowAllFilter.Instance);
+			SetSelected(value, m_BatchUpdateCounter <= 0 ? HideAllFilter.Instance : ShowAllFilter.Instance);
 		}
 	}
 
@@ -229,7 +229,7 @@ public class FlatTreeModel<T1> : NotifyPropertyChangedImpl, ISelectable2<T1>, IT
 				node.FlatIndex = index;
 				slots.ProvideSlot(index) = new NodeSlot
 				{
-					Node = (ITreeRow)node,
+					Node = node,
 					ChildN = null,
 					HasChildren = node.HasChildren,
 					IsFirst = isFirstChild,
