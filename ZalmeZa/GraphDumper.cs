@@ -253,7 +253,7 @@ public class ReplaySession : IDisposable
         readonly ZalmeZa.Debugging.WatchExpressionRequest m_WatchRequest;
 
         public ReplayWatchExpression(ZalmeZa.Debugging.WatchExpressionRequest request, SavedVariableInfo saved)
-            : base(request.UserFriendlyExpression, "replay", (Enum)null, TraceEventFlags.None)
+            : base(request.UserFriendlyExpression, "replay", null, TraceEventFlags.None)
         {
             m_WatchRequest = request;
             Saved = saved;
@@ -468,7 +468,7 @@ public class ReplaySession : IDisposable
                 // A run of equal values is kept as two samples, the first and the latest. The
                 // third and later repeats only move the last sample's timestamp forward instead of
                 // adding a sample.
-                if (m_LastValue != null && m_LastValue.Equals((object)value))
+                if (m_LastValue != null && m_LastValue.Equals(value))
                 {
                     if (m_LastValueRepeated && m_Samples.Length > 0)
                     {
@@ -818,11 +818,11 @@ public static class WatchValueFactory
             m_Series.AddPoints(points);
             IValueFormatter nodeValue = m_Node.Value;
             if (nodeValue != null && (nodeValue.Flags & TraceEventFlags.Return) != 0)
-                m_Status = new StatusMessage(MeldeTia.StatusReportType.Error, nodeValue.Format(default(ZalmeZa.Debugging.PortableValueFormattingOptions)), (Func<string>)null);
+                m_Status = new StatusMessage(MeldeTia.StatusReportType.Error, nodeValue.Format(default(ZalmeZa.Debugging.PortableValueFormattingOptions)), null);
             else if (statusText != null)
                 m_Status = new StatusMessage(statusText, -1d);
             else if (points.Count == 0 && (m_Node.Children?.Items?.Length ?? 0) > 0)
-                m_Status = new StatusMessage(MeldeTia.StatusReportType.Error, "Could not find any data points", (Func<string>)null);
+                m_Status = new StatusMessage(MeldeTia.StatusReportType.Error, "Could not find any data points", null);
             else
                 m_Status = null;
             StateChanged?.Invoke(this, new GrapherChangedEventArgs());
