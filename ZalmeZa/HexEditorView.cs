@@ -200,7 +200,7 @@ public class HexEditorView : IOutlineCursor, ICoordinateConverter
         {
             if (extent > 0)
             {
-                INode2 node = _source.GetPosition(new ScrollTarget((double?)null, _cell, null));
+                INode2 node = _source.GetPosition(new ScrollTarget(null, _cell, null));
                 LineGroup first = _currentGroup;
                 while (first?.Previous != null)
                     first = first.Previous;
