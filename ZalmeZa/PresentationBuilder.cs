@@ -90,7 +90,7 @@ public class PresentationBuilder
 			_ranges = ranges;
 		}
 
-		SourceRange? rangeWithLine => _rangeIdx < _ranges.Count ? _ranges[_rangeIdx] : (SourceRange?)null;
+		SourceRange? rangeWithLine => _rangeIdx < _ranges.Count ? _ranges[_rangeIdx] : null;
 
 		int? InclusiveEndOfRange(SourceCoordinates? coordinates)
 		{
