@@ -21,7 +21,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 	readonly IProcessLauncher OutputProcessingDependencies;
 
 	public ProcessRunner(CommandLineAction command, ILineListener2 consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
-		: this(command.Command, command.Arguments, command.WorkingDirectory, command.Environment, consumer, breakCommand, flags, modifier, (IProcessLauncher) null)
+		: this(command.Command, command.Arguments, command.WorkingDirectory, command.Environment, consumer, breakCommand, flags, modifier, null)
 	{
 	}
 
