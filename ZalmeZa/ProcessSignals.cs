@@ -72,7 +72,7 @@ public static class ProcessSignals
 	/// In Ctrl-Break mode a process that exits too quickly is reported. In Ctrl-C mode a process
 	/// that keeps running is reported.
 	/// </summary>
-	public static ISignalHandler CreateSignalHandler(bool useCtrlBreak, IProcessContext modifier) => useCtrlBreak ? (ISignalHandler)new CtrlBreakSignalHandler(modifier) : new CtrlCSignalHandler(modifier);
+	public static ISignalHandler CreateSignalHandler(bool useCtrlBreak, IProcessContext modifier) => useCtrlBreak ? new CtrlBreakSignalHandler(modifier) : new CtrlCSignalHandler(modifier);
 
 	public interface ISignalHandler : IDisposable
 	{
