@@ -16,7 +16,7 @@ public static class ProgressExtensions
 			cb.ReportProgress(msg, null);
 		}
 		else
-			cb.ReportProgress(msg, (double)progressCurrent / (double)progressTotal);
+			cb.ReportProgress(msg, (double)progressCurrent / progressTotal);
 
 	}
 
@@ -54,7 +54,7 @@ public static class ProgressExtensions
 			return;
 		}
 
-		ReportProgressRatio(entry, (double)progressCurrent / (double)progressTotal, text);
+		ReportProgressRatio(entry, (double)progressCurrent / progressTotal, text);
 	}
 
 	public static void ReportProgressRatio(this IPersistableEntry entry, double progress, string text = null)
