@@ -69,7 +69,7 @@ public abstract class ScalarValue
 			}
 		}
 
-		public override double GetDoubleValue() => IsSigned ? SignedValue : (double)RawValue;
+		public override double GetDoubleValue() => IsSigned ? SignedValue : RawValue;
 
 		public override string FormatValue(PortableValueFormattingOptions options)
 		{
