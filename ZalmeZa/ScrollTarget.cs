@@ -9,7 +9,7 @@ public class ScrollTarget
 	/// Offset and Layout stay null; only this constructor sets Length.
 	/// </summary>
 	public ScrollTarget(GridCell cell, LengthBase length)
-		: this(null, cell, (INode2)null)
+		: this(null, cell, null)
 	{
 		Length = length;
 	}
