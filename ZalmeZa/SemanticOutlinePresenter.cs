@@ -167,7 +167,7 @@ public class SemanticOutlinePresenter : IDisposable
 		DisposeHelper.Dispose(ref _coordinatesTranslator);
 		// The translator is cloned so this presenter owns and disposes its own copy; the caller
 		// keeps ownership of the passed scope.
-		_coordinatesTranslator = a_scope != null ? (ICloneable)a_scope.Clone() : null;
+		_coordinatesTranslator = a_scope != null ? a_scope.Clone() : null;
 		SourceKind = (a_data as IRestoredOutline)?.Outline;
 		using (RowUpdater?.HoldRowUpdating())
 		{
@@ -322,7 +322,7 @@ public class SemanticOutlinePresenter : IDisposable
 		if (!coords.Valid)
 			return coords;
 		if(_coordinatesTranslator!=null)
-			coords=((ILineMatcher)_coordinatesTranslator).MoveBy(coords, a_callerOverrides, false, false);
+			coords=_coordinatesTranslator.MoveBy(coords, a_callerOverrides, false, false);
 		return coords;
 	}
 
