@@ -268,7 +268,7 @@ public class TypedArchiveReader<TObjectType> : SmartArchiveReader
 
     public ContainerSection FindEntry(TObjectType obj)
     {
-	    return Entries.FirstOrDefault((a) => a.Value.Equals((object)obj));
+	    return Entries.FirstOrDefault((a) => a.Value.Equals(obj));
     }
 
     public ContainerSection FindEntry(TObjectType obj, string exceptionIfNotFound)
