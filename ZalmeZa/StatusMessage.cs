@@ -59,7 +59,7 @@ public class StatusMessage
         if (total <= 0)
             this.progressValue = -1;
         else
-            this.progressValue = (double)v / (double)total;
+            this.progressValue = (double)v / total;
     }
 
     public MeldeTia.StatusReportType MessageType { get { return messageType; } }
