@@ -46,7 +46,7 @@ public struct DiagnosticEntry
 			return false;
 		if (other.Kind != Kind)
 			return false;
-		if (!other.Range.Equals((object)Range))
+		if (!other.Range.Equals(Range))
 			return false;
 		if (!other.Ordinal.Equals(Ordinal))
 			return false;
