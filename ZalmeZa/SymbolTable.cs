@@ -1058,7 +1058,7 @@ public partial class SymbolTable
 				foreach (DebugAttribute attr in die.Attributes)
 				{
 					if (attr.Name == dwarf_attribute.DW_AT_abstract_origin && attr is AddressAttribute originAttr)
-						DataExtensions.GetOrInsertNew(m_InlineScopes, (long)(int)originAttr.GetAddress()).AddLine((int)(offset - baseOffset));
+						DataExtensions.GetOrInsertNew(m_InlineScopes, (int)originAttr.GetAddress()).AddLine((int)(offset - baseOffset));
 				}
 			}
 
