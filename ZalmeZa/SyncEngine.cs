@@ -148,7 +148,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 						break;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
 						{
-							var rlp = StringHelpers.SplitKeyValue(fl.Path, '\n', (string)null, (string)null);
+							var rlp = StringHelpers.SplitKeyValue(fl.Path, '\n', null, null);
 							if (rlp.Key == null || rlp.Value == null)
 								throw new Exception("Invalid queued symlink: " + fl.Path);
 
@@ -350,7 +350,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 		internal void ReportCorruptOutput()
 		{
-			engine.callbacks?.Update(new SyncError() { Warning = new SyncWarning(QuickSyncWarningType.RemoteOutputCorrupt, (string)null, 0) });
+			engine.callbacks?.Update(new SyncError() { Warning = new SyncWarning(QuickSyncWarningType.RemoteOutputCorrupt, null, 0) });
 		}
 
 		internal void OnFileResult(int index, int code)
