@@ -256,7 +256,7 @@ public abstract class TaskDispatcher
 		{
 			action(task);
 			return null;
-		}, (CompletionCallback<object>)null, StatusMessage);
+		}, null, StatusMessage);
 	}
 
 	/// <summary>
