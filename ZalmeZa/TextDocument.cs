@@ -191,7 +191,7 @@ public class TextDocument: IDebugSession, IRangeResolver
     }
     public string Text
     {
-    get { lock (lines) return (string)TextLine2.Join(lines); }
+    get { lock (lines) return TextLine2.Join(lines); }
     // Setting the text replaces the whole document as a single edit.
     set { ResolveRange(null, new TextEdit[]{TextEdit.ReplaceAll(value ?? "", ToggleState3.On)}); }
     }
