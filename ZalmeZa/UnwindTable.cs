@@ -24,17 +24,17 @@ public class UnwindTable {
             DwarfReader reader = new DwarfReader(entry.ProgramBytes, pointerSize, reverseByteOrder, entry.Is64Bit);
             while (!reader.AtEnd) {
                 byte opcode = reader.ReadOpcode();
-                UnwindTable.Instruction instruction = symbolLocator.DefaultFrameTables[(int)opcode];
+                UnwindTable.Instruction instruction = symbolLocator.DefaultFrameTables[opcode];
                 if (instruction == null) {
-                    throw new System.Exception(string.Format("Unknown opcode {0}", (object)opcode));
+                    throw new System.Exception(string.Format("Unknown opcode {0}", opcode));
                 }
                 byte value = opcode;
                 // Opcodes with either of the top two bits set carry their operand in the low six
                 // bits, so they are printed as the base opcode followed by that operand.
                 if ((value & 192) == 0) {
-                    writer.WriteLine(string.Format("\t\t{0}", (object)(UnwindTable.CfaOpcode)value) + instruction.Format(reader));
+                    writer.WriteLine(string.Format("\t\t{0}", (UnwindTable.CfaOpcode)value) + instruction.Format(reader));
                 } else {
-                    writer.WriteLine(string.Format("\t\t{0}.{1}", (object)(UnwindTable.CfaOpcode)(value & 192), (object)(value & 63)) + instruction.Format(reader));
+                    writer.WriteLine(string.Format("\t\t{0}.{1}", (UnwindTable.CfaOpcode)(value & 192), value & 63) + instruction.Format(reader));
                 }
             }
         }
@@ -64,7 +64,7 @@ public class UnwindTable {
         }
         // Capping at int.MaxValue minus 12 keeps TotalLength, which adds up to 12 header bytes,
         // inside an int.
-        if (length > (ulong)(int.MaxValue - 12)) {
+        if (length > int.MaxValue - 12) {
             throw new System.IO.IOException("Invalid unwind entry length");
         }
         UnwindTable.UnwindEntry entry;
@@ -170,11 +170,11 @@ public class UnwindTable {
         public int PointerSize;
         public override void WriteTo(System.IO.StreamWriter writer, string indent = "") {
             writer.WriteLine(string.Format("{0}CIE @0x{1:x8}..0x{2:x8} ({3}-byte program)", new object[]{indent, StartOffset, StartOffset + TotalLength, ProgramLength}));
-            writer.WriteLine(string.Format("{0}\tVersion: {1}", (object)indent, (object)Version));
+            writer.WriteLine(string.Format("{0}\tVersion: {1}", indent, Version));
             writer.WriteLine(indent + "\tAugmentation: " + Augmentation);
-            writer.WriteLine(string.Format("{0}\tCode alignment: {1}", (object)indent, (object)CodeAlignment));
-            writer.WriteLine(string.Format("{0} \tData alignment: {1}", (object)indent, (object)DataAlignment));
-            writer.WriteLine(string.Format("{0} \tReturn address register: {1}", (object)indent, (object)ReturnRegister));
+            writer.WriteLine(string.Format("{0}\tCode alignment: {1}", indent, CodeAlignment));
+            writer.WriteLine(string.Format("{0} \tData alignment: {1}", indent, DataAlignment));
+            writer.WriteLine(string.Format("{0} \tReturn address register: {1}", indent, ReturnRegister));
         }
         public CommonInfoEntry() {
         }
@@ -190,8 +190,8 @@ public class UnwindTable {
         }
         public override void WriteTo(System.IO.StreamWriter writer, string indent = "") {
             writer.WriteLine(string.Format("{0}FDE @0x{1:x8}..0x{2:x8} ({3}-byte program)", new object[]{indent, StartOffset, StartOffset + TotalLength, ProgramLength}));
-            writer.WriteLine(string.Format("{0}\tCIE reference: {1}", (object)indent, (object)CiePointer));
-            writer.WriteLine(string.Format("{0}\tCode range: 0x{1:x8}..0x{2:x8}", (object)indent, (object)InitialLocation, (object)(InitialLocation + AddressRange)));
+            writer.WriteLine(string.Format("{0}\tCIE reference: {1}", indent, CiePointer));
+            writer.WriteLine(string.Format("{0}\tCode range: 0x{1:x8}..0x{2:x8}", indent, InitialLocation, InitialLocation + AddressRange));
         }
         public FrameDescriptionEntry() {
         }
@@ -482,15 +482,15 @@ public class UnwindTable {
             Offset = offset;
         }
         public override string ToString() {
-            return string.Format("r{0}+{1}", (object)Register, (object)Offset);
+            return string.Format("r{0}+{1}", Register, Offset);
         }
     }
     public abstract class RegisterRule {
         private static string FormatOffset(int offset) {
             if (offset < 0) {
-                return string.Format("{0}", (object)offset);
+                return string.Format("{0}", offset);
             }
-            return string.Format("+{0}", (object)offset);
+            return string.Format("+{0}", offset);
         }
         protected RegisterRule() {
         }
@@ -528,7 +528,7 @@ public class UnwindTable {
                 Register = register;
             }
             public override string ToString() {
-                return string.Format("r{0}", (object)Register);
+                return string.Format("r{0}", Register);
             }
         }
     }
@@ -558,14 +558,14 @@ public class UnwindTable {
         public override string ToString() {
             System.Collections.Generic.List<string> parts = new System.Collections.Generic.List<string>();
             if (Cfa != null) {
-                parts.Add(string.Format("CFA={0}", (object)Cfa));
+                parts.Add(string.Format("CFA={0}", Cfa));
             }
             for (int i = 0; i < Rules.Length; i++) {
                 if (Rules[i] != null) {
-                    parts.Add(string.Format("r{0}={1}", (object)i, (object)Rules[i]));
+                    parts.Add(string.Format("r{0}={1}", i, Rules[i]));
                 }
             }
-            return string.Format("0x{0:x8}: ", (object)Address) + string.Join(", ", parts.ToArray());
+            return string.Format("0x{0:x8}: ", Address) + string.Join(", ", parts.ToArray());
         }
     }
     public class UnwindExecutor {
@@ -699,9 +699,9 @@ public class UnwindTable {
         public void ExecuteProgram(DwarfReader reader) {
             while (!reader.AtEnd) {
                 byte opcode = reader.ReadOpcode();
-                UnwindTable.Instruction instruction = locator.DefaultFrameTables[(int)opcode];
+                UnwindTable.Instruction instruction = locator.DefaultFrameTables[opcode];
                 if (instruction == null) {
-                    throw new System.Exception(string.Format("Unknown opcode {0}", (object)opcode));
+                    throw new System.Exception(string.Format("Unknown opcode {0}", opcode));
                 }
                 // A false result means the location limit was reached, so the rest of the program
                 // is skipped.
