@@ -426,7 +426,7 @@ public struct SnippetWithMetadata : IEquatable<SnippetWithMetadata>
 		builder.Append("Snippet = ");
 		builder.Append(Snippet.ToString());
 		builder.Append(", Dict = ");
-		builder.Append((object)Metadata);
+		builder.Append(Metadata);
 		return true;
 	}
 	public static bool IsNotEqual(SnippetWithMetadata left, SnippetWithMetadata right)	{ return !AreEqual(left, right); }
