@@ -30,8 +30,7 @@ public static class EnumerableExtensions
         foreach (object i in aa)
             if (i is T1)
             {
-                T1 t1 = (T1)i;
-                return t1;
+                return (T1)i;
             }
         return default(T1);
     }
