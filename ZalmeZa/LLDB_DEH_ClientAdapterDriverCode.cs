@@ -192,8 +192,7 @@ public struct SymbolLookupDocumentContext : IEquatable<SymbolLookupDocumentConte
 		{
 			// Snapshot is compared through its default comparer, which is reference equality
 			// unless the type overrides Equals.
-			int code = EqualityComparer<IOutlineProvider2>.Default.GetHashCode(currentSnapshot) * -1521134295 + EqualityComparer<Snippet>.Default.GetHashCode(outlineBuild);
-			return code;
+			return EqualityComparer<IOutlineProvider2>.Default.GetHashCode(currentSnapshot) * -1521134295 + EqualityComparer<Snippet>.Default.GetHashCode(outlineBuild);
 		}
 	}
 	[Flag]
@@ -270,8 +269,7 @@ public struct MultipleSymbolLookupContext : IEquatable<MultipleSymbolLookupConte
 		{
 			// Dictionary has no value equality, so two contexts are equal only when they share the
 			// same dictionary instance.
-			int code = EqualityComparer<Dictionary<DocumentPath, SymbolLookupDocumentContext>>.Default.GetHashCode(fileSnaphotsForRelevantFiles);
-			return code;
+			return EqualityComparer<Dictionary<DocumentPath, SymbolLookupDocumentContext>>.Default.GetHashCode(fileSnaphotsForRelevantFiles);
 		}
 	}
 	[Flag]
