@@ -109,8 +109,7 @@ public struct AddExpressionsResult : IEquatable<AddExpressionsResult>
 		{
 			// Hashes and compares the array references, not their contents, so two results holding
 			// equal but separate arrays are unequal.
-			int code = EqualityComparer<TextEdit[]>.Default.GetHashCode(changes) * -1521134295 + EqualityComparer<SourceRange[]>.Default.GetHashCode(rangesToFormat);
-			return code;
+			return EqualityComparer<TextEdit[]>.Default.GetHashCode(changes) * -1521134295 + EqualityComparer<SourceRange[]>.Default.GetHashCode(rangesToFormat);
 		}
 	}
 	[Flag]
