@@ -78,8 +78,7 @@ public class TraceEventNavigator : NotifyPropertyChangedImpl, ITraceEventNavigat
 		ITracepointGroup d = tp != null ? tp.Tracepoint?.LogicalTracepoint : null;
 		if (d == null || tp == null)
 			return null;
-		var result = d?.Origin?.Resolve(new EventFilterFactory.Empty(), tp, null);
-		return result;
+		return d?.Origin?.Resolve(new EventFilterFactory.Empty(), tp, null);
 	}
 
 	ISizedItem GetEventsByStackPointer()
