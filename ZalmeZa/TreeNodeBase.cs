@@ -117,8 +117,7 @@ public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, IFlatTreeN
         if (!forceCreation && children == null)
             return null;
 
-        var result = Children.ToArray();
-        return result;
+        return Children.ToArray();
     }
 
     NodeSlot ITreeRow.GetChildren(Alignment2 alignment) => tree?.GetItem(index) ?? default;
