@@ -59,7 +59,7 @@ class FileByFileSyncEngine : SyncEngineBase
                             transferredTotal += read;
                             events?.Hide(new SyncProgress
                             {
-                                Stage = Priority3.High,
+                                Stage = SyncStage.TransferringFiles,
                                 Path = remoteHandles[entryIndex].TargetFullPath,
                                 BytesDone = transferredTotal,
                                 BytesTotal = stats.BytesCopied

@@ -688,13 +688,13 @@ public interface IEnumSelector<T1> : ITwoValueStatusViewNode where T1 : struct, 
     T1 Mode { get; }
 }
 
-public enum Priority3
+public enum SyncStage
 {
-    Low = 0,
-    Normal = 1,
-    High = 2,
-    Urgent = 3,
-    Critical = 4,
+    Initializing = 0,
+    BuildingFileList = 1,
+    TransferringFiles = 2,
+    UpdatingSymlinks = 3,
+    DeletingPreviousContents = 4,
     Preparing = 5,
 }
 

@@ -44,7 +44,7 @@ public class RemoteSynchronizer
 				fileSystem.Cut(record);
 				ssh.Logger?.Write(string.Format("Synchronizing '{0}' <=> '{1}' [{2}, {3}] via {4}", record.Path, record.Title, record.State, record.OverwriteTrigger, engine), PrintFlags.None);
 
-				progress?.Hide(new SyncProgress() { Stage = Priority3.Normal });
+				progress?.Hide(new SyncProgress() { Stage = SyncStage.BuildingFileList });
 				(progress as IMarkerSink)?.ClearMarkers();
 
 				RemoteFileSet remoteFiles;
@@ -130,7 +130,7 @@ public class RemoteSynchronizer
 	private void CaptureLocalDirectory(RemoteFileSet.RemoteDirectory directory, ExtendedPath folder, IContentHost progress)
 	{
 		if (progress != null)
-			progress.Hide(new SyncProgress() { Stage = Priority3.Normal });
+			progress.Hide(new SyncProgress() { Stage = SyncStage.BuildingFileList });
 
 		foreach (FileMetadata item in EpochTime.FileSystem.EnumerateEntries(folder, false))
 		{
@@ -230,7 +230,7 @@ public class RemoteSynchronizer
 		var planner = new SyncPlan.UploadPlanner(new SyncRecord() { Path = localPath, Title = "/" }, new RemoteFileSet(), fileSystem);
 		ExtendedPath root = ExtendedPath.FromPath(localPath);
 		if (progress != null)
-			progress.Hide(new SyncProgress() { Stage = Priority3.Normal, BytesTotal = -1L });
+			progress.Hide(new SyncProgress() { Stage = SyncStage.BuildingFileList, BytesTotal = -1L });
 
 		SyncPlan plan = planner.PlanDirectoryRemoval(root, removedPaths);
 		SyncStatistics stats = planner.Stats;
@@ -254,7 +254,7 @@ public class RemoteSynchronizer
 	private IPlanBuilder CreateEngine(ThreadedSshSession ssh, SyncRecord record, IContentHost progress, IProcessor processor, IKeyMatcher matcher)
 	{
 		if (progress != null)
-			progress.Hide(new SyncProgress() { Stage = Priority3.Preparing });
+			progress.Hide(new SyncProgress() { Stage = SyncStage.Preparing });
 
 		if (InstallMode == AgentInstallMode.FileByFile)
 			return new FileByFileSyncEngine(ssh, record, progress, processor, DefaultTransferMode, matcher);
@@ -352,7 +352,7 @@ public class RemoteSynchronizer
 
 	private void CreateSymlinks(SyncPlan plan, CacheFlags flags, IContentHost progress, IEditorCommands fileSystem)
 	{
-		progress?.Hide(new SyncProgress() { Stage = Priority3.Urgent });
+		progress?.Hide(new SyncProgress() { Stage = SyncStage.UpdatingSymlinks });
 		Action<LabeledItem> onFailure = item => progress?.Update(new SyncError() { Warning = new SyncWarning(item) });
 
 		foreach (SyncPlan.PendingSymlink link in plan.PendingSymlinks)
@@ -467,7 +467,7 @@ public class RemoteSynchronizer
 
 								stats.TotalBytes += bytesRead;
 								if (progress != null)
-									progress.Hide(new SyncProgress() { Stage = Priority3.High, Path = relativePath, BytesDone = stats.TotalBytes, BytesTotal = stats.BytesCopied });
+									progress.Hide(new SyncProgress() { Stage = SyncStage.TransferringFiles, Path = relativePath, BytesDone = stats.TotalBytes, BytesTotal = stats.BytesCopied });
 
 								if (target != null && !writeFailed)
 								{
@@ -506,7 +506,7 @@ public class RemoteSynchronizer
 						fileSystem.Select(ExtendedPath.Wrap(action.Path), true, false);
 						stats.SymlinksCreated++;
 						if (reportDeletions && progress != null)
-							progress.Hide(new SyncProgress() { Stage = Priority3.Critical, BytesDone = stats.SymlinksCreated, BytesTotal = stats.FilesDeleted });
+							progress.Hide(new SyncProgress() { Stage = SyncStage.DeletingPreviousContents, BytesDone = stats.SymlinksCreated, BytesTotal = stats.FilesDeleted });
 					}
 					catch (Exception ex)
 					{
@@ -538,7 +538,7 @@ public class RemoteSynchronizer
 		}
 
 		if (progress != null)
-			progress.Hide(new SyncProgress() { Stage = Priority3.High });
+			progress.Hide(new SyncProgress() { Stage = SyncStage.TransferringFiles });
 	}
 
 	/// <summary>

@@ -542,7 +542,7 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 						tollCollected += bytes;
 
 						{
-							callbacks?.Hide(new SyncProgress() { Path = whichName, BytesDone = tollCollected, BytesTotal = stats.BytesCopied, Stage = Priority3.High });
+							callbacks?.Hide(new SyncProgress() { Path = whichName, BytesDone = tollCollected, BytesTotal = stats.BytesCopied, Stage = SyncStage.TransferringFiles });
 						}
 					}
 					catch // report file read faults by closing 

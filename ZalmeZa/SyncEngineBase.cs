@@ -263,7 +263,7 @@ abstract class SyncEngineBase : IPlanBuilder, IDisposable
             {
                 PendingDirectories = ScanDirectories(resolver, PendingDirectories, PendingLinks);
 
-                owner.events?.Hide(new SyncProgress { Stage = Priority3.Normal });
+                owner.events?.Hide(new SyncProgress { Stage = SyncStage.BuildingFileList });
 
                 if (PendingDirectories.Count == 0)
                 {

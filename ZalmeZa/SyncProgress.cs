@@ -4,7 +4,7 @@ public class SyncProgress
 {
 	public string Path;
 	public long BytesDone, BytesTotal;
-	public Priority3 Stage;
+	public SyncStage Stage;
 	/// <summary>
 	/// Returns -1 when the total is zero instead of dividing by zero, letting callers show an
 	/// indeterminate bar.
@@ -16,13 +16,13 @@ public class SyncProgress
 		{
 			switch (Stage)
 			{
-			// Each Priority3 value stands for one sync stage; any other value falls back to a
+			// Each SyncStage value stands for one sync stage; any other value falls back to a
 			// generic text.
-			case Priority3.Low: return "Initializing...";
-			case Priority3.Normal: return "Building file list...";
-			case Priority3.High: return "Transferring files...";
-			case Priority3.Urgent: return "Updating symlinks...";
-			case Priority3.Critical: return "Deleting previous contents...";
+			case SyncStage.Initializing: return "Initializing...";
+			case SyncStage.BuildingFileList: return "Building file list...";
+			case SyncStage.TransferringFiles: return "Transferring files...";
+			case SyncStage.UpdatingSymlinks: return "Updating symlinks...";
+			case SyncStage.DeletingPreviousContents: return "Deleting previous contents...";
 			default: return "Synchronizing...";
 			}
 		}

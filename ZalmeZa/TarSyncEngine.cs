@@ -163,7 +163,7 @@ class TarSyncEngine : SyncEngineBase
 									output.Write(tarFileBuffer,0,readBytes);
 									numCopiedBytes+=readBytes;
 									stats.TotalBytes+=readBytes;
-									events?.Hide(new SyncProgress{Stage=Priority3.High,Path=filters[u.Argument].Value,BytesDone=stats.TotalBytes,BytesTotal=stats.BytesCopied});
+									events?.Hide(new SyncProgress{Stage=SyncStage.TransferringFiles,Path=filters[u.Argument].Value,BytesDone=stats.TotalBytes,BytesTotal=stats.BytesCopied});
 								}
 								stats.FilesCopied++;
 
