@@ -81,10 +81,10 @@ public class DwarfElfFile : ElfReader
 			if (name == null || parameters.AllowDollarSymbols || name[0] != dollarName[0])
 			{
 				// The low 4 bits of Flags give the type and the next 4 bits give the binding.
-				TokenKind2 type = (TokenKind2)(rec.Flags & 15);
-				// On ARM, non-Identifier symbols get their low address bit cleared, for example
+				ElfSymbolType type = (ElfSymbolType)(rec.Flags & 15);
+				// On ARM, non-Object symbols get their low address bit cleared, for example
 				// 0x8001 becomes 0x8000.
-				if (isARM && parameters.StripThumbBit && type != TokenKind2.Identifier)
+				if (isARM && parameters.StripThumbBit && type != ElfSymbolType.Object)
 					rec.Base = StripLowBit(rec.Base);
 
 				ret.Add(new ElfSymbol
@@ -141,7 +141,7 @@ public class DwarfElfFile : ElfReader
 					Name = loc.Key,
 					ValueAddress = loc.Value.Start.Value,
 					Size = size,
-					Type = TokenKind2.Identifier,
+					Type = ElfSymbolType.Object,
 				});
 			}
 		}

@@ -6,7 +6,7 @@ public struct ElfSymbol
 	public string Name;
 	public ulong ValueAddress;
 	public ulong Size;
-	public TokenKind2 Type;
+	public ElfSymbolType Type;
 	public ErrorSeverity Binding;
 	public int RecordIndex;
 	public int SectionIndex;

@@ -180,7 +180,7 @@ public class ElfSymbolTable
 				Name = reader.ReadString(),
 				ValueAddress = reader.ReadUInt64(),
 				Size = reader.ReadUInt64(),
-				Type = (TokenKind2)reader.ReadInt32(),
+				Type = (ElfSymbolType)reader.ReadInt32(),
 				Binding = (ErrorSeverity)reader.ReadInt32(),
 				RecordIndex = reader.ReadInt32(),
 				SectionIndex = reader.ReadInt32(),

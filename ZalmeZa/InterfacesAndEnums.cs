@@ -750,20 +750,20 @@ public interface IBufferWriter
 /// Values are not contiguous; 7 to 9, 11 and 14 are unused. Code that indexes arrays by this enum
 /// must size them to at least 16.
 /// </summary>
-public enum TokenKind2
+public enum ElfSymbolType
 {
-    Unknown = 0,
-    Identifier = 1,
-    Keyword = 2,
-    Number = 3,
-    String = 4,
-    Comment = 5,
-    Operator = 6,
-    Punctuation = 10,
-    Separator = 10,
-    Whitespace = 12,
-    Directive = 13,
-    EndOfFile = 15,
+    NoType = 0,
+    Object = 1,
+    Function = 2,
+    Section = 3,
+    File = 4,
+    Common = 5,
+    Tls = 6,
+    LoOs = 10,
+    GnuIndirectFunction = 10,
+    HiOs = 12,
+    LoProc = 13,
+    HiProc = 15,
 }
 
 public enum ToggleMode2
