@@ -413,7 +413,7 @@ public interface IMessageRecord
     BuildMessage2 Record { get; }
     string TargetName { get; }
     string TranslationUnitHint { get; }
-    INamedItem3 ProjectScope { get; }
+    IProjectScope ProjectScope { get; }
     IAttachableMessage AttachableMessage { get; }
 }
 

@@ -232,7 +232,7 @@ public interface ISelectionEditor : ILineMatcher
 public interface IFilterable
 {
 	bool IsEnabled { get; }
-	bool Accepts(INamedItem3 item);
+	bool Accepts(IProjectScope item);
 }
 
 /// <summary>

@@ -196,8 +196,8 @@ public interface IScopedResource2 : System.IDisposable
 public interface IBuildReporter
 {
     IBuildScope CreateBuildScope(CompilerDiagnostic diagnostic);
-    IPendingMessage CreatePendingMessage(IBuildScope scope, INamedItem3 item);
-    void AppendLine(MessageSpan line, INamedItem3 item = null, IPendingMessage pendingMessage = null, IBuildScope scope = null, ZalmeZa.Commands.CommandLineAction action = null);
+    IPendingMessage CreatePendingMessage(IBuildScope scope, IProjectScope item);
+    void AppendLine(MessageSpan line, IProjectScope item = null, IPendingMessage pendingMessage = null, IBuildScope scope = null, ZalmeZa.Commands.CommandLineAction action = null);
     void Complete(CompletionStatus status, IItemsHolder items);
     void OnAllProjectsSkipped();
     BuildCounters MessageCounts { get; }
@@ -894,7 +894,7 @@ public enum Alignment2
     Stretch = 1,
 }
 
-public interface INamedItem3
+public interface IProjectScope
 {
     string Label { get; }
 }

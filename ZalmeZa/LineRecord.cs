@@ -6,10 +6,10 @@ public struct LineRecord
 	public IAttachableMessage Pending;
 	public BuildScope Scope;
 	public int Index;
-	public INamedItem3 Owner;
+	public IProjectScope Owner;
 	public CommandLineAction Command;
 
-	public LineRecord(MessageSpan content, INamedItem3 owner = null, IAttachableMessage pending = null, BuildScope scope = null, CommandLineAction command = null, int index = -1)
+	public LineRecord(MessageSpan content, IProjectScope owner = null, IAttachableMessage pending = null, BuildScope scope = null, CommandLineAction command = null, int index = -1)
 	{
 		Content = content;
 		Owner = owner;

@@ -74,7 +74,7 @@ public class ProjectScopeSet : NotifyPropertyChangedImpl
     /// <summary>
     /// Adds a project scope and notifies the observers about it.
     /// </summary>
-    public void RegisterProject(INamedItem3 projectScope)
+    public void RegisterProject(IProjectScope projectScope)
     {
         // Items without a label are ignored. Items that share a label share one filter.
         var key = projectScope?.Label;
@@ -123,7 +123,7 @@ public class ProjectScopeSet : NotifyPropertyChangedImpl
         /// <summary>
         /// Returns <c>true</c> if the project scope matches the active filter (or if 'ALL Projects' filter is selected).
         /// </summary>
-        public bool Accepts(INamedItem3 scope)
+        public bool Accepts(IProjectScope scope)
         {
             if (_ProjectUniqueID == null)
                 return true;

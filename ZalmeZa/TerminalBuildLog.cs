@@ -87,7 +87,7 @@ public class TerminalBuildLog : IMessageSource
 
         public string TranslationUnitHint => null;
 
-        public INamedItem3 ProjectScope => null;
+        public IProjectScope ProjectScope => null;
 
         public IAttachableMessage AttachableMessage => this;
 

@@ -204,7 +204,7 @@ namespace ZalmeZa.Building
         /// <summary>
         /// Adds the build action line. Records won't exist when the user selects a build action in the project tree.
         /// </summary>
-        public void AppendLine(MessageSpan line, INamedItem3 projectScope, IPendingMessage parentMessage, IBuildScope activeScope, CommandLineAction action = null)
+        public void AppendLine(MessageSpan line, IProjectScope projectScope, IPendingMessage parentMessage, IBuildScope activeScope, CommandLineAction action = null)
         {
             // The exchange makes FirstLineAdded fire only once, even when lines arrive from
             // several threads.
@@ -234,7 +234,7 @@ namespace ZalmeZa.Building
         /// <summary>
         /// Creates a new pending message, which can be assigned to subsequently output build log lines.
         /// </summary>
-        public IPendingMessage CreatePendingMessage(IBuildScope projectScope, INamedItem3 ownerProjectScope)
+        public IPendingMessage CreatePendingMessage(IBuildScope projectScope, IProjectScope ownerProjectScope)
         {
             var msg = new BuildMessage(projectScope as BuildScope, ownerProjectScope);
             msg.Completed += (BuildMessage sender, BuildMessage.MessageCompletedEventArgs args) =>
@@ -724,7 +724,7 @@ namespace ZalmeZa.Building
             {
                 get;
             }
-            public INamedItem3 ProjectScope
+            public IProjectScope ProjectScope
             {
                 get;
             }
@@ -740,7 +740,7 @@ namespace ZalmeZa.Building
             /// <summary>
             /// Creates a new instance of the <see cref="BuildMessage"/> class.
             /// </summary>
-            public BuildMessage(BuildScope scope, INamedItem3 projectScope)
+            public BuildMessage(BuildScope scope, IProjectScope projectScope)
             {
                 Scope = scope;
                 ProjectScope = projectScope;
