@@ -11,7 +11,7 @@ using System.Threading;
 public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1> where T1 : class, IFlatTreeNode
 {
 	readonly IChildCollection<T1> m_UpdateManager;
-	ReadMode2 m_PendingMode;
+	ChildUpdateMode m_PendingMode;
 	List<T1> m_PendingChildren;
 	List<T1> m_Intermediate;
 	readonly ChildCollection m_Children;
@@ -59,7 +59,7 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 		m_IsExpanded = value ? 1 : 0;
 	}
 
-	void ProcessAddition(IEnumerable<T1> children, ReadMode2 mode)
+	void ProcessAddition(IEnumerable<T1> children, ChildUpdateMode mode)
 	{
 		// Materialized once so the same items go to both the intermediate list and the pending
 		// list.
@@ -68,17 +68,17 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 		{
 			if (m_Intermediate == null)
 				m_Intermediate = new List<T1>();
-			// Text mode replaces the children; Binary appends.
-			if (mode != ReadMode2.Binary)
+			// Replace replaces the children; Append appends.
+			if (mode != ChildUpdateMode.Append)
 				m_Intermediate.Clear();
 			m_Intermediate.AddRange(list);
 		}
 
 		lock (m_UpdateManager.Owner)
 		{
-			// Binary appends onto an unflushed batch; any other mode discards the batch and
+			// Append adds onto an unflushed batch; any other mode discards the batch and
 			// records the new mode.
-			if (m_PendingChildren != null && mode == ReadMode2.Binary)
+			if (m_PendingChildren != null && mode == ChildUpdateMode.Append)
 			{
 				m_PendingChildren.AddRange(list);
 			}
@@ -88,7 +88,7 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 				m_PendingMode = mode;
 			}
 			// An empty replace means no children; an empty append leaves HasChildren unchanged.
-			if (mode == ReadMode2.Text && list.Count == 0)
+			if (mode == ChildUpdateMode.Replace && list.Count == 0)
 				m_HasChildren = false;
 			else if (list.Count > 0)
 				m_HasChildren = true;
@@ -113,7 +113,7 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 		base.IsExpanded = IsExpanded;
 		if (m_PendingChildren != null)
 		{
-			if (m_PendingMode == ReadMode2.Text)
+			if (m_PendingMode == ChildUpdateMode.Replace)
 				base.Children.Clear();
 			base.Children.AddRange(m_PendingChildren);
 			m_PendingChildren = null;
@@ -151,7 +151,7 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 
 		public void Add(T1 childNode)
 		{
-			m_Owner.ProcessAddition(new T1[] { childNode }, ReadMode2.Binary);
+			m_Owner.ProcessAddition(new T1[] { childNode }, ChildUpdateMode.Append);
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
@@ -161,12 +161,12 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 
 		public void Clear()
 		{
-			m_Owner.ProcessAddition(new T1[0], ReadMode2.Text);
+			m_Owner.ProcessAddition(new T1[0], ChildUpdateMode.Replace);
 		}
 
 		public void AddRange(IEnumerable<T1> children)
 		{
-			m_Owner.ProcessAddition(children, ReadMode2.Binary);
+			m_Owner.ProcessAddition(children, ChildUpdateMode.Append);
 		}
 
 		public bool IsEmpty

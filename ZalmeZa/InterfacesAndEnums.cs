@@ -1322,10 +1322,10 @@ public interface IExpressionResolver
 
 public delegate IStringCollection CollectionFactory(string name, string label);
 
-public enum ReadMode2
+public enum ChildUpdateMode
 {
-    Text = 0,
-    Binary = 1,
+    Replace = 0,
+    Append = 1,
 }
 
 public interface INamedReference
