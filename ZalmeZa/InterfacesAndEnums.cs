@@ -1080,7 +1080,7 @@ public interface IDocumentInfo
     ParseLocation Details { get; }
 }
 
-public interface IFileStore2 : ITempWorkspace, System.IDisposable
+public interface ISerialTransport : ITempWorkspace, System.IDisposable
 {
     string Path { get; }
     void Write(string text);

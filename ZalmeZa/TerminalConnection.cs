@@ -215,9 +215,9 @@ public class TerminalConnection : IDisposable
 		get { return !_WasStopped; }
 	}
 
-	public IFileStore2 AsSerialTransport
+	public ISerialTransport AsSerialTransport
 	{
-		get { return _Device as IFileStore2; }
+		get { return _Device as ISerialTransport; }
 	}
 
 	public event EventHandler WriteActivity;
@@ -244,7 +244,7 @@ public class TerminalConnection : IDisposable
 		// An empty or null port name matches any connection.
 		if (string.IsNullOrEmpty(config))
 			return true;
-		var dev = _Device as IFileStore2;
+		var dev = _Device as ISerialTransport;
 		if (dev == null)
 			return false;
 		return dev.Path == config;
