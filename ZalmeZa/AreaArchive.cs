@@ -458,7 +458,7 @@ public class TypedArchive<TAreaType> : AreaArchive
 {
 	public TypedArchive(string fileName, string fileDescription, BuildPhase mode, byte[] tailData = null) : base(fileName, fileDescription, typeof(TAreaType).GUID, mode, tailData) { }
 
-	public IndexedStorageWriter CreateSerializedArea(string name, TAreaType id, IStreamProvider2 provider)
+	public IndexedStorageWriter CreateSerializedArea(string name, TAreaType id, ITemporaryStreamProvider provider)
 	{
 		return new IndexedStorageWriter(base.CreateArea(name, Convert.ToUInt32(id), ArchiveFormat.EntryType.IndexedObjectStore), provider);
 	}

@@ -12,7 +12,7 @@ using MeldeTia.Collections;
 public class IndexedStorageWriter : IDisposable
 {
 	Stream mUnderlyingStream;
-	IStreamProvider2 mTemporaryStreamProvider;
+	ITemporaryStreamProvider mTemporaryStreamProvider;
 	ArchiveFormat.SizedOffset mHdr;
 	List<DirectoryEntry> mDirectoryEntries;
 	int mDirectoryLinkCount;
@@ -31,7 +31,7 @@ public class IndexedStorageWriter : IDisposable
 	/// The stream must be seekable and at position 0, because Complete seeks back to 0 to overwrite
 	/// the placeholder header.
 	/// </summary>
-	public IndexedStorageWriter(Stream UnderlyingStream, IStreamProvider2 TemporaryStreamProvider)
+	public IndexedStorageWriter(Stream UnderlyingStream, ITemporaryStreamProvider TemporaryStreamProvider)
 	{
 		if (UnderlyingStream.Position != 0)
 			throw new Exception("Indexed object storage must start at the beginning of a stream");

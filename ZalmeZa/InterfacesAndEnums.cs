@@ -1100,7 +1100,7 @@ public interface ITutorialListener
     void OnTutorialOpened(TutorialStateUpdate update, ZalmeZa.Abstractions.TutorialSummary summary);
 }
 
-public interface IStreamProvider2
+public interface ITemporaryStreamProvider
 {
     System.IO.Stream OpenStream();
 }
