@@ -6,7 +6,7 @@ using ZalmeZa.SymbolIndexes;
 public class DiscoveredSymbolNode : DiscoveredGlobalSymbolNodeBase
 {
 	public readonly IFilterHolder Source;
-	IDocumentLoader3 _ExpansionObserver;
+	IExpansionObserver _ExpansionObserver;
 	bool _ChangedByEnumerationInThread;
 	MeldeTia.Text.ColoredTextBlockCollection _HighlightBlocks;
 
@@ -24,7 +24,7 @@ public class DiscoveredSymbolNode : DiscoveredGlobalSymbolNodeBase
 
 	public override ColoredTextBlockCollection HighlightBlocks => _HighlightBlocks ?? base.HighlightBlocks;
 
-	public IDocumentLoader3 ExpansionObserver
+	public IExpansionObserver ExpansionObserver
 	{
 		get => _ExpansionObserver;
 		set => _ExpansionObserver = value;

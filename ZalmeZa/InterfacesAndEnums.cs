@@ -36,7 +36,7 @@ public enum ColorIndex
     Color15 = 15,
 }
 
-public interface IDocumentLoader3
+public interface IExpansionObserver
 {
     void Load(DiscoveredSymbolNode node, bool activate, bool force);
 }
