@@ -582,7 +582,7 @@ public class HexEditorView : IOutlineCursor, ICoordinateConverter
         }
     }
 
-    private abstract class ElementContainer : PageCache.SourceLine, IProcessor2
+    private abstract class ElementContainer : PageCache.SourceLine, IAddressRangeMapper
     {
         public readonly INode2 StartNode;
         public readonly HexEditorView View;

@@ -537,7 +537,7 @@ public enum CaptureFlags
     Enabled = 1,
 }
 
-public interface IProcessor2
+public interface IAddressRangeMapper
 {
     TextRange Process(AddressRange3 range);
 }
