@@ -181,10 +181,10 @@ public class ExtendedFileSystem
 }
 
 /// <summary>
-/// An open local file: written through IByteSink, read through IStreamReader2. GetPosition gives
+/// An open local file: written through IByteSink, read through IReadableFile. GetPosition gives
 /// the file's last write time (a UTC file time) and SetPosition sets it, once the file is closed.
 /// </summary>
-public class FileInfoHandle : IByteSink, IStreamReader2
+public class FileInfoHandle : IByteSink, IReadableFile
 {
 	readonly string _Path;
 	readonly FileStream _Stream;

@@ -354,7 +354,7 @@ public interface IEditorCommands
     void Deselect(ExtendedPath path);
     IByteSink GetRange(ExtendedPath path);
     void Replace2(ExtendedPath path, string text, bool overwrite, CacheFlags flags, Action<LabeledItem> callback);
-    IStreamReader2 GetInfo(ExtendedPath path);
+    IReadableFile GetInfo(ExtendedPath path);
 }
 
 public interface IOffsetConverter

@@ -817,7 +817,7 @@ public enum Permission
     ParsingHintBit = 128,
 }
 
-public interface IStreamReader2 : System.IDisposable
+public interface IReadableFile : System.IDisposable
 {
     long GetLength();
     long GetPosition();

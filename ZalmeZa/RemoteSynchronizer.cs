@@ -688,7 +688,7 @@ public class RemoteSynchronizer
 			return EpochTime.FileSystem.OpenFile(path, ToggleMode.Off);
 		}
 
-		public IStreamReader2 GetInfo(ExtendedPath path)
+		public IReadableFile GetInfo(ExtendedPath path)
 		{
 			return EpochTime.FileSystem.OpenFile(path, ToggleMode.On);
 		}
