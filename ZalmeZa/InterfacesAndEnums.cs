@@ -36,7 +36,7 @@ public enum ColorIndex
     Color15 = 15,
 }
 
-public interface IDocumentLoader3
+public interface IExpansionObserver
 {
     void Load(DiscoveredSymbolNode node, bool activate, bool force);
 }
@@ -196,8 +196,8 @@ public interface IScopedResource2 : System.IDisposable
 public interface IBuildReporter
 {
     IBuildScope CreateBuildScope(CompilerDiagnostic diagnostic);
-    IPendingMessage CreatePendingMessage(IBuildScope scope, INamedItem3 item);
-    void AppendLine(MessageSpan line, INamedItem3 item = null, IPendingMessage pendingMessage = null, IBuildScope scope = null, ZalmeZa.Commands.CommandLineAction action = null);
+    IPendingMessage CreatePendingMessage(IBuildScope scope, IProjectScope item);
+    void AppendLine(MessageSpan line, IProjectScope item = null, IPendingMessage pendingMessage = null, IBuildScope scope = null, ZalmeZa.Commands.CommandLineAction action = null);
     void Complete(CompletionStatus status, IItemsHolder items);
     void OnAllProjectsSkipped();
     BuildCounters MessageCounts { get; }
@@ -537,7 +537,7 @@ public enum CaptureFlags
     Enabled = 1,
 }
 
-public interface IProcessor2
+public interface IAddressRangeMapper
 {
     TextRange Process(AddressRange3 range);
 }
@@ -688,13 +688,13 @@ public interface IEnumSelector<T1> : ITwoValueStatusViewNode where T1 : struct, 
     T1 Mode { get; }
 }
 
-public enum Priority3
+public enum SyncStage
 {
-    Low = 0,
-    Normal = 1,
-    High = 2,
-    Urgent = 3,
-    Critical = 4,
+    Initializing = 0,
+    BuildingFileList = 1,
+    TransferringFiles = 2,
+    UpdatingSymlinks = 3,
+    DeletingPreviousContents = 4,
     Preparing = 5,
 }
 
@@ -750,20 +750,20 @@ public interface IBufferWriter
 /// Values are not contiguous; 7 to 9, 11 and 14 are unused. Code that indexes arrays by this enum
 /// must size them to at least 16.
 /// </summary>
-public enum TokenKind2
+public enum ElfSymbolType
 {
-    Unknown = 0,
-    Identifier = 1,
-    Keyword = 2,
-    Number = 3,
-    String = 4,
-    Comment = 5,
-    Operator = 6,
-    Punctuation = 10,
-    Separator = 10,
-    Whitespace = 12,
-    Directive = 13,
-    EndOfFile = 15,
+    NoType = 0,
+    Object = 1,
+    Function = 2,
+    Section = 3,
+    File = 4,
+    Common = 5,
+    Tls = 6,
+    LoOs = 10,
+    GnuIndirectFunction = 10,
+    HiOs = 12,
+    LoProc = 13,
+    HiProc = 15,
 }
 
 public enum ToggleMode2
@@ -817,7 +817,7 @@ public enum Permission
     ParsingHintBit = 128,
 }
 
-public interface IStreamReader2 : System.IDisposable
+public interface IReadableFile : System.IDisposable
 {
     long GetLength();
     long GetPosition();
@@ -894,7 +894,7 @@ public enum Alignment2
     Stretch = 1,
 }
 
-public interface INamedItem3
+public interface IProjectScope
 {
     string Label { get; }
 }
@@ -1080,7 +1080,7 @@ public interface IDocumentInfo
     ParseLocation Details { get; }
 }
 
-public interface IFileStore2 : ITempWorkspace, System.IDisposable
+public interface ISerialTransport : ITempWorkspace, System.IDisposable
 {
     string Path { get; }
     void Write(string text);
@@ -1100,7 +1100,7 @@ public interface ITutorialListener
     void OnTutorialOpened(TutorialStateUpdate update, ZalmeZa.Abstractions.TutorialSummary summary);
 }
 
-public interface IStreamProvider2
+public interface ITemporaryStreamProvider
 {
     System.IO.Stream OpenStream();
 }
@@ -1322,10 +1322,10 @@ public interface IExpressionResolver
 
 public delegate IStringCollection CollectionFactory(string name, string label);
 
-public enum ReadMode2
+public enum ChildUpdateMode
 {
-    Text = 0,
-    Binary = 1,
+    Replace = 0,
+    Append = 1,
 }
 
 public interface INamedReference
