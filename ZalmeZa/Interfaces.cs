@@ -138,7 +138,7 @@ public interface IObservableValue<T>
 
 public interface IStyleApplier
 {
-    void ApplyStyle(PrimitiveWriter writer, IIndexLookup2 lookup);
+    void ApplyStyle(PrimitiveWriter writer, IStringTableWriter lookup);
 }
 
 public interface IPointerSelector : IPresentableItem

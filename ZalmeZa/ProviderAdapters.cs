@@ -1,6 +1,6 @@
 public static class ProviderAdapters
 {
-    public class ByteSourceAdapter : IIndexLookup2
+    public class ByteSourceAdapter : IStringTableWriter
     {
         public int GetIdentifier(string name)
         {

@@ -524,7 +524,7 @@ public interface IPathResolver
     ZalmeZa.Documents.DocumentPath ToDocumentPath(string path);
 }
 
-public interface IIndexLookup2
+public interface IStringTableWriter
 {
     int GetIdentifier(string name);
 }

@@ -446,7 +446,7 @@ public class TraceFileRecorder : IDisposable, IStreamSession, TraceNavigator.ITr
             this.scale = scale;
         }
 
-        public void WriteBase(PrimitiveWriter writer, IIndexLookup2 identifiers)
+        public void WriteBase(PrimitiveWriter writer, IStringTableWriter identifiers)
         {
             writer.WriteInt32(baseOffset);
         }
@@ -722,7 +722,7 @@ public class TraceFileRecorder : IDisposable, IStreamSession, TraceNavigator.ITr
 
         public int EventIndex { get { return flags; } }
 
-        public void WriteTo(PrimitiveWriter bw, IIndexLookup2 macros)
+        public void WriteTo(PrimitiveWriter bw, IStringTableWriter macros)
         {
             bw.WriteInt32(sourceFile?.Index ?? 0);
             bw.WriteInt32(sourceIndex);

@@ -280,7 +280,7 @@ public class TracepointSchema:IStyleApplier, ITracepointResolver{
         public IEvaluator Locate(int first, int second) => values;
         public ThreadFrameLabel? FindKey(ExpressionSnapshotID id){ StubHelper.Unfinished("figure out"); return null; }
     }
-    public void ApplyStyle(PrimitiveWriter writer, IIndexLookup2 lookup)
+    public void ApplyStyle(PrimitiveWriter writer, IStringTableWriter lookup)
     {
         // The layout written here must stay in step with Deserialize, field for field and in the
         // same order. Deserialize starts at the name, after this leading byte.

@@ -13,7 +13,7 @@ using MeldeTia.Tools;
 /// </summary>
 public class WatchExpressionFactory : IStyleApplier, ITracepointResolver
 {
-	public void ApplyStyle(PrimitiveWriter writer, IIndexLookup2 lookup)
+	public void ApplyStyle(PrimitiveWriter writer, IStringTableWriter lookup)
 	{
 		// Writes only the style byte 2; the lookup is not used.
 		writer.WriteByte(2);

@@ -313,7 +313,7 @@ public struct Postprocessor
     public int Size;
     public string Text;
 
-    public void Serialize(PrimitiveWriter w, IIndexLookup2 lookup)
+    public void Serialize(PrimitiveWriter w, IStringTableWriter lookup)
     {
         w.WriteInt32(Kind);
         w.WriteInt32(Order);
@@ -373,7 +373,7 @@ namespace ZalmeZa.FileFormats.TraceFiles
             return SourceID + ":" + Qualifier + ":" + LocationID;
         }
 
-        public void Serialize(PrimitiveWriter w, IIndexLookup2 stringResolver)
+        public void Serialize(PrimitiveWriter w, IStringTableWriter stringResolver)
         {
             w.WriteInt32(stringResolver.GetIdentifier(SourceID));
             w.WriteInt32(stringResolver.GetIdentifier(Qualifier));
