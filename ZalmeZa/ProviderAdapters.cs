@@ -16,7 +16,7 @@ public static class ProviderAdapters
         private StringTableBuilder _builder = new StringTableBuilder();
     }
 
-    public class EncodedTextReader : INameProvider2
+    public class EncodedTextReader : IStringTableReader
     {
         private StringTable _table;
 

@@ -529,7 +529,7 @@ public interface IStringTableWriter
     int GetIdentifier(string name);
 }
 
-public interface INameProvider2
+public interface IStringTableReader
 {
     string ReadString(int index);
 }
