@@ -12,7 +12,7 @@ using ZalmeZa.Debugging.Recording;
 /// </summary>
 public class GraphSheetManager : NotifyPropertyChangedImpl
 {
-	IWatchEvaluator2 _Evaluator;
+	IGrapherFactory _Evaluator;
 	GraphOverlaySettings _Settings;
 	readonly List<GraphSheet> _Sheets = new List<GraphSheet>();
 
@@ -32,7 +32,7 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 	/// Every existing node is rebound at once; passing null tears down all sessions and recordings
 	/// without dropping the nodes.
 	/// </summary>
-	public void SetGrapherFactory(IWatchEvaluator2 evaluator)
+	public void SetGrapherFactory(IGrapherFactory evaluator)
 	{
 		_Evaluator = evaluator;
 		foreach (var sheet in _Sheets)
@@ -331,7 +331,7 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 
 		public bool EditOnLoad => !_Node.Expression.IsValid;
 
-		public GraphNode(GraphBand band, DebuggerExpressionGraph.GraphVariableNode node, IWatchEvaluator2 evaluator)
+		public GraphNode(GraphBand band, DebuggerExpressionGraph.GraphVariableNode node, IGrapherFactory evaluator)
 		{
 			_Band = band;
 			_Node = node;
@@ -342,7 +342,7 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 		/// Always clears recording and session first, so calling Bind twice does not leak. With a
 		/// null evaluator the node stays unbound.
 		/// </summary>
-		public void Bind(IWatchEvaluator2 evaluator)
+		public void Bind(IGrapherFactory evaluator)
 		{
 			DisposeHelper.Dispose(ref _RecordHandle);
 			_Rows = null;
@@ -462,7 +462,7 @@ public class GraphSheetManager : NotifyPropertyChangedImpl
 		public GraphBand[] Bands => _Bands.ToArray();
 		public GraphNode[] Nodes => _Bands.SelectMany(b => b.Nodes2).ToArray();
 		public bool HasNodes => _Bands.Any(b => b.Nodes2.Length != 0);
-		internal IWatchEvaluator2 GrapherFactory => _Manager._Evaluator;
+		internal IGrapherFactory GrapherFactory => _Manager._Evaluator;
 		readonly List<GraphBand> _Bands = new List<GraphBand>();
 
 		public GraphSheet(GraphSheetManager manager, string name)

@@ -887,7 +887,7 @@ public interface IEvaluator
     TraceCodec.ExpressionSnapshot[] GetVariables();
 }
 
-public interface IWatchEvaluator2
+public interface IGrapherFactory
 {
     ISession CreateSession(ZalmeZa.Debugging.WatchExpressionRequest request, string expression, System.Xml.XmlNode settings, GraphStyle[] styles);
     ISession CreateChildSession(IDebugNode node, string expression);
