@@ -185,7 +185,7 @@ public interface IDiffLine
 public interface ITextTransformer
 {
     string Transform(string text);
-    void Apply(ISubscribable2 target);
+    void Apply(IAgentUploader target);
 }
 
 public interface IEditingParamsProvider

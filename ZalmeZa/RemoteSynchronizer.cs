@@ -789,7 +789,7 @@ public class RemoteSynchronizer
 		}
 	}
 
-	private class AgentUploader : ISubscribable2
+	private class AgentUploader : IAgentUploader
 	{
 		private readonly ThreadedSshSession _Session;
 		private readonly string _SourceFile;

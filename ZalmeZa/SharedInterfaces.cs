@@ -865,7 +865,7 @@ public interface ISelectable2<T> : ITreeNode3
     T SelectedNode { get; set; }
 }
 
-public interface ISubscribable2
+public interface IAgentUploader
 {
     void UploadAndBuild(Action<string> log);
     string HostName { get; }
