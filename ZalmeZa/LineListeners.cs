@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading;
 using MeldeTia.Tools;
 
-public class LineCollector : ILineListener2
+public class LineCollector : IProcessOutputListener
 {
 	public Action<ISessionScope, OutputStreamKind, string> LineCallback;
 
@@ -50,7 +50,7 @@ public class LineCollector : ILineListener2
 	List<string> _lines = new List<string>();
 }
 
-public class LineFileWriter : ILineListener2, IDisposable
+public class LineFileWriter : IProcessOutputListener, IDisposable
 {
 	readonly System.IO.FileStream _stream;
 

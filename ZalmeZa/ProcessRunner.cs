@@ -13,14 +13,14 @@ public class ProcessRunner : ISessionScope, IDisposable
 	/// Owned by this runner; derived runners read its redirected streams directly.
 	/// </summary>
 	protected readonly System.Diagnostics.Process ChildProcess;
-	readonly ILineListener2 consumer;
+	readonly IProcessOutputListener consumer;
 	readonly ProcessSignals.ISignalHandler SignalHandler;
 	bool ProcessIsRemote;
 	readonly bool Detachable;
 	IDisposable KillOnCloseJob;
 	readonly IProcessLauncher OutputProcessingDependencies;
 
-	public ProcessRunner(CommandLineAction command, ILineListener2 consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
+	public ProcessRunner(CommandLineAction command, IProcessOutputListener consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
 		: this(command.Command, command.Arguments, command.WorkingDirectory, command.Environment, consumer, breakCommand, flags, modifier, (IProcessLauncher) null)
 	{
 	}
@@ -29,7 +29,7 @@ public class ProcessRunner : ISessionScope, IDisposable
 	/// Option flags and the break command must be set here, because the agent wrapping rewrites
 	/// FileName and Arguments before the process starts.
 	/// </summary>
-	public ProcessRunner(string filename, string arguments, string currentDirectory, ModifiedEnvirionment environment, ILineListener2 consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null, IProcessLauncher extension = null)
+	public ProcessRunner(string filename, string arguments, string currentDirectory, ModifiedEnvirionment environment, IProcessOutputListener consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null, IProcessLauncher extension = null)
 	{
 		this.consumer = consumer;
 		ChildProcess = new System.Diagnostics.Process();

@@ -871,7 +871,7 @@ public interface IAgentUploader
     string HostName { get; }
 }
 
-public interface ILineListener2
+public interface IProcessOutputListener
 {
     void LineReceived(ISessionScope scope, OutputStreamKind kind, string line);
     /// <summary>

@@ -9,21 +9,21 @@ using System.IO;
 public class ThreadedProcessRunner : ProcessRunner
 {
 	Thread stdoutReader, stderrReader;
-	public ThreadedProcessRunner(CommandLineAction command, ILineListener2 consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
+	public ThreadedProcessRunner(CommandLineAction command, IProcessOutputListener consumer, string breakCommand = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
 		: base(command, consumer, breakCommand, flags, modifier)
 	{
 	}
 
-	public ThreadedProcessRunner(string filename, string arguments, string currentDirectory, ModifiedEnvirionment environment, ILineListener2 consumer, string breakID = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
+	public ThreadedProcessRunner(string filename, string arguments, string currentDirectory, ModifiedEnvirionment environment, IProcessOutputListener consumer, string breakID = null, ProcessOptions flags = ProcessOptions.UseJob, ProcessSignals.IProcessContext modifier = null)
 		: base(filename, arguments, currentDirectory, environment, consumer, breakID, flags, modifier, null)
 	{
 	}
 
-	public ThreadedProcessRunner(CommandLineAction command, ILineListener2 consumer, string breakCommand, bool useCtrlBreak, ProcessSignals.IProcessContext modifier = null, bool detachable = true) : base(command, consumer, breakCommand, GetOptions(useCtrlBreak, detachable), modifier)
+	public ThreadedProcessRunner(CommandLineAction command, IProcessOutputListener consumer, string breakCommand, bool useCtrlBreak, ProcessSignals.IProcessContext modifier = null, bool detachable = true) : base(command, consumer, breakCommand, GetOptions(useCtrlBreak, detachable), modifier)
 	{
 	}
 
-	public ThreadedProcessRunner(string filename, string arguments, string currentDirectory, ModifiedEnvirionment environment, ILineListener2 consumer, string breakCommand, bool useCtrlBreak, ProcessSignals.IProcessContext modifier = null) : base(filename, arguments, currentDirectory, environment, consumer, breakCommand, GetOptions(useCtrlBreak, true), modifier, null)
+	public ThreadedProcessRunner(string filename, string arguments, string currentDirectory, ModifiedEnvirionment environment, IProcessOutputListener consumer, string breakCommand, bool useCtrlBreak, ProcessSignals.IProcessContext modifier = null) : base(filename, arguments, currentDirectory, environment, consumer, breakCommand, GetOptions(useCtrlBreak, true), modifier, null)
 	{
 	}
 
