@@ -21,7 +21,7 @@ public class HtmlLanguageDriver : LanguageDriverBase, IParserAwareTokenizationDr
 		return new DriverEditorSession(context, myParser);
 	}
 
-	public IOutlineProvider3 CreateEmbeddedHighlighter(LookupRequestWrapper context)
+	public IEmbeddedHighlighter CreateEmbeddedHighlighter(LookupRequestWrapper context)
 	{
 		return new HtmlEmbeddedHighlighter(context.Request);
 	}

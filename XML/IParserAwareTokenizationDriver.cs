@@ -3,5 +3,5 @@
 /// </summary>
 public interface IParserAwareTokenizationDriver
 {
-	IOutlineProvider3 CreateEmbeddedHighlighter(LookupRequestWrapper context);
+	IEmbeddedHighlighter CreateEmbeddedHighlighter(LookupRequestWrapper context);
 }

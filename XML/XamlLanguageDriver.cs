@@ -7,12 +7,12 @@ using ZalmeZa.Parsing.SemanticOutline;
 /// HTML outline and highlighting, with script and style bodies outlined by the css and javascript
 /// parsers.
 /// </summary>
-internal class HtmlEmbeddedHighlighter : XmlTokenizer, IOutlineProvider3
+internal class HtmlEmbeddedHighlighter : XmlTokenizer, IEmbeddedHighlighter
 {
 	private ITokenizer myHighlighter;
 	private readonly IConnector myHTMLFactory;
-	private IOutlineProvider3 myCssParser;
-	private IOutlineProvider3 myJSParser;
+	private IEmbeddedHighlighter myCssParser;
+	private IEmbeddedHighlighter myJSParser;
 	public HtmlEmbeddedHighlighter(IConnector myHTMLFactory) : base(myHTMLFactory)
 	{
 		this.myHTMLFactory = myHTMLFactory;
@@ -27,7 +27,7 @@ internal class HtmlEmbeddedHighlighter : XmlTokenizer, IOutlineProvider3
 		}
 	}
 
-	ITokenizer IOutlineProvider3.Tokenizer => Highlighter;
+	ITokenizer IEmbeddedHighlighter.Tokenizer => Highlighter;
 
 	public IReconstructedSemanticOutline BuildOutline(SourceAnchor extent, ICancellationFlag options)
 	{
@@ -73,7 +73,7 @@ internal class HtmlEmbeddedHighlighter : XmlTokenizer, IOutlineProvider3
 	/// </summary>
 	internal override IReconstructedSemanticOutline ParseEmbedded(EmbeddedObjectNode si, string[] lines, int firstLine)
 	{
-		IOutlineProvider3 man = null;
+		IEmbeddedHighlighter man = null;
 		if (si.ObjectValue == "style")
 			man = myCssParser ?? (myCssParser = myHTMLFactory?.Connect("css", new LookupRequestWrapper(myHTMLFactory)));
 		else

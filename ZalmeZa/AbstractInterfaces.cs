@@ -293,7 +293,7 @@ public interface ISubscribable : ICancellationFlag
 
 public interface IConnector
 {
-    IOutlineProvider3 Connect(string address, LookupRequestWrapper request);
+    IEmbeddedHighlighter Connect(string address, LookupRequestWrapper request);
 }
 
 public interface IContentHost

@@ -959,7 +959,7 @@ public interface IOutlineViewer : IOutlineCursor, ICoordinateConverter
 
 public interface IOutlineBuilder2 : IOutlineSource, ILanguageService, IDisposable
 {
-    IOutlineProvider3 Build(LookupRequestWrapper request);
+    IEmbeddedHighlighter Build(LookupRequestWrapper request);
 }
 
 /// <summary>

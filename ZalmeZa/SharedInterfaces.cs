@@ -261,7 +261,7 @@ public interface ILayerSet : ILayer
     IPositionMapper[] Layers { get; }
 }
 
-public interface IOutlineProvider3
+public interface IEmbeddedHighlighter
 {
     ITokenizer Tokenizer { get; }
     ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline BuildOutline(SourceAnchor anchor, ICancellationFlag cancellation);
