@@ -515,8 +515,8 @@ public class AnnotatedDocument
 	{
 		public SourceReference Reference { get; }
 		public string Text { get; }
-		public IDocumentSession3 StartToken { get; }
-		public IDocumentSession3 EndToken { get; }
+		public ITextAnchor StartToken { get; }
+		public ITextAnchor EndToken { get; }
 		public IPresentable Style { get; }
 
 		/// <summary>

@@ -6,7 +6,7 @@ public partial class EditorDocument
 		/// A marker that a line-tokenized handler placed on a line; the line keeps it until the
 		/// next tokenization replaces it.
 		/// </summary>
-		internal interface IAnchorMarker : IDocumentSession3
+		internal interface IAnchorMarker : ITextAnchor
 		{
 		}
 	}

@@ -763,7 +763,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         }
     }
 
-    internal IDocumentSession3 CreateAnchorCore(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation)
+    internal ITextAnchor CreateAnchorCore(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation)
     {
         return DataExtensions.TryGet<EditorLine>(_Lines, coords.Line)?.AddTracker(coords.CharOffset, mode, annotation);
     }
@@ -771,7 +771,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     /// <summary>
     /// Lockable annotations change segment boundaries, so they are refused here.
     /// </summary>
-    public IDocumentSession3 Select(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation = null)
+    public ITextAnchor Select(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation = null)
     {
         if (annotation is ILockable)
             throw new InvalidOperationException("Line-altering anchors must be injected via IDocumentAugmentationSet");
@@ -1163,7 +1163,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             _Line = line;
         }
 
-        public override IDocumentSession3 Resolve(int offset, SelectionMode mode, IFixedAnchorAnnotation annotation)
+        public override ITextAnchor Resolve(int offset, SelectionMode mode, IFixedAnchorAnnotation annotation)
         {
             EditorLine.IAnchorMarker marker = _Line.CreateMarker(offset, mode, annotation);
             Markers.Add(marker);
@@ -1684,7 +1684,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             set => _Flags5 = value;
         }
 
-        public IDocumentSession3 AddTracker(int offset, SelectionMode mode, IAnchorAnnotation annotation)
+        public ITextAnchor AddTracker(int offset, SelectionMode mode, IAnchorAnnotation annotation)
         {
             var anchor = new LineAnchor(this, offset, annotation, mode);
             InsertTracker(anchor);
@@ -1727,7 +1727,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             Count2 = -1;
         }
 
-        public IEnumerable<IDocumentSession3> GetItems()
+        public IEnumerable<ITextAnchor> GetItems()
         {
             if (_Trackers != null && _Markers != null)
                 return MergeTrackers();
@@ -1742,7 +1742,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         /// <summary>
         /// Merges trackers and markers in offset order. On equal offsets the marker comes first.
         /// </summary>
-        private IEnumerable<IDocumentSession3> MergeTrackers()
+        private IEnumerable<ITextAnchor> MergeTrackers()
         {
             int trackerIndex = 0;
             int markerIndex = 0;
@@ -2045,7 +2045,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             }
         }
 
-        private class LineAnchor : LineAnchorBase, IDocumentSession3, IDisposable
+        private class LineAnchor : LineAnchorBase, ITextAnchor, IDisposable
         {
             private readonly SelectionMode _Options;
             private IVisitor _Visitor;
@@ -2062,7 +2062,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                 private set => _ChangeCount = value;
             }
 
-            IItemProvider IDocumentSession3.Line => Line2;
+            IItemProvider ITextAnchor.Line => Line2;
 
             public LineAnchor(EditorLine line, int offset, IAnchorAnnotation annotation, SelectionMode options)
                 : base(line, offset)
@@ -2110,7 +2110,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             }
         }
 
-        private class FixedAnchor : LineAnchorBase, IDocumentSession3, IDisposable, IAnchorMarker
+        private class FixedAnchor : LineAnchorBase, ITextAnchor, IDisposable, IAnchorMarker
         {
             private readonly SelectionMode _Options;
             private readonly IAnchorAnnotation _Annotation;

@@ -633,7 +633,7 @@ public interface IEditorView2 : ISession4, ISessionBase, ISystematicHolder, IDis
 
 public interface IVisitor : IVisitorBase
 {
-    void Visit(IDocumentSession3 session);
+    void Visit(ITextAnchor session);
 }
 
 public interface IDebugPanel

@@ -399,7 +399,7 @@ public interface IItemList<T1> : System.Collections.Generic.IEnumerable<T1>, Sys
 public interface ISelectionManager : ISession4, ISessionBase, ISystematicHolder, System.IDisposable, IEditorSource
 {
     void Clear();
-    IDocumentSession3 Select(ZalmeZa.Editor.Coordinates.SourceCoordinates position, SelectionMode mode, IAnchorAnnotation annotation = null);
+    ITextAnchor Select(ZalmeZa.Editor.Coordinates.SourceCoordinates position, SelectionMode mode, IAnchorAnnotation annotation = null);
     void Collapse();
     ISessionManager Snapshot();
     ZalmeZa.Editor.Coordinates.SourceCoordinates ConvertPosition(TextPosition position);
@@ -885,7 +885,7 @@ public struct PackageInfo
 
 public interface IItemProvider : IEditorLine
 {
-    System.Collections.Generic.IEnumerable<IDocumentSession3> GetItems();
+    System.Collections.Generic.IEnumerable<ITextAnchor> GetItems();
 }
 
 public enum Alignment2

@@ -354,8 +354,8 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			var list = new LineList();
 			foreach (SourceLine line in _Lines)
 			{
-				IDocumentSession3 regionStart = null;
-				foreach (IDocumentSession3 item in (line as IItemProvider)?.GetItems() ?? new IDocumentSession3[0])
+				ITextAnchor regionStart = null;
+				foreach (ITextAnchor item in (line as IItemProvider)?.GetItems() ?? new ITextAnchor[0])
 				{
 					var group = item.Annotation as ILockedGroup;
 					if (group != null)
@@ -508,11 +508,11 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 		var result = new List<ILockedGroup>();
 		foreach (SourceLine line in _Lines)
 		{
-			IEnumerable<IDocumentSession3> items = (line as IItemProvider)?.GetItems()?.Where(i => i.Annotation is ILockedGroup);
+			IEnumerable<ITextAnchor> items = (line as IItemProvider)?.GetItems()?.Where(i => i.Annotation is ILockedGroup);
 			bool isTargetLine = line.Count2 == coords.Line;
 			if (items != null)
 			{
-				foreach (IDocumentSession3 item in items)
+				foreach (ITextAnchor item in items)
 				{
 					var group = item.Annotation as ILockedGroup;
 					if (group != null && group.IsLocked)
@@ -1089,7 +1089,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			return false;
 		}
 
-		public void AddRegion(SourceLine line, IDocumentSession3 start, IDocumentSession3 end)
+		public void AddRegion(SourceLine line, ITextAnchor start, ITextAnchor end)
 		{
 			if (line != _Lines?.LastOrDefault())
 				_Lines.Add(line);
@@ -1103,7 +1103,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 			_Spans.Add(new MarkerSpan { Element = element, Flag = flag });
 		}
 
-		public IEnumerable<IDocumentSession3> GetItems()
+		public IEnumerable<ITextAnchor> GetItems()
 		{
 			return _Lines.OfType<IItemProvider>().SelectMany(p => DataExtensions.EnsureNotNull(p.GetItems()));
 		}
@@ -1157,8 +1157,8 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 		struct MarkerSpan
 		{
 			public SourceLine Line;
-			public IDocumentSession3 Start;
-			public IDocumentSession3 End;
+			public ITextAnchor Start;
+			public ITextAnchor End;
 			public IIndexedNode Element;
 			public IHasFlag Flag;
 		}
@@ -1357,7 +1357,7 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 		{
 			if (target is ILockable)
 				MarkLayoutAffected();
-			IDocumentSession3 session = (selection as EditorDocument ?? throw new Exception("Unsupported document object")).CreateAnchorCore(coords, SelectionMode.None, target);
+			ITextAnchor session = (selection as EditorDocument ?? throw new Exception("Unsupported document object")).CreateAnchorCore(coords, SelectionMode.None, target);
 			Register(session);
 		}
 

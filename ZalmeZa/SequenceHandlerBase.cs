@@ -5,7 +5,7 @@ public abstract class SequenceHandlerBase
 {
     public readonly LexToken[] Handlers, Fallbacks;
     public readonly int Capacity;
-    public abstract IDocumentSession3 Resolve(int index, SelectionMode mode, IFixedAnchorAnnotation annotation);
+    public abstract ITextAnchor Resolve(int index, SelectionMode mode, IFixedAnchorAnnotation annotation);
     public abstract void Dispatch(int index, ISessionManager manager, params IIndexedNode[] nodes);
     public SequenceHandlerBase(LexToken[] handlers, LexToken[] fallbacks, int capacity)
     {

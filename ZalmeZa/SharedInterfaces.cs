@@ -117,7 +117,7 @@ public interface IOwnerSource
     event EventHandler OwnerChanged;
 }
 
-public interface IDocumentSession3 : IDisposable
+public interface ITextAnchor : IDisposable
 {
     SelectionMode Options { get; }
     IItemProvider Line { get; }
@@ -178,8 +178,8 @@ public interface IRunnable : ICancellationFlag
 
 public interface IDocumentGroup : IAnnotationGroup
 {
-    IDocumentSession3 StartToken { get; }
-    IDocumentSession3 EndToken { get; }
+    ITextAnchor StartToken { get; }
+    ITextAnchor EndToken { get; }
     IPresentable Style { get; }
 }
 
@@ -448,8 +448,8 @@ public interface IMessageSink2
 
 public interface IDocumentGroupBase : IAnnotationGroup
 {
-    IDocumentSession3 Start { get; }
-    IDocumentSession3 End { get; }
+    ITextAnchor Start { get; }
+    ITextAnchor End { get; }
 }
 
 public interface IFileIndex : IDisposable
