@@ -139,7 +139,7 @@ internal partial class CSharpProjectLoader : DockedEditorBase
 		public void LogLine(string message)
 		{
 			IBuildCoordinator logWindow = this.mLogWindow;
-			logWindow?.StoreLogLine(new OutputLineData(new MessageSpan(message, default(ConnectionState4), default(SourceLocation)), null, null, null, default(BuildMessageSlot), default(BuildMessage2)));
+			logWindow?.StoreLogLine(new OutputLineData(new MessageSpan(message, default(LogLineKind), default(SourceLocation)), null, null, null, default(BuildMessageSlot), default(BuildMessage2)));
 		}
 
 		public void Dispose()

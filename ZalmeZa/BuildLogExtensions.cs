@@ -12,7 +12,7 @@ public static class BuildLogExtensions
     public static void AppendTextLine(this IBuildCoordinator logger, string text, CommandLineAction action = null)
     {
         // The line carries no message or scope, so the log commits it at once.
-        logger.StoreLogLine(new OutputLineData(new MessageSpan(text, ConnectionState4.NonParsedRegular, default(SourceLocation)), null, null, action));
+        logger.StoreLogLine(new OutputLineData(new MessageSpan(text, LogLineKind.NonParsedRegular, default(SourceLocation)), null, null, action));
     }
 
     /// <summary>

@@ -183,7 +183,7 @@ public class BuildOutputSession : IDisposable
 			// no emphasised part.
 			if (span.Text == null)
 			{
-				span = new MessageSpan(line, ConnectionState4.Normal, default(SourceLocation));
+				span = new MessageSpan(line, LogLineKind.Normal, default(SourceLocation));
 				flags &= ~StyleFlags.Bold;
 			}
 
@@ -246,15 +246,15 @@ public class BuildOutputSession : IDisposable
 		{
 			case OutputLineType.Error:
 				result.MessageType = ParsedBuildMessageType.Error;
-				span = new MessageSpan(text, ConnectionState4.Error, default(SourceLocation));
+				span = new MessageSpan(text, LogLineKind.Error, default(SourceLocation));
 				break;
 			case OutputLineType.Info:
 				result.MessageType = ParsedBuildMessageType.Note;
-				span = new MessageSpan(text, ConnectionState4.Normal, default(SourceLocation));
+				span = new MessageSpan(text, LogLineKind.Normal, default(SourceLocation));
 				break;
 			case OutputLineType.Warning:
 				result.MessageType = ParsedBuildMessageType.Warning;
-				span = new MessageSpan(text, ConnectionState4.Warning, default(SourceLocation));
+				span = new MessageSpan(text, LogLineKind.Warning, default(SourceLocation));
 				break;
 			default:
 				message = default(BuildMessage2);
@@ -327,7 +327,7 @@ public class BuildOutputSession : IDisposable
 		if (_coordinator == null)
 			return;
 
-		MessageSpan span = new MessageSpan(text, ConnectionState4.Normal, default(SourceLocation));
+		MessageSpan span = new MessageSpan(text, LogLineKind.Normal, default(SourceLocation));
 		IBuildScope effectiveScope = scope ?? _activeScope;
 		BuildMessage2 message;
 		if (TryCreateMessage(text, type, ref span, out message))

@@ -481,15 +481,15 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 			// The colour depends only on the line's severity. A command line record takes the
 			// command style unless a severity earlier in this chain matches first. Any other line
 			// gets no tokens, so the caller falls back to plain text.
-			if (line.Record.Content.Severity == ConnectionState4.Warning)
+			if (line.Record.Content.Severity == LogLineKind.Warning)
 				result.Add(new LexToken(_WarningStyle, 0, request.Name.Length, request.Name));
-			else if (line.Record.Content.Severity == ConnectionState4.Error)
+			else if (line.Record.Content.Severity == LogLineKind.Error)
 				result.Add(new LexToken(_ErrorStyle, 0, request.Name.Length, request.Name));
-			else if (line.Record.Content.Severity == ConnectionState4.Success)
+			else if (line.Record.Content.Severity == LogLineKind.Success)
 				result.Add(new LexToken(_SuccessStyle, 0, request.Name.Length, request.Name));
-			else if (line.Record.Content.Severity == ConnectionState4.Outgoing)
+			else if (line.Record.Content.Severity == LogLineKind.Outgoing)
 				result.Add(new LexToken(_OutgoingLineStyle, 0, request.Name.Length, request.Name));
-			else if (line.Record.Command != null || line.Record.Content.Severity == ConnectionState4.CommandLine)
+			else if (line.Record.Command != null || line.Record.Content.Severity == LogLineKind.CommandLine)
 				result.Add(new LexToken(_CommandLineStyle, 0, request.Name.Length, request.Name));
 			return result.ToArray();
 		}

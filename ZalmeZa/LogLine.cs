@@ -5,9 +5,9 @@ using System.Text;
 public struct LogLine : IEquatable<LogLine>
 {
 	string _Text;
-	ConnectionState4 _Kind;
+	LogLineKind _Kind;
 
-	public LogLine(string text, ConnectionState4 kind)
+	public LogLine(string text, LogLineKind kind)
 	{
 		_Text = text;
 		_Kind = kind;
@@ -19,7 +19,7 @@ public struct LogLine : IEquatable<LogLine>
 		set { _Text = value; }
 	}
 
-	public ConnectionState4 Kind
+	public LogLineKind Kind
 	{
 		get { return _Kind; }
 		set { _Kind = value; }
@@ -64,7 +64,7 @@ public struct LogLine : IEquatable<LogLine>
 	public override int GetHashCode()
 	{
 		// Combines the two field hashes. A null Text hashes to 0 through the default comparer.
-		return EqualityComparer<string>.Default.GetHashCode(_Text) * -1521134295 + EqualityComparer<ConnectionState4>.Default.GetHashCode(_Kind);
+		return EqualityComparer<string>.Default.GetHashCode(_Text) * -1521134295 + EqualityComparer<LogLineKind>.Default.GetHashCode(_Kind);
 	}
 
 	public override bool Equals(object obj)
@@ -76,10 +76,10 @@ public struct LogLine : IEquatable<LogLine>
 	{
 		// Ordinal value equality on Text and Kind, so two lines with the same text and kind are
 		// equal.
-		return EqualityComparer<string>.Default.Equals(_Text, other._Text) && EqualityComparer<ConnectionState4>.Default.Equals(_Kind, other._Kind);
+		return EqualityComparer<string>.Default.Equals(_Text, other._Text) && EqualityComparer<LogLineKind>.Default.Equals(_Kind, other._Kind);
 	}
 
-	public void Deconstruct(out string text, out ConnectionState4 kind)
+	public void Deconstruct(out string text, out LogLineKind kind)
 	{
 		text = Text;
 		kind = Kind;

@@ -16,7 +16,7 @@ public enum BuildPhase
 /// Failed and Lost are separate end states from Disconnected, so checks for "not connected" must
 /// test all three.
 /// </summary>
-public enum ConnectionState4
+public enum LogLineKind
 {
     Disconnected = 0,
     Connecting = 1,

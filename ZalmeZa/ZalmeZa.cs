@@ -194,16 +194,16 @@ public struct BuildMessage2
 	/// <summary>
 	/// Anything other than error or warning, including notes, maps to Info.
 	/// </summary>
-	public ConnectionState4 Severity	{
+	public LogLineKind Severity	{
 		get {
 			switch (MessageType)
 			{
 			case ParsedBuildMessageType.Error  :
-				return ConnectionState4.Error;
+				return LogLineKind.Error;
 			case ParsedBuildMessageType.Warning  :
-				return ConnectionState4.Warning;
+				return LogLineKind.Warning;
 			default  :
-				return ConnectionState4.Info;
+				return LogLineKind.Info;
 			}
 		}
 	}
@@ -272,7 +272,7 @@ public struct SourceLocation : IPresentableLocationRecord
 public struct MessageSpan
 {
 	public readonly string Text;
-	public ConnectionState4 Severity;
+	public LogLineKind Severity;
 	public SourceLocation Location;
 	public int Start;
 	public int Length;
@@ -280,7 +280,7 @@ public struct MessageSpan
 	{
 		return string.Format("[{0} {1} {2}..{3}] {4}", Severity, Location.ToLocationString(), Start, Start + Length, Text);
 	}
-	public MessageSpan(string txt, ConnectionState4 level = ConnectionState4.Info, SourceLocation file = default(SourceLocation))
+	public MessageSpan(string txt, LogLineKind level = LogLineKind.Info, SourceLocation file = default(SourceLocation))
 	{
 		// A null text becomes an empty string, so Text is never null after construction.
 		Text = txt ?? "";
@@ -289,7 +289,7 @@ public struct MessageSpan
 		// With no regex group the span covers nothing, starting at 0 with length 0.
 		Start = Length = 0;
 	}
-	public MessageSpan(string txt, ConnectionState4 level, SourceLocation file, BasicRegexGroup m) : this (txt, level, file)
+	public MessageSpan(string txt, LogLineKind level, SourceLocation file, BasicRegexGroup m) : this (txt, level, file)
 	{
 		Start = m.Index;
 		Length = m.Length;
@@ -297,7 +297,7 @@ public struct MessageSpan
 	/// <summary>
 	/// groups must hold at least groupStart + 1 + additionalGroups entries, or indexing throws.
 	/// </summary>
-	public MessageSpan(string txt, ConnectionState4 level, SourceLocation file, BasicRegexGroup[] groups, int groupStart, int additionalGroups) : this (txt, level, file, groups[groupStart])
+	public MessageSpan(string txt, LogLineKind level, SourceLocation file, BasicRegexGroup[] groups, int groupStart, int additionalGroups) : this (txt, level, file, groups[groupStart])
 	{
 		// Length is stretched to the end of the last non-empty extra group, measured from the
 		// first group's start. With groups at 5 (length 3) and 12 (length 4), Length becomes 12 +

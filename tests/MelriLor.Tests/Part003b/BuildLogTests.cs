@@ -9,7 +9,7 @@ namespace MelriLor.Tests.Part003b
 {
 	public class BuildLogTests
 	{
-		static MessageSpan Line(string text) => new MessageSpan(text, ConnectionState4.NonParsedRegular);
+		static MessageSpan Line(string text) => new MessageSpan(text, LogLineKind.NonParsedRegular);
 
 		[Fact]
 		public void LinesOfAPendingMessageCommitWhenItCompletes()

@@ -110,8 +110,8 @@ namespace MelriLor.Tests.Part003b
 
 			var log = new AdvancedBuildLog(new SynchronousDispatcher(null), new ObservableBuildStatus(SimpleBuildOperationType.Build, false, "app"), BuildLogCategory.Build, null);
 			var view = new BuildLogView(null, null, log) { Scroll = new Pane() };
-			log.AppendLine(new MessageSpan("cc -c main.c", ConnectionState4.Normal, default(SourceLocation)), null, null, null);
-			log.AppendLine(new MessageSpan("ld -o app main.o", ConnectionState4.Normal, default(SourceLocation)), null, null, null);
+			log.AppendLine(new MessageSpan("cc -c main.c", LogLineKind.Normal, default(SourceLocation)), null, null, null);
+			log.AppendLine(new MessageSpan("ld -o app main.o", LogLineKind.Normal, default(SourceLocation)), null, null, null);
 			Assert.Equal("cc -c main.c\nld -o app main.o\n", view.DocumentText.Replace("\r\n", "\n"));
 
 			var disassembly = new DisassemblyDocument(null, new Debugger(), null, new SynchronousDispatcher(null), null);
