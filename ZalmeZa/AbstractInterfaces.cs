@@ -514,7 +514,7 @@ public interface IProjectContext
     IDocumentCollection Documents { get; }
     object Data { get; }
     IDebugSession2 Settings { get; }
-    IFactory2 Config { get; }
+    ISettingsChunkProvider Config { get; }
     ProjectMode Mode { get; }
 }
 

@@ -5,7 +5,7 @@ using MeldeTia.Settings;
 using MeldeTia.Text;
 using MeldeTia.Tools;
 
-public class FileBackedSettings : SettingsStoreBase, IFileSystemSupportStateObject, IFactory2
+public class FileBackedSettings : SettingsStoreBase, IFileSystemSupportStateObject, ISettingsChunkProvider
 {
 	bool _IsDirty;
 	/// <summary>

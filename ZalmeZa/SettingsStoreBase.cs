@@ -10,7 +10,7 @@ using MeldeTia.Tools;
 /// Holds typed setting chunks registered under paths, fills them from a loaded tree and rebuilds a
 /// tree for saving; subclasses decide what dirty and flush mean.
 /// </summary>
-public abstract class SettingsStoreBase : IFactory2
+public abstract class SettingsStoreBase : ISettingsChunkProvider
 {
 	protected virtual void MarkDirty() { }
 	protected virtual void FlushChanges() { }

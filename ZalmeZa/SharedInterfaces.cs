@@ -650,7 +650,7 @@ public interface IAssetSource
     event EventHandler CollectionsChanged;
 }
 
-public interface IFactory2
+public interface ISettingsChunkProvider
 {
     IEditableValue<T> ProvideChunk<T>() where T : class, new();
 }
