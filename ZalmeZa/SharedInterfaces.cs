@@ -134,7 +134,7 @@ internal interface ITarget
     ulong? RelocatedAddress { set; }
 }
 
-public interface IToggleable2
+public interface IListeningChannel
 {
     bool IsListening { get; set; }
     event DataReceivedHandler DataReceived;

@@ -6,7 +6,7 @@ using System.Threading;
 /// Read-side SFTP file stream that can also be polled by the session's event pump through
 /// IReaderHandler.
 /// </summary>
-public class SftpFileStream : SftpChannelStream, IReaderHandler, IToggleable2
+public class SftpFileStream : SftpChannelStream, IReaderHandler, IListeningChannel
 {
 	public readonly DateTime AccessedAt;
 	public readonly DateTime ModifiedAt;
@@ -111,7 +111,7 @@ public class SftpFileStream : SftpChannelStream, IReaderHandler, IToggleable2
 /// Remote command channel. It optionally requests a PTY and X11 forwarding before the command
 /// starts, and exposes stdout (0) and stderr (1) as streams.
 /// </summary>
-public class ShellChannel : ChannelBase, IReaderHandler, IToggleable2
+public class ShellChannel : ChannelBase, IReaderHandler, IListeningChannel
 {
 	public readonly ChannelStream OutputStream;
 	public readonly ChannelStream InputStream;
