@@ -293,7 +293,7 @@ public interface ISubscribable : ICancellationFlag
 
 public interface IConnector
 {
-    IOutlineProvider3 Connect(string address, LookupRequestWrapper request);
+    IEmbeddedHighlighter Connect(string address, LookupRequestWrapper request);
 }
 
 public interface IContentHost
@@ -514,7 +514,7 @@ public interface IProjectContext
     IDocumentCollection Documents { get; }
     object Data { get; }
     IDebugSession2 Settings { get; }
-    IFactory2 Config { get; }
+    ISettingsChunkProvider Config { get; }
     ProjectMode Mode { get; }
 }
 

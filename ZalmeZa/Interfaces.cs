@@ -138,7 +138,7 @@ public interface IObservableValue<T>
 
 public interface IStyleApplier
 {
-    void ApplyStyle(PrimitiveWriter writer, IIndexLookup2 lookup);
+    void ApplyStyle(PrimitiveWriter writer, IStringTableWriter lookup);
 }
 
 public interface IPointerSelector : IPresentableItem
@@ -633,7 +633,7 @@ public interface IEditorView2 : ISession4, ISessionBase, ISystematicHolder, IDis
 
 public interface IVisitor : IVisitorBase
 {
-    void Visit(IDocumentSession3 session);
+    void Visit(ITextAnchor session);
 }
 
 public interface IDebugPanel
@@ -959,7 +959,7 @@ public interface IOutlineViewer : IOutlineCursor, ICoordinateConverter
 
 public interface IOutlineBuilder2 : IOutlineSource, ILanguageService, IDisposable
 {
-    IOutlineProvider3 Build(LookupRequestWrapper request);
+    IEmbeddedHighlighter Build(LookupRequestWrapper request);
 }
 
 /// <summary>
