@@ -1284,7 +1284,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
 		{
-			StackTraceExtractionMode mode = range.Order == SortOrder2.Ascending ? StackTraceExtractionMode.Unwind : range.Order == SortOrder2.Default ? StackTraceExtractionMode.CheckLargeAlignedStackFrames : StackTraceExtractionMode.Forward;
+			StackTraceExtractionMode mode = range.Order == FetchDirection.AfterAnchor ? StackTraceExtractionMode.Unwind : range.Order == FetchDirection.BeforeAnchor ? StackTraceExtractionMode.CheckLargeAlignedStackFrames : StackTraceExtractionMode.Forward;
 			return new CompletedTask<DisassemblyResult>(new DisassemblyResult(DisassembleRange(new DisassemblyRequest { Location = ToLocation(range.Request), Mode = mode, Count = range.Count })?.Lines));
 		}
 

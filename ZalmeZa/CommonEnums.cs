@@ -57,11 +57,11 @@ internal enum LayoutFlags
     Indent = 2,
 }
 
-public enum SortOrder2
+public enum FetchDirection
 {
-    Default = 0,
-    Ascending = 1,
-    Descending = 2,
+    BeforeAnchor = 0,
+    AfterAnchor = 1,
+    AfterAnchorIncludingAnchor = 2,
 }
 
 public enum HistoryDirection

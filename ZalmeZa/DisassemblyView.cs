@@ -346,20 +346,20 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         public FetchRange GetFetchRange(int loadedRangeMinBefore, int loadedRangeMaxAfter)
         {
             // Until the first fetch succeeds the window has no loaded run. It asks for
-            // instructions starting at the request, descending, enough to cover line 0 through the
+            // instructions starting at the request and going on after it, enough to cover line 0 through the
             // last visible line, and always at least one line.
             if (!_IsContinuous)
-                return new FetchRange(_request, Math.Max(1, loadedRangeMaxAfter + 1), SortOrder2.Descending);
+                return new FetchRange(_request, Math.Max(1, loadedRangeMaxAfter + 1), FetchDirection.AfterAnchorIncludingAnchor);
             else if (loadedRangeMinBefore < _HostBefore)
-                return new FetchRange(GetLoadedInstruction(_HostBefore)?.ToRequest(), _HostBefore - loadedRangeMinBefore, SortOrder2.Default);
+                return new FetchRange(GetLoadedInstruction(_HostBefore)?.ToRequest(), _HostBefore - loadedRangeMinBefore, FetchDirection.BeforeAnchor);
             else if (loadedRangeMaxAfter > _MaxAfterIndex)
-                return new FetchRange(GetLoadedInstruction(_MaxAfterIndex)?.ToRequest(), loadedRangeMaxAfter - _MaxAfterIndex, SortOrder2.Ascending);
+                return new FetchRange(GetLoadedInstruction(_MaxAfterIndex)?.ToRequest(), loadedRangeMaxAfter - _MaxAfterIndex, FetchDirection.AfterAnchor);
             // A default range has a null Request, so FetchInstructions moves on to loading details
             // instead.
             return default(FetchRange);
         }
 
-        public bool ApplyFetchedInstructions(SortOrder2 order, ICommandSpec[] instructions, out ViewLine element)
+        public bool ApplyFetchedInstructions(FetchDirection order, ICommandSpec[] instructions, out ViewLine element)
         {
             bool changed = false;
             element = null;
@@ -367,7 +367,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             {
                 // The first fetch must fill line 0 onwards. Any other order would leave the
                 // loaded-run bounds inconsistent.
-                if (order != SortOrder2.Descending)
+                if (order != FetchDirection.AfterAnchorIncludingAnchor)
                     throw new Exception("Initial fetch must be AfterAnchorIncludingAnchor");
                 for (int i = 0; i < instructions.Length; i++)
                 {
@@ -391,7 +391,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
                     element = CurrentLine;
                 }
             }
-            else if (order == SortOrder2.Default)
+            else if (order == FetchDirection.BeforeAnchor)
             {
                 // Backward results arrive in address order, so they are walked from the end. Each
                 // one lands one line earlier than _HostBefore, which keeps lines contiguous.
@@ -403,7 +403,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
                         changed = true;
                 }
             }
-            else if (order == SortOrder2.Ascending)
+            else if (order == FetchDirection.AfterAnchor)
             {
                 for (int i = 0; i < instructions.Length; i++)
                 {

@@ -5,9 +5,9 @@ public struct FetchRange
 {
 	public readonly MemoryLocationRequest Request;
 	public readonly int Count;
-	public readonly SortOrder2 Order;
+	public readonly FetchDirection Order;
 
-	public FetchRange(MemoryLocationRequest request, int count, SortOrder2 order)
+	public FetchRange(MemoryLocationRequest request, int count, FetchDirection order)
 	{
 		Request = request;
 		Count = count;

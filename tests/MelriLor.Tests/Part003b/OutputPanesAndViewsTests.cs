@@ -61,9 +61,9 @@ namespace MelriLor.Tests.Part003b
 			public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
 			{
 				ulong start = ((MemoryLocationRequest.AddressSource)range.Request).Anchor.Address.Value;
-				if (range.Order == SortOrder2.Ascending)
+				if (range.Order == FetchDirection.AfterAnchor)
 					start += 4;
-				else if (range.Order == SortOrder2.Default)
+				else if (range.Order == FetchDirection.BeforeAnchor)
 					start -= 4 * (ulong)range.Count;
 				return new CompletedTask<DisassemblyResult>(new DisassemblyResult(Enumerable.Range(0, range.Count).Select(i => (ICommandSpec)new Instruction { Address = start + 4 * (ulong)i }).ToArray()));
 			}
