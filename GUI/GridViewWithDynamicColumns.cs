@@ -51,14 +51,14 @@ public class TreeGridCellHost : TreeGridViewBase
                 // key is not handled and keeps its default behaviour.
                 if(selectedItem.GetChildren().HasChildren)
                 {
-                    selectedItem.SetIsExpandedFromGUIThread(false, ToggleState2.On);
+                    selectedItem.SetIsExpandedFromGUIThread(false, ExpansionChangeSource.User);
                     e.Handled = true;
                 }
                 break;
             case Key.Right:
                 if (selectedItem.GetChildren().HasChildren)
                 {
-                    selectedItem.SetIsExpandedFromGUIThread(true, ToggleState2.On);
+                    selectedItem.SetIsExpandedFromGUIThread(true, ExpansionChangeSource.User);
                     e.Handled = true;
                 }
                 break;
@@ -82,7 +82,7 @@ public class TreeGridCellHost : TreeGridViewBase
         ITreeRow data = (e.OriginalSource as FrameworkElement)?.DataContext as ITreeRow;
         if (data != null)
             if(data.GetChildren().HasChildren)
-                data.SetIsExpandedFromGUIThread(!data.IsExpanded, ToggleState2.On);
+                data.SetIsExpandedFromGUIThread(!data.IsExpanded, ExpansionChangeSource.User);
     }
 
 
@@ -135,7 +135,7 @@ public class TreeGridCellHost : TreeGridViewBase
                     // Hit test uses the bounds saved at the last render. The click is swallowed
                     // even when it misses the expander.
                     if (expanderBounds.Contains(pt) && item.GetChildren().HasChildren)
-                        item.SetIsExpandedFromGUIThread(!item.IsExpanded, ToggleState2.On);
+                        item.SetIsExpandedFromGUIThread(!item.IsExpanded, ExpansionChangeSource.User);
                     e.Handled = true;
                 }
             }

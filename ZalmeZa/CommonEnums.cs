@@ -158,10 +158,10 @@ public enum TokenKind
     TypeDeclaration = 12,
 }
 
-public enum ToggleState2
+public enum ExpansionChangeSource
 {
-    Off = 0,
-    On = 1,
+    Program = 0,
+    User = 1,
 }
 
 public enum Alignment

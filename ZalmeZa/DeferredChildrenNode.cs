@@ -51,7 +51,7 @@ public abstract class DeferredChildrenNode<T1> : TreeNodeBase<T1>, IFlushable<T1
 		}
 	}
 
-	public override void SetIsExpandedFromGUIThread(bool value, ToggleState2 state)
+	public override void SetIsExpandedFromGUIThread(bool value, ExpansionChangeSource state)
 	{
 		base.SetIsExpandedFromGUIThread(value, state);
 		// Set from the display thread, so the base state is already current and no flush is

@@ -13,7 +13,7 @@ public class DiscoveredSymbolNode : DiscoveredGlobalSymbolNodeBase
 	public DiscoveredSymbolNode(IFilterHolder source, string filter = null) : base(source.Filter)
 	{
 		Source = source;
-		SetIsExpandedFromGUIThread(false, ToggleState2.Off);
+		SetIsExpandedFromGUIThread(false, ExpansionChangeSource.Program);
 		if (!string.IsNullOrEmpty(filter))
 		{
 			// Highlights every case-insensitive match of the filter in the name; with no filter
@@ -34,10 +34,10 @@ public class DiscoveredSymbolNode : DiscoveredGlobalSymbolNodeBase
 	/// Only expansions made with policy On reach the observer; needsUpdate is true only on the
 	/// first such expansion, so contents load once.
 	/// </summary>
-	public override void SetIsExpandedFromGUIThread(bool value, ToggleState2 policy)
+	public override void SetIsExpandedFromGUIThread(bool value, ExpansionChangeSource policy)
 	{
 		base.SetIsExpandedFromGUIThread(value, policy);
-		if (policy == ToggleState2.On)
+		if (policy == ExpansionChangeSource.User)
 		{
 			bool needsUpdate = value && !_ChangedByEnumerationInThread;
 			_ChangedByEnumerationInThread = _ChangedByEnumerationInThread || needsUpdate;

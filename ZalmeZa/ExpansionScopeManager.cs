@@ -41,7 +41,7 @@ public class ExpansionScopeManager : IDocumentNamer
 			{
 				manager.m_Groups.Remove(node);
 				if (!KeepExpanded)
-					node.SetIsExpandedFromGUIThread(false, ToggleState2.Off);
+					node.SetIsExpandedFromGUIThread(false, ExpansionChangeSource.Program);
 			}
 		}
 	}
@@ -71,7 +71,7 @@ public class ExpansionScopeManager : IDocumentNamer
 				group = new ExpansionGroup(node.IsExpanded);
 				m_Manager.m_Groups.Add(node, group);
 				if (!group.KeepExpanded)
-					node.SetIsExpandedFromGUIThread(true, ToggleState2.Off);
+					node.SetIsExpandedFromGUIThread(true, ExpansionChangeSource.Program);
 			}
 			group.AddScope(this);
 			m_Groups.Add(node, group);

@@ -19,10 +19,10 @@ public class ExpansionStateStore : IDocumentNamer
 			ExpansionRecord record = DataExtensions.GetOrDefault(m_Records, id);
 			// Precedence: user override, then any active scope (expanded), then the node's
 			// default.
-			node.SetIsExpandedFromGUIThread(record?.EffectiveExpanded ?? node.IsDefaultExpanded, ToggleState2.Off);
+			node.SetIsExpandedFromGUIThread(record?.EffectiveExpanded ?? node.IsDefaultExpanded, ExpansionChangeSource.Program);
 			return;
 		}
-		node.SetIsExpandedFromGUIThread(node.IsDefaultExpanded, ToggleState2.Off);
+		node.SetIsExpandedFromGUIThread(node.IsDefaultExpanded, ExpansionChangeSource.Program);
 	}
 
 	void OnNodeExpandedChangedByUser(INodeView node, EventArgs e)
@@ -132,7 +132,7 @@ public class ExpansionStateStore : IDocumentNamer
 			m_Records.Add(record);
 			record.Node = node;
 			if (!node.IsExpanded)
-				node.SetIsExpandedFromGUIThread(true, ToggleState2.Off);
+				node.SetIsExpandedFromGUIThread(true, ExpansionChangeSource.Program);
 		}
 
 		public bool Contains2(IPersistentNode node)
@@ -155,7 +155,7 @@ public class ExpansionStateStore : IDocumentNamer
 				if ((record.ActiveScopes?.Count ?? 0) == 0 && !record.UserOverride.HasValue)
 				{
 					if ((record.Node as INodeView)?.IsDefaultExpanded == false)
-						record.Node?.SetIsExpandedFromGUIThread(false, ToggleState2.Off);
+						record.Node?.SetIsExpandedFromGUIThread(false, ExpansionChangeSource.Program);
 				}
 
 				if (record.IsEmpty)

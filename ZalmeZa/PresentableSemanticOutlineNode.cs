@@ -90,13 +90,13 @@ public class PresentableSemanticOutlineNode : TreeNodeBase<PresentableSemanticOu
 	public event TypedEventHandler<INodeView, EventArgs> NodeExpandedChangedByUser;
 
 	/// <summary>
-	/// ToggleState2.On marks a change the user made, which the expansion store remembers.
+	/// ExpansionChangeSource.User marks a change the user made, which the expansion store remembers.
 	/// </summary>
-	public override void SetIsExpandedFromGUIThread(bool value, ToggleState2 state)
+	public override void SetIsExpandedFromGUIThread(bool value, ExpansionChangeSource state)
 	{
 		bool changed = value != IsExpanded;
 		base.SetIsExpandedFromGUIThread(value, state);
-		if (changed && state == ToggleState2.On)
+		if (changed && state == ExpansionChangeSource.User)
 			NodeExpandedChangedByUser?.Invoke(this, EventArgs.Empty);
 	}
 

@@ -197,7 +197,7 @@ public class SemanticOutlinePresenter : IDisposable
 			// A lone top-level entry is expanded automatically, since collapsing the only row
 			// would hide the whole outline.
 			if (newNodes != null && newNodes.Length == 1 && !newNodes[0].IsExpanded)
-				newNodes[0].SetIsExpandedFromGUIThread(true, ToggleState2.Off);
+				newNodes[0].SetIsExpandedFromGUIThread(true, ExpansionChangeSource.Program);
 
 			// Subscribers are notified before PresentedNodes is assigned, so handlers must use the
 			// nodes in the event arguments rather than the property.

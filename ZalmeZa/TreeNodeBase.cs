@@ -29,10 +29,10 @@ public class TreeNodeBase<T1> : NotifyPropertyChangedImpl, INode<T1>, IFlatTreeN
         get => isExpanded;
         // Setting expansion notifies property listeners and then the owning tree, and only when
         // the value changes.
-        protected set => SetIsExpandedFromGUIThread(value, ToggleState2.Off);
+        protected set => SetIsExpandedFromGUIThread(value, ExpansionChangeSource.Program);
     }
 
-    public virtual void SetIsExpandedFromGUIThread(bool value, ToggleState2 state)
+    public virtual void SetIsExpandedFromGUIThread(bool value, ExpansionChangeSource state)
     {
         if (isExpanded != value)
         {

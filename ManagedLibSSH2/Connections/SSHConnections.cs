@@ -1019,7 +1019,7 @@ public interface ITreeRow
 {
     NodeSlot GetChildren(Alignment2 alignment = Alignment2.Stretch);
     bool IsExpanded { get; }
-    void SetIsExpandedFromGUIThread(bool isExpanded, ToggleState2 state);
+    void SetIsExpandedFromGUIThread(bool isExpanded, ExpansionChangeSource state);
     IObjectHolder Tree { get; }
 }
 

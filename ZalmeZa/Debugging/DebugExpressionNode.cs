@@ -86,7 +86,7 @@ namespace ZalmeZa.Debugging
 			Session = session;
 			Depth = 1 + (parent?.Depth ?? 0);
 			m_Parent = parent;
-			SetIsExpandedFromGUIThread(false, ToggleState2.Off);
+			SetIsExpandedFromGUIThread(false, ExpansionChangeSource.Program);
 		}
 
 		public DebugExpressionNode(ExpressionWatchList session, DebugExpressionNode parent, IDebugNode childRequest) : this(session, parent)
@@ -95,10 +95,10 @@ namespace ZalmeZa.Debugging
 			Source = childRequest;
 		}
 
-		public override void SetIsExpandedFromGUIThread(bool value, ToggleState2 flags)
+		public override void SetIsExpandedFromGUIThread(bool value, ExpansionChangeSource flags)
 		{
 			base.SetIsExpandedFromGUIThread(value, flags);
-			if (flags == ToggleState2.On)
+			if (flags == ExpansionChangeSource.User)
 			{
 				var p = GetExpressionNode(true);
 				if (p != null)
@@ -135,7 +135,7 @@ namespace ZalmeZa.Debugging
 						newChildren.SelectionChanged += OnChildrenChanged;
 					RefreshName();
 					if (Name != null)
-						SetIsExpandedFromGUIThread(GetExpressionNode(false)?.IsExpanded ?? false, ToggleState2.Off);
+						SetIsExpandedFromGUIThread(GetExpressionNode(false)?.IsExpanded ?? false, ExpansionChangeSource.Program);
 					RefreshValueRequestIfNeeded();
 					var items = m_Source.Children?.Items;
 					if (items != null)
@@ -435,7 +435,7 @@ namespace ZalmeZa.Debugging
 
 				if (Name != null)
 				{
-					SetIsExpandedFromGUIThread(GetExpressionNode(false)?.IsExpanded ?? false, ToggleState2.Off);
+					SetIsExpandedFromGUIThread(GetExpressionNode(false)?.IsExpanded ?? false, ExpansionChangeSource.Program);
 					OnPropertyChanged(nameof(IsPaused));
 					OnPropertyChanged(nameof(IsExplicitlyLive));
 					OnPropertyChanged(nameof(IsFavorite));
@@ -1175,7 +1175,7 @@ namespace ZalmeZa.Debugging
 
 		public void SetExpandedRecursive(bool expanded)
 		{
-			SetIsExpandedFromGUIThread(expanded, ToggleState2.On);
+			SetIsExpandedFromGUIThread(expanded, ExpansionChangeSource.User);
 			if (m_HasChildNodes)
 				foreach (var child in Children)
 					child.SetExpandedRecursive(expanded);
@@ -1221,7 +1221,7 @@ namespace ZalmeZa.Debugging
 				var match = valueSource.GetFlag(term);
 				if (match.HasValue)
 				{
-					SetIsExpandedFromGUIThread(true, ToggleState2.Off);
+					SetIsExpandedFromGUIThread(true, ExpansionChangeSource.Program);
 					if (m_HasChildNodes)
 						foreach (var child in Children)
 							child.ExpandIfMatch(term);

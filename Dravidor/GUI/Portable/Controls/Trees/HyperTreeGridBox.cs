@@ -61,7 +61,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
 				if (item != null && item.HasChildren)
 				{
-					item.SetIsExpandedFromGUIThread(!item.IsExpanded, ToggleState2.On);
+					item.SetIsExpandedFromGUIThread(!item.IsExpanded, ExpansionChangeSource.User);
 				}
 			}
 		}
@@ -79,7 +79,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 					{
 						// Right expands and Left collapses; the key is marked handled only for a
 						// selected node with children, so other rows keep default arrow behaviour.
-						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ToggleState2.On);
+						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ExpansionChangeSource.User);
 						pressEvt.SetHandled(true);
 					}
 				}

@@ -72,7 +72,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 
 				if (item != null && item.HasChildren)
 				{
-					item.SetIsExpandedFromGUIThread(!item.IsExpanded, ToggleState2.On);
+					item.SetIsExpandedFromGUIThread(!item.IsExpanded, ExpansionChangeSource.User);
 				}
 			}
 		}
@@ -88,7 +88,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 				{
 					if (pressEvt.Key == PortableKeyCode.Right || pressEvt.Key == PortableKeyCode.Left)
 					{
-						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ToggleState2.On);
+						node.SetIsExpandedFromGUIThread(pressEvt.Key == PortableKeyCode.Right, ExpansionChangeSource.User);
 						pressEvt.SetHandled(true);
 					}
 				}
@@ -427,7 +427,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 						// A click inside the expander area is always consumed, but it toggles only
 						// when a toggle button is shown.
 						if (_SummaryUsedForLayout.HasChildren)
-							_Node.SetIsExpandedFromGUIThread(!_Node.IsExpanded, ToggleState2.On);
+							_Node.SetIsExpandedFromGUIThread(!_Node.IsExpanded, ExpansionChangeSource.User);
 						e.Handled = true;
 					}
 				}
