@@ -171,7 +171,7 @@ public class CSharpOutlineParser : ParseProviderBase, ISemanticOutlineProvider, 
 						// Passing symbolTypes in key order assumes the offsets come out ascending,
 						// which holds when entries were only ever added and never removed, since
 						// CollectStuff visits nodes depth-first in source order.
-						foreach (var pair in renderer.MapOffsets(relevantSymbols, Encoding2.Ascii, null))
+						foreach (var pair in renderer.MapOffsets(relevantSymbols, OffsetUnit.Characters, null))
 						{
 							// Offsets whose kind is None are dropped here so they get no entry in
 							// the classification map.

@@ -47,7 +47,7 @@ public class ReconstructedOutline : IOutlineRoot,SemanticOutline.IReconstructedS
 		// collected.
 		topLevelNodes = WrapNodes(nodes.ToArray(), null);
 		// Problems gathered while building nodes are reported as warnings, not errors.
-		reporter.ApplyPositions(globalFuncs, Encoding2.Ascii);
+		reporter.ApplyPositions(globalFuncs, OffsetUnit.Characters);
     }
 
 	internal SemanticOutline.ISemanticOutlineNode[] WrapNodes(SemanticOutline.ISemanticOutlineNode[] nodes, SemanticOutline.ISemanticOutlineNode parent) =>

@@ -206,10 +206,10 @@ public enum SaveFlags
     Overwrite = 1,
 }
 
-public enum Encoding2
+public enum OffsetUnit
 {
-    Utf8 = 0,
-    Ascii = 1,
+    Utf8Bytes = 0,
+    Characters = 1,
 }
 
 public enum CompressionLevel

@@ -192,10 +192,10 @@ public class SourceText
 
 	/// <summary>
 	/// Sorts items in place. The single forward pass over lines below depends on that ascending
-	/// order. Keys are passed through Utf8Helper.ShiftOffsets only for multi-byte text with UTF-8
-	/// encoding.
+	/// order. Keys are passed through Utf8Helper.ShiftOffsets only for multi-byte text with offsets in
+	/// UTF-8 bytes.
 	/// </summary>
-	public List<KeyedItem<MappedPosition, T>> MapOffsets<T>(List<KeyedItem<int, T>> items, Encoding2 encoding, Predicate<T> skipWhitespace = null)
+	public List<KeyedItem<MappedPosition, T>> MapOffsets<T>(List<KeyedItem<int, T>> items, OffsetUnit unit, Predicate<T> skipWhitespace = null)
 	{
 		items.Sort((x, y) => x.Key.CompareTo(y.Key));
 		List<KeyedItem<MappedPosition, T>> result = new List<KeyedItem<MappedPosition, T>> { Capacity = items.Count };
@@ -203,7 +203,7 @@ public class SourceText
 		for (int i = 0; i < items.Count; i++)
 			offsets[i] = items[i].Key;
 
-		if (IsMultiByte && encoding == Encoding2.Utf8)
+		if (IsMultiByte && unit == OffsetUnit.Utf8Bytes)
 			Utf8Helper.ShiftOffsets(Utf8Bytes, offsets);
 
 		int index = 0;
@@ -248,10 +248,10 @@ public class SourceText
 		return result;
 	}
 
-	public void ApplyPositions(IEnumerable<ICounted> items, Encoding2 encoding)
+	public void ApplyPositions(IEnumerable<ICounted> items, OffsetUnit unit)
 	{
 		List<KeyedItem<int, ICounted>> keyed = items.Select(item => new KeyedItem<int, ICounted>(item.Position, item)).ToList();
-		foreach (KeyedItem<MappedPosition, ICounted> mapped in MapOffsets(keyed, encoding, IsHiddenMarker))
+		foreach (KeyedItem<MappedPosition, ICounted> mapped in MapOffsets(keyed, unit, IsHiddenMarker))
 			mapped.Value.Caret = mapped.Key.Coordinates;
 	}
 
