@@ -247,7 +247,7 @@ public enum ParseFlags
     Full = 3,
 }
 
-public enum ChangeKind2
+public enum CacheEntryChange
 {
     None = 0,
     Added = 1,

@@ -313,21 +313,21 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 			// Read makes Load return at once; a processor needing no Read clears it and causes a
 			// real load.
 			BufferOptions options = BufferOptions.Read;
-			ChangeKind2 change;
+			CacheEntryChange change;
 			if (items != null)
-				change = ChangeKind2.Added;
+				change = CacheEntryChange.Added;
 			else if (kind == TransitionKind.Attach)
-				change = ChangeKind2.None;
+				change = CacheEntryChange.None;
 			else if (kind == TransitionKind.Detach)
-				change = ChangeKind2.Removed;
+				change = CacheEntryChange.Removed;
 			else
-				change = ChangeKind2.Removed;
+				change = CacheEntryChange.Removed;
 
 			IMarshalService[] processors;
 			lock (_Owner._Processors)
 				processors = _Owner._Processors.ToArray();
 
-			if (change == ChangeKind2.Added || change == ChangeKind2.None)
+			if (change == CacheEntryChange.Added || change == CacheEntryChange.None)
 			{
 				foreach (IMarshalService processor in processors)
 				{

@@ -329,8 +329,8 @@ internal interface IEventSource : IResultList, IEnumerable<PageCache.SourceLine>
 
 public interface IMarshalService
 {
-    BufferOptions GetBufferOptions(IFileContext context, ChangeKind2 kind);
-    void Release(IScopeContext scope, ChangeKind2 kind);
+    BufferOptions GetBufferOptions(IFileContext context, CacheEntryChange kind);
+    void Release(IScopeContext scope, CacheEntryChange kind);
 }
 
 public interface IFileStamp
