@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 
-public class ClipboardText : INamedItem2
+public class ClipboardText : IClipboard
 {
     [DllImport("user32.dll", SetLastError = true)]
     static extern bool OpenClipboard(IntPtr hWndNewOwner);
@@ -160,5 +160,5 @@ public class ClipboardText : INamedItem2
         set => SetText(new WindowInteropHelper(Window.GetWindow(_Control)).Handle, value ?? "");
     }
 
-    string INamedItem2.Title { get => Text; set => Text = value; }
+    string IClipboard.Text { get => Text; set => Text = value; }
 }

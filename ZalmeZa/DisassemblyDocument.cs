@@ -187,7 +187,7 @@ public class DisassemblyDocument : DocumentBase, IStoreSession, ISessionBase, IS
 		IsEmpty = isEmpty;
 	}
 
-	public void CopyToClipboard(INamedItem2 clipboard)
+	public void CopyToClipboard(IClipboard clipboard)
 	{
 		_view.CopySelectedLines(_selection, clipboard);
 	}

@@ -162,7 +162,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         _controller.Refresh(request, reset);
     }
 
-    public void CopySelectedLines(TextRange range, INamedItem2 target)
+    public void CopySelectedLines(TextRange range, IClipboard target)
     {
         if (!range.IsValid)
             return;
@@ -197,7 +197,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
 
         // The clipboard text is set only when at least one loaded line was in range.
         if (lines.Count > 0)
-            target.Title = string.Join(Environment.NewLine, lines.ToArray());
+            target.Text = string.Join(Environment.NewLine, lines.ToArray());
     }
 
     public static string GetSymbolAt(TextPosition position)

@@ -451,9 +451,9 @@ public interface IProcessor : IDisposable
     void Annotate(ExtendedPath path, string note);
 }
 
-public interface INamedItem2
+public interface IClipboard
 {
-    string Title { get; set; }
+    string Text { get; set; }
 }
 
 public interface IProjectContext2 : IOutlineSource, ILanguageService, IDisposable

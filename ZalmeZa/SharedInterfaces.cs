@@ -743,7 +743,7 @@ public interface IStoreSession : ISessionBase, ISystematicHolder, IDisposable, I
 {
     IAsyncTaskSource Host { get; }
     StatusMessage ActiveTaskStatus { get; }
-    void CopyToClipboard(INamedItem2 item);
+    void CopyToClipboard(IClipboard item);
 }
 
 public interface IQueryHost

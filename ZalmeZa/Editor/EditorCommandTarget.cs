@@ -18,7 +18,7 @@ namespace ZalmeZa.Editor
 		EditingCommandsHandler _Editing;
 		UndoManager _Undo;
 		bool _IsReadOnly;
-		public EditorCommandTarget(ISession4 document, IOutlineCursor colorProvider, IDocumentViewCommands view, INamedItem2 clipboard, IPrompt errorReporter)
+		public EditorCommandTarget(ISession4 document, IOutlineCursor colorProvider, IDocumentViewCommands view, IClipboard clipboard, IPrompt errorReporter)
 		{
 			_Undo = new UndoManager(document.Document, document.UndoHistory, errorReporter);
 			_Walker = new StructuredDocumentWalker(document, colorProvider);
@@ -49,13 +49,13 @@ namespace ZalmeZa.Editor
 		{
 			IDebugSession _Document;
 			readonly ISelectionModel _Selection;
-			readonly INamedItem2 _Clipboard;
+			readonly IClipboard _Clipboard;
 			readonly IEditorSource _EditingParametersContainer;
 			public bool IsOverwriteMode { get; set; }
 			public IRuleChecker EditFilter { get; set; }
 			IEditRequestor _Requestor = TypedTextRequestor.Default;
 
-			public EditingCommandsHandler(IDebugSession document, ISelectionModel selection, INamedItem2 clipboard, IEditorSource editingParametersContainer)
+			public EditingCommandsHandler(IDebugSession document, ISelectionModel selection, IClipboard clipboard, IEditorSource editingParametersContainer)
 			{
 				_Document = document;
 				_Selection = selection;
@@ -202,7 +202,7 @@ namespace ZalmeZa.Editor
 			public void CopyToClipboard(ICommandExecutor ctx, bool cut)
 			{
 				var rg = GetEffectiveCopyRange(out var hadSelection);
-				_Clipboard.Title = _Document.GetTextInRange(rg);
+				_Clipboard.Text = _Document.GetTextInRange(rg);
 				// Copying is always allowed, but a cut removes text only when editing is
 				// permitted.
 				if(cut && !IsReadOnly && _Selection.HasSelection())
@@ -213,7 +213,7 @@ namespace ZalmeZa.Editor
 			{
 				if (IsReadOnly || !_Selection.HasSelection())
 					return;
-				string text = _Clipboard.Title;
+				string text = _Clipboard.Text;
 				if (string.IsNullOrEmpty(text))
 					return;
 

@@ -14,7 +14,7 @@ namespace ZalmeZa.Editor.Disassembly
 		readonly IOutlineCursor _View;
 		SelectionCommands _Selection;
 
-		public DiasssemblyViewCommandTarget(IStoreSession doc, IOutlineCursor view, INamedItem2 clipboard)
+		public DiasssemblyViewCommandTarget(IStoreSession doc, IOutlineCursor view, IClipboard clipboard)
 		{
 			this._Document = doc;
 			this._View = view;
@@ -64,9 +64,9 @@ namespace ZalmeZa.Editor.Disassembly
 		class EditingCommands : TextDocumentCommands.IEditingCommands, ISystematicCommandTarget
 		{
 			private readonly DiasssemblyViewCommandTarget _Target;
-			readonly INamedItem2 _Clipboard;
+			readonly IClipboard _Clipboard;
 
-			public EditingCommands(DiasssemblyViewCommandTarget target, INamedItem2 clipboard)
+			public EditingCommands(DiasssemblyViewCommandTarget target, IClipboard clipboard)
 			{
 				_Target = target;
 				_Clipboard = clipboard;

@@ -11,9 +11,9 @@ namespace MelriLor.Tests.Part003b
 {
 	public class EditorModelAndCommandsTests
 	{
-		class TextClipboard : INamedItem2
+		class TextClipboard : IClipboard
 		{
-			public string Title { get; set; }
+			public string Text { get; set; }
 		}
 
 		class OpenDocument : IEditorDocument
@@ -54,7 +54,7 @@ namespace MelriLor.Tests.Part003b
 			var target = new EditorCommandTarget(editor, editor.Presenter, null, clipboard, null);
 			editor.Editor2.Caret = new SourceCoordinates(1, 1);
 			target.Editing.CopyToClipboard(null, true);
-			Assert.Equal("\tb\n", clipboard.Title);
+			Assert.Equal("\tb\n", clipboard.Text);
 			Assert.Equal("a\nc", text.Text);
 			editor.Editor2.Caret = new SourceCoordinates(0, 0);
 			target.Editing.PasteFromClipboard(null);

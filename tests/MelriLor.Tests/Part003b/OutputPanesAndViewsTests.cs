@@ -22,9 +22,9 @@ namespace MelriLor.Tests.Part003b
 
 		enum SymbolKind { Function }
 
-		class TextClipboard : INamedItem2
+		class TextClipboard : IClipboard
 		{
-			public string Title { get; set; }
+			public string Text { get; set; }
 		}
 
 		class FileNode : SimpleTreeNode<FileNode>
@@ -125,7 +125,7 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("main.c:4108", DisassemblyView.GetInstructionInfo(shown[1]).Details.Value.Text);
 			disassembly.SelectionRange = new TextRange(new TextPosition(shown[1], null, 0), new TextPosition(shown[0], null, 0));
 			disassemblyTarget.Editing.CopyToClipboard(null, false);
-			Assert.Equal("0x00001008: add r2 e2" + System.Environment.NewLine + "0x0000100C: add r3 e2", clipboard.Title);
+			Assert.Equal("0x00001008: add r2 e2" + System.Environment.NewLine + "0x0000100C: add r3 e2", clipboard.Text);
 
 			var tree = new FilteredTree<FileNode>();
 			tree.Nodes.Add(new FileNode("src", new FileNode("main.c"), new FileNode("util.c")));

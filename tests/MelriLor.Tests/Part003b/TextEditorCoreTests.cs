@@ -8,9 +8,9 @@ namespace MelriLor.Tests.Part003b
 {
 	public class TextEditorCoreTests
 	{
-		class TextClipboard : INamedItem2
+		class TextClipboard : IClipboard
 		{
-			public string Title { get; set; }
+			public string Text { get; set; }
 		}
 
 		class LockedMark : IAnchorAnnotation, ILockable

@@ -16,9 +16,9 @@ namespace MelriLor.Tests.Part008
 	/// </summary>
 	public class EditorPresenterPathTests
 	{
-		class TextClipboard : INamedItem2
+		class TextClipboard : IClipboard
 		{
-			public string Title { get; set; }
+			public string Text { get; set; }
 		}
 
 		static readonly Lazy<ComponentRegistry> Registry = new Lazy<ComponentRegistry>(() => SourceFiles.LoadRegistry(Path.Combine(Path.GetTempPath(), "melrilor-" + Guid.NewGuid().ToString("N"))));
