@@ -7,9 +7,9 @@ public partial class ComponentRegistry
 	/// first. A rule lists file name endings separated by ';', e.g. ".cmake;CMakeLists.txt", and
 	/// they match without regard to case. Null when no rule claims the file.
 	/// </summary>
-	public IConverter2<T1, T2> GetComponentForFile<T1, T2>(string fileName)
+	public IComponentFactory<T1, T2> GetComponentForFile<T1, T2>(string fileName)
 	{
-		IConverter2<T1, T2> best = null;
+		IComponentFactory<T1, T2> best = null;
 		int bestScore = int.MinValue;
 		foreach (var component in GetComponents<T1, T2>(true))
 			foreach (var rule in component.Component.ProbingRules)

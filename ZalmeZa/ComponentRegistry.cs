@@ -23,7 +23,7 @@ public partial class ComponentRegistry
 	/// <summary>
 	/// Returns null when nothing is registered under this ID for T2's full name.
 	/// </summary>
-	public IConverter2<T1, T2> GetComponent<T1, T2>(string id)
+	public IComponentFactory<T1, T2> GetComponent<T1, T2>(string id)
 	{
 		var key = new ComponentKey(id, typeof(T2));
 		ComponentRegistration registration;
@@ -59,9 +59,9 @@ public partial class ComponentRegistry
 	/// Matches components whose primary interface equals T2's full name. With withProbingRulesOnly,
 	/// components without probing rules are left out.
 	/// </summary>
-	public System.Collections.Generic.List<IConverter2<T1, T2>> GetComponents<T1, T2>(bool withProbingRulesOnly)
+	public System.Collections.Generic.List<IComponentFactory<T1, T2>> GetComponents<T1, T2>(bool withProbingRulesOnly)
 	{
-		var result = new System.Collections.Generic.List<IConverter2<T1, T2>>();
+		var result = new System.Collections.Generic.List<IComponentFactory<T1, T2>>();
 		string interfaceName = new ComponentKey(null, typeof(T2)).InterfaceName;
 		foreach (var entry in Entries)
 			if (entry.Key.InterfaceName == interfaceName)
@@ -80,7 +80,7 @@ public partial class ComponentRegistry
 	/// Nothing is loaded until the first Convert; that call loads the assembly and resolves the
 	/// constructor.
 	/// </summary>
-	private class ComponentInstance<T1, T2> : ComponentInstanceBase, IConverter2<T1, T2>
+	private class ComponentInstance<T1, T2> : ComponentInstanceBase, IComponentFactory<T1, T2>
 	{
 		private ComponentRegistration _registration;
 		private System.Reflection.ConstructorInfo _constructor;
@@ -128,11 +128,11 @@ public partial class ComponentRegistry
 		/// <summary>
 		/// The first wrapper created is cached and returned on every later call.
 		/// </summary>
-		public IConverter2<T1, T2> GetInstance<T1, T2>()
+		public IComponentFactory<T1, T2> GetInstance<T1, T2>()
 		{
 			if (_instance == null)
 				_instance = new ComponentInstance<T1, T2>(this);
-			return (IConverter2<T1, T2>)(object)_instance;
+			return (IComponentFactory<T1, T2>)(object)_instance;
 		}
 	}
 	

@@ -362,7 +362,7 @@ public interface IOffsetConverter
     int GetOffset(SourceCoordinates position);
 }
 
-public interface IConverter2<TInput, TOutput>
+public interface IComponentFactory<TInput, TOutput>
 {
     TOutput Convert(TInput input);
     ComponentRegistrySnapshot.Component Component { get; }
