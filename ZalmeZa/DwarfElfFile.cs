@@ -307,7 +307,7 @@ public class DwarfElfFile : ElfReader
 		}
 	}
 
-	public IHashProvider2 CreateAddressReader()
+	public IAddressTableReader CreateAddressReader()
 	{
 		return new UnsupportedAddressTable(this);
 	}
@@ -385,13 +385,13 @@ public class DwarfElfFile : ElfReader
 		}
 	}
 
-	private class UnsupportedAddressTable : IHashProvider2
+	private class UnsupportedAddressTable : IAddressTableReader
 	{
 		public UnsupportedAddressTable(DwarfElfFile file)
 		{
 		}
 
-		public ulong ComputeHash(ulong index, byte addressSize)
+		public ulong ReadAddress(ulong index, byte addressSize)
 		{
 			throw new NotImplementedException("Reading .debug_addr sections is not implemented");
 		}

@@ -327,14 +327,14 @@ public class LocationListsReader : IChunkReader
 
   readonly ElfReader.SectionStream _Stream;
   readonly long _Offset;
-  readonly IHashProvider2 _AddressReader;
+  readonly IAddressTableReader _AddressReader;
   MemoryChunk[] _Entries;
 
   /// <summary>
   /// isDwarf64 is the unit's offset size; no location list entry holds an offset, so the
   /// address size comes from the ELF class.
   /// </summary>
-  public LocationListsReader(ElfReader.SectionStream stream, long offset, bool isDwarf64, IHashProvider2 addressReader)
+  public LocationListsReader(ElfReader.SectionStream stream, long offset, bool isDwarf64, IAddressTableReader addressReader)
   {
     _Stream = stream;
     _Offset = offset;
@@ -370,17 +370,17 @@ public class LocationListsReader : IChunkReader
           case DW_LLE_end_of_list:
             return result.ToArray();
           case DW_LLE_base_addressx:
-            baseAddress = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            baseAddress = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), addressSize);
             continue;
           case DW_LLE_base_address:
             baseAddress = _Stream.ReadUIntPointer(is64Bit);
             continue;
           case DW_LLE_startx_endx:
-            start = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
-            end = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            start = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), addressSize);
+            end = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), addressSize);
             break;
           case DW_LLE_startx_length:
-            start = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), addressSize);
+            start = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), addressSize);
             end = start + _Stream.ReadUnsignedLeb();
             break;
           case DW_LLE_offset_pair:

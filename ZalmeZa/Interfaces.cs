@@ -163,9 +163,9 @@ public interface INamed3
     string DisplayName { get; }
 }
 
-public interface IHashProvider2
+public interface IAddressTableReader
 {
-    ulong ComputeHash(ulong value, byte seed);
+    ulong ReadAddress(ulong index, byte addressSize);
 }
 
 public interface IEventSink2

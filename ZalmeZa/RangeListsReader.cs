@@ -12,9 +12,9 @@ public class RangeListsReader : ISequenceProvider
 		DW_RLE_offset_pair = 4, DW_RLE_base_address = 5, DW_RLE_start_end = 6, DW_RLE_start_length = 7;
 
 	readonly ElfReader.SectionStream _Stream;
-	readonly IHashProvider2 _AddressReader;
+	readonly IAddressTableReader _AddressReader;
 
-	public RangeListsReader(ElfReader.SectionStream stream, IHashProvider2 addressReader)
+	public RangeListsReader(ElfReader.SectionStream stream, IAddressTableReader addressReader)
 	{
 		_Stream = stream;
 		_AddressReader = addressReader;
@@ -36,18 +36,18 @@ public class RangeListsReader : ISequenceProvider
 					case DW_RLE_end_of_list:
 						return result;
 					case DW_RLE_base_addressx:
-						baseAddress = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), header.AddressSize);
+						baseAddress = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), header.AddressSize);
 						break;
 					case DW_RLE_startx_endx:
 					{
-						ulong start = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), header.AddressSize);
-						ulong end = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), header.AddressSize);
+						ulong start = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), header.AddressSize);
+						ulong end = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), header.AddressSize);
 						result.Add(new RangeTuple(start, end));
 						break;
 					}
 					case DW_RLE_startx_length:
 					{
-						ulong start = _AddressReader.ComputeHash(_Stream.ReadUnsignedLeb(), header.AddressSize);
+						ulong start = _AddressReader.ReadAddress(_Stream.ReadUnsignedLeb(), header.AddressSize);
 						result.Add(new RangeTuple(start, start + _Stream.ReadUnsignedLeb()));
 						break;
 					}
