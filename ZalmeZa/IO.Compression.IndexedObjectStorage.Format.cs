@@ -126,7 +126,7 @@ public class IndexedStorageWriter : IDisposable
 	/// Only one object stream writes directly to the archive at a time. Any stream opened while
 	/// another is active is buffered in a temporary stream and merged later.
 	/// </summary>
-	private ObjectStreamWriter BeginObjectStream(IStreamSource2 Compression, ArchiveFormat.ObjectStreamType StreamType, LimitChecker Settings = null)
+	private ObjectStreamWriter BeginObjectStream(ICompressor Compression, ArchiveFormat.ObjectStreamType StreamType, LimitChecker Settings = null)
 	{
 		Stream OutputStream = mUnderlyingStream;
 		bool UseTemporaryStream = mCurrentUnderlyingStream != null;
@@ -177,7 +177,7 @@ public class IndexedStorageWriter : IDisposable
 	/// Only one file can be open at a time. Files with the same LimitChecker Revision share one
 	/// compressed block, and a nonzero Revision is assigned on first use.
 	/// </summary>
-	public ITimestampedFile CreateFile(string FileName, DateTime CreationTime, IStreamSource2 Compression = null, LimitChecker Settings = null)
+	public ITimestampedFile CreateFile(string FileName, DateTime CreationTime, ICompressor Compression = null, LimitChecker Settings = null)
 	{
 		if (mActiveFileStreamIndex >= 0)
 			throw new Exception("Another file is already being added");
@@ -211,7 +211,7 @@ public class IndexedStorageWriter : IDisposable
 		return new EntryWriteStream(this, FileName, StreamHeaderIndex, ArchiveStream);
 	}
 
-	public void WriteFile(string FileName, byte[] Contents, DateTime CreationTime, IStreamSource2 Compression = null, LimitChecker Settings = null)
+	public void WriteFile(string FileName, byte[] Contents, DateTime CreationTime, ICompressor Compression = null, LimitChecker Settings = null)
 	{
 		using (var Output = CreateFile(FileName, CreationTime, Compression, Settings))
 			Output.WriteBlock(Contents, 0, Contents.Length);
@@ -411,7 +411,7 @@ public class IndexedStorageWriter : IDisposable
 
 	private class ObjectStreamWriter : IStreamPair, IDisposable
 	{
-		public ObjectStreamWriter(IndexedStorageWriter builder, int chunkIndex, Stream outputStream, bool isTemporary, IStreamSource2 compression, ArchiveFormat.ObjectStreamType streamType, LimitChecker settings)
+		public ObjectStreamWriter(IndexedStorageWriter builder, int chunkIndex, Stream outputStream, bool isTemporary, ICompressor compression, ArchiveFormat.ObjectStreamType streamType, LimitChecker settings)
 		{
 			mBuilder = builder;
 			index = chunkIndex;
@@ -419,11 +419,11 @@ public class IndexedStorageWriter : IDisposable
 			mStartPosition = outputStream.Position;
 			mActualOutputStream = outputStream;
 			mOptimalSize = settings;
-			mCompletedHeader = new ArchiveFormat.StreamSpan { Attributes = (ushort)streamType, Extra = (ushort)(compression != null ? (int)compression.Source : 0) };
+			mCompletedHeader = new ArchiveFormat.StreamSpan { Attributes = (ushort)streamType, Extra = (ushort)(compression != null ? (int)compression.Kind : 0) };
 			if (compression != null)
 			{
-				mCompressor = compression.Read(outputStream);
-				if (mCompressor == null && compression.Source != default(ArchiveFormat.DecompressorKind))
+				mCompressor = compression.CreateWriter(outputStream);
+				if (mCompressor == null && compression.Kind != default(ArchiveFormat.DecompressorKind))
 					throw new Exception("Failed to start stream compressor");
 			}
 			if (mCompressor == null)

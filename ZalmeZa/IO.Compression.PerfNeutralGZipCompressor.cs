@@ -2,10 +2,10 @@ using System;
 using System.IO;
 using System.IO.Compression;
 
-public class GzipCodec : IStreamSource2, IStreamOpener
+public class GzipCodec : ICompressor, IStreamOpener
 {
-	public ArchiveFormat.DecompressorKind Source => ArchiveFormat.DecompressorKind.Default;
-	public ICompressionWriter Read(Stream TargetStream)
+	public ArchiveFormat.DecompressorKind Kind => ArchiveFormat.DecompressorKind.Default;
+	public ICompressionWriter CreateWriter(Stream TargetStream)
 	{
 		return new GzipCompressStream(TargetStream);
 	}

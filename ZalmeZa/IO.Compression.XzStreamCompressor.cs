@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-public class XzCodec : IStreamSource2, IStreamOpener
+public class XzCodec : ICompressor, IStreamOpener
 {
 	private readonly string xzExecutablePath;
 	const int WatchdogInterval = 5000;
@@ -17,9 +17,9 @@ public class XzCodec : IStreamSource2, IStreamOpener
 			throw new Exception("Missing " + xzExecutablePath);
 	}
 
-	public ArchiveFormat.DecompressorKind Source => ArchiveFormat.DecompressorKind.Xz;
+	public ArchiveFormat.DecompressorKind Kind => ArchiveFormat.DecompressorKind.Xz;
 
-	public ICompressionWriter Read(Stream TargetStream)
+	public ICompressionWriter CreateWriter(Stream TargetStream)
 	{
 		return new XzCompressStream(this, TargetStream);
 	}

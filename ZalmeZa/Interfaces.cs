@@ -919,10 +919,10 @@ public interface IProgressReporter
     bool AbortRequested { get; }
 }
 
-public interface IStreamSource2
+public interface ICompressor
 {
-    ArchiveFormat.DecompressorKind Source { get; }
-    ICompressionWriter Read(Stream stream);
+    ArchiveFormat.DecompressorKind Kind { get; }
+    ICompressionWriter CreateWriter(Stream stream);
 }
 
 /// <summary>
