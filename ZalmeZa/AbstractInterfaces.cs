@@ -32,7 +32,7 @@ public interface IToolCallHolder<T>
 public interface IEntityFactory : IDocumentEvents
 {
     [ExposedMethod]
-    IObservableCollection2<T> CreateEntity<T>() where T : class, new();
+    IObservableInstance<T> CreateEntity<T>() where T : class, new();
 }
 
 public interface ISourceIndex

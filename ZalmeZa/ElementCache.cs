@@ -32,7 +32,7 @@ public class ElementCache
 	/// Gets or constructs the object of the requested type and associates it with the name of that type.
 	/// </summary>
 	[ExposedMethod]
-	public IObservableCollection2<T1> GetOrCreate<T1>() where T1 : class, new()
+	public IObservableInstance<T1> GetOrCreate<T1>() where T1 : class, new()
 	{
 		string key = typeof(T1).FullName;
 		IXmlEntry r;
@@ -92,7 +92,7 @@ public class ElementCache
 			v.Reset();
 	}
 
-	class LazyXmlEntry<T1> : IXmlEntry, IObservableCollection2<T1> where T1 : class, new()
+	class LazyXmlEntry<T1> : IXmlEntry, IObservableInstance<T1> where T1 : class, new()
 	{
 		readonly ElementCache owner;
 		readonly string key;
@@ -160,6 +160,6 @@ public class ElementCache
 			Changed?.Invoke(this, new ValueEventArgs<T1>.EmptyEventArgs());
 		}
 
-		public event MeldeTia.Tools.TypedEventHandler<IObservableCollection2<T1>, ValueEventArgs<T1>> Changed;
+		public event MeldeTia.Tools.TypedEventHandler<IObservableInstance<T1>, ValueEventArgs<T1>> Changed;
 	}
 }

@@ -965,10 +965,10 @@ public interface IOutlineBuilder2 : IOutlineSource, ILanguageService, IDisposabl
 /// <summary>
 /// The new() constraint lets implementations construct T through its parameterless constructor.
 /// </summary>
-public interface IObservableCollection2<T> where T : class, new()
+public interface IObservableInstance<T> where T : class, new()
 {
     T Current { get; }
-    event TypedEventHandler<IObservableCollection2<T>, ValueEventArgs<T>> Changed;
+    event TypedEventHandler<IObservableInstance<T>, ValueEventArgs<T>> Changed;
 }
 
 public interface IFormattedValue

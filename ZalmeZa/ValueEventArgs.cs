@@ -23,13 +23,13 @@ public abstract class ValueEventArgs<T1> : EventArgs
 /// <summary>
 /// Holds a single instance, created once; Changed is never raised.
 /// </summary>
-public class InstanceHolder<T1> : IObservableCollection2<T1> where T1 : class, new()
+public class InstanceHolder<T1> : IObservableInstance<T1> where T1 : class, new()
 {
 	public T1 Current => _Instance;
 	readonly T1 _Instance = new T1();
 
 #pragma warning disable CS0067 //The event is never used
-	public event TypedEventHandler<IObservableCollection2<T1>, ValueEventArgs<T1>> Changed;
+	public event TypedEventHandler<IObservableInstance<T1>, ValueEventArgs<T1>> Changed;
 #pragma warning restore
 
 }
