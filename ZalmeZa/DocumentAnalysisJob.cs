@@ -6,14 +6,14 @@ using ZalmeZa.Documents;
 /// </summary>
 public struct DocumentAnalysisJob
 {
-    public readonly IOutlineProvider2 Document;
+    public readonly IParsedDocument Document;
     public readonly bool IsAnalyzable;
     public readonly bool IsCodeFile;
     public readonly int StepIndex;
     public string Text;
     public readonly DocumentPath Path;
 
-    public DocumentAnalysisJob(string text, DocumentPath path, IOutlineProvider2 document, bool isAnalyzable, bool isCodeFile, int stepIndex)
+    public DocumentAnalysisJob(string text, DocumentPath path, IParsedDocument document, bool isAnalyzable, bool isCodeFile, int stepIndex)
     {
         Text = text;
         Path = path;

@@ -381,9 +381,9 @@ internal interface IArithmetic
     unsafe uint CombinePointers(uint* left, uint leftLength, uint* right, uint rightLength, uint* result);
 }
 
-public interface IOutlineProvider2
+public interface IParsedDocument
 {
-    string Name { get; }
+    string Text { get; }
     DocumentTarget Outline { get; }
     ISemanticOutlineParser Parser { get; }
     WrappedSemanticOutline WrapOutline(ICancellationFlag source);

@@ -135,17 +135,17 @@ public struct DocumentFlag
 
 public struct SymbolLookupDocumentContext : IEquatable<SymbolLookupDocumentContext>
 {
-	IOutlineProvider2 currentSnapshot;
+	IParsedDocument currentSnapshot;
 
 	Snippet outlineBuild;
 
-	public SymbolLookupDocumentContext(IOutlineProvider2 snapshot, Snippet build)
+	public SymbolLookupDocumentContext(IParsedDocument snapshot, Snippet build)
 	{
 		currentSnapshot = snapshot;
 		outlineBuild = build;
 	}
 
-	public IOutlineProvider2 Snapshot
+	public IParsedDocument Snapshot
 	{
 		[Flag] get { return currentSnapshot; }
 		set { currentSnapshot = value; }
@@ -192,7 +192,7 @@ public struct SymbolLookupDocumentContext : IEquatable<SymbolLookupDocumentConte
 		{
 			// Snapshot is compared through its default comparer, which is reference equality
 			// unless the type overrides Equals.
-			int code = EqualityComparer<IOutlineProvider2>.Default.GetHashCode(currentSnapshot) * -1521134295 + EqualityComparer<Snippet>.Default.GetHashCode(outlineBuild);
+			int code = EqualityComparer<IParsedDocument>.Default.GetHashCode(currentSnapshot) * -1521134295 + EqualityComparer<Snippet>.Default.GetHashCode(outlineBuild);
 			return code;
 		}
 	}
@@ -205,14 +205,14 @@ public struct SymbolLookupDocumentContext : IEquatable<SymbolLookupDocumentConte
 	[Flag]
 	public bool Equals(SymbolLookupDocumentContext obj)
 	{
-		if (!EqualityComparer<IOutlineProvider2>.Default.Equals(currentSnapshot, obj.currentSnapshot)) return false;
+		if (!EqualityComparer<IParsedDocument>.Default.Equals(currentSnapshot, obj.currentSnapshot)) return false;
 		if (!EqualityComparer<Snippet>.Default.Equals(outlineBuild, obj.outlineBuild)) return false;
 
 		return true;
 	}
 	[Flag]
 	public void Deconstruct(
-		out IOutlineProvider2 snapshot,
+		out IParsedDocument snapshot,
 		out Snippet snippet
 	)
 	{

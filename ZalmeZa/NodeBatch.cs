@@ -3,7 +3,7 @@ using ZalmeZa.Documents;
 public struct NodeBatch
 {
 	public TracepointRequest[] Nodes;
-	public IOutlineProvider2 Session;
+	public IParsedDocument Session;
 
 	/// <summary>
 	/// Taken from the session's outline; the constructor ignores contextPath, and a null Session
@@ -11,7 +11,7 @@ public struct NodeBatch
 	/// </summary>
 	public DocumentPath ContextPath => Session?.Outline.DefaultPath ?? default(DocumentPath);
 
-	public NodeBatch(DocumentPath contextPath, TracepointRequest[] nodes, IOutlineProvider2 session)
+	public NodeBatch(DocumentPath contextPath, TracepointRequest[] nodes, IParsedDocument session)
 	{
 		Nodes = nodes;
 		Session = session;

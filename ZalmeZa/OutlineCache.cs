@@ -44,7 +44,7 @@ public class OutlineCache : IOutlineProvider, System.IDisposable
     static Snippet BuildQuotedDocument(DocumentAnalysisJob job, CodeMergingStrategy mode, PersistentScope[] scopes)
     {
         // Splits on \n and trims \r so CRLF and LF files give the same lines.
-        var lines = job.Document.Name.Split('\n').ArraySelect(line => line.TrimEnd('\r'));
+        var lines = job.Document.Text.Split('\n').ArraySelect(line => line.TrimEnd('\r'));
         Snippet res = default;
 
         System.Exception error = null;

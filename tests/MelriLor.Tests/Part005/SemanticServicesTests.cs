@@ -21,10 +21,10 @@ namespace MelriLor.Tests.Part005
 			public SeverityLevel CommandKind => default(SeverityLevel);
 		}
 
-		class OpenDocument : IOutlineProvider2
+		class OpenDocument : IParsedDocument
 		{
 			public OpenDocument(DocumentTarget outline) { Outline = outline; }
-			public string Name => null;
+			public string Text => null;
 			public DocumentTarget Outline { get; }
 			public ISemanticOutlineParser Parser => null;
 			public WrappedSemanticOutline WrapOutline(ICancellationFlag source) => null;
