@@ -1280,15 +1280,15 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 		static LocationRequest ToLocation(MemoryLocationRequest request) => new LocationRequest.ByAddress { Address = ((MemoryLocationRequest.AddressSource)request).Anchor.Address.Value };
 
-		public IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(GetLocation(ToLocation(request), false));
+		public IResultTask<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(GetLocation(ToLocation(request), false));
 
-		public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
+		public IResultTask<DisassemblyResult> StartTask(FetchRange range)
 		{
 			StackTraceExtractionMode mode = range.Order == FetchDirection.AfterAnchor ? StackTraceExtractionMode.Unwind : range.Order == FetchDirection.BeforeAnchor ? StackTraceExtractionMode.CheckLargeAlignedStackFrames : StackTraceExtractionMode.Forward;
 			return new CompletedTask<DisassemblyResult>(new DisassemblyResult(DisassembleRange(new DisassemblyRequest { Location = ToLocation(range.Request), Mode = mode, Count = range.Count })?.Lines));
 		}
 
-		public IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options)
+		public IResultTask<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options)
 		{
 			AnnotatedLine[] lines = MapSourceFiles(Array.ConvertAll(commands, c => (DisassemblyLine)c), SourceMappingOptions.ClosestSymbol | SourceMappingOptions.DebugSymbols);
 			return new CompletedTask<ICommandResult[]>(Array.ConvertAll(lines, l => new ICommandResult(string.Format("{0}+{1} {2}", l.FunctionName, l.OffsetInFunction, l.CodeLocation.IsValid ? l.CodeLocation.ToString() : ""))));

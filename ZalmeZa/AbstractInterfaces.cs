@@ -279,7 +279,7 @@ internal interface IPlanBuilder : IDisposable
 public interface IQueryableSource
 {
     int? Count { get; }
-    IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false);
+    IResultTask<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false);
 }
 
 public interface ISubscribable : ICancellationFlag
@@ -805,9 +805,9 @@ public interface IStringTransformer
 
 public interface IQueryProvider : IQueryableSource
 {
-    IAsyncResult2<MemoryRange> QueryA(MemoryLocationRequest request, ReportFlags flags);
-    IAsyncResult2<MemoryReadResult> QueryB(MemoryLocationRequest request, int size, CompressionLevel level);
-    IAsyncResult2<int> QueryC(MemoryLocationRequest request, byte[] data, CompressionLevel level);
+    IResultTask<MemoryRange> QueryA(MemoryLocationRequest request, ReportFlags flags);
+    IResultTask<MemoryReadResult> QueryB(MemoryLocationRequest request, int size, CompressionLevel level);
+    IResultTask<int> QueryC(MemoryLocationRequest request, byte[] data, CompressionLevel level);
 }
 
 internal interface IReaderHandler

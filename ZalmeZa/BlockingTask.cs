@@ -51,7 +51,7 @@ public struct TaskOutcome<T1>
 /// Already-finished task: Completed never fires and TryWait always returns true, so callers need to
 /// check IsCompleted instead of waiting for the event.
 /// </summary>
-public class CompletedTask<T1> : IAsyncResult2<T1>, IRunningTask, INotifyPropertyChanged
+public class CompletedTask<T1> : IResultTask<T1>, IRunningTask, INotifyPropertyChanged
 {
 	readonly T1 _Result;
 
@@ -90,14 +90,14 @@ public static class TaskExtensions
 	/// A null source gives null instead of throwing, so calls can be chained on tasks that may be
 	/// absent.
 	/// </summary>
-	public static IAsyncResult2<T2> Select<T1, T2>(this IAsyncResult2<T1> t, Func<T1, T2> transform)
+	public static IResultTask<T2> Select<T1, T2>(this IResultTask<T1> t, Func<T1, T2> transform)
 	{
 		if (t == null)
 			return null;
 		return new MappedTask<T1, T2>(t, transform);
 	}
 
-	public static IAsyncResult2<T1> OnComplete<T1>(this IAsyncResult2<T1> t, Action<T1> resultProcessor)
+	public static IResultTask<T1> OnComplete<T1>(this IResultTask<T1> t, Action<T1> resultProcessor)
 	{
 		if (t == null)
 			return null;
@@ -125,14 +125,14 @@ public static class TaskExtensions
 	/// Lazy projection of a parent task. The transform runs at most once, the first time Result is
 	/// read after the parent completes.
 	/// </summary>
-	internal class MappedTask<T1, T2> : IAsyncResult2<T2>, IRunningTask, INotifyPropertyChanged
+	internal class MappedTask<T1, T2> : IResultTask<T2>, IRunningTask, INotifyPropertyChanged
 	{
-		readonly IAsyncResult2<T1> _Parent;
+		readonly IResultTask<T1> _Parent;
 		readonly Func<T1, T2> _Transform;
 		bool _CalculatedResult;
 		T2 _CalculatedResultValue;
 
-		public MappedTask(IAsyncResult2<T1> parent, Func<T1, T2> transform)
+		public MappedTask(IResultTask<T1> parent, Func<T1, T2> transform)
 		{
 			_Parent = parent;
 			_Transform = transform;

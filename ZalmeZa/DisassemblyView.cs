@@ -866,7 +866,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             FetchDetails();
         }
 
-        private void OnDisassemblyRead(LineWindow window, FetchRange range, IAsyncResult2<DisassemblyResult> result)
+        private void OnDisassemblyRead(LineWindow window, FetchRange range, IResultTask<DisassemblyResult> result)
         {
             if (result.Result?.Instructions?.Length > 0)
             {
@@ -919,7 +919,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             }
         }
 
-        private void OnDetailsRead(ViewLine[] lines, ICommandSpec[] instructions, IAsyncResult2<ICommandResult[]> result)
+        private void OnDetailsRead(ViewLine[] lines, ICommandSpec[] instructions, IResultTask<ICommandResult[]> result)
         {
             ICommandResult[] details = result.Result;
             for (int i = 0; i < instructions.Length; i++)
@@ -937,7 +937,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             _view._document.NotifyChanged(false);
         }
 
-        private bool TrackTask<T1>(IAsyncResult2<T1> task, Action<IAsyncResult2<T1>> callback) where T1 : class
+        private bool TrackTask<T1>(IResultTask<T1> task, Action<IResultTask<T1>> callback) where T1 : class
         {
             if (task == null)
                 return false;
@@ -960,7 +960,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             _view._document.NotifyChanged(true);
         }
 
-        private void OnAnchorRead(MemoryLocationRequest request, bool reset, IAsyncResult2<IOffsetHolder> result)
+        private void OnAnchorRead(MemoryLocationRequest request, bool reset, IResultTask<IOffsetHolder> result)
         {
             IOffsetHolder anchor = result.Result;
             if (anchor != null)
@@ -993,13 +993,13 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         private abstract class PendingTaskBase<T1> : IPendingTask where T1 : class
         {
             protected readonly LoadController owner;
-            protected readonly IAsyncResult2<T1> operation;
+            protected readonly IResultTask<T1> operation;
 
             protected abstract void Complete();
 
             public MeldeTia.Tasks.IRunningTask Task => operation;
 
-            protected PendingTaskBase(LoadController owner, IAsyncResult2<T1> operation)
+            protected PendingTaskBase(LoadController owner, IResultTask<T1> operation)
             {
                 this.owner = owner;
                 this.operation = operation;
@@ -1059,9 +1059,9 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
 
         private class PendingTaskWithCallback<T1> : PendingTaskBase<T1> where T1 : class
         {
-            private readonly Action<IAsyncResult2<T1>> _callback;
+            private readonly Action<IResultTask<T1>> _callback;
 
-            public PendingTaskWithCallback(LoadController owner, IAsyncResult2<T1> operation, Action<IAsyncResult2<T1>> callback)
+            public PendingTaskWithCallback(LoadController owner, IResultTask<T1> operation, Action<IResultTask<T1>> callback)
                 : base(owner, operation)
             {
                 _callback = callback;

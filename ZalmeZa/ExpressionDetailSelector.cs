@@ -119,7 +119,7 @@ public class ExpressionDetailSelector : NotifyPropertyChangedImpl
     {
         private readonly IProvider<T> backgroundProvider;
         public readonly IDebugNode watch;
-        IAsyncResult2<T> task;
+        IResultTask<T> task;
 
         public TypedDetailWrapper(IDebugNode watch, IProvider<T> backgroundProvider) : base(backgroundProvider)
         {
@@ -127,7 +127,7 @@ public class ExpressionDetailSelector : NotifyPropertyChangedImpl
             this.backgroundProvider = backgroundProvider;
         }
 
-        public IAsyncResult2<T> TypedTask => task;
+        public IResultTask<T> TypedTask => task;
 
         /// <summary>
         /// Loading starts through the watch. TypedTask and Task are both raised because they refer

@@ -62,9 +62,9 @@ public class ExpressionErrorResult : IDebugNode
 		callback?.Invoke(new InvalidOperationException("The value of " + Name + " cannot be changed"));
 	}
 
-	public IAsyncResult2<T> BeginLoadingDetail<T>(IProvider<T> provider) => new CompletedTask<T>(provider.Provide(default(IRequestContext)));
+	public IResultTask<T> BeginLoadingDetail<T>(IProvider<T> provider) => new CompletedTask<T>(provider.Provide(default(IRequestContext)));
 
-	public IAsyncResult2<DebuggerSourceLocation> BeginLocatingDefinition() => new CompletedTask<DebuggerSourceLocation>(default(DebuggerSourceLocation));
+	public IResultTask<DebuggerSourceLocation> BeginLocatingDefinition() => new CompletedTask<DebuggerSourceLocation>(default(DebuggerSourceLocation));
 
 	public override string ToString() => Name + " = " + (Error ?? Value?.ToString());
 

@@ -106,8 +106,8 @@ public interface IBuildListener
 public interface IAsyncTaskSource : IQueryableSource
 {
     bool IsCancelable { get; }
-    IAsyncResult2<DisassemblyResult> StartTask(FetchRange range);
-    IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options);
+    IResultTask<DisassemblyResult> StartTask(FetchRange range);
+    IResultTask<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options);
 }
 
 public interface IOutlineCursor : ICoordinateConverter
@@ -405,8 +405,8 @@ public interface IDebugSession2
     event EventHandler<LogEventArgs> StateChanged;
     event EventHandler<ToggleArgs> OutputReceived;
     IDebugNode AddWatch(WatchExpressionRequest request, PermissionFlags flags = PermissionFlags.None);
-    IAsyncResult2<IDebugNode[]> GetWatches(WatchBatch batch);
-    IAsyncResult2<bool> TryEvaluate(ILabelSource source, string expression);
+    IResultTask<IDebugNode[]> GetWatches(WatchBatch batch);
+    IResultTask<bool> TryEvaluate(ILabelSource source, string expression);
     IDebugSession3 Breakpoints { get; }
     string Expand(string expression);
     void NavigateTo(DebuggerSourceLocation location, IActivatable target);
@@ -656,7 +656,7 @@ public interface IDebugPanel
 /// Result is meaningful only once IsCompleted is true; Completed lets a caller wait for that
 /// instead of polling.
 /// </summary>
-public interface IAsyncResult2<T> : IRunningTask, INotifyPropertyChanged
+public interface IResultTask<T> : IRunningTask, INotifyPropertyChanged
 {
     T Result { get; }
     bool IsCompleted { get; }
@@ -813,8 +813,8 @@ public interface IDebugNode
     FeatureFlags RequestedFields { get; set; }
     void Shutdown();
     void RequestValueChange(string newValue, Action<Exception> callback = null);
-    IAsyncResult2<T> BeginLoadingDetail<T>(IProvider<T> provider);
-    IAsyncResult2<DebuggerSourceLocation> BeginLocatingDefinition();
+    IResultTask<T> BeginLoadingDetail<T>(IProvider<T> provider);
+    IResultTask<DebuggerSourceLocation> BeginLocatingDefinition();
     IItemSelection Children { get; }
     event EventHandler<DebugStopEventArgs> Changed;
 }

@@ -102,7 +102,7 @@ public interface ILineTokenizationListener
 
 public interface ITaskSource<T> : IViewModelItem, INotifyPropertyChanged
 {
-    IAsyncResult2<T> TypedTask { get; }
+    IResultTask<T> TypedTask { get; }
 }
 
 public interface IValueProvider
@@ -883,7 +883,7 @@ public interface ILineListener2
 public interface IEvaluator
 {
     IDebugNode Evaluate(ZalmeZa.Debugging.WatchExpressionRequest request, PermissionFlags flags);
-    IAsyncResult2<IDebugNode[]> GetLocals(WatchBatch batch);
+    IResultTask<IDebugNode[]> GetLocals(WatchBatch batch);
     TraceCodec.ExpressionSnapshot[] GetVariables();
 }
 

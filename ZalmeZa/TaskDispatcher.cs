@@ -241,7 +241,7 @@ public abstract class TaskDispatcher
 
 
 
-	public IAsyncResult2<T1> CreateInformationLoadingTask<T1>(Func<IPersistableNode, T1> function, StatusMessage StatusMessage = null)
+	public IResultTask<T1> CreateInformationLoadingTask<T1>(Func<IPersistableNode, T1> function, StatusMessage StatusMessage = null)
 	{
 		InformationLoadingTask<T1> t = new InformationLoadingTask<T1>(this, function);
 		if (StatusMessage != null)
@@ -476,7 +476,7 @@ public abstract class TaskDispatcher
 	}
 
 
-	class InformationLoadingTask<T1> : CompletingTask<T1>, IAsyncResult2<T1>
+	class InformationLoadingTask<T1> : CompletingTask<T1>, IResultTask<T1>
 	{
 		T1 m_Result;
 		public InformationLoadingTask(TaskDispatcher threadingModel, Func<IPersistableNode, T1> function)

@@ -202,7 +202,7 @@ public class TracepointSchema:IStyleApplier, ITracepointResolver{
             }
             return new ExpressionErrorResult(request.UserFriendlyExpression, request.Expression + " was not recorded at this point", null, TraceEventFlags.Return);
         }
-        public IAsyncResult2<IDebugNode[]> GetLocals(WatchBatch batch)
+        public IResultTask<IDebugNode[]> GetLocals(WatchBatch batch)
         {
             if (batch is WatchBatch.EmptyWatchBatch)
             {

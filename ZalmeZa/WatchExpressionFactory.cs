@@ -191,7 +191,7 @@ public class WatchExpressionFactory : IStyleApplier, ITracepointResolver
 				return new ExpressionErrorResult(request.UserFriendlyExpression, request.Expression + " was not recorded at this point", null, TraceEventFlags.Return);
 			}
 
-			public IAsyncResult2<IDebugNode[]> GetLocals(WatchBatch batch)
+			public IResultTask<IDebugNode[]> GetLocals(WatchBatch batch)
 			{
 				// Only an empty batch is answered; every other batch gets null, not a task.
 				if (batch is WatchBatch.EmptyWatchBatch)

@@ -883,7 +883,7 @@ namespace ZalmeZa.Debugging
 					ch.UpdateRequestedFields();
 		}
 
-		public IAsyncResult2<DebuggerSourceLocation> LocateDefinition()
+		public IResultTask<DebuggerSourceLocation> LocateDefinition()
 		{
 			var req = m_SavedSource ?? m_Source;
 			return req?.BeginLocatingDefinition();

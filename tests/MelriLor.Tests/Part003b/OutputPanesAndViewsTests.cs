@@ -57,8 +57,8 @@ namespace MelriLor.Tests.Part003b
 		{
 			public int? Count => 4;
 			public bool IsCancelable => false;
-			public IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((MemoryLocationRequest.AddressSource)request).Anchor);
-			public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
+			public IResultTask<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((MemoryLocationRequest.AddressSource)request).Anchor);
+			public IResultTask<DisassemblyResult> StartTask(FetchRange range)
 			{
 				ulong start = ((MemoryLocationRequest.AddressSource)range.Request).Anchor.Address.Value;
 				if (range.Order == FetchDirection.AfterAnchor)
@@ -67,7 +67,7 @@ namespace MelriLor.Tests.Part003b
 					start -= 4 * (ulong)range.Count;
 				return new CompletedTask<DisassemblyResult>(new DisassemblyResult(Enumerable.Range(0, range.Count).Select(i => (ICommandSpec)new Instruction { Address = start + 4 * (ulong)i }).ToArray()));
 			}
-			public IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options) => new CompletedTask<ICommandResult[]>(commands.Select(c => new ICommandResult("main.c:" + c.Address)).ToArray());
+			public IResultTask<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options) => new CompletedTask<ICommandResult[]>(commands.Select(c => new ICommandResult("main.c:" + c.Address)).ToArray());
 		}
 
 		class Pane : IFocusable
