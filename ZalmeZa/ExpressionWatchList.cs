@@ -485,7 +485,7 @@ public class ExpressionWatchList : IDisposable
         }
     }
 
-    public class TextFilter : NotifyPropertyChangedImpl, IFilterableTree<DebugExpressionNode>, IRefreshable2
+    public class TextFilter : NotifyPropertyChangedImpl, IFilterableTree<DebugExpressionNode>, IFilterPassListener
     {
         private string filterText;
         private SearchTerm searchTerm;
@@ -550,7 +550,7 @@ public class ExpressionWatchList : IDisposable
             }
         }
 
-        public void Refresh()
+        public void OnFilteringStarted()
         {
             // Each refresh starts a fresh progress, so counts from an earlier pass don't carry
             // over.
@@ -558,7 +558,7 @@ public class ExpressionWatchList : IDisposable
                 searchTerm.Progress = new SearchTerm.SearchProgress();
         }
 
-        public void Clear()
+        public void OnFilteringFinished()
         {
             // The progress of the finished pass is taken as a snapshot. The status is then built
             // from it.

@@ -63,7 +63,7 @@ public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, IFlatTreeNode
             // filtering.
             var filters = registeredFilters.Where(x => !x.ShowAllNodes).ToArray();
             foreach (var filter in filters)
-                (filter as IRefreshable2)?.Refresh();
+                (filter as IFilterPassListener)?.OnFilteringStarted();
 
             IMarkerSet hierarchy = null;
 
@@ -95,10 +95,10 @@ public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, IFlatTreeNode
             DisposeHelper.Dispose(ref markers);
             markers = hierarchy;
 
-            // Clear runs after applying, so filters hold refreshed state only for the duration of
-            // one pass.
+            // OnFilteringFinished runs after applying, so filters hold refreshed state only for the
+            // duration of one pass.
             foreach (var filter in filters)
-                (filter as IRefreshable2)?.Clear();
+                (filter as IFilterPassListener)?.OnFilteringFinished();
 
         }
         finally

@@ -705,10 +705,10 @@ public interface ICommandExecutor
     void Execute(ILogContext context, string command, object[] arguments);
 }
 
-public interface IRefreshable2
+public interface IFilterPassListener
 {
-    void Refresh();
-    void Clear();
+    void OnFilteringStarted();
+    void OnFilteringFinished();
 }
 
 public interface IInputHandler : IDisposable
