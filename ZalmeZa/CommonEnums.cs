@@ -57,11 +57,11 @@ internal enum LayoutFlags
     Indent = 2,
 }
 
-public enum SortOrder2
+public enum FetchDirection
 {
-    Default = 0,
-    Ascending = 1,
-    Descending = 2,
+    BeforeAnchor = 0,
+    AfterAnchor = 1,
+    AfterAnchorIncludingAnchor = 2,
 }
 
 public enum HistoryDirection
@@ -158,10 +158,10 @@ public enum TokenKind
     TypeDeclaration = 12,
 }
 
-public enum ToggleState2
+public enum ExpansionChangeSource
 {
-    Off = 0,
-    On = 1,
+    Program = 0,
+    User = 1,
 }
 
 public enum Alignment
@@ -206,10 +206,10 @@ public enum SaveFlags
     Overwrite = 1,
 }
 
-public enum Encoding2
+public enum OffsetUnit
 {
-    Utf8 = 0,
-    Ascii = 1,
+    Utf8Bytes = 0,
+    Characters = 1,
 }
 
 public enum CompressionLevel
@@ -247,7 +247,7 @@ public enum ParseFlags
     Full = 3,
 }
 
-public enum ChangeKind2
+public enum CacheEntryChange
 {
     None = 0,
     Added = 1,

@@ -162,7 +162,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         _controller.Refresh(request, reset);
     }
 
-    public void CopySelectedLines(TextRange range, INamedItem2 target)
+    public void CopySelectedLines(TextRange range, IClipboard target)
     {
         if (!range.IsValid)
             return;
@@ -197,7 +197,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
 
         // The clipboard text is set only when at least one loaded line was in range.
         if (lines.Count > 0)
-            target.Title = string.Join(Environment.NewLine, lines.ToArray());
+            target.Text = string.Join(Environment.NewLine, lines.ToArray());
     }
 
     public static string GetSymbolAt(TextPosition position)
@@ -346,20 +346,20 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         public FetchRange GetFetchRange(int loadedRangeMinBefore, int loadedRangeMaxAfter)
         {
             // Until the first fetch succeeds the window has no loaded run. It asks for
-            // instructions starting at the request, descending, enough to cover line 0 through the
+            // instructions starting at the request and going on after it, enough to cover line 0 through the
             // last visible line, and always at least one line.
             if (!_IsContinuous)
-                return new FetchRange(_request, Math.Max(1, loadedRangeMaxAfter + 1), SortOrder2.Descending);
+                return new FetchRange(_request, Math.Max(1, loadedRangeMaxAfter + 1), FetchDirection.AfterAnchorIncludingAnchor);
             else if (loadedRangeMinBefore < _HostBefore)
-                return new FetchRange(GetLoadedInstruction(_HostBefore)?.ToRequest(), _HostBefore - loadedRangeMinBefore, SortOrder2.Default);
+                return new FetchRange(GetLoadedInstruction(_HostBefore)?.ToRequest(), _HostBefore - loadedRangeMinBefore, FetchDirection.BeforeAnchor);
             else if (loadedRangeMaxAfter > _MaxAfterIndex)
-                return new FetchRange(GetLoadedInstruction(_MaxAfterIndex)?.ToRequest(), loadedRangeMaxAfter - _MaxAfterIndex, SortOrder2.Ascending);
+                return new FetchRange(GetLoadedInstruction(_MaxAfterIndex)?.ToRequest(), loadedRangeMaxAfter - _MaxAfterIndex, FetchDirection.AfterAnchor);
             // A default range has a null Request, so FetchInstructions moves on to loading details
             // instead.
             return default(FetchRange);
         }
 
-        public bool ApplyFetchedInstructions(SortOrder2 order, ICommandSpec[] instructions, out ViewLine element)
+        public bool ApplyFetchedInstructions(FetchDirection order, ICommandSpec[] instructions, out ViewLine element)
         {
             bool changed = false;
             element = null;
@@ -367,7 +367,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             {
                 // The first fetch must fill line 0 onwards. Any other order would leave the
                 // loaded-run bounds inconsistent.
-                if (order != SortOrder2.Descending)
+                if (order != FetchDirection.AfterAnchorIncludingAnchor)
                     throw new Exception("Initial fetch must be AfterAnchorIncludingAnchor");
                 for (int i = 0; i < instructions.Length; i++)
                 {
@@ -391,7 +391,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
                     element = CurrentLine;
                 }
             }
-            else if (order == SortOrder2.Default)
+            else if (order == FetchDirection.BeforeAnchor)
             {
                 // Backward results arrive in address order, so they are walked from the end. Each
                 // one lands one line earlier than _HostBefore, which keeps lines contiguous.
@@ -403,7 +403,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
                         changed = true;
                 }
             }
-            else if (order == SortOrder2.Ascending)
+            else if (order == FetchDirection.AfterAnchor)
             {
                 for (int i = 0; i < instructions.Length; i++)
                 {
@@ -866,7 +866,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             FetchDetails();
         }
 
-        private void OnDisassemblyRead(LineWindow window, FetchRange range, IAsyncResult2<DisassemblyResult> result)
+        private void OnDisassemblyRead(LineWindow window, FetchRange range, IResultTask<DisassemblyResult> result)
         {
             if (result.Result?.Instructions?.Length > 0)
             {
@@ -919,7 +919,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             }
         }
 
-        private void OnDetailsRead(ViewLine[] lines, ICommandSpec[] instructions, IAsyncResult2<ICommandResult[]> result)
+        private void OnDetailsRead(ViewLine[] lines, ICommandSpec[] instructions, IResultTask<ICommandResult[]> result)
         {
             ICommandResult[] details = result.Result;
             for (int i = 0; i < instructions.Length; i++)
@@ -937,7 +937,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             _view._document.NotifyChanged(false);
         }
 
-        private bool TrackTask<T1>(IAsyncResult2<T1> task, Action<IAsyncResult2<T1>> callback) where T1 : class
+        private bool TrackTask<T1>(IResultTask<T1> task, Action<IResultTask<T1>> callback) where T1 : class
         {
             if (task == null)
                 return false;
@@ -960,7 +960,7 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             _view._document.NotifyChanged(true);
         }
 
-        private void OnAnchorRead(MemoryLocationRequest request, bool reset, IAsyncResult2<IOffsetHolder> result)
+        private void OnAnchorRead(MemoryLocationRequest request, bool reset, IResultTask<IOffsetHolder> result)
         {
             IOffsetHolder anchor = result.Result;
             if (anchor != null)
@@ -993,13 +993,13 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
         private abstract class PendingTaskBase<T1> : IPendingTask where T1 : class
         {
             protected readonly LoadController owner;
-            protected readonly IAsyncResult2<T1> operation;
+            protected readonly IResultTask<T1> operation;
 
             protected abstract void Complete();
 
             public MeldeTia.Tasks.IRunningTask Task => operation;
 
-            protected PendingTaskBase(LoadController owner, IAsyncResult2<T1> operation)
+            protected PendingTaskBase(LoadController owner, IResultTask<T1> operation)
             {
                 this.owner = owner;
                 this.operation = operation;
@@ -1059,9 +1059,9 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
 
         private class PendingTaskWithCallback<T1> : PendingTaskBase<T1> where T1 : class
         {
-            private readonly Action<IAsyncResult2<T1>> _callback;
+            private readonly Action<IResultTask<T1>> _callback;
 
-            public PendingTaskWithCallback(LoadController owner, IAsyncResult2<T1> operation, Action<IAsyncResult2<T1>> callback)
+            public PendingTaskWithCallback(LoadController owner, IResultTask<T1> operation, Action<IResultTask<T1>> callback)
                 : base(owner, operation)
             {
                 _callback = callback;

@@ -106,8 +106,8 @@ public interface IBuildListener
 public interface IAsyncTaskSource : IQueryableSource
 {
     bool IsCancelable { get; }
-    IAsyncResult2<DisassemblyResult> StartTask(FetchRange range);
-    IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options);
+    IResultTask<DisassemblyResult> StartTask(FetchRange range);
+    IResultTask<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options);
 }
 
 public interface IOutlineCursor : ICoordinateConverter
@@ -163,9 +163,9 @@ public interface INamed3
     string DisplayName { get; }
 }
 
-public interface IHashProvider2
+public interface IAddressTableReader
 {
-    ulong ComputeHash(ulong value, byte seed);
+    ulong ReadAddress(ulong index, byte addressSize);
 }
 
 public interface IEventSink2
@@ -362,7 +362,7 @@ public interface IOffsetConverter
     int GetOffset(SourceCoordinates position);
 }
 
-public interface IConverter2<TInput, TOutput>
+public interface IComponentFactory<TInput, TOutput>
 {
     TOutput Convert(TInput input);
     ComponentRegistrySnapshot.Component Component { get; }
@@ -381,9 +381,9 @@ internal interface IArithmetic
     unsafe uint CombinePointers(uint* left, uint leftLength, uint* right, uint rightLength, uint* result);
 }
 
-public interface IOutlineProvider2
+public interface IParsedDocument
 {
-    string Name { get; }
+    string Text { get; }
     DocumentTarget Outline { get; }
     ISemanticOutlineParser Parser { get; }
     WrappedSemanticOutline WrapOutline(ICancellationFlag source);
@@ -405,8 +405,8 @@ public interface IDebugSession2
     event EventHandler<LogEventArgs> StateChanged;
     event EventHandler<ToggleArgs> OutputReceived;
     IDebugNode AddWatch(WatchExpressionRequest request, PermissionFlags flags = PermissionFlags.None);
-    IAsyncResult2<IDebugNode[]> GetWatches(WatchBatch batch);
-    IAsyncResult2<bool> TryEvaluate(ILabelSource source, string expression);
+    IResultTask<IDebugNode[]> GetWatches(WatchBatch batch);
+    IResultTask<bool> TryEvaluate(ILabelSource source, string expression);
     IDebugSession3 Breakpoints { get; }
     string Expand(string expression);
     void NavigateTo(DebuggerSourceLocation location, IActivatable target);
@@ -451,9 +451,9 @@ public interface IProcessor : IDisposable
     void Annotate(ExtendedPath path, string note);
 }
 
-public interface INamedItem2
+public interface IClipboard
 {
-    string Title { get; set; }
+    string Text { get; set; }
 }
 
 public interface IProjectContext2 : IOutlineSource, ILanguageService, IDisposable
@@ -656,7 +656,7 @@ public interface IDebugPanel
 /// Result is meaningful only once IsCompleted is true; Completed lets a caller wait for that
 /// instead of polling.
 /// </summary>
-public interface IAsyncResult2<T> : IRunningTask, INotifyPropertyChanged
+public interface IResultTask<T> : IRunningTask, INotifyPropertyChanged
 {
     T Result { get; }
     bool IsCompleted { get; }
@@ -705,10 +705,10 @@ public interface ICommandExecutor
     void Execute(ILogContext context, string command, object[] arguments);
 }
 
-public interface IRefreshable2
+public interface IFilterPassListener
 {
-    void Refresh();
-    void Clear();
+    void OnFilteringStarted();
+    void OnFilteringFinished();
 }
 
 public interface IInputHandler : IDisposable
@@ -813,8 +813,8 @@ public interface IDebugNode
     FeatureFlags RequestedFields { get; set; }
     void Shutdown();
     void RequestValueChange(string newValue, Action<Exception> callback = null);
-    IAsyncResult2<T> BeginLoadingDetail<T>(IProvider<T> provider);
-    IAsyncResult2<DebuggerSourceLocation> BeginLocatingDefinition();
+    IResultTask<T> BeginLoadingDetail<T>(IProvider<T> provider);
+    IResultTask<DebuggerSourceLocation> BeginLocatingDefinition();
     IItemSelection Children { get; }
     event EventHandler<DebugStopEventArgs> Changed;
 }
@@ -919,10 +919,10 @@ public interface IProgressReporter
     bool AbortRequested { get; }
 }
 
-public interface IStreamSource2
+public interface ICompressor
 {
-    ArchiveFormat.DecompressorKind Source { get; }
-    ICompressionWriter Read(Stream stream);
+    ArchiveFormat.DecompressorKind Kind { get; }
+    ICompressionWriter CreateWriter(Stream stream);
 }
 
 /// <summary>
@@ -965,10 +965,10 @@ public interface IOutlineBuilder2 : IOutlineSource, ILanguageService, IDisposabl
 /// <summary>
 /// The new() constraint lets implementations construct T through its parameterless constructor.
 /// </summary>
-public interface IObservableCollection2<T> where T : class, new()
+public interface IObservableInstance<T> where T : class, new()
 {
     T Current { get; }
-    event TypedEventHandler<IObservableCollection2<T>, ValueEventArgs<T>> Changed;
+    event TypedEventHandler<IObservableInstance<T>, ValueEventArgs<T>> Changed;
 }
 
 public interface IFormattedValue

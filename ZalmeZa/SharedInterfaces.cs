@@ -102,7 +102,7 @@ public interface ILineTokenizationListener
 
 public interface ITaskSource<T> : IViewModelItem, INotifyPropertyChanged
 {
-    IAsyncResult2<T> TypedTask { get; }
+    IResultTask<T> TypedTask { get; }
 }
 
 public interface IValueProvider
@@ -329,8 +329,8 @@ internal interface IEventSource : IResultList, IEnumerable<PageCache.SourceLine>
 
 public interface IMarshalService
 {
-    BufferOptions GetBufferOptions(IFileContext context, ChangeKind2 kind);
-    void Release(IScopeContext scope, ChangeKind2 kind);
+    BufferOptions GetBufferOptions(IFileContext context, CacheEntryChange kind);
+    void Release(IScopeContext scope, CacheEntryChange kind);
 }
 
 public interface IFileStamp
@@ -743,7 +743,7 @@ public interface IStoreSession : ISessionBase, ISystematicHolder, IDisposable, I
 {
     IAsyncTaskSource Host { get; }
     StatusMessage ActiveTaskStatus { get; }
-    void CopyToClipboard(INamedItem2 item);
+    void CopyToClipboard(IClipboard item);
 }
 
 public interface IQueryHost
@@ -883,7 +883,7 @@ public interface IProcessOutputListener
 public interface IEvaluator
 {
     IDebugNode Evaluate(ZalmeZa.Debugging.WatchExpressionRequest request, PermissionFlags flags);
-    IAsyncResult2<IDebugNode[]> GetLocals(WatchBatch batch);
+    IResultTask<IDebugNode[]> GetLocals(WatchBatch batch);
     TraceCodec.ExpressionSnapshot[] GetVariables();
 }
 
