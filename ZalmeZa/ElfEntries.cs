@@ -9,11 +9,11 @@ public struct TypeValuePair
   public ulong TagCode;
   public ulong Value;
 
-  public ErrorCode2 Tag
+  public ElfDynamicTag Tag
   {
     // TagCode is truncated to int before the cast, so values above int range map to an unrelated
     // tag.
-    get { return (ErrorCode2)(int)TagCode; }
+    get { return (ElfDynamicTag)(int)TagCode; }
   }
 
   public override string ToString()

@@ -750,10 +750,10 @@ public class ElfReader
 		{
 			switch (entry.Tag)
 			{
-				case ErrorCode2.Canceled:
+				case ElfDynamicTag.StrTab:
 					stringData = ReadSection(FindSectionByAddress(entry.Value), true);
 					break;
-				case ErrorCode2.Busy:
+				case ElfDynamicTag.SymTab:
 					symbolTable = ReadSection(FindSectionByAddress(entry.Value), true);
 					break;
 			}
