@@ -50,14 +50,14 @@ public enum ExpressionOptions : int
     Raw = 128,
 }
 
-public enum ConnectionState2 : int
+public enum ScrollUnit : int
 {
-    Idle = 0,
-    Connecting = 1,
-    Connected = 2,
-    Faulted = 3,
-    Closing = 4,
-    Closed = 5,
+    LineBack = 0,
+    LineForward = 1,
+    PageBack = 2,
+    PageForward = 3,
+    Wheel = 4,
+    Thumb = 5,
 }
 
 [Flags]

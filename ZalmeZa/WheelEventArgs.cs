@@ -2,10 +2,10 @@ using System;
 
 public class WheelEventArgs : EventArgs
 {
-	public readonly ConnectionState2 Unit;
+	public readonly ScrollUnit Unit;
 	public readonly double Delta;
 	public bool Handled;
-	public WheelEventArgs(ConnectionState2 unit, double delta)
+	public WheelEventArgs(ScrollUnit unit, double delta)
 	{
 		Unit = unit;
 		Delta = delta;
@@ -19,23 +19,23 @@ public class WheelEventArgs : EventArgs
 		int wheelDirection;
 		switch (Unit)
 		{
-			case ConnectionState2.Idle:
+			case ScrollUnit.LineBack:
 				wheelDirection = -1;
 				break;
-			case ConnectionState2.Connecting:
+			case ScrollUnit.LineForward:
 				wheelDirection = 1;
 				break;
-			case ConnectionState2.Connected:
+			case ScrollUnit.PageBack:
 				wheelDirection = -scale;
 				break;
-			case ConnectionState2.Faulted:
+			case ScrollUnit.PageForward:
 				wheelDirection = scale;
 				break;
-			case ConnectionState2.Closing:
+			case ScrollUnit.Wheel:
 				// The division truncates toward zero: Delta 120 gives -3, and Delta 30 gives 0.
 				wheelDirection = (int)(Delta / -40d);
 				break;
-			case ConnectionState2.Closed:
+			case ScrollUnit.Thumb:
 				// The cast truncates the fractional part of Delta.
 				wheelDirection = (int)Delta;
 				break;

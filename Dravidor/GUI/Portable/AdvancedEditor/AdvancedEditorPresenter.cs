@@ -521,15 +521,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private static void NotifyScrollInvoked(IListener a2, ScrollBarActionEventArgs a3)
     {
-        ConnectionState2 unit;
+        ScrollUnit unit;
         switch (a3.ActionType)
         {
-            case ScrollBarAction.DecrementScrollBarValue: unit = ConnectionState2.Idle; break;
-            case ScrollBarAction.IncrementScrollBarValue: unit = ConnectionState2.Connecting; break;
-            case ScrollBarAction.PageBack: unit = ConnectionState2.Connected; break;
-            case ScrollBarAction.PageForward: unit = ConnectionState2.Faulted; break;
-            case ScrollBarAction.Scroll: unit = ConnectionState2.Closed; break;
-            default: unit = ConnectionState2.Closing; break;
+            case ScrollBarAction.DecrementScrollBarValue: unit = ScrollUnit.LineBack; break;
+            case ScrollBarAction.IncrementScrollBarValue: unit = ScrollUnit.LineForward; break;
+            case ScrollBarAction.PageBack: unit = ScrollUnit.PageBack; break;
+            case ScrollBarAction.PageForward: unit = ScrollUnit.PageForward; break;
+            case ScrollBarAction.Scroll: unit = ScrollUnit.Thumb; break;
+            default: unit = ScrollUnit.Wheel; break;
         }
         var args = new WheelEventArgs(unit, a3.MouseWheelDelta);
         a2.Notify(args);
