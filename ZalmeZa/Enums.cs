@@ -211,15 +211,15 @@ public enum ContextFlags : int
 }
 
 /// <summary>
-/// The numbers rise with urgency, so a comparison such as priority &gt;= High selects High and
-/// Critical.
+/// How much of an outline node a snippet quotes: nothing, its condensed declaration, its header
+/// and closing around its expanded children, or the whole node.
 /// </summary>
-public enum Priority2 : int
+public enum QuoteDetail : int
 {
-    Low = 0,
-    Normal = 1,
-    High = 2,
-    Critical = 3,
+    None = 0,
+    Condensed = 1,
+    Expanded = 2,
+    Whole = 3,
 }
 
 [Flags]

@@ -285,15 +285,15 @@ public class OutlineMerger
                     runOfUnchangedNodes.Clear();
                 }
 
-                // Critical nodes are replaced whole, and only when the match is unique.
-                if (scope.Candidate.Detail == Priority2.Critical)
+                // Nodes quoted whole are replaced whole, and only when the match is unique.
+                if (scope.Candidate.Detail == QuoteDetail.Whole)
                 {
                     if (candidateNodes.Length != 1)
                         throw new OutlineException($"Could not merge {incomingNode.Name}. Found multiple nodes with the same name.");
 
                     workItems.Add(new PatchOperation.ReplaceNodeOperation(snippet, incomingNode, scope));
                 }
-                else if (scope.Candidate.Detail == Priority2.High && incomingNode.ChildNodes.HasNodes)
+                else if (scope.Candidate.Detail == QuoteDetail.Expanded && incomingNode.ChildNodes.HasNodes)
                 {
                     //Too complicated to separately replace both the container node and its direct children.
                     //In this case, we will make a recursive call to MergeSnippetsUsingParsedSemanticOutlines() and continue searching within direct children.
@@ -459,8 +459,8 @@ public class OutlineMerger
             => throw new NotSupportedException("Recursive node lookup cannot be used to place unmatched entities");
 
         /// <summary>
-        /// Adds a node and then its descendants. Critical nodes with no planned children are
-        /// expanded from their parsed child nodes, all treated as critical; nodes flagged
+        /// Adds a node and then its descendants. Nodes quoted whole with no planned children are
+        /// expanded from their parsed child nodes, all treated as whole; nodes flagged
         /// DoNotRecurse contribute only themselves.
         /// </summary>
         private void AddRecursively(ParseRequest document, PlannedQuote quote)
@@ -468,10 +468,10 @@ public class OutlineMerger
             AddCandidate(new MatchedNode { Document = document, Candidate = quote });
             if ((quote.Node.Flags & SemanticOutlineNodeFlags.DoNotRecurse) == 0)
             {
-                if (quote.Children == null && quote.Detail == Priority2.Critical && _Recursive)
+                if (quote.Children == null && quote.Detail == QuoteDetail.Whole && _Recursive)
                 {
                     foreach (var child in quote.Node.ChildNodes.AllNodes)
-                        AddRecursively(document, new PlannedQuote(child, Priority2.Critical, null));
+                        AddRecursively(document, new PlannedQuote(child, QuoteDetail.Whole, null));
                     return;
                 }
 

@@ -103,7 +103,7 @@ public class OutlineSnippetBuilder
         }
     }
 
-    System.Collections.Generic.Dictionary<RootedSemanticOutlineNode, Priority2> _QuotingModes = new System.Collections.Generic.Dictionary<RootedSemanticOutlineNode, Priority2>();
+    System.Collections.Generic.Dictionary<RootedSemanticOutlineNode, QuoteDetail> _QuotingModes = new System.Collections.Generic.Dictionary<RootedSemanticOutlineNode, QuoteDetail>();
     private readonly WrappedSemanticOutline _Outline;
     private readonly CodeMergingStrategy _CodeMergingMode;
     bool _SuppressImports;
@@ -117,13 +117,13 @@ public class OutlineSnippetBuilder
     /// <summary>
     /// Keeps the highest detail ever requested for a node; lower requests never downgrade it.
     /// </summary>
-    public void SetQuoteDetail(RootedSemanticOutlineNode entity, Priority2 quotingMode)
+    public void SetQuoteDetail(RootedSemanticOutlineNode entity, QuoteDetail quotingMode)
     {
         if (!_QuotingModes.TryGetValue(entity, out var oldQuotingMode) || quotingMode > oldQuotingMode)
             _QuotingModes[entity] = quotingMode;
     }
 
-    Priority2 GetQuotingMode(RootedSemanticOutlineNode entity) => _QuotingModes.GetOrDefault(entity);
+    QuoteDetail GetQuotingMode(RootedSemanticOutlineNode entity) => _QuotingModes.GetOrDefault(entity);
 
     PlannedQuote[] GetChildren(RootedOutlineNodeCollection coll, LineCollector info)
     {
@@ -134,10 +134,10 @@ public class OutlineSnippetBuilder
             var flags = entity.Flags;
             var mode = GetQuotingMode(entity);
 
-            // Atomically exported nodes cannot be split into children, so High is raised to
-            // Critical.
-            if ((flags & SemanticOutlineNodeFlags.ExportedAtomically) != 0 && mode == Priority2.High)
-                mode = Priority2.Critical;
+            // Atomically exported nodes cannot be split into children, so Expanded is raised to
+            // Whole.
+            if ((flags & SemanticOutlineNodeFlags.ExportedAtomically) != 0 && mode == QuoteDetail.Expanded)
+                mode = QuoteDetail.Whole;
 
             // With imports suppressed, import statements are excluded.
             if (_SuppressImports && (flags & SemanticOutlineNodeFlags.IsImportStatement) != 0)
@@ -146,11 +146,11 @@ public class OutlineSnippetBuilder
             if (mode != 0)
             {
                 ColorScheme bodyMode;
-                if (mode == Priority2.Critical)
+                if (mode == QuoteDetail.Whole)
                     bodyMode = ColorScheme.HighContrast;
-                else if (mode == Priority2.Normal)
+                else if (mode == QuoteDetail.Condensed)
                     bodyMode = ColorScheme.Dark;
-                else if (mode == Priority2.High)
+                else if (mode == QuoteDetail.Expanded)
                     bodyMode = ColorScheme.Light;
                 else
                     continue;
@@ -170,9 +170,9 @@ public class OutlineSnippetBuilder
 
                 info.AddQuote(entity, q);
                 lastLineIncluded = entity.EntireRange.ExclusiveEnd.Line;
-                // High emits the node's header, then its children recursively, then the closing
+                // Expanded emits the node's header, then its children recursively, then the closing
                 // part built with the Custom scheme; that order builds the nesting.
-                if (mode == Priority2.High)
+                if (mode == QuoteDetail.Expanded)
                 {
                     var children = GetChildren(entity.ChildNodes, info);
 

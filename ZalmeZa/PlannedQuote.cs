@@ -2,15 +2,15 @@ using ZalmeZa.Parsing.SemanticOutline;
 
 /// <summary>
 /// A node chosen for output with its detail level; Children is null unless the node was expanded at
-/// High detail.
+/// Expanded detail.
 /// </summary>
 public struct PlannedQuote
 {
     public readonly RootedSemanticOutlineNode Node;
-    public readonly Priority2 Detail;
+    public readonly QuoteDetail Detail;
     public readonly PlannedQuote[] Children;
 
-    public PlannedQuote(RootedSemanticOutlineNode node, Priority2 detail, PlannedQuote[] children)
+    public PlannedQuote(RootedSemanticOutlineNode node, QuoteDetail detail, PlannedQuote[] children)
     {
         Node = node;
         Detail = detail;

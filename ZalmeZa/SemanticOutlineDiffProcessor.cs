@@ -34,22 +34,22 @@ public class OutlineDocument
 static class ReferenceBuilder
 {
 	/// <summary>
-	/// Brief mode quotes the scope at High with its siblings at Normal unless the scope is exported
-	/// atomically; otherwise the scope alone is Critical. Every ancestor is quoted at High.
+	/// Brief mode quotes the scope at Expanded with its siblings at Condensed unless the scope is exported
+	/// atomically; otherwise the scope alone is Whole. Every ancestor is quoted at Expanded.
 	/// </summary>
 	static void AddScope(OutlineSnippetBuilder t, RootedSemanticOutlineNode scope, ReferencedNodeQuotingMode mode)
 	{
 		if (mode is ReferencedNodeQuotingMode.Brief && (scope.Flags & SemanticOutlineNodeFlags.ExportedAtomically) == 0)
 		{
-			t.SetQuoteDetail(scope, Priority2.High);
+			t.SetQuoteDetail(scope, QuoteDetail.Expanded);
 
 			foreach (var sibling in scope.ChildNodes.AllNodes)
 				if ((sibling.Flags & SemanticOutlineNodeFlags.NoAutoSibling) == 0)
-					t.SetQuoteDetail(sibling, Priority2.Normal);
+					t.SetQuoteDetail(sibling, QuoteDetail.Condensed);
 		}
 		else
 		{
-			t.SetQuoteDetail(scope, Priority2.Critical);
+			t.SetQuoteDetail(scope, QuoteDetail.Whole);
 		}
 
 		var distance = 0;
@@ -70,7 +70,7 @@ static class ReferenceBuilder
 				{
 					foreach (var sibling in p.ChildNodes.AllNodes)
 						if ((sibling.Flags & SemanticOutlineNodeFlags.NoAutoSibling) == 0 && sibling != scope)
-							t.SetQuoteDetail(sibling, Priority2.Normal);
+							t.SetQuoteDetail(sibling, QuoteDetail.Condensed);
 
 					if ((p.Flags & SemanticOutlineNodeFlags.PassThroughSiblingWise) != 0)
 					{
@@ -80,7 +80,7 @@ static class ReferenceBuilder
 				}
 			}
 
-			t.SetQuoteDetail(p, Priority2.High);
+			t.SetQuoteDetail(p, QuoteDetail.Expanded);
 			++distance;
 		}
 

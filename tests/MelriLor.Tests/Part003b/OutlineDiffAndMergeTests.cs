@@ -52,9 +52,9 @@ namespace MelriLor.Tests.Part003b
 			var ns = outline.TopLevelNodes.AllNodes.Single();
 			var type = ns.ChildNodes.AllNodes.Single();
 			var quoting = new OutlineSnippetBuilder(outline, null);
-			quoting.SetQuoteDetail(ns, Priority2.High);
-			quoting.SetQuoteDetail(type, Priority2.High);
-			quoting.SetQuoteDetail(type.ChildNodes.AllNodes.Last(), Priority2.Critical);
+			quoting.SetQuoteDetail(ns, QuoteDetail.Expanded);
+			quoting.SetQuoteDetail(type, QuoteDetail.Expanded);
+			quoting.SetQuoteDetail(type.ChildNodes.AllNodes.Last(), QuoteDetail.Whole);
 			var request = new MergeRequest(Code.Split('\n'), "C.cs", new DocumentPath("/src/C.cs"), true, 0, null);
 			var quoted = quoting.Merge(outline, request);
 			// Only B is quoted whole; its namespace and class are quoted around it.
