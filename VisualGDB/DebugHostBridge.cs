@@ -358,7 +358,7 @@ internal class DebugHostBridge : IPortableProjectCore
         {
             // Inserts the text at the end of the line rather than replacing it.
             var lineEnd = new SourceCoordinates(line, Buffer.GetLine(line).GetLength());
-            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(lineEnd, lineEnd), text, ToggleState3.Off) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(lineEnd, lineEnd), text, LineBreakHandling.MatchStartLine) });
         }
 
         public string[] GetLines()
@@ -387,12 +387,12 @@ internal class DebugHostBridge : IPortableProjectCore
                 // Clamped to 0 so an empty buffer still gets a valid position.
                 int lastLine = Math.Max(0, Buffer.GetLineCount() - 1);
                 var position = new SourceCoordinates(lastLine, Buffer.GetLine(lastLine).GetLength());
-                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), Environment.NewLine + text, ToggleState3.Off) });
+                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), Environment.NewLine + text, LineBreakHandling.MatchStartLine) });
             }
             else
             {
                 var position = new SourceCoordinates(line, 0);
-                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), text + Environment.NewLine, ToggleState3.Off) });
+                Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(position, position), text + Environment.NewLine, LineBreakHandling.MatchStartLine) });
             }
         }
 
@@ -406,13 +406,13 @@ internal class DebugHostBridge : IPortableProjectCore
             var start = new SourceCoordinates(firstLine, 0);
             int lastLine = firstLine + count - 1;
             var end = new SourceCoordinates(lastLine, Buffer.GetLine(lastLine).GetLength());
-            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(start, end), string.Join(Environment.NewLine, lines), ToggleState3.Off) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(start, end), string.Join(Environment.NewLine, lines), LineBreakHandling.MatchStartLine) });
         }
 
         public void ReplaceLine(int line, string text)
         {
             var range = new SourceRange(new SourceCoordinates(line, 0), new SourceCoordinates(line, Buffer.GetLine(line).GetLength()));
-            Buffer.ApplyEdits(null, new[] { new TextEdit(range, text, ToggleState3.Off) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(range, text, LineBreakHandling.MatchStartLine) });
         }
 
         public void Save()

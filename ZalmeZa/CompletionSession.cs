@@ -46,7 +46,7 @@ public class CompletionSession
 	private void AppendText(ChangeNotifier notifier, string symbol)
 	{
 		// A position of int.MaxValue on every coordinate puts the edit at the end of the buffer.
-		document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), symbol, ToggleState3.On) });
+		document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), symbol, LineBreakHandling.KeepTextBreaks) });
 		UpdateView();
 		IsActive = true;
 	}
@@ -64,10 +64,10 @@ public class CompletionSession
 			// In append mode a line break separates the earlier content from what follows;
 			// otherwise the buffer is cleared.
 			if (!string.IsNullOrEmpty(symbol) || notifier != null)
-				document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), "\n", ToggleState3.On) });
+				document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), "\n", LineBreakHandling.KeepTextBreaks) });
 		}
 		else
-			document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll("", ToggleState3.On) });
+			document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll("", LineBreakHandling.KeepTextBreaks) });
 		IsActive = false;
 		if (notifier != null)
 		{
@@ -82,9 +82,9 @@ public class CompletionSession
 			if (!string.IsNullOrEmpty(symbol))
 			{
 				if (appendMode)
-					document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), symbol, ToggleState3.On) });
+					document.ResolveRange(null, new TextEdit[] { new TextEdit(SourceRange.MakeSingleLine(int.MaxValue, int.MaxValue, int.MaxValue), symbol, LineBreakHandling.KeepTextBreaks) });
 				else
-					document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll(symbol, ToggleState3.On) });
+					document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll(symbol, LineBreakHandling.KeepTextBreaks) });
 				IsActive = true;
 			}
 			// With a fixed symbol the caret returns to the start of the buffer.
@@ -95,7 +95,7 @@ public class CompletionSession
 
 	public void InsertText(string text = "")
 	{
-		document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll(text, ToggleState3.On) });
+		document.ResolveRange(null, new TextEdit[] { TextEdit.ReplaceAll(text, LineBreakHandling.KeepTextBreaks) });
 	}
 
 	class SourceSubscription : IDisposable

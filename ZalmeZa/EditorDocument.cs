@@ -80,7 +80,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     internal EditorDocument CloneDocument()
     {
         var snapshot = new DocumentSnapshot(null);
-        ((IRangeResolver)snapshot.Document).ResolveRange(new PlaceholderEdit(), new[] { TextEdit.ReplaceAll(EditorTextExtensions.GetTextInRange(Document, SourceRange.EntireDocument), ToggleState3.On) });
+        ((IRangeResolver)snapshot.Document).ResolveRange(new PlaceholderEdit(), new[] { TextEdit.ReplaceAll(EditorTextExtensions.GetTextInRange(Document, SourceRange.EntireDocument), LineBreakHandling.KeepTextBreaks) });
         foreach (var line in snapshot._Lines)
             line.Detach(null);
         snapshot._Lines.Clear();
@@ -686,11 +686,11 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                     break;
                 case Severity.Hint:
                     if (!textLine.EndsWithCr)
-                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\r\n", ToggleState3.On));
+                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\r\n", LineBreakHandling.KeepTextBreaks));
                     break;
                 case Severity.Info:
                     if (textLine.EndsWithCr)
-                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\n", ToggleState3.On));
+                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\n", LineBreakHandling.KeepTextBreaks));
                     break;
             }
         }

@@ -246,7 +246,7 @@ public abstract class EditorViewBase : TextViewBase, IEditorView2, ISession4, IS
 		// onwards is replaced.
 		var end = new SourceCoordinates(lineCount - 1, _Document.GetFrame(lineCount - 1).Length);
 		var range = new SourceRange(new SourceCoordinates(firstLine, 0), end);
-		_Document.ResolveRange(null, new[] { new TextEdit(range, newText, ToggleState3.Off) });
+		_Document.ResolveRange(null, new[] { new TextEdit(range, newText, LineBreakHandling.MatchStartLine) });
 		var flags = AccessRights.ContentChanged;
 		// The ScrolledToEnd flag asks listeners to keep the newest output in view while following
 		// is on.

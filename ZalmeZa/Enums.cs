@@ -380,10 +380,14 @@ public enum LogLevel2 : int
     Error = 6,
 }
 
-public enum ToggleState3 : int
+/// <summary>
+/// How TextDocument sets the line-break flags of the lines a TextEdit inserts: all like the edit's
+/// start line, or each as in the edit's text.
+/// </summary>
+public enum LineBreakHandling : int
 {
-    Off = 0,
-    On = 1,
+    MatchStartLine = 0,
+    KeepTextBreaks = 1,
 }
 
 public enum ThemeKind : int

@@ -318,7 +318,7 @@ public partial class TextDiffer {
             // losing its final newline yields no edit here.
             if (originalNewline == modifiedNewline) return false;
             if (string.IsNullOrEmpty(originalNewline) || string.IsNullOrEmpty(modifiedNewline)) return false;
-            change = new TextEdit(new SourceRange(new SourceCoordinates(OriginalLine, originalText.Length), new SourceCoordinates(OriginalLine + 1, 0)), modifiedNewline, ToggleState3.On);
+            change = new TextEdit(new SourceRange(new SourceCoordinates(OriginalLine, originalText.Length), new SourceCoordinates(OriginalLine + 1, 0)), modifiedNewline, LineBreakHandling.KeepTextBreaks);
             return true;
         }
 
@@ -378,7 +378,7 @@ public partial class TextDiffer {
             /// Replaces the original range on the original line with the modified text; a
             /// zero-length modified side deletes.
             /// </summary>
-            public TextEdit ToChange(bool ignoreLineEndings) { return new TextEdit(SelectionStart, Hunk.LengthB == 0 ? "" : Line.modifiedText.Substring(Hunk.StartB, Hunk.LengthB), ignoreLineEndings ? ToggleState3.Off : ToggleState3.On); }
+            public TextEdit ToChange(bool ignoreLineEndings) { return new TextEdit(SelectionStart, Hunk.LengthB == 0 ? "" : Line.modifiedText.Substring(Hunk.StartB, Hunk.LengthB), ignoreLineEndings ? LineBreakHandling.MatchStartLine : LineBreakHandling.KeepTextBreaks); }
 
             public SourceRange SelectionStart {
                 get {
@@ -397,7 +397,7 @@ public partial class TextDiffer {
             /// <summary>
             /// Reverse of ToChange: puts the original text back over the modified range.
             /// </summary>
-            public TextEdit Snapshot() { return new TextEdit(SelectionEnd, Hunk.LengthA == 0 ? "" : Line.originalText.Substring(Hunk.StartA, Hunk.LengthA), ToggleState3.On); }
+            public TextEdit Snapshot() { return new TextEdit(SelectionEnd, Hunk.LengthA == 0 ? "" : Line.originalText.Substring(Hunk.StartA, Hunk.LengthA), LineBreakHandling.KeepTextBreaks); }
 
             public bool TryGetWhitespacePair(out LinePrefixPair pair) {
                 // The pair holds only when everything up to the end of the edit is whitespace on

@@ -156,12 +156,12 @@ public class TextDocument: IDebugSession, IRangeResolver
     else
     {
         mm = TextLine2.Split(edit.Text).Select(line => new TranslatedEdit.TranslatedLine(line.Text, line.EndsWithCr)).ToArray();
-        // In Off mode every new line takes the start line's break flag; in On mode only the last
+        // With MatchStartLine every new line takes the start line's break flag; with KeepTextBreaks only the last
         // line takes the end line's flag.
-        if (edit.Mode == ToggleState3.Off)
+        if (edit.Mode == LineBreakHandling.MatchStartLine)
         for (int i = 0; i < mm.Length; i++)
             mm[i].HasLineBreak = sf;
-        else if (edit.Mode == ToggleState3.On)
+        else if (edit.Mode == LineBreakHandling.KeepTextBreaks)
             mm[mm.Length - 1].HasLineBreak = ef;
     }
     // The prefix is the start line up to the start offset and the suffix is the rest of the end
@@ -193,7 +193,7 @@ public class TextDocument: IDebugSession, IRangeResolver
     {
     get { lock (lines) return (string)TextLine2.Join(lines); }
     // Setting the text replaces the whole document as a single edit.
-    set { ResolveRange(null, new TextEdit[]{TextEdit.ReplaceAll(value ?? "", ToggleState3.On)}); }
+    set { ResolveRange(null, new TextEdit[]{TextEdit.ReplaceAll(value ?? "", LineBreakHandling.KeepTextBreaks)}); }
     }
     public int ThreadId
     {

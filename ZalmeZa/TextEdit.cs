@@ -6,8 +6,8 @@ public class TextEdit
 {
     public ZalmeZa.Editor.Coordinates.SourceRange Range;
     public string Text;
-    public readonly ToggleState3 Mode;
-    public TextEdit(ZalmeZa.Editor.Coordinates.SourceRange range, string text, ToggleState3 mode = ToggleState3.Off)
+    public readonly LineBreakHandling Mode;
+    public TextEdit(ZalmeZa.Editor.Coordinates.SourceRange range, string text, LineBreakHandling mode = LineBreakHandling.MatchStartLine)
     {
     // An invalid range is rejected at construction, not when the edit is applied.
     if (!range.IsValid)
@@ -30,7 +30,7 @@ public class TextEdit
     {
     return string.Format("({0}) = '{1}'", Range, Escape(Text));
     }
-    public static TextEdit ReplaceAll(string text, ToggleState3 mode)
+    public static TextEdit ReplaceAll(string text, LineBreakHandling mode)
     {
     return new TextEdit(ZalmeZa.Editor.Coordinates.SourceRange.EntireDocument, text, mode);
     }
@@ -41,6 +41,6 @@ public class TextEdit
     public TextEdit ChangeText(string newText)
     {
     var end = CoordinateCalculator.GetEndPosition(Range.InclusiveStart, Text);
-    return new TextEdit(new ZalmeZa.Editor.Coordinates.SourceRange(Range.InclusiveStart, end), newText, ToggleState3.On);
+    return new TextEdit(new ZalmeZa.Editor.Coordinates.SourceRange(Range.InclusiveStart, end), newText, LineBreakHandling.KeepTextBreaks);
     }
 }

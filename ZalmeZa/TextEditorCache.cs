@@ -209,7 +209,7 @@ public class TextEditorCache
 			if (_disposed)
 				throw new ObjectDisposedException(DocumentPath.ToString() + " has been closed");
 			int oldVersion = _version;
-			_editor.ApplyEdit(new TextEdit(range, string.Join("\n", lines), ToggleState3.Off));
+			_editor.ApplyEdit(new TextEdit(range, string.Join("\n", lines), LineBreakHandling.MatchStartLine));
 			// ApplyEdit must raise RangeChanged synchronously; otherwise the edit list would miss
 			// this change and later remapping would be wrong.
 			if (_version <= oldVersion)
@@ -247,7 +247,7 @@ public class TextEditorCache
 			string text = string.Join("\n", lines) + "\n";
 			int oldVersion = _version;
 			SourceRange range = SourceRange.Make(lineCount - 1, lastLineLength, lineCount - 1, lastLineLength);
-			_editor.ApplyEdit(new TextEdit(range, text, ToggleState3.Off));
+			_editor.ApplyEdit(new TextEdit(range, text, LineBreakHandling.MatchStartLine));
 			if (_version <= oldVersion)
 				throw new Exception("The underlying document does not report change events properly. Automatic editing is not possible.");
 		}

@@ -31,7 +31,7 @@ public struct TextReplacement
     {
         return new TextEdit(
             SourceRange.MakeSingleLine(coords.Line, coords.CharOffset - Original.Length, coords.CharOffset),
-            Replacement, ToggleState3.Off);
+            Replacement, LineBreakHandling.MatchStartLine);
     }
 
     public override string ToString()

@@ -59,7 +59,7 @@ public class Tracepoint : ISourceIndex
             return new TextEdit[0];
         if (ConditionSegment == null)
             throw new InvalidOperationException("Cannot find condition expression to edit");
-        return new[] { new TextEdit(ConditionSegment.Range, newCondition, ToggleState3.Off) };
+        return new[] { new TextEdit(ConditionSegment.Range, newCondition, LineBreakHandling.MatchStartLine) };
     }
 
     //Ignore spaces and tabs
@@ -142,7 +142,7 @@ public class Tracepoint : ISourceIndex
         TextEdit[] edits;
         if (FormatSegment == null)
         {
-            edits = new[] { new TextEdit(SourceRange.MakeEmpty(insertionPoint), ", \"" + sb.ToString() + "\"" + appendedArguments, ToggleState3.Off) };
+            edits = new[] { new TextEdit(SourceRange.MakeEmpty(insertionPoint), ", \"" + sb.ToString() + "\"" + appendedArguments, LineBreakHandling.MatchStartLine) };
         }
         else
         {
@@ -150,8 +150,8 @@ public class Tracepoint : ISourceIndex
             SourceCoordinates closingBracket = CloseBracketSegment.Range.InclusiveStart;
             edits = new[]
             {
-                new TextEdit(SourceRange.MakeEmpty(insertionPoint), sb.ToString(), ToggleState3.Off),
-                new TextEdit(SourceRange.MakeEmpty(closingBracket), appendedArguments, ToggleState3.Off)
+                new TextEdit(SourceRange.MakeEmpty(insertionPoint), sb.ToString(), LineBreakHandling.MatchStartLine),
+                new TextEdit(SourceRange.MakeEmpty(closingBracket), appendedArguments, LineBreakHandling.MatchStartLine)
             };
         }
 
@@ -184,7 +184,7 @@ public class Tracepoint : ISourceIndex
                 sb.Append(specs[i].Text);
         }
         string str = "\"" + sb.ToString() + "\"";
-        var output = new List<TextEdit>() { new TextEdit(FormatSegment.Range, str, ToggleState3.Off) };
+        var output = new List<TextEdit>() { new TextEdit(FormatSegment.Range, str, LineBreakHandling.MatchStartLine) };
 
         // Each argument edit is made against the original ranges. Callers must apply them as one
         // batch rather than re-parsing between edits.
@@ -197,16 +197,16 @@ public class Tracepoint : ISourceIndex
             if (d.Value != null)
             {
                 var comma = d.Value;
-                output.Add(new TextEdit(new SourceRange(comma.Range.InclusiveStart, d.Range.ExclusiveEnd), "", ToggleState3.Off));
+                output.Add(new TextEdit(new SourceRange(comma.Range.InclusiveStart, d.Range.ExclusiveEnd), "", LineBreakHandling.MatchStartLine));
             }
             else if (arg + 1 < this.Arguments.Length && this.Arguments[arg + 1].Value != null)
             {
                 var nextComma = this.Arguments[arg + 1].Value;
-                output.Add(new TextEdit(new SourceRange(d.Range.InclusiveStart, nextComma.Range.ExclusiveEnd), "", ToggleState3.Off));
+                output.Add(new TextEdit(new SourceRange(d.Range.InclusiveStart, nextComma.Range.ExclusiveEnd), "", LineBreakHandling.MatchStartLine));
             }
             else
             {
-                output.Add(new TextEdit(d.Range, "", ToggleState3.Off));
+                output.Add(new TextEdit(d.Range, "", LineBreakHandling.MatchStartLine));
             }
         }
 
@@ -440,7 +440,7 @@ public class Tracepoint : ISourceIndex
         int endLine = WholeTracepoint[WholeTracepoint.Length - 1].Range.ExclusiveEnd.Line;
         // An end of (endLine + 1, 0) also removes the final line break.
         var oldRange = new SourceRange(new SourceCoordinates(beginLine, 0), new SourceCoordinates(endLine + 1, 0));
-        return new[] { new TextEdit(oldRange, "", ToggleState3.Off) };
+        return new[] { new TextEdit(oldRange, "", LineBreakHandling.MatchStartLine) };
     }
 
     /// <summary>
@@ -459,17 +459,17 @@ public class Tracepoint : ISourceIndex
 
             // Replaces everything from the keyword through the name and its comma up to the
             // condition, so keyword, bracket, name and separator are rewritten together.
-            var newTok = new TextEdit(new SourceRange(KeywordSegment.Range.InclusiveStart, ConditionSegment.Range.InclusiveStart), TracepointNames.QuotedPrefix + "(", ToggleState3.Off);
+            var newTok = new TextEdit(new SourceRange(KeywordSegment.Range.InclusiveStart, ConditionSegment.Range.InclusiveStart), TracepointNames.QuotedPrefix + "(", LineBreakHandling.MatchStartLine);
             return new[] { newTok };
         }
         else
         {
             string str = "\"" + newName + "\"";
             if (NameSegment != null)
-                return new[] { new TextEdit(NameSegment.Range, str, ToggleState3.Off) };
+                return new[] { new TextEdit(NameSegment.Range, str, LineBreakHandling.MatchStartLine) };
             if (ConditionSegment == null)
                 throw new InvalidOperationException("Cannot find condition range to insert name before.");
-            var t2 = new TextEdit(new SourceRange(KeywordSegment.Range.InclusiveStart, ConditionSegment.Range.InclusiveStart), TracepointNames.BarePrefix + "(" + str + ", ", ToggleState3.Off);
+            var t2 = new TextEdit(new SourceRange(KeywordSegment.Range.InclusiveStart, ConditionSegment.Range.InclusiveStart), TracepointNames.BarePrefix + "(" + str + ", ", LineBreakHandling.MatchStartLine);
             return new[] { t2 };
         }
     }

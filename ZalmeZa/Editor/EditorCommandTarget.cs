@@ -113,7 +113,7 @@ namespace ZalmeZa.Editor
 				using (indentation.Value != null ? _Document?.Attach(null, null, false) : null)
 				{
 					if (_Selection.Selection.IsValid)
-						DoApplyEdit(new TextEdit(_Selection.Selection, text, ToggleState3.Off), reason);
+						DoApplyEdit(new TextEdit(_Selection.Selection, text, LineBreakHandling.MatchStartLine), reason);
 					else
 					{
 						// Overwrite mode replaces one character only while the caret is before the
@@ -125,14 +125,14 @@ namespace ZalmeZa.Editor
 							int cur = _Selection.Caret.CharOffset;
 							if (cur < line?.Length)
 							{
-								DoApplyEdit(new TextEdit(_Selection.Caret.ToRange(1), text, ToggleState3.Off), reason);
+								DoApplyEdit(new TextEdit(_Selection.Caret.ToRange(1), text, LineBreakHandling.MatchStartLine), reason);
 								// This return leaves before the indentation callback; that is
 								// harmless only because overwrite mode applies when no callback
 								// was set up.
 								return;
 							}
 						}
-						DoApplyEdit(new TextEdit(SourceRange.MakeEmpty(_Selection.Caret), text, ToggleState3.Off), reason);
+						DoApplyEdit(new TextEdit(SourceRange.MakeEmpty(_Selection.Caret), text, LineBreakHandling.MatchStartLine), reason);
 					}
 
 					var getAdditionalIndentStyle = indentation.Value;
@@ -152,7 +152,7 @@ namespace ZalmeZa.Editor
 
 				if (_Selection.Selection.IsValid)
 				{
-					DoApplyEdit(new TextEdit(_Selection.Selection, "", ToggleState3.Off));
+					DoApplyEdit(new TextEdit(_Selection.Selection, "", LineBreakHandling.MatchStartLine));
 					return;
 				}
 				var tp = _Selection.Caret;
@@ -161,9 +161,9 @@ namespace ZalmeZa.Editor
 					// At column 0, backspace joins with the previous line by deleting from its end
 					// (int.MaxValue is the end-of-line offset) up to the caret.
 					if (tp.CharOffset > 0)
-						DoApplyEdit(new TextEdit(tp.ToRange(-1), "", ToggleState3.Off));
+						DoApplyEdit(new TextEdit(tp.ToRange(-1), "", LineBreakHandling.MatchStartLine));
 					else if (tp.Line > 0)
-						DoApplyEdit(new TextEdit(new SourceRange(new SourceCoordinates(tp.Line - 1, int.MaxValue), tp), "", ToggleState3.Off));
+						DoApplyEdit(new TextEdit(new SourceRange(new SourceCoordinates(tp.Line - 1, int.MaxValue), tp), "", LineBreakHandling.MatchStartLine));
 				}
 				else
 				{
@@ -174,9 +174,9 @@ namespace ZalmeZa.Editor
 					// Delete at the visible end of the line removes the break only when a next
 					// line exists; on the last line it does nothing.
 					if (tp.CharOffset < len.Value)
-						DoApplyEdit(new TextEdit(tp.ToRange(1), "", ToggleState3.Off));
+						DoApplyEdit(new TextEdit(tp.ToRange(1), "", LineBreakHandling.MatchStartLine));
 					else if (_Document.GetFrame(tp.Line + 1).HasText)
-						DoApplyEdit(new TextEdit(new SourceRange(tp, new SourceCoordinates(tp.Line + 1, 0)), "", ToggleState3.Off));
+						DoApplyEdit(new TextEdit(new SourceRange(tp, new SourceCoordinates(tp.Line + 1, 0)), "", LineBreakHandling.MatchStartLine));
 				}
 			}
 
@@ -206,7 +206,7 @@ namespace ZalmeZa.Editor
 				// Copying is always allowed, but a cut removes text only when editing is
 				// permitted.
 				if(cut && !IsReadOnly && _Selection.HasSelection())
-					DoApplyEdit(new TextEdit(rg, "", ToggleState3.Off));
+					DoApplyEdit(new TextEdit(rg, "", LineBreakHandling.MatchStartLine));
 			}
 
 			public void PasteFromClipboard(ICommandExecutor ctx)
@@ -219,12 +219,12 @@ namespace ZalmeZa.Editor
 
 				if (_Selection.Selection.IsValid)
 				{
-					// Pasted text is marked with ToggleState3.On, while typed text and deletions
-					// use Off.
-					DoApplyEdit(new TextEdit(_Selection.Selection, text, ToggleState3.On));
+					// Pasted text is marked with LineBreakHandling.KeepTextBreaks, while typed text and deletions
+					// use MatchStartLine.
+					DoApplyEdit(new TextEdit(_Selection.Selection, text, LineBreakHandling.KeepTextBreaks));
 				}
 				else
-					DoApplyEdit(new TextEdit(SourceRange.MakeEmpty(_Selection.Caret), text, ToggleState3.On));
+					DoApplyEdit(new TextEdit(SourceRange.MakeEmpty(_Selection.Caret), text, LineBreakHandling.KeepTextBreaks));
 			}
 
 			/// <summary>
@@ -248,7 +248,7 @@ namespace ZalmeZa.Editor
 					string newLine = _Document.GetFrame(prevLine).EndsWithCr ? "\r\n" : "\n";
 					text = newLine + text;
 				}
-				var newTextRange = DoApplyEdit(new TextEdit(rg.ExclusiveEnd.ToEmptyRange(), text, ToggleState3.On));
+				var newTextRange = DoApplyEdit(new TextEdit(rg.ExclusiveEnd.ToEmptyRange(), text, LineBreakHandling.KeepTextBreaks));
 				if (hadSelection)
 				{
 					if (newTextRange.Valid)
@@ -301,7 +301,7 @@ namespace ZalmeZa.Editor
 				}
 				if (newIndent == origIndent)
 					return null;
-				return new TextEdit(SourceRange.MakeSingleLine(line, 0, origIndent.Length), newIndent, ToggleState3.Off);
+				return new TextEdit(SourceRange.MakeSingleLine(line, 0, origIndent.Length), newIndent, LineBreakHandling.MatchStartLine);
 			}
 
 			public void HandleTab(ICommandExecutor ctx, bool backwards)

@@ -230,7 +230,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     }
                 }
 
-                public TextEdit ToEditRequest() => new TextEdit(Range, NewText, ToggleState3.Off);
+                public TextEdit ToEditRequest() => new TextEdit(Range, NewText, LineBreakHandling.MatchStartLine);
 
                 public override string ToString() => $"({Range}): '{TextEdit.Escape(OldText)}' => '{TextEdit.Escape(NewText)}'";
 
@@ -261,7 +261,7 @@ namespace ZalmeZa.Editor.Auxiliary
                 /// start. For example, inserting "ab" at column 3 is undone by replacing columns 3
                 /// through 5 with the old text.
                 /// </summary>
-                public TextEdit MakeReverseEdit() => new TextEdit(new SourceRange(Range.InclusiveStart, EndCoordinates), OldText, ToggleState3.Off);
+                public TextEdit MakeReverseEdit() => new TextEdit(new SourceRange(Range.InclusiveStart, EndCoordinates), OldText, LineBreakHandling.MatchStartLine);
             }
         }
 

@@ -156,7 +156,7 @@ namespace ZalmeZa.Editor.Interfaces
 					replacements.Add(new TextEdit(SourceRange.MakeSingleLine(line,
 						i + 1, i + 1 + numberOfTabsToConvert),
 						new string(' ', previousIndentEndInSpaces + (numberOfTabsToConvert - 1) * Indentation.IndentSize),
-						ToggleState3.Off));
+						LineBreakHandling.MatchStartLine));
 
 					groupStart = null;
 				}
@@ -172,7 +172,7 @@ namespace ZalmeZa.Editor.Interfaces
 				replacements.Add(new TextEdit(
 					SourceRange.MakeSingleLine(line, 0, spacesStart),
 					new string(' ', expandedLength + (spacesStart - 1) * Indentation.IndentSize),
-					ToggleState3.Off));
+					LineBreakHandling.MatchStartLine));
 
 			}
 		}
@@ -202,7 +202,7 @@ namespace ZalmeZa.Editor.Interfaces
 			if (length >= Indentation.IndentSize)
 			{
 				int tabs = length / Indentation.IndentSize;
-				replacements.Add(new TextEdit(SourceRange.MakeSingleLine(line, 0, tabs * Indentation.IndentSize), new string('\t', tabs), ToggleState3.Off));
+				replacements.Add(new TextEdit(SourceRange.MakeSingleLine(line, 0, tabs * Indentation.IndentSize), new string('\t', tabs), LineBreakHandling.MatchStartLine));
 			}
 		}
 	}
