@@ -11,21 +11,21 @@ using System.Linq;
 /// </summary>
 public static class PatchFileMatcher
 {
-    public static List<PatchDocument> MatchPatchesToFiles(Snippet[] files, ISemanticPatcher manager, Snippet[] patches)
+    public static List<PatchDocument> MatchPatchesToFiles(Snippet[] patches, ISemanticPatcher manager, Snippet[] files)
     {
         Dictionary<string, PatchEntry> found = new Dictionary<string, PatchEntry>();
-        foreach (var file in files)
+        foreach (var patch in patches)
         {
             try
             {
-                if (file.MetadataJson != null)
+                if (patch.MetadataJson != null)
                 {
-                    var d = JsonReader.Parse(file.MetadataJson) as JSONObject.Dictionary;
+                    var d = JsonReader.Parse(patch.MetadataJson) as JSONObject.Dictionary;
                     if (d != null)
                     {
                         var id = d.TryGetString("id");
                         if (id != null)
-                            found[id] = new PatchEntry { Id = id, TargetName = file.Name, Summary = d.TryGetString("summary"), Kind = d.TryGetString("type"), SourceFile = file };
+                            found[id] = new PatchEntry { Id = id, TargetName = patch.Name, Summary = d.TryGetString("summary"), Kind = d.TryGetString("type"), SourceFile = patch };
                     }
                 }
             }
@@ -35,15 +35,15 @@ public static class PatchFileMatcher
         }
 
         // Disabled targets are left out, and targets with the same name keep the last one.
-        var presentFiles = patches.Where(f => f.Source?.IsCached ?? true).ToOverridingDictionary(f => f.Name ?? "???");
+        var presentFiles = files.Where(f => f.Source?.IsCached ?? true).ToOverridingDictionary(f => f.Name ?? "???");
         var diffs = new List<PatchDocument>();
         foreach (var f in found.Values)
         {
             var f1 = f;
-            var patch = presentFiles.GetOrDefault(f1.TargetName ?? "");
+            var target = presentFiles.GetOrDefault(f1.TargetName ?? "");
             // An unknown target name falls back to the default entry, whose null Lines marks it
             // unmatched and reports it on the patch file.
-            if (patch.Lines == null)
+            if (target.Lines == null)
             {
                 manager.Replace(f1.SourceFile, "Could not match '" + f1.TargetName + "' to any existing files");
                 continue;
@@ -52,12 +52,12 @@ public static class PatchFileMatcher
             diffs.Add(new PatchDocument
             {
                 DiffLines = f1.SourceFile.Lines,
-                OriginalLines = patch.Lines,
-                Lines = patch.Source.Tags,
-                LineNumbers = patch.Offsets,
+                OriginalLines = target.Lines,
+                Lines = target.Source.Tags,
+                LineNumbers = target.Offsets,
                 EditKind = f1.Kind,
                 EditId = f1.Id,
-                FilePath = patch.Source.SourcePath
+                FilePath = target.Source.SourcePath
             });
         }
 
