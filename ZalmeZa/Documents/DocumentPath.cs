@@ -51,18 +51,18 @@ namespace ZalmeZa.Documents
 			return false;
 		}
 
-		static bool AreEqual(DocumentPath a1, DocumentPath a2)
+		static bool AreEqual(DocumentPath left, DocumentPath right)
 		{
-			if (a2.TargetID != a1.TargetID)
+			if (right.TargetID != left.TargetID)
 				return false;
 			// Two null-or-empty paths are equal only when both are null or both are empty.
-			if (String.IsNullOrEmpty(a2.FullPath) && String.IsNullOrEmpty(a1.FullPath))
-				return a2.FullPath == a1.FullPath;
-			if (a2.IsCaseSensitive != a1.IsCaseSensitive)
+			if (String.IsNullOrEmpty(right.FullPath) && String.IsNullOrEmpty(left.FullPath))
+				return right.FullPath == left.FullPath;
+			if (right.IsCaseSensitive != left.IsCaseSensitive)
 				return false;
 
-			string f1 = a1.FullPath ?? "";
-			string f2 = a2.FullPath ?? "";
+			string f1 = left.FullPath ?? "";
+			string f2 = right.FullPath ?? "";
 
 			if (f1.Length != f2.Length)
 				return false;
@@ -74,7 +74,7 @@ namespace ZalmeZa.Documents
 
 				// Case folding uses the left side's flag, which equals the right side's after the
 				// check above.
-				if (!a1.IsCaseSensitive)
+				if (!left.IsCaseSensitive)
 				{
 					c1 = Char.ToLower(c1);
 					c2 = Char.ToLower(c2);
@@ -119,14 +119,14 @@ namespace ZalmeZa.Documents
 			return new DocumentPath(FullPath.Substring(0, index), TargetID);
 		}
 
-		public static bool operator ==(DocumentPath a1, DocumentPath a2)
+		public static bool operator ==(DocumentPath left, DocumentPath right)
 		{
-			return AreEqual(a1, a2);
+			return AreEqual(left, right);
 		}
 
-		public static bool operator !=(DocumentPath a1, DocumentPath a2)
+		public static bool operator !=(DocumentPath left, DocumentPath right)
 		{
-			return !AreEqual(a1, a2);
+			return !AreEqual(left, right);
 		}
 
 		public bool IsValid
