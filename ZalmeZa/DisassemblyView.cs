@@ -662,14 +662,14 @@ public class DisassemblyView : IOutlineCursor, ICoordinateConverter
             return true;
         }
 
-        public static bool operator !=(InstructionInfo a1, InstructionInfo a2)
+        public static bool operator !=(InstructionInfo left, InstructionInfo right)
         {
-            return !(a1 == a2);
+            return !(left == right);
         }
 
-        public static bool operator ==(InstructionInfo a1, InstructionInfo a2)
+        public static bool operator ==(InstructionInfo left, InstructionInfo right)
         {
-            return a1.Equals(a2);
+            return left.Equals(right);
         }
 
         [Flag]

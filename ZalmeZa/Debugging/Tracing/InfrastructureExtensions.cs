@@ -123,14 +123,14 @@ namespace ZalmeZa.Debugging.Tracing
 			/// <summary>
 			/// Equality uses the default value-type Equals over all five fields.
 			/// </summary>
-			public static bool operator ==(KeyData a1, KeyData a2)
+			public static bool operator ==(KeyData left, KeyData right)
 			{
-				return a1.Equals(a2);
+				return left.Equals(right);
 			}
 
-			public static bool operator !=(KeyData a1, KeyData a2)
+			public static bool operator !=(KeyData left, KeyData right)
 			{
-				return !a1.Equals(a2);
+				return !left.Equals(right);
 			}
 		}
 
