@@ -9,9 +9,9 @@ public struct AnchorSource
 
 	public readonly SourceCoordinates? Anchor;
 
-	public AnchorSource(ICompletionHandler a2, SourceCoordinates? a3 = null)
+	public AnchorSource(ICompletionHandler source, SourceCoordinates? anchor = null)
 	{
-		Source = a2;
-		Anchor = a3;
+		Source = source;
+		Anchor = anchor;
 	}
 }
