@@ -256,7 +256,7 @@ public class NodeFilter<TBase> : NotifyPropertyChangedImpl, IFilterableTree<TBas
         if(filterable != null)
             return filterable.ApplyTextFilter(Text);
         if((node.Name ?? "").IndexOf(Text, System.StringComparison.OrdinalIgnoreCase) >= 0)
-            return new FilterOutcome(StatusCode.Ok, AccessFlags2.Write);
+            return new FilterOutcome(StatusCode.Ok, FilterOutcomeFlags.ExpandPath);
         else
             return FilterOutcome.FromResult(StatusCode.Warning);
     }

@@ -33,7 +33,7 @@ public class EnumFilteredNode<T1, T2> : TreeNodeBase<T1>, IFilterableNode, IFlat
         // Highlight is re-queried on every filter pass since the filter text may have changed.
         OnPropertyChanged("HighlightBlocks");
         if (Name != null && Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
-            return new FilterOutcome(StatusCode.Ok, AccessFlags2.Write);
+            return new FilterOutcome(StatusCode.Ok, FilterOutcomeFlags.ExpandPath);
         else
             return FilterOutcome.FromResult(StatusCode.Warning);
     }

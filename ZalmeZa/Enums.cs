@@ -261,13 +261,17 @@ public enum InsertMode : int
     After = 1,
 }
 
+/// <summary>
+/// What a filter's outcome asks of the filtered tree: leave children that are not yet created
+/// alone (when every filter asks it), expand the path to the node, or not expand the node itself.
+/// </summary>
 [Flags]
-public enum AccessFlags2 : int
+public enum FilterOutcomeFlags : int
 {
     None = 0,
-    Read = 1,
-    Write = 2,
-    Execute = 4,
+    SkipUncreatedChildren = 1,
+    ExpandPath = 2,
+    DoNotExpand = 4,
 }
 
 public enum CaretStyle : int

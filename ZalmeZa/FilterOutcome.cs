@@ -1,20 +1,20 @@
 using System;
 
 /// <summary>
-/// Result of applying one filter to one node, with access flags that steer expansion and child
+/// Result of applying one filter to one node, with flags that steer expansion and child
 /// loading.
 /// </summary>
 public struct FilterOutcome
 {
     public readonly StatusCode Result;
-    public AccessFlags2 Flags;
+    public FilterOutcomeFlags Flags;
 
-    public FilterOutcome(StatusCode result, AccessFlags2 flags = AccessFlags2.None)
+    public FilterOutcome(StatusCode result, FilterOutcomeFlags flags = FilterOutcomeFlags.None)
     {
         Result = result;
         Flags = flags;
     }
 
     public static FilterOutcome FromResult(StatusCode result)
-        => new FilterOutcome(result, AccessFlags2.None);
+        => new FilterOutcome(result, FilterOutcomeFlags.None);
 }

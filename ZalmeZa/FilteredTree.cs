@@ -145,26 +145,26 @@ public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, IFlatTreeNode
             inherited = clones;
         }
 
-        int readCount = 0;
-        int writeCount = 0;
-        bool executeFlag = false;
+        int skipChildrenCount = 0;
+        int expandPathCount = 0;
+        bool doNotExpand = false;
         for (int i = 0; i < filters.Length; i++)
         {
             var outcome = filters[i].ApplyFilterToNode(node);
             // A value inherited from an ancestor wins; otherwise the outcome is classified and may
             // set the inherited slot passed down to children.
             matches[i] = inherited[i] ?? ExpansionPropagation.ClassifyAction(ref inherited[i], outcome.Result);
-            if ((outcome.Flags & AccessFlags2.Read) != 0)
-                readCount++;
-            if ((outcome.Flags & AccessFlags2.Write) != 0)
-                writeCount++;
-            if ((outcome.Flags & AccessFlags2.Execute) != 0)
-                executeFlag = true;
+            if ((outcome.Flags & FilterOutcomeFlags.SkipUncreatedChildren) != 0)
+                skipChildrenCount++;
+            if ((outcome.Flags & FilterOutcomeFlags.ExpandPath) != 0)
+                expandPathCount++;
+            if ((outcome.Flags & FilterOutcomeFlags.DoNotExpand) != 0)
+                doNotExpand = true;
         }
 
-        // When every filter reports read access, children not yet created are not forced into
+        // When every filter asks to skip them, children not yet created are not forced into
         // existence.
-        if (readCount == filters.Length)
+        if (skipChildrenCount == filters.Length)
             lazyChildren = true;
 
         FilterFlags result = FilterFlags.None;
@@ -195,15 +195,15 @@ public class FilteredTree<T1>: FlatTreeModel<T1> where T1 : class, IFlatTreeNode
         {
             var persistent = node as IPersistentNode;
             if (persistent != null)
-                if (!executeFlag)
+                if (!doNotExpand)
                     hierarchy.Add3(persistent);
         }
 
         if (allMatched)
             result |= FilterFlags.Matched;
-        // A write flag from any filter asks the parent to expand even if this node itself is
+        // An ExpandPath flag from any filter asks the parent to expand even if this node itself is
         // hidden.
-        if (writeCount > 0)
+        if (expandPathCount > 0)
             result |= FilterFlags.ExpandPath;
 
         if (node == selectedNode)

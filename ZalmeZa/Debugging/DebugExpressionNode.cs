@@ -1074,7 +1074,7 @@ namespace ZalmeZa.Debugging
 				}
 
 				if (name == null)
-					return new FilterOutcome(StatusCode.Pending, AccessFlags2.Read);
+					return new FilterOutcome(StatusCode.Pending, FilterOutcomeFlags.SkipUncreatedChildren);
 
 				OnPropertyChanged(nameof(HighlightBlocks));
 				OnPropertyChanged(nameof(ValueBlocks));
@@ -1082,7 +1082,7 @@ namespace ZalmeZa.Debugging
 				if (term.Matches(name) || term.Matches(Value))
 				{
 					matched = true;
-					return new FilterOutcome(StatusCode.Ok, AccessFlags2.Read | AccessFlags2.Write);
+					return new FilterOutcome(StatusCode.Ok, FilterOutcomeFlags.SkipUncreatedChildren | FilterOutcomeFlags.ExpandPath);
 				}
 
 				// If no children are expected or they have already arrived, the search at this
