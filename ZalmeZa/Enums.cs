@@ -281,12 +281,16 @@ public enum CaretStyle : int
     Underscore = 2,
 }
 
+/// <summary>
+/// The flags of a TraceEventData: its text stands without the owner's name, and (in the file) a
+/// sequence number follows the event.
+/// </summary>
 [Flags]
-public enum SaveFlags2 : int
+public enum TraceEventDataFlags : int
 {
     None = 0,
-    Overwrite = 1,
-    Append = 2,
+    StandaloneText = 1,
+    HasSequence = 2,
 }
 
 public enum KeyAction : int

@@ -146,9 +146,9 @@ public static class TraceNavigator
                 return null;
 
             string ownerName = Tracepoint?.LogicalTracepoint?.Owner?.Name;
-            // With the Overwrite flag set, the text stands alone; otherwise it is prefixed with
+            // With the StandaloneText flag set, the text stands alone; otherwise it is prefixed with
             // the owner's last name segment.
-            if (ownerName != null && (EventInfo.Flags & SaveFlags2.Overwrite) == 0)
+            if (ownerName != null && (EventInfo.Flags & TraceEventDataFlags.StandaloneText) == 0)
                 text = TracepointSchema.SplitSegments(ownerName, false).LastOrDefault() + ": " + text;
 
             return text;

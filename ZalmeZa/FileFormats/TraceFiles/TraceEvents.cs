@@ -395,10 +395,10 @@ public struct TraceEventData
     public TraceEventIcon Icon;
     public string Text;
     public ulong Address;
-    public readonly SaveFlags2 Flags;
+    public readonly TraceEventDataFlags Flags;
     public int Sequence;
 
-    public TraceEventData(TraceEventIcon icon, string text, ulong address = 0, SaveFlags2 flags = SaveFlags2.None)
+    public TraceEventData(TraceEventIcon icon, string text, ulong address = 0, TraceEventDataFlags flags = TraceEventDataFlags.None)
     {
         this.Sequence = 0;
         Icon = icon;
@@ -410,16 +410,16 @@ public struct TraceEventData
     /// <summary>
     /// Address and Sequence do not count toward content.
     /// </summary>
-    public bool HasContent => !string.IsNullOrEmpty(Text) || Icon != default(TraceEventIcon) || Flags != default(SaveFlags2);
+    public bool HasContent => !string.IsNullOrEmpty(Text) || Icon != default(TraceEventIcon) || Flags != default(TraceEventDataFlags);
 
     public void Write(PrimitiveWriter w)
     {
-        // The Append bit on disk follows Sequence, not the stored Flags. It is set only when
+        // The HasSequence bit on disk follows Sequence, not the stored Flags. It is set only when
         // Sequence is positive, which tells Read whether a Sequence varint follows.
         var tagFlags = Flags;
         if(Sequence > 0)
-            tagFlags|=SaveFlags2.Append;
-        else tagFlags &= ~SaveFlags2.Append;
+            tagFlags|=TraceEventDataFlags.HasSequence;
+        else tagFlags &= ~TraceEventDataFlags.HasSequence;
 
         w.WriteVarint((int)Icon, false);
         w.WriteVarString(Text ?? string.Empty);
@@ -427,7 +427,7 @@ public struct TraceEventData
         // long.MaxValue round-trip through the same bits.
         w.WriteVarint((long)Address, false);
         w.WriteVarint((int)tagFlags, false);
-        if ((tagFlags & SaveFlags2.Append) != 0)
+        if ((tagFlags & TraceEventDataFlags.HasSequence) != 0)
             w.WriteVarint(Sequence, false);
     }
 
@@ -436,11 +436,11 @@ public struct TraceEventData
         var icon = (TraceEventIcon)(int)r.ReadVarint(false);
         var text = r.ReadVarString(null);
         ulong address = (ulong)r.ReadVarint(false);
-        var flags = (SaveFlags2)(int)r.ReadVarint(false);
-        // The Append bit read from the file stays in Flags, so HasContent is true for any event
+        var flags = (TraceEventDataFlags)(int)r.ReadVarint(false);
+        // The HasSequence bit read from the file stays in Flags, so HasContent is true for any event
         // that was written with a positive Sequence.
         TraceEventData ret = new TraceEventData(icon, text, address, flags);
-        if ((flags & SaveFlags2.Append) != 0)
+        if ((flags & TraceEventDataFlags.HasSequence) != 0)
             ret.Sequence = (int)r.ReadVarint(false);
         return ret;
     }
