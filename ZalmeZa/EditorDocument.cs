@@ -80,7 +80,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     internal EditorDocument CloneDocument()
     {
         var snapshot = new DocumentSnapshot(null);
-        ((IRangeResolver)snapshot.Document).ResolveRange(new PlaceholderEdit(), new[] { TextEdit.ReplaceAll(EditorTextExtensions.GetTextInRange(Document, SourceRange.EntireDocument), ToggleState3.On) });
+        snapshot.Document.ResolveRange(new PlaceholderEdit(), new[] { TextEdit.ReplaceAll(EditorTextExtensions.GetTextInRange(Document, SourceRange.EntireDocument), LineBreakHandling.KeepTextBreaks) });
         foreach (var line in snapshot._Lines)
             line.Detach(null);
         snapshot._Lines.Clear();
@@ -686,11 +686,11 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                     break;
                 case Severity.Hint:
                     if (!textLine.EndsWithCr)
-                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\r\n", ToggleState3.On));
+                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\r\n", LineBreakHandling.KeepTextBreaks));
                     break;
                 case Severity.Info:
                     if (textLine.EndsWithCr)
-                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\n", ToggleState3.On));
+                        edits.Add(new TextEdit(new SourceRange(new SourceCoordinates(i, textLine.Length), new SourceCoordinates(i + 1, 0)), "\n", LineBreakHandling.KeepTextBreaks));
                     break;
             }
         }
@@ -698,7 +698,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         {
             using (Document?.Attach(null, "Updating layout", true))
             {
-                ((IRangeResolver)Document).ResolveRange(null, edits.ToArray());
+                Document.ResolveRange(null, edits.ToArray());
             }
         }
         // The chosen mode is kept as a pending override so later setting changes do not undo it.
@@ -763,7 +763,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         }
     }
 
-    internal IDocumentSession3 CreateAnchorCore(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation)
+    internal ITextAnchor CreateAnchorCore(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation)
     {
         return DataExtensions.TryGet<EditorLine>(_Lines, coords.Line)?.AddTracker(coords.CharOffset, mode, annotation);
     }
@@ -771,7 +771,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
     /// <summary>
     /// Lockable annotations change segment boundaries, so they are refused here.
     /// </summary>
-    public IDocumentSession3 Select(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation = null)
+    public ITextAnchor Select(SourceCoordinates coords, SelectionMode mode, IAnchorAnnotation annotation = null)
     {
         if (annotation is ILockable)
             throw new InvalidOperationException("Line-altering anchors must be injected via IDocumentAugmentationSet");
@@ -794,7 +794,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         get => new TextRange(_Selection.SelectionStart.Visual, _Selection.SelectionEnd.Visual);
         set
         {
-            if (value.Equals((object)SelectionRange))
+            if (value.Equals(SelectionRange))
                 return;
             _Selection.SelectionStart.Visual = value.Start;
             _Selection.SelectionEnd.Visual = value.End;
@@ -1163,7 +1163,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             _Line = line;
         }
 
-        public override IDocumentSession3 Resolve(int offset, SelectionMode mode, IFixedAnchorAnnotation annotation)
+        public override ITextAnchor Resolve(int offset, SelectionMode mode, IFixedAnchorAnnotation annotation)
         {
             EditorLine.IAnchorMarker marker = _Line.CreateMarker(offset, mode, annotation);
             Markers.Add(marker);
@@ -1684,7 +1684,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             set => _Flags5 = value;
         }
 
-        public IDocumentSession3 AddTracker(int offset, SelectionMode mode, IAnchorAnnotation annotation)
+        public ITextAnchor AddTracker(int offset, SelectionMode mode, IAnchorAnnotation annotation)
         {
             var anchor = new LineAnchor(this, offset, annotation, mode);
             InsertTracker(anchor);
@@ -1727,7 +1727,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             Count2 = -1;
         }
 
-        public IEnumerable<IDocumentSession3> GetItems()
+        public IEnumerable<ITextAnchor> GetItems()
         {
             if (_Trackers != null && _Markers != null)
                 return MergeTrackers();
@@ -1742,7 +1742,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
         /// <summary>
         /// Merges trackers and markers in offset order. On equal offsets the marker comes first.
         /// </summary>
-        private IEnumerable<IDocumentSession3> MergeTrackers()
+        private IEnumerable<ITextAnchor> MergeTrackers()
         {
             int trackerIndex = 0;
             int markerIndex = 0;
@@ -2045,7 +2045,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             }
         }
 
-        private class LineAnchor : LineAnchorBase, IDocumentSession3, IDisposable
+        private class LineAnchor : LineAnchorBase, ITextAnchor, IDisposable
         {
             private readonly SelectionMode _Options;
             private IVisitor _Visitor;
@@ -2062,7 +2062,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
                 private set => _ChangeCount = value;
             }
 
-            IItemProvider IDocumentSession3.Line => Line2;
+            IItemProvider ITextAnchor.Line => Line2;
 
             public LineAnchor(EditorLine line, int offset, IAnchorAnnotation annotation, SelectionMode options)
                 : base(line, offset)
@@ -2110,7 +2110,7 @@ public partial class EditorDocument : TextViewBase, ISelectionManager, ISession4
             }
         }
 
-        private class FixedAnchor : LineAnchorBase, IDocumentSession3, IDisposable, IAnchorMarker
+        private class FixedAnchor : LineAnchorBase, ITextAnchor, IDisposable, IAnchorMarker
         {
             private readonly SelectionMode _Options;
             private readonly IAnchorAnnotation _Annotation;

@@ -30,8 +30,7 @@ public static class EnumerableExtensions
         foreach (object i in aa)
             if (i is T1)
             {
-                T1 t1 = (T1)i;
-                return t1;
+                return (T1)i;
             }
         return default(T1);
     }
@@ -304,7 +303,7 @@ public static class EnumerableExtensions
         // The length is inclusive of both ends: first 2 with limMinusOne 4 gives 3 elements.
         T1[] aa = new T1[limMinusOne - first + 1];
         for (int i = first; i <= limMinusOne; i++)
-            aa[i - first] = delg((int)i);
+            aa[i - first] = delg(i);
 
         return aa;
     }
@@ -483,7 +482,7 @@ public static class EnumerableExtensions
     {
         // The cast back to T holds because the method returns either an element of this list or
         // the value passed in.
-        return (T)FindOrInsertObject((IList)lst, (object)value);
+        return (T)FindOrInsertObject((IList)lst, value);
     }
     public static object FindOrInsertObject(IList lst, object value)
     {

@@ -50,14 +50,14 @@ public enum ExpressionOptions : int
     Raw = 128,
 }
 
-public enum ConnectionState2 : int
+public enum ScrollUnit : int
 {
-    Idle = 0,
-    Connecting = 1,
-    Connected = 2,
-    Faulted = 3,
-    Closing = 4,
-    Closed = 5,
+    LineBack = 0,
+    LineForward = 1,
+    PageBack = 2,
+    PageForward = 3,
+    Wheel = 4,
+    Thumb = 5,
 }
 
 [Flags]
@@ -120,44 +120,45 @@ public enum InputModes : int
 }
 
 /// <summary>
-/// Unknown is 0, so a field that was never assigned reads as Unknown.
+/// The tags of the ELF .dynamic section (DT_NULL, DT_NEEDED, ...). Null is 0, so a field that was
+/// never assigned reads as Null.
 /// </summary>
-public enum ErrorCode2 : int
+public enum ElfDynamicTag : int
 {
-    Unknown = 0,
-    InvalidArgument = 1,
-    NotFound = 2,
-    AccessDenied = 3,
-    Timeout = 4,
-    Canceled = 5,
-    Busy = 6,
-    Disconnected = 7,
-    Protocol = 8,
-    Overflow = 9,
-    Underflow = 10,
-    Syntax = 11,
-    Semantic = 12,
-    Internal = 13,
-    NotSupported = 14,
-    OutOfMemory = 15,
-    IOError = 16,
-    Corrupt = 17,
-    Expired = 18,
-    Duplicate = 19,
-    Locked = 20,
-    Empty = 21,
-    Full = 22,
-    Invalid = 23,
-    Missing = 24,
-    Conflict = 25,
-    Stale = 26,
-    Rejected = 27,
-    Retry = 28,
-    Pending = 29,
-    Deferred = 30,
-    Reserved = 32,
-    Aborted = 32,
-    Limit = 33,
+    Null = 0,
+    Needed = 1,
+    PltRelSize = 2,
+    PltGot = 3,
+    Hash = 4,
+    StrTab = 5,
+    SymTab = 6,
+    Rela = 7,
+    RelaSize = 8,
+    RelaEnt = 9,
+    StrSize = 10,
+    SymEnt = 11,
+    Init = 12,
+    Fini = 13,
+    SoName = 14,
+    RPath = 15,
+    Symbolic = 16,
+    Rel = 17,
+    RelSize = 18,
+    RelEnt = 19,
+    PltRel = 20,
+    Debug = 21,
+    TextRel = 22,
+    JmpRel = 23,
+    BindNow = 24,
+    InitArray = 25,
+    FiniArray = 26,
+    InitArraySize = 27,
+    FiniArraySize = 28,
+    RunPath = 29,
+    Flags = 30,
+    Encoding = 32,
+    PreInitArray = 32,
+    PreInitArraySize = 33,
 }
 
 public enum ReadMode : int
@@ -210,15 +211,15 @@ public enum ContextFlags : int
 }
 
 /// <summary>
-/// The numbers rise with urgency, so a comparison such as priority &gt;= High selects High and
-/// Critical.
+/// How much of an outline node a snippet quotes: nothing, its condensed declaration, its header
+/// and closing around its expanded children, or the whole node.
 /// </summary>
-public enum Priority2 : int
+public enum QuoteDetail : int
 {
-    Low = 0,
-    Normal = 1,
-    High = 2,
-    Critical = 3,
+    None = 0,
+    Condensed = 1,
+    Expanded = 2,
+    Whole = 3,
 }
 
 [Flags]
@@ -260,13 +261,17 @@ public enum InsertMode : int
     After = 1,
 }
 
+/// <summary>
+/// What a filter's outcome asks of the filtered tree: leave children that are not yet created
+/// alone (when every filter asks it), expand the path to the node, or not expand the node itself.
+/// </summary>
 [Flags]
-public enum AccessFlags2 : int
+public enum FilterOutcomeFlags : int
 {
     None = 0,
-    Read = 1,
-    Write = 2,
-    Execute = 4,
+    SkipUncreatedChildren = 1,
+    ExpandPath = 2,
+    DoNotExpand = 4,
 }
 
 public enum CaretStyle : int
@@ -276,12 +281,16 @@ public enum CaretStyle : int
     Underscore = 2,
 }
 
+/// <summary>
+/// The flags of a TraceEventData: its text stands without the owner's name, and (in the file) a
+/// sequence number follows the event.
+/// </summary>
 [Flags]
-public enum SaveFlags2 : int
+public enum TraceEventDataFlags : int
 {
     None = 0,
-    Overwrite = 1,
-    Append = 2,
+    StandaloneText = 1,
+    HasSequence = 2,
 }
 
 public enum KeyAction : int
@@ -379,10 +388,14 @@ public enum LogLevel2 : int
     Error = 6,
 }
 
-public enum ToggleState3 : int
+/// <summary>
+/// How TextDocument sets the line-break flags of the lines a TextEdit inserts: all like the edit's
+/// start line, or each as in the edit's text.
+/// </summary>
+public enum LineBreakHandling : int
 {
-    Off = 0,
-    On = 1,
+    MatchStartLine = 0,
+    KeepTextBreaks = 1,
 }
 
 public enum ThemeKind : int

@@ -1,6 +1,6 @@
 public static class ProviderAdapters
 {
-    public class ByteSourceAdapter : IIndexLookup2
+    public class ByteSourceAdapter : IStringTableWriter
     {
         public int GetIdentifier(string name)
         {
@@ -16,7 +16,7 @@ public static class ProviderAdapters
         private StringTableBuilder _builder = new StringTableBuilder();
     }
 
-    public class EncodedTextReader : INameProvider2
+    public class EncodedTextReader : IStringTableReader
     {
         private StringTable _table;
 

@@ -102,7 +102,7 @@ public interface ILineTokenizationListener
 
 public interface ITaskSource<T> : IViewModelItem, INotifyPropertyChanged
 {
-    IAsyncResult2<T> TypedTask { get; }
+    IResultTask<T> TypedTask { get; }
 }
 
 public interface IValueProvider
@@ -117,7 +117,7 @@ public interface IOwnerSource
     event EventHandler OwnerChanged;
 }
 
-public interface IDocumentSession3 : IDisposable
+public interface ITextAnchor : IDisposable
 {
     SelectionMode Options { get; }
     IItemProvider Line { get; }
@@ -134,7 +134,7 @@ internal interface ITarget
     ulong? RelocatedAddress { set; }
 }
 
-public interface IToggleable2
+public interface IListeningChannel
 {
     bool IsListening { get; set; }
     event DataReceivedHandler DataReceived;
@@ -178,8 +178,8 @@ public interface IRunnable : ICancellationFlag
 
 public interface IDocumentGroup : IAnnotationGroup
 {
-    IDocumentSession3 StartToken { get; }
-    IDocumentSession3 EndToken { get; }
+    ITextAnchor StartToken { get; }
+    ITextAnchor EndToken { get; }
     IPresentable Style { get; }
 }
 
@@ -261,7 +261,7 @@ public interface ILayerSet : ILayer
     IPositionMapper[] Layers { get; }
 }
 
-public interface IOutlineProvider3
+public interface IEmbeddedHighlighter
 {
     ITokenizer Tokenizer { get; }
     ZalmeZa.Parsing.SemanticOutline.IReconstructedSemanticOutline BuildOutline(SourceAnchor anchor, ICancellationFlag cancellation);
@@ -329,8 +329,8 @@ internal interface IEventSource : IResultList, IEnumerable<PageCache.SourceLine>
 
 public interface IMarshalService
 {
-    BufferOptions GetBufferOptions(IFileContext context, ChangeKind2 kind);
-    void Release(IScopeContext scope, ChangeKind2 kind);
+    BufferOptions GetBufferOptions(IFileContext context, CacheEntryChange kind);
+    void Release(IScopeContext scope, CacheEntryChange kind);
 }
 
 public interface IFileStamp
@@ -448,8 +448,8 @@ public interface IMessageSink2
 
 public interface IDocumentGroupBase : IAnnotationGroup
 {
-    IDocumentSession3 Start { get; }
-    IDocumentSession3 End { get; }
+    ITextAnchor Start { get; }
+    ITextAnchor End { get; }
 }
 
 public interface IFileIndex : IDisposable
@@ -524,12 +524,12 @@ public interface IPathResolver
     ZalmeZa.Documents.DocumentPath ToDocumentPath(string path);
 }
 
-public interface IIndexLookup2
+public interface IStringTableWriter
 {
     int GetIdentifier(string name);
 }
 
-public interface INameProvider2
+public interface IStringTableReader
 {
     string ReadString(int index);
 }
@@ -650,7 +650,7 @@ public interface IAssetSource
     event EventHandler CollectionsChanged;
 }
 
-public interface IFactory2
+public interface ISettingsChunkProvider
 {
     IEditableValue<T> ProvideChunk<T>() where T : class, new();
 }
@@ -743,7 +743,7 @@ public interface IStoreSession : ISessionBase, ISystematicHolder, IDisposable, I
 {
     IAsyncTaskSource Host { get; }
     StatusMessage ActiveTaskStatus { get; }
-    void CopyToClipboard(INamedItem2 item);
+    void CopyToClipboard(IClipboard item);
 }
 
 public interface IQueryHost
@@ -865,13 +865,13 @@ public interface ISelectable2<T> : ITreeNode3
     T SelectedNode { get; set; }
 }
 
-public interface ISubscribable2
+public interface IAgentUploader
 {
     void UploadAndBuild(Action<string> log);
     string HostName { get; }
 }
 
-public interface ILineListener2
+public interface IProcessOutputListener
 {
     void LineReceived(ISessionScope scope, OutputStreamKind kind, string line);
     /// <summary>
@@ -883,11 +883,11 @@ public interface ILineListener2
 public interface IEvaluator
 {
     IDebugNode Evaluate(ZalmeZa.Debugging.WatchExpressionRequest request, PermissionFlags flags);
-    IAsyncResult2<IDebugNode[]> GetLocals(WatchBatch batch);
+    IResultTask<IDebugNode[]> GetLocals(WatchBatch batch);
     TraceCodec.ExpressionSnapshot[] GetVariables();
 }
 
-public interface IWatchEvaluator2
+public interface IGrapherFactory
 {
     ISession CreateSession(ZalmeZa.Debugging.WatchExpressionRequest request, string expression, System.Xml.XmlNode settings, GraphStyle[] styles);
     ISession CreateChildSession(IDebugNode node, string expression);

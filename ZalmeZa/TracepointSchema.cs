@@ -202,7 +202,7 @@ public class TracepointSchema:IStyleApplier, ITracepointResolver{
             }
             return new ExpressionErrorResult(request.UserFriendlyExpression, request.Expression + " was not recorded at this point", null, TraceEventFlags.Return);
         }
-        public IAsyncResult2<IDebugNode[]> GetLocals(WatchBatch batch)
+        public IResultTask<IDebugNode[]> GetLocals(WatchBatch batch)
         {
             if (batch is WatchBatch.EmptyWatchBatch)
             {
@@ -280,7 +280,7 @@ public class TracepointSchema:IStyleApplier, ITracepointResolver{
         public IEvaluator Locate(int first, int second) => values;
         public ThreadFrameLabel? FindKey(ExpressionSnapshotID id){ StubHelper.Unfinished("figure out"); return null; }
     }
-    public void ApplyStyle(PrimitiveWriter writer, IIndexLookup2 lookup)
+    public void ApplyStyle(PrimitiveWriter writer, IStringTableWriter lookup)
     {
         // The layout written here must stay in step with Deserialize, field for field and in the
         // same order. Deserialize starts at the name, after this leading byte.

@@ -230,7 +230,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     }
                 }
 
-                public TextEdit ToEditRequest() => new TextEdit(Range, NewText, ToggleState3.Off);
+                public TextEdit ToEditRequest() => new TextEdit(Range, NewText, LineBreakHandling.MatchStartLine);
 
                 public override string ToString() => $"({Range}): '{TextEdit.Escape(OldText)}' => '{TextEdit.Escape(NewText)}'";
 
@@ -261,7 +261,7 @@ namespace ZalmeZa.Editor.Auxiliary
                 /// start. For example, inserting "ab" at column 3 is undone by replacing columns 3
                 /// through 5 with the old text.
                 /// </summary>
-                public TextEdit MakeReverseEdit() => new TextEdit(new SourceRange(Range.InclusiveStart, EndCoordinates), OldText, ToggleState3.Off);
+                public TextEdit MakeReverseEdit() => new TextEdit(new SourceRange(Range.InclusiveStart, EndCoordinates), OldText, LineBreakHandling.MatchStartLine);
             }
         }
 
@@ -368,7 +368,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     for (int i = 0; i < rec.RecordedEdits.Length; i++)
                     {
                         var edit = rec.RecordedEdits[i].ToEditRequest();
-                        ((IRangeResolver)_InnerDocument).ResolveRange(new UndoEditRequestor(rec, i, true, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
+                        _InnerDocument.ResolveRange(new UndoEditRequestor(rec, i, true, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
                     }
                 }
 
@@ -405,7 +405,7 @@ namespace ZalmeZa.Editor.Auxiliary
                     for (int i = rec.RecordedEdits.Length - 1; i >= 0; i--)
                     {
                         var edit = rec.RecordedEdits[i].MakeReverseEdit();
-						((IRangeResolver)_InnerDocument).ResolveRange(new UndoEditRequestor(rec, i, false, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
+						_InnerDocument.ResolveRange(new UndoEditRequestor(rec, i, false, _SavedStateNumber - _CurrentStateNumber), new TextEdit[] { edit });
 					}
                 }
                 CommandStatusChanged?.Invoke(this, null, null);

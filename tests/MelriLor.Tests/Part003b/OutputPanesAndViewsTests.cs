@@ -22,9 +22,9 @@ namespace MelriLor.Tests.Part003b
 
 		enum SymbolKind { Function }
 
-		class TextClipboard : INamedItem2
+		class TextClipboard : IClipboard
 		{
-			public string Title { get; set; }
+			public string Text { get; set; }
 		}
 
 		class FileNode : SimpleTreeNode<FileNode>
@@ -57,17 +57,17 @@ namespace MelriLor.Tests.Part003b
 		{
 			public int? Count => 4;
 			public bool IsCancelable => false;
-			public IAsyncResult2<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((MemoryLocationRequest.AddressSource)request).Anchor);
-			public IAsyncResult2<DisassemblyResult> StartTask(FetchRange range)
+			public IResultTask<IOffsetHolder> Query(MemoryLocationRequest request, bool refresh = false) => new CompletedTask<IOffsetHolder>(((MemoryLocationRequest.AddressSource)request).Anchor);
+			public IResultTask<DisassemblyResult> StartTask(FetchRange range)
 			{
 				ulong start = ((MemoryLocationRequest.AddressSource)range.Request).Anchor.Address.Value;
-				if (range.Order == SortOrder2.Ascending)
+				if (range.Order == FetchDirection.AfterAnchor)
 					start += 4;
-				else if (range.Order == SortOrder2.Default)
+				else if (range.Order == FetchDirection.BeforeAnchor)
 					start -= 4 * (ulong)range.Count;
 				return new CompletedTask<DisassemblyResult>(new DisassemblyResult(Enumerable.Range(0, range.Count).Select(i => (ICommandSpec)new Instruction { Address = start + 4 * (ulong)i }).ToArray()));
 			}
-			public IAsyncResult2<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options) => new CompletedTask<ICommandResult[]>(commands.Select(c => new ICommandResult("main.c:" + c.Address)).ToArray());
+			public IResultTask<ICommandResult[]> StartTaskWithOptions(ICommandSpec[] commands, LoadOptions options) => new CompletedTask<ICommandResult[]>(commands.Select(c => new ICommandResult("main.c:" + c.Address)).ToArray());
 		}
 
 		class Pane : IFocusable
@@ -110,8 +110,8 @@ namespace MelriLor.Tests.Part003b
 
 			var log = new AdvancedBuildLog(new SynchronousDispatcher(null), new ObservableBuildStatus(SimpleBuildOperationType.Build, false, "app"), BuildLogCategory.Build, null);
 			var view = new BuildLogView(null, null, log) { Scroll = new Pane() };
-			log.AppendLine(new MessageSpan("cc -c main.c", ConnectionState4.Normal, default(SourceLocation)), null, null, null);
-			log.AppendLine(new MessageSpan("ld -o app main.o", ConnectionState4.Normal, default(SourceLocation)), null, null, null);
+			log.AppendLine(new MessageSpan("cc -c main.c", LogLineKind.Normal, default(SourceLocation)), null, null, null);
+			log.AppendLine(new MessageSpan("ld -o app main.o", LogLineKind.Normal, default(SourceLocation)), null, null, null);
 			Assert.Equal("cc -c main.c\nld -o app main.o\n", view.DocumentText.Replace("\r\n", "\n"));
 
 			var disassembly = new DisassemblyDocument(null, new Debugger(), null, new SynchronousDispatcher(null), null);
@@ -125,7 +125,7 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("main.c:4108", DisassemblyView.GetInstructionInfo(shown[1]).Details.Value.Text);
 			disassembly.SelectionRange = new TextRange(new TextPosition(shown[1], null, 0), new TextPosition(shown[0], null, 0));
 			disassemblyTarget.Editing.CopyToClipboard(null, false);
-			Assert.Equal("0x00001008: add r2 e2" + System.Environment.NewLine + "0x0000100C: add r3 e2", clipboard.Title);
+			Assert.Equal("0x00001008: add r2 e2" + System.Environment.NewLine + "0x0000100C: add r3 e2", clipboard.Text);
 
 			var tree = new FilteredTree<FileNode>();
 			tree.Nodes.Add(new FileNode("src", new FileNode("main.c"), new FileNode("util.c")));

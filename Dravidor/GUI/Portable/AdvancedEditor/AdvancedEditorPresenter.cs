@@ -235,8 +235,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         set
         {
             _IsReadOnly = value;
-            if (_CommandTarget is EditorCommandTarget e)
-                e.IsReadOnly = value;
+            if (_CommandTarget is EditorCommandTarget commandTarget)
+                commandTarget.IsReadOnly = value;
         }
     }
 
@@ -279,28 +279,28 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// group, list order is kept.
     /// </summary>
     private IEnumerable<IEdgeDockedControl> OrderedBars =>
-        _Bars.Where(a2 => a2.Edge == PortableDirection.Top || a2.Edge == PortableDirection.Bottom)
-        .Concat(_Bars.Where(a2 => a2.Edge == PortableDirection.Left || a2.Edge == PortableDirection.Right));
+        _Bars.Where(bar => bar.Edge == PortableDirection.Top || bar.Edge == PortableDirection.Bottom)
+        .Concat(_Bars.Where(bar => bar.Edge == PortableDirection.Left || bar.Edge == PortableDirection.Right));
 
     private Dictionary<IInlineLayoutHost, ILayoutNodeWithDestination> _BarDestinations = new Dictionary<IInlineLayoutHost, ILayoutNodeWithDestination>();
 
     /// <summary>
-    /// With a3 the bar is inserted at the front, making it first in its edge group. A bar with a
+    /// With insertFirst the bar is inserted at the front, making it first in its edge group. A bar with a
     /// HostElement also becomes an element source, so this must not run during layout.
     /// </summary>
-    public void AddEditorBar(IEdgeDockedControl a2, bool a3 = false)
+    public void AddEditorBar(IEdgeDockedControl bar, bool insertFirst = false)
     {
-        if (a3)
-            _Bars.Insert(0, a2);
+        if (insertFirst)
+            _Bars.Insert(0, bar);
         else
-            _Bars.Add(a2);
-        Children.Add(a2.Control);
-        if (a2 is ILayoutNodeWithDestination a && a.HostElement != null)
+            _Bars.Add(bar);
+        Children.Add(bar.Control);
+        if (bar is ILayoutNodeWithDestination barWithDestination && barWithDestination.HostElement != null)
         {
-            AddCustomElementSource(a.HostElement);
-            if (a.Target is IInlineLayoutHost b)
+            AddCustomElementSource(barWithDestination.HostElement);
+            if (barWithDestination.Target is IInlineLayoutHost host)
             {
-                _BarDestinations[b] = a;
+                _BarDestinations[host] = barWithDestination;
             }
         }
         InvalidateArrange();
@@ -310,12 +310,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         _Bars.Remove(bar);
         Children.Remove(bar.Control);
-        if (bar is ILayoutNodeWithDestination a && a.HostElement != null)
+        if (bar is ILayoutNodeWithDestination barWithDestination && barWithDestination.HostElement != null)
         {
-            RemoveCustomElementSource(a.HostElement);
-            if (a.Target is IInlineLayoutHost b)
+            RemoveCustomElementSource(barWithDestination.HostElement);
+            if (barWithDestination.Target is IInlineLayoutHost host)
             {
-                _BarDestinations.Remove(b);
+                _BarDestinations.Remove(host);
             }
         }
         InvalidateArrange();
@@ -338,11 +338,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private bool RaiseClickedWithModifiers(PortableKeyModifiers modifiers, MouseEventArgs mouseArgs, bool isRelease)
     {
-        Point e = mouseArgs.GetPosition(this);
-        TextPosition k = PixelCoordinatesToVisualPosition(e);
-        if (!k.IsValid)
+        Point point = mouseArgs.GetPosition(this);
+        TextPosition position = PixelCoordinatesToVisualPosition(point);
+        if (!position.IsValid)
             return false;
-        KeyCommandEventArgs args = new KeyCommandEventArgs(modifiers, k, isRelease);
+        KeyCommandEventArgs args = new KeyCommandEventArgs(modifiers, position, isRelease);
         ((IEditorSource)_Document)?.Editor?.HandleClickWithModifiers(args);
         if (!args.Handled)
             return false;
@@ -363,10 +363,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     {
         if (!AutoCopySelection)
             return;
-        if (_Document is ISession4 e)
+        if (_Document is ISession4 session)
         {
-            SourceRange k = e.Editor2.Selection;
-            if (k.IsValid && k.ExclusiveEnd != k.InclusiveStart)
+            SourceRange selection = session.Editor2.Selection;
+            if (selection.IsValid && selection.ExclusiveEnd != selection.InclusiveStart)
             {
                 try
                 {
@@ -386,13 +386,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// line height of 16 and point (20, 40) give (2, 2). A zero cell size gives the default
     /// coordinates.
     /// </summary>
-    private TerminalCoordinates GetTerminalCoordinates(Point a2)
+    private TerminalCoordinates GetTerminalCoordinates(Point point)
     {
-        double e = GlyphFactory.CapitalMWidth;
-        double k = GlyphFactory.LineHeight;
-        if (e == 0 || k == 0)
+        double charWidth = GlyphFactory.CapitalMWidth;
+        double lineHeight = GlyphFactory.LineHeight;
+        if (charWidth == 0 || lineHeight == 0)
             return default;
-        return new TerminalCoordinates((int)(a2.X / e), (int)(a2.Y / k));
+        return new TerminalCoordinates((int)(point.X / charWidth), (int)(point.Y / lineHeight));
     }
 
     private bool RaisePreviewTerminalMouseEvent(MouseButtonEventArgs args)
@@ -462,12 +462,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// tray is created, so _HorizontalScrollbarTray is non-null from here on; the vertical bar is
     /// null when hidden.
     /// </summary>
-    public AdvancedEditorPresenter(ISessionBase a2, AdvancedEditorPresenterFlags a3 = AdvancedEditorPresenterFlags.UseCodeFonts)
+    public AdvancedEditorPresenter(ISessionBase document, AdvancedEditorPresenterFlags flags = AdvancedEditorPresenterFlags.UseCodeFonts)
     {
         _CaretTimer = CreateDisabledTimer(_Theme.CaretBlinkInterval, CaretTimer_Tick);
         _Rebuilder = new Rebuilder(this);
         _GUIServiceLocator = new AppLocator(this);
-        _EnableTerminalCaretSemantics = (a3 & AdvancedEditorPresenterFlags.EnableTerminalCaretSemantics) != 0;
+        _EnableTerminalCaretSemantics = (flags & AdvancedEditorPresenterFlags.EnableTerminalCaretSemantics) != 0;
 
         Children.Add(_TextArea = new TextArea(this));
         Children.Add(_OverlayLayer = new OverlayPanel());
@@ -476,9 +476,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         AddEditorBar(_LineNumberBar = new DocumentLineNumberBar(this), false);
 
-        if ((a3 & AdvancedEditorPresenterFlags.HideVerticalScrollBar) == 0)
+        if ((flags & AdvancedEditorPresenterFlags.HideVerticalScrollBar) == 0)
             AddEditorBar(_VerticalScrollBar = new AdvancedScrollBar { Orientation = System.Windows.Controls.Orientation.Vertical}, false);
-        if((a3 & AdvancedEditorPresenterFlags.CreateAdvancedTray) !=0)
+        if((flags & AdvancedEditorPresenterFlags.CreateAdvancedTray) !=0)
             AddEditorBar(_HorizontalScrollbarTray = new HorizontalScrollBarTray(new HorizontalScrollBarTray.ModelImpl(this)), false);
         else
             AddEditorBar(_HorizontalScrollbarTray = new ScrollBarTrayPanel(), false);
@@ -497,20 +497,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         AddCustomElementSource(new SelectionLayoutProvider());
 
         PreviewMouseWheel += HandlePreviewMouseWheel;
-        // OnDocumentChanged returns early when a2 is already current, so this call applies a2 at
+        // OnDocumentChanged returns early when document is already current, so this call applies document at
         // most once even if the property change already did.
-        Document = a2;
-        OnDocumentChanged(a2);
+        Document = document;
+        OnDocumentChanged(document);
         ApplyAutoFocusReceiver(IsAutoFocusReceiver);
-        if ((a3 & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) == 0)
+        if ((flags & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) == 0)
         {
             SetBinding(ForegroundProperty, new Binding("ObservableTheme.Foreground") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
             SetBinding(BackgroundProperty, new Binding("ObservableTheme.Background") { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
         }
         // Code fonts win when both font flags are set.
-        if ((a3 & AdvancedEditorPresenterFlags.UseCodeFonts) != 0)
+        if ((flags & AdvancedEditorPresenterFlags.UseCodeFonts) != 0)
             UseCodeFont = true;
-        else if ((a3 & AdvancedEditorPresenterFlags.UseTerminalFonts) != 0)
+        else if ((flags & AdvancedEditorPresenterFlags.UseTerminalFonts) != 0)
             UseTerminalFont = true;
     }
 
@@ -519,21 +519,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// line and page steps, a wheel turn by its delta, a thumb drag to its value. The action counts
     /// as handled when the view consumed it.
     /// </summary>
-    private static void NotifyScrollInvoked(IListener a2, ScrollBarActionEventArgs a3)
+    private static void NotifyScrollInvoked(IListener listener, ScrollBarActionEventArgs e)
     {
-        ConnectionState2 unit;
-        switch (a3.ActionType)
+        ScrollUnit unit;
+        switch (e.ActionType)
         {
-            case ScrollBarAction.DecrementScrollBarValue: unit = ConnectionState2.Idle; break;
-            case ScrollBarAction.IncrementScrollBarValue: unit = ConnectionState2.Connecting; break;
-            case ScrollBarAction.PageBack: unit = ConnectionState2.Connected; break;
-            case ScrollBarAction.PageForward: unit = ConnectionState2.Faulted; break;
-            case ScrollBarAction.Scroll: unit = ConnectionState2.Closed; break;
-            default: unit = ConnectionState2.Closing; break;
+            case ScrollBarAction.DecrementScrollBarValue: unit = ScrollUnit.LineBack; break;
+            case ScrollBarAction.IncrementScrollBarValue: unit = ScrollUnit.LineForward; break;
+            case ScrollBarAction.PageBack: unit = ScrollUnit.PageBack; break;
+            case ScrollBarAction.PageForward: unit = ScrollUnit.PageForward; break;
+            case ScrollBarAction.Scroll: unit = ScrollUnit.Thumb; break;
+            default: unit = ScrollUnit.Wheel; break;
         }
-        var args = new WheelEventArgs(unit, a3.MouseWheelDelta);
-        a2.Notify(args);
-        a3.IsHandled |= args.Handled;
+        var args = new WheelEventArgs(unit, e.MouseWheelDelta);
+        listener.Notify(args);
+        e.IsHandled |= args.Handled;
     }
 
     private void _VerticalScrollBar_FilterScrollBarAction(object sender, ScrollBarActionEventArgs e)
@@ -606,24 +606,24 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     return;
             }
 
-            Point @as = args.GetPosition(this);
+            Point position = args.GetPosition(this);
             if (RaisePreviewTerminalMouseEvent(args))
                 return;
 
-            if (_LastKnownTextAreaClip.Contains(@as))
+            if (_LastKnownTextAreaClip.Contains(position))
             {
                 // Deltas are negated, so a positive wheel delta lowers the offset.
-                double at = -args.Delta.X;
-                double aw = -args.Delta.Y;
-                HorizontalScrollBar_FilterScrollDelta(ref at);
-                _VerticalScrollBar_FilterScrollDelta(ref aw);
-                DoScrollAndUpdateBars(new Vector(at, aw));
+                double deltaX = -args.Delta.X;
+                double deltaY = -args.Delta.Y;
+                HorizontalScrollBar_FilterScrollDelta(ref deltaX);
+                _VerticalScrollBar_FilterScrollDelta(ref deltaY);
+                DoScrollAndUpdateBars(new Vector(deltaX, deltaY));
             }
         }
-        catch (Exception cm) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, cm, "failed to process mouse wheel");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to process mouse wheel");
         }
     }
 
@@ -640,10 +640,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 ScrollOffset = new Vector(e.NewValue, ScrollOffset.Y);
             }
         }
-        catch (Exception k) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, k, "failed to process scroll bar update");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to process scroll bar update");
         }
     }
 
@@ -659,16 +659,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         InvalidateLayout();
     }
 
-    public void RemoveCustomElementSource(ILayoutPassProvider a2)
+    public void RemoveCustomElementSource(ILayoutPassProvider source)
     {
         if (_LayoutInProgress > 0)
             throw new InvalidOperationException("Cannot add custom element sources while the a layout is active");
-        // Lines shift their external slots past index e, so slot i keeps matching source i.
-        int e = _ElementSources.IndexOf(a2);
-        if (e < 0)
+        // Lines shift their external slots past that index, so slot i keeps matching source i.
+        int index = _ElementSources.IndexOf(source);
+        if (index < 0)
             return;
-        _ElementSources.RemoveAt(e);
-        _TextArea.OnCustomElementSourceDeleted(e);
+        _ElementSources.RemoveAt(index);
+        _TextArea.OnCustomElementSourceDeleted(index);
         InvalidateLayout();
     }
 
@@ -707,9 +707,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _GlyphFactory = null;
                 InvalidateLayout();
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool k)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool measureFps)
             {
-                _MeasureFPS = k;
+                _MeasureFPS = measureFps;
                 // The FPS rate is counted from this moment.
                 _MeasurementStart = DateTime.Now;
                 _LayoutGeneration = 0;
@@ -719,14 +719,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 OnDocumentChanged(e.NewValue as ISessionBase);
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool at)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool show)
             {
-                if (at && _LineNumberBar == null)
+                if (show && _LineNumberBar == null)
                 {
                     // Re-added at the front of the bar list.
                     AddEditorBar(_LineNumberBar = new DocumentLineNumberBar(this), true);
                 }
-                else if (!at && _LineNumberBar != null)
+                else if (!show && _LineNumberBar != null)
                 {
                     RemoveEditorBar(_LineNumberBar);
                     _LineNumberBar = null;
@@ -743,12 +743,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 _TokenColors = (ColorSourceBase)e.NewValue;
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness cm)
+            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness padding)
             {
                 // BoxBounds holds margins as Width = left, Height = top, X = right and Y = bottom.
                 // MeasureBarMargins, ArrangeBars and PresentableOverlay.Rearrange use the same
                 // mapping.
-                _Padding = new BoxBounds { Height = cm.Top, Y = cm.Bottom, Width = cm.Left, X = cm.Right };
+                _Padding = new BoxBounds { Height = padding.Top, Y = padding.Bottom, Width = padding.Left, X = padding.Right };
             }
 
             if (e.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && e.NewValue is bool isReceiver)
@@ -756,10 +756,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 ApplyAutoFocusReceiver(isReceiver);
             }
         }
-        catch (Exception en) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, en, "failed to update text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to update text editor");
         }
     }
 
@@ -832,17 +832,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             _Document.ViewChanged += _Document_VisualStateChanged;
             // The first matching document type picks the command target.
-            if (_Document is ISession4 k)
+            if (_Document is ISession4 session)
             {
-                _CommandTarget = new EditorCommandTarget(k, _View, new ViewCommandsImpl(this), ClipboardText.FromElement(this), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
+                _CommandTarget = new EditorCommandTarget(session, _View, new ViewCommandsImpl(this), ClipboardText.FromElement(this), new DialogAdapter(this)) { IsReadOnly = IsReadOnly };
             }
-            else if (_Document is IRemoteSession @as)
+            else if (_Document is IRemoteSession remoteSession)
             {
-                _CommandTarget = new HexEditorCommandTarget(@as, _View);
+                _CommandTarget = new HexEditorCommandTarget(remoteSession, _View);
             }
-            else if (_Document is DisassemblyDocument at)
+            else if (_Document is DisassemblyDocument disassembly)
             {
-                _CommandTarget = new DiasssemblyViewCommandTarget(at, _View, ClipboardText.FromElement(this));
+                _CommandTarget = new DiasssemblyViewCommandTarget(disassembly, _View, ClipboardText.FromElement(this));
             }
             if (((ISystematicHolder)_Document).SystematicNode != null)
             {
@@ -853,17 +853,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
             // Each theme delivery bumps _ThemeGeneration, which forces every cached line element
             // presenter to be rebuilt at its next layout.
-            _ThemeHandle = LayoutMetrics.SubscribeToTheme<AdvancedEditorTheme>(this, aw =>
+            _ThemeHandle = LayoutMetrics.SubscribeToTheme<AdvancedEditorTheme>(this, theme =>
             {
-                _Theme = aw;
+                _Theme = theme;
                 _ThemeGeneration++;
-                ObservableTheme.Background = aw.Background;
-                ObservableTheme.Foreground = aw.Foreground;
+                ObservableTheme.Background = theme.Background;
+                ObservableTheme.Foreground = theme.Foreground;
                 _TextArea.OnThemeChanged();
                 InvalidateEverything();
             });
-            if (_HorizontalScrollbarTray is HorizontalScrollBarTray aw2) {
-                aw2.Model.ApplyLineCounts(_Document.GetStyle());
+            if (_HorizontalScrollbarTray is HorizontalScrollBarTray tray) {
+                tray.Model.ApplyLineCounts(_Document.GetStyle());
             }
         }
         else
@@ -906,9 +906,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             }
 
             if (caretTracker != null) {
-                if (_Document is ISession4 e)
+                if (_Document is ISession4 session)
                 {
-                    var sel = e.Editor2;
+                    var sel = session.Editor2;
                     if (sel != null)
                     {
                         caretTracker.Model.CurrentCoordinates = sel?.Caret.ToString();
@@ -950,36 +950,36 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Brushes are cached on the IPresentable and reused while the color source's Generation is
     /// unchanged. A null result is cached too, and callers fall back to Foreground.
     /// </summary>
-    private Brush DoComputeTokenBrush(IPresentable a2)
+    private Brush DoComputeTokenBrush(IPresentable token)
     {
-        ColorSourceBase e = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
-        if (a2 == null)
+        ColorSourceBase colorSource = _TokenColors ?? _GUIServiceLocator?.App?.ThemeStyler?.CommonColors;
+        if (token == null)
             return null;
 
-        var presenterCache = a2?.PresenterCache as BrushCache;
+        var presenterCache = token?.PresenterCache as BrushCache;
 
-        if (presenterCache != null && presenterCache.Generation == e.Generation)
+        if (presenterCache != null && presenterCache.Generation == colorSource.Generation)
             return presenterCache.Brush;
 
-        if (a2 != null && e != null)
+        if (token != null && colorSource != null)
         {
-            var inputToken = a2?.RawValueForColorMapping;
+            var inputToken = token?.RawValueForColorMapping;
             if (inputToken != null)
             {
-                var color = e.GetTokenColor(inputToken);
+                var color = colorSource.GetTokenColor(inputToken);
                 SolidColorBrush br = null;
                 if (color.HasValue)
                     br = new SolidColorBrush(color.Value);
                 // Muted tokens get half opacity, using the foreground color when the token has no
                 // color of its own.
-                if ((a2.Flags & ViewOptions.Muted) != 0)
+                if ((token.Flags & ViewOptions.Muted) != 0)
                 {
                     if (br == null && Foreground is SolidColorBrush fg)
                         br = new SolidColorBrush(fg.Color);
                     if (br != null)
                         br.Opacity = 0.5;
                 }
-                a2.PresenterCache = new BrushCache(br, e.Generation);
+                token.PresenterCache = new BrushCache(br, colorSource.Generation);
                 return br;
             }
         }
@@ -995,17 +995,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         get => new Vector(_ScrollX, _View?.Position.Zoom ?? 0);
         set
         {
-            Vector e = ScrollOffset;
-            if (value.Equals(e))
+            Vector current = ScrollOffset;
+            if (value.Equals(current))
                 return;
 
             // A change that alters neither the whole-pixel X nor the rounded line Y is deferred
             // instead of triggering layout; Y 10.2 and 10.4 both round to 10, for example. During
             // FPS measurement every change is applied.
-            if (!_MeasureFPS && HorizontalScrollValueToPixels(e.X) == HorizontalScrollValueToPixels(value.X)
-                && ((int)Math.Round(e.Y) == (int)Math.Round(value.Y)))
+            if (!_MeasureFPS && HorizontalScrollValueToPixels(current.X) == HorizontalScrollValueToPixels(value.X)
+                && ((int)Math.Round(current.Y) == (int)Math.Round(value.Y)))
             {
-                _ScrollingFractionAccumulator.OnScrollingDeferred(e, value);
+                _ScrollingFractionAccumulator.OnScrollingDeferred(current, value);
                 return;
             }
 
@@ -1020,8 +1020,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// Horizontal scroll values are pixels. Converting to whole pixels truncates, so 10.3 and 10.9
     /// both give 10.
     /// </summary>
-    double HorizontalScrollPixelsToValue(double a2) => a2;
-    int HorizontalScrollValueToPixels(double a2) => (int)a2;
+    double HorizontalScrollPixelsToValue(double pixels) => pixels;
+    int HorizontalScrollValueToPixels(double value) => (int)value;
     ScrollingFractionAccumulator _ScrollingFractionAccumulator;
 
     /// <summary>
@@ -1029,19 +1029,19 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private void DoScrollAndUpdateBars(Vector delta)
     {
-        var r = ScrollOffset;
-        _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref r);
+        var offset = ScrollOffset;
+        _ScrollingFractionAccumulator.ApplyAccumulatedOffset(ref offset);
 
-        if (_View?.Position is IListener v)
+        if (_View?.Position is IListener listener)
         {
-            var sa = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, delta.Y);
-            NotifyScrollInvoked(v, sa);
+            var scrollArgs = new ScrollBarActionEventArgs(ScrollBarAction.Scroll, delta.Y);
+            NotifyScrollInvoked(listener, scrollArgs);
             // When the scroll target consumes the vertical step, only the bar is resynced, and any
             // horizontal part continues on its own.
-            if (sa.ScrollHandleConsumed)
+            if (scrollArgs.ScrollHandleConsumed)
             {
                 if (_VerticalScrollBar != null)
-                    _VerticalScrollBar.Value = v.Zoom;
+                    _VerticalScrollBar.Value = listener.Zoom;
                 if (delta.X == 0)
                     return;
                 else
@@ -1050,17 +1050,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         }
 
         // X is clamped to [0, bar maximum] and Y to [0, document height in lines].
-        var DesiredHorizontalOffset = r.X + delta.X;
+        var DesiredHorizontalOffset = offset.X + delta.X;
         if (DesiredHorizontalOffset < 0)
             DesiredHorizontalOffset = 0;
         else if (_HorizontalScrollbarTray != null && DesiredHorizontalOffset > _HorizontalScrollbarTray.ScrollBar.MaxValue)
             DesiredHorizontalOffset = _HorizontalScrollbarTray.ScrollBar.MaxValue;
 
-        double e = r.Y + delta.Y;
-        if (e < 0)
-            e = 0;
-        else if (e > _LogicalDocumentHeight)
-            e = _LogicalDocumentHeight;
+        double desiredVerticalOffset = offset.Y + delta.Y;
+        if (desiredVerticalOffset < 0)
+            desiredVerticalOffset = 0;
+        else if (desiredVerticalOffset > _LogicalDocumentHeight)
+            desiredVerticalOffset = _LogicalDocumentHeight;
 
         // Keeps the last line at the bottom. At 400 px and 16 px per line, 25 lines are visible,
         // so a 100-line document caps the offset at 75.
@@ -1068,12 +1068,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             var visibleLineCount = (int)Math.Floor(_TextAreaSize.Height / GlyphFactory.LineHeight);
             if (_LogicalDocumentHeight > visibleLineCount)
-                e = Math.Min(e, _LogicalDocumentHeight - visibleLineCount);
+                desiredVerticalOffset = Math.Min(desiredVerticalOffset, _LogicalDocumentHeight - visibleLineCount);
         }
             
-        ScrollOffset = new Vector(DesiredHorizontalOffset, e);
+        ScrollOffset = new Vector(DesiredHorizontalOffset, desiredVerticalOffset);
         if (_VerticalScrollBar != null)
-            _VerticalScrollBar.Value = e;
+            _VerticalScrollBar.Value = desiredVerticalOffset;
         if (_HorizontalScrollbarTray != null)
             _HorizontalScrollbarTray.ScrollBar.Value = DesiredHorizontalOffset;
     }
@@ -1083,30 +1083,30 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private BoxBounds MeasureBarMargins(System.Windows.Size size)
     {
-        BoxBounds e = _Padding;
-        foreach (IEdgeDockedControl k in OrderedBars)
+        BoxBounds margins = _Padding;
+        foreach (IEdgeDockedControl bar in OrderedBars)
         {
-            k.Control.Measure(size);
-            if (AutoHideVScrollBar && k == _VerticalScrollBar)
+            bar.Control.Measure(size);
+            if (AutoHideVScrollBar && bar == _VerticalScrollBar)
                 continue;
-            if (AutoHideHScrollBar && k == _HorizontalScrollbarTray)
+            if (AutoHideHScrollBar && bar == _HorizontalScrollbarTray)
                 continue;
 
-            if (k.Edge == PortableDirection.Left)
-                e.Width += k.Control.DesiredSize.Width;
-            else if (k.Edge == PortableDirection.Right)
-                e.X += k.Control.DesiredSize.Width;
-            else if (k.Edge == PortableDirection.Top)
-                e.Height += k.Control.DesiredSize.Height;
-            else if (k.Edge == PortableDirection.Bottom)
-                e.Y += k.Control.DesiredSize.Height;
+            if (bar.Edge == PortableDirection.Left)
+                margins.Width += bar.Control.DesiredSize.Width;
+            else if (bar.Edge == PortableDirection.Right)
+                margins.X += bar.Control.DesiredSize.Width;
+            else if (bar.Edge == PortableDirection.Top)
+                margins.Height += bar.Control.DesiredSize.Height;
+            else if (bar.Edge == PortableDirection.Bottom)
+                margins.Y += bar.Control.DesiredSize.Height;
         }
-        return e;
+        return margins;
     }
 
-    private bool IsSameLine(IEditorLine a2, IEditorLine a3)
+    private bool IsSameLine(IEditorLine first, IEditorLine second)
     {
-        return _View.DistanceBetween(a2, a3) == 0;
+        return _View.DistanceBetween(first, second) == 0;
     }
 
     private GlyphTextMeasurer _GlyphFactory;
@@ -1268,23 +1268,23 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (_HorizontalScrollbarTray != null)
                     _HorizontalScrollbarTray.ScrollBar.Height = WpfTreeHelper.ScrollBarHeight;
 
-                BoxBounds f = MeasureBarMargins(finalSize);
+                BoxBounds margins = MeasureBarMargins(finalSize);
                 ArrangeBars(finalSize);
 
                 // The text area starts after the left and top margins, which are the Width and
                 // Height fields of the bar margins.
-                Rect at = new Rect(f.Width, f.Height, Math.Max(0, finalSize.Width - f.Right),
-                    Math.Max(0, finalSize.Height - f.Bottom));
-                _LastKnownTextAreaClip = at;
+                Rect textAreaRect = new Rect(margins.Width, margins.Height, Math.Max(0, finalSize.Width - margins.Right),
+                    Math.Max(0, finalSize.Height - margins.Bottom));
+                _LastKnownTextAreaClip = textAreaRect;
 
                 // Text area and overlay layer are arranged over the whole control and then clipped
                 // to the text area. Line offsets computed from TextAreaBounds are therefore editor
                 // coordinates, and points taken relative to _TextArea need no further translation.
-                _TextArea.Clip = _OverlayLayer.Clip = new RectangleGeometry(at);
+                _TextArea.Clip = _OverlayLayer.Clip = new RectangleGeometry(textAreaRect);
 
                 _TextArea.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
                 _OverlayLayer.Arrange(new Rect(0, 0, finalSize.Width, finalSize.Height));
-                TextAreaSize = at.Size;
+                TextAreaSize = textAreaRect.Size;
                 // Vertical scroll values are in lines, not pixels; the view supplies the maximum.
                 _LogicalDocumentHeight = _View?.Position?.Offset ?? 0;
                 AdvancedScrollBar VerticalScrollBar = _VerticalScrollBar;
@@ -1292,7 +1292,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The viewport is measured in lines. For example, 416 px of height minus a 16
                     // px bottom margin, at a 16 px line height, gives 25 lines.
-                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (finalSize.Height - f.Bottom) / GlyphFactory.LineHeight;
+                    VerticalScrollBar.ViewportSize = (GlyphFactory.LineHeight == 0) ? 0 : (finalSize.Height - margins.Bottom) / GlyphFactory.LineHeight;
                     // After a document change the bar takes both maximum and value from the new
                     // view once.
                     if (_ScrollBarUpdatePending)
@@ -1303,12 +1303,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     }
                     else if (VerticalScrollBar.MaxValue != _LogicalDocumentHeight)
                     {
-                        double du = VerticalScrollBar.Value;
+                        double oldValue = VerticalScrollBar.Value;
                         VerticalScrollBar.MaxValue = _LogicalDocumentHeight;
                         // When the document shrank below the current position, short documents
                         // (maximum of 2 lines or less) jump to the top. Longer ones are scrolled
                         // to the end later in this arrange.
-                        if (du > VerticalScrollBar.MaxValue)
+                        if (oldValue > VerticalScrollBar.MaxValue)
                         {
                             if (VerticalScrollBar.MaxValue <= 2)
                             {
@@ -1327,49 +1327,49 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 {
                     // The view gets the current width and character width before lines are
                     // enumerated, because split positions depend on them.
-                    _View.Position.ApplyScroll(new StepCounter(at.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
+                    _View.Position.ApplyScroll(new StepCounter(textAreaRect.Width, _GlyphFactory.CapitalMWidth, _Theme.VerticalSplitterPadding));
                     // Resyncs the bar when the view's vertical position has moved more than 3
                     // lines away from it.
                     if (_VerticalScrollBar != null && Math.Abs(_VerticalScrollBar.Value - _View.Position.Zoom) > 3 && _VerticalScrollBar != null)
                         _VerticalScrollBar.Value = _View.Position.Zoom;
 
                     lineRenderingCollection = default;
-                    TextPosition m = _Document.Caret;
+                    TextPosition caret = _Document.Caret;
                     ///When the user reports that the cursor has moved, the view might place the cursor somewhere way down (due to us using a conservative estimate of the number of glyphs fitting in the area and not correctly tracking wraps).
                     ///Since we don't know the exact target position, we first render starting from the caret and make it centered.
-                    LayoutPassClip cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
+                    LayoutPassClip clip = new LayoutPassClip(textAreaRect, HorizontalScrollValueToPixels(_ScrollX));
                     // A forced recenter lays out around the caret first. The normal pass below
                     // runs only if that produced no lines.
-                    if (_PendingScrollIntoViewAction == ScrollIntoViewAction.ForceRecenter && m.Line != null)
-                        lineRenderingCollection = DoLayoutPassCenteredAroundCaret(m, cs1);
+                    if (_PendingScrollIntoViewAction == ScrollIntoViewAction.ForceRecenter && caret.Line != null)
+                        lineRenderingCollection = DoLayoutPassCenteredAroundCaret(caret, clip);
 
                     // A default summary has no presented lines, so LastLine is null here unless
                     // the centered pass rendered something.
                     if (lineRenderingCollection.LastLine == null)
                         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                            lineRenderingCollection = aDocumentLayoutPass.Run(cs1, m);
+                            lineRenderingCollection = aDocumentLayoutPass.Run(clip, caret);
 
                     bool scrolledToCaret = false;
                     // Only these two actions bring back a caret that is missing or cut off at the
                     // bottom. ForceRecenter was handled above, and None never scrolls.
                     if (_PendingScrollIntoViewAction == ScrollIntoViewAction.OffsetPreserving || _PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
                     {
-                        Rect textArea = cs1.TextAreaBounds;
-                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && m.IsValid && lineRenderingCollection.LinesRendered > 0)
+                        Rect textArea = clip.TextAreaBounds;
+                        if (lineRenderingCollection.IsCaretMissingOrVerticallyClipped((int)textArea.Bottom) && caret.IsValid && lineRenderingCollection.LinesRendered > 0)
                         {
                             // Signed distance between the caret line and the first rendered line.
                             // Its sign selects the fallback below when the caret is still not
                             // found.
-                            var top = _View.DistanceBetween(m.Line, lineRenderingCollection.FirstLine?.Line);
+                            var top = _View.DistanceBetween(caret.Line, lineRenderingCollection.FirstLine?.Line);
                             if (_PendingScrollIntoViewAction == ScrollIntoViewAction.RecenterIfNotVisible)
-                                lineRenderingCollection = DoLayoutPassCenteredAroundCaret(m, cs1);
+                                lineRenderingCollection = DoLayoutPassCenteredAroundCaret(caret, clip);
                             else
                             {
                                 // Scrolls to the caret line with its previous row from the top,
                                 // passed as zero or a negative offset, so the caret keeps its row.
-                                _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+                                _View.Position.ScrollTo(caret.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
                                 using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                                    lineRenderingCollection = pass.Run(cs1, m);
+                                    lineRenderingCollection = pass.Run(clip, caret);
 
                             }
                             ///If the caret is still not visible and lies above the rendered area, re-render starting from the caret line.
@@ -1378,12 +1378,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             {
                                 if (top < 0)
                                 {
-                                    _View.Position.ScrollTo(m.Line, 0);
+                                    _View.Position.ScrollTo(caret.Line, 0);
                                     using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                                        lineRenderingCollection = pass.Run(cs1, m);
+                                        lineRenderingCollection = pass.Run(clip, caret);
                                 }
                                 else if (top > 0)
-                                    topStartingLine = m.Line;
+                                    topStartingLine = caret.Line;
                             }
 
                             // The && chain binds before ||. This therefore runs in two cases. In
@@ -1391,7 +1391,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             // lines, and the view is scrolled down. In the second, the caret line
                             // was stored as the starting line above.
                             if (lineRenderingCollection.FoundCaret && top > 0 && !lineRenderingCollection.HasMoreLinesToRender && _View.Position.Zoom > 0 || topStartingLine != null)
-                                lineRenderingCollection = DoScrollToEndAndRender(m, cs1, topStartingLine);
+                                lineRenderingCollection = DoScrollToEndAndRender(caret, clip, topStartingLine);
                             if (_VerticalScrollBar != null)
                                 _VerticalScrollBar.Value = _View.Position.Zoom;
                             // Suppresses the scroll-to-end handling below for this arrange.
@@ -1404,11 +1404,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         // A pending scroll-to-end only acts when lines remain below the rendered
                         // area.
                         if (_ScrollToEndPending && lineRenderingCollection.HasMoreLinesToRender)
-                            lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null);
+                            lineRenderingCollection = DoScrollToEndAndRender(caret, clip, null);
 
                         ///If the document is not scrollable, but its bottom is cut off (e.g. because the visible area starts too low), jump to end rendering the full canvas.
                         else if (!lineRenderingCollection.WasAtStart && !lineRenderingCollection.HasMoreLinesToRender && ScrollToEndProportion < 1 && lineRenderingCollection.TotalUsedHeight < _TextArea.GetActualHeight() * ScrollToEndProportion)
-                            lineRenderingCollection = DoScrollToEndAndRender(m, cs1, null, true);
+                            lineRenderingCollection = DoScrollToEndAndRender(caret, clip, null, true);
                     }
 
 
@@ -1416,7 +1416,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     // into the text area, followed by one more pass at the new horizontal offset.
                     if (_PendingScrollIntoViewAction != ScrollIntoViewAction.None && lineRenderingCollection.FoundCaret)
                     {
-                        if (lineRenderingCollection.Caret.CaretRect.Left < at.Left || lineRenderingCollection.Caret.CaretRect.Right > at.Right)
+                        if (lineRenderingCollection.Caret.CaretRect.Left < textAreaRect.Left || lineRenderingCollection.Caret.CaretRect.Right > textAreaRect.Right)
                         {
                             // OffsetPreserving and RecenterIfNotVisible shift by the smallest
                             // amount that works. ForceRecenter places the caret half the text-area
@@ -1425,21 +1425,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                             {
                                 // Caret left 30 with area left 50 gives -20; caret right 620 with
                                 // area right 600 gives +20.
-                                double mc;
-                                if (lineRenderingCollection.Caret.CaretRect.Left < at.Left)
-                                    mc = lineRenderingCollection.Caret.CaretRect.Left - at.Left;
+                                double shift;
+                                if (lineRenderingCollection.Caret.CaretRect.Left < textAreaRect.Left)
+                                    shift = lineRenderingCollection.Caret.CaretRect.Left - textAreaRect.Left;
                                 else
-                                    mc = lineRenderingCollection.Caret.CaretRect.Right - at.Right;
-                                _ScrollX = Math.Round(_ScrollX + HorizontalScrollPixelsToValue(mc));
+                                    shift = lineRenderingCollection.Caret.CaretRect.Right - textAreaRect.Right;
+                                _ScrollX = Math.Round(_ScrollX + HorizontalScrollPixelsToValue(shift));
                             }
                             else
-                                _ScrollX = HorizontalScrollPixelsToValue(Math.Max(0, lineRenderingCollection.Caret.CaretRect.Left - at.Width / 2));
+                                _ScrollX = HorizontalScrollPixelsToValue(Math.Max(0, lineRenderingCollection.Caret.CaretRect.Left - textAreaRect.Width / 2));
                             if (_HorizontalScrollbarTray != null)
                                 _HorizontalScrollbarTray.ScrollBar.Value = _ScrollX;
 
-                            cs1 = new LayoutPassClip(at, HorizontalScrollValueToPixels(_ScrollX));
+                            clip = new LayoutPassClip(textAreaRect, HorizontalScrollValueToPixels(_ScrollX));
                             using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                                lineRenderingCollection = pass.Run(cs1, m);
+                                lineRenderingCollection = pass.Run(clip, caret);
                         }
                     }
 
@@ -1454,7 +1454,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         
                         if (HighlightEditedLine)
                         {
-                            _TextArea.HighlightedLineRect = new Rect(at.Left, lineRenderingCollection.Caret.CaretRect.Top, at.Width, lineRenderingCollection.Caret.CaretRect.Height);
+                            _TextArea.HighlightedLineRect = new Rect(textAreaRect.Left, lineRenderingCollection.Caret.CaretRect.Top, textAreaRect.Width, lineRenderingCollection.Caret.CaretRect.Height);
                         }
                         else
                         {
@@ -1492,26 +1492,26 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         _Caret = null;
                         _TextArea.HighlightedLineRect = new Rect();
                     }
-                    UpdateSplitLines(lineRenderingCollection.SplitLines, at);
+                    UpdateSplitLines(lineRenderingCollection.SplitLines, textAreaRect);
                     // Page up and page down move by the number of lines in the final pass.
                     if (_CommandTarget != null)
                         _CommandTarget.PageUpDownAmount = lineRenderingCollection.LinesRendered;
 
-                    IRenderedDocument m2 = null;
+                    IRenderedDocument renderedDocument = null;
                     foreach (ILayoutPassListener customLayoutAwareEditorBar in _Bars.OfType<ILayoutPassListener>())
                     {
                         // One wrapper is shared by all listeners and built only when at least one
                         // listener exists.
-                        m2 = m2 ?? new LayoutSummaryWrapper(lineRenderingCollection, _Document);
-                        customLayoutAwareEditorBar.OnLayoutPassCompleted(m2);
+                        renderedDocument = renderedDocument ?? new LayoutSummaryWrapper(lineRenderingCollection, _Document);
+                        customLayoutAwareEditorBar.OnLayoutPassCompleted(renderedDocument);
                     }
 
-                    _LineLinkedOverlay?.OnLayoutPassCompleted(lineRenderingCollection, at);
+                    _LineLinkedOverlay?.OnLayoutPassCompleted(lineRenderingCollection, textAreaRect);
                     // The last argument tells the document whether the pass reached the bottom of
                     // the content.
                     _Document.ApplyViewUpdate(new EditorLayoutPassSummary(lineRenderingCollection.PresentedLines?.ArraySelect(lp => lp?.Line), lineRenderingCollection.LinesRendered, !lineRenderingCollection.HasMoreLinesToRender));
-                    if (_HorizontalScrollbarTray != null && _HorizontalScrollbarTray.ScrollBar.ViewportSize != at.Width)
-                        _HorizontalScrollbarTray.ScrollBar.ViewportSize = at.Width;
+                    if (_HorizontalScrollbarTray != null && _HorizontalScrollbarTray.ScrollBar.ViewportSize != textAreaRect.Width)
+                        _HorizontalScrollbarTray.ScrollBar.ViewportSize = textAreaRect.Width;
                     // Keeps the horizontal maximum at least at the current offset. For example, a
                     // 300 px offset survives when the visible lines need only 200.
                     if (lineRenderingCollection.MaxScrollLimit < (int)_ScrollX)
@@ -1552,20 +1552,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 if (_TopRightOverlay != null)
                 {
-                    var mm = f;
+                    var overlayMargins = margins;
                     // An auto-hidden vertical bar reserves no margin. The overlay is therefore
                     // pushed left by the bar's width so it stays clear of the bar.
                     if (AutoHideVScrollBar && _VerticalScrollBar != null)
-                        mm.X += _VerticalScrollBar.DesiredSize.Width;
-                    _TopRightOverlay.Rearrange(finalSize, mm);
+                        overlayMargins.X += _VerticalScrollBar.DesiredSize.Width;
+                    _TopRightOverlay.Rearrange(finalSize, overlayMargins);
                 }
                 return finalSize;
             }
         }
-        catch (Exception du) when (CatchExceptions)
+        catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, du, "failed to update the text editor");
+                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to update the text editor");
             return finalSize;
         }
         finally
@@ -1581,23 +1581,23 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// area high. It then scrolls so the last line reached becomes the first line in view and runs
     /// a full pass.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition m, LayoutPassClip cs1)
+    private DocumentLayoutPass.PassSummary DoLayoutPassCenteredAroundCaret(TextPosition caret, LayoutPassClip fullClip)
     {
-        _View.Position.ScrollTo(m.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
+        _View.Position.ScrollTo(caret.Line, -Math.Max(0, _LastKnownRelativeCaretLine));
 
         DocumentLayoutPass.PassSummary lineRenderingCollection;
-        var textArea = cs1.TextAreaBounds;
+        var textArea = fullClip.TextAreaBounds;
         // The clip height is half the text-area bottom, which bounds how many lines the first pass
         // can reach.
-        var clip = new LayoutPassClip(new Rect(textArea.Left, textArea.Top, textArea.Right, textArea.Bottom / 2), cs1.XScrollOffset);
+        var clip = new LayoutPassClip(new Rect(textArea.Left, textArea.Top, textArea.Right, textArea.Bottom / 2), fullClip.XScrollOffset);
         using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            lineRenderingCollection = pass.Run(clip, m, _View.EnumerateRange(m.Line, 0, -1, true));
+            lineRenderingCollection = pass.Run(clip, caret, _View.EnumerateRange(caret.Line, 0, -1, true));
 
         if (lineRenderingCollection.LastLine != null)
         {
             _View.Position.ScrollTo(lineRenderingCollection.LastLine.Line, 0);
             using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-                lineRenderingCollection = pass.Run(cs1, m);
+                lineRenderingCollection = pass.Run(fullClip, caret);
         }
 
         return lineRenderingCollection;
@@ -1609,51 +1609,51 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     }
 
     /// <summary>
-    /// Renders lines from a4, with enumeration direction -1, into ScrollToEndProportion of the area
+    /// Renders lines from startLine, with enumeration direction -1, into ScrollToEndProportion of the area
     /// height. It then scrolls so the last line reached is first in view, offset by one line when
-    /// lines remained, and runs a full pass. With a5 set, the scroll is skipped when the distance
+    /// lines remained, and runs a full pass. With skipScrollDown set, the scroll is skipped when the distance
     /// from that line to the current first line in view is positive.
     /// </summary>
-    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition a2, LayoutPassClip a3, IEditorLine a4, bool a5 = false)
+    private DocumentLayoutPass.PassSummary DoScrollToEndAndRender(TextPosition caret, LayoutPassClip clip, IEditorLine startLine, bool skipScrollDown = false)
     {
-        DocumentLayoutPass.PassSummary e;
-        using (var a = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = a.Run(a3, a2, _View.EnumerateRange(a4, 0, -1, true), ScrollToEndProportion);
+        DocumentLayoutPass.PassSummary summary;
+        using (var pass = new DocumentLayoutPass(this, ++_LayoutGeneration))
+            summary = pass.Run(clip, caret, _View.EnumerateRange(startLine, 0, -1, true), ScrollToEndProportion);
         // When no line was reached, the summary is returned without scrolling or another pass.
-        if (e.LastLine == null)
-            return e;
-        bool k = false;
-        if (a5)
+        if (summary.LastLine == null)
+            return summary;
+        bool skipScroll = false;
+        if (skipScrollDown)
         {
-            var d = _View.DistanceBetween(e.LastLine.Line, _View.Position.Anchor);
-            if (d is int d2 && d2 > 0)
-                k = true;
+            var distance = _View.DistanceBetween(summary.LastLine.Line, _View.Position.Anchor);
+            if (distance is int lineDistance && lineDistance > 0)
+                skipScroll = true;
         }
-        if (!k)
+        if (!skipScroll)
         {
-            var n = e.LastLine.Line;
-            _View.Position.ScrollTo(n, e.HasMoreLinesToRender ? 1 : 0);
+            var lastLine = summary.LastLine.Line;
+            _View.Position.ScrollTo(lastLine, summary.HasMoreLinesToRender ? 1 : 0);
         }
         using (var aDocumentLayoutPass = new DocumentLayoutPass(this, ++_LayoutGeneration))
-            e = aDocumentLayoutPass.Run(a3, a2);
-        return e;
+            summary = aDocumentLayoutPass.Run(clip, caret);
+        return summary;
     }
 
     /// <summary>
     /// The presenter is kept when the new summary matches, and replaced or removed otherwise.
     /// </summary>
-    internal void UpdateSplitLines(SplitLineSummary a2, Rect a3)
+    internal void UpdateSplitLines(SplitLineSummary splitLines, Rect textArea)
     {
-        if (a2 != null && (_SplitLines?.Lines.IsMatch(a2) ?? false))
+        if (splitLines != null && (_SplitLines?.Lines.IsMatch(splitLines) ?? false))
             return;
         if (_SplitLines != null)
         {
             Children.Remove(_SplitLines);
             _SplitLines = null;
         }
-        if (a2 != null)
+        if (splitLines != null)
         {
-            _SplitLines = new SplitLinePresenter(_Theme, a2) { Offset = new Vector(a3.Left, 0) };
+            _SplitLines = new SplitLinePresenter(_Theme, splitLines) { Offset = new Vector(textArea.Left, 0) };
             Children.Add(_SplitLines);
         }
     }
@@ -1688,44 +1688,44 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
     /// </summary>
     private BoxBounds ArrangeBars(System.Windows.Size size)
     {
-        BoxBounds e = _Padding;
+        BoxBounds margins = _Padding;
         // A 500 px width, for example, puts the vertical trigger at x 480.
         _BottomAutoHideBarTrigger = (int)(size.Height - 20);
         _RightAutoHideBarTrigger = (int)(size.Width - 20);
-        foreach (IEdgeDockedControl k in OrderedBars)
+        foreach (IEdgeDockedControl bar in OrderedBars)
         {
-            if (k.Edge == PortableDirection.Left)
+            if (bar.Edge == PortableDirection.Left)
             {
-                int @as = (int)Math.Round(k.Control.DesiredSize.Width);
-                int at = (int)Math.Max(0, size.Height - e.Height - e.Y);
-                k.Control.Arrange(new Rect(e.Width, e.Height, @as, at));
-                e.Width += @as;
+                int width = (int)Math.Round(bar.Control.DesiredSize.Width);
+                int height = (int)Math.Max(0, size.Height - margins.Height - margins.Y);
+                bar.Control.Arrange(new Rect(margins.Width, margins.Height, width, height));
+                margins.Width += width;
             }
-            else if (k.Edge == PortableDirection.Right)
+            else if (bar.Edge == PortableDirection.Right)
             {
-                int aw = (int)Math.Round(k.Control.DesiredSize.Width);
-                int by = (int)Math.Max(0, size.Height - e.Height - e.Y);
-                k.Control.Arrange(new Rect(size.Width - e.X - aw, e.Height, aw, by));
-                if (k != _VerticalScrollBar || !AutoHideVScrollBar)
-                    e.X += aw;
+                int width = (int)Math.Round(bar.Control.DesiredSize.Width);
+                int height = (int)Math.Max(0, size.Height - margins.Height - margins.Y);
+                bar.Control.Arrange(new Rect(size.Width - margins.X - width, margins.Height, width, height));
+                if (bar != _VerticalScrollBar || !AutoHideVScrollBar)
+                    margins.X += width;
             }
-            else if (k.Edge == PortableDirection.Top)
+            else if (bar.Edge == PortableDirection.Top)
             {
-                int cm = (int)Math.Round(k.Control.DesiredSize.Height);
-                int indentMargin = (int)Math.Max(0, size.Width - e.Width - e.X);
-                k.Control.Arrange(new Rect(e.Width, e.Height, indentMargin, cm));
-                e.Height += cm;
+                int height = (int)Math.Round(bar.Control.DesiredSize.Height);
+                int width = (int)Math.Max(0, size.Width - margins.Width - margins.X);
+                bar.Control.Arrange(new Rect(margins.Width, margins.Height, width, height));
+                margins.Height += height;
             }
-            else if (k.Edge == PortableDirection.Bottom)
+            else if (bar.Edge == PortableDirection.Bottom)
             {
-                int en = (int)Math.Round(k.Control.DesiredSize.Height);
-                int gv = (int)Math.Max(0, size.Width - e.Width - e.X);
-                k.Control.Arrange(new Rect(e.Width, size.Height - e.Y - en, gv, en));
-                if (k != _HorizontalScrollbarTray || !AutoHideHScrollBar)
-                    e.Y += en;
+                int height = (int)Math.Round(bar.Control.DesiredSize.Height);
+                int width = (int)Math.Max(0, size.Width - margins.Width - margins.X);
+                bar.Control.Arrange(new Rect(margins.Width, size.Height - margins.Y - height, width, height));
+                if (bar != _HorizontalScrollbarTray || !AutoHideHScrollBar)
+                    margins.Y += height;
             }
         }
-        return e;
+        return margins;
     }
 
     /// <summary>
@@ -1790,14 +1790,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _GenericInteractivePopup = null;
         }
 
-        if (Document is ISession4 m)
+        if (Document is ISession4 session)
         {
             if (_ActiveCompletionPopup != null)
             {
                 _ActiveCompletionPopup.RequestClose();
                 _ActiveCompletionPopup = null;
             }
-            _ActiveCompletionPopup = new CompletionPopup(this, anchor.Source, anchor.Anchor, m)
+            _ActiveCompletionPopup = new CompletionPopup(this, anchor.Source, anchor.Anchor, session)
             {
                 IsOpen = true
             };
@@ -1856,11 +1856,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 DisposeHelper.Dispose(ref _TopRightOverlay);
             }
 
-            var c = (item?.PresentableControl) as FrameworkElement;
-            if (c != null)
+            var control = (item?.PresentableControl) as FrameworkElement;
+            if (control != null)
             {
-                _TopRightOverlay = new PresentableOverlay(this, item, c, slot);
-                Children.Add(c);
+                _TopRightOverlay = new PresentableOverlay(this, item, control, slot);
+                Children.Add(control);
                 item.OnIsDisplayedChanged(true);
                 UpdateAutoHiddenScrollBars(_LastKnownPointerPositionForScrollBars);
 
@@ -1870,8 +1870,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         if (item == null)
             _TextArea.FocusProgrammatically();
-        else if (item is IResizableOverlay q)
-            q.RequestFocus(FocusRequestOptions.Initial);
+        else if (item is IResizableOverlay resizable)
+            resizable.RequestFocus(FocusRequestOptions.Initial);
     }
 
     void IElementWithFocusHook.FocusProgrammatically()
@@ -2048,11 +2048,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             return null;
         }
 
-        public double? GetLineBottom(IEditorLine a2)
+        public double? GetLineBottom(IEditorLine editorLine)
         {
             foreach (var line in _OrderedLines)
             {
-                if (line.Line == a2)
+                if (line.Line == editorLine)
                     return line.InlinePresenter.RelativeY + line.Height;
             }
             return null;
@@ -2648,15 +2648,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public Vector OffsetRelativeToEditor => base.Offset;
 
-        public void SetOffsetAndClip(LayoutPassClip a2, double a3)
+        public void SetOffsetAndClip(LayoutPassClip clip, double y)
         {
             // Content shifts left by the horizontal offset, while the clip, given in content
             // coordinates, moves right by the same amount. The clip therefore stays on the same
             // screen columns: an active area of 0–300 with offset 50 clips the content to 50–350.
-            base.Offset = new Vector(a2.TextAreaBounds.Left - a2.XScrollOffset, a3);
-            if (a2.HasClip)
+            base.Offset = new Vector(clip.TextAreaBounds.Left - clip.XScrollOffset, y);
+            if (clip.HasClip)
             {
-                Rect rect = new Rect(a2.ActiveAreaStart + a2.XScrollOffset, 0, a2.ActiveAreaEnd - a2.ActiveAreaStart, a2.TextAreaBounds.Height);
+                Rect rect = new Rect(clip.ActiveAreaStart + clip.XScrollOffset, 0, clip.ActiveAreaEnd - clip.ActiveAreaStart, clip.TextAreaBounds.Height);
                 // Reuses the existing geometry.
                 if (_HasClip && Clip is RectangleGeometry geometry)
                 {
@@ -2730,18 +2730,18 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         public IInlineTextLine LastLayoutSummary => _LastLayoutPass;
 
-        public int DoLayout(DocumentLayoutPass a2, LayoutPassClip a3, int a4, MultiViewLineContext a5, DisplayKind a6)
+        public int DoLayout(DocumentLayoutPass documentPass, LayoutPassClip clip, int generation, MultiViewLineContext context, DisplayKind viewMode)
         {
-            int effectiveWidth = a3.GetEffectiveWidth();
-            int textAreaTop = (int)a3.TextAreaBounds.Top;
-            LineLayoutPass pass = _LastLayoutPass = new LineLayoutPass(this, a4, textAreaTop, a6, a3.ActiveAreaStart, a3.ActiveAreaEnd);
+            int effectiveWidth = clip.GetEffectiveWidth();
+            int textAreaTop = (int)clip.TextAreaBounds.Top;
+            LineLayoutPass pass = _LastLayoutPass = new LineLayoutPass(this, generation, textAreaTop, viewMode, clip.ActiveAreaStart, clip.ActiveAreaEnd);
             // One external slot per element source; slot i belongs to source i for the whole pass.
-            if ((_ExternalElements?.Length ?? 0) < a2.Scopes.Length)
-                Array.Resize(ref _ExternalElements, a2.Scopes.Length);
+            if ((_ExternalElements?.Length ?? 0) < documentPass.Scopes.Length)
+                Array.Resize(ref _ExternalElements, documentPass.Scopes.Length);
 
             foreach (IModelHolder element in _Editor._View.EnumerateNodes(Line, null, 0, 1))
                 pass.AddPresenterFromElement(element);
-            pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Collapsed);
+            pass.AddPresentersFromExternalSources(pass, documentPass.Scopes, ExpansionState.Collapsed);
 
             int topHeight = 0, bottomHeight = 0;
             int baseHeight = BaseHeight;
@@ -2749,7 +2749,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Auto))
             {
                 int height = (int)Math.Round(holder.Presenter.Measure(new System.Windows.Size(effectiveWidth, double.MaxValue)).Height);
-                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight, effectiveWidth, height), holder.Presenter.Destination, a3));
+                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight, effectiveWidth, height), holder.Presenter.Destination, clip));
                 topHeight += height;
             }
 
@@ -2757,16 +2757,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Fixed))
             {
                 int height = (int)Math.Round(holder.Presenter.Measure(new System.Windows.Size(effectiveWidth, double.MaxValue)).Height);
-                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight + baseHeight + bottomHeight, effectiveWidth, height), holder.Presenter.Destination, a3));
+                ArrangeElementOnLayer(holder, pass, TranslateRect(new Rect(0, topHeight + baseHeight + bottomHeight, effectiveWidth, height), holder.Presenter.Destination, clip));
                 bottomHeight += height;
             }
 
-            int x = (int)a3.ActiveAreaStart;
+            int x = (int)clip.ActiveAreaStart;
             int? firstTextX = null;
             int wrapOffset = 0;
             int subLine = 0;
             List<int> wrapPositions = null;
-            bool wrap = a2.WrapLines;
+            bool wrap = documentPass.WrapLines;
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Unset))
             {
                 System.Windows.Size size = holder.Presenter.Measure(new System.Windows.Size(double.MaxValue, baseHeight));
@@ -2775,13 +2775,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // Centers a shorter element within the base line: a height of 12 in a 16 px line
                 // gives 2 px of padding.
                 int verticalPadding = (baseHeight - height) / 2;
-                if (wrap && x + width > a3.TextAreaBounds.Width)
+                if (wrap && x + width > clip.TextAreaBounds.Width)
                 {
                     wrapOffset += baseHeight;
                     if (wrapPositions == null)
                         wrapPositions = new List<int>();
                     wrapPositions.Add(x);
-                    x = (int)a3.ActiveAreaStart;
+                    x = (int)clip.ActiveAreaStart;
                     subLine++;
                 }
 
@@ -2793,17 +2793,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 holder.InlineX = x;
                 holder.InlineWidth = width;
                 holder.SubLineIfWrapped = subLine;
-                ArrangeSlot slot = TranslateRect(new Rect(x, topHeight + verticalPadding + wrapOffset, width, height), holder.Presenter.Destination, a3);
-                if (a3.HasClip && !ReferenceEquals(holder.Presenter.Destination, InlinePresenter))
-                    slot.SetClipRect(a3.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
+                ArrangeSlot slot = TranslateRect(new Rect(x, topHeight + verticalPadding + wrapOffset, width, height), holder.Presenter.Destination, clip);
+                if (clip.HasClip && !ReferenceEquals(holder.Presenter.Destination, InlinePresenter))
+                    slot.SetClipRect(clip.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
                 ArrangeElementOnLayer(holder, pass, slot);
                 x += width;
             }
 
             int inlineHeight = baseHeight * (subLine + 1);
-            Rect inlineRect = new Rect(0, topHeight, effectiveWidth + a3.XScrollOffset, inlineHeight);
+            Rect inlineRect = new Rect(0, topHeight, effectiveWidth + clip.XScrollOffset, inlineHeight);
             // From here on, hit tests and pixel lookups on this pass are allowed.
-            pass.OnInlineElementsPositioned(inlineRect, a3, firstTextX.GetValueOrDefault(), x, topHeight, bottomHeight, new WrappedLineInfo(x, wrapPositions));
+            pass.OnInlineElementsPositioned(inlineRect, clip, firstTextX.GetValueOrDefault(), x, topHeight, bottomHeight, new WrappedLineInfo(x, wrapPositions));
 
             foreach (var holder in pass.AllHolders)
             {
@@ -2813,14 +2813,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             // Expanded-phase external elements are added only after the inline positions are
             // recorded.
-            pass.AddPresentersFromExternalSources(pass, a2.Scopes, ExpansionState.Expanded);
+            pass.AddPresentersFromExternalSources(pass, documentPass.Scopes, ExpansionState.Expanded);
             // Stretch elements cover the line from its top to the end of the inline part,
             // excluding the blocks below.
             Rect lineRect = new Rect(inlineRect.Left, 0, inlineRect.Width, inlineRect.Height + inlineRect.Top);
             foreach (var holder in pass.AllHolders.Where(h => h.Presenter.LayoutKind == LayoutMode.Stretch))
             {
                 System.Windows.Size size = holder.Presenter.Measure(new System.Windows.Size(double.MaxValue, inlineHeight));
-                ArrangeSlot slot = TranslateRect(lineRect, holder.Presenter.Destination, a3);
+                ArrangeSlot slot = TranslateRect(lineRect, holder.Presenter.Destination, clip);
                 // Content wider than the line is clipped when a pane clip applies.
                 if (slot.HasClip && size.Width > lineRect.Width)
                     slot.ForceClip = true;
@@ -2840,7 +2840,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
             }
 
-            InlinePresenter.SetWrapIndex(a4);
+            InlinePresenter.SetWrapIndex(generation);
             // Total line height; TopMargin is the offset of the first text row within the line.
             Height = topHeight + inlineHeight + bottomHeight;
             TopMargin = topHeight;
@@ -2857,13 +2857,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Elements not on the line's own visual live on shared layers. Their rect is shifted by
         /// the line offset and given the pane clip.
         /// </summary>
-        private ArrangeSlot TranslateRect(Rect a2, LayoutDestination a3, LayoutPassClip a4)
+        private ArrangeSlot TranslateRect(Rect rect, LayoutDestination destination, LayoutPassClip clip)
         {
-            if (!ReferenceEquals(a3, InlinePresenter))
-                a2 = a2.OffsetBy(InlinePresenter.OffsetRelativeToEditor);
-            ArrangeSlot slot = new ArrangeSlot(a2);
-            if (a4.HasClip && !ReferenceEquals(a3, InlinePresenter))
-                slot.SetClipRect(a4.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
+            if (!ReferenceEquals(destination, InlinePresenter))
+                rect = rect.OffsetBy(InlinePresenter.OffsetRelativeToEditor);
+            ArrangeSlot slot = new ArrangeSlot(rect);
+            if (clip.HasClip && !ReferenceEquals(destination, InlinePresenter))
+                slot.SetClipRect(clip.ClipRectRelativeToLine.OffsetBy(InlinePresenter.OffsetRelativeToEditor));
             return slot;
         }
 
@@ -2922,20 +2922,20 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// below TopMargin. With a pane clip it is marked clipped out when it lies wholly left of
         /// the active area or starts right of it, measured in scrolled content coordinates.
         /// </summary>
-        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition a2, LayoutPassClip a3)
+        internal DocumentLayoutPass.CaretSummary ComputeCaretLocation(TextPosition caret, LayoutPassClip clip)
         {
-            Vector pixelOffset = StructuredPositionToPixels(a2.Anchor, a2.Offset).PixelOffset;
+            Vector pixelOffset = StructuredPositionToPixels(caret.Anchor, caret.Offset).PixelOffset;
             Vector position = new Vector(InlinePresenter.RelativeX, InlinePresenter.RelativeY) + pixelOffset;
             double width = 1;
             if (_Editor._CommandTarget?.Editing.IsOverwriteMode ?? false)
                 width = _Editor.GlyphFactory.CapitalMWidth;
 
             var summary = new DocumentLayoutPass.CaretSummary { CaretRect = new Rect(position.X, position.Y + TopMargin, width, BaseHeight) };
-            if (a3.HasClip)
+            if (clip.HasClip)
             {
-                if (pixelOffset.X + width < a3.ActiveAreaStart + a3.XScrollOffset)
+                if (pixelOffset.X + width < clip.ActiveAreaStart + clip.XScrollOffset)
                     summary.ClippedOut = true;
-                if (pixelOffset.X > a3.ActiveAreaEnd + a3.XScrollOffset)
+                if (pixelOffset.X > clip.ActiveAreaEnd + clip.XScrollOffset)
                     summary.ClippedOut = true;
             }
             return summary;
@@ -3070,11 +3070,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// <summary>
             /// Without an active area (both ends at or below 0), every x counts as inside.
             /// </summary>
-            public bool IsOutOfActiveArea(double a2)
+            public bool IsOutOfActiveArea(double x)
             {
                 if (_ActiveAreaStart <= 0 && _ActiveAreaEnd <= 0)
                     return false;
-                return a2 < _ActiveAreaStart || a2 > _ActiveAreaEnd;
+                return x < _ActiveAreaStart || x > _ActiveAreaEnd;
             }
 
             public IEditorLine Line => _Line.Line;
@@ -3094,15 +3094,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// the horizontal offset. EntireAreaRelativeToLine adds the heights of the blocks above
             /// and below.
             /// </summary>
-            public void OnInlineElementsPositioned(Rect a2, LayoutPassClip a3, int a4, int a5, int a6, int a7, WrappedLineInfo a8)
+            public void OnInlineElementsPositioned(Rect inlineRect, LayoutPassClip clip, int firstTextX, int textEndX, int topHeight, int bottomHeight, WrappedLineInfo subLines)
             {
-                SubLines = a8;
-                if (a3.HasClip)
-                    _InlineAreaRelativeToLine = new Rect(a3.ActiveAreaStart, a2.Top, a3.ActiveAreaEnd - a3.ActiveAreaStart + a3.XScrollOffset, a2.Height);
+                SubLines = subLines;
+                if (clip.HasClip)
+                    _InlineAreaRelativeToLine = new Rect(clip.ActiveAreaStart, inlineRect.Top, clip.ActiveAreaEnd - clip.ActiveAreaStart + clip.XScrollOffset, inlineRect.Height);
                 else
-                    _InlineAreaRelativeToLine = a2;
-                NonWhitespaceTextAreaRelativeToLine = new Rect(a4, a2.Top, a5 - a4, a2.Height);
-                _InlineAreaWithMarginsRelativeToLine = new Rect(_InlineAreaRelativeToLine.Left, _InlineAreaRelativeToLine.Top - a6, _InlineAreaRelativeToLine.Width, _InlineAreaRelativeToLine.Height + a6 + a7);
+                    _InlineAreaRelativeToLine = inlineRect;
+                NonWhitespaceTextAreaRelativeToLine = new Rect(firstTextX, inlineRect.Top, textEndX - firstTextX, inlineRect.Height);
+                _InlineAreaWithMarginsRelativeToLine = new Rect(_InlineAreaRelativeToLine.Left, _InlineAreaRelativeToLine.Top - topHeight, _InlineAreaRelativeToLine.Width, _InlineAreaRelativeToLine.Height + topHeight + bottomHeight);
                 _CurrentAdvancedPass = ExpansionState.Expanded;
             }
 
@@ -3208,14 +3208,14 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// Each builder runs only in its own phase. Returning the previous element keeps the
             /// holder, a different element replaces it, and null empties the slot.
             /// </summary>
-            public void AddPresentersFromExternalSources(LineLayoutPass a2, ILineLayoutBuilder[] a3, ExpansionState a4)
+            public void AddPresentersFromExternalSources(LineLayoutPass pass, ILineLayoutBuilder[] builders, ExpansionState phase)
             {
-                for (int i = 0; i < a3.Length; i++)
+                for (int i = 0; i < builders.Length; i++)
                 {
-                    ILineLayoutBuilder builder = a3[i];
-                    if (builder != null && builder.Pass == a4)
+                    ILineLayoutBuilder builder = builders[i];
+                    if (builder != null && builder.Pass == phase)
                     {
-                        ILineLayoutElement element = a3[i]?.CreateLineRelatedElement(a2, _Line._ExternalElements[i]?.Element);
+                        ILineLayoutElement element = builders[i]?.CreateLineRelatedElement(pass, _Line._ExternalElements[i]?.Element);
                         if (element != _Line._ExternalElements[i]?.Element)
                         {
                             _Line._ExternalElements[i]?.DetachFromElement();
@@ -3280,10 +3280,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// int.MaxValue stands for the end of the line: the right edge of the last positioned
             /// inline element, or the start of the inline area when there is none.
             /// </summary>
-            public LinePosition StructuredPositionToPixels(IModelHolder a2, int a3)
+            public LinePosition StructuredPositionToPixels(IModelHolder anchor, int column)
             {
                 ThrowIfInlineLayoutIncomplete();
-                if (a3 == int.MaxValue)
+                if (column == int.MaxValue)
                 {
                     foreach (var holder in Enumerable.Reverse(_Holders))
                     {
@@ -3295,7 +3295,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 }
 
                 // Elements without a holder in this pass map to the start of the inline area.
-                var layout = a2?.Model as IInlineElementLayout;
+                var layout = anchor?.Model as IInlineElementLayout;
                 if (layout == null)
                     return new LinePosition(_InlineAreaRelativeToLine.Left, 0, _Line.BaseHeight);
 
@@ -3303,9 +3303,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 // edge.
                 double offset;
                 if (layout.Presenter is IColumnMetrics metrics)
-                    offset = metrics.GetColumnOffset(a3);
+                    offset = metrics.GetColumnOffset(column);
                 else
-                    offset = a3 == 0 ? 0 : layout.InlineWidth;
+                    offset = column == 0 ? 0 : layout.InlineWidth;
                 return new LinePosition(layout.InlineX + offset, layout.SubLineIfWrapped, _Line.BaseHeight);
             }
         }
@@ -3328,12 +3328,12 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             _LastAppliedPosition = position;
         }
 
-        public void OnScrollingDeferred(Vector a2, Vector a3)
+        public void OnScrollingDeferred(Vector position, Vector target)
         {
-            _LastAppliedPosition = a2;
+            _LastAppliedPosition = position;
             // Replaces rather than adds, since the requested target already includes any earlier
             // deferred part.
-            _AccumulatedDelta = a3 - a2;
+            _AccumulatedDelta = target - position;
         }
 
         public void ApplyAccumulatedOffset(ref Vector offset)
@@ -3429,17 +3429,17 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// line in view. A line that starts at or above the bottom is still laid out, so the last
         /// line may be cut off. HasMoreLinesToRender is set only when a further line was left out.
         /// </summary>
-        public PassSummary Run(LayoutPassClip a2, TextPosition a3, IEnumerable<IEditorLine> a4 = null, double a5 = 1)
+        public PassSummary Run(LayoutPassClip clip, TextPosition caret, IEnumerable<IEditorLine> linesToLayOut = null, double heightProportion = 1)
         {
-            IEnumerable<IEditorLine> lines = a4 ?? _Editor._View.EnumerateRange(_Editor._View.Position.Anchor, 0, 1, true);
+            IEnumerable<IEditorLine> lines = linesToLayOut ?? _Editor._View.EnumerateRange(_Editor._View.Position.Anchor, 0, 1, true);
             var summary = new PassSummary { RelativeCaretLineNumber = -1, PresentedLines = new List<LinePresenter>(), WasAtStart = _Editor._View.Position.CanScroll };
             summary.LinesRendered = 0;
-            double y = a2.TextAreaBounds.Top;
-            double bottom = a2.TextAreaBounds.Bottom;
+            double y = clip.TextAreaBounds.Top;
+            double bottom = clip.TextAreaBounds.Bottom;
             // A proportion strictly between 0 and 1 shortens the area. For example, a height of
             // 400 with 0.75 stops once y passes 300.
-            if (a5 > 0 && a5 < 1)
-                bottom = y + a2.TextAreaBounds.Height * a5;
+            if (heightProportion > 0 && heightProportion < 1)
+                bottom = y + clip.TextAreaBounds.Height * heightProportion;
 
             IDocumentLoader splitter = _Editor._View.Anchor;
             SplitLineSummary splitLines = null;
@@ -3453,7 +3453,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
                 IEditorLine primaryLine = line;
                 IEditorLine secondaryLine = null;
-                LayoutPassClip primaryClip = a2;
+                LayoutPassClip primaryClip = clip;
                 LayoutPassClip secondaryClip = primaryClip;
                 MultiViewLineContext context = null;
                 DisplayKind primaryMode = DisplayKind.Default;
@@ -3461,10 +3461,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 if (splitter != null)
                 {
                     AdvancedEditorTheme theme = Theme;
-                    int? position = _Editor.Document?.Presenter?.Anchor?.Compare(a2.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
+                    int? position = _Editor.Document?.Presenter?.Anchor?.Compare(clip.TextAreaBounds.Width, _Editor.GlyphFactory.CapitalMWidth);
                     // Without a position from the view, the splitter sits at half the width, e.g.
                     // 400 in an 800 px area.
-                    int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(a2.TextAreaBounds.Width / 2);
+                    int splitterPosition = position.HasValue ? position.GetValueOrDefault() : (int)(clip.TextAreaBounds.Width / 2);
                     // Splits the splitter thickness around its position: a thickness of 3 gives 1
                     // px before and 2 px after.
                     int thicknessBefore = theme.VerticalSplitterThickness / 2;
@@ -3473,7 +3473,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     if (split.Start != null || split.End != null)
                     {
                         if (splitLines == null)
-                            splitLines = new SplitLineSummary { TotalWidth = (int)a2.TextAreaBounds.Width, VerticalSplitterPosition = splitterPosition - thicknessBefore, VerticalSplitterThickness = theme.VerticalSplitterThickness };
+                            splitLines = new SplitLineSummary { TotalWidth = (int)clip.TextAreaBounds.Width, VerticalSplitterPosition = splitterPosition - thicknessBefore, VerticalSplitterThickness = theme.VerticalSplitterThickness };
                     }
 
                     // When both sides are present, the right line is the primary presenter, used
@@ -3483,21 +3483,21 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     {
                         primaryLine = split.End;
                         secondaryLine = split.Start;
-                        primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
-                        secondaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
+                        primaryClip = clip.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, clip.TextAreaBounds.Width);
+                        secondaryClip = clip.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
                         primaryMode = DisplayKind.RightPane;
                         context = new MultiViewLineContext();
                     }
                     else if (split.Start != null)
                     {
                         primaryLine = split.Start;
-                        primaryClip = a2.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
+                        primaryClip = clip.WithExtraClip(0, splitterPosition - thicknessBefore - theme.VerticalSplitterPadding);
                         primaryMode = DisplayKind.LeftPane;
                     }
                     else if (split.End != null)
                     {
                         primaryLine = split.End;
-                        primaryClip = a2.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, a2.TextAreaBounds.Width);
+                        primaryClip = clip.WithExtraClip(splitterPosition + thicknessAfter + theme.VerticalSplitterPadding, clip.TextAreaBounds.Width);
                         primaryMode = DisplayKind.RightPane;
                     }
                 }
@@ -3519,8 +3519,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 presenter.LinkedPresenter = null;
                 int lineWidth = presenter.DoLayout(this, primaryClip, _LayoutGeneration, context, primaryMode);
                 // No caret is reported while drag auto-scroll is active.
-                if (_Editor.IsSameLine(primaryLine, a3.Line) && _Editor._TextArea.AutoScrollDelta == 0)
-                    summary.AttachCaretSummary(presenter.ComputeCaretLocation(a3, primaryClip));
+                if (_Editor.IsSameLine(primaryLine, caret.Line) && _Editor._TextArea.AutoScrollDelta == 0)
+                    summary.AttachCaretSummary(presenter.ComputeCaretLocation(caret, primaryClip));
 
                 if (secondaryLine != null)
                 {
@@ -3535,8 +3535,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     secondary.DoLayout(this, secondaryClip, _LayoutGeneration, context, secondaryMode);
                     presenter.LinkedPresenter = secondary;
                     secondary.LinkedPresenter = presenter;
-                    if (_Editor.IsSameLine(secondaryLine, a3.Line) && _Editor._TextArea.AutoScrollDelta == 0)
-                        summary.AttachCaretSummary(secondary.ComputeCaretLocation(a3, secondaryClip));
+                    if (_Editor.IsSameLine(secondaryLine, caret.Line) && _Editor._TextArea.AutoScrollDelta == 0)
+                        summary.AttachCaretSummary(secondary.ComputeCaretLocation(caret, secondaryClip));
                 }
 
                 summary.LinesRendered++;
@@ -3551,7 +3551,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 y += presenter.Height;
             }
 
-            summary.TotalUsedHeight = y - a2.TextAreaBounds.Top;
+            summary.TotalUsedHeight = y - clip.TextAreaBounds.Top;
             summary.SplitLines = splitLines;
             return summary;
         }
@@ -3575,13 +3575,13 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
             public bool FoundCaret => RelativeCaretLineNumber >= 0;
 
-            public bool IsCaretMissingOrVerticallyClipped(int a2)
+            public bool IsCaretMissingOrVerticallyClipped(int bottom)
             {
                 if (!FoundCaret)
                     return true;
                 // Only the bottom edge is checked, so a caret whose top lies above the area counts
                 // as visible.
-                return Caret.CaretRect.Bottom > a2;
+                return Caret.CaretRect.Bottom > bottom;
             }
 
             public LinePresenter FirstLine => PresentedLines?.FirstOrDefault();
@@ -3591,9 +3591,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             /// Records the caret's zero-based row. When both panes hold the caret line, the
             /// secondary one, attached later, wins.
             /// </summary>
-            public void AttachCaretSummary(CaretSummary a2)
+            public void AttachCaretSummary(CaretSummary caret)
             {
-                Caret = a2;
+                Caret = caret;
                 RelativeCaretLineNumber = LinesRendered;
             }
         }
@@ -4044,15 +4044,15 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// Measured inside the margins and placed against the right and top margins (X and Height).
         /// An empty desired size leaves it unarranged.
         /// </summary>
-        internal void Rearrange(System.Windows.Size a2, BoxBounds a3)
+        internal void Rearrange(System.Windows.Size size, BoxBounds margins)
         {
-            Control.Measure(new System.Windows.Size(a2.Width - a3.Right, a2.Height - a3.Bottom));
+            Control.Measure(new System.Windows.Size(size.Width - margins.Right, size.Height - margins.Bottom));
             System.Windows.Size desired = Control.DesiredSize;
             if (desired.Width > 0 && desired.Height > 0)
             {
-                double width = Math.Min(desired.Width, a2.Width);
-                double height = Math.Min(desired.Height, a2.Height);
-                Rect rect = new Rect(a2.Width - a3.X - width, a3.Height, width, height);
+                double width = Math.Min(desired.Width, size.Width);
+                double height = Math.Min(desired.Height, size.Height);
+                Rect rect = new Rect(size.Width - margins.X - width, margins.Height, width, height);
                 Control.Arrange(_LastRect = rect);
             }
         }
@@ -4124,10 +4124,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         /// overlapping its height are scanned for their end X. The overlay is hidden when its line
         /// is not presented.
         /// </summary>
-        internal void OnLayoutPassCompleted(DocumentLayoutPass.PassSummary a2, Rect a3)
+        internal void OnLayoutPassCompleted(DocumentLayoutPass.PassSummary summary, Rect textArea)
         {
             bool found = false;
-            List<LinePresenter> lines = a2.PresentedLines;
+            List<LinePresenter> lines = summary.PresentedLines;
             for (int index = 0; index < (lines?.Count ?? 0); index++)
             {
                 LinePresenter line = lines[index];
@@ -4142,10 +4142,10 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     int center = (int)(line.InlinePresenter.OffsetRelativeToEditor.Y + line.Height / 2);
                     double height = Math.Max(_Element.DesiredSize.Height, line.Height);
                     double top = center - height / 2;
-                    top = Math.Max(top, a3.Top);
-                    top = Math.Min(top, a3.Bottom - height);
+                    top = Math.Max(top, textArea.Top);
+                    top = Math.Min(top, textArea.Bottom - height);
                     double triggerLineX = line.StructuredPositionToPixels(null, int.MaxValue).X - _Presenter._ScrollX;
-                    triggerLineX = Math.Min(triggerLineX, a3.Width);
+                    triggerLineX = Math.Min(triggerLineX, textArea.Width);
                     double maxLineEnd = 0;
                     for (int i = index; i >= 0; i--)
                     {
@@ -4162,8 +4162,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                         maxLineEnd = Math.Max(maxLineEnd, other.StructuredPositionToPixels(null, int.MaxValue).X - _Presenter._ScrollX);
                     }
 
-                    Arrange(a3);
-                    var metrics = new LayoutMetrics((int)(center - top), triggerLineX, maxLineEnd, top - a3.Top, height);
+                    Arrange(textArea);
+                    var metrics = new LayoutMetrics((int)(center - top), triggerLineX, maxLineEnd, top - textArea.Top, height);
                     // Record equality avoids a relayout when nothing moved.
                     if (_Metrics != metrics)
                     {
