@@ -43,11 +43,11 @@ public static class VisualTreeExtensions
     /// </summary>
     public static System.Windows.Media.Color ToMediaColor(this System.Drawing.Color color, byte? alpha = default(byte?))
     {
-        return System.Windows.Media.Color.FromArgb(alpha ?? color.A, (byte)color.R, (byte)color.G, (byte)color.B);
+        return System.Windows.Media.Color.FromArgb(alpha ?? color.A, color.R, color.G, color.B);
     }
     public static System.Drawing.Color ToDrawingColor(this System.Windows.Media.Color color, byte? alpha = default(byte?))
     {
-        return System.Drawing.Color.FromArgb(alpha ?? color.A, (byte)color.R, (byte)color.G, (byte)color.B);
+        return System.Drawing.Color.FromArgb(alpha ?? color.A, color.R, color.G, color.B);
     }
     public static System.Windows.Media.SolidColorBrush ToBrush(this System.Drawing.Color color)
     {
