@@ -372,8 +372,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override Size ArrangeOverride(Size arrangeBounds)
 		{
 			int buttonSize = 0;
-			int visualLength = (int)VisualLength;
-			int thickness = (int)EffectiveThickness;
+			int visualLength = VisualLength;
+			int thickness = EffectiveThickness;
 			if (visualLength <= 0 || visualLength <= EffectiveThickness)
 				return base.ArrangeOverride(arrangeBounds);
 
@@ -438,7 +438,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 					drawingContext.DrawGeometry(_HighlightedElement == HighlightedElementType.Button1 ? _PortableTheme.ButtonHoverColor : _PortableTheme.ButtonColor, null, geom);
 
-					int pos = (int)(VisualLength - ew);
+					int pos = VisualLength - ew;
 					if (IsVertical)
 						buttonRectangle = WpfExtensions.OffsetBy(buttonRectangle, new Vector(0, pos));
 					else
