@@ -155,8 +155,8 @@ static class DisassemblyReader
             var closest = session.SymbolLookupIfAvailable(address, out var offset);
             // Inside a known function less than 4096 bytes in, scanning starts at the function
             // start.
-            if(closest != null && offset > 0 && (ulong)offset < MaxSingleFrameSize)
-                return ToParsedFrameSet(ReconstructStackFrameSizeBased(session, address - (ulong)offset, address));
+            if(closest != null && offset > 0 && offset < MaxSingleFrameSize)
+                return ToParsedFrameSet(ReconstructStackFrameSizeBased(session, address - offset, address));
 
             // Otherwise starts a fixed distance below: 10 frames give 10*4+64 = 104 bytes.
             var frameStart = address - (uint)((frameCount * 4) + 64);
