@@ -123,10 +123,10 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		// Everything after this line needs a live process. If there is none, the start fails with
 		// a generic error, and CreateErrorInfo can attach the GDB log.
 		_Process = _Session.SessionWrapper.GetProcess() ?? throw new Exception("Failed to start the GDB session");
-		((GdbProcessControl)_Process).NotifyOnResume(OnProcessResumed);
+		_Process.NotifyOnResume(OnProcessResumed);
 
 		if (_DelayedThreadLoading)
-			((GdbProcessControl)_Process).EnableDelayedThreadLoading(true);
+			_Process.EnableDelayedThreadLoading(true);
 
 		ProcessId = _Process.GetStopInfo().ProcessId;
 		_LiveWatchSession.Initialize(_Session.SessionWrapper);
@@ -188,7 +188,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			if (byLocation.Location is ISourceCodeLocation sourceCodeLocation)
 			{
 				DebuggerSourceLocation sourceLocation = sourceCodeLocation.Location;
-				if (sourceLocation.IsValid && ((GdbSymbolReader)_Process).TryGetAddressRange(sourceLocation.File.FullPath, sourceLocation.OneBasedLine, out ulong start, out _))
+				if (sourceLocation.IsValid && _Process.TryGetAddressRange(sourceLocation.File.FullPath, sourceLocation.OneBasedLine, out ulong start, out _))
 					return start;
 			}
 		}
@@ -203,7 +203,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 				return value;
 			throw new Exception("Could not determine address of '" + byExpression.Expression + "'");
 		}
-		else if (request is LocationRequest.BySourceLine bySourceLine && ((GdbSymbolReader)_Process).TryGetAddressRange(bySourceLine.File.FullPath, bySourceLine.ZeroBasedLine + 1, out ulong lineAddress, out _))
+		else if (request is LocationRequest.BySourceLine bySourceLine && _Process.TryGetAddressRange(bySourceLine.File.FullPath, bySourceLine.ZeroBasedLine + 1, out ulong lineAddress, out _))
 		{
 			return lineAddress;
 		}
@@ -236,7 +236,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 	{
 		// The update scope is owned by the returned manager and released in its Dispose. Callers
 		// must dispose the manager so that breakpoint updates are committed.
-		BreakpointUpdateScope scope = ((GdbProcessControl)_Session.SessionWrapper.GetProcess()).BeginBreakpointUpdate(false) ?? throw new Exception("Failed to request session break");
+		BreakpointUpdateScope scope = _Session.SessionWrapper.GetProcess().BeginBreakpointUpdate(false) ?? throw new Exception("Failed to request session break");
 		return new GdbBreakpointManager(this, scope);
 	}
 
@@ -259,7 +259,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		}
 		// The internal flag alone is not trusted. The process must also report itself stopped and
 		// not exited, or no stop state is handed out and the cache is dropped.
-		if (!stopped || ((GdbProcessControl)_Process).HasExited() || !((GdbProcessControl)_Process).IsStopped())
+		if (!stopped || _Process.HasExited() || !_Process.IsStopped())
 		{
 			_StopState = null;
 			return null;
@@ -585,7 +585,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			// thread.
 			if (_Thread.GetId() == -99)
 			{
-				int currentThreadId = ((GdbProcessControl)session.SessionWrapper.GetProcess()).GetCurrentThreadId();
+				int currentThreadId = session.SessionWrapper.GetProcess().GetCurrentThreadId();
 				_Thread = session.GetThread(currentThreadId);
 				replacedPlaceholder = true;
 			}
@@ -670,7 +670,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 
 				if (flags.HasFlag(LocationInfoFlags.Symbol))
 				{
-					symbol = ((GdbSymbolReader)process).GetSymbolAtAddress(resolvedAddress, out ulong offset);
+					symbol = process.GetSymbolAtAddress(resolvedAddress, out ulong offset);
 					symbolOffset = offset;
 					if (symbol != null && flags.HasFlag(LocationInfoFlags.SymbolSize))
 						symbolSize = process.GetSymbolSize(symbol, false);
@@ -758,7 +758,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			string typeName = (expression as ExpressionNode ?? throw new Exception("Invalid expression object")).Parent?.Expression?.Type;
 			if (typeName != null)
 			{
-				FileAndOneBasedLine[] definitions = ((GdbSymbolReader)_Owner._Process).FindTypeDefinitions(typeName);
+				FileAndOneBasedLine[] definitions = _Owner._Process.FindTypeDefinitions(typeName);
 				// Only the first definition found for the parent's type is used.
 				FileAndOneBasedLine? first = definitions == null ? default(FileAndOneBasedLine?) : definitions.FirstOrDefault();
 				if (first.HasValue && first.Value.IsValid)
@@ -1154,7 +1154,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			{
 				if (_Process.TryEvaluateULong("$pc", out ulong pc, _Thread?.GetThreadNumber() ?? 1, 0))
 				{
-					FileAndOneBasedLine fileAndLine = ((GdbSymbolReader)_Process).GetFileAndLine(pc);
+					FileAndOneBasedLine fileAndLine = _Process.GetFileAndLine(pc);
 					hasSource = fileAndLine.File != null;
 					location = _Owner.CreateFileLocation(new RawSourceFilePath(fileAndLine.File), fileAndLine.Line, pc);
 				}
@@ -1201,7 +1201,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 						_Owner._Session.Continue();
 						return;
 					}
-					if (!((GdbCommandRunner)_Process).TryRestart(out string error))
+					if (!_Process.TryRestart(out string error))
 						throw new Exception(error);
 					return;
 				default:
@@ -1230,7 +1230,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 			ulong address = _Owner.ResolveAddress(request);
 			if (resolveSource)
 			{
-				FileAndOneBasedLine fileAndLine = ((GdbSymbolReader)_Process).GetFileAndLine(address);
+				FileAndOneBasedLine fileAndLine = _Process.GetFileAndLine(address);
 				if (fileAndLine.IsValid)
 					return _Owner.CreateFileLocation(new RawSourceFilePath(fileAndLine.File), fileAndLine.Line, address);
 			}
@@ -1300,7 +1300,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 				throw new Exception("Invalid thread object");
 
 			ulong address = _Owner.ResolveAddress(target);
-			FileAndOneBasedLine fileAndLine = ((GdbSymbolReader)_Process).GetFileAndLine(address);
+			FileAndOneBasedLine fileAndLine = _Process.GetFileAndLine(address);
 			handle.GetGdbThread(_Owner._Session, tag).SetNextStatement(address, null);
 			// The counter is bumped before the StepLocation is stored, and the new value goes into
 			// the StepLocation. The next GetStopState sees a changed counter and builds a
@@ -1353,7 +1353,7 @@ public class GdbDebugSession : GdbSessionControllerBase, IDisposable
 		public FrameLimits GetFrameLimits(IRequestTag tag, IStackFrameHandle frame, FrameLimitOptions options)
 		{
 			StackFrameHandle handle = frame as StackFrameHandle ?? throw new Exception("Invalid frame handle");
-			GdbSymbolReader.FrameBounds bounds = ((GdbSymbolReader)_Process).GetFrameBounds(handle.thread.GetThreadNumber(), handle.Level, false, tag);
+			GdbSymbolReader.FrameBounds bounds = _Process.GetFrameBounds(handle.thread.GetThreadNumber(), handle.Level, false, tag);
 			if (bounds == null)
 				return null;
 			// Zero in the frame bounds means the value is unknown, so it is passed on as null.
