@@ -370,7 +370,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 try
                 {
-                    _CommandTarget?.Editing.CopyToClipboard(_Document == null ? null : EditorServices.GetSelectionContext((ISystematicHolder)_Document), false);
+                    _CommandTarget?.Editing.CopyToClipboard(_Document == null ? null : EditorServices.GetSelectionContext(_Document), false);
                 }
                 catch
                 {
@@ -623,7 +623,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to process mouse wheel");
+                EditorServices.ReportPluginException(_Document, ex, "failed to process mouse wheel");
         }
     }
 
@@ -643,7 +643,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to process scroll bar update");
+                EditorServices.ReportPluginException(_Document, ex, "failed to process scroll bar update");
         }
     }
 
@@ -707,7 +707,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _GlyphFactory = null;
                 InvalidateLayout();
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)MeasureFPSProperty) && e.NewValue is bool measureFps)
+            else if (e.IsPropertyChanged(MeasureFPSProperty) && e.NewValue is bool measureFps)
             {
                 _MeasureFPS = measureFps;
                 // The FPS rate is counted from this moment.
@@ -715,11 +715,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _LayoutGeneration = 0;
                 InvalidateLayout();
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)DocumentProperty))
+            else if (e.IsPropertyChanged(DocumentProperty))
             {
                 OnDocumentChanged(e.NewValue as ISessionBase);
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)ShowLineNumberBarProperty) && e.NewValue is bool show)
+            else if (e.IsPropertyChanged(ShowLineNumberBarProperty) && e.NewValue is bool show)
             {
                 if (show && _LineNumberBar == null)
                 {
@@ -739,11 +739,11 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                     tray.Background = Background;
                 }
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)TokenColorsProperty))
+            else if (e.IsPropertyChanged(TokenColorsProperty))
             {
                 _TokenColors = (ColorSourceBase)e.NewValue;
             }
-            else if (e.IsPropertyChanged((DependencyPropertyHolder)PaddingProperty) && e.NewValue is Thickness padding)
+            else if (e.IsPropertyChanged(PaddingProperty) && e.NewValue is Thickness padding)
             {
                 // BoxBounds holds margins as Width = left, Height = top, X = right and Y = bottom.
                 // MeasureBarMargins, ArrangeBars and PresentableOverlay.Rearrange use the same
@@ -751,7 +751,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 _Padding = new BoxBounds { Height = padding.Top, Y = padding.Bottom, Width = padding.Left, X = padding.Right };
             }
 
-            if (e.IsPropertyChanged((DependencyPropertyHolder)IsAutoFocusReceiverProperty) && e.NewValue is bool isReceiver)
+            if (e.IsPropertyChanged(IsAutoFocusReceiverProperty) && e.NewValue is bool isReceiver)
             {
                 ApplyAutoFocusReceiver(isReceiver);
             }
@@ -759,7 +759,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to update text editor");
+                EditorServices.ReportPluginException(_Document, ex, "failed to update text editor");
         }
     }
 
@@ -844,9 +844,9 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             {
                 _CommandTarget = new DiasssemblyViewCommandTarget(disassembly, _View, ClipboardText.FromElement(this));
             }
-            if (((ISystematicHolder)_Document).SystematicNode != null)
+            if (_Document.SystematicNode != null)
             {
-                _EditorObject = new SystematicEditorObject(EditorServices.CreateChild(((ISystematicHolder)_Document).SystematicNode, "Editor"));
+                _EditorObject = new SystematicEditorObject(EditorServices.CreateChild(_Document.SystematicNode, "Editor"));
                 if (_CommandTarget != null)
                     _CommandTargetRegistration = EditorServices.RegisterCommandTarget((ISystematicNodeHandle)_EditorObject.SystematicNode, _CommandTarget, CommandTargetPriority.Default);
                 _KeyboardShortcutSink = ((ISystematicNodeHandle)_EditorObject.SystematicNode).GetObjectRegistry().CreateShortcutMap(this);
@@ -1565,7 +1565,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         catch (Exception ex) when (CatchExceptions)
         {
             if (_Document != null)
-                EditorServices.ReportPluginException((ISystematicHolder)_Document, ex, "failed to update the text editor");
+                EditorServices.ReportPluginException(_Document, ex, "failed to update the text editor");
             return finalSize;
         }
         finally
@@ -2116,7 +2116,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
 
         private ISessionBase Document => _Editor._Document;
 
-        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext((ISystematicHolder)_Editor._Document);
+        private ICommandExecutor CurrentSelectionContext => _Editor._Document == null ? null : EditorServices.GetSelectionContext(_Editor._Document);
 
         /// <summary>
         /// Focus and mouse capture are taken only when isLeftPress; capture lets drags reach
@@ -2165,7 +2165,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse down");
+                    EditorServices.ReportPluginException(_Editor._Document, ex, "failed to process mouse down");
             }
         }
 
@@ -2203,7 +2203,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process keydown");
+                    EditorServices.ReportPluginException(_Editor._Document, ex, "failed to process keydown");
             }
         }
 
@@ -2305,7 +2305,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse up");
+                    EditorServices.ReportPluginException(_Editor._Document, ex, "failed to process mouse up");
             }
         }
 
@@ -2348,7 +2348,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex) when (_Editor.CatchExceptions)
             {
                 if (_Editor._Document != null)
-                    EditorServices.ReportPluginException((ISystematicHolder)_Editor._Document, ex, "failed to process mouse move");
+                    EditorServices.ReportPluginException(_Editor._Document, ex, "failed to process mouse move");
             }
         }
 
@@ -3804,7 +3804,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         protected override void HandleClosed()
         {
             base.HandleClosed();
-            ((IDisposable)_Controller).Dispose();
+            _Controller.Dispose();
             DisconnectFromEditor();
         }
 
@@ -3840,7 +3840,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
             catch (Exception ex)
             {
                 if (_Editor.Document != null)
-                    EditorServices.ReportPluginException((ISystematicHolder)_Editor.Document, ex, "failed to refilter suggestions");
+                    EditorServices.ReportPluginException(_Editor.Document, ex, "failed to refilter suggestions");
             }
         }
 
@@ -4084,7 +4084,7 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         {
             // Height is limited to MaxLineAttachmentHeightInLines lines: 16 px lines and the
             // default of 10 allow 160 px.
-            _Element.Measure(new System.Windows.Size(availableSize.Width, Math.Min(availableSize.Height, (double)(_Presenter.GlyphFactory.LineHeight * _Presenter.MaxLineAttachmentHeightInLines))));
+            _Element.Measure(new System.Windows.Size(availableSize.Width, Math.Min(availableSize.Height, _Presenter.GlyphFactory.LineHeight * _Presenter.MaxLineAttachmentHeightInLines)));
             System.Windows.Size size = _Element.DesiredSize;
             if (_LastReportedElementSize != size)
             {
