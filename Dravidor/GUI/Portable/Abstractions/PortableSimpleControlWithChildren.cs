@@ -23,7 +23,7 @@ namespace Dravidor.GUI.Portable.Abstractions
         void DoAddChild(Visual v)
         {
             base.AddVisualChild(v);
-            base.AddLogicalChild((object)v);
+            base.AddLogicalChild(v);
         }
         protected override System.Collections.IEnumerator LogicalChildren => Children.GetEnumerator();
         protected sealed override Visual GetVisualChild(int index) => Children[index];
