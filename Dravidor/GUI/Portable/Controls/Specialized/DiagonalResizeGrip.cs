@@ -98,7 +98,7 @@ namespace Dravidor.GUI.Portable.Controls.Specialized
 			if (_ActiveResizer == null)
 				return;
 			var newPos = e.GetPosition(this);
-			var delta = (Vector)(PointToScreen(newPos) - _CapturePoint);
+			var delta = PointToScreen(newPos) - _CapturePoint;
 
 			var source = PresentationSource.FromVisual(this);
 			var transform = source?.CompositionTarget;
