@@ -147,7 +147,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
                 // handled the click.
                 if ((e.OriginalSource as FrameworkElement)?.DataContext is IFlatTreeNode nd)
                     if (nd.HasChildren)
-                        ((ITreeRow)nd).SetIsExpandedFromGUIThread(!((ITreeRow)nd).IsExpanded, ExpansionChangeSource.User);
+                        nd.SetIsExpandedFromGUIThread(!nd.IsExpanded, ExpansionChangeSource.User);
             }
         }
 
@@ -171,7 +171,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
             if (SelectedItem is IFlatTreeNode nd && nd.HasChildren)
                 if (e.Key == Key.Right || e.Key == Key.Left)
                 {
-                    ((ITreeRow)nd).SetIsExpandedFromGUIThread(e.Key == Key.Right, ExpansionChangeSource.User);
+                    nd.SetIsExpandedFromGUIThread(e.Key == Key.Right, ExpansionChangeSource.User);
 
                     InvokeWhenContainersUpdated(FixKeyboardFocus);
                 }
