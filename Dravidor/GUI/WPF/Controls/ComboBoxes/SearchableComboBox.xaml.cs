@@ -176,7 +176,7 @@ namespace Dravidor.GUI.WPF.Controls.ComboBoxes
 			var el = cbItems.PopupHeader;
 
 			//Tentative workaround for [WPF88] WPF Combobox captures mouse when its dropdown is opened 
-			var owner = (DependencyObject)(el?.Parent as Control)?.Parent;
+			var owner = (el?.Parent as Control)?.Parent;
 			if (owner != null)
 				FocusManager.SetFocusedElement(owner, el);
 		}
