@@ -51,7 +51,7 @@ public class IconEnumRegistry
 			var subfolder = _AttachedTree.Root.LookupOutermostElementForPath<VirtualFolder>(path, out var length);
 			// Overrides apply only when the attached tree holds a folder for the whole path.
 			if (subfolder != null && length == path.Length)
-				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(_AttachedTree, (IEnumerableSetting)result, subfolder,
+				SettingsStoreBase.SettingTreeUtil.ApplyFolderValues(_AttachedTree, result, subfolder,
 					new SettingsTree.SettingLinkResolver(_AttachedTree), SettingsStoreBase.CreateDefaultFormatter());
 		}
 
@@ -70,7 +70,7 @@ public class IconEnumRegistry
 		get => _ContainersByEnumerationType.Values.Any(c => c != null && c.HasValues);
 	}
 
-	VirtualFolder _IconFolder = new VirtualFolder((string)null);
+	VirtualFolder _IconFolder = new VirtualFolder(null);
 	Dictionary<Type, EnumIconContainer> _ContainersByEnumerationType = new Dictionary<Type, EnumIconContainer>();
 
 	public void AttachTree(SettingsTree tree)
