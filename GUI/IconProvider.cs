@@ -171,7 +171,7 @@ public class IconProvider : IRuleLookup
 		return new SizedImage(pr?.Image, pr?.ForcedImageSize, (pr as KeyedPresentationRule)?.ResourceKey);
 	}
 
-	VirtualFolder _IconFolder = new VirtualFolder((string)null);
+	VirtualFolder _IconFolder = new VirtualFolder(null);
 	Dictionary<Type, EnumRuleContainer> _CachesByEnumerationType = new Dictionary<Type, EnumRuleContainer>();
 	Dictionary<Type, ImageCache> _CachesByValueType = new Dictionary<Type, ImageCache>();
 
