@@ -417,7 +417,7 @@ class PluginSource : LiveWatchSource, IDisposable
                     if (m_Owner.session?.Symbols == null)
                         throw new Exception("Global symbols are not available for this session");
                     m_Updater = m_Plugin.CreateNodeSource(m_Owner.session);
-                    (m_Owner.session.Memory as MemoryCache)?.StartPrefetching();
+                    m_Owner.session.Memory?.StartPrefetching();
                 }
                 catch (Exception ex)
                 {
