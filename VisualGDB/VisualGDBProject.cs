@@ -226,7 +226,7 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 			// for example before settings have loaded.
 			if (_Profile == null)
 				_Profile = _ProjectSettings?.CreateProfile();
-			return _Profile as IProjectProfile;
+			return _Profile;
 		}
 	}
 
