@@ -95,8 +95,7 @@ internal class EmbeddedHtmlTokenizer : XmlLineTokenizer
 	internal List<EmbeddedSegment> ScanSegments(string source, ref EmbeddedLineState state)
 	{
 		var tok = new EmbeddedBlockParser(state, source, this);
-		var result = tok.Parse(out state);
-		return result;
+		return tok.Parse(out state);
 	}
 	internal struct EmbeddedLineState
 	{
