@@ -232,8 +232,7 @@ internal class XmlLineTokenizer : LineTokenizerBase
 	internal List<LexToken> TokenizeLine(string source, ref LineState state)
 	{
 		var tok = new LineLexer(source, state, ScanEmbeddedBlocks);
-		var result = tok.Tokenize(out state);
-		return result;
+		return tok.Tokenize(out state);
 	}
 	protected bool ScanEmbeddedBlocks = true;
 	public override IEnumerable<global::LexToken> TokenizeLine(DocumentReference wholeFile, ref IMatchableNode stateInfo)
