@@ -20,7 +20,7 @@ public static class KeyboardInputMapper
 
     public static PortableKeyModifiers GetCurrentModifiers()
     {
-        var mods = (PortableKeyModifiers)0;
+        var mods = PortableKeyModifiers.None;
         if(Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
             mods |= PortableKeyModifiers.Shift;
         if(Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
