@@ -244,8 +244,8 @@ internal class PageCache : IOutlineCursor, ICoordinateConverter, IOutlineViewer,
 	{
 		if ((position.Anchor as TextElement)?.Site.Line is IPositionMapper)
 			return SourceCoordinates.Invalid;
-		// Lines whose Owner has either of the bits in mask 12 have no source coordinates.
-		if (position.Line != null && (position.Line.Owner & (Severity2)12) != 0)
+		// Lines whose Owner has the Critical or Fatal bit have no source coordinates.
+		if (position.Line != null && (position.Line.Owner & (Severity2.Critical | Severity2.Fatal)) != 0)
 			return SourceCoordinates.Invalid;
 
 		if (position.Anchor == null)
