@@ -36,10 +36,10 @@ public class RadioGroup<T1>
 	void RaiseItemChecked(RadioItem item)
 	{
 		// Checking one item unchecks all the others, which keeps at most one selected.
-		foreach (var item2 in Items)
+		foreach (var other in Items)
 		{
-			if (item2 != item)
-				item2.IsChecked = false;
+			if (other != item)
+				other.IsChecked = false;
 		}
 		if (SelectionChanged != null)
 			SelectionChanged(this, item.Value);
