@@ -60,20 +60,20 @@ public class CommandLineParser
 		return true;
 	}
 
-	public bool HasOption(string name, out string value1, out string value2)
+	public bool HasOption(string name, out string firstValue, out string secondValue)
 	{
 		if (!_switchLocations.TryGetValue(ExtractSwitchName(name), out var loc)
 			|| loc + 2 >= _args.Length
 			|| TryGetSwitchName(_args[loc + 1], out var sw)
 			|| TryGetSwitchName(_args[loc + 2], out sw))
 		{
-			value1 = null;
-			value2 = null;
+			firstValue = null;
+			secondValue = null;
 			return false;
 		}
 
-		value1 = _args[loc + 1];
-		value2 = _args[loc + 2];
+		firstValue = _args[loc + 1];
+		secondValue = _args[loc + 2];
 		_wasUsed[loc + 1] = _wasUsed[loc + 2] = true;
 		return true;
 	}
