@@ -219,9 +219,9 @@ public class ExpressionIndexBuilder : IIndexer, IBindingResolver
 			{
 				return result;
 			}
-			int num = this.owner.FindFileIndex(parent);
-			int num2 = this.owner.GetOrAddFile(node, num);
-			result = this.owner.AddExpression(num2, this.owner.GetOrAddString((node != null) ? node.Type : null));
+			int parentIndex = this.owner.FindFileIndex(parent);
+			int fileIndex = this.owner.GetOrAddFile(node, parentIndex);
+			result = this.owner.AddExpression(fileIndex, this.owner.GetOrAddString((node != null) ? node.Type : null));
 			this.mapping[node] = result;
 			return result;
 		}
