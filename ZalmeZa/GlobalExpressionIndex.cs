@@ -62,35 +62,35 @@ public class GlobalExpressionIndex : IBindingResolver
 		GlobalExpressionIndex result;
 		using (BinaryStreamReader reader = new BinaryStreamReader(stream, false))
 		{
-			int num = reader.ReadInt32();
-			if (num != 2)
+			int version = reader.ReadInt32();
+			if (version != 2)
 			{
-				throw new Exception(string.Format("Unsupported GlobalExpressionIndex format: {0}", num));
+				throw new Exception(string.Format("Unsupported GlobalExpressionIndex format: {0}", version));
 			}
-			int num2 = reader.ReadInt32();
-			int num3 = reader.ReadInt32();
-			string[] array = new string[num2];
-			for (int i = 0; i < num2; i++)
+			int stringCount = reader.ReadInt32();
+			int fileCount = reader.ReadInt32();
+			string[] strings = new string[stringCount];
+			for (int i = 0; i < stringCount; i++)
 			{
-				array[i] = reader.ReadLeb128PrefixedString();
+				strings[i] = reader.ReadLeb128PrefixedString();
 			}
-			PointStructs.NamedValue[] array2 = new PointStructs.NamedValue[num3];
-			for (int j = 0; j < num3; j++)
+			PointStructs.NamedValue[] files = new PointStructs.NamedValue[fileCount];
+			for (int j = 0; j < fileCount; j++)
 			{
-				array2[j].Name = reader.ReadLeb128PrefixedString();
+				files[j].Name = reader.ReadLeb128PrefixedString();
 				// The parent is stored plus one so that -1 (no parent) is written as 0 in the
 				// unsigned encoding.
-				array2[j].Value = (int)reader.ReadULeb128() - 1;
+				files[j].Value = (int)reader.ReadULeb128() - 1;
 			}
-			int num4 = reader.ReadInt32();
-			PointStructs.Point3[] array3 = new PointStructs.Point3[num4];
-			for (int k = 0; k < num4; k++)
+			int expressionCount = reader.ReadInt32();
+			PointStructs.Point3[] expressions = new PointStructs.Point3[expressionCount];
+			for (int k = 0; k < expressionCount; k++)
 			{
-				array3[k].X = (int)reader.ReadSLeb128();
-				array3[k].Y = (int)reader.ReadSLeb128();
-				array3[k].Z = (int)reader.ReadSLeb128();
+				expressions[k].X = (int)reader.ReadSLeb128();
+				expressions[k].Y = (int)reader.ReadSLeb128();
+				expressions[k].Z = (int)reader.ReadSLeb128();
 			}
-			result = new GlobalExpressionIndex(array, array2, array3);
+			result = new GlobalExpressionIndex(strings, files, expressions);
 		}
 		return result;
 	}
