@@ -80,10 +80,10 @@ internal class SyncEngine : IDisposable, IPlanBuilder
 
 		if (!wasWelcomeSent)
 		{
-			List<byte> list1 = new List<byte>();
-			list1.AddRange(new byte[] { (byte)'\x02' });
-			MarshalString(list1, m_record.Title);
-			m_ssc.OutputStream.Write(list1.ToArray(), 0, list1.Count);
+			List<byte> welcome = new List<byte>();
+			welcome.AddRange(new byte[] { (byte)'\x02' });
+			MarshalString(welcome, m_record.Title);
+			m_ssc.OutputStream.Write(welcome.ToArray(), 0, welcome.Count);
 			wasWelcomeSent = true;
 		}
 
