@@ -220,7 +220,8 @@ namespace VisualGDBExtensibility
 		/// </summary>
 		public int GetSymbolSize(string symbol, bool isType)
 		{
-			if (!isType && TryRunCommand("-data-disassemble -a " + Quote(symbol) + " -- 2", out MIRecord result))
+			bool sized = TryEvaluate("sizeof(" + symbol + ")", -1, -1, out ulong size);
+			if (!isType && (!sized || size == 1) && TryRunCommand("-data-disassemble -a " + Quote(symbol) + " -- 2", out MIRecord result))
 			{
 				List<MIValue> instructions = result.Results.GetList("asm_insns")?.Items;
 				MIValue.Tuple first = instructions?.Count > 0 ? instructions[0] as MIValue.Tuple : null;
@@ -228,9 +229,7 @@ namespace VisualGDBExtensibility
 				if (first?.GetString("func-name") == symbol && first.GetULong("address").HasValue && last.GetULong("address").HasValue)
 					return (int)(last.GetULong("address").Value - first.GetULong("address").Value) + (last.GetString("opcodes") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length;
 			}
-			if (TryEvaluate("sizeof(" + symbol + ")", -1, -1, out ulong size))
-				return (int)size;
-			return -1;
+			return sized ? (int)size : -1;
 		}
 
 		/// <summary>
