@@ -401,8 +401,8 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
         if (PreviewTerminalMouseEvent == null)
             return false;
         TerminalMouseEventArgs e;
-        // LeftPressed and LeftReleased map to Left, RightPressed and RightReleased to Middle, and
-        // MiddlePressed and MiddleReleased to Right. The second action of each pair passes true as
+        // LeftPressed and LeftReleased map to Left, RightPressed and RightReleased to Right, and
+        // MiddlePressed and MiddleReleased to Middle. The second action of each pair passes true as
         // the last argument. Any other action raises nothing and returns false.
         switch (args.GetClickedButtonAction())
         {
@@ -413,16 +413,16 @@ public partial class AdvancedEditorPresenter : PortableSimpleControlWithChildren
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Left, LastKnownKeyModifiers, true);
                 break;
             case ClickedButtonAction.RightPressed:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
-                break;
-            case ClickedButtonAction.RightReleased:
-                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
-                break;
-            case ClickedButtonAction.MiddlePressed:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, false);
                 break;
-            case ClickedButtonAction.MiddleReleased:
+            case ClickedButtonAction.RightReleased:
                 e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Right, LastKnownKeyModifiers, true);
+                break;
+            case ClickedButtonAction.MiddlePressed:
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, false);
+                break;
+            case ClickedButtonAction.MiddleReleased:
+                e = new TerminalMouseEventArgs.TerminalPressEventArgs(GetTerminalCoordinates(args.GetPosition(_TextArea)), TerminalMouseEventArgs.TerminalMouseButton.Middle, LastKnownKeyModifiers, true);
                 break;
             default:
                 e = null;
