@@ -347,7 +347,7 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 					if (kind == TransitionKind.Attach)
 					{
 						// Added to the owner list only once scope was acquired; a throw here skips
-						// registration silently.
+						// registration, and the error goes to the log.
 						lock (_Owner._Entries)
 							_Owner._Entries.Add(this);
 					}
@@ -363,8 +363,9 @@ public class DwarfUnitCache : IStatusHost, IFactoryRunner, IDisposable
 						processor.Release(scope, change);
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				_Owner.Log.OnErrorOccurred(ex, "failed to update " + Name);
 			}
 
 			// Detach disposes only after processors have seen the change.

@@ -69,6 +69,23 @@ void _start(void)
 
 		public void Dispose() => build.Dispose();
 
+		class FileSource : IStorageProvider
+		{
+			public FileSource(string path) => Path = path;
+			public string Path { get; }
+			public string Name => Path;
+			public string Extension => null;
+			public Stream OpenStream(IProgressReporter reporter) => File.OpenRead(Path);
+			public DateTime GetTimestamp() => File.GetLastWriteTimeUtc(Path);
+		}
+
+		class SymbolReader : IMarshalService
+		{
+			public readonly List<string> Read = new List<string>();
+			public BufferOptions GetBufferOptions(IFileContext context, CacheEntryChange kind) => BufferOptions.None;
+			public void Release(IScopeContext scope, CacheEntryChange kind) => Read.Add(scope.Cache.Dwarf.Units.Length + " units");
+		}
+
 		ElfSymbolTable BuildTable(DwarfElfFile file, ViewFlags view) => file.BuildSymbolTable(AccessLevel.Public, view, SymbolFilter.All, locator, null);
 
 		/// <summary>
@@ -184,6 +201,20 @@ void _start(void)
 				Assert.ThrowsAny<Exception>(() => ElfSymbolTable.Load(cache, 43, AccessLevel.Public, view, null));
 			}
 			Assert.Empty(errors);
+		}
+
+		[Fact]
+		public void UnitCacheLoadsAttachedProgramsAndReportsOneThatFailsToLoad()
+		{
+			var cache = new DwarfUnitCache(locator);
+			var reader = new SymbolReader();
+			cache.AddProcessor(reader);
+			cache.CreateEntry(new FileSource(executable), null, ShareFlags.Read);
+			Assert.Equal(new[] { "2 units" }, reader.Read);
+			Assert.Empty(errors);
+			cache.CreateEntry(new FileSource(executable + ".gone"), null, ShareFlags.Read);
+			Assert.Single(cache.Messages);
+			Assert.Contains(errors, e => e.Contains(".gone"));
 		}
 	}
 }
