@@ -168,9 +168,8 @@ public class CSharpOutlineParser : ParseProviderBase, ISemanticOutlineProvider, 
 							relevantSymbols.Add(new SourceText.KeyedItem<int, CSharpTokenType>(sym.Key, sym.Value));
 
 						Dictionary<SourceCoordinates, CSharpTokenType> classifications = new Dictionary<SourceCoordinates, CSharpTokenType>();
-						// Passing symbolTypes in key order assumes the offsets come out ascending,
-						// which holds when entries were only ever added and never removed, since
-						// CollectStuff visits nodes depth-first in source order.
+						// MapOffsets sorts the list by offset, so the service's offsets that come
+						// after the declarations in symbolTypes still map in source order.
 						foreach (var pair in renderer.MapOffsets(relevantSymbols, OffsetUnit.Characters, null))
 						{
 							// Offsets whose kind is None are dropped here so they get no entry in
