@@ -268,8 +268,8 @@ namespace ZalmeZa.Editor.Auxiliary
 
         private void _InnerDocument_ProcessAdvancedEditEvent(object sender, DocumentEventArgs e)
         {
-            // While the session is running, saves do not move the saved marker, so the step
-            // matching the saved file stays where it was.
+            // IsRunning is the document's modified flag (EditorDocument takes its fall to false
+            // as the save): while it is clear, the step an edit group starts from is the saved one.
             if (e is SaveStateEventArgs && !_InnerDocument.IsRunning)
                 _SavedStateNumber = _CurrentStateNumber;
             if (e is RestoreStateEventArgs edited)
@@ -356,9 +356,9 @@ namespace ZalmeZa.Editor.Auxiliary
             if (_RedoStack.Count > 0)
             {
                 var rec = _RedoStack.Last();
-                // Before an undo or redo, the saved marker is moved to the current number unless
-                // the session is running. The requestor's flag then shows whether this step lands
-                // on the marker.
+                // Before an undo or redo, the saved marker is moved to the current number while
+                // the document is unmodified. The requestor's flag then shows whether this step
+                // lands on the marker.
                 if (!_InnerDocument.IsRunning)
                     _SavedStateNumber = _CurrentStateNumber;
                 _RedoStack.RemoveRange(_RedoStack.Count - 1, 1);
