@@ -356,9 +356,8 @@ internal class DebugHostBridge : IPortableProjectCore
 
         public void SetLineText(int line, string text)
         {
-            // Inserts the text at the end of the line rather than replacing it.
             var lineEnd = new SourceCoordinates(line, Buffer.GetLine(line).GetLength());
-            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(lineEnd, lineEnd), text, LineBreakHandling.MatchStartLine) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(new SourceCoordinates(line, 0), lineEnd), text, LineBreakHandling.MatchStartLine) });
         }
 
         public string[] GetLines()

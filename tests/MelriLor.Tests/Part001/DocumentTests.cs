@@ -21,7 +21,7 @@ namespace MelriLor.Tests.Part001
 				ISourceCodeDocument buffer = fixture.Host.GetHost().GetTextBuffer(path);
 				buffer.ReplaceLine(0, "int main(int argc, char **argv)");
 				buffer.InsertLine(2, "\tint unused = argc;");
-				buffer.SetLineText(3, " /* done */");
+				buffer.SetLineText(3, "\treturn 0; /* done */");
 				Assert.Equal("int main(int argc, char **argv)", buffer.GetLines()[0]);
 				Assert.Equal(File.ReadAllText(path), "int main(void)\n{\n\treturn 0;\n}\n");
 
