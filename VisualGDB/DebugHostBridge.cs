@@ -372,8 +372,7 @@ internal class DebugHostBridge : IPortableProjectCore
 
         public string GetLineContent(int line)
         {
-            // The line argument is not used; the range covers the whole document.
-            return TextBufferHelpers.GetText(Buffer, SourceRange.EntireDocument);
+            return TextBufferHelpers.GetText(Buffer, new SourceRange(new SourceCoordinates(line, 0), new SourceCoordinates(line, Buffer.GetLine(line).GetLength())));
         }
 
         public void InsertLine(int line, string text)

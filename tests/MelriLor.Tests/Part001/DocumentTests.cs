@@ -23,6 +23,7 @@ namespace MelriLor.Tests.Part001
 				buffer.InsertLine(2, "\tint unused = argc;");
 				buffer.SetLineText(3, "\treturn 0; /* done */");
 				Assert.Equal("int main(int argc, char **argv)", buffer.GetLines()[0]);
+				Assert.Equal("\tint unused = argc;", buffer.GetLineContent(2));
 				Assert.Equal(File.ReadAllText(path), "int main(void)\n{\n\treturn 0;\n}\n");
 
 				documents.SaveUnsavedDocuments(node => node.GetShortName() == "main.c");
