@@ -125,11 +125,12 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
         IProjectModelNode[] removed = e.OldItems?.OfType<IProjectModelNode>().ToArray() ?? Array.Empty<IProjectModelNode>();
         IProjectModelNode[] added = e.NewItems?.OfType<IProjectModelNode>().ToArray() ?? Array.Empty<IProjectModelNode>();
 
-        // A plain Reset carries no items, so everything is rebuilt; AddedItemsEventArgs also
-        // passes here, bypassing that path to add the full list.
+        // A plain Reset carries no items, so everything is rebuilt and the node reported changed;
+        // AddedItemsEventArgs also passes here, bypassing that path to add the full list.
         if (e.Action == NotifyCollectionChangedAction.Reset && !(e is AddedItemsEventArgs))
         {
             ReloadChildren();
+            workspace.OnNodeChanged(this);
             return;
         }
 

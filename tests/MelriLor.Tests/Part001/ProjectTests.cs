@@ -28,6 +28,12 @@ namespace MelriLor.Tests.Part001
 				Assert.Equal(true, project.Build(false));
 				Assert.True(File.Exists(Path.Combine(fixture.ProjectDirectory, "build", "Debug", "demo")));
 				Assert.Equal(new[] { "CMakeLists.txt", "main.c" }, project.Node.GetChildren(ChildQueryOptions.Default).Select(n => n.Name).ToArray());
+
+				var site = (ProjectHosts.ConnectedHost)project.Host;
+				int changes = site.ChangeCount;
+				((ProjectNode)project.Node).Node.GetChildCollection().Clear();
+				Assert.Empty(project.Node.GetChildren(ChildQueryOptions.Default));
+				Assert.Equal(changes + 1, site.ChangeCount);
 			}
 		}
 
