@@ -353,8 +353,8 @@ public class VisualGDBProject : DockedEditorBase, IPortableProject, IBuildablePr
 		string directory = SourceFileUtils.GetDirectory(path);
 		string extension = SourceFileUtils.GetSourceFileExtension(path);
 		// Returns only files in the same directory with the same source extension as the
-		// recognized path. A null or empty path yields null.
-		return HostEnvironment.Options.Invoke(() => BuildService?.GetFilesInDirectory(directory)).Where(x => SourceFileUtils.GetSourceFileExtension(x) == extension).ArraySelect(x => CreateItemPath(new ModelItemLocation(x)));
+		// recognized path. A null or empty path, or a project without a build service, yields null.
+		return HostEnvironment.Options.Invoke(() => BuildService?.GetFilesInDirectory(directory))?.Where(x => SourceFileUtils.GetSourceFileExtension(x) == extension).ArraySelect(x => CreateItemPath(new ModelItemLocation(x)));
 	}
 
 	public ProjectItemDescriptor[] Items
