@@ -356,9 +356,8 @@ internal class DebugHostBridge : IPortableProjectCore
 
         public void SetLineText(int line, string text)
         {
-            // Inserts the text at the end of the line rather than replacing it.
             var lineEnd = new SourceCoordinates(line, Buffer.GetLine(line).GetLength());
-            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(lineEnd, lineEnd), text, LineBreakHandling.MatchStartLine) });
+            Buffer.ApplyEdits(null, new[] { new TextEdit(new SourceRange(new SourceCoordinates(line, 0), lineEnd), text, LineBreakHandling.MatchStartLine) });
         }
 
         public string[] GetLines()
@@ -373,8 +372,7 @@ internal class DebugHostBridge : IPortableProjectCore
 
         public string GetLineContent(int line)
         {
-            // The line argument is not used; the range covers the whole document.
-            return TextBufferHelpers.GetText(Buffer, SourceRange.EntireDocument);
+            return TextBufferHelpers.GetText(Buffer, new SourceRange(new SourceCoordinates(line, 0), new SourceCoordinates(line, Buffer.GetLine(line).GetLength())));
         }
 
         public void InsertLine(int line, string text)
