@@ -58,8 +58,8 @@ public class ChannelBase : IDisposable
 
 	public bool PollClosed()
 	{
-		// Polls once without retrying. Only a positive result counts as closed.
-		return sshSession.InvokeLocked(() => Ssh2Interop.Api.ChannelWaitClosed(channelHandle)) > 0;
+		// Polls once without retrying. The native call returns zero once the channel is closed.
+		return sshSession.InvokeLocked(() => Ssh2Interop.Api.ChannelWaitClosed(channelHandle)) == 0;
 	}
 
 	public bool TryWaitReadable(int timeout = -1)

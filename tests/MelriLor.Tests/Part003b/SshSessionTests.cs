@@ -31,6 +31,7 @@ namespace MelriLor.Tests.Part003b
 					using (var reader = new StreamReader(shell.InputStream))
 						Assert.Equal("42", reader.ReadToEnd().Trim());
 					shell.WaitClosed();
+					Assert.True(shell.PollClosed());
 					Assert.Equal(5, shell.ExitStatus);
 				}
 
