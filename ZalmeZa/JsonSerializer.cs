@@ -429,9 +429,12 @@ public static class JsonSerializer
 			{
 				sb.WriteLine("");
 				var first = true;
-				// Properties are written first, then fields. Both skip null values.
+				// Properties are written first, then fields. Both skip null values; indexers, which
+				// have no single value, are left out.
 				foreach (var property in type.GetProperties())
 				{
+					if (property.GetIndexParameters().Length != 0)
+						continue;
 					var value = property.GetValue(root, new object[] { });
 					if (value == null)
 						continue;

@@ -22,7 +22,7 @@ namespace MelriLor.Tests.Part003b
 		[Fact]
 		public void SerializedObjectsParseAndDeserializeBack()
 		{
-			var target = new Target { Name = "board \"A\"\n", Port = 2331, Tags = new[] { "x", "y" }, Enabled = true, Size = 1L << 40, Scale = -0.25 };
+			var target = new Target { Name = "board \"A\"\n", Port = 2331, Tags = new[] { "x", "y" }, Env = new Dictionary<string, string>(), Enabled = true, Size = 1L << 40, Scale = -0.25 };
 			string text = JsonSerializer.Serialize(target);
 
 			var json = (JSONObject.Dictionary)JsonReader.Parse(text);
