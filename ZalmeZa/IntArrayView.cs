@@ -48,13 +48,10 @@ public class IntArrayView : IEnumerable<int>
 
     public static IntArrayView Wrap(byte[] data) => data != null ? new IntArrayView(data) : null;
 
-    /// <summary>
-    /// An out-of-range index yields 0 rather than null.
-    /// </summary>
     public int? ElementOrNull(int index)
     {
         if (index < 0 || index >= Count)
-            return 0;
+            return null;
         return this[index];
     }
 

@@ -73,5 +73,15 @@ namespace MelriLor.Tests.Part003a
 			Assert.Single(FileGlobMatcher.GetMatchingFiles(root, "lib\\b.c"));
 			Assert.Empty(FileGlobMatcher.GetMatchingFiles(root, "lib/*.h"));
 		}
+
+		[Fact]
+		public void IntTableReadsBackItsValuesAndNullOutsideThem()
+		{
+			var stream = new MemoryStream();
+			TableSerializer.WriteIntTable(new BinaryWriter(stream), new MeldeTia.Collections.CompactArray<int>(new[] { 7, 0, -3 }));
+			stream.Position = 0;
+			var table = TableSerializer.ReadTable(new BinaryReader(stream));
+			Assert.Equal(new int?[] { null, 7, 0, -3, null }, Enumerable.Range(-1, 5).Select(table.ElementOrNull));
+		}
 	}
 }
