@@ -289,12 +289,11 @@ namespace ZalmeZa.Commands
 		/// <returns></returns>
 		public ModifiedEnvirionment ToCanonicalType()
 		{
-			// Returns null for an instance that is already the base type; the copy it makes shares
-			// its lists with this instance.
+			// The copy it makes shares its lists with this instance.
 			if (GetType() != typeof(ModifiedEnvirionment))
 				return new ModifiedEnvirionment { EnvironmentSetupFiles = EnvironmentSetupFiles, Records = Records };
 			else
-				return null;
+				return this;
 		}
 	}
 

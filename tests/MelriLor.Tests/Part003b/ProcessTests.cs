@@ -99,6 +99,7 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal("-a  b", action.Arguments);
 			Assert.Equal("\"/opt/my tool/run\" -a  b", action.CommandLine);
 			Assert.Equal("source \"env.sh\" && cd \"/w\" && \"make\" all", CommandLineAction.BuildCommandLine("make", "all", "/w", new[] { "env.sh" }));
+			Assert.Equal("X=1", new ShellCommand("make", "local", "/w", new ModifiedEnvirionment("X", "1")).ToAction().Environment?.ToString());
 		}
 	}
 }
