@@ -5,8 +5,7 @@ using System.Text.RegularExpressions;
 /// <summary>
 /// A sync rule as a path regex. The rule holds masks separated by ';' and may start with '-'.
 /// Masks without '/' match a file name in any folder; with '/' they match the path from the root
-/// (a leading '/' is dropped). Wildcards stop at '/'. Exclude is set for a rule without
-/// the '-' sign: SyncFilterRule.FromWildcard reads it inverted.
+/// (a leading '/' is dropped). Wildcards stop at '/'. Exclude is set for a rule with the '-' sign.
 /// </summary>
 public static class Glob2Regex
 {
@@ -28,6 +27,6 @@ public static class Glob2Regex
 		else
 			pattern = "^(" + string.Join("|", masks.Select(m => m.IndexOf('/') == -1 ? "(.*/)?" + GlobPattern.TranslateMask(m, false) : GlobPattern.TranslateMask(m.TrimStart('/'), false))) + ")$";
 		var regex = new Regex(pattern, caseInsensitive ? RegexOptions.IgnoreCase : RegexOptions.None);
-		return new TranslatedGlob { Regex = regex, Exclude = !negated };
+		return new TranslatedGlob { Regex = regex, Exclude = negated };
 	}
 }

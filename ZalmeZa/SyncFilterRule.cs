@@ -49,9 +49,7 @@ public struct SyncFilterRule
 
 		rule = rule.Replace('\\', '/');
 		var parsed = Glob2Regex.TranslateGlob(rule, caseInsensitive);
-		// Glob2Regex reports its Exclude flag inverted relative to the action chosen here, so a
-		// true flag yields Include.
-		return new SyncFilterRule(parsed.Regex, parsed.Exclude ? QuickSyncAction.Include : QuickSyncAction.Exclude);
+		return new SyncFilterRule(parsed.Regex, parsed.Exclude ? QuickSyncAction.Exclude : QuickSyncAction.Include);
 	}
 
 	public SyncFilterRule(Regex mask, QuickSyncAction filterAction)
