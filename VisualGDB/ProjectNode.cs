@@ -311,6 +311,13 @@ internal class ProjectNode : IProjectTreeNode, IDisposable, IObservableTreeNode
 
     public void Dispose()
     {
+        if (_ModelNode is IObservableModelNode observable)
+            observable.RemovePropertyChangedHandler(OnModelPropertyChanged);
+
+        ObservableCollection<IProjectModelNode> children = _ModelNode?.GetChildCollection();
+        if (children != null)
+            children.CollectionChanged -= OnChildCollectionChanged;
+
         DisposeHelper.Dispose(ref _ItemAdapter);
         DisposeHelper.DisposeAll(_Children);
     }

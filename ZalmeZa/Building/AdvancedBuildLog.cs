@@ -452,8 +452,8 @@ namespace ZalmeZa.Building
         /// </summary>
         public int LocateNextMessage(NavigationDirection direction, int lineIndex)
         {
-            // Down and Right step toward lower indexes. Up and Down stop only on error messages.
-            bool backwards = direction == NavigationDirection.Down || direction == NavigationDirection.Right;
+            // Up and Left step toward lower indexes. Up and Down stop only on error messages.
+            bool backwards = direction == NavigationDirection.Up || direction == NavigationDirection.Left;
             bool errorsOnly = direction == NavigationDirection.Down || direction == NavigationDirection.Up;
 
             lock (_LineSync)

@@ -34,7 +34,9 @@ namespace MelriLor.Tests.Part003b
 			Assert.True(log.HasErrors);
 			Assert.Equal(1, log.MessageCounts.ErrorCount);
 			Assert.Equal(1, log.LocateSpecificMessage((IAttachableMessage)error));
-			Assert.Equal(2, log.LocateNextMessage(NavigationDirection.Left, 0));
+			Assert.Equal(2, log.LocateNextMessage(NavigationDirection.Right, 0));
+			Assert.Equal(2, log.LocateNextMessage(NavigationDirection.Down, 0));
+			Assert.Equal(1, log.LocateNextMessage(NavigationDirection.Up, 3));
 			Assert.Equal(-1, log.LocateNextMessage(NavigationDirection.Up, 2));
 
 			context = new AdvancedBuildLog.DocumentSyncContext();
