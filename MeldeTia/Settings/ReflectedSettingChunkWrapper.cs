@@ -239,12 +239,15 @@ namespace MeldeTia.Settings
 					//(2) Structures can only be modified if you pass the parent object to SetValue().
 					//We use a special node wrapper to solve this problem.
 
-					if (fld.IsInitOnly && fld.FieldType.IsClass)
+					if (fld.FieldType.IsClass)
 					{
-						// Only a readonly class field is expanded here; its object is edited in
+						// A class field, readonly or not, is expanded here; its object is edited in
 						// place, so no parent context is needed and the reference itself is never
-						// replaced.
-						var nested = CreateNestedWrapper(fld.Name, fld.GetValue(Object), new StructFieldContext(), att);
+						// replaced. A null field has no object to expand.
+						var value = fld.GetValue(Object);
+						if (value == null)
+							continue;
+						var nested = CreateNestedWrapper(fld.Name, value, new StructFieldContext(), att);
 						if (nested == null)
 							continue;
 						yield return nested;

@@ -38,6 +38,8 @@ namespace MelriLor.Tests.Part003b
 			public bool ShowLineNumbers;
 			public Theme Theme;
 			public Margins Margin;
+			[Expanded]
+			public Profile Default = new Profile();
 			[DictionarySetting]
 			public System.Collections.Generic.Dictionary<string, Profile> Profiles = new System.Collections.Generic.Dictionary<string, Profile>();
 		}
@@ -51,6 +53,7 @@ namespace MelriLor.Tests.Part003b
 			chunk.MarkUnsaved().TabSize = 8;
 			chunk.Value.Theme = Theme.Dark;
 			chunk.Value.Margin.Left = 7;
+			chunk.Value.Default.Speed = 12;
 			chunk.Value.Profiles["jtag"] = new Profile { Speed = 4000 };
 			chunk.TrySaveIfDirty();
 
@@ -59,6 +62,7 @@ namespace MelriLor.Tests.Part003b
 			Assert.Equal(Theme.Dark, loaded.Value.Theme);
 			Assert.Equal("Mono", loaded.Value.Font);
 			Assert.Equal(7, loaded.Value.Margin.Left);
+			Assert.Equal(12, loaded.Value.Default.Speed);
 			Assert.Equal(4000, loaded.Value.Profiles["jtag"].Speed);
 
 			loaded.MarkUnsaved().Font = "Fira Code";

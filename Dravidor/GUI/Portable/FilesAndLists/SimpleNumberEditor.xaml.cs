@@ -388,9 +388,18 @@ namespace Dravidor.GUI.Portable.FilesAndLists
 
 			public void ApplyDelta(int delta, int hexLen, SimpleNumberEditorFormat format)
 			{
-				// Stepping throws if the current text does not parse, so the step buttons fail
-				// while the text is invalid.
-				var value = ParseValue().ToLong();
+				// While the current text does not parse, the step buttons change nothing and the
+				// parse failure is shown as the error text.
+				long value;
+				try
+				{
+					value = ParseValue().ToLong();
+				}
+				catch (Exception ex)
+				{
+					ErrorText = ex.Message;
+					return;
+				}
 				value += delta;
 				// Limits that cannot convert to long are ignored. The result is clamped to the
 				// limits, then converted to the current type, so a negative result for a uint

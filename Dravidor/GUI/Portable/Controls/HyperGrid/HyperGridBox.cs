@@ -774,9 +774,15 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 				if (e.DPChanged(CellPaddingProperty) && e.NewValue is Thickness ho)
 					_CellPadding = ho;
 				else if (e.DPChanged(HorizontalGridLineThicknessProperty) && e.NewValue is double h1)
+				{
 					_HorizontalGridLineThickness = h1;
+					_GridLinesOverlay.RebuildPens();
+				}
 				else if (e.DPChanged(VerticalGridLineThicknessProperty) && e.NewValue is double h2)
+				{
 					_VerticalGridLineThickness = h2;
+					_GridLinesOverlay.RebuildPens();
+				}
 				else if (e.DPChanged(GridLineBrushProperty) || e.DPChanged(HeaderGridLineBrushProperty) || e.DPChanged(VerticalGridLineBrushProperty))
 					_GridLinesOverlay.RebuildPens();
 				else if (e.DPChanged(DataContextProperty))
@@ -874,10 +880,9 @@ namespace Dravidor.GUI.Portable.Controls.HyperGrid
 					_ColumnContexts[i].Offset = padding;
 					_ColumnContexts[i].Width = padded;
 
-					// Each offset is the sum of the earlier widths plus one horizontal grid line
-					// thickness per earlier column. Final width instead uses the vertical
-					// thickness.
-					padding += _ColumnContexts[i].Width + _Box._HorizontalGridLineThickness;
+					// Each offset is the sum of the earlier widths plus one vertical grid line
+					// thickness per earlier column, as in the final width.
+					padding += _ColumnContexts[i].Width + _Box._VerticalGridLineThickness;
 				}
 
 				return changed;
