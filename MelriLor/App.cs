@@ -151,6 +151,8 @@ namespace MelriLor
 							if (baseDir != ("+" + BaseDirectory)) // pay attention not to close everyone...
 								continue;
 						}
+						else if (!StringComparer.OrdinalIgnoreCase.Equals(r.ToString(), remoteID)) // any other id names one instance by its pipe
+							continue;
 
 						var result = s.Request(string.Join(" ", args.Select(QuoteIfNeeded)));
 						Console.WriteLine($"{r}: {result}");

@@ -56,7 +56,7 @@ class JsonOutlineBuilder : OutlineResultBase
 				OpenToken = firstToken,
 			};
 			// The loop stops on the first token that is not a key or not followed by a colon,
-			// leaving the object without a close token.
+			// leaving the object without a close token unless that token is its closing bracket.
 			while (enumerator.TryNext(out var nextNonWhitespace) && (nextNonWhitespace.Lex.Type == Lexer.TokenType.Identifier || nextNonWhitespace.Lex.Type == Lexer.TokenType.String)
 			&& enumerator.TryNext(out var colon) && colon.Text == ":")
 			{
@@ -75,6 +75,8 @@ class JsonOutlineBuilder : OutlineResultBase
 				else if (terminator.Text != ",")
 					continue;
 			}
+			if (!enumerator.IsExhausted && enumerator.Current.Text == "}")
+				ret.CloseToken = enumerator.Current;
 			return ret;
 		}
 		else if (firstToken.Text == "[")
@@ -88,6 +90,12 @@ class JsonOutlineBuilder : OutlineResultBase
 				var value = ParseObject(enumerator);
 				if (value != null)
 					ret.Entries.Add(new KeyValuePair<JsonDriver.JsonToken, JsonValueNode>(default(JsonDriver.JsonToken), value));
+				else if (!enumerator.IsExhausted && enumerator.Current.Text == "]")
+				{
+					// In an empty array the token read in place of a value is its closing bracket.
+					ret.CloseToken = enumerator.Current;
+					break;
+				}
 				if (!enumerator.TryNext(out var terminator))
 					break;
 				if (terminator.Text == "]")

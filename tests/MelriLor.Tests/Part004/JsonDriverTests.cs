@@ -26,6 +26,10 @@ namespace MelriLor.Tests.Part004
 			Assert.Equal(new[] { "[0]", "[1]" }, outline.TopLevelNodes[0].ChildNodes.Select(n => n.Name.PrimaryName));
 			Assert.Equal("deep", outline.TopLevelNodes[1].ChildNodes.Single().Name.PrimaryName);
 			Assert.Equal(new[] { (2, 12, 5, 2), (6, 13, 8, 2) }, outline.GetElisions().Select(e => (e.Range.InclusiveStart.Line, e.Range.InclusiveStart.CharOffset, e.Range.ExclusiveEnd.Line, e.Range.ExclusiveEnd.CharOffset)));
+
+			outline = (OutlineResultBase)driver.OutlineParser.ComputeSemanticOutline(new LocatedReference("{\n  \"a\": [\n  ],\n  \"b\": {\n  }\n}", 0), null);
+			Assert.Equal(new[] { "a", "b" }, outline.TopLevelNodes.Select(n => n.Name.PrimaryName));
+			Assert.Equal(new[] { (1, 8, 2, 2), (3, 8, 4, 2) }, outline.GetElisions().Select(e => (e.Range.InclusiveStart.Line, e.Range.InclusiveStart.CharOffset, e.Range.ExclusiveEnd.Line, e.Range.ExclusiveEnd.CharOffset)));
 		}
 
 		[Fact]
