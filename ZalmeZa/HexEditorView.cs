@@ -420,12 +420,12 @@ public class HexEditorView : IOutlineCursor, ICoordinateConverter
                 UpdateZoom();
             }
 
-            // After any layout step, a reader-backed start node is re-cloned into a fresh group.
-            // This drops cached links and elements.
+            // After any layout step, a reader-backed start node is re-cloned. A group already
+            // linked at that node is kept, so its links and edited spans stay.
             INode2 reloaded = (_view._currentGroup?.StartNode as IStreamReader)?.Clone();
             if (reloaded != null)
             {
-                _view._currentGroup = new LineGroup(_view, reloaded);
+                _view._currentGroup = _view.FindCachedGroup(reloaded) ?? new LineGroup(_view, reloaded);
                 UpdateZoom();
             }
         }

@@ -312,7 +312,7 @@ public class UnwindTable {
                 Register = register;
             }
             protected override bool ApplyOperand(UnwindTable.UnwindExecutor executor, UnwindOperands.RegisterOperand offset) {
-                return executor.SetRule(Register, new UnwindTable.RegisterRule.CfaOffsetRule(offset.Value * executor.DataAlignmentFactor));
+                return executor.SetRule(Register, new UnwindTable.RegisterRule.DereferencedCfaRule(offset.Value * executor.DataAlignmentFactor));
             }
         }
         public class RestoreInstruction : UnwindTable.Instruction.NoOperandInstruction {
@@ -341,7 +341,7 @@ public class UnwindTable {
         }
         public class OffsetExtendedInstruction : UnwindTable.Instruction.TwoOperandInstruction<UnwindOperands.RegisterOperand, UnwindOperands.RegisterOperand> {
             protected override bool ApplyOperands(UnwindTable.UnwindExecutor executor, UnwindOperands.RegisterOperand register, UnwindOperands.RegisterOperand offset) {
-                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.CfaOffsetRule(offset.Value * executor.DataAlignmentFactor));
+                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.DereferencedCfaRule(offset.Value * executor.DataAlignmentFactor));
             }
             public OffsetExtendedInstruction() {
             }
@@ -428,7 +428,7 @@ public class UnwindTable {
         }
         public class OffsetScaledInstruction : UnwindTable.Instruction.TwoOperandInstruction<UnwindOperands.RegisterOperand, UnwindOperands.OffsetOperand> {
             protected override bool ApplyOperands(UnwindTable.UnwindExecutor executor, UnwindOperands.RegisterOperand register, UnwindOperands.OffsetOperand offset) {
-                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.CfaOffsetRule(offset.Value * executor.DataAlignmentFactor));
+                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.DereferencedCfaRule(offset.Value * executor.DataAlignmentFactor));
             }
             public OffsetScaledInstruction() {
             }
@@ -451,14 +451,14 @@ public class UnwindTable {
         }
         public class ValueOffsetInstruction : UnwindTable.Instruction.TwoOperandInstruction<UnwindOperands.RegisterOperand, UnwindOperands.RegisterOperand> {
             protected override bool ApplyOperands(UnwindTable.UnwindExecutor executor, UnwindOperands.RegisterOperand register, UnwindOperands.RegisterOperand offset) {
-                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.DereferencedCfaRule(offset.Value * executor.DataAlignmentFactor));
+                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.CfaOffsetRule(offset.Value * executor.DataAlignmentFactor));
             }
             public ValueOffsetInstruction() {
             }
         }
         public class ValueOffsetSignedInstruction : UnwindTable.Instruction.TwoOperandInstruction<UnwindOperands.RegisterOperand, UnwindOperands.OffsetOperand> {
             protected override bool ApplyOperands(UnwindTable.UnwindExecutor executor, UnwindOperands.RegisterOperand register, UnwindOperands.OffsetOperand offset) {
-                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.DereferencedCfaRule(offset.Value * executor.DataAlignmentFactor));
+                return executor.SetRule(register.Value, new UnwindTable.RegisterRule.CfaOffsetRule(offset.Value * executor.DataAlignmentFactor));
             }
             public ValueOffsetSignedInstruction() {
             }

@@ -15,7 +15,7 @@ extern int counter; int counter;
 
 int add(int a, int b)
 {
-	int sum = a + b;
+	int sum = a + b; __asm__ ("".cfi_offset 2, -24\n.cfi_val_offset 3, -8\n.cfi_val_offset 4, 8"");
 	return sum;
 }
 
@@ -42,7 +42,7 @@ int other(int y)
 
 int add(int a, int b)
 {
-	int sum = a + b;
+	int sum = a + b; __asm__ ("".cfi_offset 2, -24\n.cfi_val_offset 3, -8\n.cfi_val_offset 4, 8"");
 	return sum;
 }
 
@@ -140,6 +140,9 @@ void _start(void)
 				string Cfa(ulong address) => UnwindTable.ComputeRow(locator, cies[fde.CiePointer], fde, file.IsBigEndian, address + 1).Cfa.ToString();
 				Assert.NotEqual(Cfa(fde.InitialLocation), Cfa(match.Symbol.Address + match.Offset));
 				Assert.Equal(Cfa(fde.InitialLocation), Cfa(fde.AddressEnd - 1));
+				// A saved register is read from memory at CFA+N; a value-offset rule gives CFA+N itself, factored both ways.
+				string rules = UnwindTable.ComputeRow(locator, cies[fde.CiePointer], fde, file.IsBigEndian, fde.AddressEnd).ToString();
+				Assert.Contains("r2=*(CFA-24), r3=CFA-8, r4=CFA+8", rules);
 			}
 			Assert.Empty(errors);
 		}
