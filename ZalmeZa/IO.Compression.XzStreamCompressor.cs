@@ -190,7 +190,18 @@ public class XzCodec : ICompressor, IStreamOpener
 		{
 			if (thrownException != null)
 				throw new TargetInvocationException(thrownException);
-			return StreamHelper.ReadFully(process.StandardOutput.BaseStream, buffer, offset, count);
+			int read = StreamHelper.ReadFully(process.StandardOutput.BaseStream, buffer, offset, count);
+			// Output ends only when xz stops, so a short read is where a failed run shows.
+			if (read < count)
+			{
+				copyingThread.Join();
+				process.WaitForExit();
+				if (process.ExitCode != 0)
+					throw new Exception("xz executable exited with an error");
+				if (thrownException != null)
+					throw new TargetInvocationException(thrownException);
+			}
+			return read;
 		}
 	}
 }

@@ -65,7 +65,7 @@ public static class JsonReader
 				double fvalue;
 				// Tokens that fail every number parse, such as an unquoted word, are kept as a
 				// string and do not cause an error.
-				if(double.TryParse(token, out fvalue))
+				if(double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out fvalue))
 					result = new ZalmeZa.FileFormats.JSONObject.Float() {Value = fvalue};
 				else
 					result = new ZalmeZa.FileFormats.JSONObject.String() {Value = token};
@@ -267,12 +267,14 @@ public static class JsonSerializer
 				return null;
 			return ErrorOrNull(explicitNulls, "string");
 		}
-		if (type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong))
+		if (type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong) || type == typeof(short) || type == typeof(ushort) || type == typeof(byte) || type == typeof(sbyte) || type.IsEnum)
 		{
 			if (!(json is ZalmeZa.FileFormats.JSONObject.Int))
 				return ErrorOrNull(explicitNulls, "integer");
-			// Convert.ChangeType throws an OverflowException when the value does not fit, for
-			// example a negative value read into uint.
+			// An enum takes the number as its value. Convert.ChangeType throws an OverflowException
+			// when the value does not fit, for example a negative value read into uint.
+			if (type.IsEnum)
+				return Enum.ToObject(type, (json as ZalmeZa.FileFormats.JSONObject.Int).Value);
 			return Convert.ChangeType((json as ZalmeZa.FileFormats.JSONObject.Int).Value, type);
 		}
 		else if (type == typeof(int?))
@@ -289,12 +291,12 @@ public static class JsonSerializer
 				return ErrorOrNull(explicitNulls, "bool");
 			return (json as ZalmeZa.FileFormats.JSONObject.Bool).Value;
 		}
-		else if (type == typeof(double))
+		else if (type == typeof(double) || type == typeof(float))
 		{
 			if (json is ZalmeZa.FileFormats.JSONObject.Int)
-				return (double)((json as ZalmeZa.FileFormats.JSONObject.Int).Value);
+				return Convert.ChangeType((double)((json as ZalmeZa.FileFormats.JSONObject.Int).Value), type);
 			if (json is ZalmeZa.FileFormats.JSONObject.Float)
-				return (json as ZalmeZa.FileFormats.JSONObject.Float).Value;
+				return Convert.ChangeType((json as ZalmeZa.FileFormats.JSONObject.Float).Value, type);
 			return ErrorOrNull(explicitNulls, "double");
 		}
 		else if (type.IsArray)
@@ -392,13 +394,15 @@ public static class JsonSerializer
 		var type = root.GetType();
 
 		// Numbers, bools and strings are written as JSONObject's formatter writes them, so that
-		// JsonReader and Deserialize read them back.
-		if (type == typeof(int) || type == typeof(long))
+		// JsonReader and Deserialize read them back. An enum is written as its number.
+		if (type == typeof(int) || type == typeof(long) || type == typeof(uint) || type == typeof(ulong) || type == typeof(short) || type == typeof(ushort) || type == typeof(byte) || type == typeof(sbyte))
 			sb.AppendToLastLine(root.ToString());
+		else if (type.IsEnum)
+			sb.AppendToLastLine(((Enum)root).ToString("D"));
 		else if (type == typeof(bool))
 			sb.AppendToLastLine(root.ToString().ToLower());
-		else if (type == typeof(double))
-			sb.AppendToLastLine(((double)root).ToString(CultureInfo.InvariantCulture));
+		else if (type == typeof(double) || type == typeof(float))
+			sb.AppendToLastLine(((IFormattable)root).ToString(null, CultureInfo.InvariantCulture));
 		else if (type == typeof(string))
 			sb.AppendToLastLine("\"" + EscapeString((string)root) + "\"");
 		else if (type.IsArray)

@@ -58,6 +58,13 @@ namespace MelriLor.Tests.Part003a
 					Assert.Equal(new[] { "src/Main.c", "src/util.h" }, ((ArchiveReader.FolderItem)store.FindItem("src")).Children.Select(c => c.Name).OrderBy(n => n));
 				}
 			}
+
+			// Cut-off xz data fails where its output ends instead of reading as a shorter file.
+			var packed = new MemoryStream();
+			using (var writer = new XzCodec("/usr/bin/xz").CreateWriter(packed))
+				writer.WriteBlock(big, 0, big.Length);
+			using (var cut = new XzCodec("/usr/bin/xz").Open(new MemoryStream(packed.ToArray(), 0, (int)packed.Length / 2)))
+				Assert.Throws<Exception>(() => { var buf = new byte[4096]; while (cut.Read(buf, 0, buf.Length) > 0) { } });
 		}
 
 		static byte[] Tar(string workDir, string compressor)

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using ZalmeZa.FileFormats;
 using Xunit;
 
@@ -17,12 +20,16 @@ namespace MelriLor.Tests.Part003b
 			public bool Enabled;
 			public long Size;
 			public double Scale;
+			public float Ratio;
+			public short Offset;
+			public byte Level;
+			public DayOfWeek Day;
 		}
 
 		[Fact]
 		public void SerializedObjectsParseAndDeserializeBack()
 		{
-			var target = new Target { Name = "board \"A\"\n", Port = 2331, Tags = new[] { "x", "y" }, Env = new Dictionary<string, string>(), Enabled = true, Size = 1L << 40, Scale = -0.25 };
+			var target = new Target { Name = "board \"A\"\n", Port = 2331, Tags = new[] { "x", "y" }, Env = new Dictionary<string, string>(), Enabled = true, Size = 1L << 40, Scale = -0.25, Ratio = 0.5f, Offset = -3, Level = 200, Day = DayOfWeek.Friday };
 			string text = JsonSerializer.Serialize(target);
 
 			var json = (JSONObject.Dictionary)JsonReader.Parse(text);
@@ -34,6 +41,10 @@ namespace MelriLor.Tests.Part003b
 			Assert.True(back.Enabled);
 			Assert.Equal(1L << 40, back.Size);
 			Assert.Equal(-0.25, back.Scale);
+			Assert.Equal(0.5f, back.Ratio);
+			Assert.Equal(-3, back.Offset);
+			Assert.Equal(200, back.Level);
+			Assert.Equal(DayOfWeek.Friday, back.Day);
 			Assert.Equal(new[] { "x", "y" }, back.Tags);
 			Assert.Equal("V", back.Env["K"]);
 			Assert.Equal("1", back.Env["N"]);
@@ -42,7 +53,18 @@ namespace MelriLor.Tests.Part003b
 		[Fact]
 		public void ParseLinesDropsCommentsAndReadsNumbers()
 		{
-			var json = (JSONObject.Dictionary)JsonReader.ParseLines("{\n // comment\n \"url\": \"http://x//y\", \"n\": -12, \"h\": 0x1F, \"f\": 1.5, \"b\": true, \"z\": null\n}");
+			// A culture with a decimal comma must not change how the numbers read.
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			JSONObject.Dictionary json;
+			try
+			{
+				json = (JSONObject.Dictionary)JsonReader.ParseLines("{\n // comment\n \"url\": \"http://x//y\", \"n\": -12, \"h\": 0x1F, \"f\": 1.5, \"b\": true, \"z\": null\n}");
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 
 			Assert.Equal("http://x//y", json.TryGetString("url"));
 			Assert.Equal(-12, json.TryGetInt32("n"));
