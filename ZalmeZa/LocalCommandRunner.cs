@@ -94,6 +94,7 @@ public class LocalCommandRunner : IScheduler, ICommandRunner2
 		Thread _stdoutThread;
 		Thread _stderrThread;
 		bool _disposed;
+		bool _started;
 		int? _exitCode;
 		object _lock = new object();
 
@@ -159,8 +160,8 @@ public class LocalCommandRunner : IScheduler, ICommandRunner2
 		public int Count => _process.ExitCode;
 
 		/// <summary>
-		/// Starts the process and the two reader threads; this must be called before Dispose or
-		/// TryRead, which join those threads.
+		/// Starts the process and the two reader threads; this must be called before TryRead, which
+		/// joins those threads.
 		/// </summary>
 		public void Reset()
 		{
@@ -169,6 +170,7 @@ public class LocalCommandRunner : IScheduler, ICommandRunner2
 			try
 			{
 				_process.Start();
+				_started = true;
 				if ((_flags & NodeFlags.SystemFile) != 0)
 					_job = JobObject.Create(true, new[] { _process });
 			}
@@ -219,8 +221,8 @@ public class LocalCommandRunner : IScheduler, ICommandRunner2
 				return;
 
 			// The process is stopped first so that both pipes close and the reader threads can be
-			// joined.
-			if (!_process.HasExited)
+			// joined; a process that never started has nothing to stop.
+			if (_started && !_process.HasExited)
 			{
 				try
 				{
@@ -233,7 +235,7 @@ public class LocalCommandRunner : IScheduler, ICommandRunner2
 
 			// The exit code is captured only if the process ends within 100 ms; otherwise
 			// _exitCode stays null.
-			if (_process.WaitForExit(100))
+			if (_started && _process.WaitForExit(100))
 			{
 				try
 				{
@@ -265,8 +267,8 @@ public class LocalCommandRunner : IScheduler, ICommandRunner2
 
 		void JoinOutputThreads()
 		{
-			_stdoutThread.Join();
-			_stderrThread.Join();
+			_stdoutThread?.Join();
+			_stderrThread?.Join();
 		}
 
 		/// <summary>

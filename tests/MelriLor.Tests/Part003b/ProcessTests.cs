@@ -39,6 +39,9 @@ namespace MelriLor.Tests.Part003b
 			var failed = Assert.Throws<CommandFailedException>(() => runner.CaptureLines(CommandLineAction.FromSingleLine(Script), SingleOption.Throw, 5000));
 			Assert.Equal(3, failed.ExitCode);
 			Assert.Contains("oops", failed.outputLines);
+
+			// A session that is disposed without being started has no process or threads to stop.
+			runner.StartSession(ok).Dispose();
 		}
 
 		[Fact]
